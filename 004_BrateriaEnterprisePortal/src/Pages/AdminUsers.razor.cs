@@ -1,0 +1,4 @@
+namespace Brateria.Enterprise.Portal.Pages;
+
+// ReSharper disable once InconsistentNaming
+public partial class AdminUsers : AdminUsersModel;

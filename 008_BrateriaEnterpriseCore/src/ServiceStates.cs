@@ -1,0 +1,16 @@
+namespace Brateria.Enterprise.Core;
+
+/// <summary>
+/// States of a managed service.
+/// </summary>
+public enum ServiceStates
+{
+    /// <summary>
+    /// NotInstalled is 0, so an uninitialised ServiceStates reads as NotInstalled.
+    /// </summary>
+    NotInstalled = 0,
+    Started = 1,
+    Stopped = 2,
+    Starting = 3,
+    Stopping = 4,
+}

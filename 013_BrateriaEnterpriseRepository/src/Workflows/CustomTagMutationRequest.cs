@@ -1,0 +1,16 @@
+using System.Data.Common;
+
+namespace Brateria.Enterprise.Repository.Workflows;
+
+public sealed record CustomTagMutationRequest
+{
+    /// <summary>
+    /// Left unset, TargetType and Mutation take their enum's zero value; only the two id lists must
+    /// be set.
+    /// </summary>
+    public InventoryTagTargetType TargetType { get; init; }
+    public InventoryTagMutation Mutation { get; init; }
+    public required IReadOnlyCollection<long> TargetIds { get; init; }
+    public required IReadOnlyCollection<long> CustomTagIds { get; init; }
+    public string? AssignedBy { get; init; }
+}

@@ -1,0 +1,22 @@
+using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.UI.Gui;
+using System.Collections.Generic;
+
+namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
+
+/// <summary>
+/// Tree node for one invoice locator result. MatchList starts empty, and its instance is fixed
+/// after construction.
+/// </summary>
+public class LocatorInvoiceResultViewModel : TreeViewItemViewModel
+{
+    public LocatorInvoiceResultViewModel(IInvoiceLocatorResult result, TreeViewItemViewModel parent) : base(parent, false)
+    {
+        Result = result;
+        MatchList = [];
+    }
+
+    public IInvoiceLocatorResult Result { get; set; }
+
+    public Dictionary<string, string> MatchList { get; private set; }
+}

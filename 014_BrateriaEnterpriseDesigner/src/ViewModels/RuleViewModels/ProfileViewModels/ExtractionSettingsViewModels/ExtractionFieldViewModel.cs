@@ -1,0 +1,570 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.UI.Gui;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+
+namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ExtractionSettingsViewModels
+{
+    /// <summary>
+    /// Settings panel for one extraction field. Most properties read and write straight through to
+    /// ExtractionField, and their setters raise a change notification only when the stored value
+    /// actually changes. ExtractionFields is the list that new names are checked against for
+    /// uniqueness.
+    /// </summary>
+    public sealed class ExtractionFieldViewModel : TreeViewItemViewModel, IExtractionFieldViewModel
+    {
+        public ExtractionFieldViewModel(IExtractionField field, List<IExtractionField> fields, TreeViewItemViewModel parent) : base(parent, false)
+        {
+            ExtractionField = field;
+            ExtractionFields = fields;
+        }
+
+        public IExtractionField ExtractionField { get; set; }
+
+        public List<IExtractionField> ExtractionFields { get; }
+
+        public override string Name
+        {
+            get
+            {
+                return ExtractionField.Name;
+            }
+            set
+            {
+                // A name is accepted only if it is not blank, differs from the current name, and
+                // is not already used in ExtractionFields, compared case-insensitively. A rejected
+                // value is dropped without raising any notification.
+                if (!string.IsNullOrWhiteSpace(value) &&
+                    !ExtractionField.Name.Equals(value) &&
+                    !ExtractionFields.Any(p => p.Name.Equals(value, StringComparison.OrdinalIgnoreCase)))
+                {
+                    ExtractionField.Name = value;
+                    OnPropertyChanged("Name");
+                }
+            }
+        }
+
+        public string Description
+        {
+            get
+            {
+                return ExtractionField.Description;
+            }
+            set
+            {
+                if (ExtractionField.Description != value)
+                {
+                    ExtractionField.Description = value;
+                    OnPropertyChanged("Description");
+                }
+            }
+        }
+
+        public bool IsRequired
+        {
+            get
+            {
+                return ExtractionField.IsRequired;
+            }
+            set
+            {
+                if (ExtractionField.IsRequired != value)
+                {
+                    ExtractionField.IsRequired = value;
+                    OnPropertyChanged("IsRequired");
+                }
+            }
+        }
+
+        public bool DistinctValues
+        {
+            get
+            {
+                return ExtractionField.DistinctValues;
+            }
+            set
+            {
+                if (ExtractionField.DistinctValues != value)
+                {
+                    ExtractionField.DistinctValues = value;
+                    OnPropertyChanged("DistinctValues");
+                }
+            }
+        }
+
+        public int MaxAlternatives
+        {
+            get
+            {
+                return ExtractionField.MaxAlternatives;
+            }
+            set
+            {
+                if (ExtractionField.MaxAlternatives != value)
+                {
+                    ExtractionField.MaxAlternatives = value;
+                    OnPropertyChanged("MaxAlternatives");
+                }
+            }
+        }
+
+        public int AlternativeIndex
+        {
+            get
+            {
+                return ExtractionField.AlternativeIndex;
+            }
+            set
+            {
+                if (ExtractionField.AlternativeIndex != value)
+                {
+                    ExtractionField.AlternativeIndex = value;
+                    OnPropertyChanged("AlternativeIndex");
+                }
+            }
+        }
+
+        public bool MergeAlternatives
+        {
+            get
+            {
+                return ExtractionField.MergeAlternatives;
+            }
+            set
+            {
+                if (ExtractionField.MergeAlternatives != value)
+                {
+                    ExtractionField.MergeAlternatives = value;
+                    OnPropertyChanged("MergeAlternatives");
+                }
+            }
+        }
+
+        private bool _isInherited;
+        public bool IsInherited
+        {
+            get
+            {
+                return _isInherited;
+            }
+            set
+            {
+                if (_isInherited != value)
+                {
+                    _isInherited = value;
+                    OnPropertyChanged("IsInherited");
+                }
+            }
+        }
+
+        private bool _isOverridden;
+        public bool IsOverridden
+        {
+            get
+            {
+                return _isOverridden;
+            }
+            set
+            {
+                if (_isOverridden != value)
+                {
+                    _isOverridden = value;
+                    OnPropertyChanged("IsOverridden");
+                }
+            }
+        }
+
+        private bool _canInherit;
+        public bool CanInherit
+        {
+            get { return _canInherit; }
+            set
+            {
+                if (_canInherit != value)
+                {
+                    _canInherit = value;
+                    OnPropertyChanged("CanInherit");
+                    // IsReadOnly is computed, so its binding is refreshed here along with
+                    // CanInherit.
+                    OnPropertyChanged("IsReadOnly");
+                }
+            }
+        }
+
+        public bool IsReadOnly
+        {
+            get { return !IsInherited; }
+        }
+
+        public string DefaultValue
+        {
+            get
+            {
+                return ExtractionField.DefaultValue;
+            }
+            set
+            {
+                // When the current value is null, the assignment always happens and a notification
+                // is raised, even if null is assigned again.
+                if (ExtractionField.DefaultValue == null || !ExtractionField.DefaultValue.Equals(value))
+                {
+                    ExtractionField.DefaultValue = value;
+                    OnPropertyChanged("DefaultValue");
+                }
+            }
+        }
+
+        public string FixedValue
+        {
+            get
+            {
+                return ExtractionField.FixedValue;
+            }
+            set
+            {
+                // Same rule as DefaultValue: a null current value always takes the assignment and
+                // raises a notification.
+                if (ExtractionField.FixedValue == null || !ExtractionField.FixedValue.Equals(value))
+                {
+                    ExtractionField.FixedValue = value;
+                    OnPropertyChanged("FixedValue");
+                }
+            }
+        }
+
+        public BaseLocator SelectedLocator
+        {
+            get
+            {
+                return ExtractionField.Locator as BaseLocator;
+            }
+            set
+            {
+                if (ExtractionField.Locator == value)
+                    return;
+
+                ExtractionField.Locator = value;
+                // Sub-fields belong to the previous locator, so the choice is reset whenever the
+                // locator changes.
+                SelectedLocatorField = null;
+
+                OnPropertyChanged("SelectedLocator");
+                // TargetTypesList depends on whether the locator is a regular-expression locator,
+                // so the target options must be refreshed as well.
+                OnPropertyChanged("TargetType");
+                OnPropertyChanged("TargetTypesList");
+                OnPropertyChanged("LocatorFieldsList");
+            }
+        }
+
+        public ILocatorField SelectedLocatorField
+        {
+            get
+            {
+                return ExtractionField.LocatorField;
+            }
+            set
+            {
+                if (ExtractionField.LocatorField != value)
+                {
+                    ExtractionField.LocatorField = value;
+                    OnPropertyChanged("SelectedLocatorField");
+                }
+            }
+        }
+
+        public List<BaseLocator> LocatorsList
+        {
+            get
+            {
+                // Each kind offers its locators sorted by name. Three kinds take a dedicated list
+                // from LocatorsCollection instead of filtering AllItems by LocatorType.
+                switch (SearchType)
+                {
+                    case SearchTypes.BarcodeLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.BarcodeLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.DatabaseLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.DatabaseLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.RegularExpLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.RegularExpLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.SimpleTextLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.SimpleTextLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.ZoneLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ZoneLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.WordLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.WordLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.FunctionFileLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FunctionFileLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.TableLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TableLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.ClassLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ClassLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.InvoiceLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.InvoiceLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.TrainableLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TrainableLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.FormClassificationLocator:
+                        return LocatorsCollection.SelectionListModelLocators.OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.SelectionListLocator:
+                        return LocatorsCollection.SelectionListLocators.OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.NlpLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.NlpLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.ClassificationFormsLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ClassificationFormsLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.OnnxClassifierLocator:
+                        return LocatorsCollection.OnnxClassifierLocators.OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.MailHeaderLocator:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.MailHeaderLocator).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.ImageDescriptor:
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ImageDescriptor).OrderBy(p => p.Name).ToList();
+
+                    case SearchTypes.StaticLocator:
+                    case SearchTypes.NotUsed:
+                        // No locator list is offered for these types. The fixed value is used
+                        // instead.
+                        return null;
+
+                    default:
+                        throw new Exception(@"Unhandled search type: " + SearchType);
+                }
+            }
+        }
+
+        public List<ILocatorField> LocatorFieldsList
+        {
+            get
+            {
+                // The casts below require SelectedLocator to be of the kind that matches
+                // SearchType. If a different kind were selected, the cast would give null and the
+                // .Fields access would throw. The SearchType setter keeps them matched by clearing
+                // a mismatched locator.
+                switch (SearchType)
+                {
+                    case SearchTypes.TableLocator:
+                        return SelectedLocator != null ? (SelectedLocator as TableLocator).TableLocatorFields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.ZoneLocator:
+                        return SelectedLocator != null ? (SelectedLocator as ZoneLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.DatabaseLocator:
+                        return SelectedLocator != null ? (SelectedLocator as DatabaseLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.TrainableLocator:
+                        return SelectedLocator != null ? (SelectedLocator as TrainableLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.InvoiceLocator:
+                        return SelectedLocator != null ? (SelectedLocator as InvoiceLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.FunctionFileLocator:
+                        return SelectedLocator != null ? (SelectedLocator as FunctionFileLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.ClassLocator:
+                        return SelectedLocator != null ? (SelectedLocator as ClassLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.FormClassificationLocator:
+                    case SearchTypes.OnnxClassifierLocator:
+                        // Both classification search types accept any IClassificationLocator, so a
+                        // pattern match is used here instead of a cast.
+                        return SelectedLocator is not IClassificationLocator classLocator ? null : classLocator.Fields.ToList();
+
+                    case SearchTypes.SelectionListLocator:
+                        return SelectedLocator != null ? (SelectedLocator as SelectionListLocator).Fields.ToList() : null;
+
+                    case SearchTypes.NlpLocator:
+                        return SelectedLocator != null ? (SelectedLocator as NlpLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.MailHeaderLocator:
+                        return SelectedLocator != null ? (SelectedLocator as MailHeaderLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
+
+                    case SearchTypes.SimpleTextLocator:
+                    case SearchTypes.RegularExpLocator:
+                    case SearchTypes.WordLocator:
+                    case SearchTypes.BarcodeLocator:
+                    case SearchTypes.ClassificationFormsLocator:
+                    case SearchTypes.NotUsed:
+                    case SearchTypes.StaticLocator:
+                    case SearchTypes.ImageDescriptor:
+                        // These search types have no sub-fields to choose from.
+                        return null;
+
+                    default:
+                        // Every SearchTypes member needs a case here and in LocatorsList. A member
+                        // added without one makes these getters throw when the list is bound.
+                        throw new Exception(@"Unhandled search type: " + SearchType);
+                }
+            }
+        }
+
+        public TargetTypes TargetType
+        {
+            get
+            {
+                return ExtractionField.TargetType;
+            }
+            set
+            {
+                if (ExtractionField.TargetType != value)
+                {
+                    ExtractionField.TargetType = value;
+                    OnPropertyChanged("TargetType");
+                }
+            }
+        }
+
+        public IEnumerable<KeyValuePair<string, string>> TargetTypesList
+        {
+            get
+            {
+                // Variable is always offered. The other targets appear only when a
+                // regular-expression locator is selected. The key and the shown text are both the
+                // enum name.
+                var list = new HashSet<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>(TargetTypes.Variable.ToString(), TargetTypes.Variable.ToString())
+                };
+
+                var results = list;
+                if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.RegularExpLocator)
+                {
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Word.ToString(), TargetTypes.Word.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Sentence.ToString(), TargetTypes.Sentence.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Paragraph.ToString(), TargetTypes.Paragraph.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Zone.ToString(), TargetTypes.Zone.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Table.ToString(), TargetTypes.Table.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Page.ToString(), TargetTypes.Page.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Document.ToString(), TargetTypes.Document.ToString()));
+                }
+
+                return results;
+            }
+        }
+
+        public FieldTypes FieldType
+        {
+            get
+            {
+                return ExtractionField.FieldType;
+            }
+            set
+            {
+                if (ExtractionField.FieldType != value)
+                {
+                    ExtractionField.FieldType = value;
+                    OnPropertyChanged("FieldType");
+                }
+            }
+        }
+
+        public IEnumerable<KeyValuePair<string, string>> FieldTypesList
+        {
+            get
+            {
+                return EnumHelper.GetAllValuesAndDescriptions<FieldTypes>();
+            }
+        }
+
+        public SearchTypes SearchType
+        {
+            get
+            {
+                return ExtractionField.SearchType;
+            }
+            set
+            {
+                if (ExtractionField.SearchType == value)
+                    return;
+
+                // The type is stored before the locator check below, so the (int)SearchType < 0
+                // test already sees the new value.
+                ExtractionField.SetSearchType(value);
+
+                // The check is read as (a locator is set and its kind differs) or (the new type is
+                // negative), because && binds tighter than ||. Matching compares LocatorTypes and
+                // SearchTypes by their integer values, so the two enums must keep the same numbers
+                // for the same locator kind. Negative search types never keep a locator.
+                if (SelectedLocator != null && (int)SelectedLocator.LocatorType != (int)value ||
+                    (int)SearchType < 0)
+                {
+                    // Clearing through the property, not through ExtractionField, also drops the
+                    // chosen sub-field and refreshes the lists that depend on the locator.
+                    SelectedLocator = null;
+                }
+
+                OnPropertyChanged("SearchType");
+                // LocatorsList, the visibilities and SelectedValue all derive from SearchType and
+                // are not stored, so each must be refreshed here.
+                OnPropertyChanged("LocatorsList");
+                OnPropertyChanged("SelectedLocator");
+                OnPropertyChanged("LocatorVisibility");
+                OnPropertyChanged("FixedValueVisibility");
+                OnPropertyChanged("SelectedValue");
+            }
+        }
+
+        public string SelectedValue
+        {
+            get
+            {
+                // For StaticLocator and NotUsed the summary shows the fixed value. Otherwise it
+                // shows the locator name, or an empty string when no locator is chosen.
+                return SearchType switch
+                {
+                    SearchTypes.StaticLocator or SearchTypes.NotUsed => FixedValue,
+                    _ => SelectedLocator != null ? SelectedLocator.Name : "",
+                };
+            }
+        }
+
+        public IEnumerable<KeyValuePair<string, string>> SearchTypesList
+        {
+            get
+            {
+                // A new list is built on every read.
+                var results = EnumHelper.GetAllValuesAndDescriptions<SearchTypes>().ToList();
+                return results;
+            }
+        }
+
+        public Visibility LocatorVisibility
+        {
+            get
+            {
+                // Negative search types hide the locator input. Exactly one of this and
+                // FixedValueVisibility is Visible for any search type.
+                return SearchType >= 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
+        public Visibility FixedValueVisibility
+        {
+            get
+            {
+                // This is the mirror of LocatorVisibility: only negative search types show the
+                // fixed-value input.
+                return (int)SearchType < 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+    }
+}

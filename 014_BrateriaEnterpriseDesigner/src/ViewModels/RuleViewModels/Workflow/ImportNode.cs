@@ -1,0 +1,16 @@
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core.Settings;
+
+namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
+{
+    /// <summary>
+    /// Adds no behaviour. The graph source creates it for Import activities.
+    /// </summary>
+    public class ImportNode : ActivityNode
+    {
+        public ImportNode(ActivityContainer activity, Core.Settings.Workflow workflow)
+            : base(activity, workflow)
+        {
+        }
+    }
+}

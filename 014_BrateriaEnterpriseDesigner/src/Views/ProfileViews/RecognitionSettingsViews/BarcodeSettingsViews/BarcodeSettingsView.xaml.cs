@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Brateria.Enterprise.Designer.Views.ProfileViews.RecognitionSettingsViews.BarcodeSettingsViews
+{
+    public partial class BarcodeSettingsView : UserControl
+    {
+        /// <summary>
+        /// Layout and bindings live entirely in the XAML; there is no code-behind logic.
+        /// </summary>
+        public BarcodeSettingsView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Windows;
+using System.Windows.Controls;
+using Brateria.Enterprise.Scripting.UI.ViewModels;
+
+namespace Brateria.Enterprise.Designer.Views.RuleViews
+{
+    /// <summary>
+    /// Interaction logic for BaseFolderTreeView.xaml
+    /// </summary>
+    public partial class BaseFolderTreeView : UserControl
+    {
+        public BaseFolderTreeView()
+        {
+            // No code-behind logic. The tree is defined entirely in the XAML.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace Brateria.Enterprise.TestSuite;
+
+/// <summary>
+/// Split of BERT training data.
+/// </summary>
+public enum BertTrainingSplit
+{
+    /// <summary>
+    /// Train is zero, so an unset split selects Train.
+    /// </summary>
+    Train = 0,
+    Calibration = 1
+}

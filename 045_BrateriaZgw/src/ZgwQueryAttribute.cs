@@ -1,0 +1,11 @@
+namespace Brateria.Zgw;
+
+/// <summary>
+/// Explode defaults to false.
+/// </summary>
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class ZgwQueryAttribute(string name, bool explode = false) : Attribute
+{
+    public string Name { get; } = name;
+    public bool Explode { get; } = explode;
+}

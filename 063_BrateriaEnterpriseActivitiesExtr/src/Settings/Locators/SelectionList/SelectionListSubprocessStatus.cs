@@ -1,0 +1,17 @@
+namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+
+public enum SelectionListSubprocessStatus
+{
+    /// <summary>
+    /// Disabled is zero, the default for an uninitialized status.
+    /// </summary>
+    Disabled,
+
+    NotConfigured,
+
+    InsufficientEvidence,
+
+    Ambiguous,
+
+    Resolved
+}
