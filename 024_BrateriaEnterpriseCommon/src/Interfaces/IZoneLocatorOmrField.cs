@@ -1,0 +1,8 @@
+namespace Brateria.Enterprise.Common.Interfaces;
+
+/// <summary>
+/// A zone read as an OMR (check box) field.
+/// </summary>
+public interface IZoneLocatorOmrField : IZoneLocatorItem
+{
+}

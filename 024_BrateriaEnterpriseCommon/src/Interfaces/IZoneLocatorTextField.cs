@@ -1,0 +1,8 @@
+namespace Brateria.Enterprise.Common.Interfaces;
+
+/// <summary>
+/// A zone read as text.
+/// </summary>
+public interface IZoneLocatorTextField : IZoneLocatorItem
+{
+}
