@@ -1,14 +1,10 @@
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Workflow.Environment;
 using System;
 using System.Text.Json.Serialization;
 using System.Collections.Generic;
-using Brateria.Enterprise.Common.Print;
-using Brateria.Enterprise.Common.ProcessActivities;
 using Brateria.Enterprise.Common.Helpers;
-using Brateria.Enterprise.Common.Licensing;
 
 namespace Brateria.Enterprise.Common.Interfaces
 {
