@@ -42,4 +42,6 @@ public interface IExtractionField : IValidate
     bool CompareField(IExtractionField fieldToCompare);
 
     XmlElement SaveToXml(XmlDocument xml);
+
+    IExtractionField LoadFromXml(XmlNode xnMain, bool optional);
 }

@@ -17,4 +17,6 @@ public interface IValidationField
     Guid FormatterId { get; set; }
 
     XmlElement SaveToXml(XmlDocument xml);
+
+    IValidationField LoadFromXml(XmlNode xnMain, bool optional);
 }
