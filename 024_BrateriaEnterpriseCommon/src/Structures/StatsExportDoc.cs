@@ -114,6 +114,8 @@ public abstract class StatsExportDoc
     [StringLength(255, MinimumLength = 0, ErrorMessage = "Field cannot be longer then 255 characters")]
     public string ExportSubClass { get; set; }
 
+    public string StatsExportDocType { get; set; }
+
     [XmlIgnore]
     [Required]
     public virtual StatsExportBatch StatsExportBatch { get; set; }
