@@ -20,7 +20,11 @@ namespace Brateria.Enterprise.Common
       High,
       Medium,
       Low,
-      None
+      None,
+      Paranoid = High,
+      Moderate = Medium,
+      Standard = Low,
+      Disabled = None
     }
 
     private readonly SanitizationContext _ctx;

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Text;
 using System.Text.RegularExpressions;
 using Sandbox = Aspose.Html.Sandbox;
-using static Brateria.Enterprise.Common.FileSanitizers.FileSanitizer;
+using static Brateria.Enterprise.Common.FileSanitizer;
 
 namespace Brateria.Enterprise.Common.FileSanitizers
 {

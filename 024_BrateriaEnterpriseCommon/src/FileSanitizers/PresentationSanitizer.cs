@@ -1,6 +1,6 @@
 using Aspose.Slides;
 using Aspose.Slides.Export;
-using static Brateria.Enterprise.Common.FileSanitizers.FileSanitizer;
+using static Brateria.Enterprise.Common.FileSanitizer;
 
 namespace Brateria.Enterprise.Common.FileSanitizers
 {

@@ -1,5 +1,5 @@
 using Brateria.Enterprise.Common.Structures;
-using static Brateria.Enterprise.Common.FileSanitizers.FileSanitizer;
+using static Brateria.Enterprise.Common.FileSanitizer;
 
 namespace Brateria.Enterprise.Common.FileSanitizers
 {

@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.ProcessActivities;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Workflow.Environment;
 
 namespace Brateria.Enterprise.Common.Interfaces;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text.Json;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 
 namespace Brateria.Enterprise.Common.Structures
 {

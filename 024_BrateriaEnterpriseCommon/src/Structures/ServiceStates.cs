@@ -1,4 +1,4 @@
-namespace Brateria.Enterprise.Core;
+namespace Brateria.Enterprise.Common.Structures;
 
 /// <summary>
 /// States of a managed service.
@@ -13,4 +13,11 @@ public enum ServiceStates
     Stopped = 2,
     Starting = 3,
     Stopping = 4,
+    /// <summary>
+    /// Up but idle between two polls (the core writes Off at the end of a poll).
+    /// </summary>
+    Paused = 5,
+    Running = Started,
+    Processing = Started,
+    Off = Paused,
 }

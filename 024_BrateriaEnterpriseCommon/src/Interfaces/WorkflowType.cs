@@ -1,0 +1,16 @@
+namespace Brateria.Enterprise.Common.Interfaces;
+
+/// <summary>
+/// Kind of a workflow, stored in the project file by name. InventoryProcess is another name for
+/// Inventory.
+/// </summary>
+public enum WorkflowType
+{
+    Normal = 0,
+    Inventory = 1,
+    AIExtraction = 2,
+    DossierManager = 3,
+    Routing = 4,
+
+    InventoryProcess = Inventory
+}
