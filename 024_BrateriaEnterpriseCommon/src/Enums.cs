@@ -393,7 +393,13 @@ public enum AuthenticationTypes
 public enum CallbackStates
 {
     ValidationReady = 0,
-    DownloadReady = 1
+    DownloadReady = 1,
+    ProcessStarted = 2,
+
+    // Other names the callers use; each means the member it is set to.
+    ZoneSelection = ValidationReady,
+    ReadyForDownload = DownloadReady,
+    ExtendedValidationResult = DownloadReady
 }
 
 public enum ClaimGroups
@@ -434,7 +440,39 @@ public enum ClaimTypesGeneral
     DownloadResult = 32,
     A_ViewAllUsers = 101,
     A_ViewAllLabels = 102,
-    A_ViewOverviewDm = 103
+    A_ViewOverviewDm = 103,
+
+    // Other names the callers use; each means the claim it is set to.
+    QueryApi = ApiQuery,
+    ControlActions = A_ViewAllLabels,
+    Creator = ValAllActions,
+    Delete = ValProcessDelete,
+    Ctrl_BtnDocDelete = ValProcessDelete,
+    Reject = ValProcessReject,
+    MoveToError = ValProcessMoveTo,
+    EditPresetValues = ValAdminButtons,
+    ValidationTraining = ValTraining,
+    RetrainValues = ValTraining,
+    PortalProductValidationTrainingWrite = ValTraining,
+    AllWorkflows = ZsAllActions,
+    ValidationBatch = ZsBatchEditing,
+    ProcessBatchSettings = ZsBatchEditing,
+    Assignee = ZsBatchEditing,
+    ZoneSelectionPreview = ZsPreviews,
+    DisplayZones = ZsPreviews,
+    EditSource = ZsDocEditing,
+    EditAfterValidation = ZsDocEditing,
+    Access_DossierManager_ChangeDocument = ZsDocEditing,
+    ManageBlackList = ZsBWListing,
+    ManageWhiteList = ZsBWListing,
+    SD_DistributeRules = ZsBWListing,
+    RX_EditGlobalScreeningZoneTemplates = ZsBWListing,
+    Administrator = DrAdminButtons,
+    EasyConfigMode = DrAdminButtons,
+    ResultDownloadAccess = DownloadResult,
+    EditOtherUsers = A_ViewAllUsers,
+    ViewAllProcesses = A_ViewAllUsers,
+    DossierManager = A_ViewOverviewDm
 }
 
 /// <summary>
@@ -765,7 +803,68 @@ public enum RulePasteLogic
 {
     Keep = 0,
     Duplicate = 1,
-    Overwrite = 2
+    Overwrite = 2,
+    Cancel = 3,
+
+    // The paste handlers name the three ways their own way: Keep adds the stored item as it is,
+    // Duplicate adds it with new ids or a new name, Overwrite replaces the existing one. Cancel
+    // pastes nothing.
+    RulesKeep = Keep,
+    CopyAll = Keep,
+    AddSkipDuplicate = Keep,
+    AsNew = Keep,
+    Rename = Keep,
+    AddNew = Keep,
+    Create = Keep,
+    ReplaceAlwaysNew = Keep,
+    Copy = Keep,
+    DoNothing = Keep,
+    NameChange = Keep,
+    HardCopySrc = Keep,
+    PutNewWithOldName = Keep,
+    PasteNew = Keep,
+    AddItemConst = Keep,
+    Paste = Keep,
+    Ignore = Keep,
+    UseExisting = Keep,
+    RuleCopy = Duplicate,
+    CopyNewIds = Duplicate,
+    AddReplaceDuplicate = Duplicate,
+    NewName = Duplicate,
+    RenameIfExist = Duplicate,
+    AddNewAndRename = Duplicate,
+    Add = Duplicate,
+    ReplaceAlwaysAssign = Duplicate,
+    Move = Duplicate,
+    RenameNew = Duplicate,
+    NameChangeKeepReferences = Duplicate,
+    HardCopyNew = Duplicate,
+    PutNewWithNewName = Duplicate,
+    PasteNewUnderscore = Duplicate,
+    CopyPaste = Duplicate,
+    CreateNew = Duplicate,
+    AddRename = Duplicate,
+    SaveAs = Duplicate,
+    AddItemWithNewGuidConst = Duplicate,
+    Reuse = Duplicate,
+    Append = Duplicate,
+    DuplicateS = Duplicate,
+    DuplicateW = Keep,
+    RuleOverwrite = Overwrite,
+    CopyReferenceIds = Overwrite,
+    Override = Overwrite,
+    ReplaceNewOrOverwrite = Overwrite,
+    Replace = Overwrite,
+    OverWrite = Overwrite,
+    KeepName = Overwrite,
+    SoftOverwrite = Overwrite,
+    OverwriteSameName = Overwrite,
+    Update = Overwrite,
+    ReplaceConst = Overwrite,
+    PlainCopy = Cancel,
+    UpdateScript = Keep,
+    UpdateAndIngionreErrorsScript = Duplicate,
+    OverwriteScript = Overwrite
 }
 
 /// <summary>
