@@ -80,7 +80,25 @@ public enum FinalizeLogic
     [Description("Always permanently deleted")]
     PermDeleteAlways = 4,
     [Description("Deleted permanently on successfull import only")]
-    PermDeleteSuccessOnly = 5
+    PermDeleteSuccessOnly = 5,
+    Copy = 6,
+
+    // Other names the callers use; each means the member it is set to.
+    Move = MoveToMailFolder,
+    MailFolder = MoveToMailFolder,
+    ReadAndDelete = DeleteAlways,
+    Remove = DeleteAlways,
+    DeleteObjectAlways = DeleteAlways,
+    DeleteOnError = DeleteSuccessOnly,
+    DeleteObjectOnSuccessOnly = DeleteSuccessOnly,
+    DeleteOnCompleted = PermDeleteAlways,
+    DeletePermanent = PermDeleteAlways,
+    PermanentRejected = PermDeleteAlways,
+    CopyAndDeleteObjectAlways = PermDeleteAlways,
+    DeleteOnCompletedSoft = PermDeleteSuccessOnly,
+    DeletePerMgmt = PermDeleteSuccessOnly,
+    PermanentProcessed = PermDeleteSuccessOnly,
+    CopyAndDeleteObjectOnSuccessOnly = PermDeleteSuccessOnly
 }
 
 public enum FlowConditionTypes
