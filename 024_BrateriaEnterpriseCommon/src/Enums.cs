@@ -387,7 +387,8 @@ public enum AuthenticationTypes
     Saml2 = 2,
     InternalJwtToken = 3,
     OAuth = 4,
-    JwtToken = 5
+    JwtToken = 5,
+    SAML2 = Saml2
 }
 
 public enum CallbackStates
@@ -489,7 +490,9 @@ public enum EmbeddedFileHandling
     [Description("Raise error")]
     Error = 3,
     [Description("Ignore attachments and clear original")]
-    Clear = 4
+    Clear = 4,
+    ParseAndKeep = Parse,
+    None = Ignore
 }
 
 /// <summary>
