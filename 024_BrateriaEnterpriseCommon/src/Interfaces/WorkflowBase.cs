@@ -6,8 +6,6 @@ using System.Linq;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.ProcessActivities;
-using Brateria.Enterprise.Common.Workflow.Environment;
 
 namespace Brateria.Enterprise.Common.Interfaces;
 
