@@ -1,5 +1,5 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Text; using System.Text.Json; using System.Text.RegularExpressions; using Brateria.Enterprise.SelectionListModel.CatalogMatching;
-namespace Brateria.Enterprise.SelectionListModel; public sealed class RankedWorkProcessMatcher {public const string FileName="work-process-rules.json";public const string Algorithm="work-process-ranked-passages-v1";
+namespace Brateria.Enterprise.SelectionListModel; public sealed partial class RankedWorkProcessMatcher {public const string FileName="work-process-rules.json";public const string Algorithm="work-process-ranked-passages-v1";
  static readonly JsonSerializerOptions StrictJson=new(ModelJson.Options){UnmappedMemberHandling=System.Text.Json.Serialization.JsonUnmappedMemberHandling.Disallow}; readonly WorkProcessRules configuration; readonly Dictionary<string,SelectionListSubprocess[]> parents=new(); readonly Dictionary<string,CompiledRule[]> parentRules=new();
  /// <summary>
  /// Passages end after sentence punctuation, at blank lines and at form feeds.

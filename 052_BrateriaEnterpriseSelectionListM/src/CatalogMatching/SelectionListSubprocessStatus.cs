@@ -1,4 +1,4 @@
-namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+namespace Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 public enum SelectionListSubprocessStatus
 {
@@ -13,5 +13,7 @@ public enum SelectionListSubprocessStatus
 
     Ambiguous,
 
-    Resolved
+    Resolved,
+
+    Neutral = Disabled
 }

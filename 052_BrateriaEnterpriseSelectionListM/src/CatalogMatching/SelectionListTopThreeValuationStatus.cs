@@ -1,4 +1,4 @@
-namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+namespace Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 public enum SelectionListTopThreeValuationStatus
 {
@@ -15,5 +15,7 @@ public enum SelectionListTopThreeValuationStatus
 
     Ambiguous,
 
-    Agreed
+    Agreed,
+
+    None = InsufficientCandidates
 }

@@ -1,0 +1,20 @@
+namespace Brateria.Enterprise.SelectionListModel.CatalogMatching;
+
+public enum SelectionListDecisionStatus
+{
+    /// <summary>
+    /// AutoMatch is zero, so a default status reads as AutoMatch.
+    /// </summary>
+    AutoMatch,
+
+    Review,
+
+    Unmatched,
+
+    NeedsReview = Review,
+
+    /// <summary>
+    /// No suggestion ("geen tip") reads as Unmatched.
+    /// </summary>
+    NoTipp = Unmatched
+}

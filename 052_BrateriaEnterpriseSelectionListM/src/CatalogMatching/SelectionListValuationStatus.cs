@@ -1,0 +1,20 @@
+namespace Brateria.Enterprise.SelectionListModel.CatalogMatching;
+
+public enum SelectionListValuationStatus
+{
+    /// <summary>
+    /// Resolved is zero, so an unset status reads as Resolved.
+    /// </summary>
+    Resolved,
+
+    Ambiguous,
+
+    InsufficientEvidence,
+
+    NotConfigured,
+
+    /// <summary>
+    /// No valuation was made, which reads as NotConfigured.
+    /// </summary>
+    None = NotConfigured
+}
