@@ -21,7 +21,7 @@ internal static class HierarchyEvaluation
                 ct.ThrowIfCancellationRequested();
                 string text = File.ReadAllText(row.TextPath);
                 var pages = row.PageLengths is null ? null : row.ReadPages(text);
-                var p = model.Predict(text, evaluationTraining: false, row.ExtractionProfile ?? "", method, pages);
+                var p = model.Predict(text, enableAutomaticAcceptance: false, row.ExtractionProfile ?? "", method, pages);
                 // Unmatched decisions and an empty top three both become the sentinel, which is
                 // scored as its own label.
                 string predicted = p.DecisionStatus == "Unmatched" ? "__SELECTIONLIST_UNMATCHED__" : (p.TopThree.FirstOrDefault() ?? "__SELECTIONLIST_UNMATCHED__");
