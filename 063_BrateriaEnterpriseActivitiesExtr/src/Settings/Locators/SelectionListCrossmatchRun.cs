@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.SelectionListModel;

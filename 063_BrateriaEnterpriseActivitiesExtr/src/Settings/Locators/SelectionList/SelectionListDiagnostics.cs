@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
 /// <summary>
 /// Writes per-call and per-run diagnostic files. Every file goes through WriteAtomic, so each
