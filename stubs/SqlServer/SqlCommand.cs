@@ -1,0 +1,65 @@
+// Stand-in for Microsoft.Data.SqlClient: SqlCommand is an NpgsqlCommand on the PostgreSQL connection of a
+// SqlConnection. The command text is sent as given; errors come back as SqlException.
+using System.Data;
+using System.Data.Common;
+using Npgsql;
+
+namespace Microsoft.Data.SqlClient
+{
+    public sealed class SqlCommand : NpgsqlCommand
+    {
+        public SqlCommand()
+        {
+        }
+
+        public SqlCommand(string cmdText)
+            : base(cmdText)
+        {
+        }
+
+        public SqlCommand(string cmdText, SqlConnection connection)
+            : base(cmdText, connection?.Inner)
+        {
+        }
+
+        public override int ExecuteNonQuery()
+        {
+            try
+            {
+                return base.ExecuteNonQuery();
+            }
+            catch (NpgsqlException ex)
+            {
+                throw new SqlException(ex);
+            }
+        }
+
+        public override object? ExecuteScalar()
+        {
+            try
+            {
+                return base.ExecuteScalar();
+            }
+            catch (NpgsqlException ex)
+            {
+                throw new SqlException(ex);
+            }
+        }
+
+        public new SqlDataReader ExecuteReader() => (SqlDataReader)ExecuteDbDataReader(CommandBehavior.Default);
+
+        public new SqlDataReader ExecuteReader(CommandBehavior behavior) => (SqlDataReader)ExecuteDbDataReader(behavior);
+
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
+        {
+            try
+            {
+                return new SqlDataReader(base.ExecuteDbDataReader(behavior));
+            }
+            catch (NpgsqlException ex)
+            {
+                throw new SqlException(ex);
+            }
+        }
+    }
+}
