@@ -3,6 +3,8 @@ namespace Brateria.Enterprise.Repository.Entities;
 public enum InventorySourceType
 {
     FileSystem = 0,
+    Disk = FileSystem,
+    FileShare = FileSystem,
     Pst = 1,
     Mailbox = 2,
     SharePointSite = 3,

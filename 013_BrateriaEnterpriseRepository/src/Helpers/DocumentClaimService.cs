@@ -42,7 +42,7 @@ namespace Brateria.Enterprise.Repository.Helpers
                 sourceState: sourceState,
                 fileTypes: fileTypes,
                 includeOptions: includeOptions,
-                allowProcessingSourceSelfTransition: false);
+                fileSystemOnly: false);
         }
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace Brateria.Enterprise.Repository.Helpers
             WorkflowDocumentIncludeOptions? includeOptions = null)
         {
             return _processStepClaimHelper.ClaimNextBatch(
-                processStepName: processStepName,
+                stepName: processStepName,
                 batchSize: batchSize,
                 smallestFirst: smallestFirst,
                 sourceState: sourceState,
@@ -76,8 +76,8 @@ namespace Brateria.Enterprise.Repository.Helpers
             WorkflowDocumentIncludeOptions? includeOptions = null)
         {
             return _processStepClaimHelper.ClaimNextBatch(
-                sourceProcessStepName: sourceProcessStepName,
-                targetProcessStepName: targetProcessStepName,
+                sourceStepName: sourceProcessStepName,
+                targetStepName: targetProcessStepName,
                 batchSize: batchSize,
                 smallestFirst: smallestFirst,
                 sourceState: sourceState,

@@ -127,6 +127,10 @@ internal static class PostgresBulk
         await copy.CompleteAsync(ct);
     }
 
+    /// <summary>Inserts new rows and updates existing ones, keeping stored values where a staged one is null.</summary>
+    internal static Task UpsertAsync(SqlDbContext db, string tableName, DataTable data, string[] keys, CancellationToken cancellationToken)
+        => UpsertAsync(db, tableName, data, keys, true, true, true, cancellationToken);
+
     internal static async Task UpsertAsync(SqlDbContext db, string tableName, DataTable data, string[] keys, bool preserve, bool insert, bool update, CancellationToken ct)
     {
         // An empty batch opens no transaction and takes no lock.

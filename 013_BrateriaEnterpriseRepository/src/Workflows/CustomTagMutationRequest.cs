@@ -13,4 +13,9 @@ public sealed record CustomTagMutationRequest
     public required IReadOnlyCollection<long> TargetIds { get; init; }
     public required IReadOnlyCollection<long> CustomTagIds { get; init; }
     public string? AssignedBy { get; init; }
+    /// <summary>Mutation, TargetType and TargetIds as the repository reads them.</summary>
+    public CustomTagMutationAction Action => Mutation == InventoryTagMutation.Remove ? CustomTagMutationAction.Remove : CustomTagMutationAction.Assign;
+    public IReadOnlyCollection<long> DocumentIds => TargetType == InventoryTagTargetType.Document ? TargetIds : [];
+    public IReadOnlyCollection<long> FolderIds => TargetType == InventoryTagTargetType.DocumentFolder ? TargetIds : [];
+    public bool ConfirmLargeBatch { get; init; }
 }

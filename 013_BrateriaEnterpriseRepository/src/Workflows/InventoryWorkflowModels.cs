@@ -7,6 +7,7 @@ public enum FolderHashCalculationMode
 {
     [System.ComponentModel.Description("Missing folder hashes only")]
     Missing = 0,
+    MissingOnly = Missing,
 
     [System.ComponentModel.Description("Recalculate all folder hashes")]
     All = 1
@@ -15,6 +16,7 @@ public enum FolderHashCalculationMode
 public enum InventoryOperationState
 {
     Prepared = 0,
+    Ready = Prepared,
     Running = 1,
     Completed = 2,
     Cancelled = 3,
@@ -32,6 +34,7 @@ public enum InventoryQueryAction
     AddTags = 3,
     RemoveTags = 4,
     AddLabel = 5,
+    ApplyLabel = AddLabel,
     RemoveLabel = 6,
     Delete = 7,
     RecoverProcessing = 8

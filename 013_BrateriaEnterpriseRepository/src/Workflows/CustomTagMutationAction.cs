@@ -1,0 +1,7 @@
+namespace Brateria.Enterprise.Repository.Workflows;
+
+public enum CustomTagMutationAction
+{
+    Assign = 0,
+    Remove = 1
+}
