@@ -92,7 +92,7 @@ SELECT c."Id" FROM changed c JOIN "Documents" d ON d."Id"=c."Id" ORDER BY {order
             // Commit happens only after every id is read. An exception disposes the uncommitted
             // transaction instead.
             var ids = new List<long>(); await using var r = await cmd.ExecuteReaderAsync(ct);
-            while(await r.ReadAsync(ct))ids.Add(r.GetInt64(0)); await tx.CommitAsync(ct); return [.. ids];
+            while(await r.ReadAsync(ct))ids.Add(r.GetInt64(0)); await r.CloseAsync(); await tx.CommitAsync(ct); return [.. ids];
         }
         finally { if(tx is not null) await tx.DisposeAsync(); }
     }
