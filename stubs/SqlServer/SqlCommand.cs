@@ -34,11 +34,21 @@ namespace Microsoft.Data.SqlClient
             }
         }
 
+        /// <summary>
+        /// As on SQL Server, where COUNT(*) is an int: a first column named "count" (PostgreSQL's name for
+        /// an unnamed count(...), a bigint) comes back as an int when it fits.
+        /// </summary>
         public override object? ExecuteScalar()
         {
             try
             {
-                return base.ExecuteScalar();
+                using var reader = base.ExecuteDbDataReader(CommandBehavior.SingleRow);
+                if (!reader.Read())
+                    return null;
+                var value = reader.GetValue(0);
+                if (value is long count && count is >= int.MinValue and <= int.MaxValue && reader.GetName(0) == "count")
+                    return (int)count;
+                return value;
             }
             catch (NpgsqlException ex)
             {
