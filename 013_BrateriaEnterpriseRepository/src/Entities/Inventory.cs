@@ -18,8 +18,11 @@ public enum DocumentState
 {
     Error = -1,
     Ready = 1,
+    Pending = Ready,
     Processing = 2,
-    Completed = 3
+    Completed = 3,
+    Processed = Completed,
+    ProcessingFinishedSuccessfully = Completed
 }
 
 public enum DocumentFolderInventoryStatus
@@ -30,15 +33,23 @@ public enum DocumentFolderInventoryStatus
     Pending = 0,
     Processing = 1,
     Processed = 2,
+    Completed = Processed,
     Error = 3
 }
 
 public enum SelectionListArtifactKind
 {
     WorkflowDocument = 0,
+    Input = WorkflowDocument,
+    WattsOneFile = WorkflowDocument,
     PageImage = 1,
+    Image = PageImage,
+    ValidationImage = PageImage,
     OcrResults = 2,
+    Ocr = OcrResults,
     SourceDocument = 3,
     SupportingFile = 4,
-    ViewPdf = 5
+    ViewPdf = 5,
+    Pdf = ViewPdf,
+    SourcePdfPreview = ViewPdf
 }

@@ -43,6 +43,7 @@ public enum InventoryQueryAction
 public enum InventoryTagMutation
 {
     Add = 0,
+    Assign = Add,
     Remove = 1
 }
 
