@@ -30,14 +30,22 @@ public enum InventoryOperationState
 public enum InventoryQueryAction
 {
     Collection = 1,
+    AssignCollection = Collection,
     ProcessState = 2,
+    UpdateProcessStepAndState = ProcessState,
+    UpdateProcessStepState = ProcessState,
     AddTags = 3,
     RemoveTags = 4,
     AddLabel = 5,
     ApplyLabel = AddLabel,
+    AssignAccessLabel = AddLabel,
+    Label = AddLabel,
     RemoveLabel = 6,
+    RemoveAccessLabel = RemoveLabel,
     Delete = 7,
-    RecoverProcessing = 8
+    DeleteSelection = Delete,
+    RecoverProcessing = 8,
+    CompleteProcessing = RecoverProcessing
 }
 
 public enum InventoryTagMutation
