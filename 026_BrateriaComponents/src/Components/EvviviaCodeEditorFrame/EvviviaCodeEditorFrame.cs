@@ -88,7 +88,7 @@ public class EvviviaCodeEditorFrame : ComponentBase
     /// know it to build the hint's id from it at all.
     /// </summary>
     private EvviviaFieldWiring Wiring =>
-        EvviviaFieldWiring.Resolve(Field, ControlId, ariaLabelledBy: null, isDisabled: Disabled);
+        EvviviaFieldWiring.Resolve(Field, ControlId, null, Disabled);
 
     /// <summary>
     /// Built from the resolved id, which can come from the field rather than ControlId. For

@@ -150,4 +150,31 @@ internal static class NumberConversion
 
         return true;
     }
+
+    /// <summary>
+    /// The input's text for <paramref name="value"/>, in the invariant culture; empty for null. A
+    /// decimal is written without trailing zeros or exponent.
+    /// </summary>
+    public static string Format<TValue>(TValue value) => value switch
+    {
+        null => string.Empty,
+        decimal m => m.ToString(DecimalFormat, CultureInfo.InvariantCulture),
+        IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? string.Empty
+    };
+
+    /// <summary>
+    /// <paramref name="value"/> as a double for range checks; null for null or a type this component
+    /// does not bind.
+    /// </summary>
+    public static double? ToComparable<TValue>(TValue value) => value switch
+    {
+        int i => i,
+        long l => l,
+        short s => s,
+        float f => f,
+        double d => d,
+        decimal m => (double)m,
+        _ => null
+    };
 }

@@ -59,7 +59,7 @@ public class EvviviaTimePicker : ComponentBase
     /// Resolved again on every read, so each BuildModel call reflects the current field state and
     /// Disabled value.
     /// </summary>
-    private EvviviaFieldWiring Wiring => EvviviaFieldWiring.Resolve(Field, InputId, name: null, Disabled);
+    private EvviviaFieldWiring Wiring => EvviviaFieldWiring.Resolve(Field, InputId, null, Disabled);
 
     private EvviviaTemporalInputModel BuildModel()
     {

@@ -1,6 +1,7 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Brateria.Components.UiProviders;
 
 namespace Brateria.Components.Components.EvviviaDatePicker.Adapters;
 

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Components;
-using Brateria.Components.Components.EvviviaTemporal.Adapters.Models;
-using Brateria.Components.Components.EvviviaTemporal.Models;
+using Brateria.Components.UiProviders;
 
 namespace Brateria.Components.Components.EvviviaTemporal.Adapters;
 

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Brateria.Components.Components.Icons;
 using Brateria.Components.Extensions;
 using Brateria.Components.Styles;
+using Brateria.Components.UiProviders;
 
 namespace Brateria.Components.Components.EvviviaTextInput.Adapters;
 

@@ -1,0 +1,20 @@
+using Brateria.Components.Attributes;
+
+namespace Brateria.Components.Styles;
+
+/// <summary>
+/// Visual style of a button; <c>GetValue()</c> gives the <c>evvivia-button--*</c> modifier.
+/// </summary>
+public enum EvviviaVariant
+{
+    [Value("primary")] Primary,
+    [Value("secondary")] Secondary,
+    [Value("quiet")] Quiet,
+    [Value("danger")] Danger,
+    [Value("outlined")] Outlined,
+
+    /// <summary>Spellings callers use for the members above.</summary>
+    [Value("secondary")] Default = Secondary,
+    [Value("primary")] primary = Primary,
+    [Value("quiet")] text = Quiet
+}
