@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
+using Brateria.Components.Components.Icons;
 using Brateria.Components.Styles;
 using Brateria.Components.UiProviders;
 
@@ -37,6 +38,10 @@ public class EvviviaButton : ComponentBase
     [Parameter]
     public string? ToolTip { get; set; }
 
+    /// <summary>An icon shown before the text.</summary>
+    [Parameter]
+    public EvviviaIcon? Icon { get; set; }
+
     [Parameter(CaptureUnmatchedValues = true)]
     public IReadOnlyDictionary<string, object>? AdditionalAttributes { get; set; }
 
@@ -51,6 +56,7 @@ public class EvviviaButton : ComponentBase
         Radius = Radius,
         IsLoading = IsLoading,
         Disabled = Disabled,
+        Icon = Icon,
         OnClick = OnButtonClick,
         AdditionalAttributes = EvviviaAttributes.Guard(AdditionalAttributes, nameof(EvviviaButton), EvviviaButtonModel.ReservedAttributes)
     };

@@ -1,0 +1,5 @@
+// <details> state for EvviviaDisclosure (EvviviaDisclosureInterop).
+
+export function isOpen(element) {
+    return element ? element.open === true : null;
+}
