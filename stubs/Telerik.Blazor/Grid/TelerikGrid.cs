@@ -430,25 +430,6 @@ namespace Telerik.Blazor.Components
         private bool IsEditing(TItem item) =>
             _state.EditItem != null && EqualityComparer<TItem>.Default.Equals(_state.OriginalEditItem, item);
 
-        private static TItem Copy(TItem item)
-        {
-            if (item is ICloneable cloneable)
-            {
-                return (TItem)cloneable.Clone();
-            }
-            if (typeof(TItem).GetConstructor(Type.EmptyTypes) == null)
-            {
-                // Without a parameterless constructor the row itself is edited.
-                return item;
-            }
-            var copy = Activator.CreateInstance<TItem>();
-            foreach (var property in typeof(TItem).GetProperties().Where(p => p.CanRead && p.CanWrite && p.GetIndexParameters().Length == 0))
-            {
-                property.SetValue(copy, property.GetValue(item));
-            }
-            return copy;
-        }
-
         private async Task<bool> BeginEditAsync(TItem item, string field)
         {
             var args = new GridCommandEventArgs(item) { Field = field };
@@ -459,7 +440,7 @@ namespace Telerik.Blazor.Components
             }
             _state.InsertedItem = default;
             _state.OriginalEditItem = item;
-            _state.EditItem = Copy(item);
+            _state.EditItem = ItemCopy.Of(item);
             _editField = field;
             return true;
         }
