@@ -34,6 +34,7 @@ namespace Telerik.Blazor.Components
         /// <summary>The member's type, where it cannot be read from the row type.</summary>
         [Parameter] public Type FieldType { get; set; }
 
+        [Parameter] public RenderFragment HeaderTemplate { get; set; }
         [Parameter] public RenderFragment<object> Template { get; set; }
         [Parameter] public RenderFragment<object> EditorTemplate { get; set; }
         [Parameter] public RenderFragment<FilterCellTemplateContext> FilterCellTemplate { get; set; }

@@ -709,6 +709,10 @@ namespace Telerik.Blazor.Components
                     SelectAsync(args.Value is true ? _rows.ToList() : new List<TItem>())));
                 builder.CloseElement();
             }
+            else if (dataColumn?.HeaderTemplate != null)
+            {
+                builder.AddContent(42, dataColumn.HeaderTemplate);
+            }
             else if (Sortable && dataColumn is { Sortable: true } && !string.IsNullOrEmpty(dataColumn.Field))
             {
                 builder.OpenElement(8, "button");
