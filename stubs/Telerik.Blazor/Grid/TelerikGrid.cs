@@ -11,7 +11,7 @@ using Telerik.DataSource.Extensions;
 
 namespace Telerik.Blazor.Components
 {
-    public class TelerikGrid<TItem> : ComponentBase, ITelerikGrid
+    public class TelerikGrid<TItem> : ComponentBase, ITelerikGrid, IDisposable
     {
         private readonly List<GridColumnBase> _columns = new();
         private GridState<TItem> _state = new();
@@ -112,6 +112,14 @@ namespace Telerik.Blazor.Components
         }
 
         public void Refresh() => StateHasChanged();
+
+        /// <summary>Lets go of the columns and rows; the portal calls it when its page goes away.</summary>
+        public void Dispose()
+        {
+            _columns.Clear();
+            _rows = new List<TItem>();
+            _selected = new List<TItem>();
+        }
 
         // ─── Column registration ─────────────────────────────────────────────────
 
