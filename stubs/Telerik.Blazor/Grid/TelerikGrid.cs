@@ -24,6 +24,7 @@ namespace Telerik.Blazor.Components
         private int? _lastPageSizeParameter;
         private bool _initialized;
         private GridColumn _openFilterMenu;
+        private readonly Dictionary<string, CompositeFilterDescriptor> _columnFilters = new();
         private List<TItem> _selected = new();
         private string _editField;
 
@@ -88,6 +89,7 @@ namespace Telerik.Blazor.Components
         public async Task SetStateAsync(GridState<TItem> state)
         {
             _state = CopyState(state ?? new GridState<TItem>());
+            _columnFilters.Clear();
             if (state?.Page is int page)
             {
                 _page = page;
@@ -322,25 +324,33 @@ namespace Telerik.Blazor.Components
 
         // ─── Filtering ───────────────────────────────────────────────────────────
 
-        /// <summary>The column's composite filter in the state, or a new empty one (added to the state once applied).</summary>
+        /// <summary>
+        /// The column's composite filter: the one handed to its filter template before (whatever members the page put
+        /// in it), else the one in the state for the column's member, else a new empty one (added to the state once applied).
+        /// </summary>
         private CompositeFilterDescriptor FilterOf(GridColumn column)
         {
-            foreach (var composite in _state.FilterDescriptors.OfType<CompositeFilterDescriptor>())
+            if (_columnFilters.TryGetValue(column.Field, out var known))
+            {
+                return known;
+            }
+            var found = _state.FilterDescriptors.OfType<CompositeFilterDescriptor>().FirstOrDefault(composite =>
             {
                 var members = composite.FilterDescriptors.OfType<FilterDescriptor>().Select(f => f.Member).Distinct().ToList();
-                if (members.Count == 1 && members[0] == column.Field)
-                {
-                    return composite;
-                }
-            }
-            var created = new CompositeFilterDescriptor { LogicalOperator = FilterCompositionLogicalOperator.And };
-            created.FilterDescriptors.Add(new FilterDescriptor
-            {
-                Member = column.Field,
-                MemberType = FieldType(column),
-                Operator = DefaultOperator(column)
+                return members.Count == 1 && members[0] == column.Field;
             });
-            return created;
+            if (found == null)
+            {
+                found = new CompositeFilterDescriptor { LogicalOperator = FilterCompositionLogicalOperator.And };
+                found.FilterDescriptors.Add(new FilterDescriptor
+                {
+                    Member = column.Field,
+                    MemberType = FieldType(column),
+                    Operator = DefaultOperator(column)
+                });
+            }
+            _columnFilters[column.Field] = found;
+            return found;
         }
 
         private FilterOperator DefaultOperator(GridColumn column) =>
