@@ -79,7 +79,6 @@ namespace Telerik.Blazor.Components
                 var current = editing ? _editItem : item;
                 var fragment = editing && EditTemplate != null ? EditTemplate(current) : Template?.Invoke(current);
                 builder.OpenComponent<CascadingValue<ListViewCommandContext>>(5);
-                builder.SetKey(item);
                 builder.AddComponentParameter(6, "Value", new ListViewCommandContext { Execute = b => ExecuteAsync(b, item) });
                 builder.AddComponentParameter(7, "ChildContent", fragment);
                 builder.CloseComponent();

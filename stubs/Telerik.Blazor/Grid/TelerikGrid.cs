@@ -139,7 +139,14 @@ namespace Telerik.Blazor.Components
             }
         }
 
-        void ITelerikGrid.SetPagerSettings(GridPagerSettings settings) => _pager = settings;
+        void ITelerikGrid.SetPagerSettings(GridPagerSettings settings)
+        {
+            if (_pager != settings)
+            {
+                _pager = settings;
+                StateHasChanged();
+            }
+        }
 
         // ─── Lifecycle ───────────────────────────────────────────────────────────
 
@@ -873,7 +880,6 @@ namespace Telerik.Blazor.Components
             var editing = inserted || IsEditing(item);
             var shown = inserted ? item : editing ? _state.EditItem : item;
             builder.OpenElement(0, "tr");
-            builder.SetKey(item);
             builder.AddAttribute(1, "class", string.Join(" ", new[] { "k-master-row", IsSelected(item) ? "k-selected" : null, editing ? "k-grid-edit-row" : null }.Where(c => c != null)));
             builder.AddAttribute(2, "aria-selected", SelectionMode == GridSelectionMode.None ? null : IsSelected(item) ? "true" : "false");
             if (!inserted)
