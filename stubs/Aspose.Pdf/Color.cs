@@ -1,0 +1,32 @@
+// Stand-in for Aspose.Pdf: Color (RGB with alpha).
+namespace Aspose.Pdf
+{
+    public sealed class Color
+    {
+        private Color(byte a, byte r, byte g, byte b)
+        {
+            A = a;
+            R = r;
+            G = g;
+            B = b;
+        }
+
+        internal byte A { get; }
+        internal byte R { get; }
+        internal byte G { get; }
+        internal byte B { get; }
+
+        public static Color Black => new(255, 0, 0, 0);
+        public static Color White => new(255, 255, 255, 255);
+        public static Color Red => new(255, 255, 0, 0);
+        public static Color Transparent => new(0, 255, 255, 255);
+
+        public static Color FromRgb(System.Drawing.Color color) => new(color.A, color.R, color.G, color.B);
+
+        public static Color FromArgb(int a, int r, int g, int b) => new((byte)a, (byte)r, (byte)g, (byte)b);
+
+        public static Color FromArgb(int r, int g, int b) => new(255, (byte)r, (byte)g, (byte)b);
+
+        internal PdfSharp.Drawing.XColor ToXColor() => PdfSharp.Drawing.XColor.FromArgb(A, R, G, B);
+    }
+}

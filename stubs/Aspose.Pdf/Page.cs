@@ -1,0 +1,79 @@
+// Stand-in for Aspose.Pdf: Page, one page of a Document (a PDFsharp page); its text comes from PdfPig.
+namespace Aspose.Pdf
+{
+    public sealed class Page : IDisposable
+    {
+        internal Document Owner { get; }
+        internal PdfSharp.Pdf.PdfPage Sharp { get; }
+        private Resources _resources;
+
+        internal Page(Document owner, PdfSharp.Pdf.PdfPage sharp)
+        {
+            Owner = owner;
+            Sharp = sharp;
+        }
+
+        /// <summary>The 1-based number of the page in its document.</summary>
+        public int Number
+        {
+            get
+            {
+                for (var i = 0; i < Owner.Sharp.PageCount; i++)
+                {
+                    if (ReferenceEquals(Owner.Sharp.Pages[i], Sharp))
+                    {
+                        return i + 1;
+                    }
+                }
+                return 0;
+            }
+        }
+
+        internal int Index => Number - 1;
+
+        public Rectangle Rect => MediaBox;
+
+        public Rectangle MediaBox => Rectangle.From(Sharp.MediaBox);
+
+        public Rectangle CropBox => Sharp.HasCropBox ? Rectangle.From(Sharp.CropBox) : MediaBox;
+
+        public Rotation Rotate
+        {
+            get => (((Sharp.Rotate % 360) + 360) % 360) switch
+            {
+                90 => Rotation.on90,
+                180 => Rotation.on180,
+                270 => Rotation.on270,
+                _ => Rotation.None
+            };
+            set
+            {
+                Sharp.Rotate = value switch
+                {
+                    Rotation.on90 => 90,
+                    Rotation.on180 => 180,
+                    Rotation.on270 => 270,
+                    _ => 0
+                };
+                Owner.Changed();
+            }
+        }
+
+        public Resources Resources => _resources ??= new Resources(this);
+
+        /// <summary>Runs a text absorber over this page.</summary>
+        public void Accept(Text.TextAbsorber absorber)
+        {
+            absorber.Visit(this);
+        }
+
+        public void Accept(Text.TextFragmentAbsorber absorber)
+        {
+            absorber.Visit(this);
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+}
