@@ -16,6 +16,7 @@ namespace Aspose.Pdf
         private PageCollection _pages;
         private DocumentInfo _info;
         private Metadata _metadata;
+        private readonly List<WeakReference<Page>> _issued = new();
 
         public Document()
         {
@@ -72,6 +73,11 @@ namespace Aspose.Pdf
             Sharp = null;
         }
 
+        internal void Track(Page page)
+        {
+            _issued.Add(new WeakReference<Page>(page));
+        }
+
         internal void Changed()
         {
             _version++;
@@ -86,10 +92,29 @@ namespace Aspose.Pdf
                 {
                     throw new InvalidOperationException("The document has no pages.");
                 }
+                // PDFsharp writes a document only once, so the written bytes are opened again as the
+                // working document and the pages handed out so far are moved onto it.
                 using var ms = new MemoryStream();
-                Sharp.Save(ms, false);
+                var old = Sharp;
+                old.Save(ms, false);
                 _snapshot = ms.ToArray();
                 _snapshotVersion = _version;
+                var fresh = PdfReader.Open(new MemoryStream(_snapshot), PdfDocumentOpenMode.Modify);
+                var oldPages = old.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToList();
+                _issued.RemoveAll(w => !w.TryGetTarget(out _));
+                foreach (var weak in _issued)
+                {
+                    if (weak.TryGetTarget(out var page))
+                    {
+                        var index = oldPages.IndexOf(page.Sharp);
+                        if (index >= 0)
+                        {
+                            page.Sharp = fresh.Pages[index];
+                        }
+                    }
+                }
+                Sharp = fresh;
+                old.Dispose();
             }
             return _snapshot;
         }

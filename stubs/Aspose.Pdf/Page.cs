@@ -4,13 +4,14 @@ namespace Aspose.Pdf
     public sealed class Page : IDisposable
     {
         internal Document Owner { get; }
-        internal PdfSharp.Pdf.PdfPage Sharp { get; }
+        internal PdfSharp.Pdf.PdfPage Sharp { get; set; }
         private Resources _resources;
 
         internal Page(Document owner, PdfSharp.Pdf.PdfPage sharp)
         {
             Owner = owner;
             Sharp = sharp;
+            owner.Track(this);
         }
 
         /// <summary>The 1-based number of the page in its document.</summary>
