@@ -5,7 +5,7 @@ using SharpDocument = PdfSharp.Pdf.PdfDocument;
 
 namespace Aspose.Pdf
 {
-    public sealed class Document : IDisposable
+    public sealed partial class Document : IDisposable
     {
         internal SharpDocument Sharp { get; private set; }
         private byte[] _snapshot;

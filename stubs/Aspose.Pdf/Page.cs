@@ -6,6 +6,7 @@ namespace Aspose.Pdf
         internal Document Owner { get; }
         internal PdfSharp.Pdf.PdfPage Sharp { get; set; }
         private Resources _resources;
+        private PageInfo _pageInfo;
 
         internal Page(Document owner, PdfSharp.Pdf.PdfPage sharp)
         {
@@ -61,6 +62,13 @@ namespace Aspose.Pdf
         }
 
         public Resources Resources => _resources ??= new Resources(this);
+
+        public PageInfo PageInfo => _pageInfo ??= new PageInfo(this);
+
+        public void AddStamp(Stamp stamp)
+        {
+            stamp.Put(this);
+        }
 
         /// <summary>Runs a text absorber over this page.</summary>
         public void Accept(Text.TextAbsorber absorber)

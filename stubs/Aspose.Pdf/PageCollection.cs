@@ -54,6 +54,17 @@ namespace Aspose.Pdf
             return new Page(_owner, added);
         }
 
+        /// <summary>Inserts a new empty page (the size of its neighbour, else A4) as page number <paramref name="pageNumber"/>.</summary>
+        public Page Insert(int pageNumber)
+        {
+            var inserted = _owner.Sharp.InsertPage(pageNumber - 1, new PdfSharp.Pdf.PdfPage(_owner.Sharp));
+            var neighbour = Count > 1 ? _owner.Sharp.Pages[Math.Min(pageNumber, Count - 1)] : null;
+            inserted.Width = neighbour?.Width ?? PdfSharp.Drawing.XUnit.FromPoint(595);
+            inserted.Height = neighbour?.Height ?? PdfSharp.Drawing.XUnit.FromPoint(842);
+            _owner.Changed();
+            return new Page(_owner, inserted);
+        }
+
         /// <summary>Inserts a copy of the page so that it becomes page number <paramref name="pageNumber"/>.</summary>
         public Page Insert(int pageNumber, Page page)
         {
