@@ -16,7 +16,8 @@ namespace Aspose.Pdf
         private PageCollection _pages;
         private DocumentInfo _info;
         private Metadata _metadata;
-        private readonly List<WeakReference<Page>> _issued = new();
+        private readonly List<Page> _wrappers = new();
+        private PageInfo _pageInfo;
 
         public Document()
         {
@@ -37,7 +38,14 @@ namespace Aspose.Pdf
         private Document(byte[] bytes)
         {
             PdfBackend.EnsureFonts();
-            Sharp = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Modify);
+            try
+            {
+                Sharp = PdfReader.Open(new MemoryStream(bytes), PdfDocumentOpenMode.Modify);
+            }
+            catch (PdfReaderException ex) when (ex.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidPasswordException(ex.Message);
+            }
             _snapshot = bytes;
             _snapshotVersion = 0;
         }
@@ -73,10 +81,20 @@ namespace Aspose.Pdf
             Sharp = null;
         }
 
-        internal void Track(Page page)
+        /// <summary>One Page object per page, so settings made through it (margins, paragraphs) hold.</summary>
+        internal Page PageFor(PdfSharp.Pdf.PdfPage sharp)
         {
-            _issued.Add(new WeakReference<Page>(page));
+            var page = _wrappers.FirstOrDefault(w => ReferenceEquals(w.Sharp, sharp));
+            if (page == null)
+            {
+                page = new Page(this, sharp);
+                _wrappers.Add(page);
+            }
+            return page;
         }
+
+        /// <summary>The size and margins new pages get.</summary>
+        public PageInfo PageInfo => _pageInfo ??= new PageInfo(null);
 
         internal void Changed()
         {
@@ -86,6 +104,10 @@ namespace Aspose.Pdf
         /// <summary>The document as it stands now, written out by PDFsharp.</summary>
         internal byte[] GetBytes()
         {
+            foreach (var page in _wrappers.ToList())
+            {
+                page.Paragraphs.Flush();
+            }
             if (_snapshot == null || _snapshotVersion != _version)
             {
                 if (Sharp.PageCount == 0)
@@ -101,17 +123,10 @@ namespace Aspose.Pdf
                 _snapshotVersion = _version;
                 var fresh = PdfReader.Open(new MemoryStream(_snapshot), PdfDocumentOpenMode.Modify);
                 var oldPages = old.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToList();
-                _issued.RemoveAll(w => !w.TryGetTarget(out _));
-                foreach (var weak in _issued)
+                _wrappers.RemoveAll(w => !oldPages.Contains(w.Sharp));
+                foreach (var page in _wrappers)
                 {
-                    if (weak.TryGetTarget(out var page))
-                    {
-                        var index = oldPages.IndexOf(page.Sharp);
-                        if (index >= 0)
-                        {
-                            page.Sharp = fresh.Pages[index];
-                        }
-                    }
+                    page.Sharp = fresh.Pages[oldPages.IndexOf(page.Sharp)];
                 }
                 Sharp = fresh;
                 old.Dispose();

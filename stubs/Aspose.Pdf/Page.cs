@@ -1,4 +1,6 @@
 // Stand-in for Aspose.Pdf: Page, one page of a Document (a PDFsharp page); its text comes from PdfPig.
+using Aspose.Pdf.Annotations;
+
 namespace Aspose.Pdf
 {
     public sealed class Page : IDisposable
@@ -7,12 +9,30 @@ namespace Aspose.Pdf
         internal PdfSharp.Pdf.PdfPage Sharp { get; set; }
         private Resources _resources;
         private PageInfo _pageInfo;
+        private AnnotationCollection _annotations;
 
         internal Page(Document owner, PdfSharp.Pdf.PdfPage sharp)
         {
             Owner = owner;
             Sharp = sharp;
-            owner.Track(this);
+            Paragraphs = new Paragraphs(this);
+        }
+
+        /// <summary>Images and text fragments laid on the page when the document is written.</summary>
+        public Paragraphs Paragraphs { get; }
+
+        public AnnotationCollection Annotations => _annotations ??= new AnnotationCollection(this);
+
+        /// <summary>The content streams of the page.</summary>
+        public OperatorCollection Contents => new(Sharp.Contents.Elements.Count);
+
+        /// <summary>Annotations are drawn into the page content only by a renderer; PDFsharp cannot flatten them.</summary>
+        public void Flatten()
+        {
+            if (Sharp.Annotations.Count > 0)
+            {
+                throw new NotSupportedException("Aspose.Pdf stand-in: flattening annotations into the page content is not supported.");
+            }
         }
 
         /// <summary>The 1-based number of the page in its document.</summary>
@@ -77,6 +97,11 @@ namespace Aspose.Pdf
         }
 
         public void Accept(Text.TextFragmentAbsorber absorber)
+        {
+            absorber.Visit(this);
+        }
+
+        public void Accept(ImagePlacementAbsorber absorber)
         {
             absorber.Visit(this);
         }

@@ -23,7 +23,7 @@ namespace Aspose.Pdf
                 {
                     throw new IndexOutOfRangeException($"Page number {index} is out of range 1..{Count}.");
                 }
-                return new Page(_owner, _owner.Sharp.Pages[index - 1]);
+                return _owner.PageFor(_owner.Sharp.Pages[index - 1]);
             }
         }
 
@@ -48,10 +48,10 @@ namespace Aspose.Pdf
         public Page Add()
         {
             var added = _owner.Sharp.AddPage();
-            added.Width = PdfSharp.Drawing.XUnit.FromPoint(595);
-            added.Height = PdfSharp.Drawing.XUnit.FromPoint(842);
+            added.Width = PdfSharp.Drawing.XUnit.FromPoint(_owner.PageInfo.Width);
+            added.Height = PdfSharp.Drawing.XUnit.FromPoint(_owner.PageInfo.Height);
             _owner.Changed();
-            return new Page(_owner, added);
+            return _owner.PageFor(added);
         }
 
         /// <summary>Inserts a new empty page (the size of its neighbour, else A4) as page number <paramref name="pageNumber"/>.</summary>
@@ -62,7 +62,7 @@ namespace Aspose.Pdf
             inserted.Width = neighbour?.Width ?? PdfSharp.Drawing.XUnit.FromPoint(595);
             inserted.Height = neighbour?.Height ?? PdfSharp.Drawing.XUnit.FromPoint(842);
             _owner.Changed();
-            return new Page(_owner, inserted);
+            return _owner.PageFor(inserted);
         }
 
         /// <summary>Inserts a copy of the page so that it becomes page number <paramref name="pageNumber"/>.</summary>
@@ -76,7 +76,7 @@ namespace Aspose.Pdf
             var source = page.Owner.GetImportSource();
             var inserted = _owner.Sharp.InsertPage(pageNumber - 1, source.Pages[sourceIndex]);
             _owner.Changed();
-            return new Page(_owner, inserted);
+            return _owner.PageFor(inserted);
         }
 
         /// <summary>Deletes page number <paramref name="pageNumber"/> (1-based).</summary>
@@ -88,6 +88,16 @@ namespace Aspose.Pdf
             }
             _owner.Sharp.Pages.RemoveAt(pageNumber - 1);
             _owner.Changed();
+        }
+
+        public void Accept(Text.TextAbsorber absorber)
+        {
+            absorber.Visit(_owner);
+        }
+
+        public void Accept(Text.TextFragmentAbsorber absorber)
+        {
+            absorber.Visit(_owner);
         }
 
         public IEnumerator<Page> GetEnumerator()

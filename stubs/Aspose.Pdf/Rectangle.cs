@@ -11,6 +11,13 @@ namespace Aspose.Pdf
             URY = ury;
         }
 
+        /// <summary>With normalizeCoordinates the corners are sorted, so LLX &lt;= URX and LLY &lt;= URY.</summary>
+        public Rectangle(double llx, double lly, double urx, double ury, bool normalizeCoordinates)
+            : this(normalizeCoordinates ? Math.Min(llx, urx) : llx, normalizeCoordinates ? Math.Min(lly, ury) : lly,
+                normalizeCoordinates ? Math.Max(llx, urx) : urx, normalizeCoordinates ? Math.Max(lly, ury) : ury)
+        {
+        }
+
         public double LLX { get; set; }
         public double LLY { get; set; }
         public double URX { get; set; }

@@ -188,10 +188,12 @@ namespace Aspose.Pdf
         public double Bottom { get; set; }
     }
 
-    /// <summary>The page's size (its media box) and margins.</summary>
+    /// <summary>The page's size (its media box) and margins; for the document, the size and margins of new pages.</summary>
     public sealed class PageInfo
     {
         private readonly Page _page;
+        private double _width = 595;
+        private double _height = 842;
 
         internal PageInfo(Page page)
         {
@@ -200,21 +202,29 @@ namespace Aspose.Pdf
 
         public double Width
         {
-            get => _page.MediaBox.Width;
+            get => _page == null ? _width : _page.MediaBox.Width;
             set
             {
-                _page.Sharp.Width = XUnit.FromPoint(value);
-                _page.Owner.Changed();
+                _width = value;
+                if (_page != null)
+                {
+                    _page.Sharp.Width = XUnit.FromPoint(value);
+                    _page.Owner.Changed();
+                }
             }
         }
 
         public double Height
         {
-            get => _page.MediaBox.Height;
+            get => _page == null ? _height : _page.MediaBox.Height;
             set
             {
-                _page.Sharp.Height = XUnit.FromPoint(value);
-                _page.Owner.Changed();
+                _height = value;
+                if (_page != null)
+                {
+                    _page.Sharp.Height = XUnit.FromPoint(value);
+                    _page.Owner.Changed();
+                }
             }
         }
 
@@ -230,6 +240,25 @@ namespace Aspose.Pdf
             }
         }
 
-        public MarginInfo Margin { get; set; } = new();
+        /// <summary>The margins paragraphs keep to (Aspose's defaults: 90 pt left and right, 72 pt top and bottom).</summary>
+        public MarginInfo Margin { get; set; } = new(90, 72, 90, 72);
+    }
+
+    public static class PageSize
+    {
+        public static PageInfoSize A4 { get; } = new(595, 842);
+        public static PageInfoSize A2 { get; } = new(1191, 1684);
+    }
+
+    public sealed class PageInfoSize
+    {
+        internal PageInfoSize(double width, double height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public double Width { get; }
+        public double Height { get; }
     }
 }

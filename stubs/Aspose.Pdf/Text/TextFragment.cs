@@ -4,7 +4,7 @@ using UglyToad.PdfPig.Content;
 
 namespace Aspose.Pdf.Text
 {
-    public sealed class TextFragment
+    public sealed class TextFragment : BaseParagraph
     {
         public TextFragment()
             : this(string.Empty)
@@ -102,8 +102,7 @@ namespace Aspose.Pdf.Text
         public TextRenderingMode RenderingMode { get; set; }
         public float HorizontalScaling { get; set; } = 100;
 
-        /// <summary>The width of the text in points, in this font and size (measured by PDFsharp).</summary>
-        public double MeasureString(string text)
+        internal PdfSharp.Drawing.XFont ToXFont()
         {
             PdfBackend.EnsureFonts();
             var style = FontStyle switch
@@ -112,7 +111,13 @@ namespace Aspose.Pdf.Text
                 FontStyles.Italic => PdfSharp.Drawing.XFontStyleEx.Italic,
                 _ => PdfSharp.Drawing.XFontStyleEx.Regular
             };
-            var font = new PdfSharp.Drawing.XFont(Font.FontName, FontSize, style);
+            return new PdfSharp.Drawing.XFont(Font.FontName, FontSize, style);
+        }
+
+        /// <summary>The width of the text in points, in this font and size (measured by PDFsharp).</summary>
+        public double MeasureString(string text)
+        {
+            var font = ToXFont();
             return PdfSharp.Drawing.XGraphics.CreateMeasureContext(new PdfSharp.Drawing.XSize(2000, 2000), PdfSharp.Drawing.XGraphicsUnit.Point, PdfSharp.Drawing.XPageDirection.Downwards)
                 .MeasureString(text, font).Width;
         }

@@ -1,0 +1,250 @@
+// Stand-in for Aspose.Pdf.Annotations: the annotations of a page, read and written as PDFsharp annotation
+// dictionaries (Link, FileAttachment, Widget, Square, Redact; others as plain annotations).
+using System.Collections;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using SharpAnnotation = PdfSharp.Pdf.Annotations.PdfAnnotation;
+
+namespace Aspose.Pdf.Annotations
+{
+    public sealed class AnnotationCollection : IEnumerable<Annotation>
+    {
+        private readonly Page _page;
+
+        internal AnnotationCollection(Page page)
+        {
+            _page = page;
+        }
+
+        public int Count => _page.Sharp.Annotations.Count;
+
+        /// <summary>Annotations are numbered from 1, as in Aspose.</summary>
+        public Annotation this[int index] => Annotation.Wrap(_page, _page.Sharp.Annotations[index - 1]);
+
+        public void Add(Annotation annotation)
+        {
+            _page.Sharp.Annotations.Add(annotation.Sharp);
+            _page.Owner.Changed();
+        }
+
+        public void Delete(Annotation annotation)
+        {
+            var target = _page.Sharp.Annotations.Cast<SharpAnnotation>()
+                .FirstOrDefault(a => ReferenceEquals(a, annotation.Sharp) || (a.Reference != null && a.Reference == annotation.Sharp.Reference));
+            if (target != null)
+            {
+                _page.Sharp.Annotations.Remove(target);
+                _page.Owner.Changed();
+            }
+        }
+
+        public void Delete(int index)
+        {
+            _page.Sharp.Annotations.Remove(_page.Sharp.Annotations[index - 1]);
+            _page.Owner.Changed();
+        }
+
+        public void Remove(Annotation annotation) => Delete(annotation);
+
+        public void Clear()
+        {
+            _page.Sharp.Annotations.Clear();
+            _page.Owner.Changed();
+        }
+
+        public IEnumerator<Annotation> GetEnumerator()
+        {
+            for (var i = 1; i <= Count; i++)
+            {
+                yield return this[i];
+            }
+        }
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public abstract class Annotation
+    {
+        internal Annotation(Page page, SharpAnnotation sharp)
+        {
+            Page = page;
+            Sharp = sharp;
+        }
+
+        internal Annotation(Page page, string subtype, Rectangle rect)
+            : this(page, new DictionaryAnnotation(page.Owner.Sharp))
+        {
+            Sharp.Elements.SetName("/Subtype", subtype);
+            Sharp.Elements["/Rect"] = new PdfRectangle(new PdfSharp.Drawing.XPoint(rect.LLX, rect.LLY), new PdfSharp.Drawing.XPoint(rect.URX, rect.URY));
+            Sharp.Elements.SetInteger("/F", 4);
+        }
+
+        internal SharpAnnotation Sharp { get; }
+
+        public Page Page { get; }
+
+        public Rectangle Rect => Sharp.Elements.GetRectangle("/Rect") is { } r ? Rectangle.From(r) : null;
+
+        public string Contents
+        {
+            get => Sharp.Elements.GetString("/Contents");
+            set => Sharp.Elements.SetString("/Contents", value ?? "");
+        }
+
+        public Color Color
+        {
+            get => null;
+            set => Sharp.Elements["/C"] = ColorArray(value);
+        }
+
+        public double Opacity
+        {
+            get => Sharp.Elements.ContainsKey("/CA") ? Sharp.Elements.GetReal("/CA") : 1;
+            set => Sharp.Elements.SetReal("/CA", value);
+        }
+
+        /// <summary>Aspose's drawing order among annotations; a PDF keeps the order of /Annots, so it is only kept here.</summary>
+        public int ZIndex { get; set; }
+
+        public Border Border
+        {
+            get => null;
+            set
+            {
+                var bs = new PdfDictionary();
+                bs.Elements.SetReal("/W", value.Width);
+                Sharp.Elements["/BS"] = bs;
+            }
+        }
+
+        internal PdfArray ColorArray(Color color)
+        {
+            var array = new PdfArray(Page.Owner.Sharp);
+            if (color != null && color.A > 0)
+            {
+                var x = color.ToXColor();
+                array.Elements.Add(new PdfReal(x.R / 255.0));
+                array.Elements.Add(new PdfReal(x.G / 255.0));
+                array.Elements.Add(new PdfReal(x.B / 255.0));
+            }
+            return array;
+        }
+
+        internal static Annotation Wrap(Page page, SharpAnnotation sharp)
+        {
+            return sharp.Elements.GetName("/Subtype") switch
+            {
+                "/Link" => new LinkAnnotation(page, sharp),
+                "/FileAttachment" => new FileAttachmentAnnotation(page, sharp),
+                "/Widget" => new WidgetAnnotation(page, sharp),
+                "/Square" => new SquareAnnotation(page, sharp),
+                "/Redact" => new RedactionAnnotation(page, sharp),
+                _ => new MarkupAnnotation(page, sharp)
+            };
+        }
+
+        private sealed class DictionaryAnnotation : SharpAnnotation
+        {
+            public DictionaryAnnotation(PdfDocument document)
+                : base(document)
+            {
+            }
+        }
+    }
+
+    /// <summary>Any other kind of annotation (text notes, highlights, stamps ...).</summary>
+    public class MarkupAnnotation : Annotation
+    {
+        internal MarkupAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+    }
+
+    public sealed class LinkAnnotation : Annotation
+    {
+        internal LinkAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+    }
+
+    public sealed class WidgetAnnotation : Annotation
+    {
+        internal WidgetAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+    }
+
+    public sealed class FileAttachmentAnnotation : Annotation
+    {
+        internal FileAttachmentAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+
+        public FileSpecification File => Sharp.Elements.GetDictionary("/FS") is { } fs ? new FileSpecification(fs) : null;
+    }
+
+    public sealed class SquareAnnotation : Annotation
+    {
+        internal SquareAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+
+        public SquareAnnotation(Page page, Rectangle rect)
+            : base(page, "/Square", rect)
+        {
+        }
+
+        public Color InteriorColor
+        {
+            get => null;
+            set => Sharp.Elements["/IC"] = ColorArray(value);
+        }
+    }
+
+    public sealed class RedactionAnnotation : Annotation
+    {
+        internal RedactionAnnotation(Page page, SharpAnnotation sharp)
+            : base(page, sharp)
+        {
+        }
+
+        public RedactionAnnotation(Page page, Rectangle rect)
+            : base(page, "/Redact", rect)
+        {
+        }
+
+        public Color FillColor
+        {
+            get => null;
+            set => Sharp.Elements["/IC"] = ColorArray(value);
+        }
+
+        public Color BorderColor
+        {
+            get => null;
+            set => Sharp.Elements["/OC"] = ColorArray(value);
+        }
+
+        public HorizontalAlignment TextAlignment { get; set; }
+
+        /// <summary>Removing the content under the rectangle needs a content-stream editor that no served package has.</summary>
+        public void Redact()
+        {
+            throw new NotSupportedException("Aspose.Pdf stand-in: applying a redaction annotation (removing the content under it) is not supported.");
+        }
+    }
+
+    public sealed class Border
+    {
+        public Border(Annotation parent)
+        {
+        }
+
+        public int Width { get; set; } = 1;
+    }
+}
