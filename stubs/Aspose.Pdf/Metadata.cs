@@ -21,12 +21,15 @@ namespace Aspose.Pdf
 
         public override string ToString() => _value;
 
+        /// <summary>The value read as an XMP date (ISO 8601).</summary>
+        public DateTime ToDateTime() => DateTime.Parse(_value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+
         public static explicit operator XmpValue(string value) => value == null ? null : new XmpValue(value);
 
         public static implicit operator XmpValue(DateTime value) => new(value.ToString("yyyy-MM-ddTHH:mm:ssK"));
     }
 
-    public sealed class Metadata
+    public sealed class Metadata : IEnumerable<KeyValuePair<string, XmpValue>>
     {
         private static readonly XNamespace Rdf = "http://www.w3.org/1999/02/22-rdf-syntax-ns#";
         private static readonly XNamespace X = "adobe:ns:meta/";
@@ -76,6 +79,11 @@ namespace Aspose.Pdf
         }
 
         public bool ContainsKey(string key) => Values.ContainsKey(key);
+
+        public IEnumerator<KeyValuePair<string, XmpValue>> GetEnumerator() =>
+            Values.Select(p => new KeyValuePair<string, XmpValue>(p.Key, new XmpValue(p.Value))).ToList().GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         public void RegisterNamespaceUri(string prefix, string namespaceUri)
         {

@@ -37,7 +37,35 @@ namespace Aspose.Pdf
         public static List<XImage> ReadImages(Page page)
         {
             using var pig = OpenPig(page.Owner);
-            return pig.GetPage(page.Number).GetImages().Select(i => new XImage(i)).ToList();
+            // PdfPig gives no resource names, so each image is matched to the page's image XObject of
+            // the same size and stream length (PDFsharp).
+            var named = new List<(string Name, int Width, int Height, int Length)>();
+            var xobjects = page.Sharp.Resources.Elements.GetDictionary("/XObject");
+            if (xobjects != null)
+            {
+                foreach (var key in xobjects.Elements.Keys)
+                {
+                    if (xobjects.Elements.GetDictionary(key) is { } x && x.Elements.GetName("/Subtype") == "/Image")
+                    {
+                        named.Add((key.TrimStart('/'), x.Elements.GetInteger("/Width"), x.Elements.GetInteger("/Height"), x.Stream?.Length ?? -1));
+                    }
+                }
+            }
+            var images = new List<XImage>();
+            foreach (var image in pig.GetPage(page.Number).GetImages())
+            {
+                var match = named.FirstOrDefault(n => n.Width == image.WidthInSamples && n.Height == image.HeightInSamples && (n.Length < 0 || n.Length == image.RawBytes.Length));
+                if (match.Name == null)
+                {
+                    match = named.FirstOrDefault(n => n.Width == image.WidthInSamples && n.Height == image.HeightInSamples);
+                }
+                if (match.Name != null)
+                {
+                    named.Remove(match);
+                }
+                images.Add(new XImage(image, image.IsInlineImage ? "" : match.Name ?? ""));
+            }
+            return images;
         }
 
         /// <summary>Renders the page into a bitmap of the given size (or at the given dpi when no size is given).</summary>

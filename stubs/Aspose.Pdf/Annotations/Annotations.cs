@@ -79,7 +79,15 @@ namespace Aspose.Pdf.Annotations
             Sharp.Elements.SetInteger("/F", 4);
         }
 
+        internal Annotation(PdfDictionary field)
+        {
+            Field = field;
+        }
+
         internal SharpAnnotation Sharp { get; }
+
+        /// <summary>The form field dictionary, for fields read from the AcroForm.</summary>
+        internal PdfDictionary Field { get; }
 
         public Page Page { get; }
 
@@ -169,10 +177,15 @@ namespace Aspose.Pdf.Annotations
         }
     }
 
-    public sealed class WidgetAnnotation : Annotation
+    public class WidgetAnnotation : Annotation
     {
         internal WidgetAnnotation(Page page, SharpAnnotation sharp)
             : base(page, sharp)
+        {
+        }
+
+        internal WidgetAnnotation(PdfDictionary field)
+            : base(field)
         {
         }
     }
