@@ -22,6 +22,8 @@ namespace Aspose.Pdf
         }
 
         public string BasePath { get; }
+
+        public PageInfo PageInfo { get; set; } = new(null);
     }
 
     public abstract class SaveOptions
@@ -65,6 +67,10 @@ namespace Aspose.Pdf
         public EmbeddedFileCollection EmbeddedFiles => _embeddedFiles ??= new EmbeddedFileCollection(this);
 
         public Forms.Form Form => new(this);
+
+        /// <summary>True when the document declares PDF/A conformance in its XMP (pdfaid:part); the
+        /// content is not validated against PDF/A.</summary>
+        public bool IsPdfaCompliant => Metadata.ContainsKey("pdfaid:part");
 
         /// <summary>The document is written without encryption from now on.</summary>
         public void Decrypt()
