@@ -20,6 +20,14 @@ namespace Aspose.Pdf
         public static Color White => new(255, 255, 255, 255);
         public static Color Red => new(255, 255, 0, 0);
         public static Color Transparent => new(0, 255, 255, 255);
+        public static Color Blue => new(255, 0, 0, 255);
+        public static Color Green => new(255, 0, 128, 0);
+        public static Color Orange => new(255, 255, 165, 0);
+        public static Color Yellow => new(255, 255, 255, 0);
+
+        /// <summary>Components from 0 to 1, as Aspose takes them.</summary>
+        public static Color FromRgb(double r, double g, double b) =>
+            new(255, (byte)Math.Round(Math.Clamp(r, 0, 1) * 255), (byte)Math.Round(Math.Clamp(g, 0, 1) * 255), (byte)Math.Round(Math.Clamp(b, 0, 1) * 255));
 
         public static Color FromRgb(System.Drawing.Color color) => new(color.A, color.R, color.G, color.B);
 

@@ -76,6 +76,16 @@ namespace Aspose.Pdf
             Save(outputFileName);
         }
 
+        /// <summary>The PDF version the document is written as.</summary>
+        public PdfFormat PdfFormat => Sharp.Version switch
+        {
+            <= 13 => PdfFormat.v_1_3,
+            14 => PdfFormat.v_1_4,
+            15 => PdfFormat.v_1_5,
+            16 => PdfFormat.v_1_6,
+            _ => PdfFormat.v_1_7
+        };
+
         private void SetVersion(PdfFormat format)
         {
             Sharp.Version = format switch

@@ -24,7 +24,7 @@ namespace Aspose.Pdf
         /// <summary>The value read as an XMP date (ISO 8601).</summary>
         public DateTime ToDateTime() => DateTime.Parse(_value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
 
-        public static explicit operator XmpValue(string value) => value == null ? null : new XmpValue(value);
+        public static implicit operator XmpValue(string value) => value == null ? null : new XmpValue(value);
 
         public static implicit operator XmpValue(DateTime value) => new(value.ToString("yyyy-MM-ddTHH:mm:ssK"));
     }

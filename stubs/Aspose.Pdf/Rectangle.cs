@@ -25,6 +25,9 @@ namespace Aspose.Pdf
         public double Width => URX - LLX;
         public double Height => URY - LLY;
 
+        public bool IsIntersect(Rectangle other) =>
+            other != null && LLX <= other.URX && other.LLX <= URX && LLY <= other.URY && other.LLY <= URY;
+
         internal static Rectangle From(PdfSharp.Pdf.PdfRectangle r)
         {
             return new Rectangle(r.X1, r.Y1, r.X2, r.Y2);

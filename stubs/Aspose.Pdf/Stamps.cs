@@ -99,6 +99,12 @@ namespace Aspose.Pdf
 
         public HorizontalAlignment TextAlignment { get; set; }
 
+        /// <summary>Scale the text to the stamp's Width and Height.</summary>
+        public bool Scale { get; set; }
+
+        /// <summary>YIndent is the text's baseline rather than the stamp box's bottom.</summary>
+        public bool TreatYIndentAsBaseLine { get; set; }
+
         private XFont Font()
         {
             var style = TextState.FontStyle switch
@@ -119,8 +125,29 @@ namespace Aspose.Pdf
 
         internal override void Draw(XGraphics gfx, XRect box)
         {
+            if (TextState.BackgroundColor != null)
+            {
+                gfx.DrawRectangle(new XSolidBrush(TextState.BackgroundColor.ToXColor()), box);
+            }
             var color = TextState.ForegroundColor.ToXColor();
             color.A = Math.Clamp(Opacity, 0, 1) * color.A;
+            var font = Font();
+            var brush = new XSolidBrush(color);
+            if (Scale)
+            {
+                var size = gfx.MeasureString(Value ?? "", font);
+                if (size.Width > 0 && font.GetHeight() > 0)
+                {
+                    gfx.ScaleAtTransform(box.Width / size.Width, box.Height / font.GetHeight(), new XPoint(box.Left, box.Bottom));
+                }
+                gfx.DrawString(Value ?? "", font, brush, new XPoint(box.Left, box.Bottom), XStringFormats.BottomLeft);
+                return;
+            }
+            if (TreatYIndentAsBaseLine)
+            {
+                gfx.DrawString(Value ?? "", font, brush, new XPoint(box.Left, box.Bottom), XStringFormats.BaseLineLeft);
+                return;
+            }
             var format = new XStringFormat
             {
                 Alignment = TextAlignment switch
@@ -131,7 +158,7 @@ namespace Aspose.Pdf
                 },
                 LineAlignment = XLineAlignment.Far
             };
-            gfx.DrawString(Value ?? "", Font(), new XSolidBrush(color), box, format);
+            gfx.DrawString(Value ?? "", font, brush, box, format);
         }
     }
 

@@ -87,6 +87,8 @@ namespace foxit.common
 
         public State Continue() => throw Sdk.NotInitialised();
 
+        public int GetRateOfProgress() => throw Sdk.NotInitialised();
+
         public void Dispose()
         {
         }

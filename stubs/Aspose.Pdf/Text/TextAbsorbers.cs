@@ -94,7 +94,13 @@ namespace Aspose.Pdf.Text
 
         public TextSearchOptions TextSearchOptions { get; set; }
 
-        public TextFragmentCollection TextFragments { get; } = new();
+        public TextFragmentCollection TextFragments { get; private set; } = new();
+
+        /// <summary>Forgets the fragments found so far.</summary>
+        public void Reset()
+        {
+            TextFragments = new TextFragmentCollection();
+        }
 
         public void Visit(Page page)
         {

@@ -82,6 +82,12 @@ namespace Aspose.Pdf.Text
         }
 
         public string FontName { get; }
+
+        /// <summary>The width of the text in points at the given size (measured by PDFsharp).</summary>
+        public double MeasureString(string text, float fontSize)
+        {
+            return new TextState { Font = this, FontSize = fontSize }.MeasureString(text);
+        }
     }
 
     public static class FontRepository
@@ -99,6 +105,7 @@ namespace Aspose.Pdf.Text
         public float FontSize { get; set; } = 12;
         public FontStyles FontStyle { get; set; }
         public Color ForegroundColor { get; set; } = Color.Black;
+        public Color BackgroundColor { get; set; }
         public TextRenderingMode RenderingMode { get; set; }
         public float HorizontalScaling { get; set; } = 100;
 

@@ -35,6 +35,16 @@ namespace foxit.pdf
 
         public bool SaveAs(string filePath, int saveFlags) => throw Sdk.NotInitialised();
 
+        public objects.PDFDictionary GetCatalog() => throw Sdk.NotInitialised();
+
+        public int GetSignatureCount() => throw Sdk.NotInitialised();
+
+        public Signature GetSignature(int index) => throw Sdk.NotInitialised();
+
+        public bool RemoveSignature(Signature signature) => throw Sdk.NotInitialised();
+
+        public Progressive StartEmbedAllFonts(PauseCallback pause) => throw Sdk.NotInitialised();
+
         public Progressive StartExtractPages(string filePath, int options, common.Range pageRange, PauseCallback pause) => throw Sdk.NotInitialised();
 
         public void Dispose()
@@ -48,6 +58,55 @@ namespace foxit.pdf
         {
             throw Sdk.NotInitialised();
         }
+
+        public enum BoxType
+        {
+            e_MediaBox = 0,
+            e_CropBox = 1,
+            e_TrimBox = 2,
+            e_ArtBox = 3,
+            e_BleedBox = 4
+        }
+
+        public enum ParseFlags
+        {
+            e_ParsePageNormal = 0,
+            e_ParsePageTextOnly = 1
+        }
+
+        public int GetIndex() => throw Sdk.NotInitialised();
+
+        public float GetWidth() => throw Sdk.NotInitialised();
+
+        public float GetHeight() => throw Sdk.NotInitialised();
+
+        public Rotation GetRotation() => throw Sdk.NotInitialised();
+
+        public foxit.common.fxcrt.RectF GetBox(BoxType type) => throw Sdk.NotInitialised();
+
+        public Progressive StartParse(int flags, PauseCallback pause, bool isReparse) => throw Sdk.NotInitialised();
+
+        public bool GenerateContent() => throw Sdk.NotInitialised();
+
+        public IntPtr GetFirstGraphicsObjectPosition(graphics.GraphicsObject.Type type) => throw Sdk.NotInitialised();
+
+        public IntPtr GetNextGraphicsObjectPosition(IntPtr position, graphics.GraphicsObject.Type type) => throw Sdk.NotInitialised();
+
+        public IntPtr GetLastGraphicsObjectPosition(graphics.GraphicsObject.Type type) => throw Sdk.NotInitialised();
+
+        public graphics.GraphicsObject GetGraphicsObject(IntPtr position) => throw Sdk.NotInitialised();
+
+        public IntPtr GetGraphicsObjectPosition(graphics.GraphicsObject graphicsObject) => throw Sdk.NotInitialised();
+
+        public graphics.GraphicsObject GetGraphicsObjectAtRectangle(foxit.common.fxcrt.RectF rect, graphics.GraphicsObject.Type type) => throw Sdk.NotInitialised();
+
+        public IntPtr InsertGraphicsObject(IntPtr positionInsertAfter, graphics.GraphicsObject graphicsObject) => throw Sdk.NotInitialised();
+
+        public bool RemoveGraphicsObject(graphics.GraphicsObject graphicsObject) => throw Sdk.NotInitialised();
+
+        public annots.Annot AddAnnot(annots.Annot.Type type, foxit.common.fxcrt.RectF rect) => throw Sdk.NotInitialised();
+
+        public bool FlattenAnnot(annots.Annot annot) => throw Sdk.NotInitialised();
 
         public int GetAnnotCount() => throw Sdk.NotInitialised();
 
@@ -72,6 +131,8 @@ namespace foxit.pdf
         public void SetValues(string key, WStringArray values) => throw Sdk.NotInitialised();
 
         public WStringArray GetCustomerKeys() => throw Sdk.NotInitialised();
+
+        public bool IsEmpty() => throw Sdk.NotInitialised();
 
         public bool RemoveCustomerKey(string key) => throw Sdk.NotInitialised();
 
@@ -172,7 +233,42 @@ namespace foxit.pdf.annots
             throw Sdk.NotInitialised();
         }
 
+        [Flags]
+        public enum Flags
+        {
+            e_FlagInvisible = 0x0001,
+            e_FlagHidden = 0x0002,
+            e_FlagPrint = 0x0004,
+            e_FlagNoZoom = 0x0008,
+            e_FlagNoRotate = 0x0010,
+            e_FlagNoView = 0x0020,
+            e_FlagReadOnly = 0x0040,
+            e_FlagLocked = 0x0080,
+            e_FlagToggleNoView = 0x0100,
+            e_FlagLockedContents = 0x0200
+        }
+
         public new Type GetType() => throw Sdk.NotInitialised();
+
+        public foxit.common.fxcrt.RectF GetRect() => throw Sdk.NotInitialised();
+
+        public void SetFlags(int flags) => throw Sdk.NotInitialised();
+
+        public void SetBorderColor(int color) => throw Sdk.NotInitialised();
+
+        public void SetFillColor(int color) => throw Sdk.NotInitialised();
+
+        public void SetApplyFillColor(int color) => throw Sdk.NotInitialised();
+
+        public bool SetBorderInfo(BorderInfo borderInfo) => throw Sdk.NotInitialised();
+
+        public void SetUniqueID(string id) => throw Sdk.NotInitialised();
+
+        public void SetCreationDateTime(foxit.common.DateTime dateTime) => throw Sdk.NotInitialised();
+
+        public void SetModifiedDateTime(foxit.common.DateTime dateTime) => throw Sdk.NotInitialised();
+
+        public bool ResetAppearanceStream() => throw Sdk.NotInitialised();
 
         public void Dispose()
         {
