@@ -8,6 +8,9 @@ namespace Aspose.Pdf
     public sealed partial class Document : IDisposable
     {
         internal SharpDocument Sharp { get; private set; }
+
+        /// <summary>The XMP packet written with the document (PDFsharp would write its own instead).</summary>
+        internal byte[] XmpPacket { get; set; }
         private byte[] _snapshot;
         private int _version;
         private int _snapshotVersion = -1;
@@ -48,6 +51,7 @@ namespace Aspose.Pdf
             }
             _snapshot = bytes;
             _snapshotVersion = 0;
+            XmpPacket = XmpPatch.Read(Sharp);
         }
 
         public PageCollection Pages => _pages ??= new PageCollection(this);
@@ -119,7 +123,7 @@ namespace Aspose.Pdf
                 using var ms = new MemoryStream();
                 var old = Sharp;
                 old.Save(ms, false);
-                _snapshot = ms.ToArray();
+                _snapshot = XmpPacket != null ? XmpPatch.Apply(ms.ToArray(), XmpPacket) : ms.ToArray();
                 _snapshotVersion = _version;
                 var fresh = PdfReader.Open(new MemoryStream(_snapshot), PdfDocumentOpenMode.Modify);
                 var oldPages = old.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToList();

@@ -52,6 +52,7 @@ namespace Aspose.Pdf
             }
             // An encrypted file is written anew before its pages are handed on.
             _version = 1;
+            XmpPacket = XmpPatch.Read(Sharp);
         }
 
         public Document(string filename, LoadOptions options)

@@ -100,19 +100,17 @@ namespace Aspose.Pdf
         public void Clear()
         {
             Values.Clear();
-            _owner.Sharp.Internals.Catalog.Elements.Remove("/Metadata");
-            _owner.Changed();
+            Write();
         }
 
         private Dictionary<string, string> Read()
         {
             var values = new Dictionary<string, string>();
-            if (_owner.Sharp.Internals.Catalog.Elements.GetDictionary("/Metadata") is not { Stream: not null } dict)
+            var bytes = _owner.XmpPacket;
+            if (bytes == null)
             {
                 return values;
             }
-            var stream = dict.Stream;
-            var bytes = stream.TryUnfilter() ? stream.Value : stream.Value;
             XDocument xml;
             try
             {
@@ -178,13 +176,7 @@ namespace Aspose.Pdf
                 new XElement(Rdf + "RDF", new XAttribute(XNamespace.Xmlns + "rdf", Rdf.NamespaceName), description));
             var packet = "<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>\n" + xmp + "\n<?xpacket end=\"w\"?>";
 
-            var catalog = _owner.Sharp.Internals.Catalog;
-            var metadata = new PdfDictionary(_owner.Sharp);
-            metadata.Elements.SetName("/Type", "/Metadata");
-            metadata.Elements.SetName("/Subtype", "/XML");
-            metadata.CreateStream(Encoding.UTF8.GetBytes(packet));
-            _owner.Sharp.Internals.AddObject(metadata);
-            catalog.Elements.SetReference("/Metadata", metadata);
+            _owner.XmpPacket = Encoding.UTF8.GetBytes(packet);
             _owner.Changed();
         }
     }
