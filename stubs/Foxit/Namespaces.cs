@@ -1,5 +1,5 @@
-// Stand-in for the Foxit PDF SDK: the namespaces foxit.common.fxcrt, foxit.pdf.graphics, foxit.addon and
-// foxit.addon.accessibility (types filled in beside this file).
+// Stand-in for the Foxit PDF SDK: plain value types of foxit.common and foxit.common.fxcrt (RectF, RectFArray,
+// Matrix2D, DateTime, Rotation), which hold values without the engine.
 namespace foxit.common.fxcrt
 {
     public class RectF
