@@ -2,7 +2,6 @@ using Brateria.Enterprise.Callbacks;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;

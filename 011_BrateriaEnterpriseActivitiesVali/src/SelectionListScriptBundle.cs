@@ -10,7 +10,6 @@ using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;

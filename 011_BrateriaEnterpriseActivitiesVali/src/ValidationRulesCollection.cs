@@ -12,7 +12,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting.Objects;

@@ -10,7 +10,6 @@ using Brateria.Enterprise.Activities.Merge.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 

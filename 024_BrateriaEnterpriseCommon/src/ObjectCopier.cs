@@ -16,7 +16,7 @@ namespace Brateria.Enterprise.Common
         /// Null gives null. The root is written as T, so a derived instance gets its type name and
         /// comes back as that derived type.
         /// </summary>
-        public static T Clone<T>(T source)
+        public static T Clone<T>(this T source)
         {
             if (source == null)
             {

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization;
 using System.IO;
 using SkiaSharp;
 using Aspose.Pdf.Text;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using Newtonsoft.Json;
-using Brateria.Enterprise.Common.Serialization;
 
 namespace Brateria.Enterprise.TestSuite;
 

@@ -1,6 +1,5 @@
 using Brateria.Enterprise.ClassBuilderBert.Results;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization;
 
 namespace Brateria.Enterprise.TestSuite;
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 
 namespace Brateria.Enterprise.TestSuite

@@ -15,7 +15,6 @@ using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Helpers.DocumentHelper;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Repositories;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Metadata.DbContexts;

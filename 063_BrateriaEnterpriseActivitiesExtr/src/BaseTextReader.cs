@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction.Settings;

@@ -1,7 +1,6 @@
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Logging;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Recognition.Common.Events;

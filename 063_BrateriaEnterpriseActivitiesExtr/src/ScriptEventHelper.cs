@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;

@@ -53,7 +53,6 @@ using Brateria.Enterprise.Common.Models;
 using Brateria.Enterprise.Common.Procedure.Commands;
 using Brateria.Enterprise.Common.Procedure.Orchestration;
 using Brateria.Enterprise.Common.Procedure.Queries;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;

@@ -15,7 +15,6 @@ using File = System.IO.File;
 using Brateria.Enterprise.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Core.Connector.Database.SqlServer;
 using Brateria.Enterprise.Core.Connector.Database.Oracle;
 using Brateria.Enterprise.Core.Triggers;

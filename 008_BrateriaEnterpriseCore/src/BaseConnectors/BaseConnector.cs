@@ -19,7 +19,6 @@ using Brateria.Enterprise.Activities.ZoneSelection;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.BaseConnectors.ExtensionMethods;
 using Brateria.Enterprise.Core.Exceptions;

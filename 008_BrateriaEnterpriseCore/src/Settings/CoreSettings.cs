@@ -9,7 +9,6 @@ using Brateria.Enterprise.Common.Base;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Activities;

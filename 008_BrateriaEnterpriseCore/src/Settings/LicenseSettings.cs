@@ -17,7 +17,6 @@ using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Telerik.Reporting;
 using System.Net.Sockets;
 using System.Threading;
-using Brateria.Enterprise.Common.Serialization;
 using System.ComponentModel;
 
 #pragma warning disable

@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 
 namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines

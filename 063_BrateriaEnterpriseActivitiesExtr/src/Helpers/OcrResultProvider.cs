@@ -6,7 +6,6 @@ using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using System;

@@ -5,7 +5,6 @@ using Brateria.Enterprise.Activities.Validation.Structures;
 using Brateria.Enterprise.Activities.Validation.Structures.VerificationTable;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Services.Interfaces;

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 

@@ -11,7 +11,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Serialization;
 using System.Diagnostics.CodeAnalysis;
 
 #endregion

@@ -6,7 +6,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.IO;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.SelectionListModel;
 using Brateria.Enterprise.Users;

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Serialization;
 using RestSharp;

@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Brateria.Enterprise.Common.Training;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Extensions;
 

@@ -4,7 +4,6 @@ using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Collections.Generic;
 using System.Xml;
-using Brateria.Enterprise.Common.Serialization;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 {

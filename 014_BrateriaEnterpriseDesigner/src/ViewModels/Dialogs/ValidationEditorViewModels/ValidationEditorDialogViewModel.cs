@@ -21,7 +21,6 @@ using Telerik.Windows.Data;
 using Microsoft.Win32;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
 

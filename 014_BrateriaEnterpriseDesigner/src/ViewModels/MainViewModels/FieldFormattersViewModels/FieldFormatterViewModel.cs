@@ -23,7 +23,6 @@ using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.ZoneSelection;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gb.UserControls;
 using Brateria.Enterprise.Common.UI.Gui;

@@ -20,7 +20,6 @@ using Microsoft.Extensions.Configuration;
 using Brateria.Enterprise.Recognition.Contracts;
 using Telerik.Windows.Diagrams.Core;
 using System.Windows.Controls;
-using Brateria.Enterprise.Common.Serialization;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

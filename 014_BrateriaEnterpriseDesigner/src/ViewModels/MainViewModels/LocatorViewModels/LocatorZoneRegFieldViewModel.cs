@@ -4,7 +4,6 @@ using System.Threading;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Recognition.Engines;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;

@@ -1,7 +1,6 @@
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Services.Diagnostics;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
