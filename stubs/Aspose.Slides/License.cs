@@ -1,0 +1,17 @@
+// Stand-in for Aspose.Slides: the licence class. This stand-in has no licensing: SetLicense refuses, as the real library
+// does without a valid licence.
+namespace Aspose.Slides
+{
+    public class License
+    {
+        public void SetLicense(string licenseName)
+        {
+            throw new InvalidOperationException("Aspose.Slides stand-in: SetLicense refused, no licence can be applied to this stand-in.");
+        }
+
+        public void SetLicense(Stream stream)
+        {
+            throw new InvalidOperationException("Aspose.Slides stand-in: SetLicense refused, no licence can be applied to this stand-in.");
+        }
+    }
+}
