@@ -1,0 +1,259 @@
+// Stand-in for Aspose.Cells: workbooks, worksheets, cells and styles, handed on to ClosedXML (.xlsx). Rows and columns
+// are 0-based as in Aspose.Cells; ClosedXML's are 1-based.
+using System.Data;
+using Aspose.Cells.Drawing;
+using ClosedXML.Excel;
+
+namespace Aspose.Cells
+{
+    public class Workbook : IDisposable
+    {
+        internal XLWorkbook Book { get; }
+
+        public Workbook()
+        {
+            Book = new XLWorkbook();
+            Book.AddWorksheet("Sheet1");
+            Worksheets = new WorksheetCollection(this);
+        }
+
+        public Workbook(string fileName)
+        {
+            try
+            {
+                Book = new XLWorkbook(fileName);
+            }
+            catch (Exception ex) when (ex is not FileNotFoundException)
+            {
+                throw new NotSupportedException("Aspose.Cells stand-in: only .xlsx/.xlsm workbooks can be opened (ClosedXML); '" + Path.GetFileName(fileName) + "' could not be read: " + ex.Message, ex);
+            }
+            Worksheets = new WorksheetCollection(this);
+        }
+
+        public WorksheetCollection Worksheets { get; }
+
+        public Aspose.Cells.Properties.BuiltInDocumentPropertyCollection BuiltInDocumentProperties => new Aspose.Cells.Properties.BuiltInDocumentPropertyCollection(Book.Properties);
+
+        public Style DefaultStyle
+        {
+            get => new Style();
+            set
+            {
+                value?.ApplyTo(Book.Style);
+                foreach (var ws in Book.Worksheets)
+                {
+                    value?.ApplyTo(ws.Style);
+                }
+            }
+        }
+
+        public DataSorter DataSorter { get; } = new DataSorter();
+
+        public Style CreateStyle() => new Style();
+
+        public void Save(string fileName)
+        {
+            var ext = Path.GetExtension(fileName).ToLowerInvariant();
+            if (ext != ".xlsx" && ext != ".xlsm")
+            {
+                throw new NotSupportedException("Aspose.Cells stand-in: saving a workbook as '" + ext + "' is not supported; only .xlsx/.xlsm (ClosedXML).");
+            }
+            Book.SaveAs(fileName);
+        }
+
+        public void Dispose() => Book.Dispose();
+    }
+
+    public class WorksheetCollection : IEnumerable<Worksheet>, System.Collections.IEnumerable
+    {
+        private readonly Workbook _workbook;
+
+        internal WorksheetCollection(Workbook workbook)
+        {
+            _workbook = workbook;
+        }
+
+        public int Count => _workbook.Book.Worksheets.Count;
+
+        public Worksheet this[int index] => new Worksheet(_workbook.Book.Worksheet(index + 1));
+
+        public Worksheet this[string name] => _workbook.Book.TryGetWorksheet(name, out var ws) ? new Worksheet(ws) : null;
+
+        public IEnumerator<Worksheet> GetEnumerator() => _workbook.Book.Worksheets.Select(ws => new Worksheet(ws)).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Worksheet
+    {
+        internal IXLWorksheet Sheet { get; }
+
+        internal Worksheet(IXLWorksheet sheet)
+        {
+            Sheet = sheet;
+            Cells = new Cells(sheet);
+            Pictures = new PictureCollection(sheet);
+            ListObjects = new ListObjectCollection(sheet);
+        }
+
+        public string Name
+        {
+            get => Sheet.Name;
+            set => Sheet.Name = value;
+        }
+
+        public Cells Cells { get; }
+
+        public PictureCollection Pictures { get; }
+
+        public ListObjectCollection ListObjects { get; }
+
+        public void AutoFitColumns() => Sheet.ColumnsUsed().AdjustToContents();
+    }
+
+    public class Cells
+    {
+        private readonly IXLWorksheet _sheet;
+
+        internal Cells(IXLWorksheet sheet)
+        {
+            _sheet = sheet;
+        }
+
+        public Cell this[string cellName] => new Cell(_sheet.Cell(cellName));
+
+        public Cell this[int row, int column] => new Cell(_sheet.Cell(row + 1, column + 1));
+
+        public int MaxDataRow => (_sheet.LastRowUsed()?.RowNumber() ?? 0) - 1;
+
+        public int MaxDataColumn => (_sheet.LastColumnUsed()?.ColumnNumber() ?? 0) - 1;
+
+        public void SetRowHeight(int row, double height) => _sheet.Row(row + 1).Height = height;
+
+        public void HideColumn(int column) => _sheet.Column(column + 1).Hide();
+
+        public int ImportData(DataTable table, int firstRow, int firstColumn, ImportTableOptions options)
+        {
+            var row = firstRow + 1;
+            if (options?.IsFieldNameShown != false)
+            {
+                for (var c = 0; c < table.Columns.Count; c++)
+                {
+                    _sheet.Cell(row, firstColumn + c + 1).Value = table.Columns[c].ColumnName;
+                }
+                row++;
+            }
+            foreach (DataRow dr in table.Rows)
+            {
+                for (var c = 0; c < table.Columns.Count; c++)
+                {
+                    _sheet.Cell(row, firstColumn + c + 1).Value = XLCellValue.FromObject(dr[c] == DBNull.Value ? null : dr[c]);
+                }
+                row++;
+            }
+            return table.Rows.Count;
+        }
+
+        internal IXLWorksheet Sheet => _sheet;
+    }
+
+    public class Cell
+    {
+        private readonly IXLCell _cell;
+
+        internal Cell(IXLCell cell)
+        {
+            _cell = cell;
+        }
+
+        public object Value => _cell.Value.IsBlank ? null : _cell.Value.ToString();
+
+        public string StringValue => _cell.GetFormattedString();
+
+        public void PutValue(object value) => _cell.Value = XLCellValue.FromObject(value);
+
+        public Style GetStyle() => Style.From(_cell.Style);
+
+        public void SetStyle(Style style) => style.ApplyTo(_cell.Style);
+    }
+
+    public class ImportTableOptions
+    {
+        public bool IsFieldNameShown { get; set; } = true;
+    }
+
+    public struct CellArea
+    {
+        public int StartRow { get; set; }
+        public int StartColumn { get; set; }
+        public int EndRow { get; set; }
+        public int EndColumn { get; set; }
+    }
+
+    public enum SortOrder
+    {
+        Ascending,
+        Descending
+    }
+
+    public class DataSorter
+    {
+        public SortOrder Order1 { get; set; }
+        public int Key1 { get; set; }
+
+        public void Sort(Cells cells, CellArea area)
+        {
+            var range = cells.Sheet.Range(area.StartRow + 1, area.StartColumn + 1, area.EndRow + 1, area.EndColumn + 1);
+            range.Sort(Key1 - area.StartColumn + 1, Order1 == SortOrder.Ascending ? XLSortOrder.Ascending : XLSortOrder.Descending);
+        }
+    }
+}
+
+namespace Aspose.Cells.Properties
+{
+    public class BuiltInDocumentPropertyCollection
+    {
+        private readonly XLWorkbookProperties _properties;
+
+        internal BuiltInDocumentPropertyCollection(XLWorkbookProperties properties)
+        {
+            _properties = properties;
+        }
+
+        public string Title
+        {
+            get => _properties.Title;
+            set => _properties.Title = value;
+        }
+
+        public string Subject
+        {
+            get => _properties.Subject;
+            set => _properties.Subject = value;
+        }
+
+        public string Author
+        {
+            get => _properties.Author;
+            set => _properties.Author = value;
+        }
+
+        public string LastSavedBy
+        {
+            get => _properties.LastModifiedBy;
+            set => _properties.LastModifiedBy = value;
+        }
+
+        public DateTime CreatedTime
+        {
+            get => _properties.Created;
+            set => _properties.Created = value;
+        }
+
+        public DateTime LastSavedTime
+        {
+            get => _properties.Modified;
+            set => _properties.Modified = value;
+        }
+    }
+}
