@@ -34,6 +34,8 @@ namespace Aspose.Cells
 
         public Aspose.Cells.Properties.BuiltInDocumentPropertyCollection BuiltInDocumentProperties => new Aspose.Cells.Properties.BuiltInDocumentPropertyCollection(Book.Properties);
 
+        public Aspose.Cells.Properties.CustomDocumentPropertyCollection CustomDocumentProperties => new Aspose.Cells.Properties.CustomDocumentPropertyCollection(Book.CustomProperties);
+
         public Style DefaultStyle
         {
             get => new Style();
@@ -244,6 +246,36 @@ namespace Aspose.Cells.Properties
             set => _properties.LastModifiedBy = value;
         }
 
+        public string Keywords
+        {
+            get => _properties.Keywords;
+            set => _properties.Keywords = value;
+        }
+
+        public string Category
+        {
+            get => _properties.Category;
+            set => _properties.Category = value;
+        }
+
+        public string Comments
+        {
+            get => _properties.Comments;
+            set => _properties.Comments = value;
+        }
+
+        public string Company
+        {
+            get => _properties.Company;
+            set => _properties.Company = value;
+        }
+
+        public string Manager
+        {
+            get => _properties.Manager;
+            set => _properties.Manager = value;
+        }
+
         public DateTime CreatedTime
         {
             get => _properties.Created;
@@ -255,5 +287,53 @@ namespace Aspose.Cells.Properties
             get => _properties.Modified;
             set => _properties.Modified = value;
         }
+    }
+
+    public class DocumentProperty
+    {
+        internal DocumentProperty(string name, object value)
+        {
+            Name = name;
+            Value = value;
+        }
+
+        public string Name { get; }
+        public object Value { get; }
+
+        public override string ToString() => Value?.ToString() ?? string.Empty;
+    }
+
+    public class CustomDocumentPropertyCollection : IEnumerable<DocumentProperty>
+    {
+        private readonly IXLCustomProperties _properties;
+
+        internal CustomDocumentPropertyCollection(IXLCustomProperties properties)
+        {
+            _properties = properties;
+        }
+
+        public int Count => _properties.Count();
+
+        public DocumentProperty this[string name] => _properties.Where(p => p.Name == name).Select(p => new DocumentProperty(p.Name, p.Value)).FirstOrDefault();
+
+        public DocumentProperty Add(string name, string value)
+        {
+            _properties.Add(name, value);
+            return this[name];
+        }
+
+        public void Remove(string name) => _properties.Delete(name);
+
+        public void Clear()
+        {
+            foreach (var name in _properties.Select(p => p.Name).ToList())
+            {
+                _properties.Delete(name);
+            }
+        }
+
+        public IEnumerator<DocumentProperty> GetEnumerator() => _properties.Select(p => new DocumentProperty(p.Name, p.Value)).ToList().GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -1,0 +1,276 @@
+// Stand-in for Aspose.Words: Document over DocumentFormat.OpenXml (WordprocessingML, .docx/.docm/.dotx). Properties, plain
+// text and embedded OLE objects are read from the package; saving writes the (edited) package to .docx, other formats go
+// through LibreOffice headless. Legacy .doc/.rtf/.odt input is first converted to .docx by LibreOffice where installed,
+// else NotSupportedException.
+using AsposeStandIn;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace Aspose.Words
+{
+    public enum SaveFormat
+    {
+        Unknown = 0,
+        Doc = 10,
+        Dot = 11,
+        Docx = 20,
+        Docm = 21,
+        Dotx = 22,
+        Dotm = 23,
+        Rtf = 30,
+        Odt = 60,
+        Html = 50,
+        Pdf = 40,
+        Text = 70
+    }
+
+    public enum NodeType
+    {
+        Any = 0,
+        Document = 1,
+        Paragraph = 8,
+        Shape = 18
+    }
+
+    public abstract class Node
+    {
+    }
+
+    public class NodeCollection : IEnumerable<Node>
+    {
+        private readonly List<Node> _nodes;
+
+        internal NodeCollection(List<Node> nodes)
+        {
+            _nodes = nodes;
+        }
+
+        public int Count => _nodes.Count;
+
+        public Node this[int index] => _nodes[index];
+
+        public IEnumerator<Node> GetEnumerator() => _nodes.GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class Document : Node, IDisposable
+    {
+        private readonly MemoryStream _stream;
+        private readonly WordprocessingDocument _package;
+        private readonly string _fileName;
+
+        public Document(string fileName)
+        {
+            _fileName = fileName;
+            _stream = OfficeFiles.ReadCopy(fileName);
+            if (!OfficeFiles.IsZip(_stream))
+            {
+                _stream = ConvertToDocx(fileName);
+            }
+            _package = WordprocessingDocument.Open(_stream, true);
+        }
+
+        public Document(Stream stream)
+        {
+            _stream = OfficeFiles.ReadCopy(stream);
+            if (!OfficeFiles.IsZip(_stream))
+            {
+                throw new NotSupportedException("Aspose.Words stand-in: only Office Open XML (.docx) documents can be read from a stream.");
+            }
+            _package = WordprocessingDocument.Open(_stream, true);
+        }
+
+        private static MemoryStream ConvertToDocx(string fileName)
+        {
+            var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
+            try
+            {
+                OfficeFiles.Convert("Aspose.Words", fileName, tmp, ".docx");
+                return OfficeFiles.ReadCopy(tmp);
+            }
+            finally
+            {
+                File.Delete(tmp);
+            }
+        }
+
+        public Aspose.Words.Properties.BuiltInDocumentProperties BuiltInDocumentProperties => new Aspose.Words.Properties.BuiltInDocumentProperties(new OfficeProperties(_package));
+
+        public Aspose.Words.Properties.CustomDocumentProperties CustomDocumentProperties => new Aspose.Words.Properties.CustomDocumentProperties(new OfficeProperties(_package));
+
+        public int PageCount => Math.Max(1, new OfficeProperties(_package).Pages);
+
+        public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
+        {
+            var nodes = new List<Node>();
+            if (nodeType == NodeType.Shape || nodeType == NodeType.Any)
+            {
+                var main = _package.MainDocumentPart;
+                foreach (var obj in main.Document.Descendants<W.EmbeddedObject>())
+                {
+                    var ole = obj.Descendants().FirstOrDefault(e => e.LocalName == "OLEObject");
+                    var id = ole?.GetAttributes().FirstOrDefault(a => a.LocalName == "id" && a.NamespaceUri.Contains("relationships")).Value;
+                    var progId = ole?.GetAttributes().FirstOrDefault(a => a.LocalName == "ProgID").Value;
+                    OpenXmlPart part = null;
+                    if (id != null)
+                    {
+                        main.TryGetPartById(id, out part);
+                    }
+                    nodes.Add(new Aspose.Words.Drawing.Shape(obj, part == null ? null : new Aspose.Words.Drawing.OleFormat(part, progId)));
+                }
+            }
+            return new NodeCollection(nodes);
+        }
+
+        public string GetText() => ToString(SaveFormat.Text);
+
+        public string ToString(SaveFormat saveFormat)
+        {
+            if (saveFormat != SaveFormat.Text)
+            {
+                throw new NotSupportedException("Aspose.Words stand-in: Document.ToString(" + saveFormat + ") is not supported; only SaveFormat.Text.");
+            }
+            var body = _package.MainDocumentPart?.Document?.Body;
+            if (body == null)
+            {
+                return string.Empty;
+            }
+            var lines = new List<string>();
+            foreach (var p in body.Descendants<W.Paragraph>())
+            {
+                var sb = new System.Text.StringBuilder();
+                foreach (var e in p.Descendants())
+                {
+                    switch (e)
+                    {
+                        case W.Text t:
+                            sb.Append(t.Text);
+                            break;
+                        case W.TabChar:
+                            sb.Append('\t');
+                            break;
+                        case W.Break:
+                            sb.Append(Environment.NewLine);
+                            break;
+                    }
+                }
+                lines.Add(sb.ToString());
+            }
+            return string.Join(Environment.NewLine, lines) + Environment.NewLine;
+        }
+
+        public void Save(string fileName)
+        {
+            var ext = Path.GetExtension(fileName).ToLowerInvariant();
+            Save(fileName, ext switch
+            {
+                ".doc" => SaveFormat.Doc,
+                ".pdf" => SaveFormat.Pdf,
+                ".rtf" => SaveFormat.Rtf,
+                ".odt" => SaveFormat.Odt,
+                ".html" or ".htm" => SaveFormat.Html,
+                ".txt" => SaveFormat.Text,
+                ".docm" => SaveFormat.Docm,
+                _ => SaveFormat.Docx
+            });
+        }
+
+        public void Save(string fileName, SaveFormat saveFormat)
+        {
+            _package.Save();
+            switch (saveFormat)
+            {
+                case SaveFormat.Docx:
+                case SaveFormat.Docm:
+                case SaveFormat.Dotx:
+                case SaveFormat.Dotm:
+                    File.WriteAllBytes(fileName, _stream.ToArray());
+                    break;
+                case SaveFormat.Text:
+                    File.WriteAllText(fileName, ToString(SaveFormat.Text));
+                    break;
+                default:
+                    var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
+                    try
+                    {
+                        File.WriteAllBytes(tmp, _stream.ToArray());
+                        OfficeFiles.Convert("Aspose.Words", tmp, fileName, Path.GetExtension(fileName) is { Length: > 0 } e ? e : "." + saveFormat.ToString().ToLowerInvariant());
+                    }
+                    finally
+                    {
+                        File.Delete(tmp);
+                    }
+                    break;
+            }
+        }
+
+        public void Dispose()
+        {
+            _package.Dispose();
+            _stream.Dispose();
+        }
+    }
+}
+
+namespace Aspose.Words.Drawing
+{
+    public class Shape : Node
+    {
+        private readonly DocumentFormat.OpenXml.OpenXmlElement _element;
+
+        internal Shape(DocumentFormat.OpenXml.OpenXmlElement element, OleFormat oleFormat)
+        {
+            _element = element;
+            OleFormat = oleFormat;
+        }
+
+        public OleFormat OleFormat { get; }
+
+        /// <summary>Removes the shape (its w:object element) from the document.</summary>
+        public void Remove() => _element.Remove();
+    }
+
+    public class OleFormat
+    {
+        private readonly OpenXmlPart _part;
+
+        internal OleFormat(OpenXmlPart part, string progId)
+        {
+            _part = part;
+            ProgId = progId ?? string.Empty;
+        }
+
+        public string ProgId { get; }
+
+        public string SuggestedFileName => _part is EmbeddedPackagePart ? Path.GetFileName(_part.Uri.OriginalString) : string.Empty;
+
+        public string IconCaption => string.Empty;
+
+        public string SuggestedExtension
+        {
+            get
+            {
+                if (_part is EmbeddedPackagePart)
+                {
+                    return Path.GetExtension(_part.Uri.OriginalString);
+                }
+                var p = ProgId.ToLowerInvariant();
+                return p.StartsWith("excel.sheet.12") ? ".xlsx"
+                    : p.StartsWith("excel.") ? ".xls"
+                    : p.StartsWith("word.document.12") ? ".docx"
+                    : p.StartsWith("word.") ? ".doc"
+                    : p.StartsWith("powerpoint.show.12") ? ".pptx"
+                    : p.StartsWith("powerpoint.") ? ".ppt"
+                    : p.StartsWith("acroexch") ? ".pdf"
+                    : ".bin";
+            }
+        }
+
+        public void Save(Stream stream)
+        {
+            using var s = _part.GetStream(FileMode.Open, FileAccess.Read);
+            s.CopyTo(stream);
+        }
+    }
+}
