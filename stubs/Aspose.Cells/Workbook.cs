@@ -10,6 +10,10 @@ namespace Aspose.Cells
     {
         internal XLWorkbook Book { get; }
 
+        internal string FileName { get; }
+
+        internal bool OleObjectsCleared { get; set; }
+
         public Workbook()
         {
             Book = new XLWorkbook();
@@ -19,6 +23,7 @@ namespace Aspose.Cells
 
         public Workbook(string fileName)
         {
+            FileName = fileName;
             try
             {
                 Book = new XLWorkbook(fileName);
@@ -61,6 +66,10 @@ namespace Aspose.Cells
                 throw new NotSupportedException("Aspose.Cells stand-in: saving a workbook as '" + ext + "' is not supported; only .xlsx/.xlsm (ClosedXML).");
             }
             Book.SaveAs(fileName);
+            if (FileName != null)
+            {
+                OleObjectCollection.CopyOrRemoveOleObjects(FileName, fileName, OleObjectsCleared);
+            }
         }
 
         public void Dispose() => Book.Dispose();
@@ -77,11 +86,11 @@ namespace Aspose.Cells
 
         public int Count => _workbook.Book.Worksheets.Count;
 
-        public Worksheet this[int index] => new Worksheet(_workbook.Book.Worksheet(index + 1));
+        public Worksheet this[int index] => new Worksheet(_workbook, _workbook.Book.Worksheet(index + 1));
 
-        public Worksheet this[string name] => _workbook.Book.TryGetWorksheet(name, out var ws) ? new Worksheet(ws) : null;
+        public Worksheet this[string name] => _workbook.Book.TryGetWorksheet(name, out var ws) ? new Worksheet(_workbook, ws) : null;
 
-        public IEnumerator<Worksheet> GetEnumerator() => _workbook.Book.Worksheets.Select(ws => new Worksheet(ws)).GetEnumerator();
+        public IEnumerator<Worksheet> GetEnumerator() => _workbook.Book.Worksheets.Select(ws => new Worksheet(_workbook, ws)).GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -90,9 +99,10 @@ namespace Aspose.Cells
     {
         internal IXLWorksheet Sheet { get; }
 
-        internal Worksheet(IXLWorksheet sheet)
+        internal Worksheet(Workbook workbook, IXLWorksheet sheet)
         {
             Sheet = sheet;
+            OleObjects = new OleObjectCollection(workbook, sheet);
             Cells = new Cells(sheet);
             Pictures = new PictureCollection(sheet);
             ListObjects = new ListObjectCollection(sheet);
@@ -106,6 +116,10 @@ namespace Aspose.Cells
 
         public Cells Cells { get; }
 
+        public int Index => Sheet.Position - 1;
+
+        public OleObjectCollection OleObjects { get; }
+
         public PictureCollection Pictures { get; }
 
         public ListObjectCollection ListObjects { get; }
@@ -113,7 +127,7 @@ namespace Aspose.Cells
         public void AutoFitColumns() => Sheet.ColumnsUsed().AdjustToContents();
     }
 
-    public class Cells
+    public class Cells : IEnumerable<Cell>
     {
         private readonly IXLWorksheet _sheet;
 
@@ -157,6 +171,22 @@ namespace Aspose.Cells
         }
 
         internal IXLWorksheet Sheet => _sheet;
+
+        /// <summary>The cells that hold a value, row by row.</summary>
+        public IEnumerator<Cell> GetEnumerator() => _sheet.CellsUsed(XLCellsUsedOptions.Contents).OrderBy(c => c.Address.RowNumber).ThenBy(c => c.Address.ColumnNumber).Select(c => new Cell(c)).GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public enum CellValueType
+    {
+        IsBool,
+        IsDateTime,
+        IsError,
+        IsNull,
+        IsNumeric,
+        IsString,
+        IsUnknown
     }
 
     public class Cell
@@ -169,6 +199,24 @@ namespace Aspose.Cells
         }
 
         public object Value => _cell.Value.IsBlank ? null : _cell.Value.ToString();
+
+        public int Row => _cell.Address.RowNumber - 1;
+
+        public int Column => _cell.Address.ColumnNumber - 1;
+
+        public CellValueType Type => _cell.Value.Type switch
+        {
+            XLDataType.Blank => CellValueType.IsNull,
+            XLDataType.Boolean => CellValueType.IsBool,
+            XLDataType.Number => CellValueType.IsNumeric,
+            XLDataType.Text => CellValueType.IsString,
+            XLDataType.Error => CellValueType.IsError,
+            XLDataType.DateTime => CellValueType.IsDateTime,
+            XLDataType.TimeSpan => CellValueType.IsNumeric,
+            _ => CellValueType.IsUnknown
+        };
+
+        public string GetStringValue() => _cell.Value.IsText ? _cell.Value.GetText() : _cell.GetFormattedString();
 
         public string StringValue => _cell.GetFormattedString();
 
