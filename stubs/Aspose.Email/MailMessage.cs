@@ -157,7 +157,14 @@ namespace Aspose.Email
 
         public Stream ContentStream { get; set; }
         public ContentType ContentType { get; set; }
-        public string ContentId { get; set; }
+        private string _contentId;
+
+        public string ContentId
+        {
+            get => _contentId ?? string.Empty;
+            set => _contentId = value;
+        }
+
         public ContentDisposition ContentDisposition { get; set; }
         public HeaderCollection Headers { get; } = new HeaderCollection();
 

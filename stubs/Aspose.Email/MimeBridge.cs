@@ -240,8 +240,11 @@ namespace Aspose.Email
             }
             foreach (var lr in m.LinkedResources)
             {
-                var entity = builder.LinkedResources.Add(lr.ContentId ?? "resource", Bytes(lr), MimeKit.ContentType.Parse(lr.ContentType.MediaType));
-                entity.ContentId = lr.ContentId;
+                var entity = builder.LinkedResources.Add(string.IsNullOrEmpty(lr.ContentType.Name) ? (lr.ContentId.Length > 0 ? lr.ContentId : "resource") : lr.ContentType.Name, Bytes(lr), MimeKit.ContentType.Parse(lr.ContentType.MediaType));
+                if (lr.ContentId.Length > 0)
+                {
+                    entity.ContentId = lr.ContentId;
+                }
             }
             foreach (var a in m.Attachments)
             {
