@@ -35,6 +35,7 @@ namespace Aspose.Email
         public MailAddressCollection Bcc { get; set; } = new MailAddressCollection();
         public MailAddressCollection ReplyToList { get; set; } = new MailAddressCollection();
         public DateTime Date { get; set; }
+        public TimeSpan TimeZoneOffset { get; set; }
         public string MessageId { get; set; }
         public MailPriority Priority { get; set; } = MailPriority.Normal;
         public HeaderCollection Headers { get; } = new HeaderCollection();
@@ -43,6 +44,22 @@ namespace Aspose.Email
         public AlternateViewCollection AlternateViews { get; } = new AlternateViewCollection();
 
         public void AddAttachment(Attachment attachment) => Attachments.Add(attachment);
+
+        /// <summary>The text of the HTML body: tags, scripts and styles left out, entities decoded.</summary>
+        public string GetHtmlBodyText(bool formatted)
+        {
+            if (string.IsNullOrEmpty(HtmlBody))
+            {
+                return string.Empty;
+            }
+            var text = System.Text.RegularExpressions.Regex.Replace(HtmlBody, "<(script|style)[^>]*>.*?</\\1>", string.Empty, System.Text.RegularExpressions.RegexOptions.Singleline | System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (formatted)
+            {
+                text = System.Text.RegularExpressions.Regex.Replace(text, "<(br|/p|/div|/tr|/li|/h[1-6])[^>]*>", Environment.NewLine, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            }
+            text = System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", formatted ? string.Empty : " ");
+            return System.Net.WebUtility.HtmlDecode(text).Trim();
+        }
 
         public static MailMessage Load(string fileName) => MimeBridge.Load(File.ReadAllBytes(fileName), null, fileName);
 

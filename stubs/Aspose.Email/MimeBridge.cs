@@ -298,6 +298,28 @@ namespace Aspose.Email
                     w.Write(!string.IsNullOrEmpty(m.HtmlBody) ? m.HtmlBody : System.Net.WebUtility.HtmlEncode(m.Body ?? string.Empty));
                     break;
                 }
+                case MhtSaveOptions mht when (mht.MhtFormatOptions & MhtFormatOptions.WriteHeader) != 0:
+                {
+                    // MHTML with a header block (From, Sent, To, CC, Subject) before the HTML body.
+                    var mime = ToMime(m);
+                    var e = (Func<string, string>)System.Net.WebUtility.HtmlEncode;
+                    var header = "<style>" + mht.CssStyles + "</style><div class=\"brateria-header\">"
+                        + "<b>From:</b> " + e(m.From?.ToString() ?? string.Empty) + "<br/>"
+                        + "<b>Sent:</b> " + e((m.Date + m.TimeZoneOffset).ToString("dd/MM/yyyy HH:mm:ss")) + "<br/>"
+                        + "<b>To:</b> " + e(m.To.ToString()) + "<br/>"
+                        + (m.CC.Count > 0 ? "<b>CC:</b> " + e(m.CC.ToString()) + "<br/>" : string.Empty)
+                        + "<b>Subject:</b> " + e(m.Subject ?? string.Empty) + "</div><hr/>";
+                    var html = mime.BodyParts.OfType<TextPart>().FirstOrDefault(p => p.IsHtml);
+                    if (html != null)
+                    {
+                        var body = html.Text;
+                        var idx = body.IndexOf("<body", StringComparison.OrdinalIgnoreCase);
+                        var end = idx >= 0 ? body.IndexOf('>', idx) : -1;
+                        html.Text = end >= 0 ? body.Insert(end + 1, header) : header + body;
+                    }
+                    mime.WriteTo(stream);
+                    break;
+                }
                 default:
                     // EML and MHTML are both written as MIME.
                     ToMime(m).WriteTo(stream);

@@ -55,6 +55,31 @@ namespace Aspose.Email
 
         public bool PreserveOriginalBoundaries { get; set; }
         public bool PreserveOriginalDate { get; set; }
+        public MhtFormatOptions MhtFormatOptions { get; set; }
+        public bool CheckBodyContentEncoding { get; set; }
+
+        /// <summary>The CSS put before the header block that WriteHeader adds.</summary>
+        public string CssStyles { get; set; } = "div.brateria-header { display:inline-block; font-family: Arial, sans-serif; font-size: 10pt; }";
+    }
+
+    [Flags]
+    public enum MhtFormatOptions
+    {
+        None = 0,
+        WriteHeader = 1,
+        WriteOutlineAttachments = 2,
+        WriteCompleteEmailAddress = 4,
+        NoEncodeCharacters = 8,
+        HideExtraPrintHeader = 16,
+        WriteCompleteToEmailAddress = 32,
+        WriteCompleteFromEmailAddress = 64,
+        WriteCompleteCcEmailAddress = 128,
+        WriteCompleteBccEmailAddress = 256,
+        RenderCalendarEvent = 512,
+        SkipByteOrderMarkInBody = 1024,
+        RenderVCardInfo = 2048,
+        DisplayAsOutlook = 4096,
+        RenderTaskFields = 8192
     }
 
     public class HtmlSaveOptions : SaveOptions
@@ -74,5 +99,6 @@ namespace Aspose.Email
 
     public class MsgLoadOptions : LoadOptions
     {
+        public System.Text.Encoding PreferredTextEncoding { get; set; }
     }
 }
