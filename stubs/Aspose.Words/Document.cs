@@ -28,6 +28,9 @@ namespace Aspose.Words
     {
         Any = 0,
         Document = 1,
+        Section = 2,
+        Body = 3,
+        Table = 5,
         Paragraph = 8,
         Shape = 18
     }
@@ -54,7 +57,7 @@ namespace Aspose.Words
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Document : Node, IDisposable
+    public class Document : Node, IDisposable, IEnumerable<Node>
     {
         private readonly MemoryStream _stream;
         private readonly WordprocessingDocument _package;
@@ -64,12 +67,108 @@ namespace Aspose.Words
         {
             _fileName = fileName;
             _stream = OfficeFiles.ReadCopy(fileName);
-            if (!OfficeFiles.IsZip(_stream))
+            if (Path.GetExtension(fileName).Equals(".txt", StringComparison.OrdinalIgnoreCase))
+            {
+                _stream = FromText(File.ReadAllText(fileName));
+            }
+            else if (!OfficeFiles.IsZip(_stream))
             {
                 _stream = ConvertToDocx(fileName);
             }
             _package = WordprocessingDocument.Open(_stream, true);
         }
+
+        public Document(Stream stream, Aspose.Words.Loading.LoadOptions loadOptions)
+        {
+            var ext = loadOptions?.LoadFormat switch
+            {
+                LoadFormat.Mhtml => ".mht",
+                LoadFormat.Html => ".html",
+                LoadFormat.Rtf => ".rtf",
+                LoadFormat.Doc => ".doc",
+                LoadFormat.Odt => ".odt",
+                LoadFormat.Text => ".txt",
+                _ => ".docx"
+            };
+            var copy = OfficeFiles.ReadCopy(stream);
+            if (ext == ".txt")
+            {
+                _stream = FromText(new StreamReader(copy).ReadToEnd());
+            }
+            else if (ext == ".docx" && OfficeFiles.IsZip(copy))
+            {
+                _stream = copy;
+            }
+            else
+            {
+                var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ext);
+                try
+                {
+                    File.WriteAllBytes(tmp, copy.ToArray());
+                    _stream = ConvertToDocx(tmp);
+                }
+                finally
+                {
+                    File.Delete(tmp);
+                }
+            }
+            _package = WordprocessingDocument.Open(_stream, true);
+        }
+
+        /// <summary>A .docx holding the text, one paragraph a line.</summary>
+        private static MemoryStream FromText(string text)
+        {
+            var ms = new MemoryStream();
+            using (var doc = WordprocessingDocument.Create(ms, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            {
+                var main = doc.AddMainDocumentPart();
+                var body = new W.Body();
+                foreach (var line in text.Replace("\r\n", "\n").Split('\n'))
+                {
+                    body.AppendChild(new W.Paragraph(new W.Run(new W.Text(line) { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve })));
+                }
+                body.AppendChild(new W.SectionProperties(new W.PageSize { Width = 11906, Height = 16838 }, new W.PageMargin { Top = 1440, Bottom = 1440, Left = 1440, Right = 1440, Header = 720, Footer = 720 }));
+                main.Document = new W.Document(body);
+            }
+            ms.Position = 0;
+            return ms;
+        }
+
+        /// <summary>The sections: each w:sectPr closes the paragraphs before it; the body's last sectPr closes the rest.</summary>
+        public SectionCollection Sections
+        {
+            get
+            {
+                var body = _package.MainDocumentPart.Document.Body;
+                var sections = new List<Section>();
+                var content = new List<DocumentFormat.OpenXml.OpenXmlElement>();
+                foreach (var e in body.Elements())
+                {
+                    if (e is W.SectionProperties last)
+                    {
+                        sections.Add(new Section(last, content));
+                        content = new List<DocumentFormat.OpenXml.OpenXmlElement>();
+                        continue;
+                    }
+                    content.Add(e);
+                    var inner = (e as W.Paragraph)?.ParagraphProperties?.SectionProperties;
+                    if (inner != null)
+                    {
+                        sections.Add(new Section(inner, content));
+                        content = new List<DocumentFormat.OpenXml.OpenXmlElement>();
+                    }
+                }
+                if (content.Count > 0 || sections.Count == 0)
+                {
+                    sections.Add(new Section(body.AppendChild(new W.SectionProperties()), content));
+                }
+                return new SectionCollection(sections);
+            }
+        }
+
+        public IEnumerator<Node> GetEnumerator() => Sections.Cast<Node>().GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         public Document(Stream stream)
         {
@@ -104,8 +203,20 @@ namespace Aspose.Words
         public NodeCollection GetChildNodes(NodeType nodeType, bool isDeep)
         {
             var nodes = new List<Node>();
+            if (nodeType == NodeType.Table)
+            {
+                nodes.AddRange(_package.MainDocumentPart.Document.Descendants<W.Table>().Select(t => (Node)new Aspose.Words.Tables.Table(t)));
+            }
+            if (nodeType == NodeType.Paragraph)
+            {
+                nodes.AddRange(_package.MainDocumentPart.Document.Descendants<W.Paragraph>().Select(p => (Node)new Paragraph(p)));
+            }
             if (nodeType == NodeType.Shape || nodeType == NodeType.Any)
             {
+                foreach (var drawing in _package.MainDocumentPart.Document.Descendants<W.Drawing>())
+                {
+                    nodes.Add(new Aspose.Words.Drawing.Shape(drawing, null));
+                }
                 var main = _package.MainDocumentPart;
                 foreach (var obj in main.Document.Descendants<W.EmbeddedObject>())
                 {
@@ -176,6 +287,8 @@ namespace Aspose.Words
             });
         }
 
+        public void Save(string fileName, Aspose.Words.Saving.SaveOptions saveOptions) => Save(fileName, saveOptions.SaveFormat);
+
         public void Save(string fileName, SaveFormat saveFormat)
         {
             _package.Save();
@@ -226,6 +339,39 @@ namespace Aspose.Words.Drawing
         }
 
         public OleFormat OleFormat { get; }
+
+        /// <summary>Image for a DrawingML picture, OleObject for an embedded object.</summary>
+        public ShapeType ShapeType => OleFormat != null ? ShapeType.OleObject : _element.Descendants<DocumentFormat.OpenXml.Drawing.Pictures.Picture>().Any() ? ShapeType.Image : ShapeType.NonPrimitive;
+
+        private DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent Extent => _element.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().FirstOrDefault();
+
+        /// <summary>Width in points (DrawingML stores EMU, 12700 a point).</summary>
+        public double Width
+        {
+            get => (Extent?.Cx?.Value ?? 0) / 12700.0;
+            set => SetSize(value, Height);
+        }
+
+        public double Height
+        {
+            get => (Extent?.Cy?.Value ?? 0) / 12700.0;
+            set => SetSize(Width, value);
+        }
+
+        private void SetSize(double width, double height)
+        {
+            long cx = (long)Math.Round(width * 12700), cy = (long)Math.Round(height * 12700);
+            if (Extent != null)
+            {
+                Extent.Cx = cx;
+                Extent.Cy = cy;
+            }
+            foreach (var ext in _element.Descendants<DocumentFormat.OpenXml.Drawing.Extents>())
+            {
+                ext.Cx = cx;
+                ext.Cy = cy;
+            }
+        }
 
         /// <summary>Removes the shape (its w:object element) from the document.</summary>
         public void Remove() => _element.Remove();
