@@ -35,6 +35,25 @@ namespace Aspose.Cells
             Worksheets = new WorksheetCollection(this);
         }
 
+        public Workbook(string fileName, LoadOptions loadOptions)
+        {
+            if (loadOptions is not TxtLoadOptions txt)
+            {
+                throw new NotSupportedException("Aspose.Cells stand-in: loading with " + loadOptions?.GetType().Name + " is not supported.");
+            }
+            Book = new XLWorkbook();
+            var ws = Book.AddWorksheet(Path.GetFileNameWithoutExtension(fileName) is { Length: > 0 and <= 31 } n ? n : "Sheet1");
+            var rows = CsvText.Parse(File.ReadAllText(fileName, txt.Encoding ?? System.Text.Encoding.UTF8), string.IsNullOrEmpty(txt.Separator) ? "," : txt.Separator);
+            for (var r = 0; r < rows.Count; r++)
+            {
+                for (var c = 0; c < rows[r].Count; c++)
+                {
+                    ws.Cell(r + 1, c + 1).Value = rows[r][c];
+                }
+            }
+            Worksheets = new WorksheetCollection(this);
+        }
+
         public WorksheetCollection Worksheets { get; }
 
         public Aspose.Cells.Properties.BuiltInDocumentPropertyCollection BuiltInDocumentProperties => new Aspose.Cells.Properties.BuiltInDocumentPropertyCollection(Book.Properties);
@@ -57,6 +76,45 @@ namespace Aspose.Cells
         public DataSorter DataSorter { get; } = new DataSorter();
 
         public Style CreateStyle() => new Style();
+
+        public void Save(string fileName, SaveOptions saveOptions)
+        {
+            switch (saveOptions)
+            {
+                case TxtSaveOptions txt:
+                {
+                    // Like a text save of the real library: the active sheet only.
+                    var ws = Book.Worksheet(Worksheets.ActiveSheetIndex + 1);
+                    var sb = new System.Text.StringBuilder();
+                    var lastRow = ws.LastRowUsed()?.RowNumber() ?? 0;
+                    var lastCol = ws.LastColumnUsed()?.ColumnNumber() ?? 0;
+                    for (var r = 1; r <= lastRow; r++)
+                    {
+                        sb.Append(string.Join(txt.SeparatorString, Enumerable.Range(1, lastCol).Select(c => CsvText.Quote(ws.Cell(r, c).GetFormattedString(), txt.SeparatorString))));
+                        sb.Append("\r\n");
+                    }
+                    File.WriteAllText(fileName, sb.ToString(), txt.Encoding);
+                    break;
+                }
+                case PdfSaveOptions:
+                {
+                    var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+                    try
+                    {
+                        Save(tmp);
+                        AsposeStandIn.OfficeFiles.Convert("Aspose.Cells", tmp, fileName, ".pdf");
+                    }
+                    finally
+                    {
+                        File.Delete(tmp);
+                    }
+                    break;
+                }
+                default:
+                    Save(fileName);
+                    break;
+            }
+        }
 
         public void Save(string fileName)
         {
@@ -85,6 +143,19 @@ namespace Aspose.Cells
         }
 
         public int Count => _workbook.Book.Worksheets.Count;
+
+        public int ActiveSheetIndex
+        {
+            get => (_workbook.Book.Worksheets.FirstOrDefault(w => w.TabActive)?.Position ?? 1) - 1;
+            set
+            {
+                foreach (var w in _workbook.Book.Worksheets)
+                {
+                    w.TabActive = w.Position == value + 1;
+                    w.TabSelected = w.TabActive;
+                }
+            }
+        }
 
         public Worksheet this[int index] => new Worksheet(_workbook, _workbook.Book.Worksheet(index + 1));
 
@@ -118,6 +189,18 @@ namespace Aspose.Cells
 
         public int Index => Sheet.Position - 1;
 
+        public bool IsVisible
+        {
+            get => Sheet.Visibility == XLWorksheetVisibility.Visible;
+            set => Sheet.Visibility = value ? XLWorksheetVisibility.Visible : XLWorksheetVisibility.Hidden;
+        }
+
+        public void SetVisible(bool isVisible, bool ignoreError) => IsVisible = isVisible;
+
+        public ShapeCollection Shapes => new ShapeCollection(Sheet);
+
+        public PageSetup PageSetup => new PageSetup(Sheet.PageSetup);
+
         public OleObjectCollection OleObjects { get; }
 
         public PictureCollection Pictures { get; }
@@ -143,6 +226,61 @@ namespace Aspose.Cells
         public int MaxDataRow => (_sheet.LastRowUsed()?.RowNumber() ?? 0) - 1;
 
         public int MaxDataColumn => (_sheet.LastColumnUsed()?.ColumnNumber() ?? 0) - 1;
+
+        /// <summary>The range from A1 to the last used cell, or null on an empty sheet.</summary>
+        public Range MaxDisplayRange
+        {
+            get
+            {
+                var used = _sheet.RangeUsed(XLCellsUsedOptions.All);
+                return used == null ? null : new Range(_sheet.Range(1, 1, used.RangeAddress.LastAddress.RowNumber, used.RangeAddress.LastAddress.ColumnNumber));
+            }
+        }
+
+        public void DeleteBlankColumns()
+        {
+            var last = _sheet.LastColumnUsed()?.ColumnNumber() ?? 0;
+            for (var c = last; c >= 1; c--)
+            {
+                if (_sheet.Column(c).IsEmpty())
+                {
+                    _sheet.Column(c).Delete();
+                }
+            }
+        }
+
+        public Cell Find(object what, Cell previousCell, FindOptions findOptions)
+        {
+            var text = what?.ToString() ?? string.Empty;
+            var comparison = findOptions?.CaseSensitive == true ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
+            var regex = findOptions?.RegexKey == true ? new System.Text.RegularExpressions.Regex(text, findOptions.CaseSensitive ? System.Text.RegularExpressions.RegexOptions.None : System.Text.RegularExpressions.RegexOptions.IgnoreCase) : null;
+            var started = previousCell == null;
+            foreach (var cell in this)
+            {
+                if (!started)
+                {
+                    started = cell.Row == previousCell.Row && cell.Column == previousCell.Column;
+                    continue;
+                }
+                var value = findOptions?.LookInType is LookInType.Formulas or LookInType.OnlyFormulas ? cell.Formula : cell.StringValue;
+                if (value == null)
+                {
+                    continue;
+                }
+                var hit = regex != null ? regex.IsMatch(value) : (findOptions?.LookAtType ?? LookAtType.Contains) switch
+                {
+                    LookAtType.StartWith => value.StartsWith(text, comparison),
+                    LookAtType.EndWith => value.EndsWith(text, comparison),
+                    LookAtType.EntireContent => value.Equals(text, comparison),
+                    _ => value.Contains(text, comparison)
+                };
+                if (hit)
+                {
+                    return cell;
+                }
+            }
+            return null;
+        }
 
         public void SetRowHeight(int row, double height) => _sheet.Row(row + 1).Height = height;
 
@@ -219,6 +357,8 @@ namespace Aspose.Cells
         public string GetStringValue() => _cell.Value.IsText ? _cell.Value.GetText() : _cell.GetFormattedString();
 
         public string StringValue => _cell.GetFormattedString();
+
+        public string Formula => _cell.HasFormula ? "=" + _cell.FormulaA1 : null;
 
         public void PutValue(object value) => _cell.Value = XLCellValue.FromObject(value);
 

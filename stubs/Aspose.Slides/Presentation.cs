@@ -73,6 +73,8 @@ namespace Aspose.Slides
             }
         }
 
+        public void Save(string fileName, Aspose.Slides.Export.SaveFormat format, Aspose.Slides.Export.ISaveOptions options) => Save(fileName, format);
+
         public void Save(string fileName, Aspose.Slides.Export.SaveFormat format)
         {
             if (format == Aspose.Slides.Export.SaveFormat.Pptx && _package.PresentationPart.VbaProjectPart == null && _package.DocumentType == PresentationDocumentType.MacroEnabledPresentation)
@@ -506,6 +508,40 @@ namespace Aspose.Slides
 
 namespace Aspose.Slides.Export
 {
+    public interface ISaveOptions
+    {
+    }
+
+    public enum PdfTextCompression
+    {
+        None,
+        Flate
+    }
+
+    public enum PdfCompliance
+    {
+        Pdf15,
+        Pdf16,
+        Pdf17,
+        PdfA1b,
+        PdfA1a,
+        PdfA2b,
+        PdfA2a,
+        PdfA3b,
+        PdfA3a,
+        PdfUa,
+        PdfA2u
+    }
+
+    /// <summary>PDF options; the PDF itself is written by LibreOffice, which takes none of them.</summary>
+    public class PdfOptions : ISaveOptions
+    {
+        public byte JpegQuality { get; set; } = 100;
+        public bool SaveMetafilesAsPng { get; set; } = true;
+        public PdfTextCompression TextCompression { get; set; } = PdfTextCompression.Flate;
+        public PdfCompliance Compliance { get; set; } = PdfCompliance.Pdf17;
+    }
+
     public enum SaveFormat
     {
         Ppt = 0,
