@@ -62,7 +62,7 @@ namespace Aspose.Cells.Drawing
                 using var s = embedded.GetStream(FileMode.Open, FileAccess.Read);
                 using var ms = new MemoryStream();
                 s.CopyTo(ms);
-                var name = embedded is EmbeddedPackagePart ? Path.GetFileName(embedded.Uri.OriginalString) : (ole.ProgId?.Value ?? "oleObject") + ".bin";
+                var name = Path.GetFileNameWithoutExtension(embedded.Uri.OriginalString) + AsposeStandIn.EmbeddedParts.Extension(embedded, ole.ProgId?.Value);
                 list.Add(new OleObject(name, ms.ToArray()));
             }
             return list;

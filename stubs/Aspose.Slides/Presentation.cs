@@ -268,7 +268,7 @@ namespace Aspose.Slides
                 using var s = part.GetStream(FileMode.Open, FileAccess.Read);
                 using var ms = new MemoryStream();
                 s.CopyTo(ms);
-                var ext = part is EmbeddedPackagePart ? Path.GetExtension(part.Uri.OriginalString) : ".bin";
+                var ext = AsposeStandIn.EmbeddedParts.Extension(part, ole.ProgId?.Value);
                 return new OleEmbeddedDataInfo(ms.ToArray(), ext);
             }
         }

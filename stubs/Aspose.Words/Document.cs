@@ -389,29 +389,11 @@ namespace Aspose.Words.Drawing
 
         public string ProgId { get; }
 
-        public string SuggestedFileName => _part is EmbeddedPackagePart ? Path.GetFileName(_part.Uri.OriginalString) : string.Empty;
+        public string SuggestedFileName => _part is EmbeddedPackagePart ? Path.GetFileNameWithoutExtension(_part.Uri.OriginalString) + SuggestedExtension : string.Empty;
 
         public string IconCaption => string.Empty;
 
-        public string SuggestedExtension
-        {
-            get
-            {
-                if (_part is EmbeddedPackagePart)
-                {
-                    return Path.GetExtension(_part.Uri.OriginalString);
-                }
-                var p = ProgId.ToLowerInvariant();
-                return p.StartsWith("excel.sheet.12") ? ".xlsx"
-                    : p.StartsWith("excel.") ? ".xls"
-                    : p.StartsWith("word.document.12") ? ".docx"
-                    : p.StartsWith("word.") ? ".doc"
-                    : p.StartsWith("powerpoint.show.12") ? ".pptx"
-                    : p.StartsWith("powerpoint.") ? ".ppt"
-                    : p.StartsWith("acroexch") ? ".pdf"
-                    : ".bin";
-            }
-        }
+        public string SuggestedExtension => AsposeStandIn.EmbeddedParts.Extension(_part, ProgId);
 
         public void Save(Stream stream)
         {

@@ -175,4 +175,27 @@ namespace AsposeStandIn
             props.AppendChild(prop);
         }
     }
+
+    internal static class EmbeddedParts
+    {
+        /// <summary>File extension of an embedded part: its own, or one taken from its content type.</summary>
+        internal static string Extension(OpenXmlPart part, string progId = null)
+        {
+            var ext = Path.GetExtension(part.Uri.OriginalString);
+            if (part is EmbeddedPackagePart && !ext.Equals(".bin", StringComparison.OrdinalIgnoreCase) && ext.Length > 0)
+            {
+                return ext;
+            }
+            var type = part.ContentType ?? string.Empty;
+            var p = (progId ?? string.Empty).ToLowerInvariant();
+            return type.Contains("spreadsheetml") || p.StartsWith("excel.sheet.12") ? ".xlsx"
+                : type.Contains("wordprocessingml") || p.StartsWith("word.document.12") ? ".docx"
+                : type.Contains("presentationml") || p.StartsWith("powerpoint.show.12") ? ".pptx"
+                : type.Contains("pdf") || p.StartsWith("acroexch") ? ".pdf"
+                : p.StartsWith("excel.") ? ".xls"
+                : p.StartsWith("word.") ? ".doc"
+                : p.StartsWith("powerpoint.") ? ".ppt"
+                : ext.Length > 0 ? ext : ".bin";
+        }
+    }
 }
