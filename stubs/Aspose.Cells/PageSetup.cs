@@ -43,7 +43,6 @@ namespace Aspose.Cells
     public class FindOptions
     {
         public bool RegexKey { get; set; }
-        public bool CaseSensitive { get; set; }
         public LookInType LookInType { get; set; } = LookInType.Values;
         public LookAtType LookAtType { get; set; } = LookAtType.Contains;
     }
@@ -157,10 +156,6 @@ namespace Aspose.Cells
             _range = range;
         }
 
-        public int RowCount => _range.RowCount();
-
-        public int ColumnCount => _range.ColumnCount();
-
         public IEnumerator<Cell> GetEnumerator() => _range.Cells().Select(c => new Cell(c)).GetEnumerator();
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
@@ -264,7 +259,6 @@ namespace Aspose.Cells.Rendering
 
     public class ImageOrPrintOptions
     {
-        public bool OnePagePerSheet { get; set; }
     }
 
     /// <summary>

@@ -28,8 +28,6 @@ namespace Aspose.Cells
         public double? Size { get; set; }
         public bool? IsBold { get; set; }
         public Color? Color { get; set; }
-
-        public bool IsItalic { get; set; }
     }
 
     public class Style

@@ -225,8 +225,6 @@ namespace Aspose.Cells
 
         public int MaxDataRow => (_sheet.LastRowUsed()?.RowNumber() ?? 0) - 1;
 
-        public int MaxDataColumn => (_sheet.LastColumnUsed()?.ColumnNumber() ?? 0) - 1;
-
         /// <summary>The range from A1 to the last used cell, or null on an empty sheet.</summary>
         public Range MaxDisplayRange
         {
@@ -252,8 +250,8 @@ namespace Aspose.Cells
         public Cell Find(object what, Cell previousCell, FindOptions findOptions)
         {
             var text = what?.ToString() ?? string.Empty;
-            var comparison = findOptions?.CaseSensitive == true ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            var regex = findOptions?.RegexKey == true ? new System.Text.RegularExpressions.Regex(text, findOptions.CaseSensitive ? System.Text.RegularExpressions.RegexOptions.None : System.Text.RegularExpressions.RegexOptions.IgnoreCase) : null;
+            var comparison = StringComparison.OrdinalIgnoreCase;
+            var regex = findOptions?.RegexKey == true ? new System.Text.RegularExpressions.Regex(text, System.Text.RegularExpressions.RegexOptions.IgnoreCase) : null;
             var started = previousCell == null;
             foreach (var cell in this)
             {
@@ -356,9 +354,9 @@ namespace Aspose.Cells
 
         public string GetStringValue() => _cell.Value.IsText ? _cell.Value.GetText() : _cell.GetFormattedString();
 
-        public string StringValue => _cell.GetFormattedString();
+        internal string StringValue => _cell.GetFormattedString();
 
-        public string Formula => _cell.HasFormula ? "=" + _cell.FormulaA1 : null;
+        internal string Formula => _cell.HasFormula ? "=" + _cell.FormulaA1 : null;
 
         public void PutValue(object value) => _cell.Value = XLCellValue.FromObject(value);
 

@@ -59,7 +59,7 @@ namespace Aspose.Email.Clients
             TokenProvider = tokenProvider;
         }
 
-        public ITokenProvider TokenProvider { get; }
+        internal ITokenProvider TokenProvider { get; }
     }
 }
 

@@ -45,8 +45,6 @@ namespace Aspose.Email.Clients.Exchange
     public class ExchangeQueryBuilder : MailQueryBuilder
     {
         public void HasNoFlags(ExchangeMessageFlag flags) => Query.Conditions.Add((m, f) => ((long)f & (long)flags) == 0);
-
-        public void HasFlags(ExchangeMessageFlag flags) => Query.Conditions.Add((m, f) => ((long)f & (long)flags) != 0);
     }
 
     public class ExchangeMailboxInfo
@@ -58,8 +56,6 @@ namespace Aspose.Email.Clients.Exchange
         public string DraftsUri { get; internal set; }
         public string ContactsUri { get; internal set; }
         public string CalendarUri { get; internal set; }
-        public string DeletedItemsUri { get; internal set; }
-        public string SentItemsUri { get; internal set; }
     }
 
     public class ExchangeFolderInfo
@@ -79,7 +75,6 @@ namespace Aspose.Email.Clients.Exchange
         public MailAddressCollection To { get; internal set; }
         public MailAddressCollection CC { get; internal set; }
         public long Size { get; internal set; }
-        public bool IsRead { get; internal set; }
     }
 
     public class ExchangeMessageInfoCollection : List<ExchangeMessageInfo>
@@ -168,9 +163,7 @@ namespace Aspose.Email.Clients.Exchange.WebService
                 JournalUri = "Journal",
                 DraftsUri = "Drafts",
                 ContactsUri = "Contacts",
-                CalendarUri = "Calendar",
-                DeletedItemsUri = "Deleted Items",
-                SentItemsUri = "Sent Items"
+                CalendarUri = "Calendar"
             };
 
             public ExchangeMailboxInfo GetMailboxInfo(string mailbox) => GetMailboxInfo();
@@ -212,8 +205,7 @@ namespace Aspose.Email.Clients.Exchange.WebService
                         From = m.From,
                         To = m.To,
                         CC = m.CC,
-                        Size = new FileInfo(path).Length,
-                        IsRead = flags != 0
+                        Size = new FileInfo(path).Length
                     });
                 }
                 return result;

@@ -172,7 +172,7 @@ namespace Aspose.Email
             ContentType = contentType ?? new ContentType("application/octet-stream");
         }
 
-        public Stream ContentStream { get; set; }
+        internal Stream ContentStream { get; set; }
         public ContentType ContentType { get; set; }
         private string _contentId;
 
@@ -253,7 +253,7 @@ namespace Aspose.Email
         }
 
         /// <summary>True when the attachment is a whole message (message/rfc822 or an Outlook item).</summary>
-        public bool IsEmbeddedMessage { get; internal set; }
+        internal bool IsEmbeddedMessage { get; set; }
     }
 
     public class LinkedResource : AttachmentBase
@@ -340,12 +340,10 @@ namespace Aspose.Email.Mime
             var parsed = MimeKit.ContentDisposition.Parse(disposition);
             DispositionType = parsed.Disposition;
             FileName = parsed.FileName;
-            Inline = parsed.IsAttachment == false;
         }
 
-        public string DispositionType { get; set; }
-        public string FileName { get; set; }
-        public bool Inline { get; set; }
+        internal string DispositionType { get; set; }
+        internal string FileName { get; set; }
 
         public override string ToString() => string.IsNullOrEmpty(FileName) ? DispositionType : DispositionType + "; filename=\"" + FileName + "\"";
     }
@@ -367,7 +365,7 @@ namespace Aspose.Email.Mime
 
         public string MediaType { get; set; }
         public string Name { get; set; }
-        public string CharSet { get; set; }
+        internal string CharSet { get; set; }
 
         public override string ToString() => string.IsNullOrEmpty(Name) ? MediaType : MediaType + "; name=\"" + Name + "\"";
     }

@@ -1,6 +1,5 @@
 // Stand-in for Aspose.Email: MapiMessage, the Outlook (MAPI) view of a message. It is read from .msg by MsgReader or
 // from .eml by MimeKit; the few MAPI properties the project asks for are taken from the message (headers, dates, flags).
-// MapiMessage cannot be saved as .msg (no served package writes it).
 namespace Aspose.Email.Mapi
 {
     [Flags]
@@ -128,11 +127,6 @@ namespace Aspose.Email.Mapi
         public byte[] GetPropertyBytes(long tag) => _properties.TryGetValue(tag, out var v) ? v as byte[] : null;
 
         public DateTime? GetPropertyDateTime(long tag) => _properties.TryGetValue(tag, out var v) && v is DateTime d ? d : null;
-
-        public void Save(string fileName)
-        {
-            throw new NotSupportedException("Aspose.Email stand-in: saving a MapiMessage as Outlook .msg is not supported (no served package writes .msg).");
-        }
 
         public void Dispose() => Message.Dispose();
     }

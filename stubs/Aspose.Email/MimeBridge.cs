@@ -1,5 +1,5 @@
-// Stand-in for Aspose.Email: not an Aspose type. Hands MailMessage reading and writing on to MimeKit (MIME/.eml/.mhtml)
-// and MsgReader (Outlook .msg, read only).
+// Stand-in for Aspose.Email: not an Aspose type. Hands MailMessage reading and writing on to MimeKit (MIME/.eml/.mhtml),
+// MsgReader (reading Outlook .msg) and MsgKit (writing Outlook .msg from the MIME form).
 using ContentDisposition = Aspose.Email.Mime.ContentDisposition;
 using ContentType = Aspose.Email.Mime.ContentType;
 using MimeKit;
@@ -291,7 +291,13 @@ namespace Aspose.Email
             switch (options)
             {
                 case MsgSaveOptions:
-                    throw new NotSupportedException("Aspose.Email stand-in: saving a message as Outlook .msg is not supported (no served package writes .msg).");
+                {
+                    using var eml = new MemoryStream();
+                    ToMime(m).WriteTo(eml);
+                    eml.Position = 0;
+                    MsgKit.Converter.ConvertEmlToMsg(eml, stream);
+                    break;
+                }
                 case HtmlSaveOptions:
                 {
                     using var w = new StreamWriter(stream, leaveOpen: true);

@@ -1,5 +1,5 @@
-// Stand-in for Aspose.Email: save and load options of MailMessage. EML and MHTML are written by MimeKit; Outlook .msg can be
-// read (MsgReader) but not written, so MsgSaveOptions throws NotSupportedException when a message is saved with it.
+// Stand-in for Aspose.Email: save and load options of MailMessage. EML and MHTML are written by MimeKit, Outlook .msg by
+// MsgKit (from the MIME form of the message).
 namespace Aspose.Email
 {
     public enum MailMessageSaveType
@@ -21,10 +21,7 @@ namespace Aspose.Email
         public MailMessageSaveType MailMessageSaveType { get; set; }
 
         public static EmlSaveOptions DefaultEml => new EmlSaveOptions(MailMessageSaveType.EmlFormat);
-        public static MsgSaveOptions DefaultMsg => new MsgSaveOptions(MailMessageSaveType.OutlookMessageFormat);
         public static MsgSaveOptions DefaultMsgUnicode => new MsgSaveOptions(MailMessageSaveType.OutlookMessageFormatUnicode);
-        public static MhtSaveOptions DefaultMhtml => new MhtSaveOptions();
-        public static HtmlSaveOptions DefaultHtml => new HtmlSaveOptions();
     }
 
     public class EmlSaveOptions : SaveOptions

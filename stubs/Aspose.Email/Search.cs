@@ -40,7 +40,6 @@ namespace Aspose.Email.Tools.Search
 
         public void Equals(string value) => _builder.Query.Conditions.Add((m, f) => string.Equals(_value(m)?.Trim('<', '>'), value?.Trim('<', '>'), StringComparison.OrdinalIgnoreCase));
 
-        public void Contains(string value) => _builder.Query.Conditions.Add((m, f) => (_value(m) ?? string.Empty).Contains(value ?? string.Empty, StringComparison.OrdinalIgnoreCase));
     }
 
     public class MailQueryBuilder
@@ -53,8 +52,6 @@ namespace Aspose.Email.Tools.Search
 
         public StringComparisonField MessageId => new StringComparisonField(this, m => m.MessageId);
 
-        public StringComparisonField Subject => new StringComparisonField(this, m => m.Subject);
-
         public MailQuery GetQuery() => Query;
     }
 }
@@ -64,7 +61,5 @@ namespace Aspose.Email.Storage.Pst
     public class PersonalStorageQueryBuilder : Aspose.Email.Tools.Search.MailQueryBuilder
     {
         public void HasNoFlags(MapiMessageFlags flags) => Query.Conditions.Add((m, f) => (f & flags) == 0);
-
-        public void HasFlags(MapiMessageFlags flags) => Query.Conditions.Add((m, f) => (f & flags) == flags);
     }
 }

@@ -32,11 +32,6 @@ namespace Aspose.Html
     {
         private readonly AngleSharp.Html.Dom.IHtmlDocument _document;
 
-        public HTMLDocument(string content, string baseUri)
-            : this(content, baseUri, null)
-        {
-        }
-
         public HTMLDocument(string content, string baseUri, Configuration configuration)
             : this(new HtmlParser().ParseDocument(content ?? string.Empty))
         {
@@ -53,8 +48,6 @@ namespace Aspose.Html
         }
 
         public Element DocumentElement => _document.DocumentElement == null ? null : (Element)Wrap(_document.DocumentElement);
-
-        public Element Body => _document.Body == null ? null : (Element)Wrap(_document.Body);
 
         public NodeList QuerySelectorAll(string selector) => new NodeList(_document.QuerySelectorAll(selector).Select(Wrap).ToList());
 
@@ -74,14 +67,6 @@ namespace Aspose.Html.Dom
         internal AngleSharp.Dom.INode Native { get; }
 
         public Node ParentNode => Native.Parent == null ? null : Wrap(Native.Parent);
-
-        public string NodeName => Native.NodeName;
-
-        public string TextContent
-        {
-            get => Native.TextContent;
-            set => Native.TextContent = value;
-        }
 
         public Node RemoveChild(Node child)
         {
@@ -116,15 +101,7 @@ namespace Aspose.Html.Dom
             _element = element;
         }
 
-        public string TagName => _element.TagName;
-
         public string OuterHTML => _element.OuterHtml;
-
-        public string InnerHTML
-        {
-            get => _element.InnerHtml;
-            set => _element.InnerHtml = value;
-        }
 
         public string GetAttribute(string name) => _element.GetAttribute(name);
 

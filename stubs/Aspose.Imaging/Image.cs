@@ -18,10 +18,6 @@ namespace Aspose.Imaging
 
         internal MagickImageCollection Frames0 { get; }
 
-        public int Width => (int)Frames0[0].Width;
-
-        public int Height => (int)Frames0[0].Height;
-
         public static Image Load(string filePath)
         {
             using var fs = File.OpenRead(filePath);
@@ -76,10 +72,7 @@ namespace Aspose.Imaging
             }
             return new JpegExifData
             {
-                DateTimeOriginal = profile.GetValue(ExifTag.DateTimeOriginal)?.Value,
-                DateTimeDigitized = profile.GetValue(ExifTag.DateTimeDigitized)?.Value,
-                Make = profile.GetValue(ExifTag.Make)?.Value,
-                Model = profile.GetValue(ExifTag.Model)?.Value
+                DateTimeOriginal = profile.GetValue(ExifTag.DateTimeOriginal)?.Value
             };
         }
     }
@@ -111,9 +104,6 @@ namespace Aspose.Imaging.Exif
     public class ExifData
     {
         public string DateTimeOriginal { get; set; }
-        public string DateTimeDigitized { get; set; }
-        public string Make { get; set; }
-        public string Model { get; set; }
     }
 
     public class JpegExifData : ExifData

@@ -236,12 +236,7 @@ namespace Aspose.Slides
         public string Name => Element.Descendants<P.NonVisualDrawingProperties>().FirstOrDefault()?.Name?.Value ?? string.Empty;
     }
 
-    public interface IAutoShape : IShape
-    {
-        ITextFrame TextFrame { get; }
-    }
-
-    public class AutoShape : Shape, IAutoShape
+    public class AutoShape : Shape
     {
         internal AutoShape(Slide slide, P.Shape shape) : base(slide, shape)
         {

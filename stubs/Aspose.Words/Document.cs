@@ -387,7 +387,7 @@ namespace Aspose.Words.Drawing
             ProgId = progId ?? string.Empty;
         }
 
-        public string ProgId { get; }
+        internal string ProgId { get; }
 
         public string SuggestedFileName => _part is EmbeddedPackagePart ? Path.GetFileNameWithoutExtension(_part.Uri.OriginalString) + SuggestedExtension : string.Empty;
 

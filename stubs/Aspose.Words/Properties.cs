@@ -36,7 +36,6 @@ namespace Aspose.Words.Properties
         public string Company { get => _p.Company; set => _p.Company = value; }
         public string Manager { get => _p.Manager; set => _p.Manager = value; }
         public string LastSavedBy { get => _p.LastSavedBy; set => _p.LastSavedBy = value; }
-        public string ContentStatus { get => _p.ContentStatus; set => _p.ContentStatus = value; }
         public DateTime CreatedTime { get => _p.CreatedTime; set => _p.CreatedTime = value; }
         public DateTime LastSavedTime { get => _p.LastSavedTime; set => _p.LastSavedTime = value; }
         public object[] TitlesOfParts { get => _p.TitlesOfParts; set => _p.TitlesOfParts = value?.Select(v => v?.ToString()).ToArray(); }

@@ -17,21 +17,16 @@ namespace SevenZip
 
     public class ProgressEventArgs : PercentDoneEventArgs
     {
-        public ProgressEventArgs(byte percentDone, byte percentDelta) : base(percentDone)
+        public ProgressEventArgs(byte percentDone) : base(percentDone)
         {
-            PercentDelta = percentDelta;
         }
-
-        public byte PercentDelta { get; }
     }
 
     public struct ArchiveFileInfo
     {
-        public int Index { get; set; }
         public string FileName { get; set; }
         public bool IsDirectory { get; set; }
         public ulong Size { get; set; }
-        public bool Encrypted { get; set; }
     }
 
     public sealed class SevenZipExtractor : IDisposable
@@ -50,24 +45,21 @@ namespace SevenZip
 
         public static void SetLibraryPath(string libraryPath) => _libraryPath = libraryPath;
 
-        public IList<ArchiveFileInfo> ArchiveFileData => _archive.Entries.Select((e, i) => new ArchiveFileInfo
+        public IList<ArchiveFileInfo> ArchiveFileData => _archive.Entries.Select(e => new ArchiveFileInfo
         {
-            Index = i,
             FileName = e.Key,
             IsDirectory = e.IsDirectory,
-            Size = (ulong)Math.Max(0, e.Size),
-            Encrypted = e.IsEncrypted
+            Size = (ulong)Math.Max(0, e.Size)
         }).ToList();
 
         public long UnpackedSize => _archive.TotalUncompressSize;
 
         public long PackedSize => _archive.TotalSize;
 
-        public void ExtractArchive(string directory)
+        private void ExtractArchive(string directory)
         {
             var entries = _archive.Entries.Where(e => !e.IsDirectory).ToList();
             var root = Path.GetFullPath(directory);
-            byte last = 0;
             for (var i = 0; i < entries.Count; i++)
             {
                 var target = Path.GetFullPath(Path.Combine(root, entries[i].Key));
@@ -78,8 +70,7 @@ namespace SevenZip
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 entries[i].WriteToFile(target, new ExtractionOptions { Overwrite = true });
                 var percent = (byte)((i + 1) * 100 / entries.Count);
-                Extracting?.Invoke(this, new ProgressEventArgs(percent, (byte)(percent - last)));
-                last = percent;
+                Extracting?.Invoke(this, new ProgressEventArgs(percent));
             }
             ExtractionFinished?.Invoke(this, EventArgs.Empty);
         }

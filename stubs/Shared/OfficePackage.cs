@@ -25,8 +25,6 @@ namespace AsposeStandIn
         internal string Comments { get => Core.Description; set => Core.Description = value; }
         internal string Category { get => Core.Category; set => Core.Category = value; }
         internal string LastSavedBy { get => Core.LastModifiedBy; set => Core.LastModifiedBy = value; }
-        internal string Language { get => Core.Language; set => Core.Language = value; }
-        internal string ContentStatus { get => Core.ContentStatus; set => Core.ContentStatus = value; }
         internal DateTime CreatedTime { get => Core.Created ?? DateTime.MinValue; set => Core.Created = value; }
         internal DateTime LastSavedTime { get => Core.Modified ?? DateTime.MinValue; set => Core.Modified = value; }
 
