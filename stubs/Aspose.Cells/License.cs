@@ -8,10 +8,5 @@ namespace Aspose.Cells
         {
             throw new InvalidOperationException("Aspose.Cells stand-in: SetLicense refused, no licence can be applied to this stand-in.");
         }
-
-        public void SetLicense(Stream stream)
-        {
-            throw new InvalidOperationException("Aspose.Cells stand-in: SetLicense refused, no licence can be applied to this stand-in.");
-        }
     }
 }

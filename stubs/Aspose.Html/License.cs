@@ -8,10 +8,5 @@ namespace Aspose.Html
         {
             throw new InvalidOperationException("Aspose.Html stand-in: SetLicense refused, no licence can be applied to this stand-in.");
         }
-
-        public void SetLicense(Stream stream)
-        {
-            throw new InvalidOperationException("Aspose.Html stand-in: SetLicense refused, no licence can be applied to this stand-in.");
-        }
     }
 }

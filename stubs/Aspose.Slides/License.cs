@@ -8,10 +8,5 @@ namespace Aspose.Slides
         {
             throw new InvalidOperationException("Aspose.Slides stand-in: SetLicense refused, no licence can be applied to this stand-in.");
         }
-
-        public void SetLicense(Stream stream)
-        {
-            throw new InvalidOperationException("Aspose.Slides stand-in: SetLicense refused, no licence can be applied to this stand-in.");
-        }
     }
 }

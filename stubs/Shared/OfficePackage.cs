@@ -1,4 +1,4 @@
-// Stand-in helper shared by the Aspose.Words, Aspose.Cells and Aspose.Slides stand-ins (linked into each; not an Aspose
+// Stand-in for Aspose.Words, Aspose.Cells and Aspose.Slides: a helper the three share (linked into each; not an Aspose
 // type): document properties of Office Open XML packages through DocumentFormat.OpenXml.
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.CustomProperties;
