@@ -91,7 +91,11 @@ namespace Aspose.Words
                 _ => ".docx"
             };
             var copy = OfficeFiles.ReadCopy(stream);
-            if (ext == ".txt")
+            if (ext == ".mht")
+            {
+                _stream = FromMhtml(copy);
+            }
+            else if (ext == ".txt")
             {
                 _stream = FromText(new StreamReader(copy).ReadToEnd());
             }
@@ -113,6 +117,51 @@ namespace Aspose.Words
                 }
             }
             _package = WordprocessingDocument.Open(_stream, true);
+        }
+
+        /// <summary>
+        /// MHTML: the HTML part and its related parts (images) are written to a folder, cid: and Content-Location
+        /// references pointing to the files, and LibreOffice turns the HTML into .docx.
+        /// </summary>
+        private static MemoryStream FromMhtml(MemoryStream mhtml)
+        {
+            var message = MimeKit.MimeMessage.Load(mhtml);
+            var work = Path.Combine(Path.GetTempPath(), "aspose-words-mht-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            try
+            {
+                var html = message.HtmlBody ?? "<html><body><pre>" + System.Net.WebUtility.HtmlEncode(message.TextBody ?? string.Empty) + "</pre></body></html>";
+                var n = 0;
+                foreach (var part in message.BodyParts.OfType<MimeKit.MimePart>().Where(p => p is not MimeKit.TextPart))
+                {
+                    var name = "res" + (++n) + Path.GetExtension(part.FileName ?? part.ContentLocation?.ToString() ?? string.Empty);
+                    using (var fs = File.Create(Path.Combine(work, name)))
+                    {
+                        part.Content?.DecodeTo(fs);
+                    }
+                    if (!string.IsNullOrEmpty(part.ContentId))
+                    {
+                        html = html.Replace("cid:" + part.ContentId, name);
+                    }
+                    if (part.ContentLocation != null)
+                    {
+                        html = html.Replace(part.ContentLocation.ToString(), name);
+                    }
+                }
+                var htmlFile = Path.Combine(work, "body.html");
+                File.WriteAllText(htmlFile, html);
+                return ConvertToDocx(htmlFile);
+            }
+            finally
+            {
+                try
+                {
+                    Directory.Delete(work, true);
+                }
+                catch (IOException)
+                {
+                }
+            }
         }
 
         /// <summary>A .docx holding the text, one paragraph a line.</summary>

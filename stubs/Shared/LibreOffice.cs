@@ -70,8 +70,14 @@ namespace AsposeStandIn
                 };
                 psi.ArgumentList.Add("-env:UserInstallation=file://" + Path.Combine(work, "profile"));
                 psi.ArgumentList.Add("--headless");
+                var ext = Path.GetExtension(inputFile).ToLowerInvariant();
+                if (ext == ".html" || ext == ".htm")
+                {
+                    // Loads HTML into Writer (not Writer/Web), so that it can be saved as a text document.
+                    psi.ArgumentList.Add("--infilter=HTML (StarWriter)");
+                }
                 psi.ArgumentList.Add("--convert-to");
-                psi.ArgumentList.Add(targetExtension.TrimStart('.'));
+                psi.ArgumentList.Add(targetExtension.TrimStart('.') == "docx" ? "docx:MS Word 2007 XML" : targetExtension.TrimStart('.'));
                 psi.ArgumentList.Add("--outdir");
                 psi.ArgumentList.Add(work);
                 psi.ArgumentList.Add(Path.GetFullPath(inputFile));
