@@ -23,14 +23,37 @@ namespace Aspose.Cells
 
         public Workbook(string fileName)
         {
-            FileName = fileName;
-            try
+            using var copy = AsposeStandIn.OfficeFiles.ReadCopy(fileName);
+            XLWorkbook book = null;
+            if (AsposeStandIn.OfficeFiles.IsZip(copy))
             {
-                Book = new XLWorkbook(fileName);
+                try
+                {
+                    book = new XLWorkbook(copy);
+                    FileName = fileName;
+                }
+                catch (Exception)
+                {
+                    // A zip that is not SpreadsheetML (for example .ods): converted below.
+                }
             }
-            catch (Exception ex) when (ex is not FileNotFoundException)
+            if (book != null)
             {
-                throw new NotSupportedException("Aspose.Cells stand-in: only .xlsx/.xlsm workbooks can be opened (ClosedXML); '" + Path.GetFileName(fileName) + "' could not be read: " + ex.Message, ex);
+                Book = book;
+            }
+            else
+            {
+                // Legacy .xls, .ods, .csv and the like: LibreOffice turns them into .xlsx first.
+                var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".xlsx");
+                try
+                {
+                    AsposeStandIn.OfficeFiles.Convert("Aspose.Cells", fileName, tmp, ".xlsx");
+                    Book = new XLWorkbook(AsposeStandIn.OfficeFiles.ReadCopy(tmp));
+                }
+                finally
+                {
+                    File.Delete(tmp);
+                }
             }
             Worksheets = new WorksheetCollection(this);
         }

@@ -77,7 +77,13 @@ namespace AsposeStandIn
                     psi.ArgumentList.Add("--infilter=HTML (StarWriter)");
                 }
                 psi.ArgumentList.Add("--convert-to");
-                psi.ArgumentList.Add(targetExtension.TrimStart('.') == "docx" ? "docx:MS Word 2007 XML" : targetExtension.TrimStart('.'));
+                psi.ArgumentList.Add(targetExtension.TrimStart('.') switch
+                {
+                    "docx" => "docx:MS Word 2007 XML",
+                    "xlsx" => "xlsx:Calc MS Excel 2007 XML",
+                    "pptx" => "pptx:Impress MS PowerPoint 2007 XML",
+                    var other => other
+                });
                 psi.ArgumentList.Add("--outdir");
                 psi.ArgumentList.Add(work);
                 psi.ArgumentList.Add(Path.GetFullPath(inputFile));
