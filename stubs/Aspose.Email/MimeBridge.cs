@@ -223,19 +223,16 @@ namespace Aspose.Email
 
             var builder = new BodyBuilder();
             var html = !string.IsNullOrEmpty(m.HtmlBody) ? m.HtmlBody : (m.IsBodyHtml ? m.Body : m.AlternateViews.FirstOrDefault(v => v.ContentType.MediaType == "text/html")?.Text);
-            if (string.IsNullOrEmpty(m.Body) && m.AlternateViews.FirstOrDefault(v => v.ContentType.MediaType == "text/plain") is { } plainView)
-            {
-                m.Body = plainView.Text;
-            }
+            var text = !string.IsNullOrEmpty(m.Body) ? m.Body : m.AlternateViews.FirstOrDefault(v => v.ContentType.MediaType == "text/plain")?.Text;
             if (html != null)
             {
                 builder.HtmlBody = html;
             }
             if (!m.IsBodyHtml || !string.IsNullOrEmpty(m.HtmlBody))
             {
-                if (!string.IsNullOrEmpty(m.Body) || html == null)
+                if (!string.IsNullOrEmpty(text) || html == null)
                 {
-                    builder.TextBody = m.Body ?? string.Empty;
+                    builder.TextBody = text ?? string.Empty;
                 }
             }
             foreach (var lr in m.LinkedResources)
