@@ -8,5 +8,8 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         None,
         Enabled,
         EnabledWhiteBackground,
+
+        // Other name of None that CleanupAdvancedSettings uses.
+        Off = None,
     }
 }

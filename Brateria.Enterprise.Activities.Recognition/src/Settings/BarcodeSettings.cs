@@ -1,0 +1,94 @@
+using System;
+using System.Xml;
+using System.Xml.Serialization;
+using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Interfaces;
+
+namespace Brateria.Enterprise.Activities.Recognition.Settings
+{
+    /// <summary>
+    /// Barcode profile: the engine, its settings, and the OCR profile that runs with it. Setting a
+    /// different BarcodeEngineType creates the matching engine settings.
+    /// </summary>
+    [Serializable]
+    public class BarcodeSettings : BaseRecognitionSettings
+    {
+        public static event Func<Guid, BaseRecognitionSettings> GetIncludedOcrSettings;
+
+        private BarcodeEngineTypes _barcodeEngineType;
+
+        public BarcodeSettings()
+        {
+            _barcodeEngineType = BarcodeEngineTypes.AsposeBarCodeReader;
+            BarcodeEngineSettings = new BarcodeEngineAsposeSettings();
+        }
+
+        public BarcodeEngineTypes BarcodeEngineType
+        {
+            get => _barcodeEngineType;
+            set
+            {
+                if (_barcodeEngineType != value || BarcodeEngineSettings == null || BarcodeEngineSettings.BarcodeEngineType != value)
+                {
+                    _barcodeEngineType = value;
+                    BarcodeEngineSettings = value switch
+                    {
+                        BarcodeEngineTypes.AsposeBarCodeReader => new BarcodeEngineAsposeSettings(),
+                        BarcodeEngineTypes.AbbyyReader => new BarcodeEngineAbbyySettings(),
+                        _ => throw new NotImplementedException("Unknown barcode engine type: " + value)
+                    };
+                }
+            }
+        }
+
+        public BarcodeEngineSettings BarcodeEngineSettings { get; set; }
+
+        [XmlIgnore]
+        public override object RecogEngineSettings => BarcodeEngineSettings;
+
+        /// <summary>
+        /// OCR profile recognised together with this barcode profile (empty: none).
+        /// </summary>
+        public Guid IncludedOcrSettingsId { get; set; }
+
+        [XmlIgnore]
+        public BaseRecognitionSettings IncludedOcrSettings =>
+            IncludedOcrSettingsId == Guid.Empty ? null : GetIncludedOcrSettings?.Invoke(IncludedOcrSettingsId);
+
+        public override bool HasComponentId(Guid id)
+        {
+            return base.HasComponentId(id) || (id != Guid.Empty && id == IncludedOcrSettingsId);
+        }
+
+        public override void ReplaceComponentId(Guid oldId, Guid newId)
+        {
+            base.ReplaceComponentId(oldId, newId);
+            if (IncludedOcrSettingsId == oldId)
+                IncludedOcrSettingsId = newId;
+        }
+
+        public override XmlElement SaveToXml(XmlDocument xml)
+        {
+            XmlElement x = xml.CreateElement(GetType().FullName);
+            x = SaveRecognitionBaseToXml(xml, x);
+            var el = xml.CreateElement(nameof(BarcodeEngineType));
+            el.InnerText = ((int)BarcodeEngineType).ToString();
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(IncludedOcrSettingsId));
+            el.InnerText = IncludedOcrSettingsId.ToString();
+            x.AppendChild(el);
+            x.AppendChild(BarcodeEngineSettings.SaveToXml(xml));
+            return x;
+        }
+
+        public override ISettingsObject LoadFromXml(XmlNode xn, bool optional)
+        {
+            LoadRecognitionBaseFromXml(xn, optional);
+            BarcodeEngineType = (BarcodeEngineTypes)SettingsLoader.LoadInteger(xn, nameof(BarcodeEngineType), optional);
+            IncludedOcrSettingsId = SettingsLoader.LoadGuid(xn, nameof(IncludedOcrSettingsId), true);
+            BarcodeEngineSettings.LoadFromXml(xn, optional);
+            return this;
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Xml;
+using System.Xml.Serialization;
+using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
+using Brateria.Enterprise.Common.Interfaces;
+
+namespace Brateria.Enterprise.Activities.Recognition.Settings
+{
+    /// <summary>
+    /// Profile for hand-printed text (ICR) in zones; it runs on the ABBYY engine only.
+    /// </summary>
+    [Serializable]
+    public class IcrSettings : BaseRecognitionSettings
+    {
+        public IcrSettings()
+        {
+            EngineSettings = new IcrEngineAbbyySettings();
+        }
+
+        public IcrEngineAbbyySettings EngineSettings { get; set; }
+
+        [XmlIgnore]
+        public override object RecogEngineSettings => EngineSettings;
+
+        public override XmlElement SaveToXml(XmlDocument xml)
+        {
+            XmlElement x = xml.CreateElement(GetType().FullName);
+            x = SaveRecognitionBaseToXml(xml, x);
+            x.AppendChild(EngineSettings.SaveToXml(xml));
+            return x;
+        }
+
+        public override ISettingsObject LoadFromXml(XmlNode xn, bool optional)
+        {
+            LoadRecognitionBaseFromXml(xn, optional);
+            EngineSettings.LoadFromXml(xn, optional);
+            return this;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Brateria.Enterprise.Activities.Recognition.Settings
+{
+    public enum RecognitionTypes
+    {
+        OCR,
+        ICR,
+    }
+}
