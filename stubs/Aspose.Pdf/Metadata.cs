@@ -21,12 +21,15 @@ namespace Aspose.Pdf
 
         public override string ToString() => _value;
 
-        public static explicit operator XmpValue(string value) => value == null ? null : new XmpValue(value);
+        /// <summary>The value read as an XMP date (ISO 8601).</summary>
+        public DateTime ToDateTime() => DateTime.Parse(_value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+
+        public static implicit operator XmpValue(string value) => value == null ? null : new XmpValue(value);
 
         public static implicit operator XmpValue(DateTime value) => new(value.ToString("yyyy-MM-ddTHH:mm:ssK"));
     }
 
-    public sealed class Metadata
+    public sealed class Metadata : IEnumerable<KeyValuePair<string, XmpValue>>
     {
         private static readonly XNamespace Rdf = "http://www.w3.org/1999/02/22-rdf-syntax-ns#";
         private static readonly XNamespace X = "adobe:ns:meta/";
@@ -77,6 +80,11 @@ namespace Aspose.Pdf
 
         public bool ContainsKey(string key) => Values.ContainsKey(key);
 
+        public IEnumerator<KeyValuePair<string, XmpValue>> GetEnumerator() =>
+            Values.Select(p => new KeyValuePair<string, XmpValue>(p.Key, new XmpValue(p.Value))).ToList().GetEnumerator();
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+
         public void RegisterNamespaceUri(string prefix, string namespaceUri)
         {
             _namespaces[prefix] = namespaceUri;
@@ -92,19 +100,17 @@ namespace Aspose.Pdf
         public void Clear()
         {
             Values.Clear();
-            _owner.Sharp.Internals.Catalog.Elements.Remove("/Metadata");
-            _owner.Changed();
+            Write();
         }
 
         private Dictionary<string, string> Read()
         {
             var values = new Dictionary<string, string>();
-            if (_owner.Sharp.Internals.Catalog.Elements.GetDictionary("/Metadata") is not { Stream: not null } dict)
+            var bytes = _owner.XmpPacket;
+            if (bytes == null)
             {
                 return values;
             }
-            var stream = dict.Stream;
-            var bytes = stream.TryUnfilter() ? stream.Value : stream.Value;
             XDocument xml;
             try
             {
@@ -170,13 +176,7 @@ namespace Aspose.Pdf
                 new XElement(Rdf + "RDF", new XAttribute(XNamespace.Xmlns + "rdf", Rdf.NamespaceName), description));
             var packet = "<?xpacket begin=\"\uFEFF\" id=\"W5M0MpCehiHzreSzNTczkc9d\"?>\n" + xmp + "\n<?xpacket end=\"w\"?>";
 
-            var catalog = _owner.Sharp.Internals.Catalog;
-            var metadata = new PdfDictionary(_owner.Sharp);
-            metadata.Elements.SetName("/Type", "/Metadata");
-            metadata.Elements.SetName("/Subtype", "/XML");
-            metadata.CreateStream(Encoding.UTF8.GetBytes(packet));
-            _owner.Sharp.Internals.AddObject(metadata);
-            catalog.Elements.SetReference("/Metadata", metadata);
+            _owner.XmpPacket = Encoding.UTF8.GetBytes(packet);
             _owner.Changed();
         }
     }

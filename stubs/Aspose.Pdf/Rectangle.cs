@@ -11,12 +11,22 @@ namespace Aspose.Pdf
             URY = ury;
         }
 
+        /// <summary>With normalizeCoordinates the corners are sorted, so LLX &lt;= URX and LLY &lt;= URY.</summary>
+        public Rectangle(double llx, double lly, double urx, double ury, bool normalizeCoordinates)
+            : this(normalizeCoordinates ? Math.Min(llx, urx) : llx, normalizeCoordinates ? Math.Min(lly, ury) : lly,
+                normalizeCoordinates ? Math.Max(llx, urx) : urx, normalizeCoordinates ? Math.Max(lly, ury) : ury)
+        {
+        }
+
         public double LLX { get; set; }
         public double LLY { get; set; }
         public double URX { get; set; }
         public double URY { get; set; }
         public double Width => URX - LLX;
         public double Height => URY - LLY;
+
+        public bool IsIntersect(Rectangle other) =>
+            other != null && LLX <= other.URX && other.LLX <= URX && LLY <= other.URY && other.LLY <= URY;
 
         internal static Rectangle From(PdfSharp.Pdf.PdfRectangle r)
         {

@@ -99,6 +99,12 @@ namespace Aspose.Pdf
 
         public HorizontalAlignment TextAlignment { get; set; }
 
+        /// <summary>Scale the text to the stamp's Width and Height.</summary>
+        public bool Scale { get; set; }
+
+        /// <summary>YIndent is the text's baseline rather than the stamp box's bottom.</summary>
+        public bool TreatYIndentAsBaseLine { get; set; }
+
         private XFont Font()
         {
             var style = TextState.FontStyle switch
@@ -119,8 +125,29 @@ namespace Aspose.Pdf
 
         internal override void Draw(XGraphics gfx, XRect box)
         {
+            if (TextState.BackgroundColor != null)
+            {
+                gfx.DrawRectangle(new XSolidBrush(TextState.BackgroundColor.ToXColor()), box);
+            }
             var color = TextState.ForegroundColor.ToXColor();
             color.A = Math.Clamp(Opacity, 0, 1) * color.A;
+            var font = Font();
+            var brush = new XSolidBrush(color);
+            if (Scale)
+            {
+                var size = gfx.MeasureString(Value ?? "", font);
+                if (size.Width > 0 && font.GetHeight() > 0)
+                {
+                    gfx.ScaleAtTransform(box.Width / size.Width, box.Height / font.GetHeight(), new XPoint(box.Left, box.Bottom));
+                }
+                gfx.DrawString(Value ?? "", font, brush, new XPoint(box.Left, box.Bottom), XStringFormats.BottomLeft);
+                return;
+            }
+            if (TreatYIndentAsBaseLine)
+            {
+                gfx.DrawString(Value ?? "", font, brush, new XPoint(box.Left, box.Bottom), XStringFormats.BaseLineLeft);
+                return;
+            }
             var format = new XStringFormat
             {
                 Alignment = TextAlignment switch
@@ -131,7 +158,7 @@ namespace Aspose.Pdf
                 },
                 LineAlignment = XLineAlignment.Far
             };
-            gfx.DrawString(Value ?? "", Font(), new XSolidBrush(color), box, format);
+            gfx.DrawString(Value ?? "", font, brush, box, format);
         }
     }
 
@@ -188,10 +215,12 @@ namespace Aspose.Pdf
         public double Bottom { get; set; }
     }
 
-    /// <summary>The page's size (its media box) and margins.</summary>
+    /// <summary>The page's size (its media box) and margins; for the document, the size and margins of new pages.</summary>
     public sealed class PageInfo
     {
         private readonly Page _page;
+        private double _width = 595;
+        private double _height = 842;
 
         internal PageInfo(Page page)
         {
@@ -200,21 +229,29 @@ namespace Aspose.Pdf
 
         public double Width
         {
-            get => _page.MediaBox.Width;
+            get => _page == null ? _width : _page.MediaBox.Width;
             set
             {
-                _page.Sharp.Width = XUnit.FromPoint(value);
-                _page.Owner.Changed();
+                _width = value;
+                if (_page != null)
+                {
+                    _page.Sharp.Width = XUnit.FromPoint(value);
+                    _page.Owner.Changed();
+                }
             }
         }
 
         public double Height
         {
-            get => _page.MediaBox.Height;
+            get => _page == null ? _height : _page.MediaBox.Height;
             set
             {
-                _page.Sharp.Height = XUnit.FromPoint(value);
-                _page.Owner.Changed();
+                _height = value;
+                if (_page != null)
+                {
+                    _page.Sharp.Height = XUnit.FromPoint(value);
+                    _page.Owner.Changed();
+                }
             }
         }
 
@@ -230,6 +267,25 @@ namespace Aspose.Pdf
             }
         }
 
-        public MarginInfo Margin { get; set; } = new();
+        /// <summary>The margins paragraphs keep to (Aspose's defaults: 90 pt left and right, 72 pt top and bottom).</summary>
+        public MarginInfo Margin { get; set; } = new(90, 72, 90, 72);
+    }
+
+    public static class PageSize
+    {
+        public static PageInfoSize A4 { get; } = new(595, 842);
+        public static PageInfoSize A2 { get; } = new(1191, 1684);
+    }
+
+    public sealed class PageInfoSize
+    {
+        internal PageInfoSize(double width, double height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        public double Width { get; }
+        public double Height { get; }
     }
 }
