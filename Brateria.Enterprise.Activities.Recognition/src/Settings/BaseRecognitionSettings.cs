@@ -14,12 +14,6 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
     /// cleanup profiles are found through the static events the profiles collection wires.
     /// </summary>
     [Serializable]
-    [XmlInclude(typeof(OcrSettings))]
-    [XmlInclude(typeof(BarcodeSettings))]
-    [XmlInclude(typeof(IcrSettings))]
-    [XmlInclude(typeof(OmrSettings))]
-    [XmlInclude(typeof(OcrZoneSettings))]
-    [XmlInclude(typeof(BarcodeZoneSettings))]
     public abstract class BaseRecognitionSettings : SettingsProfile
     {
         public static event Func<Guid, CleanupSettings> GetImageCleanupSettings;
