@@ -3,7 +3,6 @@ using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Recognition.Engines;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Linq;
