@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Activities.Recognition.Interfaces;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using System.Collections.Concurrent;

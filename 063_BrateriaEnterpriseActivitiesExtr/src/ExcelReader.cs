@@ -1,6 +1,4 @@
 using Aspose.Cells;
-using Brateria.Enterprise.Activities.Recognition.Converter.Ocr;
-using Brateria.Enterprise.Activities.Recognition.Interfaces;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using System;

@@ -14,7 +14,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.FileConverter;
 using Brateria.Enterprise.Activities.Inventory;
 using Brateria.Enterprise.Activities.Inventory.Services;
-using Brateria.Enterprise.Activities.Recognition.Render;
 using Brateria.Enterprise.Activities.ZoneSelection;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;

@@ -1,7 +1,5 @@
 using Brateria.Enterprise.Abbyy.Abstractions;
-using Brateria.Enterprise.Abbyy.Abstractions.Interface;
 using Brateria.Enterprise.Activities.Extraction.Helpers;
-using Brateria.Enterprise.Activities.Recognition.Helpers;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Interfaces;

@@ -8,7 +8,6 @@ using System.Xml;
 using System.Threading;
 using System.Text.RegularExpressions;
 using Brateria.Enterprise.Activities.Recognition;
-using Brateria.Enterprise.Activities.Recognition.CellGraph;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 
 using Brateria.Enterprise.Common;
