@@ -16,22 +16,22 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
     {
         public static event Func<Guid, BaseRecognitionSettings> GetIncludedOcrSettings;
 
-        private BarcodeEngineTypes _barcodeEngineType;
-
         public BarcodeSettings()
         {
-            _barcodeEngineType = BarcodeEngineTypes.AsposeBarCodeReader;
             BarcodeEngineSettings = new BarcodeEngineAsposeSettings();
         }
 
+        /// <summary>
+        /// The engine of the engine settings. Setting a different engine replaces the engine
+        /// settings with that engine's defaults; setting the current one keeps them.
+        /// </summary>
         public BarcodeEngineTypes BarcodeEngineType
         {
-            get => _barcodeEngineType;
+            get => BarcodeEngineSettings?.BarcodeEngineType ?? BarcodeEngineTypes.AsposeBarCodeReader;
             set
             {
-                if (_barcodeEngineType != value || BarcodeEngineSettings == null || BarcodeEngineSettings.BarcodeEngineType != value)
+                if (BarcodeEngineSettings == null || BarcodeEngineSettings.BarcodeEngineType != value)
                 {
-                    _barcodeEngineType = value;
                     BarcodeEngineSettings = value switch
                     {
                         BarcodeEngineTypes.AsposeBarCodeReader => new BarcodeEngineAsposeSettings(),

@@ -19,24 +19,22 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
         public static event Action<BaseDataset> ReplaceDatabaseGlobal;
         public static event Func<Guid, BaseRecognitionSettings> GetIncludedBarcodeSettings;
 
-        private OcrEngineTypes _ocrEngineType;
-
         public OcrSettings()
         {
-            _ocrEngineType = OcrEngineTypes.ExistingText;
             OcrEngineSettings = new OcrEngineExistingTextSettings();
         }
 
+        /// <summary>
+        /// The engine of the engine settings. Setting a different engine replaces the engine
+        /// settings with that engine's defaults; setting the current one keeps them.
+        /// </summary>
         public OcrEngineTypes OcrEngineType
         {
-            get => _ocrEngineType;
+            get => OcrEngineSettings?.OcrEngineType ?? OcrEngineTypes.ExistingText;
             set
             {
-                // Reassigning the current type keeps the engine settings; a change starts from
-                // the new engine's defaults.
-                if (_ocrEngineType != value || OcrEngineSettings == null || OcrEngineSettings.OcrEngineType != value)
+                if (OcrEngineSettings == null || OcrEngineSettings.OcrEngineType != value)
                 {
-                    _ocrEngineType = value;
                     OcrEngineSettings = value switch
                     {
                         OcrEngineTypes.Abbyy => new OcrEngineAbbyySettings(),

@@ -13,22 +13,22 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.PdfExportSettings
     [Serializable]
     public class PdfExportSettings : SettingsProfile
     {
-        private PdfExportTypes _pdfExportType;
-
         public PdfExportSettings()
         {
-            _pdfExportType = PdfExportTypes.Aspose;
             PdfExportTypeSettings = new PdfExportTypeStandardSettings();
         }
 
+        /// <summary>
+        /// The way of the type settings. Setting a different way replaces the type settings with
+        /// that way's defaults; setting the current one keeps them.
+        /// </summary>
         public PdfExportTypes PdfExportType
         {
-            get => _pdfExportType;
+            get => PdfExportTypeSettings is PdfExportTypeAbbyySettings ? PdfExportTypes.Abbyy : PdfExportTypes.Aspose;
             set
             {
-                if (_pdfExportType != value || PdfExportTypeSettings == null)
+                if (PdfExportTypeSettings == null || PdfExportType != value)
                 {
-                    _pdfExportType = value;
                     PdfExportTypeSettings = value switch
                     {
                         PdfExportTypes.Aspose => new PdfExportTypeStandardSettings(),
