@@ -6,7 +6,6 @@ using Brateria.Enterprise.Common.Logging;
 using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Recognition.Common.Events;
 using Aspose.BarCode.BarCodeRecognition;
 using Aspose.Pdf;
 using Aspose.Pdf.Facades;
