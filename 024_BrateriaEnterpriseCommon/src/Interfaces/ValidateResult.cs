@@ -43,12 +43,12 @@ namespace Brateria.Enterprise.Common.Interfaces
         /// <summary>
         /// Create a new entity
         /// </summary>
-        /// <param name="errString"></param>
-        public ValidateResult( string errString )
+        /// <param name="message"></param>
+        public ValidateResult( string message )
         {
             // Weight is left at its default, Weights.Error, because Error is the first enum member
             // with value 0. ObjectType stays None.
-            ErrString = errString;
+            ErrString = message;
             Results = new List<ValidateResult>();
         }
         #endregion
