@@ -112,7 +112,7 @@ namespace Brateria.Enterprise.Activities.Recognition
                 var page = new OcrPage(OcrPage.OcrPageTypes.Aspose);
                 if (bitmap != null)
                 {
-                    foreach (var barcode in ReadBarcodes(bitmap, formats))
+                    foreach (var barcode in ReadBarcodes(bitmap, formats, settings.IsRotate90 || settings.IsRotate180 || settings.IsRotate270))
                     {
                         page.Lines.Add(ToLine(barcode, bitmap.Width, bitmap.Height));
                     }
@@ -199,13 +199,14 @@ namespace Brateria.Enterprise.Activities.Recognition
             return formats;
         }
 
-        private static Result[] ReadBarcodes(SKBitmap bitmap, List<BarcodeFormat> formats)
+        private static Result[] ReadBarcodes(SKBitmap bitmap, List<BarcodeFormat> formats, bool rotated)
         {
             using var bgra = bitmap.Copy(SKColorType.Bgra8888);
             var source = new RGBLuminanceSource(bgra.Bytes, bgra.Width, bgra.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
             var reader = new BarcodeReaderGeneric
             {
-                AutoRotate = true,
+                // Turned pages are searched only when the profile asks for a rotation besides 0.
+                AutoRotate = rotated,
                 Options =
                 {
                     TryHarder = true,

@@ -44,6 +44,14 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
 
         public BarcodeEngineSettings BarcodeEngineSettings { get; set; }
 
+        /// <summary>
+        /// Page rotations (in degrees) under which barcodes are looked for.
+        /// </summary>
+        public bool IsRotate0 { get; set; } = true;
+        public bool IsRotate90 { get; set; }
+        public bool IsRotate180 { get; set; }
+        public bool IsRotate270 { get; set; }
+
         [XmlIgnore]
         public override object RecogEngineSettings => BarcodeEngineSettings;
 
@@ -78,6 +86,12 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             el = xml.CreateElement(nameof(IncludedOcrSettingsId));
             el.InnerText = IncludedOcrSettingsId.ToString();
             x.AppendChild(el);
+            foreach (var (name, value) in new[] { (nameof(IsRotate0), IsRotate0), (nameof(IsRotate90), IsRotate90), (nameof(IsRotate180), IsRotate180), (nameof(IsRotate270), IsRotate270) })
+            {
+                el = xml.CreateElement(name);
+                el.InnerText = value.ToString();
+                x.AppendChild(el);
+            }
             x.AppendChild(BarcodeEngineSettings.SaveToXml(xml));
             return x;
         }
@@ -87,6 +101,10 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             LoadRecognitionBaseFromXml(xn, optional);
             BarcodeEngineType = (BarcodeEngineTypes)SettingsLoader.LoadInteger(xn, nameof(BarcodeEngineType), optional);
             IncludedOcrSettingsId = SettingsLoader.LoadGuid(xn, nameof(IncludedOcrSettingsId), true);
+            IsRotate0 = xn.SelectSingleNode(nameof(IsRotate0)) == null || SettingsLoader.LoadBoolean(xn, nameof(IsRotate0), true);
+            IsRotate90 = SettingsLoader.LoadBoolean(xn, nameof(IsRotate90), true);
+            IsRotate180 = SettingsLoader.LoadBoolean(xn, nameof(IsRotate180), true);
+            IsRotate270 = SettingsLoader.LoadBoolean(xn, nameof(IsRotate270), true);
             BarcodeEngineSettings.LoadFromXml(xn, optional);
             return this;
         }

@@ -20,6 +20,13 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
 
         public Guid DictionaryId { get; set; }
 
+        /// <summary>
+        /// Characters the zone may hold (empty: any).
+        /// </summary>
+        public string CharSet { get; set; } = string.Empty;
+
+        public bool AllowWordsFromDictionaryOnly { get; set; }
+
         [XmlIgnore]
         public BaseDataset Dictionary => DictionaryId == Guid.Empty ? null : GetDictionarySettings?.Invoke(DictionaryId);
 
@@ -45,6 +52,12 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             var el = xml.CreateElement(nameof(DictionaryId));
             el.InnerText = DictionaryId.ToString();
             x.AppendChild(el);
+            el = xml.CreateElement(nameof(CharSet));
+            el.InnerText = CharSet;
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(AllowWordsFromDictionaryOnly));
+            el.InnerText = AllowWordsFromDictionaryOnly.ToString();
+            x.AppendChild(el);
             return x;
         }
 
@@ -52,6 +65,8 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
         {
             LoadRecognitionBaseFromXml(xn, optional);
             DictionaryId = SettingsLoader.LoadGuid(xn, nameof(DictionaryId), true);
+            CharSet = SettingsLoader.LoadString(xn, nameof(CharSet), true);
+            AllowWordsFromDictionaryOnly = SettingsLoader.LoadBoolean(xn, nameof(AllowWordsFromDictionaryOnly), true);
             return this;
         }
     }

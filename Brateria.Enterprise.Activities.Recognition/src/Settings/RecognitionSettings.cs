@@ -43,6 +43,15 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
         /// </summary>
         public bool EnhancedCompression { get; set; }
 
+        /// <summary>
+        /// Engine processes (0: automatic), and the CPU and memory use in percent above which no
+        /// further process starts.
+        /// </summary>
+        public int ThreadCount { get; set; }
+        public int MaxCpuUsage { get; set; }
+        public int MaxMemUsage { get; set; }
+        public bool UsePhysicalCoresOnly { get; set; }
+
         [XmlIgnore]
         public BaseRecognitionSettings OcrSettings => Get(GetOcrSettings, OcrSettingsId);
         [XmlIgnore]
@@ -89,6 +98,10 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             Append(xml, x, nameof(ZoneRemovalSettingsId), ZoneRemovalSettingsId.ToString());
             Append(xml, x, nameof(ImageCleanupAdvancedSettingsId), ImageCleanupAdvancedSettingsId.ToString());
             Append(xml, x, nameof(EnhancedCompression), EnhancedCompression.ToString());
+            Append(xml, x, nameof(ThreadCount), ThreadCount.ToString());
+            Append(xml, x, nameof(MaxCpuUsage), MaxCpuUsage.ToString());
+            Append(xml, x, nameof(MaxMemUsage), MaxMemUsage.ToString());
+            Append(xml, x, nameof(UsePhysicalCoresOnly), UsePhysicalCoresOnly.ToString());
             return x;
         }
 
@@ -105,6 +118,10 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             ZoneRemovalSettingsId = SettingsLoader.LoadGuid(xn, nameof(ZoneRemovalSettingsId), true);
             ImageCleanupAdvancedSettingsId = SettingsLoader.LoadGuid(xn, nameof(ImageCleanupAdvancedSettingsId), true);
             EnhancedCompression = SettingsLoader.LoadBoolean(xn, nameof(EnhancedCompression), true);
+            ThreadCount = SettingsLoader.LoadInteger(xn, nameof(ThreadCount), true);
+            MaxCpuUsage = SettingsLoader.LoadInteger(xn, nameof(MaxCpuUsage), true);
+            MaxMemUsage = SettingsLoader.LoadInteger(xn, nameof(MaxMemUsage), true);
+            UsePhysicalCoresOnly = SettingsLoader.LoadBoolean(xn, nameof(UsePhysicalCoresOnly), true);
             return this;
         }
 

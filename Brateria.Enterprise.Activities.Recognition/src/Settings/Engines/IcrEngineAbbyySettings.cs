@@ -17,11 +17,19 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
 
         public int MaxProcessors { get; set; }
 
+        /// <summary>
+        /// Characters the hand-printed fields may hold (empty: any).
+        /// </summary>
+        public string CharSet { get; set; } = string.Empty;
+
         public XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement x = xml.CreateElement(GetType().Name);
             var el = xml.CreateElement(nameof(MaxProcessors));
             el.InnerText = MaxProcessors.ToString();
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(CharSet));
+            el.InnerText = CharSet;
             x.AppendChild(el);
             return x;
         }
@@ -30,7 +38,10 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         {
             var xnThisNode = xn.SelectSingleNode(GetType().Name);
             if (xnThisNode != null)
+            {
                 MaxProcessors = Math.Max(1, SettingsLoader.LoadInteger(xnThisNode, nameof(MaxProcessors), true));
+                CharSet = SettingsLoader.LoadString(xnThisNode, nameof(CharSet), true);
+            }
             return this;
         }
     }

@@ -36,6 +36,23 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
 
         public bool PreferExistingText { get; set; }
 
+        public bool RecognizeGeneratedFiles { get; set; }
+
+        public bool StoreCharInfo { get; set; }
+
+        public bool OptimizeAmounts { get; set; }
+
+        public bool IgnoreSeparators { get; set; }
+
+        public bool AllowWordsFromDictionaryOnly { get; set; }
+
+        /// <summary>
+        /// ABBYY patterns file used in recognition, alone when UseOcrPatternsFileOnly.
+        /// </summary>
+        public string OcrPatternsFile { get; set; } = string.Empty;
+
+        public bool UseOcrPatternsFileOnly { get; set; }
+
         public Guid DictionaryId { get; set; }
 
         [XmlIgnore]
@@ -56,6 +73,15 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
             el = xml.CreateElement(nameof(DictionaryId));
             el.InnerText = DictionaryId.ToString();
             x.AppendChild(el);
+            foreach (var (name, value) in new[] { (nameof(RecognizeGeneratedFiles), RecognizeGeneratedFiles), (nameof(StoreCharInfo), StoreCharInfo), (nameof(OptimizeAmounts), OptimizeAmounts), (nameof(IgnoreSeparators), IgnoreSeparators), (nameof(AllowWordsFromDictionaryOnly), AllowWordsFromDictionaryOnly), (nameof(UseOcrPatternsFileOnly), UseOcrPatternsFileOnly) })
+            {
+                el = xml.CreateElement(name);
+                el.InnerText = value.ToString();
+                x.AppendChild(el);
+            }
+            el = xml.CreateElement(nameof(OcrPatternsFile));
+            el.InnerText = OcrPatternsFile;
+            x.AppendChild(el);
             return x;
         }
 
@@ -69,6 +95,13 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
             Languages = new List<string>(SettingsLoader.LoadString(xnThisNode, nameof(Languages), optional).Split(';', StringSplitOptions.RemoveEmptyEntries));
             PreferExistingText = SettingsLoader.LoadBoolean(xnThisNode, nameof(PreferExistingText), true);
             DictionaryId = SettingsLoader.LoadGuid(xnThisNode, nameof(DictionaryId), true);
+            RecognizeGeneratedFiles = SettingsLoader.LoadBoolean(xnThisNode, nameof(RecognizeGeneratedFiles), true);
+            StoreCharInfo = SettingsLoader.LoadBoolean(xnThisNode, nameof(StoreCharInfo), true);
+            OptimizeAmounts = SettingsLoader.LoadBoolean(xnThisNode, nameof(OptimizeAmounts), true);
+            IgnoreSeparators = SettingsLoader.LoadBoolean(xnThisNode, nameof(IgnoreSeparators), true);
+            AllowWordsFromDictionaryOnly = SettingsLoader.LoadBoolean(xnThisNode, nameof(AllowWordsFromDictionaryOnly), true);
+            UseOcrPatternsFileOnly = SettingsLoader.LoadBoolean(xnThisNode, nameof(UseOcrPatternsFileOnly), true);
+            OcrPatternsFile = SettingsLoader.LoadString(xnThisNode, nameof(OcrPatternsFile), true);
             return this;
         }
     }

@@ -26,11 +26,27 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
 
         public abstract OcrEngineTypes OcrEngineType { get; }
 
+        /// <summary>
+        /// Normalises the recognised text (e.g. typographic quotes and dashes to plain ones).
+        /// </summary>
+        public bool IsNormalizeText { get; set; }
+
+        /// <summary>
+        /// Characters that never separate words.
+        /// </summary>
+        public string WordSepExcludedChars { get; set; }
+
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement x = xml.CreateElement(GetType().Name);
             var el = xml.CreateElement(nameof(MaxProcessors));
             el.InnerText = MaxProcessors.ToString();
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(IsNormalizeText));
+            el.InnerText = IsNormalizeText.ToString();
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(WordSepExcludedChars));
+            el.InnerText = WordSepExcludedChars;
             x.AppendChild(el);
             return x;
         }
@@ -43,6 +59,8 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
             MaxProcessors = SettingsLoader.LoadInteger(xnThisNode, nameof(MaxProcessors), true);
             if (MaxProcessors < 1)
                 MaxProcessors = 1;
+            IsNormalizeText = SettingsLoader.LoadBoolean(xnThisNode, nameof(IsNormalizeText), true);
+            WordSepExcludedChars = SettingsLoader.LoadString(xnThisNode, nameof(WordSepExcludedChars), true);
             return this;
         }
     }
