@@ -1,0 +1,7 @@
+using System;
+using System.Collections.Generic;
+using Brateria.Enterprise.Scripting.Objects;
+
+public static class SampleGlobal
+{
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+using Brateria.Enterprise.Scripting.Objects;
+
+public class SampleValidation : ValidationScriptBase
+{
+    public override void Document_Loaded(SCDocument document)
+    {
+    }
+}
