@@ -13,7 +13,7 @@ public sealed class SCOcrResult
 		set;
 	}
 
-	public RecogResultTypes ResultType => OcrResult.ResultType;
+	public RecogResultTypes ResultType => (RecogResultTypes)OcrResult.ResultType;
 
 	public Guid ProfileId => OcrResult.ProfileId;
 

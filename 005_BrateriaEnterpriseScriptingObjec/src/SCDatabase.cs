@@ -16,7 +16,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         /// <summary>
         /// Exposes the database's DatabaseType under the name ValidationRuleType.
         /// </summary>
-        public DatabaseTypes ValidationRuleType => Database.DatabaseType;
+        public DatabaseTypes ValidationRuleType => (DatabaseTypes)Database.DatabaseType;
 
         /// <summary>
         /// The setter writes through to the wrapped database object.

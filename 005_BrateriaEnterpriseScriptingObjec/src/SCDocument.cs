@@ -95,7 +95,7 @@ namespace Brateria.Enterprise.Scripting.Objects
 
         public enum MailAttachmentTypes { Regular, Inline }
         public enum OriginTypes { Other, Body, BodyReply, Msg, MsgReply, Folder, InsertedFile, DuplicatedFile, PackagedFile, GeneratedExportFile, EmbeddedMsg, Archive }
-        public OriginTypes OriginType { get { return Document.OriginType; } set { Document.OriginType = value; } }
+        public OriginTypes OriginType { get { return (OriginTypes)Document.OriginType; } set { Document.OriginType = (Brateria.Enterprise.Common.OriginTypes)value; } }
         public bool IsErrorState
         {
             get { return Document.DocumentState.State == Common.Structures.DocumentState.DocumentStates.Error; }
@@ -138,7 +138,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         public bool IsExternalProcessValid { get { return Document.IsExternalProcessValid; } }
         public IReadOnlyCollection<SCDocument> ExportDocuments { get { return Document.Children.Select(p => new SCDocument(p)).ToList().AsReadOnly(); } }
         public IReadOnlyCollection<string> ArchivedMedia { get { return (Document.ArchivedMedia.Select(p => p.ArchivedDoc)).ToList().AsReadOnly(); } }
-        public MailAttachmentTypes AttachmentType { get { return Document.MailAttachmentType; } }
+        public MailAttachmentTypes AttachmentType { get { return (MailAttachmentTypes)Document.MailAttachmentType; } }
         public Guid DocumentId { get { return Document.DocumentId; } }
 
         public DateTime ExtInfoDateReceived { get { return Document.ExtInfoDateReceived; } set { Document.ExtInfoDateReceived = value; } }

@@ -21,7 +21,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         public String DefaultValue { get { return ExtractionField.DefaultValue; } } 
         public String Description { get { return ExtractionField.Description; } } 
         public Boolean DistinctValues { get { return ExtractionField.DistinctValues; } } 
-        public FieldTypes FieldType { get { return ExtractionField.FieldType; } } 
+        public FieldTypes FieldType { get { return (FieldTypes)ExtractionField.FieldType; } } 
         /// <summary>
         /// FixedValue and DefaultValue read the same underlying property.
         /// </summary>

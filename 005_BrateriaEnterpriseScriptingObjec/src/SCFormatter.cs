@@ -15,7 +15,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         public Guid Id { get { return Formatter.Id; } } 
 
         public String Description { get { return Formatter.Description; } } 
-        public FormatterTypes FieldFormatterType { get { return Formatter.FieldFormatterType; } } 
+        public FormatterTypes FieldFormatterType { get { return (FormatterTypes)Formatter.FieldFormatterType; } } 
        
 
         public string Execute(SCDocument doc, SCExtractionResult field)

@@ -26,7 +26,26 @@ namespace Brateria.Enterprise.Scripting.Objects
 
         /// <value>Gets the type of the import object.</value>
         /// <returns><see cref="SCImportObjectTypes"/> object type.</returns>
-        public SCImportObjectTypes ImportObjectType { get { return Info.ObjectType; } }
+        public SCImportObjectTypes ImportObjectType
+        {
+            get
+            {
+                // The two enums number their members differently, so they are matched by name;
+                // import types scripts do not know are reported as File.
+                return Info.ObjectType switch
+                {
+                    ImportObjectTypes.Folder => SCImportObjectTypes.Folder,
+                    ImportObjectTypes.FileGroup => SCImportObjectTypes.FileGroup,
+                    ImportObjectTypes.FileGroupXml => SCImportObjectTypes.FileGroupXml,
+                    ImportObjectTypes.FileGroupScript => SCImportObjectTypes.FileGroupScript,
+                    ImportObjectTypes.FileGroupApi => SCImportObjectTypes.FileGroupApi,
+                    ImportObjectTypes.Ews => SCImportObjectTypes.Ews,
+                    ImportObjectTypes.Pst => SCImportObjectTypes.Pst,
+                    ImportObjectTypes.FileMsg => SCImportObjectTypes.FileMsg,
+                    _ => SCImportObjectTypes.File
+                };
+            }
+        }
 
         /// <value>Gets the date the import object was received</value>
         /// <returns><see cref="DateTime"/> object</returns> 
@@ -38,7 +57,7 @@ namespace Brateria.Enterprise.Scripting.Objects
 
         /// <value>Gets the priority of a mail object.</value>
         /// <returns>The priority.</returns>
-        public SCMailPriority Priority { get { return Info.Priority; } }
+        public SCMailPriority Priority { get { return (SCMailPriority)Info.Priority; } }
 
         /// <value>Gets the subject of the import object.</value>
         /// <returns>The actual subject</returns>

@@ -38,7 +38,7 @@ public class SCLocator
     /// <summary>
     /// Gets the type of locator used to identify elements within the UI.
     /// </summary>
-    public LocatorTypes LocatorType => Locator.LocatorType;
+    public LocatorTypes LocatorType => (LocatorTypes)Locator.LocatorType;
 
     /// <summary>
     /// Gets the region associated with the current locator.
@@ -64,7 +64,7 @@ public class SCLocator
             // A new list is built on each read, so adding to or removing from it does not change
             // the locator's own results.
             var subFieldsFixedSet = new List<SCAlternative>();
-            switch (Locator.LocatorType)
+            switch ((LocatorTypes)Locator.LocatorType)
             {
                 case LocatorTypes.TextSearch:
                 case LocatorTypes.TextSearchNegative:
@@ -157,14 +157,14 @@ public class SCLocator
                         {
                             SubFields = []
                         };
-                        for (var field = 0; field < zoneLt.Fields.Count; field++)
+                        for (var @field = 0; @field < zoneLt.Fields.Count; @field++)
                         {
                             var sf = new SCAlternativeSubField ();
                             sf.Alternative = new SCAlternative
                             {
-                                Alternative = ((Alternative)zoneLt.Fields[field].Results[resultNr].FirstOrDefault()).Clone()
+                                Alternative = ((Alternative)zoneLt.Fields[@field].Results[resultNr].FirstOrDefault()).Clone()
                             };
-                            sf.FieldName = zoneLt.Fields[field].Name;
+                            sf.FieldName = zoneLt.Fields[@field].Name;
                             alt.SubFields.Add(sf);
                         }
                         subFieldsFixedSet.Add(alt);
@@ -405,7 +405,7 @@ public class SCLocator
 
         // if engine does not return anything...
         // Alternatives are only supported for certain locator types.
-        return Locator.LocatorType switch
+        return (LocatorTypes)Locator.LocatorType switch
         {
             LocatorTypes.Table
             or LocatorTypes.Zone
@@ -493,7 +493,7 @@ public class SCLocator
 
             // if engine does not return anything...
             // Alternatives are only supported for certain locator types
-            return Locator.LocatorType switch
+            return (LocatorTypes)Locator.LocatorType switch
             {
                 LocatorTypes.Table
                 or LocatorTypes.Zone

@@ -686,7 +686,9 @@ public enum OriginTypes
     Extraction = EmbeddedFile,
     Ole = EmbeddedFile,
     EnvelopeIgnore = Ignore,
-    MsgIgnore = Ignore
+    MsgIgnore = Ignore,
+    // A file a script put into the batch (SCProcess.AddDocument and its kin).
+    Created = InsertedFile
 }
 
 /// <summary>
@@ -944,7 +946,12 @@ public enum SrcApplications
     SortActivity = 4,
     ActivityConditions = 5,
     ValidationModule = 6,
-    FlowConditions = 7
+    FlowConditions = 7,
+
+    // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
+    Admin = Other,
+    QVBridge = Other,
+    XMLRunner = Other
 }
 
 /// <summary>

@@ -100,5 +100,13 @@ namespace Brateria.Enterprise.Common.Structures
             IsValidationAlwaysValid = result.IsValidationAlwaysValid;
             IsValidationForced = result.IsValidationForced;
         }
+
+        /// <summary>
+        /// A shallow copy: the copy shares Line and Document with this alternative.
+        /// </summary>
+        public Alternative Clone()
+        {
+            return (Alternative)MemberwiseClone();
+        }
     }
 }
