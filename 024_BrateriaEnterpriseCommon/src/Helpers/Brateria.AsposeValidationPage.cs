@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using Brateria.Enterprise.Common.Structures;
 using System.IO;
-using Brateria.Enterprise.Common.ProcessActivities;
 using System.Linq;
 using System.Runtime.InteropServices;
 
