@@ -1,6 +1,7 @@
 using Brateria.Enterprise.Activities.ExportGeneral.Settings;
 using Brateria.Enterprise.Activities.ExportGeneral.Structures;
 using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Linq;

@@ -8,6 +8,7 @@ using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using Process = System.Diagnostics.Process;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;

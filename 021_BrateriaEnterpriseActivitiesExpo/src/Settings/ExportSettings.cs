@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Security.Principal;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Common.Structures;
 
 namespace Brateria.Enterprise.Activities.ExportKc.Structures
@@ -102,6 +101,12 @@ namespace Brateria.Enterprise.Activities.ExportKc.Structures
         public int Priority { get; set; }
         [NotMapped]
         public List<int> KcDocuments { get; set; }
+        /// <summary>
+        /// The documents sent to the export helper and back: a trimmed copy of StatsExportDocs
+        /// while StatsExportDocs is left out of the message.
+        /// </summary>
+        [NotMapped]
+        public List<StatsExportDoc> StatsExportDocsList { get; set; }
         [NotMapped]
         public List<int> KcFolders { get; set; }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Common.Structures;
 using System.ComponentModel.DataAnnotations.Schema;
 using Brateria.Enterprise.Common.Interfaces;

@@ -47,5 +47,19 @@ namespace Brateria.Enterprise.Common.Structures
         public virtual StatsProcess StatsProcess { get; set; }
 
         public virtual ICollection<StatsExportDoc> StatsExportDocs { get; set; }
+
+        /// <summary>
+        /// Batch-level field of the export (e.g. KCBATCHNAME). A batch structure that keeps such
+        /// fields (KcBatchStruct keeps them as dynamic fields of its documents) overrides these;
+        /// the base keeps none: it reads null and ignores a write.
+        /// </summary>
+        protected virtual object GetFieldValue(string fieldName)
+        {
+            return null;
+        }
+
+        protected virtual void SetFieldValue(string fieldName, string value)
+        {
+        }
     }
 }
