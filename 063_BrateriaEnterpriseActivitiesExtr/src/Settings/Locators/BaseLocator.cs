@@ -223,6 +223,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             return component;
         }
 
+        /// <summary>
+        /// Locator paths are migrated by LocatorsCollection.MigratePaths, as for patterns; the
+        /// base locator holds nothing else the migration rules change.
+        /// </summary>
+        public virtual void Migrate(ConfigMigration migration)
+        {
+        }
+
         public virtual ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)
         {
             // Load settings
