@@ -8,7 +8,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Settings.Serializable;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Routing.Settings;
 

@@ -9,7 +9,7 @@ namespace Brateria.Enterprise.Common.Interfaces;
 /// A workflow: its activities, the document types that flow through it and its process tags.
 /// WorkflowBase holds the members.
 /// </summary>
-public interface IWorkflow
+public interface IWorkflow : ISettingsObject
 {
     Guid Id { get; set; }
 

@@ -4,12 +4,8 @@ using System.Linq;
 using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Reporting;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Settings.Scripts;
 using Brateria.Enterprise.Common.Structures;
 using Activator = System.Activator;
 using System.Collections.Generic;
@@ -82,7 +78,8 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 			//Name
 			Name = SettingsLoader.LoadString(xnMain, "Name", optional);
 
-			ProjectPath = SettingsLoader.LoadString(xnMain, "ProjectPath", optional);
+			// Paths stored on Windows ("C:\p\config.ocf", "..\p\config.ocf") get this system's separator.
+			ProjectPath = SettingsLoader.LoadString(xnMain, "ProjectPath", optional)?.Replace('\\', System.IO.Path.DirectorySeparatorChar);
 
 			//Description
 			Description = SettingsLoader.LoadString(xnMain, "Description", optional);

@@ -271,6 +271,9 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 				return null;
 			}
 
+			// A path stored with '\' separators gets this system's separator (no change on Windows).
+			relativePath = relativePath.Replace('\\', Path.DirectorySeparatorChar);
+
 			if (Path.IsPathRooted(relativePath) || relativePath.StartsWith(@"\\"))
 			{
 				return relativePath;
