@@ -3,7 +3,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.ActivitySearchUtilities;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Condition.Settings;

@@ -105,7 +105,12 @@ public enum FlowConditionTypes
 {
     None = 0,
     ExtractionField = 1,
-    Script = 2
+    Script = 2,
+
+    // Names the condition routes (002) use; each means the member it is set to.
+    Always = None,
+    Field = ExtractionField,
+    ScriptCondition = Script
 }
 
 public enum FolderExistsActions

@@ -214,7 +214,12 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// <summary>
             /// Rules flow
             /// </summary>
-            RulesFlow
+            RulesFlow,
+
+            /// <summary>
+            /// A part of a profile, such as a sort field (the profile it belongs to)
+            /// </summary>
+            Block = Profile
         }
         #endregion
     }

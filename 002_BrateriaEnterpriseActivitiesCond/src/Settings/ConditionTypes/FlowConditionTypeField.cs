@@ -4,7 +4,6 @@ using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
-using Brateria.Enterprise.Common.UI.Framework.UIControls.ComponentSelect.Attributes;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;

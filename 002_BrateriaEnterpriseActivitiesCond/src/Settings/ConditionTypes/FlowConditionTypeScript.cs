@@ -27,7 +27,7 @@ public class FlowConditionTypeScript : ActivityProcessTypeScript
         {
             // The class is only checked against the scripts in IGTScriptHandler, and a failure is
             // reported as a warning.
-            string validationError = Scripting.ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
+            string validationError = global::Brateria.Enterprise.Scripting.ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
             if (validationError != null)
                 results.Add(new ValidateResult(validationError, ValidateResult.Weights.Warning));
         }
@@ -43,7 +43,7 @@ public class FlowConditionTypeScript : ActivityProcessTypeScript
     public override void StoreItems()
     {
         // Keeps the script text at copy time so that ApplyScript can recreate it on paste.
-        StoredScript = Scripting.ScriptHandler.DocumentLoadAndGetText(ScriptClass, FolderName, "", true, true);
+        StoredScript = global::Brateria.Enterprise.Scripting.ScriptHandler.DocumentLoadAndGetText(ScriptClass, FolderName, "", true, true);
     }
 
     public override void UnStoreItems()
@@ -63,13 +63,13 @@ public class FlowConditionTypeScript : ActivityProcessTypeScript
         switch (itemLogic)
         {
             case RulePasteLogic.RulesKeep:
-                Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
+                global::Brateria.Enterprise.Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                 break;
             case RulePasteLogic.RuleCopy:
-                ScriptClass = Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
+                ScriptClass = global::Brateria.Enterprise.Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                 break;
             case RulePasteLogic.RuleOverwrite:
-                Scripting.ScriptHandler.OverwriteDocument(FolderName, ScriptClass, StoredScript);
+                global::Brateria.Enterprise.Scripting.ScriptHandler.OverwriteDocument(FolderName, ScriptClass, StoredScript);
                 break;
         }
     }
