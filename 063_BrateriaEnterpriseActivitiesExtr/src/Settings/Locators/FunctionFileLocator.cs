@@ -1,12 +1,9 @@
 using Brateria.Enterprise.Abbyy.Abstractions;
-using Brateria.Enterprise.Abbyy.Abstractions.Interface;
 using Brateria.Enterprise.Activities.Extraction.Helpers;
-using Brateria.Enterprise.Activities.Recognition.Helpers;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.IO;
-using Brateria.Enterprise.Common.Serialization;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.SelectionListModel;
 using Brateria.Enterprise.Users;

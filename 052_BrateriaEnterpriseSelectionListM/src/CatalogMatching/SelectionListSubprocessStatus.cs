@@ -1,0 +1,19 @@
+namespace Brateria.Enterprise.SelectionListModel.CatalogMatching;
+
+public enum SelectionListSubprocessStatus
+{
+    /// <summary>
+    /// Disabled is zero, the default for an uninitialized status.
+    /// </summary>
+    Disabled,
+
+    NotConfigured,
+
+    InsufficientEvidence,
+
+    Ambiguous,
+
+    Resolved,
+
+    Neutral = Disabled
+}
