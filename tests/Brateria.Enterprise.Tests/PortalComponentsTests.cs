@@ -1,0 +1,62 @@
+using Brateria.Components.Components.EvviviaButton;
+using Brateria.Components.Components.EvviviaTextInput;
+using Brateria.Components.UiProviders;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Telerik.Blazor;
+using Telerik.Blazor.Components;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class PortalComponentsTests
+{
+    public class Row
+    {
+        public int Id { get; set; }
+        public string Name { get; set; } = "";
+    }
+
+    [Fact]
+    public void EvviviaButtonClicksAndTextInputReportsItsValue()
+    {
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddEvviviaUi<HtmlUiProvider>();
+        var clicks = 0;
+        var button = ctx.Render<EvviviaButton>(p => p.Add(b => b.ButtonText, "Go").Add(b => b.OnButtonClick, () => clicks++));
+        button.Find("button").Click();
+        Assert.Equal(1, clicks);
+
+        string? value = null;
+        var input = ctx.Render<EvviviaTextInput>(p => p.Add(b => b.Value, "a").Add(b => b.ValueChanged, (string v) => value = v));
+        input.Find("input").Input("abc");
+        Assert.Equal("abc", value);
+    }
+
+    [Fact]
+    public void GridPagesSortsAndFiltersItsRows()
+    {
+        using var ctx = new BunitContext();
+        var rows = Enumerable.Range(1, 10).Select(i => new Row { Id = i, Name = "Name" + (11 - i) }).ToList();
+        RenderFragment columns = b =>
+        {
+            b.OpenComponent<GridColumn>(0); b.AddComponentParameter(1, "Field", "Id"); b.CloseComponent();
+            b.OpenComponent<GridColumn>(2); b.AddComponentParameter(3, "Field", "Name"); b.CloseComponent();
+        };
+        var grid = ctx.Render<TelerikGrid<Row>>(p => p
+            .Add(g => g.Data, rows).Add(g => g.Pageable, true).Add(g => g.PageSize, 3)
+            .Add(g => g.Sortable, true).Add(g => g.FilterMode, GridFilterMode.FilterRow)
+            .Add(g => g.GridColumns, columns));
+        string Ids() => string.Join(",", grid.FindAll("tbody tr td:first-child").Select(td => td.TextContent));
+
+        Assert.Equal("1,2,3", Ids());
+        grid.FindAll(".k-pager button").First(b => b.TextContent == "2").Click();
+        Assert.Equal("4,5,6", Ids());
+        grid.FindAll("th button.k-link")[1].Click();
+        Assert.Equal("8,7,6", Ids());
+        grid.FindAll("tr.k-filter-row input")[1].Change("Name1");
+        Assert.Equal("10,1", Ids());
+    }
+}
