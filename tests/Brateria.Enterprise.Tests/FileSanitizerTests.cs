@@ -1,0 +1,39 @@
+using Brateria.Enterprise.Common;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class FileSanitizerTests
+{
+    private const string Html = "<html><body><p onclick=\"steal()\">Factuur 42</p><script>steal()</script>" +
+                                "<a href=\"javascript:steal()\">link</a></body></html>";
+
+    [Fact]
+    public void HtmlLosesScriptsAndKeepsItsText()
+    {
+        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Standard);
+        var clean = sanitizer.SanitizeHtml(Html);
+
+        Assert.Contains("Factuur 42", clean);
+        Assert.DoesNotContain("<script", clean, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("onclick", clean, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
+    public void OnlyAStricterModeAlsoDisarmsScriptLinks()
+    {
+        var standard = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Standard).SanitizeHtml(Html);
+        var moderate = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Moderate).SanitizeHtml(Html);
+
+        Assert.Contains("javascript:", standard, StringComparison.OrdinalIgnoreCase);
+        Assert.DoesNotContain("javascript:", moderate, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("link", moderate);
+    }
+
+    [Fact]
+    public void ModeNoneLeavesHtmlAsItIs()
+    {
+        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Disabled);
+        Assert.Equal(Html, sanitizer.SanitizeHtml(Html));
+    }
+}
