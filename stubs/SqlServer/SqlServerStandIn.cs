@@ -1,7 +1,7 @@
 // Stand-in for Microsoft.EntityFrameworkCore.SqlServer: the parts that let a model written for SQL Server run
-// on PostgreSQL: store types and collations translated at model finalizing, and the schema created from the
-// EF model (plus the SQL Server functions its given SQL calls) the first time a context meets a database
-// that has none of the model's tables.
+// on PostgreSQL: store types and collations translated at model finalizing, the database created when the
+// server has none of that name, and the schema created from the EF model (plus the SQL Server functions its
+// given SQL calls) the first time a context meets a database that has none of the model's tables.
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Text.RegularExpressions;
@@ -28,7 +28,7 @@ namespace Microsoft.EntityFrameworkCore.SqlServer.StandIn
             if (optionsBuilder.Options.FindExtension<SqlServerStandInOptionsExtension>() == null)
             {
                 ((IDbContextOptionsBuilderInfrastructure)optionsBuilder).AddOrUpdateExtension(new SqlServerStandInOptionsExtension());
-                optionsBuilder.AddInterceptors(SchemaBootstrapInterceptor.Instance);
+                optionsBuilder.AddInterceptors(DatabaseBootstrapInterceptor.Instance, SchemaBootstrapInterceptor.Instance);
             }
             return optionsBuilder;
         }
@@ -154,6 +154,70 @@ namespace Microsoft.EntityFrameworkCore.SqlServer.StandIn
                 "sql_variant" or "hierarchyid" or "geography" or "geometry" => null,
                 var other => other
             };
+        }
+    }
+
+    /// <summary>
+    /// Before a context first opens a connection to a database, creates that database on the server when it
+    /// does not exist yet (the first half of the EnsureCreated step), through the server's "postgres" database.
+    /// </summary>
+    internal sealed class DatabaseBootstrapInterceptor : DbConnectionInterceptor
+    {
+        public static readonly DatabaseBootstrapInterceptor Instance = new();
+
+        private static readonly ConcurrentDictionary<string, bool> Done = new();
+        private static readonly object Gate = new();
+
+        public override InterceptionResult ConnectionOpening(DbConnection connection, ConnectionEventData eventData, InterceptionResult result)
+        {
+            EnsureDatabase(connection);
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult> ConnectionOpeningAsync(DbConnection connection, ConnectionEventData eventData, InterceptionResult result, CancellationToken cancellationToken = default)
+        {
+            EnsureDatabase(connection);
+            return ValueTask.FromResult(result);
+        }
+
+        private static void EnsureDatabase(DbConnection connection)
+        {
+            if (connection is not NpgsqlConnection npgsql)
+                return;
+            var builder = new NpgsqlConnectionStringBuilder(npgsql.ConnectionString);
+            var database = builder.Database;
+            if (string.IsNullOrEmpty(database) || database == "postgres")
+                return;
+            var key = builder.Host + ":" + builder.Port + "/" + database;
+            if (Done.ContainsKey(key))
+                return;
+            lock (Gate)
+            {
+                if (Done.ContainsKey(key))
+                    return;
+                builder.Database = "postgres";
+                builder.Pooling = false;
+                using (var server = new NpgsqlConnection(builder.ConnectionString))
+                {
+                    server.Open();
+                    using var exists = new NpgsqlCommand("SELECT EXISTS (SELECT 1 FROM pg_database WHERE datname = @name)", server);
+                    exists.Parameters.AddWithValue("name", database);
+                    if (!(bool)exists.ExecuteScalar()!)
+                    {
+                        // A database name is an identifier, not a value: it is quoted, not passed as a parameter.
+                        using var create = new NpgsqlCommand("CREATE DATABASE \"" + database.Replace("\"", "\"\"") + "\"", server);
+                        try
+                        {
+                            create.ExecuteNonQuery();
+                        }
+                        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DuplicateDatabase)
+                        {
+                            // Created at the same moment by another process.
+                        }
+                    }
+                }
+                Done[key] = true;
+            }
         }
     }
 
