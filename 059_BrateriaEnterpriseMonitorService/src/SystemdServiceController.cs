@@ -88,7 +88,7 @@ namespace Brateria.Enterprise.Monitor.ServiceManagement
                 UseShellExecute = false
             };
 
-            using var process = Process.Start(startInfo)
+            using var process = System.Diagnostics.Process.Start(startInfo)
                 ?? throw new InvalidOperationException("systemctl could not be started");
             var output = process.StandardOutput.ReadToEndAsync();
             var error = process.StandardError.ReadToEndAsync();

@@ -1,8 +1,6 @@
 using Brateria.Enterprise.Activities.ExportGeneral.Structures;
 using Brateria.Enterprise.Activities.ExportKc.Structures;
-using Brateria.Enterprise.Common.Services;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Interfaces;
 using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.EntityFrameworkCore;
 
