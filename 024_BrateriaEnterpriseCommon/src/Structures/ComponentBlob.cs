@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using Brateria.Enterprise.Common.Json;
 using Newtonsoft.Json;
 
@@ -11,6 +12,7 @@ namespace Brateria.Enterprise.Common.Structures
     /// </summary>
     public class ComponentBlob
     {
+        [Key]
         public Guid ComponentGuid { get; set; }
 
         public string Name { get; set; }
