@@ -357,6 +357,11 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaRouting.Router(progress, processId, ct);
                 }
 
+            case ActivityTypes.Agent:
+                {
+                    return new AaAgent.Agent(progress, processId, ct);
+                }
+
             case ActivityTypes.ExportExtInfo:
                 {
                     return new AaExtInfoExport.ExtInfoExporter(progress, processId, ct);
