@@ -7,6 +7,8 @@ namespace Brateria.Enterprise.Activities.MailNotification
     public enum NotificationBodyType
     {
         Content = 0,
-        External = 1
+        External = 1,
+
+        Embedded = Content
     }
 }

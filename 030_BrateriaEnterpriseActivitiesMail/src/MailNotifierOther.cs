@@ -1,0 +1,51 @@
+using Aspose.Email;
+using Brateria.Enterprise.Activities.MailNotification.Settings;
+using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Settings;
+using Brateria.Enterprise.Common.Structures;
+using System;
+using System.Threading;
+
+namespace Brateria.Enterprise.Activities.MailNotification
+{
+    /// <summary>
+    /// Sends a notification about the batch to another recipient (not the originator), with the
+    /// attachments the settings ask for.
+    /// </summary>
+    public class MailNotifierOther : MailNotifierBase
+    {
+        public MailNotifierOther(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : base(progress, processId, ct)
+        {
+        }
+
+        public override bool Execute(IDocumentProcess docProcess, SettingsProfile baseSettings, IFieldPopulator pop)
+        {
+            FieldPop = pop;
+            var settings = baseSettings as EmailNotificationSettings
+                           ?? throw new ArgumentException("Mail notification requires EmailNotificationSettings.", nameof(baseSettings));
+            if (settings.Enabled)
+            {
+                SendNotificationMailOther(docProcess, settings, false);
+            }
+            return true;
+        }
+
+        public void SendNotificationMailOther(IDocumentProcess docProcess, EmailNotificationSettings settings, bool isError)
+        {
+            progress.Report(new ProgressMessage((isError ? "Sending error" : "Sending") + " notification to " + settings.OutgoingMailTo, processId));
+            using var msg = new MailMessage
+            {
+                From = new MailAddress(settings.OutgoingMailSettings.UserName),
+                Subject = FieldPop.ConvertText(settings.OutgoingMailSubject, docProcess)
+            };
+            msg.To.Add(FieldPop.ConvertText(settings.OutgoingMailTo, docProcess));
+            msg.HtmlBody = GenerateLinkedResources(msg, FieldPop.ConvertText(settings.GetOutgoingMailBody(FieldPop, docProcess), docProcess), settings);
+            foreach (var attachment in CreateAttachments(docProcess, settings, true))
+            {
+                msg.Attachments.Add(attachment);
+            }
+
+            OutgoingMailSender.Send(settings.OutgoingMailSettings, msg, ct, s => progress.Report(new ProgressMessage(s, processId)));
+        }
+    }
+}
