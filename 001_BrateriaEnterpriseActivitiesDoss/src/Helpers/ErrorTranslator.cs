@@ -25,8 +25,8 @@ namespace Brateria.Enterprise.Activities.DossierManager.Helpers
             var path = Uri.UnescapeDataString(uriBuilder.Path);
             
             var directoryName = Path.GetDirectoryName(path);
-            // Resolved next to the executing assembly, with a backslash separator.
-            var filePath = Path.Combine(directoryName,"Systemfiles\\ErrorTranslations.txt");
+            // Resolved next to the executing assembly, in its Systemfiles folder.
+            var filePath = Path.Combine(directoryName, "Systemfiles", "ErrorTranslations.txt");
             var translations = File.ReadLines(filePath);
             foreach (var line in translations)
             {
