@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Secrets;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Activities.ElasticFeeder.Settings;
 using Brateria.Enterprise.Common.Structures;

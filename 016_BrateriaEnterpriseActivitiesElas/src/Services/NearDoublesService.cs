@@ -10,7 +10,6 @@ using Brateria.Enterprise.Activities.ElasticFeeder.Dto;
 using Brateria.Enterprise.Activities.ElasticFeeder.Helpers;
 using Brateria.Enterprise.Activities.ElasticFeeder.Settings;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Secrets;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 

@@ -3,7 +3,6 @@ using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Secrets;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using System;
