@@ -1,5 +1,4 @@
 using System;
-using Brateria.Enterprise.Activities.Inventory.Flow;
 using System.ComponentModel;
 
 namespace Brateria.Enterprise.Activities.Inventory.Settings;
@@ -25,4 +24,6 @@ public enum InventoryActions
 
     [Description("Calculate folder content hashes")]
     FolderContentHashes,
+
+    FolderHashCalc = FolderContentHashes,
 }
