@@ -1,4 +1,5 @@
 using Aspose.Email;
+using MailAddress = Aspose.Email.MailAddress;
 using Brateria.Enterprise.Activities.MailNotification.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
