@@ -7,7 +7,6 @@ using System.Threading;
 using Aspose.Cells;
 using Brateria.Enterprise.Activities.ExtInfoExport.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
