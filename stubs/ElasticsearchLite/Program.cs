@@ -8,7 +8,10 @@ using System.Text;
 using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
+// The client sends its request bodies gzip-compressed (Content-Encoding: gzip).
+builder.Services.AddRequestDecompression();
 var app = builder.Build();
+app.UseRequestDecompression();
 
 var user = app.Configuration["Elasticsearch:UserName"] ?? "elastic";
 var password = app.Configuration["Elasticsearch:Password"] ?? "elastic-local";
