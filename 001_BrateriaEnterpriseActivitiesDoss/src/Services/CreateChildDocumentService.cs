@@ -118,7 +118,7 @@ public class CreateChildDocumentService
 
                 //generate metadata.zip
                 docProcess.SelectedDocument = child;
-                var zipPath = _fileService.GenerateMetadataZip(docProcess, child, hideNote: true);
+                var zipPath = _fileService.GenerateMetadataZip(docProcess, child, isUnpacking: true);
                 var request = _fileService.GenerateCreateOrUpdateDocumentFileCommand(docProcess, FileType.Metadata);
                 _fileService.SendCreateOrUpdateDocumentFileCommandRequest(authenticationSettings.HostName, authenticationSettings.PassWord, request, zipPath);
                 docProcess.SelectedDocument = null;
@@ -160,7 +160,7 @@ public class CreateChildDocumentService
 
                 //generate metadata.zip
                 docProcess.SelectedDocument = child;
-                var zipPath = _fileService.GenerateMetadataZip(docProcess, child, hideNote: true);
+                var zipPath = _fileService.GenerateMetadataZip(docProcess, child, isUnpacking: true);
                 var request = _fileService.GenerateCreateOrUpdateDocumentFileCommand(docProcess, FileType.Metadata);
                 _fileService.SendCreateOrUpdateDocumentFileCommandRequest(authenticationSettings.HostName, authenticationSettings.PassWord, request, zipPath);
                 docProcess.SelectedDocument = null;
@@ -250,7 +250,7 @@ public class CreateChildDocumentService
             request.AddParameter("Document.CreationDate", requestDto.CreationDate?.ToString("o"));
             request.AddParameter("Document.DateLastModified", requestDto.DateLastModified?.ToString("o"));
             request.AddParameter("Document.OriginalFileCreatedBy", requestDto.OriginalFileCreatedBy);
-            request.AddParameter("Document.SubSetId", requestDto.SubsetId);
+            request.AddParameter("Document.SubSetId", requestDto.SubsetId?.ToString());
             request.AddParameter("Document.TransactionId", requestDto.TransactionId);
             request.AddParameter("Document.IsUnpacked", requestDto.IsUnpacked);
             request.AddParameter("Document.SystemNote", requestDto.SystemNote);

@@ -373,7 +373,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                 }
                 request.AddParameter("EXTSYS_IdPTenantId", query.EXTSYS_IdPTenantId);
                 request.AddParameter("EXTSYS_Username", query.EXTSYS_Username);
-                request.AddParameter("EXTSYS_VirtualTenantId", query.EXTSYS_VirtualTenantId);
+                request.AddParameter("EXTSYS_VirtualTenantId", query.EXTSYS_VirtualTenantId?.ToString());
 
                 const int maxRetries = 5;
                 const int retryDelay = 2000; // ms
@@ -479,7 +479,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
 
                 // Manually add all properties from requestDto as separate parameters
                 request.AddParameter("Document.DossierId", requestDto.DossierId);
-                request.AddParameter("Document.SubsetId", requestDto.SubsetId);
+                request.AddParameter("Document.SubsetId", requestDto.SubsetId?.ToString());
                 // Sent as multipart form fields. Each group becomes a repeated
                 // Document.EXTSYS_Groups field, with the placeholder when there are none.
                 foreach (var group in GetExternalGroups(requestDto.EXTSYS_Groups))
@@ -488,7 +488,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                 }
                 request.AddParameter("Document.EXTSYS_IdPTenantId", requestDto.EXTSYS_IdPTenantId);
                 request.AddParameter("Document.EXTSYS_Username", requestDto.EXTSYS_Username);
-                request.AddParameter("Document.EXTSYS_VirtualTenantId", requestDto.EXTSYS_VirtualTenantId);
+                request.AddParameter("Document.EXTSYS_VirtualTenantId", requestDto.EXTSYS_VirtualTenantId?.ToString());
                 request.AddParameter("Document.MetadataFields", requestDto.MetadataFields);
 
                 // With no file path, the document is created without a file part.

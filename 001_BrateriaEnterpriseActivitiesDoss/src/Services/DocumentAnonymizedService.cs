@@ -6,7 +6,6 @@ using Brateria.Dossiers.Contracts.V1.Document.Dto;
 using Brateria.Dossiers.Contracts.V1.Document.Enums;
 using Brateria.Dossiers.Contracts.V1.File.Enums;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;

@@ -12,6 +12,7 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using RestSharp;
 using System;
+using DocumentState = Brateria.Dossiers.Contracts.V1.Document.Enums.DocumentState;
 
 namespace Brateria.Enterprise.Activities.DossierManager.Services
 {
@@ -179,7 +180,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
             var pageComments = new List<PageCommentDto>();
             foreach (var page in docProcess.SelectedDocument.Media[0].ValidationPages)
             {
-                if (page.Comments != null && page.Comments.Length > 0)
+                if (page.Comments != null && page.Comments.Count > 0)
                     foreach (var comment in page.Comments)
                     {
                         if (!string.IsNullOrWhiteSpace(comment.Text))

@@ -8,6 +8,7 @@ using RestSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using DocumentState = Brateria.Dossiers.Contracts.V1.Document.Enums.DocumentState;
 
 namespace Brateria.Enterprise.Activities.DossierManager.Services
 {

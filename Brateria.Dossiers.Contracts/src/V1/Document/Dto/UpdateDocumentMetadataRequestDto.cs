@@ -14,8 +14,8 @@ public class UpdateDocumentMetadataRequestDto
     public DocumentState DocumentState { get; set; }
     public string RefusalGrounds { get; set; }
     public string DocumentTags { get; set; }
-    public int PageCountStart { get; set; }
-    public int PageCountEnd { get; set; }
+    public int? PageCountStart { get; set; }
+    public int? PageCountEnd { get; set; }
     public bool IsPublic { get; set; }
     public string Comment { get; set; }
     public string FileName { get; set; }
