@@ -36,8 +36,8 @@ namespace Brateria.Enterprise.Scripting.Objects
         public Guid LocatorId { get { return ExtractionField.LocatorId; } } 
         public Int32 MaxAlternatives { get { return ExtractionField.MaxAlternatives; } } 
         public String Name { get { return ExtractionField.Name; } } 
-        public SearchTypes SearchType { get { return ExtractionField.SearchType; } } 
-        public TargetTypes TargetType { get { return ExtractionField.TargetType; } } 
+        public SearchTypes SearchType { get { return (SearchTypes)ExtractionField.SearchType; } } 
+        public TargetTypes TargetType { get { return (TargetTypes)ExtractionField.TargetType; } } 
         public Int32 AlternativeIndex { get { return ExtractionField.AlternativeIndex; } }
         public Boolean MergeAlternatives { get { return ExtractionField.MergeAlternatives; } }
     }
