@@ -1,6 +1,5 @@
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Interfaces;
 using Brateria.Enterprise.Scripting;
 using System.Collections.Generic;
 using System.Xml;
