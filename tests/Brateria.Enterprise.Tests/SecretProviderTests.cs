@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Brateria.Enterprise.Tests;
 
+[Collection("environment")]
 public class SecretProviderTests
 {
     [Fact]
