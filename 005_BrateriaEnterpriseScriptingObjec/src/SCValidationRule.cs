@@ -28,15 +28,4 @@ namespace Brateria.Enterprise.Scripting.Objects
             return this.ValidationRule.Execute(doc.Document, field.ExtractionResult, 0, new Progress<ProgressMessage>(), CancellationToken.None, SrcApplications.Other, batch.DocProcess, null);
         }
     }
-
-    public enum ValidationRuleTypes
-    {
-        Regex = 0,
-        List = 1,
-        Lookup = 2,
-        Simple = 3,
-        Date = 4,
-        Function = 5,
-        Script = 6
-    }
 }

@@ -17,6 +17,8 @@ namespace Brateria.Enterprise.Scripting.Objects
         FlowConditions = 9,
         DocumentReviewActivity = 10,
         DocumentReviewModule = 11,
-        SelectionListLocator = 12
+        SelectionListLocator = 12,
+
+        AutoCheck = ValidationActivity
     }
 }

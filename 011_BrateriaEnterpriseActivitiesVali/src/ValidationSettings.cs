@@ -148,9 +148,9 @@ public class ValidationSettings : SettingsProfile, IScriptObject
             // Assigning a template recalculates IsVisible for document-type fields only. A field
             // is visible when the template shows it or has a table under the field's name. Fields
             // of other types keep their current flag.
-            foreach (var field in DocumentValFields.Where(p => p.FieldType == FieldTypes.Document))
-                field.IsVisible = _documentTemplate.IsFieldVisible(field) ||
-                                  _documentTemplate.GetFieldTable(field.Name) != null;
+            foreach (var @field in DocumentValFields.Where(p => p.FieldType == FieldTypes.Document))
+                @field.IsVisible = _documentTemplate.IsFieldVisible(@field) ||
+                                  _documentTemplate.GetFieldTable(@field.Name) != null;
         }
     }
 
@@ -164,9 +164,9 @@ public class ValidationSettings : SettingsProfile, IScriptObject
             _batchTemplate = value;
             // Same rule as DocumentTemplate, but applied to batch-type fields against the batch
             // template.
-            foreach (var field in BatchValFields.Where(p => p.FieldType == FieldTypes.Batch))
-                field.IsVisible =
-                    _batchTemplate.IsFieldVisible(field) || _batchTemplate.GetFieldTable(field.Name) != null;
+            foreach (var @field in BatchValFields.Where(p => p.FieldType == FieldTypes.Batch))
+                @field.IsVisible =
+                    _batchTemplate.IsFieldVisible(@field) || _batchTemplate.GetFieldTable(@field.Name) != null;
         }
     }
 

@@ -13,6 +13,7 @@ using System.IO;
 using Brateria.Enterprise.Activities.FileConverter.Settings;
 
 using System.Text;
+using ScriptEventHelper = Brateria.Enterprise.Activities.Validation.ScriptEventHelper;
 
 namespace Brateria.Enterprise.Activities.DocReview;
 

@@ -134,16 +134,16 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             scriptObj.SourceApplication = source;
             if (docProcess != null)
             {
-                scriptObj.Batch = new Extraction.SCProcess();
+                scriptObj.Batch = new Extraction::SCProcess();
                 scriptObj.Batch.Initialize(docProcess);
             }
 
-            Extraction.ValidationRuleResult scriptResult;
+            Extraction::ValidationRuleResult scriptResult;
             try
             {
                 SCExtractionResult extractionResult = new SCExtractionResult();
                 extractionResult.Initialize(field);
-                scriptResult = scriptObj.Validate(doc==null?null:new Extraction.SCDocument(doc), extractionResult);
+                scriptResult = scriptObj.Validate(doc==null?null:new Extraction::SCDocument(doc), extractionResult);
             }
             catch (Exception ex)
             {

@@ -13,6 +13,8 @@ public interface IValidationRule : ISettingsObject, IItemsCopyPaste
 {
     string Description { get; set; }
 
+    ValidationRuleTypes ValidationRuleType { get; }
+
     IValidationRuleResult Execute(WorkflowDocument doc, IExtractionResult field, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, SrcApplications source, IDocumentProcess docProcess, IValidationRuleField subField = null);
 
     /// <summary>

@@ -11,5 +11,6 @@ namespace Brateria.Enterprise.Activities.FileConverter.Settings
 		None = 3, 
 		Jpeg = 4,
 		Script = 5,  
+		Tiff = Tif,
 	}
 }

@@ -33,7 +33,7 @@ namespace Brateria.Enterprise.Activities.Validation
 
         public static event Func<List<SettingsProfile>> GetRecognitionSettings;
 
-        public Validator(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
+        public Validator(IProgress<ProgressMessage> progress, int processId = 0, CancellationToken ct = default)
         {
             _progress = progress;
             _processId = processId;
@@ -648,7 +648,7 @@ namespace Brateria.Enterprise.Activities.Validation
             return result;
         }
 
-        public string UpdateDocumentPdf(Medium medium, int iPage, string pageTmp)
+        public string UpdateDocumentPdf(Medium medium, int iPage, string pageTmp = null)
         {
             string tmpFile;
             Aspose.Pdf.Document document1 = null;

@@ -9,13 +9,13 @@ using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.CodeAnalysis;
 using Brateria.Enterprise.Scripting.Objects;
 
-namespace Brateria.Enterprise.Activities.DocReview;
+namespace Brateria.Enterprise.Activities.Validation;
 
 /// <summary>
 /// Finds a project script class by name and forwards document and batch events to it. Without a
 /// found class every event does nothing, and validation returns false.
 /// </summary>
-internal class ScriptEventHelper
+public class ScriptEventHelper
 {
     ValidationScriptBase _script;
 
@@ -73,17 +73,17 @@ internal class ScriptEventHelper
         _script.Batch.Initialize(docProcess);
     }
 
-    internal void ProcessDocumentLoaded(WorkflowDocument doc)
+    public void ProcessDocumentLoaded(WorkflowDocument doc)
     {
         _script?.Document_Loaded(new SCDocument(doc));
     }
 
-    internal bool ProcessDocumentValidated(WorkflowDocument doc)
+    public bool ProcessDocumentValidated(WorkflowDocument doc)
     {
         return _script?.Document_Validated(new SCDocument(doc)) ?? false;
     }
 
-    internal void ProcessBatchLoaded(IDocumentProcess batch)
+    public void ProcessBatchLoaded(IDocumentProcess batch)
     {
 
         if (_script != null)
@@ -96,7 +96,7 @@ internal class ScriptEventHelper
         }
     }
 
-    internal void ProcessBatchClosed(IDocumentProcess batch, ActivityStates state)
+    public void ProcessBatchClosed(IDocumentProcess batch, ActivityStates state)
     {
 
         if (_script != null)
