@@ -1,0 +1,13 @@
+namespace Brateria.Enterprise.ClassBuilderBert;
+
+/// <summary>
+/// One labelled text of a BuilderWorkspace.Evaluate run: its path under the labelled folder, the
+/// expected label (its folder name), the top prediction, its confidence in percent and whether
+/// the model was confident.
+/// </summary>
+public sealed record EvaluationRow(
+    string File,
+    string Expected,
+    string Predicted,
+    double ConfidencePercent,
+    bool IsConfident);
