@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Common
             return hexString;
         }
 
-        public static string ComputeSha256String(string filePath)
+        public static string ComputeSha256String(this string filePath)
         {
             var hashBytes = ComputeSha256(filePath);
             return BytesToString(hashBytes);
