@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
-using Brateria.Enterprise.ClassifierModel;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 

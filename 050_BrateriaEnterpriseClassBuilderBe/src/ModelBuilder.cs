@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Brateria.Enterprise.ClassifierModel;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Microsoft.Extensions.Configuration;
