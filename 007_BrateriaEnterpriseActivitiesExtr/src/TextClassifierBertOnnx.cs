@@ -469,14 +469,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
             // tokens past the cap are never read. Example: 1200 tokens with ChunkBody 510 need 3
             // chunks, but InferenceChunks 2 reads only the first 1020.
             var chunkCount = Math.Min(Math.Max(1, _options.InferenceChunks), totalRequiredChunks);
-            var windows = new List<uint[]>(chunkCount);
+            var chunks = new List<uint[]>(chunkCount);
             for (var chunkIndex = 0; chunkIndex < chunkCount; chunkIndex++)
             {
                 var start = chunkIndex * ChunkBody;
                 var end = Math.Min(start + ChunkBody, contentTokens.Length);
-                windows.Add(contentTokens[start..end]);
+                chunks.Add(contentTokens[start..end]);
             }
-            return windows;
+            return chunks;
         }
 
         /// <summary>
