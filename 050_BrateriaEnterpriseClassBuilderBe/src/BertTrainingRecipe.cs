@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Structures.Entities;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
