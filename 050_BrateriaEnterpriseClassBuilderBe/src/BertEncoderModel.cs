@@ -71,6 +71,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
     public enum BertReplaySelectionStrategy
     {
         StableContentId,
+        DeterministicOrder = StableContentId,
         SimHashDiversity
     }
 

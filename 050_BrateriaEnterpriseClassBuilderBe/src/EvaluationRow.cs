@@ -2,12 +2,12 @@ namespace Brateria.Enterprise.ClassBuilderBert;
 
 /// <summary>
 /// One labelled text of a BuilderWorkspace.Evaluate run: its path under the labelled folder, the
-/// expected label (its folder name), the top prediction, its confidence in percent and whether
-/// the model was confident.
+/// expected label (its folder name), the suggested label (top prediction), its confidence in
+/// percent and whether the model accepted it (was confident).
 /// </summary>
 public sealed record EvaluationRow(
     string File,
     string Expected,
-    string Predicted,
-    double ConfidencePercent,
-    bool IsConfident);
+    string Suggested,
+    double Confidence,
+    bool Accepted);

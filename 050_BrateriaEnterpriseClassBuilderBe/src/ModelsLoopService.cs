@@ -193,7 +193,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
                     if (_options.RequirePortableModelPaths && !ClassBuilderModelLayout.IsPathWithin(
                             settings.OptimizationRecipe.BaseModelPath,
                             modelRoot,
-                            allowEqual: true))
+                            includeRoot: true))
                     {
                         _progress.Report(new ProgressMessage(
                             $"OptimizationRecipe.BaseModelPath for '{modelRoot}' resolves outside its model root. " +
