@@ -2,7 +2,6 @@ using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Logging;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Aspose.BarCode.BarCodeRecognition;

@@ -1,6 +1,5 @@
 using ImageMagick;
 using Brateria.Enterprise.Abbyy.Abstractions;
-using Brateria.Enterprise.Activities.Extraction.Helpers.EnterpriseIndexing;
 using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.Recognition.Settings.Engines;

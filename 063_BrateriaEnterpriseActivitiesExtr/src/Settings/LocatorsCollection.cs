@@ -11,7 +11,6 @@ using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Utility;
 using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.SelectionListModel;
 

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Activities.Extraction.Settings.Dictionaries;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;

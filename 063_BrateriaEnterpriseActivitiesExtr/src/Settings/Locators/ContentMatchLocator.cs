@@ -5,7 +5,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction.Helpers;
 using Brateria.Enterprise.Activities.Extraction.Settings.Bert;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.ContentMatch;
-using Brateria.Enterprise.Activities.Locators;
 using Brateria.Enterprise.ContentMatching;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using System;

@@ -1,12 +1,10 @@
 using Brateria.Enterprise.Abbyy.Abstractions;
 using Brateria.Enterprise.Activities.Extraction.Helpers;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.IO;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.SelectionListModel;
-using Brateria.Enterprise.Users;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

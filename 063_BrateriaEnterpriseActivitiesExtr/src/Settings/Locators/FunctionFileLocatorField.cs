@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Interfaces;
 using System;
 using System.Collections.Generic;

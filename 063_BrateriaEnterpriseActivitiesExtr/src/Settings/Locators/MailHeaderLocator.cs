@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using System.Xml;
-using Brateria.Enterprise.Activities.Extraction.Settings.Locators.eIDAS;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common;

@@ -8,7 +8,6 @@ using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Utils;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;
 using System.Diagnostics;

@@ -11,7 +11,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Serialization;
 using RestSharp;
 using SkiaSharp;
 using Document = Brateria.Enterprise.Common.Document;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Xml;
 using Brateria.Enterprise.Common.Training;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
-using Brateria.Enterprise.Common.Extensions;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 {

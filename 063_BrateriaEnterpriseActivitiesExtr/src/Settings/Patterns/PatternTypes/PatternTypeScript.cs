@@ -5,7 +5,6 @@ using System.Threading;
 using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.RulePatterns;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Scripting;

@@ -8,8 +8,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.RulePatterns;
-using Brateria.Enterprise.Common.RulePatterns.Patterns;
 using Brateria.Enterprise.Common.Structures;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes;
