@@ -12,7 +12,6 @@ using Brateria.Enterprise.Common.CsvParser;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.IO;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Packages.Interfaces;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Scripting;
 
