@@ -589,6 +589,29 @@ public enum InitProcessActions
     ErrorRuleMatching = 7
 }
 
+/// <summary>
+/// How a locator gets its text. FormatLocator stores the mode as its integer value. The aliases are
+/// other names callers use for the same three modes.
+/// </summary>
+public enum LocatorOcrTypes
+{
+    AlwaysUseAbbyy = 0,
+    UseAdvancedIfNoTextExists = 1,
+    ExistingTextOnly = 2,
+
+    UseAdvancedOcr = AlwaysUseAbbyy,
+    Auto = UseAdvancedIfNoTextExists,
+    OcrSettings = UseAdvancedIfNoTextExists,
+    PreferInternalOcr = UseAdvancedIfNoTextExists,
+    Tesseract = UseAdvancedIfNoTextExists,
+    UseExistingText = ExistingTextOnly,
+    TextOnly = ExistingTextOnly,
+    Textual = ExistingTextOnly,
+    Text = ExistingTextOnly,
+    Search = ExistingTextOnly,
+    None = ExistingTextOnly
+}
+
 public enum MessageSaveFormats
 {
     EML = 0,
@@ -873,6 +896,45 @@ public enum RulePasteLogic
 }
 
 /// <summary>
+/// Where an extraction field's value comes from, stored as its integer value. Negative values need
+/// no locator (-2 reads an import field named by the fixed value); the numbers 0-4 are those of the
+/// scripting mirror SCExtractionField.SearchTypes.
+/// </summary>
+public enum SearchTypes
+{
+    Disabled = -3,
+    SearchDatabaseUploadFile = -2,
+    SearchFixedValue = -1,
+    Barcode = 0,
+    Format = 1,
+    SearchTable = 2,
+    SearchZone = 3,
+    SearchDatabase = 4,
+    SearchInvoice = 5,
+    SearchTrainable = 6,
+    SearchFunctionFile = 7,
+    SearchClassifier = 8,
+    SearchSelectionListClassification = 9,
+    SearchOnnxClassifier = 10,
+    SearchSelectionList = 11,
+    SearchNlp = 12,
+    SearchMailHeader = 13,
+
+    Table = SearchTable,
+    Zone = SearchZone,
+    Database = SearchDatabase,
+    Invoice = SearchInvoice,
+    Trainable = SearchTrainable,
+    Function = SearchFunctionFile,
+    Classification = SearchClassifier,
+    SelectionListModel = SearchSelectionListClassification,
+    OnnxClassifier = SearchOnnxClassifier,
+    SelectionList = SearchSelectionList,
+    Nlp = SearchNlp,
+    MailHeader = SearchMailHeader
+}
+
+/// <summary>
 /// Description gives the key combination with "+", which an identifier cannot contain. F5–F12 need
 /// none because their names already read correctly.
 /// </summary>
@@ -1093,6 +1155,25 @@ public enum SupportedFileFormatsWord
     XML = 7
 }
 
+/// <summary>
+/// What an extraction field's locator searches, stored as its integer value. Variable (a field
+/// without a table locator) searches the document. The numbers 0-3 are those of the scripting
+/// mirror SCExtractionField.TargetTypes.
+/// </summary>
+public enum TargetTypes
+{
+    Document = 0,
+    Body = 1,
+    Subject = 2,
+    SubjectBody = 3,
+    BodyHtml = 4,
+    AttachmentsFilename = 5,
+    SubjectBodyAttachmentsFilename = 6,
+    SubjectBodyAttachmentsFilenameDocument = 7,
+
+    Variable = Document
+}
+
 public enum UserColumnTypes
 {
     Id = 0,
@@ -1148,4 +1229,21 @@ public enum ZipFileFormats
     Rar = 1,
     [Description("7Z")]
     Sevenz = 2
+}
+
+/// <summary>
+/// The kind of a zone locator field, stored as its integer value; ZoneLocator picks the field class
+/// by it when loading.
+/// </summary>
+public enum ZoneLocatorFieldTypes
+{
+    Text = 0,
+    Omr = 1,
+    Barcode = 2,
+    Zone = 3,
+    Group = 4,
+    Registration = 5,
+
+    Checkbox = Omr,
+    Reg = Registration
 }
