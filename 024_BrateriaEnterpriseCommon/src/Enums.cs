@@ -506,7 +506,18 @@ public enum ExchangeAuthTypes
     [Description("OAuth 2.0 - ROPC")]
     Ropc = 1,
     [Description("OAuth 2.0 - Client Credentials")]
-    ClientCreds = 2
+    ClientCreds = 2,
+
+    // Other names the callers use for the members above.
+    ClientCredential = Basic,
+    EntraRopc = Ropc,
+    EntraApp = ClientCreds,
+    Office365User = Ropc,
+    Office365AppOnly = ClientCreds,
+    UserLevel = Ropc,
+    SystemLevel = ClientCreds,
+    OAuthUsernamePassword = Ropc,
+    OAuthInteractive = ClientCreds
 }
 
 public enum ExchangeMailProtocols
@@ -514,7 +525,11 @@ public enum ExchangeMailProtocols
     [Description("EWS")]
     Ews = 0,
     [Description("Microsoft Graph")]
-    MsGraph = 1
+    MsGraph = 1,
+
+    EWS = Ews,
+    MSGraph = MsGraph,
+    Msgraph = MsGraph
 }
 
 public enum ExecutingAssembly
@@ -616,7 +631,12 @@ public enum MessageSaveFormats
 {
     EML = 0,
     MSG = 1,
-    MHTML = 2
+    MHTML = 2,
+    PstFormat = 3,
+
+    Eml = EML,
+    Msg = MSG,
+    MHtml = MHTML
 }
 
 /// <summary>
@@ -650,7 +670,16 @@ public enum MsGraphAuthTypes
     [Description("OAuth 2.0 - ROPC")]
     Ropc = 1,
     [Description("OAuth 2.0 - Device Code")]
-    DeviceCode = 2
+    DeviceCode = 2,
+
+    // Other names the callers use for the members above.
+    AppOnly = ClientCredentials,
+    OAuth2AppOnly = ClientCredentials,
+    OAuth2User = DeviceCode,
+    UsernamePassword = Ropc,
+    ResourceOwnerPasswordCredential = Ropc,
+    DelegatedOAuthUsernamePassword = Ropc,
+    DelegatedOAuthInteractive = DeviceCode
 }
 
 public enum OracleConnectionTypes
@@ -816,7 +845,13 @@ public enum RelationalDbTypes
     SqlServer = 0,
     Oracle = 1,
     Odbc = 2,
-    PostgreSql = 3
+    PostgreSql = 3,
+    MySql = 4,
+
+    SQLServer = SqlServer,
+    MSSQL = SqlServer,
+    PostgreSQL = PostgreSql,
+    MySQL = MySql
 }
 
 public enum RuleContainerTypes

@@ -39,6 +39,12 @@ public interface IExtractionField : IValidate
 
     ILocatorField LocatorField { get; set; }
 
+    SearchTypes SearchType { get; set; }
+
+    TargetTypes TargetType { get; set; }
+
+    void SetSearchType(SearchTypes searchType);
+
     bool CompareField(IExtractionField fieldToCompare);
 
     XmlElement SaveToXml(XmlDocument xml);

@@ -18,5 +18,7 @@ public interface IZoneLocatorItem : ILocatorField
 
     List<int> OffsetsY { get; set; }
 
+    ZoneLocatorFieldTypes Type { get; set; }
+
     XmlElement SaveToXml(XmlDocument xml);
 }

@@ -116,7 +116,24 @@ namespace Brateria.Enterprise.Common.Interfaces
 
             Information,
 
-            None
+            None,
+
+            // Other names the callers use for the members above.
+            NotSet = Error,
+            Fatal = Error,
+            Critical = Error,
+            Invalid = Error,
+            Mandatory = Error,
+            High = Error,
+            BadFail = Error,
+            Light = Warning,
+            LightStopWarning = Warning,
+            Low = Warning,
+            Medium = Warning,
+            Margin = Warning,
+            Notice = Information,
+            Message = Information,
+            NONE = None
         }
 
         /// <summary>
