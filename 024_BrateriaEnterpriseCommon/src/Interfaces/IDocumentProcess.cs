@@ -239,7 +239,7 @@ namespace Brateria.Enterprise.Common.Interfaces
         /// Recrusively flattens the document tree structure beginning at a certain level
         /// </summary>
         /// <param name="parentLevel"></param>
-        void FlattenDocumentStructure( int parentLevel );
+        void FlattenDocumentStructure( int parentLevel = 0 );
 
         /// <summary>
         /// Message file on
@@ -455,7 +455,7 @@ namespace Brateria.Enterprise.Common.Interfaces
         /// </summary>
         /// <param name="orderByDateReceived"></param>
         /// <param name="sqlDbContext"></param>
-        List<ExtInfo> GetExtInfoList(bool orderByDateReceived, object? sqlDbContext = null); 
+        List<ExtInfo> GetExtInfoList(bool orderByDateReceived = false, object? sqlDbContext = null); 
         #endregion
 
         /// <summary>
