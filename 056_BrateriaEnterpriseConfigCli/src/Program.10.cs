@@ -146,7 +146,7 @@ public static partial class Program
                     };
                     break;
                 }
-            case TestSuiteMode.ExtractionBenchmark:
+            case TestSuiteMode.Flow:
                 {
                     var summary = new TestSuiteRunner().ValidatePreflight(definition);
                     benchmark = new

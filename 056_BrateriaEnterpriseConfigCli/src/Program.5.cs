@@ -39,7 +39,7 @@ public static partial class Program
         Console.Error.WriteLine("  brateria-configcli optimize-bert-confidence <predictions.jsonl> [more-predictions.jsonl ...] [--penalty <n>] [--output <result.json>]");
         Console.Error.WriteLine("  brateria-configcli optimize-bert-ensemble <predictions.jsonl> --members <recipe1,recipe2> [--name <name>] [--penalty <n>] [--output <result.json>]");
         Console.Error.WriteLine("  brateria-configcli validate-bert-model <model-folder> <documents.jsonl> --python-home <folder> [--output <folder>] [--timeout <seconds>] [--max-documents <1..64>]");
-        Console.Error.WriteLine("  brateria-configcli provision-bert-model-root <model-root> <candidate-model> <training-documents.jsonl> [--onnx-validation <result.json>] [--base-model <folder>] [--max-train-seconds <1..3600>] [--force]");
+        Console.Error.WriteLine("  brateria-configcli provision-bert-model-root <bootstrap-model-folder> <model-root> <settings-path> [--onnx-validation <result.json>] [--base-model <folder>] [--max-train-seconds <1..3600>] [--force]");
         Console.Error.WriteLine("  brateria-configcli list-types");
         Console.Error.WriteLine("  brateria-configcli new-account    <in.ocf> <out.ocf> <account-type> [name]");
         Console.Error.WriteLine("  brateria-configcli new-workflow   <in.ocf> <out.ocf> [name]");

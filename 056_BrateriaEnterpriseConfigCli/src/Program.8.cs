@@ -141,8 +141,8 @@ public static partial class Program
                 .Where(l => l is not null)
                 .Sum(l => l!.Count(p => p.IsDefault));
 
-            return SaveAndEmit(settings, "new-config", sourcePath: null, outPath: resolved,
-                extra: new
+            return SaveAndEmit(settings, "new-config", source: null, outPath: resolved,
+                change: new
                 {
                     loadedConfigId = Global.LoadedConfigId.ToString(),
                     defaultProfileCount = profileCount,
@@ -295,7 +295,7 @@ public static partial class Program
 
     private static int SaveCommand(CoreSettings settings, string? source, string outPath)
     {
-        return SaveAndEmit(settings, "save", source, outPath, extra: new { }, finishWithSave: true);
+        return SaveAndEmit(settings, "save", source, outPath, change: new { }, buildScripts: true);
     }
 
     private static int MigrateSecretsCommand(string[] args)
@@ -333,15 +333,15 @@ public static partial class Program
         var previous = account.Enabled;
         account.Enabled = enabled;
 
-        return SaveAndEmit(settings, enabled ? "enable" : "disable", sourcePath: null, outPath: outPath,
-            extra: new
+        return SaveAndEmit(settings, enabled ? "enable" : "disable", source: null, outPath: outPath,
+            change: new
             {
                 target = new { id = account.Id.ToString(), name = account.Name },
                 property = "Enabled",
                 previousValue = previous,
                 newValue = enabled,
             },
-            expectation: new WriteExpectation(account.Id.ToString(), "Enabled", enabled), finishWithSave: true);
+            expectation: new WriteExpectation(account.Id.ToString(), "Enabled", enabled), buildScripts: true);
     }
 
     private static int SetCommand(CoreSettings settings, string outPath, string selector, string property, string value)
@@ -421,8 +421,8 @@ public static partial class Program
 
         // previousProperty is non-null here, because this point is reached only after ResolvePath
         // succeeded.
-        return SaveAndEmit(settings, "set", sourcePath: null, outPath: outPath,
-            extra: new
+        return SaveAndEmit(settings, "set", source: null, outPath: outPath,
+            change: new
             {
                 target = TargetDto(entry),
                 property,
@@ -431,7 +431,7 @@ public static partial class Program
                 newValue = ToSafeValue(converted, 2, previousProperty),
                 help = PropertyHelpDto(host, previousProperty),
             },
-            expectation: new WriteExpectation(selector, property, converted), finishWithSave: true);
+            expectation: new WriteExpectation(selector, property, converted), buildScripts: true);
     }
 
     private static int CloneProfileCommand(CoreSettings settings, string outPath, string profileId, string newName)
@@ -462,14 +462,14 @@ public static partial class Program
         // clone leaves the collection untouched.
         owner.Add(clone);
 
-        return SaveAndEmit(settings, "clone-profile", sourcePath: null, outPath: outPath,
-            extra: new
+        return SaveAndEmit(settings, "clone-profile", source: null, outPath: outPath,
+            change: new
             {
                 profileList = listProperty,
                 sourceId = id.ToString(),
                 cloneId = clone.Id.ToString(),
                 cloneName = clone.Name,
                 clonedChildCount,
-            }, finishWithSave: true);
+            }, buildScripts: true);
     }
 }

@@ -150,7 +150,7 @@ public static partial class Program
 
         // Modes are checked in order. Any mode other than the two benchmark modes falls through to
         // the regular workflow runner below.
-        if (definition.Mode == TestSuiteMode.BERTOptimizationBenchmark)
+        if (definition.Mode == TestSuiteMode.BertOptimizationBenchmark)
         {
             var benchmarkRunner = new BertOptimizationBenchmarkRunner();
             var benchmark = benchmarkRunner.Run(settings, definition, progress, Shutdown.Token);
