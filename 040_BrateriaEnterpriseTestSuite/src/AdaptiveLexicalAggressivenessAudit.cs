@@ -1,5 +1,4 @@
 using Brateria.Enterprise.ClassBuilderBert;
-using Brateria.Enterprise.Core.Models;
 
 namespace Brateria.Enterprise.TestSuite;
 

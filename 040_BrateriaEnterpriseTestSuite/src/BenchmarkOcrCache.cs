@@ -3,7 +3,6 @@ using Brateria.Enterprise.Activities.Extraction.Helpers;
 using Brateria.Enterprise.Activities.Extraction.Settings.Bert;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.ContentMatching;
 

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.ClassBuilderBert.Results;
 using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.TestSuite;

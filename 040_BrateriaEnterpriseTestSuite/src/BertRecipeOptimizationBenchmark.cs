@@ -3,17 +3,7 @@ using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Brateria.Enterprise.ClassBuilderBert;
-using Brateria.Enterprise.ClassBuilderBert.Models;
-using Brateria.Enterprise.Common.Models;
-using Brateria.Enterprise.Common.Models.Enums;
-using Brateria.Enterprise.Common.Services;
-using Brateria.Enterprise.Common.Services.Interfaces;
 using Brateria.Enterprise.ContentMatching;
-using Brateria.Enterprise.Core.BasicInferenceServiceBert;
-using Brateria.Enterprise.Core.AmireUnified.Models;
-using Brateria.Enterprise.Core.BasicInferenceServices;
-using Brateria.Enterprise.Core.ContentRouting;
-using Brateria.Enterprise.ProcessingContracts.Models;
 
 namespace Brateria.Enterprise.TestSuite;
 

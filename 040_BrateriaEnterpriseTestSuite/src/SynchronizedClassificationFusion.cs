@@ -1,7 +1,5 @@
 using System.Linq;
 using System.Text.Json;
-using Brateria.Enterprise.Core.FileClassification;
-using Brateria.Enterprise.Core.FileClassification.Strategies.BertAccelerated;
 
 namespace Brateria.Enterprise.TestSuite;
 

@@ -12,8 +12,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Routing;
-using Brateria.Enterprise.ConfigCli.Schema;
 using Brateria.Enterprise.ContentMatching;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Configuration;

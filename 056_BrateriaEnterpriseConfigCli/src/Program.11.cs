@@ -10,9 +10,6 @@ using Brateria.Enterprise.Core.Configuration;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.TestSuite;
-using TestSuiteTestBase = Brateria.Enterprise.TestSuite.TestBase;
-using BertEntity = Brateria.Enterprise.ClassBuilderBert.Entity;
-using BertPropertyResult = Brateria.Enterprise.ClassBuilderBert.PropertyResult;
 
 namespace Brateria.Enterprise.ConfigCli;
 

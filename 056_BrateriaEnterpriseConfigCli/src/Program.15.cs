@@ -9,11 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Activities.Validation;
-using Brateria.Enterprise.Activities.Validation.Model.CoreLogic.Handlers.DataContainers;
-using Brateria.Enterprise.Activities.Validation.Model.CoreLogic.Handlers.DataContainers.Abstract;
-using Brateria.Enterprise.Activities.Validation.Model.CoreLogic.Handlers.DataContainers.Live;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Core.Settings;
 

@@ -7,16 +7,10 @@ using Brateria.Enterprise.Activities.Classification;
 using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Interception;
-using Brateria.Enterprise.Common.Input;
-using Brateria.Enterprise.Common.Input.Account;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Locators;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.ContentMatching.Activities;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Core.SupportingFunctions;
 using Brateria.Enterprise.TestSuite;
 using Brateria.Enterprise.ClassBuilderBert;
 

@@ -6,22 +6,9 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Classes;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Core;
-using Brateria.Enterprise.Core.Classification;
-using Brateria.Enterprise.Core.Common;
-using Brateria.Enterprise.Core.Configs;
-using Brateria.Enterprise.Core.Factories;
-using Brateria.Enterprise.Core.Interfaces;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Common.Schema;
-using BaseAccountSettings = Brateria.Enterprise.Core.Settings.BaseAccountSettings;
-using BaseProfileSettings = Brateria.Enterprise.Core.Settings.BaseProfileSettings;
-using BaseUserSettings = Brateria.Enterprise.Core.Settings.BaseUserSettings;
-using ConfigurationVersionValidator = Brateria.Enterprise.Core.Common.ConfigurationVersionValidator;
-using NodeKind = Brateria.Enterprise.Common.Schema.NodeKind;
-using SchemaManifest = Brateria.Enterprise.Common.Schema.SchemaManifest;
 
 namespace Brateria.Enterprise.ConfigCli
 {
