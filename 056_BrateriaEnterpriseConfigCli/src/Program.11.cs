@@ -238,7 +238,7 @@ public static partial class Program
                 target = TargetDto(root),
                 path = path,
                 valueType = value?.GetType().FullName,
-                value = pathProperty == null ? ToSafeValue(value, maxDepth: 2) : ToSafeValue(value, maxDepth: 5, fallbackProperty: pathProperty)
+                value = pathProperty == null ? ToSafeValue(value, 2) : ToSafeValue(value, 5, pathProperty)
             }, JsonOptions));
             return 0;
         }
@@ -255,7 +255,7 @@ public static partial class Program
 
         // The core's own in-use check is emitted beside this list as a separate answer, so the two
         // can disagree.
-        var refs = FindReferences(id);
+        List<(string Location, string Role, string Name)> refs = FindReferences(id);
 
         Console.WriteLine(JsonSerializer.Serialize(new
         {
