@@ -38,7 +38,7 @@ public static class BenchmarkOcrCache
             var cachePath = TestSuiteSidecarFiles.GetOcrFile(document.Path);
             // Any policy other than UseOrCreate regenerates OCR and overwrites the sidecar even
             // when it exists.
-            var fromCache = policy == OcrCachePolicy.UseOrCreate && File.Exists(cachePath);
+            var fromCache = policy == OcrCachePolicy.Reuse && File.Exists(cachePath);
             List<OcrResult> results;
             var stopwatch = Stopwatch.StartNew();
             if (fromCache)
