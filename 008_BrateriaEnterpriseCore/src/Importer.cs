@@ -379,7 +379,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
             // The token is cancelled before PulseAll so that a loop woken by the pulse already
             // sees the cancellation.
             _cts.Cancel();
-            Monitor.PulseAll(_monitor);
+            System.Threading.Monitor.PulseAll(_monitor);
         }
 
         if (!IsExecutionFinished)
@@ -930,7 +930,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                         // Stop cancels and pulses under this same lock, which wakes the wait
                         // before PollingInterval seconds have passed. The cancellation check right
                         // after the wait decides whether the thread exits.
-                        Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
+                        System.Threading.Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
                         if (_cts.Token.IsCancellationRequested)
                         {
                             AddBlockMessage("Polling aborted...", 0);
@@ -1026,7 +1026,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                     AddBlockMessage($"Next polling starting in {ActiveServiceSettings.PollingInterval} seconds...", 0);
                     lock (_monitor)
                     {
-                        Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
+                        System.Threading.Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
                         if (_cts.Token.IsCancellationRequested)
                         {
                             AddBlockMessage("Polling aborted...", 0);

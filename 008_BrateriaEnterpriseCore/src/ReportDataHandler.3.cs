@@ -33,7 +33,7 @@ namespace Brateria.Enterprise.Core
 							p.ActivatedProject != null &&
 							p.ActivatedProject.IsActive)
 				.OrderBy(p => p.ServerGuid)
-				.Select(p => p.ActivatedProject.Path + "\\" + p.ActivatedProject.Name + ".ocf")
+				.Select(p => Path.Combine(p.ActivatedProject.Path, p.ActivatedProject.Name + ".ocf"))
 				.FirstOrDefault()
 				: context.Services
 				.Where(p => p.HostName.ToLower() == hostName.ToLower() &&
@@ -41,7 +41,7 @@ namespace Brateria.Enterprise.Core
 							p.ActivatedProject != null &&
 							p.ActivatedProject.IsActive)
 				.OrderBy(p => p.ServerGuid)
-				.Select(p => p.ActivatedProject.Path + "\\" + p.ActivatedProject.Name + ".ocf")
+				.Select(p => Path.Combine(p.ActivatedProject.Path, p.ActivatedProject.Name + ".ocf"))
 				.FirstOrDefault();
 			return activeProjectPath ?? throw new Exception("No activated config found");
 		}

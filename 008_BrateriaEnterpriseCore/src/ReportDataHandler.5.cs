@@ -61,7 +61,7 @@ namespace Brateria.Enterprise.Core
 						project.Path = Global.LoadedProjectFolder;
 						// The name is taken from the .ocf file whose name matches the folder's
 						// last segment, ignoring case. First throws if there is no such file.
-						project.Name = Path.GetFileNameWithoutExtension(Directory.GetFiles(Global.LoadedProjectFolder, "*.ocf").First(p => Path.GetFileNameWithoutExtension(p).Equals(Global.LoadedProjectFolder.Split("\\").Last(), StringComparison.OrdinalIgnoreCase)));
+						project.Name = Path.GetFileNameWithoutExtension(Directory.GetFiles(Global.LoadedProjectFolder, "*.ocf").First(p => Path.GetFileNameWithoutExtension(p).Equals(Path.GetFileName(Global.LoadedProjectFolder.TrimEnd('\\', '/')), StringComparison.OrdinalIgnoreCase)));
 						project.IsActive = true;
 						project.WorkingFolder = settings.FolderSettings.TempFolder;
 						project.LogFolder = settings.LoggingSettings.LogFolder;
@@ -415,7 +415,7 @@ namespace Brateria.Enterprise.Core
 				// The project file is named after the last folder segment. For example, folder
 				// C:\P\Alpha gives C:\P\Alpha\Alpha.ocf, which is copied over Alpha.ocf_active.
 				// The copy happens only after the database sync finished without an exception.
-				dbLocation = Path.Combine(Global.LoadedProjectFolder, Global.LoadedProjectFolder.Split("\\").Last() + ".ocf");
+				dbLocation = Path.Combine(Global.LoadedProjectFolder, Path.GetFileName(Global.LoadedProjectFolder.TrimEnd('\\', '/')) + ".ocf");
 				File.Copy(dbLocation, dbLocation + "_active", true);
 			}
 			catch (Exception exception)

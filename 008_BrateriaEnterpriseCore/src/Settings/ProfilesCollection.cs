@@ -625,7 +625,7 @@ public static IEnumerable<SettingsProfile> AllProfiles
       return xml;
     }
 
-    public static void LoadContentSettingsFromXml(XmlNode xnMain, bool bNewList, bool isExternalProject, Guid projectId, bool optional, bool bSkipFlows = false)
+    public static void LoadContentSettingsFromXml(XmlNode xnMain, bool loadContent, bool isFlowProfile, Guid projectId, bool optional = false, bool hideDefaultLogic = false)
     {
       InitializeEvents();
       var properties = typeof(ProfilesCollection).GetProperties(BindingFlags.Public | BindingFlags.Static);
@@ -638,9 +638,9 @@ public static IEnumerable<SettingsProfile> AllProfiles
 
       foreach (var p in properties.Where(p => !p.Name.Equals("AllProfiles") && !p.Name.Equals("AllFlowProfiles")))
       {
-        // Both flow lists are emptied whatever bNewList is. The reset runs once for each of the
+        // Both flow lists are emptied whatever loadContent is. The reset runs once for each of the
         // two flow properties.
-        if (bSkipFlows && (p.Name.Equals("WorkflowProfiles") || p.Name.Equals("RuleProfiles")))
+        if (hideDefaultLogic && (p.Name.Equals("WorkflowProfiles") || p.Name.Equals("RuleProfiles")))
         {
           WorkflowProfiles = new List<SettingsProfile>();
           RuleProfiles = new List<SettingsProfile>();
@@ -649,9 +649,9 @@ public static IEnumerable<SettingsProfile> AllProfiles
 
         var nodeFound = false;
 
-        // With bNewList false, the loaded profiles are merged into the existing lists. This is how
+        // With loadContent false, the loaded profiles are merged into the existing lists. This is how
         // linked projects are added.
-        if (bNewList)
+        if (loadContent)
         {
           p.SetValue(null, new List<SettingsProfile>());
         }
@@ -692,7 +692,7 @@ public static IEnumerable<SettingsProfile> AllProfiles
               // In the Designer, an OCR or barcode profile from a linked project that has the same
               // name (case-insensitive) as one already loaded is linked to the loaded profile.
               // This relies on the OCR and barcode lists being filled before this group is read.
-              if ((isExternalProject) && Global.ExecutingAssembly == ExecutingAssembly.Designer)
+              if ((isFlowProfile) && Global.ExecutingAssembly == ExecutingAssembly.Designer)
               {                
                 if (settings is OcrSettings)
                 {
@@ -759,7 +759,7 @@ public static IEnumerable<SettingsProfile> AllProfiles
             }
           }
           // A group whose profile type resolved must end up with at least one profile. A group
-          // with an unresolved type loads nothing and does not throw. With bNewList false,
+          // with an unresolved type loads nothing and does not throw. With loadContent false,
           // profiles already in the list count toward this check.
           var coll = p.GetValue(null) as List<SettingsProfile>;
           //Profiles can be loaded fully from an xml entry. But can be empty as well.
