@@ -304,7 +304,7 @@ public class CoreSettings : IValidate, IMigrate
 	/// recorded or the file is gone. It also sets Global.LoadedProjectFolder to that folder, or to
 	/// null.
 	/// </summary>
-	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType)
+	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType = ServiceTypes.Importer)
 	{
 		if (string.IsNullOrWhiteSpace(connString))
 		{
@@ -688,7 +688,7 @@ public class CoreSettings : IValidate, IMigrate
 	/// file's own, then the header, the remaining settings and the accounts with rules. Outside the
 	/// Designer, every linked project loads last.
 	/// </summary>
-	public CoreSettings LoadFromXml(string fileName, bool optional, bool isDesigner)
+	public CoreSettings LoadFromXml(string fileName, bool optional = false, bool isDesigner = false)
 	{
 		XmlDocument xmlDocument = new XmlDocument();
 		xmlDocument.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("Brateria.Enterprise.Core.DefaultProfiles.xml"));

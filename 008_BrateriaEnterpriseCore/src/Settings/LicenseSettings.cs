@@ -281,7 +281,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// when it is used up. Only the zero-step first load and UpdateLicenseFile write the
         /// license file.
         /// </summary>
-        public bool IncrementDocVolumeCounter(int stepDoc, BaseDocumentProcess docProcess)
+        public bool IncrementDocVolumeCounter(int stepDoc = 0, BaseDocumentProcess docProcess = null)
         {
             // The first call loads the remaining volume from the file with a zero increment. If
             // the license file does not exist, nothing is loaded and both counts stay 0, so any

@@ -42,14 +42,14 @@ namespace Brateria.Enterprise.Common.Structures
             _type = ProgressTypes.Msg;
         }
 
-        public ProgressMessage(string msg, int processId)
-            : this(msg, processId, ProgressTypes.Msg)
+        public ProgressMessage(string message, int processId)
+            : this(message, processId, ProgressTypes.Msg)
         {
         }
 
-        public ProgressMessage(string msg, int processId, ProgressTypes type)
+        public ProgressMessage(string message, int processId, ProgressTypes type)
         {
-            Text = msg;
+            Text = message;
             this.processId = processId;
             _type = type;
         }
