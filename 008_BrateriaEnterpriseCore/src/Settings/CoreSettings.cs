@@ -584,11 +584,11 @@ public class CoreSettings : IValidate, IMigrate
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.Load(fileName);
 				XmlNode xmlNode = xmlDocument.SelectSingleNode("Configuration");
-				LocatorsCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				DatabasesCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				ValidationRulesCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				FieldFormattersCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				ProjectsCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
+				LocatorsCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				DatabasesCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				ValidationRulesCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				FieldFormattersCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				ProjectsCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
 				AbbyyFolder = SettingsLoader.LoadString(xmlNode, "AbbyyFolder", optional);
 				AbbyyFolderDesigner = SettingsLoader.LoadString(xmlNode, "AbbyyFolderDesigner", optional);
 				AbbyyLicenseKey = SettingsLoader.LoadString(xmlNode, "AbbyyLicenseKey", optional);
@@ -789,10 +789,10 @@ public class CoreSettings : IValidate, IMigrate
 					throw new Exception($"Project '{project.Name}'is of an older version: {xmlNode2.Attributes["Version"].Value} and must be updated first");
 				}
 				project.ProjectId = Guid.Parse(xmlNode2.Attributes["ConfigId"].Value);
-				DatabasesCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				ValidationRulesCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				FieldFormattersCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				LocatorsCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
+				DatabasesCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				ValidationRulesCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				FieldFormattersCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				LocatorsCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
 				ProfilesCollection.LoadContentSettingsFromXml(xmlNode2, loadContent: false, isFlowProfile: true, project.ProjectId);
 			}
 		}
