@@ -5,7 +5,6 @@ using Brateria.Enterprise.Activities;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Core.Activities;
 using Brateria.Enterprise.Core.DossierManager;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;

@@ -3,8 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;
-using Brateria.Enterprise.Core.ExtensionMethods;
-using Brateria.Enterprise.Core.Models;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Structures.DbContexts;
 using static Brateria.Enterprise.Core.Settings.LicenseSettings;

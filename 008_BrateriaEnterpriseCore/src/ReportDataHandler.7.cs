@@ -5,7 +5,6 @@ using Brateria.Enterprise.Callbacks;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.FormFields;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Structures;

@@ -15,11 +15,9 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Handlers;
-using Brateria.Enterprise.Core.Licensing;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Triggers;
 using Brateria.Enterprise.Structures;
-using Brateria.Enterprise.Structures.LogProcess;
 
 namespace Brateria.Enterprise.Core.BaseConnectors;
 

@@ -16,7 +16,6 @@ using Brateria.Enterprise.Activities.Stuf;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.ReportingSchema;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Handlers;

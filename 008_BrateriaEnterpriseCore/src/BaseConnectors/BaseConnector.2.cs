@@ -7,7 +7,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Scripting.Objects.Enums;
 
 namespace Brateria.Enterprise.Core.BaseConnectors
 {

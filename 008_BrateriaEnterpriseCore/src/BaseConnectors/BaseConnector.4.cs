@@ -23,7 +23,6 @@ using Brateria.Enterprise.Activities.Archive.Settings;
 using Brateria.Enterprise.Activities.ExtInfoExport;
 using Brateria.Enterprise.Activities.ExtInfoExport.Settings;
 using Brateria.Enterprise.Activities.FileConverter;
-using Brateria.Enterprise.Activities.FileConverter.Constants;
 using Brateria.Enterprise.Activities.FileConverter.Settings;
 using Brateria.Enterprise.Activities.ImageCleanup;
 using Brateria.Enterprise.Activities.ImageCleanup.Settings;

@@ -15,12 +15,9 @@ using File = System.IO.File;
 using Brateria.Enterprise.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Core.Connector.Database.SqlServer;
-using Brateria.Enterprise.Core.Connector.Database.Oracle;
 using Brateria.Enterprise.Core.Triggers;
 using System.Diagnostics;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Actions;
 
 namespace Brateria.Enterprise.Core.BaseConnectors
 {

@@ -6,11 +6,7 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Handlers;
-using Brateria.Enterprise.Core.LicenseHandling;
-using Brateria.Enterprise.Core.Protocols;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Core.Utils.AsposeLicensing;
-using Brateria.Enterprise.Processing.Contracts.Enums;
 
 // ReSharper disable once CheckNamespace
 namespace Brateria.Enterprise.Core.BaseConnectors;

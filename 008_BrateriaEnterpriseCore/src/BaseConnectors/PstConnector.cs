@@ -1,7 +1,5 @@
 using System.Runtime.Versioning;
 using Aspose.Email.Storage.Pst;
-using Brateria.Enterprise.Activities.Validation.Fields;
-using Brateria.Enterprise.Common.Attributes;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;

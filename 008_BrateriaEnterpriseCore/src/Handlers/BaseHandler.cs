@@ -7,7 +7,6 @@ using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Language;
 using Brateria.Enterprise.Core.Settings;
 
 namespace Brateria.Enterprise.Core.Handlers

@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Core.Config;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;
 

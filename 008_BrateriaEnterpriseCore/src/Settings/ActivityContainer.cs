@@ -8,15 +8,11 @@ using Brateria.Enterprise.Activities.Separation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Json;
-using Brateria.Enterprise.Common.Migration;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Abbyy;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Scripting.Objects;
-using Brateria.Enterprise.Scripting.Objects.Core;
-using Brateria.Enterprise.Scripting.Objects.Enums;
-using Brateria.Enterprise.Scripting.Objects.Structures;
 
 using AaAgent = Brateria.Enterprise.Activities.Agent;
 using AaAnnotations = Brateria.Enterprise.Activities.Annotations;

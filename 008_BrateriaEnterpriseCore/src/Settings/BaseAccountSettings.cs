@@ -3,7 +3,6 @@ using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Stuf.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
-using Brateria.Enterprise.Common.FileSanitizer;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;

@@ -20,13 +20,11 @@ using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Validat
 using Brateria.Enterprise.Activities.Scripting;
 using Brateria.Enterprise.Activities.ZoneSelection.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Handlers;
 using Brateria.Enterprise.Core.Exceptions;
-using Brateria.Enterprise.Core.Localization;
 using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Structures.DbContexts;

@@ -12,7 +12,6 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Core.Exceptions;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Telerik.Reporting;
 using System.Net.Sockets;

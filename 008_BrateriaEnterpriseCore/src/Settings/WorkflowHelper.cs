@@ -4,7 +4,6 @@ using System.Linq;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Models;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 

@@ -1,7 +1,6 @@
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Extraction.Settings.Bert;
 using Brateria.Enterprise.Activities.DocReview.Settings;
-using Brateria.Enterprise.Activities.Extraction.Settings.Regions;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;

@@ -1,10 +1,8 @@
 using System;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using System.Collections.Generic;
-using Brateria.Enterprise.Common.Language;
 using Brateria.Enterprise.Scripting;
 
 namespace Brateria.Enterprise.Core.Settings.ActivityConditions
