@@ -12,10 +12,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
-using Telerik.Reporting;
-using Telerik.Reporting.DataSanitizing;
-using Telerik.Reporting.Processing;
-using Telerik.Reporting.Services;
 
 namespace Brateria.Enterprise.Core
 {

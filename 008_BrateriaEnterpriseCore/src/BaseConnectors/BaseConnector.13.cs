@@ -20,7 +20,6 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Handlers;
 using Brateria.Enterprise.Core.Settings;
-using Telerik.Reporting;
 using IO = System.IO;
 
 namespace Brateria.Enterprise.Core.BaseConnectors

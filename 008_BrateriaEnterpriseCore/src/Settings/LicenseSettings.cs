@@ -13,7 +13,6 @@ using Brateria.Enterprise.Core.Exceptions;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
-using Telerik.Reporting;
 using System.Net.Sockets;
 using System.Threading;
 using System.ComponentModel;

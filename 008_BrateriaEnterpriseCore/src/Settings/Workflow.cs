@@ -8,7 +8,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml;
-using Telerik.Licensing;
 
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
