@@ -10,6 +10,8 @@ using ImageMagick;
 using Brateria.Enterprise.Activities.ImageCleanup.Settings;
 using Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters.Predefined;
 using System.Diagnostics;
+using Process = System.Diagnostics.Process;
+using AlphaOption = ImageMagick.AlphaAction;
 
 namespace Brateria.Enterprise.Activities.ImageCleanup
 {

@@ -36,6 +36,11 @@ namespace Brateria.Enterprise.Common.Structures
             _type = ProgressTypes.Error;
         }
 
+        public ProgressMessage(string msg, Exception e)
+            : this(msg, e, false, 0)
+        {
+        }
+
         public ProgressMessage(string msg)
         {
             Text = msg; 
