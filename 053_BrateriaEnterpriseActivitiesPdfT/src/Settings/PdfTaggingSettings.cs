@@ -1,7 +1,6 @@
 using System;
 using Brateria.Enterprise.Common.Settings;
 using System.Xml;
-using Brateria.Enterprise.Common.SettingsEditing;
 using Brateria.Enterprise.Common;
 using System.ComponentModel;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
