@@ -785,7 +785,10 @@ public enum RecognitionExportTypes
     None = 0,
     Custom = 1,
     Anonymize = 2,
-    Classification = 3
+    Classification = 3,
+    Anonymization = Anonymize,
+    Pdf = 4,
+    RedactedPdf = 5
 }
 
 public enum RelationalDbTypes

@@ -8,7 +8,7 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.ZoneRemoval.Legacy;
 using Brateria.Enterprise.Activities.ZoneRemoval.Settings;
-using Brateria.Enterprise.Common.Structures.DocumentState;
+using static Brateria.Enterprise.Common.Structures.DocumentState;
 using Brateria.Enterprise.Activities.ZoneRemoval.Common;
 using Brateria.Enterprise.Activities.ZoneRemoval.Engines;
 using System.Collections.Generic;

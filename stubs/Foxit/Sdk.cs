@@ -147,6 +147,8 @@ namespace foxit.pdf.graphics
 
         public bool Transform(Matrix2D matrix, bool needTransformClipPath) => throw Sdk.NotInitialised();
 
+        public bool Transform(Matrix2D matrix) => throw Sdk.NotInitialised();
+
         public void SetFillColor(uint color) => throw Sdk.NotInitialised();
 
         public void SetStrokeColor(uint color) => throw Sdk.NotInitialised();
@@ -195,6 +197,8 @@ namespace foxit.pdf.graphics
         public void SetText(string text) => throw Sdk.NotInitialised();
 
         public void SetTextState(pdf.PDFPage page, TextState state, bool isItalic, int weight) => throw Sdk.NotInitialised();
+
+        public void SetTextState(pdf.PDFPage page, TextState state) => throw Sdk.NotInitialised();
     }
 
     public class PathObject : GraphicsObject

@@ -13,6 +13,7 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Helpers;
 using System.Runtime.CompilerServices;
 using FoxitRect = foxit.common.fxcrt.RectF;
+using Path = System.IO.Path;
 
 namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 {

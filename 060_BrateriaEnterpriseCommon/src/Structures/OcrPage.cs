@@ -162,6 +162,7 @@ namespace Brateria.Enterprise.Common.Structures
       Aspose,
       FoxitExistingText,
       FoxitOcr,
+      NormalLoaded = FoxitExistingText,
     }
   }
 }

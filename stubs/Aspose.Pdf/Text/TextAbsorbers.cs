@@ -172,6 +172,8 @@ namespace Aspose.Pdf.Text
 
         public void Add(TextFragment fragment) => _fragments.Add(fragment);
 
+        public void Remove(TextFragment fragment) => _fragments.Remove(fragment);
+
         public IEnumerator<TextFragment> GetEnumerator() => _fragments.GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
