@@ -4,6 +4,7 @@ using Aspose.Pdf.Optimization;
 using FREngine;
 using Brateria.Enterprise.Activities.Redaction.Engines;
 using Brateria.Enterprise.Activities.Redaction.Settings;
+using Brateria.Enterprise.Activities.ZoneRemoval.Common;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Helpers;
 using Brateria.Enterprise.Common.Interfaces;

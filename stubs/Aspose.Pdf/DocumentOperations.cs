@@ -73,6 +73,10 @@ namespace Aspose.Pdf
         /// content is not validated against PDF/A.</summary>
         public bool IsPdfaCompliant => Metadata.ContainsKey("pdfaid:part");
 
+        /// <summary>True when the document declares PDF/UA conformance in its XMP (pdfuaid:part); the
+        /// content is not validated against PDF/UA.</summary>
+        public bool IsPdfUaCompliant => Metadata.ContainsKey("pdfuaid:part");
+
         /// <summary>The document is written without encryption from now on.</summary>
         public void Decrypt()
         {

@@ -23,6 +23,8 @@ namespace FREngine
 
         PageProcessingParams CreatePageProcessingParams();
 
+        DocumentProcessingParams CreateDocumentProcessingParams();
+
         PDFExportParams CreatePDFExportParams();
 
         ILanguageDatabase CreateLanguageDatabase();
@@ -132,6 +134,15 @@ namespace FREngine
     }
 
     public interface PageProcessingParams : IPageProcessingParams
+    {
+    }
+
+    public interface IDocumentProcessingParams
+    {
+        PageProcessingParams PageProcessingParams { get; }
+    }
+
+    public interface DocumentProcessingParams : IDocumentProcessingParams
     {
     }
 

@@ -43,12 +43,16 @@ namespace Aspose.Pdf
 {
     public sealed class ImagePlacement
     {
-        internal ImagePlacement(Rectangle rectangle)
+        internal ImagePlacement(Rectangle rectangle, Devices.Resolution resolution)
         {
             Rectangle = rectangle;
+            Resolution = resolution;
         }
 
         public Rectangle Rectangle { get; }
+
+        /// <summary>Pixels per inch of the image as placed: its samples over its size on the page (72 points an inch).</summary>
+        public Devices.Resolution Resolution { get; }
     }
 
     public sealed class ImagePlacementAbsorber
@@ -61,7 +65,10 @@ namespace Aspose.Pdf
             foreach (var image in pig.GetPage(page.Number).GetImages())
             {
                 var b = image.Bounds;
-                ImagePlacements.Add(new ImagePlacement(new Rectangle(b.Left, b.Bottom, b.Right, b.Top)));
+                var resolution = new Devices.Resolution(
+                    b.Width > 0 ? (int)Math.Round(image.WidthInSamples * 72 / b.Width) : 0,
+                    b.Height > 0 ? (int)Math.Round(image.HeightInSamples * 72 / b.Height) : 0);
+                ImagePlacements.Add(new ImagePlacement(new Rectangle(b.Left, b.Bottom, b.Right, b.Top), resolution));
             }
         }
     }
