@@ -103,7 +103,7 @@ namespace Brateria.Enterprise.Activities.Annotations
 			int posi = annotationText.ToLower().IndexOf("{cecounterfile}");
 			if (posi >= 0)
 			{
-				if (settings.CounterFileType == TextAnnotationSettings.CounterFileTypes.Simple) output.TextAnnotationCntr = UpdateBarcodeCounterSimple(cntrFileName, settings.CounterOption, settings);
+				if (settings.CounterFileType == CounterFileTypes.Simple) output.TextAnnotationCntr = UpdateBarcodeCounterSimple(cntrFileName, settings.CounterOption, settings);
 				else output.TextAnnotationCntr = UpdateBarcodeCounterExtended(cntrFileName, settings.CounterOption, wfDoc, settings);
 				// 15 is the length of "{cecounterfile}", so the placeholder is cut out and the
 				// counter value put in its place.

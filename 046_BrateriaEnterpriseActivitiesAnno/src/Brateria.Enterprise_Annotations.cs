@@ -18,6 +18,7 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using SkiaSharp;
 using Bitmap = Aspose.Drawing.Bitmap;
+using AnnotationStampTypes = Brateria.Enterprise.Activities.Annotations.Settings.CounterFileTypes;
 using Color = Aspose.Drawing.Color;
 using Image = Aspose.Pdf.Image;
 using Point = Aspose.Drawing.Point;
