@@ -7,6 +7,7 @@ using Brateria.Enterprise.Common.ActivityLog;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
+using PageRemovalType = Brateria.Enterprise.Activities.Removal.Settings.PageRemovalType;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;

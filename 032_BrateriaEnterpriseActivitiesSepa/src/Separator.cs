@@ -16,7 +16,6 @@ using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Activities.Extraction.Settings.ValueExtractor;
 using Brateria.Enterprise.Activities.Separation.Settings.SeparationType;
 using Brateria.Enterprise.Activities.Extraction.Settings;
-using Brateria.Enterprise.Activities.Separation.Settings.CombineMerge.CombineMergeTypes;
 
 namespace Brateria.Enterprise.Activities.Separation;
 public class Separator(IProgress<ProgressMessage> progress, int processId, CancellationToken ct) : IActivity, IDisposable
