@@ -1,7 +1,6 @@
 using Aspose.Pdf;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Enumerations;
 using System;
 using System.Collections.Generic;
 using System.Threading;

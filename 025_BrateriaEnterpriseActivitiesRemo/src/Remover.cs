@@ -3,7 +3,6 @@ using ImageMagick;
 using Brateria.Enterprise.Abbyy.Abstractions;
 using Brateria.Enterprise.Activities.Removal.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.ActivityLog;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
