@@ -1,9 +1,7 @@
 using Aspose.Pdf;
 using ImageMagick;
-using Brateria.Enterprise.Activities.Extraction.Settings.ValueExtractor.ValueExtractorTypes;
 using Brateria.Enterprise.Activities.Separation.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
@@ -13,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Brateria.Enterprise.Activities.Extraction;
-using Brateria.Enterprise.Activities.Extraction.Settings.ValueExtractor;
 using Brateria.Enterprise.Activities.Separation.Settings.SeparationType;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 

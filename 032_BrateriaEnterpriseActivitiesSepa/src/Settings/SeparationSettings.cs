@@ -1,7 +1,6 @@
 using Brateria.Enterprise.Activities.Separation.Settings.SeparationType;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
-using Brateria.Enterprise.Common.Converters;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using System;
