@@ -12,8 +12,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Routing;
-using Brateria.Enterprise.ConfigCli.Schema;
 using Brateria.Enterprise.ContentMatching;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Configuration;
@@ -146,7 +144,7 @@ public static partial class Program
                     };
                     break;
                 }
-            case TestSuiteMode.ExtractionBenchmark:
+            case TestSuiteMode.Flow:
                 {
                     var summary = new TestSuiteRunner().ValidatePreflight(definition);
                     benchmark = new

@@ -10,9 +10,6 @@ using Brateria.Enterprise.Core.Configuration;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.TestSuite;
-using TestSuiteTestBase = Brateria.Enterprise.TestSuite.TestBase;
-using BertEntity = Brateria.Enterprise.ClassBuilderBert.Entity;
-using BertPropertyResult = Brateria.Enterprise.ClassBuilderBert.PropertyResult;
 
 namespace Brateria.Enterprise.ConfigCli;
 
@@ -241,7 +238,7 @@ public static partial class Program
                 target = TargetDto(root),
                 path = path,
                 valueType = value?.GetType().FullName,
-                value = pathProperty == null ? ToSafeValue(value, maxDepth: 2) : ToSafeValue(value, maxDepth: 5, fallbackProperty: pathProperty)
+                value = pathProperty == null ? ToSafeValue(value, 2) : ToSafeValue(value, 5, pathProperty)
             }, JsonOptions));
             return 0;
         }
@@ -258,7 +255,7 @@ public static partial class Program
 
         // The core's own in-use check is emitted beside this list as a separate answer, so the two
         // can disagree.
-        var refs = FindReferences(id);
+        List<(string Location, string Role, string Name)> refs = FindReferences(id);
 
         Console.WriteLine(JsonSerializer.Serialize(new
         {

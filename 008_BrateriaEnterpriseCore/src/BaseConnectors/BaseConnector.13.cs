@@ -16,12 +16,10 @@ using Brateria.Enterprise.Activities.Stuf;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.ReportingSchema;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Handlers;
 using Brateria.Enterprise.Core.Settings;
-using Telerik.Reporting;
 using IO = System.IO;
 
 namespace Brateria.Enterprise.Core.BaseConnectors

@@ -5,13 +5,11 @@ using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Base;
 using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Core.Activities;
 using Brateria.Enterprise.Scripting;
 using System;
 using System.Collections.Generic;
@@ -304,7 +302,7 @@ public class CoreSettings : IValidate, IMigrate
 	/// recorded or the file is gone. It also sets Global.LoadedProjectFolder to that folder, or to
 	/// null.
 	/// </summary>
-	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType)
+	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType = ServiceTypes.Importer)
 	{
 		if (string.IsNullOrWhiteSpace(connString))
 		{
@@ -584,11 +582,11 @@ public class CoreSettings : IValidate, IMigrate
 				XmlDocument xmlDocument = new XmlDocument();
 				xmlDocument.Load(fileName);
 				XmlNode xmlNode = xmlDocument.SelectSingleNode("Configuration");
-				LocatorsCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				DatabasesCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				ValidationRulesCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				FieldFormattersCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
-				ProjectsCollection.LoadFromXml(xmlNode, loadContent: false, Global.LoadedConfigId, optional);
+				LocatorsCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				DatabasesCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				ValidationRulesCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				FieldFormattersCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
+				ProjectsCollection.LoadFromXml(xmlNode, false, Global.LoadedConfigId, optional);
 				AbbyyFolder = SettingsLoader.LoadString(xmlNode, "AbbyyFolder", optional);
 				AbbyyFolderDesigner = SettingsLoader.LoadString(xmlNode, "AbbyyFolderDesigner", optional);
 				AbbyyLicenseKey = SettingsLoader.LoadString(xmlNode, "AbbyyLicenseKey", optional);
@@ -688,7 +686,7 @@ public class CoreSettings : IValidate, IMigrate
 	/// file's own, then the header, the remaining settings and the accounts with rules. Outside the
 	/// Designer, every linked project loads last.
 	/// </summary>
-	public CoreSettings LoadFromXml(string fileName, bool optional, bool isDesigner)
+	public CoreSettings LoadFromXml(string fileName, bool optional = false, bool isDesigner = false)
 	{
 		XmlDocument xmlDocument = new XmlDocument();
 		xmlDocument.Load(Assembly.GetExecutingAssembly().GetManifestResourceStream("Brateria.Enterprise.Core.DefaultProfiles.xml"));
@@ -789,10 +787,10 @@ public class CoreSettings : IValidate, IMigrate
 					throw new Exception($"Project '{project.Name}'is of an older version: {xmlNode2.Attributes["Version"].Value} and must be updated first");
 				}
 				project.ProjectId = Guid.Parse(xmlNode2.Attributes["ConfigId"].Value);
-				DatabasesCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				ValidationRulesCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				FieldFormattersCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
-				LocatorsCollection.LoadFromXml(xmlNode2, loadContent: true, project.ProjectId);
+				DatabasesCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				ValidationRulesCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				FieldFormattersCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
+				LocatorsCollection.LoadFromXml(xmlNode2, true, project.ProjectId, optional);
 				ProfilesCollection.LoadContentSettingsFromXml(xmlNode2, loadContent: false, isFlowProfile: true, project.ProjectId);
 			}
 		}

@@ -36,20 +36,25 @@ namespace Brateria.Enterprise.Common.Structures
             _type = ProgressTypes.Error;
         }
 
+        public ProgressMessage(string msg, Exception e)
+            : this(msg, e, false, 0)
+        {
+        }
+
         public ProgressMessage(string msg)
         {
             Text = msg; 
             _type = ProgressTypes.Msg;
         }
 
-        public ProgressMessage(string msg, int processId)
-            : this(msg, processId, ProgressTypes.Msg)
+        public ProgressMessage(string message, int processId)
+            : this(message, processId, ProgressTypes.Msg)
         {
         }
 
-        public ProgressMessage(string msg, int processId, ProgressTypes type)
+        public ProgressMessage(string message, int processId, ProgressTypes type)
         {
-            Text = msg;
+            Text = message;
             this.processId = processId;
             _type = type;
         }
