@@ -1,0 +1,35 @@
+using Brateria.Enterprise.Activities.Recognition;
+using Brateria.Enterprise.Activities.Recognition.Settings;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class ExistingTextTests
+{
+    [Fact]
+    public void RecognizerReadsTheExistingTextOfTheIncludedPagesOnly()
+    {
+        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "text.pdf"), "first", "second", "third");
+
+        var results = new Recognizer(null, 1, CancellationToken.None).PerformOcr(pdf, new OcrSettings(), new List<int> { 1 });
+
+        var page = Assert.Single(Assert.Single(results).Pages);
+        Assert.Equal("second", Assert.Single(page.Words).Text);
+    }
+}
+
+public class RecognitionSettingsTests
+{
+    [Fact]
+    public void OcrSettingsSavedToXmlLoadBackAsTheSameProfile()
+    {
+        var saved = new OcrSettings { Name = "Text layer", IncludedBarcodeSettingsId = Guid.NewGuid(), CreatePreviewImage = true };
+        var xml = new System.Xml.XmlDocument();
+        var element = saved.SaveToXml(xml);
+
+        var loaded = (OcrSettings)new OcrSettings().LoadFromXml(element, false);
+
+        Assert.Equal((saved.Id, "Text layer", saved.IncludedBarcodeSettingsId, true, Brateria.Enterprise.Activities.Recognition.Settings.Engines.OcrEngineTypes.ExistingText),
+            (loaded.Id, loaded.Name, loaded.IncludedBarcodeSettingsId, loaded.CreatePreviewImage, loaded.OcrEngineType));
+    }
+}
