@@ -969,7 +969,8 @@ public enum SearchTypes
     OnnxClassifier = SearchOnnxClassifier,
     SelectionList = SearchSelectionList,
     Nlp = SearchNlp,
-    MailHeader = SearchMailHeader
+    MailHeader = SearchMailHeader,
+    NA = SearchFixedValue
 }
 
 /// <summary>

@@ -10,6 +10,7 @@ public sealed record AdaptiveLexicalAggressivenessResult(
     string Method,
     int StreamCount,
     int BaselineParityMismatches,
+    int BaselineParityComparisons,
     double BaselineParity,
     int ConfiguredBaselineParityMismatches,
     double ConfiguredBaselineParity,

@@ -9,5 +9,10 @@ public enum BertTrainingSplit
     /// Train is zero, so an unset split selects Train.
     /// </summary>
     Train = 0,
-    Calibration = 1
+    Calibration = 1,
+    Training = Train,
+    /// <summary>
+    /// Held back from training to validate the trained model (the builder sends every fifth incoming document here).
+    /// </summary>
+    Validation = 2
 }

@@ -21,7 +21,7 @@ public sealed record AdaptiveLexicalTrainingDocument(
     string Path,
     string Label,
     string Text,
-    LayoutDocument? Layout);
+    LayoutDocument? Layout = null);
 
 /// <summary>
 /// The text features of one learned document, kept in the snapshot so later feedback can replay

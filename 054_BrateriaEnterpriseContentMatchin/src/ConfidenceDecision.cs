@@ -19,6 +19,6 @@ public sealed record ConfidenceDecision(
     bool IsConfident,
     string ThresholdSource,
     int CalibrationObservations,
-    int AcceptedCalibrationObservations,
-    double? EstimatedPrecision,
-    double? PrecisionLowerBound);
+    int AcceptedCalibrationObservations = 0,
+    double? EstimatedPrecision = null,
+    double? PrecisionLowerBound = null);

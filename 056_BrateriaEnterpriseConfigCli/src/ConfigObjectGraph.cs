@@ -6,6 +6,7 @@ using System.Reflection;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 

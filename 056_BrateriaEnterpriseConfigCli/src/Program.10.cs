@@ -411,7 +411,7 @@ public static partial class Program
             var itemId = ConfigObjectGraph.ReadId(item);
             // An item with no readable id, or with Guid.Empty, skips the reference search and can
             // always be removed.
-            var refs = itemId is { } id && id != Guid.Empty ? FindReferences(id) : new List<(string Owner, string Facet, string Path)>();
+            List<(string Owner, string Facet, string Path)> refs = itemId is { } id && id != Guid.Empty ? FindReferences(id) : new List<(string Owner, string Facet, string Path)>();
             if (refs.Count > 0 && !_force)
             {
                 Console.WriteLine(JsonSerializer.Serialize(new

@@ -117,7 +117,7 @@ public static partial class Program
             {
                 case "locator":
                     {
-                        var created = ConfigurationObjectFactory.CreateLocator(typeKey, Global.LoadedConfigId, name, registerScript: true, scriptClassExists: ScriptClassExistsSafe);
+                        var created = ConfigurationObjectFactory.CreateLocator(typeKey, Global.LoadedConfigId, name, addToCollection: true, externalNameExists: ScriptClassExistsSafe);
                         var obj = created.Item;
                         scriptTemplate = created.ScriptTemplate;
                         id = obj.Id; componentName = obj.Name; discriminator = obj.LocatorType.ToString();
@@ -125,7 +125,7 @@ public static partial class Program
                     }
                 case "rule":
                     {
-                        var created = ConfigurationObjectFactory.CreateValidationRule(typeKey, Global.LoadedConfigId, name, registerScript: true, scriptClassExists: ScriptClassExistsSafe);
+                        var created = ConfigurationObjectFactory.CreateValidationRule(typeKey, Global.LoadedConfigId, name, addToCollection: true, externalNameExists: ScriptClassExistsSafe);
                         var obj = created.Item;
                         scriptTemplate = created.ScriptTemplate;
                         id = obj.Id; componentName = obj.Name; discriminator = obj.ValidationRuleType.ToString();
@@ -135,13 +135,13 @@ public static partial class Program
                     {
                         // Databases get no script-class check and return no script template, so
                         // scriptTemplate stays null for this kind.
-                        var obj = ConfigurationObjectFactory.CreateDatabase(typeKey, Global.LoadedConfigId, name, registerScript: true).Item;
+                        var obj = ConfigurationObjectFactory.CreateDatabase(typeKey, Global.LoadedConfigId, name, addToCollection: true).Item;
                         id = obj.Id; componentName = obj.Name; discriminator = obj.DatabaseType.ToString();
                         break;
                     }
                 case "formatter":
                     {
-                        var created = ConfigurationObjectFactory.CreateFieldFormatter(typeKey, Global.LoadedConfigId, name, registerScript: true, scriptClassExists: ScriptClassExistsSafe);
+                        var created = ConfigurationObjectFactory.CreateFieldFormatter(typeKey, Global.LoadedConfigId, name, addToCollection: true, externalNameExists: ScriptClassExistsSafe);
                         var obj = created.Item;
                         scriptTemplate = created.ScriptTemplate;
                         id = obj.Id; componentName = obj.Name; discriminator = obj.FieldFormatterType.ToString();
@@ -230,7 +230,7 @@ public static partial class Program
             var value = string.IsNullOrWhiteSpace(path) ? root.Value : ResolveValue(root.Value, path!);
             // A whole object is serialized two levels deep. A value reached by a path gets five
             // levels and its property as fallback.
-            var pathProperty = string.IsNullOrWhiteSpace(path) ? null : ResolvePath(root.Value, path!).Property;
+            var pathProperty = string.IsNullOrWhiteSpace(path) ? null : ResolvePath(root.Value, path!).prop;
             Console.WriteLine(JsonSerializer.Serialize(new
             {
                 operation = "get",

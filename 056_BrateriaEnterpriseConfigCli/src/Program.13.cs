@@ -324,7 +324,7 @@ public static partial class Program
             return new CollectionDestination
             {
                 DisplayPath = "Locators", Kind = "locator", ElementType = typeof(Brateria.Enterprise.Activities.Extraction.Settings.Locators.BaseLocator),
-                Add = item => LocatorsCollection.AddItemGlobal((Brateria.Enterprise.Activities.Extraction.Settings.Locators.BaseLocator)item)
+                Add = item => LocatorsCollection.AddItemGlobal((Brateria.Enterprise.Activities.Extraction.Settings.Locators.BaseLocator)item, false)
             };
         }
         if (parent.Value is CoreSettings && normalized == "databases")
@@ -332,7 +332,7 @@ public static partial class Program
             return new CollectionDestination
             {
                 DisplayPath = "Databases", Kind = "database", ElementType = typeof(Brateria.Enterprise.Common.Structures.BaseDataset),
-                Add = item => DatabasesCollection.AddItemGlobal((Brateria.Enterprise.Common.Structures.BaseDataset)item)
+                Add = item => DatabasesCollection.AddItemGlobal((Brateria.Enterprise.Common.Structures.BaseDataset)item, false)
             };
         }
         if (parent.Value is CoreSettings && normalized is "validationrules" or "rules")
@@ -340,7 +340,7 @@ public static partial class Program
             return new CollectionDestination
             {
                 DisplayPath = "ValidationRules", Kind = "validation-rule", ElementType = typeof(Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleBase),
-                Add = item => ValidationRulesCollection.AddItemGlobal((Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleBase)item)
+                Add = item => ValidationRulesCollection.AddItemGlobal((Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleBase)item, false)
             };
         }
         if (parent.Value is CoreSettings && normalized is "fieldformatters" or "formatters")
@@ -348,7 +348,7 @@ public static partial class Program
             return new CollectionDestination
             {
                 DisplayPath = "FieldFormatters", Kind = "field-formatter", ElementType = typeof(Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters.FieldFormatterBase),
-                Add = item => FieldFormattersCollection.AddItemGlobal((Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters.FieldFormatterBase)item)
+                Add = item => FieldFormattersCollection.AddItemGlobal((Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters.FieldFormatterBase)item, false)
             };
         }
         if (parent.Value is CoreSettings && normalized == "projects")
@@ -356,7 +356,7 @@ public static partial class Program
             return new CollectionDestination
             {
                 DisplayPath = "Projects", Kind = "project", ElementType = typeof(Brateria.Enterprise.Activities.Routing.Settings.Project),
-                Add = item => ProjectsCollection.AddItemGlobal((Brateria.Enterprise.Activities.Routing.Settings.Project)item)
+                Add = item => ProjectsCollection.AddItemGlobal((Brateria.Enterprise.Activities.Routing.Settings.Project)item, false)
             };
         }
         // This branch tests the raw collectionPath, not the normalized one, so the "Profiles."

@@ -15,6 +15,7 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Configuration;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using CoreActivityContainer = Brateria.Enterprise.Core.Settings.ActivityContainer;
 
 namespace Brateria.Enterprise.ConfigCli

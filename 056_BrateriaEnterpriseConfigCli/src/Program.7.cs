@@ -548,9 +548,9 @@ public static partial class Program
             LocatorsCollection.LoadFromXml(configuration, true, configId, false);
             ProfilesCollection.LoadContentSettingsFromXml(
                 configuration,
-                innerXmlLoad: false,
-                validate: true,
-                loadedConfigId: configId,
+                loadContent: false,
+                isFlowProfile: true,
+                projectId: configId,
                 false,
                 false);
         }

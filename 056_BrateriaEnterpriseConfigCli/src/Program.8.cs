@@ -147,8 +147,7 @@ public static partial class Program
                     loadedConfigId = Global.LoadedConfigId.ToString(),
                     defaultProfileCount = profileCount,
                     accountCount = CoreSettings.AccountList.Count,
-                },
-                finishWithSave: true);
+                });
         }
         catch (Exception ex)
         {

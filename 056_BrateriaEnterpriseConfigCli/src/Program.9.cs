@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.TestSuite;

@@ -344,7 +344,7 @@ public static partial class Program
             var items = EnumerateDestination(destination).ToArray();
             var references = items.Select(item => new { item, id = ConfigObjectGraph.ReadId(item) })
                 .Where(item => item.id is not null && item.id != Guid.Empty)
-                .SelectMany(item => FindReferences(item.id!.Value).Select(reference => new { itemId = item.id!.Value.ToString(), itemName = ConfigObjectGraph.ReadName(item.item), reference.path, targetType = reference.target?.GetType().FullName }))
+                .SelectMany(item => FindReferences(item.id!.Value).Select(reference => new { itemId = item.id!.Value.ToString(), itemName = ConfigObjectGraph.ReadName(item.item), path = reference.kind, ownerId = reference.id, ownerName = reference.name }))
                 .ToArray();
             if (references.Length > 0 && !_force)
             {

@@ -234,9 +234,15 @@ namespace Brateria.Enterprise.Common.Interfaces
             RulesFlow,
 
             /// <summary>
+            /// A setting of the configuration that is none of the kinds above, such as a linked project
+            /// </summary>
+            Setting,
+
+            /// <summary>
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
-            Block = Profile
+            Block = Profile,
+            Unknown = None
         }
         #endregion
     }
