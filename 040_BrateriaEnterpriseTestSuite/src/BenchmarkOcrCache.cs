@@ -181,7 +181,8 @@ public static class BenchmarkOcrCache
                 locator.OcrSettingsId,
                 locator.OcrSettings,
                 locator.LocatorOcrType,
-                locator.UseFirstAvailableOcrResult);
+                locator.UseFirstAvailableOcrResult,
+                null);
             // A null from the provider becomes an empty list, which later yields empty text.
             return result is null ? [] : document.Media[0].OcrResults;
         }
