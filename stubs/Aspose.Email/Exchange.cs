@@ -13,31 +13,6 @@ namespace Aspose.Email.Clients.Exchange
         Read = 1
     }
 
-    public enum DeletionType
-    {
-        Full,
-        MoveToDeletedItems,
-        SoftDelete
-    }
-
-    public class DeletionOptions
-    {
-        public DeletionOptions(DeletionType deletionType)
-        {
-            DeletionType = deletionType;
-        }
-
-        public DeletionType DeletionType { get; }
-    }
-
-    public enum ItemChoice
-    {
-        PrimarySmtpAddress,
-        SmtpAddress,
-        PrincipalName,
-        SID
-    }
-
     public class ExchangeListMessagesOptions
     {
     }
@@ -88,6 +63,31 @@ namespace Aspose.Email.Clients.Exchange
 
 namespace Aspose.Email.Clients.Exchange.WebService
 {
+    public enum DeletionType
+    {
+        Full,
+        MoveToDeletedItems,
+        SoftDelete
+    }
+
+    public class DeletionOptions
+    {
+        public DeletionOptions(DeletionType deletionType)
+        {
+            DeletionType = deletionType;
+        }
+
+        public DeletionType DeletionType { get; }
+    }
+
+    public enum ItemChoice
+    {
+        PrimarySmtpAddress,
+        SmtpAddress,
+        PrincipalName,
+        SID
+    }
+
     public interface IEWSClient : IDisposable
     {
         IWebProxy Proxy { get; set; }
@@ -101,6 +101,8 @@ namespace Aspose.Email.Clients.Exchange.WebService
         ExchangeMessageInfoCollection ListMessages(string folder, MailQuery query, bool recursive);
 
         ExchangeMessageInfoCollection ListMessages(string folder, bool recursive);
+
+        ExchangeMessageInfoCollection ListMessages(string folder, int maxNumberOfMessages);
 
         ExchangeMessageInfoCollection ListMessages(string folder, int maxNumberOfMessages, MailQuery query, bool recursive);
 
@@ -171,6 +173,8 @@ namespace Aspose.Email.Clients.Exchange.WebService
             public ExchangeMessageInfoCollection ListMessages(string folder, MailQuery query, bool recursive) => List(folder, int.MaxValue, query, recursive);
 
             public ExchangeMessageInfoCollection ListMessages(string folder, bool recursive) => List(folder, int.MaxValue, null, recursive);
+
+            public ExchangeMessageInfoCollection ListMessages(string folder, int maxNumberOfMessages) => List(folder, maxNumberOfMessages, null, false);
 
             public ExchangeMessageInfoCollection ListMessages(string folder, int maxNumberOfMessages, MailQuery query, bool recursive) => List(folder, maxNumberOfMessages, query, recursive);
 

@@ -370,7 +370,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     import_info.Body = msg.Body;
                                     import_info.BodyHtml = msg.HtmlBody;
                                     import_info.Subject = msg.Subject ?? "";
-                                    import_info.Priority = msg.Priority;
+                                    import_info.Priority = (MessagePriority)msg.Priority;
                                     import_info.CurrentMailMessage = msg;
 
                                     // Perform rule matching
@@ -468,7 +468,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                                 // Store attachments
                                 StoreAttachments(msg, import_info, procInfo, account.AttachmentType);
-                                import_info.Priority = msg.Priority;
+                                import_info.Priority = (MessagePriority)msg.Priority;
                                 import_info.Body = msg.Body;
                                 import_info.BodyHtml = msg.HtmlBody;
                                 import_info.Subject = msg.Subject ?? "";

@@ -171,6 +171,11 @@ internal sealed class AsposeEwsMailClient : IEwsMailClient
 		return _client.ListMessages(folderUri, recursive).Select(EwsMessageInfo.FromExchange);
 	}
 
+	public IEnumerable<EwsMessageInfo> ListMessages(string folderUri, int maxNumberOfMessages)
+	{
+		return _client.ListMessages(folderUri, maxNumberOfMessages).Select(EwsMessageInfo.FromExchange);
+	}
+
 	public IEnumerable<EwsMessageInfo> ListMessages(string folderUri, int maxNumberOfMessages, MailQuery query, bool recursive)
 	{
 		return _client.ListMessages(folderUri, maxNumberOfMessages, query, recursive).Select(EwsMessageInfo.FromExchange);

@@ -27,6 +27,8 @@ internal interface IEwsMailClient : IDisposable
 
     IEnumerable<EwsMessageInfo> ListMessages(string folderUri, bool recursive);
 
+    IEnumerable<EwsMessageInfo> ListMessages(string folderUri, int maxNumberOfMessages);
+
     /// <summary>
     /// maxNumberOfMessages caps how many results are returned, on top of the query filter.
     /// </summary>

@@ -334,7 +334,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     io.Body = myMail.Body;
                                     io.BodyHtml = myMail.HtmlBody;
                                     io.Subject = myMail.Subject ?? "";
-                                    io.Priority = myMail.Priority;
+                                    io.Priority = (MessagePriority)myMail.Priority;
                                     io.CurrentMailMessage = myMail;
 
                                     Progress.Report(new ProgressMessage("Performing rule matching..."));
@@ -437,7 +437,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                                 StoreAttachments(myMail, io, docProcess, account.AttachmentType);
 
-                                io.Priority = myMail.Priority;
+                                io.Priority = (MessagePriority)myMail.Priority;
                                 io.Body = myMail.Body;
                                 io.BodyHtml = myMail.HtmlBody;
                                 io.Subject = myMail.Subject ?? "";

@@ -18,7 +18,7 @@ namespace Brateria.Enterprise.Common.Structures
         /// Both exception overloads fix Type to Error. This one leaves DocProcess null; the other
         /// leaves processId at 0.
         /// </summary>
-        public ProgressMessage(string msg, Exception e, bool bSendMail, int processId)
+        public ProgressMessage(string msg, Exception e, bool bSendMail, int processId = 0)
         {
             Text = msg;
             Exception = e;
