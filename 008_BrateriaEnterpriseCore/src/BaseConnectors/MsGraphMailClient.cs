@@ -211,7 +211,8 @@ internal sealed class MsGraphMailClient : IMsGraphMailClient
 
     private static MsGraphMessageInfo ToMessageInfo(GraphModels.Message message)
     {
-        var size = message.SingleValueExtendedProperties?.FirstOrDefault(p => string.Equals(p.Id, MessageSizeProperty, StringComparison.OrdinalIgnoreCase))?.Value;
+        // The listing expands only the size property (Graph names it back as "Integer 0xe08").
+        var size = message.SingleValueExtendedProperties?.FirstOrDefault()?.Value;
         return new MsGraphMessageInfo
         {
             Id = message.Id,
