@@ -23,9 +23,11 @@ public abstract partial class BaseMailConnector
     public abstract void MoveMessage(BaseAccountSettings account, int userIndex, string uniqueUri, string messageId, string folderName, string targetFolderName);
 
     /// <summary>
-    ///     Moves a message on a manual action (portal, rollback), optionally marking it read.
+    ///     Moves a message on a manual action (portal, rollback), optionally marking it read. The last two
+    ///     parameters carry the names the portal passes them by; the connectors read them as ignoreNotFound
+    ///     (a message no longer found is no error) and setReadFlag.
     /// </summary>
-    public abstract void MoveMessageManualAction(BaseDocumentProcess docProcess, BaseAccountSettings account, int userIndex, string messageUri, string folderName, string targetFolderName, int processId, bool ignoreNotFound, bool setReadFlag = true);
+    public abstract void MoveMessageManualAction(BaseDocumentProcess docProcess, BaseAccountSettings account, int userIndex, string messageUri, string folderName, string targetFolderName, int processId, bool isMailFolderWatched, bool retrySend = true);
 
     /// <summary>
     ///     Deletes a message on a manual action.

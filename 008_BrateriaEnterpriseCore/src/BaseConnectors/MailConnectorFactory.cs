@@ -17,7 +17,7 @@ public static class MailConnectorFactory
 	/// </summary>
 	internal static Func<BaseAccountSettings, Importer, bool, IProgress<ProgressMessage>, CancellationToken, BaseMailConnector> CreateOverride { get; set; }
 
-	public static BaseMailConnector Create(BaseAccountSettings account, Importer importer, bool isTest, IProgress<ProgressMessage> progress, CancellationToken ct)
+	public static BaseMailConnector Create(BaseAccountSettings account, Importer importer, bool isTest = false, IProgress<ProgressMessage> progress = null, CancellationToken ct = default)
 	{
 		if (CreateOverride != null)
 		{
