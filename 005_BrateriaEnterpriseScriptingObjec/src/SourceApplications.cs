@@ -19,6 +19,9 @@ namespace Brateria.Enterprise.Scripting.Objects
         DocumentReviewModule = 11,
         SelectionListLocator = 12,
 
-        AutoCheck = ValidationActivity
+        AutoCheck = ValidationActivity,
+        Workflow = ExtractionActivity,
+        Inbound = ExtractionActivity,
+        SelectionList = SelectionListLocator
     }
 }

@@ -1049,6 +1049,7 @@ public enum SrcApplications
     FlowConditions = 7,
 
     // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
+    SDK = Other,
     Admin = Other,
     QVBridge = Other,
     XMLRunner = Other

@@ -58,7 +58,7 @@ public abstract class BaseTextReader
     /// Searches the given file with the patterns.
     /// </summary>
     public abstract (List<IAlternative> Alternatives, OcrResult OcrResult) SearchRegex(string fileName, List<IExtractionPattern> patterns, Region region,
-        bool ignoreEmptyAlternatives, bool stopOnFirst);
+        bool ignoreEmptyAlternatives, bool stopOnFirst = false);
     
     /// <summary>
     /// Override this in subclasses to search the given text.
@@ -192,7 +192,7 @@ public abstract class BaseTextReader
                 {
                     if (locator.Fields[sortedIdx].Formatter != null)
                     {
-                        searchValue = locator.Fields[sortedIdx].Formatter.FormatValue(searchValue, null);
+                        searchValue = locator.Fields[sortedIdx].Formatter.FormatValue(searchValue, null, null, CancellationToken.None, SrcApplications.ExtractionActivity);
                     }
                     if (locator.Fields[sortedIdx].ValidationRule != null)
                     {
@@ -411,7 +411,7 @@ public abstract class BaseTextReader
     /// <param name="patterns">The regular expressions</param>
     /// <param name="orgText">The source text.</param>
     public List<OcrLine> ProcessRegex(List<IExtractionPattern> patterns, string orgText,
-        bool ignoreEmptyAlternatives, OcrLine line, Region region, bool stopOnFirst)
+        bool ignoreEmptyAlternatives, OcrLine line = null, Region region = null, bool stopOnFirst = false)
     {
         var results = new List<OcrLine>();
         

@@ -11,7 +11,7 @@ namespace Brateria.Enterprise.Activities.Extraction;
 
 public class ExcelReader : BaseTextReader
 {
-      public override (List<IAlternative> alternatives, OcrResult result) SearchRegex(string fileName, List<IExtractionPattern> patterns, Region region, bool ignoreEmptyAlternatives, bool stopOnFirst)
+      public override (List<IAlternative>, OcrResult) SearchRegex(string fileName, List<IExtractionPattern> patterns, Region region, bool ignoreEmptyAlternatives, bool stopOnFirst)
       {
             List<IAlternative>  alternatives = new List<IAlternative>();
             var result                       = new OcrResult();

@@ -9,6 +9,7 @@ using System.Text;
 
 namespace Brateria.Enterprise.Activities.Extraction
 {
+    using Structures = Brateria.Enterprise.Common.Structures;
     public class OcrReader : BaseTextReader
     {
         /// <summary>

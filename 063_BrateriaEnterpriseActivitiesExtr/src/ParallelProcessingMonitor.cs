@@ -30,7 +30,7 @@ public static class ParallelProcessingMonitor
     /// Gibt aggregierte Performance-Statistiken zurück
     /// </summary>
     /// <returns>Dictionary mit Statistiken pro Operation</returns>
-    public static Dictionary<string, (long Count, long TotalMs, double AverageMs)> GetStatistics()
+    public static Dictionary<string, (long count, long totalMs, double averageMs)> GetStatistics()
     {
         // For example, (2, 100) gives an average of 50.0.
         return _performanceStats.ToDictionary(

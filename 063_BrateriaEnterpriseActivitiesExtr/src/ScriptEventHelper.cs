@@ -1,3 +1,4 @@
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting;
@@ -33,7 +34,7 @@ public class ScriptEventHelper
             {
                 // Result blocks until the build finishes. A failed build throws with the build's
                 // error message.
-                var result = ScriptHandler.BuildInMemoryAsync().Result;
+                var result = ScriptHandler.BuildInMemoryAsync(CancellationToken.None).Result;
                 if (result.InMemoryAssembly != null)
                 {
                     Assembly scriptassembly = Assembly.Load(result.InMemoryAssembly, result.InMemorySymbolStore);
@@ -47,7 +48,7 @@ public class ScriptEventHelper
             }
             else
             {
-                Assembly scriptassembly = ScriptHandler.GetCompilationAssembly().Result ?? throw new Exception("ScriptHandler assembly was not loaded");
+                Assembly scriptassembly = ScriptHandler.GetCompilationAssembly(CancellationToken.None).Result ?? throw new Exception("ScriptHandler assembly was not loaded");
                 classtype = scriptassembly.ExportedTypes.FirstOrDefault(p => p.Name.Equals(Name,
                     StringComparison.InvariantCultureIgnoreCase));
             }

@@ -6,14 +6,29 @@ public enum AlternativeSortTypes
 {
     BestOf = 0,
     FirstOf = 1,
-    LastOf = 2
+    LastOf = 2,
+
+    // Names the locators use: Desc and Confidence sort by confidence (best first), Inverse and
+    // PositionDescending reverse the order.
+    Desc = BestOf,
+    Confidence = BestOf,
+    Inverse = LastOf,
+    PositionDescending = LastOf
 }
 
 public enum AnchorDistanceLogic
 {
     Within = 0,
     On = 1,
-    Outside = 2
+    Outside = 2,
+
+    // Names OcrReader and the locators use: the candidate lies within, at, or beyond the distance.
+    MinimumDistance = Within,
+    SmallerMinimum = Within,
+    TargetDistance = On,
+    Percentage = On,
+    Absolute = On,
+    MaximumDistance = Outside
 }
 
 public enum AnchorPositions
@@ -26,14 +41,41 @@ public enum AnchorPositions
     SW = 5,
     E = 6,
     W = 7,
-    C = 8
+    C = 8,
+
+    // Names OcrReader uses: where the anchor lies seen from the candidate.
+    North = N,
+    NorthEast = NE,
+    NorthWest = NW,
+    South = S,
+    SouthEast = SE,
+    SouthWest = SW,
+    East = E,
+    West = W,
+    Contained = C,
+
+    // Names the locators use for where the candidate lies seen from the anchor (the mirror of the
+    // above, as TrainableLocator and PersonLocator describe them).
+    Right = W,
+    Left = E,
+    Top = S,
+    Above = S,
+    Bottom = N,
+    Below = N,
+    BottomRight = NW,
+    TopLeft = SE,
+    AboveLeft = SE
 }
 
 public enum DatabaseTypes
 {
     Dictionary = 0,
     LocalDatabase = 1,
-    RelationalDatabase = 2
+    RelationalDatabase = 2,
+    Local = LocalDatabase,
+    Relational = RelationalDatabase,
+    // No database (a lookup rule without one never validates).
+    None = -1
 }
 
 public enum DestinationTypes
@@ -60,7 +102,9 @@ public enum FieldFormatterTypes
 public enum FieldTypes
 {
     Document = 0,
-    Batch = 1
+    Batch = 1,
+
+    Normal = Document
 }
 
 /// <summary>

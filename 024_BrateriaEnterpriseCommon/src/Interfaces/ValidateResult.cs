@@ -234,6 +234,11 @@ namespace Brateria.Enterprise.Common.Interfaces
             RulesFlow,
 
             /// <summary>
+            /// Extraction field
+            /// </summary>
+            Field,
+
+            /// <summary>
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
             Block = Profile

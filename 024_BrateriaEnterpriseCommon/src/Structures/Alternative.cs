@@ -42,6 +42,14 @@ namespace Brateria.Enterprise.Common.Structures
         public string DescriptionValue { get; set; }
         public string ErrDescription { get; set; }
         public string MatchedAnchorsString { get; set; }
+
+        /// <summary>
+        /// The anchor a matched anchor line was found by (OcrReader); not stored.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public ILocatorAnchor Anchor { get; set; }
+
         public string SearchItemName { get; set; }
 
         public string TrainingInitialTemplate { get; set; }

@@ -14,7 +14,7 @@ namespace Brateria.Enterprise.Common.Structures
     /// The lists start empty so the PageIndex setter and RemoveZones can iterate them without null
     /// checks.
     /// </summary>
-    public OcrPage(OcrPageTypes type)
+    public OcrPage(OcrPageTypes type = OcrPageTypes.None)
     {
       this.OcrPageType = type;
       this.Lines = new List<OcrLine>();
@@ -162,6 +162,7 @@ namespace Brateria.Enterprise.Common.Structures
       Aspose,
       FoxitExistingText,
       FoxitOcr,
+      TextSource,
       NormalLoaded = FoxitExistingText,
     }
   }

@@ -11,6 +11,7 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting.Objects;
+using DatabaseTypes = Brateria.Enterprise.Common.Interfaces.DatabaseTypes;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings;
 

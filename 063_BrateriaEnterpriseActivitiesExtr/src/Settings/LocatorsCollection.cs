@@ -12,6 +12,7 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Scripting.Objects;
+using LocatorTypes = Brateria.Enterprise.Common.Interfaces.LocatorTypes;
 using Brateria.Enterprise.SelectionListModel;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings

@@ -31,7 +31,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 			/// settings.
 			/// </summary>
 			Fixed,
-			Regex
+			Regex,
+			LocalDictionary = Fixed
 		}
 
 		public override DatabaseTypes DatabaseType

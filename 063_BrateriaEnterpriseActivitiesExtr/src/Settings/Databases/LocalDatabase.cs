@@ -76,7 +76,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 						}
 						else
 						{
-							locators = Extraction.Settings.Locators.LocatorsCollection.DatabaseLocators.Where(p => p.HasComponentId(Id));
+							locators = Extraction.Settings.LocatorsCollection.DatabaseLocators.Where(p => p.HasComponentId(Id));
 						}
 					}
 					else
@@ -157,7 +157,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 				try
 				{
 					{
-						strArr.AddRange(EncodingTextFileHelper.ReadLinesStreaming(connString, sharingMode: FileShare.ReadWrite, true));
+						strArr.AddRange(EncodingTextFileHelper.ReadLinesStreaming(connString, fileShare: FileShare.ReadWrite, true));
                     }
 
 					break;
@@ -368,7 +368,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
                 try
                 {
                     {
-                        l.AddRange(EncodingTextFileHelper.ReadLinesStreaming(connString, sharingMode: FileShare.ReadWrite, true));
+                        l.AddRange(EncodingTextFileHelper.ReadLinesStreaming(connString, fileShare: FileShare.ReadWrite, true));
                     }
 
                     break;
@@ -492,7 +492,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
             {
                 try
                 {
-                    l.AddRange(EncodingTextFileHelper.ReadLinesLimited(connString, 20, sharingMode: FileShare.ReadWrite, true));
+                    l.AddRange(EncodingTextFileHelper.ReadLinesLimited(connString, 20, fileShare: FileShare.ReadWrite, true));
 
                     break;
                 }

@@ -14,6 +14,7 @@ using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Scripting.Objects;
+using LocatorTypes = Brateria.Enterprise.Common.Interfaces.LocatorTypes;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 

@@ -224,7 +224,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                         {
                             // Word, Excel and PowerPoint files were already marked done, so only
                             // PDFs without usable text and image formats reach OCR here.
-                            var ocrResults = ocrResultProvider.GetOrGenerateOcrResults(doc, OcrSettingsId, OcrSettings, LocatorOcrType, UseFirstAvailableOcrResult, docProcess, skipEmpty: true);
+                            var ocrResults = ocrResultProvider.GetOrGenerateOcrResults(doc, OcrSettingsId, OcrSettings, LocatorOcrType, UseFirstAvailableOcrResult, docProcess, allMedia: true);
 
                             foreach (var ocrResult in ocrResults)
                             {

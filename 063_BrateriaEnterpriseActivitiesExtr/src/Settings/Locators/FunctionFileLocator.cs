@@ -82,7 +82,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
-                OcrSettings.Region.SearchablePages = "1-N";
+                ((Recognition.Settings.BaseRecognitionSettings)OcrSettings).Region.SearchablePages = "1-N";
             }
 
             Results.Clear();

@@ -10,6 +10,7 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.Objects;
+using LocatorTypes = Brateria.Enterprise.Common.Interfaces.LocatorTypes;
 using System.Diagnostics;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
@@ -261,7 +262,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     // CreateNew adds the ID to the class name so the copy cannot clash with the
                     // existing class.
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript,
-                        addIDToClassName: true);
+                        duplicateIfExists: true);
                     break;
                 case RulePasteLogic.Overwrite:
                     ScriptHandler.OverwriteDocument(FolderName, Name, StoredScript);

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.SelectionListModel;
+using Brateria.Enterprise.SelectionListBuilder;
 using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators;

@@ -1,3 +1,4 @@
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 
 namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators;

@@ -7,6 +7,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
         /// </summary>
         Regex,
         Fixed,
-        Dictionary
+        Dictionary,
+        RegExp = Regex
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.ML.OnnxRuntime;
+using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Newtonsoft.Json.Linq;
 using Brateria.Enterprise.Activities.Extraction.Settings.Spacy;

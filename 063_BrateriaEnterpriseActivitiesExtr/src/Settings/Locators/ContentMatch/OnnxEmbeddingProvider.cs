@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.ML.OnnxRuntime;
+using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using Tokenizers.DotNet;
 

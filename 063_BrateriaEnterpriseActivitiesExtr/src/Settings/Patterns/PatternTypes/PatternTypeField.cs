@@ -158,7 +158,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
                         // pattern never matches unless a rule is set.
                         if (ValidationRule != null)
                         {
-                            IValidationResult validationResult = ValidationRule.Execute(
+                            IValidationRuleResult validationResult = ValidationRule.Execute(
                                 doc, updatedResult, 0, progress, ct, 0, docProcess, null);
                             return validationResult.IsValidAll;
                         }
