@@ -28,7 +28,7 @@ public static partial class BuilderWorkspace
 
     public static ModelSettings Load(string root)
     {string? error=null; var loader=new ModelSettingsLoader(new InlineProgress(m=>error=m.Text));
-        if(!loader.TryLoadFromModelRoot(root,out var s,review:true,validateHuggingFacePaths:true))
+        if(!loader.TryLoadFromModelRoot(root,out var s,allowEmptyCatalog:true,strictCatalog:true))
             throw new InvalidDataException(error??"Cannot read model settings.");
         s.PublishCandidates=true; return s;
     }
@@ -49,7 +49,7 @@ public static partial class BuilderWorkspace
         var persisted=JsonSerializer.Deserialize<ModelSettings>(JsonSerializer.Serialize(settings,Json),Json)!;
         // A base model inside the root is stored relative to it. Paths outside the root stay
         // absolute.
-        if(Path.IsPathFullyQualified(persisted.OptimizationRecipe!.BaseModelPath) && ClassBuilderModelLayout.IsPathWithin(persisted.OptimizationRecipe.BaseModelPath,root,allowSame:true))
+        if(Path.IsPathFullyQualified(persisted.OptimizationRecipe!.BaseModelPath) && ClassBuilderModelLayout.IsPathWithin(persisted.OptimizationRecipe.BaseModelPath,root,includeRoot:true))
             persisted.OptimizationRecipe.BaseModelPath=Path.GetRelativePath(root,persisted.OptimizationRecipe.BaseModelPath);
         WriteJson(path,persisted);
     }
@@ -57,7 +57,7 @@ public static partial class BuilderWorkspace
     public static void Create(string root,string baseModel,IReadOnlyList<string> labels)
     {root=Path.GetFullPath(root);baseModel=Path.GetFullPath(baseModel);if(Directory.Exists(root)&&Directory.EnumerateFileSystemEntries(root).Any()) throw new IOException("Choose an empty model root.");
         BertOptimizedTrainingCoordinator.ValidateTransformersModel(baseModel,"base model");
-        if(ClassBuilderModelLayout.IsPathWithin(root,baseModel,allowSame:true)||ClassBuilderModelLayout.IsPathWithin(baseModel,root,allowSame:true))
+        if(ClassBuilderModelLayout.IsPathWithin(root,baseModel,includeRoot:true)||ClassBuilderModelLayout.IsPathWithin(baseModel,root,includeRoot:true))
             throw new IOException("Base model and new model root must be separate folders.");
         var settings=new ModelSettings{CatalogLabels=labels.ToList(),MaximumTrainEventSeconds=3600,OptimizationRecipe=new(){BaseModelPath="models/base",ConvertToOnnx=true}};
         ValidateCatalog(root,labels);foreach(var l in labels)ValidateLabel(l);
@@ -158,7 +158,7 @@ public static partial class BuilderWorkspace
     {var models=ClassBuilderModelLayout.ResolveModelsFolder(root);var marker=Path.Combine(models,".activation.json");if(!File.Exists(marker))return;
         // Both journal paths must lie strictly inside the models folder before any folder is
         // moved.
-        var j=JsonSerializer.Deserialize<ActivationJournal>(File.ReadAllText(marker),Json)!;foreach(var p in new[]{j.Staged,j.Backup})if(!ClassBuilderModelLayout.IsPathWithin(p,models,allowSame:false))throw new InvalidDataException("Invalid activation journal path.");
+        var j=JsonSerializer.Deserialize<ActivationJournal>(File.ReadAllText(marker),Json)!;foreach(var p in new[]{j.Staged,j.Backup})if(!ClassBuilderModelLayout.IsPathWithin(p,models,includeRoot:false))throw new InvalidDataException("Invalid activation journal path.");
         // If the backup still exists, the activation did not finish. Whatever now sits in active
         // is moved aside under a dot name, which Versions skips, and the backup is restored.
         var target=Path.Combine(models,"active");if(Directory.Exists(j.Backup))

@@ -94,15 +94,15 @@ namespace Brateria.Enterprise.ClassBuilderBert
 
          // Manifests
          TrainingManifestsWriter.WriteIterationManifest(
-             modelRootFolder: iterationFolder,
-             batchFolder: batchFolder,
+             iterFolder: iterationFolder,
+             newestBatchfolderName: batchFolder,
              excludedLabels: build.ExcludedLabels,
              totalRows: build.Rows.Count,
-             trainRows: build.TrainRows.Count,
-             valRows: build.ValidationRows.Count,
-             testRows: build.TestRows.Count,
-             labelCount: build.ByLabelTotal.Count,
-             byLabelSplit: build.ByLabelSplit);
+             trainTotal: build.TrainRows.Count,
+             valTotal: build.ValidationRows.Count,
+             testTotal: build.TestRows.Count,
+             totalLabels: build.ByLabelTotal.Count,
+             perLabel: build.ByLabelSplit);
 
          // Move only the selected, categorized source files into batch
          try

@@ -24,7 +24,7 @@ namespace Brateria.Enterprise.ClassBuilderBert.Repositories
             var service = db.Services
                 .Where(s => s.HostName == hostName
                             && s.ServiceIndex == serviceIndex
-                            && s.ServiceType == Services.ServiceTypes.BertTrainer)
+                            && s.ServiceType == ServiceTypes.BertTrainer)
                 .FirstOrDefault();
 
             // No row is created when none matches; the caller gets false.
