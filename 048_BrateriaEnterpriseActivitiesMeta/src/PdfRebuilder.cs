@@ -6,6 +6,7 @@ using foxit.pdf;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using PageRange = foxit.common.Range;
+using Path = System.IO.Path;
 using Resolution = Aspose.Pdf.Devices.Resolution;
 
 namespace Brateria.Enterprise.Activities.MetadataCleaning;

@@ -14,15 +14,17 @@ namespace Aspose.Pdf
             _page = page;
         }
 
-        public XImageCollection Images => _images ??= new XImageCollection(PdfBackend.ReadImages(_page));
+        public XImageCollection Images => _images ??= new XImageCollection(_page, PdfBackend.ReadImages(_page));
     }
 
     public sealed class XImageCollection : IEnumerable<XImage>
     {
+        private readonly Page _page;
         private readonly List<XImage> _images;
 
-        internal XImageCollection(List<XImage> images)
+        internal XImageCollection(Page page, List<XImage> images)
         {
+            _page = page;
             _images = images;
         }
 
@@ -30,6 +32,45 @@ namespace Aspose.Pdf
 
         /// <summary>Images are numbered from 1, as in Aspose.</summary>
         public XImage this[int index] => _images[index - 1];
+
+        /// <summary>
+        /// Puts the image in the stream (read by Magick.NET, written as JPEG) in place of image
+        /// <paramref name="index"/> (1-based): the page's image XObject gets the new data as a
+        /// DCTDecode stream with its size and colour space. Inline images cannot be replaced.
+        /// </summary>
+        public void Replace(int index, Stream stream)
+        {
+            var image = this[index];
+            if (string.IsNullOrEmpty(image.Name))
+            {
+                throw new NotSupportedException("Aspose.Pdf stand-in: replacing an inline image is not supported.");
+            }
+            var xobject = _page.Sharp.Resources.Elements.GetDictionary("/XObject")?.Elements.GetDictionary("/" + image.Name)
+                ?? throw new ArgumentException("The page has no image XObject named " + image.Name + ".", nameof(index));
+            using var magick = new ImageMagick.MagickImage(stream);
+            var jpeg = magick.ToByteArray(ImageMagick.MagickFormat.Jpeg);
+            if (xobject.Stream == null)
+            {
+                xobject.CreateStream(jpeg);
+            }
+            else
+            {
+                xobject.Stream.Value = jpeg;
+            }
+            xobject.Elements.SetName("/Filter", "/DCTDecode");
+            xobject.Elements.Remove("/DecodeParms");
+            xobject.Elements.Remove("/Decode");
+            xobject.Elements.SetInteger("/Width", (int)magick.Width);
+            xobject.Elements.SetInteger("/Height", (int)magick.Height);
+            xobject.Elements.SetInteger("/BitsPerComponent", 8);
+            xobject.Elements.SetName("/ColorSpace", magick.ColorSpace switch
+            {
+                ImageMagick.ColorSpace.CMYK => "/DeviceCMYK",
+                ImageMagick.ColorSpace.Gray => "/DeviceGray",
+                _ => "/DeviceRGB"
+            });
+            _page.Owner.Changed();
+        }
 
         public IEnumerator<XImage> GetEnumerator() => _images.GetEnumerator();
 

@@ -1,7 +1,6 @@
 using Aspose.Pdf;
 using Aspose.Pdf.Drawing;
 using Brateria.Enterprise.Activities.MetadataInventory.Settings;
-using Brateria.Enterprise.Common.Services.Logging;
 using Brateria.Enterprise.Common.Structures;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Activities.MetadataInventory.Settings;
-using Brateria.Enterprise.Common.Services.Logging;
 using Brateria.Enterprise.Common.Structures;
 
 using Aspose.Cells;

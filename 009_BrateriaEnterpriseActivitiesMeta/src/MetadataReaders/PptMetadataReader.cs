@@ -1,6 +1,5 @@
 using Aspose.Slides.Charts;
 using Brateria.Enterprise.Activities.MetadataInventory.Settings;
-using Brateria.Enterprise.Common.Services.Logging;
 using Brateria.Enterprise.Common.Structures;
 
 

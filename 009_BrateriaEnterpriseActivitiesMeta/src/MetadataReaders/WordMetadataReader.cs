@@ -1,6 +1,5 @@
 using Aspose.Words.Properties;
 using Brateria.Enterprise.Activities.MetadataInventory.Settings;
-using Brateria.Enterprise.Common.Services.Logging;
 using Brateria.Enterprise.Common.Structures;
 
 namespace Brateria.Enterprise.Activities.MetadataInventory.MetadataReaders

@@ -10,4 +10,6 @@ public enum DocumentStatus
     NotStarted = 0,
     InProgress = 1,
     Processed = 2,
+    MetadataCleaned = 3,
+    MetadataCleanError = -2,
 }

@@ -89,7 +89,7 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners
                     // Clean per-page annotations (link actions, attachments and other annotations).
                     CleanAnnotations(doc, settings);
 
-                    using (var metadata = new Metadata(doc))
+                    using (var metadata = new foxit.pdf.Metadata(doc))
                     {
                         // Producer, keyword and custom-key changes happen only when Foxit reports
                         // non-empty metadata.

@@ -125,6 +125,65 @@ namespace Aspose.Pdf.Annotations
             }
         }
 
+        /// <summary>
+        /// Draws the annotation's normal appearance (/AP /N, or its /AS state) into the page content,
+        /// fitted to /Rect as a PDF viewer does, and removes the annotation. A hidden annotation or
+        /// one without an appearance is only removed.
+        /// </summary>
+        public void Flatten()
+        {
+            var page = Page.Sharp;
+            var normal = Sharp.Elements.GetDictionary("/AP")?.Elements.GetDictionary("/N");
+            if (normal != null && normal.Stream == null && Sharp.Elements.GetName("/AS") is { Length: > 0 } state)
+            {
+                normal = normal.Elements.GetDictionary(state);
+            }
+            var hidden = (Sharp.Elements.GetInteger("/F") & 0x22) != 0;
+            var rect = Sharp.Elements.GetRectangle("/Rect");
+            if (normal?.Stream != null && normal.Reference != null && !hidden && rect.Width > 0 && rect.Height > 0)
+            {
+                // The form's bounding box, moved by its /Matrix, is fitted onto /Rect (PDF 32000 12.5.5).
+                var box = normal.Elements.GetRectangle("/BBox");
+                var m = normal.Elements.GetArray("/Matrix") is { Elements.Count: 6 } array
+                    ? Enumerable.Range(0, 6).Select(i => array.Elements.GetReal(i)).ToArray()
+                    : new double[] { 1, 0, 0, 1, 0, 0 };
+                var xs = new List<double>();
+                var ys = new List<double>();
+                foreach (var (x, y) in new[] { (box.X1, box.Y1), (box.X2, box.Y1), (box.X1, box.Y2), (box.X2, box.Y2) })
+                {
+                    xs.Add(m[0] * x + m[2] * y + m[4]);
+                    ys.Add(m[1] * x + m[3] * y + m[5]);
+                }
+                var width = xs.Max() - xs.Min();
+                var height = ys.Max() - ys.Min();
+                var sx = width > 0 ? rect.Width / width : 1;
+                var sy = height > 0 ? rect.Height / height : 1;
+                var tx = rect.X1 - xs.Min() * sx;
+                var ty = rect.Y1 - ys.Min() * sy;
+
+                var xobjects = page.Resources.Elements.GetDictionary("/XObject");
+                if (xobjects == null)
+                {
+                    xobjects = new PdfDictionary(Page.Owner.Sharp);
+                    page.Resources.Elements["/XObject"] = xobjects;
+                }
+                var name = "/FlatAnnot1";
+                for (var k = 2; xobjects.Elements.ContainsKey(name); k++)
+                {
+                    name = "/FlatAnnot" + k;
+                }
+                xobjects.Elements[name] = normal.Reference;
+
+                // The page's own content is closed in q/Q, so a transformation it leaves open does not move the appearance.
+                var c = System.Globalization.CultureInfo.InvariantCulture;
+                page.Contents.PrependContent().CreateStream(System.Text.Encoding.ASCII.GetBytes("q\n"));
+                page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes(
+                    string.Format(c, "Q\nq {0:0.#####} 0 0 {1:0.#####} {2:0.#####} {3:0.#####} cm {4} Do Q\n", sx, sy, tx, ty, name)));
+            }
+            page.Annotations.Remove(Sharp);
+            Page.Owner.Changed();
+        }
+
         internal PdfArray ColorArray(Color color)
         {
             var array = new PdfArray(Page.Owner.Sharp);
