@@ -69,8 +69,8 @@ public sealed class SelectionListCrossmatchRun : IDisposable
 		{
 			try
 			{
-				secondaryResult = secondary.ExecutePreparedTestDocument(result.Document, model, progress, ct,
-					session: session, process: process, targetText: targetText, ignorePages: ignorePages);
+				secondaryResult = secondary.ExecutePreparedTestDocument(result.Document, model, progress, ct, null, null,
+					session: session, documentProcess: process, targetText: targetText, ignorePageRestrictions: ignorePages);
 				completed.Add(result.Document, secondaryResult);
 			}
 			catch (OperationCanceledException) { throw; }
