@@ -41,4 +41,10 @@ public sealed record WorkProcessRuleEvidence(
     string FamilyRef,
     int Page,
     double Weight,
-    string Status);
+    string Status)
+{
+    /// <summary>The weight the hit counted for (0 when deduplicated in its family); the diagnostics' name.</summary>
+    public double Contribution => Weight;
+    /// <summary>Why it counted or not (COUNTED, FAMILY_DEDUPLICATED ...); the diagnostics' name.</summary>
+    public string Reason => Status;
+}

@@ -41,6 +41,10 @@ public sealed record BertFusionBinding(
     /// <summary>"svm" or "hybrid".</summary>
     public string SourceMethod { get; init; } = "svm";
     public string[] BertActiveLabels { get; init; } = [];
+    /// <summary>The classifier's identity (the content hash of its files) and the SVM manifest hash under the names the diagnostics use.</summary>
+    public string ModelId => BertModelIdentity;
+    public string BertFilesSha256 => BertModelIdentity;
+    public string SvmManifestSha256 => SvmManifestHash;
 
     public string PairId => ModelJson.Hash(string.Join("\n", "bert-fusion-pair-v1", SvmManifestHash, BertModelIdentity, CatalogHash,
         SvmTextProfile, BertTextProfile, SourceMethod, string.Join("\t", Labels), string.Join("\t", BertActiveLabels.Order(StringComparer.Ordinal))));

@@ -359,10 +359,10 @@ public sealed class SelectionListModelDiagnostics
                         // Catalog labels must be unique per document or ToDictionary throws.
                         var cat=(d.Catalog?.Processes??Array.Empty<CatalogProcessDiagnostic>()).ToDictionary(p=>p.Label,StringComparer.Ordinal);
                         // A label missing from one source leaves that source's columns blank.
-                        foreach(var key in d.SvmLabels.Union(cat.Keys).Union(hyb.Keys).Order(StringComparer.Ordinal))
+                        foreach(var labelKey in d.SvmLabels.Union(cat.Keys).Union(hyb.Keys).Order(StringComparer.Ordinal))
                         {
-                            svm.TryGetValue(key,out var s);hyb.TryGetValue(key,out var h);cat.TryGetValue(key,out var k);
-                            Line(w,ids[i],Label(key),s?.Rank,s?.Score,k?.Rank,k?.Raw,Stage(k?.Stage),k?.Positive,k?.Unique,k?.Content,k?.Required,h?.Rank,h?.Score);
+                            svm.TryGetValue(labelKey,out var s);hyb.TryGetValue(labelKey,out var h);cat.TryGetValue(labelKey,out var k);
+                            Line(w,ids[i],Label(labelKey),s?.Rank,s?.Score,k?.Rank,k?.Raw,Stage(k?.Stage),k?.Positive,k?.Unique,k?.Content,k?.Required,h?.Rank,h?.Score);
                         }
                     }
                 }
