@@ -1050,6 +1050,7 @@ public enum SrcApplications
     FlowConditions = 7,
 
     // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
+    SDK = Other,
     Admin = Other,
     QVBridge = Other,
     XMLRunner = Other

@@ -239,6 +239,11 @@ namespace Brateria.Enterprise.Common.Interfaces
             Setting,
 
             /// <summary>
+            /// Extraction field
+            /// </summary>
+            Field,
+
+            /// <summary>
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
             Block = Profile,
