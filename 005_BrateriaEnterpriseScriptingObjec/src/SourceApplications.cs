@@ -18,6 +18,8 @@ namespace Brateria.Enterprise.Scripting.Objects
         DocumentReviewActivity = 10,
         DocumentReviewModule = 11,
         SelectionListLocator = 12,
+        // Pinned selection-list scripts replayed from a bundle (011 SelectionListScriptBundle).
+        Telemetry = 13,
 
         AutoCheck = ValidationActivity
     }

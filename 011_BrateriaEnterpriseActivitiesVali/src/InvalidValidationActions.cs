@@ -16,6 +16,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// SendToError
 		/// </summary>
 		[Description("Send batch to error flow")]
-		SendToError = 1
+		SendToError = 1,
+		ContinueProcess = SendToValidationModule,
+		Throw = SendToError
 	}
 }

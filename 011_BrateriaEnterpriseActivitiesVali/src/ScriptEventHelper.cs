@@ -103,7 +103,7 @@ public class ScriptEventHelper
         {
             SCProcess b = new();
             b.Initialize(batch);
-            _script.Batch_Closed(b, state);
+            _script.Batch_Closed(b, (SCProcessStates)state);
         }
     }
 

@@ -87,11 +87,11 @@ public static class SelectionListProfileSnapshot
                 return lookupRule.ValidationRule;
             if (name == "StoredComponents")
             {
-                var dependency = target switch
+                IItemsCopyPaste dependency = target switch
                 {
                     ValidationFormLookupBaseDatabase lookup => lookup.Database,
                     ValidationRuleLookup lookup => lookup.Database,
-                    ValidationRuleListType.ValidationRuleListTypeDict lookup => lookup.Dictionary,
+                    ValidationRules.ValidationRuleListType.ValidationRuleListTypeDict lookup => lookup.Dictionary,
                     ValidationRuleDate settings => settings.Formatter,
                     FieldFormatters.FieldFormatterDate formatter => formatter.Dictionary,
                     _ => null

@@ -15,6 +15,7 @@ using Brateria.Enterprise.Common.ConfigurationMetadata;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Scripting;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using JsonSerializer = System.Text.Json.JsonSerializer;
 using JsonException = System.Text.Json.JsonException;
 
@@ -211,7 +212,7 @@ public sealed class SelectionListValidationSettings : SettingsProfile
         }
         else
         {
-            if (validation.ProfileType != ValidationSettings.ProfileTypes.Document)
+            if (validation.ProfileType != ValidationProfileTypes.Single)
             {
                 errors.Add("The linked validation profile must be a single-document profile.");
             }

@@ -710,7 +710,7 @@ public class ValidationSettings : SettingsProfile, IScriptObject
         if (!string.IsNullOrWhiteSpace(StoredScript))
             switch (logic)
             {
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Create:
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript, false, true);
                     break;
                 case RulePasteLogic.Add:

@@ -1051,7 +1051,10 @@ public enum SrcApplications
     // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
     Admin = Other,
     QVBridge = Other,
-    XMLRunner = Other
+    XMLRunner = Other,
+    Customized = Other,
+    // The validation activity's own formatting pass (011 Validator).
+    Recognition = ValidationActivity
 }
 
 /// <summary>
@@ -1249,7 +1252,10 @@ public enum ValidationExportQuality
 {
     High = 0,
     Normal = 1,
-    Low = 2
+    Low = 2,
+    Best = High,
+    Good = Normal,
+    Bad = Low
 }
 
 public enum ValidationFormLookupTypes

@@ -35,7 +35,7 @@ public class FieldFormatterAmount : FieldFormatterBase
     /// </summary>
     public int OutputDecimalCount { get; set; }
     
-    public override string FormatValue(string value, Action<string> logMsg, Action<string> logInfo, CancellationToken ct, SrcApplications source)
+    public override string FormatValue(string value, Action<string> logMsg = null, Action<string> logInfo = null, CancellationToken ct = default, SrcApplications source = SrcApplications.Other)
     {
         if (string.IsNullOrWhiteSpace(value))
         {

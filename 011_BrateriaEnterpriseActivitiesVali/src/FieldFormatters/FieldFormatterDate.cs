@@ -136,7 +136,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
             }
         }
         
-        public override string FormatValue(string value, Action<string> logMsg, Action<string> logInfo, CancellationToken ct, SrcApplications source)
+        public override string FormatValue(string value, Action<string> logMsg, Action<string> logInfo, CancellationToken ct, SrcApplications source = SrcApplications.Other)
         {
             // Blank input returns an empty string without any format having to match.
             if (String.IsNullOrWhiteSpace(value))

@@ -129,7 +129,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
             obj.LogInfo = logInfo;
             obj.LogMsg = logMsg;
             obj.CancellationToken = ct;
-            obj.SourceApplication = source;
+            obj.SourceApplication = (SourceApplications)source;
             //execute the function formattefield
             
             FieldFormatterResult result = null;

@@ -8,7 +8,6 @@ using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Validat
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Extensions;
 
 namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 {

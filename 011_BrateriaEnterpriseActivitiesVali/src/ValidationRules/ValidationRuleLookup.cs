@@ -1,7 +1,5 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Scripting;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction.Settings;
@@ -11,7 +9,7 @@ using System.Xml;
 namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 
 [Serializable]
-public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup
+public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, IValidationRuleMulti
 {
 	private Guid _databaseId;
 

@@ -6,7 +6,6 @@ using System.Xml;
 using System.Text.RegularExpressions;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
 using System.Text.Json.Serialization;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Job;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common;
@@ -131,7 +130,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             scriptObj.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Detail));
             scriptObj.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
             scriptObj.CancellationToken = ct;
-            scriptObj.SourceApplication = source;
+            scriptObj.SourceApplication = (SourceApplications)source;
             if (docProcess != null)
             {
                 scriptObj.Batch = new Extraction::SCProcess();
@@ -229,7 +228,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
         {
             // Capturing the script text for copy/paste also makes the Name setter skip document
             // handling until UnStoreItems clears it.
-            this.StoredScript = ScriptHandler.DocumentLoadAndGetText(Name, FolderName);
+            this.StoredScript = ScriptHandler.DocumentLoadAndGetText(Name, FolderName, "");
         }
         public override void UnStoreItems()
         {

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Job;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 

@@ -33,7 +33,11 @@ public enum DatabaseTypes
 {
     Dictionary = 0,
     LocalDatabase = 1,
-    RelationalDatabase = 2
+    RelationalDatabase = 2,
+    Local = LocalDatabase,
+    Relational = RelationalDatabase,
+    // No database (a lookup rule without one never validates).
+    None = -1
 }
 
 public enum DestinationTypes
@@ -54,7 +58,10 @@ public enum FieldFormatterTypes
     Simple = 0,
     Date = 1,
     Script = 2,
-    Amount = 3
+    Amount = 3,
+    SimpleRules = Simple,
+    // A script formatter pinned into a selection-list bundle (011 SelectionListScriptBundle).
+    Post = Script
 }
 
 public enum FieldTypes

@@ -76,6 +76,11 @@ public interface IAlternative
     bool IsValidationFieldRequired { get; set; }
 
     /// <summary>
+    /// Other candidates found for the same value (011 ValidationRuleInvoice strips their signs).
+    /// </summary>
+    System.Collections.Generic.List<IAlternative> Alternatives { get; }
+
+    /// <summary>
     /// Takes over the field-wide validation flags of the result the alternative is added to.
     /// </summary>
     void InheritPropertiesFromResult(IExtractionResult result);

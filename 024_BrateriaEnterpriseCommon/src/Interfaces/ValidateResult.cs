@@ -236,7 +236,9 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// <summary>
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
-            Block = Profile
+            Block = Profile,
+            Validation = ValidationRule,
+            Formatter = FieldFormatter
         }
         #endregion
     }

@@ -26,6 +26,13 @@ namespace Brateria.Enterprise.Common.Structures
 
         public OcrLine Line { get => line; set => line = value; }
 
+        /// <summary>
+        /// Other candidates found for the same value; not stored.
+        /// </summary>
+        [Newtonsoft.Json.JsonIgnore]
+        [System.Text.Json.Serialization.JsonIgnore]
+        public System.Collections.Generic.List<IAlternative> Alternatives { get; } = new();
+
         public WorkflowDocument Document { get; set; }
 
         public int MediaIndex { get; set; }

@@ -7,11 +7,8 @@ using System.Threading;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Logger;
-using Brateria.Enterprise.Common.Repositories;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting;
-using Brateria.Enterprise.Shared.Common;
 
 #nullable disable
 namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleFunctions

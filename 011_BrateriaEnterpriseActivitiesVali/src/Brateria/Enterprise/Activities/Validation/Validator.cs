@@ -1,6 +1,5 @@
 using Aspose.Pdf;
 using ImageMagick;
-using Brateria.Enterprise.Activities.Routing.Repository;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
