@@ -21,6 +21,9 @@ namespace Brateria.Enterprise.Scripting.Objects
         // Pinned selection-list scripts replayed from a bundle (011 SelectionListScriptBundle).
         Telemetry = 13,
 
-        AutoCheck = ValidationActivity
+        AutoCheck = ValidationActivity,
+        Workflow = ExtractionActivity,
+        Inbound = ExtractionActivity,
+        SelectionList = SelectionListLocator
     }
 }
