@@ -1084,6 +1084,9 @@ public enum SupportedFileFormats
     PDFSigned = 20,
     PDFProtected = 21,
     PDFText = 22,
+    PDF_SIGNED = PDFSigned,
+    PDF_ENCRYPTED = PDFProtected,
+    PDF_TEXT_IMAGES = PDFText,
     [Description("TIF/TIFF")]
     TIF = 23,
     GIF = 25,

@@ -31,6 +31,8 @@ using Brateria.Enterprise.Scripting.Objects;
 using Document = Aspose.Pdf.Document;
 using Encoding = System.Text.Encoding;
 using PdfSettings = Brateria.Enterprise.Activities.FileConverter.Settings.ConversionSettings.PdfSettings;
+using ConversionSettings = Brateria.Enterprise.Activities.FileConverter.Settings.ConversionSettings;
+using CompressionSettings = Brateria.Enterprise.Activities.FileConverter.Settings.CompressionSettings;
 
 namespace Brateria.Enterprise.Activities.FileConverter;
 
@@ -1900,7 +1902,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 case PdfExportTypes.Abbyy:
                     // As in ConvertPdf, the medium is matched by exact path, with a temporary
                     // WorkflowDocument when none matches.
-                    medium = wfd.Media.FirstOrDefault(p =>
+                    var medium = wfd.Media.FirstOrDefault(p =>
                                                           p.FileName.Equals(srcFile));
                     if (medium == null)
                     {

@@ -7,6 +7,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         /// </summary>
         Internal,
         CommandLine,
-        Predefined
+        Predefined,
+        Legacy = CommandLine
     }
 }

@@ -7,5 +7,5 @@ namespace Brateria.Enterprise.Activities.FileConverter.Settings.ConversionSettin
     /// number.
     /// </summary>
     [SuppressMessage("ReSharper", "InconsistentNaming")]
-    public enum ScalingFormats { Auto, Letter, Legal, A3, A4, A5, Disabled }
+    public enum ScalingFormats { Auto, Letter, Legal, A3, A4, A5, Disabled, AdaptiveA3Landscape }
 }
