@@ -15,7 +15,7 @@ namespace Brateria.Enterprise.Common
     /// </summary>
     public static class SettingsLoader
     {
-        public static string LoadString(this XmlNode node, string name, bool optional)
+        public static string LoadString(XmlNode node, string name, bool optional)
         {
             XmlNode child = Find(node, name, optional);
             return child == null ? "" : child.InnerText;
@@ -30,7 +30,7 @@ namespace Brateria.Enterprise.Common
         /// <summary>
         /// Booleans are written with bool.ToString, so "True" and "False" (any case) are read.
         /// </summary>
-        public static bool LoadBoolean(this XmlNode node, string name, bool optional)
+        public static bool LoadBoolean(XmlNode node, string name, bool optional)
         {
             return Load(node, name, optional, false, bool.Parse);
         }

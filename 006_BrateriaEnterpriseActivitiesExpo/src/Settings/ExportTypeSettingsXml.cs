@@ -34,8 +34,8 @@ namespace Brateria.Enterprise.Activities.ExportGeneral.Settings
         {
             // xnMain is the parent of the element SaveToXml produced, not that element itself.
             var xn = xnMain.SelectSingleNode("ExportFormatSettings");
-            IsXslEnabled = xn.LoadBoolean("IsXslEnabled", optional);
-            XslFileName = xn.LoadString("XslFileName", optional);
+            IsXslEnabled = SettingsLoader.LoadBoolean(xn, "IsXslEnabled", optional);
+            XslFileName = SettingsLoader.LoadString(xn, "XslFileName", optional);
 
             return this;
         }
