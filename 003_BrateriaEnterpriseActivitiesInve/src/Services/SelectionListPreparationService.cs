@@ -16,6 +16,7 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Repository.Data;
 using Brateria.Enterprise.Repository.Entities;
 using Brateria.Enterprise.Repository.Helpers;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Microsoft.EntityFrameworkCore;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
 using TypeNameHandling = Newtonsoft.Json.TypeNameHandling;

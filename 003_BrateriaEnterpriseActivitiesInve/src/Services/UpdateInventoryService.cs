@@ -13,6 +13,7 @@ using Brateria.Enterprise.Repository.Data;
 using Brateria.Enterprise.Repository.Entities;
 using Brateria.Enterprise.Repository.Helpers;
 using Brateria.Enterprise.Repository.Services;
+using DocumentState = Brateria.Enterprise.Repository.Entities.DocumentState;
 
 namespace Brateria.Enterprise.Activities.Inventory.Services;
 
@@ -469,7 +470,7 @@ internal sealed class UpdateInventoryService
 
     private static bool IsErrorDocument(WorkflowDocument document)
     {
-        return document.DocumentState?.State == DocumentState.DocumentStates.Error;
+        return document.DocumentState?.State == Common.Structures.DocumentState.DocumentStates.Error;
     }
 
     private static string? ResolveFinalStateNote(WorkflowDocument document, DocumentState targetState)

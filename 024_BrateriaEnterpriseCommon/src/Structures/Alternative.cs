@@ -47,6 +47,7 @@ namespace Brateria.Enterprise.Common.Structures
         public string TrainingInitialTemplate { get; set; }
         public Guid? TrainingInitialFieldId { get; set; }
         public OcrLine TrainingInitialLine { get; set; }
+        public List<VisualDetectionEvidence> VisualDetections { get; set; }
 
         public double Confidence { get; set; }
         public double OmrFillPerc { get; set; }
