@@ -1053,7 +1053,10 @@ public enum SrcApplications
     SDK = Other,
     Admin = Other,
     QVBridge = Other,
-    XMLRunner = Other
+    XMLRunner = Other,
+    Customized = Other,
+    // The validation activity's own formatting pass (011 Validator).
+    Recognition = ValidationActivity
 }
 
 /// <summary>
@@ -1086,6 +1089,9 @@ public enum SupportedFileFormats
     PDFSigned = 20,
     PDFProtected = 21,
     PDFText = 22,
+    PDF_SIGNED = PDFSigned,
+    PDF_ENCRYPTED = PDFProtected,
+    PDF_TEXT_IMAGES = PDFText,
     [Description("TIF/TIFF")]
     TIF = 23,
     GIF = 25,
@@ -1251,7 +1257,10 @@ public enum ValidationExportQuality
 {
     High = 0,
     Normal = 1,
-    Low = 2
+    Low = 2,
+    Best = High,
+    Good = Normal,
+    Bad = Low
 }
 
 public enum ValidationFormLookupTypes

@@ -31,6 +31,8 @@ using Brateria.Enterprise.Scripting.Objects;
 using Document = Aspose.Pdf.Document;
 using Encoding = System.Text.Encoding;
 using PdfSettings = Brateria.Enterprise.Activities.FileConverter.Settings.ConversionSettings.PdfSettings;
+using ConversionSettings = Brateria.Enterprise.Activities.FileConverter.Settings.ConversionSettings;
+using CompressionSettings = Brateria.Enterprise.Activities.FileConverter.Settings.CompressionSettings;
 
 namespace Brateria.Enterprise.Activities.FileConverter;
 
@@ -1900,7 +1902,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 case PdfExportTypes.Abbyy:
                     // As in ConvertPdf, the medium is matched by exact path, with a temporary
                     // WorkflowDocument when none matches.
-                    medium = wfd.Media.FirstOrDefault(p =>
+                    var medium = wfd.Media.FirstOrDefault(p =>
                                                           p.FileName.Equals(srcFile));
                     if (medium == null)
                     {
@@ -2928,7 +2930,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 // The stylesheet is looked up in a CraneUBL folder beside the executing assembly.
                 // UnescapeDataString decodes escapes such as %20 that UriBuilder puts into the
                 // path.
-                var settingResource = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(dllLocation).Path)), "CraneUBL\\CraneUBL2UN380Invoice-html-NL.xsl");
+                var settingResource = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(dllLocation).Path)), "CraneUBL", "CraneUBL2UN380Invoice-html-NL.xsl");
                 using (var reader = new StringReader(doc.InnerXml))
                 {
                     using (var xmlReader = XmlReader.Create(reader))

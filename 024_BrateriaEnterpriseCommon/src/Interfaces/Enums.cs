@@ -96,7 +96,10 @@ public enum FieldFormatterTypes
     Simple = 0,
     Date = 1,
     Script = 2,
-    Amount = 3
+    Amount = 3,
+    SimpleRules = Simple,
+    // A script formatter pinned into a selection-list bundle (011 SelectionListScriptBundle).
+    Post = Script
 }
 
 public enum FieldTypes

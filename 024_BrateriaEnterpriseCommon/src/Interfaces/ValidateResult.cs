@@ -247,7 +247,9 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
             Block = Profile,
-            Unknown = None
+            Unknown = None,
+            Validation = ValidationRule,
+            Formatter = FieldFormatter
         }
         #endregion
     }
