@@ -147,6 +147,7 @@ public enum ActivityTypes
     SendToError = 61,
     StoredProcedure = 62,
     Queue = 63,
+    AnonymizeAsync = 64,
 
     // The names the callers use for the members above (the switch in ActivityContainer, the
     // profile defaults, the designer, the portal): each means the member it is set to.
@@ -254,6 +255,8 @@ public enum ActivityTypes
     Flag = CompletionProcessed,
     ForceFlag = CompletionError,
     Start = Import,
+    StartActivity = Import,
+    Anonymize = Redaction,
     Process = Workflow,
     Activity = Workflow,
     Termination = CompletionProcessed,
@@ -370,13 +373,22 @@ public enum Addons
     [Description("Advanced Classification")]
     AbbyyClassification = 7,
     [Description("Classifier")]
-    Classifier = 13
+    Classifier = 13,
+
+    // The name the licence checks use for the base recognition add-on.
+    Abbyy = AbbyyBase,
+    ABBYY3 = AbbyyBase
 }
 
 public enum Applications
 {
     FileImport = 0,
-    MailImport = 1
+    MailImport = 1,
+
+    // Other names the callers use.
+    File = FileImport,
+    FileSystem = FileImport,
+    Mail = MailImport
 }
 
 public enum AuthenticationTypes
@@ -1051,7 +1063,8 @@ public enum SrcApplications
     // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
     Admin = Other,
     QVBridge = Other,
-    XMLRunner = Other
+    XMLRunner = Other,
+    Unknown = Other
 }
 
 /// <summary>

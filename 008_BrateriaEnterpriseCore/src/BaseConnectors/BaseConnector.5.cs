@@ -6,7 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Common.Exceptions;
-using Common.FileSanitizer;
+using static Common.FileSanitizer;
 using Settings;
 using Brateria.Enterprise.Activities.MailNotification;
 using Brateria.Enterprise.Activities.MailNotification.Settings;

@@ -128,7 +128,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// <returns>
         /// Returns the loaded ArchivePurgeSettings.
         /// </returns>
-        public ArchivePurgeSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public ArchivePurgeSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             // This overwrites every field on this instance and returns it, so the call can be
             // chained.
@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// </summary>
         /// <param name="parentIds">Server ids for which the eventual settings should be examined.</param>
         /// <returns>A list of validation results.</returns>
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds)
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             List<ValidateResult> result = new List<ValidateResult>();
 

@@ -7,6 +7,7 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Triggers;
+using static Brateria.Enterprise.Common.FileSanitizer;
 using System.Text.RegularExpressions;
 using System.Xml;
 

@@ -11,6 +11,7 @@ using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.Data.SqlClient;
 using System.Data;
 using Brateria.Enterprise.Common;
+using ConfigurationMetadata = Brateria.Enterprise.Common.ConfigurationMetadata;
 using Brateria.Enterprise.Common.Interfaces;
 
 namespace Brateria.Enterprise.Core.Settings
@@ -146,7 +147,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// </summary>
         /// <param name="xnMain">Configuration XML</param>
         /// <param name="optional">Whether to give an error when an item is not found in the configuration XML</param>
-        public DataBaseSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public DataBaseSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             XmlNode child = xnMain.SelectSingleNode("DataBaseSettings");
 
@@ -170,7 +171,7 @@ namespace Brateria.Enterprise.Core.Settings
             return this;
         }
 
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds)
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             var result = new List<ValidateResult>();
 

@@ -10,6 +10,8 @@ namespace Brateria.Enterprise.Core.Settings
         [Description("File name")]
         FileName,
         [Description("File creation date")]
-        DateCreated
+        DateCreated,
+        [Description("None")]
+        None
     }
 }

@@ -4,6 +4,7 @@ using System.Xml;
 using System.IO;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common;
+using ConfigurationMetadata = Brateria.Enterprise.Common.ConfigurationMetadata;
 
 namespace Brateria.Enterprise.Core.Settings
 {
@@ -63,7 +64,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// </summary>
         /// <param name="xnMain">Configuration XML</param>
         /// <param name="optional">Whether to give an error when an item is not found in the configuration XML</param>
-        public FolderSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public FolderSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             XmlNode child = xnMain.SelectSingleNode("FolderSettings");
 
@@ -83,7 +84,7 @@ namespace Brateria.Enterprise.Core.Settings
             return this;
         }
 
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds)
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             var result = new List<ValidateResult>();
 

@@ -240,7 +240,7 @@ namespace Brateria.Enterprise.Core.Settings
         }
 
         #nullable enable
-        public LicenseSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public LicenseSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             // xn is null when there is no LicenseSettings child. Each loader call below then
             // receives null together with the optional flag.
@@ -820,7 +820,7 @@ namespace Brateria.Enterprise.Core.Settings
             return false;
         }
 
-        public List<ValidateResult> Validate(List<Guid> parentIds)
+        public List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             var output = new List<ValidateResult>();
 

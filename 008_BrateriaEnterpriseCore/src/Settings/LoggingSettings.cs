@@ -211,7 +211,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// <param name="xnMain"></param>
         /// <param name="optional"></param>
         /// <returns></returns>
-        public LoggingSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public LoggingSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             XmlNode xn = xnMain.SelectSingleNode("LoggingSettings");
             this.LogFolder = SettingsLoader.LoadString(xn, "LogFolder", optional);
@@ -237,7 +237,7 @@ namespace Brateria.Enterprise.Core.Settings
         /// </summary>
         /// <param name="parentIds"></param>
         /// <returns></returns>
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds)
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             List<ValidateResult> results = new List<ValidateResult>();
             if (this.Enabled)

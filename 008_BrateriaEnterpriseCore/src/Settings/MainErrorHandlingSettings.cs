@@ -145,7 +145,7 @@ namespace Brateria.Enterprise.Core.Settings {
         /// This expects a MainErrorHandlingSettings child under xnMain. It overwrites this instance
         /// in place and returns it for chaining.
         /// </summary>
-        public MainErrorHandlingSettings LoadFromXml(XmlNode xnMain, bool optional) {
+        public MainErrorHandlingSettings LoadFromXml(XmlNode xnMain, bool optional = false) {
             XmlNode xnTemp = xnMain.SelectSingleNode("MainErrorHandlingSettings");
             SendAlertMailOnInitialError = SettingsLoader.LoadBoolean(xnTemp, "SendAlertMailOnInitialError", optional);
             SendAlertMailOnUnfinishedImport = SettingsLoader.LoadBoolean(xnTemp, "SendAlertMailOnUnfinishedImport", optional);
@@ -160,7 +160,7 @@ namespace Brateria.Enterprise.Core.Settings {
             return this;
         }
 
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds) {
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null) {
             List<ValidateResult> errors = new List<ValidateResult>();
 
 

@@ -13,5 +13,8 @@ namespace Brateria.Enterprise.Core.Settings
 
         [Description("Each folder as separate batch")]
         FolderAsObject,         //1
+
+        [Description("Each message as separate batch")]
+        MessageAsObject,        //2
     }
 }

@@ -59,7 +59,7 @@ public class TestDocumentsSettings : IMigrate
         return xmlMain;
     }
 
-    public TestDocumentsSettings LoadFromXml(System.Xml.XmlNode xnMain, bool optional)
+    public TestDocumentsSettings LoadFromXml(System.Xml.XmlNode xnMain, bool optional = false)
     {
         // Expects the parent of the TestDocumentsSettings element, whereas SaveToXml returns that
         // element itself.

@@ -12,11 +12,18 @@ namespace Brateria.Enterprise.Core.Settings
 
         [Description("Trigger with xml content")]
         TriggerXml,          //2
+
+        [Description("File count")]
+        FileCount = 3,
         
         /// <summary>
         /// Script is pinned to 4, leaving 3 unused after TriggerXml.
         /// </summary>
         [Description("Script")]
         Script = 4,
+
+        // Other names the callers use.
+        None = MinTimeModified,
+        TriggerFile = TriggerSimple,
     }
 }

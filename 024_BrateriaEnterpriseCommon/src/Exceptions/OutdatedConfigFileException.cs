@@ -14,4 +14,9 @@ public class OutdatedConfigFileException : Exception
         : base(message)
     {
     }
+
+    /// <summary>
+    /// The version the configuration file was saved with.
+    /// </summary>
+    public string Version { get; set; }
 }

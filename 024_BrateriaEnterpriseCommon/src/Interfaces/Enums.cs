@@ -60,7 +60,8 @@ public enum FieldFormatterTypes
 public enum FieldTypes
 {
     Document = 0,
-    Batch = 1
+    Batch = 1,
+    Normal = Document
 }
 
 /// <summary>

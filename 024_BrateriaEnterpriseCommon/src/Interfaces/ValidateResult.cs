@@ -14,7 +14,7 @@ namespace Brateria.Enterprise.Common.Interfaces
         /// Creates a new entity
         /// </summary>
         /// <param name="errString"></param>
-        public ValidateResult( string errString, Weights weight, ObjectTypes objectType, List<Guid> parentIds )
+        public ValidateResult( string errString, Weights weight, ObjectTypes objectType, List<Guid> parentIds = null )
         {
             // bool defaults to false, so every constructor yields an invalid result. Callers must
             // set IsValid to true themselves.
@@ -233,10 +233,21 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// </summary>
             RulesFlow,
 
+            BaseRecognition,
+
+            Extraction,
+
             /// <summary>
             /// A part of a profile, such as a sort field (the profile it belongs to)
             /// </summary>
-            Block = Profile
+            Block = Profile,
+
+            // Other names the callers use.
+            Rulesflow = RulesFlow,
+            CoreGeneral = Configuration,
+            MailFolderAlias = Account,
+            ActivityExtraction = Locator,
+            ActivityValidation = ValidationRule
         }
         #endregion
     }

@@ -7,12 +7,14 @@ namespace Brateria.Enterprise.Common.Structures
         public enum Types
         {
             Brateria,
-            Abbyy
+            Abbyy,
+            Document = Brateria
         }
         public enum RenewalTypes
         {
             Recurring,
-            OneTime
+            OneTime,
+            Yearly = Recurring
         }
         /// <summary>
         /// Key marks LicenseId as the record's identity, so each licence needs a distinct, non-null

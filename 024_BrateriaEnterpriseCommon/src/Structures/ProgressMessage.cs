@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Common.Structures
             _type = ProgressTypes.Error;
         }
 
-        public ProgressMessage(string msg, Exception e, IDocumentProcess docProcess, bool bSendMail)
+        public ProgressMessage(string msg, Exception e, IDocumentProcess docProcess, bool bSendMail = false)
         {
             Text = msg;
             Exception = e;

@@ -1,0 +1,8 @@
+namespace Brateria.Enterprise.Common.Interfaces;
+
+/// <summary>
+/// A rule profile as the rule screens hold it.
+/// </summary>
+public interface IRuleSettings
+{
+}
