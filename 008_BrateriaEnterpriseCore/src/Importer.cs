@@ -3313,14 +3313,14 @@ public sealed partial class Importer : IMessageSender, IDisposable
             var message = new Aspose.Email.MailMessage()
             {
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Aspose.Email.MailAddress.MailAddress(string, string)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
-                From = new MailAddress(sets.OutgoingMailSettingsError.From)
+                From = new Aspose.Email.MailAddress(sets.OutgoingMailSettingsError.From)
 #pragma warning restore CA1416 //
             };
 
             foreach (var toEmail in to.Split(new[] { ";" }, StringSplitOptions.RemoveEmptyEntries))
             {
 #pragma warning disable CA1416 // This call site is reachable on all platforms. 'Aspose.Email.MailAddress.MailAddress(string, string)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
-                message.To.Add(new MailAddress(toEmail));
+                message.To.Add(new Aspose.Email.MailAddress(toEmail));
 #pragma warning restore CA1416 //
             }
 

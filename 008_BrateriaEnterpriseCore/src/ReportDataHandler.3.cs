@@ -305,7 +305,7 @@ namespace Brateria.Enterprise.Core
 		/// A context passed in by the caller is used but never disposed here. SaveChanges on it
 		/// also commits any other changes the caller has pending on that context.
 		/// </summary>
-		public void LogStartProcessStep(SqlDbContext dbContext, DataBaseSettings dbSettings, BaseDocumentProcess docProcess, IActivityContainer act, string user, bool isManual, string stateObjectPath = null)
+		public void LogStartProcessStep(SqlDbContext dbContext, DataBaseSettings dbSettings, BaseDocumentProcess docProcess, IActivityContainer act, string user, bool isManual = false, string stateObjectPath = null)
 		{
 			SqlDbContext context = null;
 			try

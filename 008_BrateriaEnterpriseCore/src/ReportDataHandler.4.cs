@@ -295,7 +295,7 @@ public partial class ReportDataHandler
     /// <param name="docProcess"></param>
     /// <param name="state"></param>
     /// <param name="note"></param>
-    public void LogImportPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note)
+    public void LogImportPending(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, ActivityStates state, ProcessStates procState, string note = null)
     {
         try
         {

@@ -124,7 +124,7 @@ public abstract partial class BaseConnector : IDisposable
     /// <param name="docProcess"></param>
     /// <param name="isError">Indicator if the process went wrong</param>
     [SupportedOSPlatform("windows")]
-    public virtual void FinalizeProcess(BaseDocumentProcess docProcess, bool isError)
+    public virtual void FinalizeProcess(BaseDocumentProcess docProcess, bool isError = false)
     {
         // Multi-threaded process finalization must be skipped
         if (docProcess.IsFinalized)

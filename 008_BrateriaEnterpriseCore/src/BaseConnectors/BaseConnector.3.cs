@@ -340,7 +340,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 }
                             }
                             // Error documents without media get an empty file name.
-                            docProcess.AllExportDocumentsError.Where(d => d.DocumentState != null).ForEach(d =>
+                            docProcess.AllExportDocumentsError.Where(d => d.DocumentState != null).ToList().ForEach(d =>
                             {
                                 d.DocumentState.ActivityName = currentActivity.Name;
                                 d.DocumentState.FileName = d.Media.FirstOrDefault()?.FileName ?? "";

@@ -96,7 +96,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             BaseDocumentProcess docProcess,
             WorkflowDocument doc,
             WorkflowState state,
-            string systemNote)
+            string systemNote = null)
         {
             // Only update if we have a process ID and document ID externals
             if (string.IsNullOrEmpty(docProcess.ProcessIdExternal)
@@ -381,7 +381,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
         /// If parameter storeState is set to true, a copy of the document process is stored
         /// in the state it was in before the start of the activity, for debug purposes or faster crash recovery
         /// </summary>
-        private string LogStartProcessStep(BaseDocumentProcess docProcess, IActivityContainer act, WorkflowState state, bool storeState, bool isDownloadStep, bool isRuleMatchStep, string path = null)
+        private string LogStartProcessStep(BaseDocumentProcess docProcess, IActivityContainer act, WorkflowState state, bool storeState, bool isDownloadStep = false, bool isRuleMatchStep = false, string path = null)
         {
             docProcess.ConfigId = Global.LoadedConfigId;
 

@@ -342,7 +342,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         /// the caller. Returns true only when ProcessMessage was reached and returned.
         /// </summary>
         [SupportedOSPlatform("windows")]
-        public virtual bool ProcessRuleMatching(BaseDocumentProcess docProcess, bool handleErrors, Action moveMessageAction = null)
+        public virtual bool ProcessRuleMatching(BaseDocumentProcess docProcess, bool handleErrors = true, Action moveMessageAction = null)
         {
             BaseAccountSettings account = docProcess.AccountSettings;
             try

@@ -254,8 +254,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         Progress.Report(new ProgressMessage("Files contained in trigger: " + ctr));
                         var executionBlock = process.GetDocProcessExecutionBlock(info, account, Progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion == true, IsTest, ReportDataHandler);
 
-                        info.MatchedRules = executionBlock.statistics;
-                        info.MatchedContainer = executionBlock.container;
+                        info.MatchedRules = executionBlock.checkedRules;
+                        info.MatchedContainer = executionBlock.rulesFlowCompletionContainer;
                         Progress.Report(new ProgressMessage($"Advanced license count: {process.AdvLicenseCount}"));
                         // The test working folder is removed once the preview results are on info.
                         Directory.Delete(process.AccountTempFolder, recursive: true);
@@ -403,7 +403,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         return false;
                     Progress.Report(new ProgressMessage(
                         $"Error processing account '{account.Name}' with xml trigger '{triggerFile.FullName}'. Message: {ex.Message}",
-                        exception: ex));
+                        ex));
                     BaseImporter.SendGlobalErrorMailOther(ex, process, account);
                 }
             }

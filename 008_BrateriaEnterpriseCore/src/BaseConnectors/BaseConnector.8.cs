@@ -175,8 +175,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         Progress.Report(new ProgressMessage("Files contained in batch: " + id, 0));
                         // When no base settings are loaded, deletion is treated as allowed.
                         var rulesMatch = docProcess.GetDocProcessExecutionBlock(importInfo, account, Progress, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, this.ReportDataHandler);
-                        importInfo.MatchedRules = rulesMatch.statsRuleSteps;
-                        importInfo.MatchedContainer = rulesMatch.matchedContainer;
+                        importInfo.MatchedRules = rulesMatch.checkedRules;
+                        importInfo.MatchedContainer = rulesMatch.rulesFlowCompletionContainer;
                         Progress.Report(new ProgressMessage($"Advanced license count: {docProcess.AdvLicenseCount}"));
                         //delete wrk folder
                         Directory.Delete(docProcess.AccountTempFolder, true);

@@ -180,7 +180,7 @@ public abstract partial class BaseConnector : IDisposable
 
                 info.Body = m.Body;
                 info.BodyHtml = m.HtmlBody;
-                info.Priority = m.Priority;
+                info.Priority = (MessagePriority)m.Priority;
                 info.MessageFileNameFull = fi.FullName;
                 b.CurrentMessage = m;
             }
@@ -196,7 +196,7 @@ public abstract partial class BaseConnector : IDisposable
 
                     if (ext.Equals(".msg") || ext.Equals(".eml"))
                     {
-                        StoreAttachments(m, info, b);
+                        StoreAttachments(m, info, b, b.AccountSettings.AttachmentType);
                     }
                     else if (string.IsNullOrWhiteSpace(b.AccountSettings.OrfMirrorFolder) || !info.Children.Any(p => p.OriginalFileName.Equals(fi.Name, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -284,7 +284,7 @@ public abstract partial class BaseConnector : IDisposable
 
                 if (ext.Equals(".msg") || ext.Equals(".eml"))
                 {
-                    StoreAttachments(m, info, b);
+                    StoreAttachments(m, info, b, b.AccountSettings.AttachmentType);
                 }
                 else
                 {

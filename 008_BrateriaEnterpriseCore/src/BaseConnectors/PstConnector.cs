@@ -106,7 +106,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                 // This throw is handled by the outer catch, which in production writes a .err file
                 // next to the PST and deletes the .bsy file.
-                if (account.MailFolders.Length == 0 && account.ImportAllMailFolders == false)
+                if (account.MailFolders.Count == 0 && account.ImportAllMailFolders == false)
                 {
                     throw new Exception("No mail folder selected");
                 }
@@ -400,7 +400,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     importInfo.Body = mailFile.Body;
                                     importInfo.BodyHtml = mailFile.HtmlBody;
                                     importInfo.Subject = mailFile.Subject ?? "";
-                                    importInfo.Priority = mailFile.Priority;
+                                    importInfo.Priority = (MessagePriority)mailFile.Priority;
                                     importInfo.CurrentMailMessage = mailFile;
 
                                     Progress.Report(new ProgressMessage("Performing rule matching..."));
@@ -546,7 +546,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                                 StoreAttachments(mailFile, importInfo, docProcess, account.AttachmentType);
 
-                                importInfo.Priority = mailFile.Priority;
+                                importInfo.Priority = (MessagePriority)mailFile.Priority;
                                 importInfo.Body = mailFile.Body;
                                 importInfo.BodyHtml = mailFile.HtmlBody;
                                 importInfo.Subject = mailFile.Subject ?? "";

@@ -334,14 +334,14 @@ public class ActivityContainer : ActivityContainerBase
                     return new AbbyyRecognitionActivity(
                         AbbyyEngineServiceFactory.Create(),
                         progress, processId, ct,
-                        documentSeparator: doc =>
+                        separatePages: doc =>
                         {
                             var separator = new AaSeparation.Separator(progress, processId, ct);
                             // Uses the first medium of the document, so a document without media
                             // throws here.
                             separator.SeparatePages(doc, separationSettings, doc.Media[0], null);
                         },
-                        documentMerger: doc =>
+                        mergePages: doc =>
                         {
                             var merger = new AaMerge.Merger(progress, processId, ct);
                             merger.MergePdfAfterRecognition(doc, enhancedCompression);

@@ -935,11 +935,11 @@ namespace Brateria.Enterprise.Core.Settings
 
         public void Migrate(ConfigMigration migration)
         {
-            ActivatedLicenseFile = migration.Migrate(ActivatedLicenseFile, MigrationProperties.MigrateFolderPath, optional: false);
+            ActivatedLicenseFile = migration.Migrate(ActivatedLicenseFile, MigrationProperties.MigrateFolderPath, addIfMissing: false);
             // Must follow the migration of ActivatedLicenseFile, since the servers are read from
             // the migrated path.
             LoadLicenseServers();
-            OutgoingMailWarningTo = migration.Migrate(OutgoingMailWarningTo, MigrationProperties.MigrateEmail, optional: false);
+            OutgoingMailWarningTo = migration.Migrate(OutgoingMailWarningTo, MigrationProperties.MigrateEmail, addIfMissing: false);
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ public class Rulesflow : IRulesflow
         foreach (System.Xml.XmlNode xn in xnActivities)
         {
             var activity = new ActivityContainer();
-            Activities.Add(activity.LoadFromXml(xn, optional));
+            Activities.Add((IActivityContainer)activity.LoadFromXml(xn, optional));
         }
 
         return this;

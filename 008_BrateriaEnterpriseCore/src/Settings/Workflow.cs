@@ -125,6 +125,17 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 
 	public CompletionSettings ActiveCompletionSettings { get; set; }
 
+	/// <summary>
+	/// Activities that suspend the batch until a user or an outside service hands it back.
+	/// </summary>
+	public List<ActivityTypes> ExternalActivities => [ActivityTypes.ManualValidation, ActivityTypes.DocReview, ActivityTypes.ReviewResult];
+
+	/// <summary>
+	/// Activities that keep their place in the workflow, in this order: the content settings
+	/// first, the processed completion last.
+	/// </summary>
+	public List<ActivityTypes> FixedActivityTypes => [ActivityTypes.None, ActivityTypes.CompletionProcessed];
+
 	public override List<DocumentType> DocumentTypesInFlow
 	{
 		get

@@ -23,5 +23,8 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval.Settings
 		[Description("Inventory — recalculate exact duplicates")]
 		ExactMatchInventory = 6,
 
+		// The name the core uses for the inventory rebuild.
+		DuplicateRebuild = ExactMatchInventory,
+
 	}
 }

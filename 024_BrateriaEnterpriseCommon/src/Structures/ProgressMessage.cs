@@ -52,7 +52,7 @@ namespace Brateria.Enterprise.Common.Structures
         {
         }
 
-        public ProgressMessage(string message, int processId, ProgressTypes type)
+        public ProgressMessage(string message, int processId = 0, ProgressTypes type = default)
         {
             Text = message;
             this.processId = processId;
