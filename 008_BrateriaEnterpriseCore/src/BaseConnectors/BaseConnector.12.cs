@@ -48,7 +48,7 @@ public abstract partial class BaseConnector : IDisposable
         // this method changes nothing.
         if (ext.Equals(".eml") || ext.Equals(".msg"))
         {
-            if (contentSettings.MailImportHandling == MailImportHandlings.Default)
+            if (contentSettings.MailImportHandling == MailImportHandling.Default)
             {
                 if (!Directory.Exists(directory))
                 {

@@ -77,7 +77,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 docProcess.NextActivityId = options.StartActivityId;
             }
 
-            return ProcessWorkflow(fileConverter, docProcess, conn, false, false, false, ProcessStates.Unknown, runStructCheck: true, options);
+            return ProcessWorkflow(fileConverter, docProcess, conn, false, false, false, ProcessStates.Unknown, isTest: true, options);
         }
     }
 }

@@ -40,7 +40,6 @@ using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Trainers;
 using Brateria.Enterprise.Structures;
-using static Brateria.Enterprise.Common.Constants.ActivityConstants;
 
 namespace Brateria.Enterprise.Core.BaseConnectors
 {

@@ -1197,7 +1197,7 @@ public class CoreSettings : IValidate, IMigrate
 			return true;
 		}
 		string folder = field.GetValue(null) as string;
-		string b = ScriptHandler.DocumentLoadAndGetText(existing.Name, folder);
+		string b = ScriptHandler.DocumentLoadAndGetText(existing.Name, folder, "");
 		return string.Equals(a, b, StringComparison.Ordinal);
 	}
 

@@ -11,6 +11,11 @@ namespace Brateria.Enterprise.Core.Settings
         Extract = 0,
 
         [Description("No content extraction")]
-        NoExtraction = 1
+        NoExtraction = 1,
+
+        // Other names the callers use.
+        Body = Extract,
+        Default = Extract,
+        AttachmentsOnly = NoExtraction
     }
 }

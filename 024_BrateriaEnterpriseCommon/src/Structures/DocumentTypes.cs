@@ -20,6 +20,11 @@ namespace Brateria.Enterprise.Common.Structures
         bool _isMarkedforClassTrainer = false;
 
         /// <summary>
+        /// Identifies the medium across copies of the batch.
+        /// </summary>
+        public Guid InternalId { get; set; } = Guid.NewGuid();
+
+        /// <summary>
         /// Only the OCR result and validation page lists are created here; ClassifierResults and
         /// Metadata start null.
         /// </summary>
@@ -188,6 +193,16 @@ namespace Brateria.Enterprise.Common.Structures
         public string ActivityName { get; set; }
         public string FileName { get; set; }
         public String Note { get; set; }
+
+        /// <summary>
+        /// The profile of the document type the document was given; Guid.Empty when it has none.
+        /// </summary>
+        public Guid ActiveDocumentTypeProfileId { get; set; }
+
+        /// <summary>
+        /// The document type the document was given is enabled.
+        /// </summary>
+        public bool DocumentTypeEnabled { get; set; }
 
         public enum DocumentStates
         {

@@ -18,6 +18,12 @@ namespace Brateria.Enterprise.Common.Structures
         private string _userFileName;
         private ICollection<ArchivedDocStruct> _archivedMedia;
 
+        /// <summary>
+        /// Identifies the document across copies of the batch (the attachments and the children of
+        /// the import info are matched by it).
+        /// </summary>
+        public Guid InternalId { get; set; } = Guid.NewGuid();
+
         public List<string> InventoryOrfMediaSources { get; set; } = new List<string>();
         public DocumentState DocumentState { get; set; } = new DocumentState();
         public List<string> DocumentTags { get; set; } = new List<string>();

@@ -1,8 +1,0 @@
-namespace Brateria.Enterprise.Common.Constants;
-
-/// <summary>
-/// Fixed values of the workflow runner.
-/// </summary>
-public static class ActivityConstants
-{
-}
