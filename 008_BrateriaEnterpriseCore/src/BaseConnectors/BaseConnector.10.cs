@@ -179,7 +179,7 @@ public abstract partial class BaseConnector : IDisposable
                 {
                     ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
                         _imp.BaseSettings.DataBaseSettings, "",
-                        ProcessStates.Error, showMailinfo: false);
+                        ProcessStates.Error, false);
                     // Clean up the message folder (if needed)
                     docProcess.DeleteMsgFolder(IsTest, BaseImporter.BaseSettings?.FolderSettings?.IsNoDeletion ?? false);
                 }
@@ -188,7 +188,7 @@ public abstract partial class BaseConnector : IDisposable
             {
                 ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
                     _imp.BaseSettings.DataBaseSettings, "",
-                    ProcessStates.Success, showMailinfo: false, resultTargetName: resultPath);
+                    ProcessStates.Success, false, resultPath);
                 // Clean up the message folder (if needed)
                 docProcess.DeleteMsgFolder(IsTest, BaseImporter.BaseSettings?.FolderSettings?.IsNoDeletion ?? false);
             }
@@ -476,7 +476,7 @@ public abstract partial class BaseConnector : IDisposable
         // Log the stats of the process
         ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
             _imp.BaseSettings.DataBaseSettings, "",
-            ProcessStates.Success, showMailinfo: false, resultTargetName: resultPath);
+            ProcessStates.Success, false, resultPath);
 
         // Clean up the message folder (if needed)
         if (!(docProcess.Info.ObjectType == ImportObjectTypes.Api && isError))
