@@ -207,7 +207,7 @@ namespace Brateria.Enterprise.Core.Trainers
             var baseModelTrainingFile = Path.Combine(baseModelTrainingDirectory, id.ToString() + ".txt");
 
             _progress.Report(new ProgressMessage($"Classifier training export: doc '{medium.FileName}' to '{baseModelTrainingFile}'", docProcess.ProcessId));
-            var text = new TextOptimizer
+            var trainingText = new TextOptimizer
             {
                 AddPageSeparator = true,
                 Locator = classLocator.LocatorPageIgnore,
@@ -219,7 +219,7 @@ namespace Brateria.Enterprise.Core.Trainers
                 File.Delete(baseModelTrainingFile);
             }
 
-            File.WriteAllText(baseModelTrainingFile, text, Encoding.UTF8);
+            File.WriteAllText(baseModelTrainingFile, trainingText, Encoding.UTF8);
 
             // Results from either the field's locator or the wrapped class locator count, and the
             // most confident one is taken.
