@@ -112,12 +112,12 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 		SetDatabase(dbSettings);
 	}
 
-	public BaseDocumentProcess(int indexInMessageCollection, MailAccountUser user, DataBaseSettings dbSettings) : this(indexInMessageCollection, dbSettings)
+	public BaseDocumentProcess(int indexInMessageCollection, MailAccountUser user, DataBaseSettings dbSettings = null) : this(indexInMessageCollection, dbSettings)
 	{
 		CurrentMailAccountUser = user;
 	}
 
-	public BaseDocumentProcess(int indexInMessageCollection, string pstFileName, DataBaseSettings dbSettings) : this(indexInMessageCollection, dbSettings)
+	public BaseDocumentProcess(int indexInMessageCollection, string pstFileName, DataBaseSettings dbSettings = null) : this(indexInMessageCollection, dbSettings)
 	{
 		CurrentPstFileName = pstFileName;
 	}
