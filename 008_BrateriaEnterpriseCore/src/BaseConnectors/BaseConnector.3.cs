@@ -40,7 +40,6 @@ using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Trainers;
 using Brateria.Enterprise.Structures;
-using static Brateria.Enterprise.Common.Constants.ActivityConstants;
 
 namespace Brateria.Enterprise.Core.BaseConnectors
 {
@@ -340,7 +339,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 }
                             }
                             // Error documents without media get an empty file name.
-                            docProcess.AllExportDocumentsError.Where(d => d.DocumentState != null).ForEach(d =>
+                            docProcess.AllExportDocumentsError.Where(d => d.DocumentState != null).ToList().ForEach(d =>
                             {
                                 d.DocumentState.ActivityName = currentActivity.Name;
                                 d.DocumentState.FileName = d.Media.FirstOrDefault()?.FileName ?? "";

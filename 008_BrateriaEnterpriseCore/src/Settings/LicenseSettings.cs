@@ -240,7 +240,7 @@ namespace Brateria.Enterprise.Core.Settings
         }
 
         #nullable enable
-        public LicenseSettings LoadFromXml(XmlNode xnMain, bool optional)
+        public LicenseSettings LoadFromXml(XmlNode xnMain, bool optional = false)
         {
             // xn is null when there is no LicenseSettings child. Each loader call below then
             // receives null together with the optional flag.
@@ -820,7 +820,7 @@ namespace Brateria.Enterprise.Core.Settings
             return false;
         }
 
-        public List<ValidateResult> Validate(List<Guid> parentIds)
+        public List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             var output = new List<ValidateResult>();
 
@@ -935,11 +935,11 @@ namespace Brateria.Enterprise.Core.Settings
 
         public void Migrate(ConfigMigration migration)
         {
-            ActivatedLicenseFile = migration.Migrate(ActivatedLicenseFile, MigrationProperties.MigrateFolderPath, optional: false);
+            ActivatedLicenseFile = migration.Migrate(ActivatedLicenseFile, MigrationProperties.MigrateFolderPath, addIfMissing: false);
             // Must follow the migration of ActivatedLicenseFile, since the servers are read from
             // the migrated path.
             LoadLicenseServers();
-            OutgoingMailWarningTo = migration.Migrate(OutgoingMailWarningTo, MigrationProperties.MigrateEmail, optional: false);
+            OutgoingMailWarningTo = migration.Migrate(OutgoingMailWarningTo, MigrationProperties.MigrateEmail, addIfMissing: false);
         }
 
         /// <summary>

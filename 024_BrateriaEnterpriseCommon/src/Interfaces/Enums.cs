@@ -106,7 +106,6 @@ public enum FieldTypes
 {
     Document = 0,
     Batch = 1,
-
     Normal = Document
 }
 

@@ -14,7 +14,7 @@ namespace Brateria.Enterprise.Common.Interfaces
         /// Creates a new entity
         /// </summary>
         /// <param name="errString"></param>
-        public ValidateResult( string errString, Weights weight, ObjectTypes objectType, List<Guid> parentIds )
+        public ValidateResult( string errString, Weights weight, ObjectTypes objectType, List<Guid> parentIds = null )
         {
             // bool defaults to false, so every constructor yields an invalid result. Callers must
             // set IsValid to true themselves.
@@ -233,6 +233,10 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// </summary>
             RulesFlow,
 
+            BaseRecognition,
+
+            Extraction,
+
             /// <summary>
             /// A setting of the configuration that is none of the kinds above, such as a linked project
             /// </summary>
@@ -249,7 +253,14 @@ namespace Brateria.Enterprise.Common.Interfaces
             Block = Profile,
             Unknown = None,
             Validation = ValidationRule,
-            Formatter = FieldFormatter
+            Formatter = FieldFormatter,
+
+            // Other names the callers use.
+            Rulesflow = RulesFlow,
+            CoreGeneral = Configuration,
+            MailFolderAlias = Account,
+            ActivityExtraction = Locator,
+            ActivityValidation = ValidationRule
         }
         #endregion
     }

@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Common.Structures
             _type = ProgressTypes.Error;
         }
 
-        public ProgressMessage(string msg, Exception e, IDocumentProcess docProcess, bool bSendMail)
+        public ProgressMessage(string msg, Exception e, IDocumentProcess docProcess, bool bSendMail = false)
         {
             Text = msg;
             Exception = e;
@@ -57,7 +57,7 @@ namespace Brateria.Enterprise.Common.Structures
         {
         }
 
-        public ProgressMessage(string message, int processId, ProgressTypes type)
+        public ProgressMessage(string message, int processId = 0, ProgressTypes type = default)
         {
             Text = message;
             this.processId = processId;
