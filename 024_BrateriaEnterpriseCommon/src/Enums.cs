@@ -1052,7 +1052,10 @@ public enum SrcApplications
     SDK = Other,
     Admin = Other,
     QVBridge = Other,
-    XMLRunner = Other
+    XMLRunner = Other,
+    Customized = Other,
+    // The validation activity's own formatting pass (011 Validator).
+    Recognition = ValidationActivity
 }
 
 /// <summary>
@@ -1253,7 +1256,10 @@ public enum ValidationExportQuality
 {
     High = 0,
     Normal = 1,
-    Low = 2
+    Low = 2,
+    Best = High,
+    Good = Normal,
+    Bad = Low
 }
 
 public enum ValidationFormLookupTypes
