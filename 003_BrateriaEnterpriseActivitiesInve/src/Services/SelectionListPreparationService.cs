@@ -17,6 +17,7 @@ using Brateria.Enterprise.Repository.Data;
 using Brateria.Enterprise.Repository.Entities;
 using Brateria.Enterprise.Repository.Helpers;
 using Brateria.Enterprise.SelectionListModel.CatalogMatching;
+using DocumentState = Brateria.Enterprise.Repository.Entities.DocumentState;
 using Microsoft.EntityFrameworkCore;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
 using TypeNameHandling = Newtonsoft.Json.TypeNameHandling;

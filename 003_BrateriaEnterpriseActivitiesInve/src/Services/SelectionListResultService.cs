@@ -6,6 +6,7 @@ using Brateria.Enterprise.Common.Storage;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Repository.Data;
 using Brateria.Enterprise.Repository.Entities;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using System.Security.Cryptography;
 using System.Text.Json;
 

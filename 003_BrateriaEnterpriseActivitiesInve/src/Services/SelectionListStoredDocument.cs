@@ -186,7 +186,7 @@ public sealed class SelectionListStoredDocument
             DocumentTypes = DocumentTypes.ConvertAll(d => d.Restore()),
             ImportFields = ImportFields,
             ExtractionResults = new ExtractionResults { Results = Results.ConvertAll(r => r.Restore()) },
-            ExecutedLocators = ExecutedLocators.ConvertAll(l => l.Restore()),
+            ExecutedLocators = ExecutedLocators.ConvertAll<ILocator>(l => l.Restore()),
             DocumentReviewTypeSelections = DocumentReviewTypeSelections,
             ClassificationConf = ClassificationConf,
             IsDocReviewConfirmed = IsDocReviewConfirmed,
