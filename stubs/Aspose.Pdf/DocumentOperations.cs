@@ -1,6 +1,6 @@
 // Stand-in for Aspose.Pdf: opening with a password, decrypting, optimising and saving with options,
-// through PDFsharp. HTML loading, linearising (Optimize), image recompression and flattening filled-in
-// annotations are not supported.
+// through PDFsharp; HTML loading through LibreOffice headless (Shared/LibreOffice.cs). Linearising (Optimize),
+// image recompression and flattening filled-in annotations are not supported.
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Security;
 
@@ -61,8 +61,43 @@ namespace Aspose.Pdf
         }
 
         public Document(Stream input, LoadOptions options)
+            : this(HtmlToPdf(input, options))
         {
-            throw new NotSupportedException($"Aspose.Pdf stand-in: loading a document with {options?.GetType().Name} (HTML to PDF) is not supported.");
+        }
+
+        /// <summary>HTML is laid out as a PDF by LibreOffice headless (Writer), where it is installed; page margins
+        /// of HtmlLoadOptions.PageInfo are LibreOffice's own. Other load formats are not supported.</summary>
+        private static Stream HtmlToPdf(Stream input, LoadOptions options)
+        {
+            if (options is not HtmlLoadOptions html)
+            {
+                throw new NotSupportedException($"Aspose.Pdf stand-in: loading a document with {options?.GetType().Name} is not supported.");
+            }
+            var work = Path.Combine(Path.GetTempPath(), "aspose-pdf-html-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(work);
+            try
+            {
+                // Relative links of the HTML resolve against BasePath when one is given.
+                var htmlFile = Path.Combine(string.IsNullOrEmpty(html.BasePath) ? work : html.BasePath, "aspose-pdf-" + Guid.NewGuid().ToString("N") + ".html");
+                try
+                {
+                    using (var fs = File.Create(htmlFile))
+                    {
+                        input.CopyTo(fs);
+                    }
+                    var pdfFile = Path.Combine(work, "document.pdf");
+                    AsposeStandIn.OfficeFiles.Convert("Aspose.Pdf", htmlFile, pdfFile, ".pdf");
+                    return new MemoryStream(File.ReadAllBytes(pdfFile));
+                }
+                finally
+                {
+                    File.Delete(htmlFile);
+                }
+            }
+            finally
+            {
+                Directory.Delete(work, true);
+            }
         }
 
         public EmbeddedFileCollection EmbeddedFiles => _embeddedFiles ??= new EmbeddedFileCollection(this);

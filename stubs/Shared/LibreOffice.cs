@@ -1,4 +1,4 @@
-// Stand-in for Aspose.Words, Aspose.Cells, Aspose.Slides and Aspose.CAD: a helper they share (linked into each;
+// Stand-in for Aspose.Words, Aspose.Cells, Aspose.Slides, Aspose.CAD and Aspose.Pdf: a helper they share (linked into each;
 // not an Aspose type): file copies, and conversions through LibreOffice in headless mode
 // (`soffice --headless --convert-to`), where it is installed; else NotSupportedException naming the conversion.
 using System.Diagnostics;
