@@ -15,7 +15,7 @@ public class PageRemovalTypePattern : ActivityProcessTypePattern
         (Pattern as ExtractionPattern)?.Patterns.Add(new ExtractionPattern()
         {
             Id = Guid.NewGuid(),
-            MatchLogic = MatchLogic.AND
+            MatchLogic = MatchLogic.And
         });
     }
 }
