@@ -138,7 +138,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                 }
             }
 
-            if (settings.MergeZonesLogic != Settings.MergeZonesLogic.NoMerge)
+            if (settings.MergeZonesLogic != Settings.MergeZonesLogic.NoMerging)
             {
                 MergeAllFields(docProcess, settings);
             }
@@ -372,14 +372,14 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                 var bwListingResult = bwListService.ExtrapolateDossier(param);
                 // The temporary list changes collected by each run are applied right after that
                 // run.
-                bwListService.ApplyTempBwListChanges(isInitialISOCall: false, bwListingResult.Results);
+                bwListService.ApplyTempBwListChanges(unconfidentOnly: false, bwListingResult.Results);
             }
 
             if (isExecuteBlackList)
             {
                 // execute blacklist
                 var bwListingResult = bwListService.DeleteFieldDossier(param);
-                bwListService.ApplyTempBwListChanges(isInitialISOCall: false, bwListingResult.Results);
+                bwListService.ApplyTempBwListChanges(unconfidentOnly: false, bwListingResult.Results);
             }
         }
 
@@ -1062,7 +1062,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             var convSettings = new ConvertSettings()
             {
                 SelectedFileFormats = Enum.GetValues(typeof(SupportedFileFormats)).Cast<SupportedFileFormats>().ToList(),
-                GeneralSettings = { ConversionFormat = ConversionFormats.All }
+                GeneralSettings = { ConversionFormat = ConversionFormats.Pdf }
             };
 
             docProcess.Attachments.ForEach(p => p.ClearArchivedMedia());
@@ -1286,7 +1286,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                         Thread.Sleep(2000); // Wait 2 second
 
                         if (myTries == maxTries - 1)
-                            calculateQuality = ValidationExportQuality.LOW;
+                            calculateQuality = ValidationExportQuality.Low;
                     }
 
                     continue;
@@ -1381,16 +1381,16 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                         // also reduces to 1-bit depth with Group4 compression.
                         switch (quality)
                         {
-                            case ValidationExportQuality.HIGH:
+                            case ValidationExportQuality.High:
                                 img.Quality = 80;
                                 img.Settings.Compression = ImageMagick.CompressionMethod.JPEG;
                                 break;
-                            case ValidationExportQuality.MEDIUM:
+                            case ValidationExportQuality.Normal:
                                 img.Quality = 50;
                                 img.Resample(200, 200);
                                 img.Settings.Compression = ImageMagick.CompressionMethod.JPEG;
                                 break;
-                            case ValidationExportQuality.LOW:
+                            case ValidationExportQuality.Low:
                                 img.Quality = 10;
                                 img.Resample(200, 200);
                                 img.Depth = 1;

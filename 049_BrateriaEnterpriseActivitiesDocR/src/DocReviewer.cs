@@ -250,7 +250,7 @@ namespace Brateria.Enterprise.Activities.DocReview;
 			var fileConvertSettings = new ConvertSettings();
 
 			fileConvertSettings.SelectedFileFormats = Enum.GetValues(typeof(SupportedFileFormats)).Cast<SupportedFileFormats>().ToList();
-			fileConvertSettings.GeneralSettings.ConversionFormat = ConversionFormats.PDF;
+			fileConvertSettings.GeneralSettings.ConversionFormat = ConversionFormats.Pdf;
 
 
 			docProcess.Attachments.ForEach(p => p.ClearArchivedMedia());

@@ -569,7 +569,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
             // MergeZonesLogic, so after one re-save this branch no longer applies.
             if (xnMain.SelectSingleNode("MergeZonesLogic") == null)
             {
-                MergeZonesLogic = Common.SettingsLoader.LoadBoolean(xnMain, "IsMergeZones", optional) ? MergeZonesLogic.AllBlacklistPreAndPostMergeLogic : MergeZonesLogic.NoMergeLogic;
+                MergeZonesLogic = Common.SettingsLoader.LoadBoolean(xnMain, "IsMergeZones", optional) ? MergeZonesLogic.MergeWithBlackListBeforeAfter : MergeZonesLogic.NoMerging;
             }
             else
             {

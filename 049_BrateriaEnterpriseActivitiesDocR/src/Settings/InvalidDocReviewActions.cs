@@ -10,7 +10,8 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
         [Description("Send batch to document review module")]
         SendToDocReviewModule = 0,
         [Description("Send batch to error flow")]
-        SendToError = 1
+        SendToError = 1,
+        AllowValidation = SendToDocReviewModule
     }
 
     public enum CloseBatchDialogLogic
