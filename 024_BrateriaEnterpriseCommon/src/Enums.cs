@@ -1049,6 +1049,7 @@ public enum SrcApplications
     FlowConditions = 7,
 
     // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
+    SDK = Other,
     Admin = Other,
     QVBridge = Other,
     XMLRunner = Other
@@ -1084,6 +1085,9 @@ public enum SupportedFileFormats
     PDFSigned = 20,
     PDFProtected = 21,
     PDFText = 22,
+    PDF_SIGNED = PDFSigned,
+    PDF_ENCRYPTED = PDFProtected,
+    PDF_TEXT_IMAGES = PDFText,
     [Description("TIF/TIFF")]
     TIF = 23,
     GIF = 25,
