@@ -1055,7 +1055,10 @@ public enum SrcApplications
     XMLRunner = Other,
     Customized = Other,
     // The validation activity's own formatting pass (011 Validator).
-    Recognition = ValidationActivity
+    Recognition = ValidationActivity,
+    // The classification activity's formatter and rule calls (044 ClassificationPattern, BertClassificationCondition).
+    Classification = ClassificationActivity,
+    sBotEnt = ClassificationActivity
 }
 
 /// <summary>

@@ -517,15 +517,15 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                     }
 
                     var executedResults = classificationLocator.Execute(
-                        allowedClasses: null,
-                        docs: new List<WorkflowDocument> { doc },
-                        docProcessId: docProcess.ProcessId,
+                        targetText: null,
+                        files: new List<WorkflowDocument> { doc },
+                        processId: docProcess.ProcessId,
                         progress: progress,
                         ct: ct,
-                        isCalibration: false,
-                        invalidRegex: ".*",
+                        ignorePageRestrictions: false,
+                        fileCriteria: ".*",
                         docProcess: docProcess,
-                        serializeResults: false);
+                        stopOnFirst: false);
 
                     // The Results property of the locator is read, not the return value of
                     // Execute, and only its first entry is considered.
@@ -555,9 +555,9 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                         // Confidence here is ConfidencePercent, a different value from the raw
                         // Confidence used further down.
                         return (
-                            bertResult.isValid,
-                            bertResult.documentTypes,
-                            bertResult.isValid
+                            bertResult.Matched,
+                            bertResult.Types,
+                            bertResult.Matched
                                 ? locResult.ConfidencePercent
                                 : 0);
                     }

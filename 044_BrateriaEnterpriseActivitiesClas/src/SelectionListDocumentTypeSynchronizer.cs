@@ -5,6 +5,7 @@ using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 namespace Brateria.Enterprise.Activities.Classification.Settings
 {

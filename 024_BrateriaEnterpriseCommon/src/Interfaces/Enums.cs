@@ -107,7 +107,9 @@ public enum FieldTypes
     Document = 0,
     Batch = 1,
 
-    Normal = Document
+    Normal = Document,
+    // A field of a generated selection-list type (044 SelectionListDocumentTypeSynchronizer); a document field.
+    NA = Document
 }
 
 /// <summary>

@@ -9,7 +9,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Activities.Classification.Settings;
 using Brateria.Enterprise.Activities.Classification.Settings.ClassificationType;
-using Brateria.Enterprise.Activities.Classification.Scripting;
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
@@ -17,7 +16,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.SelectionListModel;
 using Brateria.Enterprise.Scripting.Objects;
-using Brateria.Enterprise.Common.Constants;
 
 namespace Brateria.Enterprise.Activities.Classification
 {
