@@ -38,7 +38,7 @@ public class PageRemovalTypeLocator : ActivityProcessTypeLocator
             switch (logic)
             {
                 case RulePasteLogic.Copy:
-                    LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator);
+                    LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator, false);
                     this.LocatorId = StoredLocator.Id;
                     break;
                 case RulePasteLogic.Move:
