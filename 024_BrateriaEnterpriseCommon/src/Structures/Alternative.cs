@@ -124,5 +124,22 @@ namespace Brateria.Enterprise.Common.Structures
         {
             return (Alternative)MemberwiseClone();
         }
+
+        /// <summary>
+        /// Takes over the visual detections of the alternatives merged into this one (008
+        /// MergeAlternatives, 034 zone merging). This alternative itself may be in the list; it
+        /// and detections already held are skipped.
+        /// </summary>
+        public void MergeVisualDetections(IEnumerable<IAlternative> alternatives)
+        {
+            foreach (var other in alternatives.OfType<Alternative>())
+            {
+                if (ReferenceEquals(other, this) || other.VisualDetections == null)
+                    continue;
+
+                VisualDetections ??= new List<VisualDetectionEvidence>();
+                VisualDetections.AddRange(other.VisualDetections.Where(d => !VisualDetections.Contains(d)));
+            }
+        }
     }
 }
