@@ -1069,7 +1069,10 @@ public enum SrcApplications
     Customized = Other,
     // The validation activity's own formatting pass (011 Validator).
     Recognition = ValidationActivity,
-    Unknown = Other
+    Unknown = Other,
+    // The classification activity's formatter and rule calls (044 ClassificationPattern, BertClassificationCondition).
+    Classification = ClassificationActivity,
+    sBotEnt = ClassificationActivity
 }
 
 /// <summary>
