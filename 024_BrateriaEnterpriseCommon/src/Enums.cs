@@ -388,7 +388,8 @@ public enum AuthenticationTypes
     InternalJwtToken = 3,
     OAuth = 4,
     JwtToken = 5,
-    SAML2 = Saml2
+    SAML2 = Saml2,
+    Database = 6
 }
 
 public enum CallbackStates

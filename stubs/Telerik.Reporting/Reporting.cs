@@ -53,6 +53,27 @@ namespace Telerik.Reporting
         public object Value { get; set; }
 
         public ReportParameterAvailableValues AvailableValues { get; } = new ReportParameterAvailableValues();
+
+        public ReportParameterType Type { get; set; }
+
+        public string Text { get; set; }
+
+        public bool Visible { get; set; }
+
+        public bool AllowNull { get; set; }
+
+        public bool AllowBlank { get; set; } = true;
+
+        public bool MultiValue { get; set; }
+    }
+
+    public enum ReportParameterType
+    {
+        String,
+        DateTime,
+        Integer,
+        Float,
+        Boolean
     }
 
     public class ReportParameterAvailableValues

@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using Brateria.Enterprise.Activities.Design;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Settings;
 

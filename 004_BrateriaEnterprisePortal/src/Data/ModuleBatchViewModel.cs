@@ -6,7 +6,6 @@ using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Activities.ZoneSelection;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Exceptions;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;

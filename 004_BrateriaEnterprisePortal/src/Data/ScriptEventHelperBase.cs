@@ -1,8 +1,6 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Outputs;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.Scripting.Objects;
 using System.Reflection;

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Portal.AuthenticationOptions;
-using Brateria.Enterprise.Portal.Data.Repository.Attributes;
 using Brateria.Enterprise.Portal.Data.Requirements;
 using Brateria.Enterprise.Security;
 using Microsoft.AspNetCore.Authentication;

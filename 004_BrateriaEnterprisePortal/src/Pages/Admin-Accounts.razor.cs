@@ -1,6 +1,5 @@
 using Telerik.Blazor.Components;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Validation;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Services;
 using Microsoft.AspNetCore.Components;

@@ -1,6 +1,4 @@
-using Brateria.Enterprise.Activities.Contracts;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Data;
 using System.Linq;
 using System.Text;
 using System.Text.Json;

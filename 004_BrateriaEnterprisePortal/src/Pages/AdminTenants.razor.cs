@@ -5,7 +5,6 @@ using Microsoft.Extensions.Localization;
 using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaCheckbox;
 using Brateria.Components.Components.EvviviaListbox;
-using Brateria.Components.Components.EvviviaNumeric;
 using Brateria.Components.Components.EvviviaTextInput;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;

@@ -13,7 +13,6 @@ using Microsoft.JSInterop;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.Admin;
-using Brateria.Enterprise.Portal.Data.Admin.Dialogs;
 using Brateria.Enterprise.Portal.Services;
 using Serilog;
 using System.IO;

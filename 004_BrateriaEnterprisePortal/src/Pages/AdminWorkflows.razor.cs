@@ -5,18 +5,14 @@ using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaCheckbox;
 using Brateria.Components.Components.EvviviaCombobox;
 using Brateria.Components.Components.EvviviaIcon;
-using Brateria.Components.Components.EvviviaPanelBar;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Components.EvviviaTree;
 using Brateria.Components.Models;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Common.IntegrationFramework;
 using Brateria.Enterprise.Common.Models;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Admin;
-using Brateria.Enterprise.Portal.Data.Task;
-using Brateria.Enterprise.Portal.Data.Wiki;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Button;
@@ -25,7 +21,6 @@ using Telerik.Blazor.Components.DropDownList;
 using Telerik.Blazor.Components.ListView;
 using Telerik.Blazor.Components.Tooltip;
 using Microsoft.AspNetCore.Authorization;
-using Brateria.Enterprise.Portal.Shared.Components.Modal;
 
 namespace Brateria.Enterprise.Portal.Pages
 {

@@ -6,7 +6,6 @@ using Telerik.Blazor.Components;
 using Brateria.Components;
 using Telerik.Blazor;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Portal.Data.Dashboard.Dialogs;
 using Serilog;
 using Microsoft.Extensions.DependencyInjection;
 using System.Security.Claims;

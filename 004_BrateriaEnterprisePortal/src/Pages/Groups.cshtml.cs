@@ -5,7 +5,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Identity.Web;
 using Microsoft.Graph;
 using Brateria.Enterprise.Portal.Data.Admin;
-using Brateria.Enterprise.Portal.Data.Admin.Dialogs;
 using Brateria.Enterprise.Portal.Services;
 using Serilog;
 using Brateria.Enterprise.Common;

@@ -10,7 +10,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Portal.Shared;
-using Brateria.Enterprise.Portal.ViewModels;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.Localization;
 using Brateria.Components.Styles;
 using Brateria.Enterprise.Portal.Data.Inventory;
-using Brateria.Enterprise.Portal.Services.Inventory;
 using Brateria.Enterprise.Portal.Shared;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor.Components;

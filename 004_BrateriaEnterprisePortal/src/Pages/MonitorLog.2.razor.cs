@@ -10,7 +10,6 @@ using Microsoft.JSInterop;
 using Brateria.Components.Components.EvviviaCheckbox;
 using Brateria.Components.Components.EvviviaField;
 using Brateria.Components.Components.EvviviaSelect;
-using Brateria.Enterprise.Common.FileManagement;
 using Brateria.Enterprise.Portal.Shared;
 using Brateria.Enterprise.Portal.Shared.Components;
 

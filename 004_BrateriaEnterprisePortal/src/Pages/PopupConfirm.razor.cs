@@ -8,7 +8,6 @@ using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Styles;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Services;
-using Brateria.Enterprise.Structures.Processing;
 
 namespace Brateria.Enterprise.Portal.Pages;
 

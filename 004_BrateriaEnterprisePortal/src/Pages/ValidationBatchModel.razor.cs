@@ -12,7 +12,6 @@ using Brateria.Enterprise.Portal.Data.Validation.ImageViewerViewModels;
 using Brateria.Enterprise.Portal.Pages.Components;
 using Brateria.Enterprise.Portal.Pages.Validation.Components;
 using Brateria.Enterprise.Portal.Services;
-using Brateria.Enterprise.Common.Constants;
 using Brateria.Enterprise.Structures.DbContexts;
 using RadzenBlazorDesigner;
 using Serilog;

@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
-using Brateria.Components.Code;
 using Brateria.Enterprise.Portal.Data.Admin;
-using Brateria.Enterprise.Portal.Data.Projects;
 using Brateria.Enterprise.Portal.Services;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;

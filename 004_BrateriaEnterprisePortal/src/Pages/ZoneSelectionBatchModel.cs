@@ -11,7 +11,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data;
-using Brateria.Enterprise.Portal.Data.ProcessingViewModels;
 using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.ImageViewerViewModels;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels;

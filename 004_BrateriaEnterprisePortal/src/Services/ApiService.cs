@@ -8,7 +8,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Data.ApiResponses;
 
 namespace Brateria.Enterprise.Portal.Services;
 

@@ -4,8 +4,6 @@ using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Security;
-using Brateria.Enterprise.Security.Contracts;
-using Brateria.Enterprise.Security.Services;
 using Brateria.Enterprise.Structures.DbContexts;
 using System.Linq;
 using System.Net.Http.Headers;

@@ -5,7 +5,6 @@ using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Core.Storage;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Structures.DbContexts;
 using System;

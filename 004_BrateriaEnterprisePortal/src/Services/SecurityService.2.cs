@@ -1,5 +1,3 @@
-using Brateria.Enterprise.Core.Structures;
-using Brateria.Enterprise.Portal.DTO;
 using Brateria.Enterprise.Repository;
 using Brateria.Enterprise.Security;
 using Brateria.Enterprise.Structures.DbContexts;

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Repository.EU;
-using Brateria.Enterprise.Security.Cookies;
 using SqlDbContext = Brateria.Enterprise.Structures.DbContexts.SqlDbContext;
 
 namespace Brateria.Enterprise.Portal.Services;

@@ -13,6 +13,8 @@ namespace Brateria.Enterprise.Portal.Services
 {
     public partial class SecurityService
     {
+        public Task<ClaimsGroup> LoadClaims(ClaimsPrincipal cp) => GenerateClaimsGroup(cp);
+
         /// <summary>
         /// Maps the provider's identity onto a local SecurityUser and gathers role claims from the
         /// user's own roles and from recognised groups. A user seen for the first time is created

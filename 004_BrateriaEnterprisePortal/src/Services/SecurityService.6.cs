@@ -6,7 +6,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using System.Threading.Tasks;
-using Brateria.Enterprise.Security.Contracts;
 using Brateria.Enterprise.Security;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction;

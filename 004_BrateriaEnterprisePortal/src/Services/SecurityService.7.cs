@@ -3,7 +3,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Security;
 using Brateria.Enterprise.Structures;
 using Brateria.Enterprise.Structures.DbContexts;
-using Brateria.Enterprise.Structures.Responses;
 
 namespace Brateria.Enterprise.Portal.Services
 {

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Portal.Pages;
+using Index = Brateria.Enterprise.Portal.Pages.Index;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;

@@ -12,6 +12,7 @@ using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
 using Brateria.Enterprise.Portal.Extensions;
 using Brateria.Enterprise.Portal.Pages;
+using Index = Brateria.Enterprise.Portal.Pages.Index;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Processing.Contracts;
 using System.Collections.ObjectModel;

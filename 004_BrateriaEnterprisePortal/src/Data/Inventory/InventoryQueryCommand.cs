@@ -4,7 +4,6 @@ using System.Linq;
 using Npgsql;
 using NpgsqlTypes;
 using Brateria.Enterprise.Repository.Entities;
-using Brateria.Enterprise.Repository.Read;
 
 namespace Brateria.Enterprise.Portal.Data.Inventory;
 

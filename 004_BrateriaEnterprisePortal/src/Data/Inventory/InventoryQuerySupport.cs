@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Npgsql;
 using NpgsqlTypes;
 using Brateria.Enterprise.Repository.Entities;
-using Brateria.Enterprise.Repository.Read;
 
 namespace Brateria.Enterprise.Portal.Data.Inventory;
 

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Business;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Core.Helpers;
 using Brateria.Enterprise.Core.Settings;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Brateria.Enterprise.Security.Structures;
 using Telerik.Reporting;
 using Telerik.Reporting.Drawing;
 using Telerik.Reporting.Processing;

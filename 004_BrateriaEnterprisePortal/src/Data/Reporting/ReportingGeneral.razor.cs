@@ -14,13 +14,11 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Brateria.Enterprise.Common.Exceptions;
-using Brateria.Enterprise.Portal.Data.Monitor.LogTracer;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Services;
 using Microsoft.Identity.Web;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Repository.Core;
 using Microsoft.Extensions.Localization;
 
 namespace Brateria.Enterprise.Portal.Data.Reporting;

@@ -1,9 +1,7 @@
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Data.Validation.DocumentViewModels;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
-using Brateria.Enterprise.Repository.Models;
 using Brateria.Enterprise.Scripting.Objects;
 using Serilog;
 using System;

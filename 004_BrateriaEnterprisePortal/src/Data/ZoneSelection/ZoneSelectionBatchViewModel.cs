@@ -17,7 +17,6 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Dto.API.V1.Request.Dossier;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.BwListing;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.Dialogs;
@@ -28,20 +27,15 @@ using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Structures.DbContexts;
 using Telerik.Blazor;
-using Brateria.Enterprise.Portal.Settings;
 using Brateria.Enterprise.Activities.DossierManager.Services;
 using Brateria.Dossiers.Contracts.V1.Document.Enums;
-using Brateria.Enterprise.Common.Database.Schema;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Brateria.Enterprise.Portal.Data.Shared.StructureViewModels;
-using Brateria.Enterprise.Portal.Data.Shared.DocumentInfo.Dialogs;
-using Brateria.Enterprise.Portal.Data.Shared.DocumentInfo.DocumentInformation;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 using Brateria.Enterprise.Portal.Data.Shared.Dialogs;
-using Brateria.Enterprise.Portal.Data.Shared.DocumentInfo.DocumentList;
 
 namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 {

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Brateria.Enterprise.Portal.Data;
-using Brateria.Enterprise.Portal.Data.DTOs;
 using Brateria.Enterprise.Repository;
 using System.Text.Json;
 

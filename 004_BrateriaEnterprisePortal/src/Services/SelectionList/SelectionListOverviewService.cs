@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Brateria.Enterprise.Portal.Services.Security;
 
 namespace Brateria.Enterprise.Portal.Services.SelectionList;
 

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Portal.Data.DocReview.Structures;
 using Brateria.Enterprise.Portal.Data.Shared.Dialogs;
 using System;
 

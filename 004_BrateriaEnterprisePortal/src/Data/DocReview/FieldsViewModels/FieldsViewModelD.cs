@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System.Collections.Generic;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Activities.Extraction.Settings.Rules;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;

@@ -1,6 +1,5 @@
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.UI.Services;
 using System;
 using System.Linq;
 

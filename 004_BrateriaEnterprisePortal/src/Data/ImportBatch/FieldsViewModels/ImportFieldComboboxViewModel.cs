@@ -3,13 +3,11 @@ using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
-using Brateria.Enterprise.Activities.Model;
 using Brateria.Enterprise.Common.Interfaces;
 using System.Linq;
 using Brateria.Enterprise.Repository;
 using Microsoft.EntityFrameworkCore;
 using Brateria.Enterprise.Activities.Extraction.Settings;
-using Brateria.Enterprise.Common.Structures.BatchLevel;
 using Brateria.Enterprise.Activities.Inventory;
 
 namespace Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;

@@ -3,7 +3,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
-using Brateria.Enterprise.Activities.Model;
 using Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
 namespace Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
 

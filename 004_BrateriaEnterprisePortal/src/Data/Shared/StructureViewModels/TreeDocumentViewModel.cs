@@ -8,7 +8,6 @@ using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Portal.Dto;
-using Brateria.Enterprise.Security.Authentication;
 using Serilog.Context;
 using System;
 using System.Collections.Generic;

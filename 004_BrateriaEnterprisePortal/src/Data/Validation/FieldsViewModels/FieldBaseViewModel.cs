@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Components.RenderTree;
-using Brateria.Enterprise.Activities.Extraction.Extensions;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;

@@ -4,7 +4,6 @@ using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Data.Validation.Interfaces;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,9 +1,7 @@
 using Brateria.Enterprise.Activities.Extraction.Settings;
-using Brateria.Enterprise.Activities.Validation.Data;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Data;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;

@@ -1,7 +1,5 @@
 using Brateria.Enterprise.Activities.Validation.Settings;
-using Brateria.Enterprise.Activities.Validation.Settings.Extraction;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Areas.Validation.Data.V.Fields;
 using Brateria.Enterprise.Structures;
 using System.Collections.Generic;
 using System.Linq;

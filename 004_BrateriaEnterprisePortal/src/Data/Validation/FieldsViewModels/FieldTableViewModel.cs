@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Activities.Validation.Settings;
-using Brateria.Enterprise.Activities.Validation.Settings.Extraction;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;

@@ -5,7 +5,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Portal.Data.Shared.StructureViewModels;
 using Brateria.Enterprise.Portal.Data.Validation.Dialogs;
-using Brateria.Enterprise.Portal.Data.Validation.PageViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

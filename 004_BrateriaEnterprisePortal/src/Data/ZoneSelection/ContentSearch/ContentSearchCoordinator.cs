@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Data.ZoneSelection;
-using Brateria.Enterprise.Portal.Components.Pages;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Activities.Extraction.FullText;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.Zones;
 using Brateria.Enterprise.Portal.Extensions;

@@ -1,4 +1,3 @@
-using Brateria.Enterprise.Portal.Resources.Localization.Pages;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 

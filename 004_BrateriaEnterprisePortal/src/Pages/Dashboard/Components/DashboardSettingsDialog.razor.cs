@@ -10,8 +10,6 @@ using Brateria.Components.Styles;
 using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Services;
-using Brateria.Enterprise.Portal.Services.DataTypeHelpers;
-using Brateria.Enterprise.Portal.Services.Interfaces;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor.Components;
 

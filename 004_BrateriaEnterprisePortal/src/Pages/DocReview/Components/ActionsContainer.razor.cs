@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Brateria.Components.Components.EvviviaTooltip;
 using Telerik.Blazor.Components;
-using Brateria.Enterprise.Activities.Extraction.Settings.Archive;
 using Brateria.Enterprise.Common.Models;
 using Brateria.Enterprise.Common.Models.sqlContext;
 using Brateria.Enterprise.Common.Structures;

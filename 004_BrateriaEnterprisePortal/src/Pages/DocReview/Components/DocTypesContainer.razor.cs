@@ -10,12 +10,10 @@ using Brateria.Components.Components.EvviviaTabs;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Components.EvviviaTree;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Portal.Auth;
 using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data.DocReview;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.Portal.Services;
-using Brateria.Enterprise.Repository.Containers.Entity;
 using Brateria.Enterprise.Repository.Entities;
 
 namespace Brateria.Enterprise.Portal.Pages.DocReview.Components

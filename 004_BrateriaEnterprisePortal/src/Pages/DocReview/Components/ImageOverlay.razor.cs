@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Auth;
 using Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels;
 
 namespace Brateria.Enterprise.Portal.Pages.DocReview.Components;

@@ -15,7 +15,6 @@ using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Validation;
 using Brateria.Enterprise.Portal.Helpers;
-using Brateria.Enterprise.Portal.Hubs;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.DataSource;

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.JSInterop;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
-using Brateria.Enterprise.Portal.Data.Validation.Search;
-using Brateria.Enterprise.Structures.Activities.Inventory.Contracts;
 using System;
 
 

@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Portal.Data;
-using Brateria.Enterprise.Portal.Data.Images;
 using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.ImageViewerViewModels;
 using Telerik.Blazor;

@@ -1,0 +1,5 @@
+namespace Brateria.Enterprise.Portal.Services;
+
+public interface IApiService
+{
+}

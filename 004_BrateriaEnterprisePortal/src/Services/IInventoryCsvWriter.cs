@@ -1,0 +1,6 @@
+namespace Brateria.Enterprise.Portal.Services
+{
+    public interface IInventoryCsvWriter
+    {
+    }
+}
