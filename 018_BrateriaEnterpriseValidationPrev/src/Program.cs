@@ -11,7 +11,8 @@ Log.Logger = new LoggerConfiguration()
    .ReadFrom.Configuration( builder.Configuration )
    .CreateLogger();
 
-builder.Services.AddRazorPages();
+// The host page (_Host.cshtml) sits in src/Pages.
+builder.Services.AddRazorPages( options => options.RootDirectory = "/src/Pages" );
 builder.Services.AddServerSideBlazor();
 builder.Services.AddTelerikBlazor();
 builder.Services.AddBlazorModal();

@@ -2,6 +2,7 @@ namespace Brateria.Enterprise.Portal.Services.SelectionList;
 
 using System.Security.Claims;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Repository.Data;

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Inventory.Services;
 namespace Brateria.Enterprise.Portal.Services.SelectionList;

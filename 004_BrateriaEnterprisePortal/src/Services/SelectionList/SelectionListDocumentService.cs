@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;

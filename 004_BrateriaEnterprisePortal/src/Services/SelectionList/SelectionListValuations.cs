@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 namespace Brateria.Enterprise.Portal.Services.SelectionList
 {

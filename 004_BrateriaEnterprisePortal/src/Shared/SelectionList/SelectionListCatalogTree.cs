@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Portal.Services.SelectionList;
 
 namespace Brateria.Enterprise.Portal.Shared.SelectionList;

@@ -9,6 +9,8 @@ using Brateria.Components.Components.EvviviaSelect;
 using Brateria.Components.Models;
 using Brateria.Components.Styles;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using SelectionListProcess = Brateria.Enterprise.SelectionListModel.CatalogMatching.SelectionListProcess;
+using SelectionListValuationRule = Brateria.Enterprise.SelectionListModel.CatalogMatching.SelectionListValuationRule;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Portal.Services.SelectionList;

@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Portal.Data.DocReview;
 using Brateria.Enterprise.Portal.Data.DocReview.Dialogs;
 

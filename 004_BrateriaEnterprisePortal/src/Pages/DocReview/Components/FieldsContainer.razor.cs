@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Pages.Validation.Components;
 
