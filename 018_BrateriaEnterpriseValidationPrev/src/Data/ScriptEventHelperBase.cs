@@ -1,13 +1,10 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Charting;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Services;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
-using Brateria.Enterprise.Scripting.Interface;
 using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.ValidationPreview.Data.Validation;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels;

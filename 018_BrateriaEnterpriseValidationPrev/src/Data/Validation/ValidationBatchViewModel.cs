@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
-using Brateria.Enterprise.ValidationPreview.Data.Translations;
 using Brateria.Enterprise.ValidationPreview.Pages;
 using Brateria.Enterprise.ValidationPreview.Services;
 using Telerik.Blazor.Components;

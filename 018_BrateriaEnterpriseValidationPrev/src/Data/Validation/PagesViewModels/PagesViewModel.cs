@@ -1,12 +1,9 @@
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Services.Diagnostics;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.StructureViewModels;
-using Brateria.Enterprise.ValidationPreview.Helpers;
-using Brateria.Enterprise.ValidationPreview.Shared.Modals;
 using Serilog;
 using System.Runtime.ConstrainedExecution;
 

@@ -3,9 +3,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Brateria.Enterprise.Activities.Extraction.Settings;
-using Brateria.Enterprise.Common.Contracts;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Payloads.Lookup;
 using Brateria.Enterprise.ValidationPreview.Data;
 using Brateria.Enterprise.ValidationPreview.Data.Validation;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels;
