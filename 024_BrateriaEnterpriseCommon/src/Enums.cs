@@ -389,7 +389,9 @@ public enum AuthenticationTypes
     OAuth = 4,
     JwtToken = 5,
     SAML2 = Saml2,
-    Database = 6
+    Database = 6,
+    AzureActiveDirectory = AzureAd,
+    OAuthProvider = OAuth
 }
 
 public enum CallbackStates

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Configuration;
 using Brateria.Enterprise.Common;
 using Serilog;
 using Brateria.Enterprise.Common.Structures;
+using ApplicationDbContext = Brateria.Enterprise.Structures.DbContexts.SqlDbContext;
 
 namespace Brateria.Enterprise.Portal.Services
 {
