@@ -1,4 +1,7 @@
-using Brateria.Enterprise.Portal.Resources.Localization.Pages;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.Extensions.Localization;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 
