@@ -9,6 +9,7 @@ using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Structures;
 using Brateria.Enterprise.Structures.DbContexts;
+using ContainerTypes = Brateria.Enterprise.Common.RuleContainerTypes;
 
 namespace Brateria.Enterprise.Core;
 

@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Core
         private readonly IProgress<ProgressMessage> _progress;
         private readonly CancellationToken _ct;
 
-        public ReportDataHandler(FieldPopulator pop, IProgress<ProgressMessage> progress, CancellationToken ct)
+        public ReportDataHandler(FieldPopulator pop = null, IProgress<ProgressMessage> progress = null, CancellationToken ct = default)
         {
             Pop = pop;
             _progress = progress;
@@ -183,7 +183,7 @@ namespace Brateria.Enterprise.Core
         /// (false, id) means an unfinished process with that id exists, (false, -1) that another
         /// service holds the item, and (false, -2) that a save hit a concurrency conflict.
         /// </summary>
-        public (bool, int) LogInitialObject(DataBaseSettings dbSettings, IImportInfo importInfo)
+        public (bool IsNew, int ProcessId) LogInitialObject(DataBaseSettings dbSettings, IImportInfo importInfo)
         {
             // A non-ImportInfo argument gives null here, and the NullReferenceException on the
             // switch is rethrown as UpdateDbException.

@@ -18,6 +18,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		[Description("Send batch to error flow")]
 		SendToError = 1,
 		ContinueProcess = SendToValidationModule,
-		Throw = SendToError
+		Throw = SendToError,
+		// The core's database synchronization stores the profiles whose invalid batches go to the validation module.
+		GoTo_OnInvalidValidation = SendToValidationModule
 	}
 }

@@ -613,7 +613,25 @@ public enum InitProcessActions
     MatchRuleImported = 4,
     ErrorDownload = 5,
     ErrorOther = 6,
-    ErrorRuleMatching = 7
+    ErrorRuleMatching = 7,
+    // A batch started through an account's rules flow, and a reprocess batch created from an
+    // existing one (its licence counts are written again).
+    RulesFlow = 8,
+    CreateReprocess = 9,
+
+    // The names the connectors use: the rule-matching outcome of an object, a failed download of a
+    // message or its invalid content, an error during rule matching, and an imported object that
+    // goes on into its workflow.
+    Finalize = MatchRuleFinalizeOnly,
+    Ignore = MatchRuleIgnored,
+    Import = MatchRuleImported,
+    AbortedInitial = ErrorDownload,
+    MailInvalidContent = ErrorDownload,
+    Error = ErrorDownload,
+    Documentskipped = ErrorRuleMatching,
+    Processed = MatchRuleImported,
+    Continue = MatchRuleImported,
+    ExceptionsOccurred = MatchRuleImported
 }
 
 /// <summary>
@@ -874,7 +892,14 @@ public enum RuleContainerTypes
     Workflow = 0,
     RuleCondition = 1,
     Completion = 2,
-    Ignore = 3
+    Ignore = 3,
+
+    // The names the database synchronization uses: a rule condition, the workflow a rule hands
+    // the original object to, and a completion node; a message run in a workflow on its own.
+    Condition = RuleCondition,
+    Original = Workflow,
+    Cover = Completion,
+    SingleMessageStandalone = Workflow
 }
 
 public enum RulePasteLogic
@@ -1311,4 +1336,26 @@ public enum ZoneLocatorFieldTypes
 
     Checkbox = Omr,
     Reg = Registration
+}
+
+/// <summary>
+/// The module an activity sent a document to (WorkflowDocument.ActiveProfileType).
+/// </summary>
+public enum ActiveProfileType
+{
+    None = 0,
+    Validation = 1,
+    ZoneSelection = 2,
+    DocReview = 3
+}
+
+/// <summary>
+/// How a document came into its dossier (WorkflowDocument.DossierOrigin): not from a batch file, from a
+/// batch file, or from an unstructured batch file ("ongestructureerd").
+/// </summary>
+public enum DossierOrigins
+{
+    None = 0,
+    Batchfile = 1,
+    BatchFileOrongestructureerd = 2
 }

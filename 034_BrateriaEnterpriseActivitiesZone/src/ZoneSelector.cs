@@ -1121,7 +1121,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                                 default:
                                     // Other formats go through the file converter first, and its
                                     // first output is rendered by the PDF path.
-                                    var tempFile = conv.ConvertFile(item.FileName, convSettings, doc, item).Item1.First();
+                                    var tempFile = conv.ConvertFile(item.FileName, convSettings, doc, item, docProcess).Item1.First();
                                     newFile = Path.Combine(fileDir, Path.GetFileNameWithoutExtension(tempFile) + "_vc_" + Guid.NewGuid().ToString() + "_"); // Generate new naming for the JPEG conversion output file
                                     vPages = ConvertPdfToJpg(settings.ExportQuality, tempFile, newFile);
                                     break;

@@ -62,6 +62,9 @@ namespace Brateria.Enterprise.Activities.DossierManager.Settings
 
         public IExportTypeSettings ExportTypeSettings { get; set; }
 
+        [ConfigurationHelp("Profile used when a batch of the dossier service is ready for manual validation; the other profile reports anonymized documents.")]
+        public bool ManualValidation { get; set; }
+
         public void SetExportType(ExportTypes value)
         {
             ExportType = value;
@@ -95,6 +98,10 @@ namespace Brateria.Enterprise.Activities.DossierManager.Settings
             xn.InnerText = ((int)ExportType).ToString();
             xnMain.AppendChild(xn);
 
+            xn = xml.CreateElement(nameof(ManualValidation));
+            xn.InnerText = ManualValidation.ToString();
+            xnMain.AppendChild(xn);
+
             xnMain.AppendChild(ExportTypeSettings.SaveToXml(xml));
 
             return xnMain;
@@ -106,6 +113,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Settings
 
             AuthenticationSettingsId = LoadGuid(xnMain, nameof(AuthenticationSettingsId), optional);
             ExportType = (ExportTypes)LoadInteger(xnMain, nameof(ExportType), optional);
+            ManualValidation = LoadBoolean(xnMain, nameof(ManualValidation), true);
 
             // Must run before the load below, because it creates the settings object that matches
             // the export type just read.

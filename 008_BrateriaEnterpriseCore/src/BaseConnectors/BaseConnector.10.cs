@@ -119,6 +119,22 @@ public abstract partial class BaseConnector : IDisposable
     }
 
     /// <summary>
+    ///     Collects the licence statistics of a finalized process: its volume is charged to the
+    ///     licence file as every suspension charges it, on success and on error alike. An
+    ///     exhausted licence fails the process. A test run charges nothing.
+    /// </summary>
+    protected void FinalizeProcessLicense(BaseDocumentProcess docProcess, bool isError)
+    {
+        if (IsTest)
+            return;
+
+        if (!BaseImporter.BaseSettings.LicenseSettings.IncrementVolumeCounterFile(docProcess))
+        {
+            throw new Core.Exceptions.OutOfVolumeException("Insufficient license counter");
+        }
+    }
+
+    /// <summary>
     ///     Finalizes the process and generates the finished state
     /// </summary>
     /// <param name="docProcess"></param>

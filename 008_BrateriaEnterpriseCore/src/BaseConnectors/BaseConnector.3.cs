@@ -40,6 +40,8 @@ using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Trainers;
 using Brateria.Enterprise.Structures;
+using Interfaces = Brateria.Enterprise.Common.Interfaces;
+using DossierManagerSettings = Brateria.Enterprise.Activities.DossierManager.Settings.ExportSettings;
 
 namespace Brateria.Enterprise.Core.BaseConnectors
 {

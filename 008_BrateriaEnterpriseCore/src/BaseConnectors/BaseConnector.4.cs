@@ -335,7 +335,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
                 docs,
                 recognitionSettings,
                 docProcess,
-                doc => new Separator(Progress, docProcess.EntityProcess.Id, ct).SeparatePages(doc, settingsSep, doc.Media[0]),
+                doc => new Separator(Progress, docProcess.EntityProcess.Id, ct).SeparatePages(doc, settingsSep, doc.Media[0], docProcess),
                 doc => new Merger(Progress, docProcess.EntityProcess.Id, ct).MergePdfAfterRecognition(doc, recognitionSettings.EnhancedCompression),
                 Progress,
                 docProcess.EntityProcess.Id,
@@ -433,6 +433,19 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             }
 
             return path;
+        }
+
+        /// <summary>
+        /// Logs the step of a batch suspended before the given activity (API import): the batch
+        /// file already stored is logged as its state path. With settingsNeeded the activity's
+        /// settings profile is loaded first, so that the step names it.
+        /// </summary>
+        private string LogStartProcessStep(BaseDocumentProcess docProcess, IActivityContainer act, bool settingsNeeded)
+        {
+            if (settingsNeeded)
+                _ = act.ActivitySettings;
+
+            return LogStartProcessStep(docProcess, act, WorkflowState.Idle, false, path: docProcess.EntityProcess.ExternalProcessObjectPath);
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System.Runtime.Versioning;
 using Aspose.Email.Storage.Pst;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Exceptions;
 using Brateria.Enterprise.Core.Settings;

@@ -574,7 +574,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <param name="account"></param>
   /// <param name="isIgnoreCustom"></param>
   /// <returns></returns>
-  public List<KeyValuePair<string, string>> GetStoredMailFolders(BaseAccountSettings account, bool isIgnoreCustom)
+  public List<KeyValuePair<string, string>> GetStoredMailFolders(BaseAccountSettings account, bool isIgnoreCustom = false)
   {
     // Lists the folders that the rules flow of the given account, not this instance, moves mail
     // to. Each Key is a folder path and each Value is a label of the owning workflow or completion

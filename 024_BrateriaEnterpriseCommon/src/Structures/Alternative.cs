@@ -124,5 +124,18 @@ namespace Brateria.Enterprise.Common.Structures
         {
             return (Alternative)MemberwiseClone();
         }
+
+        /// <summary>
+        /// Takes over the visual detections of the alternatives merged into this one (zone merge of
+        /// the core and zone selection), each detection once.
+        /// </summary>
+        public void MergeVisualDetections(IEnumerable<IAlternative> alternatives)
+        {
+            foreach (var other in alternatives.OfType<Alternative>().Where(p => p != this && p.VisualDetections != null))
+            {
+                VisualDetections ??= new List<VisualDetectionEvidence>();
+                VisualDetections.AddRange(other.VisualDetections.Where(p => !VisualDetections.Contains(p)));
+            }
+        }
     }
 }

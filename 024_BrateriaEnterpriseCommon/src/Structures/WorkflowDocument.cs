@@ -774,6 +774,25 @@ namespace Brateria.Enterprise.Common.Structures
 
 
         public SettingsProfile ExternalActivitySettings { get; set; }
+
+        /// <summary>
+        /// The module the last activity sent this document to (validation, zone selection, document
+        /// review); the workflow suspends the batch for it. None until an activity sets it.
+        /// </summary>
+        public ActiveProfileType ActiveProfileType { get; set; }
+
+        /// <summary>
+        /// How the document came into its dossier (a batch file, structured or not).
+        /// </summary>
+        public DossierOrigins DossierOrigin { get; set; }
+
+        /// <summary>
+        /// Clears what the previous activity decided for this document, before the next activity runs.
+        /// </summary>
+        public void ResetResults()
+        {
+            ActiveProfileType = ActiveProfileType.None;
+        }
         public bool IsZoneSelectionPagesConfirmed => Media.All(p => p.IsZoneSelectionPagesConfirmed);
         public bool IsSelectedForBulkOperation { get; set; }
         public ErrorNotification DocReviewErrDesc { get; set; }

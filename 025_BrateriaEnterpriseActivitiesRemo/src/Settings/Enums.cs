@@ -19,12 +19,16 @@ public enum PageRemovalTypes
     Fixed,
     Blank,
     Locator,
-    Complex
+    Complex,
+    // The name the core's page removal of a document (008 BaseDocumentProcess) uses.
+    PageRemovalTypeFixed = Fixed
 }
 public enum EmptyMediaHandling
 {
     [Description("Remove document")]
     RemoveDocument,
     [Description("Generate error")]
-    ThrowError
+    ThrowError,
+    // The name the core's page removal of a document (008 BaseDocumentProcess) uses.
+    RemoveWorkflowDocument = RemoveDocument
 }

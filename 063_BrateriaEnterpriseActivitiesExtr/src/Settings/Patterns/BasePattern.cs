@@ -425,7 +425,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
         #endregion
         #region Validation
 
-        public virtual List<ValidateResult> Validate(List<Guid> parentIds)
+        public virtual List<ValidateResult> Validate(List<Guid> parentIds = null)
         {
             List<ValidateResult> results = new List<ValidateResult>();
 

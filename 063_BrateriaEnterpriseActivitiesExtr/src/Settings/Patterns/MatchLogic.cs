@@ -8,6 +8,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
         Match,
         And,
         Or,
-        Not
+        Not,
+        // The rule condition's root group (008 RuleSettings): all its children must match.
+        All = And
     }
 }
