@@ -126,15 +126,19 @@ namespace Brateria.Enterprise.Common.Structures
         }
 
         /// <summary>
-        /// Takes over the visual detections of the alternatives merged into this one (zone merge of
-        /// the core and zone selection), each detection once.
+        /// Takes over the visual detections of the alternatives merged into this one (008
+        /// MergeAlternatives, 034 zone merging). This alternative itself may be in the list; it
+        /// and detections already held are skipped.
         /// </summary>
         public void MergeVisualDetections(IEnumerable<IAlternative> alternatives)
         {
-            foreach (var other in alternatives.OfType<Alternative>().Where(p => p != this && p.VisualDetections != null))
+            foreach (var other in alternatives.OfType<Alternative>())
             {
+                if (ReferenceEquals(other, this) || other.VisualDetections == null)
+                    continue;
+
                 VisualDetections ??= new List<VisualDetectionEvidence>();
-                VisualDetections.AddRange(other.VisualDetections.Where(p => !VisualDetections.Contains(p)));
+                VisualDetections.AddRange(other.VisualDetections.Where(d => !VisualDetections.Contains(d)));
             }
         }
     }
