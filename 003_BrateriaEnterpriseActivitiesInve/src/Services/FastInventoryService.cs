@@ -8,6 +8,7 @@ using Brateria.Enterprise.Repository.Entities;
 using Brateria.Enterprise.Repository.Helpers;
 using Brateria.Enterprise.Repository.Repositories;
 using Brateria.Enterprise.Repository.Workflows;
+using DocumentState = Brateria.Enterprise.Repository.Entities.DocumentState;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -436,17 +437,17 @@ internal sealed class FastInventoryService
         while (true)
         {
             var processStep = await context.ProcessStepDefinitions
-                .SingleOrDefaultAsync(step => step.Name == InventoryFastProcessStepName, _ct);
+                .SingleOrDefaultAsync(step => step.StepName == InventoryFastProcessStepName, _ct);
 
             if (processStep == null)
             {
                 var maximumOrder = await context.ProcessStepDefinitions
-                    .Select(step => (int?)step.Order)
+                    .Select(step => (int?)step.SortOrder)
                     .MaxAsync(_ct) ?? 0;
                 processStep = new ProcessStepDefinition
                 {
-                    Name = InventoryFastProcessStepName,
-                    Order = maximumOrder + 1
+                    StepName = InventoryFastProcessStepName,
+                    SortOrder = maximumOrder + 1
                 };
                 context.ProcessStepDefinitions.Add(processStep);
 
@@ -494,10 +495,10 @@ internal sealed class FastInventoryService
         // next pass finds the concurrently inserted row and updates that row instead.
         while (true)
         {
-            var inventorySource = await context.InventorySources.SingleOrDefaultAsync(x => x.Path == path, _ct);
+            var inventorySource = await context.InventorySources.SingleOrDefaultAsync(x => x.SourceIdentifier == path, _ct);
             if (inventorySource == null)
             {
-                inventorySource = new InventorySource { Path = path, PathHash = hash, Name = _fastSettings.ProcessName ?? GetDefaultRootFolderName(path) };
+                inventorySource = new InventorySource { SourceIdentifier = path, SourceIdentifierHash = hash, Name = _fastSettings.ProcessName ?? GetDefaultRootFolderName(path) };
                 context.InventorySources.Add(inventorySource);
             }
             else
@@ -508,7 +509,7 @@ internal sealed class FastInventoryService
                     inventorySource.Name ??= GetDefaultRootFolderName(path);
                 else
                     inventorySource.Name = _fastSettings.ProcessName;
-                inventorySource.PathHash ??= hash;
+                inventorySource.SourceIdentifierHash ??= hash;
                 inventorySource.UpdatedAt = DateTime.UtcNow;
             }
             try

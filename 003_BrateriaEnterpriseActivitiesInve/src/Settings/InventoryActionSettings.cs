@@ -117,6 +117,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
         public bool IsImportRecursive { get; set; }
         public bool RetryErrorFolders { get; set; }
         public bool RescanProcessedFolders { get; set; }
+        public string? ProcessName { get; set; }
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
@@ -143,6 +144,13 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
             xn.InnerText = ExcludedFoldersDictionaryId.ToString();
             xnMain.AppendChild(xn);
 
+            if (ProcessName != null)
+            {
+                xn = xml.CreateElement(nameof(ProcessName));
+                xn.InnerText = ProcessName;
+                xnMain.AppendChild(xn);
+            }
+
             return xnMain;
         }
 
@@ -155,6 +163,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
             RetryErrorFolders = SettingsLoader.LoadBoolean(xnMain, nameof(RetryErrorFolders), true);
             RescanProcessedFolders = SettingsLoader.LoadBoolean(xnMain, nameof(RescanProcessedFolders), true);
             ExcludedFoldersDictionaryId = SettingsLoader.LoadGuid(xnMain, nameof(ExcludedFoldersDictionaryId), true);
+            ProcessName = xnMain.SelectSingleNode(nameof(ProcessName))?.InnerText;
             return this;
         }
 

@@ -35,6 +35,8 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
         public int MaxDegreeOfParallelism { get; set; }
         [ConfigurationHelp("Database-command timeout used by inventory operations.", Unit = "seconds")]
         public int Timeout { get; set; }
+        [ConfigurationHelp("Directory that identifies the inventory source in the repository.")]
+        public string InventoryDirectory { get; set; }
 
         public string InventoryActionString
         {
@@ -143,6 +145,10 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
             xn.InnerText = DatabaseId.ToString();
             xnMain.AppendChild(xn);
 
+            xn = xml.CreateElement(nameof(InventoryDirectory));
+            xn.InnerText = InventoryDirectory ?? string.Empty;
+            xnMain.AppendChild(xn);
+
             xnMain.AppendChild(InventoryActionObject.SaveToXml(xml));
             return xnMain;
         }
@@ -156,6 +162,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
             MaxDegreeOfParallelism = SettingsLoader.LoadInteger(xnMain, nameof(MaxDegreeOfParallelism), optional);
             Timeout = SettingsLoader.LoadInteger(xnMain, nameof(Timeout), optional);
             DatabaseId = SettingsLoader.LoadGuid(xnMain, nameof(DatabaseId), optional);
+            InventoryDirectory = SettingsLoader.LoadString(xnMain, nameof(InventoryDirectory), true);
 
             var xnInventoryActionObject = xnMain.SelectSingleNode(InventoryActionObject.GetType().Name);
             // Without a matching child element, the action object keeps its defaults.

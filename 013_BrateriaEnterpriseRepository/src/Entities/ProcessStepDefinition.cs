@@ -10,6 +10,8 @@ public class ProcessStepDefinition
     public string? Description { get; set; }
     public int SortOrder { get; set; }
     public bool IsActive { get; set; }
+    public bool CanCreate { get; set; }
+    public bool CanUpdateMetadata { get; set; }
     public DateTime CreatedAt { get; set; }
 
     // Navigation properties

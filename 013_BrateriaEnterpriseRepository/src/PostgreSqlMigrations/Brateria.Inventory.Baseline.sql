@@ -92,6 +92,8 @@ CREATE TABLE "ProcessStepDefinitions" (
     "IsActive" boolean NOT NULL,
     "SortOrder" integer NOT NULL,
     "StepName" character varying(128) COLLATE inventory_ci NOT NULL,
+    "CanCreate" boolean NOT NULL DEFAULT false,
+    "CanUpdateMetadata" boolean NOT NULL DEFAULT false,
     CONSTRAINT "PK_ProcessStepDefinitions" PRIMARY KEY ("Id")
 );
 CREATE TABLE "SelectionListConfigurationSnapshots" (
