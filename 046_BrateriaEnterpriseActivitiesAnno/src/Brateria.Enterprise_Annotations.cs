@@ -194,8 +194,8 @@ public class AnnotationBarcodePrinter : AnnotationBasePrinter
 				MemoryStream ms = new MemoryStream();
 				float codeSize = GenerateBarcodeStream(ms, settings, outputText);
 				ms.Position = 0L;
-				using SKBitmap bitmap = SKBitmap.Decode(ms);
-				// The decode above moved the stream, and the stamp must read from the start.
+				using SKBitmap bitmap = SKBitmap.Decode(ms.ToArray());
+				// The decode reads a copy (decoding a stream disposes it), and the stamp reads from the start.
 				ms.Position = 0L;
 				int pageHeigth = (int)pdfDocument2.Pages[loop].MediaBox.Height;
 				int pageWidth = (int)pdfDocument2.Pages[loop].MediaBox.Width;
