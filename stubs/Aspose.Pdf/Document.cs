@@ -153,6 +153,11 @@ namespace Aspose.Pdf
 
         private static byte[] ReadAll(Stream input)
         {
+            // Aspose reads a seekable stream from its start, also just after a Save into it left it at the end.
+            if (input.CanSeek)
+            {
+                input.Position = 0;
+            }
             using var ms = new MemoryStream();
             input.CopyTo(ms);
             return ms.ToArray();
