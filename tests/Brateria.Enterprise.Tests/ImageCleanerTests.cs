@@ -32,6 +32,28 @@ public class ImageCleanerTests
         Assert.True(DarkRows(output[0]) < 30, $"bar still spans {DarkRows(output[0])} rows");
     }
 
+    [Fact]
+    public void MonoByThresholdTurnsGreyAboveThirtyPercentWhiteAndBelowBlack()
+    {
+        var folder = TestPdf.NewFolder();
+        var scan = Path.Combine(folder, "scan.png");
+        using (var image = new MagickImage(new MagickColor("#666666"), 100, 100))
+        {
+            new Drawables().FillColor(new MagickColor("#333333")).Rectangle(0, 0, 49, 99).Draw(image);
+            image.Write(scan);
+        }
+        var settings = new CleanupSettings { CleanupProcess = CleanupProcess.Internal, RescalePerc = 100, ImageColorMode = ImageColorModes.Mono };
+        settings.ConvertMonoSettings.MonoConversionMode = MonoConversionModes.Treshold;
+
+        var output = new ImageCleaner(new Progress<ProgressMessage>(), 1, CancellationToken.None)
+            .PerformCleanup(new List<string> { scan }, settings);
+
+        using var result = new MagickImage(output[0]);
+        using var pixels = result.GetPixels();
+        Assert.Equal(0, pixels.GetPixel(10, 50)!.GetChannel(0));
+        Assert.Equal(255, pixels.GetPixel(90, 50)!.GetChannel(0));
+    }
+
     private static int DarkRows(string file)
     {
         using var image = new MagickImage(file);
