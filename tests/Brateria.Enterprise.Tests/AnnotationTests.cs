@@ -42,6 +42,28 @@ public class AnnotationTests
         Assert.Equal("0042", File.ReadAllText(counter).Trim());
     }
 
+    [Fact]
+    public void OnEveryPageTheCounterAdvancesOncePerPageAndKeepsItsZeros()
+    {
+        var folder = TestPdf.NewFolder();
+        var (doc, medium) = Batch(folder, "invoice", "terms");
+        var counter = Path.Combine(folder, "counter.txt");
+        File.WriteAllText(counter, "0099");
+        var settings = new TextAnnotationSettings
+        {
+            Height = 12, LocX = 20, LocY = 20, DocumentLocation = DocumentLocations.EveryPage,
+            CounterFileType = CounterFileTypes.Simple, CounterOption = AnnotationCounterOptions.IncrementAfter,
+        };
+
+        new AnnotationTextPrinter(new Progress<ProgressMessage>(), 1, CancellationToken.None)
+            .PrintText(doc, medium, settings, "{cecounterfile}", counter, new AnnotationOutputData());
+
+        using var pdf = PdfDocument.Open(medium.FileName);
+        Assert.Contains("0099", pdf.GetPage(1).Text);
+        Assert.Contains("0100", pdf.GetPage(2).Text);
+        Assert.Equal("0101", File.ReadAllText(counter).Trim());
+    }
+
     [Fact(Skip = "046 Brateria.Enterprise_Annotations.cs:196-199: SKBitmap.Decode(ms) disposes ms, so ms.Position = 0 throws ObjectDisposedException")]
     public void ABarcodeStampIsReadableFromTheRenderedPage()
     {
