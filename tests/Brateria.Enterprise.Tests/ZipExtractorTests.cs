@@ -53,4 +53,21 @@ public class ZipExtractorTests
         Assert.Equal(new[] { "../evil.pdf" }, extractor.RejectedEntries);
         Assert.False(File.Exists(Path.Combine(folder, "evil.pdf")));
     }
+
+    [Fact]
+    public void AnEntryCompressedBeyondTheDefaultRatioIsRefusedAsABomb()
+    {
+        var folder = TestPdf.NewFolder();
+        var zip = Path.Combine(folder, "bomb.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        using (var entry = archive.CreateEntry("zeros.pdf", CompressionLevel.SmallestSize).Open())
+            entry.Write(new byte[4 << 20]);
+        var target = Directory.CreateDirectory(Path.Combine(folder, "out")).FullName;
+        var settings = new ContentSettings { SelectedFileFormats = { SupportedFileFormats.PDF } };
+
+        var error = Assert.Throws<InvalidDataException>(() =>
+            new ZipExtractor(new Progress<ProgressMessage>(), 1).ExtractZip(zip, target, settings, new WorkflowDocument("bomb.zip", zip)));
+        Assert.Contains("compression ratio", error.Message);
+        Assert.Empty(Directory.GetFileSystemEntries(target));
+    }
 }
