@@ -64,7 +64,7 @@ public class AnnotationTests
         Assert.Equal("0101", File.ReadAllText(counter).Trim());
     }
 
-    [Fact(Skip = "046 Brateria.Enterprise_Annotations.cs:196-199: SKBitmap.Decode(ms) disposes ms, so ms.Position = 0 throws ObjectDisposedException")]
+    [Fact]
     public void ABarcodeStampIsReadableFromTheRenderedPage()
     {
         var folder = TestPdf.NewFolder();
