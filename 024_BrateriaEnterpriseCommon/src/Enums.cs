@@ -738,6 +738,11 @@ public enum OriginTypes
     Archive = 11,
     EmbeddedFile = 12,
     Ignore = 13,
+    // Origins that the code names and tests for, but that none of the members above means.
+    Import = 14,
+    SourceImport = 15,
+    Indexed = 16,
+    SplitParent = 17,
 
     // Other names the callers use; each means the member it is set to.
     AddMessage = Body,
@@ -752,10 +757,6 @@ public enum OriginTypes
     Exchange = Msg,
     PubSub = Msg,
     Icm = Msg,
-    SourceImport = Other,
-    Import = Other,
-    Indexed = Other,
-    SplitParent = Other,
     AdHoc = Other,
     Inserted = InsertedFile,
     Duplicated = DuplicatedFile,
