@@ -22,7 +22,8 @@ public class ClassLocator : FormatLocator, IClassLocator
 {
     public enum ClassifierModelTypes
     {
-        Onnx = 1
+        Onnx = 1,
+        BERT = Onnx
     }
 
     protected Guid locatorPageIgnoreId;

@@ -36,6 +36,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public string GoldenSetPath { get; set; }
 		public string DiagnosticOutputDirectory { get; set; }
 
+		public string ResolveProjectPath(string path) => ProjectsCollection.ParseRelativePath(path, ProjectId);
+
 		/// <summary>
 		/// Page texts of a document keyed by 1-based page number (over all media in order). Text
 		/// given by the caller is taken as the pages as they are. Unless page restrictions are

@@ -8,5 +8,6 @@ public enum ClassifierFusionMode
     ReciprocalRankFusion,
     ConfidenceGatedAgreement,
     CalibratedLinear,
-    AdaptiveMaturityGate
+    AdaptiveMaturityGate,
+    Fusion = CalibratedLinear
 }

@@ -8,5 +8,8 @@ public enum EmbeddingBackendMode
     None,
     Auto,
     Ollama,
-    Onnx
+    Onnx,
+    ExternalHttpEmbeddingApi = Ollama,
+    Remote = Ollama,
+    TfIdf = Onnx
 }

@@ -7,5 +7,7 @@ public enum LlmBackendMode
     /// </summary>
     None,
     Ollama,
-    OpenAiCompatible
+    OpenAiCompatible,
+    LocalLlm = Ollama,
+    ExternalLlmApi = OpenAiCompatible
 }

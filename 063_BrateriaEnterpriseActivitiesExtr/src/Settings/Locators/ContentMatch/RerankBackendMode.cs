@@ -6,5 +6,6 @@ public enum RerankBackendMode
     /// None is zero; Http is the only other backend.
     /// </summary>
     None,
-    Http
+    Http,
+    ExternalHttpRerankApi = Http
 }
