@@ -16,7 +16,8 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
         Script,
         IndexInParent,
         Classifier,
-        All
+        All,
+        ContentMatchClassification = Classifier
     }
 
     public enum MatchLogic
