@@ -1,16 +1,14 @@
 using Microsoft.EntityFrameworkCore;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Helpers;
-using Brateria.Enterprise.Common.Repository.Engine;
 using Brateria.Enterprise.Common.Storage;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Repository.Extractions.Settings.Locators;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Processing.Contracts;
-using Brateria.Enterprise.Repository.Contracts;
 using Brateria.Enterprise.Repository.Data;
 using Brateria.Enterprise.Repository.Entities;
 using Brateria.Enterprise.Repository.Services;
