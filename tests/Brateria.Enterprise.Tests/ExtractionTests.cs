@@ -37,7 +37,7 @@ public class ExtractionTests
     }
 
     private static WorkflowDocument Letter(string folder, string text) =>
-        new("letter.pdf", TestPdf.Write(Path.Combine(folder, Guid.NewGuid() + ".pdf"), text)) { OriginType = OriginTypes.InsertedFile };
+        new("letter.pdf", TestPdf.Write(Path.Combine(folder, Guid.NewGuid() + ".pdf"), text));
 
     [Fact]
     public void ADatabaseLocatorFindsOnlyTheRecordWhoseSearchColumnIsInTheText()

@@ -17,7 +17,7 @@ public class SortTests
         var batch = new BaseDocumentProcess();
         foreach (var number in numbers)
         {
-            var doc = new WorkflowDocument($"{number}.pdf", $"/tmp/{number}.pdf") { OriginType = OriginTypes.InsertedFile };
+            var doc = new WorkflowDocument($"{number}.pdf", $"/tmp/{number}.pdf");
             doc.ExtractionResults.Results.Add(new ExtractionResult { ExtractionField = new ExtractionField { Name = "Number" }, Value = number });
             batch.Attachments.Add(doc);
         }
