@@ -45,7 +45,7 @@ namespace Brateria.Enterprise.Activities.Annotations
                 // Rewound once for decoding and again so the image stamp reads from the start.
                 ms.Position = 0;
                 //Load just to get height and width
-                using (SKBitmap bmp = SKBitmap.Decode(ms.ToArray()))
+                using (SKBitmap bmp = SKBitmap.Decode(((MemoryStream)ms).ToArray()))
                 {
                     ms.Position = 0;
 
