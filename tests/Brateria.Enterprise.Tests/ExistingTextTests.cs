@@ -1,5 +1,7 @@
 using Brateria.Enterprise.Activities.Recognition;
 using Brateria.Enterprise.Activities.Recognition.Settings;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Structures;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -15,6 +17,22 @@ public class ExistingTextTests
 
         var page = Assert.Single(Assert.Single(results).Pages);
         Assert.Equal("second", Assert.Single(page.Words).Text);
+    }
+
+    [Fact]
+    public void TheRecognizedTextSavedAsAnOrfReachesTheExtractionOfTheDocument()
+    {
+        var folder = TestPdf.NewFolder();
+        var pdf = TestPdf.Write(Path.Combine(folder, "scan.pdf"), "Factuur", "Totaal");
+        var orf = Path.Combine(folder, "scan.pdf.orf");
+        Crypto.SerializeOcrResults(orf, new Recognizer(null, 1, CancellationToken.None).PerformOcr(pdf, new OcrSettings(), new List<int> { 0, 1 }));
+        var doc = new WorkflowDocument("scan.pdf", pdf);
+
+        InventoryOrf.Load(doc, orf, new[] { pdf });
+        var result = new Brateria.Enterprise.Activities.Extraction.Helpers.OcrResultProvider(1, null, CancellationToken.None)
+            .GetOrGenerateOcrResult(doc, Guid.NewGuid(), null, LocatorOcrTypes.ExistingTextOnly, true, null);
+
+        Assert.Equal(new[] { "Factuur", "Totaal" }, result.Pages.Select(p => Assert.Single(p.Words).Text));
     }
 }
 
