@@ -1,33 +1,25 @@
+using System.Diagnostics;
 using System.Net;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Core;
-using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Structures.DbContexts;
-using Microsoft.Extensions.Configuration;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
 
-[Collection("environment")]
 public class CoreServiceStartTests
 {
-    private sealed class Messages : IProgress<ProgressMessage>
-    {
-        public List<string> Texts { get; } = new();
-        public void Report(ProgressMessage value) => Texts.Add(value.Text);
-    }
+    // The project file was saved by CoreSettings.SaveToXml (an empty project: no accounts, no workflows).
+    private static readonly string SampleProject = Path.Combine(AppContext.BaseDirectory, "Sample", "Sample.ocf");
+
+    // The Core service as built beside the tests (the solution build makes it).
+    private static readonly string ServiceFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+        "058_Service", "bin", "Debug", "net10.0"));
 
     [Fact]
     public void TheServiceLoadsTheProjectActivatedForThisMachineAndStopsAtTheLicence()
     {
-        Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
         var folder = TestPdf.NewFolder();
-        var ocf = Path.Combine(folder, "Sample.ocf");
-        var empty = new System.Xml.XmlDocument();
-        empty.LoadXml("<Configuration/>");
-        ProfilesCollection.LoadContentSettingsFromXml(empty.DocumentElement!, true, false, Guid.Empty, optional: true);
-        ProfilesCollection.OutgoingMailSettingsProfiles.Add(new Brateria.Enterprise.Activities.MailNotification.Settings.OutgoingMailSettings { Name = "Mail" });
-        new CoreSettings().SaveToXml(ocf);
+        File.Copy(SampleProject, Path.Combine(folder, "Sample.ocf"));
         var connection = TestDatabase.NewConnectionString("core");
         using (var db = new SqlDbContext { ConnString = connection })
         {
@@ -40,15 +32,25 @@ public class CoreServiceStartTests
             });
             db.SaveChanges();
         }
-        var configuration = new ConfigurationBuilder()
-            .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Brateria"] = connection })
-            .Build();
-        var messages = new Messages();
+        var start = new ProcessStartInfo("dotnet", "Brateria.Enterprise.Core.Service.dll 1")
+        {
+            WorkingDirectory = ServiceFolder,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            Environment =
+            {
+                ["ConnectionStrings__Brateria"] = connection,
+                ["BrateriaSecrets__SettingsEncryptionKey"] = "test-settings-key",
+                ["BrateriaSecrets__LicenseEncryptionKey"] = "test-license-key",
+            },
+        };
 
-        var refused = Assert.ThrowsAny<Exception>(() => new Importer(messages, configuration));
+        using var service = System.Diagnostics.Process.Start(start)!;
+        var error = service.StandardError.ReadToEndAsync();
+        var output = service.StandardOutput.ReadToEnd() + error.Result;
+        Assert.True(service.WaitForExit(60_000));
 
-        Assert.Contains("licen", refused.Message, StringComparison.OrdinalIgnoreCase);
-
-        Assert.True(messages.Texts.Any(text => text.EndsWith("Loaded configuration file: " + ocf)), string.Join("\n", messages.Texts));
+        Assert.Contains("Loaded configuration file: " + Path.Combine(folder, "Sample.ocf"), output);
+        Assert.Contains("SetLicense refused", output);
     }
 }
