@@ -1776,9 +1776,10 @@ namespace Brateria.Enterprise.Core
             {
                 if (ca.Contains(c))
                 {
-                    // keepBackSlash keeps ':' as well, so drive letters survive. On Windows,
-                    // "C:\a?b" gives "C:\ab" with true and "Cab" with false.
-                    if ((c.Equals('\\') || c.Equals(':')) && keepBackSlash)
+                    // keepBackSlash keeps ':' as well, so drive letters survive, and the directory
+                    // separator of the system ('/' on Linux). On Windows, "C:\a?b" gives "C:\ab"
+                    // with true and "Cab" with false.
+                    if ((c.Equals('\\') || c.Equals(':') || c.Equals(Path.DirectorySeparatorChar)) && keepBackSlash)
                     {
                         //keep it
                     }

@@ -25,7 +25,6 @@ public class ExtInfoExporterTests
         var settings = new ExtInfoExportSettings();
         settings.ArchiveXlsSettings.ArchiveFolder = Path.Combine(folder, "out");
         settings.ArchiveXlsSettings.FileName = "Inventaris";
-        settings.ArchiveXlsSettings.ParseValuesAsText = true;
 
         var file = new ExtInfoExporter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None) { FieldPop = new FieldPopulator() }
             .CreateExcelFile(batch, settings, db, false, true, 0);
