@@ -1,0 +1,36 @@
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core;
+using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Structures.DbContexts;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+[Collection("environment")]
+public class ReportDataHandlerTests
+{
+    [Fact]
+    public void UpdateServiceStateWritesTheStateOfTheActiveServiceRow()
+    {
+        Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
+        var connection = TestDatabase.NewConnectionString("report");
+        var row = new Services(ServiceTypes.Process) { ServerGuid = Guid.NewGuid(), HostName = "host1", ServiceIndex = 1, State = ServiceStates.Stopped };
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            db.Services.Add(row);
+            db.SaveChanges();
+        }
+        Global.ActiveServiceId = row.Id;
+        var before = DateTime.Now.AddSeconds(-1);
+
+        new ReportDataHandler().UpdateServiceState(new DataBaseSettings { ConnectionString = connection }, ServiceStates.Processing);
+
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var stored = db.Services.Single(s => s.Id == row.Id);
+            Assert.Equal(ServiceStates.Processing, stored.State);
+            Assert.True(stored.LastMonitorUpdated >= before, stored.LastMonitorUpdated.ToString());
+        }
+    }
+}
