@@ -41,11 +41,6 @@ namespace Brateria.Enterprise.Common.Structures
         {
         }
 
-        public ProgressMessage(string msg, Exception e, bool bSendMail)
-            : this(msg, e, bSendMail, 0)
-        {
-        }
-
         public ProgressMessage(string msg)
         {
             Text = msg; 
