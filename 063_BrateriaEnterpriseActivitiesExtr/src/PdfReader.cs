@@ -9,6 +9,8 @@ using Aspose.Pdf;
 using Aspose.Pdf.Facades;
 using Aspose.Pdf.Text;
 using Path = System.IO.Path;
+using Document = Aspose.Pdf.Document;
+using Page = Aspose.Pdf.Page;
 
 namespace Brateria.Enterprise.Activities.Extraction;
 

@@ -10,5 +10,6 @@ namespace Brateria.Enterprise.Core.Settings
         FileSystem = 3,
         Pst = 4,
         Api = 5,
+        ProcessFromSelector = 6,
     }
 }
