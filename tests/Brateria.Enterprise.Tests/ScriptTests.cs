@@ -35,7 +35,7 @@ public class ScriptTests
         var folder = TestPdf.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "Assemblies"));
         ZipFile.ExtractToDirectory(Path.Combine(ScriptHandler.GetAssemblyDirectory(), "Scripting", "ScriptingBaseCore.zip"), Path.Combine(folder, "Scripting"));
-        var previous = (Global.ExecutingAssembly, Global.IsDesignerModeAdvanced, Global.LoadedProjectFolder, Global.LoadedConfigId);
+        var previous = (Global.ExecutingAssembly, Global.IsDesignerModeAdvanced, Global.LoadedProjectFolder, Global.LoadedConfigId, ScriptHandler.Project);
         try
         {
             Global.ExecutingAssembly = ExecutingAssembly.Designer;
@@ -53,7 +53,7 @@ public class ScriptTests
         }
         finally
         {
-            (Global.ExecutingAssembly, Global.IsDesignerModeAdvanced, Global.LoadedProjectFolder, Global.LoadedConfigId) = previous;
+            (Global.ExecutingAssembly, Global.IsDesignerModeAdvanced, Global.LoadedProjectFolder, Global.LoadedConfigId, ScriptHandler.Project) = previous;
         }
         return folder;
     }
