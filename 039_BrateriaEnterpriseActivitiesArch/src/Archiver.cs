@@ -35,11 +35,19 @@ namespace Brateria.Enterprise.Activities.Archive
             var settings = baseSettings as ArchiveSettings
                            ?? throw new ArgumentException("Archiving requires ArchiveSettings.", nameof(baseSettings));
 
-            ArchiveFiles(docProcess, settings.ArchiveOriginalSettings, OriginalFiles(docProcess), settings.Overwrite);
+            // The archived names are kept on the documents: {CEArchiveNameOriginals} and
+            // {CEArchiveNameExported} give them, and the report cleanup deletes them.
+            var originals = ArchiveFiles(docProcess, settings.ArchiveOriginalSettings, OriginalFiles(docProcess), settings.Overwrite);
+            for (var i = 0; i < originals.Count; i++)
+                docProcess.OriginalImportedFiles[i].ArchivedOrgPage = originals[i];
             var importObject = ArchiveFiles(docProcess, settings.ArchiveImportObjectSettings, ImportObjectFiles(docProcess), settings.Overwrite);
             if (importObject.Count > 0)
                 docProcess.ArchivedImportObjectFileName = importObject[0];
-            ArchiveFiles(docProcess, settings.ArchiveExportedSettings, DocumentFiles(docProcess.CurrentExportDocuments), settings.Overwrite);
+            foreach (var doc in docProcess.CurrentExportDocuments)
+            {
+                foreach (var target in ArchiveFiles(docProcess, settings.ArchiveExportedSettings, DocumentFiles(new List<WorkflowDocument> { doc }), settings.Overwrite))
+                    doc.ArchivedMedia.Add(new ArchivedDocStruct(target));
+            }
             var reply = ArchiveFiles(docProcess, settings.ArchiveMessageReplySettings, ReplyFiles(docProcess), settings.Overwrite);
             if (reply.Count > 0)
                 docProcess.ArchivedMessageReplyFileName = reply[0];

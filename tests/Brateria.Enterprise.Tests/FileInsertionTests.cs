@@ -1,0 +1,71 @@
+using Brateria.Enterprise.Activities.FileInsertion;
+using Brateria.Enterprise.Activities.FileInsertion.Settings;
+using Brateria.Enterprise.Activities.FileInsertion.Settings.FileInsertionType;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core;
+using Brateria.Enterprise.Core.Settings;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class FileInsertionTests
+{
+    [Fact]
+    public void AFixedFileIsCopiedIntoTheBatchAsTheFirstDocument()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "scan.pdf");
+        var cover = TestPdf.Write(Path.Combine(folder, "cover.pdf"), "cover");
+        var settings = new FileInsertionSettings { InsertLocation = InsertLocations.StartBatch };
+        ((FileInsertionTypeFixed)settings.FileInsertionTypeObject).Files.Add(cover);
+
+        using var inserter = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None);
+        Assert.True(inserter.Execute(batch, settings, new FieldPopulator()));
+
+        Assert.Equal(new[] { "cover.pdf", "scan.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
+        var inserted = batch.Attachments[0];
+        Assert.Equal(OriginTypes.Inserted, inserted.OriginType);
+        Assert.Equal(Path.Combine(batch.InsertedFilesFolder, "0.pdf"), inserted.Media[0].FileName);
+        Assert.Equal(File.ReadAllBytes(cover), File.ReadAllBytes(inserted.Media[0].FileName));
+    }
+
+    [Fact]
+    public void BeforeEveryDocumentEachDocumentGetsItsOwnCopyOfTheFile()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "scan.pdf", "letter.pdf");
+        var settings = new FileInsertionSettings { InsertLocation = InsertLocations.BeforeEveryDoc };
+        ((FileInsertionTypeFixed)settings.FileInsertionTypeObject).Files.Add(TestPdf.Write(Path.Combine(folder, "cover.pdf"), "cover"));
+
+        using var inserter = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None);
+        inserter.Execute(batch, settings, new FieldPopulator());
+
+        Assert.Equal(new[] { "cover.pdf", "scan.pdf", "cover.pdf", "letter.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
+        Assert.NotSame(batch.Attachments[0], batch.Attachments[2]);
+    }
+
+    [Fact]
+    public void AFixedFileWithAnExtensionThatIsNoDocumentIsRefused()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "scan.pdf");
+        var script = Path.Combine(folder, "run.sh");
+        File.WriteAllText(script, "echo");
+        var settings = new FileInsertionSettings();
+        ((FileInsertionTypeFixed)settings.FileInsertionTypeObject).Files.Add(script);
+
+        using var inserter = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None);
+        var error = Assert.Throws<InvalidOperationException>(() => inserter.Execute(batch, settings, new FieldPopulator()));
+
+        Assert.Contains("unsupported file extension", error.Message);
+        Assert.Equal(new[] { "scan.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
+    }
+
+    private static BaseDocumentProcess NewBatch(string folder, params string[] names)
+    {
+        var batch = GeneralExportTests.NewBatch(folder, names);
+        batch.InsertedFilesFolder = Directory.CreateDirectory(Path.Combine(folder, "I")).FullName;
+        return batch;
+    }
+}
