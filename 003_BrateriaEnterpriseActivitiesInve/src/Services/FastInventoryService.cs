@@ -490,7 +490,9 @@ internal sealed class FastInventoryService
     {
         await using var context = CreateContext();
         var path = NormalizeDisplayPath(_settings.InventoryDirectory);
-        var hash = ComputePathHash(path);
+        // The root is a full path: it is hashed as the repository hashes a file-system source
+        // (InventoryStructureRepository), not as a relative folder path.
+        var hash = InventoryIdentityHash.ComputeSource(InventorySourceType.FileSystem, path);
         // The source is keyed by InventoryDirectory, not RootFolder. After a unique violation the
         // next pass finds the concurrently inserted row and updates that row instead.
         while (true)
@@ -708,8 +710,9 @@ internal sealed class FastInventoryService
         return context;
     }
 
+    // Relative paths are stored with '\'; the folder on disk takes the system's separator.
     private string BuildFolderPath(string relativePath) =>
-        Path.Combine(_rootFolderPath, NormalizeRelativePath(relativePath));
+        Path.Combine(_rootFolderPath, NormalizeRelativePath(relativePath).Replace('\\', Path.DirectorySeparatorChar));
 
     private string GetRelativeFolderPath(string path) =>
         InventoryFileSystemPath.GetRelativePath(_rootFolderPath, path);
