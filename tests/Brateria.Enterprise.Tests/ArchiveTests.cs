@@ -35,6 +35,22 @@ public class ArchiveTests
     }
 
     [Fact]
+    public void ABatchThatEndedInErrorHasItsDocumentsCopiedToTheErrorArchive()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = GeneralExportTests.NewBatch(folder, "scan.pdf", "letter.pdf");
+        var settings = new ArchiveSettingsError { ArchiveErrorDocumentsSettings = { Save = true, ArchiveFolder = Path.Combine(folder, "errors"), FileNamePrefix = "E" } };
+
+        new Archiver(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None) { FieldPop = new FieldPopulator() }.ArchiveMessageError(batch, settings);
+
+        Assert.Equal(new[] { "E_letter.pdf", "E_scan.pdf" }, Directory.GetFiles(Path.Combine(folder, "errors")).Select(Path.GetFileName).Order());
+        settings.IsDefault = true;
+        Directory.Delete(Path.Combine(folder, "errors"), true);
+        new Archiver(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None) { FieldPop = new FieldPopulator() }.ArchiveMessageError(batch, settings);
+        Assert.False(Directory.Exists(Path.Combine(folder, "errors")));
+    }
+
+    [Fact]
     public void AFieldInTheArchiveFolderNamesASubfolderBelowTheStaticRoot()
     {
         var folder = TestPdf.NewFolder();

@@ -1,3 +1,4 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.FileInsertion;
 using Brateria.Enterprise.Activities.FileInsertion.Settings;
 using Brateria.Enterprise.Activities.FileInsertion.Settings.FileInsertionType;
@@ -60,6 +61,32 @@ public class FileInsertionTests
 
         Assert.Contains("unsupported file extension", error.Message);
         Assert.Equal(new[] { "scan.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
+    }
+
+    [Fact]
+    public void ALocalPathFromAnExtractionFieldIsInsertedOnlyWhenAllowedBelowAConfiguredRoot()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "scan.pdf");
+        var attachment = TestPdf.Write(Path.Combine(folder, "attachment.pdf"), "attachment");
+        batch.ExtractionResults.Results.Add(new ExtractionResult { ExtractionField = new ExtractionField { Name = "Attachments" }, Value = attachment });
+        var settings = new FileInsertionSettings { FileInsertionType = FileInsertionTypes.ExtractionField, InsertLocation = InsertLocations.EndBatch };
+        ((FileInsertionTypeField)settings.FileInsertionTypeObject).ExtractionFieldName = "attachments";
+
+        using (var byDefault = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None))
+        {
+            Assert.Contains("extraction fields are disabled", Assert.Throws<InvalidOperationException>(() => byDefault.Execute(batch, settings, new FieldPopulator())).Message);
+        }
+        var otherRoot = new FileInsertionSourceGuardOptions { AllowLocalPathsFromExtractionFields = true, AllowedLocalRoots = [Path.Combine(folder, "I")] };
+        using (var outside = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None, new HttpClient(), otherRoot))
+        {
+            Assert.Contains("outside the configured allowed roots", Assert.Throws<InvalidOperationException>(() => outside.Execute(batch, settings, new FieldPopulator())).Message);
+        }
+        var allowed = new FileInsertionSourceGuardOptions { AllowLocalPathsFromExtractionFields = true, AllowedLocalRoots = [folder] };
+        using var inserter = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None, new HttpClient(), allowed);
+        inserter.Execute(batch, settings, new FieldPopulator());
+
+        Assert.Equal(new[] { "scan.pdf", "attachment.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
     }
 
     private static BaseDocumentProcess NewBatch(string folder, params string[] names)

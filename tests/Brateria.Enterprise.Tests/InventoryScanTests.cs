@@ -88,6 +88,34 @@ public class InventoryScanTests
         Assert.Equal(((long?)null, (bool?)false), (documents["other.pdf"].IsExactDuplicateOfId, documents["other.pdf"].IsDuplicate));
     }
 
+    [Fact]
+    public void TheInventoryRebuildRefusesAProfileThatIsNoPostgreSqlDatabase()
+    {
+        var rebuild = new DupRemovalSettings { DupRemovalType = DupRemovalTypes.ExactMatchInventory };
+        rebuild.StoredComponents.Add(new RelationalDatabase { Name = "Inventory", DbType = RelationalDbTypes.SqlServer });
+
+        var error = Assert.Throws<InvalidOperationException>(() => new DuplicateRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(new BaseDocumentProcess(), rebuild, new FieldPopulator()));
+
+        Assert.Contains("requires an existing PostgreSQL Inventory database profile", error.Message);
+        Assert.Equal("Duplicate removal: select an existing PostgreSQL Inventory database profile.", Assert.Single(rebuild.Validate()).ErrString);
+    }
+
+    [Fact]
+    public void AFastInventoryOfAMissingRootFailsBeforeAnythingIsStored()
+    {
+        var (folder, database) = NewInventory();
+        var settings = new InventorySettings { InventoryDirectory = folder, Database = database };
+        ((InventoryFastSettings)settings.InventoryActionObject).RootFolder = Path.Combine(folder, "missing");
+        settings.StoredComponents.Add(database);
+        var messages = new Messages();
+
+        Assert.False(new InventoryActivity(messages, 1, CancellationToken.None).Execute(new BaseDocumentProcess(), settings, new FieldPopulator()));
+
+        Assert.StartsWith("Cannot access inventory root", Assert.Single(messages.Texts));
+        using var db = InventoryDatabase.Create(database.ConnectionString);
+        Assert.Empty(db.InventorySources);
+    }
+
     /// <summary>A folder with a PDF, a byte copy of it and another PDF, and a PostgreSQL inventory profile of its own.</summary>
     private static (string Folder, RelationalDatabase Database) NewInventory()
     {
