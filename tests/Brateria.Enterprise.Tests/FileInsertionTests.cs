@@ -64,6 +64,26 @@ public class FileInsertionTests
     }
 
     [Fact]
+    public void DuplicatingInsertsACopyOfEachDocumentOfTheTypeAfterTheLastDocument()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "1_scan.pdf");
+        var settings = new FileInsertionSettings { FileInsertionType = FileInsertionTypes.Duplicate, InsertLocation = InsertLocations.End };
+        ((FileInsertionTypeDuplicate)settings.FileInsertionTypeObject).DocumentTypeName = "unclassified";
+
+        using var inserter = new FileInserter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None);
+        inserter.Execute(batch, settings, new FieldPopulator());
+
+        Assert.Equal(2, batch.Attachments.Count);
+        Assert.Equal(OriginTypes.Duplicated, batch.Attachments[1].OriginType);
+        Assert.NotEqual(OriginTypes.Duplicated, batch.Attachments[0].OriginType);
+        // The file is renamed with "_dup" on disk and both documents follow it.
+        var renamed = Path.Combine(folder, "1_scan_dup.pdf");
+        Assert.True(File.Exists(renamed));
+        Assert.All(batch.Attachments, d => Assert.Equal(renamed, d.Media[0].FileName));
+    }
+
+    [Fact]
     public void ALocalPathFromAnExtractionFieldIsInsertedOnlyWhenAllowedBelowAConfiguredRoot()
     {
         var folder = TestPdf.NewFolder();
