@@ -243,9 +243,9 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                 separators = newData;
                 goto case SeparationPositions.Before;
             case SeparationPositions.Before:
-                // With no split points and a type other than Media, nothing is written and an
+                // With no split points and a type other than Fixed, nothing is written and an
                 // empty list is returned.
-                if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Media)
+                if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Fixed)
                 {
                     _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Hierarchial));
                     using var input = new MagickImageCollection();
@@ -264,7 +264,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                         var inputImage = input[i];
                         switch (settings.SeparationType)
                         {
-                            case SeparationTypes.Media:
+                            case SeparationTypes.Fixed:
                                 output.Add(inputImage);
                                 // pagesToSplit is read as 1-based numbers of pages that start a
                                 // part. i is 0-based, so i + 2 is the number of the next page.
@@ -311,7 +311,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                     currentStart = pageCount + 1;
                                 }
                                 break;
-                            case SeparationTypes.Fixed:
+                            case SeparationTypes.Complex:
                             case SeparationTypes.Locator:
                                 // pageCount - 1 is the 0-based index of the current page. A hit
                                 // closes the open part before this page, and the page itself then
@@ -408,7 +408,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                         var docNoSeparator = true;
                         if (settings.RemoveFirstPageSeparator)
                         {
-                            if (lastSeparator is not null || settings.SeparationType == SeparationTypes.Media)
+                            if (lastSeparator is not null || settings.SeparationType == SeparationTypes.Fixed)
                             {
                                 output.RemoveAt(0);
                                 docNoSeparator = false;
@@ -561,7 +561,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                 separators = newData;
                 goto case SeparationPositions.Before;
             case SeparationPositions.Before:
-                if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Media)
+                if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Fixed)
                 {
                     _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Hierarchial));
                     using var pdfDoc = new Document(srcFile.FileName);
@@ -577,7 +577,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                         using var current = pdfDoc.Pages[i];
                         switch (settings.SeparationType)
                         {
-                            case SeparationTypes.Media:
+                            case SeparationTypes.Fixed:
                                 outDoc.Pages.Add(current);
                                 // Aspose pages are numbered from 1, so i is already the 1-based
                                 // number and i + 1 is the next page; the part closes after this
@@ -617,7 +617,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                     currentStart = pageCount + 1;
                                 }
                                 break;
-                            case SeparationTypes.Fixed:
+                            case SeparationTypes.Complex:
                             case SeparationTypes.Locator:
                                 // pageCount - 1 is the 0-based index of the current page. A hit
                                 // closes the open part before this page, and the page then opens
@@ -698,7 +698,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                     if (outDoc.Pages.Count > 0)
                     {
                         var docNoSeparator = true;
-                        if (settings.RemoveFirstPageSeparator && (lastSeparator is not null || settings.SeparationType == SeparationTypes.Media))
+                        if (settings.RemoveFirstPageSeparator && (lastSeparator is not null || settings.SeparationType == SeparationTypes.Fixed))
                         {
                             outDoc.Pages.Delete(1);
                             docNoSeparator = false;

@@ -1,6 +1,6 @@
 // Stand-in for Aspose.Pdf: opening with a password, decrypting, optimising and saving with options,
-// through PDFsharp; HTML loading through LibreOffice headless (Shared/LibreOffice.cs). Linearising (Optimize),
-// image recompression and flattening filled-in annotations are not supported.
+// through PDFsharp; HTML loading through LibreOffice headless (Shared/LibreOffice.cs); image recompression through
+// PdfPig and Magick.NET. Linearising (Optimize) and flattening filled-in annotations are not supported.
 using PdfSharp.Pdf.IO;
 using PdfSharp.Pdf.Security;
 
@@ -131,14 +131,68 @@ namespace Aspose.Pdf
         }
 
         /// <summary>PDFsharp writes only the objects and streams still in use. Duplicate streams and page
-        /// contents are not merged (the document stays the same, only not smaller); images cannot be recompressed.</summary>
+        /// contents are not merged (the document stays the same, only not smaller). With CompressImages each image
+        /// is written again as JPEG at the image quality (see CompressImages).</summary>
         public void OptimizeResources(Optimization.OptimizationOptions options)
         {
             if (options?.ImageCompressionOptions.CompressImages == true)
             {
-                throw new NotSupportedException("Aspose.Pdf stand-in: recompressing images (ImageCompressionOptions.CompressImages) is not supported.");
+                CompressImages(options.ImageCompressionOptions.ImageQuality);
             }
             Changed();
+        }
+
+        /// <summary>
+        /// Each image XObject of the pages (not stencil masks or 1-bit images) is decoded (PdfPig) and written
+        /// again as JPEG at the quality (Magick.NET), where that is smaller than the data it holds; an image
+        /// Magick.NET cannot read stays as it is.
+        /// </summary>
+        private void CompressImages(int quality)
+        {
+            GetBytes();
+            foreach (var page in Pages)
+            {
+                var xobjects = page.Sharp.Resources.Elements.GetDictionary("/XObject");
+                foreach (var image in PdfBackend.ReadImages(page).Where(i => !string.IsNullOrEmpty(i.Name)))
+                {
+                    var xobject = xobjects?.Elements.GetDictionary("/" + image.Name);
+                    if (xobject?.Stream == null || xobject.Elements.GetBoolean("/ImageMask") || xobject.Elements.GetInteger("/BitsPerComponent") == 1)
+                    {
+                        continue;
+                    }
+                    byte[] jpeg;
+                    ImageMagick.ColorSpace space;
+                    try
+                    {
+                        using var decoded = new MemoryStream();
+                        image.Save(decoded);
+                        decoded.Position = 0;
+                        using var magick = new ImageMagick.MagickImage(decoded);
+                        magick.Quality = (uint)Math.Clamp(quality, 1, 100);
+                        jpeg = magick.ToByteArray(ImageMagick.MagickFormat.Jpeg);
+                        space = magick.ColorSpace;
+                    }
+                    catch (ImageMagick.MagickException)
+                    {
+                        continue;
+                    }
+                    if (jpeg.Length >= xobject.Stream.Length)
+                    {
+                        continue;
+                    }
+                    xobject.Stream.Value = jpeg;
+                    xobject.Elements.SetName("/Filter", "/DCTDecode");
+                    xobject.Elements.Remove("/DecodeParms");
+                    xobject.Elements.Remove("/Decode");
+                    xobject.Elements.SetInteger("/BitsPerComponent", 8);
+                    xobject.Elements.SetName("/ColorSpace", space switch
+                    {
+                        ImageMagick.ColorSpace.CMYK => "/DeviceCMYK",
+                        ImageMagick.ColorSpace.Gray => "/DeviceGray",
+                        _ => "/DeviceRGB"
+                    });
+                }
+            }
         }
 
         /// <summary>A document without form fields and annotations is flat already.</summary>

@@ -26,12 +26,28 @@ namespace Aspose.Pdf
         /// <summary>The content streams of the page.</summary>
         public OperatorCollection Contents => new(Sharp.Contents.Elements.Count);
 
-        /// <summary>Annotations are drawn into the page content only by a renderer; PDFsharp cannot flatten them.</summary>
+        /// <summary>
+        /// Draws the annotations into the page content and removes them: one with an appearance stream through
+        /// Annotation.Flatten, a square without one as its filled and outlined rectangle. Other annotations
+        /// without an appearance would need a renderer to draw them.
+        /// </summary>
         public void Flatten()
         {
-            if (Sharp.Annotations.Count > 0)
+            var annotations = Annotations.ToList();
+            if (annotations.Any(a => a.Sharp.Elements.GetDictionary("/AP") == null && a is not SquareAnnotation))
             {
-                throw new NotSupportedException("Aspose.Pdf stand-in: flattening annotations into the page content is not supported.");
+                throw new NotSupportedException("Aspose.Pdf stand-in: flattening annotations without an appearance (other than squares) is not supported.");
+            }
+            foreach (var annotation in annotations)
+            {
+                if (annotation.Sharp.Elements.GetDictionary("/AP") != null)
+                {
+                    annotation.Flatten();
+                }
+                else
+                {
+                    ((SquareAnnotation)annotation).DrawIntoPage();
+                }
             }
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for Aspose.Pdf: Page.Paragraphs with Image and TextFragment. Paragraphs are laid on the page by
 // PDFsharp when the document is written: images from the top-left margin corner, scaled into the content
-// area (or to FixWidth/FixHeight), text fragments at their Position or one line below the other.
+// area (or to FixWidth/FixHeight), text fragments at their Position or one line below the other. Images PDFsharp
+// cannot read go through Magick.NET first.
 using System.Collections;
 using PdfSharp.Drawing;
 
@@ -59,7 +60,7 @@ namespace Aspose.Pdf
                         case Image image:
                         {
                             using var stream = image.ImageStream != null ? Rewound(image.ImageStream) : System.IO.File.OpenRead(image.File);
-                            using var x = PdfSharp.Drawing.XImage.FromStream(stream);
+                            using var x = OpenImage(stream);
                             double w = image.FixWidth, h = image.FixHeight;
                             if (w <= 0 && h <= 0)
                             {
@@ -100,6 +101,25 @@ namespace Aspose.Pdf
                 }
             }
             _items.Clear();
+        }
+
+        /// <summary>
+        /// PDFsharp reads the common kinds of JPEG, PNG, BMP and GIF; any other image (TIFF, a 1-bit or
+        /// palette PNG ...) is handed to it as an 8-bit PNG written by Magick.NET (its first frame).
+        /// </summary>
+        private static XImage OpenImage(Stream stream)
+        {
+            try
+            {
+                return XImage.FromStream(stream);
+            }
+            catch (Exception) when (stream.CanSeek)
+            {
+                stream.Position = 0;
+                using var magick = new ImageMagick.MagickImage(stream);
+                var png = new MemoryStream(magick.ToByteArray(magick.HasAlpha ? ImageMagick.MagickFormat.Png32 : ImageMagick.MagickFormat.Png24));
+                return XImage.FromStream(png);
+            }
         }
 
         private static Stream Rewound(Stream stream)

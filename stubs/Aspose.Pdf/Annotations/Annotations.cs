@@ -1,8 +1,10 @@
 // Stand-in for Aspose.Pdf.Annotations: the annotations of a page, read and written as PDFsharp annotation
-// dictionaries (Link, FileAttachment, Widget, Square, Redact; others as plain annotations).
+// dictionaries (Link, FileAttachment, Widget, Square, Redact; others as plain annotations). A redaction is applied
+// by rebuilding the page from its rendering (PDFtoImage, SkiaSharp, PdfPig, PDFsharp).
 using System.Collections;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
+using SkiaSharp;
 using SharpAnnotation = PdfSharp.Pdf.Annotations.PdfAnnotation;
 
 namespace Aspose.Pdf.Annotations
@@ -276,6 +278,39 @@ namespace Aspose.Pdf.Annotations
             get => null;
             set => Sharp.Elements["/IC"] = ColorArray(value);
         }
+
+        /// <summary>
+        /// Draws the square into the page content as a viewer shows one without an appearance stream: its
+        /// rectangle filled in the interior colour and outlined in the colour at the border width; with
+        /// opacity 0 it is not seen. The annotation is removed.
+        /// </summary>
+        internal void DrawIntoPage()
+        {
+            var rect = Sharp.Elements.GetRectangle("/Rect");
+            var c = System.Globalization.CultureInfo.InvariantCulture;
+            var ops = new System.Text.StringBuilder();
+            if (Opacity > 0)
+            {
+                var box = string.Format(c, "{0:0.###} {1:0.###} {2:0.###} {3:0.###} re", rect.X1, rect.Y1, rect.Width, rect.Height);
+                if (Sharp.Elements.GetArray("/IC") is { Elements.Count: 3 } ic)
+                {
+                    ops.AppendFormat(c, "{0:0.###} {1:0.###} {2:0.###} rg {3} f\n", ic.Elements.GetReal(0), ic.Elements.GetReal(1), ic.Elements.GetReal(2), box);
+                }
+                var border = Sharp.Elements.GetDictionary("/BS")?.Elements.GetReal("/W") ?? 1;
+                if (Sharp.Elements.GetArray("/C") is { Elements.Count: 3 } stroke && border > 0)
+                {
+                    ops.AppendFormat(c, "{0:0.###} {1:0.###} {2:0.###} RG {3:0.###} w {4} S\n", stroke.Elements.GetReal(0), stroke.Elements.GetReal(1), stroke.Elements.GetReal(2), border, box);
+                }
+            }
+            if (ops.Length > 0)
+            {
+                var page = Page.Sharp;
+                page.Contents.PrependContent().CreateStream(System.Text.Encoding.ASCII.GetBytes("q\n"));
+                page.Contents.AppendContent().CreateStream(System.Text.Encoding.ASCII.GetBytes("Q\nq\n" + ops + "Q\n"));
+            }
+            Page.Sharp.Annotations.Remove(Sharp);
+            Page.Owner.Changed();
+        }
     }
 
     public sealed class RedactionAnnotation : Annotation
@@ -304,10 +339,68 @@ namespace Aspose.Pdf.Annotations
 
         public HorizontalAlignment TextAlignment { get; set; }
 
-        /// <summary>Removing the content under the rectangle needs a content-stream editor that no served package has.</summary>
+        /// <summary>
+        /// Removes what lies under the rectangle by rebuilding the page: the page is rendered without annotations
+        /// (PDFtoImage), the rectangle is painted in the fill colour (black without one), and the picture replaces
+        /// the page content and resources (PDFsharp). The words outside the rectangle (PdfPig) are laid over it
+        /// again as invisible text, so the rest of the page stays searchable. The annotation itself goes.
+        /// </summary>
         public void Redact()
         {
-            throw new NotSupportedException("Aspose.Pdf stand-in: applying a redaction annotation (removing the content under it) is not supported.");
+            var rect = Rect;
+            var fill = Sharp.Elements.GetArray("/IC") is { Elements.Count: 3 } ic
+                ? new SKColor((byte)(ic.Elements.GetReal(0) * 255), (byte)(ic.Elements.GetReal(1) * 255), (byte)(ic.Elements.GetReal(2) * 255))
+                : SKColors.Black;
+            var page = Page;
+            page.Sharp.Annotations.Remove(Sharp);
+            page.Owner.Changed();
+            var bytes = page.Owner.GetBytes();
+            var sharp = page.Sharp;
+            var box = sharp.MediaBox;
+            double width = box.Width, height = box.Height;
+
+            List<UglyToad.PdfPig.Content.Word> kept;
+            using (var pig = UglyToad.PdfPig.PdfDocument.Open(bytes))
+            {
+                kept = pig.GetPage(page.Number).GetWords()
+                    .Where(w => w.BoundingBox.Right <= rect.LLX || w.BoundingBox.Left >= rect.URX || w.BoundingBox.Top <= rect.LLY || w.BoundingBox.Bottom >= rect.URY)
+                    .ToList();
+            }
+
+            using var picture = new MemoryStream();
+            using (var bitmap = PDFtoImage.Conversion.ToImage(bytes, page.Index, null,
+                       new PDFtoImage.RenderOptions(Dpi: 200, WithAnnotations: false, BackgroundColor: SKColors.White)))
+            {
+                var sx = bitmap.Width / width;
+                var sy = bitmap.Height / height;
+                using (var canvas = new SKCanvas(bitmap))
+                using (var paint = new SKPaint { Color = fill, Style = SKPaintStyle.Fill })
+                {
+                    canvas.DrawRect(SKRect.Create((float)((rect.LLX - box.X1) * sx), (float)((box.Y2 - rect.URY) * sy),
+                        (float)(rect.Width * sx), (float)(rect.Height * sy)), paint);
+                }
+                PdfBackend.Encode(bitmap, SKEncodedImageFormat.Png, 100, picture);
+            }
+            picture.Position = 0;
+
+            // The old content and what it drew from (images, fonts) go, so nothing under the rectangle stays in the file.
+            sharp.Contents.Elements.Clear();
+            sharp.Resources.Elements.Remove("/XObject");
+            sharp.Resources.Elements.Remove("/Font");
+            using (var gfx = PdfSharp.Drawing.XGraphics.FromPdfPage(sharp, PdfSharp.Drawing.XGraphicsPdfPageOptions.Replace))
+            using (var image = PdfSharp.Drawing.XImage.FromStream(picture))
+            {
+                gfx.DrawImage(image, 0, 0, width, height);
+                var invisible = new PdfSharp.Drawing.XSolidBrush(PdfSharp.Drawing.XColor.FromArgb(0, 0, 0, 0));
+                foreach (var word in kept)
+                {
+                    var first = word.Letters[0];
+                    var size = first.PointSize > 0 ? first.PointSize : Math.Max(1, word.BoundingBox.Height);
+                    gfx.DrawString(word.Text, new PdfSharp.Drawing.XFont("Arial", size), invisible,
+                        first.StartBaseLine.X - box.X1, box.Y2 - first.StartBaseLine.Y);
+                }
+            }
+            page.Owner.Changed();
         }
     }
 

@@ -1,0 +1,80 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
+using Brateria.Enterprise.Activities.Extraction.Settings.Patterns;
+using Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes;
+using Brateria.Enterprise.Activities.Recognition.Settings;
+using Brateria.Enterprise.Activities.Separation;
+using Brateria.Enterprise.Activities.Separation.Settings;
+using Brateria.Enterprise.Activities.Separation.Settings.SeparationType;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core.Settings;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class SeparationTests
+{
+    static SeparationTests()
+    {
+        FormatLocator.GetExtractionOcrSettings += _ => new OcrSettings();
+    }
+
+    private static (BaseDocumentProcess Batch, WorkflowDocument Document) Batch(params string[] pages)
+    {
+        var folder = TestPdf.NewFolder();
+        var document = new WorkflowDocument("scan.pdf", TestPdf.Write(Path.Combine(folder, "scan.pdf"), pages));
+        var batch = new BaseDocumentProcess { Attachments = { document } };
+        batch.AssignableDocumentTypes = document.DocumentTypes;
+        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+        return (batch, document);
+    }
+
+    private static string[][] ChildPages(WorkflowDocument document) =>
+        document.Children.Select(c =>
+        {
+            using var pdf = PdfDocument.Open(Assert.Single(c.Media).FileName);
+            return pdf.GetPages().Select(p => p.Text).ToArray();
+        }).ToArray();
+
+    [Fact]
+    public void AFixedRuleEveryTwoPagesMakesADocumentOfEachPair()
+    {
+        var (batch, document) = Batch("one", "two", "three", "four", "five");
+        var settings = new SeparationSettings();
+        settings.SeparationTypeObject = new SeparationTypeFixed { SeparationPages = "1-N", Step = 2 };
+
+        new Separator(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        Assert.Equal(new[] { new[] { "one", "two" }, new[] { "three", "four" }, new[] { "five" } }, ChildPages(document));
+    }
+
+    [Fact]
+    public void APatternOnTheInvoiceNumberStartsADocumentAtEachPageThatCarriesOne()
+    {
+        var (batch, document) = Batch("Invoice 2024-0001", "terms", "Invoice 2024-0002", "terms");
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Invoice number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        locator.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
+        locator.Patterns[0].IgnoreSpaces = false;
+        lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(locator);
+        var match = new ExtractionPattern { MatchLogic = MatchLogic.Match, PatternType = ExtractionPatternTypes.Locator, MatchObject = ".*" };
+        ((PatternTypeLocator)match.PatternTypeObject).LocatorId = locator.Id;
+        var settings = new SeparationSettings { SeparationType = SeparationTypes.Complex };
+        ((SeparationTypePattern)settings.SeparationTypeObject).Pattern = match;
+
+        new Separator(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        Assert.Equal(new[] { new[] { "Invoice 2024-0001", "terms" }, new[] { "Invoice 2024-0002", "terms" } }, ChildPages(document));
+    }
+
+    [Fact]
+    public void PageSeparationRefusesADocumentWithSeveralMedia()
+    {
+        var (batch, document) = Batch("one");
+        document.Media.Add(new Medium(TestPdf.Write(Path.Combine(Path.GetDirectoryName(document.Media[0].FileName)!, "two.pdf"), "two")));
+
+        var error = Assert.Throws<Exception>(() => new Separator(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, new SeparationSettings(), null));
+        Assert.Contains("Please merge media first", error.Message);
+    }
+}

@@ -1,0 +1,58 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.ZoneRemoval;
+using Brateria.Enterprise.Activities.ZoneRemoval.Settings;
+using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core.Settings;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class ZoneRemovalTests
+{
+    /// <summary>A batch of one document whose extraction result has a zone (relative page coordinates) on the first page.</summary>
+    private static (BaseDocumentProcess Batch, WorkflowDocument Document) Batch(string file, double left, double top, double width, double height)
+    {
+        var document = new WorkflowDocument(Path.GetFileName(file), file);
+        var line = new OcrLine { Words = { new OcrWord { PageIndex = 0, Left = left, Top = top, Width = width, Height = height, Text = "zone" } } };
+        document.ExtractionResults.Results.Add(new ExtractionResult
+        {
+            ExtractionField = new ExtractionField { Name = "Name" },
+            Alternatives = new List<IAlternative> { new Alternative { Value = "zone", Line = line } },
+        });
+        var batch = new BaseDocumentProcess { Attachments = { document }, StoredSelectedWorkflow = new Workflow() };
+        batch.AssignableDocumentTypes = document.DocumentTypes;
+        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+        return (batch, document);
+    }
+
+    [Fact]
+    public void ALegacyFullRedactionTakesTheTextUnderTheZoneOutOfThePdf()
+    {
+        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "public");
+        // The line sits at 72 pt from the left, its baseline 92 pt below the top of a 612 x 792 page.
+        var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
+        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1 };
+
+        new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        var medium = Assert.Single(document.Media);
+        Assert.Equal(Path.Combine(Path.GetDirectoryName(pdf)!, "letter_rz.pdf"), medium.FileName);
+        using var result = PdfDocument.Open(medium.FileName);
+        Assert.DoesNotContain("SECRET", result.GetPage(1).Text);
+        Assert.Contains("public", result.GetPage(2).Text);
+    }
+
+    [Fact]
+    public void OnlyPdfMediaHaveZonesRemoved()
+    {
+        var tif = Path.Combine(TestPdf.NewFolder(), "scan.tif");
+        File.WriteAllBytes(tif, new byte[] { 0 });
+        var (batch, _) = Batch(tif, 0.1, 0.1, 0.2, 0.05);
+
+        var error = Assert.Throws<Exception>(() => new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None)
+            .Execute(batch, new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy }, null));
+        Assert.Equal("Zone removal can only be applied to PDF", error.Message);
+    }
+}
