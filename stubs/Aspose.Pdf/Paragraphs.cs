@@ -107,18 +107,18 @@ namespace Aspose.Pdf
         /// PDFsharp reads the common kinds of JPEG, PNG, BMP and GIF; any other image (TIFF, a 1-bit or
         /// palette PNG ...) is handed to it as an 8-bit PNG written by Magick.NET (its first frame).
         /// </summary>
-        private static XImage OpenImage(Stream stream)
+        private static PdfSharp.Drawing.XImage OpenImage(Stream stream)
         {
             try
             {
-                return XImage.FromStream(stream);
+                return PdfSharp.Drawing.XImage.FromStream(stream);
             }
             catch (Exception) when (stream.CanSeek)
             {
                 stream.Position = 0;
                 using var magick = new ImageMagick.MagickImage(stream);
                 var png = new MemoryStream(magick.ToByteArray(magick.HasAlpha ? ImageMagick.MagickFormat.Png32 : ImageMagick.MagickFormat.Png24));
-                return XImage.FromStream(png);
+                return PdfSharp.Drawing.XImage.FromStream(png);
             }
         }
 
