@@ -42,6 +42,12 @@ public class ZoneRemovalTests
         using var result = PdfDocument.Open(medium.FileName);
         Assert.DoesNotContain("SECRET", result.GetPage(1).Text);
         Assert.Contains("public", result.GetPage(2).Text);
+        // The zone is painted black (the default fill); the rest of the page stays white.
+#pragma warning disable CA1416
+        using var page = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(medium.FileName), page: 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
+#pragma warning restore CA1416
+        Assert.True(page.GetPixel(100, 87).Red < 64);
+        Assert.True(page.GetPixel(300, 400).Red > 192);
     }
 
     [Fact]
