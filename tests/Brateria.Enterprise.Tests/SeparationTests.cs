@@ -9,6 +9,7 @@ using Brateria.Enterprise.Activities.Separation.Settings.SeparationType;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
+using ImageMagick;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -48,6 +49,31 @@ public class SeparationTests
         new Separator(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
 
         Assert.Equal(new[] { new[] { "one", "two" }, new[] { "three", "four" }, new[] { "five" } }, ChildPages(document));
+    }
+
+    [Fact]
+    public void AFixedRuleOnAMultiPageTiffMakesADocumentOfEachPage()
+    {
+        var folder = TestPdf.NewFolder();
+        var tif = Path.Combine(folder, "scan.tif");
+        using (var frames = new MagickImageCollection())
+        {
+            foreach (var colour in new[] { MagickColors.Red, MagickColors.Green, MagickColors.Blue })
+            {
+                frames.Add(new MagickImage(colour, 40, 40));
+            }
+            frames.Write(tif);
+        }
+        var document = new WorkflowDocument("scan.tif", tif);
+        var batch = new BaseDocumentProcess { Attachments = { document } };
+        batch.AssignableDocumentTypes = document.DocumentTypes;
+        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+
+        new Separator(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, new SeparationSettings(), null);
+
+        Assert.Equal(new[] { "scan_sep1.tif", "scan_sep2.tif", "scan_sep3.tif" }, document.Children.Select(c => Path.GetFileName(Assert.Single(c.Media).FileName)));
+        using var last = new MagickImageCollection(document.Children[2].Media[0].FileName);
+        Assert.Equal(MagickColors.Blue, Assert.Single(last).GetPixels().GetPixel(20, 20)!.ToColor());
     }
 
     [Fact]
