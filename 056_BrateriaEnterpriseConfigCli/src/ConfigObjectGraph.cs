@@ -103,6 +103,11 @@ internal static class ConfigObjectGraph
     {
         var property = value?.GetType().GetProperty("Name", BindingFlags.Public | BindingFlags.Instance);
         if (property is null || property.PropertyType != typeof(string) || property.GetIndexParameters().Length != 0) return null;
+        // An override with only a setter (ScriptSettings.Name) leaves the getter to the base declaration.
+        for (var type = property.DeclaringType; property.GetMethod is null && type?.BaseType is not null; type = type.BaseType)
+        {
+            property = type.BaseType.GetProperty("Name", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly) ?? property;
+        }
         return property.GetValue(value) as string;
     }
 
