@@ -148,6 +148,17 @@ public enum ActivityTypes
     StoredProcedure = 62,
     Queue = 63,
     AnonymizeAsync = 64,
+    // Internal activity types, which the ConfigCli does not add to a workflow.
+    GenericActivity = 65,
+    ApiActivity = 66,
+    DocumentUploadActivity = 67,
+    DatabaseRegexActivity = 68,
+    PostProcessActivity = 69,
+    ConversionActivity = 70,
+    DatabaseActivity = 71,
+    ConfigValidationActivity = 72,
+    ClassBuilderTrainActivity = 73,
+    ExcelImportActivity = 74,
 
     // The names the callers use for the members above (the switch in ActivityContainer, the
     // profile defaults, the designer, the portal): each means the member it is set to.
@@ -341,16 +352,6 @@ public enum ActivityTypes
     Custom = Scripting,
     ProcessFromSelector = Workflow,
     Review = DocReview,
-    GenericActivity = Scripting,
-    ApiActivity = Import,
-    DocumentUploadActivity = FileInsertion,
-    DatabaseRegexActivity = Extraction,
-    PostProcessActivity = Scripting,
-    ConversionActivity = Conversion,
-    DatabaseActivity = Extraction,
-    ConfigValidationActivity = Validation,
-    ClassBuilderTrainActivity = Classification,
-    ExcelImportActivity = Import,
     Entry = Import,
     Sub = Workflow,
     CompleteProcessed = CompletionProcessed
@@ -555,6 +556,8 @@ public enum ExecutingAssembly
     ValidationPreview = 3,
     Unknown = -1,
     Inspection = 4,
+    // A Windows service host of its own, in which the doc reviewer makes no pages and no export.
+    WinService = 5,
 
     // Other names the callers use for the hosts above; each means the member it is set to. Inspection
     // is the ConfigCli (its test runs included).
@@ -583,7 +586,6 @@ public enum ExecutingAssembly
     Importer = Service,
     BrateriaEnterpriseImporter = Service,
     BrateriaService = Service,
-    WinService = Service,
     Server = Service,
     Workflow = Service,
     CommonService = Service,

@@ -27,14 +27,22 @@ namespace Brateria.Enterprise.ConfigCli;
 public static partial class Program
 {
     /// <summary>
-    /// This set is every ActivityTypes value. The exclusion list of internal types (GenericActivity,
-    /// ApiActivity, DocumentUploadActivity, DatabaseRegexActivity, PostProcessActivity,
-    /// ConversionActivity, DocReviewActivity, DatabaseActivity, ConfigValidationActivity,
-    /// ClassBuilderTrainActivity, ExcelImportActivity) is left out: in this build's ActivityTypes each
-    /// of these names is another name of an addable type (GenericActivity = Scripting,
-    /// DatabaseRegexActivity = Extraction, ...), so excluding them excluded those types.
+    /// This set is every ActivityTypes value minus an explicit exclusion list. A newly added enum
+    /// member therefore counts as supported unless it is added to the exclusions.
     /// </summary>
     private static readonly ActivityTypes[] SupportedWorkflowActivityTypes = Enum.GetValues<ActivityTypes>()
+        .Where(type => type is not
+            (ActivityTypes.GenericActivity
+            or ActivityTypes.ApiActivity
+            or ActivityTypes.DocumentUploadActivity
+            or ActivityTypes.DatabaseRegexActivity
+            or ActivityTypes.PostProcessActivity
+            or ActivityTypes.ConversionActivity
+            or ActivityTypes.DocReviewActivity
+            or ActivityTypes.DatabaseActivity
+            or ActivityTypes.ConfigValidationActivity
+            or ActivityTypes.ClassBuilderTrainActivity
+            or ActivityTypes.ExcelImportActivity))
         .ToArray();
 
     /// <summary>

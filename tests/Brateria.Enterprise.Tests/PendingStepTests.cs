@@ -101,8 +101,7 @@ public class PendingStepTests
         var (batch, document) = Batch();
         var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = LoadScriptAssembly(), InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "" };
 
-        // Run as the ConfigCli runs a project's steps: the reviewer makes no pages and no export under ExecutingAssembly.WinService.
-        RunIn(ExecutingAssembly.Inspection, () => new DocReviewer(new Progress<ProgressMessage>(), 8, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        RunIn(ExecutingAssembly.Importer, () => new DocReviewer(new Progress<ProgressMessage>(), 8, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
 
         IDocumentProcess process = batch;
         Assert.Equal(ProcessStates.Postponed, process.Process.ProcessState);
