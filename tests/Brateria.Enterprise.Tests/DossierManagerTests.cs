@@ -14,8 +14,10 @@ public class DossierManagerTests
 {
     private const string TenantId = "0b6f3a55-3c6e-4d43-8b8c-0c1f6f3e2a10";
 
+    private Action<ProgressMessage>? Progress { get; set; }
+
     /// <summary>Runs the Dossier step on the batch with a create-dossier profile (case ZAAK-2024-17).</summary>
-    private static bool Export(StandInServer server, BaseDocumentProcess batch, bool allowCreate)
+    private bool Export(StandInServer server, BaseDocumentProcess batch, bool allowCreate)
     {
         var settings = new ExportSettings();
         settings.SetExportType(ExportSettings.ExportTypes.CreateDossier);
@@ -33,14 +35,14 @@ public class DossierManagerTests
     }
 
     /// <summary>Runs the Dossier step with the profile; its authentication profile points at the stand-in.</summary>
-    private static bool Export(StandInServer server, BaseDocumentProcess batch, ExportSettings settings)
+    private bool Export(StandInServer server, BaseDocumentProcess batch, ExportSettings settings)
     {
         var authentication = new AuthenticationSettings { Id = Guid.NewGuid(), Name = "Dossier Manager", HostName = server.Url, PassWord = "test-key" };
         Func<Guid, AuthenticationSettings> lookup = _ => authentication;
         ExportSettings.GetDossierManagerAuthentication += lookup;
         try
         {
-            return new Exporter(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
+            return new Exporter(new SyncProgress(m => Progress?.Invoke(m)), 1, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
         }
         finally
         {
@@ -94,6 +96,21 @@ public class DossierManagerTests
     }
 
     [Fact]
+    public void ACallTheServerKeepsRefusingIsTriedFiveTimesThenFailsTheStep()
+    {
+        using var server = new StandInServer("DossierManagerApi", "DossierManager", "--DossierManager:ApiKey=another-key");
+        var batch = new BaseDocumentProcess { Attachments = { new WorkflowDocument("letter.pdf", TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "scan.pdf"), "Bezwaar")) } };
+        var messages = new List<string>();
+        Progress = message => messages.Add(message.Text);
+
+        var error = Assert.Throws<Exception>(() => Export(server, batch, allowCreate: true));
+
+        Assert.StartsWith("Unauthorized", error.Message);
+        Assert.Equal(5, messages.Count(m => m.StartsWith("Attempt ") && m.Contains("Unauthorized")));
+        Assert.Empty(Received(server)["calls"]!.AsArray());
+    }
+
+    [Fact]
     public void TheDocumentsUnpackedFromADossierDocumentGoBackAsItsChildrenAndTheTransactionIsFinalized()
     {
         using var server = DossierManager();
@@ -121,5 +138,10 @@ public class DossierManagerTests
             Assert.Contains("document.json", zip.Entries.Select(e => e.Name));
         var finalize = calls.Last()!;
         Assert.Equal(("FinalizeTransaction", batch.TransactionIdExternal.ToString()), ((string?)finalize["call"], (string?)finalize["body"]!["transaction"]!["transactionId"]));
+    }
+
+    private sealed class SyncProgress(Action<ProgressMessage> report) : IProgress<ProgressMessage>
+    {
+        public void Report(ProgressMessage value) => report(value);
     }
 }

@@ -48,6 +48,26 @@ public class ElasticFeederTests(ElasticsearchFixture elastic) : IClassFixture<El
     }
 
     [Fact]
+    public void TheDocumentGoesToTheNewestOfTheNumberedIndexes()
+    {
+        var document = RecognizedScan(TestPdf.NewFolder(), "Aanvraag");
+        var batch = new BaseDocumentProcess { Attachments = { document } };
+        ((Brateria.Enterprise.Common.Interfaces.IDocumentProcess)batch).ProcessIdExternal = "4712";
+        var settings = elastic.Settings;
+        settings.IndexName = "rolling-{0}";
+        using (var client = new HttpClient { DefaultRequestHeaders = { Authorization = new("Basic", Convert.ToBase64String("elastic:test-password"u8.ToArray())) } })
+        {
+            client.PutAsync(elastic.Server.Url + "/rolling-1", null).Result.EnsureSuccessStatusCode();
+            client.PutAsync(elastic.Server.Url + "/rolling-2", null).Result.EnsureSuccessStatusCode();
+        }
+
+        new Exporter(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
+
+        Assert.Equal(new[] { "rolling-1", "rolling-2" }, Directory.GetDirectories(elastic.Server.StorePath, "rolling-*").Select(Path.GetFileName).Order());
+        Assert.True(File.Exists(Path.Combine(elastic.Server.StorePath, "rolling-2", document.DocumentIdExternal + ".json")));
+    }
+
+    [Fact]
     public void ABatchOfMoreThanOneDocumentIsRefused()
     {
         var folder = TestPdf.NewFolder();
