@@ -1,6 +1,8 @@
 using System.Text.Json.Nodes;
 using Brateria.Enterprise.Activities.DossierManager;
+using Brateria.Enterprise.Activities.DossierManager.Services;
 using Brateria.Enterprise.Activities.DossierManager.Settings;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
@@ -138,6 +140,32 @@ public class DossierManagerTests
             Assert.Contains("document.json", zip.Entries.Select(e => e.Name));
         var finalize = calls.Last()!;
         Assert.Equal(("FinalizeTransaction", batch.TransactionIdExternal.ToString()), ((string?)finalize["call"], (string?)finalize["body"]!["transaction"]!["transactionId"]));
+    }
+
+    [Fact]
+    public void TheStateOfADocumentIsReportedWithItsFileNameTagsAndNote()
+    {
+        using var server = DossierManager();
+        var documentId = Guid.NewGuid();
+
+        new UpdateDocumentStateService(new Progress<ProgressMessage>(), 3, CancellationToken.None)
+            .Execute(documentId, server.Url, "test-key", ActivityStates.Done, "letter.pdf", "checked", new List<string> { "bezwaar", "urgent" }, "Totaal 3 pagina's", null, "clerk");
+
+        var document = Received(server)["calls"]!.AsArray().Single(c => (string?)c!["call"] == "UpdateDocumentState")!["body"]!["document"]!;
+        Assert.Equal((documentId.ToString(), 7, "letter.pdf", "bezwaar|urgent", "[PID=3] Totaal 3 pagina's", "clerk"),
+            ((string?)document["documentId"], (int)document["state"]!, (string?)document["fileName"], (string?)document["documentTags"],
+             (string?)document["systemNote"], (string?)document["username"]));
+    }
+
+    [Fact]
+    public void CancellingAnExportedDocumentSetsItBackInTwoSteps()
+    {
+        using var server = DossierManager();
+
+        new UpdateDocumentStateService(new Progress<ProgressMessage>(), 3, CancellationToken.None)
+            .ExecuteCancellation(Guid.NewGuid(), server.Url, "test-key", (int)Brateria.Dossiers.Contracts.V1.Document.Enums.DocumentState.ExportCompleted, "clerk");
+
+        Assert.Equal(new[] { 5, 7 }, Received(server)["calls"]!.AsArray().Select(c => (int)c!["body"]!["document"]!["state"]!));
     }
 
     private sealed class SyncProgress(Action<ProgressMessage> report) : IProgress<ProgressMessage>

@@ -21,10 +21,8 @@ namespace Brateria.Enterprise.Activities.DossierManager.Helpers
             }
 
             var assemblyLocation = Assembly.GetExecutingAssembly().Location;
-            var uriBuilder = new UriBuilder(assemblyLocation);
-            var path = Uri.UnescapeDataString(uriBuilder.Path);
-            
-            var directoryName = Path.GetDirectoryName(path);
+            // Location is a plain file path; a UriBuilder cannot parse a Unix one (/opt/app/x.dll).
+            var directoryName = Path.GetDirectoryName(assemblyLocation);
             // Resolved next to the executing assembly, in its Systemfiles folder.
             var filePath = Path.Combine(directoryName, "Systemfiles", "ErrorTranslations.txt");
             var translations = File.ReadLines(filePath);
