@@ -282,7 +282,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
     public static string GetAssemblyDirectory()
     {
         string codeBase = Assembly.GetExecutingAssembly().Location;
-        UriBuilder uri = new UriBuilder(codeBase);
+        // Through Uri, so a Linux path ("/opt/...") is a file path and not taken for a host name.
+        UriBuilder uri = new UriBuilder(new Uri(codeBase));
         string path = Uri.UnescapeDataString(uri.Path);
         return Path.GetDirectoryName(path);
     }
@@ -290,7 +291,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
     public static string GetAssemblyFileName()
     {
         string codeBase = Assembly.GetExecutingAssembly().Location;
-        UriBuilder uri = new UriBuilder(codeBase);
+        // Through Uri, so a Linux path ("/opt/...") is a file path and not taken for a host name.
+        UriBuilder uri = new UriBuilder(new Uri(codeBase));
         string path = Uri.UnescapeDataString(uri.Path);
         return path;
     }

@@ -11,7 +11,8 @@ namespace Brateria.Enterprise.Core.Settings
         FileName,
         [Description("File creation date")]
         DateCreated,
-        [Description("None")]
-        None
+
+        // The name the file system handler uses for the file-name order (it sorts by name there).
+        None = FileName
     }
 }
