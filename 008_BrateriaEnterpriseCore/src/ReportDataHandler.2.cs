@@ -130,7 +130,9 @@ public partial class ReportDataHandler
                     var fileName = (string.IsNullOrEmpty(mi.FileNameFull)
                         ? mi.FolderNameFull
                         : mi.FileNameFull).ToLower();
-                    importedObject = context.ImportedObjects.Where(p => p.Name.Equals(fileName) &&
+                    // The stored name keeps its case; both sides are lowercased, so the match
+                    // does not rest on a case-insensitive collation (PostgreSQL compares exactly).
+                    importedObject = context.ImportedObjects.Where(p => p.Name.ToLower().Equals(fileName) &&
                                                                         p.ObjectType == mi.ObjectType &&
                                                                         (p.DateReceived == mi.DateReceived ||
                                                                          (p.DateReceived == null &&

@@ -481,8 +481,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             // The End activity was reached while some documents were still open.
                             // They are marked completed first, so the next time End is reached the
                             // jump back does not repeat. The run then resumes at the recorded
-                            // partial validation activity.
-                            if (docProcess.AllExportDocuments.Any(d => d.IsProcessCompleted == false))
+                            // partial validation activity, so only when one was recorded.
+                            if (docProcess.PartialValidationActivityId != Guid.Empty && docProcess.AllExportDocuments.Any(d => d.IsProcessCompleted == false))
                             {
                                 foreach (var doc in docProcess.AllExportDocuments.Where(d => d.IsProcessCompleted == false))
                                 {
