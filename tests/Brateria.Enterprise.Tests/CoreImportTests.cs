@@ -26,9 +26,10 @@ public class CoreEngineCollection
 [Collection("core engine")]
 public class CoreImportTests : IDisposable
 {
-    // The sample project (Sample/Sample.ocf): a file system account on <root>/In whose rules flow hands every file to the
-    // workflow "Invoices" (extraction of an invoice number by a format locator, general export of an xml file named after it
-    // to <root>/Out, completion "Delete source": FinalizeLogicFile DeleteSuccessOnly).
+    // The sample project (Sample/Sample.ocf, saved by CoreSettings.SaveToXml): a file system account on <root>/In whose
+    // rules flow hands every file to the workflow "Invoices": extraction of the required field InvoiceNumber by a format
+    // locator, general export of an xml file named after it to <root>/Out, completion "Delete source" (FinalizeLogicFile
+    // DeleteSuccessOnly), error completion "Keep source" (None); working folder <root>/Work.
     private const string SampleRoot = "/var/lib/brateria/sample";
     private static readonly Guid SampleConfigId = new("b2816e25-8fac-4391-93c5-4698ff31d3f9");
     private static readonly string SampleProject = Path.Combine(AppContext.BaseDirectory, "Sample", "Sample.ocf");
@@ -172,5 +173,24 @@ public class CoreImportTests : IDisposable
         Assert.All(processes, p => Assert.Equal(ProcessStates.Processed, p.ProcessState));
         Assert.All(processes, p => Assert.Equal(new[] { "RuleMatching", "StartProcess", "Extraction", "Export" },
             db.StatsProcessSteps.Where(s => s.StatsProcessId == p.Id).OrderBy(s => s.ActivityIndex).Select(s => s.ActivityName)));
+    }
+
+    [Fact]
+    public void ADocumentWithoutItsRequiredFieldEndsInErrorAndKeepsItsSourceMarkedAsTheErrorCompletionSays()
+    {
+        TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        TestPdf.Write(Path.Combine(In, "invoice-b.pdf"), "Herinnering zonder factuurnummer");
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+
+        var connector = new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None);
+        connector.Import(Assert.Single(CoreSettings.AccountList), true, "", new List<ImportedObject>());
+
+        Assert.Equal(new[] { "2024-0001.xml" }, Directory.GetFiles(Out).Select(Path.GetFileName));
+        Assert.Equal(new[] { "invoice-b.pdf", "invoice-b.pdf.err" }, Directory.GetFiles(In).Select(Path.GetFileName).Order());
+        using var db = new SqlDbContext { ConnString = _connection };
+        var failed = db.StatsProcesses.Single(p => p.ProcessTagDescription == "invoice-b.pdf");
+        Assert.Equal(ProcessStates.Error, failed.ProcessState);
     }
 }

@@ -489,10 +489,10 @@ public abstract partial class BaseConnector : IDisposable
             }
         }
 
-        // Log the stats of the process
+        // Log the stats of the process (an error batch as Error, as the API branch above logs it)
         ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
             _imp.BaseSettings.DataBaseSettings, "",
-            ProcessStates.Success, false, resultPath);
+            isError ? ProcessStates.Error : ProcessStates.Success, false, resultPath);
 
         // Clean up the message folder (if needed)
         if (!(docProcess.Info.ObjectType == ImportObjectTypes.Api && isError))
