@@ -86,7 +86,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         // brateria.appsettings.json must exist beside the executing assembly. The path is
         // unescaped so that folders with spaces or other escaped characters resolve.
         _configuration = new ConfigurationBuilder()
-            .SetBasePath(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(Assembly.GetExecutingAssembly().Location).Path))))
+            .SetBasePath(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(new Uri(Assembly.GetExecutingAssembly().Location)).Path))))
             .AddJsonFile("brateria.appsettings.json", optional: false, reloadOnChange: true)
             .Build();
 

@@ -2930,7 +2930,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 // The stylesheet is looked up in a CraneUBL folder beside the executing assembly.
                 // UnescapeDataString decodes escapes such as %20 that UriBuilder puts into the
                 // path.
-                var settingResource = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(dllLocation).Path)), "CraneUBL", "CraneUBL2UN380Invoice-html-NL.xsl");
+                var settingResource = Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(new Uri(dllLocation)).Path)), "CraneUBL", "CraneUBL2UN380Invoice-html-NL.xsl");
                 using (var reader = new StringReader(doc.InnerXml))
                 {
                     using (var xmlReader = XmlReader.Create(reader))

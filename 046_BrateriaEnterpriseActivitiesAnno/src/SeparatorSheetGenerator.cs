@@ -180,7 +180,7 @@ namespace Brateria.Enterprise.Activities.Annotations
         public string GetAssemblyDirectory()
         {
             var assembly = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            var uri = new UriBuilder(assembly);
+            var uri = new UriBuilder(new Uri(assembly));
             // The location comes back percent-encoded from UriBuilder (a space as "%20"), so it is
             // unescaped before taking the folder.
             var path = Uri.UnescapeDataString(uri.Path);

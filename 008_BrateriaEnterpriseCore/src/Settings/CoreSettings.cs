@@ -1072,7 +1072,7 @@ public class CoreSettings : IValidate, IMigrate
 	public string GetAssemblyDirectory()
 	{
 		string location = Assembly.GetExecutingAssembly().Location;
-		UriBuilder uriBuilder = new UriBuilder(location);
+		UriBuilder uriBuilder = new UriBuilder(new Uri(location));
 		string path = Uri.UnescapeDataString(uriBuilder.Path);
 		return Path.GetDirectoryName(path);
 	}

@@ -289,7 +289,7 @@ namespace Brateria.Enterprise.Core.Settings
             // The path is passed through UriBuilder and unescaped to get a plain file-system path.
             // Its directory is where the Sql Scripts folder is looked for.
             string codeBase = Assembly.GetExecutingAssembly().Location;
-            UriBuilder uri = new UriBuilder(codeBase);
+            UriBuilder uri = new UriBuilder(new Uri(codeBase));
             string path = Uri.UnescapeDataString(uri.Path);
             return System.IO.Path.GetDirectoryName(path);
         }

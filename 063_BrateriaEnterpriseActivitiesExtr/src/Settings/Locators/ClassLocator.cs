@@ -954,7 +954,7 @@ public class ClassLocator : FormatLocator, IClassLocator
     public string GetAssemblyDirectory()
     {
         string codeBase = System.Reflection.Assembly.GetExecutingAssembly().Location;
-        UriBuilder uri = new UriBuilder(codeBase);
+        UriBuilder uri = new UriBuilder(new Uri(codeBase));
         string path = Uri.UnescapeDataString(uri.Path);
         return Path.GetDirectoryName(path);
     }
