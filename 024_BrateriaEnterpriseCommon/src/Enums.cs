@@ -558,6 +558,8 @@ public enum ExecutingAssembly
     Inspection = 4,
     // A Windows service host of its own, in which the doc reviewer makes no pages and no export.
     WinService = 5,
+    // A tester host of its own, under which PDFs are not read for their existing text.
+    BrateRiaTester = 6,
 
     // Other names the callers use for the hosts above; each means the member it is set to. Inspection
     // is the ConfigCli (its test runs included).
@@ -596,7 +598,6 @@ public enum ExecutingAssembly
     BlazorClient = Portal,
     Webservice = Portal,
     Validation = ValidationPreview,
-    BrateRiaTester = Inspection,
     Capture_Web = Portal,
     None = Unknown
 }
