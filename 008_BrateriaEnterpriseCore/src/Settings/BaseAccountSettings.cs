@@ -91,6 +91,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         case AccountTypes.Cleanup:
         case AccountTypes.FileSystem:
         case AccountTypes.Api:
+        case AccountTypes.ProcessFromSelector:
           return Applications.FileSystem;
         default:
           // AccountType's setter reads this property, so assigning an unlisted account type throws
