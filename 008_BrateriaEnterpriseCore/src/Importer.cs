@@ -86,7 +86,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         // brateria.appsettings.json must exist beside the executing assembly. The path is
         // unescaped so that folders with spaces or other escaped characters resolve.
         _configuration = new ConfigurationBuilder()
-            .SetBasePath(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(Assembly.GetExecutingAssembly().Location).Path))))
+            .SetBasePath(Path.Combine(Path.GetDirectoryName(Uri.UnescapeDataString(new UriBuilder(new Uri(Assembly.GetExecutingAssembly().Location)).Path))))
             .AddJsonFile("brateria.appsettings.json", optional: false, reloadOnChange: true)
             .Build();
 
@@ -282,7 +282,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
     public static string GetAssemblyDirectory()
     {
         string codeBase = Assembly.GetExecutingAssembly().Location;
-        UriBuilder uri = new UriBuilder(codeBase);
+        // Through Uri, so a Linux path ("/opt/...") is a file path and not taken for a host name.
+        UriBuilder uri = new UriBuilder(new Uri(codeBase));
         string path = Uri.UnescapeDataString(uri.Path);
         return Path.GetDirectoryName(path);
     }
@@ -290,7 +291,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
     public static string GetAssemblyFileName()
     {
         string codeBase = Assembly.GetExecutingAssembly().Location;
-        UriBuilder uri = new UriBuilder(codeBase);
+        // Through Uri, so a Linux path ("/opt/...") is a file path and not taken for a host name.
+        UriBuilder uri = new UriBuilder(new Uri(codeBase));
         string path = Uri.UnescapeDataString(uri.Path);
         return path;
     }
