@@ -104,12 +104,11 @@ public class ConfigCliSuiteTests
         WriteGolden(golden, Path.Combine(documents, "a.txt"), "2024-0042");
         WriteGolden(golden, Path.Combine(documents, "b.txt"), "2024-0099");
         var suite = Path.Combine(folder, "invoices.json");
-        File.WriteAllText(suite, $$"""
+        File.WriteAllText(suite, """
             {
               "SchemaVersion": 3,
               "Mode": "Flow",
               "WorkflowName": "Invoices",
-              "Flow": { "StopAfterActivityId": "{{extractionId}}", "ExcludedActivityIds": [], "ExcludedActivityNames": [] },
               "Source": { "RootFolder": "documents", "DocumentFiles": [], "FileExtensions": [ ".txt" ] },
               "Golden": { "Folder": "golden", "DocumentFiles": [] },
               "Fields": [ { "Name": "InvoiceNumber", "CompareCoordinates": false } ]
