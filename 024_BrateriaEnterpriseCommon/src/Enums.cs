@@ -1104,7 +1104,9 @@ public enum SrcApplications
     Unknown = Other,
     // The classification activity's formatter and rule calls (044 ClassificationPattern, BertClassificationCondition).
     Classification = ClassificationActivity,
-    sBotEnt = ClassificationActivity
+    sBotEnt = ClassificationActivity,
+    // The validation preview's formatter and rule calls (018 FieldBaseViewModel).
+    Web = ValidationModule
 }
 
 /// <summary>

@@ -1,6 +1,12 @@
 // Stand-in for Telerik UI for Blazor (Telerik.Blazor): the enums the portal's markup sets.
 namespace Telerik.Blazor
 {
+    public enum StringFilterOperator
+    {
+        StartsWith,
+        Contains
+    }
+
     public enum GridEditMode
     {
         None,

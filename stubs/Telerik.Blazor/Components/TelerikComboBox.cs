@@ -20,6 +20,14 @@ namespace Telerik.Blazor.Components
         [Parameter] public bool Enabled { get; set; } = true;
         [Parameter] public string Id { get; set; }
         [Parameter] public string Width { get; set; }
+        /// <summary>The datalist of the browser filters the typed text itself.</summary>
+        [Parameter] public bool Filterable { get; set; }
+        [Parameter] public StringFilterOperator FilterOperator { get; set; } = StringFilterOperator.StartsWith;
+
+        /// <summary>The list of a datalist opens in the browser; focusing the input is what the server can do.</summary>
+        public Task Open() => _input.FocusAsync().AsTask();
+
+        private ElementReference _input;
 
         private static object Read(object item, string field) => item?.GetType().GetProperty(field)?.GetValue(item);
 
@@ -65,6 +73,7 @@ namespace Telerik.Blazor.Components
             builder.AddAttribute(8, "value", TextOf(Value));
             builder.AddAttribute(9, "disabled", !Enabled);
             builder.AddAttribute(10, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ChangedAsync));
+            builder.AddElementReferenceCapture(15, reference => _input = reference);
             builder.CloseElement();
             builder.OpenElement(11, "datalist");
             builder.AddAttribute(12, "id", _listId);

@@ -30,7 +30,13 @@ namespace Telerik.DataSource
         Expression CreateFilterExpression(Expression instance);
     }
 
-    public class FilterDescriptor : IFilterDescriptor
+    /// <summary>The common base of the single and the composite descriptor.</summary>
+    public abstract class FilterDescriptorBase : IFilterDescriptor
+    {
+        public abstract Expression CreateFilterExpression(Expression instance);
+    }
+
+    public class FilterDescriptor : FilterDescriptorBase
     {
         public FilterDescriptor()
         {
@@ -48,7 +54,7 @@ namespace Telerik.DataSource
         public FilterOperator Operator { get; set; }
         public object Value { get; set; }
 
-        public Expression CreateFilterExpression(Expression instance)
+        public override Expression CreateFilterExpression(Expression instance)
         {
             // An empty filter cell or menu leaves the descriptor without a value: it filters nothing.
             if (string.IsNullOrEmpty(Member) || Value == null || Value is string { Length: 0 })
@@ -136,7 +142,7 @@ namespace Telerik.DataSource
         }
     }
 
-    public class CompositeFilterDescriptor : IFilterDescriptor
+    public class CompositeFilterDescriptor : FilterDescriptorBase
     {
         private FilterDescriptorCollection _filterDescriptors = new FilterDescriptorCollection();
 
@@ -148,7 +154,7 @@ namespace Telerik.DataSource
             set => _filterDescriptors = value ?? new FilterDescriptorCollection();
         }
 
-        public Expression CreateFilterExpression(Expression instance)
+        public override Expression CreateFilterExpression(Expression instance)
         {
             Expression result = null;
             foreach (var descriptor in FilterDescriptors)

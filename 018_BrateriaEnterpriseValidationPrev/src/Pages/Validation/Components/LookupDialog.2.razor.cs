@@ -8,8 +8,6 @@ using Brateria.Enterprise.ValidationPreview.Data;
 using Brateria.Enterprise.ValidationPreview.Data.Validation;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels;
 using Telerik.Blazor.Components;
-using static Telerik.Blazor.DateFilterOperator;
-using static Telerik.Blazor.NumericFilterOperator;
 using static Telerik.Blazor.StringFilterOperator;
 
 namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
