@@ -455,7 +455,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.ImageViewerViewM
                         }
                         using (FileStream fs = File.OpenRead(src))
                         {
-                            using (var codec = SKCodec.Create(fs))
+                            using (var codec = SKCodec.Create(new SKManagedStream(fs, false)))
                             {
                                 ImageWidth = codec.Info.Width;
                                 ImageHeight = codec.Info.Height;
