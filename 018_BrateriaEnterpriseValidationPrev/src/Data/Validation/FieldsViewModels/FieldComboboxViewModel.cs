@@ -147,11 +147,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
         }
 
         /// <summary>
-        /// Type of content in combobox, combobobox might contain values OR strictly display values the values can not be accasses untill the combobox is expanded (and if ComboboxContentTypes.OnlyDisplay - they never are accessed)
-        /// </summary>
-        public ComboboxContentTypes ContentType { get; internal set; }
-
-        /// <summary>
         /// Called when .e.g. HighLight is clicked.
         /// </summary>
         public override void UpdateFieldValue(string value, double x1, double y1, double width, double height, int pageIndex, int mediaIndex)

@@ -30,9 +30,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
         {
             Alternative = alt;
             ParentRow = parent;
-            // Table name followed by a GUID without dashes (32 hex digits), so every cell instance
-            // gets a new id, including cells rebuilt by GenerateTable.
-            IdName = parent.ParentTable.Name + Guid.NewGuid().ToString().Replace("-", "");
         }
         public FieldTableRowViewModel ParentRow { get; set; }
         public Alternative Alternative { get; set; }
@@ -53,8 +50,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                 IsModified = true;
             }
         }
-
-        public string IdName { get; set; }
 
         /// <summary>
         /// Takes a value picked on the page image. The alternative's line is replaced by one line

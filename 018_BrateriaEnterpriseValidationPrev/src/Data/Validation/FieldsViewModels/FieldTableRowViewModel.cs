@@ -14,8 +14,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
     {
         private List<FieldTableFieldViewModel> _fields;
 
-        public FieldTableRowViewModel() { }
-
         public FieldTableRowViewModel(ValidationField field, FieldTableViewModel table)
         {
             ParentTable = table;

@@ -24,7 +24,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
         private ObservableCollection<FieldTableRowViewModel> _rows;
         private FieldTableRowViewModel _selectedRow;
 
-        public FieldTableViewModel() : base(null, null) { }
         public FieldTableViewModel(ValidationFormTable table, BaseFieldsViewModel parent) : base(null, parent)
         {
             ValidationFields = new List<ValidationField>();
@@ -133,27 +132,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
             Rows.CollectionChanged += Rows_CollectionChanged;
         }
 
-        /// <summary>
-        /// The first cell that needs attention, scanning rows and then columns. (0, 0) is returned
-        /// when none does, which is also the top-left cell.
-        /// </summary>
-        public (int rowindex, int cellindex) SelectedIndex
-        {
-            get
-            {
-
-                for (int i = 0; i < this.Rows.Count; i++)
-                {
-                    var @field = this.Rows[i].FirstInvalidField;
-                    if (@field != null)
-                    {
-                        return (i, this.Rows[i].Fields.IndexOf(@field));
-                    }
-                }
-                return (0, 0);
-            }
-        }
-
         public FieldTableFieldViewModel FirstInvalidField
         {
             get
@@ -236,31 +214,6 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
             }
             set
             {
-            }
-        }
-
-        /// <summary>
-        /// Removing row 0 from a table that may not be empty always appends a blank row, even when
-        /// other rows remain.
-        /// </summary>
-        internal void RemoveRow()
-        {
-            if (SelectedRow != null)
-            {
-                if (this._rows.IndexOf(SelectedRow) == 0)
-                {
-                    if (Settings.AllowEmptyTable)
-                    {
-                        _rows.Remove(SelectedRow);
-                    }
-                    else
-                    {
-                        _rows.Remove(SelectedRow);
-                        AddRow();
-                    }
-                }
-                else
-                    _rows.Remove(SelectedRow);
             }
         }
 

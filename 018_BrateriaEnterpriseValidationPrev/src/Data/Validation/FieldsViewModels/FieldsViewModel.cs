@@ -301,55 +301,6 @@ public class FieldsViewModel : BaseFieldsViewModel
     }
 
     /// <summary>
-    /// A table cell scrolls to its whole table, not to the cell.
-    /// </summary>
-    internal void MoveToSelectedField()
-    {
-        if (SelectedField is not null)
-        {
-            if (SelectedField is FieldTableFieldViewModel sv2) MoveToField(sv2.ParentRow.ParentTable);
-            else MoveToField(SelectedField);
-        }
-    }
-
-    /// <summary>
-    /// Only textbox fields qualify. Without one, the selection and view stay unchanged.
-    /// </summary>
-    internal void MoveToFirstField()
-    {
-        var fieldTo = Fields.FirstOrDefault(p => p is FieldTextboxViewModel);
-
-        if (fieldTo is not null)
-        {
-            SelectedField = fieldTo;
-            MoveToField(SelectedField);
-            BaseParent.StateHasChanged(ViewRegions.Fields);
-        }
-    }
-
-    /// <summary>
-    /// Always ends with at least one tab item, named "Main" when the template has none, so First
-    /// below cannot throw on an empty list.
-    /// </summary>
-    internal void LoadCanvasSavedTemplate()
-    {
-        var template = FieldType == FieldTypes.Batch ? Settings.BatchTemplate : Settings.DocumentTemplate;
-
-        #region Build TabItems
-
-        TabItems.Clear();
-
-        foreach (ValidationFormTab tbi in template.Tabs) TabItems.Add(new DesignTabItem(tbi, null));
-
-        // Create default tab item, if needed
-        if (!TabItems.Any()) TabItems.Add(new DesignTabItem(new ValidationFormTab { Name = "Main" }));
-
-        #endregion
-
-        SelectedTabItem = TabItems.First();
-    }
-
-    /// <summary>
     /// The script runs before the refresh so its changes to field values show. The lookup dialog is
     /// redrawn only while it is visible.
     /// </summary>
