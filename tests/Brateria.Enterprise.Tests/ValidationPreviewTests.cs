@@ -1,0 +1,67 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+public class ValidationPreviewTests
+{
+    // The validation preview program as built beside the tests (the solution build makes it).
+    private static readonly string ProgramFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+        "018_BrateriaEnterpriseValidationPrev", "bin", "Debug", "net10.0"));
+
+    // The page reads <folder>/temp/validationpreview.json only in its first after-render, i.e. over the live Blazor circuit,
+    // so the prerendered page the GET returns is the same for every project folder; what HTTP shows is that the Designer's
+    // URL reaches the validation page and that the files the circuit needs are served.
+    [Fact]
+    public async Task TheDesignersPreviewUrlServesThePrerenderedValidationPageAndItsScripts()
+    {
+        var projectFolder = TestPdf.NewFolder();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = ProgramFolder, RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in new[] { "Brateria.Enterprise.ValidationPreview.dll", "--urls", url })
+            start.ArgumentList.Add(argument);
+        using var program = System.Diagnostics.Process.Start(start)!;
+        program.OutputDataReceived += (_, _) => { };
+        program.ErrorDataReceived += (_, _) => { };
+        program.BeginOutputReadLine();
+        program.BeginErrorReadLine();
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri(url) };
+            var pageUrl = "/validation/" + Uri.EscapeDataString(projectFolder) + "/";
+            HttpResponseMessage page = null!;
+            for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
+            {
+                try
+                {
+                    page = await http.GetAsync(pageUrl);
+                    break;
+                }
+                catch (HttpRequestException) when (DateTime.UtcNow < until && !program.HasExited)
+                {
+                }
+            }
+            var html = await page.Content.ReadAsStringAsync();
+
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            Assert.Contains("<!--Blazor:{\"type\":\"server\"", html);
+            Assert.Contains("<div class=\"validationbatch\"><div class=\"loading\">Loading the preview…</div></div>", html);
+            Assert.DoesNotContain("nothing at this address", html);
+            foreach (var script in new[] { "_framework/blazor.server.js", "js/validation.js" })
+            {
+                Assert.Contains($"<script src=\"{script}\"></script>", html);
+                Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/" + script)).StatusCode);
+            }
+        }
+        finally
+        {
+            program.Kill();
+            program.WaitForExit(10_000);
+        }
+    }
+}
