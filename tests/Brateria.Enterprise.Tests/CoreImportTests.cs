@@ -1,6 +1,8 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
@@ -10,6 +12,7 @@ using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Extensions.Configuration;
+using MimeKit;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -192,5 +195,42 @@ public class CoreImportTests : IDisposable
         using var db = new SqlDbContext { ConnString = _connection };
         var failed = db.StatsProcesses.Single(p => p.ProcessTagDescription == "invoice-b.pdf");
         Assert.Equal(ProcessStates.Error, failed.ProcessState);
+    }
+
+    [Fact]
+    public void AFileTheImportCannotReadSendsTheInitialErrorAlertWithTheErrorText()
+    {
+        // A .msg file is read as an Outlook message before any rule or workflow; this one is none.
+        var broken = Path.Combine(In, "report.msg");
+        File.WriteAllText(broken, "not an Outlook message");
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        var smtp = new TcpListener(IPAddress.Loopback, 0);
+        smtp.Start();
+        var received = Task.Run(() => MailNotificationTests.ReceiveOne(smtp));
+        // The sample's outgoing-mail profile (the alert profile) and the alert recipient, pointed at this test's server.
+        var profile = CoreSettings.MainErrorHandlingSettings.OutgoingMailSettingsError;
+        profile.HostName = "127.0.0.1";
+        profile.Port = ((IPEndPoint)smtp.LocalEndpoint).Port;
+        profile.From = "service@brateria.test";
+        CoreSettings.MainErrorHandlingSettings.OutgoingMailErrorTo = "operators@brateria.test";
+
+        var connector = new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None);
+        connector.Import(Assert.Single(CoreSettings.AccountList), true, "", new List<ImportedObject>());
+
+        Assert.True(received.Wait(TimeSpan.FromSeconds(10)), string.Join("\n", messages));
+        smtp.Stop();
+        var mail = MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(received.Result)));
+        Assert.Equal("Error processing account 'Invoices in'", mail.Subject);
+        Assert.Equal("operators@brateria.test", mail.To.Mailboxes.Single().Address);
+        // The error the connector reported for the file is the one the mail tells, with the account and the file.
+        var reported = messages.Single(m => m.StartsWith($"Error processing account 'Invoices in' with file '{broken}'. Message: "));
+        var error = reported[(reported.IndexOf("Message: ", StringComparison.Ordinal) + "Message: ".Length)..].Split(" | ")[0];
+        Assert.NotEmpty(error);
+        Assert.Contains("An error occurred while importing a file.", mail.HtmlBody);
+        Assert.Contains(error, mail.HtmlBody);
+        Assert.Contains("<b>Account:</b> Invoices in", mail.HtmlBody);
+        Assert.Contains($"<b>File:</b> {broken}", mail.HtmlBody);
     }
 }

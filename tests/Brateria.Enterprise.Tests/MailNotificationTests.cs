@@ -34,7 +34,7 @@ public class MailNotificationTests
     }
 
     /// <summary>Plays the server side of one SMTP session and returns the message data.</summary>
-    private static string ReceiveOne(TcpListener listener)
+    internal static string ReceiveOne(TcpListener listener)
     {
         using var client = listener.AcceptTcpClient();
         using var stream = client.GetStream();
