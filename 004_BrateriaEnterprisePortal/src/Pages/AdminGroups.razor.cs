@@ -16,7 +16,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Pages.Admin;
 using Brateria.Enterprise.Portal.Shared.Components;
-using Brateria.Enterprise.Portal.Shared.Dialogs;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
 using Telerik.Blazor.Components.Common.Grid;

@@ -7,7 +7,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.DocReview.Dialogs;
 using Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels;
 using Brateria.Enterprise.Portal.Data.Shared;
-using Brateria.Enterprise.Portal.Data.Shared.Dialogs;
 using Brateria.Enterprise.Portal.Data.Shared.StructureViewModels;
 using Serilog;
 using System;

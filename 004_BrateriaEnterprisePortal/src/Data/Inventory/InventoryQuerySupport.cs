@@ -59,3 +59,14 @@ public sealed class InventoryQueryFilters
     public string Path { get; set; } = string.Empty;
     public bool UseRegex { get; set; }
 }
+
+/// <summary>
+/// Which files a query keeps by their duplicate assessment (d."IsDuplicate").
+/// </summary>
+public enum InventoryDuplicateFilter
+{
+    All,
+    Originals,
+    Duplicates,
+    Unassessed
+}

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Core.Helpers;
 using Brateria.Enterprise.Core.Settings;
 using System;
 using System.Collections.Generic;

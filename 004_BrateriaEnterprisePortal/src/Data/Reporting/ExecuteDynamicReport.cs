@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Telerik.Reporting;
-using Telerik.Reporting.Drawing;
 using Telerik.Reporting.Processing;
 using Microsoft.EntityFrameworkCore;
 using Brateria.Enterprise.Common.Structures;

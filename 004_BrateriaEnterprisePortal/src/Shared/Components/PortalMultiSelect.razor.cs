@@ -17,10 +17,10 @@ public class PortalMultiSelect<TValue> : ComponentBase
     public IReadOnlyList<EvviviaOption<TValue>> Options { get; set; } = [];
 
     [Parameter]
-    public List<TValue> Value { get; set; } = [];
+    public List<TValue> Values { get; set; } = [];
 
     [Parameter]
-    public EventCallback<List<TValue>> ValueChanged { get; set; }
+    public EventCallback<List<TValue>> ValuesChanged { get; set; }
 
     [Parameter]
     public string? Placeholder { get; set; }
@@ -51,8 +51,8 @@ public class PortalMultiSelect<TValue> : ComponentBase
             // These come after the fixed attributes, so a caller's class or tabindex replaces the
             // defaults.
             builder.AddMultipleAttributes(4, AdditionalAttributes);
-            // A null Value renders no tags instead of failing.
-            foreach (var value in Value ?? new List<TValue>())
+            // A null Values renders no tags instead of failing.
+            foreach (var value in Values ?? new List<TValue>())
             {
                 builder.OpenComponent<EvviviaTag>(5);
                 // Each tag shows the label of the first option equal to its value. A value missing
@@ -68,7 +68,7 @@ public class PortalMultiSelect<TValue> : ComponentBase
 
         builder.OpenComponent<EvviviaMultiSelectOf<TValue>>(7);
         builder.AddComponentParameter(8, "Options", Options);
-        builder.AddComponentParameter(9, "Values", Value ?? new List<TValue>());
+        builder.AddComponentParameter(9, "Values", Values ?? new List<TValue>());
         builder.AddComponentParameter(10, "ValuesChanged",
             EventCallback.Factory.Create<IReadOnlyList<TValue>>(this, HandleValuesChanged));
         builder.AddComponentParameter(11, "Disabled", Disabled);
@@ -81,6 +81,6 @@ public class PortalMultiSelect<TValue> : ComponentBase
     private Task HandleValuesChanged(IReadOnlyList<TValue> values)
     {
         // ToList gives the parent a new list of its own, of the List type its binding expects.
-        return ValueChanged.InvokeAsync(values.ToList());
+        return ValuesChanged.InvokeAsync(values.ToList());
     }
 }

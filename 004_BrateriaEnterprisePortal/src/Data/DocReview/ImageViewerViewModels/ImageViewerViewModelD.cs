@@ -3,8 +3,8 @@ using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Inventory;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Portal.Data.Validation.ImageViewerViewModels;
 using Brateria.Enterprise.Core.Exceptions;
-using Brateria.Enterprise.Core.Helpers;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Structures;
@@ -14,7 +14,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using ITransaction = Brateria.Enterprise.Common.Structures.ITransaction;
 
 namespace Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels
 {

@@ -1,5 +1,6 @@
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Portal.Data.Validation.ImageViewerViewModels;
 using System;
 using System.Linq;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Brateria.Enterprise.Portal.Data.Validation.ImageViewerViewModels;
 
 namespace Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels
 {

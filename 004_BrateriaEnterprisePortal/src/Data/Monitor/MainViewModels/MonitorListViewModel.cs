@@ -18,8 +18,6 @@ using Crypto = Brateria.Enterprise.Common.Crypto;
 using Exception = System.Exception;
 using Global = Brateria.Enterprise.Common.Global;
 using ProcessStates = Brateria.Enterprise.Common.ProcessStates;
-using ServiceStates = Brateria.Enterprise.Common.ServiceStates;
-using ValidationStates = Brateria.Enterprise.Common.ValidationStates;
 
 namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
 {

@@ -13,7 +13,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Scripting.Objects;
-using Telerik.Blazor.Components.Editor.Models;
 using Alternative = Brateria.Enterprise.Common.Structures.Alternative;
 
 #endregion

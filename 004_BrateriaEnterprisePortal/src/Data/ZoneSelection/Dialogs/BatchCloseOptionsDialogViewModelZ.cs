@@ -3,8 +3,6 @@ using Microsoft.Extensions.Localization;
 using Microsoft.Identity.Web;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.Dialogs;
-using Brateria.Enterprise.Portal.Data.ZoneSelection.Zones;
-using Brateria.Enterprise.Portal.Models;
 using Brateria.Enterprise.Processing.Contracts;
 using Brateria.Enterprise.Structures;
 

@@ -1,9 +1,7 @@
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Extensions;
-using Brateria.Enterprise.Portal.Models;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Shared;
-using Brateria.Enterprise.Portal.Shared.Dialogs;
 using Telerik.Reporting;
 using Microsoft.Extensions.Localization;
 

@@ -1,9 +1,6 @@
-using Brateria.Enterprise.Portal.Data.ZoneSelection.Zones;
 using Brateria.Enterprise.Portal.Extensions;
-using Brateria.Enterprise.Portal.Models;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Shared;
-using Brateria.Enterprise.Portal.Shared.Dialogs;
 using Telerik.Reporting;
 using Microsoft.Extensions.Localization;
 

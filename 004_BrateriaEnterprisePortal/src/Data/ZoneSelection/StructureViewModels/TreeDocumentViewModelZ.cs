@@ -5,7 +5,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Core.Helpers;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Portal.Data.Shared.StructureViewModels;
 using Brateria.Enterprise.Portal.Data.ZoneSelection.Dialogs;
@@ -24,6 +23,18 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels
         public TreeDocumentViewModelZ(WorkflowDocument doc, ZoneSelectionBatchViewModel parent, BaseDocumentProcess docProcess) : base(doc, parent, docProcess) { }
 
         public override string ToString() => DocumentCaption1;
+
+        protected override TreeDocumentViewModel CreateTreeDocument(WorkflowDocument doc, BaseBatchViewModel parent, BaseDocumentProcess docProcess, SettingsProfile settings)
+        {
+            return new TreeDocumentViewModelZ(doc, parent as ZoneSelectionBatchViewModel, docProcess);
+        }
+
+        /// <summary>
+        /// Zone selection has no document properties dialog (rename, tag and note have dialogs of their own).
+        /// </summary>
+        protected internal override void ShowDocumentProps()
+        {
+        }
 
         ZoneSelectionBatchViewModel Parent => BaseParent as ZoneSelectionBatchViewModel;
         internal Activities.ZoneSelection.Settings.ZoneSelectionSettings? Settings => Parent.Settings;
