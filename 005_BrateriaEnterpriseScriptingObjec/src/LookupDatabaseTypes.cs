@@ -9,6 +9,14 @@ namespace Brateria.Enterprise.Scripting.Objects
         Odbc = 0,
         SqlServer = 1,
         Oracle = 2,
-        File = 3
+        File = 3,
+        PostgreSql = 4,
+        MySql = 5,
+
+        // Other names the portal's lookup dialogs use for the members above.
+        CSV = File,
+        SQLServer = SqlServer,
+        MSSQL = SqlServer,
+        MySQL = MySql
     }
 }

@@ -24,6 +24,11 @@ namespace Brateria.Enterprise.Scripting.Objects
         AutoCheck = ValidationActivity,
         Workflow = ExtractionActivity,
         Inbound = ExtractionActivity,
-        SelectionList = SelectionListLocator
+        SelectionList = SelectionListLocator,
+        // The portal's batch pages (004 ScriptEventHelperV/Z/D).
+        VALIDATION = ValidationModule,
+        ZoneSelection = ZoneSelectionModule,
+        DocReview = DocumentReviewModule,
+        ImageViewer = DocumentReviewModule
     }
 }

@@ -16,6 +16,10 @@ public enum DesignFieldTypes
 	/// <summary>
 	/// Combobox
 	/// </summary>
-	Combobox = 2
+	Combobox = 2,
+
+	// Other spellings the portal uses for the members above.
+	CheckBox = Checkbox,
+	ComboBox = Combobox
 }
 }

@@ -404,7 +404,9 @@ public enum AuthenticationTypes
     SAML2 = Saml2,
     Database = 6,
     AzureActiveDirectory = AzureAd,
-    OAuthProvider = OAuth
+    OAuthProvider = OAuth,
+    MicrosoftIdentity = AzureAd,
+    Saml = Saml2
 }
 
 public enum CallbackStates
@@ -693,7 +695,15 @@ public enum Modules
     Overview = 9,
     ReportingCustom = 10,
     Inventory = 11,
-    SelectionListValidation = 12
+    SelectionListValidation = 12,
+
+    // Other names the portal uses for the members above.
+    Admin = Administration,
+    UsersRoles = Administration,
+    Authorisaties = Administration,
+    BatchUploader = ImportBatch,
+    SelectionList = SelectionListValidation,
+    SelectionLists = SelectionListValidation
 }
 
 /// <summary>
@@ -1104,7 +1114,11 @@ public enum SrcApplications
     Unknown = Other,
     // The classification activity's formatter and rule calls (044 ClassificationPattern, BertClassificationCondition).
     Classification = ClassificationActivity,
-    sBotEnt = ClassificationActivity
+    sBotEnt = ClassificationActivity,
+    // The portal's validation pages and selection-list form (004 FieldBaseViewModel, FieldTableFieldViewModel, SelectionListForm).
+    OEE_PORTAL = ValidationModule,
+    eWS = ValidationModule,
+    UserInterface = ValidationModule
 }
 
 /// <summary>

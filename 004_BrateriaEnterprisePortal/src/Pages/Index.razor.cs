@@ -191,6 +191,32 @@ public class IndexModel : CompBaseWithGrid<Index>
     }
 
     /// <summary>
+    /// The column ids of GetAvailableColumns, as the page's grid switches on them.
+    /// </summary>
+    protected enum GridColumns
+    {
+        Id = 0,
+        ActivityName = 1,
+        ProcessTag1 = 2,
+        ProcessTag2 = 3,
+        ProcessTag3 = 4,
+        ProcessTag4 = 5,
+        ProcessTag5 = 6,
+        ExternalProcessNote = 7,
+        Account = 8,
+        Workflow = 9,
+        User = 10,
+        Priority = 11,
+        NumberOfDocumentsString = 12,
+        ProcessTagDescription = 13,
+        ImportTypeString = 14,
+        Created = 15,
+        Status = 16,
+        TypeString = 17,
+        UserCreation = 18
+    }
+
+    /// <summary>
     /// Several keys can localize to the same text, so Distinct drops repeats. Value and text are
     /// both the localized string, so the filter compares against displayed text.
     /// </summary>

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Telerik.Blazor.Components;
+using Brateria.Components.Components.EvviviaToast;
 
 namespace Brateria.Enterprise.Portal.Shared;
 

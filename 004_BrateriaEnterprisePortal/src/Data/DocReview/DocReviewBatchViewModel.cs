@@ -33,6 +33,9 @@ using Brateria.Enterprise.Structures.DbContexts;
 
 #pragma warning disable CS8669
 
+using FieldTypes = Brateria.Enterprise.Common.Interfaces.FieldTypes;
+using CloseBatchDialogLogic = Brateria.Enterprise.Activities.DocReview.Settings.CloseBatchDialogLogic;
+using BatchCloseOptions = Brateria.Enterprise.Portal.Data.Validation.Dialogs.BatchCloseOptions;
 namespace Brateria.Enterprise.Portal.Data.DocReview
 {
     /// <summary>

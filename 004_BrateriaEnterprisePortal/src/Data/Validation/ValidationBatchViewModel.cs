@@ -23,6 +23,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 
+using FieldTypes = Brateria.Enterprise.Common.Interfaces.FieldTypes;
 namespace Brateria.Enterprise.Portal.Data.Validation;
 
 public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>, IDisposable

@@ -31,8 +31,8 @@ public sealed class SelectionListForm
     /// A visible field that is not always valid needs a valid result. If it is required, every row
     /// must be non-blank, unless it sits in an allowed empty table.
     /// </summary>
-    public bool IsValid => Error is null && Settings.DocumentValFields.All(field => !field.IsVisible || field.IsAlwaysValid || Result(field.Name) is { IsValidationValid: true } result
-        && (!field.IsRequired || result.Alternatives.All(alternative => !string.IsNullOrWhiteSpace(alternative.Value)) || EmptyTable(field.Name)));
+    public bool IsValid => Error is null && Settings.DocumentValFields.All(@field => !@field.IsVisible || @field.IsAlwaysValid || Result(@field.Name) is { IsValidationValid: true } result
+        && (!@field.IsRequired || result.Alternatives.All(alternative => !string.IsNullOrWhiteSpace(alternative.Value)) || EmptyTable(@field.Name)));
 
     public SelectionListForm(WorkflowDocument document, SelectionListValidationSettings profile, string actor, CancellationToken ct = default)
     {

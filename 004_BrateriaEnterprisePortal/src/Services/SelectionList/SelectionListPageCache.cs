@@ -271,6 +271,16 @@ public sealed partial class SelectionListPageCache : IDisposable {
 		}
 	}
 
+	// Removes a claim's folder with its images and lease marker; a link is never followed, and a folder that cannot be
+	// removed now is left for the next sweep.
+	void Cleanup(string directory) {
+		try {
+			if (Directory.Exists(directory) && !IsLink(directory)) Directory.Delete(directory, true);
+		} catch (Exception error) when (error is IOException or UnauthorizedAccessException) {
+			this.logger.LogWarning(error, "Could not remove a viewer claim folder; cleanup will retry.");
+		}
+	}
+
 	public void Dispose() {
 		lock (this.gate) {
 			if (this.disposed) return;

@@ -144,10 +144,10 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
 
                 for (int i = 0; i < this.Rows.Count; i++)
                 {
-                    var field = this.Rows[i].FirstInvalidField;
-                    if (field != null)
+                    var @field = this.Rows[i].FirstInvalidField;
+                    if (@field != null)
                     {
-                        return (i, this.Rows[i].Fields.IndexOf(field));
+                        return (i, this.Rows[i].Fields.IndexOf(@field));
                     }
                 }
                 return (0, 0);
@@ -160,10 +160,10 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
             {
                 for (int i = 0; i < this.Rows.Count; i++)
                 {
-                    var field = this.Rows[i].FirstInvalidField;
-                    if (field != null)
+                    var @field = this.Rows[i].FirstInvalidField;
+                    if (@field != null)
                     {
-                        return field;
+                        return @field;
                     }
                 }
                 return null;

@@ -3,6 +3,7 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Portal.Data.Shared;
 
+using Translation = Brateria.Enterprise.Portal.Resources.Pages.ZoneSelectionStrings;
 namespace Brateria.Enterprise.Portal.Data.ZoneSelection.BwListing;
 
 /// <summary>
