@@ -197,7 +197,7 @@ public class Program
          #endregion
       } );
 
-      builder.Services.AddRazorPages();
+      builder.Services.AddRazorPages( options => options.RootDirectory = "/src/Pages" );
       var healthChecks = builder.Services.AddHealthChecks();
       // Only checks tagged "ready" run on /healthz/ready.
       healthChecks.AddCheck<DatabaseHealthCheck>( "database", tags: new[] { "ready" } );
