@@ -16,6 +16,10 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// <summary>
 		/// No dialog
 		/// </summary>
-		NoDialog
+		NoDialog,
+
+		// Other names the portal's validation page uses for the members above.
+		AutoClose = NoDialog,
+		ShowDialogRemarkRequiredDefaultYes = FocusYes
 	}
 }

@@ -703,7 +703,9 @@ public enum Modules
     Authorisaties = Administration,
     BatchUploader = ImportBatch,
     SelectionList = SelectionListValidation,
-    SelectionLists = SelectionListValidation
+    SelectionLists = SelectionListValidation,
+    WebPortalModule = Overview,
+    MonitorListWebPortalModule = Monitor
 }
 
 /// <summary>

@@ -712,7 +712,7 @@ namespace Brateria.Enterprise.Portal.Data
                     }
                     else
                     {
-                        SendMessage("Message_SavingBatchWithDelete_Result", removedPagesCount.ToString());
+                        SendMessage("Message_SavingBatchWithDelete_Result", new[] { removedPagesCount.ToString() });
                     }
                 }
                 LogDebug("End BatchSaveAsync");

@@ -346,7 +346,7 @@ namespace Brateria.Enterprise.Portal.Pages
             Log.Debug(message ?? "", parameters);
         }
 
-        internal virtual void LogError(Exception? ex, string message, string[]? parameters)
+        internal virtual void LogError(Exception? ex, string message, string[]? parameters = null)
         {
             Log.Error(ex, message ?? "", parameters);
         }

@@ -47,7 +47,7 @@ namespace Brateria.Enterprise.Portal.Services
                         var queries = new InventoryQueryRepository(
                             database, "maintenance", repository.Name, this.options.Value);
                         await queries.RecoverAsync(stoppingToken);
-                        var cleanup = await queries.CleanupFilesAsync(cancellationToken: stoppingToken);
+                        var cleanup = await queries.CleanupFilesAsync(ct: stoppingToken);
                         // Failures are only logged here; the next pass calls cleanup again.
                         if (cleanup.Failed > 0) logger.LogWarning(
                             "Inventory {Repository}: {Count} file cleanup failures remain retryable",

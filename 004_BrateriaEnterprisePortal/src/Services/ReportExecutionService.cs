@@ -46,10 +46,10 @@ public sealed class ReportExecutionService : IReportExecutionService
     {
         // Both the path and the parameter metadata must resolve, and either missing throws
         // FileNotFoundException.
-        var reportPath = _reportCatalogService.ResolveReportPath(request.Context, request.ReportId)
+        var reportPath = _reportCatalogService.ResolveReportPath(request.Context.GetValueOrDefault(), request.ReportId)
             ?? throw new FileNotFoundException($"Report '{request.ReportId}' was not found.");
 
-        var reportDefinition = _reportCatalogService.GetReportDefinition(request.Context, request.ReportId)
+        var reportDefinition = _reportCatalogService.GetReportDefinition(request.Context.GetValueOrDefault(), request.ReportId)
             ?? throw new FileNotFoundException($"Report '{request.ReportId}' was not found.");
 
         // A fresh instance is unpacked here to receive the connection string and parameters. The
@@ -58,7 +58,7 @@ public sealed class ReportExecutionService : IReportExecutionService
         using var sourceStream = File.OpenRead(reportPath);
         var report = (Report)reportPackager.UnpackageDocument(sourceStream);
 
-        var connectionString = _connectionStringProvider.GetConnectionString(request.Context);
+        var connectionString = _connectionStringProvider.GetConnectionString(request.Context.GetValueOrDefault());
         new Importer(null, false).Reporting_SetConnectionString(report, connectionString);
 
         var reportSource = new InstanceReportSource

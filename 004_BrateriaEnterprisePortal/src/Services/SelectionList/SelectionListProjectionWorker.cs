@@ -21,7 +21,7 @@ public sealed class SelectionListProjectionWorker(
 						var timer = Stopwatch.StartNew();
 						int processed;
 						do {
-							processed = await service.UpdateAsync(db, cancellationToken: stoppingToken);
+							processed = await service.UpdateAsync(db, ct: stoppingToken);
 						} while (processed > 0 && timer.Elapsed < TimeSpan.FromSeconds(2));
 					} catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { return; } catch (Exception error) {
 						// Logs only the error type; the pass continues with the next inventory.

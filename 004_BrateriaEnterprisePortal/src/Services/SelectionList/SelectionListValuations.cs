@@ -10,5 +10,5 @@ namespace Brateria.Enterprise.Portal.Services.SelectionList
     public sealed record SelectionListValuations(
         IReadOnlyList<SelectionListValuationRule> Rules,
         IReadOnlyList<SelectionListCondition> Conditions,
-        string Error );
+        string Error = null );
 }

@@ -20,7 +20,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels
     /// </summary>
     public class TreeDocumentViewModelZ : TreeDocumentViewModel
     {
-        public TreeDocumentViewModelZ(WorkflowDocument doc, ZoneSelectionBatchViewModel parent, BaseDocumentProcess docProcess) : base(doc, parent, docProcess) { }
+        public TreeDocumentViewModelZ(WorkflowDocument doc, ZoneSelectionBatchViewModel parent, BaseDocumentProcess docProcess) : base(doc, parent, docProcess, parent?.Settings) { }
 
         public override string ToString() => DocumentCaption1;
 
