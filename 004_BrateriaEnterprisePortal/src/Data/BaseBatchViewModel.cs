@@ -1285,6 +1285,17 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
 		Log.Information($"[PID:{{ProcessId}}] {messageTemplate}", ProcessId, prop0, prop1);
 	}
 
+	// More properties than the overloads above take (the zone selection's suspend and save logging).
+	internal void LogInformation(string messageTemplate, params object[] propertyValues)
+	{
+		Log.Information($"[PID:{{ProcessId}}] {messageTemplate}", propertyValues.Prepend(ProcessId).ToArray());
+	}
+
+	internal void LogDebug(string messageTemplate, params object[] propertyValues)
+	{
+		Log.Debug(Environment.CurrentManagedThreadId.ToString() + $" [PID:{{ProcessId}}] {messageTemplate}", propertyValues.Prepend(ProcessId).ToArray());
+	}
+
 	internal void LogInformationMulti(string messageTemplate, int pId)
 	{
 		Log.Information($" [PID:{{ProcessId}}] {messageTemplate}", pId);

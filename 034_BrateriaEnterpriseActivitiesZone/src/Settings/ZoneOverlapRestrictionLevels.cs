@@ -15,5 +15,11 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
         Medium,
         [Description("All confidences")]
         Low,
+
+        // Other names the portal's zone selection uses for the members above.
+        Off = None,
+        All = High,
+        Configurable = Medium,
+        CheckedAndConfirmed = Low
     }
 }

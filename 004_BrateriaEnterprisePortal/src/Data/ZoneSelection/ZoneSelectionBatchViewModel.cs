@@ -2392,7 +2392,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                                 {
                                     await Task.Run(() =>
                                     {
-                                        var zoneSelector = new ZoneSelector(null, 0);
+                                        var zoneSelector = new ZoneSelector(null, 0, System.Threading.CancellationToken.None);
                                         validationPage.FileName = zoneSelector.GenerateHighQualityImage(fileName, fileNameHq, iCurrentPage);
                                     });
                                     //force update image

@@ -524,7 +524,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
             {
                 if (docProcess.Info.ObjectType == Common.Structures.ImportObjectTypes.FileSystem)
                 {
-                    var importer = new FileSystemConnector(null, false);
+                    var importer = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                     importer.RollBackProcess(docProcess);
                 }
                 else
@@ -532,7 +532,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     switch (docProcess.AccountSettings.AccountType)
                     {
                         case Core.Settings.AccountTypes.FileSystem:
-                            var importer = new FileSystemConnector(null, false);
+                            var importer = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                             importer.RollBackProcess(docProcess);
                             break;
 
@@ -619,7 +619,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
 
                                     // Rollback runs only after the start step is logged, so a
                                     // logging failure leaves the files untouched.
-                                    var rollbackImporter = new FileSystemConnector(null, false);
+                                    var rollbackImporter = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                                     rollbackImporter.RollBackProcess(docProcess);
 
                                     BaseDocumentProcess docProcessInit = null;
@@ -882,7 +882,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     };
 
                                     //Rollback docs
-                                    var rollbackImporter = new FileSystemConnector(null, false);
+                                    var rollbackImporter = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                                     // Unlike reprocess, rollback and folder removal run before the
                                     // start step is logged. A logging failure therefore leaves the
                                     // files rolled back and the folder gone, while the batch is

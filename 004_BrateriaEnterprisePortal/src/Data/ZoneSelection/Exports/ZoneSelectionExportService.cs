@@ -100,7 +100,7 @@ internal sealed class ZoneSelectionExportService
                                                                             sessionWorkspace);
                         }
 
-                        var zoneRemover = new ZoneRemover(null, 0);
+                        var zoneRemover = new ZoneRemover(null, 0, System.Threading.CancellationToken.None);
                         filePreview = zoneRemover.GeneratePreviews(_vm.CurrentDocument.Document, (int)_vm.Settings.ValidConfidenceLevel);
                         // The original file name is restored so the rewritten path is not kept on
                         // the document.
@@ -354,7 +354,7 @@ internal sealed class ZoneSelectionExportService
                 _vm.SpinnerService.Show(_vm.GetTranslation("Message_Spinner_PreviewBatch_Generating"), 500);
                 await Task.Run(() =>
                     {
-                        var zoneRemover = new ZoneRemover(null, 0);
+                        var zoneRemover = new ZoneRemover(null, 0, System.Threading.CancellationToken.None);
                         var docIndex = 1;
                         // A custom selection only applies when the caller asks for one. Otherwise
                         // every document is exported.
@@ -707,7 +707,7 @@ internal sealed class ZoneSelectionExportService
                 _vm.SpinnerService.Show(_vm.GetTranslation("Message_Spinner_PreviewBatch_Generating"), 500);
                 await Task.Run(() =>
                 {
-                    var zoneRemover = new ZoneRemover(null, 0);
+                    var zoneRemover = new ZoneRemover(null, 0, System.Threading.CancellationToken.None);
                     var docIndex = 1;
                     // Each export gets its own GUID-named folder under attFolder, so files from
                     // different runs cannot collide. The folder is removed after download and
