@@ -174,7 +174,7 @@ public class Program
          } );
 
          options.AddPolicy( "AppAdmin", policy =>
-            policy.Requirements.Add( new ModuleRequirement( Modules.Admin ) ) );
+            policy.Requirements.Add( new ModuleRequirement( Modules.Administration ) ) );
 
          options.AddPolicy( "AppMonitor", policy =>
             policy.Requirements.Add( new ModuleRequirement( Modules.Monitor ) ) );

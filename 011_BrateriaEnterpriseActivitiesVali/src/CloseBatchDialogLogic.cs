@@ -16,10 +16,6 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// <summary>
 		/// No dialog
 		/// </summary>
-		NoDialog,
-
-		// Other names the portal's validation page uses for the members above.
-		AutoClose = NoDialog,
-		ShowDialogRemarkRequiredDefaultYes = FocusYes
+		NoDialog
 	}
 }

@@ -695,17 +695,7 @@ public enum Modules
     Overview = 9,
     ReportingCustom = 10,
     Inventory = 11,
-    SelectionListValidation = 12,
-
-    // Other names the portal uses for the members above.
-    Admin = Administration,
-    UsersRoles = Administration,
-    Authorisaties = Administration,
-    BatchUploader = ImportBatch,
-    SelectionList = SelectionListValidation,
-    SelectionLists = SelectionListValidation,
-    WebPortalModule = Overview,
-    MonitorListWebPortalModule = Monitor
+    SelectionListValidation = 12
 }
 
 /// <summary>

@@ -69,7 +69,7 @@ public class AdminExternalSystemsModel : CompBase<AdminRoles>
                 // Only a user with both Admin module view and global admin passes. Otherwise the
                 // throw lands in the catch below, which shows the initializing error and leaves
                 // ExternalSystems null.
-                if (!claims.HasModuleView(Modules.Admin) || !claims.HasGlobalAdmin())
+                if (!claims.HasModuleView(Modules.Administration) || !claims.HasGlobalAdmin())
                     throw new UnauthorizedAccessException();
 
                 var temp = await svcSecurity.GetAllExternalSystemsAsync();

@@ -79,9 +79,9 @@ public class IndexModel : CompBaseWithGrid<Index>
                 var _claimsGroup = await securityService.LoadClaims(authentificationUser);
                 // Users without overview view but with monitor-list view are redirected. Users
                 // with neither still continue and get the overview.
-                if (_claimsGroup.HasModuleView(Modules.WebPortalModule) == false)
+                if (_claimsGroup.HasModuleView(Modules.Overview) == false)
                 {
-                    if (_claimsGroup.HasModuleView(Modules.MonitorListWebPortalModule))
+                    if (_claimsGroup.HasModuleView(Modules.Monitor))
                     {
                         NavigationManager.NavigateTo($"monitorlist");
                         return;

@@ -32,7 +32,7 @@ namespace Brateria.Enterprise.Portal.Services
                 // All three rights must hold, and they are checked before any lookup. An
                 // unauthorized caller therefore learns nothing about which accounts or workflows
                 // exist.
-                if (!cg.HasWorkflow(flowId) || !cg.HasAccount(accountId) || !cg.HasModule(Modules.BatchUploader, flowId))
+                if (!cg.HasWorkflow(flowId) || !cg.HasAccount(accountId) || !cg.HasModule(Modules.ImportBatch, flowId))
                     throw new UnauthorizedAccessException();
 
                 Accounts account = await context.Accounts.Include(p => p.Project)

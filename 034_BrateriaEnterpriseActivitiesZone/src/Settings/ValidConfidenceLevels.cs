@@ -12,14 +12,6 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
         [Description("Above or equal to lower confidence")]
         Medium,
         [Description("All confidences")]
-        Low,
-
-        // Other names the portal's zone selection uses for the members above.
-        Upper = High,
-        Lower = Medium,
-        Manual = Low,
-        OnlyHigh = High,
-        Normal = Medium,
-        AllAccepted = Low
+        Low
     }
 }

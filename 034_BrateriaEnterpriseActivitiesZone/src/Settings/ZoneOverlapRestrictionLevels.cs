@@ -15,11 +15,5 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
         Medium,
         [Description("All confidences")]
         Low,
-
-        // Other names the portal's zone selection uses for the members above.
-        Off = None,
-        All = High,
-        Configurable = Medium,
-        CheckedAndConfirmed = Low
     }
 }

@@ -18,10 +18,6 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
     {
         FocusNo = 0,
         FocusYes = 1,
-        NoDialog = 2,
-
-        // Other names the portal's document review uses for the members above.
-        NeverShow = NoDialog,
-        NewEmpty = FocusYes
+        NoDialog = 2
     }
 }

@@ -1096,7 +1096,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                         {
                             // The batch closes without a prompt only with NeverShow and
                             // AlwaysShowBatches off. Every other combination asks first.
-                            if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NeverShow &&
+                            if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NoDialog &&
                                 !Settings.AlwaysShowBatches)
                             {
                                 // User has requested no prompting, so close the batch
@@ -1110,7 +1110,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
 
                                     // Close the batch
                                     await BatchClose();
-                                }, Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NewEmpty);
+                                }, Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.FocusYes);
                             }
                         }
                     }

@@ -559,7 +559,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                 // documents leave the batch open with no message here.
                 if (!Documents.Any(p => !p.Document.Media.Any()))
                 {
-                    if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.AutoClose)
+                    if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NoDialog)
                     {
                         await BatchClose(false, null);
                     }
@@ -567,7 +567,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                     {
                         ModalService.ShowPopupConfirm(GetTranslation("Message_CloseBatch_Title"), GetTranslation("Message_CloseBatch_Confirm"),
                             async () => { await BatchClose(false, null); },
-                            Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.ShowDialogRemarkRequiredDefaultYes);
+                            Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.FocusYes);
                     }
                 }
             }

@@ -2147,9 +2147,9 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                     // unless its confidence is below 0.
                     var minConfidence = Settings.ValidConfidenceLevel switch
                     {
-                        ValidConfidenceLevels.Upper => extResult.ValidationMinConfidenceUpper,
-                        ValidConfidenceLevels.Lower => extResult.ValidationMinConfidenceLower,
-                        ValidConfidenceLevels.Manual => 0,
+                        ValidConfidenceLevels.High => extResult.ValidationMinConfidenceUpper,
+                        ValidConfidenceLevels.Medium => extResult.ValidationMinConfidenceLower,
+                        ValidConfidenceLevels.Low => 0,
                         _ => 0,
                     };
                     // Removes zoned alternatives below the minimum confidence. Full-page boxes

@@ -51,7 +51,7 @@ public sealed partial class InventoryAccessLabelService
             // Global admins pass for any inventory. Other users need to manage the inventory's
             // tenant or hold the Authorisaties module. A missing inventory raises the same
             // exception, so an unknown id cannot be told apart from a forbidden one.
-            if (inventory == null || (!state.User.IsGlobalAdmin && !state.CanManage(inventory.Tenant) && !state.HasModule(Modules.Authorisaties)))
+            if (inventory == null || (!state.User.IsGlobalAdmin && !state.CanManage(inventory.Tenant) && !state.HasModule(Modules.Administration)))
                 throw new UnauthorizedAccessException();
             selectionListInventory = inventory;
         }

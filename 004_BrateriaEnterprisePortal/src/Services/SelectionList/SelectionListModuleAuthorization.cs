@@ -19,7 +19,7 @@ public sealed class SelectionListModuleHandler(IServiceScopeFactory scopes)
                 .GetStateAsync(context.User);
             // An unknown or locked user leaves the requirement unmet instead of failing the
             // request. Other exceptions still propagate.
-            if (state.HasModule(Modules.SelectionList)) context.Succeed(requirement);
+            if (state.HasModule(Modules.SelectionListValidation)) context.Succeed(requirement);
         } catch (UnauthorizedAccessException) { }
     }
 }

@@ -33,12 +33,12 @@ public sealed record SelectionListSecurityState(SecurityUser User, IReadOnlyList
                 .Any(value => int.TryParse(value, out var id) && (id == (int)module || id == -1))));
     }
 
-    public bool CanAdmin => !this.User.IsLocked && (this.User.IsGlobalAdmin || HasModule(Modules.UsersRoles));
+    public bool CanAdmin => !this.User.IsLocked && (this.User.IsGlobalAdmin || HasModule(Modules.Administration));
     public bool CanManage(Tenants? tenant) => CanAdmin && (this.User.IsGlobalAdmin || Owns(tenant));
 
     public string[] LabelsFor(SelectionListInventory inventory)
     {
-        if (!inventory.IsEnabled || !Owns(inventory.Tenant) || !HasModule(Modules.SelectionLists))
+        if (!inventory.IsEnabled || !Owns(inventory.Tenant) || !HasModule(Modules.SelectionListValidation))
         {
             return Array.Empty<string>();
         }

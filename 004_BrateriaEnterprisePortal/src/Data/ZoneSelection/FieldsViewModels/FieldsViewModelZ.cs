@@ -257,7 +257,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
         {
             // With the level Off, nothing is checked, existing flags stay as they are and the
             // viewer is not refreshed.
-            if (Settings.ZoneOverlapRestrictionLevel == ZoneOverlapRestrictionLevels.Off) return false;
+            if (Settings.ZoneOverlapRestrictionLevel == ZoneOverlapRestrictionLevels.None) return false;
             Parent.LogDebug("Start checkOverlappingzones");
             var cfAlts = new List<IAlternative>();
             var valFields = Settings.DocumentValFields.ToList();
@@ -278,15 +278,15 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
                         // nothing.
                         switch (Settings.ZoneOverlapRestrictionLevel)
                         {
-                            case ZoneOverlapRestrictionLevels.All:
+                            case ZoneOverlapRestrictionLevels.High:
                                 if (alt.Confidence >= valField.ValidConfidenceUpper)
                                     cfAlts.Add(alt);
                                 break;
-                            case ZoneOverlapRestrictionLevels.Configurable:
+                            case ZoneOverlapRestrictionLevels.Medium:
                                 if (alt.Confidence >= valField.ValidConfidenceLower)
                                     cfAlts.Add(alt);
                                 break;
-                            case ZoneOverlapRestrictionLevels.CheckedAndConfirmed:
+                            case ZoneOverlapRestrictionLevels.Low:
                                 cfAlts.Add(alt);
                                 break;
                         }

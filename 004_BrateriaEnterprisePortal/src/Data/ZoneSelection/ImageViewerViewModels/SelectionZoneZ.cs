@@ -182,13 +182,13 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.ImageViewerViewModels
                 // levels use 0, so any non-negative confidence passes.
                 switch (Settings.ValidConfidenceLevel)
                 {
-                    case ValidConfidenceLevels.OnlyHigh:
+                    case ValidConfidenceLevels.High:
                         confidence = ExtractionResult.ValidationMinConfidenceUpper;
                         break;
-                    case ValidConfidenceLevels.Normal:
+                    case ValidConfidenceLevels.Medium:
                         confidence = ExtractionResult.ValidationMinConfidenceLower;
                         break;
-                    case ValidConfidenceLevels.AllAccepted:
+                    case ValidConfidenceLevels.Low:
                         confidence = 0d;
                         break;
                     default:
