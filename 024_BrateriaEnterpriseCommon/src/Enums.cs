@@ -404,7 +404,9 @@ public enum AuthenticationTypes
     SAML2 = Saml2,
     Database = 6,
     AzureActiveDirectory = AzureAd,
-    OAuthProvider = OAuth
+    OAuthProvider = OAuth,
+    MicrosoftIdentity = AzureAd,
+    Saml = Saml2
 }
 
 public enum CallbackStates
@@ -1106,7 +1108,11 @@ public enum SrcApplications
     Classification = ClassificationActivity,
     sBotEnt = ClassificationActivity,
     // The validation preview's formatter and rule calls (018 FieldBaseViewModel).
-    Web = ValidationModule
+    Web = ValidationModule,
+    // The portal's validation pages and selection-list form (004 FieldBaseViewModel, FieldTableFieldViewModel, SelectionListForm).
+    OEE_PORTAL = ValidationModule,
+    eWS = ValidationModule,
+    UserInterface = ValidationModule
 }
 
 /// <summary>

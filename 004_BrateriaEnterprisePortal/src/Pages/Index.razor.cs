@@ -79,9 +79,9 @@ public class IndexModel : CompBaseWithGrid<Index>
                 var _claimsGroup = await securityService.LoadClaims(authentificationUser);
                 // Users without overview view but with monitor-list view are redirected. Users
                 // with neither still continue and get the overview.
-                if (_claimsGroup.HasModuleView(Modules.WebPortalModule) == false)
+                if (_claimsGroup.HasModuleView(Modules.Overview) == false)
                 {
-                    if (_claimsGroup.HasModuleView(Modules.MonitorListWebPortalModule))
+                    if (_claimsGroup.HasModuleView(Modules.Monitor))
                     {
                         NavigationManager.NavigateTo($"monitorlist");
                         return;
@@ -188,6 +188,32 @@ public class IndexModel : CompBaseWithGrid<Index>
             new GridColumnOption(17, Localize["List_TypeString"]),
             new GridColumnOption(18, Localize["List_UserCreation"])
         };
+    }
+
+    /// <summary>
+    /// The column ids of GetAvailableColumns, as the page's grid switches on them.
+    /// </summary>
+    protected enum GridColumns
+    {
+        Id = 0,
+        ActivityName = 1,
+        ProcessTag1 = 2,
+        ProcessTag2 = 3,
+        ProcessTag3 = 4,
+        ProcessTag4 = 5,
+        ProcessTag5 = 6,
+        ExternalProcessNote = 7,
+        Account = 8,
+        Workflow = 9,
+        User = 10,
+        Priority = 11,
+        NumberOfDocumentsString = 12,
+        ProcessTagDescription = 13,
+        ImportTypeString = 14,
+        Created = 15,
+        Status = 16,
+        TypeString = 17,
+        UserCreation = 18
     }
 
     /// <summary>

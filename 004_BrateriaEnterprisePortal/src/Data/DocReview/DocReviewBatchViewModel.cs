@@ -33,6 +33,9 @@ using Brateria.Enterprise.Structures.DbContexts;
 
 #pragma warning disable CS8669
 
+using FieldTypes = Brateria.Enterprise.Common.Interfaces.FieldTypes;
+using CloseBatchDialogLogic = Brateria.Enterprise.Activities.DocReview.Settings.CloseBatchDialogLogic;
+using BatchCloseOptions = Brateria.Enterprise.Portal.Data.Validation.Dialogs.BatchCloseOptions;
 namespace Brateria.Enterprise.Portal.Data.DocReview
 {
     /// <summary>
@@ -1093,7 +1096,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                         {
                             // The batch closes without a prompt only with NeverShow and
                             // AlwaysShowBatches off. Every other combination asks first.
-                            if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NeverShow &&
+                            if (Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NoDialog &&
                                 !Settings.AlwaysShowBatches)
                             {
                                 // User has requested no prompting, so close the batch
@@ -1107,7 +1110,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
 
                                     // Close the batch
                                     await BatchClose();
-                                }, Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.NewEmpty);
+                                }, Settings.CloseBatchDialogLogic == CloseBatchDialogLogic.FocusYes);
                             }
                         }
                     }

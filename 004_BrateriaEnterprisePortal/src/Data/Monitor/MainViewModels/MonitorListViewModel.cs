@@ -18,8 +18,6 @@ using Crypto = Brateria.Enterprise.Common.Crypto;
 using Exception = System.Exception;
 using Global = Brateria.Enterprise.Common.Global;
 using ProcessStates = Brateria.Enterprise.Common.ProcessStates;
-using ServiceStates = Brateria.Enterprise.Common.ServiceStates;
-using ValidationStates = Brateria.Enterprise.Common.ValidationStates;
 
 namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
 {
@@ -526,7 +524,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
             {
                 if (docProcess.Info.ObjectType == Common.Structures.ImportObjectTypes.FileSystem)
                 {
-                    var importer = new FileSystemConnector(null, false);
+                    var importer = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                     importer.RollBackProcess(docProcess);
                 }
                 else
@@ -534,7 +532,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     switch (docProcess.AccountSettings.AccountType)
                     {
                         case Core.Settings.AccountTypes.FileSystem:
-                            var importer = new FileSystemConnector(null, false);
+                            var importer = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                             importer.RollBackProcess(docProcess);
                             break;
 
@@ -621,7 +619,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
 
                                     // Rollback runs only after the start step is logged, so a
                                     // logging failure leaves the files untouched.
-                                    var rollbackImporter = new FileSystemConnector(null, false);
+                                    var rollbackImporter = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                                     rollbackImporter.RollBackProcess(docProcess);
 
                                     BaseDocumentProcess docProcessInit = null;
@@ -884,7 +882,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     };
 
                                     //Rollback docs
-                                    var rollbackImporter = new FileSystemConnector(null, false);
+                                    var rollbackImporter = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                                     // Unlike reprocess, rollback and folder removal run before the
                                     // start step is logged. A logging failure therefore leaves the
                                     // files rolled back and the folder gone, while the batch is
