@@ -14,7 +14,7 @@ public class Status : ZgwResource
     [JsonPropertyName("statustype")]
     public string StatusType { get; set; } = string.Empty;
     
-    [JsonPropertyName("datumstatusgezt")]
+    [JsonPropertyName("datum_status_gezet")]
     public DateTime DatumStatusGezet { get; set; }
     
     [JsonPropertyName("statustoelichting")]
