@@ -1,4 +1,5 @@
 using Brateria.Zgw.Models.Objecten;
+using HistoryRecord = Brateria.Zgw.Models.Objecten.ObjectRecord;
 using System.Net.Http;
 
 namespace Brateria.Zgw;

@@ -4,8 +4,8 @@ namespace Brateria.Zgw;
 /// Explode defaults to false.
 /// </summary>
 [AttributeUsage(AttributeTargets.Property)]
-public sealed class ZgwQueryAttribute(string name, bool explode = false) : Attribute
+public sealed class ZgwQueryAttribute(string name, bool isArray = false) : Attribute
 {
     public string Name { get; } = name;
-    public bool Explode { get; } = explode;
+    public bool Explode { get; } = isArray;
 }

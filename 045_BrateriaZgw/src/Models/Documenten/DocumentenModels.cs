@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Brateria.Zgw.Abstractions;
 
 namespace Brateria.Zgw.Models.Documenten;
 
@@ -603,4 +602,352 @@ public sealed class EnkelvoudigInformatieObjectEmbedded
 
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+/// <summary>
+/// Document as read or listed, with the relations the expand query parameter asked for as raw JSON.
+/// Fields not mapped here are kept in AdditionalProperties.
+/// </summary>
+public sealed class EnkelvoudigInformatieObjectExpanded
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("identificatie")]
+    public string? Identificatie { get; set; }
+
+    [JsonPropertyName("bronorganisatie")]
+    public string? Bronorganisatie { get; set; }
+
+    [JsonPropertyName("creatiedatum")]
+    public DateOnly? Creatiedatum { get; set; }
+
+    [JsonPropertyName("titel")]
+    public string? Titel { get; set; }
+
+    [JsonPropertyName("vertrouwelijkheidaanduiding")]
+    public string? Vertrouwelijkheidaanduiding { get; set; }
+
+    [JsonPropertyName("auteur")]
+    public string? Auteur { get; set; }
+
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [JsonPropertyName("formaat")]
+    public string? Formaat { get; set; }
+
+    [JsonPropertyName("taal")]
+    public string? Taal { get; set; }
+
+    [JsonPropertyName("versie")]
+    public long? Versie { get; set; }
+
+    [JsonPropertyName("bestandsnaam")]
+    public string? Bestandsnaam { get; set; }
+
+    [JsonPropertyName("bestandsomvang")]
+    public long? Bestandsomvang { get; set; }
+
+    [JsonPropertyName("beschrijving")]
+    public string? Beschrijving { get; set; }
+
+    [JsonPropertyName("informatieobjecttype")]
+    public string? Informatieobjecttype { get; set; }
+
+    [JsonPropertyName("locked")]
+    public bool? Locked { get; set; }
+
+    [JsonPropertyName("trefwoorden")]
+    public List<string>? Trefwoorden { get; set; }
+
+    [JsonPropertyName("_expand")]
+    public EnkelvoudigInformatieObjectEmbedded? Expand { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+/// <summary>
+/// Document as an update returns it; Versie is the new version number.
+/// </summary>
+public sealed class EnkelvoudigInformatieObjectWithLock
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("titel")]
+    public string? Titel { get; set; }
+
+    [JsonPropertyName("versie")]
+    public long? Versie { get; set; }
+
+    [JsonPropertyName("bestandsnaam")]
+    public string? Bestandsnaam { get; set; }
+
+    [JsonPropertyName("bestandsomvang")]
+    public long? Bestandsomvang { get; set; }
+
+    [JsonPropertyName("locked")]
+    public bool? Locked { get; set; }
+
+    [JsonPropertyName("bestandsdelen")]
+    public List<BestandsDeel>? Bestandsdelen { get; set; }
+
+    [JsonPropertyName("lock")]
+    public string? Lock { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+/// <summary>
+/// Update body of a locked document. Lock must be the lock ID the lock call returned; ReplaceContent
+/// and UpdateMetadata set it themselves.
+/// </summary>
+public class EnkelvoudigInformatieObjectWithLockRequestInput
+{
+    [JsonPropertyName("identificatie")]
+    public string? Identificatie { get; set; }
+
+    [JsonPropertyName("bronorganisatie")]
+    public string? Bronorganisatie { get; set; }
+
+    [JsonPropertyName("creatiedatum")]
+    public DateOnly? Creatiedatum { get; set; }
+
+    [JsonPropertyName("titel")]
+    public string? Titel { get; set; }
+
+    [JsonPropertyName("vertrouwelijkheidaanduiding")]
+    public string? Vertrouwelijkheidaanduiding { get; set; }
+
+    [JsonPropertyName("auteur")]
+    public string? Auteur { get; set; }
+
+    [JsonPropertyName("status")]
+    public string? Status { get; set; }
+
+    [JsonPropertyName("formaat")]
+    public string? Formaat { get; set; }
+
+    [JsonPropertyName("taal")]
+    public string? Taal { get; set; }
+
+    [JsonPropertyName("bestandsnaam")]
+    public string? Bestandsnaam { get; set; }
+
+    [JsonPropertyName("inhoud")]
+    public string? Inhoud { get; set; }
+
+    [JsonPropertyName("bestandsomvang")]
+    public long? Bestandsomvang { get; set; }
+
+    [JsonPropertyName("beschrijving")]
+    public string? Beschrijving { get; set; }
+
+    [JsonPropertyName("informatieobjecttype")]
+    public string? Informatieobjecttype { get; set; }
+
+    [JsonPropertyName("trefwoorden")]
+    public List<string>? Trefwoorden { get; set; }
+
+    [JsonPropertyName("lock")]
+    public string? Lock { get; set; }
+}
+
+/// <summary>
+/// Fields a partial update may name through ZgwPatch; UpdateMetadata adds the lock.
+/// </summary>
+public sealed class PatchedEnkelvoudigInformatieObjectWithLockRequestInput : EnkelvoudigInformatieObjectWithLockRequestInput;
+
+/// <summary>
+/// Answer of the lock call: the lock ID that later changes and the unlock must carry.
+/// </summary>
+public sealed class LockEnkelvoudigInformatieObject
+{
+    [JsonPropertyName("lock")]
+    public string? Lock { get; set; }
+}
+
+public sealed class UnlockEnkelvoudigInformatieObjectRequestInput
+{
+    [JsonPropertyName("lock")]
+    public string? Lock { get; set; }
+}
+
+/// <summary>
+/// Terms of use of a document.
+/// </summary>
+public class Gebruiksrechten
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("informatieobject")]
+    public string? Informatieobject { get; set; }
+
+    [JsonPropertyName("startdatum")]
+    public DateTimeOffset? Startdatum { get; set; }
+
+    [JsonPropertyName("einddatum")]
+    public DateTimeOffset? Einddatum { get; set; }
+
+    [JsonPropertyName("omschrijvingVoorwaarden")]
+    public string? OmschrijvingVoorwaarden { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+public sealed class GebruiksrechtenExpanded : Gebruiksrechten
+{
+    [JsonPropertyName("_expand")]
+    public JsonObject? Expand { get; set; }
+}
+
+public class GebruiksrechtenRequestInput
+{
+    [JsonPropertyName("informatieobject")]
+    public string? Informatieobject { get; set; }
+
+    [JsonPropertyName("startdatum")]
+    public DateTimeOffset? Startdatum { get; set; }
+
+    [JsonPropertyName("einddatum")]
+    public DateTimeOffset? Einddatum { get; set; }
+
+    [JsonPropertyName("omschrijvingVoorwaarden")]
+    public string? OmschrijvingVoorwaarden { get; set; }
+}
+
+public sealed class PatchedGebruiksrechtenRequestInput : GebruiksrechtenRequestInput;
+
+/// <summary>
+/// Relation of a document to an object of another API (a case, a decision).
+/// </summary>
+public class ObjectInformatieObject
+{
+    [JsonPropertyName("url")]
+    public string? Url { get; set; }
+
+    [JsonPropertyName("informatieobject")]
+    public string? Informatieobject { get; set; }
+
+    [JsonPropertyName("object")]
+    public string? Object { get; set; }
+
+    [JsonPropertyName("objectType")]
+    public string? ObjectType { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+public sealed class ObjectInformatieObjectExpanded : ObjectInformatieObject
+{
+    [JsonPropertyName("_expand")]
+    public JsonObject? Expand { get; set; }
+}
+
+public sealed class ObjectInformatieObjectRequestInput
+{
+    [JsonPropertyName("informatieobject")]
+    public string? Informatieobject { get; set; }
+
+    [JsonPropertyName("object")]
+    public string? Object { get; set; }
+
+    [JsonPropertyName("objectType")]
+    public string? ObjectType { get; set; }
+}
+
+/// <summary>
+/// Signature of a document: its kind (soort) and date.
+/// </summary>
+public sealed class Ondertekening
+{
+    [JsonPropertyName("soort")]
+    public string? Soort { get; set; }
+
+    [JsonPropertyName("datum")]
+    public DateOnly? Datum { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+public sealed class OndertekeningRequestInput
+{
+    [JsonPropertyName("soort")]
+    public string? Soort { get; set; }
+
+    [JsonPropertyName("datum")]
+    public DateOnly? Datum { get; set; }
+}
+
+/// <summary>
+/// Checksum of a document's content: algorithm, value and the date it was taken.
+/// </summary>
+public sealed class Integriteit
+{
+    [JsonPropertyName("algoritme")]
+    public string? Algoritme { get; set; }
+
+    [JsonPropertyName("waarde")]
+    public string? Waarde { get; set; }
+
+    [JsonPropertyName("datum")]
+    public DateOnly? Datum { get; set; }
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
+}
+
+public sealed class IntegriteitRequestInput
+{
+    [JsonPropertyName("algoritme")]
+    public string? Algoritme { get; set; }
+
+    [JsonPropertyName("waarde")]
+    public string? Waarde { get; set; }
+
+    [JsonPropertyName("datum")]
+    public DateOnly? Datum { get; set; }
+}
+
+/// <summary>
+/// Fields of a dispatch that a partial update may name through ZgwPatch.
+/// </summary>
+public sealed class PatchedVerzendingRequestInput
+{
+    [JsonPropertyName("betrokkene")]
+    public string? Betrokkene { get; set; }
+
+    [JsonPropertyName("informatieobject")]
+    public string? Informatieobject { get; set; }
+
+    [JsonPropertyName("aardRelatie")]
+    public string? AardRelatie { get; set; }
+
+    [JsonPropertyName("toelichting")]
+    public string? Toelichting { get; set; }
+
+    [JsonPropertyName("ontvangstdatum")]
+    public DateOnly? Ontvangstdatum { get; set; }
+
+    [JsonPropertyName("verzenddatum")]
+    public DateOnly? Verzenddatum { get; set; }
+
+    [JsonPropertyName("contactPersoon")]
+    public string? ContactPersoon { get; set; }
+
+    [JsonPropertyName("contactpersoonnaam")]
+    public string? Contactpersoonnaam { get; set; }
+
+    [JsonPropertyName("emailadres")]
+    public string? Emailadres { get; set; }
+
+    [JsonPropertyName("telefoonnummer")]
+    public string? Telefoonnummer { get; set; }
 }

@@ -1,5 +1,3 @@
-using Brateria.Zgw.Codegen;
-
 namespace Brateria.Zgw.Models.Documenten;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Brateria.Zgw.Abstractions;
+using Brateria.Zgw.Models.Zaken;
 
 namespace Brateria.Zgw.Models.Objecten;
 

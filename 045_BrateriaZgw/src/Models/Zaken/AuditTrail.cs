@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Brateria.Zgw.Models.Documenten;
 
 namespace Brateria.Zgw.Models.Zaken;
 
