@@ -5,7 +5,7 @@ using System.Net.Sockets;
 namespace Brateria.Enterprise.Tests;
 
 /// <summary>
-/// Starts one of the outside-server stand-ins (stubs/DossierManagerApi, SoevIngest, ElasticsearchLite, StufZknLite) from its
+/// Starts one of the outside-server stand-ins (stubs/DossierManagerApi, SoevIngest, ElasticsearchLite, StufZknLite, ZgwLite) from its
 /// build folder on a free localhost port, keeping what it receives under a folder of its own; stops it on Dispose.
 /// </summary>
 public sealed class StandInServer : IDisposable
