@@ -290,7 +290,7 @@ public sealed class EIOZoekRequestInput
 /// Full document as returned by the service. It includes server-set fields such as Url, Versie,
 /// BeginRegistratie, Locked and Bestandsdelen, which the create input lacks.
 /// </summary>
-public sealed class EnkelvoudigInformatieObject
+public class EnkelvoudigInformatieObject
 {
     [JsonPropertyName("url")]
     public string? Url { get; set; }
@@ -405,7 +405,7 @@ public sealed class EnkelvoudigInformatieObject
 /// Same shape as EnkelvoudigInformatieObject plus Lock. The create response returns the lock needed
 /// for later changes, so this value must be kept by the caller.
 /// </summary>
-public sealed class EnkelvoudigInformatieObjectCreateLock
+public class EnkelvoudigInformatieObjectCreateLock
 {
     [JsonPropertyName("url")]
     public string? Url { get; set; }
@@ -513,7 +513,7 @@ public sealed class EnkelvoudigInformatieObjectCreateLock
 /// cannot be sent on creation. It uses the RequestInput nested types, so server-only nested fields
 /// are never posted.
 /// </summary>
-public sealed class EnkelvoudigInformatieObjectCreateLockRequestInput
+public class EnkelvoudigInformatieObjectCreateLockRequestInput
 {
     [JsonPropertyName("identificatie")]
     public string? Identificatie { get; set; }
@@ -605,153 +605,25 @@ public sealed class EnkelvoudigInformatieObjectEmbedded
 }
 
 /// <summary>
-/// Document as read or listed, with the relations the expand query parameter asked for as raw JSON.
-/// Fields not mapped here are kept in AdditionalProperties.
+/// Document as read or listed, with the relations the expand query parameter asked for.
 /// </summary>
-public sealed class EnkelvoudigInformatieObjectExpanded
+public sealed class EnkelvoudigInformatieObjectExpanded : EnkelvoudigInformatieObject
 {
-    [JsonPropertyName("url")]
-    public string? Url { get; set; }
-
-    [JsonPropertyName("identificatie")]
-    public string? Identificatie { get; set; }
-
-    [JsonPropertyName("bronorganisatie")]
-    public string? Bronorganisatie { get; set; }
-
-    [JsonPropertyName("creatiedatum")]
-    public DateOnly? Creatiedatum { get; set; }
-
-    [JsonPropertyName("titel")]
-    public string? Titel { get; set; }
-
-    [JsonPropertyName("vertrouwelijkheidaanduiding")]
-    public string? Vertrouwelijkheidaanduiding { get; set; }
-
-    [JsonPropertyName("auteur")]
-    public string? Auteur { get; set; }
-
-    [JsonPropertyName("status")]
-    public string? Status { get; set; }
-
-    [JsonPropertyName("formaat")]
-    public string? Formaat { get; set; }
-
-    [JsonPropertyName("taal")]
-    public string? Taal { get; set; }
-
-    [JsonPropertyName("versie")]
-    public long? Versie { get; set; }
-
-    [JsonPropertyName("bestandsnaam")]
-    public string? Bestandsnaam { get; set; }
-
-    [JsonPropertyName("bestandsomvang")]
-    public long? Bestandsomvang { get; set; }
-
-    [JsonPropertyName("beschrijving")]
-    public string? Beschrijving { get; set; }
-
-    [JsonPropertyName("informatieobjecttype")]
-    public string? Informatieobjecttype { get; set; }
-
-    [JsonPropertyName("locked")]
-    public bool? Locked { get; set; }
-
-    [JsonPropertyName("trefwoorden")]
-    public List<string>? Trefwoorden { get; set; }
-
     [JsonPropertyName("_expand")]
     public EnkelvoudigInformatieObjectEmbedded? Expand { get; set; }
-
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
 }
 
 /// <summary>
-/// Document as an update returns it; Versie is the new version number.
+/// Document as an update returns it: the same fields as after a create, the lock included.
 /// </summary>
-public sealed class EnkelvoudigInformatieObjectWithLock
-{
-    [JsonPropertyName("url")]
-    public string? Url { get; set; }
-
-    [JsonPropertyName("titel")]
-    public string? Titel { get; set; }
-
-    [JsonPropertyName("versie")]
-    public long? Versie { get; set; }
-
-    [JsonPropertyName("bestandsnaam")]
-    public string? Bestandsnaam { get; set; }
-
-    [JsonPropertyName("bestandsomvang")]
-    public long? Bestandsomvang { get; set; }
-
-    [JsonPropertyName("locked")]
-    public bool? Locked { get; set; }
-
-    [JsonPropertyName("bestandsdelen")]
-    public List<BestandsDeel>? Bestandsdelen { get; set; }
-
-    [JsonPropertyName("lock")]
-    public string? Lock { get; set; }
-
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalProperties { get; set; }
-}
+public sealed class EnkelvoudigInformatieObjectWithLock : EnkelvoudigInformatieObjectCreateLock;
 
 /// <summary>
-/// Update body of a locked document. Lock must be the lock ID the lock call returned; ReplaceContent
-/// and UpdateMetadata set it themselves.
+/// Update body of a locked document: the create fields plus the lock ID the lock call returned;
+/// ReplaceContent and UpdateMetadata set it themselves.
 /// </summary>
-public class EnkelvoudigInformatieObjectWithLockRequestInput
+public class EnkelvoudigInformatieObjectWithLockRequestInput : EnkelvoudigInformatieObjectCreateLockRequestInput
 {
-    [JsonPropertyName("identificatie")]
-    public string? Identificatie { get; set; }
-
-    [JsonPropertyName("bronorganisatie")]
-    public string? Bronorganisatie { get; set; }
-
-    [JsonPropertyName("creatiedatum")]
-    public DateOnly? Creatiedatum { get; set; }
-
-    [JsonPropertyName("titel")]
-    public string? Titel { get; set; }
-
-    [JsonPropertyName("vertrouwelijkheidaanduiding")]
-    public string? Vertrouwelijkheidaanduiding { get; set; }
-
-    [JsonPropertyName("auteur")]
-    public string? Auteur { get; set; }
-
-    [JsonPropertyName("status")]
-    public string? Status { get; set; }
-
-    [JsonPropertyName("formaat")]
-    public string? Formaat { get; set; }
-
-    [JsonPropertyName("taal")]
-    public string? Taal { get; set; }
-
-    [JsonPropertyName("bestandsnaam")]
-    public string? Bestandsnaam { get; set; }
-
-    [JsonPropertyName("inhoud")]
-    public string? Inhoud { get; set; }
-
-    [JsonPropertyName("bestandsomvang")]
-    public long? Bestandsomvang { get; set; }
-
-    [JsonPropertyName("beschrijving")]
-    public string? Beschrijving { get; set; }
-
-    [JsonPropertyName("informatieobjecttype")]
-    public string? Informatieobjecttype { get; set; }
-
-    [JsonPropertyName("trefwoorden")]
-    public List<string>? Trefwoorden { get; set; }
-
     [JsonPropertyName("lock")]
     public string? Lock { get; set; }
 }
@@ -919,35 +791,4 @@ public sealed class IntegriteitRequestInput
 /// <summary>
 /// Fields of a dispatch that a partial update may name through ZgwPatch.
 /// </summary>
-public sealed class PatchedVerzendingRequestInput
-{
-    [JsonPropertyName("betrokkene")]
-    public string? Betrokkene { get; set; }
-
-    [JsonPropertyName("informatieobject")]
-    public string? Informatieobject { get; set; }
-
-    [JsonPropertyName("aardRelatie")]
-    public string? AardRelatie { get; set; }
-
-    [JsonPropertyName("toelichting")]
-    public string? Toelichting { get; set; }
-
-    [JsonPropertyName("ontvangstdatum")]
-    public DateOnly? Ontvangstdatum { get; set; }
-
-    [JsonPropertyName("verzenddatum")]
-    public DateOnly? Verzenddatum { get; set; }
-
-    [JsonPropertyName("contactPersoon")]
-    public string? ContactPersoon { get; set; }
-
-    [JsonPropertyName("contactpersoonnaam")]
-    public string? Contactpersoonnaam { get; set; }
-
-    [JsonPropertyName("emailadres")]
-    public string? Emailadres { get; set; }
-
-    [JsonPropertyName("telefoonnummer")]
-    public string? Telefoonnummer { get; set; }
-}
+public sealed class PatchedVerzendingRequestInput : VerzendingRequestInput;

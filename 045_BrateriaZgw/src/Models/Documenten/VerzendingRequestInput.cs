@@ -6,7 +6,7 @@ namespace Brateria.Zgw.Models.Documenten;
 /// Request body for creating or updating a dispatch record. Unlike the response models it has no
 /// url and no extension-data bag, so unknown members are not round-tripped.
 /// </summary>
-public sealed class VerzendingRequestInput
+public class VerzendingRequestInput
 {
 	/// <summary>
 	/// Optional; the server decides whether it may be left out.
