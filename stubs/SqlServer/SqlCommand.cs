@@ -1,5 +1,6 @@
 // Stand-in for Microsoft.Data.SqlClient: SqlCommand is an NpgsqlCommand on the PostgreSQL connection of a
-// SqlConnection. The command text is sent as given; errors come back as SqlException.
+// SqlConnection. Its T-SQL is rewritten to PostgreSQL when it runs (TSqlRewriter; the command keeps the rewritten text);
+// errors come back as SqlException.
 using System.Data;
 using System.Data.Common;
 using Npgsql;
@@ -26,6 +27,7 @@ namespace Microsoft.Data.SqlClient
         {
             try
             {
+                ToPostgreSql();
                 return base.ExecuteNonQuery();
             }
             catch (NpgsqlException ex)
@@ -42,6 +44,7 @@ namespace Microsoft.Data.SqlClient
         {
             try
             {
+                ToPostgreSql();
                 using var reader = base.ExecuteDbDataReader(CommandBehavior.SingleRow);
                 if (!reader.Read())
                     return null;
@@ -64,6 +67,7 @@ namespace Microsoft.Data.SqlClient
         {
             try
             {
+                ToPostgreSql();
                 return new SqlDataReader(base.ExecuteDbDataReader(behavior));
             }
             catch (NpgsqlException ex)
@@ -71,5 +75,7 @@ namespace Microsoft.Data.SqlClient
                 throw new SqlException(ex);
             }
         }
+
+        private void ToPostgreSql() => CommandText = TSqlRewriter.Rewrite(CommandText, Connection);
     }
 }

@@ -1,16 +1,19 @@
 // Stand-in for Microsoft.EntityFrameworkCore.SqlServer: the parts that let a model written for SQL Server run
 // on PostgreSQL: store types and collations translated at model finalizing, the database created when the
-// server has none of that name, and the schema created from the EF model (plus the SQL Server functions its
-// given SQL calls) the first time a context meets a database that has none of the model's tables.
+// server has none of that name, the schema created from the EF model (plus the SQL Server functions its given SQL
+// calls, and the model's migrations recorded as applied) the first time a context meets a database that has none of
+// the model's tables, and the T-SQL of raw SQL commands rewritten to PostgreSQL (TSqlRewriter).
 using System.Collections.Concurrent;
 using System.Data.Common;
 using System.Text.RegularExpressions;
+using Microsoft.Data.SqlClient;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -28,7 +31,7 @@ namespace Microsoft.EntityFrameworkCore.SqlServer.StandIn
             if (optionsBuilder.Options.FindExtension<SqlServerStandInOptionsExtension>() == null)
             {
                 ((IDbContextOptionsBuilderInfrastructure)optionsBuilder).AddOrUpdateExtension(new SqlServerStandInOptionsExtension());
-                optionsBuilder.AddInterceptors(DatabaseBootstrapInterceptor.Instance, SchemaBootstrapInterceptor.Instance);
+                optionsBuilder.AddInterceptors(DatabaseBootstrapInterceptor.Instance, SchemaBootstrapInterceptor.Instance, RawSqlInterceptor.Instance);
             }
             return optionsBuilder;
         }
@@ -303,8 +306,19 @@ namespace Microsoft.EntityFrameworkCore.SqlServer.StandIn
                                 script.AppendLine(function.Value);
                         }
                         script.AppendLine(context.Database.GenerateCreateScript());
+                        script.AppendLine(context.GetService<IHistoryRepository>().GetCreateIfNotExistsScript());
                         using var create = new NpgsqlCommand(script.ToString(), own);
                         create.ExecuteNonQuery();
+                        // The schema is the model's as its migrations leave it: they are recorded as applied, as on a
+                        // migrated SQL Server database.
+                        foreach (var migration in context.Database.GetMigrations())
+                        {
+                            using var applied = new NpgsqlCommand(
+                                "INSERT INTO \"__EFMigrationsHistory\" (\"MigrationId\", \"ProductVersion\") VALUES (@id, @version)", own);
+                            applied.Parameters.AddWithValue("id", migration);
+                            applied.Parameters.AddWithValue("version", ProductInfo.GetVersion());
+                            applied.ExecuteNonQuery();
+                        }
                     }
                 }
                 Done[key] = true;
@@ -326,6 +340,44 @@ namespace Microsoft.EntityFrameworkCore.SqlServer.StandIn
             return model.GetEntityTypes().SelectMany(e => e.GetProperties())
                 .Any(p => (p.GetDefaultValueSql() is string sql && call.IsMatch(sql))
                     || (p.GetComputedColumnSql() is string computed && call.IsMatch(computed)));
+        }
+    }
+
+    /// <summary>
+    /// Rewrites the T-SQL of the raw SQL a context sends (FromSqlRaw, ExecuteSqlRaw) to PostgreSQL before it runs.
+    /// </summary>
+    internal sealed class RawSqlInterceptor : DbCommandInterceptor
+    {
+        public static readonly RawSqlInterceptor Instance = new();
+
+        public override InterceptionResult<DbDataReader> ReaderExecuting(DbCommand command, CommandEventData eventData, InterceptionResult<DbDataReader> result)
+        {
+            Rewrite(command, eventData);
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult<DbDataReader>> ReaderExecutingAsync(DbCommand command, CommandEventData eventData, InterceptionResult<DbDataReader> result, CancellationToken cancellationToken = default)
+        {
+            Rewrite(command, eventData);
+            return ValueTask.FromResult(result);
+        }
+
+        public override InterceptionResult<int> NonQueryExecuting(DbCommand command, CommandEventData eventData, InterceptionResult<int> result)
+        {
+            Rewrite(command, eventData);
+            return result;
+        }
+
+        public override ValueTask<InterceptionResult<int>> NonQueryExecutingAsync(DbCommand command, CommandEventData eventData, InterceptionResult<int> result, CancellationToken cancellationToken = default)
+        {
+            Rewrite(command, eventData);
+            return ValueTask.FromResult(result);
+        }
+
+        private static void Rewrite(DbCommand command, CommandEventData eventData)
+        {
+            if (eventData.CommandSource is CommandSource.FromSqlQuery or CommandSource.ExecuteSqlRaw)
+                command.CommandText = TSqlRewriter.Rewrite(command.CommandText, command.Connection as NpgsqlConnection);
         }
     }
 }
