@@ -32,7 +32,8 @@ public class CoreImportTests : IDisposable
     // The sample project (Sample/Sample.ocf, saved by CoreSettings.SaveToXml): a file system account on <root>/In whose
     // rules flow hands every file to the workflow "Invoices": extraction of the required field InvoiceNumber by a format
     // locator, general export of an xml file named after it to <root>/Out, completion "Delete source" (FinalizeLogicFile
-    // DeleteSuccessOnly), error completion "Keep source" (None); working folder <root>/Work.
+    // DeleteSuccessOnly), error completion "Keep source" (None); working folder <root>/Work, log folder <root>/Logs, alert
+    // mails to an SMTP server on this machine.
     private const string SampleRoot = "/var/lib/brateria/sample";
     private static readonly Guid SampleConfigId = new("b2816e25-8fac-4391-93c5-4698ff31d3f9");
     private static readonly string SampleProject = Path.Combine(AppContext.BaseDirectory, "Sample", "Sample.ocf");
@@ -51,7 +52,9 @@ public class CoreImportTests : IDisposable
     {
         Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
         Global.ServiceIndexOverride = 1;
-        Directory.CreateDirectory(In);
+        // The sample's folders, as the README's steps make them (Out is made by the export).
+        foreach (var folder in new[] { "In", "Work", "Logs" })
+            Directory.CreateDirectory(Path.Combine(_root, folder));
     }
 
     public void Dispose()
@@ -91,20 +94,25 @@ public class CoreImportTests : IDisposable
     /// constructors load the Aspose licences (the stand-in refuses them, as Aspose does without a licence file) and the
     /// first poll validates the product licence file (there is none here), so neither is run: the object is taken without
     /// its constructor and given what these lines leave, each set here as the constructor or the poll sets it:
-    /// - the field initializers and the constructor's progress and field populator (_progress, _pop, _thisLock,
-    ///   _notificationTrackingList, UnprocessableWorkflowIds);
+    /// - the field initializers, the constructor's progress and field populator (_progress, _synch, _pop, _thisLock,
+    ///   _notificationTrackingList, UnprocessableWorkflowIds) and Execute's cancellation source (_cts);
     /// - LoadSettings and LoadScriptAssembly: the project activated for this machine, read from the database, and its
     ///   compiled scripts, as the constructor loads them;
     /// - the project's database settings name this test's database (the sample keeps no connection string);
     /// - ValidateLicense: the licence file's remaining volume as LicenseSettings reads it (DocInitCnt, ProcessInitCnt) and
     ///   the server it licenses (LicenseSettings.ServerId, the ServerGuid of this machine's Services row);
-    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts).
+    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts);
+    /// - the poll's configuration check (ValidateConfiguration), run as each poll runs it after ValidateLicense: the only
+    ///   error it reports is the missing licence file, which ValidateLicense already requires, so the poll goes on to the
+    ///   import behind the licence check.
     /// </summary>
     private Importer ImporterBehindTheLicenceCheck(List<string> messages)
     {
         var importer = (Importer)RuntimeHelpers.GetUninitializedObject(typeof(Importer));
         var progress = new Messages(messages);
         SetField(importer, "_progress", progress);
+        SetField(importer, "_synch", progress);
+        SetField(importer, "_cts", new CancellationTokenSource());
         SetField(importer, "_pop", new FieldPopulator());
         SetField(importer, "_thisLock", new object());
         SetField(importer, "_notificationTrackingList", Activator.CreateInstance(FieldType(importer, "_notificationTrackingList"))!);
@@ -130,6 +138,18 @@ public class CoreImportTests : IDisposable
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;
         importer.ActiveServiceSettings.IsProcessPendingRuleMatching = true;
+
+        var reported = messages.Count;
+        var validation = typeof(Importer).GetMethod("ValidateConfiguration", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, null);
+        Assert.Equal("ErrorRestartRequired", validation!.ToString());
+        Assert.Equal(new[]
+            {
+                "Configuration is not valid",
+                "\tLicense file not set",
+                "\tThis configuration contains errors and will not be processed. Service will attempt to restart itself!",
+            },
+            messages.Skip(reported).Where(m => m.Contains(" ---> "))
+                .Select(m => m[(m.IndexOf(" ---> ", StringComparison.Ordinal) + 6)..m.LastIndexOf(" <---", StringComparison.Ordinal)]));
         return importer;
     }
 
