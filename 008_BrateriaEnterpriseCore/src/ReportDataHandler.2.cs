@@ -113,6 +113,7 @@ public partial class ReportDataHandler
             {
                 case ImportObjectTypes.MailMessage:
                 case ImportObjectTypes.MailAttachment:
+                case ImportObjectTypes.Pst:
                     importedObject = context.ImportedObjects.Where(p => p.Name.Equals(mi.MessageID) &&
                                                                         p.ObjectType == mi.ObjectType)
                         .OrderBy(p => p.Name)

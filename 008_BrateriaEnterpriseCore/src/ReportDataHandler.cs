@@ -199,6 +199,7 @@ namespace Brateria.Enterprise.Core
                     {
                         case ImportObjectTypes.Gz:
                         case ImportObjectTypes.Ftp:
+                        case ImportObjectTypes.Ews:
                             obj = db
                                 .ImportedObjects
                                 .Include(p => p.Processes)
@@ -208,7 +209,6 @@ namespace Brateria.Enterprise.Core
                             fileName = info.MessageID;
                             break;
                         case ImportObjectTypes.Watched:
-                        case ImportObjectTypes.Mail:
                         case ImportObjectTypes.OutlookMsg:
                         case ImportObjectTypes.Api:
                             // An empty file name falls back to the folder name, so a folder item

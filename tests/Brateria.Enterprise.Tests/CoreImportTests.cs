@@ -27,7 +27,7 @@ public class CoreEngineCollection
 }
 
 [Collection("core engine")]
-public class CoreImportTests : IDisposable
+public partial class CoreImportTests : IDisposable
 {
     // The sample project (Sample/Sample.ocf, saved by CoreSettings.SaveToXml): a file system account on <root>/In whose
     // rules flow hands every file to the workflow "Invoices": extraction of the required field InvoiceNumber by a format

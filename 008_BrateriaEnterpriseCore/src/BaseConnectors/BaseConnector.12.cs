@@ -209,10 +209,10 @@ public abstract partial class BaseConnector : IDisposable
                 //*** Description messages that exceptions occurs when processing the message, but do not stop the workflow.
                 try
                 {
-                    // Children are collected only for these four structures. For Attachments and
-                    // Body, this block is skipped and only the children already present are
+                    // Children are collected only for the four structures with attachments. For Body
+                    // and None, this block is skipped and only the children already present are
                     // reordered below.
-                    if (contentSettings.ImportContentStructure == MailImportContentStructures.None ||
+                    if (contentSettings.ImportContentStructure == MailImportContentStructures.Attachments ||
                         contentSettings.ImportContentStructure ==
                         MailImportContentStructures.AttachmentsAndBody ||
                         contentSettings.ImportContentStructure ==
@@ -356,10 +356,10 @@ public abstract partial class BaseConnector : IDisposable
 
                                 // For archives, Ignore skips the part and Error throws. Any other
                                 // ZipFileHandling value falls through, and the child is tagged
-                                // ExtractContent.
+                                // Archive.
                                 if (ZipExtractor.IsSupportedArchiveExtension(extension))
                                 {
-                                    originTypes = OriginTypes.ExtractContent;
+                                    originTypes = OriginTypes.Archive;
                                     switch (workflow.ContentSettings.ZipFileHandling)
                                     {
                                         case ZipFileHandling.Ignore:
@@ -449,10 +449,10 @@ public abstract partial class BaseConnector : IDisposable
                             }
 
                             // ZipFileHandling is not consulted here, so an archive among inline
-                            // resources is always tagged ExtractContent.
+                            // resources is always tagged Archive.
                             if (ZipExtractor.IsSupportedArchiveExtension(extension))
                             {
-                                originTypes = OriginTypes.ExtractContent;
+                                originTypes = OriginTypes.Archive;
                             }
 
                             var attachFile = Path.Combine(directory, contentCount + extension);
@@ -523,7 +523,7 @@ public abstract partial class BaseConnector : IDisposable
 
                                 if (ZipExtractor.IsSupportedArchiveExtension(extension))
                                 {
-                                    originTypes = OriginTypes.ExtractContent;
+                                    originTypes = OriginTypes.Archive;
                                 }
 
 
@@ -552,14 +552,14 @@ public abstract partial class BaseConnector : IDisposable
                             doc.Children.Clear();
                             break;
 
-                        // Children that are neither AddMessage nor ExtractContent keep their
+                        // Children that are neither AddMessage nor Archive keep their
                         // order, followed by whatever AddZipAndMsgToList takes from the original
                         // list.
                         case MailImportContentStructures.Attachments:
                             foreach (var child in doc.Children)
                             {
                                 if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent)
+                                    child.OriginType != OriginTypes.Archive)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -574,7 +574,7 @@ public abstract partial class BaseConnector : IDisposable
                             foreach (var child in doc.Children)
                             {
                                 if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent &&
+                                    child.OriginType != OriginTypes.Archive &&
                                     child.OriginType != OriginTypes.SourceImport)
                                 {
                                     newChildren.Add(child);
@@ -592,13 +592,13 @@ public abstract partial class BaseConnector : IDisposable
 
                             break;
 
-                        // The order is plain children, then ExtractContent, then SourceImport,
+                        // The order is plain children, then Archive, then SourceImport,
                         // then AddMessage.
                         case MailImportContentStructures.AttachmentsAndBodyAndMsg:
                             foreach (var child in doc.Children)
                             {
                                 if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent &&
+                                    child.OriginType != OriginTypes.Archive &&
                                     child.OriginType != OriginTypes.SourceImport)
                                 {
                                     newChildren.Add(child);
@@ -607,7 +607,7 @@ public abstract partial class BaseConnector : IDisposable
 
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType == OriginTypes.ExtractContent)
+                                if (child.OriginType == OriginTypes.Archive)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -635,7 +635,7 @@ public abstract partial class BaseConnector : IDisposable
                             foreach (var child in doc.Children)
                             {
                                 if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent)
+                                    child.OriginType != OriginTypes.Archive)
                                 {
                                     newChildren.Add(child);
                                 }
