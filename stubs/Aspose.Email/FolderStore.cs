@@ -1,8 +1,7 @@
 // Stand-in for Aspose.Email: not an Aspose type. A mail store kept as a folder tree of .eml/.msg files, used by the
-// PersonalStorage and EWSClient stand-ins (no served package reads .pst files or talks to Exchange). A folder is a
-// mail folder; each .eml or .msg file in it is a message; the read flag is kept in a header "X-Standin-Read: 1".
+// EWSClient stand-in (no served package talks to Exchange). A folder is a mail folder; each .eml or .msg file in it is a
+// message; the read flag is kept in a header "X-Standin-Read: 1".
 using Aspose.Email.Mapi;
-using Aspose.Email.Tools.Search;
 
 namespace Aspose.Email
 {
@@ -14,7 +13,7 @@ namespace Aspose.Email
         {
             if (!Directory.Exists(root))
             {
-                throw new NotSupportedException("Aspose.Email stand-in: '" + root + "' is not a folder of .eml/.msg files; reading real PST files or Exchange mailboxes is not supported.");
+                throw new NotSupportedException("Aspose.Email stand-in: '" + root + "' is not a folder of .eml/.msg files; reading Exchange mailboxes is not supported.");
             }
             Root = Path.GetFullPath(root);
         }
@@ -41,16 +40,6 @@ namespace Aspose.Email
         internal static MailMessage Read(string path) => MailMessage.Load(path);
 
         internal static MapiMessageFlags Flags(MailMessage m) => m.Headers[ReadHeader] == "1" ? MapiMessageFlags.MSGFLAG_READ : 0;
-
-        internal static bool Matches(string path, MailQuery query)
-        {
-            if (query == null)
-            {
-                return true;
-            }
-            using var m = Read(path);
-            return query.Matches(m, Flags(m));
-        }
 
         internal string Move(string path, string destinationFolder)
         {

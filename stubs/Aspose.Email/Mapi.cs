@@ -116,12 +116,6 @@ namespace Aspose.Email.Mapi
 
         public void SetMessageFlags(MapiMessageFlags flags) => Flags = flags;
 
-        internal MapiMessage WithFlags(MapiMessageFlags flags)
-        {
-            Flags = flags;
-            return this;
-        }
-
         public string GetPropertyString(long tag) => _properties.TryGetValue(tag, out var v) ? v as string : null;
 
         public byte[] GetPropertyBytes(long tag) => _properties.TryGetValue(tag, out var v) ? v as byte[] : null;
