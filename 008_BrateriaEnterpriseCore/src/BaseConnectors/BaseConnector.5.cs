@@ -119,7 +119,8 @@ public abstract partial class BaseConnector : IDisposable {
             var fullName = doc.StoredFullName;
 
             // The file is renamed only when the target name does not exist yet and the source is
-            // still there. Media[0] is updated only when the move happens.
+            // still there. Media[0], and the original recorded under the old name, are updated
+            // only when the move happens.
             if (!System.IO.File.Exists(curWorkflow.ContentSettings.ReplaceExtension(fullName)))
             {
                 var oldFullName = fullName;
@@ -130,6 +131,7 @@ public abstract partial class BaseConnector : IDisposable {
                 {
                     File.Move(oldFullName, fullName);
                     doc.Media[0].FileName = fullName;
+                    docProcess.OriginalImportedFiles.Where(p => p.StoredFullName == oldFullName).ToList().ForEach(p => p.Media[0].FileName = fullName);
                 }
             }
         }
