@@ -340,6 +340,10 @@ public static partial class Program
             _currentSourcePath = Directory.EnumerateFiles(scriptProjectFolder, "*.ocf", SearchOption.TopDirectoryOnly)
                 .FirstOrDefault();
             var sourcePath = _currentSourcePath ?? Path.Combine(scriptProjectFolder, "project.ocf");
+            // The project's ConfigId names the assembly (Assemblies/<ConfigId>.dll, the one the
+            // project loads), so the .ocf is loaded first.
+            var loaded = _currentSourcePath == null ? 0 : RunWithConfig(_currentSourcePath, _ => 0);
+            if (loaded != 0) return loaded;
             var originalOut = Console.Out;
             using var captured = new StringWriter();
             string? failure;

@@ -113,4 +113,17 @@ public class ConfigCliTests
         Assert.Contains("NoSuchWorkflow", json.GetProperty("error").GetString());
         Assert.False(File.Exists(Path.Combine(folder, "b.ocf")));
     }
+
+    [Fact]
+    public void ScriptBuildWritesTheAssemblyTheProjectLoads()
+    {
+        var folder = TestPdf.NewFolder();
+        var configId = Ok(folder, "new-project", "Invoices").GetProperty("RuntimeProjectId").GetString();
+        var assemblies = Path.Combine(folder, "Invoices", "Assemblies");
+        File.Delete(Path.Combine(assemblies, configId + ".dll"));
+
+        Assert.True(Ok(folder, "script-build", "Invoices").GetProperty("built").GetBoolean());
+
+        Assert.Equal(new[] { configId + ".dll" }, Directory.GetFiles(assemblies, "*.dll").Select(Path.GetFileName));
+    }
 }
