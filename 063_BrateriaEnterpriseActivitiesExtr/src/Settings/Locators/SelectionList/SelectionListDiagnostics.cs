@@ -27,7 +27,7 @@ public static class SelectionListDiagnostics
         // is enumerated only once.
         var results = values.ToList();
         if (mode is SelectionListDiagnosticOutputMode.Csv or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(directory, baseName + ".csv"), BuildCsv(catalog, results));
-        if (mode is SelectionListDiagnosticOutputMode.Jsonl or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(directory, baseName + ".jsonl"), BuildJsonLines(catalog, locatorId, results));
+        if (mode is SelectionListDiagnosticOutputMode.JsonLines or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(directory, baseName + ".jsonl"), BuildJsonLines(catalog, locatorId, results));
     }
     /// <summary>
     /// Semicolon-separated: one header line, then one line per result.
@@ -213,7 +213,7 @@ public static class SelectionListDiagnostics
         // covers the result and evaluation files but not the manifest itself.
         var reportingStopwatch = Stopwatch.StartNew();
         if (mode is SelectionListDiagnosticOutputMode.Csv or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(runDirectory, "results.csv"), BuildCsv(catalog, results));
-        if (mode is SelectionListDiagnosticOutputMode.Jsonl or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(runDirectory, "results.jsonl"), BuildJsonLines(catalog, locatorId, results));
+        if (mode is SelectionListDiagnosticOutputMode.JsonLines or SelectionListDiagnosticOutputMode.Both) WriteAtomic(Path.Combine(runDirectory, "results.jsonl"), BuildJsonLines(catalog, locatorId, results));
         // Matching is by file name only. Rows keep ignored golden entries; later counts filter on
         // Ignore where needed. A null golden set yields no rows.
         var rows = results.Select(actual => (actual, expected: golden?.Find(actual.FileName)))

@@ -23,9 +23,19 @@ public sealed class SelectionListPreselectionResult
 {
     public List<string> AllowedSelectionListIds { get; set; } = new();
     public bool HardFilterApplied { get; set; }
-    public List<string> MatchedRules { get; set; } = new();
+    public List<SelectionListPreselectionRuleMatch> MatchedRules { get; set; } = new();
     public Dictionary<string, double> SelectionListScores { get; set; } = new(StringComparer.Ordinal);
     public Dictionary<string, double> ProcessScores { get; set; } = new(StringComparer.Ordinal);
+}
+
+/// <summary>One preselection rule that matched a document: its group, whether it may filter hard, and the signals and channels that matched.</summary>
+public sealed class SelectionListPreselectionRuleMatch
+{
+    public string RuleId { get; set; }
+    public string Group { get; set; }
+    public bool AllowHardFilter { get; set; }
+    public List<string> MatchedSignalIds { get; set; } = new();
+    public List<string> Channels { get; set; } = new();
 }
 
 /// <summary>
@@ -40,7 +50,7 @@ public sealed class SelectionListCalibrationResult
     public string TopProcessKey { get; set; }
     public double? TopScore { get; set; }
     public double? ScoreMargin { get; set; }
-    public double? UnfilteredScoreMargin { get; set; }
+    public double UnfilteredScoreMargin { get; set; }
     public bool RuleAutoMatchAgreementRequired { get; set; }
     public string AutoMatchRejectionReason { get; set; }
 }
@@ -51,7 +61,14 @@ public sealed class SelectionListDiagnosticProbeResult
     public string ProbeSetId { get; set; }
     public string Scope { get; set; }
     public string Status { get; set; }
-    public List<string> Observations { get; set; } = new();
+    public List<SelectionListDiagnosticProbeObservation> Observations { get; set; } = new();
+}
+
+/// <summary>The outcome of one probe on one document (Matched, NotMatched, NoContent, TimedOut or BudgetExceeded).</summary>
+public sealed class SelectionListDiagnosticProbeObservation
+{
+    public string ProbeId { get; set; }
+    public string Status { get; set; }
 }
 
 /// <summary>The size of one text channel (filename, path, metadata, page1, ...) of a document.</summary>
@@ -60,6 +77,14 @@ public sealed class SelectionListDiagnosticChannel
     public string Name { get; set; }
     public int CharacterCount { get; set; }
     public int TokenCount { get; set; }
+    public List<SelectionListFeatureBucket> FeatureBuckets { get; set; } = new();
+}
+
+/// <summary>One hashed feature bucket of a channel with its value.</summary>
+public sealed class SelectionListFeatureBucket
+{
+    public int Bucket { get; set; }
+    public double Value { get; set; }
 }
 
 /// <summary>
