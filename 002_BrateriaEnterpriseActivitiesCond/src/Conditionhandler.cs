@@ -48,8 +48,8 @@ public class Conditionhandler
         switch (route.FlowConditionType)
         {
             // An Always route matches unconditionally, so routes listed after it are never tested.
-            case FlowConditionTypes.Always: return true;
-            case FlowConditionTypes.Field:
+            case FlowConditionTypes.None: return true;
+            case FlowConditionTypes.ExtractionField:
                 var classTypeField = route.FlowConditionTypeObject as FlowConditionTypeField;
                 // Missing extraction results fail the whole step here instead of letting later
                 // routes be tried.
@@ -71,7 +71,7 @@ public class Conditionhandler
                             try
                             {
                                 classTypeField.Formatter.Execute(null, docWorking, _processId, _progress, _ct,
-                                    SrcApplications.QVBridge);
+                                    SrcApplications.Other);
                             }
                             catch(Exception)
                             {
@@ -85,7 +85,7 @@ public class Conditionhandler
                         // reports IsValidAny. Without a rule the route never matches.
                         if (classTypeField.ValidationRule != null &&
                             classTypeField.ValidationRule.Execute(null, docWorking, _processId, _progress, _ct,
-                                SrcApplications.QVBridge, docProcess, null).IsValidAny)
+                                SrcApplications.Other, docProcess, null).IsValidAny)
                             return true;
                     }
                     else
@@ -96,7 +96,7 @@ public class Conditionhandler
                 }
                 else throw new Exception("Extraction results do not exist, please perform extraction before this process step.");
                 return false;
-            case FlowConditionTypes.ScriptCondition:
+            case FlowConditionTypes.Script:
                 // The script assembly is found among the loaded assemblies whose full name
                 // contains the ProjectId. The class is then matched case-insensitively by its
                 // simple name.
@@ -117,7 +117,7 @@ public class Conditionhandler
                 // The script class must derive from FlowConditionScriptBase and have a
                 // parameterless constructor.
                 var script = (FlowConditionScriptBase)Activator.CreateInstance(type);
-                script.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Info));
+                script.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Normal));
                 script.LogMsg = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Message));
                 script.CancellationToken = _ct;
                 script.Batch = new SCProcess();

@@ -134,7 +134,7 @@ namespace Brateria.Enterprise.Activities.Inventory
 
         private void ReportProgress(string message, bool isError = false)
         {
-            var type = isError ? ProgressTypes.Error : ProgressTypes.Information;
+            var type = isError ? ProgressTypes.Error : ProgressTypes.Normal;
             _progress?.Report(new ProgressMessage(message, _processId, type));
         }
 

@@ -30,21 +30,10 @@ namespace Brateria.Enterprise.Scripting.Objects
 
         // Names SCLocator uses: each means the member it is set to. The names with a number of their own
         // are locator kinds no locator here reports, so their cases never match.
-        Barcode = BarcodeLocator,
-        TextSearch = FormatLocator,
-        Table = TableLocator,
-        Zone = ZoneLocator,
-        LocalDb = DatabaseLocator,
-        InvoiceFormat = AmountLocator,
-        NLPFormat = TrainableLocator,
-        FunctionFile = FunctionFileLocator,
-        CustomClassifierCombined = Classifier,
-        NLPRecognition = Nlp,
-        CustomClassification = SelectionListModel,
         TextSearchNegative = 20,
         Line = 21,
         CustomMultiClassifier = 22,
         CustomSingleClassifier = 23,
-        CustomSingleSklSvmClassifier = 24,
+        CustomSingleSklSvmClassifier = 24
     }
 }

@@ -11,12 +11,6 @@ namespace Brateria.Enterprise.Scripting.Objects
         Oracle = 2,
         File = 3,
         PostgreSql = 4,
-        MySql = 5,
-
-        // Other names the portal's lookup dialogs use for the members above.
-        CSV = File,
-        SQLServer = SqlServer,
-        MSSQL = SqlServer,
-        MySQL = MySql
+        MySql = 5
     }
 }

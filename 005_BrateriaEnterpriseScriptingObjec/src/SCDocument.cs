@@ -101,14 +101,14 @@ namespace Brateria.Enterprise.Scripting.Objects
             get { return Document.DocumentState.State == Common.Structures.DocumentState.DocumentStates.Error; }
             // Setting false always writes Valid, so clearing the flag on an Excluded document also
             // makes it Valid.
-            set { Document.DocumentState.State = value? Common.Structures.DocumentState.DocumentStates.Error: Common.Structures.DocumentState.DocumentStates.Valid; }
+            set { Document.DocumentState.State = value? Common.Structures.DocumentState.DocumentStates.Error: Common.Structures.DocumentState.DocumentStates.None; }
         }
         public bool IsExcludedState
         {
             get { return Document.DocumentState.State == Common.Structures.DocumentState.DocumentStates.Excluded; }
             // Setting false always writes Valid, so clearing the flag on an Error document also
             // makes it Valid.
-            set { Document.DocumentState.State = value ? Common.Structures.DocumentState.DocumentStates.Excluded : Common.Structures.DocumentState.DocumentStates.Valid; }
+            set { Document.DocumentState.State = value ? Common.Structures.DocumentState.DocumentStates.Excluded : Common.Structures.DocumentState.DocumentStates.None; }
         }
 
         /// <summary>
@@ -165,7 +165,7 @@ namespace Brateria.Enterprise.Scripting.Objects
             var er = list.FirstOrDefault(p => p.ExtractionField.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
             if (er != null)
                 return new SCExtractionResult() { ExtractionResult = er };
-            if(Common.Global.ExecutingAssembly != Common.ExecutingAssembly.None)
+            if(Common.Global.ExecutingAssembly != Common.ExecutingAssembly.Unknown)
                 throw new ScriptException("Field '" + name + "' does not exist in this document");
             return null;
         }

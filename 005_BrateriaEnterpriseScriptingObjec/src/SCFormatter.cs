@@ -22,13 +22,13 @@ namespace Brateria.Enterprise.Scripting.Objects
         {
             // Runs with index 0 and discarded progress, cannot be cancelled, and always reports
             // Admin as the source application.
-            return Formatter.Execute(doc.Document, field.ExtractionResult, 0, new Progress<ProgressMessage>(), CancellationToken.None, global::Brateria.Enterprise.Common.SrcApplications.Admin);
+            return Formatter.Execute(doc.Document, field.ExtractionResult, 0, new Progress<ProgressMessage>(), CancellationToken.None, global::Brateria.Enterprise.Common.SrcApplications.Other);
         }
 
         public string FormatValue(string value)
         {
             // Both callbacks do nothing, so progress and messages from the formatter are dropped.
-            return Formatter.FormatValue(value, (p) => { }, (p) => { }, CancellationToken.None, global::Brateria.Enterprise.Common.SrcApplications.Admin);
+            return Formatter.FormatValue(value, (p) => { }, (p) => { }, CancellationToken.None, global::Brateria.Enterprise.Common.SrcApplications.Other);
         }
     }
 }

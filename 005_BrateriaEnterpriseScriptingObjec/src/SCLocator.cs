@@ -66,11 +66,11 @@ public class SCLocator
             var subFieldsFixedSet = new List<SCAlternative>();
             switch ((LocatorTypes)Locator.LocatorType)
             {
-                case LocatorTypes.TextSearch:
+                case LocatorTypes.FormatLocator:
                 case LocatorTypes.TextSearchNegative:
                 case LocatorTypes.Line:
-                case LocatorTypes.Barcode:
-                case LocatorTypes.CustomClassification:
+                case LocatorTypes.BarcodeLocator:
+                case LocatorTypes.SelectionListModel:
                     // Stored alternatives are flagged as confirmed. SubFields is left unset for
                     // these types.
                     foreach (var alt in Locator.StoredAlternatives)
@@ -82,7 +82,7 @@ public class SCLocator
                         });
                     }
                     break;
-                case LocatorTypes.LocalDb:
+                case LocatorTypes.DatabaseLocator:
                     // One alternative per database result row, with one sub-field per result
                     // field. Result fields are paired with dbLt.Fields by index, so both must
                     // share the same order, and dbLt.Fields needs at least as many entries as each
@@ -121,7 +121,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.Table:
+                case LocatorTypes.TableLocator:
                     // Rows are counted from the first column only. Every column must hold at least
                     // that many results, and at least one column must exist, since First throws on
                     // an empty list. Example: 3 columns with 2 results each give 2 alternatives of
@@ -146,7 +146,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.Zone:
+                case LocatorTypes.ZoneLocator:
                     var zoneLt = Locator as IZoneLocator;
                     // Each zone field result is itself a list of candidates, and only the first of
                     // each is kept. The result count comes from the first field, under the same
@@ -170,7 +170,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.NLPFormat:
+                case LocatorTypes.TrainableLocator:
                     var trainableLt = Locator as ITrainableLocator;
                     // Same shape as the table case: rows are counted from the first field, with
                     // one sub-field per field, paired by position.
@@ -193,7 +193,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.InvoiceFormat:
+                case LocatorTypes.AmountLocator:
                     var invLt = Locator as IInvoiceLocator;
                     for (var resultNr = 0; resultNr < invLt.Fields.First().Results.Count; resultNr++)
                     {
@@ -214,7 +214,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.FunctionFile:
+                case LocatorTypes.FunctionFileLocator:
                     var ffLt = Locator as IFunctionFileLocator;
                     // Each function-file result becomes one alternative with four fixed
                     // sub-fields: Type, SubType, ActionSet and ConditionString. No confidence is
@@ -276,7 +276,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.CustomClassifierCombined:
+                case LocatorTypes.Classifier:
                 case LocatorTypes.CustomMultiClassifier:
                 case LocatorTypes.CustomSingleClassifier:
                 case LocatorTypes.CustomSingleSklSvmClassifier:
@@ -334,7 +334,7 @@ public class SCLocator
                         subFieldsFixedSet.Add(alt);
                     }
                     break;
-                case LocatorTypes.NLPRecognition:
+                case LocatorTypes.Nlp:
                     var nlpLt = Locator as INlpLocator;
                     for (var resultNr = 0; resultNr < nlpLt.Fields.First().Results.Count; resultNr++)
                     {
@@ -407,15 +407,15 @@ public class SCLocator
         // Alternatives are only supported for certain locator types.
         return (LocatorTypes)Locator.LocatorType switch
         {
-            LocatorTypes.Table
-            or LocatorTypes.Zone
-            or LocatorTypes.LocalDb
-            or LocatorTypes.InvoiceFormat
-            or LocatorTypes.NLPFormat
-            or LocatorTypes.FunctionFile
-            or LocatorTypes.CustomClassifierCombined
+            LocatorTypes.TableLocator
+            or LocatorTypes.ZoneLocator
+            or LocatorTypes.DatabaseLocator
+            or LocatorTypes.AmountLocator
+            or LocatorTypes.TrainableLocator
+            or LocatorTypes.FunctionFileLocator
+            or LocatorTypes.Classifier
             or LocatorTypes.CustomMultiClassifier
-            or LocatorTypes.NLPRecognition
+            or LocatorTypes.Nlp
                 => Alternatives,
            
             _ => throw new System.Exception("Alternatives collection does not exist for this locator type. Please use SubFields collection instead or cast to specific locator type")
@@ -495,15 +495,15 @@ public class SCLocator
             // Alternatives are only supported for certain locator types
             return (LocatorTypes)Locator.LocatorType switch
             {
-                LocatorTypes.Table
-                or LocatorTypes.Zone
-                or LocatorTypes.LocalDb
-                or LocatorTypes.InvoiceFormat
-                or LocatorTypes.NLPFormat
-                or LocatorTypes.FunctionFile
-                or LocatorTypes.CustomClassifierCombined
+                LocatorTypes.TableLocator
+                or LocatorTypes.ZoneLocator
+                or LocatorTypes.DatabaseLocator
+                or LocatorTypes.AmountLocator
+                or LocatorTypes.TrainableLocator
+                or LocatorTypes.FunctionFileLocator
+                or LocatorTypes.Classifier
                 or LocatorTypes.CustomMultiClassifier
-                or LocatorTypes.NLPRecognition
+                or LocatorTypes.Nlp
                     => Alternatives,
 
                 _ => throw new System.Exception("Alternatives collection does not exist for this locator type. Please use SubFields collection instead or case to specific locator type")

@@ -91,7 +91,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         public void ShowDialog()
         {
             // Outside the web client this call does nothing.
-            if (Global.ExecutingAssembly == ExecutingAssembly.Capture_Web)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Portal)
                 ShowDialogWeb();
         }
 

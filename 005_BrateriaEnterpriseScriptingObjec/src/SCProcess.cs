@@ -136,7 +136,7 @@ namespace Brateria.Enterprise.Scripting.Objects
             string fileName = Path.Combine(InsertedFilesFolder, count + Path.GetExtension(filePath));
             File.Copy(filePath, fileName);
 
-            DocProcess.Attachments.Add(new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.Created, ExtractionResults = new ExtractionResults() });
+            DocProcess.Attachments.Add(new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.InsertedFile, ExtractionResults = new ExtractionResults() });
             RegisterInsertedDocument();
         }
 
@@ -148,7 +148,7 @@ namespace Brateria.Enterprise.Scripting.Objects
             string fileName = Path.Combine(InsertedFilesFolder, count + Path.GetExtension(filePath));
             File.Copy(filePath, fileName);
 
-            DocProcess.Attachments.Insert(index, new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.Created, ExtractionResults = new ExtractionResults() });
+            DocProcess.Attachments.Insert(index, new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.InsertedFile, ExtractionResults = new ExtractionResults() });
             RegisterInsertedDocument();
         }
 
@@ -165,7 +165,7 @@ namespace Brateria.Enterprise.Scripting.Objects
             string fileName = Path.Combine(InsertedFilesFolder, count + Path.GetExtension(filePath));
             File.Copy(filePath, fileName);
 
-            var child = new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.Created, ExtractionResults = new ExtractionResults() };
+            var child = new WorkflowDocument(Path.GetFileName(filePath), fileName) { OriginType = OriginTypes.InsertedFile, ExtractionResults = new ExtractionResults() };
             // The child is added to the parent's Children rather than to the top-level
             // attachments. It takes the parent's types, zones, fields and mail data, so it behaves
             // like a part of the parent.
@@ -308,7 +308,7 @@ namespace Brateria.Enterprise.Scripting.Objects
             if (result != null) return new SCExtractionResult { ExtractionResult = result };
 
             // Field is not present in batch field results; report result depending on execution
-            if (Global.ExecutingAssembly == ExecutingAssembly.Config) return null;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return null;
             throw new ScriptException("Batchfield '" + name + "' does not exist");
         }
 

@@ -19,16 +19,6 @@ namespace Brateria.Enterprise.Scripting.Objects
         DocumentReviewModule = 11,
         SelectionListLocator = 12,
         // Pinned selection-list scripts replayed from a bundle (011 SelectionListScriptBundle).
-        Telemetry = 13,
-
-        AutoCheck = ValidationActivity,
-        Workflow = ExtractionActivity,
-        Inbound = ExtractionActivity,
-        SelectionList = SelectionListLocator,
-        // The portal's batch pages (004 ScriptEventHelperV/Z/D).
-        VALIDATION = ValidationModule,
-        ZoneSelection = ZoneSelectionModule,
-        DocReview = DocumentReviewModule,
-        ImageViewer = DocumentReviewModule
+        Telemetry = 13
     }
 }

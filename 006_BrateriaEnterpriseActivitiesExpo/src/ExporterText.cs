@@ -41,7 +41,7 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
                 {
                     docProcess.Attachments.Add(new WorkflowDocument(System.IO.Path.GetFileName(batchStruct.GenExportFileName), batchStruct.GenExportFileName)
                     {
-                        OriginType = OriginTypes.Activity
+                        OriginType = OriginTypes.GeneratedExportFile
                     });
                 }
                 break;
@@ -53,7 +53,7 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
                     {
                         docProcess.Attachments.Add(new WorkflowDocument(System.IO.Path.GetFileName((page as GeneralDocStruct).ExportName), (page as GeneralDocStruct).ExportName)
                         {
-                            OriginType = OriginTypes.Activity
+                            OriginType = OriginTypes.GeneratedExportFile
                         });
                     }
                 }

@@ -45,7 +45,7 @@ public class ExporterXml(IProgress<ProgressMessage> progress, int processId, Can
                 {
                     docProcess.Attachments.Add(new WorkflowDocument(System.IO.Path.GetFileName(batchStruct.GenExportFileName), batchStruct.GenExportFileName)
                     {
-                        OriginType = OriginTypes.Activity
+                        OriginType = OriginTypes.GeneratedExportFile
                     });
                 }
                 break;
@@ -57,7 +57,7 @@ public class ExporterXml(IProgress<ProgressMessage> progress, int processId, Can
                     {
                         docProcess.Attachments.Add(new WorkflowDocument(System.IO.Path.GetFileName(page.ExportName), page.ExportName)
                         {
-                            OriginType = OriginTypes.Activity
+                            OriginType = OriginTypes.GeneratedExportFile
                         });
                     }
                 }

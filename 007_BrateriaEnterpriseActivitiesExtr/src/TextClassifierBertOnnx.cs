@@ -122,7 +122,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
                             sessionOptions.Dispose();
                     }
                     if (_options.VerboseLogging)
-                        progress?.Report(new ProgressMessage($"Onnx session created for model: {modelFile.Name}", processId, ProgressTypes.Information));
+                        progress?.Report(new ProgressMessage($"Onnx session created for model: {modelFile.Name}", processId, ProgressTypes.Normal));
                     _tokenizer = new Tokenizer(tokenizerPath);
 
                     // The first and last ids produced for a one-character text are taken as the
@@ -140,7 +140,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
                             progress?.Report(new ProgressMessage(
                                 "No id2label mapping found in config.json, labels will use LABEL_N format",
                                 processId,
-                                ProgressTypes.Information));
+                                ProgressTypes.Normal));
                     }
 
                     // Set only after every field is loaded, so a failed attempt can be retried.
@@ -150,7 +150,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
                         progress?.Report(new ProgressMessage(
                             "TextClassifierBertOnnx initialized successfully",
                             processId,
-                            ProgressTypes.Information));
+                            ProgressTypes.Normal));
                     return true;
                 }
                 catch (Exception ex)
@@ -776,7 +776,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
                     progress?.Report(new ProgressMessage(
                         "TextClassifierBertOnnx instance disposed",
                         processId,
-                        ProgressTypes.Information));
+                        ProgressTypes.Normal));
             }
             catch (Exception ex)
             {

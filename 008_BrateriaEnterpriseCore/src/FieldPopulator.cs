@@ -438,7 +438,7 @@ namespace Brateria.Enterprise.Core
                     //Format the value
                     try
                     {
-                        value = ff.FormatValue(value, null, null, System.Threading.CancellationToken.None, SrcApplications.Unknown);
+                        value = ff.FormatValue(value, null, null, System.Threading.CancellationToken.None, SrcApplications.Other);
                     }
                     catch (Exception ex)
                     {
@@ -476,7 +476,7 @@ namespace Brateria.Enterprise.Core
             // unchanged. Without a process the token is returned as given.
             if (docProcess != null)
             {
-                if (Global.ExecutingAssembly != ExecutingAssembly.WorkflowClient)
+                if (Global.ExecutingAssembly != ExecutingAssembly.Service)
                 {
                     // Outside the workflow client, a process without account settings, execution
                     // container or selected workflow gets only the general and base fields.
@@ -498,7 +498,7 @@ namespace Brateria.Enterprise.Core
 
                 // Kc fields are resolved only outside the workflow client, and only when the
                 // selected workflow contains an ExportSettings activity.
-                if (Global.ExecutingAssembly != ExecutingAssembly.WorkflowClient && docProcess.SelectedWorkflow != null && docProcess.SelectedWorkflow.GetActivityByType<ExportSettings>() != null)
+                if (Global.ExecutingAssembly != ExecutingAssembly.Service && docProcess.SelectedWorkflow != null && docProcess.SelectedWorkflow.GetActivityByType<ExportSettings>() != null)
                     fieldValue = PopulateFieldKc(fieldValue, docProcess);
 
                 // A null from any step becomes "".
@@ -804,15 +804,15 @@ namespace Brateria.Enterprise.Core
                             // First throws and the error text is returned.
                             if (docProcess.Exceptions == null)
                             {
-                                var p = docProcess.SelectedWorkflow.Activities.First(p => p.ActivityType == ActivityTypes.Completion).ActivitySettings as CompletionSettings;
-                                if (p.FinalizeLogicMail != FinalizeLogic.Move)
+                                var p = docProcess.SelectedWorkflow.Activities.First(p => p.ActivityType == ActivityTypes.CompletionProcessed).ActivitySettings as CompletionSettings;
+                                if (p.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
                                     sValue = "";
                                 else
                                     sValue = p.MailFolderTargetPath;
                             }
                             else
                             {
-                                if (docProcess.SelectedWorkflow.CompletionErrorSettings.FinalizeLogicMail != FinalizeLogic.Move)
+                                if (docProcess.SelectedWorkflow.CompletionErrorSettings.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
                                     sValue = "";
                                 else
                                     sValue = docProcess.SelectedWorkflow.CompletionErrorSettings.MailFolderTargetPath;
@@ -1301,7 +1301,7 @@ namespace Brateria.Enterprise.Core
                         {
                             sValue = docProcess.Info.FolderName;
                         }
-                        else if (docProcess.Info.ObjectType == ImportObjectTypes.DocumentMessage || docProcess.Info.ObjectType == ImportObjectTypes.LogicalSet)
+                        else if (docProcess.Info.ObjectType == ImportObjectTypes.Ews || docProcess.Info.ObjectType == ImportObjectTypes.FileGroup)
                             sValue = "";
                         else
                         {
@@ -1322,7 +1322,7 @@ namespace Brateria.Enterprise.Core
                         {
                             sValue = docProcess.Info.FolderName;
                         }
-                        else if (docProcess.Info.ObjectType == ImportObjectTypes.DocumentMessage)
+                        else if (docProcess.Info.ObjectType == ImportObjectTypes.Ews)
                         {
                             sValue = docProcess.Info.Subject;
                         }
@@ -1412,7 +1412,7 @@ namespace Brateria.Enterprise.Core
                         var param = fieldEnum.Contains("[") ? fieldEnum.Substring(fieldEnum.IndexOf("[") + 1).Replace("]", "") : "1-N";
 
                         //Takes the first OCR result of the first medium
-                        var ocrResult = docProcess.SelectedDocument.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Remote);
+                        var ocrResult = docProcess.SelectedDocument.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
 
                         // Only an OCR result of type Remote on the first medium is used; if there
                         // is none, the value is "".

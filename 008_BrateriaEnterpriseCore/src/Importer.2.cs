@@ -15,7 +15,7 @@ public sealed partial class Importer
         ResumePendingRuleMatching(serviceSettings.MappedActivatedAccountIds.Values.Union(serviceSettings.MappedPreferredAccountIds.Values).ToList());
 
         ResumeInternalProcessing(
-            new[] { ProcessStates.ExternallyProcessing, ProcessStates.Pending, ProcessStates.RestartPending, ProcessStates.SendToErrorPending, ProcessStates.ResumePending, ProcessStates.Reprocess, ProcessStates.ProcessedDelete, ProcessStates.ExternallyCancel, ProcessStates.ExternallySuspend },
+            new[] { ProcessStates.Validating, ProcessStates.WorkflowPending, ProcessStates.UnfinishedImport, ProcessStates.SendToErrorPending, ProcessStates.ResumePending, ProcessStates.ReprocessPending, ProcessStates.DeletionPending, ProcessStates.ExternalCancellationPending, ProcessStates.ExternalSuspendedPending },
             new[] { ActivityStates.Ready, ActivityStates.Suspended, ActivityStates.Completed },
             serviceSettings);
     }

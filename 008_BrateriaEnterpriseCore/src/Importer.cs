@@ -90,7 +90,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
             .AddJsonFile("brateria.appsettings.json", optional: false, reloadOnChange: true)
             .Build();
 
-        Global.ExecutingAssembly = ExecutingAssembly.Importer;
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
         if (!string.IsNullOrWhiteSpace(_configuration.GetSection("PortalBaseUrl").Value))
         {
             Global.PortalBaseUrl = new Uri(_configuration.GetSection("PortalBaseUrl").Value);
@@ -134,7 +134,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
             .AddJsonFile("brateria.appsettings.json", optional: false, reloadOnChange: true).Build();
         AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
-        Global.ExecutingAssembly = ExecutingAssembly.Importer;
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
         if (!string.IsNullOrWhiteSpace(_configuration.GetSection("PortalBaseUrl").Value))
         {
             Global.PortalBaseUrl = new Uri(_configuration.GetSection("PortalBaseUrl").Value);
@@ -173,7 +173,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         _configuration = configuration ?? throw new ArgumentNullException(nameof(configuration));
         AppDomain.CurrentDomain.AssemblyResolve += CurrentDomain_AssemblyResolve;
 
-        Global.ExecutingAssembly = ExecutingAssembly.Importer;
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
         if (!string.IsNullOrWhiteSpace(_configuration.GetSection("PortalBaseUrl").Value))
         {
             Global.PortalBaseUrl = new Uri(_configuration.GetSection("PortalBaseUrl").Value);
@@ -462,11 +462,11 @@ public sealed partial class Importer : IMessageSender, IDisposable
                         {
                             helper.SynchronizeDatabase(BaseSettings, true);
 
-                            helper.SynchronizeService(BaseSettings, ServiceTypes.Importer);
+                            helper.SynchronizeService(BaseSettings, ServiceTypes.Process);
 
                             // The service id is looked up only while none is set yet.
                             if (Global.ActiveServiceId <= 0)
-                                Global.ActiveServiceId = helper.GetActiveServiceId(BaseSettings.DataBaseSettings, machineName, fallbackThreadId, ServiceTypes.Importer);
+                                Global.ActiveServiceId = helper.GetActiveServiceId(BaseSettings.DataBaseSettings, machineName, fallbackThreadId, ServiceTypes.Process);
 
                             IsFirstPolling = false;
 
@@ -542,7 +542,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
                     // Set to Processing on every poll, including outside the polling window. Off
                     // or Stopped is written when the poll ends.
-                    helper.UpdateServiceState(_baseSettings.DataBaseSettings, ServiceStates.Processing);
+                    helper.UpdateServiceState(_baseSettings.DataBaseSettings, ServiceStates.Started);
 
                     var fileName = _baseSettings.GetActivatedConfigFileName(_configuration.GetConnectionString("Brateria"));
                     // While running as a service, a change of activated config restarts the
@@ -915,7 +915,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                     AddMessage("===============================================Polling End===============================================", 0);
 
                     IsExecutionFinished = true;
-                    helper.UpdateServiceState(_baseSettings.DataBaseSettings, ServiceStates.Off);
+                    helper.UpdateServiceState(_baseSettings.DataBaseSettings, ServiceStates.Paused);
 
                     if (_cts.Token.IsCancellationRequested)
                     {
@@ -1169,8 +1169,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
     private void ResumePendingRuleMatching(List<Guid> accountIds)
     {
         var helper = new ReportDataHandler(_pop, _progress, _cts.Token);
-        var processStates = new ProcessStates[] { ProcessStates.RuleMatchingPending };
-        var activityStates = new ActivityStates[] { ActivityStates.None, ActivityStates.Processing };
+        var processStates = new ProcessStates[] { ProcessStates.RuleMatchPending };
+        var activityStates = new ActivityStates[] { ActivityStates.Ready, ActivityStates.Processing };
 
         var batches = helper.GetAllExternalProcesses(BaseSettings.DataBaseSettings, new List<int> { Global.ActiveProjectId }, null, null, null, processStates, activityStates, null);
 
@@ -1203,7 +1203,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                     continue;
                 }
 
-                if (batch.ProcessState == ProcessStates.RuleMatchingPending)
+                if (batch.ProcessState == ProcessStates.RuleMatchPending)
                 {
                     AddBlockMessage($"[{Dns.GetHostName()}] Resuming rulematch pending processId: {batch.ProcessId}", batch.ProcessId);
 
@@ -1260,8 +1260,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     case StructureTypes.FolderSeparate:
                                         switch (account.TriggerType)
                                         {
-                                            case TriggerTypes.None:
-                                            case TriggerTypes.TriggerFile:
+                                            case TriggerTypes.MinTimeModified:
+                                            case TriggerTypes.TriggerSimple:
                                             case TriggerTypes.FileCount:
                                             case TriggerTypes.Script:
                                                 fsConnector.ProcessRuleMatching(docProcess, true, null);
@@ -1273,8 +1273,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     case StructureTypes.FolderAsObject:
                                         switch (account.TriggerType)
                                         {
-                                            case TriggerTypes.None:
-                                            case TriggerTypes.TriggerFile:
+                                            case TriggerTypes.MinTimeModified:
+                                            case TriggerTypes.TriggerSimple:
                                                 fsConnector.ProcessRuleMatching(docProcess, true, null);
                                                 break;
                                             default:
@@ -1321,12 +1321,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
                 {
                     // A placeholder lets the end step be logged when nothing was deserialized. It
                     // carries TechnicalError and priority 5 on the batch's id.
-                    docProcess = new BaseDocumentProcess() { EntityProcess = new Process() { Id = batch.ProcessId, ProcessState = ProcessStates.TechnicalError, Priority = 5 } };
+                    docProcess = new BaseDocumentProcess() { EntityProcess = new Process() { Id = batch.ProcessId, ProcessState = ProcessStates.Error, Priority = 5 } };
                     docProcess.SetDatabase(BaseSettings.DataBaseSettings);
                 }
 
                 helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.Monitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
             }
         }
     }
@@ -1416,18 +1416,18 @@ public sealed partial class Importer : IMessageSender, IDisposable
             {
                 switch (procInfo.ProcessState)
                 {
-                    case ProcessStates.ExternallyProcessing:
-                    case ProcessStates.Pending:
-                    case ProcessStates.RestartPending:
+                    case ProcessStates.Validating:
+                    case ProcessStates.WorkflowPending:
+                    case ProcessStates.UnfinishedImport:
                     case ProcessStates.SendToErrorPending:
                     case ProcessStates.ResumePending:
                         // ExternallyProcessing and the pending states share one path. Only the log
                         // line differs.
-                        if (procInfo.ProcessState != ProcessStates.ExternallyProcessing)
+                        if (procInfo.ProcessState != ProcessStates.Validating)
                         {
                             AddBlockMessage($"[{Dns.GetHostName()}] Resuming pending processId{(procInfo.ProcessState == ProcessStates.SendToErrorPending ? "(SendToError)" : "")}: {procInfo.ProcessId}", procInfo.ProcessId);
                         }
-                        else if (procInfo.ActivityState == ActivityStates.Pending)
+                        else if (procInfo.ActivityState == ActivityStates.Suspended)
                         {
                             AddBlockMessage($"[{Dns.GetHostName()}] Resuming and external suspending externally processed processId: {procInfo.ProcessId}", procInfo.ProcessId);
                         }
@@ -1484,7 +1484,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
                             var firstActivity = includedWorkflow.IndependantActivities.First() as ActivityContainerBase;
 
-                            foreach (var activity in includedWorkflow.IndependantActivities.Union(includedWorkflow.Activities.Where(p => p.ActivityType == ActivityTypes.EndPoint)))
+                            foreach (var activity in includedWorkflow.IndependantActivities.Union(includedWorkflow.Activities.Where(p => p.ActivityType == ActivityTypes.CompletionProcessed)))
                             {
                                 if (activity.Id == firstActivity.Id || includedWorkflow.HasEndPointActivity(firstActivity, activity))
                                 {
@@ -1522,7 +1522,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
                         try
                         {
-                            if (procInfo.ProcessState == ProcessStates.ExternallyProcessing)
+                            if (procInfo.ProcessState == ProcessStates.Validating)
                             {
                                 // Externally processed batches have their OCR results loaded from
                                 // export files before training and parsing.
@@ -1538,15 +1538,15 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     switch (procInfo.ActivityType)
                                     {
                                         case ActivityTypes.Validation:
-                                        case ActivityTypes.ExternalValidation:
+                                        case ActivityTypes.ModuleValidation:
                                             new ValidationTrainer(_progress).ExecuteValidationTraining(docProcess);
                                             break;
                                         case ActivityTypes.Classification:
-                                        case ActivityTypes.ExternalClassification:
+                                        case ActivityTypes.ModuleDocReview:
                                             new ClassificationTrainer(_progress).ExecuteClassifierTraining(docProcess);
                                             break;
                                         case ActivityTypes.ZoneSelection:
-                                        case ActivityTypes.AnalyzeImage:
+                                        case ActivityTypes.ModuleZoneSelection:
                                             break;
                                         default:
                                             throw new Exception("Unhandled external activity type: " + procInfo.ActivityType.ToString());
@@ -1596,15 +1596,15 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     // ExternallyProcessing and RestartPending, and the fourth only
                                     // for SendToErrorPending. The pending activity state is passed
                                     // only for file system and Api accounts.
-                                    fsConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.ExternallyProcessing, procInfo.ProcessState != ProcessStates.ExternallyProcessing && procInfo.ProcessState != ProcessStates.RestartPending, procInfo.ProcessState == ProcessStates.SendToErrorPending, procInfo.ActivityState == ActivityStates.Pending, procInfo.ProcessState);
+                                    fsConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.Validating, procInfo.ProcessState != ProcessStates.Validating && procInfo.ProcessState != ProcessStates.UnfinishedImport, procInfo.ProcessState == ProcessStates.SendToErrorPending, procInfo.ActivityState == ActivityStates.Suspended, procInfo.ProcessState);
                                     break;
                                 case AccountTypes.Pst:
                                     var pstConnector = new PstConnector(this, false, _progress, _cts.Token);
-                                    pstConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.ExternallyProcessing, procInfo.ProcessState != ProcessStates.ExternallyProcessing && procInfo.ProcessState != ProcessStates.RestartPending, procInfo.ProcessState == ProcessStates.SendToErrorPending, false, procInfo.ProcessState);
+                                    pstConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.Validating, procInfo.ProcessState != ProcessStates.Validating && procInfo.ProcessState != ProcessStates.UnfinishedImport, procInfo.ProcessState == ProcessStates.SendToErrorPending, false, procInfo.ProcessState);
                                     break;
                                 case AccountTypes.Exchange:
                                     var mailConnector = MailConnectorFactory.Create(processAccount, this, false, _progress, _cts.Token);
-                                    mailConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.ExternallyProcessing, procInfo.ProcessState != ProcessStates.ExternallyProcessing && procInfo.ProcessState != ProcessStates.RestartPending, procInfo.ProcessState == ProcessStates.SendToErrorPending, false, procInfo.ProcessState);
+                                    mailConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.Validating, procInfo.ProcessState != ProcessStates.Validating && procInfo.ProcessState != ProcessStates.UnfinishedImport, procInfo.ProcessState == ProcessStates.SendToErrorPending, false, procInfo.ProcessState);
                                     break;
                                 default:
                                     throw new Exception("Unhandled account type: " + processAccount.AccountType.ToString());
@@ -1626,7 +1626,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                         }
                         break;
                     // Reprocess rolls the batch back to its source and closes it as Complete.
-                    case ProcessStates.Reprocess:
+                    case ProcessStates.ReprocessPending:
                         try
                         {
                             try
@@ -1636,7 +1636,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 docProcess.PreparationExecutionId = Guid.NewGuid();
 
                                 docProcess.EntityProcess = proc;
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
                             catch (Exception)
                             {
@@ -1670,7 +1670,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     proc.ActivityState = ActivityStates.Error;
                                 }
 
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
 
                             // Without account settings, nothing is rolled back and the batch is
@@ -1679,7 +1679,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             {
                                 // Outlook folder objects are rejected here. The catch below closes
                                 // them with an Error step.
-                                if (docProcess.Info.ObjectType == ImportObjectTypes.OutlookFolder)
+                                if (docProcess.Info.ObjectType == ImportObjectTypes.PstObject)
                                 {
                                     throw new NotSupportedException("Invalid state");
                                 }
@@ -1717,11 +1717,11 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     }
                                 }
 
-                                helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Finished, Brateria.Enterprise.Common.ActivityStates.Finished,
+                                helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Completed, Brateria.Enterprise.Common.ActivityStates.Completed,
                                     ("[Reprocessed by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
-                                    false, ActivityTypes.Monitor);
+                                    false, ActivityTypes.ModuleMonitor);
 
-                                helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Reprocessed by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.Complete, false, null);
+                                helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Reprocessed by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.Processed, false, null);
 
                                 // A failure to remove the working folder is only logged. The batch
                                 // stays Complete.
@@ -1737,17 +1737,17 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             else
                             {
                                 helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    "batch cannot be loaded at " + objPath, false, ActivityTypes.Monitor);
+                                    "batch cannot be loaded at " + objPath, false, ActivityTypes.ModuleMonitor);
                             }
                         }
                         catch (Exception ex)
                         {
                             AddErrMessage("ERROR: " + ex.Message + " : " + ex.StackTrace, ex, docProcess, false);
                             helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.Monitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
                         }
                         break;
-                    case ProcessStates.ProcessedDelete:
+                    case ProcessStates.DeletionPending:
                         try
                         {
                             try
@@ -1756,7 +1756,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
 
                                 docProcess.EntityProcess = proc;
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
                             catch (Exception)
                             {
@@ -1785,14 +1785,14 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     proc.ActivityState = ActivityStates.Error;
                                 }
 
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
 
                             if (docProcess?.AccountSettings != null)
                             {
                                 var account = docProcess.AccountSettings;
 
-                                if (docProcess.Info.ObjectType == ImportObjectTypes.OutlookFolder)
+                                if (docProcess.Info.ObjectType == ImportObjectTypes.PstObject)
                                 {
                                     throw new NotSupportedException("Invalid state");
                                 }
@@ -1832,11 +1832,11 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     }
                                 }
 
-                                helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Finished, Brateria.Enterprise.Common.ActivityStates.Finished,
+                                helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Completed, Brateria.Enterprise.Common.ActivityStates.Completed,
                                     ("[Deleted by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
-                                    false, ActivityTypes.Monitor);
+                                    false, ActivityTypes.ModuleMonitor);
 
-                                helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Deleted by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.Complete, false, null);
+                                helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Deleted by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.Processed, false, null);
                                 try
                                 {
                                     docProcess.DeleteMsgFolder(false, false);
@@ -1849,17 +1849,17 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             else
                             {
                                 helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    "batch cannot be loaded at " + objPath, false, ActivityTypes.Monitor);
+                                    "batch cannot be loaded at " + objPath, false, ActivityTypes.ModuleMonitor);
                             }
                         }
                         catch (Exception ex)
                         {
                             AddErrMessage("ERROR: " + ex.Message + " : " + ex.StackTrace, ex, docProcess, false);
                             helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.Monitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
                         }
                         break;
-                    case ProcessStates.ExternallyCancel:
+                    case ProcessStates.ExternalCancellationPending:
                         BaseDocumentProcess cancelCleanupDocProcess = null;
                         try
                         {
@@ -1877,7 +1877,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 docProcess.SetDatabase(BaseSettings.DataBaseSettings);
                                 LoadServiceProcessSettings(docProcess, proc, serviceSettings);
 
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
                             catch (Exception preEx)
                             {
@@ -1886,7 +1886,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 // through a fallback process. The break leaves the switch, so no
                                 // working folder is removed and no end step is logged for it.
                                 cancelCleanupDocProcess = CreateFallbackServiceProcess(proc, serviceSettings);
-                                helper.LogProcessStats(null, cancelCleanupDocProcess, procInfo.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] Batch could not be loaded: " + preEx.Message, ProcessStates.RollBack, false, null);
+                                helper.LogProcessStats(null, cancelCleanupDocProcess, procInfo.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] Batch could not be loaded: " + preEx.Message, ProcessStates.UserDeletedReprocess, false, null);
                                 break;
                             }
 
@@ -1899,20 +1899,20 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 AddErrMessage("Failed to remove working folder: " + lex.Message, lex, false, procInfo.ProcessId);
                             }
 
-                            helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Finished, Brateria.Enterprise.Common.ActivityStates.Finished,
+                            helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Completed, Brateria.Enterprise.Common.ActivityStates.Completed,
                                 ("[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
-                                false, ActivityTypes.PreparationMonitor);
+                                false, ActivityTypes.ModuleMonitor);
 
-                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.RollBack, false, null);
+                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.UserDeletedReprocess, false, null);
                         }
                         catch (Exception ex)
                         {
                             AddErrMessage("ERROR: " + ex.Message + " : " + ex.StackTrace, ex, docProcess ?? cancelCleanupDocProcess, false);
                             helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess ?? cancelCleanupDocProcess ?? CreateFallbackServiceProcess(proc, serviceSettings), Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.PreparationMonitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
                         }
                         break;
-                    case ProcessStates.ExternallySuspend:
+                    case ProcessStates.ExternalSuspendedPending:
                         BaseDocumentProcess suspendCleanupDocProcess = null;
                         try
                         {
@@ -1923,7 +1923,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
 
                                 docProcess.EntityProcess = proc;
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
                             catch (Exception)
                             {
@@ -1933,13 +1933,13 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 suspendCleanupDocProcess.EntityProcess = proc;
                                 proc.ActivityState = ActivityStates.Error;
 
-                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, suspendCleanupDocProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.PreparationMonitor }, ActiveServiceSettings.DisplayName);
+                                helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, suspendCleanupDocProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
                             }
 
                             // Anonymization runs with the first non-default DossierManager export
                             // profile and reports Pending.
                             var connector = new Brateria.Enterprise.Activities.DossierManager.Services.DocumentAnonymizedService(_progress, docProcess.ProcessId, CancellationToken.None);
-                            connector.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(p => !p.IsDefault), ActivityStates.Pending);
+                            connector.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(p => !p.IsDefault), ActivityStates.Suspended);
 
                             try
                             {
@@ -1950,18 +1950,18 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 AddErrMessage("Failed to remove working folder: " + lex.Message, lex, false, procInfo.ProcessId);
                             }
 
-                            helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Enterprise.Common.ActivityStates.Finished, Enterprise.Common.ActivityStates.Finished,
+                            helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Enterprise.Common.ActivityStates.Completed, Enterprise.Common.ActivityStates.Completed,
                                 ("[Suspended externally by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
-                                false, ActivityTypes.Monitor);
+                                false, ActivityTypes.ModuleMonitor);
 
                             // Suspended batches are left in ExportRepositoryPending.
-                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Suspended externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.ExportRepositoryPending, false, null);
+                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Suspended externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.WorkflowPending, false, null);
                         }
                         catch (Exception ex)
                         {
                             AddErrMessage("ERROR: " + ex.Message + " : " + ex.StackTrace, ex, docProcess ?? suspendCleanupDocProcess, false);
                             helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess ?? suspendCleanupDocProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.Monitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
                         }
                         break;
                     // Other states are skipped without any update.
@@ -1978,12 +1978,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
                 if (docProcess == null)
                 {
-                    docProcess = new BaseDocumentProcess() { EntityProcess = new Process() { Id = procInfo.ProcessId, ProcessState = ProcessStates.TechnicalError, Priority = 5 } };
+                    docProcess = new BaseDocumentProcess() { EntityProcess = new Process() { Id = procInfo.ProcessId, ProcessState = ProcessStates.Error, Priority = 5 } };
                     docProcess.SetDatabase(BaseSettings.DataBaseSettings);
                 }
 
                 helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Error, Brateria.Enterprise.Common.ActivityStates.Error,
-                                    ex.Message, false, ActivityTypes.Monitor);
+                                    ex.Message, false, ActivityTypes.ModuleMonitor);
             }
         }
     }
@@ -1998,8 +1998,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
         return proc.SkipValidationWhenValid &&
             proc.IsDossierManagerProcess &&
             !proc.IsExternalActivityFinished &&
-            proc.ProcessState == ProcessStates.ExternallyProcessing &&
-            (proc.ActivityType == ActivityTypes.ZoneSelection || proc.ActivityType == ActivityTypes.AnalyzeImage);
+            proc.ProcessState == ProcessStates.Validating &&
+            (proc.ActivityType == ActivityTypes.ZoneSelection || proc.ActivityType == ActivityTypes.ModuleZoneSelection);
     }
 
     /// <summary>
@@ -2057,12 +2057,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
         if (autoCompleted)
         {
             handler.MarkSkippedZoneSelectionCompleted(BaseSettings.DataBaseSettings, docProcess, activity.Id, activity.Name, batchObjectPath, "[Skipped ZoneSelection by service]");
-            UpdateDossierManagerState(docProcess, doc, ActivityStates.Finished, null);
+            UpdateDossierManagerState(docProcess, doc, ActivityStates.Completed, null);
         }
         else
         {
             handler.MarkSkippedZoneSelectionSuspended(BaseSettings.DataBaseSettings, docProcess, activity.Id, activity.Name, batchObjectPath, "[Saved by service after skipped ZoneSelection validation failed]");
-            UpdateDossierManagerState(docProcess, doc, ActivityStates.Pending, null);
+            UpdateDossierManagerState(docProcess, doc, ActivityStates.Suspended, null);
         }
     }
 
@@ -2201,9 +2201,9 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
         // Lookup order: the next activity, then the current activity, then the first ZoneSelection
         // or AnalyzeImage activity in the workflow.
-        return workflow.Activities.FirstOrDefault(p => p.Id == proc.NextActivityId && (p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.AnalyzeImage))
-            ?? workflow.Activities.FirstOrDefault(p => p.Id == obj.CurrentActivityId && (p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.AnalyzeImage))
-            ?? workflow.Activities.FirstOrDefault(p => p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.AnalyzeImage)
+        return workflow.Activities.FirstOrDefault(p => p.Id == proc.NextActivityId && (p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.ModuleZoneSelection))
+            ?? workflow.Activities.FirstOrDefault(p => p.Id == obj.CurrentActivityId && (p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.ModuleZoneSelection))
+            ?? workflow.Activities.FirstOrDefault(p => p.ActivityType == ActivityTypes.ZoneSelection || p.ActivityType == ActivityTypes.ModuleZoneSelection)
             ?? throw new Exception("ZoneSelection activity cannot be found in workflow");
     }
 
@@ -2587,7 +2587,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                     // mark sub profile as problematic
                     switch (err.ObjectType)
                     {
-                        case ValidateResult.ObjectTypes.ActivityExtraction:
+                        case ValidateResult.ObjectTypes.Locator:
                             foreach (ExtractionSettings profile in ProfilesCollection.ExtractionSettingsProfiles)
                             {
                                 // Extraction errors name a locator. Every workflow that uses a
@@ -2598,12 +2598,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 }
                             }
                             break;
-                        case ValidateResult.ObjectTypes.ActivityValidation:
+                        case ValidateResult.ObjectTypes.ValidationRule:
                             foreach (ValidationSettings profile in ProfilesCollection.ValidationSettingsProfiles)
                             {
                                 // Mapped profiles are checked through their mapped sub-profiles. A
                                 // rule id matches either ValidationRuleId or ValidationRuleId2.
-                                if (profile.ProfileType == ValidationProfileTypes.Mapped)
+                                if (profile.ProfileType == ValidationProfileTypes.Multi)
                                 {
                                     foreach (var mappedProfile in profile.ProfileMappings)
                                     {
@@ -2699,7 +2699,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
             // The license list is the recognition engine licenses plus the document license.
             var licInfos = Brateria.Enterprise.Activities.Recognition.Engines.AbbyyEngine.GetAbbyyLicenseInfos();
-            licInfos.Add(new LicenseInfo() { LicenseId = lic.Id.ToString(), LicenseType = LicenseInfo.Types.Document, CntRemaining = lic.DocTotalVolumeAvailableYearly, CntTotal = lic.DocTotalVolumeYearly, RenewalType = LicenseInfo.RenewalTypes.Yearly });
+            licInfos.Add(new LicenseInfo() { LicenseId = lic.Id.ToString(), LicenseType = LicenseInfo.Types.Brateria, CntRemaining = lic.DocTotalVolumeAvailableYearly, CntTotal = lic.DocTotalVolumeYearly, RenewalType = LicenseInfo.RenewalTypes.Recurring });
             // The year is passed as 0 when no mail recipient is configured.
             var accountSummaries = mrdh.UpdateLicenseInfo(baseSettings.DataBaseSettings, licInfos, !string.IsNullOrWhiteSpace(ls.LicenseReportMailTo) ? period.Year : 0, period.Month);
 
@@ -2871,7 +2871,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
             {
                 AddBlockMessage("Execute purging", 0);
 
-                var rslt = mrdh.PurgeArchives(_baseSettings.DataBaseSettings, (int)Brateria.Enterprise.Common.ActivityTypes.None, _baseSettings.ArchivePurgeSettings);
+                var rslt = mrdh.PurgeArchives(_baseSettings.DataBaseSettings, (int)Brateria.Enterprise.Common.ActivityTypes.Import, _baseSettings.ArchivePurgeSettings);
 
                 if (rslt == null)
                 {
@@ -3102,7 +3102,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
     public void AddErrMessage(string strMessage, Exception e, BaseDocumentProcess docProcess, bool bSendMail)
     {
          // When a batch is given, the exception is also recorded on it.
-         docProcess?.AddException(new ProcessException(new ActivityContainer() { ActivityType = ActivityTypes.None }, e));
+         docProcess?.AddException(new ProcessException(new ActivityContainer() { ActivityType = ActivityTypes.Import }, e));
 
         if (bSendMail)
         {
@@ -3387,7 +3387,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         if (docProcess == null)
         {
             docProcess = CreateErrorDocProcess();
-            docProcess.AddException(new ProcessException(new ActivityContainer() { ActivityType = ActivityTypes.None }, e));
+            docProcess.AddException(new ProcessException(new ActivityContainer() { ActivityType = ActivityTypes.Import }, e));
 
             if (account != null)
             {

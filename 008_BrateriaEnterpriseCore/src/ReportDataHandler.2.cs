@@ -111,8 +111,8 @@ public partial class ReportDataHandler
         {
             switch (mi.ObjectType)
             {
-                case ImportObjectTypes.MailMessage:
-                case ImportObjectTypes.MailAttachment:
+                case ImportObjectTypes.Ews:
+                case ImportObjectTypes.Attachment:
                     importedObject = context.ImportedObjects.Where(p => p.Name.Equals(mi.MessageID) &&
                                                                         p.ObjectType == mi.ObjectType)
                         .OrderBy(p => p.Name)
@@ -120,9 +120,9 @@ public partial class ReportDataHandler
                     break;
 
                 case ImportObjectTypes.File:
-                case ImportObjectTypes.FileInContainer:
-                case ImportObjectTypes.MailFileAttachment:
-                case ImportObjectTypes.FileinFolder:
+                case ImportObjectTypes.Gz:
+                case ImportObjectTypes.FileMsg:
+                case ImportObjectTypes.Folder:
                     // File-type objects are matched by lowercased full file name, or by folder
                     // name when no file name is set. Same-named rows are told apart by
                     // DateReceived. When DateReceived is null, DateLastModified must equal
@@ -141,7 +141,7 @@ public partial class ReportDataHandler
                         .First();
                     break;
 
-                case ImportObjectTypes.FromFolderFtp:
+                case ImportObjectTypes.Ftp:
                     importedObject = context.ImportedObjects.Where(p => p.Name.Equals(mi.MessageID) &&
                                                                         p.ObjectType == mi.ObjectType)
                         .OrderBy(p => p.Name)
@@ -149,13 +149,13 @@ public partial class ReportDataHandler
                     break;
 
                 // This type is looked up by the id the caller already holds, not by name.
-                case ImportObjectTypes.FromFolderFs:
+                case ImportObjectTypes.FileGroup:
                     importedObject = context.ImportedObjects.Where(p => p.Id == docProcess.ImportedObjectId)
                         .OrderBy(p => p.Name)
                         .First();
                     break;
 
-                case ImportObjectTypes.MailMessageAggregation:
+                case ImportObjectTypes.PstObject:
                     importedObject = context.ImportedObjects.Where(p => p.Name.Equals(mi.PstFileNameFull) &&
                                                                         p.ObjectType == mi.ObjectType)
                         .OrderBy(p => p.Name)
@@ -208,7 +208,7 @@ public partial class ReportDataHandler
         Workflows workflow = null;
         // A workflow is resolved only for workflow-activity containers. The execution container
         // itself is resolved for any selected container.
-        if (mailAccount.SelectedExecutionContainer?.ActivityType == ActivityTypes.WorkflowActivity)
+        if (mailAccount.SelectedExecutionContainer?.ActivityType == ActivityTypes.Workflow)
         {
             workflow = context.Workflows.Where(p =>
                     p.ObjectGuid == mailAccount.SelectedExecutionContainer.ActivitySettingsId)
@@ -285,8 +285,8 @@ public partial class ReportDataHandler
 
         if (isRuleMatchPending)
         {
-            process.ProcessState = ProcessStates.RuleMatching;
-            process.ActivityState = ActivityStates.Busy;
+            process.ProcessState = ProcessStates.RuleMatchPending;
+            process.ActivityState = ActivityStates.Processing;
             process.NextActivityId = new Guid("11111111-1111-1111-1111-111111111111");
             process.NextActivityName = "RuleMatching";
         }
@@ -308,7 +308,7 @@ public partial class ReportDataHandler
 
             // Only file-type children become attachment rows. With IsStoreInfoAttachments off only
             // the extension is kept, so "report.pdf" is stored as ".pdf".
-            foreach (var child in importInfo.Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.File))
+            foreach (var child in importInfo.Children.Where(p => p.MailAttachmentType == MailAttachmentTypes.Regular))
             {
                 var importedAttachement =
                     new Attachments
@@ -349,7 +349,7 @@ public partial class ReportDataHandler
             var filePath = info.ObjectType switch
             {
                 ImportObjectTypes.File => info.FileNameFull,
-                ImportObjectTypes.MailFileAttachment => info.MessageFileNameFull,
+                ImportObjectTypes.FileMsg => info.MessageFileNameFull,
                 _ => throw new Exception("Unhandled ExtFileIndex object type: " + info.ObjectType)
             };
 
@@ -438,7 +438,7 @@ public partial class ReportDataHandler
             var filePath = info.ObjectType switch
             {
                 ImportObjectTypes.File => info.FileNameFull,
-                ImportObjectTypes.MailFileAttachment => info.MessageFileNameFull,
+                ImportObjectTypes.FileMsg => info.MessageFileNameFull,
                 _ => throw new Exception("Unhandled ExtFileIndex object type: " + info.ObjectType)
             };
 

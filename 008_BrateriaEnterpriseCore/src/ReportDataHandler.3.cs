@@ -143,7 +143,7 @@ namespace Brateria.Enterprise.Core
 
 					// Overrides the ActivityState copied above.
 					if (docProcess.PartialValidationSuspended)
-						process.ActivityState = ActivityStates.Pending;
+						process.ActivityState = ActivityStates.Suspended;
 
 					process.ServerId = null;
 
@@ -178,7 +178,7 @@ namespace Brateria.Enterprise.Core
 				if (Enum.IsDefined(typeof(ProcessStates), docProcess.EntityProcess.ProcessState))
 					process.ProcessState = docProcess.EntityProcess.ProcessState;
 
-				process.ActivityState = ActivityStates.Successful;
+				process.ActivityState = ActivityStates.Completed;
 				process.Priority = docProcess.EntityProcess.Priority;
 				process.NextActivityId = docProcess.NextActivityId;
 
@@ -202,7 +202,7 @@ namespace Brateria.Enterprise.Core
 
 				// A batch import counts as one document, and any other type counts its children.
 				// For example, an item with 3 children gives 3.
-				int docCount = docProcess.Info.ObjectType == ImportObjectTypes.PaperBatch || docProcess.Info.ObjectType == ImportObjectTypes.ElectronicBatch || docProcess.Info.ObjectType == ImportObjectTypes.DigitalBatch ? 1 : docProcess.Info.Children.Count;
+				int docCount = docProcess.Info.ObjectType == ImportObjectTypes.Batch ? 1 : docProcess.Info.Children.Count;
 
 				// The upload step is logged as already finished, with equal start and end counts
 				// and no errors.
@@ -216,7 +216,7 @@ namespace Brateria.Enterprise.Core
 					ActivityId = new Guid("22222222-2222-2222-2222-222222222222"),
 					StartProcessTime = docProcess.StartDownloadTime,
 					EndProcessTime = docProcess.EndDownloadTime,
-					State = ActivityStates.Successful,
+					State = ActivityStates.Completed,
 					User = user,
 					ObjectPath = stateObjectPath
 				};
@@ -238,7 +238,7 @@ namespace Brateria.Enterprise.Core
 			}
 		}
 
-		public void LogRuleMatchProcessStep(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, string user, string stateObjectPath = null, ActivityStates stepState = ActivityStates.Successful, string note = null)
+		public void LogRuleMatchProcessStep(DataBaseSettings dbSettings, BaseDocumentProcess docProcess, string user, string stateObjectPath = null, ActivityStates stepState = ActivityStates.Completed, string note = null)
 		{
 			try
 			{
@@ -251,7 +251,7 @@ namespace Brateria.Enterprise.Core
 				// The process row becomes Error only when the step is Error. Every other step
 				// state is recorded on the process as Successful, while the step itself keeps
 				// stepState.
-				process.ActivityState = stepState == ActivityStates.Error ? ActivityStates.Error : ActivityStates.Successful;
+				process.ActivityState = stepState == ActivityStates.Error ? ActivityStates.Error : ActivityStates.Completed;
 				process.Priority = docProcess.EntityProcess.Priority;
 				process.NextActivityId = docProcess.NextActivityId;
 
@@ -272,7 +272,7 @@ namespace Brateria.Enterprise.Core
 					DocCountErrEnd = docProcess.AllExportDocumentsError.Count,
 					ActivityName = "RuleMatching",
 					ActivityId = new Guid("11111111-1111-1111-1111-111111111111"),
-					ActivityType = ActivityTypes.RuleMatching | ActivityTypes.TransferComplete,
+					ActivityType = ActivityTypes.RuleCondition | ActivityTypes.Import,
 					StartProcessTime = docProcess.StartRuleMatchTime == default(DateTime) ? DateTime.Now : docProcess.StartRuleMatchTime,
 					EndProcessTime = docProcess.EndRuleMatchTime == default(DateTime) ? DateTime.Now : docProcess.EndRuleMatchTime,
 					State = stepState,
@@ -324,7 +324,7 @@ namespace Brateria.Enterprise.Core
 
 				process.ProcessState = docProcess.EntityProcess.ProcessState;
 				// Locked is kept as it is, and every other state becomes Idle while the step runs.
-				process.ActivityState = docProcess.EntityProcess.ActivityState == ActivityStates.Locked ? ActivityStates.Locked : ActivityStates.Idle; ;
+				process.ActivityState = docProcess.EntityProcess.ActivityState == ActivityStates.Reserved ? ActivityStates.Reserved : ActivityStates.Ready; ;
 				process.ActivityType = act.ActivityType;
 				process.Priority = docProcess.EntityProcess.Priority;
 				process.NextActivityId = docProcess.NextActivityId;
@@ -347,13 +347,11 @@ namespace Brateria.Enterprise.Core
 				// Runs after ProcessState was copied, so it overrides that copy. The process
 				// becomes InProgress unless this is an Analysis activity or the state is one of
 				// the listed analysis or waiting states.
-				if (act.ActivityType != ActivityTypes.Analysis
-					&& process.ProcessState != ProcessStates.AnalyzeComplete
-					&& process.ProcessState != ProcessStates.WaitingForAmendment
-					&& process.ProcessState != ProcessStates.WaitingForExkaDispatch
-					&& process.ProcessState != ProcessStates.WaitingForDigitalDispatch)
+				if (act.ActivityType != ActivityTypes.Other
+					&& process.ProcessState != ProcessStates.Processed
+					&& process.ProcessState != ProcessStates.Validating)
 				{
-					process.ProcessState = ProcessStates.InProgress;
+					process.ProcessState = ProcessStates.WorkflowPending;
 				}
 
 				var processStep = new ProcessStep
@@ -366,7 +364,7 @@ namespace Brateria.Enterprise.Core
 					ActivityId = act.Id,
 					ActivityType = act.ActivityType,
 					StartProcessTime = DateTime.Now,
-					State = ActivityStates.Idle,
+					State = ActivityStates.Ready,
 					User = user,
 					ObjectPath = stateObjectPath,
 				};

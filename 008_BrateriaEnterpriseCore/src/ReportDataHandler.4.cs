@@ -23,7 +23,7 @@ public partial class ReportDataHandler
     /// <param name="procState"></param>
     /// <param name="note"></param>
     public void LogEndProcessStep(SqlDbContext dbContext, DataBaseSettings dbSettings, BaseDocumentProcess docProcess,
-        ActivityStates stepState, ActivityStates procState, string note, bool isExternalState = false, ActivityTypes activityType = ActivityTypes.NotSet)
+        ActivityStates stepState, ActivityStates procState, string note, bool isExternalState = false, ActivityTypes activityType = ActivityTypes.Other)
     {
         // The context is set only inside the try, so it stays null if GetDbContext throws.
         SqlDbContext dbUsedContext = null;
@@ -50,7 +50,7 @@ public partial class ReportDataHandler
                 orgProc.ProcessState = docProcess.EntityProcess.ProcessState;
             }
             
-            // On a step error, the run is flagged ReadyToBeRestored only if its workflow stores
+            // On a step error, the run is flagged ReprocessPending only if its workflow stores
             // batch states and some earlier non-queue step recorded an ObjectPath. The pause cases
             // below overwrite this flag, but the default case keeps it.
             if (stepState == ActivityStates.Error)
@@ -62,7 +62,7 @@ public partial class ReportDataHandler
                                                             p.ActivityType != ActivityTypes.Queue &&
                                                             !string.IsNullOrEmpty(p.ObjectPath)))
                     {
-                        orgProc.ProcessState = ProcessStates.ReadyToBeRestored;
+                        orgProc.ProcessState = ProcessStates.ReprocessPending;
                     }
                 }
             }
@@ -83,7 +83,7 @@ public partial class ReportDataHandler
                 
                 case ActivityStates.PauseManual:
                     orgProc.ActivityState = ActivityStates.Ready;
-                    orgProc.ProcessState = ProcessStates.Suspended;
+                    orgProc.ProcessState = ProcessStates.UserSuspendedExternal;
                     break;
 
                 case ActivityStates.AgentWait:
@@ -207,8 +207,8 @@ public partial class ReportDataHandler
         => UpdateSkippedZoneSelectionProcess(
             dbSettings,
             docProcess,
-            ProcessStates.Pending,
-            ActivityStates.Finished,
+            ProcessStates.WorkflowPending,
+            ActivityStates.Completed,
             zoneSelectionActivityId,
             zoneSelectionActivityName,
             objectPath,
@@ -303,8 +303,8 @@ public partial class ReportDataHandler
             var orgProc = context.Processes.Where(p => p.Id == docProcess.ProcessId).Single();
             orgProc.ProcessState = procState;
             orgProc.ActivityState = state;
-            // ProcessState ends as WaitingInWorkflow whatever procState was passed.
-            orgProc.ProcessState = ProcessStates.WaitingInWorkflow;
+            // ProcessState ends as WorkflowPending whatever procState was passed.
+            orgProc.ProcessState = ProcessStates.WorkflowPending;
             orgProc.NextActivityId = new Guid("33333333-3333-3333-3333-333333333333");
             orgProc.NextActivityName = "StartProcess";
             orgProc.LicenseCount = Math.Max(docProcess.DocLicenseCount, orgProc.LicenseCount);
@@ -333,7 +333,7 @@ public partial class ReportDataHandler
                 ? step.DocCountErrStart
                 : docProcess.AllExportDocumentsError.Count;
             step.EndProcessTime = DateTime.Now;
-            step.State = ActivityStates.Finished;
+            step.State = ActivityStates.Completed;
             step.Note = note;
             context.SaveChanges();
         }
@@ -368,8 +368,8 @@ public partial class ReportDataHandler
             var orgProc = context.Processes.Where(p => p.Id == docProcess.ProcessId).Single();
             orgProc.ProcessState = procState;
             orgProc.ActivityState = state;
-            // ProcessState ends as WaitingInRules whatever procState was passed.
-            orgProc.ProcessState = ProcessStates.WaitingInRules;
+            // ProcessState ends as RuleMatchPending whatever procState was passed.
+            orgProc.ProcessState = ProcessStates.RuleMatchPending;
             orgProc.NextActivityId = new Guid("11111111-1111-1111-1111-111111111111");
             orgProc.NextActivityName = "RuleMatching";
             orgProc.LicenseCount = Math.Max(docProcess.DocLicenseCount, orgProc.LicenseCount);

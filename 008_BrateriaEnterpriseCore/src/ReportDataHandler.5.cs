@@ -225,13 +225,13 @@ namespace Brateria.Enterprise.Core
 							{
 								case Common.Interfaces.ActivityInterface.ActivityTypes.Stuf:
 								case Common.Interfaces.ActivityInterface.ActivityTypes.Boolean:
-									ruleContainerType = RuleContainerTypes.Condition;
+									ruleContainerType = RuleContainerTypes.RuleCondition;
 									break;
 								case Common.Interfaces.ActivityInterface.ActivityTypes.Split:
-									ruleContainerType = RuleContainerTypes.Original;
+									ruleContainerType = RuleContainerTypes.Workflow;
 									break;
 								case Common.Interfaces.ActivityInterface.ActivityTypes.UnZip:
-									ruleContainerType = RuleContainerTypes.Cover;
+									ruleContainerType = RuleContainerTypes.Completion;
 									break;
 								default:
 									throw new Exception("Unhandled ActivityType: " + actContainer.ActivityType);
@@ -352,7 +352,7 @@ namespace Brateria.Enterprise.Core
 
 					#region Profiles
 					// Check profiles which are in another project in the database
-					foreach (SettingsProfile objectSettings in ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId && (p as ValidationSettings).InvalidValidationAction == InvalidValidationActions.GoTo_OnInvalidValidation)
+					foreach (SettingsProfile objectSettings in ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId && (p as ValidationSettings).InvalidValidationAction == InvalidValidationActions.SendToValidationModule)
 							.Union(ProfilesCollection.ZoneSelectionSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId))
 							.Union(ProfilesCollection.DocReviewSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId)))
 					{
@@ -371,7 +371,7 @@ namespace Brateria.Enterprise.Core
 					}
 
 					// Add or update all profiles to project db
-					foreach (SettingsProfile objectSettings in ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId && (p as ValidationSettings).InvalidValidationAction == InvalidValidationActions.GoTo_OnInvalidValidation)
+					foreach (SettingsProfile objectSettings in ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId && (p as ValidationSettings).InvalidValidationAction == InvalidValidationActions.SendToValidationModule)
 							.Union(ProfilesCollection.ZoneSelectionSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId))
 							.Union(ProfilesCollection.DocReviewSettingsProfiles.Where(p => !p.IsDefault && p.ProjectId == Global.LoadedConfigId)))
 					{

@@ -474,7 +474,7 @@ public partial class ReportDataHandler
                 // sort order, not the newest by time. Collect steps, steps without an object path,
                 // and the one excluded id are never chosen.
                 var lastProcessSteps = dbContext.ProcessSteps
-                    .Where(p => p.Process.Id == docProcess.ProcessId && p.ActivityType != ActivityTypes.Collect &&
+                    .Where(p => p.Process.Id == docProcess.ProcessId && p.ActivityType != ActivityTypes.Import &&
                                 !string.IsNullOrWhiteSpace(p.ObjectPath) && p.ActivityId != new Guid("22222222-2222-2222-2222-222222222222"))
                     .OrderByDescending(p => p.ActivityId).FirstOrDefault();
                 // With no usable step nothing is changed and false is returned.
@@ -489,13 +489,13 @@ public partial class ReportDataHandler
                 {
                     process.NextActivityId = new Guid("33333333-3333-3333-3333-333333333333");
                     process.NextActivityName = "StartProcess";
-                    process.ProcessState = ProcessStates.Start;
+                    process.ProcessState = ProcessStates.ImportPending;
                 }
                 else
                 {
                     process.NextActivityId = lastProcessSteps.ActivityId;
                     process.NextActivityName = lastProcessSteps.ActivityName;
-                    process.ProcessState = ProcessStates.WaitForNextActivity;
+                    process.ProcessState = ProcessStates.WorkflowPending;
                 }
 
                 process.ExternalProcessObjectPath = lastProcessSteps.ObjectPath;

@@ -74,7 +74,7 @@ public partial class ReportDataHandler
                         PageLicenseCount = docProcess.AnoPageLicenseCount,
                         PageCount = docProcess.PageCount,
 
-                        ObjectDeleted = docProcess.ObjectDeleted || state == ProcessStates.Deleted,
+                        ObjectDeleted = docProcess.ObjectDeleted || state == ProcessStates.UserDeleted,
 
                            ProcessState = state,
 
@@ -166,7 +166,7 @@ public partial class ReportDataHandler
                 CallBackHandler callbackHandler = new CallBackHandler();
                 // process.CallbackUri is read from the entity already loaded in memory, so it is
                 // still available after the row has been deleted.
-                callbackHandler.SendProcessNotification(process.CallbackUri, docProcess.ProcessId, CallbackStates.ExtendedValidationResult, _progress);
+                callbackHandler.SendProcessNotification(process.CallbackUri, docProcess.ProcessId, CallbackStates.DownloadReady, _progress);
             }
         }
         catch (Exception e)
@@ -259,13 +259,13 @@ public partial class ReportDataHandler
                 throw new StateLockedException();
 
             // force Next activity if available
-            if (process.ProcessState != ProcessStates.Completed && processStepId == 0 && ( process.ActivityState == ActivityStates.Error || process.ActivityState == ActivityStates.Processing))
+            if (process.ProcessState != ProcessStates.Processed && processStepId == 0 && ( process.ActivityState == ActivityStates.Error || process.ActivityState == ActivityStates.Processing))
             {
                 // With no step given, a process that is not completed and is in Error or
                 // Processing is pointed at the newest non-monitor step, by Id, that still has an
                 // ObjectPath; if there is none, First throws and the caller gets
                 // UpdateDbException.
-                processStepId = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Monitor && !String.IsNullOrEmpty(p.ObjectPath))
+                processStepId = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor && !String.IsNullOrEmpty(p.ObjectPath))
                                        .OrderByDescending(p => p.Id)
                                        .First().Id;
             }
@@ -279,7 +279,7 @@ public partial class ReportDataHandler
             {
                 if (!string.IsNullOrEmpty(user))
                 {
-                    var lastValidState = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Monitor).OrderByDescending(p => p.ActivityId).First();
+                    var lastValidState = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor).OrderByDescending(p => p.ActivityId).First();
 
                     // update priority
                     process.Priority = newPriority;
@@ -296,11 +296,11 @@ public partial class ReportDataHandler
                                              DocCountErrEnd   = lastValidState.DocCountErrEnd,
                                              ActivityName     = "Monitor",
                                              ActivityId       = Guid.Empty,
-                                             ActivityType     = ActivityTypes.Monitor,
+                                             ActivityType     = ActivityTypes.ModuleMonitor,
                                              Note             = note,
                                              StartProcessTime = timeAdded,
                                              EndProcessTime   = timeAdded,
-                                             State            = ActivityStates.Success,
+                                             State            = ActivityStates.Completed,
                                              User             = user,
                                              ObjectPath = null
                                          };
@@ -311,7 +311,7 @@ public partial class ReportDataHandler
             // Update next activity
             if (processStepId > 0)
             {
-                var procStepQ = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Monitor);
+                var procStepQ = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor);
                 // First throws if processStepId is not a non-monitor step of this process, which
                 // ends up as UpdateDbException.
                 var targetStep = procStepQ.First( p=> p.Id == processStepId);
@@ -319,7 +319,7 @@ public partial class ReportDataHandler
                 process.NextActivityName = targetStep.ActivityName;
                 process.ExternalProcessObjectPath = targetStep.ObjectPath;
 
-                process.ProcessState = ProcessStates.ExecuteNextActivity;
+                process.ProcessState = ProcessStates.WorkflowPending;
 
                 // Clearing ObjectPath on every later non-monitor step removes them from the
                 // resumable set, because the forced step selection above and GetStoredBatchStates
@@ -339,7 +339,7 @@ public partial class ReportDataHandler
                                    ActivityName     = targetStep.ActivityName,
                                    ActivityId       = targetStep.ActivityId,
                                    StartProcessTime = DateTime.Now,
-                                   State            = ActivityStates.Queued,
+                                   State            = ActivityStates.Reserved,
                                    User             = user,
                                    ObjectPath = null
                                };
@@ -397,7 +397,7 @@ public partial class ReportDataHandler
             {
                 // These are the non-monitor steps that still have a stored ObjectPath, which are
                 // the points a process can be resumed from.
-                var processSteps = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Monitor && !String.IsNullOrEmpty(p.ObjectPath)).ToList();
+                var processSteps = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor && !String.IsNullOrEmpty(p.ObjectPath)).ToList();
                 return processSteps;
             }
         }
@@ -474,7 +474,7 @@ public partial class ReportDataHandler
                 // The id list is translated into a SQL IN filter, and a name is returned only if
                 // one of its statistics processes ran in a SingleMessageStandalone container; an
                 // empty list gives an empty result.
-                var objects = context.ImportedObjects.Where(msg => objectIds.Contains(msg.Name) && msg.StatsProcesses.Any(p => p.ExecutionContainer.ContainerType == ContainerTypes.SingleMessageStandalone)).Select(msg => msg.Name);
+                var objects = context.ImportedObjects.Where(msg => objectIds.Contains(msg.Name) && msg.StatsProcesses.Any(p => p.ExecutionContainer.ContainerType == ContainerTypes.Workflow)).Select(msg => msg.Name);
                 return objects.ToList();
             }
         }
@@ -573,7 +573,7 @@ public partial class ReportDataHandler
         if (!settings.IsPurgeDatabase)
             return 0;
 
-        _progress.Report(new ProgressMessage("Initiating database purge", 0, ProgressTypes.Verbose));
+        _progress.Report(new ProgressMessage("Initiating database purge", 0, ProgressTypes.Obsolete));
         try
         {
             var recordCount = 0;
@@ -589,7 +589,7 @@ public partial class ReportDataHandler
                 // The count is taken before the delete and is what gets reported as RecordsPurged,
                 // not the number of rows the delete statement removed.
                 recordCount = processes.Count();
-                _progress.Report(new ProgressMessage("Processes to purge: " + recordCount, 0, ProgressTypes.Verbose));
+                _progress.Report(new ProgressMessage("Processes to purge: " + recordCount, 0, ProgressTypes.Obsolete));
                 // Cancellation is checked only here, before anything is deleted; after this point
                 // the purge runs to the end.
                 if (_ct.IsCancellationRequested) return recordCount;
@@ -614,7 +614,7 @@ public partial class ReportDataHandler
 
                 history.PurgeSuccess  = true;
                 history.RecordsPurged = recordCount;
-                _progress.Report(new ProgressMessage("Records purged: " + recordCount, 0, ProgressTypes.Verbose));
+                _progress.Report(new ProgressMessage("Records purged: " + recordCount, 0, ProgressTypes.Obsolete));
                 
             }
 

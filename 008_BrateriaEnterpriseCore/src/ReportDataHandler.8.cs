@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Core
                 return 0;
 
             _progress.Report(new ProgressMessage(String.Format("Initiating archived files purge"),
-                0, ProgressTypes.Internal));
+                0, ProgressTypes.Obsolete));
             try
             {
                 int deletedFiles = 0;
@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Core
                 history.PurgeSuccess = true;
                 history.FilesPurged = deletedFiles;
                 _progress.Report(new ProgressMessage(String.Format("Files purged: " + deletedFiles),
-                    0, ProgressTypes.Internal));
+                    0, ProgressTypes.Obsolete));
                 return deletedFiles;
             }
             catch (Exception ex)

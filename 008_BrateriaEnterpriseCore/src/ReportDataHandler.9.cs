@@ -16,8 +16,8 @@ public partial class ReportDataHandler
     /// </summary>
     private static readonly ProcessStates[] ResumeProcessStates =
     {
-        ProcessStates.ExternallyProcessing, ProcessStates.Pending, ProcessStates.RestartPending, ProcessStates.SendToErrorPending, ProcessStates.ResumePending,
-        ProcessStates.Reprocess, ProcessStates.ProcessedDelete, ProcessStates.ExternallyCancel, ProcessStates.ExternallySuspend
+        ProcessStates.Validating, ProcessStates.WorkflowPending, ProcessStates.UnfinishedImport, ProcessStates.SendToErrorPending, ProcessStates.ResumePending,
+        ProcessStates.ReprocessPending, ProcessStates.DeletionPending, ProcessStates.ExternalCancellationPending, ProcessStates.ExternalSuspendedPending
     };
 
     /// <summary>
@@ -98,8 +98,8 @@ public partial class ReportDataHandler
             .Select(p => new ServiceProcessSelection
             {
                 Process = p,
-                Category = p.ProcessState == ProcessStates.Reprocess || p.ProcessState == ProcessStates.ProcessedDelete ||
-                           p.ProcessState == ProcessStates.ExternallyCancel || p.ProcessState == ProcessStates.ExternallySuspend ? 1 : 0
+                Category = p.ProcessState == ProcessStates.ReprocessPending || p.ProcessState == ProcessStates.DeletionPending ||
+                           p.ProcessState == ProcessStates.ExternalCancellationPending || p.ProcessState == ProcessStates.ExternalSuspendedPending ? 1 : 0
             });
     }
 

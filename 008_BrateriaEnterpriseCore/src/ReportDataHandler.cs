@@ -207,10 +207,10 @@ namespace Brateria.Enterprise.Core
                                 .FirstOrDefault();
                             fileName = info.MessageID;
                             break;
-                        case ImportObjectTypes.Watched:
-                        case ImportObjectTypes.Mail:
-                        case ImportObjectTypes.OutlookMsg:
-                        case ImportObjectTypes.Api:
+                        case ImportObjectTypes.File:
+                        case ImportObjectTypes.Ews:
+                        case ImportObjectTypes.FileMsg:
+                        case ImportObjectTypes.FileGroupApi:
                             // An empty file name falls back to the folder name, so a folder item
                             // is registered under its folder path.
                             fileName = string.IsNullOrEmpty(info.FileNameFull) ? info.FolderNameFull : info.FileNameFull;

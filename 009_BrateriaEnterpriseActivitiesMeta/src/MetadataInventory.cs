@@ -60,7 +60,7 @@ public class MetadataInventory : IActivity
             var fileName = doc.Media[0].FileName;
             try
             {
-                _progress?.Report(new ProgressMessage($"Reading metadata : {fileName}", _processId, ProgressTypes.Debug));
+                _progress?.Report(new ProgressMessage($"Reading metadata : {fileName}", _processId, ProgressTypes.Obsolete));
                 var reading = Task.Run(() => ReadMetadata(fileName), _ct);
                 if (!reading.Wait(TimeSpan.FromSeconds(_settings.Timeout), _ct))
                 {

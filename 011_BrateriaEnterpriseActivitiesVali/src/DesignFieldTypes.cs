@@ -16,10 +16,6 @@ public enum DesignFieldTypes
 	/// <summary>
 	/// Combobox
 	/// </summary>
-	Combobox = 2,
-
-	// Other spellings the portal uses for the members above.
-	CheckBox = Checkbox,
-	ComboBox = Combobox
+	Combobox = 2
 }
 }

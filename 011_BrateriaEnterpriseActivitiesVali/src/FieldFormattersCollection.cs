@@ -357,7 +357,7 @@ public class FieldFormattersCollection
                 v.ObjectId = item.Id;
                 v.ObjectTypeString = item.GetType().Name;
                 v.ObjectName = item.Name;
-                v.ObjectType = ValidateResult.ObjectTypes.Formatter;
+                v.ObjectType = ValidateResult.ObjectTypes.FieldFormatter;
 
                 result.Add(v);
             }

@@ -16,10 +16,6 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// SendToError
 		/// </summary>
 		[Description("Send batch to error flow")]
-		SendToError = 1,
-		ContinueProcess = SendToValidationModule,
-		Throw = SendToError,
-		// The core's database synchronization stores the profiles whose invalid batches go to the validation module.
-		GoTo_OnInvalidValidation = SendToValidationModule
+		SendToError = 1
 	}
 }

@@ -25,7 +25,7 @@ public class ScriptEventHelper
 
         // The IDE in advanced designer mode builds in memory, the IDE otherwise uses the compiled
         // assembly, and outside the IDE the assembly is found by the project id in its full name.
-        if (Global.ExecutingAssembly==ExecutingAssembly.IDE)
+        if (Global.ExecutingAssembly==ExecutingAssembly.Designer)
         {
             if (Global.IsDesignerModeAdvanced)
             {
@@ -66,7 +66,7 @@ public class ScriptEventHelper
         // derive from ValidationScriptBase.
         _script = (ValidationScriptBase)Activator.CreateInstance(selectedClass);
 
-        _script.SourceApplication = SourceApplications.AutoCheck;
+        _script.SourceApplication = SourceApplications.ValidationActivity;
         _script.LogInfo = s => progress.Report(new ProgressMessage(s, processId,ProgressTypes.Error));
         _script.LogMsg = s => progress.Report(new ProgressMessage(s, processId));
         _script.Batch = new SCProcess();

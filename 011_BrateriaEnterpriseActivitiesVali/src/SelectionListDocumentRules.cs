@@ -94,7 +94,7 @@ public static class SelectionListDocumentRules
                 return new ValidationRuleResult(AllowEmptyField, "Date cannot be empty");
             try
             {
-                alternative.Value = formatter.FormatValue(alternative.Value, null!, null, ct, SrcApplications.Customized)!;
+                alternative.Value = formatter.FormatValue(alternative.Value, null!, null, ct, SrcApplications.Other)!;
                 var date = DateTime.ParseExact(alternative.Value, formatter.OutputFormat, CultureInfo.InvariantCulture);
                 var reference = settings.ReferenceDate;
                 if (settings.CheckDaysBefore && date < reference.AddDays(-settings.DaysBefore))

@@ -228,7 +228,7 @@ public sealed class SelectionListScriptBundle
 
     sealed class PinnedFormatter(Type type, string actor) : FieldFormatterBase
     {
-        public override FieldFormatterTypes FieldFormatterType => FieldFormatterTypes.Post;
+        public override FieldFormatterTypes FieldFormatterType => FieldFormatterTypes.Script;
 
         public override string FormatValue(string value, Action<string> logMsg, Action<string> logInfo,
             CancellationToken ct, SrcApplications source)
@@ -263,8 +263,8 @@ public sealed class SelectionListScriptBundle
             script.CurrentUser = actor;
             script.CancellationToken = ct;
             script.SourceApplication = SourceApplications.Telemetry;
-            script.LogMsg = message => progress.Report(new ProgressMessage(message, processId, ProgressTypes.Info));
-            script.LogInfo = message => progress.Report(new ProgressMessage(message, processId, ProgressTypes.Detail));
+            script.LogMsg = message => progress.Report(new ProgressMessage(message, processId, ProgressTypes.Normal));
+            script.LogInfo = message => progress.Report(new ProgressMessage(message, processId, ProgressTypes.Obsolete));
             var sc = new SCExtractionResult();
             sc.Initialize(field);
             var scriptResult = script.Validate(new SCDocument(doc), sc);

@@ -379,29 +379,29 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
             if (!IsVisible && !IsAlwaysValid)
             {
                 if (ValidationRule != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a validation rule set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a validation rule set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (ValidationRule2 != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a validation rule 2 set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a validation rule 2 set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (Formatter != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a formatter set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but has a formatter set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (IsRequired)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but is required. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but is required. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (IsConfirm)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but marked to be confirmed", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is hidden but marked to be confirmed", Common.Interfaces.ValidateResult.Weights.Error));
             }
 
             if (IsReadOnly && !IsAlwaysValid)
             {
                 if (ValidationRule != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a validation rule set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a validation rule set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (ValidationRule2 != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a validation rule 2 set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a validation rule 2 set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (Formatter != null)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a formatter set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but has a formatter set. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (IsRequired)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but is required. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but is required. Please mark as always valid", Common.Interfaces.ValidateResult.Weights.Error));
                 if (IsConfirm)
-                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but marked to be confirmed", Common.Interfaces.ValidateResult.Weights.Critical));
+                    result.Add(new Common.Interfaces.ValidateResult("Field '" + Name + "' is readonly but marked to be confirmed", Common.Interfaces.ValidateResult.Weights.Error));
             }
                 
             // The id is set but resolves to nothing through the stored copy, handler or

@@ -71,9 +71,9 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
             // Both findings are low weight. A Multi profile cannot be mapped to a single document
             // type.
             if (_profileId != Guid.Empty && Profile == null)
-                result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile was set but does not exist", Common.Interfaces.ValidateResult.Weights.Low));
+                result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile was set but does not exist", Common.Interfaces.ValidateResult.Weights.Warning));
             else if (Profile.ProfileType == ValidationProfileTypes.Multi)
-                result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile cannot be multi validation", Common.Interfaces.ValidateResult.Weights.Low));
+                result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile cannot be multi validation", Common.Interfaces.ValidateResult.Weights.Warning));
 
             return result;
         }

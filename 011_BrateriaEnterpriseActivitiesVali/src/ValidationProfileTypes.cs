@@ -17,16 +17,5 @@ public enum ValidationProfileTypes
 	/// </summary>
 	[Description("Multiple document type validation")]
 	Multi = 1,
-	// Other names the callers use (004, 008, 014, 018): one profile for every document, or
-	// a profile that maps document types to single profiles.
-	Doc = Single,
-	Document = Single,
-	DocumentType = Single,
-	SingleProfile = Single,
-	Global = Single,
-	PageCounter = Single,
-	Multiple = Multi,
-	Mapped = Multi,
-	ProfileMapping = Multi,
 }
 }

@@ -543,7 +543,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 					r.ObjectId = item.Id;
 					r.ObjectTypeString = item.GetType().Name;
 					r.ObjectName = item.Name;
-					r.ObjectType = ValidateResult.ObjectTypes.Validation;
+					r.ObjectType = ValidateResult.ObjectTypes.ValidationRule;
 					result.Add(r);
 				}
 			}

@@ -455,7 +455,7 @@ public class ValidationSettings : SettingsProfile, IScriptObject
         var ls = new List<ValidateResult>();
         // The script class check only runs in the Manager assembly. The other checks below run
         // everywhere.
-        if (Global.ExecutingAssembly == ExecutingAssembly.Manager)
+        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
         {
             var s = ScriptHandler.GetScriptClassValidationError(Name, FolderName);
             if (s != null) ls.Add(new ValidateResult(s));
@@ -710,10 +710,10 @@ public class ValidationSettings : SettingsProfile, IScriptObject
         if (!string.IsNullOrWhiteSpace(StoredScript))
             switch (logic)
             {
-                case RulePasteLogic.Create:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript, false, true);
                     break;
-                case RulePasteLogic.Add:
+                case RulePasteLogic.Duplicate:
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript, true, true);
                     break;
                 case RulePasteLogic.Overwrite:

@@ -207,7 +207,7 @@ namespace Brateria.Enterprise.Activities.Merge
 						{
 							if (wfd.Media.Count > 1)
 							{
-								_progress.Report(new ProgressMessage("Merging media (" + wfd.Media.Count + ") of document: " + Path.GetFileName(wfd.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.FileChanged));
+								_progress.Report(new ProgressMessage("Merging media (" + wfd.Media.Count + ") of document: " + Path.GetFileName(wfd.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.Normal));
 								MergePdf(settings, wfd);
 							}
 						}
@@ -222,7 +222,7 @@ namespace Brateria.Enterprise.Activities.Merge
 				{
 					if (wfd.Media.Count > 1)
 					{
-						_progress.Report(new ProgressMessage("Merging media (" + wfd.Media.Count + ") of document: " + Path.GetFileName(wfd.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.FileChanged));
+						_progress.Report(new ProgressMessage("Merging media (" + wfd.Media.Count + ") of document: " + Path.GetFileName(wfd.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.Normal));
 						MergePdf(settings, wfd);
 					}
 				}
@@ -252,7 +252,7 @@ namespace Brateria.Enterprise.Activities.Merge
 		/// </summary>
 		public bool MergeToPrevious(WorkflowDocument currDoc, WorkflowDocument prevDoc, MergeSettings settings, List<WorkflowDocument> documentCollection)
 		{
-			_progress.Report(new ProgressMessage("Merging structure of document: " + Path.GetFileName(currDoc.Media.FirstOrDefault()!.FileName) + " with document: " + Path.GetFileName(prevDoc.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.FileChanged));
+			_progress.Report(new ProgressMessage("Merging structure of document: " + Path.GetFileName(currDoc.Media.FirstOrDefault()!.FileName) + " with document: " + Path.GetFileName(prevDoc.Media.FirstOrDefault()!.FileName), _processId, ProgressTypes.Normal));
 			var prevExtractionResults = prevDoc.ExtractionResults?.Results;
 
 			// Captured before prevDoc.Media grows, so merged alternatives point past the existing
@@ -404,7 +404,7 @@ namespace Brateria.Enterprise.Activities.Merge
 				combinedMedium.IsForceStandardTextExtraction = false;
 			}
 
-			_progress.Report(new ProgressMessage("Merging media to " + Path.GetFileName(combinedMedium.FileName), _processId, ProgressTypes.FileChanged));
+			_progress.Report(new ProgressMessage("Merging media to " + Path.GetFileName(combinedMedium.FileName), _processId, ProgressTypes.Normal));
 			using (var combinedPdf = new Aspose.Pdf.Document(lst[0].FileName))
 			{
 				// Starts at the first file's page count and grows by each appended file, so
@@ -416,7 +416,7 @@ namespace Brateria.Enterprise.Activities.Merge
 				combinedMedium.PageCount = combinedPdf.Pages.Count;
 				for (var i = 1; i < lst.Count; i++)
 				{
-					_progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(lst[i].FileName), _processId, ProgressTypes.FileChanged));
+					_progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(lst[i].FileName), _processId, ProgressTypes.Normal));
 					var pdf = new Aspose.Pdf.Document(lst[i].FileName);
 					lst[i].PageCount = pdf.Pages.Count;
 					pdfs.Add(pdf);
@@ -440,7 +440,7 @@ namespace Brateria.Enterprise.Activities.Merge
 					combinedPdf.Pages.Add(pdf.Pages);
 				}
 				combinedMedium.PageCount = combinedPdf.Pages.Count;
-				_progress.Report(new ProgressMessage("Saving merged file", _processId, ProgressTypes.FileChanged));
+				_progress.Report(new ProgressMessage("Saving merged file", _processId, ProgressTypes.Normal));
 				combinedPdf.Save(combinedMedium.FileName);
 			}
 			// Source documents are disposed only after the combined file is saved, because its
@@ -614,7 +614,7 @@ namespace Brateria.Enterprise.Activities.Merge
 
 			try
 			{
-				_progress.Report(new ProgressMessage("Optimizing merged recognition PDF", _processId, ProgressTypes.FileChanged));
+				_progress.Report(new ProgressMessage("Optimizing merged recognition PDF", _processId, ProgressTypes.Normal));
 				var optimizer = new PdfSizeOptimizer();
 				optimizer.Optimize(medium.FileName, tempFileName);
 
@@ -635,7 +635,7 @@ namespace Brateria.Enterprise.Activities.Merge
 			}
 			catch (Exception ex)
 			{
-				_progress.Report(new ProgressMessage("Enhanced compression failed: " + ex.Message, _processId, ProgressTypes.FileChanged));
+				_progress.Report(new ProgressMessage("Enhanced compression failed: " + ex.Message, _processId, ProgressTypes.Normal));
 			}
 			finally
 			{

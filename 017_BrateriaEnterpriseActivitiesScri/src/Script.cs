@@ -45,7 +45,7 @@ public class Script(IProgress<ProgressMessage> progress, int processId, Cancella
         // Set up the delegates
         obj.CancellationToken = _ct;
         obj.LogMsg = s => _progress.Report(new ProgressMessage(s, _processId));
-        obj.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Info));
+        obj.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Normal));
         // Both lookups resolve against this call's document process and populator.
         obj.GetValueAsPath = s => pop.ConvertPath(s, docProcess);
         obj.GetValueAsText = s => pop.ConvertText(s, docProcess);
@@ -82,7 +82,7 @@ public class Script(IProgress<ProgressMessage> progress, int processId, Cancella
         // Set up the delegates
         obj.CancellationToken = _ct;
         obj.LogMsg = s => _progress.Report(new ProgressMessage(s, _processId));
-        obj.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Info));
+        obj.LogInfo = s => _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Normal));
         obj.GetValueAsPath = s => pop.ConvertPath(s, docProcess);
         obj.GetValueAsText = s => pop.ConvertText(s, docProcess);
 

@@ -145,8 +145,8 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                     var docToDuplicate = docProcess.Attachments.Where(p =>
                             p.DocumentState.State != DocumentState.DocumentStates.MultiClassificationTarget &&
                             p.DocumentState.State != DocumentState.DocumentStates.AutoClassificationTarget &&
-                            p.OriginType != OriginTypes.Indexed && p.OriginType != OriginTypes.Extracted &&
-                            p.OriginType != OriginTypes.Unzipped &&
+                            p.OriginType != OriginTypes.Indexed && p.OriginType != OriginTypes.EmbeddedFile &&
+                            p.OriginType != OriginTypes.Archive &&
                             (dv.DocumentTypeName.Equals("--") || p.DocumentTypes.Any(q =>
                                 q.Name.Equals(dv.DocumentTypeName,
                                     StringComparison.InvariantCultureIgnoreCase))))
@@ -182,7 +182,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                         docsToInsert.Add(current1.Clone()); ;
                     }
 
-                    docsToInsert.ForEach(p => p.OriginType = OriginTypes.Duplicated);
+                    docsToInsert.ForEach(p => p.OriginType = OriginTypes.DuplicatedFile);
 
                     break;
 
@@ -371,7 +371,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
 
             foreach (var file in files)
             {
-                _progress.Report(new ProgressMessage($"Inserting file: {FormatSourceForProgress(file)}", _processId, ProgressTypes.Log));
+                _progress.Report(new ProgressMessage($"Inserting file: {FormatSourceForProgress(file)}", _processId, ProgressTypes.Normal));
 
                 if (TryCreateHttpDownloadUri(file, out var uri))
                 {
@@ -405,7 +405,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                                 {
                                     newDocs.Add(new WorkflowDocument(Path.GetFileName(fileName), filePath)
                                     {
-                                        OriginType = OriginTypes.Inserted,
+                                        OriginType = OriginTypes.InsertedFile,
                                         ExtractionResults = new ExtractionResults()
                                     });
                                 }
@@ -430,7 +430,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                             // In the CommonService process the class comes from the compiled
                             // scripting assembly. Otherwise it comes from an already loaded
                             // assembly whose full name contains the project id.
-                            if (Global.ExecutingAssembly == ExecutingAssembly.CommonService)
+                            if (Global.ExecutingAssembly == ExecutingAssembly.Service)
                             {
                                 var sAssembly = ScriptHandler.GetCompilationAssembly(_ct).Result;
 
@@ -449,7 +449,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                             }
 
                             Action<string> logAction = (s) => { _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Message)); };
-                            Action<string> infoAction = (s) => { _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Log)); };
+                            Action<string> infoAction = (s) => { _progress.Report(new ProgressMessage(s, _processId, ProgressTypes.Normal)); };
 
                             // The script class must derive from FileInsertionDownloadScriptBase
                             // and have a public parameterless constructor, or this line throws.
@@ -488,7 +488,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                             {
                                 newDocs.Add(new WorkflowDocument(Path.GetFileName(fileName), filePath)
                                 {
-                                    OriginType = OriginTypes.Inserted,
+                                    OriginType = OriginTypes.InsertedFile,
                                     ExtractionResults = new ExtractionResults()
                                 });
                             }
@@ -528,7 +528,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
                     {
                         newDocs.Add(new WorkflowDocument(Path.GetFileName(validatedSource), filePath)
                         {
-                            OriginType = OriginTypes.Inserted,
+                            OriginType = OriginTypes.InsertedFile,
                             ExtractionResults = new ExtractionResults()
                         });
                     }
@@ -1001,7 +1001,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion
 
             foreach (var current in doc.ExportDocuments)
             {
-                current.OriginType = OriginTypes.Inserted;
+                current.OriginType = OriginTypes.InsertedFile;
                 current.ExtractionResults = new ExtractionResults();
             }
 

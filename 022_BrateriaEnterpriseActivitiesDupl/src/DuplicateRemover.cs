@@ -65,7 +65,7 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval
             if (settings.DupRemovalType == DupRemovalTypes.ExactMatchInventory)
             {
                 var db = settings.ResolveDatabase() as IRelationalDataBaseSettings;
-                if (db is null || db.DbType != RelationalDbTypes.PostgreSQL)
+                if (db is null || db.DbType != RelationalDbTypes.PostgreSql)
                 {
                     throw new InvalidOperationException(
                         "Exact duplicate rebuild requires an existing PostgreSQL Inventory database profile.");

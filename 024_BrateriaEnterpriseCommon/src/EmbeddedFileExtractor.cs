@@ -39,7 +39,7 @@ namespace Brateria.Enterprise.Common
     /// </summary>
     private static bool ShouldExtract(EmbeddedFileHandling fileHandling)
     {
-      return fileHandling is EmbeddedFileHandling.ParseAndClear or EmbeddedFileHandling.ParseAndKeep;
+      return fileHandling is EmbeddedFileHandling.ParseAndClear or EmbeddedFileHandling.Parse;
     }
 
     /// <summary>

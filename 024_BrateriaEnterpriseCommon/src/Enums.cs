@@ -26,51 +26,7 @@ public enum ActivityStates
     AgentWait = 12,
 
     // Other names the callers use; each means the member it is set to.
-    None = Ready,
-    Unknown = Ready,
-    Init = Ready,
-    Todo = Ready,
-    Free = Ready,
-    Idle = Ready,
-    Queued = Reserved,
-    ValidationFree = Ready,
-    ManualValidationReady = Ready,
-    accept_without_redaction = Ready,
-    Waiting = Suspended,
-    waiting = Suspended,
-    WaitForInput = Suspended,
-    Pending = Suspended,
-    Paused = Suspended,
-    PauseTimeOut = Suspended,
-    Blocked = Suspended,
-    Finished = Completed,
-    Successful = Completed,
-    Success = Completed,
-    Succeeded = Completed,
-    Done = Completed,
-    Ok = Completed,
-    Closed = Completed,
-    DocumentReviewComplete = Completed,
-    Skipped = Completed,
-    accept_and_update = Completed,
-    cancel_and_update = Rejected,
-    Cancelled = Rejected,
-    Lock = Reserved,
-    Locked = Reserved,
-    ManualValidation = Reserved,
-    Validation = Reserved,
-    Pending_Validation = Reserved,
-    ValidationPending = Reserved,
-    Failed = Error,
-    Issue = Error,
-    Unavailable = Missing,
-    InProgress = Processing,
-    Running = Processing,
-    Started = Processing,
-    Busy = Processing,
-    StartLoop = Processing,
-    Deleted = Delete,
-    BatchDeleted = Delete
+    PauseTimeOut = Suspended
 }
 
 /// <summary>
@@ -158,203 +114,7 @@ public enum ActivityTypes
     DatabaseActivity = 71,
     ConfigValidationActivity = 72,
     ClassBuilderTrainActivity = 73,
-    ExcelImportActivity = 74,
-
-    // The names the callers use for the members above (the switch in ActivityContainer, the
-    // profile defaults, the designer, the portal): each means the member it is set to.
-    AnnotationGen = AnnotationBarcode,
-    FileConverter = Conversion,
-    Dossier = ExportDossierManager,
-    Soev = SoevCollectionFeeder,
-    CustomSpecific = MipHandler,
-    Sort = Sorting,
-    Script = Scripting,
-    Merge = Merging,
-    DuplicateRemoval = DupRemoval,
-    AbbyyRedaction = Redaction,
-    PageRemoval = Removal,
-    MailNotificationFw = NotificationsImpFw,
-    MailNotificationReply = NotificationsImpReply,
-    MailNotificationOther = NotificationsImpOther,
-    Archive = Archiving,
-    Router = Routing,
-    General = ExportGeneral,
-    ExportKc = ExportKofaxCapture,
-    ExecuteScript = Scripting,
-    ExecuteScriptError = ScriptingError,
-    Rule = RuleCondition,
-    Export = ContentFilter,
-    EmailNotificationImportedForward = NotificationsImpFw,
-    EmailNotificationImportedOriginator = NotificationsImpReply,
-    EmailNotificationImportedOther = NotificationsImpOther,
-    EmailNotificationErrorForward = NotificationsErrFw,
-    EmailNotificationErrorOriginator = NotificationsErrReply,
-    EmailNotificationErrorOther = NotificationsErrOther,
-    ArchiveImported = Archiving,
-    ArchiveError = ArchivingError,
-    Barcode = AnnotationBarcode,
-    Text = AnnotationText,
-    Split = Separation,
-    Convert = Conversion,
-    Remove = Removal,
-    Pasteback = FileInsertion,
-    Package = Packaging,
-    ZoneRemove = ZoneRemoval,
-    ZoneSelect = ZoneSelection,
-    ScriptError = ScriptingError,
-    StufExport = StufExporter,
-    Mip = MipHandler,
-    CompletionMailError = CompletionError,
-    CompletionMail = CompletionProcessed,
-    Annotation = AnnotationText,
-    DocumentReview = DocReview,
-    ExportXls = ExportExtInfo,
-    ExportKofax = ExportKofaxCapture,
-    StufImport = StufImporter,
-    DocumentsplitterAI = MipHandler,
-    MetadataDocumentInventory = Inventory,
-    ElasticExport = ElasticFeeder,
-    ElasticUpdate = SoevCollectionFeeder,
-    DossierManager = ExportDossierManager,
-    NotificationFw = NotificationsImpFw,
-    NotificationReply = NotificationsImpReply,
-    NotificationOther = NotificationsImpOther,
-    NotificationFwError = NotificationsErrFw,
-    NotificationReplyError = NotificationsErrReply,
-    NotificationOtherError = NotificationsErrOther,
-    Separate = Separation,
-    ZoneDrop = Redaction,
-    Join = Condition,
-    Unknown = Import,
-    Barcode_annotation = AnnotationBarcode,
-    Text_annotation = AnnotationText,
-    Mip_Handler = MipHandler,
-    Pack = Packaging,
-    Duplicate_removal = DupRemoval,
-    Archive_import = Archiving,
-    General_export = ExportGeneral,
-    Custom_export = ExportKofaxCapture,
-    Extinfo_export = ExportExtInfo,
-    Dossier_Manager_Export = ExportDossierManager,
-    Elastic_Feeder = ElasticFeeder,
-    Soev_Collection_Feeder = SoevCollectionFeeder,
-    Notifications_forward = NotificationsImpFw,
-    Notifications_reply = NotificationsImpReply,
-    Notifications_other = NotificationsImpOther,
-    Notifications_forward_error = NotificationsErrFw,
-    Notifications_reply_error = NotificationsErrReply,
-    Notifications_other_error = NotificationsErrOther,
-    FlowCondition = Condition,
-    Error_Scripting = ScriptingError,
-    Archive_error = ArchivingError,
-    Completed = CompletionProcessed,
-    Complete = CompletionProcessed,
-    Error = CompletionError,
-    MipLabel = MipHandler,
-    UnknownFileProcessor = Other,
-    NONE = Import,
-    Undefined = Import,
-    PdfOcr = Recognition,
-    PreTagging = PdfTagging,
-    CheckoutIn = Other,
-    CheckoutOut = Other,
-    ProjectCheckIn = Other,
-    External = Other,
-    StartExecution = Other,
-    FinishExecution = Other,
-    ShowUserAttributesWindow = Other,
-    Flag = CompletionProcessed,
-    ForceFlag = CompletionError,
-    Start = Import,
-    StartActivity = Import,
-    Anonymize = Redaction,
-    Process = Workflow,
-    Activity = Workflow,
-    Termination = CompletionProcessed,
-    Generic = Ignore,
-    DraftReadout = CompletionProcessed,
-    WorkflowActivity = Workflow,
-    RuleMatching = RuleCondition,
-    TransferComplete = Import,
-    Analysis = Other,
-    NotSet = Other,
-    End = CompletionProcessed,
-    EndPoint = CompletionProcessed,
-    Completion = CompletionProcessed,
-    Finalize = CompletionProcessed,
-    StartPoint = Import,
-    SubProcessSettings = Import,
-    ConditionalLogic = Condition,
-    RejectConditional = Condition,
-    ValidationConditional = Condition,
-    AndLogic = Condition,
-    ManualValidation = Validation,
-    ReviewResult = ModuleDocReview,
-    TriggerReportingWorkflow = ModuleReporting,
-    RepresentAsFileConverter = Conversion,
-    ExternalValidation = ModuleValidation,
-    ExternalClassification = ModuleDocReview,
-    AnalyzeImage = ModuleZoneSelection,
-    Monitor = ModuleMonitor,
-    PreparationMonitor = ModuleMonitor,
-    Collect = Import,
-    None = Import,
-    StartProcess = Import,
-    Input = Import,
-    InputFile = Import,
-    InputOutlookMailbox = Import,
-    InputManualImport = Import,
-    InputApi = Import,
-    InputOutlookMessage = Import,
-    InputAttended = Import,
-    InputKcArchive = Import,
-    TextSeparation = Separation,
-    NumericSeparation = Separation,
-    Identify = Classification,
-    PdfConversion = Conversion,
-    RotatePagesUpright = Conversion,
-    ClassificationCertainty = DocReview,
-    Verification = Validation,
-    BatchClose = ZoneSelection,
-    Reprocess = ModuleMonitor,
-    Drop = Import,
-    ImportZoning = ModuleZoneSelection,
-    ImportDetection = ModuleValidation,
-    ImportForm = ModuleDocReview,
-    ExtractionAutomated = ModuleZoneSelection,
-    ExtractionAutomatedTest = ZoneSelection,
-    DocumentClassification = ModuleValidation,
-    IndexationArchiveHelper = Validation,
-    ExtractionManual = ModuleDocReview,
-    ExtractionManualTest = DocReview,
-    ZoneSelectionModule = ModuleZoneSelection,
-    DocReviewModule = ModuleDocReview,
-    ValidationModule = ModuleValidation,
-    LockedZoneSelectionModule = ZoneSelection,
-    LockedDocReviewModule = DocReview,
-    LockedValidationModule = Validation,
-    Upload = ModuleDocReview,
-    OCR = ModuleZoneSelection,
-    LoadBatch = Other,
-    ResultDownload = DownloadResult,
-    ProcessResultDownloadRequest = DownloadResult,
-    StoredProcedureWithExecResults = StoredProcedure,
-    StoredProcedureWithSelectResults = StoredProcedure,
-    Alfresco = ExportAlfresco,
-    AnnotationOutput = AnnotationText,
-    ArchivingRetrieval = Archiving,
-    KofaxCapture = ExportKofaxCapture,
-    ClassificationActivity = Classification,
-    DocReviewActivity = DocReview,
-    ContentMatchAdaptiveLexicalClassifier = Classification,
-    WorkflowDocumentClassification = Classification,
-    AutomationInput = Import,
-    Custom = Scripting,
-    ProcessFromSelector = Workflow,
-    Review = DocReview,
-    Entry = Import,
-    Sub = Workflow,
-    CompleteProcessed = CompletionProcessed
+    ExcelImportActivity = 74
 }
 
 /// <summary>
@@ -374,22 +134,13 @@ public enum Addons
     [Description("Advanced Classification")]
     AbbyyClassification = 7,
     [Description("Classifier")]
-    Classifier = 13,
-
-    // The name the licence checks use for the base recognition add-on.
-    Abbyy = AbbyyBase,
-    ABBYY3 = AbbyyBase
+    Classifier = 13
 }
 
 public enum Applications
 {
     FileImport = 0,
-    MailImport = 1,
-
-    // Other names the callers use.
-    File = FileImport,
-    FileSystem = FileImport,
-    Mail = MailImport
+    MailImport = 1
 }
 
 public enum AuthenticationTypes
@@ -401,24 +152,14 @@ public enum AuthenticationTypes
     InternalJwtToken = 3,
     OAuth = 4,
     JwtToken = 5,
-    SAML2 = Saml2,
-    Database = 6,
-    AzureActiveDirectory = AzureAd,
-    OAuthProvider = OAuth,
-    MicrosoftIdentity = AzureAd,
-    Saml = Saml2
+    Database = 6
 }
 
 public enum CallbackStates
 {
     ValidationReady = 0,
     DownloadReady = 1,
-    ProcessStarted = 2,
-
-    // Other names the callers use; each means the member it is set to.
-    ZoneSelection = ValidationReady,
-    ReadyForDownload = DownloadReady,
-    ExtendedValidationResult = DownloadReady
+    ProcessStarted = 2
 }
 
 public enum ClaimGroups
@@ -459,39 +200,7 @@ public enum ClaimTypesGeneral
     DownloadResult = 32,
     A_ViewAllUsers = 101,
     A_ViewAllLabels = 102,
-    A_ViewOverviewDm = 103,
-
-    // Other names the callers use; each means the claim it is set to.
-    QueryApi = ApiQuery,
-    ControlActions = A_ViewAllLabels,
-    Creator = ValAllActions,
-    Delete = ValProcessDelete,
-    Ctrl_BtnDocDelete = ValProcessDelete,
-    Reject = ValProcessReject,
-    MoveToError = ValProcessMoveTo,
-    EditPresetValues = ValAdminButtons,
-    ValidationTraining = ValTraining,
-    RetrainValues = ValTraining,
-    PortalProductValidationTrainingWrite = ValTraining,
-    AllWorkflows = ZsAllActions,
-    ValidationBatch = ZsBatchEditing,
-    ProcessBatchSettings = ZsBatchEditing,
-    Assignee = ZsBatchEditing,
-    ZoneSelectionPreview = ZsPreviews,
-    DisplayZones = ZsPreviews,
-    EditSource = ZsDocEditing,
-    EditAfterValidation = ZsDocEditing,
-    Access_DossierManager_ChangeDocument = ZsDocEditing,
-    ManageBlackList = ZsBWListing,
-    ManageWhiteList = ZsBWListing,
-    SD_DistributeRules = ZsBWListing,
-    RX_EditGlobalScreeningZoneTemplates = ZsBWListing,
-    Administrator = DrAdminButtons,
-    EasyConfigMode = DrAdminButtons,
-    ResultDownloadAccess = DownloadResult,
-    EditOtherUsers = A_ViewAllUsers,
-    ViewAllProcesses = A_ViewAllUsers,
-    DossierManager = A_ViewOverviewDm
+    A_ViewOverviewDm = 103
 }
 
 /// <summary>
@@ -508,9 +217,7 @@ public enum EmbeddedFileHandling
     [Description("Raise error")]
     Error = 3,
     [Description("Ignore attachments and clear original")]
-    Clear = 4,
-    ParseAndKeep = Parse,
-    None = Ignore
+    Clear = 4
 }
 
 /// <summary>
@@ -524,18 +231,7 @@ public enum ExchangeAuthTypes
     [Description("OAuth 2.0 - ROPC")]
     Ropc = 1,
     [Description("OAuth 2.0 - Client Credentials")]
-    ClientCreds = 2,
-
-    // Other names the callers use for the members above.
-    ClientCredential = Basic,
-    EntraRopc = Ropc,
-    EntraApp = ClientCreds,
-    Office365User = Ropc,
-    Office365AppOnly = ClientCreds,
-    UserLevel = Ropc,
-    SystemLevel = ClientCreds,
-    OAuthUsernamePassword = Ropc,
-    OAuthInteractive = ClientCreds
+    ClientCreds = 2
 }
 
 public enum ExchangeMailProtocols
@@ -543,11 +239,7 @@ public enum ExchangeMailProtocols
     [Description("EWS")]
     Ews = 0,
     [Description("Microsoft Graph")]
-    MsGraph = 1,
-
-    EWS = Ews,
-    MSGraph = MsGraph,
-    Msgraph = MsGraph
+    MsGraph = 1
 }
 
 public enum ExecutingAssembly
@@ -557,51 +249,12 @@ public enum ExecutingAssembly
     Portal = 2,
     ValidationPreview = 3,
     Unknown = -1,
+    // The ConfigCli (its test runs included).
     Inspection = 4,
     // A Windows service host of its own, in which the doc reviewer makes no pages and no export.
     WinService = 5,
     // A tester host of its own, under which PDFs are not read for their existing text.
-    BrateRiaTester = 6,
-
-    // Other names the callers use for the hosts above; each means the member it is set to. Inspection
-    // is the ConfigCli (its test runs included).
-    IGTScriptHandler = Designer,
-    DesignStudio = Designer,
-    OctomationDesigner = Designer,
-    Activity = Designer,
-    Client = Designer,
-    IDE = Designer,
-    EntConfig = Designer,
-    BrateriaEnterprise = Designer,
-    BrateriaConfig = Designer,
-    Config = Designer,
-    MAIN = Designer,
-    Manager = Designer,
-    Studio = Designer,
-    ClientApp = Designer,
-    Executable = Designer,
-    Editor = Designer,
-    Interactive = Designer,
-    Rulebuilder = Designer,
-    NotSet = Designer,
-    ScriptHandler = Designer,
-    Script = Designer,
-    Legacy = Designer,
-    Importer = Service,
-    BrateriaEnterpriseImporter = Service,
-    BrateriaService = Service,
-    Server = Service,
-    Workflow = Service,
-    CommonService = Service,
-    WorkflowClient = Service,
-    ClassBuilderBert = Service,
-    OCR = Service,
-    PORTAL = Portal,
-    BlazorClient = Portal,
-    Webservice = Portal,
-    Validation = ValidationPreview,
-    Capture_Web = Portal,
-    None = Unknown
+    BrateRiaTester = 6
 }
 
 public enum ExecutionModes
@@ -625,44 +278,17 @@ public enum InitProcessActions
     // A batch started through an account's rules flow, and a reprocess batch created from an
     // existing one (its licence counts are written again).
     RulesFlow = 8,
-    CreateReprocess = 9,
-
-    // The names the connectors use: the rule-matching outcome of an object, a failed download of a
-    // message or its invalid content, an error during rule matching, and an imported object that
-    // goes on into its workflow.
-    Finalize = MatchRuleFinalizeOnly,
-    Ignore = MatchRuleIgnored,
-    Import = MatchRuleImported,
-    AbortedInitial = ErrorDownload,
-    MailInvalidContent = ErrorDownload,
-    Error = ErrorDownload,
-    Documentskipped = ErrorRuleMatching,
-    Processed = MatchRuleImported,
-    Continue = MatchRuleImported,
-    ExceptionsOccurred = MatchRuleImported
+    CreateReprocess = 9
 }
 
 /// <summary>
-/// How a locator gets its text. FormatLocator stores the mode as its integer value. The aliases are
-/// other names callers use for the same three modes.
+/// How a locator gets its text. FormatLocator stores the mode as its integer value.
 /// </summary>
 public enum LocatorOcrTypes
 {
     AlwaysUseAbbyy = 0,
     UseAdvancedIfNoTextExists = 1,
-    ExistingTextOnly = 2,
-
-    UseAdvancedOcr = AlwaysUseAbbyy,
-    Auto = UseAdvancedIfNoTextExists,
-    OcrSettings = UseAdvancedIfNoTextExists,
-    PreferInternalOcr = UseAdvancedIfNoTextExists,
-    Tesseract = UseAdvancedIfNoTextExists,
-    UseExistingText = ExistingTextOnly,
-    TextOnly = ExistingTextOnly,
-    Textual = ExistingTextOnly,
-    Text = ExistingTextOnly,
-    Search = ExistingTextOnly,
-    None = ExistingTextOnly
+    ExistingTextOnly = 2
 }
 
 public enum MessageSaveFormats
@@ -670,11 +296,7 @@ public enum MessageSaveFormats
     EML = 0,
     MSG = 1,
     MHTML = 2,
-    PstFormat = 3,
-
-    Eml = EML,
-    Msg = MSG,
-    MHtml = MHTML
+    PstFormat = 3
 }
 
 /// <summary>
@@ -708,16 +330,7 @@ public enum MsGraphAuthTypes
     [Description("OAuth 2.0 - ROPC")]
     Ropc = 1,
     [Description("OAuth 2.0 - Device Code")]
-    DeviceCode = 2,
-
-    // Other names the callers use for the members above.
-    AppOnly = ClientCredentials,
-    OAuth2AppOnly = ClientCredentials,
-    OAuth2User = DeviceCode,
-    UsernamePassword = Ropc,
-    ResourceOwnerPasswordCredential = Ropc,
-    DelegatedOAuthUsernamePassword = Ropc,
-    DelegatedOAuthInteractive = DeviceCode
+    DeviceCode = 2
 }
 
 public enum OracleConnectionTypes
@@ -747,39 +360,7 @@ public enum OriginTypes
     Import = 14,
     SourceImport = 15,
     Indexed = 16,
-    SplitParent = 17,
-
-    // Other names the callers use; each means the member it is set to.
-    AddMessage = Body,
-    EmailAbstract = Body,
-    Data = Body,
-    Message = Msg,
-    ImportedMsgFile = Msg,
-    InputMail = Msg,
-    Email = Msg,
-    Mail = Msg,
-    Mail_RCW = Msg,
-    Exchange = Msg,
-    PubSub = Msg,
-    Icm = Msg,
-    AdHoc = Other,
-    Inserted = InsertedFile,
-    Duplicated = DuplicatedFile,
-    Activity = GeneratedExportFile,
-    Generated = GeneratedExportFile,
-    Container = Archive,
-    ImportedZipFile = Archive,
-    UnpackedRar = Archive,
-    Unzipped = Archive,
-    ExtractContent = EmbeddedFile,
-    EmbeddedAttachment = EmbeddedFile,
-    Extracted = EmbeddedFile,
-    Extraction = EmbeddedFile,
-    Ole = EmbeddedFile,
-    EnvelopeIgnore = Ignore,
-    MsgIgnore = Ignore,
-    // A file a script put into the batch (SCProcess.AddDocument and its kin).
-    Created = InsertedFile
+    SplitParent = 17
 }
 
 /// <summary>
@@ -815,60 +396,9 @@ public enum ProcessStates
     ResumePending = 25,
 
     // Other names the callers use; each means the member it is set to.
-    ExternallyProcessing = Validating,
-    Pending = WorkflowPending,
-    RestartPending = UnfinishedImport,
-    ProcessedDelete = DeletionPending,
-    ExternallyCancel = ExternalCancellationPending,
-    ExternallySuspend = ExternalSuspendedPending,
-    Reprocess = ReprocessPending,
-    Reprocessing = ReprocessPending,
-    ReadyToBeRestored = ReprocessPending,
-    Finished = Processed,
-    Completed = Processed,
-    Complete = Processed,
-    Success = Processed,
-    Executed = Processed,
-    AnalyzeComplete = Processed,
-    ValidationExported = Processed,
-    Stopped = Validating,
-    Saved = Validating,
     AgentWait = Validating,
-    InManualAction = Validating,
-    ManualActionInProgress = Validating,
-    WaitingForValidation = Validating,
-    Waiting = Validating,
-    Postponed = Validating,
-    Test = Validating,
-    WaitingForAmendment = Validating,
-    WaitingForExkaDispatch = Validating,
-    WaitingForDigitalDispatch = Validating,
-    InProgress = WorkflowPending,
-    ExecuteNextActivity = WorkflowPending,
-    WaitForNextActivity = WorkflowPending,
-    WaitingForWorkflow = WorkflowPending,
-    WaitingInWorkflow = WorkflowPending,
-    AnalysisStart = WorkflowPending,
-    ExportRepositoryPending = WorkflowPending,
-    Deleted = UserDeleted,
-    Discarded = UserDeleted,
-    RollBack = UserDeletedReprocess,
-    Entered = UserImportPending,
-    Start = ImportPending,
-    WfMatching = RuleMatchPending,
-    RuleMatching = RuleMatchPending,
-    RuleMatchingPending = RuleMatchPending,
-    WaitingInRules = RuleMatchPending,
-    Suspended = UserSuspendedExternal,
     Paused = UserSuspendedExternal,
-    PausedIgnoreErrors = UserSuspendedExternal,
-    TechnicalError = Error,
-    Batch_Error = Error,
-    InError = Error,
-    Quarantined = Error,
-    InWarning = Error,
-    Idle = Unknown,
-    UnDefined = Unknown
+    PausedIgnoreErrors = UserSuspendedExternal
 }
 
 public enum RecognitionExportTypes
@@ -877,7 +407,6 @@ public enum RecognitionExportTypes
     Custom = 1,
     Anonymize = 2,
     Classification = 3,
-    Anonymization = Anonymize,
     Pdf = 4,
     RedactedPdf = 5
 }
@@ -888,12 +417,7 @@ public enum RelationalDbTypes
     Oracle = 1,
     Odbc = 2,
     PostgreSql = 3,
-    MySql = 4,
-
-    SQLServer = SqlServer,
-    MSSQL = SqlServer,
-    PostgreSQL = PostgreSql,
-    MySQL = MySql
+    MySql = 4
 }
 
 public enum RuleContainerTypes
@@ -901,14 +425,7 @@ public enum RuleContainerTypes
     Workflow = 0,
     RuleCondition = 1,
     Completion = 2,
-    Ignore = 3,
-
-    // The names the database synchronization uses: a rule condition, the workflow a rule hands
-    // the original object to, and a completion node; a message run in a workflow on its own.
-    Condition = RuleCondition,
-    Original = Workflow,
-    Cover = Completion,
-    SingleMessageStandalone = Workflow
+    Ignore = 3
 }
 
 public enum RulePasteLogic
@@ -916,67 +433,7 @@ public enum RulePasteLogic
     Keep = 0,
     Duplicate = 1,
     Overwrite = 2,
-    Cancel = 3,
-
-    // The paste handlers name the three ways their own way: Keep adds the stored item as it is,
-    // Duplicate adds it with new ids or a new name, Overwrite replaces the existing one. Cancel
-    // pastes nothing.
-    RulesKeep = Keep,
-    CopyAll = Keep,
-    AddSkipDuplicate = Keep,
-    AsNew = Keep,
-    Rename = Keep,
-    AddNew = Keep,
-    Create = Keep,
-    ReplaceAlwaysNew = Keep,
-    Copy = Keep,
-    DoNothing = Keep,
-    NameChange = Keep,
-    HardCopySrc = Keep,
-    PutNewWithOldName = Keep,
-    PasteNew = Keep,
-    AddItemConst = Keep,
-    Paste = Keep,
-    Ignore = Keep,
-    UseExisting = Keep,
-    RuleCopy = Duplicate,
-    CopyNewIds = Duplicate,
-    AddReplaceDuplicate = Duplicate,
-    NewName = Duplicate,
-    RenameIfExist = Duplicate,
-    AddNewAndRename = Duplicate,
-    Add = Duplicate,
-    ReplaceAlwaysAssign = Duplicate,
-    Move = Duplicate,
-    RenameNew = Duplicate,
-    NameChangeKeepReferences = Duplicate,
-    HardCopyNew = Duplicate,
-    PutNewWithNewName = Duplicate,
-    PasteNewUnderscore = Duplicate,
-    CopyPaste = Duplicate,
-    CreateNew = Duplicate,
-    AddRename = Duplicate,
-    SaveAs = Duplicate,
-    AddItemWithNewGuidConst = Duplicate,
-    Reuse = Duplicate,
-    Append = Duplicate,
-    DuplicateS = Duplicate,
-    DuplicateW = Keep,
-    RuleOverwrite = Overwrite,
-    CopyReferenceIds = Overwrite,
-    Override = Overwrite,
-    ReplaceNewOrOverwrite = Overwrite,
-    Replace = Overwrite,
-    OverWrite = Overwrite,
-    KeepName = Overwrite,
-    SoftOverwrite = Overwrite,
-    OverwriteSameName = Overwrite,
-    Update = Overwrite,
-    ReplaceConst = Overwrite,
-    PlainCopy = Cancel,
-    UpdateScript = Keep,
-    UpdateAndIngionreErrorsScript = Duplicate,
-    OverwriteScript = Overwrite
+    Cancel = 3
 }
 
 /// <summary>
@@ -1002,21 +459,7 @@ public enum SearchTypes
     SearchOnnxClassifier = 10,
     SearchSelectionList = 11,
     SearchNlp = 12,
-    SearchMailHeader = 13,
-
-    Table = SearchTable,
-    Zone = SearchZone,
-    Database = SearchDatabase,
-    Invoice = SearchInvoice,
-    Trainable = SearchTrainable,
-    Function = SearchFunctionFile,
-    Classification = SearchClassifier,
-    SelectionListModel = SearchSelectionListClassification,
-    OnnxClassifier = SearchOnnxClassifier,
-    SelectionList = SearchSelectionList,
-    Nlp = SearchNlp,
-    MailHeader = SearchMailHeader,
-    NA = SearchFixedValue
+    SearchMailHeader = 13
 }
 
 /// <summary>
@@ -1093,26 +536,7 @@ public enum SrcApplications
     SortActivity = 4,
     ActivityConditions = 5,
     ValidationModule = 6,
-    FlowConditions = 7,
-
-    // Other names the callers use (script formatter calls, flow conditions, sort); none is an activity of its own.
-    SDK = Other,
-    Admin = Other,
-    QVBridge = Other,
-    XMLRunner = Other,
-    Customized = Other,
-    // The validation activity's own formatting pass (011 Validator).
-    Recognition = ValidationActivity,
-    Unknown = Other,
-    // The classification activity's formatter and rule calls (044 ClassificationPattern, BertClassificationCondition).
-    Classification = ClassificationActivity,
-    sBotEnt = ClassificationActivity,
-    // The validation preview's formatter and rule calls (018 FieldBaseViewModel).
-    Web = ValidationModule,
-    // The portal's validation pages and selection-list form (004 FieldBaseViewModel, FieldTableFieldViewModel, SelectionListForm).
-    OEE_PORTAL = ValidationModule,
-    eWS = ValidationModule,
-    UserInterface = ValidationModule
+    FlowConditions = 7
 }
 
 /// <summary>
@@ -1145,9 +569,6 @@ public enum SupportedFileFormats
     PDFSigned = 20,
     PDFProtected = 21,
     PDFText = 22,
-    PDF_SIGNED = PDFSigned,
-    PDF_ENCRYPTED = PDFProtected,
-    PDF_TEXT_IMAGES = PDFText,
     [Description("TIF/TIFF")]
     TIF = 23,
     GIF = 25,
@@ -1271,9 +692,7 @@ public enum TargetTypes
     BodyHtml = 4,
     AttachmentsFilename = 5,
     SubjectBodyAttachmentsFilename = 6,
-    SubjectBodyAttachmentsFilenameDocument = 7,
-
-    Variable = Document
+    SubjectBodyAttachmentsFilenameDocument = 7
 }
 
 public enum UserColumnTypes
@@ -1313,10 +732,7 @@ public enum ValidationExportQuality
 {
     High = 0,
     Normal = 1,
-    Low = 2,
-    Best = High,
-    Good = Normal,
-    Bad = Low
+    Low = 2
 }
 
 public enum ValidationFormLookupTypes
@@ -1347,10 +763,7 @@ public enum ZoneLocatorFieldTypes
     Barcode = 2,
     Zone = 3,
     Group = 4,
-    Registration = 5,
-
-    Checkbox = Omr,
-    Reg = Registration
+    Registration = 5
 }
 
 /// <summary>

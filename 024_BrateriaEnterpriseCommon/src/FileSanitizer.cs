@@ -20,11 +20,7 @@ namespace Brateria.Enterprise.Common
       High,
       Medium,
       Low,
-      None,
-      Paranoid = High,
-      Moderate = Medium,
-      Standard = Low,
-      Disabled = None
+      None
     }
 
     private readonly SanitizationContext _ctx;
@@ -66,7 +62,7 @@ namespace Brateria.Enterprise.Common
         using var workbook = new Workbook();
         using var presentation = new Presentation();
 
-        _ctx.Report("Aspose libraries initialized successfully", ProgressTypes.Information);
+        _ctx.Report("Aspose libraries initialized successfully", ProgressTypes.Normal);
       }
       catch (Exception ex)
       {

@@ -330,7 +330,7 @@ namespace Brateria.Enterprise.Common
                 // unreadable files fail with the original error wrapped.
                 if (fileLength <= 1024)
                 {
-                    _progress.Report(new ProgressMessage("Archive appears to be empty, skipping: " + Path.GetFileName(zipFile), _processId, ProgressTypes.Information));
+                    _progress.Report(new ProgressMessage("Archive appears to be empty, skipping: " + Path.GetFileName(zipFile), _processId, ProgressTypes.Normal));
                     return 0;
                 }
                 throw new InvalidDataException("Archive '" + Path.GetFileName(zipFile) + "' could not be opened by any extraction engine: " + ex.Message, ex);
@@ -397,13 +397,13 @@ namespace Brateria.Enterprise.Common
             {
                 switch (settings.UnsupportedContentLogic)
                 {
-                    case UnsupportedContentLogics.IgnoreAll:
-                        _progress.Report(new ProgressMessage("\t\tIgnoring zipped file: " + entryFileNameFull, _processId, ProgressTypes.Information));
+                    case UnsupportedContentLogics.Ignore:
+                        _progress.Report(new ProgressMessage("\t\tIgnoring zipped file: " + entryFileNameFull, _processId, ProgressTypes.Normal));
                         return count;
                     case UnsupportedContentLogics.ThrowError:
                         throw new UnsupportedTypeException("Unsupported type " + entryFileNameFull);
                     case UnsupportedContentLogics.ImportAll:
-                        _progress.Report(new ProgressMessage("Setting zipped file for import (Unsupported type): " + entryFileNameFull, _processId, ProgressTypes.Information));
+                        _progress.Report(new ProgressMessage("Setting zipped file for import (Unsupported type): " + entryFileNameFull, _processId, ProgressTypes.Normal));
                         importUnsupported = true;
                         break;
                     // Any policy value not handled above drops the file silently, like IgnoreAll
@@ -425,7 +425,7 @@ namespace Brateria.Enterprise.Common
             // already extracted, and it is moved.
             if (entry is ZipArchiveEntry)
             {
-                _progress.Report(new ProgressMessage("Extracting: " + entryFileNameForCheck, _processId, ProgressTypes.Information));
+                _progress.Report(new ProgressMessage("Extracting: " + entryFileNameForCheck, _processId, ProgressTypes.Normal));
                 ((ZipArchiveEntry)entry).ExtractToFile(newFileName);
                 parent.Children.Add(new WorkflowDocument(entryFileNameOnlyForCheck, newFileName) { Parent = parent, OriginalRelativePath = entryRelativePath });
                 count++;
@@ -435,7 +435,7 @@ namespace Brateria.Enterprise.Common
             {
                 if (importUnsupported)
                 {
-                    _progress.Report(new ProgressMessage("Extracting: " + entry, _processId, ProgressTypes.Information));
+                    _progress.Report(new ProgressMessage("Extracting: " + entry, _processId, ProgressTypes.Normal));
                 }
                 File.Move(entryFileNameFull, newFileName);
                 parent.Children.Add(new WorkflowDocument(entryFileNameOnlyForCheck, newFileName) { Parent = parent, OriginalRelativePath = entryRelativePath });
@@ -459,7 +459,7 @@ namespace Brateria.Enterprise.Common
                 {
                     try
                     {
-                        _progress.Report(new ProgressMessage("Extracting (pw): " + entryFileNameForCheck, _processId, ProgressTypes.Information));
+                        _progress.Report(new ProgressMessage("Extracting (pw): " + entryFileNameForCheck, _processId, ProgressTypes.Normal));
                         ((SevenZipArchiveEntry)entry).Extract(newFileName, password);
                         break;
                     }

@@ -63,7 +63,7 @@ namespace Brateria.Enterprise.Activities.Removal
                                 //it is not the only document, ignore error and set docstate to ignored
                                 if (docProcess.AllExportDocuments.Any(p => p != doc))
                                 {
-                                    doc.DocumentState.State = DocumentState.DocumentStates.Ignored;
+                                    doc.DocumentState.State = DocumentState.DocumentStates.Error;
                                     doc.DocumentState.Note = e.Message;
                                     _progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName + ". File will be ignored from further processing. Message: " + e.Message, docProcess.ProcessId, ProgressTypes.Warning));
                                     continue;
@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Activities.Removal
 
                         try
                         {
-                            _progress.Report(new ProgressMessage("Performing page removal: " + Path.GetFileName(doc.Media[0].FileName), _processId, ProgressTypes.Activity));
+                            _progress.Report(new ProgressMessage("Performing page removal: " + Path.GetFileName(doc.Media[0].FileName), _processId, ProgressTypes.Normal));
 
                             RemovePages(docProcess, doc, settings.RemovalTypeObject as PageRemovalSettings, settings.ProjectId);
                         }
@@ -101,7 +101,7 @@ namespace Brateria.Enterprise.Activities.Removal
                                 //it is not the only document, ignore error and set docstate to ignored
                                 if (docProcess.AllExportDocuments.Any(p => p != doc))
                                 {
-                                    doc.DocumentState.State = DocumentState.DocumentStates.Ignored;
+                                    doc.DocumentState.State = DocumentState.DocumentStates.Error;
                                     doc.DocumentState.Note = e.Message;
                                     _progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName + ". File will be ignored from further processing. Message: " + e.Message, docProcess.ProcessId, ProgressTypes.Warning));
                                     continue;
@@ -331,7 +331,7 @@ namespace Brateria.Enterprise.Activities.Removal
             // 3 to index 2, and the wrong page would then be removed.
             List<IAlternative> sortedPages = removePages.OrderByDescending(p => p.PageIndex).ToList();
 
-            _progress.Report(new ProgressMessage("Pages to remove found: " + removePages.Count, _processId, ProgressTypes.Activity));
+            _progress.Report(new ProgressMessage("Pages to remove found: " + removePages.Count, _processId, ProgressTypes.Normal));
             //------------ actual removal -------------
             if (sortedPages.Count > 0)
             {
@@ -351,7 +351,7 @@ namespace Brateria.Enterprise.Activities.Removal
                         switch (settings.EmptyMediaHandling)
                         {
                             case EmptyMediaHandling.RemoveDocument:
-                                _progress.Report(new ProgressMessage("Document '" + Path.GetFileName(srcFile.FileName) + "' contains no more pages and will be removed", _processId, ProgressTypes.Information));
+                                _progress.Report(new ProgressMessage("Document '" + Path.GetFileName(srcFile.FileName) + "' contains no more pages and will be removed", _processId, ProgressTypes.Normal));
                                 // Settings go unused by RemoveDocument. Returning here skips the
                                 // save, so the emptied file is never written.
                                 RemoveDocument(docProcess, mainDoc, null);
@@ -539,7 +539,7 @@ namespace Brateria.Enterprise.Activities.Removal
             // Removing index 1 first would shift every later frame down by one.
             List<IAlternative> sortedPages = removePages.OrderByDescending(p => p.PageIndex).ToList();
 
-            _progress.Report(new ProgressMessage("Pages to remove found: " + removePages.Count, _processId, ProgressTypes.Activity));
+            _progress.Report(new ProgressMessage("Pages to remove found: " + removePages.Count, _processId, ProgressTypes.Normal));
             //------------ actual removal -------------
             if (removePages.Any())
             {
@@ -560,7 +560,7 @@ namespace Brateria.Enterprise.Activities.Removal
                         switch (settings.EmptyMediaHandling)
                         {
                             case EmptyMediaHandling.RemoveDocument:
-                                _progress.Report(new ProgressMessage("Document '" + Path.GetFileName(srcFile.FileName) + "' contains no more pages and will be removed", _processId, ProgressTypes.Information));
+                                _progress.Report(new ProgressMessage("Document '" + Path.GetFileName(srcFile.FileName) + "' contains no more pages and will be removed", _processId, ProgressTypes.Normal));
                                 // Settings go unused by RemoveDocument. Returning here skips the
                                 // save, so the emptied file is never written.
                                 RemoveDocument(docProcess, mainDoc, null);

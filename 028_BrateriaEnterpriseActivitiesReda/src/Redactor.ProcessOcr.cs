@@ -21,7 +21,7 @@ public sealed partial class Redactor
             _progress.Report(new ProgressMessage(
                 $"Redaction ABBYY OCR {documentName}: pages={frDocument.Pages.Count}.",
                 _processId,
-                ProgressTypes.Information));
+                ProgressTypes.Normal));
 
             frDocument.Process(documentProcessingParams);
         }

@@ -76,7 +76,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                 _progress.Report(new ProgressMessage(
                     $"Redaction document {documentIndex + 1}/{documents.Count}: {GetProgressDocumentName(documents[documentIndex])}",
                     _processId,
-                    ProgressTypes.Information));
+                    ProgressTypes.Normal));
             }
 
             PrepareInputDocuments(docProcess, settings, sourceColorModes, ignoreErrorDocuments);
@@ -441,7 +441,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                         _progress.Report(new ProgressMessage(
                             $"Redaction fallback progress {Path.GetFileName(sourceFile)}: {processedPages}/{splitFiles.Count} pages processed.",
                             _processId,
-                            ProgressTypes.Information));
+                            ProgressTypes.Normal));
                     }
                 }
 
@@ -513,7 +513,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                 _progress.Report(new ProgressMessage(
                     $"Redaction progress {Path.GetFileName(sourceFile)}: source loaded ({frDocument.Pages.Count} pages); starting OCR.",
                     _processId,
-                    ProgressTypes.Information));
+                    ProgressTypes.Normal));
             }
 
             var hasLargeImage = ContainsLargeFormatPage(frDocument);
@@ -711,7 +711,7 @@ public sealed partial class Redactor : IActivity, IDisposable
             $"Redaction ABBYY processing {documentName}: mode={multiProcessingMode}, " +
             $"process count={(recognitionProcessCount > 0 ? recognitionProcessCount.ToString() : "automatic")}, pages={pageCount}.",
             _processId,
-            ProgressTypes.Information));
+            ProgressTypes.Normal));
     }
 
     private void LoadIntoAbbyy(string sourceFile, FRDocument frDocument, PrepareImageMode pim, RedactionSettings settings, ref string? temporaryBackup, bool forceHighQualityExport)
@@ -858,7 +858,7 @@ public sealed partial class Redactor : IActivity, IDisposable
             }
 
             var progressType = enablePdfUa
-                ? ProgressTypes.Information
+                ? ProgressTypes.Normal
                 : ProgressTypes.Warning;
             _progress.Report(new ProgressMessage(
                 $"Generating searchable PDF{(enablePdfUa ? "/UA" : string.Empty)} for file: {Path.GetFileName(outputFile)}",
@@ -978,7 +978,7 @@ public sealed partial class Redactor : IActivity, IDisposable
         return colorMode switch
         {
             RedactionImageColorMode.Color => PictureColorityModeEnum.PCM_Color,
-            RedactionImageColorMode.GrayScale => PictureColorityModeEnum.PCM_GrayScale,
+            RedactionImageColorMode.GrayScale => PictureColorityModeEnum.PCM_Grayscale,
             RedactionImageColorMode.Mono => PictureColorityModeEnum.PCM_BlackWhite,
             _ => PictureColorityModeEnum.PCM_Color
         };
@@ -1165,7 +1165,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                 _progress.Report(new ProgressMessage(
                     $"Detected redaction source color mode {colorMode}: {Path.GetFileName(originalFileName)}",
                     _processId,
-                    ProgressTypes.Information));
+                    ProgressTypes.Normal));
                 // Set only when not already recorded, so an earlier step's names are kept.
                 media.FileNameUnmodified ??= originalFileName;
                 media.FileNameUnredacted ??= originalFileName;
@@ -1474,7 +1474,7 @@ public sealed partial class Redactor : IActivity, IDisposable
         _progress.Report(new ProgressMessage(
             $"Redaction progress {documentName}: {operationDescription}.",
             _processId,
-            ProgressTypes.Information));
+            ProgressTypes.Normal));
 
         // The first tick fires 30 seconds after start and then every 30 seconds. The lock and the
         // finished flag stop a tick that is already queued from reporting after the operation has
@@ -1495,7 +1495,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                     _progress.Report(new ProgressMessage(
                         $"Redaction progress {documentName}: still {operationDescription} ({elapsed.TotalSeconds:0} seconds elapsed).",
                         _processId,
-                        ProgressTypes.Information));
+                        ProgressTypes.Normal));
                 }
                 catch
                 {

@@ -128,14 +128,14 @@ namespace Brateria.Enterprise.Activities.Routing
 				// Rotate-upright activities are considered even when they are not independent. The
 				// union drops duplicates.
 				var childActs = settings.Workflow.IndependantActivities.Union(settings.Workflow.Activities.Where(
-					p=>p.ActivityType == ActivityTypes.RotatePagesUpright));
+					p=>p.ActivityType == ActivityTypes.Conversion));
 
 				//Add all the activities 
 				foreach (var act in childActs)
 				{
 					if (act.Id == initialAct.Id || settings.Workflow.HasEndPointActivity(initialAct, act))
 					{
-						if (act.ActivityType == ActivityTypes.Router)
+						if (act.ActivityType == ActivityTypes.Routing)
 						{
 							throw new Exception("Only a single level of config inclusion is allowed. Included activities cannot contain another routing activity");
 						}

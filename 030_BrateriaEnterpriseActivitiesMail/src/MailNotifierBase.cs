@@ -189,7 +189,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
         {
             switch (saveType)
             {
-                case MessageSaveFormats.Eml:
+                case MessageSaveFormats.EML:
                     var optionseml = new EmlSaveOptions(MailMessageSaveType.EmlFormat)
                     {
                         PreserveSignedContent = true,
@@ -198,7 +198,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                     //We always save it as EML, since Outlook cannot open the Mhtml
                     msg.Save(fileName + ".eml", optionseml);
                     return fileName + ".eml";
-                case MessageSaveFormats.Msg:
+                case MessageSaveFormats.MSG:
                     var optionsmsg = new MsgSaveOptions(MailMessageSaveType.OutlookMessageFormatUnicode)
                     {
                         PreserveOriginalDates = true,
@@ -206,7 +206,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                     };
                     msg.Save(fileName + ".msg", optionsmsg);
                     return fileName + ".msg";
-                case MessageSaveFormats.MHtml:
+                case MessageSaveFormats.MHTML:
                     var optionsmht = new MhtSaveOptions()
                     {
                         MailMessageSaveType = MailMessageSaveType.MHtmlFormat,

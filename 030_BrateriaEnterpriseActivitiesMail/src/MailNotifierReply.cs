@@ -87,13 +87,13 @@ namespace Brateria.Enterprise.Activities.MailNotification
                 msg.Attachments.Add(attachment);
             }
 
-            docProcess.CurrentReplyMessagePath = SaveMessageToPath(msg, MessageSaveFormats.Eml, docProcess.GenerateReplyMessageFileName());
+            docProcess.CurrentReplyMessagePath = SaveMessageToPath(msg, MessageSaveFormats.EML, docProcess.GenerateReplyMessageFileName());
 
             if (settings.AddReplyMsgToFlow)
             {
                 var wd = new WorkflowDocument("Reply.eml", docProcess.CurrentReplyMessagePath)
                 {
-                    OriginType = OriginTypes.AdHoc
+                    OriginType = OriginTypes.Other
                 };
                 docProcess.Attachments.Add(wd);
             }

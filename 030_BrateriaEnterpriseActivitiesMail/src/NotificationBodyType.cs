@@ -7,8 +7,6 @@ namespace Brateria.Enterprise.Activities.MailNotification
     public enum NotificationBodyType
     {
         Content = 0,
-        External = 1,
-
-        Embedded = Content
+        External = 1
     }
 }

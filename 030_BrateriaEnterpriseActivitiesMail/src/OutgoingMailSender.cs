@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
 
                 case OutgoingMailTypes.Exchange:
                 {
-                    if (settings.ExchangeMailProtocol == ExchangeMailProtocols.Msgraph)
+                    if (settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph)
                     {
                         report?.Invoke("Logging in to Microsoft Graph");
                         SendWithMsGraph(settings, message, cancellationToken, report, allowInteractiveGraphDeviceCode);
@@ -116,7 +116,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                     break;
                 }
 
-                case ExchangeAuthTypes.UserLevel:
+                case ExchangeAuthTypes.Ropc:
                 {
                     var scopes = new[] { "EWS.AccessAsUser.All" };
 
@@ -137,7 +137,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                     break;
                 }
 
-                case ExchangeAuthTypes.SystemLevel:
+                case ExchangeAuthTypes.ClientCreds:
                 {
                     var tokenProvider =
                         new AzureClientCredsTokenProvider(
@@ -260,7 +260,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                             TokenCachePersistenceOptions = CreateTokenCacheOptions(settings)
                         });
 
-                case MsGraphAuthTypes.ResourceOwnerPasswordCredential:
+                case MsGraphAuthTypes.Ropc:
                     return new UsernamePasswordCredential(
                         settings.UserName,
                         settings.PassWord,
@@ -346,7 +346,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
                 return token.Token;
             }
             catch (AuthenticationFailedException ex) when (
-                authType == MsGraphAuthTypes.ResourceOwnerPasswordCredential &&
+                authType == MsGraphAuthTypes.Ropc &&
                 ContainsExceptionText(ex, "AADSTS50076"))
             {
                 throw new InvalidOperationException(
@@ -381,7 +381,7 @@ namespace Brateria.Enterprise.Activities.MailNotification
             if (!string.IsNullOrWhiteSpace(settings.From))
                 return settings.From;
 
-            if (settings.MsGraphAuthType == MsGraphAuthTypes.ResourceOwnerPasswordCredential && !string.IsNullOrWhiteSpace(settings.UserName))
+            if (settings.MsGraphAuthType == MsGraphAuthTypes.Ropc && !string.IsNullOrWhiteSpace(settings.UserName))
                 return settings.UserName;
 
             throw new InvalidOperationException(

@@ -70,9 +70,9 @@ public class CallBackHandler
         // callback, with an empty uri. Relative paths resolve against the base Uri, so a base
         // without a trailing slash loses its last segment. Process 42 in ZoneSelection links to
         // PortalBaseUrl plus "zoneselection/42".
-        string uri = state == CallbackStates.ZoneSelection ?
+        string uri = state == CallbackStates.ValidationReady ?
                      new Uri(Global.PortalBaseUrl, "zoneselection/" + processId.ToString()).ToString() :
-                     state == CallbackStates.ReadyForDownload ? new Uri(Global.ApiBaseUrl, $"processes/{processId}/download").ToString() : "";
+                     state == CallbackStates.DownloadReady ? new Uri(Global.ApiBaseUrl, $"processes/{processId}/download").ToString() : "";
 
         // At most four attempts, with 2-second pauses after each of the first three failures: 6
         // seconds of pausing, plus up to 30 seconds per request.
@@ -88,7 +88,7 @@ public class CallBackHandler
                 string jsonPayload = JsonSerializer.Serialize(callbackData);
 
                 progress.Report(new ProgressMessage($"Sending callback notification ({retries + 1}) to {callbackUri} using {callbackUri.Scheme.ToUpper()}", processId));
-                progress.Report(new ProgressMessage(jsonPayload, processId, ProgressTypes.Verbose));
+                progress.Report(new ProgressMessage(jsonPayload, processId, ProgressTypes.Obsolete));
 
                 // Create and configure REST request
                 var request = new RestRequest("", Method.Post);

@@ -53,7 +53,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                         // exists. A lone document rethrows and fails the run.
                         if (docProcess.AllExportDocuments.Any(p => p != doc))
                         {
-                            doc.DocumentState.State = DocumentState.DocumentStates.Ignored;
+                            doc.DocumentState.State = DocumentState.DocumentStates.Error;
                             doc.DocumentState.Note = ex.Message;
                             _progress.Report(new ProgressMessage($"Error processing file: {doc.Media[0].FileName}. File will be ignored from further processing. Message: {ex.Message}", docProcess.ProcessId, ProgressTypes.Error));
                         }
@@ -247,7 +247,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                 // empty list is returned.
                 if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Fixed)
                 {
-                    _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Hierarchial));
+                    _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Normal));
                     using var input = new MagickImageCollection();
                     input.Read(srcFile.FileName);
                     var output = new MagickImageCollection();
@@ -282,7 +282,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                         output.RemoveAt(0);
                                     }
                                     Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.tif"));
-                                    _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                                    _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                                     if (!output.Any())
                                     {
                                         switch (settings.EmptyMediaHandling)
@@ -358,7 +358,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                         // example scan_sep1 followed by scan_sep3. TIF parts
                                         // always get the .tif extension, even for a .tiff source.
                                         Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.tif"));
-                                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                                         // Removing the first page can leave a one-page part empty.
                                         // RemoveDocument only warns and ThrowError stops the run;
                                         // any other setting drops the part without a message. No
@@ -415,7 +415,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                             }
                         }
                         Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.tif"));
-                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                         if (!output.Any())
                         {
                             switch (settings.EmptyMediaHandling)
@@ -563,7 +563,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
             case SeparationPositions.Before:
                 if (separators.Count > 0 || settings.SeparationType == SeparationTypes.Fixed)
                 {
-                    _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Hierarchial));
+                    _progress.Report(new ProgressMessage($"Separators found: {separators.Count}", _processId, ProgressTypes.Normal));
                     using var pdfDoc = new Document(srcFile.FileName);
                     Document outDoc = new();
                     IAlternative lastSeparator = null;
@@ -592,7 +592,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                         outDoc.Pages.Delete(1);
                                     }
                                     Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.pdf")) { FileNameUnmodified = srcFile.FileNameUnmodified, FileNameUnredacted = srcFile.FileNameUnredacted };
-                                    _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                                    _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                                     if (outDoc.Pages.Count == 0)
                                     {
                                         switch (settings.EmptyMediaHandling)
@@ -656,7 +656,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                                         // parts keep the source's unmodified and unredacted file
                                         // names.
                                         Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.pdf")) { FileNameUnmodified = srcFile.FileNameUnmodified, FileNameUnredacted = srcFile.FileNameUnredacted };
-                                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                                         // Removing the first page can leave a one-page part empty;
                                         // with neither RemoveDocument nor ThrowError set the part
                                         // is dropped without a message.
@@ -704,7 +704,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                             docNoSeparator = false;
                         }
                         Medium outFile = new(srcFile.FileName.Replace(Path.GetFileName(srcFile.FileName), $"{Path.GetFileNameWithoutExtension(srcFile.FileName)}_sep{++docIndex}.pdf")) { FileNameUnmodified = srcFile.FileNameUnmodified, FileNameUnredacted = srcFile.FileNameUnredacted };
-                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Hierarchial));
+                        _progress.Report(new ProgressMessage($"Separating at page {currentStart}: {Path.GetFileName(outFile.FileName)}", _processId, ProgressTypes.Normal));
                         if (outDoc.Pages.Count == 0)
                         {
                             switch (settings.EmptyMediaHandling)

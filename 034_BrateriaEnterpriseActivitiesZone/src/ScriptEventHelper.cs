@@ -24,7 +24,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             // The IDE in advanced designer mode builds in memory, the IDE otherwise uses the
             // compiled assembly, and outside the IDE the assembly is found by the project id in
             // its full name.
-            if (Global.ExecutingAssembly == ExecutingAssembly.IDE)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 if (Global.IsDesignerModeAdvanced)
                 {

@@ -155,7 +155,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
             foreach (var doc in docProcess.CurrentExportDocuments)
             {
-                _progress.Report(new ProgressMessage("-- Validating document (" + docCount + " of " + docTotalCount + ") : " + Path.GetFileName(doc.Media.FirstOrDefault()?.FileName), _processId, ProgressTypes.ProcessActivity));
+                _progress.Report(new ProgressMessage("-- Validating document (" + docCount + " of " + docTotalCount + ") : " + Path.GetFileName(doc.Media.FirstOrDefault()?.FileName), _processId, ProgressTypes.Normal));
 
 
                 doc.Media[0].FileNameUnmodified = doc.Media[0].FileName;
@@ -317,7 +317,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             if (validationFailed)
             {
                 // The state is set before ProcessBatchClosed so the script receives it.
-                docProcess.Process.ActivityState = ActivityStates.ValidationPending;
+                docProcess.Process.ActivityState = ActivityStates.Reserved;
 
                 //call script
                 InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
@@ -326,14 +326,14 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                 // No export runs inside the script assembly, although the state is still set to
                 // pending.
-                if (Global.ExecutingAssembly != ExecutingAssembly.Script)
+                if (Global.ExecutingAssembly != ExecutingAssembly.Designer)
                 {
                     ExportToModule(docProcess, settings, profileTag, profileTagExtra);
                 }
             }
             else
             {
-                docProcess.Process.ActivityState = ActivityStates.ValidationFree;
+                docProcess.Process.ActivityState = ActivityStates.Ready;
 
                 //call script
                 InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
@@ -361,7 +361,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                 CancellationToken = _ct,
                 ProgressCallback = (docIndex) =>
                 {
-                    _progress.Report(new ProgressMessage($"Processing document {docIndex} of {docProcess.CurrentExportDocuments.Count} for black/white listing", _processId, ProgressTypes.ProcessActivity));
+                    _progress.Report(new ProgressMessage($"Processing document {docIndex} of {docProcess.CurrentExportDocuments.Count} for black/white listing", _processId, ProgressTypes.Normal));
                 },
             };
 
@@ -403,7 +403,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                 foreach (var file in files)
                 {
-                    _progress.Report(new ProgressMessage("Processing general blacklist " + file.Name + " on all documents", _processId, ProgressTypes.ProcessActivity));
+                    _progress.Report(new ProgressMessage("Processing general blacklist " + file.Name + " on all documents", _processId, ProgressTypes.Normal));
 
                     // List lines and values are both compared after removing
                     // Global.AnonIgnoreChars and lowering case, and only whole values match.
@@ -442,7 +442,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                 foreach (var file in files)
                 {
-                    _progress.Report(new ProgressMessage("Processing general blacklist " + file.Name + " on all documents", _processId, ProgressTypes.ProcessActivity));
+                    _progress.Report(new ProgressMessage("Processing general blacklist " + file.Name + " on all documents", _processId, ProgressTypes.Normal));
 
                     // Unlike the general blacklist, lines are used as read, so matching is exact
                     // and case-sensitive.
@@ -485,7 +485,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             Dictionary<string, IExtractionField> listExtrapolationFull = new Dictionary<string, IExtractionField>();
             Dictionary<string, IExtractionField> listExtrapolationParts = new Dictionary<string, IExtractionField>();
 
-            _progress.Report(new ProgressMessage("Generating distinct extrapolation lists", _processId, ProgressTypes.ProcessIteration));
+            _progress.Report(new ProgressMessage("Generating distinct extrapolation lists", _processId, ProgressTypes.Normal));
 
             foreach (var doc in docProcess.CurrentExportDocuments)
             {
@@ -529,14 +529,14 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
             }
 
-            _progress.Report(new ProgressMessage($"Extrapolation lists generated: ListExtrapolationFull:  {listExtrapolationFull.Count} - ListExtrapolationParts: {listExtrapolationParts.Count}", _processId, ProgressTypes.ProcessIteration));
+            _progress.Report(new ProgressMessage($"Extrapolation lists generated: ListExtrapolationFull:  {listExtrapolationFull.Count} - ListExtrapolationParts: {listExtrapolationParts.Count}", _processId, ProgressTypes.Normal));
 
 
             // Configure format locator
             FormatLocator locator = new FormatLocator();
 
             locator.UseFirstAvailableOcrResult = true;
-            locator.LocatorOcrType = LocatorOcrTypes.Tesseract;
+            locator.LocatorOcrType = LocatorOcrTypes.UseAdvancedIfNoTextExists;
 
             // Full values are searched as fixed text, case-sensitive and as whole words only,
             // ignoring the listed punctuation.
@@ -548,7 +548,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
             foreach (var doc in docProcess.CurrentExportDocuments)
             {
-                _progress.Report(new ProgressMessage($"Processing ListExtrapolateFull on doc {docCount}", _processId, ProgressTypes.ProcessActivity));
+                _progress.Report(new ProgressMessage($"Processing ListExtrapolateFull on doc {docCount}", _processId, ProgressTypes.Normal));
 
                 foreach (var item in listExtrapolationFull)
                 {
@@ -593,7 +593,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
 
             // Search parts
-            _progress.Report(new ProgressMessage($"Generating extrapolation parts...", _processId, ProgressTypes.ProcessIteration));
+            _progress.Report(new ProgressMessage($"Generating extrapolation parts...", _processId, ProgressTypes.Normal));
 
             // From here on the patterns are not fixed text; the variants from GetPartValues,
             // including the \s? in the initials form, rely on that.
@@ -625,7 +625,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
             foreach (var doc in docProcess.CurrentExportDocuments)
             {
-                _progress.Report(new ProgressMessage($"Processing ListExtrapolateParts on doc {docCount} - ValueParts: {parts.Count}", _processId, ProgressTypes.ProcessActivity));
+                _progress.Report(new ProgressMessage($"Processing ListExtrapolateParts on doc {docCount} - ValueParts: {parts.Count}", _processId, ProgressTypes.Normal));
 
                 foreach (var item in parts)
                 {
@@ -633,7 +633,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                     {
                         locator.Patterns[0].SearchPattern = item.Key;
 
-                        _progress.Report(new ProgressMessage("Extrapolating doc " + docCount + " - pattern parts: " + item.Key, _processId, ProgressTypes.ProcessActivity));
+                        _progress.Report(new ProgressMessage("Extrapolating doc " + docCount + " - pattern parts: " + item.Key, _processId, ProgressTypes.Normal));
 
                         var result = locator.Execute(null, [doc], 0, new Progress<ProgressMessage>(), CancellationToken.None);
 
@@ -663,7 +663,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                     {
                         // A failing pattern is reported and skipped, and the remaining patterns
                         // still run.
-                        _progress.Report(new ProgressMessage("Error Extrapolating: " + ex.Message, _processId, ProgressTypes.ProcessActivity));
+                        _progress.Report(new ProgressMessage("Error Extrapolating: " + ex.Message, _processId, ProgressTypes.Normal));
                     }
                 }
 
@@ -1037,7 +1037,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                     if (!field.IsValidationValid && !field.IsValidationAlwaysValid)
                     {
-                        _progress.Report(new ProgressMessage("Batch marked for manual validation. Invalid field '" + field.ExtractionField.Name + "' : " + field.Alternatives.FirstOrDefault()?.ErrDescription, _processId, ProgressTypes.ProcessActivity));
+                        _progress.Report(new ProgressMessage("Batch marked for manual validation. Invalid field '" + field.ExtractionField.Name + "' : " + field.Alternatives.FirstOrDefault()?.ErrDescription, _processId, ProgressTypes.Normal));
                         checkManual = true;
                     }
                 }
@@ -1183,7 +1183,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             docProcess.StoreProcessId();
 
             docProcess.Process.ExternalProcessObjectPath = process_File;
-            docProcess.Process.ProcessState = ProcessStates.Test;
+            docProcess.Process.ProcessState = ProcessStates.Validating;
             docProcess.ConfigId = Global.LoadedConfigId;
 
             LocatorsCollection.DatabaseLocators.ForEach(p => (p as IDatabaseLocator).Results?.Clear());
@@ -1270,7 +1270,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                     return this.ExecuteWithPdfProtectionFallback(inFile,
                         retrySourceFile =>
                         {
-                            _progress.Report(new ProgressMessage("Converting " + Path.GetFileName(inFile) + " to validation pages", _processId, ProgressTypes.ProcessActivity));
+                            _progress.Report(new ProgressMessage("Converting " + Path.GetFileName(inFile) + " to validation pages", _processId, ProgressTypes.Normal));
                             using (AsposeValidationPageCreator pageCreator = new AsposeValidationPageCreator())
                                 return pageCreator.ProcessPdf(retrySourceFile, outFile, calculateQuality);
                         },
@@ -1341,7 +1341,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
                 _progress.Report(new ProgressMessage(
                     $"PDF password/protection error while generating ZoneSelection images for {context}. Removing signatures and protection from a temporary copy and retrying.",
                     _processId,
-                    ProgressTypes.ProcessActivity));
+                    ProgressTypes.Normal));
 
                 var unprotectedPath = PdfProtectionFallback.CreateUnprotectedCopy(sourceFile);
 
@@ -1375,7 +1375,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                     using (var img = new ImageMagick.MagickImage(inFile, image))
                     {
-                        _progress.Report(new ProgressMessage("Cleaning page " + (i + 1) + " of " + totalPages, _processId, ProgressTypes.ProcessActivity));
+                        _progress.Report(new ProgressMessage("Cleaning page " + (i + 1) + " of " + totalPages, _processId, ProgressTypes.Normal));
 
                         // HIGH keeps the resolution. MEDIUM and LOW resample to 200 dpi, and LOW
                         // also reduces to 1-bit depth with Group4 compression.

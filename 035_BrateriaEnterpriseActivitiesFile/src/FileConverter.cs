@@ -51,7 +51,7 @@ public sealed class FileConverter : IActivity, IDisposable
     private readonly FileSanitizer _fileSanitizer;
 
     public FileConverter(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
-        : this(progress, processId, ct, FileSanitizer.SanitationModes.Disabled)
+        : this(progress, processId, ct, FileSanitizer.SanitationModes.None)
     {
     }
 
@@ -66,7 +66,7 @@ public sealed class FileConverter : IActivity, IDisposable
         int processId,
         CancellationToken ct,
         FileSanitizer.SanitationModes sanitationMode =
-            FileSanitizer.SanitationModes.Disabled)
+            FileSanitizer.SanitationModes.None)
     {
         _progress = progress;
         _ct = ct;
@@ -217,7 +217,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 {
                     if (docProcess.AllExportDocuments.Any(p => p != doc))
                     {
-                        doc.DocumentState.State = DocumentState.DocumentStates.Ignored_As_Error;
+                        doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = e.Message;
                         _progress.Report(
                             new ProgressMessage(
@@ -453,7 +453,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     _progress.Report(
                         new ProgressMessage(
                             $"Converting DWG with dimensions {width}x{height} pixels ({dpi} DPI)",
-                            _processId, ProgressTypes.Debug));
+                            _processId, ProgressTypes.Obsolete));
 
                     // Set rasterization options for graphics rendering
                     var pdfOptions = new Aspose.CAD.ImageOptions.PdfOptions
@@ -1053,27 +1053,27 @@ public sealed class FileConverter : IActivity, IDisposable
         List<string> tempFiles = new();
 
         ConvertTypeSettings? convertTypeSettings = null;
-        var pdfEncrypted = conv.GetConvertTypeSettings(SupportedFileFormats.PDF_ENCRYPTED);
-        var pdfSigned = conv.GetConvertTypeSettings(SupportedFileFormats.PDF_SIGNED);
-        var pdfTextImages = conv.GetConvertTypeSettings(SupportedFileFormats.PDF_TEXT_IMAGES);
+        var pdfEncrypted = conv.GetConvertTypeSettings(SupportedFileFormats.PDFProtected);
+        var pdfSigned = conv.GetConvertTypeSettings(SupportedFileFormats.PDFSigned);
+        var pdfTextImages = conv.GetConvertTypeSettings(SupportedFileFormats.PDFText);
         var pdfSettings = conv.GetConvertTypeSettings(SupportedFileFormats.PDF);
 
         // True when none of the four PDF categories is selected.
         var hasOnlyPdfConvert =
             !conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                  .PDF_TEXT_IMAGES) &&
+                                                  .PDFText) &&
             !conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                  .PDF_SIGNED) &&
+                                                  .PDFSigned) &&
             !conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                  .PDF_ENCRYPTED) &&
+                                                  .PDFProtected) &&
             !conv.SelectedFileFormats.Contains(SupportedFileFormats
                                                   .PDF);
         var hasAllPdfConvert =
             conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                 .PDF_TEXT_IMAGES) &&
-            conv.SelectedFileFormats.Contains(SupportedFileFormats.PDF_SIGNED) &&
+                                                 .PDFText) &&
+            conv.SelectedFileFormats.Contains(SupportedFileFormats.PDFSigned) &&
             conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                 .PDF_ENCRYPTED) &&
+                                                 .PDFProtected) &&
             conv.SelectedFileFormats.Contains(SupportedFileFormats.PDF);
 
         // Equals compares each category's settings with the plain PDF settings; when all match,
@@ -1089,26 +1089,26 @@ public sealed class FileConverter : IActivity, IDisposable
         if (!allPdfConvertUsingSameSettings || !(hasAllPdfConvert || hasOnlyPdfConvert))
         {
             if (conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                     .PDF_ENCRYPTED) &&
+                                                     .PDFProtected) &&
                 PdfAnalyzer.IsPdfEncrypted(srcFile))
             {
                 convertTypeSettings =
-                    conv.GetConvertTypeSettings(SupportedFileFormats.PDF_ENCRYPTED);
+                    conv.GetConvertTypeSettings(SupportedFileFormats.PDFProtected);
             }
 
             if (conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                     .PDF_SIGNED) &&
+                                                     .PDFSigned) &&
                 convertTypeSettings == null && PdfAnalyzer.IsPdfSigned(srcFile))
             {
-                convertTypeSettings = conv.GetConvertTypeSettings(SupportedFileFormats.PDF_SIGNED);
+                convertTypeSettings = conv.GetConvertTypeSettings(SupportedFileFormats.PDFSigned);
             }
 
             if (conv.SelectedFileFormats.Contains(SupportedFileFormats
-                                                     .PDF_TEXT_IMAGES) &&
+                                                     .PDFText) &&
                 convertTypeSettings == null && PdfAnalyzer.IsPdfImageAndText(srcFile))
             {
                 convertTypeSettings =
-                    conv.GetConvertTypeSettings(SupportedFileFormats.PDF_TEXT_IMAGES);
+                    conv.GetConvertTypeSettings(SupportedFileFormats.PDFText);
             }
 
             if (conv.SelectedFileFormats.Contains(SupportedFileFormats.PDF) &&
@@ -1268,7 +1268,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     _progress.Report(
                         new ProgressMessage(
                             $"Converting {Path.GetFileName(srcFile)} to {Path.GetFileName(srcFile + ".temp")}",
-                            _processId, ProgressTypes.Debug));
+                            _processId, ProgressTypes.Obsolete));
                     // A failed render is retried once with the same arguments; a second failure
                     // reaches the outer catch.
                     try
@@ -1286,7 +1286,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     _progress.Report(
                         new ProgressMessage(
                             $"Converting {Path.GetFileName(srcFile)} to {Path.GetFileName(destFile)}",
-                            _processId, ProgressTypes.Debug));
+                            _processId, ProgressTypes.Obsolete));
                     imageDevice.Process(pdfDocument, destFile);
                     tempFiles.Add(destFile);
                 }
@@ -1381,7 +1381,7 @@ public sealed class FileConverter : IActivity, IDisposable
                             _progress.Report(
                                 new ProgressMessage(
                                     $"Converting {Path.GetFileName(srcFile)} to {Path.GetFileName(newName)}",
-                                    _processId, ProgressTypes.Debug));
+                                    _processId, ProgressTypes.Obsolete));
                             imageDevice.Process(pdfDocument.Pages[i], stream);
                             tempFiles.Add(newName);
                         }
@@ -1390,7 +1390,7 @@ public sealed class FileConverter : IActivity, IDisposable
                             _progress.Report(
                                 new ProgressMessage(
                                     $"Converting {Path.GetFileName(srcFile)} to {Path.GetFileName(newName + ".temp")}",
-                                    _processId, ProgressTypes.Debug));
+                                    _processId, ProgressTypes.Obsolete));
                             imageDevice.Process(pdfDocument.Pages[i], stream);
                             jpgFiles.Add(newName);
                         }
@@ -1442,7 +1442,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 // so neither compliance conversion nor Abbyy export runs on this path.
                 if (!cleanupSettings3.IsDefault &&
                     cleanupSettings3.CleanupProcess ==
-                    CleanupProcess.Legacy)
+                    CleanupProcess.CommandLine)
                 {
                     // old method
                     tempFiles.AddRange(
@@ -1677,7 +1677,7 @@ public sealed class FileConverter : IActivity, IDisposable
         {
             _progress.Report(
                 new ProgressMessage($"P{iCnt}: Starting image cleanup on page {iPage} of {pageCount}",
-                                    _processId, ProgressTypes.Debug));
+                                    _processId, ProgressTypes.Obsolete));
             var imgCleaner = new ImageCleaner(_progress, _processId, _ct);
             using (var image = new MagickImage(stream, magickReadSettings))
             {
@@ -1851,7 +1851,7 @@ public sealed class FileConverter : IActivity, IDisposable
                                         new ProgressMessage(
                                             $"Cleaning page {i + 1} of {count}",
                                             _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                     if (!cleanupSettings.IsDefault)
                                     {
                                         var cleaner =
@@ -1889,7 +1889,7 @@ public sealed class FileConverter : IActivity, IDisposable
 
                             _progress.Report(new ProgressMessage($"Saving merged file",
                                                                  _processId,
-                                                                 ProgressTypes.Debug));
+                                                                 ProgressTypes.Obsolete));
                             newDoc.Save(destFile);
                         }
 
@@ -1941,7 +1941,7 @@ public sealed class FileConverter : IActivity, IDisposable
                         _progress.Report(
                             new ProgressMessage($"Performing cleanup on page: {iCount}",
                                                 _processId,
-                                                ProgressTypes.Debug));
+                                                ProgressTypes.Obsolete));
                         if (!jpgCleanupSettings.IsDefault)
                         {
                             var cleaner =
@@ -2021,7 +2021,7 @@ public sealed class FileConverter : IActivity, IDisposable
                         _progress.Report(
                             new ProgressMessage($"Cleaning page {i + 1} of {pageCount}",
                                                 _processId,
-                                                ProgressTypes.Debug));
+                                                ProgressTypes.Obsolete));
                         if (!tifCleanupSettings.IsDefault)
                         {
                             new ImageCleaner(_progress, _processId, _ct)
@@ -2361,7 +2361,7 @@ public sealed class FileConverter : IActivity, IDisposable
 
                     _progress.Report(
                         new ProgressMessage("Generated email-body PDF has no detectable text (or could not be analysed); regenerating body with a text header.",
-                            _processId, ProgressTypes.Debug));
+                            _processId, ProgressTypes.Obsolete));
                 }
             }
 
@@ -3401,7 +3401,7 @@ public sealed class FileConverter : IActivity, IDisposable
             (settings.ActiveTypeSettings as ConversionSettings.ScriptSettings);
         Type? type = null;
 
-        if (Global.ExecutingAssembly == ExecutingAssembly.ScriptHandler)
+        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
         {
             // .Result blocks the calling thread until the compilation assembly is available.
             var assembly = ScriptHandler.GetCompilationAssembly(_ct).Result;
@@ -3433,8 +3433,8 @@ public sealed class FileConverter : IActivity, IDisposable
         // Activator.CreateInstance needs a public parameterless constructor, and the cast throws
         // if the class does not derive from ConversionScriptBase.
         var scriptObject = (ConversionScriptBase)Activator.CreateInstance(type);
-        scriptObject.LogInfo = s => { _progress.Report(new(s, _processId, ProgressTypes.Debug)); };
-        scriptObject.LogMsg = s => { _progress.Report(new(s, _processId, ProgressTypes.Info)); };
+        scriptObject.LogInfo = s => { _progress.Report(new(s, _processId, ProgressTypes.Obsolete)); };
+        scriptObject.LogMsg = s => { _progress.Report(new(s, _processId, ProgressTypes.Normal)); };
         scriptObject.CancellationToken = _ct;
         scriptObject.Batch = new SCProcess();
         scriptObject.Batch.Initialize(docProcess);

@@ -105,7 +105,7 @@ public class SecureAuthenticationConfiguration : SecureConfigurationBase {
             "azuread" => AuthenticationTypes.AzureAd,
             "jwttoken" => AuthenticationTypes.JwtToken,
             "oauth" => AuthenticationTypes.OAuth,
-            "saml2" => AuthenticationTypes.SAML2,
+            "saml2" => AuthenticationTypes.Saml2,
             "windows" => AuthenticationTypes.Windows,
             _ => (AuthenticationTypes)(-1),
         };

@@ -146,7 +146,7 @@ namespace Brateria.Enterprise.Activities.Archive
                 if (File.Exists(target) && !overwrite)
                     throw new IOException($"Archive file '{target}' already exists and overwrite is not enabled");
 
-                _progress?.Report(new ProgressMessage("Archiving '" + source + "' to '" + target + "'", _processId, ProgressTypes.Info));
+                _progress?.Report(new ProgressMessage("Archiving '" + source + "' to '" + target + "'", _processId, ProgressTypes.Normal));
                 File.Copy(source, target, overwrite);
                 targets.Add(target);
 

@@ -167,7 +167,7 @@ public static class BertOptimizationDatasetBuilder
                 roles.Add(new BertOptimizationDocument(ordered[index], role,
                     role == BertDatasetRole.Incoming && (index - definition.DevelopmentDocumentsPerType - definition.FinalTestDocumentsPerType) % 5 == 0
                         ? BertTrainingSplit.Validation
-                        : BertTrainingSplit.Training,
+                        : BertTrainingSplit.Train,
                     ocrById[ordered[index].ContentId]));
             }
         }

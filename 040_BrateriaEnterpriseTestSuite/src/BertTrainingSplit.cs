@@ -10,7 +10,6 @@ public enum BertTrainingSplit
     /// </summary>
     Train = 0,
     Calibration = 1,
-    Training = Train,
     /// <summary>
     /// Held back from training to validate the trained model (the builder sends every fifth incoming document here).
     /// </summary>

@@ -28,7 +28,7 @@ public static class ClassificationBenchmarkPreflight
         var classificationActivity = ResolveActivity(
             workflow,
             definition.Flow.ClassificationActivityId,
-            ActivityTypes.ClassificationActivity,
+            ActivityTypes.Classification,
             "classification");
         // Settings attached to the activity take precedence; the profile is looked up by
         // ActivitySettingsId only when the activity carries none.
@@ -41,7 +41,7 @@ public static class ClassificationBenchmarkPreflight
         var docReviewActivity = ResolveActivity(
             workflow,
             definition.Flow.DocReviewActivityId,
-            ActivityTypes.DocReviewActivity,
+            ActivityTypes.DocReview,
             "DocReview");
         // This runs before the DocReview settings are resolved, so an excluded required activity
         // fails before any profile lookup.
@@ -58,7 +58,7 @@ public static class ClassificationBenchmarkPreflight
         var locators = classification.Patterns
             .SelectMany(Flatten)
             .Where(pattern => pattern.ClassificationType
-                              == ClassificationTypes.ContentMatchClassification)
+                              == ClassificationTypes.Classifier)
             .Select(pattern => pattern.ClassificationTypeObject)
             .OfType<ClassificationTypeClassifier>()
             .Select(type => type.Locator)
@@ -79,7 +79,7 @@ public static class ClassificationBenchmarkPreflight
         {
             var externalClassifiers = classification.Patterns.SelectMany(Flatten)
                 .Where(pattern => pattern.ClassificationType
-                                  == ClassificationTypes.ContentMatchClassification)
+                                  == ClassificationTypes.Classifier)
                 .Select(pattern => pattern.ClassificationTypeObject)
                 .OfType<ClassificationTypeClassifier>()
                 .Where(type => type.Locator is not ContentMatchLocator).ToArray();
@@ -135,7 +135,7 @@ public static class ClassificationBenchmarkPreflight
         {
             // Only BadFail results block the run, and repeated messages are collapsed into one.
             var localErrors = locator.Validate()
-                .Where(result => result.Weight == ValidateResult.Weights.BadFail)
+                .Where(result => result.Weight == ValidateResult.Weights.Error)
                 .Select(result => result.ErrString)
                 .Where(message => !string.IsNullOrWhiteSpace(message))
                 .Distinct(StringComparer.Ordinal)
@@ -547,22 +547,22 @@ public static class ClassificationBenchmarkPreflight
     /// </summary>
     private static void ValidateLocalOnly(ContentMatchLocator locator)
     {
-        if (locator.EmbeddingBackend is EmbeddingBackendMode.ExternalHttpEmbeddingApi or EmbeddingBackendMode.Ollama)
+        if (locator.EmbeddingBackend is EmbeddingBackendMode.Ollama)
         {
             EnsureLoopback(locator.OllamaEndpoint, "Ollama embedding");
         }
 
-        if (locator.RerankBackend == RerankBackendMode.ExternalHttpRerankApi)
+        if (locator.RerankBackend == RerankBackendMode.Http)
         {
             EnsureLoopback(locator.RerankEndpoint, "reranker");
         }
 
-        if (locator.LlmBackend == LlmBackendMode.LocalLlm)
+        if (locator.LlmBackend == LlmBackendMode.Ollama)
         {
             EnsureLoopback(locator.OllamaEndpoint, "Ollama LLM");
         }
 
-        if (locator.LlmBackend == LlmBackendMode.ExternalLlmApi)
+        if (locator.LlmBackend == LlmBackendMode.OpenAiCompatible)
         {
             EnsureLoopback(locator.LlmApiEndpoint, "OpenAI-compatible LLM");
         }

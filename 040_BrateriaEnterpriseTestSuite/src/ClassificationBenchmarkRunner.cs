@@ -34,7 +34,7 @@ public sealed class ClassificationBenchmarkRunner
         var output = ResolveOutputFolder(definition);
         Directory.CreateDirectory(output);
 
-        progress.Report(new ProgressMessage("Preparing OCR cache for classification benchmark", 0, ProgressTypes.StatusUpdate));
+        progress.Report(new ProgressMessage("Preparing OCR cache for classification benchmark", 0, ProgressTypes.Normal));
         var ocrAudit = BenchmarkOcrCache.Prepare(
             context.Documents,
             context.ContentMatchLocator,
@@ -206,7 +206,7 @@ public sealed class ClassificationBenchmarkRunner
             progress.Report(new ProgressMessage(
                 $"Benchmark {variant}/{scenario}/seed {seed}: cycle {cycle}/{benchmark.Cycles}",
                 0,
-                ProgressTypes.StatusUpdate));
+                ProgressTypes.Normal));
 
             // Each model state is the one that must classify its batch. The
             // later "final" evaluation measures acquired memory after every
@@ -249,7 +249,7 @@ public sealed class ClassificationBenchmarkRunner
             // In fusion mode the classifier acts as a peer score, so its
             // fused confidence is calibrated as well.
             if (variant == BenchmarkRuntimeVariant.ConfiguredContentMatch &&
-                context.ContentMatchLocator.ClassifierFusionMode == ClassifierFusionMode.Fusion)
+                context.ContentMatchLocator.ClassifierFusionMode == ClassifierFusionMode.CalibratedLinear)
             {
                 adaptiveLexicalModel.ObserveFusionPredictions(incomingPredictions
                     .Where(item => context.CatalogLabels.Contains(item.SuggestedLabel, StringComparer.Ordinal))
@@ -298,10 +298,10 @@ public sealed class ClassificationBenchmarkRunner
             var probeCorrect = probePredictions.Count(item => item.Correct);
             // Activity timings are in milliseconds, e.g. 1500 and 2500 ms sum to 4.0 s.
             var lexicalSeconds = incomingExecution.ActivityTimings
-                .Where(item => item.ActivityType == ActivityTypes.WorkflowDocumentClassification.ToString())
+                .Where(item => item.ActivityType == ActivityTypes.Classification.ToString())
                 .Sum(item => item.ElapsedMilliseconds) / 1000d;
             var classifierSeconds = incomingExecution.ActivityTimings
-                .Where(item => item.ActivityType == ActivityTypes.ContentMatchAdaptiveLexicalClassifier.ToString())
+                .Where(item => item.ActivityType == ActivityTypes.Classification.ToString())
                 .Sum(item => item.ElapsedMilliseconds) / 1000d;
             result.Cycles.Add(new BenchmarkCycleResult(
                 variant.ToString(), scenario.ToString(), seed, cycle, trainingExamplesBeforeCycle, feedback.Count,
@@ -487,7 +487,7 @@ public sealed class ClassificationBenchmarkRunner
             // Total classification time divided by batch size, stored identically on every record
             // of the batch; the divisor is at least 1.
             var averageDocumentSeconds = execution.ActivityTimings
-                .Where(timing => timing.ActivityType == ActivityTypes.WorkflowDocumentClassification.ToString())
+                .Where(timing => timing.ActivityType == ActivityTypes.Classification.ToString())
                 .Sum(timing => timing.ElapsedMilliseconds) / Math.Max(1, execution.Documents.Count);
 
             results.Add(new BenchmarkPredictionRecord(
@@ -614,7 +614,7 @@ public sealed class ClassificationBenchmarkRunner
             return;
 
         // Only TfIdf and Remote embedding backends are treated as mandatory.
-        if (locator.EmbeddingBackend is EmbeddingBackendMode.TfIdf or EmbeddingBackendMode.Remote &&
+        if (locator.EmbeddingBackend is EmbeddingBackendMode.Onnx or EmbeddingBackendMode.Ollama &&
             predictions.All(item => !item.Components.EmbeddingUsed))
             throw new InvalidOperationException($"Configured mandatory embedding backend '{locator.EmbeddingBackend}' did not run.");
 

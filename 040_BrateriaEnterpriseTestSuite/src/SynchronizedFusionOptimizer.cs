@@ -63,7 +63,7 @@ public sealed record SynchronizedTwoRegimeParameters(
     /// The lexical name leaves out ActivationCycle and MinimumBertConfidence, so lexical settings
     /// that differ only in those share one name. Other modes use the lowercased enum name.
     /// </summary>
-    public string Name => Mode == SynchronizedTwoRegimeMode.LexicalAgreement
+    public string Name => Mode == SynchronizedTwoRegimeMode.LexicalOnly
         ? "two-regime-lexical"
         : $"two-regime-{Mode.ToString().ToLowerInvariant()}-cycle{ActivationCycle}-b{MinimumBertConfidence:0.###}";
 }

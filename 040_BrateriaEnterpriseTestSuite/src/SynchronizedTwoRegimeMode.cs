@@ -10,9 +10,5 @@ public enum SynchronizedTwoRegimeMode
     /// </summary>
     LexicalOnly = 0,
     ClassifierAboveThreshold = 1,
-    ClassifierOnlyWhenLexicalUnconfident = 2,
-    /// <summary>
-    /// Name the two-regime parameters use for the lexical regime.
-    /// </summary>
-    LexicalAgreement = LexicalOnly
+    ClassifierOnlyWhenLexicalUnconfident = 2
 }

@@ -304,7 +304,7 @@ public sealed class TestSuiteRunner
                     continue;
 
                 // The field is switched to its fixed value and all locator links are cleared.
-                field.SetSearchType(SearchTypes.NA);
+                field.SetSearchType(SearchTypes.SearchFixedValue);
                 field.FixedValue = fieldOverride.FixedValue;
                 field.LocatorField = null;
                 field.Locator = null;
@@ -319,12 +319,12 @@ public sealed class TestSuiteRunner
     private static bool IsTestActivity(ActivityTypes activityType)
     {
         return activityType is
-            ActivityTypes.AutomationInput or
+            ActivityTypes.Import or
             ActivityTypes.Classification or
             ActivityTypes.Extraction or
-            ActivityTypes.Review or
-            ActivityTypes.Process or
-            ActivityTypes.Custom;
+            ActivityTypes.DocReview or
+            ActivityTypes.Workflow or
+            ActivityTypes.Scripting;
     }
 
     /// <summary>
@@ -349,7 +349,7 @@ public sealed class TestSuiteRunner
         var startProcess = new ActivityContainer
         {
             Id = new Guid("33333333-3333-3333-3333-333333333333"),
-            ActivityType = ActivityTypes.Start,
+            ActivityType = ActivityTypes.Import,
             ActivitySettingsId = workflow.Activities.FirstOrDefault()?.ActivitySettingsId ?? Guid.Empty,
             Name = "StartProcess",
             EndPoints = [new WorkflowEndPoint { TargetId = accountId }]
@@ -358,7 +358,7 @@ public sealed class TestSuiteRunner
         var selector = new ActivityContainer
         {
             Id = accountId,
-            ActivityType = ActivityTypes.ProcessFromSelector,
+            ActivityType = ActivityTypes.Workflow,
             ActivitySettingsId = workflowId,
             Name = workflow.Name,
             EndPoints = []
@@ -431,13 +431,13 @@ public sealed class TestSuiteRunner
 
     private static Guid GetInitialActivityId(Workflow workflow)
     {
-        var start = workflow.Activities.FirstOrDefault(activity => activity.ActivityType == ActivityTypes.Start);
+        var start = workflow.Activities.FirstOrDefault(activity => activity.ActivityType == ActivityTypes.Import);
         // The target of the Start activity's endpoint is preferred. Otherwise the first non-Start
         // activity is used, and a workflow with only Start throws.
         if (start?.SingleEndPoint?.TargetId is { } targetId && targetId != Guid.Empty)
             return targetId;
 
-        var first = workflow.Activities.FirstOrDefault(activity => activity.ActivityType != ActivityTypes.Start);
+        var first = workflow.Activities.FirstOrDefault(activity => activity.ActivityType != ActivityTypes.Import);
         return first?.Id ??
                throw new InvalidOperationException($"Workflow '{workflow.Name}' does not contain executable activities.");
     }

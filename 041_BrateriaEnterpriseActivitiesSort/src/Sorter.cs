@@ -226,7 +226,7 @@ namespace Brateria.Enterprise.Activities.Sort
                 // it cannot be cancelled.
                 var prog = new Progress<object>();
                 var result = new ExtractionResult() { Value = ret };
-                var formattedValue = sortField.Formatter.Execute(new WorkflowDocument((string)null, string.Empty), result, _processId, prog, CancellationToken.None, SrcApplications.XMLRunner);
+                var formattedValue = sortField.Formatter.Execute(new WorkflowDocument((string)null, string.Empty), result, _processId, prog, CancellationToken.None, SrcApplications.Other);
 
                 // On failed validation, the formatter's returned text becomes the exception
                 // message.

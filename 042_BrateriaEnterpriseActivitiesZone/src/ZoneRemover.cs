@@ -157,7 +157,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
             IDocumentProcess docProcess)
         {
             _progress.Report(new ProgressMessage("Removing zones from document " + doc.StoredName, _processId,
-                ProgressTypes.Debug));
+                ProgressTypes.Obsolete));
             if (doc.Media.Count != 1)
             {
                 throw new Exception(
@@ -218,7 +218,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
                             }
                             catch (Exception)
                             {
-                                _progress.Report(new ProgressMessage("Removing zones from document " + doc.StoredName + " as full pdf failed. Attempting backup processing", _processId, ProgressTypes.Debug));
+                                _progress.Report(new ProgressMessage("Removing zones from document " + doc.StoredName + " as full pdf failed. Attempting backup processing", _processId, ProgressTypes.Obsolete));
                                 // Second attempt uses identical arguments; if it fails too, the
                                 // outer handler takes over.
                                 doc.Media[0].FileName = new ZoneRemoverLegacy(_progress, _processId, _ct).EraseZonesPdf(settings, zones, doc.Media[0], isPdf);
@@ -242,7 +242,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
                     {
                         if (docProcess.AllExportDocuments.Any(p => p != doc))
                         {
-                            doc.DocumentState.State = DocumentStates.Outcast;
+                            doc.DocumentState.State = DocumentStates.Error;
                             doc.DocumentState.Note = ex.Message;
                             _progress.Report(new ProgressMessage(
                                 "Error processing file: " + doc.Media[0].FileName +
@@ -265,7 +265,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
                 }
             }
             _progress.Report(new ProgressMessage("Finished removing zones from document " + doc.StoredName, _processId,
-                ProgressTypes.Debug));
+                ProgressTypes.Obsolete));
         }
 
         /// <summary>
@@ -291,7 +291,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
                     "PDF password/protection error while generating a ZoneSelection preview for " +
                     Path.GetFileName(medium.FileName) +
                     ". Removing signatures and protection from a temporary copy and retrying.",
-                    _processId, ProgressTypes.Debug));
+                    _processId, ProgressTypes.Obsolete));
                 // Retries once from an unprotected copy. The copy is deleted in finally, and a
                 // second failure propagates to the caller.
                 var unprotectedPath = PdfProtectionFallback.CreateUnprotectedCopy(medium.FileName);
@@ -320,7 +320,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
 
             try
             {
-                if (medium.RecognitionExportType == RecognitionExportTypes.Anonymization)
+                if (medium.RecognitionExportType == RecognitionExportTypes.Anonymize)
                 {
                     new FoxitRedactorAnonymize(settings).Redact(medium.FileName, tempFile, zones);
                 }
@@ -337,7 +337,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval
                 try
                 {
                     new AsposePdfNormalizer().NormalizePdf(medium.FileName, tempFile2);
-                    if (medium.RecognitionExportType == RecognitionExportTypes.Anonymization)
+                    if (medium.RecognitionExportType == RecognitionExportTypes.Anonymize)
                     {
                         new FoxitRedactorAnonymize(settings).Redact(tempFile2, tempFile, zones);
                     }

@@ -21,7 +21,7 @@ internal static class BertClassificationCondition
         {
             try
             {
-                name = rule.Formatter.FormatValue(name, null, null, ct, SrcApplications.Classification);
+                name = rule.Formatter.FormatValue(name, null, null, ct, SrcApplications.ClassificationActivity);
             }
             catch (Exception)
             {
@@ -35,7 +35,7 @@ internal static class BertClassificationCondition
         if (rule.ValidationRule is not null)
         {
             var extraction = new ExtractionResult { Value = name };
-            var validationResult = rule.ValidationRule.Execute(doc, extraction, process.ProcessId, progress, ct, SrcApplications.Classification, process, null);
+            var validationResult = rule.ValidationRule.Execute(doc, extraction, process.ProcessId, progress, ct, SrcApplications.ClassificationActivity, process, null);
             return (validationResult.IsValidAny, null);
         }
 

@@ -352,7 +352,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                                     try
                                     {
                                         extRes = ObjectCopier.Clone<ExtractionResult>(ef as ExtractionResult); // clone it because we do not want to persist the formatting if main action determines valid class result
-                                        classTypeField.Formatter.Execute(doc, extRes, docProcess.ProcessId, progress, ct, SrcApplications.sBotEnt);
+                                        classTypeField.Formatter.Execute(doc, extRes, docProcess.ProcessId, progress, ct, SrcApplications.ClassificationActivity);
                                     }
                                     catch (Exception)
                                     {
@@ -365,7 +365,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                                 {
                                     // With a validation rule the outcome is its IsValidAny alone,
                                     // and no document types are returned.
-                                    return (classTypeField.ValidationRule.Execute(doc, extRes, docProcess.ProcessId, progress, ct, SrcApplications.sBotEnt, docProcess)!.IsValidAny, null, 1d);
+                                    return (classTypeField.ValidationRule.Execute(doc, extRes, docProcess.ProcessId, progress, ct, SrcApplications.ClassificationActivity, docProcess)!.IsValidAny, null, 1d);
                                 }
                                 else
                                 {
@@ -439,7 +439,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                     // In the workflow host the compiled assembly comes from ScriptHandler, and
                     // .Result blocks until that task completes. Elsewhere the assembly must
                     // already be loaded in the AppDomain with the project id in its full name.
-                    if (Global.ExecutingAssembly == ExecutingAssembly.Workflow)
+                    if (Global.ExecutingAssembly == ExecutingAssembly.Service)
                     {
                         var ast = ScriptHandler.GetCompilationAssembly(ct).Result; // we can do this since the code should be compiled already, in workflow we must wait for the compilation in webend, we just get a reference to it, which should be there right away
                         // Only exported types are searched, by class name ignoring case, and the
@@ -458,12 +458,12 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                     }
                     var log = (string s) =>
                     {
-                        progress.Report(new ProgressMessage(s, docProcess.ProcessId, ProgressTypes.Info));
+                        progress.Report(new ProgressMessage(s, docProcess.ProcessId, ProgressTypes.Normal));
                     };
 
                     var logerr = (string s) =>
                     {
-                        progress.Report(new ProgressMessage(s, docProcess.ProcessId, ProgressTypes.DebugInfo));
+                        progress.Report(new ProgressMessage(s, docProcess.ProcessId, ProgressTypes.Obsolete));
                     };
 
                     ClassificationScriptBase cs = (ClassificationScriptBase)Activator.CreateInstance(instScript); // ScriptBase = base class for all scripts
@@ -622,7 +622,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                         {
                             try
                             {
-                                docTypeString = clfr.Formatter.FormatValue(docTypeString, null, null, ct, SrcApplications.sBotEnt);
+                                docTypeString = clfr.Formatter.FormatValue(docTypeString, null, null, ct, SrcApplications.ClassificationActivity);
                             }
                             catch (Exception)
                             {
@@ -635,7 +635,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                         {
                             var extractionResult = new ExtractionResult { Value = docTypeString };
                             extractionResult.Alternatives.Add(new Alternative { Value = docTypeString });
-                            var validResult = clfr.ValidationRule.Execute(doc, extractionResult, docProcess.ProcessId, progress, ct, SrcApplications.sBotEnt, docProcess);
+                            var validResult = clfr.ValidationRule.Execute(doc, extractionResult, docProcess.ProcessId, progress, ct, SrcApplications.ClassificationActivity, docProcess);
                             // A validation rule decides on its own and returns no document types.
                             // A following Result without a document type id therefore adds
                             // nothing.
@@ -674,7 +674,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
             {
                 if (!parentIds.Contains(ctr.DocumentTypeId))
                 {
-                    lRes.Add(new ValidateResult("Classification Pattern has a document ID mapped which no longer exists", ValidateResult.Weights.Light));
+                    lRes.Add(new ValidateResult("Classification Pattern has a document ID mapped which no longer exists", ValidateResult.Weights.Warning));
                 }
             }
             lRes.AddRange(ClassificationTypeObject.Validate());

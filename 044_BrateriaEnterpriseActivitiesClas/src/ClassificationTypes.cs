@@ -16,8 +16,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
         Script,
         IndexInParent,
         Classifier,
-        All,
-        ContentMatchClassification = Classifier
+        All
     }
 
     public enum MatchLogic

@@ -25,10 +25,10 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
         /// Replaces only the SelectionList-generated subtree. Manually modeled document types outside that subtree are preserved.
         /// </summary>
         public static SelectionListDocumentTypeSyncResult Synchronize(ClassificationSettings settings, SelectionListLocator locator, SelectionListCatalog catalog)
-            => SynchronizeCore(settings, locator, catalog, SearchTypes.SelectionList);
+            => SynchronizeCore(settings, locator, catalog, SearchTypes.SearchSelectionList);
 
         public static SelectionListDocumentTypeSyncResult Synchronize(ClassificationSettings settings, SelectionListModelLocator locator, SelectionListCatalog catalog)
-            => SynchronizeCore(settings, locator, catalog, SearchTypes.SelectionListModel);
+            => SynchronizeCore(settings, locator, catalog, SearchTypes.SearchSelectionListClassification);
 
         private static SelectionListDocumentTypeSyncResult SynchronizeCore(ClassificationSettings settings, IClassificationLocator locator, SelectionListCatalog catalog, SearchTypes searchType)
         {
@@ -103,7 +103,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                 field.ExtractionField.SetSearchType(searchType);
                 field.ExtractionField.LocatorId=locator.Id;
                 field.ExtractionField.LocatorField=locatorField;
-                field.ExtractionField.FieldType=FieldTypes.NA;
+                field.ExtractionField.FieldType=FieldTypes.Document;
             }
         }
 

@@ -119,7 +119,7 @@ namespace Brateria.Enterprise.Activities.Annotations
 
 		public void PrintTextToPdf(Medium medium, TextAnnotationSettings settings, WorkflowDocument wfDoc, string cntrFileName, AnnotationOutputData output, string orgAnnotationText)
 		{
-			Progress.Report(new ProgressMessage("Adding text to file: " + Path.GetFileName(medium.FileName), ProcessId, ProgressTypes.Info));
+			Progress.Report(new ProgressMessage("Adding text to file: " + Path.GetFileName(medium.FileName), ProcessId, ProgressTypes.Normal));
 
 			// Output goes beside the source with a suffix, e.g. "scan.pdf" becomes "scan_txt.pdf".
 			var tmpFile = medium.FileName.Replace(Path.GetFileName(medium.FileName), Path.GetFileNameWithoutExtension(medium.FileName) + "_txt" + Path.GetExtension(medium.FileName));

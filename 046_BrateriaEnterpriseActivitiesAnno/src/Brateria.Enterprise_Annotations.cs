@@ -63,7 +63,7 @@ public class AnnotationBarcodePrinter : AnnotationBasePrinter
 				// exists. Otherwise the error stops the whole run.
 				if (docProcess.ISelectedWorkflow.IgnoreErrorDocuments && docProcess.AllExportDocuments.Any((WorkflowDocument p) => p != doc))
 				{
-					doc.DocumentState.State = DocumentState.DocumentStates.Ignored;
+					doc.DocumentState.State = DocumentState.DocumentStates.Error;
 					doc.DocumentState.Note = ex.Message;
 					base.Progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName + ". File will be ignored from further processing. Message: " + ex.Message, docProcess.ProcessId, ProgressTypes.Error));
 					continue;
@@ -130,7 +130,7 @@ public class AnnotationBarcodePrinter : AnnotationBasePrinter
 
 	private void PrintBarcodeToPdf(Medium medium, BarcodeAnnotationSettings settings, WorkflowDocument wfDoc, string cntrFileName, AnnotationOutputData output, string orgAnnotationText)
 	{
-		base.Progress.Report(new ProgressMessage("Adding barcode to file: " + Path.GetFileName(medium.FileName), base.ProcessId, ProgressTypes.Init));
+		base.Progress.Report(new ProgressMessage("Adding barcode to file: " + Path.GetFileName(medium.FileName), base.ProcessId, ProgressTypes.Normal));
 		// "a.pdf" becomes "a_bc.pdf" in the same folder.
 		string outputPdfpath = medium.FileName.Replace(Path.GetFileName(medium.FileName), Path.GetFileNameWithoutExtension(medium.FileName) + "_bc" + Path.GetExtension(medium.FileName));
 		using (Document doc = new Document(medium.FileName))

@@ -79,7 +79,7 @@ public class MetadataCleaner : IActivity, IDisposable
                         // Anonymize exports keep their file name, hash and page count untouched.
                         if (doc.Media[0].RecognitionExportType == RecognitionExportTypes.Anonymize)
                         {
-                            _progress.Report(new ProgressMessage($"Skipping metadata cleaning for anonymize export: {doc.Media[0].FileName}", _processId, ProgressTypes.Debug));
+                            _progress.Report(new ProgressMessage($"Skipping metadata cleaning for anonymize export: {doc.Media[0].FileName}", _processId, ProgressTypes.Obsolete));
                             return Task.CompletedTask;
                         }
 
@@ -88,7 +88,7 @@ public class MetadataCleaner : IActivity, IDisposable
                         // whichever name remains.
                         string currentFileName = doc.Media[0].FileName;
 
-                        _progress.Report(new ProgressMessage($"Cleaning metadata : {doc.Media[0].FileName}", _processId, ProgressTypes.Debug));
+                        _progress.Report(new ProgressMessage($"Cleaning metadata : {doc.Media[0].FileName}", _processId, ProgressTypes.Obsolete));
 
                         this.CleanDocument(doc);
 
@@ -118,7 +118,7 @@ public class MetadataCleaner : IActivity, IDisposable
                     if (docProcess.AllExportDocuments.Any(p => p != doc))
                     {
                         // Ignore the error and continue to try exporting other files.
-                        doc.DocumentState.State = DocumentState.DocumentStates.CleanError;
+                        doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = $"Timeout: {ex.Message}";
 
                         _progress.Report(new ProgressMessage($"Timeout checking file: {doc.Media[0].FileName} : {ex.Message}", _processId, ProgressTypes.Error));
@@ -140,7 +140,7 @@ public class MetadataCleaner : IActivity, IDisposable
                     if (docProcess.AllExportDocuments.Any(p => p != doc))
                     {
                         // Ignore the error and continue to try exporting other files.
-                        doc.DocumentState.State = DocumentState.DocumentStates.CleanError;
+                        doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = $"Memory limit exceeded: {ex.Message}";
 
                         _progress.Report(new ProgressMessage($"Memory exceeded checking file: {doc.Media[0].FileName} : {ex.Message}", _processId, ProgressTypes.Error));
@@ -165,7 +165,7 @@ public class MetadataCleaner : IActivity, IDisposable
                     if (docProcess.AllExportDocuments.Any(p => p != doc))
                     {
                         // Ignore the error and continue to try exporting other files.
-                        doc.DocumentState.State = DocumentState.DocumentStates.CleanError;
+                        doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = ex.Message;
 
                         _progress.Report(new ProgressMessage($"Error cleaning metadata : {doc.Media[0].FileName} : {ex.Message}", _processId, ProgressTypes.Error));
@@ -414,7 +414,7 @@ public class MetadataCleaner : IActivity, IDisposable
             // exception, the original name stays.
             doc.Media[0].FileName = $"{fileName}_ano{Path.GetExtension(fileName)}";
 
-            _progress.Report(new ProgressMessage($"Finished cleaning metadata : {doc.Media[0].FileName}", _processId, ProgressTypes.Debug));
+            _progress.Report(new ProgressMessage($"Finished cleaning metadata : {doc.Media[0].FileName}", _processId, ProgressTypes.Obsolete));
         }
         catch
         {
@@ -434,7 +434,7 @@ public class MetadataCleaner : IActivity, IDisposable
         catch (OutOfMemoryException oom)
         {
             // Retry without optimization on OOM
-            _progress.Report(new ProgressMessage($"OutOfMemoryException during PDF cleaning, retrying without optimization: {fileName}", _processId, ProgressTypes.Debug));
+            _progress.Report(new ProgressMessage($"OutOfMemoryException during PDF cleaning, retrying without optimization: {fileName}", _processId, ProgressTypes.Obsolete));
 
             // Create a copy of settings with optimization disabled to avoid ConcurrentBag issues
             var settingsWithoutOptimization = ObjectCopier.Clone(_settings);
@@ -461,7 +461,7 @@ public class MetadataCleaner : IActivity, IDisposable
 
         if (fallbackAttempted)
         {
-            _progress.Report(new ProgressMessage($"Successfully cleaned PDF without optimization: {fileName}", _processId, ProgressTypes.Debug));
+            _progress.Report(new ProgressMessage($"Successfully cleaned PDF without optimization: {fileName}", _processId, ProgressTypes.Obsolete));
         }
     }
 

@@ -434,7 +434,7 @@ public sealed class PdfRebuilder
         // Null results, non-successful results and results without pages are never candidates.
         var successfulResults = medium.OcrResults
             .Where(result => result is not null
-                             && result.ResultType == RecogResultTypes.Success
+                             && result.ResultType == RecogResultTypes.Ocr
                              && result.Pages.Any())
             .ToList();
 

@@ -114,10 +114,10 @@ public static class DocReviewFeedback
                 // Only selections with no feedback source yet get RandomSpotCheck, so earlier
                 // manual or blind-audit sources are kept.
                 foreach (DocumentReviewTypeSelection selection in document.DocumentReviewTypeSelections.Where(selection => !selection.IsUnclassified))
-                    if (selection.FeedbackSource == ClassificationFeedbackSource.None)
+                    if (selection.FeedbackSource == ClassificationFeedbackSource.Unknown)
                         Confirm(document, settings, selection, ClassificationFeedbackSource.RandomSpotCheck);
             }
-            else if (document.ClassificationFeedbackSource == ClassificationFeedbackSource.None)
+            else if (document.ClassificationFeedbackSource == ClassificationFeedbackSource.Unknown)
             {
                 Confirm(document, settings, source: ClassificationFeedbackSource.RandomSpotCheck);
             }

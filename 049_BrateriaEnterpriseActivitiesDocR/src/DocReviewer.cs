@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Activities.DocReview;
 				progress.Report(
 					new ProgressMessage(
 						$"-- Docreviewing document ({pcount} of {count}) : {Path.GetFileName(doc.Media.FirstOrDefault().FileName)}",
-						_processId, ProgressTypes.Detailed));
+						_processId, ProgressTypes.Normal));
 				var cselection = settings;
 
 				if (cselection is not null)
@@ -195,9 +195,9 @@ namespace Brateria.Enterprise.Activities.DocReview;
 			// With AlwaysShowBatches set, even a fully valid batch goes to manual review.
 			if (invalidPages || settings.AlwaysShowBatches)
 			{
-				if (settings.InvalidDocReviewAction == InvalidDocReviewActions.AllowValidation)
+				if (settings.InvalidDocReviewAction == InvalidDocReviewActions.SendToDocReviewModule)
 				{
-					docProcess.Process.ActivityState = ActivityStates.Skipped;
+					docProcess.Process.ActivityState = ActivityStates.Completed;
 					//we initialize the script for this profile
 					InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
 					_script.ProcessBatchClosed(docProcess, docProcess.Process.ActivityState);
@@ -232,7 +232,7 @@ namespace Brateria.Enterprise.Activities.DocReview;
 			}
 			else
 			{
-				docProcess.Process.ActivityState = ActivityStates.Succeeded;
+				docProcess.Process.ActivityState = ActivityStates.Completed;
 
 				//we initialize the script for this profile
 				InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
@@ -286,7 +286,7 @@ namespace Brateria.Enterprise.Activities.DocReview;
 			docProcess.Process.ExternalProcessObjectPath = exportJson;
 			// Together with ExternalProcessObjectPath, this leaves the process waiting on the
 			// exported file.
-			docProcess.Process.ProcessState = ProcessStates.Postponed;
+			docProcess.Process.ProcessState = ProcessStates.Validating;
 
 			docProcess.ConfigId = Global.LoadedConfigId;
 

@@ -71,7 +71,6 @@ namespace Brateria.Enterprise.ClassBuilderBert
     public enum BertReplaySelectionStrategy
     {
         StableContentId,
-        DeterministicOrder = StableContentId,
         SimHashDiversity
     }
 

@@ -41,7 +41,7 @@ public static class BertReplaySelector
             return ordered;
         }
 
-        if (strategy == BertReplaySelectionStrategy.DeterministicOrder)
+        if (strategy == BertReplaySelectionStrategy.StableContentId)
         {
             return [.. ordered.Take(maximumCount)];
         }

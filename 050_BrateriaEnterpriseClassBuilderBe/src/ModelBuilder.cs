@@ -257,19 +257,19 @@ namespace Brateria.Enterprise.ClassBuilderBert
 
             switch (value.Type)
             {
-                case ProgressTypes.data:
+                case ProgressTypes.Normal:
                     AddMessage(value.Text);
                     break;
 
-                case ProgressTypes.innerData:
+                case ProgressTypes.Obsolete:
                     AddMessage("\t\t" + value.Text);
                     break;
 
-                case ProgressTypes.messageBox:
+                case ProgressTypes.Block:
                     AddBlockMessage(value.Text);
                     break;
 
-                case ProgressTypes.error:
+                case ProgressTypes.Error:
                     AddErrMessage(value.Text, value.Exception);
                     break;
 

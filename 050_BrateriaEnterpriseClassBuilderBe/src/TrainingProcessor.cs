@@ -35,7 +35,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
          _options = options;
 
          // Executing Assembly
-         Global.ExecutingAssembly = ExecutingAssembly.ClassBuilderBert;
+         Global.ExecutingAssembly = ExecutingAssembly.Service;
       }
 
       public TrainingProcessor(bool isRunAsService, IProgress<ProgressMessage> progress, ClassBuilderBertOptions options)
@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
          _isRunAsService = isRunAsService;
 
          // Executing Assembly
-         Global.ExecutingAssembly = ExecutingAssembly.ClassBuilderBert;
+         Global.ExecutingAssembly = ExecutingAssembly.Service;
       }
 
       public void ProcessModel(ModelSettings settings)

@@ -251,7 +251,7 @@ public class StufExporter : IActivity, IDisposable
             sb.AppendLine($"Public key: {certificate.GetPublicKeyString()}");
             sb.AppendLine($"Serial number: {certificate.GetSerialNumberString()}");
             sb.AppendLine($"SSL policy errors: {errors}");
-            _progress.Report(new ProgressMessage(sb.ToString(), _processId, ProgressTypes.APIError));
+            _progress.Report(new ProgressMessage(sb.ToString(), _processId, ProgressTypes.Error));
         }
         return errors == SslPolicyErrors.None;
     }

@@ -91,7 +91,7 @@ public class StufGeefZaakDetails : IActivity, IDisposable
                         throw httpException;
                     }
 
-                    progress.Report(new ProgressMessage(soapResult, processId, ProgressTypes.Data));
+                    progress.Report(new ProgressMessage(soapResult, processId, ProgressTypes.Normal));
 
                     // The result is stored only after a successful status, so a failed reply never
                     // becomes an import field.

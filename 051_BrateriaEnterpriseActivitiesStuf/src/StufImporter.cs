@@ -101,7 +101,7 @@ public class StufImporter : IActivity, IDisposable
 
             var responseText = await response.Content.ReadAsStringAsync(_ct);
             // The whole response goes to progress, including the base64 file content.
-            _progress.Report(new ProgressMessage(responseText, _processId, ProgressTypes.SOAPResponse));
+            _progress.Report(new ProgressMessage(responseText, _processId, ProgressTypes.Normal));
 
             var doc = new XmlDocument();
             doc.LoadXml(responseText);
@@ -165,7 +165,7 @@ public class StufImporter : IActivity, IDisposable
         {
             // Cancellation through _ct and timeouts arrive here as TaskCanceledException, not in
             // the HTTP branch. Both branches rethrow with the stack intact.
-            _progress.Report(new ProgressMessage($"Error during StUF import: {ex.Message} - {ex.InnerException}", _processId, ProgressTypes.User));
+            _progress.Report(new ProgressMessage($"Error during StUF import: {ex.Message} - {ex.InnerException}", _processId, ProgressTypes.Normal));
             throw;
         }
     }
@@ -472,7 +472,7 @@ private static XmlNode? SelectSingleByLocalName(XmlDocument doc, string localNam
             }
             
             sb.AppendLine($"SSL policy errors: {errors}");
-            _progress.Report(new ProgressMessage(sb.ToString(), _processId, ProgressTypes.User));
+            _progress.Report(new ProgressMessage(sb.ToString(), _processId, ProgressTypes.Normal));
         }
         
         // Accept the server certificate only when there are no validation errors

@@ -7,13 +7,7 @@ public enum PredictionMethod
 {
     Svm,
 
-    Hybrid,
-
-    SvmOnly = Svm,
-
-    SvmAndCatalogMatching = Hybrid,
-
-    BK = Svm
+    Hybrid
 }
 
 /// <summary>
@@ -25,11 +19,7 @@ public enum WorkProcessRecognitionMode
 
     Catalog,
 
-    RankedCatalog,
-
-    Disabled = Off,
-
-    RankedCatalogAudit = RankedCatalog
+    RankedCatalog
 }
 
 /// <summary>
@@ -45,9 +35,5 @@ public enum CrossmatchMode
     /// <summary>
     /// Resolved proposals move first, then by joint score.
     /// </summary>
-    JointTopThree,
-
-    CatalogMatch = PrimaryOnly,
-
-    TopThreeJointAudit = JointTopThree
+    JointTopThree
 }

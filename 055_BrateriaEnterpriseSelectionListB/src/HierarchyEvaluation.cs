@@ -11,7 +11,7 @@ internal static class HierarchyEvaluation
         if (!snapshot.Rows.Any(r => !string.IsNullOrEmpty(r.WorkProcessKey))) return;
         using var model = new ModelSnapshot(modelFolder);
         // Hybrid is evaluated only when the model has one.
-        var methods = model.Hybrid is null ? new[] { PredictionMethod.BK } : new[] { PredictionMethod.BK, PredictionMethod.Hybrid };
+        var methods = model.Hybrid is null ? new[] { PredictionMethod.Svm } : new[] { PredictionMethod.Svm, PredictionMethod.Hybrid };
         var releases = new Dictionary<string, object>();
         foreach (var method in methods)
         {

@@ -19,17 +19,17 @@ internal static class ConfigurationEditPolicy
 
         // The XML check runs only when metadata gives no answer and there is an instance to
         // serialize.
-        if (persistence == ConfigurationPersistence.Unknown
+        if (persistence == ConfigurationPersistence.Auto
             && owner is not null
             && TryGetPersistedNames(owner, out var names))
         {
             persistence = names.Contains(property.Name)
                 ? ConfigurationPersistence.Persisted
-                : ConfigurationPersistence.Omitted;
+                : ConfigurationPersistence.Runtime;
         }
 
         // A property that is not saved is never editable, whatever the metadata says.
-        var editable = metadata.Editable && persistence != ConfigurationPersistence.Omitted;
+        var editable = metadata.Editable && persistence != ConfigurationPersistence.Runtime;
         return metadata with
         {
             Persistence = persistence,
@@ -45,7 +45,7 @@ internal static class ConfigurationEditPolicy
         if (metadata.Identity)
             throw new InvalidOperationException($"Property '{property.Name}' is an identity field. Use an explicit identity-aware operation instead of set.");
 
-        if (metadata.Persistence == ConfigurationPersistence.Omitted)
+        if (metadata.Persistence == ConfigurationPersistence.Runtime)
             throw new InvalidOperationException($"Property '{property.Name}' is runtime-only and is not stored in the .ocf configuration.");
 
         if (!metadata.Editable || (requiresSetter && !property.CanWrite))

@@ -32,7 +32,7 @@ public static partial class Program
         var activities = account.Rulesflow.Activities ??= new List<IActivityContainer>();
         var route = new ActivityContainer
         {
-            ActivityType = ActivityTypes.Sub,
+            ActivityType = ActivityTypes.Workflow,
             ActivitySettingsId = workflow.Id,
             Name = workflow.Name
         };
@@ -42,7 +42,7 @@ public static partial class Program
 
         // Re-point the rulesflow entry container at the new subroute so it is the
         // first activity executed.
-        var entry = activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.Entry);
+        var entry = activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.Import);
         // Without an entry container the subroute is still added and saved, but nothing leads to
         // it. setAsDefault then reports false.
         if (entry != null)
@@ -82,8 +82,8 @@ public static partial class Program
         if (source == null) return EmitError(outPath, $"Default profile {defaultId} for {type} not found in the loaded model.", null, 3);
 
         SettingsProfile clone;
-        // A blank name becomes the type plus " profile"; for example, ActivityTypes.Sub gives "Sub
-        // profile".
+        // A blank name becomes the type plus " profile"; for example, ActivityTypes.Workflow gives
+        // "Workflow profile".
         try { clone = BuildClone(source, string.IsNullOrWhiteSpace(name) ? type + " profile" : name!, out _); }
         catch (Exception ex) { return EmitError(outPath, $"Could not create {type} profile: {ex.Message}", ex.GetType().Name, 3); }
 

@@ -62,7 +62,7 @@ public static partial class Program
         foreach (var property in entry.Value.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public).Where(property => property.CanRead && property.GetIndexParameters().Length == 0).OrderBy(property => property.Name, StringComparer.Ordinal))
         {
             var metadata = ConfigurationEditPolicy.Resolve(entry.Value, property);
-            if (metadata.Persistence != ConfigurationPersistence.Persistent) continue;
+            if (metadata.Persistence != ConfigurationPersistence.Persisted) continue;
             object? raw;
             // A property whose getter throws is left out of the snapshot rather than aborting the
             // capture.
@@ -327,6 +327,6 @@ public static partial class Program
     {
         // IgnoreCase lets a property spelled "ID" or "id" count as the identity.
         var property = entry.Value.GetType().GetProperty("Id", BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
-        return property is not null && ConfigurationEditPolicy.Resolve(entry.Value, property).Persistence == ConfigurationPersistence.Persistent;
+        return property is not null && ConfigurationEditPolicy.Resolve(entry.Value, property).Persistence == ConfigurationPersistence.Persisted;
     }
 }

@@ -457,7 +457,7 @@ public static partial class Program
                 Mode = _validationMode,
                 ErrorCount = errorCount,
                 WarningCount = validationResults.Count(r => r.Weight == ValidateResult.Weights.Warning),
-                MessageCount = validationResults.Count(r => r.Weight == ValidateResult.Weights.Message),
+                MessageCount = validationResults.Count(r => r.Weight == ValidateResult.Weights.Information),
                 Issues = validation.Select(ToResultDto).ToArray()
             };
         }

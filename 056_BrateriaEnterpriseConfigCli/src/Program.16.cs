@@ -33,7 +33,7 @@ public static partial class Program
             results.Add(StructuralResult(
                 $"Duplicate object Id {duplicate.Key}: {string.Join(", ", duplicate.Select(entry => entry.Path))}",
                 duplicate.Key,
-                ValidateResult.ObjectTypes.Unknown));
+                ValidateResult.ObjectTypes.None));
         }
 
         // The kind pattern binds tighter than &&, so all six kinds need an empty Id. A null Id
@@ -147,7 +147,7 @@ public static partial class Program
         Guid objectId,
         ValidateResult.ObjectTypes objectType,
         string? objectName = null) =>
-        new(message, ValidateResult.Weights.Low)
+        new(message, ValidateResult.Weights.Warning)
         {
             ObjectId = objectId,
             ObjectType = objectType,
@@ -169,7 +169,7 @@ public static partial class Program
         "field-formatter" => ValidateResult.ObjectTypes.FieldFormatter,
         "project" => ValidateResult.ObjectTypes.Setting,
         "activity" => ValidateResult.ObjectTypes.Activity,
-        _ => ValidateResult.ObjectTypes.Unknown
+        _ => ValidateResult.ObjectTypes.None
     };
 
     private static string DiagnosticCategory(ValidateResult result)

@@ -66,7 +66,7 @@ public static partial class Program
 		// The start step's existing endpoints are cleared, so the new workflow becomes its only
 		// successor. Without a start step, the container is still appended and edgeCreated reports
 		// false.
-		IActivityContainer firstActivity = activities.FirstOrDefault(activity => activity.ActivityType == ActivityTypes.Start);
+		IActivityContainer firstActivity = activities.FirstOrDefault(activity => activity.ActivityType == ActivityTypes.Import);
 		if (firstActivity is not null)
 		{
 			firstActivity.EndPoints ??= new List<WorkflowEndPoint>();

@@ -254,7 +254,7 @@ public static partial class Program
         {
             var contract = ClassLocatorModelContractInspector.InspectActiveModelFolder(
                 modelFolder,
-                ClassLocator.ClassifierModelTypes.BERT);
+                ClassLocator.ClassifierModelTypes.Onnx);
             // The "__unknown__" label is left out, ignoring case, before the labels are checked.
             // The output still reports the full catalog list next to the active list.
             var labels = contract.Labels

@@ -135,7 +135,7 @@ public static partial class Program
         var progressLock = new object();
         var progress = new ConsoleProgress<ProgressMessage>(message =>
         {
-            if (message is null || message.Type != ProgressTypes.Diagnostic)
+            if (message is null || message.Type != ProgressTypes.Obsolete)
             {
                 return;
             }

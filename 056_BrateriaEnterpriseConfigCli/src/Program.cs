@@ -38,7 +38,7 @@ public static partial class Program
             or ActivityTypes.DatabaseRegexActivity
             or ActivityTypes.PostProcessActivity
             or ActivityTypes.ConversionActivity
-            or ActivityTypes.DocReviewActivity
+            or ActivityTypes.DocReview
             or ActivityTypes.DatabaseActivity
             or ActivityTypes.ConfigValidationActivity
             or ActivityTypes.ClassBuilderTrainActivity

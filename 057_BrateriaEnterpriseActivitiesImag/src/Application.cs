@@ -42,7 +42,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup
                     Console.WriteLine("MSG:"+message.Text);
                     break;
 
-                case ProgressTypes.WaitHome:
+                case ProgressTypes.Block:
                     Console.WriteLine("BLOCK:" + message.Text);
                     break;
 

@@ -54,7 +54,7 @@ namespace Brateria.Enterprise.Monitor.ServiceManagement
 
                 if (service.IsRestartPending)
                 {
-                    await ExecuteAsync(service, nameof(Common.Structures.Services.IsRestartPending), "Restart", ServiceStates.Running,
+                    await ExecuteAsync(service, nameof(Common.Structures.Services.IsRestartPending), "Restart", ServiceStates.Started,
                         async () =>
                         {
                             await _controller.StopServiceAsync(service);
@@ -64,7 +64,7 @@ namespace Brateria.Enterprise.Monitor.ServiceManagement
 
                 if (service.IsStartPending)
                 {
-                    await ExecuteAsync(service, nameof(Common.Structures.Services.IsStartPending), "Start", ServiceStates.Running,
+                    await ExecuteAsync(service, nameof(Common.Structures.Services.IsStartPending), "Start", ServiceStates.Started,
                         () => _controller.StartServiceAsync(service));
                 }
             }

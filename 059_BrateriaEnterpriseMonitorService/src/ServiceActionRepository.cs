@@ -138,7 +138,7 @@ namespace Brateria.Enterprise.Monitor.ServiceManagement
             service.LogFolder = logFolder;
             // Local time, the same clock as UpdateServiceStateAsync uses.
             service.LastMonitorUpdated = DateTime.Now;
-            service.State = ServiceStates.Running;
+            service.State = ServiceStates.Started;
             context.SaveChanges();
             return true;
         }

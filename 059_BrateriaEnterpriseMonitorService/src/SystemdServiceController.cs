@@ -20,7 +20,7 @@ namespace Brateria.Enterprise.Monitor.ServiceManagement
             return service.ServiceType switch
             {
                 ServiceTypes.Process => $"BrateriaProcessService_{service.ServiceIndex}",
-                ServiceTypes.Classbuilder => $"BrateriaClassbuilderService_{service.ServiceIndex}",
+                ServiceTypes.Classifier => $"BrateriaClassbuilderService_{service.ServiceIndex}",
                 ServiceTypes.Monitor => $"BrateriaMonitorService_{service.ServiceIndex}",
                 _ => service.DisplayName ?? $"{service.HostName}_{service.ServiceIndex}"
             };

@@ -150,13 +150,13 @@ namespace Brateria.Enterprise.Activities.RecognitionExe
         case ProgressTypes.Message:
           Console.WriteLine("MSG:" + _processPrefex + message.Text);
           break;
-        case ProgressTypes.MessageBlock:
+        case ProgressTypes.Block:
           Console.WriteLine("BLOCK:" + _processPrefex + message.Text);
           break;
         case ProgressTypes.Error:
           Console.WriteLine("ERR:" + _processPrefex + message.Text);
           break;
-        case ProgressTypes.Info:
+        case ProgressTypes.Normal:
           Console.WriteLine("INF:" + _processPrefex + message.Text);
           break;
         default:

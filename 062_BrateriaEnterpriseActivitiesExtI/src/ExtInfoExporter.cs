@@ -80,7 +80,7 @@ public class ExtInfoExporter(
         {
             workflowDocuments = [];
             workflowDocuments.AddRange(docProcess.Attachments.Where(p =>
-                    p.OriginType != OriginTypes.EnvelopeIgnore && p.OriginType != OriginTypes.MsgIgnore)
+                    p.OriginType != OriginTypes.Ignore)
                 .SelectMany(p => p.ExportDocuments));
         }
 
@@ -206,9 +206,9 @@ public class ExtInfoExporter(
             }
         }
 
-        _progress.Report(new ProgressMessage("Number of files: " + (i-1), _processId, ProgressTypes.Info));
+        _progress.Report(new ProgressMessage("Number of files: " + (i-1), _processId, ProgressTypes.Normal));
         
-        _progress.Report(new ProgressMessage("Creating Workbook", _processId, ProgressTypes.Info));
+        _progress.Report(new ProgressMessage("Creating Workbook", _processId, ProgressTypes.Normal));
 
         var workbook = new Workbook();
         workbook.BuiltInDocumentProperties.Title = "Inventarislijst";
@@ -259,7 +259,7 @@ public class ExtInfoExporter(
 
         worksheet.Cells["C1"].PutValue("Inventarislijst");
 
-        _progress.Report(new ProgressMessage("Formatting Workbook", _processId, ProgressTypes.Info));
+        _progress.Report(new ProgressMessage("Formatting Workbook", _processId, ProgressTypes.Normal));
         var imo = new ImportTableOptions
         {
             IsFieldNameShown = false
@@ -300,7 +300,7 @@ public class ExtInfoExporter(
         worksheet.Cells["L2"].SetStyle(headerRowStyle);
         worksheet.Cells["M2"].SetStyle(headerRowStyle);
 
-        _progress.Report(new ProgressMessage("Sorting the data", _processId, ProgressTypes.Info));
+        _progress.Report(new ProgressMessage("Sorting the data", _processId, ProgressTypes.Normal));
         var ds = workbook.DataSorter;
         ds.Order1 = SortOrder.Ascending;
         // Sorts on column index 13, the hidden sort key.
@@ -328,7 +328,7 @@ public class ExtInfoExporter(
         worksheet.Cells.HideColumn(13);
 
         string fullname;
-        _progress.Report(new ProgressMessage("Saving the Workbook", _processId, ProgressTypes.Info));
+        _progress.Report(new ProgressMessage("Saving the Workbook", _processId, ProgressTypes.Normal));
         if (archiveSettings.ArchiveXlsSettings.AddToDocCollection)
         {
             _progress.Report(new ProgressMessage("Adding inventory file as last document to the batch", _processId));
@@ -338,7 +338,7 @@ public class ExtInfoExporter(
             fullname = Path.Combine(docProcess.AttachmentWorkingFolder, Guid.NewGuid() + ".xlsx");
             var wd = new WorkflowDocument("Inventaris.xlsx", fullname)
             {
-                OriginType = OriginTypes.AdHoc
+                OriginType = OriginTypes.Other
             };
             wd.Media[0].IsGenerated = true;
             docProcess.Attachments.Add(wd);
@@ -359,7 +359,7 @@ public class ExtInfoExporter(
                 folder = FieldPop.ConvertPath(archiveSettings.ArchiveXlsSettings.ArchiveFolder, docProcess);
             }
 
-            _progress.Report(new ProgressMessage("Folder: " + folder, _processId, ProgressTypes.Info));
+            _progress.Report(new ProgressMessage("Folder: " + folder, _processId, ProgressTypes.Normal));
             if (!Directory.Exists(folder))
                 Directory.CreateDirectory(folder);
             if (archiveSettings.ArchiveXlsSettings.ParseValuesAsText)
@@ -374,7 +374,7 @@ public class ExtInfoExporter(
             // ".xlsx" is always appended, so FileName is expected to have no extension.
             fullname = Path.Combine(folder, fullname + ".xlsx");
 
-            _progress.Report(new ProgressMessage("Filename: " + fullname, _processId, ProgressTypes.Info));
+            _progress.Report(new ProgressMessage("Filename: " + fullname, _processId, ProgressTypes.Normal));
             // With Overwrite on, an existing file is deleted first. Otherwise the run throws, and
             // ArchiveBatch wraps the error with the folder hint.
             if (File.Exists(fullname))

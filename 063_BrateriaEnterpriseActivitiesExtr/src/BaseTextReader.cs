@@ -453,7 +453,7 @@ public abstract class BaseTextReader
                 // A local dictionary whose pattern holds nothing but '§' characters, such as "§§",
                 // is a plain lookup. The hit position comes straight from the dictionary search,
                 // and no regex is run.
-                if (dict.DictionaryType == Dictionary.DictionaryTypes.LocalDictionary &&
+                if (dict.DictionaryType == Dictionary.DictionaryTypes.Fixed &&
                     string.IsNullOrEmpty(pattern.SearchPattern.Replace("§", "")))
                 {
                     foreach (var matchResult in dictionaryEntryList)
@@ -478,7 +478,7 @@ public abstract class BaseTextReader
                 else
                 {
                     // Fast path: simple substitution (no complex regex constructs)
-                    if (dict.DictionaryType == Dictionary.DictionaryTypes.LocalDictionary &&
+                    if (dict.DictionaryType == Dictionary.DictionaryTypes.Fixed &&
                         !string.IsNullOrEmpty(pattern.SearchPattern.Replace("§", "")) &&
                         !srcPattern.Contains("(?<=§§)") && !srcPattern.Contains("(?<!§§)") &&
                         !srcPattern.Contains("(?=§§)") && !srcPattern.Contains("(?!§§)"))
@@ -1426,7 +1426,7 @@ public abstract class BaseTextReader
         }
 
         // Simple dictionary lookup (no additional pattern)
-        if (dict.DictionaryType == Dictionary.DictionaryTypes.LocalDictionary &&
+        if (dict.DictionaryType == Dictionary.DictionaryTypes.Fixed &&
             string.IsNullOrEmpty(pattern.SearchPattern.Replace("§", "")))
         {
             foreach (var matchResult in dictionaryMatches)

@@ -26,7 +26,7 @@ namespace Brateria.Enterprise.Activities.Extraction
         /// Later fields that share the locator skip Execute and read the Results the locator
         /// stored. Types not listed run again for every field that uses them.
         /// </summary>
-        private readonly List<LocatorTypes> _processedLocatorTypes = new List<LocatorTypes> { LocatorTypes.SearchRegex, LocatorTypes.Table, LocatorTypes.Zone, LocatorTypes.Database, LocatorTypes.Invoice, LocatorTypes.FunctionFile, LocatorTypes.Class, LocatorTypes.Nlp, LocatorTypes.Trainable, LocatorTypes.SelectionList, LocatorTypes.MailHeader };
+        private readonly List<LocatorTypes> _processedLocatorTypes = new List<LocatorTypes> { LocatorTypes.FormatLocator, LocatorTypes.TableLocator, LocatorTypes.ZoneLocator, LocatorTypes.DatabaseLocator, LocatorTypes.AmountLocator, LocatorTypes.FunctionFileLocator, LocatorTypes.Classifier, LocatorTypes.Nlp, LocatorTypes.TrainableLocator, LocatorTypes.SelectionList, LocatorTypes.MailHeader };
 
         public Extractor(IProgress<ProgressMessage> progress, int processId, CancellationToken ct)
         {
@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Activities.Extraction
 
                 var extractionResults = doc.ExtractionResults.Results;
 
-                foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Normal))
+                foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Document))
                 {
                     // Each run starts every normal field from an empty slot, with one slot per
                     // name compared case-insensitively. Later steps find the slot with First(),
@@ -118,7 +118,7 @@ namespace Brateria.Enterprise.Activities.Extraction
             {
                 docProcess.SelectedDocument = doc;
                 _progress.Report(new ProgressMessage($"-- Extracting document ({iDocIndex} of {docCnt}) : {Path.GetFileName(doc.Media.FirstOrDefault().FileName)}",
-                        _processId, ProgressTypes.Debug));
+                        _processId, ProgressTypes.Obsolete));
 
                 try
                 {
@@ -197,7 +197,7 @@ namespace Brateria.Enterprise.Activities.Extraction
 
             var extractionResults = doc.ExtractionResults.Results;
 
-            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Normal))
+            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Document))
             {
                 extractionResults.RemoveAll(p => p.ExtractionField.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
 
@@ -214,7 +214,7 @@ namespace Brateria.Enterprise.Activities.Extraction
 
             docProcess.SelectedDocument = doc;
             _progress.Report(new ProgressMessage($"-- Extracting document ({iDocIndex} of {docCnt}) : {Path.GetFileName(doc.Media.FirstOrDefault().FileName)}",
-                    _processId, ProgressTypes.Debug));
+                    _processId, ProgressTypes.Obsolete));
 
             try
             {
@@ -263,7 +263,7 @@ namespace Brateria.Enterprise.Activities.Extraction
 
                 if (found != null)
                 {
-                    foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Normal))
+                    foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Document))
                     {
                         if (!found.AssignedFields.Any(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)))
                         {
@@ -284,10 +284,10 @@ namespace Brateria.Enterprise.Activities.Extraction
         {
             var executed = new List<ILocator>();
             var docs = docProcess.CurrentExportDocuments;
-            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Normal && p.Locator is IZoneLocator))
+            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Document && p.Locator is IZoneLocator))
             {
                 _progress.Report(new ProgressMessage("Extracting doc field: " + field.Name, _processId,
-                ProgressTypes.Debug));
+                ProgressTypes.Obsolete));
 
                 if (!executed.Contains(field.Locator))
                 {
@@ -358,7 +358,7 @@ namespace Brateria.Enterprise.Activities.Extraction
         {
             List<ILocator> executed = new List<ILocator>();
 
-            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Normal && !(p.Locator is IZoneLocator)))
+            foreach (var field in settings.ExtractionFieldsAll.Where(p => p.FieldType == FieldTypes.Document && !(p.Locator is IZoneLocator)))
             {
                 List<IAlternative> results = null;
                 // The name match is case-sensitive here. The slot was created from this same field
@@ -375,7 +375,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         var defaultValue1 = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
                         {
                             ImportField fimp = null;
-                            if (field.FieldType == FieldTypes.Normal)
+                            if (field.FieldType == FieldTypes.Document)
                             {
                                 if (doc.ImportFields != null)
                                 {
@@ -404,7 +404,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         break;
                     default:
                         _progress.Report(new ProgressMessage("Extracting doc field: " + field.Name, _processId,
-                        ProgressTypes.Debug));
+                        ProgressTypes.Obsolete));
 
                         switch (field.TargetType)
                         {
@@ -584,7 +584,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         }
 
                         _progress.Report(new ProgressMessage("Result: " + res.Value, _processId,
-                                    ProgressTypes.Debug));
+                                    ProgressTypes.Obsolete));
 
                         break;
                 }
@@ -621,7 +621,7 @@ namespace Brateria.Enterprise.Activities.Extraction
             {
                 alternatives.Clear();
                 alternatives.Add(new Alternative() { Value = "" });
-                res.TrainingState = TrainingStates.Corrected;
+                res.TrainingState = TrainingStates.NeverExtract;
             }
             
             if (field.DistinctValues)
@@ -790,37 +790,37 @@ namespace Brateria.Enterprise.Activities.Extraction
                             case "InvoiceNumber":
                                 if (invoiceLocatorField.AutoTrainInvoiceNumber)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "InvoiceDate":
                                 if (invoiceLocatorField.AutoTrainInvoiceDate)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "Currency":
                                 if (invoiceLocatorField.AutoTrainCurrency)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "Total":
                                 if (invoiceLocatorField.AutoTrainTotal)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "SubTotal":
                                 if (invoiceLocatorField.AutoTrainSubTotal)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "TaxTotal":
                                 if (invoiceLocatorField.AutoTrainTaxTotal)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "NetAmount0":
@@ -829,7 +829,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                             case "NetAmount3":
                                 if (invoiceLocatorField.AutoTrainNetAmounts)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                             case "TaxAmount1":
@@ -837,7 +837,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                             case "TaxAmount3":
                                 if (invoiceLocatorField.AutoTrainTaxAmounts)
                                 {
-                                    res.TrainingState = TrainingStates.Color3;
+                                    res.TrainingState = TrainingStates.CanBeTrained;
                                 }
                                 break;
                         }
@@ -849,7 +849,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                 if (alt.Value.Equals(ExtractionResult.PreventExtractionString))
                 {
                     alt.Value = "";
-                    res.TrainingState = TrainingStates.Corrected;
+                    res.TrainingState = TrainingStates.NeverExtract;
                 }
 
                 res.Alternatives.Add(alt);
@@ -872,7 +872,7 @@ namespace Brateria.Enterprise.Activities.Extraction
             if (templateField.Results.Any(p => p.Value != null && p.Value.Equals(ExtractionResult.PreventExtractionString)))
             {
                 templateField.Results.ForEach(p => p.Value = "");
-                res.TrainingState = TrainingStates.Corrected;
+                res.TrainingState = TrainingStates.NeverExtract;
             }
             res.Alternatives = templateField.Results;            
         }
@@ -1116,7 +1116,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         break;
                     default:
                         _progress.Report(new ProgressMessage("Extracting batch field: " + field.Name, _processId,
-                        ProgressTypes.Debug));
+                        ProgressTypes.Obsolete));
                         
                         List<IAlternative> results = null;
 
@@ -1242,7 +1242,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.Add(res);
                                     
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchZone:
@@ -1261,7 +1261,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                                    ProgressTypes.Debug));
+                                                    ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchInvoice:
@@ -1276,7 +1276,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchTrainable:
@@ -1290,7 +1290,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchFunctionFile:
@@ -1305,7 +1305,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchMailHeader:
@@ -1320,7 +1320,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchClassifier:
@@ -1335,7 +1335,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             // Unlike the neighbouring search types, no default value is applied
@@ -1358,7 +1358,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             case SearchTypes.SearchNlp:
@@ -1373,7 +1373,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 break;
                             default:
@@ -1386,7 +1386,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     extractionResults.RemoveAll(p => p.ExtractionField.Name.ToUpper().Equals(field.Name.ToUpper()));
                                     extractionResults.Add(res);
                                     _progress.Report(new ProgressMessage("Result: " + res?.Value, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
                                 }
                                 // The default also applies when the locator found hits but the
                                 // chosen alternative left the value blank.
@@ -1427,7 +1427,7 @@ namespace Brateria.Enterprise.Activities.Extraction
             var defaultValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
             res.Value = defaultValue;
             _progress.Report(new ProgressMessage("Result: Default: " + defaultValue, _processId,
-                                            ProgressTypes.Debug));
+                                            ProgressTypes.Obsolete));
         }
         
         public void Dispose()

@@ -210,13 +210,13 @@ namespace Brateria.Enterprise.Activities.Extraction
 
                                 // North means the anchor sits above the candidate and overlaps it
                                 // horizontally. Y grows downward.
-                                case AnchorPositions.North:
+                                case AnchorPositions.N:
 
                                     if (alternative.Line.Left < anchor.Line.Right && alternative.Line.Right > anchor.Line.Left)
                                     {
                                         switch (anchorLogic)
                                         {
-                                            case AnchorDistanceLogic.MinimumDistance:
+                                            case AnchorDistanceLogic.Within:
                                                 // The gap from the anchor's bottom to the
                                                 // candidate's top must be under the distance. For
                                                 // example, with anchor Bottom 0.20 and distance
@@ -224,13 +224,13 @@ namespace Brateria.Enterprise.Activities.Extraction
                                                 // does not.
                                                 isMatch = alternative.Line.Top - anchorDistanceY < anchor.Line.Bottom;
                                                 break;
-                                            case AnchorDistanceLogic.TargetDistance:
+                                            case AnchorDistanceLogic.On:
                                                 // Measured top to top, not from the anchor's bottom.
                                                 // With anchor Top 0.20 and distance 0.05, the
                                                 // candidate top must lie in [0.247, 0.253].
                                                 isMatch = alternative.Line.Top - anchor.Line.Top <= anchorDistanceY + distanceMarginVertical && alternative.Line.Top - anchor.Line.Top >= anchorDistanceY - distanceMarginVertical;
                                                 break;
-                                            case AnchorDistanceLogic.MaximumDistance:
+                                            case AnchorDistanceLogic.Outside:
                                                 // The gap from the anchor's bottom to the
                                                 // candidate's top must exceed the distance.
                                                 isMatch = alternative.Line.Top - anchorDistanceY > anchor.Line.Bottom;
@@ -262,7 +262,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 // South, East and the diagonals except NorthWest ignore
                                 // AnchorDistanceLogic; for them the distance is always an upper
                                 // bound.
-                                case AnchorPositions.South:
+                                case AnchorPositions.S:
 
                                     // The anchor lies below the candidate and overlaps it
                                     // horizontally. Its top must be less than the distance below
@@ -282,7 +282,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.East:
+                                case AnchorPositions.E:
 
                                     // The anchor lies to the right and overlaps the candidate
                                     // vertically. The distance is measured from the candidate's
@@ -305,16 +305,16 @@ namespace Brateria.Enterprise.Activities.Extraction
 
                                 // West means the anchor sits to the left and overlaps the
                                 // candidate vertically.
-                                case AnchorPositions.West:
+                                case AnchorPositions.W:
 
                                     if (alternative.Line.Top < anchor.Line.Bottom && alternative.Line.Bottom > anchor.Line.Top)
                                     {
                                         switch (anchorLogic)
                                         {
-                                            case AnchorDistanceLogic.MinimumDistance:
+                                            case AnchorDistanceLogic.Within:
                                                 isMatch = alternative.Line.Left - anchorDistanceX < anchor.Line.Right;
                                                 break;
-                                            case AnchorDistanceLogic.TargetDistance:
+                                            case AnchorDistanceLogic.On:
                                                 // Measured left edge to left edge, within ±0.02.
                                                 isMatch = alternative.Line.Left - anchor.Line.Left <= anchorDistanceX + distanceMargin && alternative.Line.Left - anchor.Line.Left >= anchorDistanceX - distanceMargin;
                                                 // Values that parse as int once dots, commas and
@@ -326,7 +326,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                                     isMatch = alternative.Line.Left - anchor.Line.Left <= anchorDistanceX + 0.05 && alternative.Line.Left - anchor.Line.Left >= anchorDistanceX - 0.05;
                                                 }
                                                 break;
-                                            case AnchorDistanceLogic.MaximumDistance:
+                                            case AnchorDistanceLogic.Outside:
                                                 isMatch = alternative.Line.Left - anchorDistanceX > anchor.Line.Right;
                                                 break;
                                         }
@@ -348,7 +348,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.NorthWest:
+                                case AnchorPositions.NW:
 
                                     // The anchor lies up and to the left, with no overlap required
                                     // on either axis.
@@ -356,11 +356,11 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     {
                                         switch (anchorLogic)
                                         {
-                                            case AnchorDistanceLogic.MinimumDistance:
+                                            case AnchorDistanceLogic.Within:
                                                 isMatch = alternative.Line.Left - anchorDistanceX < anchor.Line.Right;
                                                 isMatch &= alternative.Line.Top - anchorDistanceY < anchor.Line.Bottom;
                                                 break;
-                                            case AnchorDistanceLogic.TargetDistance:
+                                            case AnchorDistanceLogic.On:
                                                 isMatch = alternative.Line.Left - anchor.Line.Left <= anchorDistanceX + distanceMargin && alternative.Line.Left - anchor.Line.Left >= anchorDistanceX - distanceMargin;
                                                 if (!isMatch && int.TryParse(alternative.Value.Replace(".", "").Replace(",", "").Replace(" ", ""), out int _))
                                                 {
@@ -370,7 +370,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                                 // top-to-top offsets within tolerance.
                                                 isMatch &= alternative.Line.Top - anchor.Line.Top <= anchorDistanceY + distanceMarginVertical && alternative.Line.Top - anchor.Line.Top >= anchorDistanceY - distanceMarginVertical;
                                                 break;
-                                            case AnchorDistanceLogic.MaximumDistance:
+                                            case AnchorDistanceLogic.Outside:
                                                 isMatch = alternative.Line.Left - anchorDistanceX > anchor.Line.Right;
                                                 isMatch &= alternative.Line.Top - anchorDistanceY > anchor.Line.Bottom;
                                                 break;
@@ -391,7 +391,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.NorthEast:
+                                case AnchorPositions.NE:
 
                                     // The anchor lies up and to the right. Both gaps must be under
                                     // the configured distances.
@@ -410,7 +410,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.SouthWest:
+                                case AnchorPositions.SW:
 
                                     // The anchor lies down and to the left. Both gaps must be
                                     // under the configured distances.
@@ -429,7 +429,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.SouthEast:
+                                case AnchorPositions.SE:
 
                                     // The anchor lies down and to the right. Both gaps must be
                                     // under the configured distances.
@@ -448,7 +448,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                     }
                                     break;
 
-                                case AnchorPositions.Contained:
+                                case AnchorPositions.C:
 
                                     // Exact match on top, bottom and left means the anchor was
                                     // found on the candidate's own line box. The right edge is not

@@ -143,7 +143,7 @@ public class PdfReader : BaseTextReader
         {
             MediaFileName = fileName,
             ProfileId = ocrSettings?.Id ?? Guid.Empty,
-            ResultType = RecogResultTypes.SearchResult
+            ResultType = RecogResultTypes.Ocr
         };
 
         // The full name is needed because this class has the same name.

@@ -37,7 +37,7 @@ namespace Brateria.Enterprise.Activities.Extraction
             OcrResult result = new OcrResult()
             {
                 MediaFileName = fileName,
-                ResultType = RecogResultTypes.SearchResult
+                ResultType = RecogResultTypes.Ocr
             };
 
             using (Presentation presentation = new Presentation(fileName))

@@ -69,7 +69,7 @@ public class ScriptEventHelper
         if (classtype == null)
         {
             progress.Report(new ProgressMessage("Extraction activity script " + Name + " has no corresponding class in scripting solution",
-                                processId, ProgressTypes.Information));
+                                processId, ProgressTypes.Normal));
 
             return;
         }
@@ -77,11 +77,11 @@ public class ScriptEventHelper
         // The class must derive from ExtractionScriptBase and have a public parameterless
         // constructor, or this throws.
         _script = (ExtractionScriptBase)Activator.CreateInstance(classtype);
-        _script.SourceApplication = SourceApplications.Inbound;
+        _script.SourceApplication = SourceApplications.ExtractionActivity;
         // Script logging goes to progress under processId: LogInfo as Information and LogMsg as
         // Standard.
-        _script.LogInfo = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Information));
-        _script.LogMsg = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Standard));
+        _script.LogInfo = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
+        _script.LogMsg = (s) => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
         _script.Batch = new SCProcess();
         _script.Batch.Initialize(docProcess);
     }

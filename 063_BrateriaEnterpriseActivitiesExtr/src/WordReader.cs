@@ -31,7 +31,7 @@ public class WordReader : BaseTextReader
         OcrResult result = new OcrResult()
         {
             MediaFileName = fileName,
-            ResultType = RecogResultTypes.SearchResult
+            ResultType = RecogResultTypes.Ocr
         };
 
         string text = doc.ToString(SaveFormat.Text);

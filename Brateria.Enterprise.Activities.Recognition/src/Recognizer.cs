@@ -52,7 +52,7 @@ namespace Brateria.Enterprise.Activities.Recognition
             {
                 MediaFileName = file,
                 ProfileId = settings.Id,
-                ResultType = RecogResultTypes.OcrPageResult
+                ResultType = RecogResultTypes.Ocr
             };
 
             if (IsPdf(file))

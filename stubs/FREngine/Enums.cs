@@ -18,8 +18,7 @@ namespace FREngine
     {
         PCM_Color,
         PCM_Grayscale,
-        PCM_BlackWhite,
-        PCM_GrayScale = PCM_Grayscale,
+        PCM_BlackWhite
     }
 
     public enum PDFMRCModeEnum

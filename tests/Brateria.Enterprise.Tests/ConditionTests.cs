@@ -21,12 +21,12 @@ public class ConditionTests
         var rule = new ValidationRuleRegex { Id = Guid.NewGuid(), Patterns = { new Pattern { Enabled = true, SearchPattern = "Utrecht|Delft" } } };
         lock (ValidationRulesCollection.RegexValidationRules) ValidationRulesCollection.RegexValidationRules.Add(rule);
         var local = new FlowConditionRoute { Name = "Local" };
-        local.UpdateFlowConditionType(FlowConditionTypes.Field);
+        local.UpdateFlowConditionType(FlowConditionTypes.ExtractionField);
         var condition = (FlowConditionTypeField)local.FlowConditionTypeObject;
         condition.ExtractionFieldName = "CITY";
         condition.ValidationRule = withRule ? rule : null;
         var other = new FlowConditionRoute { Name = "Other" };
-        other.UpdateFlowConditionType(FlowConditionTypes.Always);
+        other.UpdateFlowConditionType(FlowConditionTypes.None);
         var batch = new BaseDocumentProcess();
         batch.ExtractionResults.Results.Add(new ExtractionResult { ExtractionField = new ExtractionField { Name = field }, Value = value });
         return (batch, new FlowConditionSettings { Routes = { local, other } }, local);

@@ -92,7 +92,7 @@ public class ConfigCliSuiteTests
         var start = workflow.GetProperty("activities")[0].GetProperty("id").GetString()!;
         var (_, extraction) = Cli("add-activity", config, config, "Invoices", "Extraction", profile);
         var extractionId = extraction.GetProperty("activity").GetProperty("id").GetString()!;
-        var (_, end) = Cli("add-activity", config, config, "Invoices", "End");
+        var (_, end) = Cli("add-activity", config, config, "Invoices", "CompletionProcessed");
         Make("connect", config, config, "Invoices", start, extractionId);
         Make("connect", config, config, "Invoices", extractionId, end.GetProperty("activity").GetProperty("id").GetString()!);
 

@@ -109,7 +109,7 @@ public class CoreImportTests : IDisposable
         SetField(importer, "_thisLock", new object());
         SetField(importer, "_notificationTrackingList", Activator.CreateInstance(FieldType(importer, "_notificationTrackingList"))!);
         SetField(importer, "<UnprocessableWorkflowIds>k__BackingField", new List<Guid>());
-        Global.ExecutingAssembly = ExecutingAssembly.Importer;
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
 
         importer.LoadSettings(new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Brateria"] = _connection }).Build());
@@ -125,7 +125,7 @@ public class CoreImportTests : IDisposable
         var helper = new ReportDataHandler(null, progress, CancellationToken.None);
         helper.SynchronizeDatabase(importer.BaseSettings, true);
         Global.ActiveServiceId = helper.GetActiveServiceId(importer.BaseSettings.DataBaseSettings,
-            Dns.GetHostName().Length <= 15 ? Environment.MachineName : Dns.GetHostName(), 1, ServiceTypes.Importer);
+            Dns.GetHostName().Length <= 15 ? Environment.MachineName : Dns.GetHostName(), 1, ServiceTypes.Process);
         importer.ActiveServiceSettings = helper.GetActiveServiceSettings(importer.BaseSettings.DataBaseSettings);
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;

@@ -149,7 +149,7 @@ public class DossierManagerTests
         var documentId = Guid.NewGuid();
 
         new UpdateDocumentStateService(new Progress<ProgressMessage>(), 3, CancellationToken.None)
-            .Execute(documentId, server.Url, "test-key", ActivityStates.Done, "letter.pdf", "checked", new List<string> { "bezwaar", "urgent" }, "Totaal 3 pagina's", null, "clerk");
+            .Execute(documentId, server.Url, "test-key", ActivityStates.Completed, "letter.pdf", "checked", new List<string> { "bezwaar", "urgent" }, "Totaal 3 pagina's", null, "clerk");
 
         var document = Received(server)["calls"]!.AsArray().Single(c => (string?)c!["call"] == "UpdateDocumentState")!["body"]!["document"]!;
         Assert.Equal((documentId.ToString(), 7, "letter.pdf", "bezwaar|urgent", "[PID=3] Totaal 3 pagina's", "clerk"),

@@ -26,7 +26,7 @@ public class FileInsertionTests
 
         Assert.Equal(new[] { "cover.pdf", "scan.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
         var inserted = batch.Attachments[0];
-        Assert.Equal(OriginTypes.Inserted, inserted.OriginType);
+        Assert.Equal(OriginTypes.InsertedFile, inserted.OriginType);
         Assert.Equal(Path.Combine(batch.InsertedFilesFolder, "0.pdf"), inserted.Media[0].FileName);
         Assert.Equal(File.ReadAllBytes(cover), File.ReadAllBytes(inserted.Media[0].FileName));
     }
@@ -75,8 +75,8 @@ public class FileInsertionTests
         inserter.Execute(batch, settings, new FieldPopulator());
 
         Assert.Equal(2, batch.Attachments.Count);
-        Assert.Equal(OriginTypes.Duplicated, batch.Attachments[1].OriginType);
-        Assert.NotEqual(OriginTypes.Duplicated, batch.Attachments[0].OriginType);
+        Assert.Equal(OriginTypes.DuplicatedFile, batch.Attachments[1].OriginType);
+        Assert.NotEqual(OriginTypes.DuplicatedFile, batch.Attachments[0].OriginType);
         // The file is renamed with "_dup" on disk and both documents follow it.
         var renamed = Path.Combine(folder, "1_scan_dup.pdf");
         Assert.True(File.Exists(renamed));

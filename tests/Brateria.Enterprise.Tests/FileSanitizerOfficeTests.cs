@@ -24,7 +24,7 @@ public class FileSanitizerOfficeTests
                 new Paragraph(new Run(new EmbeddedObject(ole)))));
         }
 
-        var clean = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Standard).SanitizeDocument(docx);
+        var clean = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Low).SanitizeDocument(docx);
 
         Assert.Equal(Path.Combine(folder, "contract_san.docx"), clean);
         using var result = WordprocessingDocument.Open(clean, false);

@@ -11,7 +11,7 @@ public class FileSanitizerTests
     [Fact]
     public void HtmlLosesScriptsAndKeepsItsText()
     {
-        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Standard);
+        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Low);
         var clean = sanitizer.SanitizeHtml(Html);
 
         Assert.Contains("Factuur 42", clean);
@@ -22,8 +22,8 @@ public class FileSanitizerTests
     [Fact]
     public void OnlyAStricterModeAlsoDisarmsScriptLinks()
     {
-        var standard = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Standard).SanitizeHtml(Html);
-        var moderate = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Moderate).SanitizeHtml(Html);
+        var standard = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Low).SanitizeHtml(Html);
+        var moderate = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Medium).SanitizeHtml(Html);
 
         Assert.Contains("javascript:", standard, StringComparison.OrdinalIgnoreCase);
         Assert.DoesNotContain("javascript:", moderate, StringComparison.OrdinalIgnoreCase);
@@ -33,7 +33,7 @@ public class FileSanitizerTests
     [Fact]
     public void ModeNoneLeavesHtmlAsItIs()
     {
-        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Disabled);
+        var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.None);
         Assert.Equal(Html, sanitizer.SanitizeHtml(Html));
     }
 }

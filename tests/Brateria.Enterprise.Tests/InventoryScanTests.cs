@@ -28,10 +28,10 @@ public class InventoryScanTests
         using var db = InventoryDatabase.Create(database.ConnectionString);
         var documents = db.Documents.Include(d => d.ProcessStep).OrderBy(d => d.FileName).ToList();
         Assert.Equal(new[] { "copy.pdf", "other.pdf", "scan.pdf" }, documents.Select(d => d.FileName));
-        Assert.All(documents, d => Assert.Equal(("pdf", "InventoryFast", RepositoryDocumentState.Processed), (d.Extension, d.ProcessStep!.StepName, d.State)));
+        Assert.All(documents, d => Assert.Equal(("pdf", "InventoryFast", RepositoryDocumentState.Completed), (d.Extension, d.ProcessStep!.StepName, d.State)));
         Assert.Equal(new FileInfo(Path.Combine(folder, "other.pdf")).Length, documents[1].FileSize);
         var root = Assert.Single(db.DocumentFolders);
-        Assert.Equal((string.Empty, DocumentFolderInventoryStatus.Completed), (root.RelativePath, root.Status));
+        Assert.Equal((string.Empty, DocumentFolderInventoryStatus.Processed), (root.RelativePath, root.Status));
         Assert.Equal(folder, Assert.Single(db.InventorySources).SourceIdentifier);
     }
 
@@ -47,7 +47,7 @@ public class InventoryScanTests
         using var db = InventoryDatabase.Create(database.ConnectionString);
         var folders = db.DocumentFolders.ToDictionary(f => f.RelativePath);
         Assert.Equal(new[] { "", "sub", @"sub\deeper" }, folders.Keys.Order());
-        Assert.All(folders.Values, f => Assert.Equal(DocumentFolderInventoryStatus.Completed, f.Status));
+        Assert.All(folders.Values, f => Assert.Equal(DocumentFolderInventoryStatus.Processed, f.Status));
         Assert.Equal(folders["sub"].Id, folders[@"sub\deeper"].ParentDocumentFolderId);
         Assert.Equal(folders[@"sub\deeper"].Id, db.Documents.Single(d => d.FileName == "note.pdf").DocumentFolderId);
         Assert.Equal(4, db.Documents.Count());
@@ -125,7 +125,7 @@ public class InventoryScanTests
         TestPdf.Write(Path.Combine(folder, "other.pdf"), "two");
         var database = new RelationalDatabase
         {
-            Name = "Inventory", DbType = RelationalDbTypes.PostgreSQL, ConnectionString = TestDatabase.NewConnectionString("inventoryscan"),
+            Name = "Inventory", DbType = RelationalDbTypes.PostgreSql, ConnectionString = TestDatabase.NewConnectionString("inventoryscan"),
         };
         return (folder, database);
     }

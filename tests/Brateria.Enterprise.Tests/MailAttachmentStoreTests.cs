@@ -31,12 +31,12 @@ public class MailAttachmentStoreTests
         var eml = Path.Combine(folder, "mail.eml");
         mime.WriteTo(eml);
 
-        var account = new BaseAccountSettings { Id = Guid.NewGuid(), AttachmentType = MailAttachmentTypes.File };
+        var account = new BaseAccountSettings { Id = Guid.NewGuid(), AttachmentType = MailAttachmentTypes.Regular };
         CoreSettings.AccountList ??= new List<BaseAccountSettings>();
         CoreSettings.AccountList.Add(account);
         var batch = new BaseDocumentProcess { AccountSettings = account };
         batch.GenerateWorkingFolder(Path.Combine(folder, "work"), "Account", "1");
-        var info = new ImportInfo(ImportObjectTypes.MsgFile);
+        var info = new ImportInfo(ImportObjectTypes.FileMsg);
         var message = MailMessage.Load(eml, new EmlLoadOptions());
         batch.CurrentMessage = message;
 

@@ -82,10 +82,10 @@ public class PendingStepTests
             ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
         };
 
-        RunIn(ExecutingAssembly.Importer, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
 
         IDocumentProcess process = batch;
-        Assert.Equal(ActivityStates.ValidationPending, process.Process.ActivityState);
+        Assert.Equal(ActivityStates.Reserved, process.Process.ActivityState);
         var pages = document.Media[0].ValidationPages;
         Assert.Equal(2, pages.Count);
         Assert.All(pages, p => Assert.True(File.Exists(p.FileName)));
@@ -101,10 +101,10 @@ public class PendingStepTests
         var (batch, document) = Batch();
         var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = LoadScriptAssembly(), InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "" };
 
-        RunIn(ExecutingAssembly.Importer, () => new DocReviewer(new Progress<ProgressMessage>(), 8, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        RunIn(ExecutingAssembly.Service, () => new DocReviewer(new Progress<ProgressMessage>(), 8, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
 
         IDocumentProcess process = batch;
-        Assert.Equal(ProcessStates.Postponed, process.Process.ProcessState);
+        Assert.Equal(ProcessStates.Validating, process.Process.ProcessState);
         var pages = document.Media[0].ValidationPages;
         Assert.Equal(2, pages.Count);
         Assert.All(pages, p => Assert.True(File.Exists(p.FileName) && File.Exists(p.Thumbnail)));

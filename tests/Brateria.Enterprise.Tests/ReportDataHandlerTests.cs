@@ -24,12 +24,12 @@ public class ReportDataHandlerTests
         Global.ActiveServiceId = row.Id;
         var before = DateTime.Now.AddSeconds(-1);
 
-        new ReportDataHandler().UpdateServiceState(new DataBaseSettings { ConnectionString = connection }, ServiceStates.Processing);
+        new ReportDataHandler().UpdateServiceState(new DataBaseSettings { ConnectionString = connection }, ServiceStates.Started);
 
         using (var db = new SqlDbContext { ConnString = connection })
         {
             var stored = db.Services.Single(s => s.Id == row.Id);
-            Assert.Equal(ServiceStates.Processing, stored.State);
+            Assert.Equal(ServiceStates.Started, stored.State);
             Assert.True(stored.LastMonitorUpdated >= before, stored.LastMonitorUpdated.ToString());
         }
     }

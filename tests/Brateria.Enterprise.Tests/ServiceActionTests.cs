@@ -55,7 +55,7 @@ public class ServiceActionTests
     {
         var connection = Seed(
             new Services { HostName = "host1", ServiceIndex = 1, IsStartPending = true, State = ServiceStates.Stopped },
-            new Services { HostName = "host1", ServiceIndex = 2, IsStopPending = true, State = ServiceStates.Running },
+            new Services { HostName = "host1", ServiceIndex = 2, IsStopPending = true, State = ServiceStates.Started },
             new Services { HostName = "other", ServiceIndex = 3, IsStartPending = true, State = ServiceStates.Stopped });
         var controller = new RecordingController();
 
@@ -65,7 +65,7 @@ public class ServiceActionTests
         Assert.Equal(new[] { "start svc1", "stop svc2" }, controller.Calls.OrderBy(c => c));
         var rows = Rows(connection);
         Assert.False(rows[0].IsStartPending);
-        Assert.Equal(ServiceStates.Running, rows[0].State);
+        Assert.Equal(ServiceStates.Started, rows[0].State);
         Assert.False(rows[1].IsStopPending);
         Assert.Equal(ServiceStates.Stopped, rows[1].State);
         Assert.True(rows[2].IsStartPending);

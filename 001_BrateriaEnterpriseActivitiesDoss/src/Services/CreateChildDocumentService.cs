@@ -96,7 +96,7 @@ public class CreateChildDocumentService
         //icm
         foreach (var child in doc.Children)
         {
-            if (child.OriginType == OriginTypes.Icm)
+            if (child.OriginType == OriginTypes.Msg)
             {
                 // An Icm child is uploaded as the parent document again. The parent is both the
                 // request source and its own ParentId, with the child's file attached, and the
@@ -132,7 +132,7 @@ public class CreateChildDocumentService
                 // A RAR-unpacked child whose stored file name ends in "-0" before the extension is
                 // sent as Packed instead of Extracted. For example, "scan-0.pdf" becomes Packed
                 // and "scan-1.pdf" stays Extracted.
-                if (child.OriginType == OriginTypes.UnpackedRar && Path.GetFileNameWithoutExtension(child.Media[0].FileName).EndsWith("-0"))
+                if (child.OriginType == OriginTypes.Archive && Path.GetFileNameWithoutExtension(child.Media[0].FileName).EndsWith("-0"))
                 {
                     source = Source.Packed;
                 }
@@ -290,7 +290,7 @@ public class CreateChildDocumentService
                     {
                         //progress bericht
                         _progress.Report(new ProgressMessage($"Document uploaded with Id: {response.Data.Id.Value} - ParentId: {requestDto.ParentId}", _processId,
-                            ProgressTypes.Info));
+                            ProgressTypes.Normal));
                         return response.Data.Id.Value;
                     }
                 }
@@ -340,18 +340,18 @@ public class CreateChildDocumentService
             OriginalFileCreatedBy = doc.PropLastSavedBy,
             SubsetId = docProcess.SubSetIdExternal,
             TransactionId = transactionId,
-            IsUnpacked = !(doc.DocumentState.State == Common.Structures.DocumentState.DocumentStates.Valid),
+            IsUnpacked = !(doc.DocumentState.State == Common.Structures.DocumentState.DocumentStates.None),
             SystemNote = systemNote,
             MetadataFields = metadataFieldsString
         };
 
 
-        if (doc.DocumentState.State != Common.Structures.DocumentState.DocumentStates.Valid)
+        if (doc.DocumentState.State != Common.Structures.DocumentState.DocumentStates.None)
         {
 
 
             // Mail headers are only sent for non-Valid documents that come from Icm, Email or Ole.
-            if (doc.OriginType == OriginTypes.Icm || doc.OriginType == OriginTypes.Email || doc.OriginType == OriginTypes.Ole)
+            if (doc.OriginType == OriginTypes.Msg || doc.OriginType == OriginTypes.EmbeddedFile)
             {
                 requestDto.EmailHeaders = new EmailHeaderDto
                 {
@@ -368,7 +368,7 @@ public class CreateChildDocumentService
         }
 
         _progress.Report(new ProgressMessage($"CreateChildDocumentRequestDto: {requestDto.DossierId} - {requestDto.Source} - {requestDto.ParentId} - {requestDto.CreationDate} - {requestDto.DateLastModified} - {requestDto.OriginalFileCreatedBy}", _processId,
-            ProgressTypes.Info));
+            ProgressTypes.Normal));
 
 
         return requestDto;
@@ -431,7 +431,7 @@ public class CreateChildDocumentService
             if (response.IsSuccessful)
             {
                 _progress.Report(new ProgressMessage("CreateChildDocument Finalization request to dossiermanager sent successfully", _processId,
-                    ProgressTypes.Info));
+                    ProgressTypes.Normal));
             }
             else
             {
@@ -458,7 +458,7 @@ public class CreateChildDocumentService
         };
 
         _progress.Report(new ProgressMessage($"FinalizeTransactionRequestDto: {requestDto.DocumentId} - {requestDto.TransactionId}", _processId,
-            ProgressTypes.Info));
+            ProgressTypes.Normal));
 
         return requestDto;
     }

@@ -322,7 +322,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                     response = client.Execute<ExternalSystemCreateDossierResponseDto>(request);
                     if (response.IsSuccessful)
                     {
-                        _progress.Report(new ProgressMessage("SendCreateDossierRequest request to dossierManager sent successfully", _processId, ProgressTypes.Nominal));
+                        _progress.Report(new ProgressMessage("SendCreateDossierRequest request to dossierManager sent successfully", _processId, ProgressTypes.Normal));
                         return (int)response.Data.DossierId;
                     }
                     else if (attempt <= maxRetries)
@@ -388,7 +388,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                         // retried.
                         if(response.Data != null)
                         {
-                            _progress.Report(new ProgressMessage($"Dossier found with id with Id: {response.Data.Id.Value}", _processId, ProgressTypes.Nominal));
+                            _progress.Report(new ProgressMessage($"Dossier found with id with Id: {response.Data.Id.Value}", _processId, ProgressTypes.Normal));
                             return (int)response.Data.Id.Value;
                         }
                        
@@ -431,7 +431,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                 WorkflowId = workflowId,
                 ExportWorkflowId = exportWorkflowId
             };
-            _progress.Report(new ProgressMessage("ExternalSystemCreateDossierRequestDto: " + requestDto.DossierName + " - " + requestDto.ApplicantName, _processId, ProgressTypes.Nominal));
+            _progress.Report(new ProgressMessage("ExternalSystemCreateDossierRequestDto: " + requestDto.DossierName + " - " + requestDto.ApplicantName, _processId, ProgressTypes.Normal));
             return requestDto;
         }
 
@@ -447,7 +447,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                 EXTSYS_VirtualTenantId = virtualTenantId,
                 CaseId = dossierName
             };
-            _progress.Report(new ProgressMessage("GetDossierByCaseIdQuery: " + queryDto.CaseId + " - " + queryDto.EXTSYS_Username, _processId, ProgressTypes.Nominal));
+            _progress.Report(new ProgressMessage("GetDossierByCaseIdQuery: " + queryDto.CaseId + " - " + queryDto.EXTSYS_Username, _processId, ProgressTypes.Normal));
             return queryDto;
         }
 
@@ -514,7 +514,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                     // retried.
                     if (response.IsSuccessful && response.Data.DocumentId != null)
                     {
-                        _progress.Report(new ProgressMessage($"Document uploaded with Id: {response.Data.DocumentId.Value}", _processId, ProgressTypes.Nominal));
+                        _progress.Report(new ProgressMessage($"Document uploaded with Id: {response.Data.DocumentId.Value}", _processId, ProgressTypes.Normal));
                         return (Guid)response.Data.DocumentId;
                     }
                     else if (attempt <= maxRetries)
@@ -546,7 +546,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                 SubsetId = docProcess.SubSetIdExternal,
                 MetadataFields = metadataString
             };
-            _progress.Report(new ProgressMessage($"ExternalSystemCreateDocumentRequestDto: {requestDto.DossierId} - {requestDto.SubsetId}", _processId, ProgressTypes.Nominal));
+            _progress.Report(new ProgressMessage($"ExternalSystemCreateDocumentRequestDto: {requestDto.DossierId} - {requestDto.SubsetId}", _processId, ProgressTypes.Normal));
             return requestDto;
         }
 

@@ -68,7 +68,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
 
                     if (response.IsSuccessful)
                     {
-                        _progress.Report(new ProgressMessage("CreateOrUpdateDocumentFileCommand request to dossiermanager sent successfully", _processId, ProgressTypes.Nominal));
+                        _progress.Report(new ProgressMessage("CreateOrUpdateDocumentFileCommand request to dossiermanager sent successfully", _processId, ProgressTypes.Normal));
                         return;
                     }
                     else if (attempt <= maxRetries)

@@ -53,13 +53,13 @@ public class DocumentAnonymizedService
             if (doc.Media[0].FileNameUnredacted == null)
             {
                 //no need for redacted version: overrule normal state; cancel_and_update will update the metadata.
-                state = ActivityStates.cancel_and_update;
+                state = ActivityStates.Rejected;
                 doc.Media[0].FileNameUnredacted = doc.Media[0].FileName;
             }
 
             var createOrUpdateDocumentFileService = new CreateOrUpdateDocumentFileService(_progress, _processId, _ct);
 
-            if(state== ActivityStates.accept_and_update || state == ActivityStates.cancel_and_update)
+            if(state== ActivityStates.Completed || state == ActivityStates.Rejected)
             {
                 doc.Media[0].FileName = doc.Media[0].FileNameUnredacted; // ensure unredacted file is used for preview
                 var outFile = GenerateDocumentPreview(doc);
@@ -74,7 +74,7 @@ public class DocumentAnonymizedService
                 }
             }
 
-            if (state == ActivityStates.accept_and_update)
+            if (state == ActivityStates.Completed)
             {
 
                 // send createorupdatedocumentfile to upload the real document
@@ -121,7 +121,7 @@ public class DocumentAnonymizedService
 
                 if (response.IsSuccessful)
                 {
-                    _progress.Report(new ProgressMessage("UpdateDocumentMetadata request to dossiermanager sent successfully", _processId, ProgressTypes.Information));
+                    _progress.Report(new ProgressMessage("UpdateDocumentMetadata request to dossiermanager sent successfully", _processId, ProgressTypes.Normal));
                     return;
                 }
 
@@ -187,7 +187,7 @@ public class DocumentAnonymizedService
 
     private static DocumentRemovalMetadata GenerateDocumentRemovalMetadata(WorkflowDocument doc)
     {
-        bool isRemoved = doc?.DocumentState?.State == DocumentState.DocumentStates.Removed;
+        bool isRemoved = doc?.DocumentState?.State == DocumentState.DocumentStates.Excluded;
         return new DocumentRemovalMetadata
         {
             IsRemoved = isRemoved,
@@ -214,9 +214,9 @@ public class DocumentAnonymizedService
         // map states to acceptsettings
         var documentState = state switch
         {
-            ActivityStates.accept_and_update => DossierDocumentState.Anonymized,
-            ActivityStates.cancel_and_update => DossierDocumentState.Removed,
-            ActivityStates.accept_without_redaction => DossierDocumentState.Normal,
+            ActivityStates.Completed => DossierDocumentState.Anonymized,
+            ActivityStates.Rejected => DossierDocumentState.Removed,
+            ActivityStates.Ready => DossierDocumentState.Normal,
             _ => throw new Exception("Unhandled Dossiermanager state: " + state)
         };
 

@@ -43,7 +43,7 @@ internal static class DossierManagerRestClientOptions
             progress.Report(new ProgressMessage(
                 $"WARNING: {AllowInvalidServerCertificatesPath}=true disables TLS certificate validation for DossierManager URL '{baseUrl}'.",
                 processId,
-                ProgressTypes.Information));
+                ProgressTypes.Normal));
         }
 
         options.RemoteCertificateValidationCallback = AcceptAnyServerCertificate;

@@ -146,7 +146,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                     response = client.Execute(request);
                     if (response.IsSuccessful)
                     {
-                        _progress.Report(new ProgressMessage("UpdateDocumentMetadata request to dossiermanager sent successfully", _processId, ProgressTypes.Information));
+                        _progress.Report(new ProgressMessage("UpdateDocumentMetadata request to dossiermanager sent successfully", _processId, ProgressTypes.Normal));
                         return;
                     }
                     

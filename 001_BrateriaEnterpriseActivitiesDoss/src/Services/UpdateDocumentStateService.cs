@@ -133,7 +133,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
                     response = client.Execute(request);
                     if (response.IsSuccessful)
                     {
-                        _progress.Report(new ProgressMessage("UpdateDocumentState request to dossierManager sent successfully", _processId, ProgressTypes.Information));
+                        _progress.Report(new ProgressMessage("UpdateDocumentState request to dossierManager sent successfully", _processId, ProgressTypes.Normal));
                         return;
                     }
                     
@@ -162,24 +162,24 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
             // and Blocked to DownloadStarted. Any ActivityStates value not listed here throws.
             switch (state)
             {
-                case ActivityStates.Blocked:
+                case ActivityStates.Suspended:
                     dossierState = DocumentState.DownloadStarted;
                     break;
 
-                case ActivityStates.Done:
+                case ActivityStates.Completed:
                     dossierState = DocumentState.ExportCompleted;
                     break;
 
-                case ActivityStates.Failed:
+                case ActivityStates.Error:
                     dossierState = DocumentState.WaitingOnValidation;
                     break;
-                case ActivityStates.ManualValidation:
+                case ActivityStates.Reserved:
                     dossierState = DocumentState.OutboxWatcherBlocked;
                     break;
-                case ActivityStates.ManualValidationReady:
+                case ActivityStates.Ready:
                     dossierState = DocumentState.ManualValidationReady;
                     break;
-                case ActivityStates.Running:
+                case ActivityStates.Processing:
                     dossierState = DocumentState.Processing;
                     break;
                 default:

@@ -39,9 +39,9 @@ public class FlowConditionRoute : IItemsCopyPaste
         FlowConditionType = type;
         FlowConditionTypeObject = type switch
         {
-            FlowConditionTypes.Always => null,
-            FlowConditionTypes.Field => new FlowConditionTypeField(),
-            FlowConditionTypes.ScriptCondition => new FlowConditionTypeScript(),
+            FlowConditionTypes.None => null,
+            FlowConditionTypes.ExtractionField => new FlowConditionTypeField(),
+            FlowConditionTypes.Script => new FlowConditionTypeScript(),
             _ => throw new Exception("Unknown activity condition type: " + type.ToString())
         };
     }
@@ -87,7 +87,7 @@ public class FlowConditionRoute : IItemsCopyPaste
         xnMain.AppendChild(xe);
 
         // Always has no type object, so it writes no extra element.
-        if (FlowConditionType != FlowConditionTypes.Always)
+        if (FlowConditionType != FlowConditionTypes.None)
         {
             xnMain.AppendChild(FlowConditionTypeObject.SaveToXml(xml));
         }
@@ -103,7 +103,7 @@ public class FlowConditionRoute : IItemsCopyPaste
         DisplayName = SettingsLoader.LoadString(xnMain, "DisplayName", optional);
         Description = SettingsLoader.LoadString(xnMain, "Description", optional);
         Id = SettingsLoader.LoadGuid(xnMain, "Id", optional);
-        if (FlowConditionType != FlowConditionTypes.Always)
+        if (FlowConditionType != FlowConditionTypes.None)
         {
             FlowConditionTypeObject.LoadFromXml((xnMain.SelectSingleNode("ActivityProcessType")),optional);
         }
@@ -131,7 +131,7 @@ public class FlowConditionRoute : IItemsCopyPaste
     {
         // Returns 0 or 1 so that FlowConditionSettings can sum the count over all routes. Script
         // names are compared case-insensitively.
-        if (FlowConditionType == FlowConditionTypes.ScriptCondition &&
+        if (FlowConditionType == FlowConditionTypes.Script &&
             (FlowConditionTypeObject as FlowConditionTypeScript).ScriptClass.Equals(name,StringComparison.InvariantCultureIgnoreCase))
             return 1;
         return 0;
@@ -140,7 +140,7 @@ public class FlowConditionRoute : IItemsCopyPaste
     //replace script
     public void ReplaceScript(string oldName, string newName)
     {
-        if (FlowConditionType == FlowConditionTypes.ScriptCondition &&
+        if (FlowConditionType == FlowConditionTypes.Script &&
             (FlowConditionTypeObject as FlowConditionTypeScript).ScriptClass.Equals(oldName,StringComparison.InvariantCultureIgnoreCase))
             (FlowConditionTypeObject as FlowConditionTypeScript).ScriptClass = newName;
     }
@@ -160,7 +160,7 @@ public class FlowConditionRoute : IItemsCopyPaste
 
             // Script routes paste by writing the stored script text through ApplyScript. Their
             // UpdateFromStored does nothing.
-            if (FlowConditionType == FlowConditionTypes.ScriptCondition)
+            if (FlowConditionType == FlowConditionTypes.Script)
                 (FlowConditionTypeObject as FlowConditionTypeScript).ApplyScript(logic);
             else
                 FlowConditionTypeObject?.UpdateFromStored(logic);

@@ -195,7 +195,7 @@ internal sealed class FastInventoryService
             if (HasDirectoryLink(folder.RelativePath))
             {
                 Exclude(path, "directory link");
-                await UpdateFolderStatusAsync(folder.Id, DocumentFolderInventoryStatus.Completed, processedAt: DateTime.UtcNow);
+                await UpdateFolderStatusAsync(folder.Id, DocumentFolderInventoryStatus.Processed, processedAt: DateTime.UtcNow);
                 return;
             }
 
@@ -268,7 +268,7 @@ internal sealed class FastInventoryService
         {
             // Only folders finished without any error count as processed.
             Interlocked.Increment(ref _processedFolderCount);
-            await UpdateFolderStatusAsync(folder.Id, DocumentFolderInventoryStatus.Completed, processedAt: DateTime.UtcNow);
+            await UpdateFolderStatusAsync(folder.Id, DocumentFolderInventoryStatus.Processed, processedAt: DateTime.UtcNow);
             ReportProgress($"Folder '{path}' completed");
         }
     }
@@ -403,7 +403,7 @@ internal sealed class FastInventoryService
                 DateCreated = fileInfo.CreationTime,
                 DateModified = fileInfo.LastWriteTime,
                 ProcessStepId = _inventoryFastProcessStepId,
-                State = DocumentState.Processed,
+                State = DocumentState.Completed,
                 CreatedAt = now,
                 UpdatedAt = now,
                 ProcessedAt = now
@@ -654,7 +654,7 @@ internal sealed class FastInventoryService
         folders = folders.Where(f =>
             f.Status == DocumentFolderInventoryStatus.Pending || f.Status == DocumentFolderInventoryStatus.Processing
             || (_fastSettings.RetryErrorFolders && f.Status == DocumentFolderInventoryStatus.Error)
-            || (_fastSettings.RescanProcessedFolders && f.Status == DocumentFolderInventoryStatus.Completed));
+            || (_fastSettings.RescanProcessedFolders && f.Status == DocumentFolderInventoryStatus.Processed));
         // The ascending Id order matches the _lastFolderId cursor. Each batch holds at most 128
         // folders, and the outer loop keeps asking until a batch comes back empty.
         return await folders.OrderBy(f => f.Id).Take(FolderBatchSize).AsNoTracking().ToListAsync(_ct);
@@ -686,7 +686,7 @@ internal sealed class FastInventoryService
             {
                 await using var context = CreateContext();
                 var repository = new WorkflowDocumentRepository(context, Microsoft.Extensions.Logging.Abstractions.NullLogger<WorkflowDocumentRepository>.Instance);
-                return await repository.BulkUpsertFileInventoryAsync(documentRows, _inventoryFastProcessStepId, DocumentState.Processed, _ct);
+                return await repository.BulkUpsertFileInventoryAsync(documentRows, _inventoryFastProcessStepId, DocumentState.Completed, _ct);
             }
             catch (NpgsqlException ex) when (ex.IsTransient && retryCount < 2 && !_ct.IsCancellationRequested)
             {
@@ -759,7 +759,7 @@ internal sealed class FastInventoryService
         lock (_progressLock)
         {
             _progress?.Report(new ProgressMessage(message, _processId,
-                isError ? ProgressTypes.Error : ProgressTypes.Information));
+                isError ? ProgressTypes.Error : ProgressTypes.Normal));
         }
     }
 }

@@ -49,5 +49,5 @@ internal sealed class FolderContentHashActivity
         return true;
     }
 
-    private void Report(string text) => progress?.Report(new ProgressMessage(text, processId, ProgressTypes.Info));
+    private void Report(string text) => progress?.Report(new ProgressMessage(text, processId, ProgressTypes.Normal));
 }

@@ -31,7 +31,7 @@ public static class InventoryProcessPolicy
     /// </summary>
     public static IReadOnlyList<string> Validate(IWorkflow workflow)
     {
-        if (workflow.WorkflowType != WorkflowType.InventoryProcess) return [];
+        if (workflow.WorkflowType != WorkflowType.Inventory) return [];
         var errors = new HashSet<string>();
         // Activities sharing an Id collapse to the first one.
         var nodes = workflow.Activities.GroupBy(a => a.Id).ToDictionary(g => g.Key, g => g.First());
@@ -56,7 +56,7 @@ public static class InventoryProcessPolicy
             if (!visited.Add(node.Id)) return;
             visiting.Add(node.Id);
             // Completion ends a path, and its own endpoints are not followed.
-            if (node.ActivityType == ActivityTypes.CompleteProcessed) completed = true;
+            if (node.ActivityType == ActivityTypes.CompletionProcessed) completed = true;
             else
             {
                 if (node.EndPoints.Count == 0) errors.Add($"InventoryProcess path stops at '{node.Name}' without an Inventory update and processed completion.");
@@ -71,9 +71,9 @@ public static class InventoryProcessPolicy
                     if (!nodes.TryGetValue(edge.TargetId, out var next)) { errors.Add($"InventoryProcess has an unresolved endpoint after '{node.Name}'."); continue; }
                     // Completion may only be reached straight from a final write, and a final
                     // write may only lead to completion.
-                    if (next.ActivityType == ActivityTypes.CompleteProcessed && !IsFinalWrite(node))
+                    if (next.ActivityType == ActivityTypes.CompletionProcessed && !IsFinalWrite(node))
                         errors.Add("Every InventoryProcess path must end with an enabled Inventory activity of type Update inventory or Prepare selection-list validation immediately before processed completion.");
-                    if (IsFinalWrite(node) && next.ActivityType != ActivityTypes.CompleteProcessed)
+                    if (IsFinalWrite(node) && next.ActivityType != ActivityTypes.CompletionProcessed)
                         errors.Add("InventoryProcess Inventory update must be the final processing activity.");
                     Visit(next);
                 }

@@ -70,7 +70,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Services
                     profileProjectId, artifactRoot, HistoryActorResolver.ResolveServiceName(), cancellationToken,
                     settings.PublicationOptions).GetAwaiter().GetResult();
                 progress?.Report(new ProgressMessage($"Selection-list input published for inventory document {sourceDocumentId}, revision {revision}.",
-                    processId, ProgressTypes.Info));
+                    processId, ProgressTypes.Normal));
             }
             return true;
         }

@@ -190,10 +190,10 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
           throw new InvalidOperationException("The SelectionListValidation process step is disabled.");
         db.DocumentStatusHistories.Add(new DocumentStatusHistory { DocumentId = documentId,
           FromProcessStepId = parent.ProcessStepId, ToProcessStepId = processStep.Id,
-          FromState = parent.State, ToState = DocumentState.ProcessingFinishedSuccessfully,
+          FromState = parent.State, ToState = DocumentState.Completed,
           ChangedAt = DateTime.UtcNow, ChangedBy = actor, Note = $"Published selection-list input revision {revision}." });
         parent.ProcessStepId = processStep.Id;
-        parent.State = DocumentState.ProcessingFinishedSuccessfully;
+        parent.State = DocumentState.Completed;
         parent.ErrorMessage = null;
         parent.ProcessedAt = null;
         parent.UpdatedAt = DateTime.UtcNow;
@@ -232,7 +232,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
         // keep-PDF is set.
         if (medium.MediumIndex != index || medium.FirstPage != next || medium.PageCount < 1 ||
           manifest.KeepPdf != medium.PdfOrdinal.HasValue || medium.PdfOrdinal.HasValue &&
-          !input.Artifacts.Any(a => a.Kind == SelectionListArtifactKind.Pdf &&
+          !input.Artifacts.Any(a => a.Kind == SelectionListArtifactKind.ViewPdf &&
             a.PageNumber == medium.PdfOrdinal.Value && a.ContentType == "application/pdf"))
           throw new InvalidDataException("Invalid PDF page mapping.");
         next = checked(next + medium.PageCount);
@@ -240,7 +240,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
       }
       // Do not trust a persisted or exported list to enumerate itself: every
       // retained page must carry one immutable image.
-      if (next != manifest.TotalPages + 1 || !input.Artifacts.Where(a => a.Kind == SelectionListArtifactKind.Image)
+      if (next != manifest.TotalPages + 1 || !input.Artifacts.Where(a => a.Kind == SelectionListArtifactKind.PageImage)
         .Select(a => a.PageNumber).Order().SequenceEqual(manifest.ImagePages))
         throw new InvalidDataException("Incomplete publication page mapping.");
       return manifest;
@@ -398,7 +398,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
             // The image ordinal is the global page number, which ReadManifest matches against
             // ImagePages.
             validationPage.FileName = Publish(validationPage.FileName,
-              SelectionListArtifactKind.Image, contentType, page);
+              SelectionListArtifactKind.PageImage, contentType, page);
             validationPage.Thumbnail = null; validationPage.ThumbnailWidth = validationPage.ThumbnailHeight = 0;
             pages.Add(validationPage);
           }
@@ -407,7 +407,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
           {
             var sidecar = Path.Combine(temp, $"ocr-{manifestMedium.MediumIndex}.json");
             Crypto.SerializeOcrResults(sidecar, originalMedium.OcrResults);
-            outputMedium.OcrResultsExportFile = Publish(sidecar, SelectionListArtifactKind.Ocr,
+            outputMedium.OcrResultsExportFile = Publish(sidecar, SelectionListArtifactKind.OcrResults,
               "application/json", manifestMedium.MediumIndex);
           }
           else
@@ -415,7 +415,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
             // Native OCR files from the original container must never be copied
             // into the neutral publication. Preserve an explicit sidecar only.
             outputMedium.OcrResultsExportFile = options.IncludeOcr && !string.IsNullOrWhiteSpace(outputMedium.OcrResultsExportFile)
-              ? Publish(outputMedium.OcrResultsExportFile, SelectionListArtifactKind.Ocr,
+              ? Publish(outputMedium.OcrResultsExportFile, SelectionListArtifactKind.OcrResults,
                   "application/json", manifestMedium.MediumIndex)
               : null;
           }
@@ -427,7 +427,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
             // one PDF. Its ordinal is the first such medium index.
             if (!pdfOrdinals.TryGetValue(sourcePaths[manifestMedium.MediumIndex], out var pdfPublication))
             {
-              pdfPublication = (Publish(outputMedium.FileName, SelectionListArtifactKind.Pdf,
+              pdfPublication = (Publish(outputMedium.FileName, SelectionListArtifactKind.ViewPdf,
                 "application/pdf", manifestMedium.MediumIndex), manifestMedium.MediumIndex);
               pdfOrdinals.Add(sourcePaths[manifestMedium.MediumIndex], pdfPublication);
             }
@@ -448,7 +448,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
         if (stored.DocumentId != source.DocumentId || stored.DocumentIdExternalInt != source.DocumentIdExternalInt)
           throw new InvalidDataException("WFD identity changed during publication.");
         // The input document always has ordinal 0.
-        Publish(inputPath, SelectionListArtifactKind.Input, "application/json", 0);
+        Publish(inputPath, SelectionListArtifactKind.WorkflowDocument, "application/json", 0);
         return (artifacts, manifest);
       }
       catch { foreach (var path in ownedPaths) files.Delete(path); throw; }
@@ -459,7 +459,7 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
         // An explicit page becomes the ordinal. The per-kind counter only numbers calls without
         // one.
         var ordinal = page ?? ordinals.GetValueOrDefault(kind); ordinals[kind] = ordinal + 1;
-        var ext = kind is SelectionListArtifactKind.Pdf ? ".pdf" : Path.GetExtension(path);
+        var ext = kind is SelectionListArtifactKind.ViewPdf ? ".pdf" : Path.GetExtension(path);
         // Names are the numeric kind and the ordinal, so a second Publish with the same pair fails
         // on CreateNew.
         var final = Path.Combine(publication, $"{(int)kind}-{ordinal}{ext}");

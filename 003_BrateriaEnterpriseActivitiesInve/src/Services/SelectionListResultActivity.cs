@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Services
                         $"Selection-list confirmation {appliedResult.ConfirmationId:D} applied " +
                         $"to document {inventoryDocumentId}, revision {appliedResult.Revision}.",
                         _processId,
-                        ProgressTypes.NORMAL));
+                        ProgressTypes.Normal));
             }
 
             // Reached only when every document was applied.

@@ -84,7 +84,7 @@ public sealed class SelectionListResultService
         }
         // Exactly one WFD artifact is expected. Its bytes are checked against the recorded length
         // and hash before they are parsed.
-        var artifact = input.Artifacts.Single(a => a.Kind is SelectionListArtifactKind.WattsOneFile); byte[] wfdBytes = ReadVerified(artifact);
+        var artifact = input.Artifacts.Single(a => a.Kind is SelectionListArtifactKind.WorkflowDocument); byte[] wfdBytes = ReadVerified(artifact);
         var doc = SelectionListDocumentStorage.Read(wfdBytes);
         var manifest = SelectionListPreparationService.ReadManifest(input);
         bool retainImportedMedia = false;
@@ -114,7 +114,7 @@ public sealed class SelectionListResultService
         Directory.CreateDirectory(folder2);
         var copies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // When the imported media are kept, nothing is copied. The WFD itself is never copied.
-        foreach (var published in input.Artifacts.Where(a => !retainImportedMedia && a.Kind is not SelectionListArtifactKind.WattsOneFile))
+        foreach (var published in input.Artifacts.Where(a => !retainImportedMedia && a.Kind is not SelectionListArtifactKind.WorkflowDocument))
         {
             ct.ThrowIfCancellationRequested();
             // For example, kind 2, page 3 and ".png" give "2-3.png". With CreateNew, a second

@@ -24,6 +24,4 @@ public enum InventoryActions
 
     [Description("Calculate folder content hashes")]
     FolderContentHashes,
-
-    FolderHashCalc = FolderContentHashes,
 }

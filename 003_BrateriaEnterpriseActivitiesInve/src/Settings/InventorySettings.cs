@@ -183,7 +183,7 @@ namespace Brateria.Enterprise.Activities.Inventory.Settings
                 ret.Add(new ValidateResult("Inventory database not set"));
             }
             // Only PostgreSQL passes. An unresolved database gets just the "not set" message.
-            if (Database != null && Database.DbType!=RelationalDbTypes.PostgreSQL)
+            if (Database != null && Database.DbType!=RelationalDbTypes.PostgreSql)
             {
                 ret.Add(new ValidateResult("Inventory requires PostgreSQL."));
             }

@@ -936,7 +936,7 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
                 var doc = CurrentDocument.Document;
                 var objectPath = doc.OriginalStoredFileName ?? doc.OriginalObjectFileName;
                 // For mailed input the imported object file is preferred over the stored copy.
-                if (doc.OriginType == OriginTypes.InputMail && !string.IsNullOrWhiteSpace(doc.OriginalObjectFileName))
+                if (doc.OriginType == OriginTypes.Msg && !string.IsNullOrWhiteSpace(doc.OriginalObjectFileName))
                 {
                     objectPath = doc.OriginalObjectFileName;
                 }
@@ -1029,16 +1029,16 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
     protected internal void UpdateParentDocIds(TreeDocumentViewModel movedParent)
 	{
         // Update the parent of the moved document's children
-        if (movedParent.Document.OriginType == OriginTypes.InputMail)
+        if (movedParent.Document.OriginType == OriginTypes.Msg)
         {
             bool isChild = false;
             foreach (var doc in Documents)
             {
-                if (isChild && doc.Document.OriginType == OriginTypes.InputMail)
+                if (isChild && doc.Document.OriginType == OriginTypes.Msg)
                     break;
                 if (doc == movedParent)
                     isChild = true;
-                if (isChild && doc.Document.OriginType != OriginTypes.InputMail)
+                if (isChild && doc.Document.OriginType != OriginTypes.Msg)
                     doc.Document.ParentDocumentId = null;
             }
         }
@@ -1047,7 +1047,7 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
         TreeDocumentViewModel prevDoc = null;
         foreach (var doc in Documents)
         {
-            if (prevDoc != null && prevDoc.Document.OriginType != OriginTypes.InputMail)
+            if (prevDoc != null && prevDoc.Document.OriginType != OriginTypes.Msg)
             {
                 if (prevDoc.Document.ParentDocumentId == null)
                 {

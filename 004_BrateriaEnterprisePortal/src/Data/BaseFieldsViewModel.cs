@@ -181,11 +181,11 @@ namespace Brateria.Enterprise.Portal.Data
                     {
                         switch (fieldVal.DesignFieldType)
                         {
-                            case DesignFieldTypes.CheckBox:
+                            case DesignFieldTypes.Checkbox:
                                 Fields.Add(new FieldCheckboxViewModel(fieldVal, this) {TabIndex = tabIndex});
                                 break;
 
-                            case DesignFieldTypes.ComboBox:
+                            case DesignFieldTypes.Combobox:
                                 Fields.Add(new FieldComboboxViewModel(fieldVal, this) { TabIndex = tabIndex });
                                 break;
 

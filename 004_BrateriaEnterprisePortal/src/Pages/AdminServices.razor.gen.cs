@@ -325,7 +325,7 @@ __builder2.AddMarkupContent(173, "<span>▶</span>\r\n                          
 __builder2.AddMarkupContent(174, "<span>Start</span>");
 __builder2.CloseElement();
                         }
-                        else if (context.State == Brateria.Enterprise.Common.Structures.ServiceStates.Running || context.State == Brateria.Enterprise.Common.Structures.ServiceStates.Paused)
+                        else if (context.State == Brateria.Enterprise.Common.Structures.ServiceStates.Started || context.State == Brateria.Enterprise.Common.Structures.ServiceStates.Paused)
                         {
                             // Stop, Restart and Abort appear only while none of the three is
                             // pending, so a service never has two of these requests open at once

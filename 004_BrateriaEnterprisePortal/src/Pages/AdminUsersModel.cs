@@ -169,7 +169,7 @@ namespace Brateria.Enterprise.Portal.Pages
                     await svcSecurity.GetAllRolesAsync(_cg, false, false);
 
                     Departments = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Department).Select(p => p.Name).OrderBy(p => p).ToList();
-                    Roles = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Module).Select(p => p.Name).OrderBy(p => p).ToList();
+                    Roles = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Security).Select(p => p.Name).OrderBy(p => p).ToList();
 
                     foreach (var item in tempUsers)
                     {
@@ -345,7 +345,7 @@ namespace Brateria.Enterprise.Portal.Pages
                     await svcSecurity.GetAllRolesAsync(_cg, false, false);
 
                     Departments = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Department).Select(p => p.Name).OrderBy(p => p).ToList();
-                    Roles = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Module).Select(p => p.Name).OrderBy(p => p).ToList();
+                    Roles = svcSecurity.Roles.Where(p => p.RoleType == RoleTypes.Security).Select(p => p.Name).OrderBy(p => p).ToList();
 
                     foreach (var item in tempUsers)
                     {

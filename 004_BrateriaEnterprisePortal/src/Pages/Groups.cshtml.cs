@@ -66,7 +66,7 @@ public class AdminGroupsModel : CompBase<AdminRoles>
         // below.
         if (Common.Global.AuthenticationType != AuthenticationTypes.Windows &&
             Common.Global.AuthenticationType != AuthenticationTypes.Azure &&
-            Common.Global.AuthenticationType != AuthenticationTypes.SAML2)
+            Common.Global.AuthenticationType != AuthenticationTypes.Saml2)
         {
             throw new Exception("Groups are not available in this authentication type");
         }
@@ -128,7 +128,7 @@ public class AdminGroupsModel : CompBase<AdminRoles>
                 // The result is not used. The lines after it read svcSecurity.Roles.
                 await svcSecurity.GetAllRolesAsync(_cg, false, false);
                 Departments = svcSecurity.Roles.Where(p => p.RoleType == Common.Structures.RoleTypes.Department).Select(p => p.Name).OrderBy(p => p).ToList();
-                Roles = svcSecurity.Roles.Where(p => p.RoleType == Common.Structures.RoleTypes.User).Select(p => p.Name).OrderBy(p => p).ToList();
+                Roles = svcSecurity.Roles.Where(p => p.RoleType == Common.Structures.RoleTypes.Security).Select(p => p.Name).OrderBy(p => p).ToList();
 
                 foreach (var item in tempUsers)
                 {

@@ -363,7 +363,7 @@ if (ViewModel != null && ViewModel.IsUploading)
                 __builder2.AddComponentParameter(67, "UpdateOn", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Brateria.Components.Styles.EvviviaUpdateOn>(
 #nullable restore
 #line 77 "c:\Dev\enterprise\src\Brateria.Enterprise.Portal.Pages\Pages\ImportBatch.razor"
-                                          Brateria.Components.Styles.EvviviaUpdateOn.OnChange
+                                          Brateria.Components.Styles.EvviviaUpdateOn.Change
 
 #line default
 #line hidden

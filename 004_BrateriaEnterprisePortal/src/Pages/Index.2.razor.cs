@@ -68,7 +68,7 @@ namespace Brateria.Enterprise.Portal.Pages
                 __builder.OpenComponent<Brateria.Components.Components.EvviviaTextInput.EvviviaTextInput>(12);
                 __builder.AddComponentParameter(13, "Search", true);
                 __builder.AddComponentParameter(14, "Placeholder", (string)L["Search"]);
-                __builder.AddComponentParameter(15, "UpdateOn", EvviviaUpdateOn.Immediate);
+                __builder.AddComponentParameter(15, "UpdateOn", EvviviaUpdateOn.Input);
                 __builder.AddComponentParameter(16, "Value", ViewModel.SearchText);
                 // Writes each new value straight into the view model. The grid is not re-read
                 // here; it is refreshed through the key handler or the Refresh button.
@@ -602,7 +602,7 @@ namespace Brateria.Enterprise.Portal.Pages
                                         css = "stateoverviewcompleted";
                                         isDownloadable = true;
                                     }
-                                    else if (processInfo_ProcessState.ProcessState == ProcessStates.Completed)
+                                    else if (processInfo_ProcessState.ProcessState == ProcessStates.Processed)
                                     {
                                         // Only Init and Suspended can set isProcessable, and only
                                         // when CanUserProcess is true. A user who cannot process
@@ -610,7 +610,7 @@ namespace Brateria.Enterprise.Portal.Pages
                                         // disabled button.
                                         switch (processInfo_ProcessState.ActivityState)
                                         {
-                                            case ActivityStates.Init:
+                                            case ActivityStates.Ready:
                                                 if (processInfo_ProcessState.CanUserProcess)
                                                 {
                                                     css = "stateoverviewprocessable";
@@ -657,7 +657,7 @@ namespace Brateria.Enterprise.Portal.Pages
                                     // LoadBatch; they differ only in the icon.
                                     if (isProcessable)
                                     {
-                                        if (processInfo_ProcessState.ActivityState == ActivityStates.Init)
+                                        if (processInfo_ProcessState.ActivityState == ActivityStates.Ready)
                                         {
                                             __builder3.OpenElement(273, "button");
                                             __builder3.AddAttribute(274, "class", "iconbutton");

@@ -326,24 +326,24 @@ public class IndexModel : CompBaseWithGrid<Index>
     {
         // Only completed batches open. Other states do nothing, and completed batches of an
         // unlisted activity type throw.
-        if (item?.ProcessState == ProcessStates.Completed)
+        if (item?.ProcessState == ProcessStates.Processed)
         {
             switch (item.ActivityType)
             {
-                case ActivityTypes.ExtractionAutomated:
-                case ActivityTypes.ExtractionAutomatedTest:
+                case ActivityTypes.ModuleZoneSelection:
+                case ActivityTypes.ZoneSelection:
                     {
                         NavigationManager.NavigateTo($"zoneselection/{item.ProcessId}");
                         break;
                     }
-                case ActivityTypes.DocumentClassification:
-                case ActivityTypes.IndexationArchiveHelper:
+                case ActivityTypes.ModuleValidation:
+                case ActivityTypes.Validation:
                     {
                         NavigationManager.NavigateTo($"validation/{item.ProcessId}");
                         break;
                     }
-                case ActivityTypes.ExtractionManual:
-                case ActivityTypes.ExtractionManualTest:
+                case ActivityTypes.ModuleDocReview:
+                case ActivityTypes.DocReview:
                     {
                         NavigationManager.NavigateTo($"docreview/{item.ProcessId}");
                         break;

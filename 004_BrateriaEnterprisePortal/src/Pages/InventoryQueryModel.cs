@@ -459,19 +459,19 @@ namespace Brateria.Enterprise.Portal.Pages
 			: DescribeAction(PendingOperation.Settings);
 		protected string DescribeAction(Brateria.Enterprise.Repository.Workflows.InventoryQueryActionSettings a) => a.Action switch
 		{
-			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.AssignCollection =>
+			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.Collection =>
 				"Collectie instellen: " + Collections.FirstOrDefault(x => x.Id == a.CollectionId)?.Name,
-			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.UpdateProcessStepAndState =>
+			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.ProcessState =>
 				"Processtap/status instellen: " + (a.ProcessStepId.HasValue ? ProcessSteps.FirstOrDefault(x => x.Id == a.ProcessStepId)?.StepName : "Processtap behouden") + " / " + LocalizeDocumentState((DocumentState)a.State),
-			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.CompleteProcessing =>
+			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.RecoverProcessing =>
 				"Verwerking herstellen: " + (a.ProcessStepId.HasValue ? ProcessSteps.FirstOrDefault(x => x.Id == a.ProcessStepId)?.StepName : "Processtap behouden") + " / Gereed",
 			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.AddTags =>
 				"Tags toevoegen: " + string.Join(", ", CustomTags.Where(x => a.Tags.Contains(x.Id)).Select(x => x.Name)),
 			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.RemoveTags =>
 				"Tags verwijderen: " + string.Join(", ", CustomTags.Where(x => a.Tags.Contains(x.Id)).Select(x => x.Name)),
-			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.AssignAccessLabel =>
+			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.AddLabel =>
 				"Accesslabel instellen: " + a.LabelName,
-			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.RemoveAccessLabel =>
+			Brateria.Enterprise.Repository.Workflows.InventoryQueryAction.RemoveLabel =>
 				"Accesslabel verwijderen: " + a.LabelName,
 			_ => "Selectie en gekoppelde Inventory-gegevens verwijderen"
 		};
@@ -708,9 +708,9 @@ namespace Brateria.Enterprise.Portal.Pages
 		/// </summary>
 		protected Task RecoverProcessingAsync() => SelectedState != DocumentState.Ready
 			? Task.CompletedTask
-			: PrepareActionAsync(new(InventoryQueryAction.CompleteProcessing,
+			: PrepareActionAsync(new(InventoryQueryAction.RecoverProcessing,
 				null, SelectedProcessStepId));
-		protected Task PrepareDeleteAsync() => PrepareActionAsync(new(InventoryQueryAction.DeleteSelection));
+		protected Task PrepareDeleteAsync() => PrepareActionAsync(new(InventoryQueryAction.Delete));
 		protected void CancelOperation() => PendingOperation = null;
 		protected void StopOperation() => QuerySession.Stop();
 		private async Task RestoreOperationAsync()
@@ -791,7 +791,7 @@ namespace Brateria.Enterprise.Portal.Pages
 				}
 				// File cleanup runs only after a delete, with its own 20-second limit. A failure
 				// or timeout becomes a message instead of an error.
-				if (operation.Settings.Action == InventoryQueryAction.DeleteSelection)
+				if (operation.Settings.Action == InventoryQueryAction.Delete)
 				{
 					try
 					{
@@ -1006,8 +1006,8 @@ namespace Brateria.Enterprise.Portal.Pages
 				StateHasChanged();
 			}
 		}
-		protected async Task AssignCollectionAsync() => await PrepareActionAsync(new(InventoryQueryAction.AssignCollection, SelectedCollectionId));
-		protected async Task UpdateProcessStepStateAsync() => await PrepareActionAsync(new(InventoryQueryAction.UpdateProcessStepAndState, null, SelectedProcessStepId, (int)SelectedState));
+		protected async Task AssignCollectionAsync() => await PrepareActionAsync(new(InventoryQueryAction.Collection, SelectedCollectionId));
+		protected async Task UpdateProcessStepStateAsync() => await PrepareActionAsync(new(InventoryQueryAction.ProcessState, null, SelectedProcessStepId, (int)SelectedState));
 		private const string ShowDocumentHistoryCommand = "SHOW_DOCUMENT_HISTORY";
 		private const string UpdatedFromInventoryPortalQueryText = "Updated from Inventory portal query";
 		private string executedQuery;

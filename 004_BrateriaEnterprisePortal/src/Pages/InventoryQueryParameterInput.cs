@@ -11,7 +11,7 @@ namespace Brateria.Enterprise.Portal.Pages
         /// <summary>
         /// Starts at Pending rather than null.
         /// </summary>
-        public DocumentState? StateValue { get; set; } = DocumentState.Pending;
+        public DocumentState? StateValue { get; set; } = DocumentState.Ready;
 
         internal bool InvalidNumber { get; set; }
 

@@ -189,8 +189,8 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
             // True for zero or several items. Rollback, Logs and History need exactly one.
             bool noSel = items.Count != 1;
             bool noItems = !items.Any();
-            bool hasSpecial = items.Any(p => p.ProcessState is ProcessStates.Completed or ProcessStates.InError
-                                             or ProcessStates.InManualAction or ProcessStates.InWarning);
+            bool hasSpecial = items.Any(p => p.ProcessState is ProcessStates.Processed or ProcessStates.Error
+                                             or ProcessStates.Validating);
             // A state change applies to the whole selection, so every item must share the first
             // item's process state, activity state and activity name.
             bool hasSameStates = items.Any() && items.All(p =>
@@ -214,7 +214,7 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
             MenuItems[6].Disabled = noItems || noSel || hasSpecial; // Rollback
             MenuItems[8].Disabled = noItems || noSel; // Logs
             MenuItems[9].Disabled = noItems || noSel; // History
-            bool hasOtherProcessState = items.Any(p => p.ProcessState != ProcessStates.Pending);
+            bool hasOtherProcessState = items.Any(p => p.ProcessState != ProcessStates.WorkflowPending);
             MenuItems[3].Items[1].Disabled = hasOtherProcessState;
             MenuItems[3].Items[2].Disabled = hasOtherProcessState;
             MenuItems[3].Items[3].Disabled = hasOtherProcessState;
@@ -311,13 +311,13 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
             Items = new List<ContextMenuItem>
             {
                 new ContextMenuItem
-                    { Text = ActivityStates.Todo.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Todo); } },
+                    { Text = ActivityStates.Ready.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Ready); } },
                 new ContextMenuItem
-                    { Text = ActivityStates.Lock.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Lock); } },
+                    { Text = ActivityStates.Reserved.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Reserved); } },
                 new ContextMenuItem
-                    { Text = ActivityStates.Unavailable.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Unavailable); } },
+                    { Text = ActivityStates.Missing.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Missing); } },
                 new ContextMenuItem
-                    { Text = ActivityStates.StartLoop.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.StartLoop); } }
+                    { Text = ActivityStates.Processing.ToString(), Action = async () => { await OnContextChangeState(ActivityStates.Processing); } }
             }
         });
 

@@ -231,7 +231,7 @@ namespace Brateria.Enterprise.Portal.Pages
 
         private static string[] GetLogFileNamePrefixes(Services service) => service.ServiceType switch
         {
-            ServiceTypes.Service =>
+            ServiceTypes.Process =>
             [
                 $"Svc_{service.ServiceIndex}_{service.HostName}",
                 $"Svc{service.ServiceIndex}_{service.HostName}",
@@ -241,7 +241,7 @@ namespace Brateria.Enterprise.Portal.Pages
                 $"SvcMonitor_{service.ServiceIndex}_{service.HostName}",
                 $"SvcMonitor{service.ServiceIndex}_{service.HostName}",
             ],
-            ServiceTypes.ClassBuilder =>
+            ServiceTypes.Classifier =>
             [
                 $"SvcClass_{service.ServiceIndex}_{service.HostName}",
                 $"SvcClass{service.ServiceIndex}_{service.HostName}",

@@ -257,7 +257,7 @@ public class SelectionListDocument : ComponentBase, IAsyncDisposable
         builder.AddAttribute(4, "class", "slv-document-heading");
         builder.OpenComponent<SelectionListDocumentIcon>(5);
         builder.AddComponentParameter(6, "FileName", document.Metadata.FileName);
-        builder.AddComponentParameter(7, "IsMail", document.Form.Document.OriginType is OriginTypes.Email or OriginTypes.Exchange);
+        builder.AddComponentParameter(7, "IsMail", document.Form.Document.OriginType is OriginTypes.Msg);
         builder.CloseComponent();
         builder.OpenElement(8, "div");
         builder.AddAttribute(9, "class", "slv-document-name");

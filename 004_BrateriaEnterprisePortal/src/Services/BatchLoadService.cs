@@ -48,7 +48,7 @@ namespace Brateria.Enterprise.Portal.Services
                 {
                     case ActivityTypes.DocReview:
                         proc = await context.Processes
-                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.DocReview || ((int)p.ActivityType == (int)ActivityTypes.Upload && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.DocReview || ((int)p.ActivityType == (int)ActivityTypes.ModuleDocReview && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .FirstOrDefaultAsync();
 
@@ -57,7 +57,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                     case ActivityTypes.ZoneSelection:
                         proc = await context.Processes
-                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.ZoneSelection || ((int)p.ActivityType == (int)ActivityTypes.OCR && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.ZoneSelection || ((int)p.ActivityType == (int)ActivityTypes.ModuleZoneSelection && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .FirstOrDefaultAsync();
 
@@ -66,7 +66,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                     case ActivityTypes.Validation:
                         proc = await context.Processes
-                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.Validation || ((int)p.ActivityType == (int)ActivityTypes.Export && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => p.Id == processId && ((int)p.ActivityType == (int)ActivityTypes.Validation || ((int)p.ActivityType == (int)ActivityTypes.ContentFilter && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .FirstOrDefaultAsync();
 
@@ -96,7 +96,7 @@ namespace Brateria.Enterprise.Portal.Services
                     throw new UnauthorizedAccessException($"User is not allowed to access process {processId} with project Id {proc.ProjectId.Value}");
 
                 // Users with EditOtherUsers on this workflow skip the owner check.
-                if (!cg.HasGeneralClaim(ClaimTypesGeneral.EditOtherUsers, proc.WorkflowId))
+                if (!cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewAllUsers, proc.WorkflowId))
                 {
                     var procStep = await context.ProcessSteps
                         .Where(p => p.Process.Id == processId)
@@ -116,22 +116,22 @@ namespace Brateria.Enterprise.Portal.Services
 
                 // Only a stopped batch whose activity is Waiting or Issue may be opened. Any other
                 // combination is treated as locked.
-                if (proc.ProcessState != ProcessStates.Stopped || (proc.ActivityState != ActivityStates.Waiting && proc.ActivityState != ActivityStates.Issue))
+                if (proc.ProcessState != ProcessStates.Validating || (proc.ActivityState != ActivityStates.Suspended && proc.ActivityState != ActivityStates.Error))
                     throw new StateLockedException();
 
                 // Document counts are taken from the latest step, whatever its note. The note
                 // comes from the latest step that is not "Connection lost". LoadBatch steps are
                 // left out of both.
-                var procStepLast = await context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.LoadBatch)
+                var procStepLast = await context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Other)
                     .OrderByDescending(p => p.StartProcessTime)
                     .FirstAsync();
 
-                var procStepSeparator = await context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.LoadBatch && !p.Note.Equals("Connection lost")) // Do not include connection lost. It is only used as separator in the stats!
+                var procStepSeparator = await context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.Other && !p.Note.Equals("Connection lost")) // Do not include connection lost. It is only used as separator in the stats!
                     .OrderByDescending(p => p.StartProcessTime)
                     .FirstAsync();
 
                 proc.LastUpdateTime = timestamp;
-                proc.ActivityState = ActivityStates.InProgress;
+                proc.ActivityState = ActivityStates.Processing;
                 proc.LastActiveUser = cg.UserDisplayName;
                 // The new step carries the counts forward without change. For example, if the last
                 // step ended with 40 documents and 2 errors, this step starts and ends with 40 and
@@ -147,7 +147,7 @@ namespace Brateria.Enterprise.Portal.Services
                     ActivityType = activityType,
                     ActivityId = Guid.Empty,
                     StartProcessTime = timestamp,
-                    State = ActivityStates.InProgress,
+                    State = ActivityStates.Processing,
                     User = cg.UserDisplayName,
                     ObjectPath = null,
                 });
@@ -207,7 +207,7 @@ namespace Brateria.Enterprise.Portal.Services
                 {
                     case ActivityTypes.DocReview:
                         baseProcesses = await context.Processes
-                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.DocReview || ((int)p.ActivityType == (int)ActivityTypes.Upload && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.DocReview || ((int)p.ActivityType == (int)ActivityTypes.ModuleDocReview && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .ToListAsync();
 
@@ -216,7 +216,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                     case ActivityTypes.ZoneSelection:
                         baseProcesses = await context.Processes
-                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.ZoneSelection || ((int)p.ActivityType == (int)ActivityTypes.OCR && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.ZoneSelection || ((int)p.ActivityType == (int)ActivityTypes.ModuleZoneSelection && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .ToListAsync();
 
@@ -225,7 +225,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                     case ActivityTypes.Validation:
                         baseProcesses = await context.Processes
-                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.Validation || ((int)p.ActivityType == (int)ActivityTypes.Export && (int)p.ProcessState == (int)ProcessStates.Stopped)))
+                            .Where(p => processIds.Contains(p.Id) && ((int)p.ActivityType == (int)ActivityTypes.Validation || ((int)p.ActivityType == (int)ActivityTypes.ContentFilter && (int)p.ProcessState == (int)ProcessStates.Validating)))
                             .Include(p => p.Project)
                             .ToListAsync();
 
@@ -276,7 +276,7 @@ namespace Brateria.Enterprise.Portal.Services
                         continue;
                     }
 
-                    if (!cg.HasGeneralClaim(ClaimTypesGeneral.EditOtherUsers, orgProc.WorkflowId))
+                    if (!cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewAllUsers, orgProc.WorkflowId))
                     {
                         var procStep = await context.ProcessSteps
                             .Where(p => p.Process.Id == orgProc.Id)
@@ -290,7 +290,7 @@ namespace Brateria.Enterprise.Portal.Services
                         }
                     }
 
-                    if (orgProc.ProcessState != ProcessStates.Stopped || (orgProc.ActivityState != ActivityStates.Waiting && orgProc.ActivityState != ActivityStates.Issue))
+                    if (orgProc.ProcessState != ProcessStates.Validating || (orgProc.ActivityState != ActivityStates.Suspended && orgProc.ActivityState != ActivityStates.Error))
                     {
                         res.Add(new KeyValuePair<Process, Exception>(orgProc, new StateLockedException()));
                         continue;
@@ -305,18 +305,18 @@ namespace Brateria.Enterprise.Portal.Services
                     }
 
                     var procStepLast = await context.ProcessSteps
-                        .Where(p => p.Process.Id == orgProc.Id && p.ActivityType != ActivityTypes.LoadBatch)
+                        .Where(p => p.Process.Id == orgProc.Id && p.ActivityType != ActivityTypes.Other)
                         .OrderByDescending(p => p.StartProcessTime)
                         .FirstAsync();
 
                     var procStepLastBad = await context.ProcessSteps
-                        .Where(p => p.Process.Id == orgProc.Id && p.ActivityType != ActivityTypes.LoadBatch
+                        .Where(p => p.Process.Id == orgProc.Id && p.ActivityType != ActivityTypes.Other
                                     && p.Note.Equals("Connection lost") == false)
                         .OrderByDescending(p => p.StartProcessTime)
                         .FirstAsync();
 
                     orgProc.LastUpdateTime = timestamp;
-                    orgProc.ActivityState = ActivityStates.InProgress;
+                    orgProc.ActivityState = ActivityStates.Processing;
                     orgProc.LastActiveUser = cg.UserDisplayName;
                     orgProc.ProcessSteps.Add(new ProcessStep()
                     {
@@ -329,7 +329,7 @@ namespace Brateria.Enterprise.Portal.Services
                         ActivityType = activityType,
                         ActivityId = Guid.NewGuid(),
                         StartProcessTime = timestamp,
-                        State = ActivityStates.InProgress,
+                        State = ActivityStates.Processing,
                         User = cg.UserDisplayName,
                         ObjectPath = null,
                     });
@@ -405,7 +405,7 @@ namespace Brateria.Enterprise.Portal.Services
                 if (!cg.HasProject(proc.ProjectId))
                     throw new UnauthorizedAccessException($"User is not allowed to access process {processId} with project Id {proc.ProjectId.Value}");
 
-                if (!cg.HasGeneralClaim(ClaimTypesGeneral.ResultDownloadAccess, proc.WorkflowId))
+                if (!cg.HasGeneralClaim(ClaimTypesGeneral.DownloadResult, proc.WorkflowId))
                     throw new UnauthorizedAccessException($"User is not allowed to download result of process {processId}");
 
                 return proc.ProcessResultPath;
@@ -442,11 +442,11 @@ namespace Brateria.Enterprise.Portal.Services
                     DocCountErrEnd = proc.StatsProcessSteps.Last().DocCountErrEnd,
 
                     ActivityName = "DownloadResult",
-                    ActivityType = ActivityTypes.ResultDownload,
+                    ActivityType = ActivityTypes.DownloadResult,
 
                     StartProcessTime = startDownloadTime,
                     EndProcessTime = proc.ProcessResultRemovedTime,
-                    State = ActivityStates.Ok,
+                    State = ActivityStates.Completed,
                     User = cg.UserDisplayName,
                 });
 
@@ -531,7 +531,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                         ExternalProcessObjectPath = orgProcess.ProcessSteps.First().ObjectPath,
 
-                        ActivityState= Common.ActivityStates.Waiting,
+                        ActivityState= Common.ActivityStates.Suspended,
 
                         ProcessTag1 = orgProcess.ProcessTag1,
                         ProcessTag2 = orgProcess.ProcessTag2,
@@ -551,7 +551,7 @@ namespace Brateria.Enterprise.Portal.Services
 
                     // Without a workflow the new process goes straight to validation. With one, it
                     // waits for the workflow.
-                    newProcess.ProcessState = (orgDocProcess.WorkflowId == Guid.Empty) ? ProcessStates.WaitingForValidation : ProcessStates.WaitingForWorkflow;
+                    newProcess.ProcessState = (orgDocProcess.WorkflowId == Guid.Empty) ? ProcessStates.Validating : ProcessStates.WorkflowPending;
 
                     context.Processes.Add(newProcess);
 
@@ -575,7 +575,7 @@ namespace Brateria.Enterprise.Portal.Services
                         ActivityId = Guid.Parse("22222222-2222-2222-2222-222222222222"),
 
                         StartProcessTime = initProcessStep.StartProcessTime,
-                        State = ActivityStates.Ok,
+                        State = ActivityStates.Completed,
                         User = initProcessStep.User,
                         ObjectPath = newProcess.ExternalProcessObjectPath,
                         Process = newProcess,

@@ -43,7 +43,7 @@ public sealed class InventoryQueryCoordinator
           throw new UnauthorizedAccessException();
       // Label actions also need label validation. Plain selection calls pass a null action and get
       // only the view check. InventoryId and LabelId must be set, or .Value throws.
-      if(action?.Action is InventoryQueryAction.Label
+      if(action?.Action is InventoryQueryAction.AddLabel
           or InventoryQueryAction.RemoveLabel)
           await scope.ServiceProvider.GetRequiredService<InventoryAccessLabelService>()
               .ValidateBulkAsync(user,action.InventoryId.Value,action.LabelId.Value,
@@ -56,7 +56,7 @@ public sealed class InventoryQueryCoordinator
     { using var scope=scopes.CreateScope();
       var labelName=await scope.ServiceProvider.GetRequiredService<InventoryAccessLabelService>()
           .ValidateBulkAsync(user,inventoryId,labelId,null,ct,null);
-      return new(remove ? InventoryQueryAction.RemoveLabel : InventoryQueryAction.Label,
+      return new(remove ? InventoryQueryAction.RemoveLabel : InventoryQueryAction.AddLabel,
           InventoryId:inventoryId,LabelId:labelId,LabelName:labelName);
     }
     public async Task<InventorySelection> CreateAsync(ClaimsPrincipal user,string connection,

@@ -581,7 +581,7 @@ public sealed class InventoryService : IInventoryService {
 
         InventoryTagMutation mutation = request.Remove
             ? InventoryTagMutation.Remove
-            : InventoryTagMutation.Assign;
+            : InventoryTagMutation.Add;
 
         return await repository.MutateCustomTagsAsync(
             new CustomTagMutationRequest {

@@ -104,7 +104,7 @@ namespace Brateria.Enterprise.Portal.Services
             bool hasAccessToDossiers = false;
             foreach (var w in cg.AllowedWorkflows)
             {
-                if (cg.HasGeneralClaim(ClaimTypesGeneral.DossierManager, w.Id))
+                if (cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewOverviewDm, w.Id))
                 {
                     hasAccessToDossiers = true;
                 }
@@ -140,11 +140,11 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // Processing and Completing split unfinished, non-error processes by
                         // IsExternalActivityFinished.
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished && p.ActivityState != ActivityStates.Error && !p.IsExternalActivityFinished);
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed && p.ActivityState != ActivityStates.Error && !p.IsExternalActivityFinished);
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished || p.ActivityState == ActivityStates.Error || p.IsExternalActivityFinished);
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed || p.ActivityState == ActivityStates.Error || p.IsExternalActivityFinished);
                     }
                     break;
 
@@ -153,11 +153,11 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // A queued process also meets Processing unless its external activity is
                         // finished, because None is not Error and the process is unfinished.
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished && p.ActivityState == ActivityStates.None && p.ActivityType == ActivityTypes.None);
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed && p.ActivityState == ActivityStates.Ready && p.ActivityType == ActivityTypes.Import);
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished || p.ActivityState != ActivityStates.None || p.ActivityType != ActivityTypes.None);
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed || p.ActivityState != ActivityStates.Ready || p.ActivityType != ActivityTypes.Import);
                     }
                     break;
 
@@ -166,11 +166,11 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // A process whose ActivityState is Finished counts as completing whatever
                         // its ProcessState is.
-                        query = query.Where(p => (p.ProcessState != ProcessStates.Finished && p.ActivityState != ActivityStates.Error && p.IsExternalActivityFinished) || p.ActivityState == ActivityStates.Finished);
+                        query = query.Where(p => (p.ProcessState != ProcessStates.Processed && p.ActivityState != ActivityStates.Error && p.IsExternalActivityFinished) || p.ActivityState == ActivityStates.Completed);
                     }
                     else
                     {
-                        query = query.Where(p => (p.ProcessState == ProcessStates.Finished || p.ActivityState == ActivityStates.Error || !p.IsExternalActivityFinished) && p.ActivityState != ActivityStates.Finished);
+                        query = query.Where(p => (p.ProcessState == ProcessStates.Processed || p.ActivityState == ActivityStates.Error || !p.IsExternalActivityFinished) && p.ActivityState != ActivityStates.Completed);
                     }
                     break;
 
@@ -179,22 +179,22 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // InUse, Suspended and the module states all require ProcessState Finished
                         // and then look at the activity.
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished && p.ActivityState == ActivityStates.Running);
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed && p.ActivityState == ActivityStates.Processing);
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished || p.ActivityState != ActivityStates.Running);
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed || p.ActivityState != ActivityStates.Processing);
                     }
                     break;
 
                 case OverviewStates.Suspended:
                     if (isIncludeCondition)
                     {
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished && p.ActivityState == ActivityStates.Paused);
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed && p.ActivityState == ActivityStates.Suspended);
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished || p.ActivityState != ActivityStates.Paused);
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed || p.ActivityState != ActivityStates.Suspended);
                     }
                     break;
 
@@ -203,33 +203,33 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // Locked and unlocked variants of the module type both count; the same
                         // holds for the two module states below.
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished && (p.ActivityType == ActivityTypes.ZoneSelectionModule || p.ActivityType == ActivityTypes.LockedZoneSelectionModule));
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed && (p.ActivityType == ActivityTypes.ModuleZoneSelection || p.ActivityType == ActivityTypes.ZoneSelection));
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished || (p.ActivityType != ActivityTypes.ZoneSelectionModule && p.ActivityType != ActivityTypes.LockedZoneSelectionModule));
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed || (p.ActivityType != ActivityTypes.ModuleZoneSelection && p.ActivityType != ActivityTypes.ZoneSelection));
                     }
                     break;
 
                 case OverviewStates.DocReviewModule:
                     if (isIncludeCondition)
                     {
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished && (p.ActivityType == ActivityTypes.DocReviewModule || p.ActivityType == ActivityTypes.LockedDocReviewModule));
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed && (p.ActivityType == ActivityTypes.ModuleDocReview || p.ActivityType == ActivityTypes.DocReview));
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished || (p.ActivityType != ActivityTypes.DocReviewModule && p.ActivityType != ActivityTypes.LockedDocReviewModule));
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed || (p.ActivityType != ActivityTypes.ModuleDocReview && p.ActivityType != ActivityTypes.DocReview));
                     }
                     break;
 
                 case OverviewStates.ValidationModule:
                     if (isIncludeCondition)
                     {
-                        query = query.Where(p => p.ProcessState == ProcessStates.Finished && (p.ActivityType == ActivityTypes.ValidationModule || p.ActivityType == ActivityTypes.LockedValidationModule));
+                        query = query.Where(p => p.ProcessState == ProcessStates.Processed && (p.ActivityType == ActivityTypes.ModuleValidation || p.ActivityType == ActivityTypes.Validation));
                     }
                     else
                     {
-                        query = query.Where(p => p.ProcessState != ProcessStates.Finished || (p.ActivityType != ActivityTypes.ValidationModule && p.ActivityType != ActivityTypes.LockedValidationModule));
+                        query = query.Where(p => p.ProcessState != ProcessStates.Processed || (p.ActivityType != ActivityTypes.ModuleValidation && p.ActivityType != ActivityTypes.Validation));
                     }
                     break;
 

@@ -125,11 +125,9 @@ namespace Brateria.Enterprise.Portal.Services
                     p.ImportedObject.Name.ToLower().Contains(fileName) &&
                     (
                         p.ImportedObject.ObjectType == ImportObjectTypes.File ||
-                        p.ImportedObject.ObjectType == ImportObjectTypes.Email ||
-                        p.ImportedObject.ObjectType == ImportObjectTypes.FtpFile ||
-                        p.ImportedObject.ObjectType == ImportObjectTypes.FileOnLocalServer ||
-                        p.ImportedObject.ObjectType == ImportObjectTypes.WebservicePost ||
-                        p.ImportedObject.ObjectType == ImportObjectTypes.WebserviceCall
+                        p.ImportedObject.ObjectType == ImportObjectTypes.Ews ||
+                        p.ImportedObject.ObjectType == ImportObjectTypes.Ftp ||
+                        p.ImportedObject.ObjectType == ImportObjectTypes.FileGroupApi
                     ));
             }
 
@@ -210,7 +208,7 @@ namespace Brateria.Enterprise.Portal.Services
                 // Without ViewAllProcesses, runs with no steps are hidden. Runs whose first step
                 // is an Upload by another user are hidden too. Runs started by any other activity
                 // stay visible.
-                if (!cg.HasGeneralClaim(ClaimTypesGeneral.ViewAllProcesses, db.WorkflowId))
+                if (!cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewAllUsers, db.WorkflowId))
                 {
                     if (firstStep == null)
                         continue;
@@ -237,9 +235,7 @@ namespace Brateria.Enterprise.Portal.Services
                     .LastOrDefault(p =>
                         p.User != null &&
                         !p.User.Contains("Service_") &&
-                        (p.ActivityType == ActivityTypes.StoredProcedure ||
-                         p.ActivityType == ActivityTypes.StoredProcedureWithExecResults ||
-                         p.ActivityType == ActivityTypes.StoredProcedureWithSelectResults))
+                        (p.ActivityType == ActivityTypes.StoredProcedure))
                     ?.Note;
 
                 // Null text fields become empty strings. A missing start time becomes
@@ -312,11 +308,9 @@ namespace Brateria.Enterprise.Portal.Services
         private static bool IsFileImportObject(ImportedObject? importedObject)
         {
             return importedObject?.ObjectType == ImportObjectTypes.File ||
-                   importedObject?.ObjectType == ImportObjectTypes.Email ||
-                   importedObject?.ObjectType == ImportObjectTypes.FtpFile ||
-                   importedObject?.ObjectType == ImportObjectTypes.FileOnLocalServer ||
-                   importedObject?.ObjectType == ImportObjectTypes.WebservicePost ||
-                   importedObject?.ObjectType == ImportObjectTypes.WebserviceCall;
+                   importedObject?.ObjectType == ImportObjectTypes.Ews ||
+                   importedObject?.ObjectType == ImportObjectTypes.Ftp ||
+                   importedObject?.ObjectType == ImportObjectTypes.FileGroupApi;
         }
 
         /// <summary>
@@ -382,7 +376,7 @@ namespace Brateria.Enterprise.Portal.Services
             dbProcess.StatsProcessSteps.Add(new StatsProcessStep
             {
                 ActivityName = "Reporting",
-                ActivityType = ActivityTypes.ProcessResultDownloadRequest,
+                ActivityType = ActivityTypes.DownloadResult,
                 Note = $"[Download enabled by {cg.UserDisplayName}]",
                 StartProcessTime = now,
                 EndProcessTime = now,

@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Portal.Services
             using (ApplicationDbContext context = this._factory.CreateDbContext())
             {
                 #region Azure Active Directory Authentication
-                if (Global.AuthenticationType == AuthenticationTypes.AzureActiveDirectory)
+                if (Global.AuthenticationType == AuthenticationTypes.AzureAd)
                 {
                     // Accepts both the short "tid" name and the long URI, because inbound claim
                     // mapping may have renamed it.
@@ -155,7 +155,7 @@ namespace Brateria.Enterprise.Portal.Services
                 #endregion
 
                 #region OAuth 2.0 / OIDC (generic)
-                if (Global.AuthenticationType == AuthenticationTypes.OAuthProvider)
+                if (Global.AuthenticationType == AuthenticationTypes.OAuth)
                 {
                     // Check required settings
                     if (String.IsNullOrWhiteSpace(this._configuration.GetValue<String>("Authentication:OAuthProvider:UserIdentifierClaim"))) throw new Exception("Failed to log in user: Authentication:OAuthProvider:UserIdentifierClaim not set");
@@ -187,10 +187,10 @@ namespace Brateria.Enterprise.Portal.Services
                 #region Unsuported AuthenticationTypes
                 // Each provider block tests its own type, so only one runs; this catches any value
                 // none of them handle.
-                if(Global.AuthenticationType != AuthenticationTypes.AzureActiveDirectory &&
+                if(Global.AuthenticationType != AuthenticationTypes.AzureAd &&
                    Global.AuthenticationType != AuthenticationTypes.Windows &&
                    Global.AuthenticationType != AuthenticationTypes.Saml2 &&
-                   Global.AuthenticationType != AuthenticationTypes.OAuthProvider) 
+                   Global.AuthenticationType != AuthenticationTypes.OAuth) 
                 { 
                     throw new Exception("Unhandled Authenticationtype: " + Global.AuthenticationType.ToString()); 
                 }

@@ -92,7 +92,7 @@ namespace Brateria.Enterprise.Portal.Services
                     if (selectedFunctionalRoleNames.Any() || selectedDepartmentRoleNames.Any())
                     {
                         var availableRolesQuery = db.SecurityRoles
-                            .Where(p => ((p.RoleType == RoleTypes.Functional && selectedFunctionalRoleNames.Contains(p.Name))
+                            .Where(p => ((p.RoleType == RoleTypes.Security && selectedFunctionalRoleNames.Contains(p.Name))
                                 || (p.RoleType == RoleTypes.Department && selectedDepartmentRoleNames.Contains(p.Name))));
                         if (groupTenantIntId != null)
                         {
@@ -116,7 +116,7 @@ namespace Brateria.Enterprise.Portal.Services
                         // return skips SaveChangesAsync, so the tenant, name and lock changes made
                         // above are never stored.
                         var selectedRoleNamesByType = selectedFunctionalRoleNames
-                            .Where(name => !selectedRoles.Any(p => p.RoleType == RoleTypes.Functional && p.Name == name))
+                            .Where(name => !selectedRoles.Any(p => p.RoleType == RoleTypes.Security && p.Name == name))
                             .Concat(selectedDepartmentRoleNames.Where(name => !selectedRoles.Any(p => p.RoleType == RoleTypes.Department && p.Name == name)))
                             .ToList();
                         if (selectedRoleNamesByType.Any())

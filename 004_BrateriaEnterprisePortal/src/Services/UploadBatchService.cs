@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.Portal.Services
                     DateReceived = info.DateCreated,
                     LastAccessed = DateTime.Now,
                     ActiveServiceId = service.Id,
-                    ObjectType = ImportObjectTypes.Url,
+                    ObjectType = ImportObjectTypes.File,
                 };
                 context.ImportedObjects.Add(importedObject);
                 context.SaveChanges();
@@ -111,8 +111,8 @@ namespace Brateria.Enterprise.Portal.Services
                     CreationUserId = cg.User.Id,
                     Priority = 5,
                     ExternalProcessObjectPath = jsonFile,
-                    ActivityState = ActivityStates.Waiting,
-                    ProcessState = ProcessStates.Entered,
+                    ActivityState = ActivityStates.Suspended,
+                    ProcessState = ProcessStates.UserImportPending,
                     ProcessTag1 = docProcess.ProcessTag1,
                     ProcessTag2 = docProcess.ProcessTag2,
                     ProcessTag3 = docProcess.ProcessTag3,
@@ -144,7 +144,7 @@ namespace Brateria.Enterprise.Portal.Services
                     ActivityName = "Upload",
                     ActivityId = new Guid("22222222-2222-2222-2222-222222222222"),
                     StartProcessTime = DateTime.Now,
-                    State = ActivityStates.Waiting,
+                    State = ActivityStates.Suspended,
                     User = cg.UserDisplayName,
                     ObjectPath = jsonFile,
                     Process = process
@@ -202,13 +202,13 @@ namespace Brateria.Enterprise.Portal.Services
                 // starts processing directly.
                 if (process.WorkflowId == null)
                 {
-                    process.ProcessState = ProcessStates.WfMatching;
+                    process.ProcessState = ProcessStates.RuleMatchPending;
                     process.NextActivityId = new Guid("11111111-1111-1111-1111-111111111111");
                     process.NextActivityName = "RuleMatching";
                 }
                 else
                 {
-                    process.ProcessState = ProcessStates.AnalysisStart;
+                    process.ProcessState = ProcessStates.WorkflowPending;
                     process.NextActivityId = new Guid("33333333-3333-3333-3333-333333333333");
                     process.NextActivityName = "StartProcess";
                 }
@@ -257,8 +257,8 @@ namespace Brateria.Enterprise.Portal.Services
                                             .Include(p => p.ProcessSteps)
                                             .Include(p => p.ImportedObject)
                                             .Where(p => p.Id == docProcess.ProcessId
-                                                      && p.ActivityState == ActivityStates.Waiting
-                                                      && p.ProcessState == ProcessStates.Entered)
+                                                      && p.ActivityState == ActivityStates.Suspended
+                                                      && p.ProcessState == ProcessStates.UserImportPending)
                                             .SingleAsync();
 
                 context.Processes.Remove(process);

@@ -268,7 +268,7 @@ namespace Brateria.Enterprise.Portal.Shared
             builder.OpenRegion(sequence);
             switch (Global.AuthenticationType)
             {
-                case AuthenticationTypes.MicrosoftIdentity:
+                case AuthenticationTypes.AzureAd:
                     builder.OpenElement(0, "a");
                     builder.AddAttribute(1, "class", "signout");
                     // Microsoft Identity sign-out is a plain GET link. The OAuth and SAML variants
@@ -284,7 +284,7 @@ namespace Brateria.Enterprise.Portal.Shared
                 case AuthenticationTypes.OAuth:
                     AddSignOutForm(builder, 10, "Auth/logout-oauth");
                     break;
-                case AuthenticationTypes.Saml:
+                case AuthenticationTypes.Saml2:
                     AddSignOutForm(builder, 11, "Auth/Logout-saml");
                     break;
             }

@@ -79,7 +79,7 @@ public abstract partial class BaseConnector : IDisposable
         BaseAccountSettings account)
     {
         // Public API processes finalize through the regular process error path.
-        if (docProcess?.Info?.ObjectType == ImportObjectTypes.Api ||
+        if (docProcess?.Info?.ObjectType == ImportObjectTypes.FileGroupApi ||
             account?.AccountType == AccountTypes.Api)
             return RuleMatchingErrorHandlingDecision.FinalizeApiProcessError;
 
@@ -170,7 +170,7 @@ public abstract partial class BaseConnector : IDisposable
         var preventErrFile = docProcess.AccountSettings.PreventErrFile;
 
         // API processes have a custom handling
-        if (docProcess.Info.ObjectType == ImportObjectTypes.Api)
+        if (docProcess.Info.ObjectType == ImportObjectTypes.FileGroupApi)
         {
             // Handle notification mail in case of an error
             if (docProcess.SelectedWorkflow != null && isError)
@@ -204,7 +204,7 @@ public abstract partial class BaseConnector : IDisposable
             {
                 ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
                     _imp.BaseSettings.DataBaseSettings, "",
-                    ProcessStates.Success, false, resultPath);
+                    ProcessStates.Processed, false, resultPath);
                 // Clean up the message folder (if needed)
                 docProcess.DeleteMsgFolder(IsTest, BaseImporter.BaseSettings?.FolderSettings?.IsNoDeletion ?? false);
             }
@@ -245,7 +245,7 @@ public abstract partial class BaseConnector : IDisposable
                     }
                 else
                 {
-                    if (docProcess.Info.ObjectType == ImportObjectTypes.Api)
+                    if (docProcess.Info.ObjectType == ImportObjectTypes.FileGroupApi)
                     {
                         if (isError)
                             ReportDataHandler.UpdateStateChanged(null,
@@ -387,15 +387,14 @@ public abstract partial class BaseConnector : IDisposable
         if (compSettings != null && !compSettings.IsDefault)
         {
             var fl = compSettings.FinalizeLogicMail;
-            if (docProcess.Info.ObjectType != ImportObjectTypes.Email &&
-                docProcess.Info.ObjectType != ImportObjectTypes.EmailProcessor)
+            if (docProcess.Info.ObjectType != ImportObjectTypes.Ews)
                 fl = compSettings.FinalizeLogicFile;
 
             // && binds tighter than ||, so !isError applies only to the two on-success values. The
             // "Always" values delete on error as well.
-            if (fl == FinalizeLogic.DeleteObjectAlways || fl == FinalizeLogic.CopyAndDeleteObjectAlways ||
-                (fl == FinalizeLogic.DeleteObjectOnSuccessOnly ||
-                 fl == FinalizeLogic.CopyAndDeleteObjectOnSuccessOnly) && !isError)
+            if (fl == FinalizeLogic.DeleteAlways || fl == FinalizeLogic.PermDeleteAlways ||
+                (fl == FinalizeLogic.DeleteSuccessOnly ||
+                 fl == FinalizeLogic.PermDeleteSuccessOnly) && !isError)
             {
                 if (docProcess.AccountSettings.TriggerType != TriggerTypes.TriggerXml)
                 {
@@ -492,10 +491,10 @@ public abstract partial class BaseConnector : IDisposable
         // Log the stats of the process (an error batch as Error, as the API branch above logs it)
         ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId,
             _imp.BaseSettings.DataBaseSettings, "",
-            isError ? ProcessStates.Error : ProcessStates.Success, false, resultPath);
+            isError ? ProcessStates.Error : ProcessStates.Processed, false, resultPath);
 
         // Clean up the message folder (if needed)
-        if (!(docProcess.Info.ObjectType == ImportObjectTypes.Api && isError))
+        if (!(docProcess.Info.ObjectType == ImportObjectTypes.FileGroupApi && isError))
             docProcess.DeleteMsgFolder(IsTest, BaseImporter.BaseSettings?.FolderSettings?.IsNoDeletion ?? false);
     }
 

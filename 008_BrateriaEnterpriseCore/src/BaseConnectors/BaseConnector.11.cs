@@ -53,7 +53,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             string retval;
             switch (saveType)
             {
-                case MessageSaveFormats.Eml:
+                case MessageSaveFormats.EML:
                     EmlSaveOptions save = new EmlSaveOptions(MailMessageSaveType.EmlFormat);
                     save.PreserveSignedContent = true;
                     save.PreserveEmbeddedMessageFormat = true;
@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 // If saving as MSG fails, the message is saved as EML instead. Callers must use
                 // the returned name, because its extension may differ from the requested format.
                 // An exception from the EML save is not caught.
-                case MessageSaveFormats.Msg:
+                case MessageSaveFormats.MSG:
                     try
                     {
                         MsgSaveOptions msgsave = new MsgSaveOptions(MailMessageSaveType.OutlookMessageFormatUnicode);
@@ -83,7 +83,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     }
 
                     return retval;
-                case MessageSaveFormats.MHtml:
+                case MessageSaveFormats.MHTML:
                     MhtSaveOptions mhtsave = new MhtSaveOptions{ MailMessageSaveType = MailMessageSaveType.MHtmlFormat, PreserveOriginalBoundaries = true, PreserveOriginalDate = true };
                     msg.Save(fileName + ".mhtml", mhtsave);
                     return fileName + ".mhtml";
@@ -155,7 +155,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         }
                         else
                         {
-                            Progress.Report(new ProgressMessage("ZIP file is empty", docProcess.ProcessId, ProgressTypes.Info));
+                            Progress.Report(new ProgressMessage("ZIP file is empty", docProcess.ProcessId, ProgressTypes.Normal));
                         }
 
 
@@ -184,7 +184,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             int processId = docProcess.EntityProcess.Id;
             Workflow workflow = docProcess.SelectedWorkflow;
             // With handling set to None, nothing is reported and no volume is counted.
-            if (workflow.ContentSettings.EmbeddedFileHandling == EmbeddedFileHandling.None)
+            if (workflow.ContentSettings.EmbeddedFileHandling == EmbeddedFileHandling.Ignore)
                 return;
             string guiname;
 
@@ -234,7 +234,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 foreach (KeyValuePair<string, string> kvp in newFiles)
                 {
                     WorkflowDocument newDoc = new WorkflowDocument(kvp.Key, kvp.Value);
-                    newDoc.OriginType = OriginTypes.Container;
+                    newDoc.OriginType = OriginTypes.Archive;
                     newDoc.Parent = doc;
                     doc.Children.Add(newDoc);
 

@@ -48,7 +48,7 @@ public abstract partial class BaseConnector : IDisposable
         // this method changes nothing.
         if (ext.Equals(".eml") || ext.Equals(".msg"))
         {
-            if (contentSettings.MailImportHandling == MailImportHandling.Default)
+            if (contentSettings.MailImportHandling == MailImportHandling.Extract)
             {
                 if (!Directory.Exists(directory))
                 {
@@ -70,7 +70,7 @@ public abstract partial class BaseConnector : IDisposable
                 }
 
                 Progress.Report(new ProgressMessage("Setting attachment for import: " + fileName, processID,
-                    ProgressTypes.Verbose));
+                    ProgressTypes.Obsolete));
 
                 try
                 {
@@ -87,7 +87,7 @@ public abstract partial class BaseConnector : IDisposable
                     // and its origin isn't Ignore. Otherwise the exception propagates.
                     if (workflow.IgnoreErrorDocuments && doc.OriginType != OriginTypes.Ignore)
                     {
-                        doc.OriginType = OriginTypes.AddMessage;
+                        doc.OriginType = OriginTypes.Body;
                         doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = ex.Message;
                         return;
@@ -100,7 +100,7 @@ public abstract partial class BaseConnector : IDisposable
                 // An Ignore origin is kept, and any other origin becomes AddMessage.
                 if (doc.OriginType != OriginTypes.Ignore)
                 {
-                    doc.OriginType = OriginTypes.AddMessage;
+                    doc.OriginType = OriginTypes.Body;
                 }
 
                 // A message ID shorter than 4 characters counts as missing. The fallback is "E_"
@@ -197,7 +197,7 @@ public abstract partial class BaseConnector : IDisposable
                 {
                     if (workflow.IgnoreErrorDocuments && doc.OriginType != OriginTypes.Ignore)
                     {
-                        doc.OriginType = OriginTypes.AddMessage;
+                        doc.OriginType = OriginTypes.Body;
                         doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = ex.Message;
                         return;
@@ -247,7 +247,7 @@ public abstract partial class BaseConnector : IDisposable
                             var extension =
                                 Path.GetExtension(RemoveInvalidPathChars(a.Name.ToLower()));
 
-                            var originTypes = OriginTypes.EmbeddedAttachment;
+                            var originTypes = OriginTypes.EmbeddedFile;
 
                             // A part counts as a message by its extension or by the message/rfc822
                             // media type. An rfc822 part without a message extension gets ".msg"
@@ -282,7 +282,7 @@ public abstract partial class BaseConnector : IDisposable
                                             "Setting embedded message for import without parsing: " + fileName,
                                             processID));
 
-                                        originTypes = OriginTypes.AddMessage;
+                                        originTypes = OriginTypes.Body;
 
                                         using (var mStream = new MemoryStream())
                                         {
@@ -301,7 +301,7 @@ public abstract partial class BaseConnector : IDisposable
                                                 new Medium(fileNameMessage))
                                             {
                                                 Parent = doc,
-                                                OriginType = OriginTypes.AddMessage
+                                                OriginType = OriginTypes.Body
                                             };
 
                                             doc.Children.Add(doccClone);
@@ -311,9 +311,9 @@ public abstract partial class BaseConnector : IDisposable
                                     case EmbeddedMessageHandling.Parse:
                                         Progress.Report(new ProgressMessage(
                                             "Parsing embedded message file: " + fileName, processID,
-                                            ProgressTypes.Info));
+                                            ProgressTypes.Normal));
 
-                                        originTypes = OriginTypes.AddMessage;
+                                        originTypes = OriginTypes.Body;
 
                                         using (var mStream = new MemoryStream())
                                         {
@@ -329,7 +329,7 @@ public abstract partial class BaseConnector : IDisposable
                                                 new Medium(fileNameMessage))
                                             {
                                                 Parent = doc,
-                                                OriginType = OriginTypes.AddMessage
+                                                OriginType = OriginTypes.Body
                                             };
                                             if (ProcessDoc(doccclone, docProcess, fc))
                                             {
@@ -359,7 +359,7 @@ public abstract partial class BaseConnector : IDisposable
                                 // ExtractContent.
                                 if (ZipExtractor.IsSupportedArchiveExtension(extension))
                                 {
-                                    originTypes = OriginTypes.ExtractContent;
+                                    originTypes = OriginTypes.EmbeddedFile;
                                     switch (workflow.ContentSettings.ZipFileHandling)
                                     {
                                         case ZipFileHandling.Ignore:
@@ -431,7 +431,7 @@ public abstract partial class BaseConnector : IDisposable
                             var extension =
                                 Path.GetExtension(RemoveInvalidPathChars(hefAttachFileName.ToLower()));
 
-                            var originTypes = OriginTypes.EmbeddedAttachment;
+                            var originTypes = OriginTypes.EmbeddedFile;
                             // EmbeddedMessageHandling is not consulted for inline resources.
                             if (extension.Equals(".msg") || extension.Equals(".eml") ||
                                 att.ContentType.MediaType.Equals("message/rfc822"))
@@ -445,14 +445,14 @@ public abstract partial class BaseConnector : IDisposable
 
                                 //*** In tegenstelling met embedded messages wil hier de originele .msg opslaan en niet
                                 //*** de parsed message opslaan.
-                                originTypes = OriginTypes.AddMessage;
+                                originTypes = OriginTypes.Body;
                             }
 
                             // ZipFileHandling is not consulted here, so an archive among inline
                             // resources is always tagged ExtractContent.
                             if (ZipExtractor.IsSupportedArchiveExtension(extension))
                             {
-                                originTypes = OriginTypes.ExtractContent;
+                                originTypes = OriginTypes.EmbeddedFile;
                             }
 
                             var attachFile = Path.Combine(directory, contentCount + extension);
@@ -504,7 +504,7 @@ public abstract partial class BaseConnector : IDisposable
                                 var extension =
                                     Path.GetExtension(RemoveInvalidPathChars(hefAttachFileName.ToLower()));
 
-                                var originTypes = OriginTypes.EmbeddedAttachment;
+                                var originTypes = OriginTypes.EmbeddedFile;
 
                                 if (extension.Equals(".msg") || extension.Equals(".eml") ||
                                     att.ContentType.MediaType.Equals("message/rfc822"))
@@ -518,12 +518,12 @@ public abstract partial class BaseConnector : IDisposable
 
                                     //*** In tegenstelling met embedded messages wil hier de originele .msg opslaan en niet
                                     //*** de parsed message opslaan.
-                                    originTypes = OriginTypes.AddMessage;
+                                    originTypes = OriginTypes.Body;
                                 }
 
                                 if (ZipExtractor.IsSupportedArchiveExtension(extension))
                                 {
-                                    originTypes = OriginTypes.ExtractContent;
+                                    originTypes = OriginTypes.EmbeddedFile;
                                 }
 
 
@@ -558,8 +558,8 @@ public abstract partial class BaseConnector : IDisposable
                         case MailImportContentStructures.Attachments:
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent)
+                                if (child.OriginType != OriginTypes.Body &&
+                                    child.OriginType != OriginTypes.EmbeddedFile)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -573,8 +573,8 @@ public abstract partial class BaseConnector : IDisposable
                         case MailImportContentStructures.AttachmentsAndBody:
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent &&
+                                if (child.OriginType != OriginTypes.Body &&
+                                    child.OriginType != OriginTypes.EmbeddedFile &&
                                     child.OriginType != OriginTypes.SourceImport)
                                 {
                                     newChildren.Add(child);
@@ -597,8 +597,8 @@ public abstract partial class BaseConnector : IDisposable
                         case MailImportContentStructures.AttachmentsAndBodyAndMsg:
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent &&
+                                if (child.OriginType != OriginTypes.Body &&
+                                    child.OriginType != OriginTypes.EmbeddedFile &&
                                     child.OriginType != OriginTypes.SourceImport)
                                 {
                                     newChildren.Add(child);
@@ -607,7 +607,7 @@ public abstract partial class BaseConnector : IDisposable
 
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType == OriginTypes.ExtractContent)
+                                if (child.OriginType == OriginTypes.EmbeddedFile)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -623,7 +623,7 @@ public abstract partial class BaseConnector : IDisposable
 
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType == OriginTypes.AddMessage)
+                                if (child.OriginType == OriginTypes.Body)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -634,8 +634,8 @@ public abstract partial class BaseConnector : IDisposable
                         case MailImportContentStructures.BodyAndAttachments:
                             foreach (var child in doc.Children)
                             {
-                                if (child.OriginType != OriginTypes.AddMessage &&
-                                    child.OriginType != OriginTypes.ExtractContent)
+                                if (child.OriginType != OriginTypes.Body &&
+                                    child.OriginType != OriginTypes.EmbeddedFile)
                                 {
                                     newChildren.Add(child);
                                 }
@@ -650,7 +650,7 @@ public abstract partial class BaseConnector : IDisposable
                             var bodyChild = doc.Children
                                 .FirstOrDefault(p =>
                                     p.OriginType == OriginTypes.SourceImport ||
-                                    p.OriginType == OriginTypes.AddMessage);
+                                    p.OriginType == OriginTypes.Body);
                             newChildren.Add(bodyChild);
                             break;
                     }
@@ -668,7 +668,7 @@ public abstract partial class BaseConnector : IDisposable
                             "Error processing message: " + doc.Media[0].FileName +
                             ". Message will be ignored from further processing. Message: " +
                             ex.Message, docProcess.ProcessId, ProgressTypes.Warning));
-                        doc.OriginType = OriginTypes.AddMessage;
+                        doc.OriginType = OriginTypes.Body;
                         doc.DocumentState.State = DocumentState.DocumentStates.Error;
                         doc.DocumentState.Note = "Message contains invalid content and cannot be processed" +
                                                  ex.Message;

@@ -32,7 +32,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
             // The start step is logged before the empty-folder check, so a rejected folder still
             // has a start entry.
-            LogStartProcessStep(docProcess, new ActivityContainer() { ActivityType = ActivityTypes.None, Name = "StartProcess", Id = new Guid("33333333-3333-3333-3333-333333333333") }, ActivityStates.Completed, false, false, false, docProcess.EntityProcess.ExternalProcessObjectPath);
+            LogStartProcessStep(docProcess, new ActivityContainer() { ActivityType = ActivityTypes.Import, Name = "StartProcess", Id = new Guid("33333333-3333-3333-3333-333333333333") }, ActivityStates.Completed, false, false, false, docProcess.EntityProcess.ExternalProcessObjectPath);
 
             var selectedWorkflow = docProcess.SelectedWorkflow;
             int processId = docProcess.EntityProcess.Id;
@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 docProcess.Info.Children.Clear();
                 // From here on the message document is the only child, so the loop below starts
                 // from this one entry.
-                docProcess.Info.Children.Add(new WorkflowDocument("MainMessage.msg", docProcess.CurrentMessagePath) { OriginType = OriginTypes.Message });
+                docProcess.Info.Children.Add(new WorkflowDocument("MainMessage.msg", docProcess.CurrentMessagePath) { OriginType = OriginTypes.Msg });
 
             }
             else
@@ -175,7 +175,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 // in the list.
                 docProcess.Attachments.Insert(0, new WorkflowDocument(docProcess.CurrentMessagePath, docProcess.CurrentMessagePath)
                 {
-                    OriginType = OriginTypes.Message
+                    OriginType = OriginTypes.Msg
                 });
             }
 
@@ -199,7 +199,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     // With no configured description, a default is chosen from the import object
                     // type.
-                    case ImportObjectTypes.Email:
+                    case ImportObjectTypes.Ews:
                         docProcess.ProcessTagDescription = $"[FROM] {docProcess.Info.From} - [SUBJECT] {docProcess.Info.Subject}";
                         break;
                     case ImportObjectTypes.File:
@@ -270,14 +270,14 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             // runs at once. Otherwise it is logged as Pending and only stored.
             if (BaseImporter.ActiveServiceSettings.IsProcessPendingBatches)
             {
-                ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Pending, ActivityStates.Completed, "", false, ActivityTypes.StartProcess);
+                ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Suspended, ActivityStates.Completed, "", false, ActivityTypes.Import);
 
                 // Call start workflow only when active, otherwise graceful shutdown will not work...
                 ProcessWorkflow(fileConverter, docProcess, this);
             }
             else
             {
-                ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Pending, ActivityStates.Pending, "", false, ActivityTypes.StartProcess);
+                ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Suspended, ActivityStates.Suspended, "", false, ActivityTypes.Import);
 
                 StoreWorkflow(docProcess, this);
             }
@@ -293,7 +293,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             //the zip file needs be be included if it was set to be included during file conversion, and this to be correctly packaged
             foreach (var a in attachments)
             {
-                if (a.OriginType == OriginTypes.ImportedZipFile)
+                if (a.OriginType == OriginTypes.Archive)
                 {
                     sortedList.Add(a);
                 }
@@ -302,7 +302,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             //the msg file needs be be included if it was set to be included during file conversion, and this to be correctly packaged
             foreach (var a in attachments)
             {
-                if (a.OriginType == OriginTypes.ImportedMsgFile)
+                if (a.OriginType == OriginTypes.Msg)
                 {
                     sortedList.Add(a);
                 }
@@ -381,7 +381,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             // For origins other than messages and imported msg files, the body
                             // keeps the name it was constructed with, and the parent receives that
                             // name.
-                            if (doc.OriginType == OriginTypes.Message || doc.OriginType == OriginTypes.ImportedMsgFile)
+                            if (doc.OriginType == OriginTypes.Msg)
                             {
                                 bodyDoc.UserFileName = RemoveInvalidPathChars(IO.Path.GetFileNameWithoutExtension(doc.OriginalFileName));
                             }

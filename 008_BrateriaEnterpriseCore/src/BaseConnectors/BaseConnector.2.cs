@@ -42,13 +42,13 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             var act = wf.Activities[0];
 
             ActivityContainer.LogBatchStructure(docProcess, docProcess.EntityProcess.Id, Progress, act.Name,
-                ActivityTypes.Unknown, settingsName: act.SettingsName);
+                ActivityTypes.Import, settingsName: act.SettingsName);
             docProcess.NextActivityId = act.SingleEndPoint.TargetId;
             // LINQ First throws if no activity has the target id of the first activity's endpoint.
             IActivityContainer nextActivity = wf.Activities.First(p => p.Id == docProcess.NextActivityId);
 
             Progress.Report(new ProgressMessage($"Import completed. Suspending batch for further processing",
-                docProcess.EntityProcess.Id, ProgressTypes.Info));
+                docProcess.EntityProcess.Id, ProgressTypes.Normal));
             // The file name is fixed, so each save overwrites the previous batch file in this
             // folder.
             string currentApiImportFile = Path.Combine(docProcess.ApiImportFolder, "batch.json");
@@ -57,8 +57,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             docProcess.EntityProcess.ExternalProcessObjectPath = currentApiImportFile;
 
             LogStartProcessStep(docProcess, nextActivity, settingsNeeded: true);
-            ReportDataHandler.LogImportPending(_imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Idle,
-                ProcessStates.Idle);
+            ReportDataHandler.LogImportPending(_imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Ready,
+                ProcessStates.Unknown);
         }
 
         public bool ProcessWorkflowTest(Brateria.Enterprise.Activities.FileConverter.FileConverter fileConverter, BaseDocumentProcess docProcess,

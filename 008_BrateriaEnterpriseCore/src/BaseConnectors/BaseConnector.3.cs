@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             {
                 foreach (var doc in docProcess.AllDocumentsAllLevels)
                 {
-                    if (doc.OriginType != OriginTypes.Generated)
+                    if (doc.OriginType != OriginTypes.GeneratedExportFile)
                     {
                         ImportInfoMetadataHelper.EnrichImportInfo(doc);
                     }
@@ -134,7 +134,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     // The first activity is only logged as the file converter step here. Execution
                     // starts at the activity its end point targets.
                     firstActivity = docProcess.SelectedWorkflow.Activities[0];
-                    ActivityContainer.LogBatchStructure(docProcess, docProcess.EntityProcess.Id, Progress, firstActivity.Name, ActivityTypes.RepresentAsFileConverter, firstActivity.SettingsName);
+                    ActivityContainer.LogBatchStructure(docProcess, docProcess.EntityProcess.Id, Progress, firstActivity.Name, ActivityTypes.Conversion, firstActivity.SettingsName);
 
                     docProcess.NextActivityId = firstActivity.SingleEndPoint.TargetId;
                 }
@@ -142,7 +142,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     // Validation resumes after the first manual-validation-like activity. First
                     // throws if the workflow has none.
-                    var activityContainerResumeValidation = docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType is ActivityTypes.ManualValidation or ActivityTypes.AndLogic or ActivityTypes.ValidationConditional);
+                    var activityContainerResumeValidation = docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType is ActivityTypes.Validation or ActivityTypes.Condition);
                     docProcess.NextActivityId = activityContainerResumeValidation.SingleEndPoint.TargetId;
                 }
             }
@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 if (!isResumeValidation)
                 {
                     // Throws when there are no attachments.
-                    UpdateDossierManagerState(docProcess, docProcess.Attachments.First(), ActivityStates.InProgress);
+                    UpdateDossierManagerState(docProcess, docProcess.Attachments.First(), ActivityStates.Processing);
                 }
                 else if (!string.IsNullOrEmpty(docProcess.ProcessIdExternal))
                 {
@@ -161,7 +161,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     try
                     {
                         var anonymizedService = new DocumentAnonymizedService(Progress, docProcess.ProcessId, Ct);
-                        anonymizedService.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(prof => ((DossierManagerSettings)prof)?.ManualValidation == false), ActivityStates.InProgress);
+                        anonymizedService.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(prof => ((DossierManagerSettings)prof)?.ManualValidation == false), ActivityStates.Processing);
                     }
                     catch (Exception ex)
                     {
@@ -210,12 +210,12 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                 // A quarantined process always restarts at the SubProcessSettings activity,
                 // whatever NextActivityId holds.
-                if (processState == ProcessStates.Quarantined)
+                if (processState == ProcessStates.Error)
                 {
-                    currentActivity = docProcess.SelectedWorkflow.Activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.SubProcessSettings);
+                    currentActivity = docProcess.SelectedWorkflow.Activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.Import);
                 }
 
-                while (!(currentActivity.ActivityType == ActivityTypes.End))
+                while (!(currentActivity.ActivityType == ActivityTypes.CompletionProcessed))
                 {
                     // In a test run, activities without settings are reported as skipped, and the
                     // walk moves on through SkipTestActivity.
@@ -230,7 +230,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     docProcess.AllExportDocuments.ForEach(d => d.ResetResults());
                     docProcess.CurrentActivityId = currentActivity.Id;
                     var cToken = Ct;
-                    if (currentActivity.ActivityType == ActivityTypes.ConditionalLogic)
+                    if (currentActivity.ActivityType == ActivityTypes.Condition)
                     {
                         var conditionSw = Stopwatch.StartNew();
                         testOptions?.ActivityObserver?.ActivityStarting(currentActivity, docProcess);
@@ -240,7 +240,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         {
                             throw new Exception($"Activity condition '{currentActivity.Name}' cannot be Disabled");
                         }
-                        Progress.Report(new ProgressMessage($"Executing condition: {currentActivity.Name}".PadRight(50) + $" -- Profile: {currentActivity.ActivitySettings.Name}", docProcess.EntityProcess.Id, ProgressTypes.Busy));
+                        Progress.Report(new ProgressMessage($"Executing condition: {currentActivity.Name}".PadRight(50) + $" -- Profile: {currentActivity.ActivitySettings.Name}", docProcess.EntityProcess.Id, ProgressTypes.Normal));
                         var conditionhandler = new Conditionhandler(Progress, docProcess.ProcessId, Ct);
                         Guid route;
                         try
@@ -286,7 +286,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         // the activity-type group, so a resumed run sets the flag even when Ct is
                         // already cancelled. Once set, the flag stays true for every later
                         // activity in this loop.
-                        if (isResumeValidation || isResumeInternal || ((currentActivity == lastIndependantActivity || currentActivity.ActivityType == ActivityTypes.ReviewResult || currentActivity.ActivityType == ActivityTypes.ManualValidation || currentActivity.ActivityType == ActivityTypes.DocReview)) && !cToken.IsCancellationRequested)
+                        if (isResumeValidation || isResumeInternal || ((currentActivity == lastIndependantActivity || currentActivity.ActivityType == ActivityTypes.ModuleDocReview || currentActivity.ActivityType == ActivityTypes.Validation || currentActivity.ActivityType == ActivityTypes.DocReview)) && !cToken.IsCancellationRequested)
                         {
                             isLastIndependantActivity = true;
                         }
@@ -310,14 +310,14 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                             // Throwing inside the try sends a user-requested error through the
                             // failing path of the general catch.
-                            if (processState == ProcessStates.Batch_Error)
+                            if (processState == ProcessStates.Error)
                             {
                                 throw new Exception($"Batch send to error by user");
                             }
 
                             if (!isTest)
                             {
-                                LogStartProcessStep(docProcess, currentActivity, ActivityStates.Success, docProcess.SelectedWorkflow.StoreBatchStates && currentActivity.StoreBatchState);
+                                LogStartProcessStep(docProcess, currentActivity, ActivityStates.Completed, docProcess.SelectedWorkflow.StoreBatchStates && currentActivity.StoreBatchState);
                             }
 
                             // In a test, an activity without settings is logged but not executed,
@@ -351,7 +351,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             {
                                 // Only the first ManualValidation activity that holds validation
                                 // documents is recorded. The End handling below jumps back to it.
-                                if (currentActivity.ActivityType == ActivityTypes.ManualValidation && docProcess.PartialValidationActivityId == Guid.Empty)
+                                if (currentActivity.ActivityType == ActivityTypes.Validation && docProcess.PartialValidationActivityId == Guid.Empty)
                                 {
                                     if (docProcess.AllExportDocuments.Any(wfdoc => wfdoc.ActiveProfileType == ActiveProfileType.Validation))
                                     {
@@ -359,7 +359,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     }
                                 }
 
-                                if (!cToken.IsCancellationRequested && docProcess.SelectedWorkflow.ExternalActivities.Contains(currentActivity.ActivityType) && docProcess.CurrentExportDocuments.Any() && !firstActivity.ActivitySettings.IsDefault && docProcess.EntityProcess.ActivityState != ActivityStates.Pending_Validation)
+                                if (!cToken.IsCancellationRequested && docProcess.SelectedWorkflow.ExternalActivities.Contains(currentActivity.ActivityType) && docProcess.CurrentExportDocuments.Any() && !firstActivity.ActivitySettings.IsDefault && docProcess.EntityProcess.ActivityState != ActivityStates.Reserved)
                                 {
                                     // With an external process id, the run hands off to the
                                     // external dossier service. The loop is left by moving to End,
@@ -372,7 +372,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                         // Waiting for user input...
                                         ct.Cancel();
                                         TimeoutNotificationTimer?.Stop(); // Used when a non-Quarantined process gets its Timeout, thereafter it will be instantly turned to this point without resuming the timeout
-                                        currentActivity = workflow.Activities.First(a => a.ActivityType == ActivityTypes.End);
+                                        currentActivity = workflow.Activities.First(a => a.ActivityType == ActivityTypes.CompletionProcessed);
                                         continue;
                                     }
 
@@ -380,7 +380,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                                     switch (currentActivity.ActivityType)
                                     {
-                                        case ActivityTypes.ManualValidation:
+                                        case ActivityTypes.Validation:
                                             act = docProcess.CurrentExportDocuments.Any(wfdoc => wfdoc.ActiveProfileType == ActiveProfileType.Validation);
                                             break;
                                         case ActivityTypes.DocReview: // Breaks the process when (1) batchfiles are processed by doclassification or (2) Preview/Management batch has to be shown
@@ -399,7 +399,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                                 new ClassificationTrainer(Progress).ExecuteClassifierTraining(docProcess);
                                             }
                                             break;
-                                        case ActivityTypes.ReviewResult: // Now break on every ReviewResult for consistent api behavior (API also breaks the process)
+                                        case ActivityTypes.ModuleDocReview: // Now break on every ReviewResult for consistent api behavior (API also breaks the process)
                                             act = true;
                                             break;
                                     }
@@ -420,7 +420,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                         TimeoutNotificationTimer?.Stop(); // Used when a non-Quarantined process gets its Timeout, thereafter it will be instantly turned to this point without resuming the timeout
                                         // Returning true leaves the process pending validation. A
                                         // later run continues it with isResumeValidation set.
-                                        ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Pending_Validation, ActivityStates.Pending_Validation, null, true);
+                                        ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Reserved, ActivityStates.Reserved, null, true);
                                         return true;
                                     }
                                 }
@@ -430,7 +430,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         {
                             // Rollback is a normal return, not a failure.
                             Progress.Report(new ProgressMessage("Rolling back process...", docProcess.EntityProcess.Id));
-                            ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Pending_Validation, ActivityStates.InProgress, "Rollback");
+                            ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Reserved, ActivityStates.Processing, "Rollback");
                             if (!isTest)
                             {
                                 RollBackProcessToLastStep(docProcess);
@@ -445,7 +445,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         TimeoutNotificationTimer?.Stop();
                         if (!isTest)
                         {
-                            ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Pending_Validation, ActivityStates.InProgress, null);
+                            ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Reserved, ActivityStates.Processing, null);
                         }
 
                         if (isTest && testOptions?.StopAfterActivityId == currentActivity.Id)
@@ -455,7 +455,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                         // Conditional activities set NextActivityId themselves, and End has no
                         // outgoing end point.
-                        if (currentActivity.ActivityType != ActivityTypes.RejectConditional && currentActivity.ActivityType != ActivityTypes.ValidationConditional && currentActivity.ActivityType != ActivityTypes.End)
+                        if (currentActivity.ActivityType != ActivityTypes.Condition && currentActivity.ActivityType != ActivityTypes.CompletionProcessed)
                         {
                             // Ifs here because With the Conditional activity (above) the Nextactivityid is already defined
                             docProcess.NextActivityId = currentActivity.SingleEndPoint.TargetId;
@@ -471,12 +471,12 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             var arg = docProcess.SelectedWorkflow.Activities.FirstOrDefault(ac => ac.Id == docProcess.NextActivityId);
                             if (arg == null)
                             {
-                                docProcess.NextActivityId = docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType == ActivityTypes.TriggerReportingWorkflow).SingleEndPoint.TargetId;
+                                docProcess.NextActivityId = docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType == ActivityTypes.ModuleReporting).SingleEndPoint.TargetId;
                             }
                         }
 
                         currentActivity = docProcess.SelectedWorkflow.Activities.First(ac => ac.Id == docProcess.NextActivityId);
-                        if (currentActivity.ActivityType == ActivityTypes.End)
+                        if (currentActivity.ActivityType == ActivityTypes.CompletionProcessed)
                         {
                             // The End activity was reached while some documents were still open.
                             // They are marked completed first, so the next time End is reached the
@@ -503,7 +503,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 if (!isTest && !string.IsNullOrEmpty(docProcess.ProcessIdExternal) && docProcess.IsSkipAllBeforeValidation)
                 {
                     var anonymizedService = new DocumentAnonymizedService(Progress, docProcess.ProcessId, Ct);
-                    anonymizedService.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(prof => ((DossierManagerSettings)prof)?.ManualValidation == false), ActivityStates.Pending_Validation);
+                    anonymizedService.Execute(docProcess, ProfilesCollection.ExportDossierManagerSettingsProfiles.FirstOrDefault(prof => ((DossierManagerSettings)prof)?.ManualValidation == false), ActivityStates.Reserved);
                 }
 
 
@@ -518,7 +518,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                 // The process counts as executed before finalizing. A temp folder cleanup failure
                 // is only reported, and any other exception goes to the catch blocks below.
-                docProcess.EntityProcess.ProcessState = ProcessStates.Executed;
+                docProcess.EntityProcess.ProcessState = ProcessStates.Processed;
 
                 try
                 {
@@ -549,7 +549,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     // An error normally suspends the batch instead of failing it, but only for
                     // non-inventory workflows that store batch states. A user-requested
                     // Batch_Error always takes the failing path.
-                    if (docProcess.SelectedWorkflow.WorkflowType != Interfaces.WorkflowType.Inventory && processState != ProcessStates.Batch_Error && docProcess.SelectedWorkflow.StoreBatchStates)
+                    if (docProcess.SelectedWorkflow.WorkflowType != Interfaces.WorkflowType.Inventory && processState != ProcessStates.Error && docProcess.SelectedWorkflow.StoreBatchStates)
                     {
                         // Is 'Batch error', except if user pressed 'Send batch to Error state'
                         if ((!docProcess.SelectedWorkflow.IgnoreRuleBatchStateOnError && Directory.GetFiles(docProcess.BatchStatesFolder).Any()) ||

@@ -76,7 +76,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
                 // if we are going to include another workflow we need to search for the double start activity, 
                 // we will take the task that is first after this task
 
-                docProcess.NextActivityId = wf.Activities.First(p => p.ActivityType == WorkflowType.StartActivity)
+                docProcess.NextActivityId = wf.Activities.First(p => p.ActivityType == WorkflowType.Import)
                                                          .SingleEndPoint.TargetId;
 
                 skipNextActivity = wf.Activities.FirstOrDefault(p => p.Id == docProcess.NextActivityId);
@@ -211,7 +211,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             {
                 // NotSet evaluates nothing, and every document keeps its current
                 // CanExecuteDocument flag.
-                case ActivityConditionTypes.NotSet:
+                case ActivityConditionTypes.None:
                     break;
 
                 case ActivityConditionTypes.Script:
@@ -239,7 +239,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
 
                         Action<string> logInfo = (s) =>
                         {
-                            Progress.Report(new ProgressMessage(message: s, processId: processId, type: ProgressTypes.Info));
+                            Progress.Report(new ProgressMessage(message: s, processId: processId, type: ProgressTypes.Normal));
                         };
 
                         // The script class needs a public parameterless constructor and must
@@ -279,7 +279,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
         /// </summary>
         private void EnsureAnonymizeDocuments(IActivityContainer act, BaseDocumentProcess docProcess, CancellationToken ct)
         {
-            if (act.ActivityType is not (WorkflowType.Anonymize or WorkflowType.AnonymizeAsync))
+            if (act.ActivityType is not (WorkflowType.Redaction or WorkflowType.AnonymizeAsync))
             {
                 return;
             }
@@ -317,13 +317,13 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             Progress.Report(new ProgressMessage(
                 message: $"Normalizing {docs.Count} document(s) with Anonymize before {act.ActivityType}.",
                 processId: docProcess.EntityProcess.Id,
-                type: ProgressTypes.Info
+                type: ProgressTypes.Normal
             ));
 
             // Each page becomes its own document, and only the media is split.
             var settingsSep = new SeparationSettings
             {
-                SeparationType = SeparationTypes.PageCountOne,
+                SeparationType = SeparationTypes.Fixed,
                 IsSplitMediaOnly = true
             };
 
@@ -413,7 +413,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
                 // The snapshot path is recorded on the process entity so the state can be found
                 // later.
                 p.ExternalProcessObjectPath = path;
-                p.ActivityState = WorkflowState.Running;
+                p.ActivityState = WorkflowState.Processing;
             }
 
             var serviceIndex = Global.ResolveServiceIndex(1);
@@ -425,7 +425,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             else if (isRuleMatchStep)
             {
                 // A rule match step is logged as Finished straight away.
-                ReportDataHandler.LogRuleMatchProcessStep(_imp.BaseSettings.DataBaseSettings, docProcess, Environment.MachineName + "\\Service_" + serviceIndex, path, WorkflowState.Finished);
+                ReportDataHandler.LogRuleMatchProcessStep(_imp.BaseSettings.DataBaseSettings, docProcess, Environment.MachineName + "\\Service_" + serviceIndex, path, WorkflowState.Completed);
             }
             else
             {
@@ -445,7 +445,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             if (settingsNeeded)
                 _ = act.ActivitySettings;
 
-            return LogStartProcessStep(docProcess, act, WorkflowState.Idle, false, path: docProcess.EntityProcess.ExternalProcessObjectPath);
+            return LogStartProcessStep(docProcess, act, WorkflowState.Ready, false, path: docProcess.EntityProcess.ExternalProcessObjectPath);
         }
 
         /// <summary>
@@ -483,7 +483,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
 
                 var p = docProcess.EntityProcess;
                 p.ExternalProcessObjectPath = path;
-                p.ActivityState = WorkflowState.Running;
+                p.ActivityState = WorkflowState.Processing;
             }
 
             return path;

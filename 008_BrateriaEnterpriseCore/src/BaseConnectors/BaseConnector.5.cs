@@ -139,7 +139,7 @@ public abstract partial class BaseConnector : IDisposable {
             switch (curWorkflow.ContentSettings.UnsupportedContentLogic)
             {
                 // Ignore attachment
-                case UnsupportedContentLogics.AttachFileIgnore:
+                case UnsupportedContentLogics.Ignore:
                     Progress.Report(new ProgressMessage("\t\tIgnoring attachment: " + safeDocumentName, processId));
                     // " | " is added only when a note already exists, e.g. "A" becomes "A |
                     // Attachment ignored: x".
@@ -147,11 +147,11 @@ public abstract partial class BaseConnector : IDisposable {
                     return false;
 
                 // Throw exception
-                case UnsupportedContentLogics.AttachFileException:
+                case UnsupportedContentLogics.ThrowError:
                     throw new UnsupportedTypeException("Unsupported attachment type " + safeDocumentName);
 
                 // Change import state
-                case UnsupportedContentLogics.ChangeState:
+                case UnsupportedContentLogics.ImportAll:
                     Progress.Report(new ProgressMessage("Setting attachment for import (Unsupported type): " + safeDocumentName, processId));
                     docProcess.EntityProcess.ProcessNote += (String.IsNullOrEmpty(docProcess.EntityProcess.ProcessNote) ? "" : " | ") + "Unsupported attachment imported: " + safeDocumentName;
                     break;
@@ -205,7 +205,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
     /// </summary>
     protected void ExecuteScriptErrorActivity(BaseDocumentProcess docProcess, bool isGlobalError) {
         var ex = docProcess.Exceptions?.LastOrDefault();
-        var cont = ex?.ActivityContainer ?? new ActivityContainer { ActivityType = ActivityTypes.Unknown, Name = "Unknown" };
+        var cont = ex?.ActivityContainer ?? new ActivityContainer { ActivityType = ActivityTypes.Import, Name = "Unknown" };
         var exception = ex?.Exception ?? new Exception("Workflow entered error state");
         ActivityContainer.ExecuteScriptErrorActivity(docProcess, cont, exception, isGlobalError, BaseFieldPop, Progress, CancellationToken.None, docProcess.ProcessId);
     }
@@ -221,8 +221,8 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
 
         switch (((ImportInfo)importInfo).ObjectType)
         {
-            case ImportObjectTypes.MessageID:
-            case ImportObjectTypes.MessageContainerID:
+            case ImportObjectTypes.Ews:
+            case ImportObjectTypes.Pst:
                 // Only the part before '@' is logged, e.g. "abc@host" gives "abc". It is null when
                 // MessageID is null.
                 subject = ((ImportInfo)importInfo).MessageID?.Split('@')[0];
@@ -300,8 +300,8 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                         fileName = System.IO.Path.ChangeExtension(fileName, ext);
                 }
                 // A value of -1 means no filter, so every kind of attachment is added.
-                if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.File) {
-                    mo.Children.Add(new WorkflowDocument(attachmentName, fileName, MailAttachmentTypes.File));
+                if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Regular) {
+                    mo.Children.Add(new WorkflowDocument(attachmentName, fileName, MailAttachmentTypes.Regular));
                 }
             }
         }
@@ -327,7 +327,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                 // A PDF resource is always added whatever the filter says, and it is typed as File
                 // rather than Inline.
                 if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Inline || Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase)) {
-                    mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.File : MailAttachmentTypes.Inline));
+                    mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.Regular : MailAttachmentTypes.Inline));
                 }
             }
         }
@@ -349,7 +349,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                         }
                     }
                     if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Inline || Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase)) {
-                        mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.File : MailAttachmentTypes.Inline));
+                        mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.Regular : MailAttachmentTypes.Inline));
                     }
                 }
             }

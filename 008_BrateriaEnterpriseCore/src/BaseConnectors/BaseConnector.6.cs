@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                             if (existed)
                             {
-                                Progress.Report(new ProgressMessage("Folder is already being processed and will be ignored (1): " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.DebugInformation));
+                                Progress.Report(new ProgressMessage("Folder is already being processed and will be ignored (1): " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.Obsolete));
                                 // The marker is deleted only after the using block has closed the
                                 // stream.
                                 File.Delete(di.FullName + ".bsy");
@@ -68,13 +68,13 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         }
                         else
                         {
-                            Progress.Report(new ProgressMessage("Folder was already removed or processed by another service: " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.DebugInformation));
+                            Progress.Report(new ProgressMessage("Folder was already removed or processed by another service: " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.Obsolete));
                             return false;
                         }
                     }
                     catch (Exception)
                     {
-                        Progress.Report(new ProgressMessage("Folder is already being processed and will be ignored (2):  " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.DebugInformation));
+                        Progress.Report(new ProgressMessage("Folder is already being processed and will be ignored (2):  " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.Obsolete));
                         return false;
                     }
 
@@ -178,7 +178,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             File.Delete(di.FullName + ".bsy");
                         }
 
-                        Progress.Report(new ProgressMessage($"Folder is already in progress with ID {corID.couldBeBlockedId} and will be ignored", 0, ProgressTypes.DebugInformation));
+                        Progress.Report(new ProgressMessage($"Folder is already in progress with ID {corID.couldBeBlockedId} and will be ignored", 0, ProgressTypes.Obsolete));
                         return false;
                     }
                     
@@ -224,7 +224,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         // quietly. Any other failure goes to the outer catch.
                         if (!Directory.Exists(di.FullName))
                         {
-                            Progress.Report(new ProgressMessage("Folder no longer exists and will be ignored (2): " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.DebugInformation));
+                            Progress.Report(new ProgressMessage("Folder no longer exists and will be ignored (2): " + Path.GetFileNameWithoutExtension(di.FullName), 0, ProgressTypes.Obsolete));
                             return false;
                         }
 
@@ -360,7 +360,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 if (iProps != null && BaseImporter.UnprocessableWorkflowIds.Contains(iProps.Id))
                 {
                     RollBackProcess(docProcess, false);
-                    Progress.Report(new ProgressMessage("Workflow requires a component currently not reachable and will be ignored and reprocessed next polling", 0, ProgressTypes.Information));
+                    Progress.Report(new ProgressMessage("Workflow requires a component currently not reachable and will be ignored and reprocessed next polling", 0, ProgressTypes.Normal));
                     return false;
                 }
 
@@ -394,11 +394,11 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         // Unknown types keep the current description.
                         docProcess.ProcessTagDescription = docProcess.Info.ObjectType switch
                         {
-                            ImportObjectTypes.Mail => "[FROM] " + docProcess.Info.From + " - [SUBJECT] " +
+                            ImportObjectTypes.Ews => "[FROM] " + docProcess.Info.From + " - [SUBJECT] " +
                                                       docProcess.Info.Subject,
                             ImportObjectTypes.File => docProcess.Info.FileName,
                             ImportObjectTypes.Folder => docProcess.Info.FolderName,
-                            ImportObjectTypes.EML => docProcess.Info.MessageFileNameFull,
+                            ImportObjectTypes.FileMsg => docProcess.Info.MessageFileNameFull,
                             ImportObjectTypes.Attachment => docProcess.Info.FileName,
                             _ => docProcess.ProcessTagDescription
                         };
@@ -408,7 +408,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     docProcess.WorkflowId = iProps.ActivitySettingsId;
                 }
 
-                Progress.Report(new ProgressMessage($"Rule matching workflow result: {docProcess.WorkflowId} - {docProcess.ISelectedWorkflow?.Name ?? ""}", docProcess.ProcessId, ProgressTypes.DebugInformation));
+                Progress.Report(new ProgressMessage($"Rule matching workflow result: {docProcess.WorkflowId} - {docProcess.ISelectedWorkflow?.Name ?? ""}", docProcess.ProcessId, ProgressTypes.Obsolete));
                 docProcess.SetDocProcessRules(account, lRules, iProps);
                 docProcess.EndRuleMatchTime = DateTime.Now;
 
@@ -416,9 +416,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 // source is moved only once a workflow has been chosen.
                 if (moveMessageAction != null)
                 {
-                    Progress.Report(new ProgressMessage("Before moveMessageActionInvoke",docProcess.ProcessId, ProgressTypes.DebugInformation));
+                    Progress.Report(new ProgressMessage("Before moveMessageActionInvoke",docProcess.ProcessId, ProgressTypes.Obsolete));
                     moveMessageAction?.Invoke();
-                    Progress.Report(new ProgressMessage("After moveMessageActionInvoke", docProcess.ProcessId, ProgressTypes.DebugInformation));
+                    Progress.Report(new ProgressMessage("After moveMessageActionInvoke", docProcess.ProcessId, ProgressTypes.Obsolete));
                 }
 
                 ProcessMessage(docProcess, docProcess.Info);

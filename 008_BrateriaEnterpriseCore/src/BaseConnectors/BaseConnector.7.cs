@@ -50,7 +50,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     Progress.Report(new ProgressMessage(
                         "Application was stopped! No further processing will be started. Files in progress will be finished...",
-                        0, ProgressTypes.Fatal));
+                        0, ProgressTypes.Error));
                     return false;
                 }
 
@@ -77,7 +77,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     // already recorded, and Item2 holds the existing ID.
                     if (!result.Item1)
                     {
-                        Progress.Report(new ProgressMessage($"Trigger file is already in progress with ID {result.Item2} and will be ignored.", 0, ProgressTypes.Info));
+                        Progress.Report(new ProgressMessage($"Trigger file is already in progress with ID {result.Item2} and will be ignored.", 0, ProgressTypes.Normal));
                         return false;
                     }
 

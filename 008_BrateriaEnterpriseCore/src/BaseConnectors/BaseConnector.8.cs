@@ -78,13 +78,13 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 //check if application was stopped
                 if (ct.IsCancellationRequested)
                 {
-                    Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started. Files in progress will be finished...", 0, ProgressTypes.Info));
+                    Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started. Files in progress will be finished...", 0, ProgressTypes.Normal));
                     return false;
                 }
 
                 // FolderNameFull starts as the first file path. It is replaced by the cleaned
                 // batch description when one is given.
-                var importInfo = new ImportInfo(ImportObjectTypes.SCFileImportBatch)
+                var importInfo = new ImportInfo(ImportObjectTypes.FileGroupScript)
                 {
                     Subject = batch.Description,
                     FolderNameFull = batch.Documents.First().Files.First(),
@@ -417,7 +417,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     // Only the importer assembly reads the trigger file under its own name. Every
                     // other executing assembly loads the copy that carries the .bsy suffix.
-                    doc.Load(triggerFile + (Global.ExecutingAssembly == ExecutingAssembly.BrateriaEnterpriseImporter ? "" : ".bsy"));
+                    doc.Load(triggerFile + (Global.ExecutingAssembly == ExecutingAssembly.Service ? "" : ".bsy"));
                 }
                 catch (IOException e)
                 {

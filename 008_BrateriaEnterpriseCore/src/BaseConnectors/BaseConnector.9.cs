@@ -135,7 +135,7 @@ public abstract partial class BaseConnector : IDisposable
                     _ => m
                 };
 
-                info.ObjectType = ImportObjectTypes.MsgFile;
+                info.ObjectType = ImportObjectTypes.FileMsg;
                 info.UniqueUri = fi.FullName;
 
                 // Resolve mail date using configured priority order and extract metadata date
@@ -331,7 +331,7 @@ public abstract partial class BaseConnector : IDisposable
                 {
                     ImportObjectTypes.File => b.Info.FileName,
                     ImportObjectTypes.Folder => b.Info.FolderName,
-                    ImportObjectTypes.MsgFile => b.Info.MessageFileNameFull,
+                    ImportObjectTypes.FileMsg => b.Info.MessageFileNameFull,
                     _ => b.ProcessTagDescription
                 };
                 // Rule matching either runs now or is stored as pending for later processing.

@@ -206,7 +206,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     ? "" : " | ") + ex.Message;
                 // The state is set before FinalizeProcess, so the finalize step sees the process
                 // as suspended.
-                docProcess.EntityProcess.ProcessState = ProcessStates.Suspended;
+                docProcess.EntityProcess.ProcessState = ProcessStates.UserSuspendedExternal;
 
                 try
                 {
@@ -378,16 +378,16 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             docProcess.EndProcessTime = DateTime.Now;
             // A run counts as an import object only when the type matches and an imported object
             // id is set. An id of 0 never does.
-            bool isImportObject = docProcess.Info.ObjectType == ImportObjectTypes.ImportObject && docProcess.ImportedObjectId != 0;
+            bool isImportObject = docProcess.Info.ObjectType == ImportObjectTypes.BatchReImport && docProcess.ImportedObjectId != 0;
 
             //Determine if account was created to be finalized
             switch (a.ActivityType)
             {
-                case ActivityTypes.Finalize:
+                case ActivityTypes.CompletionProcessed:
                     // Only the Finalize path counts document volume; Ignore does not.
                     BaseImporter.BaseSettings.LicenseSettings.IncrementDocVolumeCounter(1, docProcess);
                     Progress.Report(new ProgressMessage(CreateLogMessage(LogMessages.RuleFinalize, mo, a), processId));
-                    docProcess.InitProcessAction = InitProcessActions.Finalize;
+                    docProcess.InitProcessAction = InitProcessActions.MatchRuleFinalizeOnly;
                     
                     //No IMessage object exists in this process, log directly to database to avoid an unregistered message process in the DB
                     if (ReportDataHandler.LogInitialProcess(_imp.BaseSettings.DataBaseSettings, mo, docProcess, false, isImportObject))
@@ -403,7 +403,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     return false;
                 case ActivityTypes.Ignore:
                     Progress.Report(new ProgressMessage(CreateLogMessage(LogMessages.RuleIgnore, mo, a), processId));
-                    docProcess.InitProcessAction = InitProcessActions.Ignore;
+                    docProcess.InitProcessAction = InitProcessActions.MatchRuleIgnored;
 
                     //No IMessage object exists in this process, log directly to database to avoid an unregistered message process in the DB
                     if (ReportDataHandler.LogInitialProcess(_imp.BaseSettings.DataBaseSettings, mo, docProcess, false, isImportObject))
@@ -425,7 +425,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     docProcess.GenerateWorkingFolder(BaseImporter.FolderSettings.TempFolder, accountSettings.Name.Replace(" ", ""), docProcess.IndexInMessageCollection.ToString());
                     BaseImporter.AddBlockMessage("Created message folder: " + docProcess.MsgWorkingFolder, processId);
    
-                    docProcess.InitProcessAction = InitProcessActions.Import;
+                    docProcess.InitProcessAction = InitProcessActions.MatchRuleImported;
 
                     //No IMessage object exists in this process, log directly to database to avoid an unregistered message process in the DB
                     if (ReportDataHandler.LogInitialProcess(_imp.BaseSettings.DataBaseSettings, mo, docProcess, false, isImportObject))
@@ -446,7 +446,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                         // ParseMessageThreaded runs on the calling thread here, so ProcessMessage
                         // returns only after parsing and its error handling end.
-                        ParseMessageThreaded(docProcess, false, false, false, false, ProcessStates.UnDefined);
+                        ParseMessageThreaded(docProcess, false, false, false, false, ProcessStates.Unknown);
                         return true;
                     }
 
@@ -537,7 +537,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 byte[] docHash = null;
 
                 // Email documents are not hashed because their Hash is the message id.
-                if (doc.OriginType != OriginTypes.Email)
+                if (doc.OriginType != OriginTypes.Msg)
                     docHash = HashHelper.ComputeSha256(doc.StoredFullName);
 
                 // Email and PubSub documents use the cleaned message id as Hash, all others the
@@ -548,7 +548,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     ProcessId = docProcess.ProcessId,
                     DocIndex = docIndex++,
                     DateReceived = doc.ExtInfoDateReceived,
-                    Hash = (doc.OriginType == OriginTypes.Email || doc.OriginType == OriginTypes.PubSub) ? messageId : BytesToString(docHash),
+                    Hash = (doc.OriginType == OriginTypes.Msg) ? messageId : BytesToString(docHash),
                     DocumentId = doc.DocumentId,
                     ParentId = messageId ?? doc.OriginalFileName,
                     FileName = Path.GetFileName(doc.UserFileName) + Path.GetExtension(doc.OriginalFileName)
@@ -577,7 +577,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                 byte[] docHash = null;
 
-                if (doc.OriginType != OriginTypes.Email)
+                if (doc.OriginType != OriginTypes.Msg)
                     docHash = HashHelper.ComputeSha256(doc.StoredFullName);
 
                 list.Add(new ExtInfo
@@ -585,7 +585,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     ProcessId = docProcess.ProcessId,
                     DocIndex = docIndex++,
                     DateReceived = doc.ExtInfoDateReceived,
-                    Hash = (doc.OriginType == OriginTypes.Email || doc.OriginType == OriginTypes.PubSub) ? messageId : BytesToString(docHash),
+                    Hash = (doc.OriginType == OriginTypes.Msg) ? messageId : BytesToString(docHash),
                     DocumentId = doc.DocumentId,
                     ParentId = messageId ?? doc.OriginalFileName,
                     FileName = Path.GetFileName(doc.UserFileName) + Path.GetExtension(doc.OriginalFileName)
@@ -648,12 +648,12 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             Crypto.SerializeDocProcess(messagePath, docProcess);
             docProcess.EntityProcess.ExternalProcessObjectPath = messagePath;
 
-            LogStartProcessStep(docProcess, ac, ActivityStates.Started, true, true, false, null);
+            LogStartProcessStep(docProcess, ac, ActivityStates.Processing, true, true, false, null);
             // The process is logged with state RuleMatchPending.
-            ReportDataHandler.LogRuleMatchPending(_imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Started, ProcessStates.RuleMatchPending, null);
+            ReportDataHandler.LogRuleMatchPending(_imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Processing, ProcessStates.RuleMatchPending, null);
 
             Progress.Report(new ProgressMessage($"Batch stored with ID {docProcess.EntityProcess.Id} for later processing", docProcess.EntityProcess.Id, ProgressTypes.Normal));
-            Progress.Report(new ProgressMessage($"Suspending batch for rule matching", docProcess.EntityProcess.Id, ProgressTypes.Important));
+            Progress.Report(new ProgressMessage($"Suspending batch for rule matching", docProcess.EntityProcess.Id, ProgressTypes.Block));
         }
     }
 }

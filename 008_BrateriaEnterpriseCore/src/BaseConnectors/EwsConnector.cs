@@ -93,7 +93,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             {
                 Progress.Report(new ProgressMessage("Logging in with default credentials"));
             }
-            else if (account.ExchangeAuthType != ExchangeAuthTypes.EntraApp)
+            else if (account.ExchangeAuthType != ExchangeAuthTypes.ClientCreds)
             {
                 Progress.Report(new ProgressMessage("Logging in with username: " + account.MailAccountUsers[userIndex].UserName));
             }
@@ -127,7 +127,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 // reported, not treated as an error.
                 if (Ct.IsCancellationRequested)
                 {
-                    Progress.Report(new ProgressMessage("Application was stopped! No processing was performed on this account", 0, ProgressTypes.Important));
+                    Progress.Report(new ProgressMessage("Application was stopped! No processing was performed on this account", 0, ProgressTypes.Block));
                     return;
                 }
 
@@ -261,7 +261,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         if (!IsTest && !BaseImporter.CheckMemoryValid()) return;
                         if (Ct.IsCancellationRequested)
                         {
-                            Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started.", 0, ProgressTypes.Important));
+                            Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started.", 0, ProgressTypes.Block));
                             return;
                         }
                         // This throw sits outside the per-message try. It reaches the outer catch
@@ -270,7 +270,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             throw new OutOfVolumeException();
 
                         // Create InfoObject
-                        var import_info = new ImportInfo(ImportObjectTypes.Mail);
+                        var import_info = new ImportInfo(ImportObjectTypes.Ews);
                         BaseDocumentProcess? procInfo = null;
                         long? processId = null;
                         try
@@ -311,7 +311,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 // The capture happens before the download. Every catch below that
                                 // sees a non-null processId calls MarkProcessingStarted for it.
                                 processId = CaptureProcessingStart();
-                                Progress.Report(new ProgressMessage("MessageID is empty, Downloading message " + (i + 1), 0, ProgressTypes.Important));
+                                Progress.Report(new ProgressMessage("MessageID is empty, Downloading message " + (i + 1), 0, ProgressTypes.Block));
                                 msg = FetchMessage(userIndex, account, msginfo, i);
                                 import_info.From = msg.From != null ? msg.From.ToString() : "";
                                 import_info.MessageID = msg.MessageId;
@@ -325,11 +325,11 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 var check = new ReportDataHandler(progress: Progress, ct: Ct).LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, import_info);
                                 if (!check.IsNew)
                                 {
-                                    Progress.Report(new ProgressMessage("=== Parsing message " + (i + 1) + " of " + mailscount + " ===", 0, ProgressTypes.Detail));
-                                    Progress.Report(new ProgressMessage($"MailFolder: {import_info.ParentMailFolder}", 0, ProgressTypes.Detail));
-                                    Progress.Report(new ProgressMessage($"[*] Subject: {import_info.Subject}", 0, ProgressTypes.Detail));
-                                    Progress.Report(new ProgressMessage($"[*] From: {import_info.From}", 0, ProgressTypes.Detail));
-                                    Progress.Report(new ProgressMessage($"Message is already in progress with ID {check.ProcessId} and will be ignored", 0, ProgressTypes.Detail));
+                                    Progress.Report(new ProgressMessage("=== Parsing message " + (i + 1) + " of " + mailscount + " ===", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"MailFolder: {import_info.ParentMailFolder}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"[*] Subject: {import_info.Subject}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"[*] From: {import_info.From}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"Message is already in progress with ID {check.ProcessId} and will be ignored", 0, ProgressTypes.Obsolete));
                                     // Widens the window by one to replace the skipped message. It
                                     // is capped at the list size so available_imports[i] stays in
                                     // range.
@@ -337,7 +337,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     continue;
                                 }
                             }
-                            Progress.Report(new ProgressMessage("=== Parsing message " + (i + 1) + " of " + mailscount + " ===", 0, ProgressTypes.Detail));
+                            Progress.Report(new ProgressMessage("=== Parsing message " + (i + 1) + " of " + mailscount + " ===", 0, ProgressTypes.Obsolete));
                             Progress.Report(new ProgressMessage($"MailFolder: {import_info.ParentMailFolder}", 0));
 
                             // Remembers the source subfolder for empty-folder cleanup. The
@@ -355,7 +355,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 procInfo.AccountSettings = account;
                                 if (includeRuleMatching)
                                 {
-                                    Progress.Report(new ProgressMessage($"Downloading message {i + 1}", 0, ProgressTypes.Important));
+                                    Progress.Report(new ProgressMessage($"Downloading message {i + 1}", 0, ProgressTypes.Block));
                                     // download message
                                     msg = FetchMessage(userIndex, account, msginfo, i);
                                     import_info.From = msg.From != null ? msg.From.ToString() : "";
@@ -415,7 +415,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     // entry.
                                     if (msg == null)
                                     {
-                                        Progress.Report(new ProgressMessage($"Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Detail));
+                                        Progress.Report(new ProgressMessage($"Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Obsolete));
                                         continue;
                                     }
 
@@ -452,7 +452,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                         procInfo.AccountSettings = account;
                                         // Logged as AbortedInitial, and the loop continues with
                                         // the next message.
-                                        procInfo.InitProcessAction = InitProcessActions.AbortedInitial;
+                                        procInfo.InitProcessAction = InitProcessActions.ErrorDownload;
                                         this.ReportDataHandler.LogInitialProcess(BaseImporter.BaseSettings.DataBaseSettings, import_info, procInfo, false, false);
                                         if (CoreSettings.MainErrorHandlingSettings.SendAlertMailOnInitialError)
                                             BaseImporter.SendGlobalErrorMailOther(null, procInfo, account);
@@ -545,7 +545,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 // Only a process that reached Processed goes through the finalize
                                 // path. A true result means it was handled there and no
                                 // account-level error mail is sent.
-                                if (procInfo != null && procInfo.InitProcessAction == InitProcessActions.Processed)
+                                if (procInfo != null && procInfo.InitProcessAction == InitProcessActions.MatchRuleImported)
                                 {
                                     if (procInfo.Exceptions == null || !procInfo.Exceptions.Any())
                                         procInfo.AddException(new ProcessException(new ActivityContainer(), ex));
@@ -941,7 +941,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 // While a manual action is in progress the message goes back to its source folder
                 // and the read flag is left alone. Otherwise the flag is set to the active
                 // SetAsRead value, and false when there are no completion settings.
-                if (docProcess.EntityProcess.ProcessState != ProcessStates.ManualActionInProgress)
+                if (docProcess.EntityProcess.ProcessState != ProcessStates.Validating)
                 {
                     Progress?.Report(new ProgressMessage("Moving message to folder: " + targetFolderName, processId));
                     if (setReadFlag)
@@ -1133,7 +1133,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     Aspose.Email.Clients.ITokenProvider oauthTokenProvider = null;
                     switch (account.ExchangeAuthType)
                     {
-                        case ExchangeAuthTypes.ClientCredential:
+                        case ExchangeAuthTypes.Basic:
                             // Windows authentication uses the process's default network
                             // credentials. Otherwise the user name, password and account domain
                             // are used.
@@ -1143,7 +1143,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 credential = new NetworkCredential(user.UserName, user.PassWord, account.Domain);
                             break;
 
-                        case ExchangeAuthTypes.EntraRopc:
+                        case ExchangeAuthTypes.Ropc:
                             // ROPC signs in as the user with the stored password. The mailbox
                             // address is used as the credential's user name.
                             string[] RopcScopes = ["EWS.AccessAsUser.All"];
@@ -1151,7 +1151,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             credential = new Aspose.Email.Clients.OAuthNetworkCredential(oauthTokenProvider) {UserName = user.Mailbox};
                             break;
 
-                        case ExchangeAuthTypes.EntraApp:
+                        case ExchangeAuthTypes.ClientCreds:
                             oauthTokenProvider = new Brateria.Enterprise.Activities.MailNotification.AzureClientCredsTokenProvider(user.TenantId, user.ClientId, user.ClientSecret);
                             credential = new Aspose.Email.Clients.OAuthNetworkCredential(oauthTokenProvider) {UserName = user.Mailbox};
                             break;
@@ -1165,7 +1165,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     // impersonated by primary SMTP address. Without a mailbox, no impersonation is
                     // set.
                     if (
-                        account.ExchangeAuthType == ExchangeAuthTypes.EntraApp
+                        account.ExchangeAuthType == ExchangeAuthTypes.ClientCreds
                         &&
                         !string.IsNullOrWhiteSpace(user.Mailbox)
                         )
@@ -1469,7 +1469,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             // An explicit isPermanentDelete wins. Otherwise DeletePermanent and DeletePerMgmt use
             // DeletionType.Full, and everything else moves the item to Deleted Items.
-            var shouldDelete = isPermanentDelete ?? comp.FinalizeLogicMail is FinalizeLogic.DeletePermanent or FinalizeLogic.DeletePerMgmt;
+            var shouldDelete = isPermanentDelete ?? comp.FinalizeLogicMail is FinalizeLogic.PermDeleteAlways or FinalizeLogic.PermDeleteSuccessOnly;
             Progress.Report(new ProgressMessage("Deleting message " + (shouldDelete ? "(permanently)" : ""), processId));
             // Up to 3 attempts with a 2-second pause, reconnecting without cancellation.
             for (var attempt = 0; attempt < 3;)
@@ -1506,7 +1506,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         [SupportedOSPlatform("windows")]
         public override void FinalizeProcess(BaseDocumentProcess docProcess, bool isError)
         {
-            if (docProcess.Info.ObjectType != ImportObjectTypes.Mail)
+            if (docProcess.Info.ObjectType != ImportObjectTypes.Ews)
             {
                 base.FinalizeProcess(docProcess, isError);
                 return;
@@ -1649,7 +1649,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
         protected virtual void LogFinalizeProcessStats(BaseDocumentProcess docProcess, string processResultPath)
         {
-            this.ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseImporter.BaseSettings.DataBaseSettings, "", ProcessStates.Completed, false, processResultPath);
+            this.ReportDataHandler.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseImporter.BaseSettings.DataBaseSettings, "", ProcessStates.Processed, false, processResultPath);
         }
 
         protected virtual void DeleteFinalizedMessageFolder(BaseDocumentProcess docProcess)
@@ -1846,7 +1846,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             foreach (var parentFolderUri in _removableMailfolderUriList)
             {
-                Progress.Report(new ProgressMessage("Checking parent mailfolder '" + parentFolderUri.Value + "' for deletion when empty", 0, ProgressTypes.Detail));
+                Progress.Report(new ProgressMessage("Checking parent mailfolder '" + parentFolderUri.Value + "' for deletion when empty", 0, ProgressTypes.Obsolete));
                 try
                 {
                     if (parentFolderUri.Value.Contains("/"))

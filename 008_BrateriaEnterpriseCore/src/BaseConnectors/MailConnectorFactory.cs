@@ -33,8 +33,8 @@ public static class MailConnectorFactory
 	private static BaseMailConnector CreateDefault(BaseAccountSettings account, Importer importer, bool isTest, IProgress<ProgressMessage> progress, CancellationToken ct)
 		=> account.ExchangeMailProtocol switch
 		{
-			ExchangeMailProtocols.EWS => new EwsConnector(importer, isTest, progress, ct),
-			ExchangeMailProtocols.MSGraph => new MsGraphConnector(importer, isTest, progress, ct),
+			ExchangeMailProtocols.Ews => new EwsConnector(importer, isTest, progress, ct),
+			ExchangeMailProtocols.MsGraph => new MsGraphConnector(importer, isTest, progress, ct),
 			_ => throw new Exception("Unhandled ExchangeMailProtocol: " + account.ExchangeMailProtocol),
 		};
 }

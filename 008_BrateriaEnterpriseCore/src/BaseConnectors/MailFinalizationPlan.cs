@@ -42,15 +42,15 @@ internal sealed class MailFinalizationPlan
 		// DeleteOnCompletedSoft delete only when isError is false.
 		var shouldDelete = finalizeLogic switch
 		{
-			FinalizeLogic.ReadAndDelete or FinalizeLogic.DeleteOnCompleted => true,
-			FinalizeLogic.DeleteOnError or FinalizeLogic.DeleteOnCompletedSoft => !isError,
+			FinalizeLogic.DeleteAlways or FinalizeLogic.PermDeleteAlways => true,
+			FinalizeLogic.DeleteSuccessOnly or FinalizeLogic.PermDeleteSuccessOnly => !isError,
 			_ => false
 		};
 
 		// ReadAndDelete deletes without the permanent flag.
 		var isPermanentDelete = shouldDelete &&
-			finalizeLogic is FinalizeLogic.DeleteOnCompleted or FinalizeLogic.DeleteOnCompletedSoft;
-		var shouldMove = finalizeLogic is FinalizeLogic.Move;
+			finalizeLogic is FinalizeLogic.PermDeleteAlways or FinalizeLogic.PermDeleteSuccessOnly;
+		var shouldMove = finalizeLogic is FinalizeLogic.MoveToMailFolder;
 		// The path is resolved only for Move, so TargetFolderPath is null otherwise.
 		var targetFolderPath = shouldMove
 			? ResolveTargetFolderPath(completionSettings, docProcess, isError, convertCustomPathSegment)

@@ -102,7 +102,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                 if (Ct.IsCancellationRequested)
                 {
-                    Progress.Report(new ProgressMessage("Application was stopped! No processing was performed on this account", 0, ProgressTypes.WriteImmediately));
+                    Progress.Report(new ProgressMessage("Application was stopped! No processing was performed on this account", 0, ProgressTypes.Block));
                     return;
                 }
 
@@ -240,7 +240,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                         if (Ct.IsCancellationRequested)
                         {
-                            Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started.", 0, ProgressTypes.WriteImmediately));
+                            Progress.Report(new ProgressMessage("Application was stopped! No further processing will be started.", 0, ProgressTypes.Block));
                             return;
                         }
 
@@ -251,7 +251,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             throw new OutOfVolumeException();
                         }
 
-                        var io = new ImportInfo(ImportObjectTypes.MSGraph);
+                        var io = new ImportInfo(ImportObjectTypes.Ews);
                         BaseDocumentProcess docProcess = null;
                         long? processingStart = null;
                         DateTime startimportdate, endimportdate;
@@ -269,7 +269,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             // download.
                             if (string.IsNullOrEmpty(io.MessageID) || string.IsNullOrEmpty(io.From))
                             {
-                                Progress.Report(new ProgressMessage($"MessageID is empty, Downloading message {i + 1}", 0, ProgressTypes.WriteImmediately));
+                                Progress.Report(new ProgressMessage($"MessageID is empty, Downloading message {i + 1}", 0, ProgressTypes.Block));
                                 processingStart = CaptureProcessingStart();
                                 myMail = FetchMessage(userIndex, account, msgInfo, i);
                                 io.From = myMail.From?.ToString() ?? "";
@@ -284,11 +284,11 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 var (isMessageProcessing, processingId) = reportDataHandler.LogInitialObject(BaseImporter.BaseSettings.DataBaseSettings, io);
                                 if (!isMessageProcessing)
                                 {
-                                    Progress.Report(new ProgressMessage($"=== Parsing message {i + 1} of {messageCount} ===", 0, ProgressTypes.MailHeader));
-                                    Progress.Report(new ProgressMessage($"MailFolder: {io.ParentMailFolder}", 0, ProgressTypes.MailHeader));
-                                    Progress.Report(new ProgressMessage($"[*] Subject: {io.Subject}", 0, ProgressTypes.MailHeader));
-                                    Progress.Report(new ProgressMessage($"[*] From: {io.From}", 0, ProgressTypes.MailHeader));
-                                    Progress.Report(new ProgressMessage($"Message is already in progress with ID {processingId} and will be ignored", 0, ProgressTypes.MailHeader));
+                                    Progress.Report(new ProgressMessage($"=== Parsing message {i + 1} of {messageCount} ===", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"MailFolder: {io.ParentMailFolder}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"[*] Subject: {io.Subject}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"[*] From: {io.From}", 0, ProgressTypes.Obsolete));
+                                    Progress.Report(new ProgressMessage($"Message is already in progress with ID {processingId} and will be ignored", 0, ProgressTypes.Obsolete));
                                     // A message another run already holds does not use up a slot,
                                     // so the window grows by one, but never past the list. With 10
                                     // listed, a cap of 5 and one skipped, 5 messages are still
@@ -298,7 +298,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 }
                             }
 
-                            Progress.Report(new ProgressMessage($"=== Parsing message {i + 1} of {messageCount} ===", 0, ProgressTypes.MailHeader));
+                            Progress.Report(new ProgressMessage($"=== Parsing message {i + 1} of {messageCount} ===", 0, ProgressTypes.Obsolete));
                             Progress.Report(new ProgressMessage($"MailFolder: {io.ParentMailFolder}"));
                             // Only folders below the top level are recorded as candidates for
                             // deletion when empty.
@@ -319,7 +319,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 docProcess = new BaseDocumentProcess(i, account.MailAccountUsers[userIndex]) { AccountSettings = account };
                                 if (includeRuleMatching)
                                 {
-                                    Progress.Report(new ProgressMessage($"Downloading message {i + 1}", 0, ProgressTypes.WriteImmediately));
+                                    Progress.Report(new ProgressMessage($"Downloading message {i + 1}", 0, ProgressTypes.Block));
                                     myMail = FetchMessage(userIndex, account, msgInfo, i);
                                     io.From = myMail.From?.ToString() ?? "";
                                     Progress.Report(new ProgressMessage($"[*] From: {io.From}"));
@@ -371,7 +371,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     // Null only comes from FetchMessage on ErrorItemNotFound.
                                     if (myMail == null)
                                     {
-                                        Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.MailHeader));
+                                        Progress.Report(new ProgressMessage("Message was already moved by a user or another service and is no longer available.", 0, ProgressTypes.Obsolete));
                                         continue;
                                     }
 
@@ -418,7 +418,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                         docProcess.AddException(new ProcessException(new ActivityContainer(),
                                             new Exception($"Error downloading email with index{i} Error: {ex.Message}{Environment.NewLine}{ex.StackTrace}")));
                                         docProcess.AccountSettings = account;
-                                        docProcess.InitProcessAction = InitProcessActions.MailInvalidContent;
+                                        docProcess.InitProcessAction = InitProcessActions.ErrorDownload;
                                         ReportDataHandler.LogInitialProcess(BaseImporter.BaseSettings.DataBaseSettings, io, docProcess, false, false);
                                         if (CoreSettings.MainErrorHandlingSettings.SendAlertMailOnInitialError)
                                         {
@@ -503,7 +503,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 // At least one exception must be recorded before finalizing. A
                                 // true result means the failure was handled and the next message
                                 // follows without the generic error mail.
-                                if (docProcess?.InitProcessAction == InitProcessActions.ExceptionsOccurred)
+                                if (docProcess?.InitProcessAction == InitProcessActions.MatchRuleImported)
                                 {
                                     if (docProcess.Exceptions == null || !docProcess.Exceptions.Any())
                                     {
@@ -799,7 +799,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     : GetFolderId(targetFolderName, info.RootId, account.MailFolderAliases, out _, false);
 
                 // Reprocessing moves the message back without touching its read state.
-                if (docProcess.EntityProcess.ProcessState != ProcessStates.Reprocessing)
+                if (docProcess.EntityProcess.ProcessState != ProcessStates.ReprocessPending)
                 {
                     Progress?.Report(new ProgressMessage("Moving message to folder: " + targetFolderName, processId));
                     // The flag is set to the SetAsRead value, so with SetAsRead off the message is
@@ -864,7 +864,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         public override void FinalizeProcess(BaseDocumentProcess docProcess, bool isError)
         {
             // Objects not imported through Graph are finalized by the base class.
-            if (docProcess.Info.ObjectType != ImportObjectTypes.MSGraph)
+            if (docProcess.Info.ObjectType != ImportObjectTypes.Ews)
             {
                 base.FinalizeProcess(docProcess, isError);
                 return;
@@ -1004,7 +1004,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             switch (account.MsGraphAuthType)
             {
-                case MsGraphAuthTypes.AppOnly:
+                case MsGraphAuthTypes.ClientCredentials:
                     Progress.Report(new ProgressMessage("Logging into mailbox: " + account.MailAccountUsers[userIndex].MailboxFilled + " using MS Graph client credentials"));
                     break;
                 case MsGraphAuthTypes.Ropc:
@@ -1032,14 +1032,14 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             var mailbox = ResolveMailbox(account, user);
             // Client credentials need the resource ".default" scope. Delegated flows ask for
             // explicit mail scopes, and offline_access lets the cache hold a refresh token.
-            var scopes = account.MsGraphAuthType == MsGraphAuthTypes.AppOnly
+            var scopes = account.MsGraphAuthType == MsGraphAuthTypes.ClientCredentials
                 ? new[] { "https://graph.microsoft.com/.default" }
                 : new[] { "Mail.ReadWrite", "Mail.ReadWrite.Shared", "offline_access" };
 
             TokenCredential credential;
             switch (account.MsGraphAuthType)
             {
-                case MsGraphAuthTypes.AppOnly:
+                case MsGraphAuthTypes.ClientCredentials:
                     // Tenant and client id are trimmed because stray whitespace from settings
                     // would break the token request. The secret is passed unchanged.
                     credential = new ClientSecretCredential(
@@ -1098,7 +1098,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         throw new InvalidOperationException("MS Graph device-code token is not available. Run the Designer connection test once to sign in and populate the delegated token cache.");
                     }
 
-                    Progress?.Report(new ProgressMessage(code.Message, 0, ProgressTypes.WriteImmediately));
+                    Progress?.Report(new ProgressMessage(code.Message, 0, ProgressTypes.Block));
                     return Task.CompletedTask;
                 }
             });
@@ -1471,7 +1471,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             // Without an explicit mode, deletion is permanent only for the permanent finalize
             // logics.
-            var permanentDelete = isPermanentDelete ?? (comp.FinalizeLogicMail == FinalizeLogic.PermanentRejected || comp.FinalizeLogicMail == FinalizeLogic.PermanentProcessed);
+            var permanentDelete = isPermanentDelete ?? (comp.FinalizeLogicMail == FinalizeLogic.PermDeleteAlways || comp.FinalizeLogicMail == FinalizeLogic.PermDeleteSuccessOnly);
             Progress.Report(new ProgressMessage("Deleting message " + (permanentDelete ? "(permanently)" : ""), processId));
             var attempt = 0;
             while (attempt < 3)
@@ -1663,7 +1663,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             foreach (var folder in _removableMailfolderIdList)
             {
-                Progress.Report(new ProgressMessage("Checking parent mailfolder '" + folder.Value + "' for deletion when empty", 0, ProgressTypes.MailHeader));
+                Progress.Report(new ProgressMessage("Checking parent mailfolder '" + folder.Value + "' for deletion when empty", 0, ProgressTypes.Obsolete));
                 try
                 {
                     // One message is enough to keep a folder, so at most one is listed.

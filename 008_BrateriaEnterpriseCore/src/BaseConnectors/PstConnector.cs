@@ -201,7 +201,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 if (account.ExtractContainerDataOnly)
                 {
                     BaseDocumentProcess docProcess = new(0, pstFileName, BaseImporter.BaseSettings?.DataBaseSettings) { AccountSettings = account };
-                    ImportInfo impInfo = new Common.Structures.ImportInfo(Common.Structures.ImportObjectTypes.Other)
+                    ImportInfo impInfo = new Common.Structures.ImportInfo(Common.Structures.ImportObjectTypes.PstObject)
                     {
                         PstFileNameFull = pstFileName
                         ,
@@ -236,7 +236,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                             try
                             {
-                                Progress.Report(new ProgressMessage($"Processing mail {counter} of {messageCount}", 0, ProgressTypes.Progress));
+                                Progress.Report(new ProgressMessage($"Processing mail {counter} of {messageCount}", 0, ProgressTypes.Normal));
                                 impInfo.TotalAttachmentCount += _client.GetAttachmentCount(messageInfoExt.Info);
                             }
                             catch (Exception)
@@ -300,7 +300,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                             throw new OutOfVolumeException();
                         }
 
-                        ImportInfo importInfo = new ImportInfo(ImportObjectTypes.PST) { PstFileNameFull = pstFileName };
+                        ImportInfo importInfo = new ImportInfo(ImportObjectTypes.Pst) { PstFileNameFull = pstFileName };
 
                         /// Get the message to retrieve the download date
                         PstMessageInfoExt infoExt = listMessages[i];
@@ -513,7 +513,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                     {
                                         // importInfo is assigned before the try, so this only
                                         // guards against null.
-                                        importInfo ??= new Common.Structures.ImportInfo(ImportObjectTypes.PST) { PstFileNameFull = pstFileName };
+                                        importInfo ??= new Common.Structures.ImportInfo(ImportObjectTypes.Pst) { PstFileNameFull = pstFileName };
 
                                         /// Log import info for email
                                         docProcess.StartProcessTime = startDownloadTime;
@@ -521,7 +521,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                                         docProcess.AddException(new ProcessException(new Activity(), new Exception("Error downloading email with index" + i + " Error: " + ex.Message)));
                                         docProcess.AccountSettings = account;
-                                        docProcess.InitProcessAction = InitProcessActions.Error;
+                                        docProcess.InitProcessAction = InitProcessActions.ErrorDownload;
 
                                         // The failed download is logged with action Error, and the
                                         // loop goes on with the next message.
@@ -605,7 +605,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                 // A process that reached rule matching is finalized through the
                                 // rule-matching error path. When that path handles it, no global
                                 // error mail is sent.
-                                if (docProcess is not null && docProcess.InitProcessAction == InitProcessActions.Continue)
+                                if (docProcess is not null && docProcess.InitProcessAction == InitProcessActions.MatchRuleImported)
                                 {
                                     if (docProcess.Exceptions is null || !docProcess.Exceptions.Any())
                                     {
@@ -852,7 +852,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 docProcess.ProcessId,
                 BaseImporter!.BaseSettings!.DataBaseSettings!,
                 "",
-                ProcessStates.Completed,
+                ProcessStates.Processed,
                 false,
                 processResultPath
             );
@@ -880,9 +880,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         /// settings.</param>
         internal bool ApplyPstFinalizationActions(BaseDocumentProcess docProcess, Common.Structures.CompletionSettings comp, bool isError)
         {
-            // ImportObjectTypes.Other marks the container-only record that Import creates for a
+            // ImportObjectTypes.PstObject marks the container-only record that Import creates for a
             // whole PST, so there is no single message to act on.
-            if (docProcess.Info.ObjectType == ImportObjectTypes.Other)
+            if (docProcess.Info.ObjectType == ImportObjectTypes.PstObject)
             {
                 // Do nothing
                 return false;

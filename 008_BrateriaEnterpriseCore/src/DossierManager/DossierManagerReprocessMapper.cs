@@ -93,17 +93,17 @@ public static class DossierManagerReprocessMapper
         // unusable and is no longer excluded has its page confirmations cleared.
         if (metadata.IsExcluded)
         {
-            att.DocumentState.State = DocumentState.DocumentStates.UnusableState;
+            att.DocumentState.State = DocumentState.DocumentStates.Error;
             att.Media[0].ValidationPages.ForEach(page => page.IsZoneSelectionConfirmed = true);
         }
         else
         {
-            if (att.DocumentState.State == DocumentState.DocumentStates.UnusableState)
+            if (att.DocumentState.State == DocumentState.DocumentStates.Error)
             {
                 att.Media[0].ValidationPages.ForEach(page => page.IsZoneSelectionConfirmed = false);
             }
 
-            att.DocumentState.State = DocumentState.DocumentStates.Imported;
+            att.DocumentState.State = DocumentState.DocumentStates.None;
             att.DossierDocumentDetachChildrenOnRemove = false;
             att.DossierDocumentCommentFromRemoving = string.Empty;
             att.DossierDocumentRefusalGroundsFromRemoving = string.Empty;

@@ -51,7 +51,7 @@ public class FileSystemHandler: BaseHandler
         // of falling back.
         switch (account.ImportSortType)
         {
-            case FileImportSortTypes.None:
+            case FileImportSortTypes.FileName:
                 directoryInfos = directoryInfos.OrderBy(p => p.Name);
                 break;
             case FileImportSortTypes.DateCreated:
@@ -76,7 +76,7 @@ public class FileSystemHandler: BaseHandler
                     FileInfo[] fileInfos;
                     switch (account.ImportSortType)
                     {
-                        case FileImportSortTypes.None:
+                        case FileImportSortTypes.FileName:
                             fileInfos = directoryInfo.GetFiles().OrderBy(p => p.Name).ToArray();
                             break;
                         case FileImportSortTypes.DateCreated:
@@ -141,7 +141,7 @@ public class FileSystemHandler: BaseHandler
         var fileInfos = parentFolderInfo.GetFiles("*.rdy", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
         switch (account.ImportSortType)
         {
-            case FileImportSortTypes.None:
+            case FileImportSortTypes.FileName:
                 fileInfos = fileInfos.OrderBy(p => p.Name).ToArray();
                 break;
             case FileImportSortTypes.DateCreated:
@@ -160,7 +160,7 @@ public class FileSystemHandler: BaseHandler
                 var directoryInfos = fileInfo.Directory.GetDirectories(Path.GetFileNameWithoutExtension(fileInfo.Name));
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.None:
+                    case FileImportSortTypes.FileName:
                         directoryInfos = directoryInfos.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -226,7 +226,7 @@ public class FileSystemHandler: BaseHandler
                 }
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.None:
+                    case FileImportSortTypes.FileName:
                         entries = entries.OrderBy(p => p.Name).ToList();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -329,7 +329,7 @@ public class FileSystemHandler: BaseHandler
 
         switch (account.ImportSortType)
         {
-            case FileImportSortTypes.None:
+            case FileImportSortTypes.FileName:
                 entries3 = entries3.OrderBy(p => p.Name).ToList();
                 break;
             case FileImportSortTypes.DateCreated:
@@ -340,7 +340,7 @@ public class FileSystemHandler: BaseHandler
         }
         
         // Opbouwen van paden lijst voor fileinfo
-        Progress.Report(new ProgressMessage("Generating CEFileInfos", 0, ProgressTypes.DebugVerbose));
+        Progress.Report(new ProgressMessage("Generating CEFileInfos", 0, ProgressTypes.Obsolete));
         foreach (FileInfo f in entries3)
         {
             if (account.PreventLockedFileCheck == false &&IsFileLocked(f.FullName))
@@ -359,7 +359,7 @@ public class FileSystemHandler: BaseHandler
             }
         }
 
-        Progress.Report(new ProgressMessage("Starting file import", 0, ProgressTypes.DebugVerbose));
+        Progress.Report(new ProgressMessage("Starting file import", 0, ProgressTypes.Obsolete));
         return files;
     }
 
@@ -372,7 +372,7 @@ public class FileSystemHandler: BaseHandler
         
         switch (account.ImportSortType)
         {
-            case FileImportSortTypes.None:
+            case FileImportSortTypes.FileName:
                 rdyFileInfos = rdyFileInfos.OrderBy(p => p.Name).ToArray();
                 break;
             case FileImportSortTypes.DateCreated:
@@ -391,7 +391,7 @@ public class FileSystemHandler: BaseHandler
                 var fileInfos = rdyFileInfo.Directory.GetFiles(Path.GetFileNameWithoutExtension(rdyFileInfo.Name));
                 switch (account.ImportSortType)
                 {
-                    case FileImportSortTypes.None:
+                    case FileImportSortTypes.FileName:
                         fileInfos = fileInfos.OrderBy(p => p.Name).ToArray();
                         break;
                     case FileImportSortTypes.DateCreated:
@@ -441,7 +441,7 @@ public class FileSystemHandler: BaseHandler
             account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
         switch (account.ImportSortType)
         {
-            case FileImportSortTypes.None:
+            case FileImportSortTypes.FileName:
                 xmlFileInfos = xmlFileInfos.OrderBy(p => p.Name).ToArray();
                 break;
             case FileImportSortTypes.DateCreated:
@@ -488,7 +488,7 @@ public class FileSystemHandler: BaseHandler
         }
         
         Type? scriptType = null;
-        if (Brateria.Enterprise.Common.Global.ExecutingAssembly == ExecutingAssembly.BrateriaService)
+        if (Brateria.Enterprise.Common.Global.ExecutingAssembly == ExecutingAssembly.Service)
         {
             var scriptHandlerAssembly = ScriptHandler.GetCompilationAssembly(Ct).Result; //Only load the scripting dll when needed, because of startup issues when Telerik License wasnt active yet
             // The class is found by simple name, ignoring case. If several namespaces hold that
@@ -517,7 +517,7 @@ public class FileSystemHandler: BaseHandler
 
         // LogInfo goes out as DebugVerbose; LogMsg uses the default level. Both carry this
         // ProcessId.
-        scriptInstance.LogInfo = (s => { Progress.Report(new ProgressMessage(s, ProcessId, ProgressTypes.DebugVerbose)); });
+        scriptInstance.LogInfo = (s => { Progress.Report(new ProgressMessage(s, ProcessId, ProgressTypes.Obsolete)); });
         scriptInstance.LogMsg = (s => { Progress.Report(new ProgressMessage(s, ProcessId)); });
         scriptInstance.CancellationToken = Ct;
 

@@ -69,7 +69,7 @@ public class ActivityContainer : ActivityContainerBase
     {
         get
         {
-            if (ActivityType == ActivityTypes.ExecuteScript)
+            if (ActivityType == ActivityTypes.Scripting)
             {
                 // First throws when no rule profile has ActivitySettingsId.
                 return ProfilesCollection.RuleProfiles.First(p => p.Id == ActivitySettingsId);
@@ -114,7 +114,7 @@ public class ActivityContainer : ActivityContainerBase
         }
 
         // Only the first ExecuteScriptError activity in the workflow is used.
-        var errorActivity = docProcess.ISelectedWorkflow.Activities.FirstOrDefault(p => p.ActivityType == ActivityTypes.ExecuteScriptError);
+        var errorActivity = docProcess.ISelectedWorkflow.Activities.FirstOrDefault(p => p.ActivityType == ActivityTypes.ScriptingError);
         var errorSettings = errorActivity?.ActivitySettings as AaScript.Settings.ScriptSettings;
         if (errorSettings == null || errorSettings.IsDefault)
         {
@@ -133,7 +133,7 @@ public class ActivityContainer : ActivityContainerBase
 
         try
         {
-            progress.Report(new ProgressMessage("Executing error script activity: " + errorSettings.Name, processId, ProgressTypes.Activity));
+            progress.Report(new ProgressMessage("Executing error script activity: " + errorSettings.Name, processId, ProgressTypes.Normal));
             var errorScriptActivity = new AaScript.Script(progress, processId, ct);
             return errorScriptActivity.ExecuteError(docProcess, errorSettings, containerSrc, ex, isGlobalError, pop);
         }
@@ -159,12 +159,12 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaAnnotations.AnnotationTextPrinter(progress, processId, ct);
                 }
 
-            case ActivityTypes.AnnotationGen:
+            case ActivityTypes.AnnotationBarcode:
                 {
                     return new AaAnnotations.AnnotationBarcodePrinter(progress, processId, ct);
                 }
 
-            case ActivityTypes.FileConverter:
+            case ActivityTypes.Conversion:
                 {
                     return new AaFileConverter.FileConverter(progress, processId, ct, sanitationMode);
                 }
@@ -209,7 +209,7 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaStuf.StufExporter(progress, processId, ct);
                 }
 
-            case ActivityTypes.Dossier:
+            case ActivityTypes.ExportDossierManager:
                 {
                     return new AaDossierManager.Exporter(progress, processId, ct);
                 }
@@ -219,12 +219,12 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaElasticFeeder.Exporter(progress, processId, ct);
                 }
 
-            case ActivityTypes.Soev:
+            case ActivityTypes.SoevCollectionFeeder:
                 {
                     return new AaSoev.Exporter(progress, processId, ct);
                 }
 
-            case ActivityTypes.CustomSpecific:
+            case ActivityTypes.MipHandler:
                 {
                     return new AaMip.MipHandler(progress, processId, ct);
                 }
@@ -234,12 +234,12 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaPackaging.Packager(progress, processId, ct);
                 }
 
-            case ActivityTypes.Sort:
+            case ActivityTypes.Sorting:
                 {
                     return new AaSort.Sorter(progress, processId, ct);
                 }
 
-            case ActivityTypes.Script:
+            case ActivityTypes.Scripting:
                 {
                     return new AaScript.Script(progress, processId, ct);
                 }
@@ -249,7 +249,7 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaClassification.Classifier(progress, processId, ct);
                 }
 
-            case ActivityTypes.Merge:
+            case ActivityTypes.Merging:
                 {
                     return new AaMerge.Merger(progress, processId, ct);
                 }
@@ -269,7 +269,7 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaInventory.Inventory(progress, processId, ct);
                 }
 
-            case ActivityTypes.DuplicateRemoval:
+            case ActivityTypes.DupRemoval:
                 {
                     return new AaDuplicateRemoval.DuplicateRemover(progress, processId, ct);
                 }
@@ -281,12 +281,12 @@ public class ActivityContainer : ActivityContainerBase
                     throw new NotSupportedException("PDF tagging has been removed and is not available in the core runtime.");
                 }
 
-            case ActivityTypes.AbbyyRedaction:
+            case ActivityTypes.Redaction:
                 {
                     return new AbbyyRedactionActivity(AbbyyEngineServiceFactory.Create(), progress, processId, ct);
                 }
 
-            case ActivityTypes.PageRemoval:
+            case ActivityTypes.Removal:
                 {
                     return new AaRemoval.Remover(progress, processId, ct);
                 }
@@ -296,22 +296,22 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaZoneRemoval.ZoneRemover(progress, processId, ct);
                 }
 
-            case ActivityTypes.MailNotificationFw:
+            case ActivityTypes.NotificationsImpFw:
                 {
                     return new AaNotify.MailNotifierFw(progress, processId, ct);
                 }
 
-            case ActivityTypes.MailNotificationReply:
+            case ActivityTypes.NotificationsImpReply:
                 {
                     return new AaNotify.MailNotifierReply(progress, processId, ct);
                 }
 
-            case ActivityTypes.MailNotificationOther:
+            case ActivityTypes.NotificationsImpOther:
                 {
                     return new AaNotify.MailNotifierOther(progress, processId, ct);
                 }
 
-            case ActivityTypes.Archive:
+            case ActivityTypes.Archiving:
                 {
                     return new AaArchive.Archiver(progress, processId, ct);
                 }
@@ -322,7 +322,7 @@ public class ActivityContainer : ActivityContainerBase
                 {
                     var separationSettings = new SeparationSettings
                     {
-                        SeparationType = SeparationTypes.Document,
+                        SeparationType = SeparationTypes.Fixed,
                         IsSplitMediaOnly = true
                     };
 
@@ -348,7 +348,7 @@ public class ActivityContainer : ActivityContainerBase
                         });
                 }
 
-            case ActivityTypes.Router:
+            case ActivityTypes.Routing:
                 {
                     return new AaRouting.Router(progress, processId, ct);
                 }
@@ -363,13 +363,13 @@ public class ActivityContainer : ActivityContainerBase
                     return new AaExtInfoExport.ExtInfoExporter(progress, processId, ct);
                 }
 
-            case ActivityTypes.General:
+            case ActivityTypes.ExportGeneral:
                 {
                     return new AaExportGeneral.GeneralExporter(progress, processId, ct);
                 }
 
 
-            case ActivityTypes.ExportKc:
+            case ActivityTypes.ExportKofaxCapture:
                 {
                     // Outside Windows this step always throws PlatformNotSupportedException.
                     if (!OperatingSystem.IsWindows())
@@ -404,7 +404,7 @@ public class ActivityContainer : ActivityContainerBase
         {
             if (ActivityType == ActivityTypes.Inventory)
             {
-                return ActivitySettings is AaInventory.Settings.InventorySettings { InventoryAction: AaInventory.Settings.InventoryActions.FolderHashCalc };
+                return ActivitySettings is AaInventory.Settings.InventorySettings { InventoryAction: AaInventory.Settings.InventoryActions.FolderContentHashes };
             }
 
             return false;
@@ -415,10 +415,10 @@ public class ActivityContainer : ActivityContainerBase
     {
         get
         {
-            if (ActivityType == ActivityTypes.DuplicateRemoval)
+            if (ActivityType == ActivityTypes.DupRemoval)
             {
                 var s = ActivitySettings as AaDuplicateRemoval.Settings.DupRemovalSettings;
-                return s != null && s.DupRemovalType == AaDuplicateRemoval.Settings.DupRemovalTypes.DuplicateRebuild;
+                return s != null && s.DupRemovalType == AaDuplicateRemoval.Settings.DupRemovalTypes.ExactMatchInventory;
             }
 
             return false;
@@ -438,9 +438,9 @@ public class ActivityContainer : ActivityContainerBase
                     // A disabled General export that stores statistics still runs so a statistics
                     // batch structure is produced. This path never adds the assignable types and
                     // never checks for an empty batch.
-                    if (ActivityType == ActivityTypes.General && StoreInStatistics)
+                    if (ActivityType == ActivityTypes.ExportGeneral && StoreInStatistics)
                     {
-                        progress.Report(new ProgressMessage(("Activity: " + Name).PadRight(50) + " is disabled and will only generate a statistics batch structure", processId, ProgressTypes.Activity));
+                        progress.Report(new ProgressMessage(("Activity: " + Name).PadRight(50) + " is disabled and will only generate a statistics batch structure", processId, ProgressTypes.Normal));
 
                         if (IsEnableAssignedDocumentTypes)
                         {
@@ -453,7 +453,7 @@ public class ActivityContainer : ActivityContainerBase
                             docProcess.CurrentAssignedDocumentTypes = docProcess.CurrentDocumentTypes;
                         }
 
-                        progress.Report(new ProgressMessage("Assigned Documenttypes: " + string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name)), processId, ProgressTypes.Document));
+                        progress.Report(new ProgressMessage("Assigned Documenttypes: " + string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name)), processId, ProgressTypes.Normal));
 
                         var statAct = GenerateActivity(progress, ct, processId, ((BaseAccountSettings)docProcess.Account).SanitationMode);
                         if (statAct is ActivityPluginBase statActPl)
@@ -467,13 +467,13 @@ public class ActivityContainer : ActivityContainerBase
                     }
                     else
                     {
-                        progress.Report(new ProgressMessage(("Activity: " + Name).PadRight(50) + " is disabled and will not be executed", processId, ProgressTypes.Activity));
+                        progress.Report(new ProgressMessage(("Activity: " + Name).PadRight(50) + " is disabled and will not be executed", processId, ProgressTypes.Normal));
                     }
 
                     return;
                 }
 
-                progress.Report(new ProgressMessage(("Executing activity: " + Name).PadRight(50) + " -- Profile: " + ActivitySettings.Name, processId, ProgressTypes.Activity));
+                progress.Report(new ProgressMessage(("Executing activity: " + Name).PadRight(50) + " -- Profile: " + ActivitySettings.Name, processId, ProgressTypes.Normal));
 
                 if (IsEnableAssignedDocumentTypes)
                 {
@@ -496,7 +496,7 @@ public class ActivityContainer : ActivityContainerBase
 
                 // The error count is appended to the message only when it is above zero.
                 var errDocCount = docProcess.AllExportDocumentsError.Count;
-                progress.Report(new ProgressMessage($"Assigned Documenttypes: {string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name))} - Documentcount: {docProcess.CurrentExportDocuments.Count} {(errDocCount > 0 ? $"(Error: {errDocCount})" : "")}", processId, ProgressTypes.Document));
+                progress.Report(new ProgressMessage($"Assigned Documenttypes: {string.Join(";", docProcess.CurrentAssignedDocumentTypes.Select(p => p.Name))} - Documentcount: {docProcess.CurrentExportDocuments.Count} {(errDocCount > 0 ? $"(Error: {errDocCount})" : "")}", processId, ProgressTypes.Normal));
 
                 // The partial validation activity skips the PreventNoDocs and
                 // IsRequireDocsForProcess checks. Before running, it clears every document's
@@ -506,9 +506,9 @@ public class ActivityContainer : ActivityContainerBase
                     // The step is skipped on an empty batch only when it needs documents. Router
                     // still runs, as do inventory error finalization and the inventory maintenance
                     // actions.
-                    if (!docProcess.CurrentExportDocuments.Any() && IsRequireDocsForProcess && ActivityType != ActivityTypes.Router && !CanFinalizeInventoryErrors(docProcess) && !IsInventoryMaintenance)
+                    if (!docProcess.CurrentExportDocuments.Any() && IsRequireDocsForProcess && ActivityType != ActivityTypes.Routing && !CanFinalizeInventoryErrors(docProcess) && !IsInventoryMaintenance)
                     {
-                        progress.Report(new ProgressMessage("No documents available", processId, ProgressTypes.IgnoredError));
+                        progress.Report(new ProgressMessage("No documents available", processId, ProgressTypes.Obsolete));
                         // With PreventNoDocs, an empty batch becomes a failure, which runs the
                         // error script via the outer catch.
                         if (PreventNoDocs)
@@ -532,9 +532,9 @@ public class ActivityContainer : ActivityContainerBase
                 else
                 {
                     docProcess.AllExportDocuments.ForEach(p => p.IsPartialValidationValid = null);
-                    if (!docProcess.CurrentExportDocuments.Any() && ActivityType != ActivityTypes.Router && !CanFinalizeInventoryErrors(docProcess) && !IsInventoryMaintenance)
+                    if (!docProcess.CurrentExportDocuments.Any() && ActivityType != ActivityTypes.Routing && !CanFinalizeInventoryErrors(docProcess) && !IsInventoryMaintenance)
                     {
-                        progress.Report(new ProgressMessage("No documents available", processId, ProgressTypes.IgnoredError));
+                        progress.Report(new ProgressMessage("No documents available", processId, ProgressTypes.Obsolete));
                     }
                     else
                     {
@@ -677,8 +677,8 @@ public class ActivityContainer : ActivityContainerBase
     {
         act.CancellationToken = ct;
         // Plugin messages go out as Document entries and info as IgnoredError entries.
-        act.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Document));
-        act.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.IgnoredError));
+        act.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
+        act.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Obsolete));
         act.GetValueAsPath = (s) => pop.ConvertPath(s, docProcess);
         act.GetValueAsText = (s) => pop.ConvertText(s, docProcess);
 
@@ -706,17 +706,17 @@ public class ActivityContainer : ActivityContainerBase
     {
         switch (logic)
         {
-            case RulePasteLogic.ReplaceAlwaysNew:
+            case RulePasteLogic.Keep:
                 ProfilesCollection.AddItemGlobal(StoredActivitySettings, false);
                 ActivitySettingsId = StoredActivitySettings.Id;
                 break;
 
-            case RulePasteLogic.ReplaceAlwaysAssign:
+            case RulePasteLogic.Duplicate:
                 ProfilesCollection.AddItemGlobal(StoredActivitySettings, true);
                 ActivitySettingsId = StoredActivitySettings.Id;
                 break;
 
-            case RulePasteLogic.ReplaceNewOrOverwrite:
+            case RulePasteLogic.Overwrite:
                 ProfilesCollection.ReplaceItemGlobal(StoredActivitySettings);
                 break;
         }

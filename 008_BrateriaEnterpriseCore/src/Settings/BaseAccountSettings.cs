@@ -77,7 +77,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// base application, determined by account type
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public Applications Application
   {
     // Derived from the account type on every read and never persisted.
@@ -87,12 +87,12 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
       {
         case AccountTypes.Exchange:
         case AccountTypes.Pst:
-          return Applications.Mail;
+          return Applications.MailImport;
         case AccountTypes.Cleanup:
         case AccountTypes.FileSystem:
         case AccountTypes.Api:
         case AccountTypes.ProcessFromSelector:
-          return Applications.FileSystem;
+          return Applications.FileImport;
         default:
           // AccountType's setter reads this property, so assigning an unlisted account type throws
           // after _accountType has already been stored.
@@ -104,13 +104,13 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// id
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.XmlAttribute, Identity = true, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Persisted, Identity = true, Editable = false)]
   public Guid Id { get; set; }
 
   /// <summary>
   /// id
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public int IdDb { get; set; }
 
   /// <summary>
@@ -171,19 +171,19 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// Selected container which will be shown if this account is selected by rightclick command from maillist
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public ActivityContainer SelectedExecutionContainer { get; set; }
 
   /// <summary>
   /// Dynamic Workflow interaction
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public IWorkflow ISelectedWorkflow => SelectedWorkflow;
 
   /// <summary>
   /// Workflow interaction
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public Workflow SelectedWorkflow
   {
     set => _selectedWorkflow = value;
@@ -200,7 +200,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// Last selected execution settings
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public RuleSettings LastRuleSettings { get; set; }
 
   /// <summary>
@@ -244,7 +244,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
     set => _stufImportSettingsId = value;
   }
 
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public StufImportSettings StufImportSettings => (StufImportSettings)ProfilesCollection.LoadSettings(StufImportSettingsId, ProfilesCollection.StufImportSettingsProfiles);
 
   /// <summary>
@@ -514,7 +514,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// all available mail folders
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public List<string> AllMailFolders
   {
     get
@@ -541,7 +541,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// All mail folders retrieved
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Editable = false)]
   public bool AllMailFoldersFilled { get; set; }
 
   /// <summary>
@@ -559,7 +559,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
   /// <summary>
   /// Configuration file identifier
   /// </summary>
-  [ConfigurationProperty(Persistence = ConfigurationPersistence.None, Identity = true, Editable = false)]
+  [ConfigurationProperty(Persistence = ConfigurationPersistence.Runtime, Identity = true, Editable = false)]
   public Guid ProjectId { get; set; }
 
   /// <summary>
@@ -589,7 +589,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         foreach (var final in workflow.Activities.Where(p => p.ActivitySettings is CompletionProcessedSettings))
         {
           var container = (final.ActivitySettings as CompletionSettings);
-          if (container.FinalizeLogicMail != FinalizeLogic.Move)
+          if (container.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
             continue;
 
           if (isIgnoreCustom && container.IsMailFolderCustom)
@@ -600,7 +600,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         foreach (var final in workflow.Activities.Where(p => p.ActivitySettings is CompletionErrorSettings))
         {
           var container = (final.ActivitySettings as CompletionSettings);
-          if (container.FinalizeLogicMail != FinalizeLogic.Move)
+          if (container.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
             continue;
 
           if (isIgnoreCustom && container.IsMailFolderCustom)
@@ -613,7 +613,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
       }
 
       var settings = subContainer.ActivitySettings as CompletionProcessedSettings;
-      if (settings != null && settings.FinalizeLogicMail == FinalizeLogic.Move)
+      if (settings != null && settings.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
       {
         if (isIgnoreCustom && settings.IsMailFolderCustom)
           continue;
@@ -622,7 +622,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
       }
 
       CompletionErrorSettings settings2 = subContainer.ActivitySettings as CompletionErrorSettings;
-      if (settings2 != null && settings2.FinalizeLogicMail == FinalizeLogic.Move)
+      if (settings2 != null && settings2.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
       {
         if (isIgnoreCustom && settings2.IsMailFolderCustom)
           continue;
@@ -651,14 +651,14 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         foreach (var final in workflow.Activities.Where(p => p.ActivitySettings is CompletionProcessedSettings))
         {
           var container = (final.ActivitySettings as CompletionSettings);
-          if (container.FinalizeLogicMail != FinalizeLogic.Move)
+          if (container.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
             continue;
           container.MailFolderTargetPath = UpdateFolderNameByAlias(container.MailFolderTargetPath);
         }
         foreach (var final in workflow.Activities.Where(p => p.ActivitySettings is CompletionErrorSettings))
         {
           var container = (final.ActivitySettings as CompletionSettings);
-          if (container.FinalizeLogicMail != FinalizeLogic.Move)
+          if (container.FinalizeLogicMail != FinalizeLogic.MoveToMailFolder)
             continue;
           container.MailFolderTargetPath = UpdateFolderNameByAlias(container.MailFolderTargetPath);
         }
@@ -667,12 +667,12 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
           workflow.MailFolderProcessingPath = UpdateFolderNameByAlias(workflow.MailFolderProcessingPath);
       }
 
-      if (subContainer.ActivitySettings is CompletionProcessedSettings completionSettings && completionSettings.FinalizeLogicMail == FinalizeLogic.Move)
+      if (subContainer.ActivitySettings is CompletionProcessedSettings completionSettings && completionSettings.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
       {
         completionSettings.MailFolderTargetPath = UpdateFolderNameByAlias(completionSettings.MailFolderTargetPath);
         continue;
       }
-      if (subContainer.ActivitySettings is CompletionErrorSettings errorSetting && errorSetting.FinalizeLogicMail == FinalizeLogic.Move)
+      if (subContainer.ActivitySettings is CompletionErrorSettings errorSetting && errorSetting.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
       {
         errorSetting.MailFolderTargetPath = UpdateFolderNameByAlias(errorSetting.MailFolderTargetPath);
         continue;
@@ -937,7 +937,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
     ImportPstRecursive = SettingsLoader.LoadBoolean(xnMain, "ImportPstRecursive", optional);
     // Only the fields of the matching application are loaded. Fields of the other branch keep
     // their current values, which are the constructor defaults on a fresh instance.
-    if (Application == Applications.FileSystem)
+    if (Application == Applications.FileImport)
     {
       StructureType = (StructureTypes)SettingsLoader.LoadInteger(xnMain, "StructureType", optional);
       ImportSortType = (FileImportSortTypes)SettingsLoader.LoadInteger(xnMain, "ImportSortType", optional);
@@ -1017,7 +1017,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
     // Adds this account's id to the caller's list, so the caller sees the list grow. All results
     // below share that list.
     parentIds.Add(Id);
-    ValidateResult.Weights weight = ValidateResult.Weights.NotSet;
+    ValidateResult.Weights weight = ValidateResult.Weights.Error;
     // A disabled account is never validated and always returns an empty list.
     if (Enabled)
     {
@@ -1031,7 +1031,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
       // this account's name and id. Results added further down keep their own labels.
       foreach (var o in output)
       {
-        o.ObjectTypeString = o.ObjectType == ValidateResult.ObjectTypes.Rulesflow ? "Rules flow" : @"Account Properties";
+        o.ObjectTypeString = o.ObjectType == ValidateResult.ObjectTypes.RulesFlow ? "Rules flow" : @"Account Properties";
         o.ObjectName = Name;
         o.ObjectId = Id;
       }
@@ -1048,7 +1048,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
           }
           catch (ArgumentException ex)
           {
-            output.Add(new ValidateResult("Invalid file name pattern: " + ex.Message, ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("Invalid file name pattern: " + ex.Message, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
           }
 
           try
@@ -1057,7 +1057,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
           }
           catch (ArgumentException ex)
           {
-            output.Add(new ValidateResult("Invalid parent path pattern: " + ex.Message, ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("Invalid parent path pattern: " + ex.Message, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
           }
           break;
         case TriggerTypes.TriggerXml:
@@ -1075,35 +1075,35 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         if (_triggerType != TriggerTypes.Script)
         {
           if (string.IsNullOrWhiteSpace(HostName))
-            output.Add(new ValidateResult("Import Rootfolder is empty", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("Import Rootfolder is empty", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
           else if (!HostName.Contains("||") && !Directory.Exists(HostName))
-            output.Add(new ValidateResult("Import Rootfolder '" + HostName + "' does not exist", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("Import Rootfolder '" + HostName + "' does not exist", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
         }
       }
 
       if (_accountType == AccountTypes.Pst && (string.IsNullOrEmpty(HostName) || !System.IO.File.Exists(HostName)))
-        output.Add(new ValidateResult("PST filename not set or doesn't exist", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+        output.Add(new ValidateResult("PST filename not set or doesn't exist", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
 
       if (AccountType == AccountTypes.Exchange)
       {
         if (ExchangeMailProtocol == ExchangeMailProtocols.Ews)
         {
           if (string.IsNullOrEmpty(HostName))
-            output.Add(new ValidateResult("Hostname not set", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("Hostname not set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
         }
         else if (ExchangeMailProtocol == ExchangeMailProtocols.MsGraph)
         {
           if (string.IsNullOrWhiteSpace(MsGraphTenantId))
-            output.Add(new ValidateResult("MS Graph TenantId not set", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("MS Graph TenantId not set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
           if (string.IsNullOrWhiteSpace(MsGraphClientId))
-            output.Add(new ValidateResult("MS Graph ClientId not set", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("MS Graph ClientId not set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
           if (MsGraphAuthType == MsGraphAuthTypes.ClientCredentials && string.IsNullOrWhiteSpace(MsGraphClientSecret))
-            output.Add(new ValidateResult("MS Graph ClientSecret not set", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+            output.Add(new ValidateResult("MS Graph ClientSecret not set", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
         }
         // Exchange accounts need at least one enabled user. The constructor adds one default user
         // for this reason.
         if (MailAccountUsers.Count(p => p.Enabled) == 0)
-          output.Add(new ValidateResult("Atleast 1 user must be added and enabled for this account", ValidateResult.Weights.NotSet, ValidateResult.ObjectTypes.Account, parentIds));
+          output.Add(new ValidateResult("Atleast 1 user must be added and enabled for this account", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
         foreach (var user in MailAccountUsers)
         {
           // Each user is validated against the rules of the selected protocol: Graph auth type for

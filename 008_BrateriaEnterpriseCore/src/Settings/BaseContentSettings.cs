@@ -259,7 +259,7 @@ namespace Brateria.Enterprise.Core.Settings
             // The mail block is written only for Body, and LoadFromXml reads it under the same
             // condition. The two checks must stay in step, or values are dropped or read as
             // missing.
-            if (MailImportHandling == MailImportHandling.Body) // also save mailconfiguration parameters
+            if (MailImportHandling == MailImportHandling.Extract) // also save mailconfiguration parameters
             {
                 xmlEl = xml.CreateElement("ImportContentStructure");
                 xmlEl.InnerText = ((int) ImportContentStructure).ToString();
@@ -345,7 +345,7 @@ namespace Brateria.Enterprise.Core.Settings
 
             // For any other handling these properties keep their current values rather than being
             // reset.
-            if (MailImportHandling == MailImportHandling.Body)
+            if (MailImportHandling == MailImportHandling.Extract)
             {
                 ImportContentStructure = (MailImportContentStructures) SettingsLoader.LoadInteger(xn, "ImportContentStructure", optional);
                 EmbeddedMessageHandling = (EmbeddedMessageHandling)SettingsLoader.LoadInteger(xn, "EmbeddedMessageHandling", optional);
@@ -364,7 +364,7 @@ namespace Brateria.Enterprise.Core.Settings
             List<ValidateResult> l = base.Validate();
             // Reports Parse as an error only when Body handling has no content structure selected
             // (the default or None). All other combinations pass.
-            if ((MailImportHandling == MailImportHandling.Body) &&
+            if ((MailImportHandling == MailImportHandling.Extract) &&
                 (ImportContentStructure == default(MailImportContentStructures) || ImportContentStructure == MailImportContentStructures.None))
             {
                 if (EmbeddedMessageHandling == EmbeddedMessageHandling.Parse)

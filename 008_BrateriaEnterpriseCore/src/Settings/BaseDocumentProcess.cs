@@ -153,7 +153,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 		while (curr?.Parent != null)
 		{
 			curr = curr?.Parent;
-			if (curr != null && (curr.OriginType == OriginTypes.Message || curr.OriginType == OriginTypes.Data))
+			if (curr != null && (curr.OriginType == OriginTypes.Msg || curr.OriginType == OriginTypes.Body))
 			{
 				parId = curr.DocumentId;
 			}
@@ -659,8 +659,8 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 		Remover remover = new Remover(new Progress<ProgressMessage>(), ProcessIdTemp, Ct);
 		Brateria.Enterprise.Activities.Removal.Settings.PageRemovalSettings removalSettings = new Brateria.Enterprise.Activities.Removal.Settings.PageRemovalSettings
 		{
-			EmptyMediaHandling = Brateria.Enterprise.Activities.Removal.Settings.EmptyMediaHandling.RemoveWorkflowDocument,
-			PageRemovalType = Brateria.Enterprise.Activities.Removal.Settings.PageRemovalTypes.PageRemovalTypeFixed,
+			EmptyMediaHandling = Brateria.Enterprise.Activities.Removal.Settings.EmptyMediaHandling.RemoveDocument,
+			PageRemovalType = Brateria.Enterprise.Activities.Removal.Settings.PageRemovalTypes.Fixed,
 		};
 		((Brateria.Enterprise.Activities.Removal.Settings.PageRemovalType.PageRemovalTypeFixed)removalSettings.PageRemovalTypeObject).Step = 1;
 		((Brateria.Enterprise.Activities.Removal.Settings.PageRemovalType.PageRemovalTypeFixed)removalSettings.PageRemovalTypeObject).PagesToRemove = string.Join(";", pageIndices.Select(p=>p+1));
@@ -755,7 +755,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 	public void GenerateWorkingFolder(string rootFolder, string accountName, string mailIndex)
 	{
 		int consecutiveFailures = 0;
-		if (Global.ExecutingAssembly != ExecutingAssembly.Designer && Global.ExecutingAssembly != ExecutingAssembly.Webservice)
+		if (Global.ExecutingAssembly != ExecutingAssembly.Designer && Global.ExecutingAssembly != ExecutingAssembly.Portal)
 		{
 			// Outside the designer and the web service, the service's failure counter is passed
 			// on; there it stays 0.
@@ -1159,13 +1159,13 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 
 		switch (iContainer.ActivityType)
 		{
-			case ActivityTypes.Activity:
+			case ActivityTypes.Workflow:
 				{
 					return iContainer as ActivityContainer;
 				}
-			case ActivityTypes.Termination:
+			case ActivityTypes.CompletionProcessed:
 				return iContainer as ActivityContainer;
-			case ActivityTypes.Rule:
+			case ActivityTypes.RuleCondition:
 				// Rules chain until an Activity or Termination container is reached; each rule
 				// adds one level of recursion.
 				return MatchRule(iContainer as ActivityContainer, iContainer.ActivitySettings as RuleSettings, info, progress, ct, checkedRules, ref currentRule); //recursion
@@ -1192,13 +1192,13 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 				IActivityContainer iCont = account.Rulesflow.Activities.First(p => p.Id == conImport.EndPoints[0].TargetId);
 				switch (iCont.ActivityType)
 				{
-					case ActivityTypes.Activity:
+					case ActivityTypes.Workflow:
 						checkedRulesRes = (checkedRulesTemp, iCont as ActivityContainer);
 						break;
-					case ActivityTypes.Termination:
+					case ActivityTypes.CompletionProcessed:
 						checkedRulesRes = (checkedRulesTemp, iCont as ActivityContainer);
 						break;
-					case ActivityTypes.Rule:
+					case ActivityTypes.RuleCondition:
 						checkedRulesRes.rulesFlowCompletionContainer = MatchRule(iCont as ActivityContainer, iCont.ActivitySettings as RuleSettings, info, progress, ct, checkedRulesTemp, ref currentRule); //recursion
 						checkedRulesRes.checkedRules = checkedRulesTemp;
 						break;
@@ -1224,7 +1224,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 				StartDownloadTime = DateTime.Now;
 				StartProcessTime = DateTime.Now;
 				EndRuleMatchTime = DateTime.Now;
-				InitProcessAction = InitProcessActions.Documentskipped;
+				InitProcessAction = InitProcessActions.ErrorRuleMatching;
 				InitProcessNote = "Error during rule matching of rule flow condition '" + currentRule + "'. Message: " + ex.Message;
 				if (!isTest && DataBaseSettings != null && reportDataHandler?.LogInitialProcess(DataBaseSettings, info, this, true, false) == true)
 				{
@@ -1319,7 +1319,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 							IsValidationConfirmed = true,
 							ExtractionField = new ExtractionField
 							{
-								FieldType = FieldTypes.Normal,
+								FieldType = FieldTypes.Document,
 								Name = f.Name
 							},
 							Alternatives = new List<IAlternative> { new Alternative() }
@@ -1524,7 +1524,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			foreach (var d in Attachments.Where(p => p.OriginType != OriginTypes.Import))
 			{
 				//Excludes the message WorkflowDocument
-				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Message && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded));
+				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Msg && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded));
 			}
 			return docs;
 		}
@@ -1581,7 +1581,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				//Logic to disregard groups of attachments based on at least one of the documents not being valid
 				//Excludes the message WorkflowDocument - logic to exclude documents where no active AssignedType has been linked
-				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Message && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
+				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Msg && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
 			}
 			return docs;
 		}
@@ -1596,7 +1596,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				//Excludes the message WorkflowDocument - logic to disregard groups of attachments based on at least one of the documents not being valid
 				//Logic to exclude documents where no active AssignedType has been linked
-				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Message && p.DocumentState.State != DocumentStates.Error && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
+				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Msg && p.DocumentState.State != DocumentStates.Error && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
 			}
 			return docs;
 		}
@@ -1611,7 +1611,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				//Excludes the message WorkflowDocument - logic to disregard groups of attachments based on at least one of the documents not being valid
 				//Logic to exclude documents where no active AssignedType has been linked
-				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Message && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
+				docs.AddRange(d.ExportDocuments.Where(p => p.OriginType != OriginTypes.Msg && p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes))));
 			}
 			return docs;
 		}
@@ -1625,7 +1625,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				// && binds tighter than ||, so Message and SplitParent documents are returned
 				// whatever their state, assigned types or completion flag.
-				docs.AddRange(d.ExportDocuments.Where(p => p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes)) || p.OriginType == OriginTypes.Message || p.OriginType == OriginTypes.SplitParent));
+				docs.AddRange(d.ExportDocuments.Where(p => p.DocumentState.State != DocumentStates.Error && p.DocumentState.State != DocumentStates.Excluded && (p.IsPartialValidationValid != false) && !p.IsProcessCompleted && p.CanExecuteDocument && CurrentAssignedDocumentTypes.Any(q => p.HasDocumentType(q.Id, AssignableDocumentTypes)) || p.OriginType == OriginTypes.Msg || p.OriginType == OriginTypes.SplitParent));
 			}
 			return docs;
 		}

@@ -302,7 +302,7 @@ public class CoreSettings : IValidate, IMigrate
 	/// recorded or the file is gone. It also sets Global.LoadedProjectFolder to that folder, or to
 	/// null.
 	/// </summary>
-	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType = ServiceTypes.Importer)
+	public string GetActivatedConfigFileName(string connString, ServiceTypes serviceType = ServiceTypes.Process)
 	{
 		if (string.IsNullOrWhiteSpace(connString))
 		{
@@ -654,7 +654,7 @@ public class CoreSettings : IValidate, IMigrate
 				}
 				xmlDocument.Load(fileName);
 				DateTime dateTime = DateTime.ParseExact(xmlDocument.SelectSingleNode("Configuration").Attributes["LastPublished"].Value, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-				DateTime localDateTime = GetLastPublished(DataBaseSettings, ServiceTypes.General);
+				DateTime localDateTime = GetLastPublished(DataBaseSettings, ServiceTypes.Process);
 				return DateTime.Compare(dateTime.AddSeconds(10.0), localDateTime) > 0;
 			}
 			catch (IOException ex2)
@@ -893,11 +893,11 @@ public class CoreSettings : IValidate, IMigrate
 	public virtual List<ValidateResult> Validate(CancellationToken ct)
 	{
 		List<ValidateResult> list = new List<ValidateResult>();
-		if (LicenseSettings.StaticAddons != null && LicenseSettings.StaticAddons.Contains(Addons.ABBYY3) && !Directory.Exists(AbbyyFolder))
+		if (LicenseSettings.StaticAddons != null && LicenseSettings.StaticAddons.Contains(Addons.AbbyyBase) && !Directory.Exists(AbbyyFolder))
 		{
 			// Only when the ABBY3 add-on is licensed. The message shows Global.AbbyyFolder, which
 			// the setter keeps equal to AbbyyFolder.
-			list.Add(new ValidateResult("Abbyy installation folder '" + Global.AbbyyFolder + "' does not exist and cannot be used on this station", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.CoreGeneral, null));
+			list.Add(new ValidateResult("Abbyy installation folder '" + Global.AbbyyFolder + "' does not exist and cannot be used on this station", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.Configuration, null));
 		}
 		if (LicenseSettings.StaticAddons != null)
 		{
@@ -913,7 +913,7 @@ public class CoreSettings : IValidate, IMigrate
 			// Results from the sub-settings get a section label and an empty object name.
 			item.ObjectTypeString = "Working Folder";
 			item.ObjectName = "";
-			item.ObjectType = ValidateResult.ObjectTypes.CoreGeneral;
+			item.ObjectType = ValidateResult.ObjectTypes.Configuration;
 			list.Add(item);
 		}
 		list2 = DataBaseSettings.Validate();
@@ -921,7 +921,7 @@ public class CoreSettings : IValidate, IMigrate
 		{
 			item2.ObjectTypeString = "Database Settings";
 			item2.ObjectName = "";
-			item2.ObjectType = ValidateResult.ObjectTypes.CoreGeneral;
+			item2.ObjectType = ValidateResult.ObjectTypes.Configuration;
 			list.Add(item2);
 		}
 		list2 = ArchivePurgeSettings.Validate();
@@ -929,7 +929,7 @@ public class CoreSettings : IValidate, IMigrate
 		{
 			item3.ObjectTypeString = "Reporting";
 			item3.ObjectName = "";
-			item3.ObjectType = ValidateResult.ObjectTypes.CoreGeneral;
+			item3.ObjectType = ValidateResult.ObjectTypes.Configuration;
 			list.Add(item3);
 		}
 		list2 = MainErrorHandlingSettings.Validate();
@@ -937,7 +937,7 @@ public class CoreSettings : IValidate, IMigrate
 		{
 			item4.ObjectTypeString = "Error Handling";
 			item4.ObjectName = "";
-			item4.ObjectType = ValidateResult.ObjectTypes.CoreGeneral;
+			item4.ObjectType = ValidateResult.ObjectTypes.Configuration;
 			list.Add(item4);
 		}
 		list2 = LoggingSettings.Validate();
@@ -1009,7 +1009,7 @@ public class CoreSettings : IValidate, IMigrate
 		// partial list without a note.
 		if (ct.IsCancellationRequested && Global.ExecutingAssembly == ExecutingAssembly.Designer)
 		{
-			list.Add(new ValidateResult("Validation was cancelled", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.CoreGeneral, null));
+			list.Add(new ValidateResult("Validation was cancelled", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Configuration, null));
 		}
 		return list;
 	}

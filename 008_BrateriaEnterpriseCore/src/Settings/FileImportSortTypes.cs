@@ -10,9 +10,6 @@ namespace Brateria.Enterprise.Core.Settings
         [Description("File name")]
         FileName,
         [Description("File creation date")]
-        DateCreated,
-
-        // The name the file system handler uses for the file-name order (it sorts by name there).
-        None = FileName
+        DateCreated
     }
 }

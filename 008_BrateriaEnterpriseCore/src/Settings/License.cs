@@ -151,7 +151,7 @@ namespace Brateria.Enterprise.Core.Settings
             var results = new List<ValidateResult>();
             if (Addons != null && Addons.Contains(Common.Addons.KofaxCapture) && !OperatingSystem.IsWindows())
             {
-                results.Add(new ValidateResult("Kofax Capture add-on is licensed but not available on this platform", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.CoreGeneral, null));
+                results.Add(new ValidateResult("Kofax Capture add-on is licensed but not available on this platform", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.Configuration, null));
             }
 
             return results;

@@ -900,18 +900,18 @@ namespace Brateria.Enterprise.Core.Settings
             // checks add the same message at LightStopWarning weight.
             if (StaticAddons != null)
             {
-                if (!StaticAddons.Contains(Addons.Abbyy))
+                if (!StaticAddons.Contains(Addons.AbbyyBase))
                 {
                     // Abbyy recognition settings profiles
                     if (ProfilesCollection.OcrSettingsProfiles.Any(p => !p.IsDefault && (p as OcrSettings).OcrEngineType == OcrEngineTypes.Abbyy))
-                        output.Add(new ValidateResult("Use of Abbyy recognition profiles, require the Abbyy addon license", ValidateResult.Weights.LightStopWarning, ValidateResult.ObjectTypes.License));
+                        output.Add(new ValidateResult("Use of Abbyy recognition profiles, require the Abbyy addon license", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.License));
                 }
 
                 // Abbyy recognition settings profiles
-                if (!StaticAddons.Contains(Addons.Abbyy))
+                if (!StaticAddons.Contains(Addons.AbbyyBase))
                 {
-                    if (ProfilesCollection.BarcodeSettingsProfiles.Any(p => !p.IsDefault && (p as BarcodeSettings).BarcodeEngineType == BarcodeEngineTypes.Abbyy))
-                        output.Add(new ValidateResult("Use of Abbyy recognition profiles, require the Abbyy addon license", ValidateResult.Weights.LightStopWarning, ValidateResult.ObjectTypes.License));
+                    if (ProfilesCollection.BarcodeSettingsProfiles.Any(p => !p.IsDefault && (p as BarcodeSettings).BarcodeEngineType == BarcodeEngineTypes.AbbyyReader))
+                        output.Add(new ValidateResult("Use of Abbyy recognition profiles, require the Abbyy addon license", ValidateResult.Weights.Warning, ValidateResult.ObjectTypes.License));
                 }
             }
 

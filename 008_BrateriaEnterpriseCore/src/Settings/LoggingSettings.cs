@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Core.Settings
             this.Enabled = true;
             // The configuration tool gets no ServiceIndex, so it stays null and its log file names
             // have no index part: "Svc" + null + "_" gives "Svc_<host>_<yyyyMMdd>.txt".
-            if (Global.ExecutingAssembly != ExecutingAssembly.BrateriaConfig)
+            if (Global.ExecutingAssembly != ExecutingAssembly.Designer)
             {
                 // The leading underscore separates the index from the "Svc" prefix. With index 1
                 // on host SRV1 the file becomes "Svc_1_SRV1_<yyyyMMdd>.txt".
@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Core.Settings
                 // later does not switch them off again.
                 this._progressType = value;
                 // In case of debug, set all values true to prevent debug info check
-                if (value == ProgressTypes.Logging)
+                if (value == ProgressTypes.Obsolete)
                 {
                     this.IsStoreInfoFrom = true;
                     this.IsStoreInfoSubject = true;

@@ -327,7 +327,7 @@ namespace Brateria.Enterprise.Core.Settings
                             }
                         }
                         break;
-                    case ExchangeAuthTypes.Office365AppOnly:
+                    case ExchangeAuthTypes.ClientCreds:
                         // App-only checks username, password, tenant and client id. ClientSecret
                         // is not checked here.
                         if (String.IsNullOrWhiteSpace(this.UserName))
@@ -347,7 +347,7 @@ namespace Brateria.Enterprise.Core.Settings
                             results.Add(new ValidateResult("ClientId not set"));
                         }
                         break;
-                    case ExchangeAuthTypes.Office365User:
+                    case ExchangeAuthTypes.Ropc:
                         if (String.IsNullOrWhiteSpace(this.TenantId))
                         {
                             results.Add(new ValidateResult("TenantId not set"));
@@ -377,15 +377,15 @@ namespace Brateria.Enterprise.Core.Settings
             List<ValidateResult> results = new List<ValidateResult>();
             switch (authType)
             {
-                case MsGraphAuthTypes.OAuth2AppOnly:
-                case MsGraphAuthTypes.OAuth2User:
+                case MsGraphAuthTypes.ClientCredentials:
+                case MsGraphAuthTypes.DeviceCode:
                     // Client id, tenant id and client secret are in parent class
                     if (String.IsNullOrWhiteSpace(this.Mailbox))
                     {
                         results.Add(new ValidateResult("Mailbox not set"));
                     }
                     break;
-                case MsGraphAuthTypes.UsernamePassword:
+                case MsGraphAuthTypes.Ropc:
                     if (String.IsNullOrWhiteSpace(this.UserName))
                     {
                         results.Add(new ValidateResult("Username not set"));

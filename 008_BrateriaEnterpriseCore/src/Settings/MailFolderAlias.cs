@@ -94,7 +94,7 @@ namespace Brateria.Enterprise.Core.Settings
             // A '/' in any single alias fails the whole object, because the aliases are checked as
             // one joined string.
             if (this.AliasString.Contains("/"))
-                results.Add(new ValidateResult("Mailfolder alias cannot contain /", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.MailFolderAlias, parentIds));
+                results.Add(new ValidateResult("Mailfolder alias cannot contain /", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
             return results;
         }
     }

@@ -11,11 +11,6 @@ namespace Brateria.Enterprise.Core.Settings
         Extract = 0,
 
         [Description("No content extraction")]
-        NoExtraction = 1,
-
-        // Other names the callers use.
-        Body = Extract,
-        Default = Extract,
-        AttachmentsOnly = NoExtraction
+        NoExtraction = 1
     }
 }

@@ -56,9 +56,9 @@ namespace Brateria.Enterprise.Core.Settings {
         public string BodyInitialError {
             get {
                 string notificationsDirectory = Path.Combine(Importer.GetAssemblyDirectory(), "Notifications");
-                // The initial-error template depends on the loaded plugin: Applications.File reads
+                // The initial-error template depends on the loaded plugin: Applications.FileImport reads
                 // BodyInitialErrorFile.html, and any other plugin reads BodyInitialErrorMail.html.
-                return File.ReadAllText(Path.Combine(notificationsDirectory, "BodyInitialError" + (Global.LoadedPlugin == Applications.File ? "File" : "Mail") + ".html"));
+                return File.ReadAllText(Path.Combine(notificationsDirectory, "BodyInitialError" + (Global.LoadedPlugin == Applications.FileImport ? "File" : "Mail") + ".html"));
             }
         }
 

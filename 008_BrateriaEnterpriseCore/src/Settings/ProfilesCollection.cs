@@ -454,80 +454,80 @@ public static IEnumerable<SettingsProfile> AllProfiles
         case ActivityTypes.CompletionError:
           return CompletionErrorSettingsProfiles[0].Id;
 
-        case ActivityTypes.Rule:
+        case ActivityTypes.RuleCondition:
           return RuleProfiles[0].Id;
 
-        case ActivityTypes.Export:
+        case ActivityTypes.ContentFilter:
           return ContentSettingsProfiles[0].Id;
 
         case ActivityTypes.ExportGeneral:
           return ExportGeneralProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationImportedForward:
+        case ActivityTypes.NotificationsImpFw:
           return EmailNotificationSettingsImportedForwardProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationImportedOriginator:
+        case ActivityTypes.NotificationsImpReply:
           return EmailNotificationSettingsImportedOriginatorProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationImportedOther:
+        case ActivityTypes.NotificationsImpOther:
           return EmailNotificationSettingsImportedOtherProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationErrorForward:
+        case ActivityTypes.NotificationsErrFw:
           return EmailNotificationSettingsErrorForwardProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationErrorOriginator:
+        case ActivityTypes.NotificationsErrReply:
           return EmailNotificationSettingsErrorOriginatorProfiles[0].Id;
 
-        case ActivityTypes.EmailNotificationErrorOther:
+        case ActivityTypes.NotificationsErrOther:
           return EmailNotificationSettingsErrorOtherProfiles[0].Id;
 
-        case ActivityTypes.ArchiveImported:
+        case ActivityTypes.Archiving:
           return ArchiveSettingsImportedProfiles[0].Id;
 
-        case ActivityTypes.ArchiveError:
+        case ActivityTypes.ArchivingError:
           return ArchiveSettingsErrorProfiles[0].Id;
 
-        case ActivityTypes.Barcode:
+        case ActivityTypes.AnnotationBarcode:
           return BarcodeAnnotationSettingsProfiles[0].Id;
 
-        case ActivityTypes.Text:
+        case ActivityTypes.AnnotationText:
           return TextAnnotationSettingsProfiles[0].Id;
 
         case ActivityTypes.Extraction:
           return ExtractionSettingsProfiles[0].Id;
 
-        case ActivityTypes.Split:
+        case ActivityTypes.Separation:
           return SeparationSettingsProfiles[0].Id;
 
-        case ActivityTypes.Merge:
+        case ActivityTypes.Merging:
           return MergeSettingsProfiles[0].Id;
 
-        case ActivityTypes.Convert:
+        case ActivityTypes.Conversion:
           return ConvertSettingsProfiles[0].Id;
 
         case ActivityTypes.Classification:
           return ClassificationSettingsProfiles[0].Id;
 
-        case ActivityTypes.ExportKc:
+        case ActivityTypes.ExportKofaxCapture:
           return ExportKcProfiles[0].Id;
 
-        case ActivityTypes.Remove:
+        case ActivityTypes.Removal:
           return RemovalSettingsProfiles[0].Id;
 
         case ActivityTypes.Validation:
           return ValidationSettingsProfiles[0].Id;
 
-        case ActivityTypes.Pasteback:
+        case ActivityTypes.FileInsertion:
           // Pasteback defaults come from the file insertion profiles.
           return FileInsertionSettingsProfiles[0].Id;
 
-        case ActivityTypes.Package:
+        case ActivityTypes.Packaging:
           return PackageSettingsProfiles[0].Id;
 
-        case ActivityTypes.Sort:
+        case ActivityTypes.Sorting:
           return SortSettingsProfiles[0].Id;
 
-        case ActivityTypes.Script:
+        case ActivityTypes.Scripting:
           return ScriptSettingsProfiles[0].Id;
 
         case ActivityTypes.Recognition:
@@ -536,19 +536,19 @@ public static IEnumerable<SettingsProfile> AllProfiles
         case ActivityTypes.Routing:
           return RoutingSettingsProfiles[0].Id;
 
-        case ActivityTypes.ZoneRemove:
+        case ActivityTypes.ZoneRemoval:
           return ZoneRemovalSettingsProfiles[0].Id;
 
-        case ActivityTypes.ZoneSelect:
+        case ActivityTypes.ZoneSelection:
           return ZoneSelectionSettingsProfiles[0].Id;
 
         case ActivityTypes.DocReview:
           return DocReviewSettingsProfiles[0].Id;
 
-        case ActivityTypes.DuplicateRemoval:
+        case ActivityTypes.DupRemoval:
           return DupRemovalSettingsProfiles[0].Id;
 
-        case ActivityTypes.ScriptError:
+        case ActivityTypes.ScriptingError:
           return ScriptErrorSettingsProfiles[0].Id;
 
         case ActivityTypes.ExportExtInfo:
@@ -558,10 +558,10 @@ public static IEnumerable<SettingsProfile> AllProfiles
         case ActivityTypes.Import:
           return StufImportSettingsProfiles[0].Id;
 
-        case ActivityTypes.StufExport:
+        case ActivityTypes.StufExporter:
           return StufExportSettingsProfiles[0].Id;
 
-        case ActivityTypes.Mip:
+        case ActivityTypes.MipHandler:
           return MipSettingsProfiles[0].Id;
 
         case ActivityTypes.ExportDossierManager:
@@ -585,7 +585,7 @@ public static IEnumerable<SettingsProfile> AllProfiles
         case ActivityTypes.Agent:
           return AgentSettingsProfiles[0].Id;
 
-        case ActivityTypes.Soev:
+        case ActivityTypes.SoevCollectionFeeder:
           return SoevSettingsProfiles[0].Id;
 
         case ActivityTypes.Redaction:

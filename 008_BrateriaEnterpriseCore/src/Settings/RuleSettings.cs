@@ -29,7 +29,7 @@ public class RuleSettings : SettingsProfile, IMigrate, IRuleSettings
 
         // Default tree is an All group holding one Match child with the expression .*, built for
         // the given application.
-        Pattern = new RulePattern(RuleApplication) { MatchLogic = MatchLogic.All };
+        Pattern = new RulePattern(RuleApplication) { MatchLogic = MatchLogic.And };
         Pattern.Patterns.Add(
             new RulePattern(RuleApplication) {MatchLogic = MatchLogic.Match, MatchObject = ".*"}
         );

@@ -18,7 +18,7 @@ public class Rulesflow : IRulesflow
         {
             new ActivityContainer
             {
-                ActivityType = ActivityTypes.Start
+                ActivityType = ActivityTypes.Import
             }
         };
     }
@@ -112,14 +112,14 @@ public class Rulesflow : IRulesflow
                             }
                         }
                         break;
-                    case ActivityTypes.Start:
+                    case ActivityTypes.Import:
                         // Covers both a null endpoint and one with an empty target.
                         if (act.SingleEndPoint?.TargetId == Guid.Empty || act.SingleEndPoint == null)
                         {
                             result.Add(new ValidateResult("Start node must have a target"));
                         }
                         break;
-                    case ActivityTypes.Process:
+                    case ActivityTypes.Workflow:
                         if (act.ActivitySettings?.IsDefault ?? true)
                         {
                             result.Add(new ValidateResult($"Process node '{act.Name}' has no processing profile specified"));
@@ -138,9 +138,9 @@ public class Rulesflow : IRulesflow
                             result.Add(new ValidateResult($"Completion error node '{act.Name}' cannot have outgoing endpoints"));
                         }
                         break;
-                    case ActivityTypes.Generic:
+                    case ActivityTypes.Ignore:
                         break;
-                    case ActivityTypes.DraftReadout:
+                    case ActivityTypes.CompletionProcessed:
                         break;
                 }
             }
@@ -167,11 +167,11 @@ public class Rulesflow : IRulesflow
             }
         }
 
-        foreach (var act in Activities.Where(p => p.ActivityType != ActivityTypes.Start))
+        foreach (var act in Activities.Where(p => p.ActivityType != ActivityTypes.Import))
         {
             // Every node except Start, Process and CompletionError must be the target of some
             // endpoint. A node's endpoint pointing at itself also counts.
-            if (!targetIds.Contains(act.Id) && act.ActivityType != ActivityTypes.Process && act.ActivityType != ActivityTypes.CompletionError)
+            if (!targetIds.Contains(act.Id) && act.ActivityType != ActivityTypes.Workflow && act.ActivityType != ActivityTypes.CompletionError)
             {
                 result.Add(new ValidateResult($"Node '{act.Name}' has no endpoints assigned to it"));
             }

@@ -21,9 +21,5 @@ namespace Brateria.Enterprise.Core.Settings
         /// </summary>
         [Description("Script")]
         Script = 4,
-
-        // Other names the callers use.
-        None = MinTimeModified,
-        TriggerFile = TriggerSimple,
     }
 }

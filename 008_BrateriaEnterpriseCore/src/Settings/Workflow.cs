@@ -53,7 +53,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 	{
 		// Inventory workflows always report true here, but the setter only stores the field.
 		// SaveToXml writes the field, not this getter, so a reload keeps the value the user chose.
-		get => WorkflowType == WorkflowType.InventoryProcess || _ignoreErrorDocuments;
+		get => WorkflowType == WorkflowType.Inventory || _ignoreErrorDocuments;
 		set => _ignoreErrorDocuments = value;
 	}
 
@@ -100,15 +100,8 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 	/// Input, None and error-completion activities are excluded. A new list is built on every read.
 	/// </summary>
 	public override List<IActivityContainer> IndependantActivities => Activities.Where(p =>
-		p.ActivityType != ActivityTypes.None &&
-		p.ActivityType != ActivityTypes.InputFile &&
-		p.ActivityType != ActivityTypes.InputOutlookMailbox &&
-		p.ActivityType != ActivityTypes.InputManualImport &&
-		p.ActivityType != ActivityTypes.InputApi &&
-		p.ActivityType != ActivityTypes.CompletionError &&
-		p.ActivityType != ActivityTypes.InputOutlookMessage &&
-		p.ActivityType != ActivityTypes.InputAttended &&
-		p.ActivityType != ActivityTypes.InputKcArchive).ToList();
+		p.ActivityType != ActivityTypes.Import &&
+		p.ActivityType != ActivityTypes.CompletionError).ToList();
 
 	/// <summary>
 	/// This is null when there is no CompletionError activity or when its settings are not
@@ -128,13 +121,13 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 	/// <summary>
 	/// Activities that suspend the batch until a user or an outside service hands it back.
 	/// </summary>
-	public List<ActivityTypes> ExternalActivities => [ActivityTypes.ManualValidation, ActivityTypes.DocReview, ActivityTypes.ReviewResult];
+	public List<ActivityTypes> ExternalActivities => [ActivityTypes.Validation, ActivityTypes.DocReview, ActivityTypes.ModuleDocReview];
 
 	/// <summary>
 	/// Activities that keep their place in the workflow, in this order: the content settings
 	/// first, the processed completion last.
 	/// </summary>
-	public List<ActivityTypes> FixedActivityTypes => [ActivityTypes.None, ActivityTypes.CompletionProcessed];
+	public List<ActivityTypes> FixedActivityTypes => [ActivityTypes.Import, ActivityTypes.CompletionProcessed];
 
 	public override List<DocumentType> DocumentTypesInFlow
 	{
@@ -447,7 +440,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 		// unlike the DT-flow checks.
 		var errorMessages = InventoryProcessPolicy.Validate(this).ToList();
 
-		if (WorkflowType == WorkflowType.InventoryProcess)
+		if (WorkflowType == WorkflowType.Inventory)
 		{
 			var finalWriteActivities = Activities.OfType<ActivityContainer>().Where(InventoryProcessPolicy.IsFinalWrite);
 
@@ -455,7 +448,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 			{
 				// Only a condition type other than Default is rejected. Condition settings of any
 				// other type, or none, pass.
-				if (act.ActivityConditionSettings is ActivityConditionSettings conv && conv.ActivityConditionType != ActivityConditionTypes.Default)
+				if (act.ActivityConditionSettings is ActivityConditionSettings conv && conv.ActivityConditionType != ActivityConditionTypes.None)
 				{
 					errorMessages.Add("InventoryProcess final update cannot use conditional document execution.");
 				}
@@ -482,8 +475,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 			}
 
 			var disallowedActivities = Activities.Where(p =>
-				p.ActivityType == ActivityTypes.TextSeparation ||
-				p.ActivityType == ActivityTypes.NumericSeparation ||
+				p.ActivityType == ActivityTypes.Separation ||
 				p.ActivityType == ActivityTypes.ZoneRemoval).ToList();
 
 			foreach (var activity in disallowedActivities)
@@ -611,7 +603,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 		// profile, or Guid.Empty when there is none or the collection is null.
 		Activities =
 		[
-			new ActivityContainer { ActivityType = ActivityTypes.None, ActivitySettingsId =
+			new ActivityContainer { ActivityType = ActivityTypes.Import, ActivitySettingsId =
 				ProfilesCollection.ContentSettingsProfiles?.FirstOrDefault()?.Id ?? Guid.Empty },
 		];
 

@@ -15,7 +15,7 @@ namespace Brateria.Enterprise.Core.Settings
         public static bool IsConvertibleToDt(Workflow workflow)
         {
             // If Identify is present, this is an Advanced flow
-            if (workflow.Activities.Any(a => a.ActivityType == ActivityTypes.Identify))
+            if (workflow.Activities.Any(a => a.ActivityType == ActivityTypes.Classification))
             {
                 return true;
             }
@@ -32,7 +32,7 @@ namespace Brateria.Enterprise.Core.Settings
 
             // If there is more than one Recognition activity or PdfConversion activity the flow is considered advanced
             var hasAdvancedLogic = workflow.Activities.Count(a => a.ActivityType == ActivityTypes.Recognition) > 1 ||
-                                   workflow.Activities.Count(a => a.ActivityType == ActivityTypes.PdfConversion) > 1;
+                                   workflow.Activities.Count(a => a.ActivityType == ActivityTypes.Conversion) > 1;
 
             // If any zone selection lacks an enabled redaction after it the flow is considered advanced
             var hasNoConversions = workflow.Activities.Where(a => a.ActivityType == ActivityTypes.ZoneSelection)
@@ -155,13 +155,13 @@ namespace Brateria.Enterprise.Core.Settings
             var recognitionToKeep = GetRecognitionActivityToKeep(workflow, zoneSelections[0]);
             // This is null when no PdfConversion lies on the first-endpoint path from Input. Then
             // every PdfConversion activity is removed.
-            var firstConversion = GetFirstActivityOnPrimaryPath(workflow, ActivityTypes.PdfConversion);
+            var firstConversion = GetFirstActivityOnPrimaryPath(workflow, ActivityTypes.Conversion);
 
 
             // Remove all Recognition or conversion activities that are not kept
             var toRemove = workflow.Activities.Where(a =>
                     (a.ActivityType == ActivityTypes.Recognition && a != recognitionToKeep) ||
-                    (a.ActivityType == ActivityTypes.PdfConversion && a != firstConversion))
+                    (a.ActivityType == ActivityTypes.Conversion && a != firstConversion))
                 .ToList();
 
             // The list is built before any removal, so reconnecting does not change which
@@ -216,7 +216,7 @@ namespace Brateria.Enterprise.Core.Settings
         private static IActivityContainer GetFirstActivityOnPrimaryPath(Workflow workflow, ActivityTypes activityType)
         {
             // Without an Input activity the walk never starts and null is returned.
-            var input = workflow.Activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.Input);
+            var input = workflow.Activities.FirstOrDefault(a => a.ActivityType == ActivityTypes.Import);
             var current = input;
             var visited = new HashSet<Guid>();
 
@@ -238,7 +238,7 @@ namespace Brateria.Enterprise.Core.Settings
         {
             return activity.ActivityType switch
             {
-                ActivityTypes.Identify or ActivityTypes.Merge or ActivityTypes.Routing => true,
+                ActivityTypes.Classification or ActivityTypes.Merging or ActivityTypes.Routing => true,
                    _ => false,
             };
         }

@@ -110,7 +110,7 @@ namespace Brateria.Enterprise.Core.Trainers
                     // Training-only profiles exist to train this class, so an explicit
                     // trainer marker is sufficient provenance. Informational labels that
                     // are never assigned to a document continue to require human review.
-                    feedbackSource = ClassificationFeedbackSource.HumanReview;
+                    feedbackSource = ClassificationFeedbackSource.Human;
                 }
 
                 if (feedbackSource == ClassificationFeedbackSource.Unknown)

@@ -23,7 +23,7 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
         {
             _progress.Report(new ProgressMessage(
                 "This batch was closed by a user without ValTraining claim and will not be used for training",
-                docProcess.ProcessId, ProgressTypes.All));
+                docProcess.ProcessId, ProgressTypes.Normal));
             return;
         }
 
@@ -65,7 +65,7 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
 
                 // ── Normal training ───────────────────────────────────────────────
                 foreach (var extractionResult in doc.ExtractionResults.Results
-                    .Where(p => p.TrainingState == TrainingStates.Enabled
+                    .Where(p => p.TrainingState == TrainingStates.CanBeTrained
                         && p.Alternatives.FirstOrDefault()?.Line != null))
                 {
                     var res = extractionResult.ExtractionField.Locator;
@@ -92,7 +92,7 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                     // Anchors come from the Normal OCR result of the value's own media and page.
                     // First throws if no Normal result exists.
                     foreach (var line in doc.Media[extractionResult.Alternatives.First().MediaIndex]
-                        .OcrResults.First(p => p.ResultType == RecogResultTypes.Normal)
+                        .OcrResults.First(p => p.ResultType == RecogResultTypes.Ocr)
                         .Pages[sourceRegion.PageIndex].Lines)
                     {
                         // Zone starts directly at a word — check horizontal neighbours
@@ -270,8 +270,8 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                 // ── Deleted / prevented fields ────────────────────────────────────
                 var modifiedResults = new List<IExtractionResult>();
                 foreach (var candidate in doc.ExtractionResults.Results
-                    .Where(p => p.TrainingState == TrainingStates.Prevent
-                             || p.TrainingState == TrainingStates.Deleted))
+                    .Where(p => p.TrainingState == TrainingStates.AwaitingTraining
+                             || p.TrainingState == TrainingStates.NeverExtract))
                 {
                     var trainable = loc;
                     if (loc is ComboLocator comboLocator)
@@ -303,10 +303,10 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                             // default coordinates.
                             switch (result.TrainingState)
                             {
-                                case TrainingStates.Prevent:
+                                case TrainingStates.AwaitingTraining:
                                     FieldTemplateStore.Current.DeleteField(templateId, resultLocatorId);
                                     break;
-                                case TrainingStates.Deleted:
+                                case TrainingStates.NeverExtract:
                                     var preventZone = new StoredFieldZone
                                     {
                                         AnchorLeft = ExtractionResult.PreventExtractionString,

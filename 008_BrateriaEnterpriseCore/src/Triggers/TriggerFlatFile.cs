@@ -271,12 +271,12 @@ namespace Brateria.Enterprise.Core.Triggers
 
             // The script-class check runs only in the EntConfig assembly. Its error is added with
             // Light weight, while a missing class name uses the default weight.
-            if (Global.ExecutingAssembly == ExecutingAssembly.EntConfig)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 var error = Scripting.ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
                 if (error != null)
                 {
-                    results.Add(new ValidateResult(error, ValidateResult.Weights.Light));
+                    results.Add(new ValidateResult(error, ValidateResult.Weights.Warning));
                 }
             }
 
@@ -310,10 +310,10 @@ namespace Brateria.Enterprise.Core.Triggers
         {
             switch (itemLogic)
             {
-                case RulePasteLogic.AddNew:
+                case RulePasteLogic.Keep:
                     Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                     break;
-                case RulePasteLogic.AddNewAndRename:
+                case RulePasteLogic.Duplicate:
                     ScriptClass = Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                     break;
                 case RulePasteLogic.Overwrite:

@@ -92,13 +92,13 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
         /// </summary>
         public string Execute(WorkflowDocument doc, IExtractionResult field, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, SrcApplications source)
         {
-            progress.Report(new ProgressMessage("Executing field formatter: " + this.Name, processId, ProgressTypes.Info));
+            progress.Report(new ProgressMessage("Executing field formatter: " + this.Name, processId, ProgressTypes.Normal));
 
             // Execute the rule - set to the input string and overwrite for each part
             foreach (var alternative in field.Alternatives)
             {
                 Action<string> logMsg = s => progress.Report(new ProgressMessage(s, processId));
-                Action<string> logInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Info));
+                Action<string> logInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
                 // A failure is recorded on that alternative rather than thrown, so one bad
                 // alternative does not stop the others from being formatted.
                 try

@@ -202,15 +202,15 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
             switch (logic)
             {
            
-                case RulePasteLogic.NameChange:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript, false, true);
                     break;
-                case RulePasteLogic.NameChangeKeepReferences:
+                case RulePasteLogic.Duplicate:
                     // Restore the old file
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript, true, true);
                     break;
 
-                case RulePasteLogic.KeepName:
+                case RulePasteLogic.Overwrite:
                     // Overwrite this file
                     ScriptHandler.OverwriteDocument(FolderName, Name, StoredScript);
                     break;

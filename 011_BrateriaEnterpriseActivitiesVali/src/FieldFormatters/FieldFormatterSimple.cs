@@ -23,7 +23,7 @@ public class FieldFormatterSimple : FieldFormatterBase
 	{
 		get
 		{
-			return FieldFormatterTypes.SimpleRules;
+			return FieldFormatterTypes.Simple;
 		}
 	}
 

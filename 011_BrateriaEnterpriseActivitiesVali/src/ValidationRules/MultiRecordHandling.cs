@@ -11,5 +11,4 @@ public enum MultiRecordHandling
 	RequireValidation = 0,
 	[Description("Use first matching record")]
 	TakeFirst = 1,
-	DoNotValidate = RequireValidation,
 }

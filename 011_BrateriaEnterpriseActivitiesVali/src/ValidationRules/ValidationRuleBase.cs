@@ -95,7 +95,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
         public virtual IValidationRuleResult Execute(WorkflowDocument doc, IExtractionResult field, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, SrcApplications source, IDocumentProcess docProcess, IValidationRuleField subField = null)
         {
             // progress must not be null; it is reported at Debug level.
-            progress.Report(new ProgressMessage("Executing Validation rule: " + Name, processId, ProgressTypes.Debug));
+            progress.Report(new ProgressMessage("Executing Validation rule: " + Name, processId, ProgressTypes.Obsolete));
             // This adds an empty Alternative to the field itself, so the loop runs at least once
             // and an empty field still gets a verdict.
             if (!field.Alternatives.Any())

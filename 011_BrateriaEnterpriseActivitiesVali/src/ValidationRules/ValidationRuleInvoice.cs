@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 
         public override ValidationRuleTypes ValidationRuleType
         { 
-            get { return ValidationRuleTypes.invoice; } 
+            get { return ValidationRuleTypes.Invoice; } 
         }
 
         /// <summary>

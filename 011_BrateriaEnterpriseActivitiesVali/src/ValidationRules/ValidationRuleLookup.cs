@@ -208,7 +208,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 			// with 3 rows runs indices 0, 1 and 2.
 			int alternativeEnd = alternativeIndex + 1;
 			int alternativeStart = alternativeIndex;
-			if (Global.ExecutingAssembly == ExecutingAssembly.ClientApp)
+			if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
 			{
 				//execute all alternatives
 				alternativeStart = 0;
@@ -227,7 +227,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 				bool allSearchesEmpty = false;
 				switch (db.DatabaseType)
 				{
-					case DatabaseTypes.Local:
+					case DatabaseTypes.LocalDatabase:
 
 						(foundResults, allSearchesEmpty) = SearchLocalDb(searchFields, results, alternativeIndex, activityValidationSettings.DocumentValFields.Union(activityValidationSettings.BatchValFields).Where(p => p.ValidationRuleId.Equals(Id) || p.ValidationRuleId2.Equals(Id)).ToList(), db as LocalDatabase);
 
@@ -243,7 +243,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 							}
 						}
 						break;
-					case DatabaseTypes.Relational:
+					case DatabaseTypes.RelationalDatabase:
 						(foundResults, allSearchesEmpty) = SearchRelationalDb(searchFields, results, alternativeIndex, activityValidationSettings.DocumentValFields.Union(activityValidationSettings.BatchValFields).Where(p => p.ValidationRuleId.Equals(Id) || p.ValidationRuleId2.Equals(Id)).ToList(), db as RelationalDatabase);
 						if (foundResults.Count != 1 && searchFields.Any(p => p.IsSearchOptional))   //zero or multiple results was found and there are optional search fields, try those. This method allows searches like "search by customerid, if none was found (not selected) but a placename was extracted, search for that bnetween quotes placename"
 						{
@@ -349,7 +349,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 					{
 						switch (this.MultiRecordHandling)
 						{
-							case MultiRecordHandling.DoNotValidate:
+							case MultiRecordHandling.RequireValidation:
 								// With DoNotValidate, several matches make the field invalid, and
 								// replace-only fields are cleared so no value from an arbitrary
 								// record is left behind.
@@ -665,7 +665,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 		int index = Fields.FindIndex(p => p.Name.Equals(subField.Name, StringComparison.InvariantCultureIgnoreCase));
 		switch (db.DatabaseType)
 		{
-			case DatabaseTypes.Local:
+			case DatabaseTypes.LocalDatabase:
 				foreach (var record in records)
 				{
 					if (record.Fields[index].Key.Equals(currAlternative.Value, StringComparison.InvariantCultureIgnoreCase))
@@ -674,7 +674,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 					}
 				}
 				break;
-			case DatabaseTypes.Relational:
+			case DatabaseTypes.RelationalDatabase:
 				var relDb = db as RelationalDatabase;
 				return new ValidationRuleResult(relDb.SearchAlternative(currAlternative, subField.Name, (subField as ValidationRuleLookupField).IgnoreLeadingZeros));
 			// A database of type None never validates.

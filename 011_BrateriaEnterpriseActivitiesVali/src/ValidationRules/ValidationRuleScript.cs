@@ -41,7 +41,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
                 // document. A name that is not a valid class name is ignored, leaving Name
                 // unchanged. Outside Studio, or while StoredScript is set, the value is assigned
                 // directly.
-                if (Global.ExecutingAssembly == ExecutingAssembly.Studio && StoredScript == null)
+                if (Global.ExecutingAssembly == ExecutingAssembly.Designer && StoredScript == null)
                 {
                     if (ScriptHandler.IsValidClassName(value))
                     {
@@ -105,7 +105,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             ValidationRuleResult result = new ValidationRuleResult(true);
 
             Type objType = null;
-            if (Global.ExecutingAssembly == ExecutingAssembly.Studio)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 // This blocks until the Studio compilation finishes.
                 var assembly = ScriptHandler.GetCompilationAssembly(ct).Result;
@@ -127,7 +127,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 
             // The cast throws if the class does not derive from ValidationRuleScriptBase.
             ValidationRuleScriptBase scriptObj = (ValidationRuleScriptBase)Activator.CreateInstance(objType);
-            scriptObj.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Detail));
+            scriptObj.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Obsolete));
             scriptObj.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
             scriptObj.CancellationToken = ct;
             scriptObj.SourceApplication = (SourceApplications)source;
@@ -214,7 +214,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
         {
             var errors = base.Validate();
 
-            if (Global.ExecutingAssembly == ExecutingAssembly.Studio)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 string error = ScriptHandler.GetScriptClassValidationError(Name, ValidationRuleScript.FolderName);
                 if (error != null)
@@ -241,16 +241,16 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             // documents untouched.
             switch (logic)
             {
-                case RulePasteLogic.HardCopySrc:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, this.Name, this.StoredScript, false);
                     break;
-                case RulePasteLogic.HardCopyNew:
+                case RulePasteLogic.Duplicate:
                     ScriptHandler.AddDocument(FolderName, this.Name, this.StoredScript, true);
                     break;
-                case RulePasteLogic.SoftOverwrite:
+                case RulePasteLogic.Overwrite:
                     ScriptHandler.OverwriteDocument(ValidationRuleScript.FolderName, this.Name, this.StoredScript);
                     break;
-                case RulePasteLogic.PlainCopy:
+                case RulePasteLogic.Cancel:
                 default:
                     break;
             }

@@ -3,8 +3,6 @@ namespace Brateria.Enterprise.Repository.Entities;
 public enum InventorySourceType
 {
     FileSystem = 0,
-    Disk = FileSystem,
-    FileShare = FileSystem,
     Pst = 1,
     Mailbox = 2,
     SharePointSite = 3,
@@ -18,11 +16,8 @@ public enum DocumentState
 {
     Error = -1,
     Ready = 1,
-    Pending = Ready,
     Processing = 2,
-    Completed = 3,
-    Processed = Completed,
-    ProcessingFinishedSuccessfully = Completed
+    Completed = 3
 }
 
 public enum DocumentFolderInventoryStatus
@@ -33,23 +28,15 @@ public enum DocumentFolderInventoryStatus
     Pending = 0,
     Processing = 1,
     Processed = 2,
-    Completed = Processed,
     Error = 3
 }
 
 public enum SelectionListArtifactKind
 {
     WorkflowDocument = 0,
-    Input = WorkflowDocument,
-    WattsOneFile = WorkflowDocument,
     PageImage = 1,
-    Image = PageImage,
-    ValidationImage = PageImage,
     OcrResults = 2,
-    Ocr = OcrResults,
     SourceDocument = 3,
     SupportingFile = 4,
-    ViewPdf = 5,
-    Pdf = ViewPdf,
-    SourcePdfPreview = ViewPdf
+    ViewPdf = 5
 }

@@ -416,7 +416,7 @@ public sealed class InventoryQueryRepository
                 throw new InvalidOperationException("Kies geldige tags.");
         }
 
-        if (a.Action is InventoryQueryAction.ApplyLabel or InventoryQueryAction.RemoveLabel)
+        if (a.Action is InventoryQueryAction.AddLabel or InventoryQueryAction.RemoveLabel)
             if (kind != 2 || !a.InventoryId.HasValue || !a.LabelId.HasValue || string.IsNullOrWhiteSpace(a.LabelName))
                 throw new InvalidOperationException("Kies een geldig folderlabel.");
     }
@@ -511,7 +511,7 @@ public sealed class InventoryQueryRepository
         InventoryOperation operation = await ReadOperationAsync(id, ct);
         // Anything not Ready is returned unchanged, so repeated calls on a finished operation do
         // nothing.
-        if (operation.State != InventoryOperationState.Ready)
+        if (operation.State != InventoryOperationState.Prepared)
             return operation;
 
         await authorize(operation.Settings, ct);
@@ -728,7 +728,7 @@ public sealed class InventoryQueryRepository
                     ct, ("tags", a.Tags));
         }
 
-        if (a.Action is InventoryQueryAction.ApplyLabel or InventoryQueryAction.RemoveLabel)
+        if (a.Action is InventoryQueryAction.AddLabel or InventoryQueryAction.RemoveLabel)
         {
             // Folders whose label differs from the snapshot taken at preparation are skipped and
             // dropped from the batch before relabelling.

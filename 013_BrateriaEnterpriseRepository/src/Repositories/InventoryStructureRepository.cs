@@ -23,7 +23,7 @@ public sealed class InventoryStructureRepository : IInventoryStructureRepository
     {
         ArgumentNullException.ThrowIfNull(row);
 
-        var identifier = row.SourceType == InventorySourceType.Disk
+        var identifier = row.SourceType == InventorySourceType.FileSystem
             ? InventoryFileSystemPath.Normalize(row.SourceIdentifier)
             : RequiredTrimmed(row.SourceIdentifier, nameof(row.SourceIdentifier), 2048);
         var name = RequiredTrimmed(row.Name, nameof(row.Name), 256);
@@ -38,7 +38,7 @@ public sealed class InventoryStructureRepository : IInventoryStructureRepository
         if (entity is not null && !string.Equals(
                 entity.SourceIdentifier,
                 identifier,
-                row.SourceType == InventorySourceType.Disk
+                row.SourceType == InventorySourceType.FileSystem
                     ? StringComparison.OrdinalIgnoreCase
                     : StringComparison.Ordinal))
         {
@@ -57,7 +57,7 @@ public sealed class InventoryStructureRepository : IInventoryStructureRepository
         entity.Name = name;
         // Only a non-empty Disk location is normalized as a path. Anything else is trimmed and
         // truncated.
-        entity.Location = row.SourceType == InventorySourceType.Disk && !string.IsNullOrEmpty(row.Location)
+        entity.Location = row.SourceType == InventorySourceType.FileSystem && !string.IsNullOrEmpty(row.Location)
             ? InventoryFileSystemPath.Normalize(row.Location)
             : Trimmed(row.Location, 2048);
         entity.Description = Trimmed(row.Description, 512);

@@ -90,7 +90,7 @@ public sealed partial class WorkflowDocumentRepository : IWorkflowDocumentReposi
 			// A missing folder becomes an empty relative path. A local path is computed only for
 			// FileShare sources.
 			var loc = new InventoryDocumentLocation(d.InventorySource.SourceType, d.InventorySource.SourceIdentifier, d.InventorySource.Location,
-				d.DocumentFolder?.RelativePath ?? "", d.SourceItemId, d.InventorySource.SourceType == InventorySourceType.FileShare ? InventoryPostgres.Result(d).Path : null);
+				d.DocumentFolder?.RelativePath ?? "", d.SourceItemId, d.InventorySource.SourceType == InventorySourceType.FileSystem ? InventoryPostgres.Result(d).Path : null);
 			return new WorkflowClaimedDocument(d.Id, loc, d.Extension, d);
 		}).ToArray();
 	}

@@ -38,7 +38,7 @@ public sealed class FolderContentHashService(SqlDbContext db)
             try { locked = (bool)(await command.ExecuteScalarAsync(cancellationToken))!; }
             finally { await command.DisposeAsync(); }
             if (!locked) throw new InvalidOperationException("Er loopt al een folderhashberekening voor deze Inventory-database.");
-            if (mode == FolderHashCalculationMode.MissingOnly) log?.Invoke("Alleen ontbrekende folderhashes: bestaande hashes worden NIET opnieuw gecontroleerd. Kies na inhoudswijzigingen alle folderhashes herberekenen.");
+            if (mode == FolderHashCalculationMode.Missing) log?.Invoke("Alleen ontbrekende folderhashes: bestaande hashes worden NIET opnieuw gecontroleerd. Kies na inhoudswijzigingen alle folderhashes herberekenen.");
             // Non-positive ids are dropped and duplicates removed. Null or empty input selects all
             // folders.
             var selected = folderIds is { Count: > 0 } ? folderIds.Where(id => id > 0).Distinct().ToArray() : null;
@@ -120,7 +120,7 @@ public sealed class FolderContentHashService(SqlDbContext db)
         try { await using var reader = await command.ExecuteReaderAsync(ct); if (!await reader.ReadAsync(ct)) return new(0,0,0,1,0,0,default); old = reader.IsDBNull(0) ? null : (byte[])reader[0]; }
         finally { await command.DisposeAsync(); }
         // In MissingOnly mode an existing hash is left untouched and is not re-timestamped.
-        if (mode == FolderHashCalculationMode.MissingOnly && old is not null) return new(0,0,0,1,0,0,default);
+        if (mode == FolderHashCalculationMode.Missing && old is not null) return new(0,0,0,1,0,0,default);
         var invalid = false;
         // The first branch flags any node whose parent row is missing or lies in another inventory
         // source. The second branch flags @id when no ancestor has a NULL parent, meaning the
@@ -185,7 +185,7 @@ public sealed class FolderContentHashService(SqlDbContext db)
                 {
                     log(
                         $"Gelijke folderinhoud; SHA-256={h}; {(h==empty?"lege folders":"niet-lege inhoud")}"
-                        +(mode==FolderHashCalculationMode.MissingOnly?"; bestaande hashes niet opnieuw gecontroleerd":"")+".");
+                        +(mode==FolderHashCalculationMode.Missing?"; bestaande hashes niet opnieuw gecontroleerd":"")+".");
                     previous=h;
                 }
                 // An empty Location falls back to SourceIdentifier. Trailing separators are

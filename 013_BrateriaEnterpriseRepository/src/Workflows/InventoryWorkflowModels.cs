@@ -7,7 +7,6 @@ public enum FolderHashCalculationMode
 {
     [System.ComponentModel.Description("Missing folder hashes only")]
     Missing = 0,
-    MissingOnly = Missing,
 
     [System.ComponentModel.Description("Recalculate all folder hashes")]
     All = 1
@@ -16,7 +15,6 @@ public enum FolderHashCalculationMode
 public enum InventoryOperationState
 {
     Prepared = 0,
-    Ready = Prepared,
     Running = 1,
     Completed = 2,
     Cancelled = 3,
@@ -30,28 +28,18 @@ public enum InventoryOperationState
 public enum InventoryQueryAction
 {
     Collection = 1,
-    AssignCollection = Collection,
     ProcessState = 2,
-    UpdateProcessStepAndState = ProcessState,
-    UpdateProcessStepState = ProcessState,
     AddTags = 3,
     RemoveTags = 4,
     AddLabel = 5,
-    ApplyLabel = AddLabel,
-    AssignAccessLabel = AddLabel,
-    Label = AddLabel,
     RemoveLabel = 6,
-    RemoveAccessLabel = RemoveLabel,
     Delete = 7,
-    DeleteSelection = Delete,
-    RecoverProcessing = 8,
-    CompleteProcessing = RecoverProcessing
+    RecoverProcessing = 8
 }
 
 public enum InventoryTagMutation
 {
     Add = 0,
-    Assign = Add,
     Remove = 1
 }
 

@@ -63,7 +63,7 @@ public class ScriptSettings : SettingsProfile, IScriptObject
         {
             // Outside the executable, or while a copied script is held, the name changes without
             // touching any document.
-            if (Global.ExecutingAssembly != ExecutingAssembly.Executable || StoredScript != null)
+            if (Global.ExecutingAssembly != ExecutingAssembly.Designer || StoredScript != null)
             {
                 base.Name = value;
                 return;
@@ -172,7 +172,7 @@ public class ScriptSettings : SettingsProfile, IScriptObject
         var results = base.Validate();
 
         // Script class checks run only in the executable.
-        if (Global.ExecutingAssembly != ExecutingAssembly.Executable)
+        if (Global.ExecutingAssembly != ExecutingAssembly.Designer)
         {
             return results;
         }
@@ -204,15 +204,15 @@ public class ScriptSettings : SettingsProfile, IScriptObject
     {
         switch (logic)
         {
-            case RulePasteLogic.PutNewWithOldName:
+            case RulePasteLogic.Keep:
                 // AddDocument returns the name it used, which is applied without triggering
                 // another rename or create.
                 NameNoScriptUpdate = ScriptHandler.AddDocument(ScriptFolderName, Name, StoredScript, false, true)!;
                 break;
-            case RulePasteLogic.PutNewWithNewName:
+            case RulePasteLogic.Duplicate:
                 NameNoScriptUpdate = ScriptHandler.AddDocument(ScriptFolderName, Name, StoredScript, true, true)!;
                 break;
-            case RulePasteLogic.OverwriteSameName:
+            case RulePasteLogic.Overwrite:
                 // Replaces the text of the existing document under the current name. The name
                 // itself does not change.
                 ScriptHandler.OverwriteDocument(ScriptFolderName, Name, StoredScript);

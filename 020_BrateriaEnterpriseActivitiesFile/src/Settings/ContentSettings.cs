@@ -23,7 +23,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings
             IgnoredFileFormats = new List<string>();
             SelectedFileFormats = new List<SupportedFileFormats>();
             // Writing the field skips the setter, so the format list stays empty here.
-            _unsupportedContentLogic = UnsupportedContentLogics.Default;
+            _unsupportedContentLogic = UnsupportedContentLogics.Ignore;
             ZipFilePassWords = new List<string>() { "" };
         }
         
@@ -60,7 +60,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings
             set
             {
                 _unsupportedContentLogic = value;
-                if (value == UnsupportedContentLogics.ConvertFile)
+                if (value == UnsupportedContentLogics.ImportAll)
                 {
                     //Use all file formats
                     SelectedFileFormats.Clear();

@@ -29,8 +29,8 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings
             // ContentSettings setter.
             ContentSettings = new ContentSettings()
             {
-                UnsupportedContentLogic = Common.Interfaces.UnsupportedContentLogics.ConvertFile,
-                ZipFileHandling = Common.Interfaces.ZipFileHandling.HandleNonZipFilesAndOnlyDocs
+                UnsupportedContentLogic = Common.Interfaces.UnsupportedContentLogics.ImportAll,
+                ZipFileHandling = Common.Interfaces.ZipFileHandling.Ignore
             };
 
             // Like the type above, this also creates DownloadTypeObject.

@@ -165,7 +165,7 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval.Settings
                     item.ErrString = "Duplicate removal: " + item.ErrString;
                 }
             }
-            if (DupRemovalType == DupRemovalTypes.ExactMatchInventory && ResolveDatabase() is not IRelationalDataBaseSettings { DbType: RelationalDbTypes.PostgreSQL })
+            if (DupRemovalType == DupRemovalTypes.ExactMatchInventory && ResolveDatabase() is not IRelationalDataBaseSettings { DbType: RelationalDbTypes.PostgreSql })
             {
                 result.Add(new("Duplicate removal: select an existing PostgreSQL Inventory database profile."));
             }

@@ -22,9 +22,5 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval.Settings
 		/// </summary>
 		[Description("Inventory — recalculate exact duplicates")]
 		ExactMatchInventory = 6,
-
-		// The name the core uses for the inventory rebuild.
-		DuplicateRebuild = ExactMatchInventory,
-
 	}
 }

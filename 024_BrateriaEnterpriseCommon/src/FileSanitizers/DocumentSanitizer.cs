@@ -63,7 +63,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 using (var document = new Document(fileName))
                 {
                     // Remove embedded objects
-                    if (_ctx.Mode >= SanitationModes.Standard)
+                    if (_ctx.Mode >= SanitationModes.Low)
                     {
                         try
                         {

@@ -172,7 +172,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 }
 
                 // Standard
-                if (_ctx.Mode <= SanitationModes.Standard)
+                if (_ctx.Mode <= SanitationModes.Low)
                 {
                     html = Regex.Replace(html, @"<script[^>]*?>[\s\S]*?<\/script>", string.Empty, RegexOptions.IgnoreCase);
                     html = Regex.Replace(html, @"<script[^>]*?(?:\/>|>)", string.Empty, RegexOptions.IgnoreCase);
@@ -190,7 +190,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 }
 
                 // Moderate
-                if (_ctx.Mode <= SanitationModes.Moderate)
+                if (_ctx.Mode <= SanitationModes.Medium)
                 {
                     html = Regex.Replace(html, @"([\s]href\s*=\s*[""'])(javascript:|vbscript:|data:text/html)[^""']*([""'])", "$1#$3", RegexOptions.IgnoreCase);
                     html = Regex.Replace(html, @"([\s]action\s*=\s*[""'])(https?://[^""']+)([""'])", " data-original-action=\"removed\" action=\"#\"", RegexOptions.IgnoreCase);
@@ -198,7 +198,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 }
 
                 // Paranoid
-                if (_ctx.Mode <= SanitationModes.Paranoid)
+                if (_ctx.Mode <= SanitationModes.High)
                 {
                     html = Regex.Replace(html, @"<(?:img|iframe)[^>]+src=[""']https?://[^""']+[""'][^>]*>",
                         m => Regex.Replace(m.Value, @"src=[""']https?://[^""']+[""']", "src=\"\""),
@@ -233,7 +233,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
             try
             {
                 // Standard Core DOM Cleaning
-                if (_ctx.Mode <= SanitationModes.Standard)
+                if (_ctx.Mode <= SanitationModes.Low)
                 {
                     // 1. Scripts
                     foreach (var node in document.QuerySelectorAll("script").ToArray())
@@ -275,7 +275,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 }
 
                 // Moderate DOM Cleaning
-                if (_ctx.Mode <= SanitationModes.Moderate)
+                if (_ctx.Mode <= SanitationModes.Medium)
                 {
                     // 4. Dangerous Anchors
                     foreach (var node in document.QuerySelectorAll("a[href]").ToArray())
@@ -329,7 +329,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 }
 
                 // Paranoid DOM Cleaning
-                if (_ctx.Mode <= SanitationModes.Paranoid)
+                if (_ctx.Mode <= SanitationModes.High)
                 {
                     // 7. External Resources
                     foreach (var node in document.QuerySelectorAll("a[href]").ToArray())

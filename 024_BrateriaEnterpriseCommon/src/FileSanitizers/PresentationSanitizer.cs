@@ -66,7 +66,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 using (var presentation = new Presentation(fileName))
                 {
                     // Remove macros/VBA
-                    if (_ctx.Mode >= SanitationModes.Standard)
+                    if (_ctx.Mode >= SanitationModes.Low)
                     {
                         try
                         {
@@ -84,7 +84,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                     }
 
                     // Remove embedded objects
-                    if (_ctx.Mode >= SanitationModes.Standard)
+                    if (_ctx.Mode >= SanitationModes.Low)
                     {
                         try
                         {
@@ -128,7 +128,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                     }
 
                     // Remove dangerous hyperlinks
-                    if (_ctx.Mode >= SanitationModes.Moderate)
+                    if (_ctx.Mode >= SanitationModes.Medium)
                     {
                         try
                         {

@@ -21,7 +21,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
             SafeMode = safeMode;
         }
 
-        public void Report(string message, ProgressTypes type = ProgressTypes.Information)
+        public void Report(string message, ProgressTypes type = ProgressTypes.Normal)
         {
             Progress?.Report(new ProgressMessage(message, ProcessId, type));
         }

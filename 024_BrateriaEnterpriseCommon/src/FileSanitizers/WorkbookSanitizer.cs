@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 using (var workbook = new Workbook(fileName))
                 {
                     // Remove embedded objects
-                    if (_ctx.Mode >= SanitationModes.Standard)
+                    if (_ctx.Mode >= SanitationModes.Low)
                     {
                         try
                         {

@@ -58,7 +58,7 @@ namespace Brateria.Enterprise.Common.Helpers
                             new ProgressMessage(
                                 $"Warning: Could not delete temporary file '{filePath}' after {maxRetries} attempts. File may be cleaned up by OS later.",
                                 _processId,
-                                ProgressTypes.Information));
+                                ProgressTypes.Normal));
                         break;
                     }
                 }
@@ -70,7 +70,7 @@ namespace Brateria.Enterprise.Common.Helpers
                             new ProgressMessage(
                                 "Warning: Access denied when deleting temporary file '" + filePath + "'. File may be cleaned up by OS later.",
                                 _processId,
-                                ProgressTypes.Information));
+                                ProgressTypes.Normal));
                         break;
                     }
                 }

@@ -11,9 +11,9 @@ public static class ActivityInterface
     {
         public const Common.ActivityTypes Stuf = Common.ActivityTypes.RuleCondition;
         public const Common.ActivityTypes Boolean = Common.ActivityTypes.Condition;
-        public const Common.ActivityTypes Split = Common.ActivityTypes.Process;
+        public const Common.ActivityTypes Split = Common.ActivityTypes.Workflow;
         public const Common.ActivityTypes UnZip = Common.ActivityTypes.CompletionError;
-        public const Common.ActivityTypes SettingsProfile = Common.ActivityTypes.Start;
-        public const Common.ActivityTypes Exchange = Common.ActivityTypes.End;
+        public const Common.ActivityTypes SettingsProfile = Common.ActivityTypes.Import;
+        public const Common.ActivityTypes Exchange = Common.ActivityTypes.CompletionProcessed;
     }
 }

@@ -6,29 +6,14 @@ public enum AlternativeSortTypes
 {
     BestOf = 0,
     FirstOf = 1,
-    LastOf = 2,
-
-    // Names the locators use: Desc and Confidence sort by confidence (best first), Inverse and
-    // PositionDescending reverse the order.
-    Desc = BestOf,
-    Confidence = BestOf,
-    Inverse = LastOf,
-    PositionDescending = LastOf
+    LastOf = 2
 }
 
 public enum AnchorDistanceLogic
 {
     Within = 0,
     On = 1,
-    Outside = 2,
-
-    // Names OcrReader and the locators use: the candidate lies within, at, or beyond the distance.
-    MinimumDistance = Within,
-    SmallerMinimum = Within,
-    TargetDistance = On,
-    Percentage = On,
-    Absolute = On,
-    MaximumDistance = Outside
+    Outside = 2
 }
 
 public enum AnchorPositions
@@ -41,30 +26,7 @@ public enum AnchorPositions
     SW = 5,
     E = 6,
     W = 7,
-    C = 8,
-
-    // Names OcrReader uses: where the anchor lies seen from the candidate.
-    North = N,
-    NorthEast = NE,
-    NorthWest = NW,
-    South = S,
-    SouthEast = SE,
-    SouthWest = SW,
-    East = E,
-    West = W,
-    Contained = C,
-
-    // Names the locators use for where the candidate lies seen from the anchor (the mirror of the
-    // above, as TrainableLocator and PersonLocator describe them).
-    Right = W,
-    Left = E,
-    Top = S,
-    Above = S,
-    Bottom = N,
-    Below = N,
-    BottomRight = NW,
-    TopLeft = SE,
-    AboveLeft = SE
+    C = 8
 }
 
 public enum DatabaseTypes
@@ -72,8 +34,6 @@ public enum DatabaseTypes
     Dictionary = 0,
     LocalDatabase = 1,
     RelationalDatabase = 2,
-    Local = LocalDatabase,
-    Relational = RelationalDatabase,
     // No database (a lookup rule without one never validates).
     None = -1
 }
@@ -96,19 +56,13 @@ public enum FieldFormatterTypes
     Simple = 0,
     Date = 1,
     Script = 2,
-    Amount = 3,
-    SimpleRules = Simple,
-    // A script formatter pinned into a selection-list bundle (011 SelectionListScriptBundle).
-    Post = Script
+    Amount = 3
 }
 
 public enum FieldTypes
 {
     Document = 0,
-    Batch = 1,
-    Normal = Document,
-    // A field of a generated selection-list type (044 SelectionListDocumentTypeSynchronizer); a document field.
-    NA = Document
+    Batch = 1
 }
 
 /// <summary>
@@ -129,24 +83,7 @@ public enum FinalizeLogic
     PermDeleteAlways = 4,
     [Description("Deleted permanently on successfull import only")]
     PermDeleteSuccessOnly = 5,
-    Copy = 6,
-
-    // Other names the callers use; each means the member it is set to.
-    Move = MoveToMailFolder,
-    MailFolder = MoveToMailFolder,
-    ReadAndDelete = DeleteAlways,
-    Remove = DeleteAlways,
-    DeleteObjectAlways = DeleteAlways,
-    DeleteOnError = DeleteSuccessOnly,
-    DeleteObjectOnSuccessOnly = DeleteSuccessOnly,
-    DeleteOnCompleted = PermDeleteAlways,
-    DeletePermanent = PermDeleteAlways,
-    PermanentRejected = PermDeleteAlways,
-    CopyAndDeleteObjectAlways = PermDeleteAlways,
-    DeleteOnCompletedSoft = PermDeleteSuccessOnly,
-    DeletePerMgmt = PermDeleteSuccessOnly,
-    PermanentProcessed = PermDeleteSuccessOnly,
-    CopyAndDeleteObjectOnSuccessOnly = PermDeleteSuccessOnly
+    Copy = 6
 }
 
 public enum FlowConditionTypes
@@ -154,11 +91,6 @@ public enum FlowConditionTypes
     None = 0,
     ExtractionField = 1,
     Script = 2,
-
-    // Names the condition routes (002) use; each means the member it is set to.
-    Always = None,
-    Field = ExtractionField,
-    ScriptCondition = Script
 }
 
 public enum FolderExistsActions

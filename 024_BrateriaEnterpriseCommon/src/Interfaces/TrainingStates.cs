@@ -13,19 +13,5 @@ public enum TrainingStates
     HasBeenTrained = 1,
     CanBeTrained = 2,
     AwaitingTraining = 3,
-    NeverExtract = 4,
-
-    NotTrained = Extracted,
-    DoLocate = Extracted,
-    Trained = HasBeenTrained,
-    DoTrainLocate = HasBeenTrained,
-    Training = CanBeTrained,
-    Enabled = CanBeTrained,
-    DoTrain = CanBeTrained,
-    Color3 = CanBeTrained,
-    Remove = AwaitingTraining,
-    Prevent = AwaitingTraining,
-    NotExtractable = NeverExtract,
-    Deleted = NeverExtract,
-    Corrected = NeverExtract
+    NeverExtract = 4
 }

@@ -10,12 +10,5 @@ public enum UnsupportedContentLogics
 {
     Ignore = 0,
     ThrowError = 1,
-    ImportAll = 2,
-
-    IgnoreAll = Ignore,
-    AttachFileIgnore = Ignore,
-    Default = Ignore,
-    AttachFileException = ThrowError,
-    ChangeState = ImportAll,
-    ConvertFile = ImportAll
+    ImportAll = 2
 }

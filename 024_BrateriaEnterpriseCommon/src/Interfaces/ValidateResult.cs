@@ -117,23 +117,6 @@ namespace Brateria.Enterprise.Common.Interfaces
             Information,
 
             None,
-
-            // Other names the callers use for the members above.
-            NotSet = Error,
-            Fatal = Error,
-            Critical = Error,
-            Invalid = Error,
-            Mandatory = Error,
-            High = Error,
-            BadFail = Error,
-            Light = Warning,
-            LightStopWarning = Warning,
-            Low = Warning,
-            Medium = Warning,
-            Margin = Warning,
-            Notice = Information,
-            Message = Information,
-            NONE = None
         }
 
         /// <summary>
@@ -245,22 +228,7 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// <summary>
             /// Extraction field
             /// </summary>
-            Field,
-
-            /// <summary>
-            /// A part of a profile, such as a sort field (the profile it belongs to)
-            /// </summary>
-            Block = Profile,
-            Unknown = None,
-            Validation = ValidationRule,
-            Formatter = FieldFormatter,
-
-            // Other names the callers use.
-            Rulesflow = RulesFlow,
-            CoreGeneral = Configuration,
-            MailFolderAlias = Account,
-            ActivityExtraction = Locator,
-            ActivityValidation = ValidationRule
+            Field
         }
         #endregion
     }

@@ -3,8 +3,7 @@ namespace Brateria.Enterprise.Common.Interfaces;
 /// <summary>
 /// Kind of a validation rule (moved here from Scripting.Objects, where the script wrapper
 /// SCValidationRule exposes it, so that the validation rules themselves reach it). Invoice and
-/// FullValidation (a selection-list rule that checks a whole document) follow the first seven;
-/// invoice is the name ValidationRuleInvoice uses for Invoice.
+/// FullValidation (a selection-list rule that checks a whole document) follow the first seven.
 /// </summary>
 public enum ValidationRuleTypes
 {
@@ -16,7 +15,5 @@ public enum ValidationRuleTypes
     Function = 5,
     Script = 6,
     Invoice = 7,
-    FullValidation = 8,
-
-    invoice = Invoice
+    FullValidation = 8
 }

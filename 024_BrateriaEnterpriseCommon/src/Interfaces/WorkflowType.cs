@@ -1,8 +1,7 @@
 namespace Brateria.Enterprise.Common.Interfaces;
 
 /// <summary>
-/// Kind of a workflow, stored in the project file by name. InventoryProcess is another name for
-/// Inventory.
+/// Kind of a workflow, stored in the project file by name.
 /// </summary>
 public enum WorkflowType
 {
@@ -10,7 +9,5 @@ public enum WorkflowType
     Inventory = 1,
     AIExtraction = 2,
     DossierManager = 3,
-    Routing = 4,
-
-    InventoryProcess = Inventory
+    Routing = 4
 }

@@ -11,9 +11,5 @@ public enum ZipFileHandling
     /// <summary>Extracted with each folder of the archive kept as a document of its own.</summary>
     NotCombinedRecursive = 1,
     Ignore = 2,
-    Error = 3,
-
-    IgnoreFile = Ignore,
-    /// <summary>Only files that are not archives are handled: archives are skipped.</summary>
-    HandleNonZipFilesAndOnlyDocs = Ignore
+    Error = 3
 }

@@ -27,10 +27,7 @@ namespace Brateria.Enterprise.Common.Settings
             [Description("Extended")]
             Extended,
             [Description("Advanced")]
-            Advanced,
-            Small = Basic,
-            Medium = Extended,
-            High = Advanced
+            Advanced
         }
 
         protected ActivityContainerBase()

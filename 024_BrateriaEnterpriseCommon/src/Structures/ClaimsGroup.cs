@@ -49,7 +49,7 @@ public class ClaimsGroup
             return true;
 
         // Only an explicit ControlActions value counts here; -1 does not.
-        if (AllowedWorkflows.Any(p => (p.Id == -1 || p.Id == workflowId.Value) && p.AllowedGeneral.Contains((int)ClaimTypesGeneral.ControlActions)))
+        if (AllowedWorkflows.Any(p => (p.Id == -1 || p.Id == workflowId.Value) && p.AllowedGeneral.Contains((int)ClaimTypesGeneral.A_ViewAllLabels)))
             return true;
 
         // Labels are split on ';' and compared case-insensitively. Null AccessLabels gives false.
@@ -164,7 +164,7 @@ public class ClaimsGroup
     public bool CanApiQuery()
     {
         // Any workflow is enough, and -1 counts here whatever number QueryApi has.
-        return AllowedWorkflows.Any(p => p.AllowedGeneral.Contains(-1) || p.AllowedGeneral.Contains((int)ClaimTypesGeneral.QueryApi));
+        return AllowedWorkflows.Any(p => p.AllowedGeneral.Contains(-1) || p.AllowedGeneral.Contains((int)ClaimTypesGeneral.ApiQuery));
     }
 
     public List<KeyValuePair<string, string>> Groups { get; set; } = new List<KeyValuePair<string, string>>();

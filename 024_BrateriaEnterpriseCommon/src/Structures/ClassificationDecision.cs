@@ -7,15 +7,11 @@ namespace Brateria.Enterprise.Common.Structures
         Accepted = 0,
         /// <summary>The locator did not classify the document (skipped).</summary>
         Disabled = 1,
-        NoPrediction = Disabled,
         /// <summary>No active model.</summary>
         ReviewRequired = 2,
-        NoModel = ReviewRequired,
         /// <summary>No OCR result or no usable text.</summary>
         MissingEvidence = 3,
-        NoEligibleText = MissingEvidence,
-        Failed = 4,
-        RuntimeFailure = Failed
+        Failed = 4
     }
 
     /// <summary>

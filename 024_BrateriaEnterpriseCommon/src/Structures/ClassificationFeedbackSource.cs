@@ -7,10 +7,8 @@ namespace Brateria.Enterprise.Common.Structures
     public enum ClassificationFeedbackSource
     {
         Unknown = 0,
-        None = Unknown,
         Automatic = 1,
         Human = 2,
-        HumanReview = Human,
         Review = 3,
         DocReview = 4,
         ManualReview = 5,

@@ -213,23 +213,7 @@ namespace Brateria.Enterprise.Common.Structures
             Error,
             Excluded,
             MultiClassificationTarget = 3,
-            AutoClassificationTarget = 4,
-
-            // Other names the callers use; each means the member it is set to (Ignored: left out
-            // after an error, with the error as note).
-            Valid = None,
-            Included = None,
-            Available = None,
-            Imported = None,
-            Ignored = Error,
-            Ignored_As_Error = Error,
-            Outcast = Error,
-            CleanError = Error,
-            UnusableState = Error,
-            ErrorsWarnings = Error,
-            Deleted = Excluded,
-            Removed = Excluded,
-            NotReferenced = Excluded
+            AutoClassificationTarget = 4
         }
     }
 

@@ -1,10 +1,8 @@
 namespace Brateria.Enterprise.Common.Structures
 {
     /// <summary>
-    /// Kind of object an import created. The connectors name the same kind in several ways; every
-    /// name after the first of its number is another name for that number (MSGraph, Email and Mail
-    /// are mail read from a mail server, like Ews). Process.TypeString groups only File to PstObject
-    /// and throws for the others.
+    /// Kind of object an import created (mail read from a mail server, by EWS or Microsoft Graph, is
+    /// Ews). Process.TypeString groups only File to PstObject and throws for the others.
     /// </summary>
     public enum ImportObjectTypes
     {
@@ -27,47 +25,6 @@ namespace Brateria.Enterprise.Common.Structures
         StufMessage = 15,
         DatabaseRecord = 16,
         BatchReImport = 17,
-        Audit = 18,
-
-        FileOnLocalServer = File,
-        FileSystem = File,
-        Url = File,
-        TestFile = File,
-        Watched = File,
-        FileinFolder = Folder,
-        Mail = Ews,
-        Email = Ews,
-        MailMessage = Ews,
-        MSGraph = Ews,
-        ExchangeOnlineEmail = Ews,
-        DynamicsEmail = Ews,
-        EmailProcessor = Ews,
-        DocumentMessage = Ews,
-        PseudoMail = Ews,
-        MessageID = Ews,
-        PST = Pst,
-        MessageContainerID = Pst,
-        MsgFile = FileMsg,
-        EML = FileMsg,
-        OutlookMsg = FileMsg,
-        MailFileAttachment = FileMsg,
-        LogicalSet = FileGroup,
-        FromFolderFs = FileGroup,
-        SCFileImportBatch = FileGroupScript,
-        Api = FileGroupApi,
-        API = FileGroupApi,
-        WebservicePost = FileGroupApi,
-        WebserviceCall = FileGroupApi,
-        Other = PstObject,
-        OutlookFolder = PstObject,
-        MailMessageAggregation = PstObject,
-        FtpFile = Ftp,
-        FromFolderFtp = Ftp,
-        FileInContainer = Gz,
-        PaperBatch = Batch,
-        ElectronicBatch = Batch,
-        DigitalBatch = Batch,
-        MailAttachment = Attachment,
-        ImportObject = BatchReImport
+        Audit = 18
     }
 }

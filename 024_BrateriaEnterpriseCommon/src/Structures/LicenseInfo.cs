@@ -7,14 +7,12 @@ namespace Brateria.Enterprise.Common.Structures
         public enum Types
         {
             Brateria,
-            Abbyy,
-            Document = Brateria
+            Abbyy
         }
         public enum RenewalTypes
         {
             Recurring,
-            OneTime,
-            Yearly = Recurring
+            OneTime
         }
         /// <summary>
         /// Key marks LicenseId as the record's identity, so each licence needs a distinct, non-null

@@ -11,9 +11,6 @@ namespace Brateria.Enterprise.Common.Structures
         Regular = 0,
         Inline = 1,
         EmbedUrlZoneSelect = 2,
-        All = 3,
-
-        File = Regular,
-        Attachment = Regular
+        All = 3
     }
 }

@@ -44,11 +44,11 @@ namespace Brateria.Enterprise.Common.Structures
         public ProgressMessage(string msg)
         {
             Text = msg; 
-            _type = ProgressTypes.Msg;
+            _type = ProgressTypes.Message;
         }
 
         public ProgressMessage(string message, int processId)
-            : this(message, processId, ProgressTypes.Msg)
+            : this(message, processId, ProgressTypes.Message)
         {
         }
 

@@ -7,11 +7,6 @@ namespace Brateria.Enterprise.Common.Structures
     public enum RoleTypes
     {
         Security = 0,
-        Department = 1,
-
-        Module = Security,
-        Functional = Security,
-        User = Security,
-        NonAdmin = Security
+        Department = 1
     }
 }

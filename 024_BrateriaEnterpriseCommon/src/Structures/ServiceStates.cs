@@ -14,10 +14,7 @@ public enum ServiceStates
     Starting = 3,
     Stopping = 4,
     /// <summary>
-    /// Up but idle between two polls (the core writes Off at the end of a poll).
+    /// Up but idle between two polls (the core writes it at the end of a poll).
     /// </summary>
-    Paused = 5,
-    Running = Started,
-    Processing = Started,
-    Off = Paused,
+    Paused = 5
 }

@@ -12,15 +12,6 @@ namespace Brateria.Enterprise.Common.Structures
         Process = 0,
         Monitor = 1,
         Classifier = 2,
-        TransferService = 3,
-
-        ProcessService = Process,
-        Importer = Process,
-        Service = Process,
-        General = Process,
-        Classbuilder = Classifier,
-        ClassbuilderService = Classifier,
-        ClassBuilder = Classifier,
-        BertTrainer = Classifier
+        TransferService = 3
     }
 }

@@ -19,16 +19,12 @@ public enum PageRemovalTypes
     Fixed,
     Blank,
     Locator,
-    Complex,
-    // The name the core's page removal of a document (008 BaseDocumentProcess) uses.
-    PageRemovalTypeFixed = Fixed
+    Complex
 }
 public enum EmptyMediaHandling
 {
     [Description("Remove document")]
     RemoveDocument,
     [Description("Generate error")]
-    ThrowError,
-    // The name the core's page removal of a document (008 BaseDocumentProcess) uses.
-    RemoveWorkflowDocument = RemoveDocument
+    ThrowError
 }

@@ -9,9 +9,5 @@ public enum EvviviaSortDirection
 {
     [Value("none")] None,
     [Value("ascending")] Ascending,
-    [Value("descending")] Descending,
-
-    /// <summary>Short spellings callers use.</summary>
-    [Value("ascending")] Asc = Ascending,
-    [Value("descending")] Desc = Descending
+    [Value("descending")] Descending
 }

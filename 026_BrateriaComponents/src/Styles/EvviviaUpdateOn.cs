@@ -6,18 +6,5 @@ namespace Brateria.Components.Styles;
 public enum EvviviaUpdateOn
 {
     Input,
-    Change,
-
-    /// <summary>Spellings callers use for the two modes above.</summary>
-    Instant = Input,
-    Immediate = Input,
-    Keyup = Input,
-    ValueChanged = Change,
-    OnChange = Change,
-    change = Change,
-    AfterChange = Change,
-    OnFocusOut = Change,
-    onfocusout = Change,
-    Confirm = Change,
-    Click = Change
+    Change
 }

@@ -11,10 +11,5 @@ public enum EvviviaVariant
     [Value("secondary")] Secondary,
     [Value("quiet")] Quiet,
     [Value("danger")] Danger,
-    [Value("outlined")] Outlined,
-
-    /// <summary>Spellings callers use for the members above.</summary>
-    [Value("secondary")] Default = Secondary,
-    [Value("primary")] primary = Primary,
-    [Value("quiet")] text = Quiet
+    [Value("outlined")] Outlined
 }

@@ -42,7 +42,7 @@ internal static class RedactionAbbyyEngine
 
                 // A server always uses the fixed key. Elsewhere the designer key is used when it
                 // is set, and the fixed key otherwise.
-                if (Global.ExecutingAssembly == ExecutingAssembly.Server)
+                if (Global.ExecutingAssembly == ExecutingAssembly.Service)
                     SetLicense(Global.AbbyyLicenseKeyFixed);
                 else if (!string.IsNullOrWhiteSpace(Global.AbbyyLicenseKeyDesigner))
                     SetLicense(Global.AbbyyLicenseKeyDesigner);

@@ -98,7 +98,7 @@ internal sealed class RedactionEngineLoader : IDisposable
     private static string GetConfiguredAbbyyFolder(string folderAbbyy)
     {
         var abbyyFolder = Global.AbbyyFolder;
-        if (Global.ExecutingAssembly != ExecutingAssembly.Server && !string.IsNullOrWhiteSpace(Global.AbbyyFolderDesigner))
+        if (Global.ExecutingAssembly != ExecutingAssembly.Service && !string.IsNullOrWhiteSpace(Global.AbbyyFolderDesigner))
             abbyyFolder = Global.AbbyyFolderDesigner;
 
         if (!string.IsNullOrWhiteSpace(folderAbbyy))

@@ -111,7 +111,7 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
                 }
 
                 // If the project for the routing object couldn't be found (for example because it's running on the remote machine), just get the workflow some other way
-                if (Project == null || Global.ExecutingAssembly != ExecutingAssembly.Client)
+                if (Project == null || Global.ExecutingAssembly != ExecutingAssembly.Designer)
                 {
                     return GetWorkflowSettings(_workflowId);
                 }

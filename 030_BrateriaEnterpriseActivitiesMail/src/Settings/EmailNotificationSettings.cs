@@ -210,7 +210,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
     {
       // Only Embedded returns the text as it is. Every other BodyType treats OutgoingMailBody as a
       // path, expands its tokens for this document, and reads that file.
-      if (BodyType == NotificationBodyType.Embedded)
+      if (BodyType == NotificationBodyType.Content)
         return OutgoingMailBody;
 
       try
@@ -246,7 +246,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
         }
 
         if (string.IsNullOrEmpty(OutgoingMailSubject))
-          results.Add(new ValidateResult("Email subject is empty", ValidateResult.Weights.Medium));
+          results.Add(new ValidateResult("Email subject is empty", ValidateResult.Weights.Warning));
         else if (isContentReply && OutgoingMailSubject.ToUpper().Contains("{CEARCHIVE"))
         {
           results.Add(new ValidateResult("Email Notification Originator: A {CEArchive} field can only be used when contentsettings reply message handling is set to 'None'"));
@@ -254,11 +254,11 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
 
         // An empty inline body is only Medium, but an empty file path is High, because an external
         // body can't be read without a path.
-        if (BodyType == NotificationBodyType.Embedded && string.IsNullOrWhiteSpace(OutgoingMailBody))
-          results.Add(new ValidateResult("Email body is empty", ValidateResult.Weights.Medium));
+        if (BodyType == NotificationBodyType.Content && string.IsNullOrWhiteSpace(OutgoingMailBody))
+          results.Add(new ValidateResult("Email body is empty", ValidateResult.Weights.Warning));
 
         if (BodyType == NotificationBodyType.External && string.IsNullOrWhiteSpace(OutgoingMailBody))
-          results.Add(new ValidateResult("Email body file path cannot be empty", ValidateResult.Weights.High));
+          results.Add(new ValidateResult("Email body file path cannot be empty", ValidateResult.Weights.Error));
 
         // Outgoing mail settings validation
         if (OutgoingMailSettings.IsDefault)

@@ -272,7 +272,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
                             break;
                         case MsGraphAuthTypes.ClientCredentials:
                             break;
-                        case MsGraphAuthTypes.DelegatedOAuthUsernamePassword:
+                        case MsGraphAuthTypes.Ropc:
                             if (string.IsNullOrWhiteSpace(UserName))
                                 re.Add(new ValidateResult("Username not set"));
                             if (string.IsNullOrWhiteSpace(PassWord))
@@ -280,7 +280,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
                             break;
                         // Interactive delegated sign-in needs only the tenant and client IDs
                         // already checked above.
-                        case MsGraphAuthTypes.DelegatedOAuthInteractive:
+                        case MsGraphAuthTypes.DeviceCode:
                             break;
                         default:
                             // Catches integers from XML that match no defined MsGraphAuthTypes
@@ -301,7 +301,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
                             if (string.IsNullOrWhiteSpace(PassWord))
                                 re.Add(new ValidateResult("Password not set"));
                             break;
-                        case ExchangeAuthTypes.OAuthUsernamePassword:
+                        case ExchangeAuthTypes.Ropc:
                             if (string.IsNullOrWhiteSpace(UserName))
                                 re.Add(new ValidateResult("Username not set"));
                             if (string.IsNullOrWhiteSpace(PassWord))
@@ -311,7 +311,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
                             if (string.IsNullOrWhiteSpace(ClientId))
                                 re.Add(new ValidateResult("ClientId not set"));
                             break;
-                        case ExchangeAuthTypes.OAuthInteractive:
+                        case ExchangeAuthTypes.ClientCreds:
                             if (string.IsNullOrWhiteSpace(TenantId))
                                 re.Add(new ValidateResult("TenantId not set"));
                             if (string.IsNullOrWhiteSpace(ClientId))

@@ -208,10 +208,6 @@ namespace Brateria.Enterprise.Activities.Separation.Settings
         Fixed,
         Locator,
         Complex,
-        Media,
-        // The names the core uses for splitting every page into its own document (the fixed type's
-        // default: pages 1-N, step 1).
-        PageCountOne = Fixed,
-        Document = Fixed
+        Media
     }
 }

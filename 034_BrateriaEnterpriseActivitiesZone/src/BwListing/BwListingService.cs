@@ -744,7 +744,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
             var bwListsPath = this._fieldPopulator.ConvertPath(parameters.Settings.BwListsPath, parameters.DocProcess);
             // NotReferenced documents are neither searched nor used for the lower timestamp
             // bounds.
-            var documentsToProcess = parameters.Documents.Where(p => (p.DocumentState.State != DocumentState.DocumentStates.NotReferenced)).ToList();
+            var documentsToProcess = parameters.Documents.Where(p => (p.DocumentState.State != DocumentState.DocumentStates.Excluded)).ToList();
 
             // Get consolidated lists (cached for performance)
             var (consolidatedBlacklist, consolidatedWhitelist) = this.GetConsolidatedLists(bwListsPath, parameters.DocProcess.ProcessIdExternal, documentsToProcess, parameters.IsOriginDossierManager);
@@ -911,7 +911,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
 
             var delimiters = new char[] { '.', ',', ';', ':', '?', '!', '\"', '\'', '|', ' ', '-' };
             var bwListsPath = this._fieldPopulator.ConvertPath(parameters.Settings.BwListsPath, parameters.DocProcess);
-            var documentsToProcess = parameters.Documents.Where(p => (p.DocumentState.State != DocumentState.DocumentStates.NotReferenced)).ToList();
+            var documentsToProcess = parameters.Documents.Where(p => (p.DocumentState.State != DocumentState.DocumentStates.Excluded)).ToList();
 
             // Get consolidated lists (cached for performance)
             var (consolidatedBlacklist, consolidatedWhitelist) = this.GetConsolidatedLists(bwListsPath, parameters.DocProcess.ProcessIdExternal, documentsToProcess, parameters.IsOriginDossierManager);
@@ -919,7 +919,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
             var extZoneLocator = new FormatLocator()
             {
                 UseFirstAvailableOcrResult = true,
-                LocatorOcrType = LocatorOcrTypes.PreferInternalOcr,
+                LocatorOcrType = LocatorOcrTypes.UseAdvancedIfNoTextExists,
             };
             // IgnoreChars holds the same characters as delimiters apart from the space, which
             // IgnoreSpaces covers. The delimiters are stripped from every search value.

@@ -585,7 +585,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
         {
             var messages = new List<Common.Interfaces.ValidateResult>();
             // The script class is only checked when running inside the validation assembly.
-            if (Common.Global.ExecutingAssembly == Common.ExecutingAssembly.Validation)
+            if (Common.Global.ExecutingAssembly == Common.ExecutingAssembly.ValidationPreview)
             {
                 var errorResultExt = Scripting.ScriptHandler.GetScriptClassValidationError(Name, FolderName, false);
                 if (errorResultExt != null)
@@ -685,15 +685,15 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.Settings
             {
                 switch (logic)
                 {
-                    case Common.RulePasteLogic.UpdateScript:
+                    case Common.RulePasteLogic.Keep:
                         Scripting.ScriptHandler.AddDocument(FolderName, Name, StoredScript, false, true);
                         break;
-                    case Common.RulePasteLogic.UpdateAndIngionreErrorsScript:
+                    case Common.RulePasteLogic.Duplicate:
                         // This differs from UpdateScript only in the third argument passed to
                         // AddDocument.
                         Scripting.ScriptHandler.AddDocument(FolderName, Name, StoredScript, true, true);
                         break;
-                    case Common.RulePasteLogic.OverwriteScript:
+                    case Common.RulePasteLogic.Overwrite:
                         Scripting.ScriptHandler.OverwriteDocument(FolderName, Name, StoredScript);
                         break;
                     default:

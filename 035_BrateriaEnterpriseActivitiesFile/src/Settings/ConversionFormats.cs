@@ -11,6 +11,5 @@ namespace Brateria.Enterprise.Activities.FileConverter.Settings
 		None = 3, 
 		Jpeg = 4,
 		Script = 5,  
-		Tiff = Tif,
 	}
 }

@@ -193,7 +193,7 @@ namespace Brateria.Enterprise.Activities.Sort.Settings
                 // expected to succeed.
                 if(string.IsNullOrWhiteSpace((this.SortTypeObject as Settings.SortType.SortTypeField)!.ExtractionFieldName))
                 {
-                    ret.Add(new ValidateResult("Sorting type is extractionfield but no field selected", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Block, parentIds));
+                    ret.Add(new ValidateResult("Sorting type is extractionfield but no field selected", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Profile, parentIds));
                 }
             }
             return ret;

@@ -40,7 +40,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     {
                         using (PDFPage page = doc.GetPage(i))
                         {
-                            OcrPage ocrPage = new OcrPage(OcrPage.OcrPageTypes.NormalLoaded);
+                            OcrPage ocrPage = new OcrPage(OcrPage.OcrPageTypes.FoxitExistingText);
                             foxit.common.Rotation rotation = page.GetRotation();
                             float pdf_width = page.GetWidth();
                             float pdf_height = page.GetHeight();

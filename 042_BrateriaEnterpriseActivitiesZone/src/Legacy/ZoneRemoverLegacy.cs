@@ -119,7 +119,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
     /// <param name="docProcess"></param>
     private void EraseFields(ZoneRemovalSettings settings, WorkflowDocument doc, IFieldPopulator pop, IDocumentProcess docProcess)
     {
-      _progress.Report(new ProgressMessage("Removing zones from document " + doc.StoredName, _processId, ProgressTypes.Printout));
+      _progress.Report(new ProgressMessage("Removing zones from document " + doc.StoredName, _processId, ProgressTypes.Normal));
 
       if (doc.Media.Count != 1) throw new Exception("Zone erasing is not supported for documents with multiple media. Please merge media first.");
       string ext = Path.GetExtension(doc.Media[0].FileName).ToUpper().Replace(".", "");
@@ -187,7 +187,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
             // another export document exists. A lone document still rethrows.
             if (docProcess.AllExportDocuments.Any(p => p != doc))
             {
-              doc.DocumentState.State = DocumentState.DocumentStates.ErrorsWarnings;
+              doc.DocumentState.State = DocumentState.DocumentStates.Error;
               doc.DocumentState.Note = ex.Message;
               _progress.Report(new ProgressMessage("Error processing file: " + doc.Media[0].FileName + ". File will be ignored from further processing. Message: " + ex.Message, docProcess.ProcessId, ProgressTypes.Error));
             }
@@ -205,7 +205,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
 
         }
       }
-      _progress.Report(new ProgressMessage("Finished removing zones from document " + doc.StoredName, _processId, ProgressTypes.Printout));
+      _progress.Report(new ProgressMessage("Finished removing zones from document " + doc.StoredName, _processId, ProgressTypes.Normal));
 
     }
     /// <summary>
@@ -434,7 +434,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
               int cnt = 1;
               for (; cnt < dict.Count; cnt++)
               {
-                _progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[cnt]), _processId, ProgressTypes.Printout));
+                _progress?.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[cnt]), _processId, ProgressTypes.Normal));
                 Aspose.Pdf.Document tzdoc = new Aspose.Pdf.Document(dict[cnt]);
                 docs.Add(tzdoc);
                 newDoc.Pages.Add(tzdoc.Pages);
@@ -781,12 +781,12 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
               int cnt = 1;
               for (; cnt < dict.Count; cnt++)
               {
-                _progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[cnt]), _processId, ProgressTypes.Printout));
+                _progress.Report(new ProgressMessage("Adding file: " + Path.GetFileName(dict[cnt]), _processId, ProgressTypes.Normal));
                 Aspose.Pdf.Document tzdoc = new Aspose.Pdf.Document(dict[cnt]);
                 docs.Add(tzdoc);
                 newDoc.Pages.Add(tzdoc.Pages);
               }
-              _progress.Report(new ProgressMessage("Saving merged file", _processId, ProgressTypes.Printout));
+              _progress.Report(new ProgressMessage("Saving merged file", _processId, ProgressTypes.Normal));
               newDoc.Save(outFile);
             }            
             docs.ForEach(p => p.Dispose());
@@ -817,7 +817,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
                 {
                   if (pageHasText)
                   {
-                    _progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", _processId, ProgressTypes.Printout));
+                    _progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", _processId, ProgressTypes.Normal));
                     imageRegions = GetPageImageRegions(ref imgPlaceABS, doc.Pages[iPage + 1]);
                   }
                 }
@@ -1338,7 +1338,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
           {
             if (pageHasText)
             {
-              _progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", _processId, ProgressTypes.Printout));
+              _progress.Report(new ProgressMessage($"Page {Path.GetFileName(medium.FileName)} - {iPage} has a text layer", _processId, ProgressTypes.Normal));
               imageRegions = GetPageImageRegions(doc.Pages[iPage + 1]);
             }
           }

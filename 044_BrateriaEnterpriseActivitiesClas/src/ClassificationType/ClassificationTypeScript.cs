@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings.ClassificationT
 
             // The script class is only compiled and checked when running in the designer;
             // elsewhere only the empty name is reported.
-            if (Global.ExecutingAssembly == ExecutingAssembly.OctomationDesigner)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 var check = ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
                 if (check != null)
@@ -65,13 +65,13 @@ namespace Brateria.Enterprise.Activities.Classification.Settings.ClassificationT
             // document. Any other value does nothing.
             switch (itemLogic)
             {
-                case RulePasteLogic.CopyAll:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                     break;
-                case RulePasteLogic.CopyNewIds:
+                case RulePasteLogic.Duplicate:
                     ScriptClass = ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                     break;
-                case RulePasteLogic.CopyReferenceIds:
+                case RulePasteLogic.Overwrite:
                     ScriptHandler.OverwriteDocument(FolderName, ScriptClass, StoredScript);
                     break;
             }

@@ -190,10 +190,10 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
                 string label = decision?.SuggestedLabel ?? selection?.DocumentTypeName ?? "";
                 // Failure statuses yield a single message. Otherwise every check below runs
                 // independently, so one decision can add several messages.
-                if (decision?.Status == ClassificationDecisionStatus.NoModel) add("DR_ModelNotTrained", "No trained model is available yet; select a document type.");
-                else if (decision?.Status == ClassificationDecisionStatus.NoEligibleText) add("DR_ModelNoText", "No usable document text was found.");
-                else if (decision?.Status == ClassificationDecisionStatus.RuntimeFailure) add("DR_ModelFailed", "Classification could not be completed; manual review is required.");
-                else if (selection?.IsUnclassified == true || decision == null || decision.Status == ClassificationDecisionStatus.NoPrediction) add("DR_ModelNoMatch", "No matching document type was found.");
+                if (decision?.Status == ClassificationDecisionStatus.ReviewRequired) add("DR_ModelNotTrained", "No trained model is available yet; select a document type.");
+                else if (decision?.Status == ClassificationDecisionStatus.MissingEvidence) add("DR_ModelNoText", "No usable document text was found.");
+                else if (decision?.Status == ClassificationDecisionStatus.Failed) add("DR_ModelFailed", "Classification could not be completed; manual review is required.");
+                else if (selection?.IsUnclassified == true || decision == null || decision.Status == ClassificationDecisionStatus.Disabled) add("DR_ModelNoMatch", "No matching document type was found.");
                 else { if (!string.Equals(decision.SuggestedLabel, selection?.DocumentTypeName ?? fields.FirstOrDefault()?.NameLastPart, StringComparison.OrdinalIgnoreCase)) add("DR_ModelDifferentLabel", "The assigned document type differs from the original model prediction."); if (decision.Threshold.HasValue && decision.Confidence < decision.Threshold.Value) add("DR_ModelBelowThreshold", "{0}: confidence {1:P2} is below the dynamic minimum {2:P2}.", label, decision.Confidence, decision.Threshold.Value); if (!decision.IsCertified) add("DR_ModelInsufficientEvidence", "{0}: insufficient independent evidence for automatic acceptance.", label); if (!decision.MeetsModelGuards) add("DR_ModelGuard", "{0}: the model requires review because this prediction is ambiguous or unfamiliar.", label); if (decision.Threshold == null) add("DR_ModelNoThreshold", "{0}: no calibrated acceptance threshold is available.", label); }
                 if (fields.Any(field => field.IsConfirm)) add(decision?.CanAutoAccept == true ? "DR_ModelValidConfirm" : "DR_ModelConfirm", decision?.CanAutoAccept == true ? "Classification is valid, but manual confirmation is required." : "Manual confirmation is required.");
                 if (selection?.IsAuditSelected == true || (selection == null && doc.IsClassificationAuditSelected)) add("DR_ModelAudit", "Selected for independent quality review.");
@@ -522,22 +522,22 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
             List<ValidateResult> result = new List<ValidateResult>();
 
             // The script class check runs only in the client.
-            if (Global.ExecutingAssembly == ExecutingAssembly.Client)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 var error = ScriptHandler.GetScriptClassValidationError(Name, FolderName, false);
-                if (error != null) result.Add(new ValidateResult(error, ValidateResult.Weights.NONE));
+                if (error != null) result.Add(new ValidateResult(error, ValidateResult.Weights.None));
             }
 
 
             if (IsTrainingOnlyMode)
             {
                 var fieldList = DocReviewFields.Where(f => f.Locator != null);
-                if (!fieldList.Any()) result.Add(new ValidateResult("At least one DocReview field must have a classifier specified when Training Only Mode is enabled.", ValidateResult.Weights.NONE));
+                if (!fieldList.Any()) result.Add(new ValidateResult("At least one DocReview field must have a classifier specified when Training Only Mode is enabled.", ValidateResult.Weights.None));
             }
 
             // Both 0 and 100 are accepted.
             if (AuditSamplePercent < 0 || AuditSamplePercent > 100)
-                result.Add(new ValidateResult("Audit sample percentage must be between 0 and 100.", ValidateResult.Weights.NONE));
+                result.Add(new ValidateResult("Audit sample percentage must be between 0 and 100.", ValidateResult.Weights.None));
 
             return result;
         }
@@ -571,10 +571,10 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
                 switch (logic)
                 {
                     case RulePasteLogic.Cancel: return;
-                    case RulePasteLogic.Rename:
+                    case RulePasteLogic.Keep:
                         ScriptHandler.AddDocument(FolderName, Name, StoredScript, false, true);
                         break;
-                    case RulePasteLogic.RenameIfExist:
+                    case RulePasteLogic.Duplicate:
                         ScriptHandler.AddDocument(FolderName, Name, StoredScript, true, true);
                         break;
                     case RulePasteLogic.Overwrite:

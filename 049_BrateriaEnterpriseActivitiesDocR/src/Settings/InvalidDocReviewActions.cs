@@ -10,8 +10,7 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
         [Description("Send batch to document review module")]
         SendToDocReviewModule = 0,
         [Description("Send batch to error flow")]
-        SendToError = 1,
-        AllowValidation = SendToDocReviewModule
+        SendToError = 1
     }
 
     public enum CloseBatchDialogLogic

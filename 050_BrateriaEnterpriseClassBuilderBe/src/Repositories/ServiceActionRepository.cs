@@ -24,7 +24,7 @@ namespace Brateria.Enterprise.ClassBuilderBert.Repositories
             var service = db.Services
                 .Where(s => s.HostName == hostName
                             && s.ServiceIndex == serviceIndex
-                            && s.ServiceType == ServiceTypes.BertTrainer)
+                            && s.ServiceType == ServiceTypes.Classifier)
                 .FirstOrDefault();
 
             // No row is created when none matches; the caller gets false.
@@ -34,7 +34,7 @@ namespace Brateria.Enterprise.ClassBuilderBert.Repositories
             service.LogFolder = logFolder;
             // Stamped with local clock time.
             service.LastMonitorUpdated = DateTime.Now;
-            service.State = ServiceStates.Running;
+            service.State = ServiceStates.Started;
 
             db.SaveChanges();
             return true;

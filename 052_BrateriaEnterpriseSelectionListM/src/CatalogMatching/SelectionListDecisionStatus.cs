@@ -9,12 +9,5 @@ public enum SelectionListDecisionStatus
 
     Review,
 
-    Unmatched,
-
-    NeedsReview = Review,
-
-    /// <summary>
-    /// No suggestion ("geen tip") reads as Unmatched.
-    /// </summary>
-    NoTipp = Unmatched
+    Unmatched
 }

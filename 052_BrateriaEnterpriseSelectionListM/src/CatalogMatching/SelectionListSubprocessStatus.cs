@@ -13,7 +13,5 @@ public enum SelectionListSubprocessStatus
 
     Ambiguous,
 
-    Resolved,
-
-    Neutral = Disabled
+    Resolved
 }

@@ -15,7 +15,5 @@ public enum SelectionListTopThreeValuationStatus
 
     Ambiguous,
 
-    Agreed,
-
-    None = InsufficientCandidates
+    Agreed
 }

@@ -11,10 +11,5 @@ public enum SelectionListValuationStatus
 
     InsufficientEvidence,
 
-    NotConfigured,
-
-    /// <summary>
-    /// No valuation was made, which reads as NotConfigured.
-    /// </summary>
-    None = NotConfigured
+    NotConfigured
 }

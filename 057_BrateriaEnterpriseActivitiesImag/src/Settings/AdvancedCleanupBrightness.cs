@@ -8,8 +8,5 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         None,
         Enabled,
         EnabledWhiteBackground,
-
-        // Other name of None that CleanupAdvancedSettings uses.
-        Off = None,
     }
 }

@@ -91,7 +91,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         public bool RequiresImageModifications {
             get
             {
-                return CropImage || NoiseRemoval.IsEnabled || RemoveGarbage >= 0 || RemoveMotionBlur || RemoveObjects.IsEnabled || EqualizeBrightness != AdvancedCleanupBrightness.Off || SmoothTexture || (ConvertToBw.IsEnabled && ConvertToBw.EnableDithering);
+                return CropImage || NoiseRemoval.IsEnabled || RemoveGarbage >= 0 || RemoveMotionBlur || RemoveObjects.IsEnabled || EqualizeBrightness != AdvancedCleanupBrightness.None || SmoothTexture || (ConvertToBw.IsEnabled && ConvertToBw.EnableDithering);
             }
         }
 

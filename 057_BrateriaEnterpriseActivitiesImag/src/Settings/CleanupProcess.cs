@@ -7,7 +7,6 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         /// </summary>
         Internal,
         CommandLine,
-        Predefined,
-        Legacy = CommandLine
+        Predefined
     }
 }

@@ -162,8 +162,7 @@ namespace Brateria.Enterprise.Common.Structures
       Aspose,
       FoxitExistingText,
       FoxitOcr,
-      TextSource,
-      NormalLoaded = FoxitExistingText,
+      TextSource
     }
   }
 }

@@ -48,7 +48,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 medium.OcrResults ??= [];
                 // Prefer the result stored under this profile id. Any page result is accepted only
                 // when useFirst is set and the settings are absent or default.
-                var ocr = medium.OcrResults.FirstOrDefault(r => r.ResultType == RecogResultTypes.OcrPageResult && r.ProfileId == profileId) ?? (useFirst && (settings == null || settings.IsDefault) ? medium.OcrResults.FirstOrDefault(r => r.ResultType == RecogResultTypes.OcrPageResult) : null);
+                var ocr = medium.OcrResults.FirstOrDefault(r => r.ResultType == RecogResultTypes.Ocr && r.ProfileId == profileId) ?? (useFirst && (settings == null || settings.IsDefault) ? medium.OcrResults.FirstOrDefault(r => r.ResultType == RecogResultTypes.Ocr) : null);
                 // Absent or default settings never trigger completion; only an already stored
                 // result is returned.
                 if (settings == null || settings.IsDefault)
@@ -60,7 +60,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 var missing = MissingInventoryOcrPages(ocr, pageCount, settings.Region);
                 if (missing.Count > 0)
                 {
-                    _progress?.Report(new ProgressMessage($"Completing Inventory OCR profile '{settings.Name}' for page(s): {string.Join(", ", missing)}.", _processId, ProgressTypes.Status));
+                    _progress?.Report(new ProgressMessage($"Completing Inventory OCR profile '{settings.Name}' for page(s): {string.Join(", ", missing)}.", _processId, ProgressTypes.Normal));
                     // Work on a copy so the fresh extraction never writes into the stored medium.
                     // Its OcrResults list is emptied because the Excel branch of
                     // HandleUseExistingText would otherwise hand back the stored result instead of
@@ -69,16 +69,16 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                     selectedPages.OcrResults = new();
                     var selectedDoc = new WorkflowDocument(doc.OriginalFileName, selectedPages);
                     OcrResult generated = null;
-                    if (mode != LocatorOcrTypes.UseAdvancedOcr && CreateExistingTextSettings(settings) is { } existingText)
+                    if (mode != LocatorOcrTypes.AlwaysUseAbbyy && CreateExistingTextSettings(settings) is { } existingText)
                         generated = HandleUseExistingText(selectedDoc, selectedPages, CreateOcrSettingsForPages(existingText, missing));
                     // Page numbers are 1-based and PageIndex is 0-based. A page still lacks text
                     // if extraction produced nothing for it.
                     var still = missing.Where(p => generated == null || !PageContainsText(generated, p - 1)).ToArray();
                     // In UseExistingText mode the engine is never run, so pages still lacking text
                     // stay missing without an error.
-                    if (still.Length > 0 && mode != LocatorOcrTypes.UseExistingText)
+                    if (still.Length > 0 && mode != LocatorOcrTypes.ExistingTextOnly)
                     {
-                        if (settings.OcrEngineType == OcrEngineTypes.UseAbbyy)
+                        if (settings.OcrEngineType == OcrEngineTypes.Abbyy)
                         {
                             var advanced = PerformAdvancedOcr(selectedDoc, settings, process, still);
                             // PerformAdvancedOcr turns every exception, cancellation included,
@@ -105,7 +105,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                     }
                     if (generated != null)
                     {
-                        if (ocr == null) medium.OcrResults.Add(ocr = new OcrResult { ProfileId = profileId, ResultType = RecogResultTypes.OcrPageResult, MediaFileName = medium.FileName });
+                        if (ocr == null) medium.OcrResults.Add(ocr = new OcrResult { ProfileId = profileId, ResultType = RecogResultTypes.Ocr, MediaFileName = medium.FileName });
                         // Only the missing pages are merged, so pages already stored on the medium
                         // keep their content.
                         MergeOcrPages(ocr, generated, missing);
@@ -204,8 +204,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 // profile id is preferred over one with an empty id.
                 var firstMedium = doc.Media[0];
                 var firstOcruvt = firstMedium.OcrResults
-                    .FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult && p.ProfileId != Guid.Empty)
-                    ?? firstMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult);
+                    .FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty)
+                    ?? firstMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
 
                 if (firstOcruvt != null)
                 {
@@ -220,7 +220,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             if (advancedOcrSettings == null)
                 return existingProfileResults;
 
-            if (locatorOcrType != LocatorOcrTypes.UseAdvancedOcr)
+            if (locatorOcrType != LocatorOcrTypes.AlwaysUseAbbyy)
             {
                 // Existing-text extraction covers only the first medium, even when allMedia is
                 // set.
@@ -228,7 +228,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 if (existingTextResult != null)
                 {
                     // Only Auto mode fills pages that lack text with Advanced OCR.
-                    if (locatorOcrType == LocatorOcrTypes.Auto)
+                    if (locatorOcrType == LocatorOcrTypes.UseAdvancedIfNoTextExists)
                         existingTextResult = CompletePartialExistingTextWithAdvancedOcr(
                             doc,
                             doc.Media[0],
@@ -242,10 +242,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
 
                 // UseExistingText mode never falls back to the engine; it returns an empty list
                 // with a warning.
-                if (locatorOcrType == LocatorOcrTypes.UseExistingText)
+                if (locatorOcrType == LocatorOcrTypes.ExistingTextOnly)
                 {
                     _progress?.Report(new ProgressMessage(
-                        $"No usable existing text OCR result was available for '{Path.GetFileName(doc.StoredFullName)}'. Advanced OCR will not be executed because the locator OCR mode is '{EnumHelper.Description(locatorOcrType)}'. Select '{EnumHelper.Description(LocatorOcrTypes.Auto)}' with an Advanced OCR profile to OCR image-only documents.",
+                        $"No usable existing text OCR result was available for '{Path.GetFileName(doc.StoredFullName)}'. Advanced OCR will not be executed because the locator OCR mode is '{EnumHelper.Description(locatorOcrType)}'. Select '{EnumHelper.Description(LocatorOcrTypes.UseAdvancedIfNoTextExists)}' with an Advanced OCR profile to OCR image-only documents.",
                         _processId,
                         ProgressTypes.Warning));
 
@@ -255,7 +255,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 _progress?.Report(new ProgressMessage(
                     $"No usable existing text OCR result was available for '{Path.GetFileName(doc.StoredFullName)}'. Trying Advanced OCR fallback with profile '{advancedOcrSettings.Name}'.",
                     _processId,
-                    ProgressTypes.Status));
+                    ProgressTypes.Normal));
             }
 
             var mediaCount = allMedia
@@ -313,15 +313,15 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 _progress?.Report(new ProgressMessage(
                     $"Existing text was found on {pagesWithText.Count} of {pageNumbers.Count} pages to process for '{Path.GetFileName(doc.StoredFullName)}'. Advanced OCR will not be executed.",
                     _processId,
-                    ProgressTypes.Status));
+                    ProgressTypes.Normal));
 
                 return existingTextResult;
             }
 
-            if (ocrSettings.OcrEngineType != OcrEngineTypes.UseAbbyy)
+            if (ocrSettings.OcrEngineType != OcrEngineTypes.Abbyy)
             {
                 _progress?.Report(new ProgressMessage(
-                    $"Advanced OCR fallback was requested for '{Path.GetFileName(doc.StoredFullName)}' because existing text was found on only {pagesWithText.Count} of {pageNumbers.Count} pages to process, but OCR profile '{ocrSettings.Name}' uses engine '{EnumHelper.Description(ocrSettings.OcrEngineType)}'. ABBYY will not be executed. Use an OCR profile with engine '{EnumHelper.Description(OcrEngineTypes.UseAbbyy)}'.",
+                    $"Advanced OCR fallback was requested for '{Path.GetFileName(doc.StoredFullName)}' because existing text was found on only {pagesWithText.Count} of {pageNumbers.Count} pages to process, but OCR profile '{ocrSettings.Name}' uses engine '{EnumHelper.Description(ocrSettings.OcrEngineType)}'. ABBYY will not be executed. Use an OCR profile with engine '{EnumHelper.Description(OcrEngineTypes.Abbyy)}'.",
                     _processId,
                     ProgressTypes.Warning));
 
@@ -331,7 +331,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             _progress?.Report(new ProgressMessage(
                 $"Existing text was found on {pagesWithText.Count} of {pageNumbers.Count} pages to process for '{Path.GetFileName(doc.StoredFullName)}'. Running Advanced OCR only for page(s): {string.Join(", ", missingPages)}.",
                 _processId,
-                ProgressTypes.Status));
+                ProgressTypes.Normal));
 
             // A null result has already been reported inside PerformAdvancedOcr, so the existing
             // text is returned unchanged.
@@ -360,7 +360,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 var medium = doc.Media[mediaIndex];
                 // Falls back to any result type stored under this profile id.
                 var ocruvt = medium.OcrResults
-                    .FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult && p.ProfileId == ocrSettingsId)
+                    .FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
                     ?? medium.OcrResults.FirstOrDefault(p => p.ProfileId == ocrSettingsId);
 
                 if (ocruvt != null)
@@ -399,8 +399,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             var medium = doc.Media[0];
             // A result with no profile id is accepted as a fallback. EnsureExistingTextProfile
             // then stamps it in place with this profile's id, so later lookups find it by id.
-            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult && p.ProfileId == ocrSettingsId)
-                ?? medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult && p.ProfileId == Guid.Empty);
+            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
+                ?? medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == Guid.Empty);
 
             if (ocruvt != null)
             {
@@ -446,7 +446,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 return null;
 
             // The result is modified in place, not copied.
-            ocrResult.ResultType = RecogResultTypes.OcrPageResult;
+            ocrResult.ResultType = RecogResultTypes.Ocr;
             ocrResult.MediaFileName = string.IsNullOrWhiteSpace(ocrResult.MediaFileName)
                 ? mediaFileName
                 : ocrResult.MediaFileName;
@@ -514,7 +514,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             OcrSettings ocrSettings,
             IDocumentProcess docProcess)
         {
-            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.OcrPageResult && p.ProfileId == ocrSettingsId)
+            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
                 ?? medium.OcrResults.FirstOrDefault(p => p.ProfileId == ocrSettingsId);
 
             // A stored result is reused only if some page has text; one without text is
@@ -527,14 +527,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 _progress?.Report(new ProgressMessage(
                     $"Existing OCR result for '{Path.GetFileName(doc.StoredFullName)}' with profile '{ocrSettings.Name}' contains no text. Regenerating with Advanced OCR.",
                     _processId,
-                    ProgressTypes.Status));
+                    ProgressTypes.Normal));
             }
 
             // Only ABBYY profiles are run here; any other engine returns null after a warning.
-            if (ocrSettings.OcrEngineType != OcrEngineTypes.UseAbbyy)
+            if (ocrSettings.OcrEngineType != OcrEngineTypes.Abbyy)
             {
                 _progress?.Report(new ProgressMessage(
-                    $"Advanced OCR fallback was requested for '{Path.GetFileName(doc.StoredFullName)}', but OCR profile '{ocrSettings.Name}' uses engine '{EnumHelper.Description(ocrSettings.OcrEngineType)}'. ABBYY will not be executed. Use an OCR profile with engine '{EnumHelper.Description(OcrEngineTypes.UseAbbyy)}'.",
+                    $"Advanced OCR fallback was requested for '{Path.GetFileName(doc.StoredFullName)}', but OCR profile '{ocrSettings.Name}' uses engine '{EnumHelper.Description(ocrSettings.OcrEngineType)}'. ABBYY will not be executed. Use an OCR profile with engine '{EnumHelper.Description(OcrEngineTypes.Abbyy)}'.",
                     _processId,
                     ProgressTypes.Warning));
 
@@ -568,7 +568,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 // A null or empty page list processes the whole document with the unchanged
                 // settings.
                 var ocrSettings2 = pageNumbers != null && pageNumbers.Any() ? CreateOcrSettingsForPages(ocrSettings, pageNumbers) : ocrSettings;
-                var ocrResults = ocrSettings2.OcrEngineType == OcrEngineTypes.UseAbbyy
+                var ocrResults = ocrSettings2.OcrEngineType == OcrEngineTypes.Abbyy
                     ? AbbyyEngineServiceFactory.Create().PerformRecognition(
                         doc.StoredFullName,
                         ocrSettings2,
@@ -741,7 +741,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 .OrderBy(page => page.PageIndex)
                 .ToList();
 
-            target.ResultType = RecogResultTypes.OcrPageResult;
+            target.ResultType = RecogResultTypes.Ocr;
         }
 
         private static List<int> GetProcessPageNumbers(
@@ -826,10 +826,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                     // Unlike the other formats, a stored page result for Excel on the first medium
                     // is reused before reading the file.
                     var generatedExcelResult = doc.Media[0].OcrResults.FirstOrDefault(
-                        p => p.ResultType == RecogResultTypes.OcrPageResult
+                        p => p.ResultType == RecogResultTypes.Ocr
                              && p.ProfileId == ocrSettings.Id)
                         ?? doc.Media[0].OcrResults.FirstOrDefault(
-                            p => p.ResultType == RecogResultTypes.OcrPageResult
+                            p => p.ResultType == RecogResultTypes.Ocr
                                  && p.ProfileId == Guid.Empty);
 
                     if (generatedExcelResult != null)

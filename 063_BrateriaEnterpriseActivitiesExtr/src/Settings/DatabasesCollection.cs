@@ -261,10 +261,10 @@ public class DatabasesCollection
             case DatabaseTypes.Dictionary:
                 list = Dictionaries;
                 break;
-            case DatabaseTypes.Local:
+            case DatabaseTypes.LocalDatabase:
                 list = LocalDatabases;
                 break;
-            case DatabaseTypes.Relational:
+            case DatabaseTypes.RelationalDatabase:
                 list = RelationalDatabases;
                 break;
             default:
@@ -333,10 +333,10 @@ public class DatabasesCollection
             case DatabaseTypes.Dictionary:
                 list = Dictionaries;
                 break;
-            case DatabaseTypes.Local:
+            case DatabaseTypes.LocalDatabase:
                 list = LocalDatabases;
                 break;
-            case DatabaseTypes.Relational:
+            case DatabaseTypes.RelationalDatabase:
                 list = RelationalDatabases;
                 break;
             default:

@@ -105,7 +105,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             {
                 // always defaulted to variable after none variable type has been destroyed by loosing locator with fields type
                 if (Locator == null || Locator.LocatorType != LocatorTypes.TableLocator)
-                    _targetType = TargetTypes.Variable;
+                    _targetType = TargetTypes.Document;
 
                 // Returns Variable unless a table locator is linked.
                 return _targetType;
@@ -142,7 +142,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             LocatorId = Guid.Empty;
 
             // only for tables
-            if (searchType == SearchTypes.Table)
+            if (searchType == SearchTypes.SearchTable)
             {
                 // These values reset the alternative settings to MaxAlternatives 0, index 1 and no
                 // merging. With MaxAlternatives at 0 and no merging, IsTable is true.
@@ -506,20 +506,20 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
                     // The locator is added to the global collection and then relinked to its
                     // stored id. The locator field id is restored as well, so the field points
                     // into the pasted locator.
-                    case RulePasteLogic.AddNew:
+                    case RulePasteLogic.Keep:
                         // The two paste modes differ only in the flag passed to AddItemGlobal.
                         LocatorsCollection.AddItemGlobal(StoredLocator, false);
                         LocatorId = StoredLocator.Id;
                         LocatorFieldId = StoredLocatorFieldId.Value; // store fields as well we always want the correct locatorfield on an extractionfield
                         break;
-                    case RulePasteLogic.CopyPaste:
+                    case RulePasteLogic.Duplicate:
                         LocatorsCollection.AddItemGlobal(StoredLocator, true);
                         LocatorId = StoredLocator.Id;
                         LocatorFieldId = StoredLocatorFieldId.Value; // store fields as well we always want the correct locatorfield on an extractionfield
                         break;
                     // The id stays the same when a locator is replaced, so only the locator field
                     // id needs restoring.
-                    case RulePasteLogic.Update:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(StoredLocator);
                         LocatorFieldId = StoredLocatorFieldId.Value; // store fields when updating
                         break;
@@ -605,18 +605,18 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             }
             
             // no locator field selected for table locator
-            if (SearchType == SearchTypes.Table && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchTable && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a table locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for zone locator
-            if (SearchType == SearchTypes.Zone && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchZone && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a zone locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
             // valid tab stop values for zone locator
-            if (SearchType == SearchTypes.Zone && Locator != null)
+            if (SearchType == SearchTypes.SearchZone && Locator != null)
             {
                 // A zone locator yields exactly one item. Only the range 1-1, with no merging and
                 // a non-batch field type, passes this check.
@@ -627,25 +627,25 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             }
 
             // no locator field selected for database locator
-            if (SearchType == SearchTypes.Database && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchDatabase && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a database locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for function file locator
-            if (SearchType == SearchTypes.Function && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchFunctionFile && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a functionfile locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for classification locator
-            if (SearchType == SearchTypes.Classification && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchClassifier && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a classification locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for selection list locator
-            if (((new SearchTypes[] {SearchTypes.SelectionList, SearchTypes.SelectionListModel, SearchTypes.OnnxClassifier}).Contains(SearchType)) && Locator != null && LocatorField == null)
+            if (((new SearchTypes[] {SearchTypes.SearchSelectionList, SearchTypes.SearchSelectionListClassification, SearchTypes.SearchOnnxClassifier}).Contains(SearchType)) && Locator != null && LocatorField == null)
             {
                 // The selection list, selection list model and ONNX classifier search types share
                 // this one message.
@@ -653,25 +653,25 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             }
 
             // no locator field selected for NLP locator
-            if (SearchType == SearchTypes.Nlp && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchNlp && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a NLP locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for invoice locator
-            if (SearchType == SearchTypes.Invoice && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchInvoice && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has an invoice locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for trainable locator
-            if (SearchType == SearchTypes.Trainable && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchTrainable && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a trainable locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }
 
             // no locator field selected for mailheader locator
-            if (SearchType == SearchTypes.MailHeader && Locator != null && LocatorField == null)
+            if (SearchType == SearchTypes.SearchMailHeader && Locator != null && LocatorField == null)
             {
                 results.Add(new ValidateResult("Field '" + Name + "' has a mailheader locator selected but no locator field", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Field, parentIds));
             }

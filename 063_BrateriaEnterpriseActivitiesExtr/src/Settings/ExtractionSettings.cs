@@ -134,7 +134,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       List<ValidateResult> validateResultList = new List<ValidateResult>();
       // The script class check runs only while the executing assembly is NotSet.
-      if (Global.ExecutingAssembly == ExecutingAssembly.NotSet)
+      if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
       {
         string scriptClassValidationError = ScriptHandler.GetScriptClassValidationError(this.Name, "Extraction");
         if (scriptClassValidationError != null)
@@ -200,10 +200,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         switch (logic)
         {
-          case RulePasteLogic.AddNew:
+          case RulePasteLogic.Keep:
             ScriptHandler.AddDocument("Extraction", this.Name, this.StoredScript, false, true);
             break;
-          case RulePasteLogic.AddRename:
+          case RulePasteLogic.Duplicate:
             ScriptHandler.AddDocument("Extraction", this.Name, this.StoredScript, true, true);
             break;
           case RulePasteLogic.Overwrite:

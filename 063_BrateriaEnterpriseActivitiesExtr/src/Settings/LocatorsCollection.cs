@@ -310,49 +310,49 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             // property, and entries in AllItems and GetItem. Otherwise it throws.
             switch (item.LocatorType)
             {
-                case LocatorTypes.Barcode:
+                case LocatorTypes.BarcodeLocator:
                     items = BarcodeLocators;
                     break;
-                case LocatorTypes.Pattern:
+                case LocatorTypes.FormatLocator:
                     items = FormatLocators;
                     break;
-                case LocatorTypes.Table:
+                case LocatorTypes.TableLocator:
                     items = TableLocators;
                     break;
                 case LocatorTypes.MailHeader:
                     items = MailHeaderLocators;
                     break;
-                case LocatorTypes.Zone:
+                case LocatorTypes.ZoneLocator:
                     items = ZoneLocators;
                     break;
-                case LocatorTypes.Database:
+                case LocatorTypes.DatabaseLocator:
                     items = DatabaseLocators;
                     break;
-                case LocatorTypes.Script:
+                case LocatorTypes.ScriptLocator:
                     items = ScriptLocators;
                     break;
-                case LocatorTypes.Combo:
+                case LocatorTypes.ComboLocator:
                     items = ComboLocators;
                     break;
-                case LocatorTypes.Trainable:
+                case LocatorTypes.TrainableLocator:
                     items = TrainableLocators;
                     break;
-                case LocatorTypes.Invoice:
+                case LocatorTypes.AmountLocator:
                     items = InvoiceLocators;
                     break;
-                case LocatorTypes.FunctionPointer:
+                case LocatorTypes.FunctionFileLocator:
                     items = FunctionFileLocators;
                     break;
-                case LocatorTypes.Class:
+                case LocatorTypes.Classifier:
                     items = ClassLocators;
                     break;
                 case LocatorTypes.Nlp:
                     items = NlpLocators;
                     break;
-                case LocatorTypes.Person:
+                case LocatorTypes.PersonLocator:
                     items = PersonLocators;
                     break;
-                case LocatorTypes.Signature:
+                case LocatorTypes.SignatureLocator:
                     items = SignatureLocators;
                     break;
                 case LocatorTypes.ContentMatch:
@@ -422,49 +422,49 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             List<BaseLocator> items;
             switch (item.LocatorType)
             {
-                case LocatorTypes.Barcode:
+                case LocatorTypes.BarcodeLocator:
                     items = BarcodeLocators;
                     break;
-                case LocatorTypes.Pattern:
+                case LocatorTypes.FormatLocator:
                     items = FormatLocators;
                     break;
-                case LocatorTypes.Table:
+                case LocatorTypes.TableLocator:
                     items = TableLocators;
                     break;
                 case LocatorTypes.MailHeader:
                     items = MailHeaderLocators;
                     break;
-                case LocatorTypes.Zone:
+                case LocatorTypes.ZoneLocator:
                     items = ZoneLocators;
                     break;
-                case LocatorTypes.Database:
+                case LocatorTypes.DatabaseLocator:
                     items = DatabaseLocators;
                     break;
-                case LocatorTypes.Script:
+                case LocatorTypes.ScriptLocator:
                     items = ScriptLocators;
                     break;
-                case LocatorTypes.Combo:
+                case LocatorTypes.ComboLocator:
                     items = ComboLocators;
                     break;
-                case LocatorTypes.Trainable:
+                case LocatorTypes.TrainableLocator:
                     items = TrainableLocators;
                     break;
-                case LocatorTypes.Invoice:
+                case LocatorTypes.AmountLocator:
                     items = InvoiceLocators;
                     break;
-                case LocatorTypes.FunctionPointer:
+                case LocatorTypes.FunctionFileLocator:
                     items = FunctionFileLocators;
                     break;
-                case LocatorTypes.Class:
+                case LocatorTypes.Classifier:
                     items = ClassLocators;
                     break;
                 case LocatorTypes.Nlp:
                     items = NlpLocators;
                     break;
-                case LocatorTypes.Person:
+                case LocatorTypes.PersonLocator:
                     items = PersonLocators;
                     break;
-                case LocatorTypes.Signature:
+                case LocatorTypes.SignatureLocator:
                     items = SignatureLocators;
                     break;
                 case LocatorTypes.ContentMatch:

@@ -36,7 +36,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
                 _engineLoader.Engine.LoadModule(FREngineModuleEnum.FREngineModule_BarcodeReader);
 
                 // A server always uses the fixed key; elsewhere the designer key when it is set.
-                if (Global.ExecutingAssembly == ExecutingAssembly.Server)
+                if (Global.ExecutingAssembly == ExecutingAssembly.Service)
                     SetLicense(Global.AbbyyLicenseKeyFixed);
                 else if (!string.IsNullOrWhiteSpace(Global.AbbyyLicenseKeyDesigner))
                     SetLicense(Global.AbbyyLicenseKeyDesigner);

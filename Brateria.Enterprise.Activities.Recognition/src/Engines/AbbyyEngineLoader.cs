@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
             // An explicit folder wins, then the designer folder outside the server, then the
             // configured default.
             CurrentAbbyyFolder = Global.AbbyyFolder;
-            if (Global.ExecutingAssembly != ExecutingAssembly.Server && !string.IsNullOrWhiteSpace(Global.AbbyyFolderDesigner))
+            if (Global.ExecutingAssembly != ExecutingAssembly.Service && !string.IsNullOrWhiteSpace(Global.AbbyyFolderDesigner))
                 CurrentAbbyyFolder = Global.AbbyyFolderDesigner;
             if (!string.IsNullOrWhiteSpace(folder))
                 CurrentAbbyyFolder = folder;

@@ -53,7 +53,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
                         frDocument.AddImageFile(file, null, null);
                         frDocument.Process(null);
 
-                        var result = new OcrResult() { MediaFileName = file, ProfileId = settings.Id, ResultType = settings is BarcodeSettings ? RecogResultTypes.Barcode : RecogResultTypes.OcrPageResult };
+                        var result = new OcrResult() { MediaFileName = file, ProfileId = settings.Id, ResultType = settings is BarcodeSettings ? RecogResultTypes.Barcode : RecogResultTypes.Ocr };
                         for (int i = 0; i < frDocument.Pages.Count; i++)
                         {
                             if (includedPages != null && !includedPages.Contains(i))

@@ -23,7 +23,7 @@ public class FlowConditionTypeScript : ActivityProcessTypeScript
             results.Add(new ValidateResult("Flow condition script class cannot be empty"));
 
         //can only validate script on IGT
-        if (Global.ExecutingAssembly == ExecutingAssembly.IGTScriptHandler)
+        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
         {
             // The class is only checked against the scripts in IGTScriptHandler, and a failure is
             // reported as a warning.
@@ -62,13 +62,13 @@ public class FlowConditionTypeScript : ActivityProcessTypeScript
         // Other values do nothing.
         switch (itemLogic)
         {
-            case RulePasteLogic.RulesKeep:
+            case RulePasteLogic.Keep:
                 global::Brateria.Enterprise.Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                 break;
-            case RulePasteLogic.RuleCopy:
+            case RulePasteLogic.Duplicate:
                 ScriptClass = global::Brateria.Enterprise.Scripting.ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                 break;
-            case RulePasteLogic.RuleOverwrite:
+            case RulePasteLogic.Overwrite:
                 global::Brateria.Enterprise.Scripting.ScriptHandler.OverwriteDocument(FolderName, ScriptClass, StoredScript);
                 break;
         }

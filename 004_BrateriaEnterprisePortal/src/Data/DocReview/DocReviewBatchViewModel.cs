@@ -73,11 +73,11 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         protected internal override bool HasGeneralClaim(ClaimTypesGeneral claim) =>
             ClaimsGroup.HasGeneralClaim(claim, WorkflowId)
-            || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.Administrator, WorkflowId);
+            || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.DrAdminButtons, WorkflowId);
 
-        protected override ActivityTypes ModuleActivityType => ActivityTypes.DocumentReview;
+        protected override ActivityTypes ModuleActivityType => ActivityTypes.DocReview;
 
-        protected override ActivityTypes NextBatchActivityType => ActivityTypes.ClassificationCertainty;
+        protected override ActivityTypes NextBatchActivityType => ActivityTypes.DocReview;
 
         protected override string? GetAutoSaveTempFilesFolder(BaseDocumentProcess proc) =>
             proc.ExternalActivityImagesPath;
@@ -1275,13 +1275,13 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                     {
                         // Need to notify any registered scripts of the batch being closed.
                         GenerateMissingAlternatives();
-                        var closeResult = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.DocumentReviewComplete);
+                        var closeResult = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Completed);
 
                         if (closeResult)
                         {
                             // Feedback is confirmed before the state is saved.
                             DocReviewFeedback.ConfirmBatch(Documents.Select(item => item.Document), Settings);
-                            await SaveBatchState(CurrentExternalObjectPath, ActivityStates.DocumentReviewComplete, note, completeBatch: true);
+                            await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Completed, note, completeBatch: true);
                         }
                     }
 
@@ -1349,7 +1349,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                 if (DocProcess != null)
                 {
                     // Need to notify any registered scripts of the batch being deleted.
-                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Deleted, ignoreScriptError))
+                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Delete, ignoreScriptError))
                     {
                         if (moveToProcessedFolder && Directory.Exists(CurrentExternalObjectPath))
                         {
@@ -1358,12 +1358,12 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
 
 
                             // Just set the state of the batch...
-                            await SaveBatchState(currentDir, ActivityStates.Deleted, note, false);
+                            await SaveBatchState(currentDir, ActivityStates.Delete, note, false);
                         }
                         else
                         {
                             // Just set the state of the batch...
-                            await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Deleted, note);
+                            await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Delete, note);
                         }
                     }
                     StateHasChanged();

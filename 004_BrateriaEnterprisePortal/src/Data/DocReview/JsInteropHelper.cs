@@ -106,7 +106,7 @@ public class JsInteropHelper : IDisposable
                     break;
                 case 69: //'e'
                     // The toggle works only with the EasyConfigMode claim and requests no redraw.
-                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.EasyConfigMode))
+                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.DrAdminButtons))
                         ViewModel.IsShowAdminButtons = !ViewModel.IsShowAdminButtons;
                     break;
             }

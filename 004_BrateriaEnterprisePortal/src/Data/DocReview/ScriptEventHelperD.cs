@@ -16,7 +16,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
     {
         public ScriptEventHelperD(DocReviewBatchViewModel parent) : base(parent)
         {
-            SourceApplication = SourceApplications.DocReview;
+            SourceApplication = SourceApplications.DocumentReviewModule;
         }
 
         // Callback to update left side fields
@@ -28,7 +28,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         protected internal override void ProcessDocumentLoaded(WorkflowDocument doc, string scriptName)
         {
-            if (Global.ExecutingAssembly == ExecutingAssembly.Legacy) return;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return;
 
             if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -66,7 +66,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         protected internal override void ProcessDocumentValidated(WorkflowDocument doc, string scriptName)
         {
-            if (Global.ExecutingAssembly == ExecutingAssembly.Legacy) return;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return;
 
             if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -102,7 +102,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         internal bool ProcessBeforeDocumentReclassified(WorkflowDocument doc, string scriptName, string newType)
         {
-            if (Global.ExecutingAssembly == ExecutingAssembly.Legacy) return false;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return false;
 
             if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -138,7 +138,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         internal void ProcessAfterDocumentReclassified(WorkflowDocument doc, string scriptName, string oldType)
         {
-            if (Global.ExecutingAssembly == ExecutingAssembly.Legacy) return;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return;
 
             if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -201,7 +201,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         protected internal override bool ProcessBatchClosed(IDocumentProcess batch, string scriptName, ActivityStates state)
         {
-            if (Global.ExecutingAssembly == ExecutingAssembly.Legacy) return true;
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer) return true;
 
             if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -241,7 +241,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             if (t == null) return;
 
             var s = (ValidationScriptBase)Activator.CreateInstance(t);
-            s.SourceApplication = SourceApplications.ImageViewer;
+            s.SourceApplication = SourceApplications.DocumentReviewModule;
             s.Batch = new SCProcess();
             s.Batch.Initialize(DocProcess);
             s.Document_AfterSplit(new SCDocument(newDoc), new SCDocument(oldDoc), isClear);

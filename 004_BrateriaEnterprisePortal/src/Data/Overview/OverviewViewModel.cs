@@ -106,7 +106,7 @@ namespace Brateria.Enterprise.Portal.Data.Overview
                     {
                         translation = GetTranslation("Activity_Status_Completed");
                     }
-                    else if (item.ProcessState != ProcessStates.Finished)
+                    else if (item.ProcessState != ProcessStates.Processed)
                     {
                         if (item.ActivityState == ActivityStates.Error)
                         {
@@ -114,7 +114,7 @@ namespace Brateria.Enterprise.Portal.Data.Overview
                         }
                         else if (!item.IsExternalActivityFinished)
                         {
-                            if (item.ActivityType == ActivityTypes.Drop && item.ActivityState == ActivityStates.Free)
+                            if (item.ActivityType == ActivityTypes.Import && item.ActivityState == ActivityStates.Ready)
                             {
                                 translation = GetTranslation("Activity_Status_Imported");
                             }
@@ -135,18 +135,18 @@ namespace Brateria.Enterprise.Portal.Data.Overview
                         // fall back to Processing1.
                         translation = item.ActivityState switch
                         {
-                            ActivityStates.Free => item.ActivityType switch
+                            ActivityStates.Ready => item.ActivityType switch
                             {
-                                ActivityTypes.ImportZoning or ActivityTypes.ZoneSelection => GetTranslation("ModuleZoneSelection_Ready"),
-                                ActivityTypes.ImportDetection or ActivityTypes.Validation => GetTranslation("ModuleValidation"),
-                                ActivityTypes.ImportForm or ActivityTypes.DocReview => GetTranslation("ModuleDocReview"),
+                                ActivityTypes.ModuleZoneSelection or ActivityTypes.ZoneSelection => GetTranslation("ModuleZoneSelection_Ready"),
+                                ActivityTypes.ModuleValidation or ActivityTypes.Validation => GetTranslation("ModuleValidation"),
+                                ActivityTypes.ModuleDocReview or ActivityTypes.DocReview => GetTranslation("ModuleDocReview"),
                                 _ => translation,
                             },
-                            ActivityStates.Waiting => item.ActivityType switch
+                            ActivityStates.Suspended => item.ActivityType switch
                             {
-                                ActivityTypes.ImportZoning or ActivityTypes.ZoneSelection => GetTranslation("ModuleZoneSelection_Ready"),
-                                ActivityTypes.ImportDetection or ActivityTypes.Validation => GetTranslation("ModuleValidation"),
-                                ActivityTypes.ImportForm or ActivityTypes.DocReview => GetTranslation("ModuleDocReview"),
+                                ActivityTypes.ModuleZoneSelection or ActivityTypes.ZoneSelection => GetTranslation("ModuleZoneSelection_Ready"),
+                                ActivityTypes.ModuleValidation or ActivityTypes.Validation => GetTranslation("ModuleValidation"),
+                                ActivityTypes.ModuleDocReview or ActivityTypes.DocReview => GetTranslation("ModuleDocReview"),
                                 _ => translation,
                             },
                             ActivityStates.Error => GetTranslation("Activity_Status_Error"),
@@ -154,9 +154,9 @@ namespace Brateria.Enterprise.Portal.Data.Overview
                             ActivityStates.Rejected => GetTranslation("Activity_Status_Rejected"),
                             ActivityStates.Completed => item.ActivityType switch
                             {
-                                ActivityTypes.ImportZoning or ActivityTypes.ZoneSelection => GetTranslation("Activity_Status_Processing3"),
-                                ActivityTypes.ImportDetection or ActivityTypes.Validation => GetTranslation("Activity_Status_Processing3"),
-                                ActivityTypes.ImportForm or ActivityTypes.DocReview => GetTranslation("Activity_Status_Processing3"),
+                                ActivityTypes.ModuleZoneSelection or ActivityTypes.ZoneSelection => GetTranslation("Activity_Status_Processing3"),
+                                ActivityTypes.ModuleValidation or ActivityTypes.Validation => GetTranslation("Activity_Status_Processing3"),
+                                ActivityTypes.ModuleDocReview or ActivityTypes.DocReview => GetTranslation("Activity_Status_Processing3"),
                                 _ => translation,
                             },
                             _ => GetTranslation("Activity_Status_Processing1"),

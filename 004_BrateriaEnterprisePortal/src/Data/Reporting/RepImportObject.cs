@@ -20,7 +20,7 @@ namespace Brateria.Enterprise.Portal.Data.Reporting
         /// Shows "N/A" when no export activity is recorded or it is None. Otherwise shows the
         /// enum's description text.
         /// </summary>
-        public string ExportActivityString => LastExportActivity.HasValue && LastExportActivity != ActivityTypes.None
+        public string ExportActivityString => LastExportActivity.HasValue && LastExportActivity != ActivityTypes.Import
             ? LastExportActivity.Description() 
             : "N/A";
         public decimal? Size { get; set; }

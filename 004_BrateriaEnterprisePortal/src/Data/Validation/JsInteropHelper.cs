@@ -104,19 +104,19 @@ public class JsInteropHelper : IDisposable
                     }
                     return;
                 case 69:
-                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.EditPresetValues))
+                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.ValAdminButtons))
                     {
                         ViewModel.IsShowAdminButtons = !ViewModel.IsShowAdminButtons;
                     }
                     return;
                 case 78:
-                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.RetrainValues))
+                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.ValTraining))
                     {
                         ViewModel.FieldsViewModel?.SelectedField?.PreventExtraction();
                     }
                     return;
                 case 85:
-                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.RetrainValues))
+                    if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.ValTraining))
                     {
                         ViewModel.FieldsViewModel?.SelectedField?.UntrainField();
                     }

@@ -27,7 +27,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
 
     public ScriptEventHelperV(BaseBatchViewModel parent) : base(parent)
     {
-        SourceApplication = SourceApplications.VALIDATION;
+        SourceApplication = SourceApplications.ValidationModule;
     }
 
     #endregion Constructors
@@ -163,7 +163,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
     {
         // Returns true when not in the portal or when no script matches. False comes only from a
         // script exception.
-        if (Global.ExecutingAssembly is not ExecutingAssembly.PORTAL) return true;
+        if (Global.ExecutingAssembly is not ExecutingAssembly.Portal) return true;
 
         if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -452,7 +452,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
     {
         // This handler and Batch_Closed skip for every host other than PORTAL. The others skip
         // only when ExecutingAssembly has its default value.
-        if (Global.ExecutingAssembly is not ExecutingAssembly.PORTAL) return false;
+        if (Global.ExecutingAssembly is not ExecutingAssembly.Portal) return false;
 
         if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 
@@ -546,7 +546,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
 
         // InitializeScriptBase is not called here, so the script gets only SourceApplication and
         // Batch.
-        script.SourceApplication = SourceApplications.VALIDATION;
+        script.SourceApplication = SourceApplications.ValidationModule;
         script.Batch = new SCProcess();
         script.Batch.Initialize(DocProcess);
 

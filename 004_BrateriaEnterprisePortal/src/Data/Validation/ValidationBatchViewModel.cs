@@ -56,7 +56,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
     {
         // The Creator claim on the workflow grants every general claim, so it passes any check
         // made through this method.
-        return ClaimsGroup.HasGeneralClaim(claim, WorkflowId) || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.Creator, WorkflowId);
+        return ClaimsGroup.HasGeneralClaim(claim, WorkflowId) || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.ValAllActions, WorkflowId);
     }
 
     public bool IsActionsMenuExpanded
@@ -231,7 +231,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                 {
                     value.IsSelected = true;
 
-                    if(setts.ProfileType == ValidationProfileTypes.Global)
+                    if(setts.ProfileType == ValidationProfileTypes.Single)
                     {
                         savedSettings = setts;
                     }
@@ -343,7 +343,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
 
                     ValidationSettings setts = Settings;
 
-                    if (setts.ProfileType == ValidationProfileTypes.Global)
+                    if (setts.ProfileType == ValidationProfileTypes.Single)
                     {
                         savedSettings = setts;
                     }
@@ -397,7 +397,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
     public DocumentPropsDialogViewModelV DocumentPropsDialogVm { get; set; }
 
     protected override ActivityTypes ModuleActivityType => ActivityTypes.Validation;
-    protected override ActivityTypes NextBatchActivityType => ActivityTypes.Verification;
+    protected override ActivityTypes NextBatchActivityType => ActivityTypes.Validation;
     protected override string GetAutoSaveTempFilesFolder(BaseDocumentProcess proc) => proc.ValidationWorkingFolder;
     protected override string GetWorkingFolder(BaseDocumentProcess proc) => proc.ValidationWorkingFolder;
 
@@ -624,9 +624,9 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                         canClose, 
                         canClosePartial, 
                         isPartialVisible, LastProcessNote,
-                        HasGeneralClaim(ClaimTypesGeneral.Delete), 
-                        HasGeneralClaim(ClaimTypesGeneral.MoveToError), 
-                        HasGeneralClaim(ClaimTypesGeneral.Reject)
+                        HasGeneralClaim(ClaimTypesGeneral.ValProcessDelete), 
+                        HasGeneralClaim(ClaimTypesGeneral.ValProcessMoveTo), 
+                        HasGeneralClaim(ClaimTypesGeneral.ValProcessReject)
                     );
                 }
                 else
@@ -703,7 +703,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
 
                 // Set before the empty and invalid checks, so it stays on the process even when
                 // the close is abandoned.
-                if (!HasGeneralClaim(ClaimTypesGeneral.ValidationTraining))
+                if (!HasGeneralClaim(ClaimTypesGeneral.ValTraining))
                 {
                     _docProcess.ValidationTrainingPrevention = true;
                 }
@@ -728,13 +728,13 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                     // Alternatives are generated before the close script, so the script sees them.
                     GenerateMissingAlternatives();
 
-                    bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Closed);
+                    bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Completed);
 
                     // If the close script reports failure, nothing is saved and no message is
                     // shown here.
                     if (success)
                     {
-                        await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Closed, note, true, true);
+                        await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Completed, note, true, true);
                     }
                 }
 
@@ -805,11 +805,11 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                                 doc.Document.IsPartialValidationValid = false;
                             }
 
-                            bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Closed);
+                            bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Completed);
 
                             if (success)
                             {
-                                await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Closed, note, true, true);
+                                await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Completed, note, true, true);
                             }
                         }
                     }
@@ -835,7 +835,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
     {
         try
         {
-            if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.Reject))
+            if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.ValProcessReject))
             {
                 if (IsOperationRunning)
                 {
@@ -881,7 +881,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
         {
             try
             {
-                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.Delete))
+                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.ValProcessDelete))
                 {
                     if (IsOperationRunning)
                     {
@@ -890,7 +890,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                     IsOperationRunning = true;
                     LogInformation("Start BatchDelete " + note);
 
-                    bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.BatchDeleted);
+                    bool success = ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Delete);
 
                     if (!success)
                     {
@@ -898,12 +898,12 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                             GetTranslation("Message_ScriptError_BatchDelete"),
                             async () =>
                             {
-                                await SaveBatchState(CurrentExternalObjectPath, ActivityStates.BatchDeleted, note, false, true);
+                                await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Delete, note, false, true);
                             });
                     }
                     else
                     {
-                        await SaveBatchState(CurrentExternalObjectPath, ActivityStates.BatchDeleted, note, false, true);
+                        await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Delete, note, false, true);
                     }
                     LogDebug("End BatchDelete");
                     IsOperationRunning = false;
@@ -932,7 +932,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
         {
             try
             {
-                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.MoveToError))
+                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.ValProcessMoveTo))
                 {
                     if (IsOperationRunning)
                     {
@@ -982,7 +982,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
         {
             try
             {
-                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.MoveToError))
+                if (DocProcess != null && HasGeneralClaim(ClaimTypesGeneral.ValProcessMoveTo))
                 {
                     if (IsOperationRunning)
                     {

@@ -241,7 +241,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                     {
                         // Without the claim, the method returns before any refresh or
                         // ActiveZoneIntoView request.
-                        if (!ViewModel.HasGeneralClaim(ClaimTypesGeneral.DisplayZones)) return;
+                        if (!ViewModel.HasGeneralClaim(ClaimTypesGeneral.ZsPreviews)) return;
                         //////////////////////////////////////// Image ratio drawing to image
                         var zLeft = Math.Max(Math.Min(startX / vm.ImageWidth, 1), 0);
                         // Edges are clamped but not ordered. A drag up or to the left gives right
@@ -279,7 +279,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                 }
                 if (mouseHandlingMode == MouseHandlingMode.FixedSelection)
                 {
-                    if (!ViewModel.HasGeneralClaim(ClaimTypesGeneral.DisplayZones)) return;
+                    if (!ViewModel.HasGeneralClaim(ClaimTypesGeneral.ZsPreviews)) return;
                     //////////////////////////////////////// Image ratio drawing to image
                     var zLeft = Math.Max(Math.Min(startX / vm.ImageWidth, 1), 0);
                     var zTop = Math.Max(Math.Min(startY / vm.ImageHeight, 1), 0);

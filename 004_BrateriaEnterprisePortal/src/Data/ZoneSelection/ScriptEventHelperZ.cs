@@ -20,7 +20,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
         public ScriptEventHelperZ(BaseBatchViewModel parent) : base(parent)
         {
-            SourceApplication = SourceApplications.ZoneSelection;
+            SourceApplication = SourceApplications.ZoneSelectionModule;
         }
 
         public event Action RefreshFields;
@@ -177,7 +177,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
              Log.Debug("Start ProcessBatchClosed {@batchid} {@scriptname} {@activitystate}", batch.Id, scriptName, state  );
 
             // In DesignStudio, closing always succeeds without running a script.
-            if (Global.ExecutingAssembly == ExecutingAssembly.DesignStudio)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 return true;
             }

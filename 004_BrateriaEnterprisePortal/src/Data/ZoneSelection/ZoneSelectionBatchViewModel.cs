@@ -106,7 +106,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         /// </summary>
         protected internal override bool HasGeneralClaim(ClaimTypesGeneral claim)
         {
-            return ClaimsGroup.HasGeneralClaim(claim, WorkflowId) || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.AllWorkflows, WorkflowId);
+            return ClaimsGroup.HasGeneralClaim(claim, WorkflowId) || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.ZsAllActions, WorkflowId);
         }
 
         internal string LastRefusalGround { get; set; }
@@ -144,7 +144,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                 {
                     LogDebug("Create ActionItems collection");
                     _actionItems = new List<ActionItem>();
-                    if (HasGeneralClaim(ClaimTypesGeneral.ProcessBatchSettings))
+                    if (HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing))
                     {
                         _actionItems.Add(new ActionItem() { Name = "SETDESCRIPTIONVALUE", DisplayName = GetTranslation("Action_SetDescriptionValue"), ToolTip = GetTranslation("Action_SetDescriptionValue_ToolTip"), Icon = "icon-actionsetdisplayvalue", IconWidth = 16, IconHeight = 20 });
                         _actionItems.Add(new ActionItem() { Name = "BLACKLIST", DisplayName = GetTranslation("Action_BlackList"), ToolTip = GetTranslation("Action_BlackList_ToolTip"), Icon = "icon-actionblacklist", IconWidth = 16, IconHeight = 16 });
@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                         _actionItems.Add(new ActionItem() { Name = "UNDO", DisplayName = GetTranslation("Action_Undo"), ToolTip = GetTranslation("Action_Undo_ToolTip"), Icon = "icon-actionundo", IconWidth = 20, IconHeight = 20 });
                     }
                     _actionItems.Add(new ActionItem() { Name = "PAGECOMMENT", DisplayName = GetTranslation("Action_Comment"), ToolTip = GetTranslation("Action_Comment_ToolTip"), Icon = "icon-actionpagecomment", IconWidth = 20, IconHeight = 20 });
-                    if (HasGeneralClaim(ClaimTypesGeneral.ProcessBatchSettings))
+                    if (HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing))
                     {
                         _actionItems.Add(new ActionItem() { Name = "CLEARALLFIELDS", DisplayName = GetTranslation("Action_ClearAllZones"), ToolTip = GetTranslation("Action_ClearAllZones_ToolTip"), Icon = "icon-actionclearallzones", IconWidth = 20, IconHeight = 20, IsDanger = true });
                     }
@@ -512,9 +512,9 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
             {
                 return;
             }
-            var ocrResult = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.ImageToText);
+            var ocrResult = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
             if (medium.ValidationPages == null ||
-                !medium.OcrResults.Any(p => p.ResultType == RecogResultTypes.ImageToText && p.Pages.Count == medium.ValidationPages.Count))
+                !medium.OcrResults.Any(p => p.ResultType == RecogResultTypes.Ocr && p.Pages.Count == medium.ValidationPages.Count))
             {
                 try
                 {
@@ -642,7 +642,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                     // The timestamp is stored before the call so that the value sent with the lock
                     // request is the one this session keeps.
                     this.ActiveSessionTimestamp = DateTime.Now;
-                    var process = await svc.LoadBatchExternal(ClaimsGroup, processId, this.ActiveSessionTimestamp, ActivityTypes.BatchClose);
+                    var process = await svc.LoadBatchExternal(ClaimsGroup, processId, this.ActiveSessionTimestamp, ActivityTypes.ZoneSelection);
                     this.LastProcessNote = process.ProcessNote;
 
                     var objectPath = process.ExternalProcessObjectPath;
@@ -867,7 +867,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                 {
                     var svc = serviceScope.ServiceProvider.GetService<IMonitorService>();
                     this.ActiveSessionTimestamp = DateTime.Now;
-                    var processesListAll = await svc.LoadBatchExternalMulti(ClaimsGroup, processIds, this.ActiveSessionTimestamp, ActivityTypes.BatchClose);
+                    var processesListAll = await svc.LoadBatchExternalMulti(ClaimsGroup, processIds, this.ActiveSessionTimestamp, ActivityTypes.ZoneSelection);
                     var errors = processesListAll.Where(p => p.Value != null).Select(p => GetProcessDisplayId(p.Key)).ToList();
                     if (errors.Any())
                     {
@@ -1331,7 +1331,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         /// </summary>
         public async Task<bool> EnterKeyPressed()
         {
-            if (!HasGeneralClaim(ClaimTypesGeneral.ProcessBatchSettings))
+            if (!HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing))
             {
                 SendError("Message_Error_NoPermission");
                 return false;
@@ -1777,7 +1777,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                         LogError(e, "Error on StoreExtrapolateDossierValues");
                         //continue; optional save to bw
                     }
-                    await SaveBatchState(CurrentExternalObjectPath, ActivityStates.WaitForInput, note, saveChanges, removeAutoSave);
+                    await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Suspended, note, saveChanges, removeAutoSave);
                     LogDebug("End BatchSuspendSingle");
                 }
             }
@@ -1917,7 +1917,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                             DeleteFileWithRetry(tempName);
                         }
                     }
-                    result = await svc.LogEndProcessStep(DocProcess, state, lastProcessNote, ActivityTypes.BatchClose);
+                    result = await svc.LogEndProcessStep(DocProcess, state, lastProcessNote, ActivityTypes.ZoneSelection);
                     if (!result.Succeeded)
                     {
                         throw new Exception("LogEndProcessStep error: " + string.Join("; ", result.Errors.Select(p => p.Description)));
@@ -2035,7 +2035,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
                         SetDetachedDocProcessId(docProcess, doc.OrgProcessId);
 
-                        result = await svc.LogEndProcessStep(docProcess, state, lastProcessNote, ActivityTypes.BatchClose);
+                        result = await svc.LogEndProcessStep(docProcess, state, lastProcessNote, ActivityTypes.ZoneSelection);
                         if (!result.Succeeded)
                         {
                             throw new Exception("LogEndProcessStep error: " + string.Join("; ", result.Errors.Select(p => p.Description)));

@@ -47,9 +47,9 @@ public partial class InventoryDashboardContent
             };
 
             // With direction None the rows keep the order of Summary.ProcessSteps.
-            if (_stepDirection == EvviviaSortDirection.Asc)
+            if (_stepDirection == EvviviaSortDirection.Ascending)
                 rows = rows.OrderBy(key);
-            else if (_stepDirection == EvviviaSortDirection.Desc)
+            else if (_stepDirection == EvviviaSortDirection.Descending)
                 rows = rows.OrderByDescending(key);
 
             // Pages hold 15 rows, with at least one page even when there are no steps: 31 steps

@@ -105,7 +105,7 @@ public sealed class SelectionListConfirmationService(SelectionListAccessService 
                 throw new InvalidOperationException("De ingestelde vervolgstap ontbreekt, is uitgeschakeld of verwijst naar de huidige validatiestap. Er is niets opgeslagen.");
         }
         result.ConfirmedAt = now; db.SelectionListValidationResults.Add(result);
-        SelectionListLeaseService.Transition(db, document, highlighted == null ? DocumentState.Completed : DocumentState.Pending, now, repository.Actor, $"Selection-list confirmation {confirmationId:D}", highlighted?.Id);
+        SelectionListLeaseService.Transition(db, document, highlighted == null ? DocumentState.Completed : DocumentState.Ready, now, repository.Actor, $"Selection-list confirmation {confirmationId:D}", highlighted?.Id);
         // ProcessedAt is set only when the document completes. A document moved to a next step has
         // it cleared.
         document.ProcessedAt = highlighted == null ? now : null; document.ErrorMessage = null;

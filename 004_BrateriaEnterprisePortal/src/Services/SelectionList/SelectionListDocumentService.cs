@@ -49,7 +49,7 @@ public sealed class SelectionListDocumentService
         var catalog = JsonSerializer.Deserialize<SelectionListCatalog>(input.ConfigurationSnapshot.CatalogJson)!;
         var form = new SelectionListForm(sourceMetadata, saved, granted.Actor, ct);
         var manifest = SelectionListPreparationService.ReadManifest(input);
-        var images = input.Artifacts.Where(a => a.Kind == SelectionListArtifactKind.ValidationImage).OrderBy(a => a.PageNumber).ToList();
+        var images = input.Artifacts.Where(a => a.Kind == SelectionListArtifactKind.PageImage).OrderBy(a => a.PageNumber).ToList();
         // Without a manifest, the stored images must be exactly pages 1 to n with no gaps. For
         // example, pages 1, 2, 4 fail, and so does no image at all.
         if (manifest is null && (images.Count == 0 || !images.Select(a => a.PageNumber).SequenceEqual(Enumerable.Range(1, images.Count)))) throw new InvalidDataException("De voorbereide pagina's zijn onvolledig.");
@@ -92,7 +92,7 @@ public sealed class SelectionListDocumentService
         var manifest = SelectionListPreparationService.ReadManifest(input);
         // A stored image for the page is always used before rendering from the PDF, even when the
         // PDF is kept.
-        var image = input.Artifacts.SingleOrDefault(a => a.Kind == SelectionListArtifactKind.ValidationImage && a.PageNumber == page);
+        var image = input.Artifacts.SingleOrDefault(a => a.Kind == SelectionListArtifactKind.PageImage && a.PageNumber == page);
         string path;
         string contentType;
         if (image is not null)
@@ -125,7 +125,7 @@ public sealed class SelectionListDocumentService
             // PageCount 3, page 6 maps to index 1 in that medium's PDF. No match or an overlap
             // makes Single throw.
             var medium = manifest.Media.Single(m => page >= m.FirstPage && page < m.FirstPage + m.PageCount);
-            var pdf = input.Artifacts.Single(a => a.Kind == SelectionListArtifactKind.SourcePdfPreview && a.PageNumber == medium.PdfOrdinal);
+            var pdf = input.Artifacts.Single(a => a.Kind == SelectionListArtifactKind.ViewPdf && a.PageNumber == medium.PdfOrdinal);
             path = await cache.GetAsync(claim, page, (output, token) =>
             {
                 // Manifests from version 2 onwards render with the colour-low path. Older ones use

@@ -204,7 +204,7 @@ public sealed class SelectionListForm
                     }
                     else
                     {
-                        field.Formatter.Execute(Document, result, 0, Progress, cancellation, SrcApplications.UserInterface);
+                        field.Formatter.Execute(Document, result, 0, Progress, cancellation, SrcApplications.ValidationModule);
                         formatted[field.Name] = (Signature(result), [.. result.Alternatives.Select(a => a.IsValidationRuleValid == false ? a.ErrDescription ?? "Formatter failed" : null)]);
                     }
                     if (result.Alternatives.Any(a => a.IsValidationRuleValid == false))
@@ -228,7 +228,7 @@ public sealed class SelectionListForm
                         {
                             var maximum = Settings.DocumentValFields.Where(f => f.ValidationRuleId == rule.Id || f.ValidationRuleId2 == rule.Id)
                                 .Select(f => Result(f.Name)?.Alternatives.Count ?? 0).DefaultIfEmpty(1).Max();
-                            var repetitions = Global.ExecutingAssembly == ExecutingAssembly.OCR ? 1 : maximum;
+                            var repetitions = Global.ExecutingAssembly == ExecutingAssembly.Service ? 1 : maximum;
                             for (var repeat = 0; repeat < repetitions; repeat++)
                                 multi.ExecuteMulti(Document, Document.ExtractionResults.Results, context, 0, Progress, cancellation, Settings, repeat);
                         }
@@ -238,7 +238,7 @@ public sealed class SelectionListForm
                         // Cleared again so this rule does not inherit the previous rule's outcome.
                         foreach (var alternative in result!.Alternatives)
                             alternative.IsValidationRuleValid = null;
-                        rule!.Execute(Document, result!, 0, Progress, cancellation, SrcApplications.UserInterface, context);
+                        rule!.Execute(Document, result!, 0, Progress, cancellation, SrcApplications.ValidationModule, context);
                     }
                     // Stops at the first failing rule, so the second rule never overwrites the
                     // first rule's error.

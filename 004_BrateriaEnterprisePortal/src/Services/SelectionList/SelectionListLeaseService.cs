@@ -172,7 +172,7 @@ public sealed partial class SelectionListLeaseService(SelectionListAccessService
     await InventoryWriteLock.AcquireAsync(db, ct);
     var lease = await RequireAsync(db, granted, claim, ct);
     var doc = await db.Documents.SingleAsync(d => d.Id == claim.DocumentId, ct);
-    Transition(db, doc, DocumentState.Pending, await ServerTime(db, ct), granted.Actor,
+    Transition(db, doc, DocumentState.Ready, await ServerTime(db, ct), granted.Actor,
       "Selection-list validation released.");
     db.Remove(lease);
     await db.SaveChangesAsync(ct);

@@ -46,7 +46,7 @@ public sealed record SelectionListSecurityState(SecurityUser User, IReadOnlyList
         // Only non-admin roles of this tenant count. Labels bound to other inventories or with
         // blank names are dropped.
         return this.Roles
-            .Where(role => role.RoleType == RoleTypes.NonAdmin && role.TenantId == inventory.TenantId && role.InventoryGrants.Any(x => x.InventoryId == inventory.Id))
+            .Where(role => role.RoleType == RoleTypes.Security && role.TenantId == inventory.TenantId && role.InventoryGrants.Any(x => x.InventoryId == inventory.Id))
             .SelectMany(role => role.InventoryGrants.Where(x => x.InventoryId == inventory.Id).SelectMany(x => x.LabelGrants))
             .Where(x => x.Label != null && x.Label.InventoryId == inventory.Id && !string.IsNullOrWhiteSpace(x.Label.Name))
             .Select(x => x.Label!.Name!)

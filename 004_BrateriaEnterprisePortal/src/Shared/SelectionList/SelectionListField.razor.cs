@@ -98,7 +98,7 @@ public class SelectionListField : ComponentBase
             builder.AddComponentParameter(19, "Value", Form.Value(Name, Row));
             builder.AddComponentParameter(20, "ValueChanged", EventCallback.Factory.Create<string>(this, Change));
             // The text is committed on focus out, not on every keystroke, so each edit saves once.
-            builder.AddComponentParameter(21, "UpdateOn", EvviviaUpdateOn.OnFocusOut);
+            builder.AddComponentParameter(21, "UpdateOn", EvviviaUpdateOn.Change);
             builder.AddComponentParameter(22, "ReadOnly", !Form.Editable(Name));
             builder.AddComponentParameter(23, "Multiline", Multiline);
             builder.AddComponentParameter(24, "Rows", 3);

@@ -25,7 +25,7 @@ namespace Brateria.Enterprise.Core.Settings.ActivityConditions
 
             // The script class is checked against the script store only in the BrateriaEnterprise
             // assembly. Elsewhere only emptiness is checked.
-            if (Global.ExecutingAssembly == ExecutingAssembly.BrateriaEnterprise)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 var err = ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
                 if (err != null)
@@ -62,10 +62,10 @@ namespace Brateria.Enterprise.Core.Settings.ActivityConditions
             {
                 // Create keeps the name. Add takes the name returned by AddDocument, which becomes
                 // ScriptClass. Overwrite replaces the existing text, and other values do nothing.
-                case RulePasteLogic.Create:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(ActivityConditionTypeScript.FolderName, ScriptClass, StoredScript, false, true);
                     break;
-                case RulePasteLogic.Add:
+                case RulePasteLogic.Duplicate:
                     ScriptClass = ScriptHandler.AddDocument(ActivityConditionTypeScript.FolderName, ScriptClass, StoredScript, true, true);
                     break;
                 case RulePasteLogic.Overwrite:

@@ -6,8 +6,6 @@ namespace Brateria.Enterprise.Core.Settings.ActivityConditions
     public enum ActivityConditionTypes
     {
         None = 0,
-        Script = 2,
-        NotSet = None,
-        Default = None
+        Script = 2
     }
 }

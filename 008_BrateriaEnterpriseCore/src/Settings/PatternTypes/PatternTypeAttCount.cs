@@ -33,7 +33,7 @@ public class PatternTypeAttCount : RulePatternTypeSimple
     {
         this.AttCountType = attCountType;
         // Count starts at 0, so a new rule matches as soon as one attachment is counted.
-        this.CompareLogic = CompareLogic.MoreThan;
+        this.CompareLogic = CompareLogic.Larger;
     }
 
     public CompareLogic CompareLogic { get; set; }
@@ -59,24 +59,24 @@ public class PatternTypeAttCount : RulePatternTypeSimple
             case AttCountTypes.Include:
                 switch (CompareLogic)
                 {
-                    case CompareLogic.MoreThan:
+                    case CompareLogic.Larger:
                         // MailAttachmentTypes.All accepts every child whatever its type. The name
                         // test runs only after the type test passes.
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() > Count;
-                    case CompareLogic.MoreThanEqua:
+                    case CompareLogic.LargerOrEquals:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() >= Count;
-                    case CompareLogic.LessThan:
+                    case CompareLogic.Smaller:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() < Count;
-                    case CompareLogic.LessThanEqua:
+                    case CompareLogic.SmallerOrEquals:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
@@ -86,7 +86,7 @@ public class PatternTypeAttCount : RulePatternTypeSimple
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() == Count;
-                    case CompareLogic.NotEquals:
+                    case CompareLogic.Different:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
@@ -101,21 +101,21 @@ public class PatternTypeAttCount : RulePatternTypeSimple
             case AttCountTypes.Exclude:
                 switch (CompareLogic)
                 {
-                    case CompareLogic.MoreThan:
+                    case CompareLogic.Larger:
                         return info.Children
                                        .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                        .Count() > Count;
-                    case CompareLogic.MoreThanEqua:
+                    case CompareLogic.LargerOrEquals:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() >= Count;
-                    case CompareLogic.LessThan:
+                    case CompareLogic.Smaller:
                         return info.Children.Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() < Count;
-                    case CompareLogic.LessThanEqua:
+                    case CompareLogic.SmallerOrEquals:
                         return info.Children.Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() <= Count;
@@ -124,7 +124,7 @@ public class PatternTypeAttCount : RulePatternTypeSimple
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))
                                    .Count() == Count;
-                    case CompareLogic.NotEquals:
+                    case CompareLogic.Different:
                         return info.Children
                                    .Where(p => (p.MailAttachmentType == AttachmentType || AttachmentType == MailAttachmentTypes.All) &&
                                         !this.MatchString(p.OriginalFileName, matchObjectType, matchComparator, matchObject, dict))

@@ -22,7 +22,7 @@ public class PatternTypePdfType : RulePatternTypeSimple
     public PatternTypePdfType(PatternTypePdfTypes pdfType)
     {
         this.PdfType    = pdfType;
-        this.CompareLogic = CompareLogic.MoreThan;
+        this.CompareLogic = CompareLogic.Larger;
     }
 
     public CompareLogic CompareLogic { get; set; }
@@ -38,17 +38,17 @@ public class PatternTypePdfType : RulePatternTypeSimple
         // CompareLogic throws here rather than giving false.
         return CompareLogic switch
         {
-            CompareLogic.MoreThan => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
+            CompareLogic.Larger => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                          matchComparator, matchObject, dict) && PerformPdfCheck(p)) > Count,
-            CompareLogic.MoreThanEqua => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
+            CompareLogic.LargerOrEquals => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                                 matchComparator, matchObject, dict) && PerformPdfCheck(p)) >= Count,
-            CompareLogic.LessThan => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
+            CompareLogic.Smaller => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                         matchComparator, matchObject, dict) && PerformPdfCheck(p)) < Count,
-            CompareLogic.LessThanEqua => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
+            CompareLogic.SmallerOrEquals => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                                 matchComparator, matchObject, dict) && PerformPdfCheck(p)) <= Count,
             CompareLogic.Equals => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                        matchComparator, matchObject, dict) && PerformPdfCheck(p)) == Count,
-            CompareLogic.NotEquals => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
+            CompareLogic.Different => info.Children.Count(p => this.MatchString(p.OriginalFileName, matchObjectType,
                                           matchComparator, matchObject, dict) && PerformPdfCheck(p)) != Count,
             _ => throw new Exception($"Invalid CompareLogic: {CompareLogic.ToString()}"),
         };        

@@ -37,7 +37,7 @@ namespace Brateria.Enterprise.Core.Settings.PatternTypes
             var info = iinfo as ImportInfo;
             // E-mails are decided by received date alone. A received time exactly equal to
             // DateBefore does not match.
-            if (info.ObjectType == ImportObjectTypes.Email || info.ObjectType == ImportObjectTypes.DynamicsEmail || info.ObjectType == ImportObjectTypes.ExchangeOnlineEmail)
+            if (info.ObjectType == ImportObjectTypes.Ews)
                 return info.DateReceived<DateBefore && info.DateReceived >= DateAfter;
 
             // The file is opened only while PropDateCreated is null. Once a reader stores a

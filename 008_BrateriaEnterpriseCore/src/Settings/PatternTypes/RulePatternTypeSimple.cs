@@ -25,7 +25,7 @@ namespace Brateria.Enterprise.Core.Settings.PatternTypes
         {
             var info = iinfo as ImportInfo;
             string test = "";
-            if (info.ObjectType == ImportObjectTypes.Email || info.ObjectType == ImportObjectTypes.DynamicsEmail || info.ObjectType == ImportObjectTypes.ExchangeOnlineEmail)
+            if (info.ObjectType == ImportObjectTypes.Ews)
             {
                 // Enum.Parse throws on a name not in RulePatternTypes, so a mistyped setting fails
                 // here rather than simply not matching.

@@ -27,10 +27,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
             // DifferentContent starts as Duplicate, and both WillBeAdded and SameContent start as
             // Ignore.
             _pasteLogic = defaultDuplicate
-                ? RulePasteLogic.Add
+                ? RulePasteLogic.Duplicate
                 : status == ConflictStatus.DifferentContent
                     ? RulePasteLogic.Duplicate
-                    : RulePasteLogic.Ignore;
+                    : RulePasteLogic.Keep;
         }
 
         /// <summary>The component as loaded from the stored profile.</summary>
@@ -99,7 +99,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         internal void UpgradeToSameContent()
         {
             Status = ConflictStatus.SameContent;
-            PasteLogic = RulePasteLogic.Ignore;
+            PasteLogic = RulePasteLogic.Keep;
             OnPropertyChanged(nameof(Status));
             OnPropertyChanged(nameof(StatusLabel));
             OnPropertyChanged(nameof(RequiresAction));
@@ -133,8 +133,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         public IEnumerable<RulePasteLogic> AvailablePasteLogics =>
         [
             RulePasteLogic.Duplicate,
-            RulePasteLogic.Add,
-            RulePasteLogic.Ignore,
+            RulePasteLogic.Duplicate,
+            RulePasteLogic.Keep,
         ];
 
         /// <summary>Label of the selected resolution; empty unless the content differs.</summary>

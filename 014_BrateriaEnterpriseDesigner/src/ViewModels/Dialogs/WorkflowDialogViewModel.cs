@@ -37,13 +37,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 // result is sorted by enum name.
                 var res = Enum.GetValues(typeof (Brateria.Enterprise.Common.ActivityTypes)).Cast<Brateria.Enterprise.Common.ActivityTypes>()
                     .Where(
-                    p => p != ActivityTypes.NONE
+                    p => p != ActivityTypes.Import
                     && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.MetadataInventoryError) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.MetadataInventoryError)) || p != Brateria.Enterprise.Common.ActivityTypes.MetadataInventoryError)
-                    && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.Error) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.Error)) || p != Brateria.Enterprise.Common.ActivityTypes.Error)
+                    && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.CompletionError) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.CompletionError)) || p != Brateria.Enterprise.Common.ActivityTypes.CompletionError)
                     && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.MetadataCleaningError) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.MetadataCleaningError)) || p != Brateria.Enterprise.Common.ActivityTypes.MetadataCleaningError)
                     && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.HttpError) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.HttpError)) || p != Brateria.Enterprise.Common.ActivityTypes.HttpError)
-                    && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.Complete) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.Complete))
-                    || p != Brateria.Enterprise.Common.ActivityTypes.Complete)).OrderBy(p => p.ToString()).ToList();
+                    && (!(AssignedList.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.CompletionProcessed) || _workflow.Activities.Any(q => q.ActivityType == Brateria.Enterprise.Common.ActivityTypes.CompletionProcessed))
+                    || p != Brateria.Enterprise.Common.ActivityTypes.CompletionProcessed)).OrderBy(p => p.ToString()).ToList();
 
                 // Metadata steps are offered only when the loaded application is Designer.
                 if (Global.LoadedPlugin != Brateria.Enterprise.Common.Applications.Designer)
@@ -57,14 +57,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 // A missing cached license counts as having no add-ons, so Archive is hidden.
                 if (Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels.LicenseViewModel.LicenseCached == null || !Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels.LicenseViewModel.LicenseCached.Addons.Contains(Brateria.Enterprise.Common.Addons.Archive))
                 {
-                    res.Remove(Brateria.Enterprise.Common.ActivityTypes.Archive);
+                    res.Remove(Brateria.Enterprise.Common.ActivityTypes.Archiving);
                 }
                 if (Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels.LicenseViewModel.LicenseCached == null || !Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels.LicenseViewModel.LicenseCached.Addons.Contains(Brateria.Enterprise.Common.Addons.Mip))
                 {
-                    res.Remove(Brateria.Enterprise.Common.ActivityTypes.MipLabel);
+                    res.Remove(Brateria.Enterprise.Common.ActivityTypes.MipHandler);
                 }
                 // UnknownFileProcessor is never offered, whatever the license.
-                res.Remove(ActivityTypes.UnknownFileProcessor);
+                res.Remove(ActivityTypes.Other);
 
                 return res;
             }
@@ -204,7 +204,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
 
         public void AddAssignedActivity()
         {
-            if (SelectedAvailable != Brateria.Enterprise.Common.ActivityTypes.NONE)
+            if (SelectedAvailable != Brateria.Enterprise.Common.ActivityTypes.Import)
             {
                 var activityContainer = new Brateria.Enterprise.Core.Settings.ActivityContainer { ActivityType = SelectedAvailable };
 

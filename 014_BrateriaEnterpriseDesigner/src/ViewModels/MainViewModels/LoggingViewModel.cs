@@ -66,7 +66,7 @@ public class LoggingViewModel : TreeViewHeaderViewModel
             _settings.LoggingSettings.ProgressType = value;
             // Choosing Advanced forces all three store-info flags on. Both visibilities depend on
             // ProgressType, so both are re-raised.
-            if (value == ProgressTypes.Advanced)
+            if (value == ProgressTypes.Obsolete)
             {
                 IsStoreInfoAttachments = true;
                 IsStoreInfoFrom = true;
@@ -80,7 +80,7 @@ public class LoggingViewModel : TreeViewHeaderViewModel
     /// Offers only Advanced and Detailed, matched by comparing the description pair's Value with
     /// the enum name.
     /// </summary>
-    public static IEnumerable<KeyValuePair<string, string>> ProgressTypesList => EnumHelper.GetAllValuesAndDescriptions<ProgressTypes>().Where(p => p.Value.Equals(ProgressTypes.Advanced.ToString()) || p.Value.Equals(ProgressTypes.Detailed.ToString()));
+    public static IEnumerable<KeyValuePair<string, string>> ProgressTypesList => EnumHelper.GetAllValuesAndDescriptions<ProgressTypes>().Where(p => p.Value.Equals(ProgressTypes.Obsolete.ToString()) || p.Value.Equals(ProgressTypes.Normal.ToString()));
     public LoggingSettings.LogRemovalTypes LogRemovalType
     {
         get => _settings.LoggingSettings.LogRemovalType;
@@ -116,8 +116,8 @@ public class LoggingViewModel : TreeViewHeaderViewModel
     public bool IsStoreInfoSubject { get => _settings.LoggingSettings.IsStoreInfoSubject; set { _settings.LoggingSettings.IsStoreInfoSubject = value; OnPropertyChanged("IsStoreInfoSubject"); } }
     public bool IsStoreInfoAttachments { get => _settings.LoggingSettings.IsStoreInfoAttachments; set { _settings.LoggingSettings.IsStoreInfoAttachments = value; OnPropertyChanged("IsStoreInfoAttachments"); } }
 
-    public Visibility IsStoreInfoFromVisibility => Global.LoadedPlugin == Applications.BrateriaExchangeConnector && ProgressType == ProgressTypes.Detailed ? Visibility.Visible : Visibility.Collapsed;
-    public Visibility IsStoreInfoAttachmentsVisibility => ProgressType == ProgressTypes.Detailed ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility IsStoreInfoFromVisibility => Global.LoadedPlugin == Applications.BrateriaExchangeConnector && ProgressType == ProgressTypes.Normal ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility IsStoreInfoAttachmentsVisibility => ProgressType == ProgressTypes.Normal ? Visibility.Visible : Visibility.Collapsed;
     public RadObservableCollection<LoggingServerViewModel> LoggingServers
     {
         // Every read has side effects. It switches off live view and drops the handlers on all

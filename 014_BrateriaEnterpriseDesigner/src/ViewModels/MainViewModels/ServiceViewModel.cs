@@ -165,26 +165,26 @@ public class ServiceViewModel : TreeViewHeaderViewModel
                             serviceIndex = int.Parse(sv.ServiceName.Split('_')[1]);
                             // Matches the database record on host, index and type. A missing
                             // record is created and added only to this in-memory list.
-                            service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.ProcessService);
+                            service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.Process);
                             if (service == null)
                             {
-                                service = new Services(ServiceTypes.ProcessService) { ServiceIndex = serviceIndex, HostName = serverName };
+                                service = new Services(ServiceTypes.Process) { ServiceIndex = serviceIndex, HostName = serverName };
                                 services.Add(service);
                             }
 
-                            service.ServiceType = ServiceTypes.ProcessService;
+                            service.ServiceType = ServiceTypes.Process;
                         }
                         else if (sv.ServiceName.StartsWith("BrateriaClassbuilderService", StringComparison.OrdinalIgnoreCase))
                         {
                             serviceIndex = int.Parse(sv.ServiceName.Split('_')[1]);
-                            service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.ClassbuilderService);
+                            service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.Classifier);
                             if (service == null)
                             {
-                                service = new Services(ServiceTypes.ClassbuilderService) { ServiceIndex = serviceIndex, HostName = serverName };
+                                service = new Services(ServiceTypes.Classifier) { ServiceIndex = serviceIndex, HostName = serverName };
                                 services.Add(service);
                             }
 
-                            service.ServiceType = ServiceTypes.ClassbuilderService;
+                            service.ServiceType = ServiceTypes.Classifier;
                         }
                         else if (sv.ServiceName.StartsWith("BrateriaMonitorService", StringComparison.OrdinalIgnoreCase))
                         {
@@ -268,7 +268,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
         // Walks the existing names in sorted order and bumps the index each time a name ends with
         // "_" plus the current index, so the first free slot is reused. With _1 and _3 installed
         // the new service gets 2; with only _2 installed it gets 1.
-        foreach (var service in Services.Where(p => p.ServiceType == ServiceTypes.ProcessService).OrderBy(s => s.ServiceName))
+        foreach (var service in Services.Where(p => p.ServiceType == ServiceTypes.Process).OrderBy(s => s.ServiceName))
         {
             if (service.ServiceName.EndsWith("_" + serviceIndex, StringComparison.OrdinalIgnoreCase))
             {
@@ -282,7 +282,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
         var error = ExecuteServiceRequest(commandToRun, name);
         if (string.IsNullOrEmpty(error))
         {
-            var model = new ServiceServerViewModel(LicenseSettings.ServerName, name, new Services(ServiceTypes.ProcessService), this);
+            var model = new ServiceServerViewModel(LicenseSettings.ServerName, name, new Services(ServiceTypes.Process), this);
             Services.Add(model);
             _serviceNames = _serviceNames + name + ";";
             if (!string.IsNullOrEmpty(logonName) && !logonName.Equals("LocalSystem", StringComparison.OrdinalIgnoreCase))
@@ -316,7 +316,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
         // Make sure that we always start numbering services from 1.
         var template = @"sc create ""{0}"" binPath= ""\""{1}\"" \""{2}\""""";
         var serviceIndex = 1;
-        foreach (var service in Services.Where(p => p.ServiceType == ServiceTypes.ClassbuilderService).OrderBy(s => s.ServiceName))
+        foreach (var service in Services.Where(p => p.ServiceType == ServiceTypes.Classifier).OrderBy(s => s.ServiceName))
         {
             if (service.ServiceName.EndsWith("_" + serviceIndex, StringComparison.OrdinalIgnoreCase))
             {
@@ -330,7 +330,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
         var error = ExecuteServiceRequest(commandToRun, name);
         if (string.IsNullOrEmpty(error))
         {
-            var model = new ServiceServerViewModel(LicenseSettings.ServerName, name, new Services(ServiceTypes.ClassbuilderService), this);
+            var model = new ServiceServerViewModel(LicenseSettings.ServerName, name, new Services(ServiceTypes.Classifier), this);
             Services.Add(model);
             _serviceNames = _serviceNames + name + ";";
         }
@@ -542,7 +542,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
                     var model = new ServiceServerViewModel(
                         LicenseSettings.ServerName,
                         newServiceName,
-                        new Services(ServiceTypes.ProcessService),
+                        new Services(ServiceTypes.Process),
                         this);
 
                     Services.Add(model);

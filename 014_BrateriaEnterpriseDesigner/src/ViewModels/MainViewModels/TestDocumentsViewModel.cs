@@ -47,14 +47,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels
                 case ProgressTypes.Warning:
                     progWindow.UpdateProgress(message.Text);
                     return;
-                case ProgressTypes.Exception:
+                case ProgressTypes.Obsolete:
                     // Exceptions are indented under the step that raised them.
                     progWindow.UpdateProgress("\t\t" + message.Text);
                     return;
-                case ProgressTypes.Header:
+                case ProgressTypes.Block:
                     progWindow.UpdateProgress("-----------------" + message.Text + "-----------------");
                     return;
-                case ProgressTypes.Success:
+                case ProgressTypes.Normal:
                     progWindow.UpdateProgress(message.Text);
                     return;
                 case ProgressTypes.Error:

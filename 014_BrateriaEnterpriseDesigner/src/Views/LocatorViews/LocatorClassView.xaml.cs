@@ -90,7 +90,7 @@ public partial class LocatorClassView : UserControl
             viewmodel.Header = Path.GetFileName(viewerImg);
             // Only normal OCR results of the first media are passed. The value is null when the
             // result has no document.
-            viewmodel.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.NormalOCR).ToList();
+            viewmodel.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.Ocr).ToList();
             viewmodel.ShowImageCommand.Execute(null);
         }
 

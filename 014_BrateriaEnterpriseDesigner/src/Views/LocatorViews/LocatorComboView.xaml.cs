@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 viewModel.Header = Path.GetFileName(path);
                 // Only the first media entry's keyword-recognition OCR results are used; a null
                 // Document leaves OcrResults null.
-                viewModel!.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.ImageForKeywordRecognition).ToList();
+                viewModel!.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.Ocr).ToList();
                 viewModel.ShowImageCommand.Execute(null);
             }
 

@@ -74,7 +74,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 viewModel.Header = System.IO.Path.GetFileName(viewerImg);
                 // Only full-recognition OCR results are shown. A null Document leaves OcrResults
                 // null, and First() throws on a document with no media.
-                viewModel.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.FullRecog).ToList();
+                viewModel.OcrResults = result.Document?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.Ocr).ToList();
 
                 viewModel.ShowImageCommand.Execute(null);
             }

@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 dialogViewModel.Header = Path.GetFileName(imgPath);
                 // Only word zones of the first media entry are passed. With no test document the
                 // list is null.
-                dialogViewModel.OcrResults = viewmodel.TestDocument?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.WordZone).ToList();
+                dialogViewModel.OcrResults = viewmodel.TestDocument?.Media.First().OcrResults.Where(p => p.ResultType == RecogResultTypes.Ocr).ToList();
                 dialogViewModel.ShowImageCommand.Execute(null);
             }
 

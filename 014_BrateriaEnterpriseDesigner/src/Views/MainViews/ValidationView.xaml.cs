@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Designer.Views.MainViews
                 filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Warning);
             if (btnWarnings.IsChecked == false && 
                 btnWarnings.IsChecked == false)
-                filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Notice);
+                filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Information);
 
             filter.ResumeNotifications();
         }

@@ -174,7 +174,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
     {
         // Returns true when not in the portal or when no script matches. False comes only from a
         // script exception.
-        if (Global.ExecutingAssembly is not ExecutingAssembly.PORTAL) return true;
+        if (Global.ExecutingAssembly is not ExecutingAssembly.Portal) return true;
 
         if (scriptAssembly == null) throw new Exception("ScriptHandler assembly was not loaded");
 

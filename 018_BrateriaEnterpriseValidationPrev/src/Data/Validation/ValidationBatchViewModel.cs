@@ -177,7 +177,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation
                         // A PageCounter profile applies the batch-level settings to every
                         // document. Otherwise the first mapping whose DocumentType equals any of
                         // the document's type names, ignoring case, decides the profile.
-                        if ((DocProcess.ExternalActivitySettings as ValidationSettings).ProfileType == ValidationProfileTypes.PageCounter)
+                        if ((DocProcess.ExternalActivitySettings as ValidationSettings).ProfileType == ValidationProfileTypes.Single)
                         {
                             route = DocProcess.ExternalActivitySettings as ValidationSettings;
                         }
@@ -278,7 +278,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation
                             sg.IsSelected = true;
                             sg.IsActive = true;
                             doc = value.Document;
-                            if ((DocProcess.ExternalActivitySettings as ValidationSettings).ProfileType == ValidationProfileTypes.PageCounter)
+                            if ((DocProcess.ExternalActivitySettings as ValidationSettings).ProfileType == ValidationProfileTypes.Single)
                             {
                                 route = DocProcess.ExternalActivitySettings as ValidationSettings;
                             }

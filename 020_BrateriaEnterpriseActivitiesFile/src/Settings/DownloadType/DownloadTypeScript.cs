@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings.DownloadType
 
             // The compile check runs only when the Activity assembly is executing; other hosts
             // report only an empty class name.
-            if (Common.Global.ExecutingAssembly == ExecutingAssembly.Activity)
+            if (Common.Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 var compileError = ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
                 if (compileError != null)
@@ -84,10 +84,10 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings.DownloadType
         {
             switch (logic)
             {
-                case RulePasteLogic.AsNew:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                     break;
-                case RulePasteLogic.NewName:
+                case RulePasteLogic.Duplicate:
                     ScriptClass = ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                     break;
                 case RulePasteLogic.Overwrite:

@@ -37,15 +37,15 @@ public class PageRemovalTypeLocator : ActivityProcessTypeLocator
         {
             switch (logic)
             {
-                case RulePasteLogic.Copy:
+                case RulePasteLogic.Keep:
                     LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator, false);
                     this.LocatorId = StoredLocator.Id;
                     break;
-                case RulePasteLogic.Move:
+                case RulePasteLogic.Duplicate:
                     LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator, true);
                     this.LocatorId = StoredLocator.Id;
                     break;
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Overwrite:
                     LocatorsCollection.ReplaceItemGlobal(StoredLocator as BaseLocator);
                     break;
             }

@@ -41,15 +41,15 @@ namespace Brateria.Enterprise.Activities.Separation.Settings.SeparationType
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.AddSkipDuplicate:
+                    case RulePasteLogic.Keep:
                         LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator, false);
                         this.LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.AddReplaceDuplicate:
+                    case RulePasteLogic.Duplicate:
                         LocatorsCollection.AddItemGlobal(StoredLocator as BaseLocator, true);
                         this.LocatorId = StoredLocator.Id;
                         break;
-                    case RulePasteLogic.Override:
+                    case RulePasteLogic.Overwrite:
                         LocatorsCollection.ReplaceItemGlobal(StoredLocator as BaseLocator);
                         break;
                 }

@@ -108,7 +108,7 @@ public class PdfSettings : TypeSettings
 		List<ValidateResult> list = new List<ValidateResult>();
 		PdfExportSettings? pdfExportSettings = PdfExportSettings as PdfExportSettings;
 		// Both checks apply only to a non-default profile of this export type.
-		if (pdfExportSettings!.PdfExportType == PdfExportTypes.ABBYY && !((SettingsProfile)pdfExportSettings).IsDefault)
+		if (pdfExportSettings!.PdfExportType == PdfExportTypes.Abbyy && !((SettingsProfile)pdfExportSettings).IsDefault)
 		{
 			if (!ImageCleanupSettings.IsDefault)
 			{

@@ -42,7 +42,7 @@ public class ScriptSettings : TypeSettings
 		}
 		// The script class check runs only when the main assembly is executing; elsewhere only the
 		// emptiness check applies.
-		if (Global.ExecutingAssembly == ExecutingAssembly.MAIN)
+		if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
 		{
 			string scriptClassValidationError = ScriptHandler.GetScriptClassValidationError(ScriptClass, "Conversion", true);
 			if (scriptClassValidationError != null)
@@ -70,15 +70,15 @@ public class ScriptSettings : TypeSettings
 	{
 		switch (itemLogic)
 		{
-		case RulePasteLogic.DoNothing:
+		case RulePasteLogic.Keep:
 			// DoNothing and RenameNew differ only in the flag passed. RenameNew keeps the returned
 			// class name, because the document may be added under another name.
 			ScriptHandler.AddDocument("Conversion", ScriptClass, StoredScript, false, true);
 			break;
-		case RulePasteLogic.RenameNew:
+		case RulePasteLogic.Duplicate:
 			ScriptClass = ScriptHandler.AddDocument("Conversion", ScriptClass, StoredScript, true, true);
 			break;
-		case RulePasteLogic.OverWrite:
+		case RulePasteLogic.Overwrite:
 			ScriptHandler.OverwriteDocument("Conversion", ScriptClass, StoredScript);
 			break;
 		}

@@ -331,13 +331,13 @@ public abstract class TypeSettings : IValidate, IItemsCopyPaste
 			// OverWrite replaces the global profile instead of adding it.
 			switch (logic)
 			{
-			case RulePasteLogic.DoNothing:
+			case RulePasteLogic.Keep:
 				TypeSettings.AddProfileGlobal!.Invoke(storedProfile, arg2: false);
 				break;
-			case RulePasteLogic.RenameNew:
+			case RulePasteLogic.Duplicate:
 				TypeSettings.AddProfileGlobal!.Invoke(storedProfile, arg2: true);
 				break;
-			case RulePasteLogic.OverWrite:
+			case RulePasteLogic.Overwrite:
 				TypeSettings.ReplaceProfileGlobal!.Invoke(storedProfile);
 				break;
 			}

@@ -31,8 +31,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 			/// settings.
 			/// </summary>
 			Fixed,
-			Regex,
-			LocalDictionary = Fixed
+			Regex
 		}
 
 		public override DatabaseTypes DatabaseType

@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
     {
         #region IDatabase Members
 
-        public override DatabaseTypes DatabaseType => DatabaseTypes.Local;
+        public override DatabaseTypes DatabaseType => DatabaseTypes.LocalDatabase;
 
         /// <summary>
         /// The connection string holds the file path, resolved against the project by
@@ -66,7 +66,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 					IEnumerable<ILocator> locators = null;
 
                     // when executing interactively with a designer locator, use only that locator
-					if (Brateria.Enterprise.Common.Global.ExecutingAssembly != ExecutingAssembly.Interactive || DesignerLocatorTemp == null)
+					if (Brateria.Enterprise.Common.Global.ExecutingAssembly != ExecutingAssembly.Designer || DesignerLocatorTemp == null)
 					{
 						// When a handler is subscribed, it supplies the locators. For a multicast
 						// delegate, only the last handler's return value is used.

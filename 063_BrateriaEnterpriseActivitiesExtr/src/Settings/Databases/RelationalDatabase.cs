@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
     public class RelationalDatabase : BaseDatabase, Brateria.Enterprise.Common.Interfaces.IRelationalDataBaseSettings
     {
 
-        public override DatabaseTypes DatabaseType => DatabaseTypes.Relational;
+        public override DatabaseTypes DatabaseType => DatabaseTypes.RelationalDatabase;
 
 
         public RelationalDatabase() : base()
@@ -127,7 +127,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 
                 // Studio fetches up to 20 rows and every other host fetches one. The same rule
                 // appears in each branch below.
-                using var cmd = new NpgsqlCommand($"SELECT * FROM {GetSafeTableReference()} LIMIT {(Global.ExecutingAssembly == ExecutingAssembly.Studio ? 20 : 1)}", conn);
+                using var cmd = new NpgsqlCommand($"SELECT * FROM {GetSafeTableReference()} LIMIT {(Global.ExecutingAssembly == ExecutingAssembly.Designer ? 20 : 1)}", conn);
 
                 // Apply cancellation at the command level (DbCommand.Cancel)
                 using var reg = (ct ?? CancellationToken.None).Register(() => cmd.Cancel());
@@ -150,7 +150,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
                     using (var sqlDataAdapter = new SqlDataAdapter())
                     using (var sqlCommand = connection.CreateCommand())
                     {
-                        if (Global.ExecutingAssembly == ExecutingAssembly.Studio)
+                        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
                             sqlCommand.CommandText = "SELECT TOP 20 * FROM " + tableName;
                         else
                             sqlCommand.CommandText = "SELECT TOP 1 * FROM " + tableName;
@@ -173,7 +173,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
                     using (var okDataAdapter = new OracleDataAdapter())
                     using (var okCommand = connection.CreateCommand())
                     {
-                        if (Global.ExecutingAssembly == ExecutingAssembly.Studio)
+                        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
                             okCommand.CommandText = "SELECT * FROM " + tableName + " WHERE ROWNUM <= 20";
                         else
                             okCommand.CommandText = "SELECT * FROM " + tableName + " WHERE ROWNUM = 1";

@@ -31,7 +31,7 @@ public class BarcodeLocator : BaseLocator
     /// </summary>
     public static event Func<Guid, BaseRecognitionSettings> GetExtractionBarcodeSettings;
 
-    public override LocatorTypes LocatorType => LocatorTypes.Barcode;
+    public override LocatorTypes LocatorType => LocatorTypes.BarcodeLocator;
 
     private Guid _barcodeSettingsId;
 
@@ -63,7 +63,7 @@ public class BarcodeLocator : BaseLocator
     {
         var returnValues = new List<IAlternative>();
 
-        progress?.Report(new ProgressMessage("Executing barcode locator: " + Name, processId, ProgressTypes.Info));
+        progress?.Report(new ProgressMessage("Executing barcode locator: " + Name, processId, ProgressTypes.Normal));
 
         if (Patterns.Count(p => p.Enabled) == 0)
         {
@@ -134,7 +134,7 @@ public class BarcodeLocator : BaseLocator
                                     // through its factory, anything else through Recognizer.
                                     var bs = BarcodeSettings as Recognition.Settings.BarcodeSettings;
                                     List<OcrResult> ocrResults;
-                                    if (bs.BarcodeEngineType == BarcodeEngineTypes.Abbyy)
+                                    if (bs.BarcodeEngineType == BarcodeEngineTypes.AbbyyReader)
                                     {
                                         var abbyyWrapper = Abbyy.Abstractions.AbbyyEngineServiceFactory.Create();
                                         ocrResults = abbyyWrapper.PerformRecognition(file.Media[i].FileName, bs, null, docProcess, file, progress, processId, ct);

@@ -300,7 +300,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     foreach (var ignoreChar in AnchorIgnoreChars)
                     {
                         if (anchor.SearchPattern.Contains(ignoreChar))
-                            results.Add(new ValidateResult(string.Concat("Locator anchor '", anchor.SearchPattern, "' contains ignored character: ", ignoreChar), ValidateResult.Weights.Light));
+                            results.Add(new ValidateResult(string.Concat("Locator anchor '", anchor.SearchPattern, "' contains ignored character: ", ignoreChar), ValidateResult.Weights.Warning));
                     }
                 }
             }
@@ -351,13 +351,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             // The threshold is checked only here. An alternative that the formatter or rule later
             // lowers below MinConfidence is not removed.
             alternatives.RemoveAll(p => p.Confidence < MinConfidence);
-            if (AlternativeSortType == AlternativeSortTypes.Desc)
+            if (AlternativeSortType == AlternativeSortTypes.BestOf)
             {
                 // OrderByDescending is stable, so alternatives with equal confidence keep their
                 // incoming order. Any other sort type leaves the order unchanged.
                 alternatives = alternatives.OrderByDescending(p => p.Confidence).ToList();
             }
-            if (AlternativeSortType == AlternativeSortTypes.Inverse)
+            if (AlternativeSortType == AlternativeSortTypes.LastOf)
             {
                 alternatives.Reverse();
             }
@@ -372,14 +372,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     // Exceptions from the validation rule are not caught.
                     try
                     {
-                        Formatter.Execute(null, result, processId, progress, ct, SrcApplications.SDK);
+                        Formatter.Execute(null, result, processId, progress, ct, SrcApplications.Other);
                     }
                     catch (Exception)
                     {
                     }
                 }
                 if (ValidationRule != null)
-                    ValidationRule.Execute(null, result, processId, progress, ct, SrcApplications.SDK, docProcess, ValidationRuleField);
+                    ValidationRule.Execute(null, result, processId, progress, ct, SrcApplications.Other, docProcess, ValidationRuleField);
             }
             // The cap and the final filter read the local list, not result.Alternatives. The cap
             // covers values the formatter or rule set, for example 130 becomes 100.

@@ -22,8 +22,7 @@ public class ClassLocator : FormatLocator, IClassLocator
 {
     public enum ClassifierModelTypes
     {
-        Onnx = 1,
-        BERT = Onnx
+        Onnx = 1
     }
 
     protected Guid locatorPageIgnoreId;
@@ -178,7 +177,7 @@ public class ClassLocator : FormatLocator, IClassLocator
             throw new InvalidOperationException("ClassLocator only supports ONNX models.");
         }
 
-        progress.Report(new ProgressMessage("Executing classifier locator: " + Name, processId, ProgressTypes.Execution));
+        progress.Report(new ProgressMessage("Executing classifier locator: " + Name, processId, ProgressTypes.Normal));
         Results = new List<IClassLocatorResult>();
         // Every document is marked Disabled first. A later StoreDecision for the same locator
         // replaces this mark. Documents skipped below (file filter, ".none" files) keep Disabled.
@@ -430,7 +429,7 @@ public class ClassLocator : FormatLocator, IClassLocator
                     progress.Report(new ProgressMessage(
                         $"Batched ONNX classification failed ({batchException.Message}); retrying the {batch.Length} documents individually.",
                         processId,
-                        ProgressTypes.Execution));
+                        ProgressTypes.Normal));
                 }
 
                 // By this point, documents earlier in the batch may already have had results
@@ -865,14 +864,14 @@ public class ClassLocator : FormatLocator, IClassLocator
         {
             case LocatorOcrTypes.AlwaysUseAbbyy:
             case LocatorOcrTypes.UseAdvancedIfNoTextExists:
-                if (OcrSettings is not OcrSettings { IsDefault: false, OcrEngineType: OcrEngineTypes.Advanced })
+                if (OcrSettings is not OcrSettings { IsDefault: false, OcrEngineType: OcrEngineTypes.Abbyy })
                 {
                     lstResults.Add(new ValidateResult($"Locator ocr type " +
                                                       $"{LocatorOcrType} requires a profile with Ocr engine 'Advanced engine'"));
                 }
                 break;
             case LocatorOcrTypes.ExistingTextOnly:
-                if (OcrSettings is not OcrSettings { IsDefault: false, OcrEngineType: OcrEngineTypes.ExistingTextOnly })
+                if (OcrSettings is not OcrSettings { IsDefault: false, OcrEngineType: OcrEngineTypes.ExistingText })
                 {
                     lstResults.Add(new ValidateResult($"Locator ocr type " +
                                                       $"{LocatorOcrType} requires a profile with Ocr engine 'Existing text only'"));

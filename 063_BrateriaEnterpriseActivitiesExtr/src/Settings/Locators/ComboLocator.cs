@@ -36,7 +36,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         [System.Runtime.Versioning.SupportedOSPlatform("windows")]
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> filesUnfiltered, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing combo locator: " + Name, processId, ProgressTypes.Starting));
+            progress.Report(new ProgressMessage("Executing combo locator: " + Name, processId, ProgressTypes.Normal));
 
             var alternatives = new List<IAlternative>();
 

@@ -342,7 +342,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         public List<IClassLocatorResult> Results { get; set; }
         public List<ILocatorField> Fields { get; set; }
 
-        public override LocatorTypes LocatorType => LocatorTypes.ClassLocator;
+        public override LocatorTypes LocatorType => LocatorTypes.Classifier;
 
         /// <summary>
         /// Each matcher is built once per instance and kept. The unlocked checks are a fast path,
@@ -465,7 +465,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false,
             string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage($"Executing content match locator: {Name}", processId, ProgressTypes.Verbose));
+            progress.Report(new ProgressMessage($"Executing content match locator: {Name}", processId, ProgressTypes.Obsolete));
             // Results is replaced before the null check, so results of an earlier call never
             // survive. The method always returns null; callers read Results.
             Results = new List<IClassLocatorResult>();
@@ -576,7 +576,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                         $"rerank={(output.RerankUsed ? output.RerankBackendUsed : "off")}, " +
                         $"llm={(output.LlmUsed ? output.LlmBackendUsed : "off")}, " +
                         $"top={(topResult != null ? $"{topResult.ProcessId} ({topResult.Confidence}%)" : "none")}",
-                        processId, ProgressTypes.Verbose));
+                        processId, ProgressTypes.Obsolete));
 
                     for (var i = 0; i < output.Results.Count; i++)
                     {
@@ -693,7 +693,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                             $"Content match locator '{Name}': classifier remains passive at " +
                             $"{trainingDocuments?.ToString(CultureInfo.InvariantCulture) ?? "unknown"} " +
                             $"reviewed training documents; configured minimum is {ClassifierMinimumTrainingDocuments}.",
-                            processId, ProgressTypes.Verbose));
+                            processId, ProgressTypes.Obsolete));
                         return null;
                     }
                 }
@@ -758,7 +758,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 // removes its vote. Cancellation thrown by the classifier is caught here too.
                 progress?.Report(new ProgressMessage(
                     $"Content match locator '{Name}': classifier vote failed ({ex.Message}); continuing without it.",
-                    processId, ProgressTypes.Verbose));
+                    processId, ProgressTypes.Obsolete));
                 return null;
             }
         }
@@ -1120,7 +1120,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     else if (classifier is ClassLocator classLocator)
                     {
                         foreach (var message in classLocator.Validate()
-                            .Where(result => result.Weight == ValidateResult.Weights.Invalid)
+                            .Where(result => result.Weight == ValidateResult.Weights.Error)
                             .Select(result => result.ErrString)
                             .Where(message => !string.IsNullOrWhiteSpace(message))
                             .Distinct(StringComparer.Ordinal))

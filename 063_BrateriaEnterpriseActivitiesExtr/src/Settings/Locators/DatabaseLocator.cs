@@ -21,7 +21,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		{
 			get
 			{
-				return LocatorTypes.Database;
+				return LocatorTypes.DatabaseLocator;
 			}
 		}
 
@@ -153,7 +153,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> documents, int processId, IProgress<ProgressMessage> progress, System.Threading.CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
 		{
 			progress.Report(new ProgressMessage(
-				"Executing database locator: " + Name, processId, ProgressTypes.StepProcess));
+				"Executing database locator: " + Name, processId, ProgressTypes.Normal));
 
 			// Nothing in this method adds records; the reader calls below receive this locator.
 			Results = new List<LocalDbData>();
@@ -195,7 +195,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 							//set database usage
 							DatabaseActive = this.Database;
 
-							if (!string.IsNullOrWhiteSpace(DynamicDatabaseFieldName) && Global.ExecutingAssembly != ExecutingAssembly.Client)
+							if (!string.IsNullOrWhiteSpace(DynamicDatabaseFieldName) && Global.ExecutingAssembly != ExecutingAssembly.Designer)
 							{
 								var dynamicDbField = document.ExtractionResults.Results.FirstOrDefault(p => p.ExtractionField.Name.Equals(DynamicDatabaseFieldName, StringComparison.InvariantCultureIgnoreCase));
 								if (dynamicDbField == null)
@@ -525,7 +525,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
 			void SortAndLimitResults()
 			{
-				if (AlternativeSortType == AlternativeSortTypes.Confidence)
+				if (AlternativeSortType == AlternativeSortTypes.BestOf)
 				{
 					Results = Results.OrderByDescending(p => p.Confidence).ThenBy(p => p.Index).ToList();
 				}
@@ -534,7 +534,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 					Results = Results.OrderBy(p => p.Index).ToList();
 				}
 
-				if (AlternativeSortType == AlternativeSortTypes.PositionDescending)
+				if (AlternativeSortType == AlternativeSortTypes.LastOf)
 				{
 					Results.Reverse();
 				}

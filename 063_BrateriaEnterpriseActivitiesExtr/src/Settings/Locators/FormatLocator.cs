@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
     [Serializable]
     public class FormatLocator : BaseLocator
     {
-        public override LocatorTypes LocatorType => LocatorTypes.Format;
+        public override LocatorTypes LocatorType => LocatorTypes.FormatLocator;
 
         /// <summary>
         /// This event is static, so one handler serves every FormatLocator instance.
@@ -57,7 +57,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress?.Report(new ProgressMessage("Executing format locator: " + Name, processId, ProgressTypes.Verbose));
+            progress?.Report(new ProgressMessage("Executing format locator: " + Name, processId, ProgressTypes.Obsolete));
 
             var returnValue = new List<IAlternative>();
 
@@ -106,8 +106,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                         // A result with a real profile id is preferred. The fallback may carry
                         // Guid.Empty, which the setter ignores. The chosen id stays on the locator
                         // and also applies to later documents.
-                        var ocrResult = doc.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.NotSpecified && p.ProfileId != Guid.Empty);
-                        if (ocrResult == null) ocrResult = doc.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.NotSpecified);
+                        var ocrResult = doc.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty);
+                        if (ocrResult == null) ocrResult = doc.Media[0].OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
                         if (ocrResult != null) OcrSettingsId = ocrResult.ProfileId;
 
                     }
@@ -273,7 +273,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     }
                     break;
                 case LocatorOcrTypes.ExistingTextOnly:
-                    if (!(OcrSettings is Recognition.Settings.OcrSettings os3) || os3.IsDefault || os3.OcrEngineType != Recognition.Settings.Engines.OcrEngineTypes.ExistingTextOnly)
+                    if (!(OcrSettings is Recognition.Settings.OcrSettings os3) || os3.IsDefault || os3.OcrEngineType != Recognition.Settings.Engines.OcrEngineTypes.ExistingText)
                     {
                         returnValue.Add(new ValidateResult("Locator ocr type ExistingTextOnly requires a profile with Ocr engine 'Existing text only'"));
                     }

@@ -75,7 +75,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         /// </summary>
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing functionfile locator: " + Name, processId, ProgressTypes.ExecutingLocators));
+            progress.Report(new ProgressMessage("Executing functionfile locator: " + Name, processId, ProgressTypes.Normal));
 
             // This overwrites the stored regions, so later calls on this instance also search all
             // pages.
@@ -123,7 +123,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
                         // Word locations are found when requested, and always inside the
                         // Rulebuilder.
-                        if (IsExtractLocations || (Global.ExecutingAssembly == ExecutingAssembly.Rulebuilder))
+                        if (IsExtractLocations || (Global.ExecutingAssembly == ExecutingAssembly.Designer))
                         {                            
                             // A separate progress sink keeps the nested locator's messages away
                             // from the caller's progress.

@@ -39,7 +39,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         /// </summary>
         public override LocatorTypes LocatorType
         {
-            get { return LocatorTypes.InvoiceLocator; }
+            get { return LocatorTypes.AmountLocator; }
         }
 
         /// <summary>
@@ -592,7 +592,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             // least one document. The amounts, total, number, date, credit note and currency
             // locators are called without null checks; Validate reports them when they are not
             // set.
-            progress.Report(new ProgressMessage("Executing Invoice locator: " + this.Name, processId, ProgressTypes.StepProgress));
+            progress.Report(new ProgressMessage("Executing Invoice locator: " + this.Name, processId, ProgressTypes.Normal));
 
             bool skipDynamicTotalAmount = false;
 
@@ -732,15 +732,15 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                                 // 15 for right and below. Only the left distance gets MarginX
                                 // added.
                                 if (!String.IsNullOrWhiteSpace(zone.AnchorLeft))
-                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Left }, SearchPattern = zone.AnchorLeft, Weight = 25, AnchorDistanceX = zone.AnchorLeftDistance * 100 + MarginX, AnchorDistanceLogic = AnchorDistanceLogic.SmallerMinimum });
+                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.E }, SearchPattern = zone.AnchorLeft, Weight = 25, AnchorDistanceX = zone.AnchorLeftDistance * 100 + MarginX, AnchorDistanceLogic = AnchorDistanceLogic.Within });
                                 if (!String.IsNullOrWhiteSpace(zone.AnchorTop))
-                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Above }, SearchPattern = zone.AnchorTop, Weight = 25, AnchorDistanceY = zone.AnchorTopDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.SmallerMinimum });
+                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.S }, SearchPattern = zone.AnchorTop, Weight = 25, AnchorDistanceY = zone.AnchorTopDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.Within });
                                 if (!String.IsNullOrWhiteSpace(zone.AnchorRight))
-                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Right }, SearchPattern = zone.AnchorRight, Weight = 15, AnchorDistanceX = zone.AnchorRightDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.SmallerMinimum });
+                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.W }, SearchPattern = zone.AnchorRight, Weight = 15, AnchorDistanceX = zone.AnchorRightDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.Within });
                                 if (!String.IsNullOrWhiteSpace(zone.AnchorBottom))
-                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Below }, SearchPattern = zone.AnchorBottom, Weight = 15, AnchorDistanceY = zone.AnchorBottomDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.SmallerMinimum });
+                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.N }, SearchPattern = zone.AnchorBottom, Weight = 15, AnchorDistanceY = zone.AnchorBottomDistance * 100, AnchorDistanceLogic = AnchorDistanceLogic.Within });
                                 if (!String.IsNullOrWhiteSpace(zone.AnchorTopLeft))
-                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.AboveLeft }, SearchPattern = zone.AnchorTopLeft, Weight = 20, AnchorDistanceX = zone.AnchorTopLeftDistanceX * 100, AnchorDistanceY = zone.AnchorTopLeftDistanceY * 100, AnchorDistanceLogic = AnchorDistanceLogic.SmallerMinimum });
+                                    anchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.SE }, SearchPattern = zone.AnchorTopLeft, Weight = 20, AnchorDistanceX = zone.AnchorTopLeftDistanceX * 100, AnchorDistanceY = zone.AnchorTopLeftDistanceY * 100, AnchorDistanceLogic = AnchorDistanceLogic.Within });
                             }
                         }
                         else

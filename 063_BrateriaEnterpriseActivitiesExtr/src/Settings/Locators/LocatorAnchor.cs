@@ -26,7 +26,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 			Enabled = true;
 			SearchPattern = ".+";
 			Weight = 100;
-			AnchorPositions = new[] { Common.Interfaces.AnchorPositions.TopLeft }.ToList();
+			AnchorPositions = new[] { Common.Interfaces.AnchorPositions.SE }.ToList();
 			AnchorDistanceX = 10;
 		}
 

@@ -37,7 +37,7 @@ public class MailHeaderLocator : FormatLocator, IMailHeaderLocator
     /// </summary>
     public bool IgnoreMidPartSlash { get; set; } = true;
 
-    public override LocatorTypes LocatorType => LocatorTypes.Mailheader;
+    public override LocatorTypes LocatorType => LocatorTypes.MailHeader;
     /// <summary>
     /// Static, so one handler serves every instance.
     /// </summary>
@@ -209,7 +209,7 @@ public class MailHeaderLocator : FormatLocator, IMailHeaderLocator
         IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false,
         string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
     {
-        progress.Report(new ProgressMessage("Executing MailHeader locator: " + Name, processId, ProgressTypes.LocatorExecution));
+        progress.Report(new ProgressMessage("Executing MailHeader locator: " + Name, processId, ProgressTypes.Normal));
         // Results is replaced on every call, so output from an earlier call is dropped.
         Results = new List<IMailHeaderLocatorResult>();
 

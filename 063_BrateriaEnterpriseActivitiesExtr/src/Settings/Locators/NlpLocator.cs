@@ -28,7 +28,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 	{
 		public override LocatorTypes LocatorType
 		{
-			get { return LocatorTypes.NLP; }
+			get { return LocatorTypes.Nlp; }
 		}
 		/// <summary>
 		/// Default fields. Only PERSON is enabled, and MinConfidence stays 0, so every PERSON
@@ -127,7 +127,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
 		public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
 		{
-			progress.Report(new ProgressMessage($"Executing Nlp locator: {Name}", processId, ProgressTypes.LogDetails));
+			progress.Report(new ProgressMessage($"Executing Nlp locator: {Name}", processId, ProgressTypes.Normal));
 
 			// This writes to the locator's own settings and the OCR settings and does not undo it,
 			// so the change outlasts this call.

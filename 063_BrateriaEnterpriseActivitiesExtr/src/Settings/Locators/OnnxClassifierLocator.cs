@@ -83,7 +83,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
             // By default only the first two pages are sampled, using text-only OCR.
             Region = new Region { SearchablePages = "1-2" };
-            LocatorOcrType = LocatorOcrTypes.TextOnly;
+            LocatorOcrType = LocatorOcrTypes.ExistingTextOnly;
             UseFirstAvailableOcrResult = true;
         }
 
@@ -369,8 +369,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
             base.UpdateFromStored(logic);
             if (StoredPageIgnore is not BaseLocator locator) return;
-            if (logic == RulePasteLogic.Replace) LocatorsCollection.ReplaceItemGlobal(locator);
-            else LocatorsCollection.AddItemGlobal(locator, logic == RulePasteLogic.Append);
+            if (logic == RulePasteLogic.Overwrite) LocatorsCollection.ReplaceItemGlobal(locator);
+            else LocatorsCollection.AddItemGlobal(locator, logic == RulePasteLogic.Duplicate);
             // After the pasted locator is registered globally, the reference is re-pointed to that
             // locator's Id.
             LocatorPageIgnoreId = locator.Id;

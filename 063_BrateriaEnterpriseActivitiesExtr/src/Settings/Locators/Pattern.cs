@@ -289,7 +289,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                             result.Add(
                                 new ValidateResult(
                                     $"Search format '{SearchPattern}' contains ignored character: {c}",
-                                    ValidateResult.Weights.Low));
+                                    ValidateResult.Weights.Warning));
                         }
                     }
                 }

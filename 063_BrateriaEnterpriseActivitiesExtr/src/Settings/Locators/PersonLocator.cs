@@ -30,7 +30,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
         public override LocatorTypes LocatorType
         {
-            get { return LocatorTypes.Person; }
+            get { return LocatorTypes.PersonLocator; }
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         /// </summary>
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, System.Threading.CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess? docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing Persons locator: " + Name, processId, ProgressTypes.ExecuteLocator));
+            progress.Report(new ProgressMessage("Executing Persons locator: " + Name, processId, ProgressTypes.Normal));
 
             var alts = new List<IAlternative>();
 
@@ -629,17 +629,17 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 SearchPattern = "Van:|From:|Aan:|To:",
                 AnchorDistanceX = 100,
                 AnchorDistanceY = 0,
-                AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Right }
+                AnchorPositions = new List<AnchorPositions>() { AnchorPositions.W }
             });
 
             locator.Anchors.Add(new LocatorAnchor()
             {
                 Enabled = true,
-                AnchorDistanceLogic = AnchorDistanceLogic.Absolute,
+                AnchorDistanceLogic = AnchorDistanceLogic.On,
                 SearchPattern = "Onderwerp:|Subject:",
                 AnchorDistanceX = 100,
                 AnchorDistanceY = 10,
-                AnchorPositions = new List<AnchorPositions>() { AnchorPositions.Left }
+                AnchorPositions = new List<AnchorPositions>() { AnchorPositions.E }
             });
 
             var results = locator.Execute(null, docs, processId, lp, ct, true, ".*", docProcess);
@@ -652,7 +652,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             // Anchors[1] is the subject anchor, because it was added second; adding Bottom lets
             // this pass accept positions below it. Reordering the Add calls changes which anchor
             // this touches.
-            locator.Anchors[1].AnchorPositions.Add(AnchorPositions.Bottom);
+            locator.Anchors[1].AnchorPositions.Add(AnchorPositions.N);
 
             textresult.AddRange(locator.Execute(null, docs, processId, lp, ct, true, ".*", docProcess).Select(p => p.Value));
 
@@ -859,7 +859,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 case LocatorOcrTypes.AlwaysUseAbbyy:
                     {
                         var ocrSettings = OcrSettings as Brateria.Enterprise.Activities.Recognition.Settings.OcrSettings;
-                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.AdvancedEngine)
+                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.Abbyy)
                         {
                             results.Add(new ValidateResult("Locator ocr type AlwaysUseAbbyy requires a profile with Ocr engine 'Advanced engine'"));
                         }
@@ -868,7 +868,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 case LocatorOcrTypes.UseAdvancedIfNoTextExists:
                     {
                         var ocrSettings = OcrSettings as Brateria.Enterprise.Activities.Recognition.Settings.OcrSettings;
-                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.AdvancedEngine)
+                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.Abbyy)
                         {
                             results.Add(new ValidateResult("Locator ocr type UseAdvancedIfNoTextExists requires a profile with Ocr engine 'Advanced engine'"));
                         }
@@ -877,7 +877,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 case LocatorOcrTypes.ExistingTextOnly:
                     {
                         var ocrSettings = OcrSettings as Brateria.Enterprise.Activities.Recognition.Settings.OcrSettings;
-                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.OnlyReadDocumentText)
+                        if (ocrSettings == null || ocrSettings.IsDefault || ocrSettings.OcrEngineType != Activities.Recognition.Settings.Engines.OcrEngineTypes.ExistingText)
                         {
                             results.Add(new ValidateResult("Locator ocr type ExistingTextOnly requires a profile with Ocr engine 'Existing text only'"));
                         }

@@ -33,7 +33,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         private bool _isLoading;
         public string StoredScript { get; set; }
 
-        public override LocatorTypes LocatorType => LocatorTypes.Script;
+        public override LocatorTypes LocatorType => LocatorTypes.ScriptLocator;
 
         public override string Name
         {
@@ -43,7 +43,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 // Outside the script handler, or while a pasted copy still holds its script text,
                 // only the name is stored and script documents are left untouched;
                 // UpdateFromStored creates the document for a paste instead.
-                if (Global.ExecutingAssembly != ExecutingAssembly.ScriptHandler || StoredScript != null)
+                if (Global.ExecutingAssembly != ExecutingAssembly.Designer || StoredScript != null)
                 {
                     base.Name = value;
                     return;
@@ -106,11 +106,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst=false)
         {
             progress.Report(new ProgressMessage("Executing script locator: " + Name, processId,
-                ProgressTypes.Initialize));
+                ProgressTypes.Normal));
 
             //use latest script
             Type type = null;
-            if (Global.ExecutingAssembly == ExecutingAssembly.ScriptHandler && ScriptHandler.IsAdvancedMode)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer && ScriptHandler.IsAdvancedMode)
             {
                 // In advanced mode the project is rebuilt in memory, so the class that runs is the
                 // one the user last edited rather than one that was loaded earlier.
@@ -146,9 +146,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             // A class that does not derive from LocatorScriptBase fails here with an
             // InvalidCastException.
             var locatorScript = (LocatorScriptBase) Activator.CreateInstance(type);
-            locatorScript.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Debug));
-            locatorScript.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Initialize));
-            locatorScript.SourceApplication = SourceApplications.Workflow;
+            locatorScript.LogMsg = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Obsolete));
+            locatorScript.LogInfo = s => progress.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
+            locatorScript.SourceApplication = SourceApplications.ExtractionActivity;
             locatorScript.CancellationToken = ct;
             locatorScript.Batch = new SCProcess();
             locatorScript.Batch.Initialize(docProcess);
@@ -217,11 +217,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
             List<ValidateResult> result = base.Validate();
 
-            if (Global.ExecutingAssembly == ExecutingAssembly.ScriptHandler)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 string validationError = ScriptHandler.GetScriptClassValidationError(Name, FolderName, true);
                 if (validationError != null)
-                    result.Add(new ValidateResult(validationError, ValidateResult.Weights.Margin));
+                    result.Add(new ValidateResult(validationError, ValidateResult.Weights.Warning));
             }
 
             return result;
@@ -255,10 +255,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             base.UpdateFromStored(logic);
             switch (logic)
             {
-                case RulePasteLogic.Rename:
+                case RulePasteLogic.Keep:
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript);
                     break;
-                case RulePasteLogic.CreateNew:
+                case RulePasteLogic.Duplicate:
                     // CreateNew adds the ID to the class name so the copy cannot clash with the
                     // existing class.
                     ScriptHandler.AddDocument(FolderName, Name, StoredScript,

@@ -67,10 +67,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             fingerprint = ModelJson.Hash(script.GetType().Assembly.ManifestModule.ModuleVersionId + "\n" + script.GetType().FullName);
             script.Batch = new SCProcess();
             script.Batch.Initialize(batch);
-            script.CancellationToken = ct; script.SourceApplication = SourceApplications.SelectionList; script.CurrentUser = currentUser;
+            script.CancellationToken = ct; script.SourceApplication = SourceApplications.SelectionListLocator; script.CurrentUser = currentUser;
             script.HasGeneralClaim = hasGeneralClaim;
-            script.LogMsg = s => progress?.Report(new ProgressMessage(s, processId, ProgressTypes.Debug));
-            script.LogInfo = s => progress?.Report(new ProgressMessage(s, processId, ProgressTypes.Initialize));
+            script.LogMsg = s => progress?.Report(new ProgressMessage(s, processId, ProgressTypes.Obsolete));
+            script.LogInfo = s => progress?.Report(new ProgressMessage(s, processId, ProgressTypes.Normal));
         }
 
         internal static SelectionListClassificationSession? Load(SelectionListModelLocator locator, IDocumentProcess batch,
@@ -82,7 +82,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             {
                 Assembly? assembly;
                 ct.ThrowIfCancellationRequested();
-                if (Global.ExecutingAssembly == ExecutingAssembly.ScriptHandler)
+                if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
                 {
                     if (Global.IsDesignerModeAdvanced)
                     {

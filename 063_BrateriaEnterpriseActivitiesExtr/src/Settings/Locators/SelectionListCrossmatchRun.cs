@@ -39,7 +39,7 @@ public sealed class SelectionListCrossmatchRun : IDisposable
 		primaryHash = primaryModel.ManifestHash;
 		primaryCatalog = SelectionListModelLocator.CatalogCrossmatchRunCatalog(primaryModel);
 		modelLease = ModelCache.Acquire(secondary.ModelFolder,
-			message => progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Subprocess)));
+			message => progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Normal)));
 		model = modelLease.Snapshot;
 		// If validation, mapping parsing or session creation fails, the lease is released here,
 		// because the caller never receives an instance to dispose.

@@ -63,7 +63,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public string TopThreeValuationAction { get; set; } = null;
 		public string TopThreeRetentionPeriod { get; set; } = null;
 		public string TopThreeRetentionTrigger { get; set; } = null;
-		public SelectionListTopThreeValuationStatus TopThreeValuationStatus { get; set; } = SelectionListTopThreeValuationStatus.None;
+		public SelectionListTopThreeValuationStatus TopThreeValuationStatus { get; set; } = SelectionListTopThreeValuationStatus.InsufficientCandidates;
 		public string TopThreeValuationRuleIds { get; set; } = null;
 		public string SelectionListId { get; set; } = null;
 		public string SelectionListTitle { get; set; } = null;
@@ -72,13 +72,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public string ValuationRuleIds { get; set; } = null;
 		public string SubprocessKeys { get; set; } = null;
 		public string SubprocessNames { get; set; } = null;
-		public SelectionListSubprocessStatus SubprocessStatus { get; set; } = SelectionListSubprocessStatus.Neutral;
+		public SelectionListSubprocessStatus SubprocessStatus { get; set; } = SelectionListSubprocessStatus.Disabled;
 		public string ValuationAction { get; set; } = null;
 		public string RetentionPeriod { get; set; } = null;
 		public string RetentionTrigger { get; set; } = null;
 		public string ValuationRaw { get; set; } = null;
-		public SelectionListValuationStatus ValuationStatus { get; set; } = SelectionListValuationStatus.None;
-		public SelectionListDecisionStatus DecisionStatus { get; set; } = SelectionListDecisionStatus.NoTipp;
+		public SelectionListValuationStatus ValuationStatus { get; set; } = SelectionListValuationStatus.NotConfigured;
+		public SelectionListDecisionStatus DecisionStatus { get; set; } = SelectionListDecisionStatus.Unmatched;
 		public double ScoreMargin { get; set; } = 0d;
 		[NonSerialized]
 		public List<SelectionListCandidate> Candidates = new List<SelectionListCandidate>();

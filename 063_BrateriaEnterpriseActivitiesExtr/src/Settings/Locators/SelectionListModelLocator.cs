@@ -224,14 +224,14 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         // path.
         if (StoredCrossmatchMapping != null) { EmbeddedCrossmatchMapping = StoredCrossmatchMapping; CrossmatchMappingPath = null; }
         if (StoredClassifier == null) return;
-        if (logic == RulePasteLogic.UseExisting) LocatorsCollection.ReplaceItemGlobal(StoredClassifier);
-        else LocatorsCollection.AddItemGlobal(StoredClassifier, logic == RulePasteLogic.Rename);
+        if (logic == RulePasteLogic.Keep) LocatorsCollection.ReplaceItemGlobal(StoredClassifier);
+        else LocatorsCollection.AddItemGlobal(StoredClassifier, logic == RulePasteLogic.Keep);
         // Setting the Id also rebuilds Fields to include the classifier fields.
         ClassifierLocatorId = StoredClassifier.Id;
         StoredClassifier.UpdateFromStored(logic);
     }
     [JsonProperty("StoredLocatorComponents")] private List<IItemsCopyPaste>? SerializedComponents { get => StoredComponents; set => StoredComponents = value; }
-    public override LocatorTypes LocatorType => LocatorTypes.Classification;
+    public override LocatorTypes LocatorType => LocatorTypes.SelectionListModel;
     public string ModelRoot { get; set; }
     public Guid CandidateTypesScriptLocatorId { get; set; }
     public ScriptLocator? CandidateTypesScriptLocator => LocatorsCollection.GetItem(CandidateTypesScriptLocatorId) as ScriptLocator
@@ -249,7 +249,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
     public SelectionListModelLocator()
     {
         Region = new Region { SearchablePages = "1-N" };
-        LocatorOcrType = LocatorOcrTypes.OcrSettings;
+        LocatorOcrType = LocatorOcrTypes.UseAdvancedIfNoTextExists;
         UseFirstAvailableOcrResult = true;
     }
     public string ResolvePath(string path) => ProjectsCollection.ParseRelativePath(path, ProjectId);
@@ -265,7 +265,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
     public string TextProfile(bool ignorePageRestrictions = false)
     {
         var ocrProfile = "unused";
-        if (LocatorOcrType != LocatorOcrTypes.Textual)
+        if (LocatorOcrType != LocatorOcrTypes.ExistingTextOnly)
         {
             ocrProfile = "none";
             if (OcrSettings is OcrSettings { IsDefault: false } recognition)
@@ -333,7 +333,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         // Results are replaced only after every document is done.
         Results = [];
         if (docs == null || docs.Count == 0) return null;
-        using var modelLease = ModelCache.Acquire(ModelFolder, message => progress?.Report(new(message, processId, ProgressTypes.StatusBar)));
+        using var modelLease = ModelCache.Acquire(ModelFolder, message => progress?.Report(new(message, processId, ProgressTypes.Normal)));
         var model = modelLease.Snapshot;
         model.ValidateMethod(PredictionMethod);
         var catalog = JsonSerializer.Deserialize<SelectionListCatalog>(model.CatalogBytes, ModelJson.Options)!;
@@ -357,7 +357,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
                 var profile = TextProfile(ignorePageRestrictions);
                 predictions[document] = new SelectionListPreparedPrediction(model.Predict(text, EnableAutomaticAcceptance, profile, PredictionMethod, pages), allowed, DatasetStore.Fingerprint(text), profile)
                 {
-                    Pages = WorkProcessRecognitionMode == WorkProcessRecognitionMode.Disabled ? null : pages
+                    Pages = WorkProcessRecognitionMode == WorkProcessRecognitionMode.Off ? null : pages
                 };
             }
         }
@@ -420,7 +420,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
             textProfile, PredictionMethod, pages), allowed,
             ClassifierLocatorId == Guid.Empty ? string.Empty : DatasetStore.Fingerprint(text), textProfile)
         {
-            Pages = WorkProcessRecognitionMode == WorkProcessRecognitionMode.Disabled ? null : pages
+            Pages = WorkProcessRecognitionMode == WorkProcessRecognitionMode.Off ? null : pages
         };
     }
     public SelectionListModelLocatorResult ExecutePreparedTestDocument(WorkflowDocument document,
@@ -483,7 +483,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         }
         // Work processes are recognised only without a secondary and with a mode other than
         // Disabled.
-        if (SecondaryLocatorId == Guid.Empty && WorkProcessRecognitionMode != WorkProcessRecognitionMode.Disabled)
+        if (SecondaryLocatorId == Guid.Empty && WorkProcessRecognitionMode != WorkProcessRecognitionMode.Off)
         {
             // An Unmatched result gets an empty dictionary, so missing pages throw only when there
             // is at least one key to recognise. ToDictionary throws if TopThree repeats a key.
@@ -599,9 +599,9 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         // Blank text becomes null so the mapping lookup falls through to its error.
         if (string.IsNullOrWhiteSpace(EmbeddedCrossmatchMapping)) EmbeddedCrossmatchMapping = null;
         var rawCrossmatchMode = SettingsLoader.LoadString(node, nameof(CrossmatchMode), true);
-        // A blank value defaults to CatalogMatch. An unknown or undefined name throws.
+        // A blank value defaults to PrimaryOnly. An unknown or undefined name throws.
         CrossmatchMode = string.IsNullOrEmpty(rawCrossmatchMode)
-            ? CrossmatchMode.CatalogMatch
+            ? CrossmatchMode.PrimaryOnly
             : (Enum.TryParse(rawCrossmatchMode, out CrossmatchMode mode) && Enum.IsDefined(mode)
                 ? mode : throw new InvalidDataException("Invalid crossmatch mode."));
         ModelRoot = SettingsLoader.LoadString(node, nameof(ModelRoot), true);
@@ -622,7 +622,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         PredictionMethod = string.IsNullOrWhiteSpace(rawMethod) ? PredictionMethod.Svm
             : (Enum.TryParse(rawMethod, out PredictionMethod method) && Enum.IsDefined(method) ? method : throw new InvalidDataException("Invalid SelectionListModelLocator prediction method."));
         var rawWorkProcessMode = SettingsLoader.LoadString(node, nameof(WorkProcessRecognitionMode), true);
-        WorkProcessRecognitionMode = string.IsNullOrWhiteSpace(rawWorkProcessMode) ? WorkProcessRecognitionMode.Disabled
+        WorkProcessRecognitionMode = string.IsNullOrWhiteSpace(rawWorkProcessMode) ? WorkProcessRecognitionMode.Off
             : (Enum.TryParse(rawWorkProcessMode, out WorkProcessRecognitionMode workProcessMode) && Enum.IsDefined(workProcessMode)
                 ? workProcessMode : throw new InvalidDataException("Invalid work process recognition mode."));
         // Fields are rebuilt from the loaded classifier Id, and old results are dropped.
@@ -679,7 +679,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
         if (string.IsNullOrWhiteSpace(AfterClassifyScript) || StoredAfterClassifyScript == null) return;
         // UseExisting overwrites the existing script. Otherwise it is added, renamed when
         // requested, and the new name is kept.
-        if (logic == RulePasteLogic.UseExisting) ScriptHandler.OverwriteDocument(ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript);
-        else AfterClassifyScript = ScriptHandler.AddDocument(ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript, logic == RulePasteLogic.Rename, true);
+        if (logic == RulePasteLogic.Keep) ScriptHandler.OverwriteDocument(ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript);
+        else AfterClassifyScript = ScriptHandler.AddDocument(ScriptFolder, AfterClassifyScript, StoredAfterClassifyScript, logic == RulePasteLogic.Keep, true);
     }
 }

@@ -34,7 +34,7 @@ public class SignatureLocator : BaseLocator
         [Description("External Python")] ExternalPython = 1
     }
 
-    public override LocatorTypes LocatorType => LocatorTypes.Signature;
+    public override LocatorTypes LocatorType => LocatorTypes.SignatureLocator;
 
     /// <summary>
     /// New instances and settings without this element both use the external service.
@@ -220,7 +220,7 @@ public class SignatureLocator : BaseLocator
         bool stopOnFirst)
     {
         void Log(string message) =>
-            progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Information));
+            progress?.Report(new ProgressMessage(message, processId, ProgressTypes.Normal));
 
         ct.ThrowIfCancellationRequested();
         // Settings are checked again at run time, and all failing rules go into one exception
@@ -480,7 +480,7 @@ public class SignatureLocator : BaseLocator
 
             void LogInfo(string info)
             {
-                progress.Report(new ProgressMessage(info, processId, ProgressTypes.Information));
+                progress.Report(new ProgressMessage(info, processId, ProgressTypes.Normal));
             }
         }
         catch (Exception unhandledException)

@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
             get
             {
-                return LocatorTypes.Table;
+                return LocatorTypes.TableLocator;
             }
         }
 
@@ -206,7 +206,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         /// </summary>
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage("Executing table locator: " + Name, processId, ProgressTypes.Information));
+            progress.Report(new ProgressMessage("Executing table locator: " + Name, processId, ProgressTypes.Normal));
 
             foreach (ITableLocatorField f in TableLocatorFields)
             {

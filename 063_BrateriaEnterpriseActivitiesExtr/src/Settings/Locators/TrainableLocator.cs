@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
         #region ILocator implementation
 
-        public override LocatorTypes LocatorType => LocatorTypes.Trainable;
+        public override LocatorTypes LocatorType => LocatorTypes.TrainableLocator;
 
         public TrainableLocator()
         {
@@ -82,7 +82,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
         public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> files, int processId, IProgress<ProgressMessage> progress, System.Threading.CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
         {
-            progress.Report(new ProgressMessage($"Executing trainable locator: {Name}", processId, ProgressTypes.Verbose));
+            progress.Report(new ProgressMessage($"Executing trainable locator: {Name}", processId, ProgressTypes.Obsolete));
             string templateId = null;
 
             // get template locator value
@@ -184,23 +184,23 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                                         // mirror of the stored side. Left and top anchors weigh
                                         // 25, the top-left anchor 20, and right and bottom anchors
                                         // 15.
-                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Right }, SearchPattern = stored.AnchorLeft, Weight = 25, AnchorDistanceX = (stored.AnchorLeftDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.Percentage });
+                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.W }, SearchPattern = stored.AnchorLeft, Weight = 25, AnchorDistanceX = (stored.AnchorLeftDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.On });
                                     }
                                     if (!String.IsNullOrWhiteSpace(stored.AnchorTop))
                                     {
-                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Bottom }, SearchPattern = stored.AnchorTop, Weight = 25, AnchorDistanceY = (stored.AnchorTopDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.Percentage });
+                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.N }, SearchPattern = stored.AnchorTop, Weight = 25, AnchorDistanceY = (stored.AnchorTopDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.On });
                                     }
                                     if (!String.IsNullOrWhiteSpace(stored.AnchorRight))
                                     {
-                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Left }, SearchPattern = stored.AnchorRight, Weight = 15, AnchorDistanceX = (stored.AnchorRightDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.Percentage });
+                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.E }, SearchPattern = stored.AnchorRight, Weight = 15, AnchorDistanceX = (stored.AnchorRightDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.On });
                                     }
                                     if (!String.IsNullOrWhiteSpace(stored.AnchorBottom))
                                     {
-                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.Top }, SearchPattern = stored.AnchorBottom, Weight = 15, AnchorDistanceY = (stored.AnchorBottomDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.Percentage });
+                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.S }, SearchPattern = stored.AnchorBottom, Weight = 15, AnchorDistanceY = (stored.AnchorBottomDistance * 100d), AnchorDistanceLogic = AnchorDistanceLogic.On });
                                     }
                                     if (!String.IsNullOrWhiteSpace(stored.AnchorTopLeft))
                                     {
-                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.BottomRight }, SearchPattern = stored.AnchorTopLeft, Weight = 20, AnchorDistanceX = (stored.AnchorTopLeftDistanceX * 100d), AnchorDistanceY = (stored.AnchorTopLeftDistanceY * 100d), AnchorDistanceLogic = AnchorDistanceLogic.Percentage });
+                                        tmpAnchors.Add(new LocatorAnchor() { AnchorPositions = new List<AnchorPositions>(1) { AnchorPositions.NW }, SearchPattern = stored.AnchorTopLeft, Weight = 20, AnchorDistanceX = (stored.AnchorTopLeftDistanceX * 100d), AnchorDistanceY = (stored.AnchorTopLeftDistanceY * 100d), AnchorDistanceLogic = AnchorDistanceLogic.On });
                                     }
                                 }
                             }

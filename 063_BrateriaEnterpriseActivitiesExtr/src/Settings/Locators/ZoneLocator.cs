@@ -20,7 +20,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 [Serializable]
 public class ZoneLocator : BaseLocator, IZoneLocator
 {
-	public override LocatorTypes LocatorType => LocatorTypes.Zone;
+	public override LocatorTypes LocatorType => LocatorTypes.ZoneLocator;
 	/// <summary>
 	/// Event that can global search for settings by their id. Since ABBYY templates are project specific, we cannot just store the settings id in the locator.
 	/// Instead it will store the id of the profile, which will be replaced with a new one that points to the latest version of the profile.
@@ -110,7 +110,7 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 	public override List<IAlternative> Execute(List<string> targetText, List<WorkflowDocument> docs, int processId, IProgress<ProgressMessage> progress, CancellationToken ct, bool ignorePageRestrictions = false, string fileCriteria = ".*", IDocumentProcess docProcess = null, bool stopOnFirst = false)
 	{
 		// Clear results
-		progress.Report(new ProgressMessage("Executing zone locator: " + Name, processId, ProgressTypes.Information));
+		progress.Report(new ProgressMessage("Executing zone locator: " + Name, processId, ProgressTypes.Normal));
 		// With null docs nothing is cleared or filled, and the previous results stay on the
 		// fields.
 		if (docs != null)
@@ -128,7 +128,7 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 			// Only perform actual recognition if not marking zones only
 			if (!IsZoneMarkingOnly)
 			{
-				progress.Report(new ProgressMessage($"Performing zonal recognition on {docs.Count} documents", processId, ProgressTypes.Information));
+				progress.Report(new ProgressMessage($"Performing zonal recognition on {docs.Count} documents", processId, ProgressTypes.Normal));
 				var abbyyService = AbbyyEngineServiceFactory.Create();
 				// The engine service fills Results and the offsets of both field lists in place.
 				abbyyService.RecognizeZones(docs, Fields, RegistrationFields, docProcess, ImageCleanupAdvancedSettings as CleanupAdvancedSettings, Region, ValidationExportQuality, progress, processId, ct);
@@ -235,7 +235,7 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 			var iType = (ZoneLocatorFieldTypes)SettingsLoader.LoadInteger(xnField, "Type", optional);
 			switch (iType)
 			{
-				case ZoneLocatorFieldTypes.Checkbox:
+				case ZoneLocatorFieldTypes.Omr:
 					ZoneLocatorOmrField chk = new ZoneLocatorOmrField();
 					Fields.Add(chk.LoadFromXml(xnField, optional));
 					break;
@@ -300,10 +300,10 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 		{
 			// Zone marking runs no recognition, so registration fields and any field type other
 			// than Zone are fatal.
-			if (RegistrationFields.Any() || Fields.Any(p => p.Type != ZoneLocatorFieldTypes.Zone)) errors.Add(new("When zone marking only is selected, only fixed zones can be used", ValidateResult.Weights.Fatal));
+			if (RegistrationFields.Any() || Fields.Any(p => p.Type != ZoneLocatorFieldTypes.Zone)) errors.Add(new("When zone marking only is selected, only fixed zones can be used", ValidateResult.Weights.Error));
 			// Marking skips image cleanup, so only a missing or default cleanup profile is
 			// accepted.
-			if (ImageCleanupAdvancedSettings != null && !ImageCleanupAdvancedSettings.IsDefault) errors.Add(new("When zone marking only is selected, image cleanup cannot be performed", ValidateResult.Weights.Fatal));
+			if (ImageCleanupAdvancedSettings != null && !ImageCleanupAdvancedSettings.IsDefault) errors.Add(new("When zone marking only is selected, image cleanup cannot be performed", ValidateResult.Weights.Error));
 		}
 
 		// Validate the ocr engine settings for all registration zones

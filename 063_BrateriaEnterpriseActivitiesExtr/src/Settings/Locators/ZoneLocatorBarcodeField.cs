@@ -98,7 +98,7 @@ public class ZoneLocatorBarcodeField : ZoneLocatorItem
 		List<ValidateResult> errors = new List<ValidateResult>();
 
 		// A missing or default barcode profile makes the field unusable, so it is fatal.
-		if (BarcodeZoneSettings == null || BarcodeZoneSettings.IsDefault) errors.Add(new("Locator barcode field '" + Name + "' has no barcode profile set", ValidateResult.Weights.Fatal));
+		if (BarcodeZoneSettings == null || BarcodeZoneSettings.IsDefault) errors.Add(new("Locator barcode field '" + Name + "' has no barcode profile set", ValidateResult.Weights.Error));
 		return errors;
 	}
 

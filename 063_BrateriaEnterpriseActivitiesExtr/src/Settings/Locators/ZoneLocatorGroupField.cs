@@ -88,7 +88,7 @@ public class ZoneLocatorGroupField : ZoneLocatorItem, IZoneLocatorGroupField
 		List<ValidateResult> errors = new List<ValidateResult>();
 
 		// An empty group is fatal. ZoneLocator.Validate may also empty a group by pruning its ids.
-		if (!FieldIds.Any()) errors.Add(new("Locator group field '" + Name + "' has no fields", ValidateResult.Weights.Fatal));
+		if (!FieldIds.Any()) errors.Add(new("Locator group field '" + Name + "' has no fields", ValidateResult.Weights.Error));
 
 		return errors;
 	}

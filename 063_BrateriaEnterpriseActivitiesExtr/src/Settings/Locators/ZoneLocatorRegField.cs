@@ -23,7 +23,7 @@ public class ZoneLocatorRegField : ZoneLocatorItem, IZoneLocatorRegField
     {
         // ".*" matches any text, so a new field passes the pattern check in Validate.
         Pattern = ".*";
-        Type = ZoneLocatorFieldTypes.Reg;
+        Type = ZoneLocatorFieldTypes.Registration;
     }
 
     #endregion

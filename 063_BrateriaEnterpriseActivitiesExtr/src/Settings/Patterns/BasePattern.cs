@@ -202,7 +202,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
                         {
                             // Building the Regex throws on a malformed expression. The catch below
                             // turns that into a message.
-                            if (MatchObjectType == MatchObjectTypes.RegExp)
+                            if (MatchObjectType == MatchObjectTypes.Regex)
                             {
                             Regex myReg = new Regex(MatchObject);
                         }
@@ -433,7 +433,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
 
             if (!valid.Equals("Valid"))
             {
-                results.Add(new ValidateResult(valid, ValidateResult.Weights.Mandatory, ValidateResult.ObjectTypes.Rule, parentIds) );
+                results.Add(new ValidateResult(valid, ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Rule, parentIds) );
             }
 
             // Type-specific results are added even when IsValid already failed.
@@ -529,11 +529,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.Paste:
+                    case RulePasteLogic.Keep:
                         DatabasesCollection.AddItemGlobal(StoredDictionary, false);
                         DictionaryId = StoredDictionary.Id;
                         break;
-                    case RulePasteLogic.SaveAs:
+                    case RulePasteLogic.Duplicate:
                         DatabasesCollection.AddItemGlobal(StoredDictionary, true);
                         DictionaryId = StoredDictionary.Id;
                         break;

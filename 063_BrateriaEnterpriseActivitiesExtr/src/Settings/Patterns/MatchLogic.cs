@@ -8,8 +8,6 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
         Match,
         And,
         Or,
-        Not,
-        // The rule condition's root group (008 RuleSettings): all its children must match.
-        All = And
+        Not
     }
 }

@@ -7,7 +7,6 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
         /// </summary>
         Regex,
         Fixed,
-        Dictionary,
-        RegExp = Regex
+        Dictionary
     }
 }

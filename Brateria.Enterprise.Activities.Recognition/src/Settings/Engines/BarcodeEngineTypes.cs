@@ -11,8 +11,6 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         AsposeBarCodeReader = 0,
 
         [Description("Advanced barcode reader (ABBYY)")]
-        AbbyyReader = 1,
-
-        Abbyy = AbbyyReader,
+        AbbyyReader = 1
     }
 }

@@ -12,12 +12,6 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         Abbyy = 0,
 
         [Description("Existing text only")]
-        ExistingText = 1,
-
-        UseAbbyy = Abbyy,
-        Advanced = Abbyy,
-        AdvancedEngine = Abbyy,
-        ExistingTextOnly = ExistingText,
-        OnlyReadDocumentText = ExistingText,
+        ExistingText = 1
     }
 }

@@ -3,18 +3,14 @@ using System.ComponentModel;
 namespace Brateria.Enterprise.Activities.Recognition.Settings.PdfExportSettings
 {
     /// <summary>
-    /// How a PDF export profile writes its PDF. Stored as an integer; ABBYY is another name of
-    /// Abbyy and Standard another name of Aspose.
+    /// How a PDF export profile writes its PDF. Stored as an integer.
     /// </summary>
     public enum PdfExportTypes
     {
         [Description("Standard")]
         Aspose = 0,
         [Description("Advanced (ABBYY)")]
-        Abbyy = 1,
-
-        Standard = Aspose,
-        ABBYY = Abbyy,
+        Abbyy = 1
     }
 
     public enum PdfComplianceFormats

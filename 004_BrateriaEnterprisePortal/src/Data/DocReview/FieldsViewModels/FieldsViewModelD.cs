@@ -116,11 +116,11 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                 // shown as a textbox.
                 switch (fieldVal.DesignFieldType)
                 {
-                    case DesignFieldTypes.CheckBox:
+                    case DesignFieldTypes.Checkbox:
                         Fields.Add(new FieldCheckboxViewModel(fieldVal, this));
                         break;
 
-                    case DesignFieldTypes.ComboBox:
+                    case DesignFieldTypes.Combobox:
                         Fields.Add(new FieldComboboxViewModel(fieldVal, this));
                         break;
 
@@ -298,7 +298,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                 switch (rule.Database)
                 {
                     case LocalDatabase l: 
-                        dialog.DatabaseType = LookupDatabaseTypes.CSV; 
+                        dialog.DatabaseType = LookupDatabaseTypes.File; 
                         dialog.Delimiter = l.Delimiter;
 				        // A relative file path is resolved against the folder of the project file.
 				        // For example, a project at C:\p\proj.x and "ref.csv" give C:\p\ref.csv.
@@ -316,7 +316,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                         // the generic error.
                         dialog.DatabaseType = r.DbType switch
                         {
-                            Common.RelationalDbTypes.SQLServer => LookupDatabaseTypes.SQLServer,
+                            Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                             Common.RelationalDbTypes.PostgreSql => LookupDatabaseTypes.PostgreSql,
                             Common.RelationalDbTypes.MySql => LookupDatabaseTypes.MySql,
                             _ => throw new Exception("Unhandled database type: " + r.DbType)
@@ -457,7 +457,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                 switch (db.Database)
                 {
                     case LocalDatabase l:
-                        dialog.DatabaseType = LookupDatabaseTypes.CSV;
+                        dialog.DatabaseType = LookupDatabaseTypes.File;
                         dialog.Delimiter = l.Delimiter;
                         if (Path.IsPathRooted(db.Database.ConnectionString))
                             dialog.ConnectionString = db.Database.ConnectionString;
@@ -472,7 +472,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                         dialog.ConnectionString = db.Database.ConnectionString;
                         dialog.DatabaseType = r.DbType switch
                         {
-                            Common.RelationalDbTypes.SQLServer => LookupDatabaseTypes.SQLServer,
+                            Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                             Common.RelationalDbTypes.PostgreSql => LookupDatabaseTypes.PostgreSql,
                             Common.RelationalDbTypes.MySql => LookupDatabaseTypes.MySql,
                             _ => throw new Exception("Unhandled database type: " + r.DbType)

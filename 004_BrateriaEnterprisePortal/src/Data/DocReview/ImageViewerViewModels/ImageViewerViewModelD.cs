@@ -262,10 +262,10 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels
             Parent.LogDebug("Start GetZoneFromRext");            
             // A primary result with a profile is preferred, and any primary result is the
             // fallback.
-            var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Primary && p.ProfileId != Guid.Empty);
+            var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty);
             if (res == null)
             {
-                res = CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Primary);
+                res = CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
             }
             if (res != null)
             {

@@ -144,7 +144,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                 // Batches marked Unknown are skipped by RemoveAndReprocess and RemoveAndDelete.
                 if (IsProcessObjectMissing(item))
                 {
-                    item.ActivityState = ActivityStates.Unknown;
+                    item.ActivityState = ActivityStates.Ready;
                 }
             }
             return pagedBatches;
@@ -169,7 +169,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
 
             // Only saved batches get the folder check below. Any other state with no object file
             // counts as missing.
-            if (process.ProcessState != ProcessStates.Saved)
+            if (process.ProcessState != ProcessStates.Validating)
             {
                 return true;
             }
@@ -522,7 +522,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
             }
             else
             {
-                if (docProcess.Info.ObjectType == Common.Structures.ImportObjectTypes.FileSystem)
+                if (docProcess.Info.ObjectType == Common.Structures.ImportObjectTypes.File)
                 {
                     var importer = new FileSystemConnector(null, false, null, System.Threading.CancellationToken.None);
                     importer.RollBackProcess(docProcess);
@@ -560,12 +560,12 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != Common.ActivityStates.Unknown)
+                        if (selectedItem.ActivityState != Common.ActivityStates.Ready)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
                             {
-                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.API)
+                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.FileGroupApi)
                                 {
                                     try
                                     {
@@ -596,13 +596,13 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                         docProcess.DocumentReviewWorkingFolder = Path.Combine(batchFolder, "DR");
                                         docProcess.Info = new Common.Structures.ImportInfo()
                                         {
-                                            ObjectType = Common.Structures.ImportObjectTypes.API
+                                            ObjectType = Common.Structures.ImportObjectTypes.FileGroupApi
                                         };
                                     }
 
                                     docProcess.EntityProcess = new Common.Structures.Process()
                                     {
-                                        ProcessState = ProcessStates.InProgress,
+                                        ProcessState = ProcessStates.WorkflowPending,
                                         Id = selectedItem.ProcessId,
                                     };
 
@@ -610,7 +610,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var addStep = await svc.LogStartProcessStep(docProcess, new Core.Settings.ActivityContainer()
                                     {
                                         Name = "Monitor",
-                                        ActivityType = Common.ActivityTypes.Reprocess,
+                                        ActivityType = Common.ActivityTypes.ModuleMonitor,
                                     }, ClaimsGroup.UserDisplayName, failAvailability: true);
                                     if (!addStep.Succeeded)
                                     {
@@ -632,7 +632,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     }
 
                                     //Log end process step it fail falseif File open its an probleme
-                                    var endStep = await svc.LogEndProcessStep(docProcess, ActivityStates.Successful, ("[Reprocessed by " + ClaimsGroup.UserDisplayName + "] " + selectedItem.ExternalProcessNote).Trim(), Common.ActivityTypes.Reprocess);
+                                    var endStep = await svc.LogEndProcessStep(docProcess, ActivityStates.Completed, ("[Reprocessed by " + ClaimsGroup.UserDisplayName + "] " + selectedItem.ExternalProcessNote).Trim(), Common.ActivityTypes.ModuleMonitor);
                                     if (!endStep.Succeeded)
                                     {
                                         throw new Exception("LogEndProcessStep error:  " + string.Join("; ", endStep.Errors.Select(p => p.Description)));
@@ -647,7 +647,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                         await svc.ReprocessApiBatch(selectedItem.ProcessId, docProcessInit, initStep);
 
                                         //Update stats
-                                        var processStatsRes = await svc.LogProcessStats(docProcess, docProcess.ProcessId, null, Common.ProcessStates.InProgress, dontLogIfLastOk: false);
+                                        var processStatsRes = await svc.LogProcessStats(docProcess, docProcess.ProcessId, null, Common.ProcessStates.WorkflowPending, dontLogIfLastOk: false);
                                         if (!processStatsRes.Succeeded)
                                         {
                                             throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
@@ -662,7 +662,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.Waiting, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.Validating, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
                                     // On success the local LastUpdateTime takes the value just
                                     // written, so later actions on this item send the current one.
                                     if (updateProcessState.Succeeded)
@@ -727,7 +727,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                         {
                             // The object is read only for API batches whose file still exists.
                             // Otherwise docProcess stays null for the stats call.
-                            if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.API && File.Exists(selectedItem.ExternalProcessObjectPath))
+                            if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.FileGroupApi && File.Exists(selectedItem.ExternalProcessObjectPath))
                             {
                                 try
                                 {
@@ -751,7 +751,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                 }
 
                                 //Log process stats
-                                var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, Common.ProcessStates.Saved, dontLogIfLastOk: false);
+                                var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, Common.ProcessStates.Validating, dontLogIfLastOk: false);
                                 if (!processStatsRes.Succeeded)
                                 {
                                     throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
@@ -772,7 +772,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                 // File removal errors are ignored, so a batch can be reported
                                 // deleted while files remain. API batches lose their whole
                                 // FileName folder; others lose only their object file.
-                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.API)
+                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.FileGroupApi)
                                 {
                                     if (Directory.Exists(selectedItem.FileName))
                                     {
@@ -836,12 +836,12 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != ActivityStates.Unknown)
+                        if (selectedItem.ActivityState != ActivityStates.Ready)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
                             {
-                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.API)
+                                if (selectedItem.ImportObjectType == Common.Structures.ImportObjectTypes.FileGroupApi)
                                 {
                                     try
                                     {
@@ -871,13 +871,13 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                         docProcess.ApiImportFolder = Path.Combine(batchFolder, "API");
                                         docProcess.Info = new Common.Structures.ImportInfo()
                                         {
-                                            ObjectType = Common.Structures.ImportObjectTypes.API
+                                            ObjectType = Common.Structures.ImportObjectTypes.FileGroupApi
                                         };
                                     }
 
                                     docProcess.EntityProcess = new Common.Structures.Process()
                                     {
-                                        ProcessState = ProcessStates.Deleted,
+                                        ProcessState = ProcessStates.UserDeleted,
                                         Id = selectedItem.ProcessId,
                                     };
 
@@ -908,7 +908,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var addStep = await svc.LogStartProcessStep(docProcess, new Core.Settings.ActivityContainer()
                                     {
                                         Name = "Monitor",
-                                        ActivityType = Common.ActivityTypes.Reprocess,
+                                        ActivityType = Common.ActivityTypes.ModuleMonitor,
                                     }, ClaimsGroup.UserDisplayName, failAvailability: true);
                                     if (!addStep.Succeeded)
                                     {
@@ -916,14 +916,14 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     }
 
                                     //Log end process step it fail falseif File open its an probleme
-                                    var endStep = await svc.LogEndProcessStep(docProcess, ActivityStates.Successful, ("[Deleted by " + ClaimsGroup.UserDisplayName + "] " + selectedItem.ExternalProcessNote).Trim(), Common.ActivityTypes.Reprocess);
+                                    var endStep = await svc.LogEndProcessStep(docProcess, ActivityStates.Completed, ("[Deleted by " + ClaimsGroup.UserDisplayName + "] " + selectedItem.ExternalProcessNote).Trim(), Common.ActivityTypes.ModuleMonitor);
                                     if (!endStep.Succeeded)
                                     {
                                         throw new Exception("LogEndProcessStep error:  " + string.Join("; ", endStep.Errors.Select(p => p.Description)));
                                     }
 
                                     //Update stats
-                                    var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, ProcessStates.Deleted, dontLogIfLastOk: false);
+                                    var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, ProcessStates.UserDeleted, dontLogIfLastOk: false);
                                     if (!processStatsRes.Succeeded)
                                     {
                                         throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
@@ -935,7 +935,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.Discarded, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.UserDeleted, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
                                     if (updateProcessState.Succeeded)
                                     {
                                         selectedItem.LastUpdateTime = newDateTime;
@@ -1127,7 +1127,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
             var newDateTime = DateTime.Now;
             try
             {
-                if (selectedItem.ActivityState == ActivityStates.Successful || File.Exists(selectedItem.ExternalProcessObjectPath))
+                if (selectedItem.ActivityState == ActivityStates.Completed || File.Exists(selectedItem.ExternalProcessObjectPath))
                 {
                     // The timestamp was taken before the popup opened, not when the user
                     // confirmed.

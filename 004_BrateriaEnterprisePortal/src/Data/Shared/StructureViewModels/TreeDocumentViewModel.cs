@@ -129,7 +129,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
         internal static bool IsChildDocument(WorkflowDocument document, bool isDossierManager)
         {
             bool hasParent = (isDossierManager && document.DossierDocumentParentId.HasValue) || (!isDossierManager && document.ParentDocumentId.HasValue);
-            return hasParent && document.OriginType != OriginTypes.Extraction;
+            return hasParent && document.OriginType != OriginTypes.EmbeddedFile;
         }
 
         protected abstract TreeDocumentViewModel CreateTreeDocument(WorkflowDocument doc, BaseBatchViewModel parent, BaseDocumentProcess docProcess, SettingsProfile settings);
@@ -166,7 +166,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
         {
             try
             {
-                if (!BaseParent.HasGeneralClaim(ClaimTypesGeneral.Ctrl_BtnDocDelete))
+                if (!BaseParent.HasGeneralClaim(ClaimTypesGeneral.ValProcessDelete))
                 {
                     return;
                 }
@@ -183,7 +183,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
                     // This count includes this document, so exclusion needs at least one other
                     // Included document. Documents in any other state do not count: two Included
                     // documents allow it, one does not.
-                    if (parent.Documents.Count(document => document.Document.DocumentState.State == DocumentState.DocumentStates.Included) > 1)
+                    if (parent.Documents.Count(document => document.Document.DocumentState.State == DocumentState.DocumentStates.None) > 1)
                     {
                         if (showConfirm)
                         {
@@ -252,7 +252,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
 
         private void RestoreExcludedDocument()
         {
-            Document.DocumentState.State = DocumentState.DocumentStates.Included;
+            Document.DocumentState.State = DocumentState.DocumentStates.None;
             DetachChildrenOnExclude = false;
             Document.DossierDocumentDetachChildrenOnRemove = false;
             Document.DossierDocumentRefusalGroundsFromRemoving = string.Empty;
@@ -296,7 +296,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
                     TreeDocumentViewModel prevDoc = parent.Documents[docIndex - 1];
                     Medium medium = prevDoc.Document.Media[0];
 
-                    if (Global.ExecutingAssembly != ExecutingAssembly.BlazorClient)
+                    if (Global.ExecutingAssembly != ExecutingAssembly.Portal)
                     {
                         Validator validator = new Validator(null, 0, CancellationToken.None);
                         validator.MergeDocumentPdf(medium, Document.Media[0]);
@@ -383,7 +383,7 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
                 // Outside the Blazor client, every medium gets its own files, so the copy never
                 // shares an OCR export file or image with the original. Files already copied stay
                 // on disk if a later step throws.
-                if (Global.ExecutingAssembly != ExecutingAssembly.BlazorClient)
+                if (Global.ExecutingAssembly != ExecutingAssembly.Portal)
                 {
                     foreach (Medium medium in tree_doc.Document.Media)
                     {

@@ -166,7 +166,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
         {
             get
             {
-                if (!Parent.BaseParent.HasGeneralClaim(ClaimTypesGeneral.PortalProductValidationTrainingWrite))
+                if (!Parent.BaseParent.HasGeneralClaim(ClaimTypesGeneral.ValTraining))
                 {
                     return false;
                 }
@@ -395,7 +395,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
 
             if (trainable != null)
             {
-                if (!Parent.BaseParent.HasGeneralClaim(ClaimTypesGeneral.PortalProductValidationTrainingWrite))
+                if (!Parent.BaseParent.HasGeneralClaim(ClaimTypesGeneral.ValTraining))
                 {
                     // do not allow training of fields
                     Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
@@ -489,7 +489,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                 }
 
                 // Formatting runs before the rules so that they check the formatted value.
-                Field.Formatter?.Execute(null, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.OEE_PORTAL);
+                Field.Formatter?.Execute(null, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.ValidationModule);
 
                 if (Field.ValidationRule != null)
                 {
@@ -536,7 +536,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    validationResult = Field.ValidationRule2.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.OEE_PORTAL, docProcess);
+                                    validationResult = Field.ValidationRule2.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.ValidationModule, docProcess);
                                     bfvm.RefreshAllFields();
 
                                     if ((validationResult.IsValidAll || Field.IsAlwaysValid) && moveToNextField)
@@ -572,7 +572,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                     {
                         // A failing single rule leaves LastValidatedAlternative untouched, so no
                         // lookup follows it.
-                        validationResult = Field.ValidationRule.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.OEE_PORTAL, docProcess);
+                        validationResult = Field.ValidationRule.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.ValidationModule, docProcess);
                         bfvm.RefreshAllFields();
 
                         if (validationResult.IsValidAll || Field.IsAlwaysValid)
@@ -608,7 +608,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    validationResult = Field.ValidationRule2.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.OEE_PORTAL, docProcess);
+                                    validationResult = Field.ValidationRule2.Execute(bfvm.Document, Field.ExtractionResult, 0, progress, CancellationToken.None, SrcApplications.ValidationModule, docProcess);
                                     bfvm.RefreshAllFields();
 
                                     if ((validationResult.IsValidAll || Field.IsAlwaysValid) && moveToNextField)

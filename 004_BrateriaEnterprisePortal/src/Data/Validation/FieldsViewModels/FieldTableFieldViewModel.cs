@@ -113,7 +113,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                     // only this cell.
                     ExtractionResult eresult = new ExtractionResult();
                     eresult.Alternatives = new List<IAlternative>() { Alternative };
-                    Field.Formatter.Execute(null, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.eWS);
+                    Field.Formatter.Execute(null, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule);
                 }
 
 
@@ -179,7 +179,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    result = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.eWS, docProcess, null);
+                                    result = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                                     parent.RefreshAllFields();
                                     // When a single rule fails, focus stays on this cell.
                                     if (result.IsValidAll || Field.IsAlwaysValid)
@@ -202,7 +202,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                     {
                         // A single rule sees only this cell's alternative, wrapped in a result of
                         // its own.
-                        var result2 = Field.ValidationRule.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.eWS, docProcess, null);
+                        var result2 = Field.ValidationRule.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                         parent.RefreshAllFields();
 
                         // When the first single rule fails, nothing more runs: the second rule is
@@ -237,7 +237,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    result2 = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.eWS, docProcess, null);
+                                    result2 = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                                     parent.RefreshAllFields();
                                     if (result2.IsValidAll || Field.IsAlwaysValid)
                                     {

@@ -421,7 +421,7 @@ public class FieldsViewModel : BaseFieldsViewModel
             switch (rule.Database)
             {
                 case Brateria.Enterprise.Activities.Extraction.Settings.Databases.LocalDatabase localDb:
-                    lookupDialog.DatabaseType = Brateria.Enterprise.Scripting.Objects.LookupDatabaseTypes.CSV;
+                    lookupDialog.DatabaseType = Brateria.Enterprise.Scripting.Objects.LookupDatabaseTypes.File;
                     lookupDialog.Delimiter = localDb.Delimiter;
                     // A relative CSV path is resolved against the folder of the project file. For
                     // example, project path C:\P\a.proj and "lookup.csv" give C:\P\lookup.csv.
@@ -437,8 +437,8 @@ public class FieldsViewModel : BaseFieldsViewModel
                     lookupDialog.DatabaseType = relDb.DbType switch
                     {
                         Brateria.Enterprise.Common.RelationalDbTypes.Oracle => LookupDatabaseTypes.Oracle,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MySQL => LookupDatabaseTypes.MySQL,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MSSQL => LookupDatabaseTypes.MSSQL,
+                        Brateria.Enterprise.Common.RelationalDbTypes.MySql => LookupDatabaseTypes.MySql,
+                        Brateria.Enterprise.Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                         _ => throw new Exception("Unhandled database type: " + relDb.DbType)
                     };
                     lookupDialog.ConnectionString = rule.Database.ConnectionString;
@@ -587,7 +587,7 @@ public class FieldsViewModel : BaseFieldsViewModel
             switch (db.Database)
             {
                 case Brateria.Enterprise.Activities.Extraction.Settings.Databases.LocalDatabase localDb:
-                    lookupDialog.DatabaseType = Brateria.Enterprise.Scripting.Objects.LookupDatabaseTypes.CSV;
+                    lookupDialog.DatabaseType = Brateria.Enterprise.Scripting.Objects.LookupDatabaseTypes.File;
                     lookupDialog.Delimiter = localDb.Delimiter;
                     if (Path.IsPathRooted(db.Database.ConnectionString)) lookupDialog.ConnectionString = db.Database.ConnectionString;
                     else lookupDialog.ConnectionString = Path.Combine(Path.GetDirectoryName(Brateria.Enterprise.Activities.Routing.Settings.ProjectsCollection.Projects.First(p => p.ProjectId == Settings.ProjectId).ProjectPath), db.Database.ConnectionString);
@@ -601,8 +601,8 @@ public class FieldsViewModel : BaseFieldsViewModel
                     lookupDialog.DatabaseType = relDb.DbType switch
                     {
                         Brateria.Enterprise.Common.RelationalDbTypes.Oracle => LookupDatabaseTypes.Oracle,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MySQL => LookupDatabaseTypes.MySQL,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MSSQL => LookupDatabaseTypes.MSSQL,
+                        Brateria.Enterprise.Common.RelationalDbTypes.MySql => LookupDatabaseTypes.MySql,
+                        Brateria.Enterprise.Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                         _ => throw new Exception("Unhandled database type: " + relDb.DbType)
                     };
                     break;

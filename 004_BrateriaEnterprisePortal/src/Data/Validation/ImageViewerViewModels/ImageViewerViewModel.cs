@@ -274,8 +274,8 @@ public class ImageViewerViewModel : IDisposable, IImageViewerViewModelBase
         Parent.LogDebug("Start GetZoneFromRext");
         // Prefer a recognition result made with a profile, and fall back to any recognition
         // result.
-        var ocrRes = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Recognition && p.ProfileId != Guid.Empty)
-                     ?? CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Recognition);
+        var ocrRes = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty)
+                     ?? CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
         if (ocrRes != null)
         {
             try

@@ -32,7 +32,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.StructureViewModels
 			{
 				var settings = Settings;
 				ValidationSettings settingsSpecific = null;
-				if (settings.ProfileType == ValidationProfileTypes.Doc)
+				if (settings.ProfileType == ValidationProfileTypes.Single)
 				{
 					settingsSpecific = settings;
 				}
@@ -200,7 +200,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.StructureViewModels
 				{
 					ValidationSettings settings = null;
 					var setting = Settings;
-					if (setting.ProfileType == ValidationProfileTypes.Doc)
+					if (setting.ProfileType == ValidationProfileTypes.Single)
 					{
 						settings = setting;
 					}

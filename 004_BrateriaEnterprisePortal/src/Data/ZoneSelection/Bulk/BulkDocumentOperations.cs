@@ -23,7 +23,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
 
         internal void ConfirmBulkDelete(bool useSelection)
         {
-            if (_vm.IsOverviewCutMode || !_vm.HasGeneralClaim(ClaimTypesGeneral.ValidationBatch)) return;
+            if (_vm.IsOverviewCutMode || !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing)) return;
 
             var hasBulk = _vm.Documents.Any(d => d.IsSelectedForBulkOperation);
             if (!useSelection) hasBulk = false;
@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
             // At least one document that is not selected and not already removed must remain, so a
             // bulk removal can never leave the batch empty.
             var hasProcessed = _vm.Documents.Any(p =>
-                !p.IsSelectedForBulkOperation && p.Document.DocumentState.State != DocumentState.DocumentStates.Removed);
+                !p.IsSelectedForBulkOperation && p.Document.DocumentState.State != DocumentState.DocumentStates.Excluded);
 
             if (!hasProcessed)
             {
@@ -77,8 +77,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
         internal void ConfirmBulkTags()
         {
             if (_vm.IsOverviewCutMode ||
-                !_vm.HasGeneralClaim(ClaimTypesGeneral.ValidationBatch) ||
-                !_vm.HasGeneralClaim(ClaimTypesGeneral.EditAfterValidation)) return;
+                !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing) ||
+                !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsDocEditing)) return;
 
             var hasBulk = _vm.Documents.Any(d => d.IsSelectedForBulkOperation);
             if (!hasBulk)
@@ -153,7 +153,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
 
         internal void RemoveCustomTag(string tagToRemove)
         {
-            if (_vm.IsOverviewCutMode || !_vm.HasGeneralClaim(ClaimTypesGeneral.ValidationBatch)) return;
+            if (_vm.IsOverviewCutMode || !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing)) return;
             // Blank tag names are ignored before any prompt is shown.
             if (string.IsNullOrWhiteSpace(tagToRemove)) return;
 
@@ -244,7 +244,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
 
         internal void ConfirmBulkMoveToTop()
         {
-            if (_vm.IsOverviewCutMode || _vm.IsDocumentSearchActive || !_vm.HasGeneralClaim(ClaimTypesGeneral.ValidationBatch)) return;
+            if (_vm.IsOverviewCutMode || _vm.IsDocumentSearchActive || !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing)) return;
 
             var hasBulk = _vm.Documents.Any(d => d.IsSelectedForBulkOperation);
             if (!hasBulk)
@@ -281,7 +281,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
 
         internal void ConfirmBulkMoveToBottom()
         {
-            if (_vm.IsOverviewCutMode || _vm.IsDocumentSearchActive || !_vm.HasGeneralClaim(ClaimTypesGeneral.ValidationBatch)) return;
+            if (_vm.IsOverviewCutMode || _vm.IsDocumentSearchActive || !_vm.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing)) return;
 
             var hasBulk = _vm.Documents.Any(d => d.IsSelectedForBulkOperation);
             if (!hasBulk)
@@ -312,7 +312,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
         {
             // The permission check comes before the cut-mode check, so a user without the claim
             // gets an error even in cut mode.
-            if (!_vm.HasGeneralClaim(ClaimTypesGeneral.EditAfterValidation))
+            if (!_vm.HasGeneralClaim(ClaimTypesGeneral.ZsDocEditing))
             {
                 _vm.SendError("Message_Error_NoPermission");
                 return;

@@ -103,9 +103,9 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
          {
             if (vm.BwListingOptionsDialogVm is null)
             {
-               // The flag passed here is true only when the user holds both the blacklist and the
-               // whitelist management claims.
-               vm.BwListingOptionsDialogVm = new Dialogs.BwListingOptionsDialogViewModel(vm.HasGeneralClaim(ClaimTypesGeneral.ManageBlackList) && vm.HasGeneralClaim(ClaimTypesGeneral.ManageWhiteList));
+               // The flag passed here is true only when the user holds the black/white listing
+               // claim.
+               vm.BwListingOptionsDialogVm = new Dialogs.BwListingOptionsDialogViewModel(vm.HasGeneralClaim(ClaimTypesGeneral.ZsBWListing));
             }
             else
             {

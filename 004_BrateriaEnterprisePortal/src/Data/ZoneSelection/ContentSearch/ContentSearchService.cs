@@ -38,7 +38,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.ContentSearch
             var locator = new FormatLocator
             {
                 UseFirstAvailableOcrResult = true,
-                LocatorOcrType = LocatorOcrTypes.None
+                LocatorOcrType = LocatorOcrTypes.ExistingTextOnly
             };
             // Whole-word, case-insensitive fixed-text match; the listed punctuation is ignored
             // while spaces must match.

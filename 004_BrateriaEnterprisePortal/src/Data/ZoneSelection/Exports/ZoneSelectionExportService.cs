@@ -37,7 +37,7 @@ internal sealed class ZoneSelectionExportService
     /// </summary>
     internal async Task DownloadPreviewDoc(IJSRuntime js)
     {
-        if (!_vm.HasGeneralClaim(Common.ClaimTypesGeneral.ZoneSelectionPreview))
+        if (!_vm.HasGeneralClaim(Common.ClaimTypesGeneral.ZsPreviews))
         {
             return;
         }
@@ -297,7 +297,7 @@ internal sealed class ZoneSelectionExportService
     /// </summary>
     internal async Task DownloadPreviewBatch(IJSRuntime js, bool useSelection = false)
     {
-        if (!_vm.HasGeneralClaim(Common.ClaimTypesGeneral.ZoneSelectionPreview))
+        if (!_vm.HasGeneralClaim(Common.ClaimTypesGeneral.ZsPreviews))
         {
             return;
         }

@@ -162,7 +162,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels
             {
                 // Renaming needs the change-document claim. Without it only an error is sent and
                 // no dialog opens.
-                if (!Parent.HasGeneralClaim(ClaimTypesGeneral.Access_DossierManager_ChangeDocument))
+                if (!Parent.HasGeneralClaim(ClaimTypesGeneral.ZsDocEditing))
                 {
                     Parent.SendError("Message_Error_NoPermission");
                     return;
@@ -318,7 +318,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels
         private void tagChanged()
         {
             //check rights
-            if (!Parent.HasGeneralClaim(ClaimTypesGeneral.Access_DossierManager_ChangeDocument))
+            if (!Parent.HasGeneralClaim(ClaimTypesGeneral.ZsDocEditing))
             {
                 Parent.SendError("Message_Error_NoPermission");
                 return;

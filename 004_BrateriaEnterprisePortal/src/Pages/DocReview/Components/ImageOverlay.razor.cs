@@ -28,7 +28,7 @@ public class ImageOverlayD : ComponentBase
 
         // A missing document counts as not deleted.
         var documentDeleted = ImgVm.Document != null
-            && ImgVm.Document.DocumentState.State == DocumentState.DocumentStates.Deleted;
+            && ImgVm.Document.DocumentState.State == DocumentState.DocumentStates.Excluded;
 
         if (ImgVm.IsPageDeleteFlagged || documentDeleted)
         {

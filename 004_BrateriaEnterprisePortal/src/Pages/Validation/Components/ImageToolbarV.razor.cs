@@ -90,7 +90,7 @@ public class ImageToolbarV : ComponentBase
             __builder.OpenComponent<EvviviaTextInput>(16);
             __builder.AddComponentParameter(17, "inputmode", "numeric");
             __builder.AddComponentParameter(18, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(ImgVm?.PageIndexViewerString));
-            __builder.AddComponentParameter(19, "UpdateOn", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(EvviviaUpdateOn.change));
+            __builder.AddComponentParameter(19, "UpdateOn", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(EvviviaUpdateOn.Change));
             // Edited text is handed to SetPageIndexViewer as a string. The box itself shows
             // PageIndexViewerString, so what appears is whatever the view model reports back.
             __builder.AddComponentParameter(20, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, ImgVm.SetPageIndexViewer)));

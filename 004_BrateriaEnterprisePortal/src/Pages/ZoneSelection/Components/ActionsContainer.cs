@@ -674,7 +674,7 @@ namespace Brateria.Enterprise.Portal.Pages.ZoneSelection.Components
                                     // Mail origin is checked before the extension, so a mail
                                     // document gets the mail icon whatever its file name ends
                                     // with.
-                                    if (document != null && (document.OriginType == OriginTypes.Mail || document.OriginType == OriginTypes.Mail_RCW))
+                                    if (document != null && (document.OriginType == OriginTypes.Msg))
                                     {
                                         __builder3.AddMarkupContent(136, "<use xlink: href=\"#icon-doctypemail\"></use>");
                                     }

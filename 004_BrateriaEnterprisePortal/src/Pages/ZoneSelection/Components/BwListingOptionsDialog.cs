@@ -144,9 +144,9 @@ namespace Brateria.Enterprise.Portal.Pages.ZoneSelection.Components
                     body.CloseElement();
                 }
 
-                // A null view model or null dialog view model counts as not visible. Both claims
-                // are required on top of IsLearnGlobalVisible.
-                if ((ViewModel?.BwListingOptionsDialogVm?.IsLearnGlobalVisible ?? false) && ViewModel.HasGeneralClaim(ClaimTypesGeneral.SD_DistributeRules) && ViewModel.HasGeneralClaim(ClaimTypesGeneral.RX_EditGlobalScreeningZoneTemplates))
+                // A null view model or null dialog view model counts as not visible. The
+                // black/white listing claim is required on top of IsLearnGlobalVisible.
+                if ((ViewModel?.BwListingOptionsDialogVm?.IsLearnGlobalVisible ?? false) && ViewModel.HasGeneralClaim(ClaimTypesGeneral.ZsBWListing))
                 {
                     body.OpenElement(63, "div");
                     body.AddAttribute(64, "class", "optiondiv");

@@ -61,7 +61,7 @@ namespace Brateria.Enterprise.Portal.Pages.ZoneSelection.Components
                     body.OpenComponent<EvviviaTextInput>(12);
                     // Keyup updates push every keystroke into Note, so Save sees the latest text
                     // without the field having to lose focus first.
-                    body.AddComponentParameter(13, "UpdateOn", EvviviaUpdateOn.Keyup);
+                    body.AddComponentParameter(13, "UpdateOn", EvviviaUpdateOn.Input);
                     body.AddComponentParameter(14, "Multiline", true);
                     body.AddComponentParameter(15, "Value", ViewModel.DocumentNoteDialogVm.Note);
                     body.AddComponentParameter(16, "ValueChanged", EventCallback.Factory.Create<string>(this, (string value) => { ViewModel.DocumentNoteDialogVm.Note = value; }));

@@ -30,7 +30,7 @@ public class ImageOverlayZ : ComponentBase
         {
             // The overlay appears for a page flagged for deletion or a deleted document. Nothing
             // renders without a document.
-            if (ImgVm.IsPageDeleteFlagged || ImgVm.Document.DocumentState.State == DocumentState.DocumentStates.Deleted)
+            if (ImgVm.IsPageDeleteFlagged || ImgVm.Document.DocumentState.State == DocumentState.DocumentStates.Excluded)
             {
                 builder.AddMarkupContent(0, DeleteOverlayMarkup);
             }

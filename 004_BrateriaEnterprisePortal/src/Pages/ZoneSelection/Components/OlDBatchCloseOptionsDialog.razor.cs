@@ -42,7 +42,7 @@ public partial class BatchCloseOptionsDialogZ : ComponentBase
             options.Add(new EvviviaRadioGroup<BatchCloseOptions>.Option(BatchCloseOptions.SuspendWithChanges, L["BatchClose_Option_Save"], L["BatchClose_Description_Suspend"]));
         }
 
-        if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.Assignee))
+        if (ViewModel.HasGeneralClaim(ClaimTypesGeneral.ZsBatchEditing))
         {
             // Complete stays listed but disabled while CanClose is false, and has a description
             // only for origin dossier managers.

@@ -269,17 +269,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
             if (message is ProgressMessage)
             {
                 var progress = message as ProgressMessage;
-                // These three types go to the log and to MessageHandler. Other wrapper types are
+                // These two types go to the log and to MessageHandler. Other wrapper types are
                 // handled only when their type is Item.
                 if((progress.Type == ProgressTypes.Error)
-                    || (progress.Type == ProgressTypes.Message)
-                    || (progress.Type == ProgressTypes.Meesage)){
+                    || (progress.Type == ProgressTypes.Message)){
                     // Each line is prefixed with the local time, for example "14:05:09 :
                     // Connection test finished!".
                     ProcessLog += DateTime.Now.ToString("HH:mm:ss") + " : " + progress.Text + Environment.NewLine;
                     MessageHandler.SendMessage(DateTime.Now.ToString("HH:mm:ss") + " : " + progress.Text);
                 }
-                else if (progress.Type == ProgressTypes.Item) 
+                else if (progress.Type == ProgressTypes.Object) 
                 { 
                     if (progress.Object is ImportInfo x)
                     {

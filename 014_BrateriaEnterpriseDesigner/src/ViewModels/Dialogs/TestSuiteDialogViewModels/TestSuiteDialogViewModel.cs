@@ -642,7 +642,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
                 ActivityNames.Add(activity.Name);
                 if (activity.ActivityType == ActivityTypes.Classification)
                     ClassificationActivityNames.Add(activity.Name);
-                if (activity.ActivityType == ActivityTypes.DocumentReview)
+                if (activity.ActivityType == ActivityTypes.DocReview)
                     DocReviewActivityNames.Add(activity.Name);
 
                 if (activity.ActivityType != ActivityTypes.Extraction ||
@@ -684,7 +684,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
             Settings.Flow.ClassificationActivityId = testActivities
                 .FirstOrDefault(activity => activity.ActivityType == ActivityTypes.Classification)?.Id ?? Guid.Empty;
             Settings.Flow.DocReviewActivityId = testActivities
-                .FirstOrDefault(activity => activity.ActivityType == ActivityTypes.DocumentReview)?.Id ?? Guid.Empty;
+                .FirstOrDefault(activity => activity.ActivityType == ActivityTypes.DocReview)?.Id ?? Guid.Empty;
             Settings.Flow.StopAfterActivityId = Settings.Flow.DocReviewActivityId != Guid.Empty
                 ? Settings.Flow.DocReviewActivityId
                 : (testActivities.LastOrDefault()?.Id ?? Guid.Empty);
@@ -713,8 +713,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
         private static bool HasFieldSettings(TestSuiteFieldViewModel field)
             => field.IsVisible || field.IsShowErrorDesc || !string.IsNullOrWhiteSpace(field.FixedValue);
 
-        private static bool IsTestActivity(ActivityTypes type) => type is ActivityTypes.PdfOcr or ActivityTypes.Extraction
-            or ActivityTypes.Classification or ActivityTypes.Scripting or ActivityTypes.Routing or ActivityTypes.DocumentReview;
+        private static bool IsTestActivity(ActivityTypes type) => type is ActivityTypes.Recognition or ActivityTypes.Extraction
+            or ActivityTypes.Classification or ActivityTypes.Scripting or ActivityTypes.Routing or ActivityTypes.DocReview;
 
         private void BrowseModelSnapshot()
         {

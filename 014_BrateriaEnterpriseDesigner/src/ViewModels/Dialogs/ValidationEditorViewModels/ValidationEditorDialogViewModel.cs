@@ -361,7 +361,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
 			FieldFormattersCollection.AllItems.Where(p => p.ProjectId == Settings.ProjectId || p.ProjectId == Global.LoadedConfigId).ToList().ForEach(p => docProcess.StoredFormatters.Add(p));
 			ValidationRulesCollection.AllItems.Where(p => p.ProjectId == Settings.ProjectId || p.ProjectId == Global.LoadedConfigId).ToList().ForEach(p => docProcess.StoredValidationRules.Add(p));
 
-			if (Settings.ProfileType == ValidationProfileTypes.ProfileMapping)
+			if (Settings.ProfileType == ValidationProfileTypes.Multi)
 			{
 				Settings.ProfileMappings.ForEach(p => docProcess.StoredProfiles.Add(p.Profile));
 			}
@@ -608,13 +608,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
 
 			switch (newFieldType)
 			{
-				case DesignFieldTypes.CheckBox:
+				case DesignFieldTypes.Checkbox:
 					newItem = new DesignCheckbox(field.Field, this, new ValidationFormCheckbox { Name = field.Name });
 					break;
 				case DesignFieldTypes.TextBox:
 					newItem = new DesignTextBox(field.Field, this, new ValidationFormTextBox { Name = field.Name });
 					break;
-				case DesignFieldTypes.ComboBox:
+				case DesignFieldTypes.Combobox:
 					newItem = new DesignCombobox(field.Field, this, new ValidationFormCombobox { Name = field.Name });
 					break;
 				default:

@@ -406,7 +406,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ConfigurationVi
         /// <summary>
         /// The mail info options appear only when the loaded plugin is Mail.
         /// </summary>
-        public Visibility IsStoreInfoMailVisibility => Global.LoadedPlugin == Applications.Mail ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsStoreInfoMailVisibility => Global.LoadedPlugin == Applications.MailImport ? Visibility.Visible : Visibility.Collapsed;
         public bool IsDatabaseValid
         {
             get => _isDatabaseValid;

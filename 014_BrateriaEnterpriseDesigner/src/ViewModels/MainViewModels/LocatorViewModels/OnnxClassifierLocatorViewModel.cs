@@ -86,7 +86,7 @@ public sealed class OnnxClassifierLocatorViewModel : BaseLocatorViewModel
         }
     }
 
-    public bool ShowRecogSettings => LocatorOcrType != LocatorOcrTypes.Text;
+    public bool ShowRecogSettings => LocatorOcrType != LocatorOcrTypes.ExistingTextOnly;
 
     public Guid LocatorPageIgnoreId
     {

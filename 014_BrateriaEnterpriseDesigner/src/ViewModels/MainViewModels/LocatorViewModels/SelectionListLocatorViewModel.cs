@@ -348,7 +348,7 @@ public sealed class SelectionListLocatorViewModel : BaseLocatorViewModel
             // The locator may produce no result for a document; a NeedsReview placeholder keeps
             // one row per executed document, so summary counts match the documents that ran.
             var result = Settings.Results.OfType<SelectionListLocatorResult>().FirstOrDefault()
-                ?? new SelectionListLocatorResult { FileNameFull = testDocument.FullName, Document = doc, DecisionStatus = SelectionListDecisionStatus.NeedsReview };
+                ?? new SelectionListLocatorResult { FileNameFull = testDocument.FullName, Document = doc, DecisionStatus = SelectionListDecisionStatus.Review };
             Results.Add(ToDesignerResult(result, goldenSet?.Find(result.FileName)));
         }
         UpdateSummary();

@@ -91,7 +91,7 @@ public sealed partial class SelectionListModelLocatorViewModel : BaseLocatorView
         // Assigning the same value raises no notifications.
         set { if (Settings.LocatorOcrType == value) return; Settings.LocatorOcrType = value; Changed(nameof(LocatorOcrType)); OnPropertyChanged(nameof(ShowRecogSettings)); }
     }
-    public bool ShowRecogSettings => LocatorOcrType != LocatorOcrTypes.Search;
+    public bool ShowRecogSettings => LocatorOcrType != LocatorOcrTypes.ExistingTextOnly;
     public bool EnableAutomaticAcceptance
     {
         get => Settings.EnableAutomaticAcceptance;
@@ -125,14 +125,14 @@ public sealed partial class SelectionListModelLocatorViewModel : BaseLocatorView
         set { Settings.CrossmatchMode = value; Changed(nameof(CrossmatchMode)); }
     }
     public IReadOnlyList<KeyValuePair<PredictionMethod, string>> PredictionMethods { get; } = new[] {
-        new KeyValuePair<PredictionMethod,string>(PredictionMethod.SvmOnly,"SVM only"),new KeyValuePair<PredictionMethod,string>(PredictionMethod.SvmAndCatalogMatching,"SVM + catalog matching")
+        new KeyValuePair<PredictionMethod,string>(PredictionMethod.Svm,"SVM only"),new KeyValuePair<PredictionMethod,string>(PredictionMethod.Hybrid,"SVM + catalog matching")
     };
     public IReadOnlyList<KeyValuePair<WorkProcessRecognitionMode, string>> WorkProcessRecognitionModes { get; } = new[] {
-        new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.Off,"Off"),new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.Catalog,"Catalog (suggestions only)"),new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.RankedCatalogAudit,"Ranked catalog (suggestions only)")
+        new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.Off,"Off"),new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.Catalog,"Catalog (suggestions only)"),new KeyValuePair<WorkProcessRecognitionMode,string>(WorkProcessRecognitionMode.RankedCatalog,"Ranked catalog (suggestions only)")
     };
     public IReadOnlyList<KeyValuePair<CrossmatchMode, string>> CrossmatchModes { get; } = new[] {
         new KeyValuePair<CrossmatchMode,string>(CrossmatchMode.PrimaryOnly,"Keep primary prediction"),
-        new KeyValuePair<CrossmatchMode,string>(CrossmatchMode.TopThreeJointAudit,"Joint top 3")
+        new KeyValuePair<CrossmatchMode,string>(CrossmatchMode.JointTopThree,"Joint top 3")
     };
     public IEnumerable<KeyValuePair<Guid,string>> SecondaryLocators
     {

@@ -406,13 +406,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
                     CopyItem();
                     break;
                 case "PASTEOVERWRITE":
-                    PasteItem(RulePasteLogic.OverWrite);
+                    PasteItem(RulePasteLogic.Overwrite);
                     break;
                 case "PASTEDUPLICATE":
-                    PasteItem(RulePasteLogic.DuplicateS);
+                    PasteItem(RulePasteLogic.Duplicate);
                     break;
                 case "PASTEKEEP":
-                    PasteItem(RulePasteLogic.DuplicateW);
+                    PasteItem(RulePasteLogic.Keep);
                     break;
                 case "REMOVE":
                     RemoveItem();

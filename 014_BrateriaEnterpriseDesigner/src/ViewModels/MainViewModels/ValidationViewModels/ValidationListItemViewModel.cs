@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationViewM
 
                 switch (Result.Weight)
                 {
-                    case ValidateResult.Weights.Critical:
+                    case ValidateResult.Weights.Error:
                         return "/Brateria.Enterprise.Designer;component/Images/error.png";
                        
                     case ValidateResult.Weights.Warning:

@@ -148,7 +148,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationViewM
             // Counts come only from the weight of each result. For example, 3 Critical and 1
             // Warning give ErrorCount 3, WarningCount 1 and a return value of false. Other weights
             // are in neither count.
-            ErrorCount = results.Where(p => p.Weight == ValidateResult.Weights.Critical).Count();
+            ErrorCount = results.Where(p => p.Weight == ValidateResult.Weights.Error).Count();
             WarningCount = results.Where(p => p.Weight == ValidateResult.Weights.Warning).Count();
 
             // Keeps the existing list view model and reuses it across runs.

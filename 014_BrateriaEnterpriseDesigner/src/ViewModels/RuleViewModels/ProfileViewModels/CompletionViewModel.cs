@@ -66,10 +66,10 @@ public class CompletionViewModel(
 	/// At most one selector is visible, and neither is unless mail is moved.
 	/// </summary>
 	public Visibility MailFolderCustomVisibility =>
-		IsMailFolderCustom && FinalizeLogicMail == FinalizeLogic.Move ? Visibility.Visible : Visibility.Collapsed;
+		IsMailFolderCustom && FinalizeLogicMail == FinalizeLogic.MoveToMailFolder ? Visibility.Visible : Visibility.Collapsed;
 
 	public Visibility MailFolderFixedVisibility =>
-		IsMailFolderCustom || FinalizeLogicMail != FinalizeLogic.Move ? Visibility.Collapsed : Visibility.Visible;
+		IsMailFolderCustom || FinalizeLogicMail != FinalizeLogic.MoveToMailFolder ? Visibility.Collapsed : Visibility.Visible;
 
 	private List<string> _mailFoldersList;
 	/// <summary>
@@ -193,9 +193,9 @@ public class CompletionViewModel(
 			// values.
 			List<Enum> enums =
 			[
-				FinalizeLogic.Move,
+				FinalizeLogic.MoveToMailFolder,
 				FinalizeLogic.Copy,
-				FinalizeLogic.Remove
+				FinalizeLogic.DeleteAlways
 			];
 			IEnumerable<KeyValuePair<string, string>> values = EnumHelper.GetAllValuesAndDescriptions<FinalizeLogic>(enums);
 			return values;
@@ -203,7 +203,7 @@ public class CompletionViewModel(
 	}
 
 	public virtual Visibility MailFolderVisibility =>
-		FinalizeLogicMail != FinalizeLogic.Move ? Visibility.Collapsed : Visibility.Visible;
+		FinalizeLogicMail != FinalizeLogic.MoveToMailFolder ? Visibility.Collapsed : Visibility.Visible;
 
 	public override void ComposeContextMenu()
 	{

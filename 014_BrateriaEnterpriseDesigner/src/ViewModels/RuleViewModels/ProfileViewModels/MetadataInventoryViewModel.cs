@@ -179,7 +179,7 @@ public class MetadataInventoryViewModel : SettingsProfileViewModel
             Attachments = [workflowDocument],
             CurrentAssignedDocumentTypes = workflowDocument.DocumentTypes,
             CurrentDocumentTypes = [.. workflowDocument.DocumentTypes],
-            Info = new ImportInfo(ImportObjectTypes.PseudoMail),
+            Info = new ImportInfo(ImportObjectTypes.Ews),
             StoredSelectedWorkflow = new Brateria.Enterprise.Core.Settings.Workflow
             {
                 IgnoreErrorDocuments = false

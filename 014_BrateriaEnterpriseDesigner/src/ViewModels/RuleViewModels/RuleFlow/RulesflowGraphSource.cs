@@ -37,20 +37,20 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleFlow
                         AddNode(new RuleConditionNode(container, Rulesflow));
                         break;
 
-                    case ActivityTypes.Process:
+                    case ActivityTypes.Workflow:
                         AddNode(new RuleProcessNode(container, Rulesflow));
                         break;
 
-                    case ActivityTypes.Start:
+                    case ActivityTypes.Import:
                         AddNode(new RuleStartNode(container, Rulesflow));
                         break;
 
-                    case ActivityTypes.Flag:
+                    case ActivityTypes.CompletionProcessed:
                         AddNode(new RuleCompletionNode(container, Rulesflow));
                         break;
 
                     // ForceFlag is drawn with the same completion shape as Flag.
-                    case ActivityTypes.ForceFlag:
+                    case ActivityTypes.CompletionError:
                         AddNode(new RuleCompletionNode(container, Rulesflow));
                         break;
                     case ActivityTypes.Ignore:

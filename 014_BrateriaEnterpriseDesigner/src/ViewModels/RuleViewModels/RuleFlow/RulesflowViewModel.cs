@@ -319,7 +319,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleFlow
         public void EditActivity(ActivityContainer container, RuleNodeBase node)
         {
             //Do not edit if no settings or no activity type
-            if (container.ActivitySettingsId == Guid.Empty || container.ActivityType == ActivityTypes.Undefined)
+            if (container.ActivitySettingsId == Guid.Empty || container.ActivityType == ActivityTypes.Import)
             {
                 MessageHandler.SendRulesFlowError("The '" + container.Name + "' node has no settings");
                 return;

@@ -83,7 +83,7 @@ public sealed class MailRulePatternsViewModel : BaseRulePatternsViewModel
             {
                 var attachments = TestAttachments.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var file in attachments)
-                    info.Children.Add(new WorkflowDocument(file, file, MailAttachmentTypes.Attachment));
+                    info.Children.Add(new WorkflowDocument(file, file, MailAttachmentTypes.Regular));
             }
 
             info.Body = TestBody;
@@ -93,7 +93,7 @@ public sealed class MailRulePatternsViewModel : BaseRulePatternsViewModel
             info.From = TestFrom;
             info.Subject = TestSubject;
             info.To = TestTo;
-            info.ObjectType = ImportObjectTypes.Mail;
+            info.ObjectType = ImportObjectTypes.Ews;
 
             // Progress captures the UI synchronization context here, so progress messages are
             // shown on the UI thread.

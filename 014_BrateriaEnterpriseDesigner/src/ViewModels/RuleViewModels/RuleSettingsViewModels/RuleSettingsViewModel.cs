@@ -102,11 +102,11 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
     private void RefreshPatterns()
     {
         // After construction, any refresh replaces the whole pattern with a fresh root
-        // (MatchLogic.All) holding one Equals ".*" child. Earlier patterns are lost.
+        // (MatchLogic.And) holding one Equals ".*" child. Earlier patterns are lost.
         if (RulePatternsVm != null)
         {
             Rule.Pattern = new RulePattern(RuleApplication);
-            Rule.Pattern.SetMatchLogic(MatchLogic.All);
+            Rule.Pattern.SetMatchLogic(MatchLogic.And);
 
             Rule.Pattern.Patterns.Add(new RulePattern(RuleApplication)
             {

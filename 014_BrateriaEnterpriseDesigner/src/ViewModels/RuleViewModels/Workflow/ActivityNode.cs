@@ -48,7 +48,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
         {
             get
             {
-                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.Small ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.Basic ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             }
         }
 
@@ -56,7 +56,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
         {
             get
             {
-                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.Medium ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.Extended ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             }
         }
 
@@ -64,7 +64,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
         {
             get
             {
-                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.High ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+                return Activity.DesignDetail != ActivityContainerBase.DesignDetails.Advanced ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
             }
         }
 
@@ -75,8 +75,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
         {
             get
             {
-                return Activity.ActivityType == ActivityTypes.Error || 
-                    Activity.ActivityType == ActivityTypes.CompletionError || 
+                return Activity.ActivityType == ActivityTypes.CompletionError || 
                     Activity.ActivityType == ActivityTypes.PiiError || 
                     Activity.ActivityType == ActivityTypes.SendToError || 
                     Activity.ActivityType == ActivityTypes.InventoryError || 
@@ -173,7 +172,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
         {
             get
             {
-                return Activity.ActivityType == ActivityTypes.Error ||
+                return Activity.ActivityType == ActivityTypes.CompletionError ||
                     Activity.ActivityType == ActivityTypes.InventoryError || 
                     Activity.ActivityType == ActivityTypes.PiiError || 
                     Activity.ActivityType == ActivityTypes.SendToError || 

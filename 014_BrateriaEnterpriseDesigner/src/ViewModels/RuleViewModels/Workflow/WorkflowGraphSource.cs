@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     case ActivityTypes.Condition:
                         AddNode(new ConditionNode(activity, Workflow));
                         break;
-                    case ActivityTypes.Completion:
+                    case ActivityTypes.CompletionProcessed:
                         AddNode(new CompletionNode(activity, Workflow));
                         break;
                     case ActivityTypes.CompletionError:
@@ -169,7 +169,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                 case ActivityTypes.Condition:
                     result = new ConditionNode(activity, Workflow);
                     break;
-                case ActivityTypes.Completion:
+                case ActivityTypes.CompletionProcessed:
                     result = new CompletionNode(activity, Workflow);
                     break;
                 case ActivityTypes.CompletionError:

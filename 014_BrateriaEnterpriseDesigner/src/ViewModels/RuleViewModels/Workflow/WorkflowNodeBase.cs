@@ -63,51 +63,51 @@ public class WorkflowNodeBase : NodeViewModelBase
             // Unknown, falls back to a.settings.png.
             return Activity.ActivityType switch
             {
-                ActivityTypes.CompletionMailError =>        "/Brateria.Enterprise.Designer;component/Images/a.completionmailerror.png",     //-8,
-                ActivityTypes.CompletionMail =>             "/Brateria.Enterprise.Designer;component/Images/a.completionmail.png",          //-9
+                ActivityTypes.CompletionError =>        "/Brateria.Enterprise.Designer;component/Images/a.completionmailerror.png",     //-8,
+                ActivityTypes.CompletionProcessed =>             "/Brateria.Enterprise.Designer;component/Images/a.completionmail.png",          //-9
                 ActivityTypes.AnnotationBarcode =>          "/Brateria.Enterprise.Designer;component/Images/a.annotationbarcode.png",       //10,
-                ActivityTypes.Annotation =>                 "/Brateria.Enterprise.Designer;component/Images/a.annotation.png",              //11,
+                ActivityTypes.AnnotationText =>                 "/Brateria.Enterprise.Designer;component/Images/a.annotation.png",              //11,
                 ActivityTypes.Agent =>                      "/Brateria.Enterprise.Designer;component/Images/a.agent.png",                   //51,
-                ActivityTypes.Archive =>                    "/Brateria.Enterprise.Designer;component/Images/a.archive.png",                 //8,
-                ActivityTypes.ArchiveError =>               "/Brateria.Enterprise.Designer;component/Images/a.archiveerror.png",            //9,
+                ActivityTypes.Archiving =>                    "/Brateria.Enterprise.Designer;component/Images/a.archive.png",                 //8,
+                ActivityTypes.ArchivingError =>               "/Brateria.Enterprise.Designer;component/Images/a.archiveerror.png",            //9,
                 ActivityTypes.Classification =>             "/Brateria.Enterprise.Designer;component/Images/a.classification.png",          //17,
-                ActivityTypes.Convert =>                    "/Brateria.Enterprise.Designer;component/Images/a.convert.png",                 //16,
-                ActivityTypes.DocumentReview =>             "/Brateria.Enterprise.Designer;component/Images/a.documentreview.png",          //37,
+                ActivityTypes.Conversion =>                    "/Brateria.Enterprise.Designer;component/Images/a.convert.png",                 //16,
+                ActivityTypes.DocReview =>             "/Brateria.Enterprise.Designer;component/Images/a.documentreview.png",          //37,
                 ActivityTypes.ExportAlfresco =>             "/Brateria.Enterprise.Designer;component/Images/a.exportalfresco.png",          //27,
-                ActivityTypes.Export =>                     "/Brateria.Enterprise.Designer;component/Images/a.export.png",                  //1,
-                ActivityTypes.ExportXls =>                  "/Brateria.Enterprise.Designer;component/Images/a.exportxls.png",               //40,
-                ActivityTypes.ExportKofax =>                "/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png",             //19,
+                ActivityTypes.ContentFilter   =>                     "/Brateria.Enterprise.Designer;component/Images/a.export.png",                  //1,
+                ActivityTypes.ExportExtInfo =>                  "/Brateria.Enterprise.Designer;component/Images/a.exportxls.png",               //40,
+                ActivityTypes.ExportKofaxCapture =>                "/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png",             //19,
                 ActivityTypes.Extraction =>                 "/Brateria.Enterprise.Designer;component/Images/a.extraction.png",              //13,
                 ActivityTypes.FileInsertion =>              "/Brateria.Enterprise.Designer;component/Images/a.fileinsertion2.png",          //25,
-                ActivityTypes.StufImport =>                 "/Brateria.Enterprise.Designer;component/Images/a.stufimport.png",              //42,
-                ActivityTypes.StufExport =>                 "/Brateria.Enterprise.Designer;component/Images/a.stufexport.png",              //43,
-                ActivityTypes.DocumentsplitterAI =>         "/Brateria.Enterprise.Designer;component/Images/a.fileinsertion2.png",          //44
-                ActivityTypes.Merge =>                      "/Brateria.Enterprise.Designer;component/Images/a.merge.png",                   //15,	
+                ActivityTypes.StufImporter =>                 "/Brateria.Enterprise.Designer;component/Images/a.stufimport.png",              //42,
+                ActivityTypes.StufExporter =>                 "/Brateria.Enterprise.Designer;component/Images/a.stufexport.png",              //43,
+                ActivityTypes.MipHandler =>         "/Brateria.Enterprise.Designer;component/Images/a.fileinsertion2.png",          //44
+                ActivityTypes.Merging =>                      "/Brateria.Enterprise.Designer;component/Images/a.merge.png",                   //15,	
                 ActivityTypes.MetadataCleaning =>           "/Brateria.Enterprise.Designer;component/Images/a.metadatacleaning.png",        //49,
                 ActivityTypes.MetadataInventory =>          "/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png",       //48,
-                ActivityTypes.MetadataDocumentInventory =>  "/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png",       //50,
-                ActivityTypes.DuplicateRemoval =>           "/Brateria.Enterprise.Designer;component/Images/a.duplicateremoval.png",        //38,
-                ActivityTypes.ElasticExport =>              "/Brateria.Enterprise.Designer;component/Images/a.elastic.png",                 //47,
-                ActivityTypes.ElasticUpdate =>              "/Brateria.Enterprise.Designer;component/Images/a.elastic.png",                 //52    
-                ActivityTypes.DossierManager =>             "/Brateria.Enterprise.Designer;component/Images/a.dossiermanager.png",          //45
+                ActivityTypes.Inventory =>  "/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png",       //50,
+                ActivityTypes.DupRemoval =>           "/Brateria.Enterprise.Designer;component/Images/a.duplicateremoval.png",        //38,
+                ActivityTypes.ElasticFeeder =>              "/Brateria.Enterprise.Designer;component/Images/a.elastic.png",                 //47,
+                ActivityTypes.SoevCollectionFeeder =>              "/Brateria.Enterprise.Designer;component/Images/a.elastic.png",                 //52    
+                ActivityTypes.ExportDossierManager =>             "/Brateria.Enterprise.Designer;component/Images/a.dossiermanager.png",          //45
                 ActivityTypes.PdfTagging =>                 "/Brateria.Enterprise.Designer;component/Images/a.pdftagging.png",              //46
-                ActivityTypes.NotificationFw =>             "/Brateria.Enterprise.Designer;component/Images/a.notificationfw.png",          //2,
-                ActivityTypes.NotificationOther =>          "/Brateria.Enterprise.Designer;component/Images/a.notificationother.png",       //4,
-                ActivityTypes.NotificationReply =>          "/Brateria.Enterprise.Designer;component/Images/a.notificationreply.png",       //3,
-                ActivityTypes.NotificationFwError =>        "/Brateria.Enterprise.Designer;component/Images/a.notificationfwerror.png",     //5,
-                ActivityTypes.NotificationOtherError =>     "/Brateria.Enterprise.Designer;component/Images/a.notificationothererror.png",  //7,7
-                ActivityTypes.NotificationReplyError =>     "/Brateria.Enterprise.Designer;component/Images/a.notificationreplyerror.png",  //6,
-                ActivityTypes.Package =>                    "/Brateria.Enterprise.Designer;component/Images/a.package.png",                 //28,
+                ActivityTypes.NotificationsImpFw =>             "/Brateria.Enterprise.Designer;component/Images/a.notificationfw.png",          //2,
+                ActivityTypes.NotificationsImpOther =>          "/Brateria.Enterprise.Designer;component/Images/a.notificationother.png",       //4,
+                ActivityTypes.NotificationsImpReply =>          "/Brateria.Enterprise.Designer;component/Images/a.notificationreply.png",       //3,
+                ActivityTypes.NotificationsErrFw =>        "/Brateria.Enterprise.Designer;component/Images/a.notificationfwerror.png",     //5,
+                ActivityTypes.NotificationsErrOther =>     "/Brateria.Enterprise.Designer;component/Images/a.notificationothererror.png",  //7,7
+                ActivityTypes.NotificationsErrReply =>     "/Brateria.Enterprise.Designer;component/Images/a.notificationreplyerror.png",  //6,
+                ActivityTypes.Packaging =>                    "/Brateria.Enterprise.Designer;component/Images/a.package.png",                 //28,
                 ActivityTypes.Recognition =>                "/Brateria.Enterprise.Designer;component/Images/a.recognition.png",             //31,
                 ActivityTypes.ZoneRemoval =>                "/Brateria.Enterprise.Designer;component/Images/a.zoneremoval.png",             //53,
                 ActivityTypes.Removal =>                    "/Brateria.Enterprise.Designer;component/Images/a.removal.png",                 //23,
                 ActivityTypes.Routing =>                    "/Brateria.Enterprise.Designer;component/Images/a.routing.png",                 //32,
-                ActivityTypes.Script =>                     "/Brateria.Enterprise.Designer;component/Images/a.script.png",                  //30,
-                ActivityTypes.ScriptError =>                "/Brateria.Enterprise.Designer;component/Images/a.script.png",                  //39,
-                ActivityTypes.Separate =>                   "/Brateria.Enterprise.Designer;component/Images/a.separate.png",                //14,
-                ActivityTypes.Sort =>                       "/Brateria.Enterprise.Designer;component/Images/a.sort.png",                    //29,
+                ActivityTypes.Scripting =>                     "/Brateria.Enterprise.Designer;component/Images/a.script.png",                  //30,
+                ActivityTypes.ScriptingError =>                "/Brateria.Enterprise.Designer;component/Images/a.script.png",                  //39,
+                ActivityTypes.Separation =>                   "/Brateria.Enterprise.Designer;component/Images/a.separate.png",                //14,
+                ActivityTypes.Sorting =>                       "/Brateria.Enterprise.Designer;component/Images/a.sort.png",                    //29,
                 ActivityTypes.Validation =>                 "/Brateria.Enterprise.Designer;component/Images/a.validation.png",              //24,
-                ActivityTypes.ZoneDrop =>                   "/Brateria.Enterprise.Designer;component/Images/a.zoneremoval.png",             //33,
+                ActivityTypes.Redaction =>                   "/Brateria.Enterprise.Designer;component/Images/a.zoneremoval.png",             //33,
                 ActivityTypes.ZoneSelection =>              "/Brateria.Enterprise.Designer;component/Images/a.zoneselection.png",           //36,
                 _ =>                                        "/Brateria.Enterprise.Designer;component/Images/a.settings.png"
             };
@@ -124,57 +124,57 @@ public class WorkflowNodeBase : NodeViewModelBase
             return Activity.ActivityType switch
             {
                 ActivityTypes.AnnotationBarcode =>          "#FFEED9",  //10
-                ActivityTypes.Annotation =>                 "#FFEED9",  //11
+                ActivityTypes.AnnotationText =>                 "#FFEED9",  //11
                 ActivityTypes.Extraction =>                 "#FFEED9",  //13
                 ActivityTypes.Classification =>             "#FFEED9",  //17,
                 ActivityTypes.Recognition =>                "#FFEED9",  //31,
-                ActivityTypes.ZoneDrop =>                   "#FFEED9",  //33,
-                ActivityTypes.DocumentsplitterAI =>         "#FFEED9",  //44
+                ActivityTypes.Redaction =>                   "#FFEED9",  //33,
+                ActivityTypes.MipHandler =>         "#FFEED9",  //44
                 ActivityTypes.MetadataInventory =>          "#FFEED9",  //48,
                 ActivityTypes.MetadataCleaning =>           "#FFEED9",  //49,
                 ActivityTypes.ZoneRemoval =>                "#FFEED9",  //53,
 
-                ActivityTypes.Separate =>                   "#FDAC41",  //14,
-                ActivityTypes.Merge =>                      "#FDAC41",  //15,	
-                ActivityTypes.Convert =>                    "#FDAC41",  //16,
+                ActivityTypes.Separation =>                   "#FDAC41",  //14,
+                ActivityTypes.Merging =>                      "#FDAC41",  //15,	
+                ActivityTypes.Conversion =>                    "#FDAC41",  //16,
                 ActivityTypes.Removal =>                    "#FDAC41",  //23,
                 ActivityTypes.FileInsertion =>              "#FDAC41",  //25,
-                ActivityTypes.DuplicateRemoval =>           "#FDAC41",  //38,
-                ActivityTypes.Package =>                    "#FDAC41",  //28,
-                ActivityTypes.Sort =>                       "#FDAC41",  //29,
+                ActivityTypes.DupRemoval =>           "#FDAC41",  //38,
+                ActivityTypes.Packaging =>                    "#FDAC41",  //28,
+                ActivityTypes.Sorting =>                       "#FDAC41",  //29,
                 ActivityTypes.PdfTagging =>                 "#FDAC41",  //46
-                ActivityTypes.StufImport =>                 "#FDAC41",  //42,
+                ActivityTypes.StufImporter =>                 "#FDAC41",  //42,
 
-                ActivityTypes.Export =>                     "#B3C0CE",  //1, 
-                ActivityTypes.NotificationFw =>             "#B3C0CE",  //2,
-                ActivityTypes.NotificationReply =>          "#B3C0CE",  //3,
-                ActivityTypes.NotificationOther =>          "#B3C0CE",  //4,
-                ActivityTypes.Archive =>                    "#B3C0CE",  //8,
-                ActivityTypes.ExportKofax =>                "#B3C0CE",  //19,
+                ActivityTypes.ContentFilter   =>                     "#B3C0CE",  //1, 
+                ActivityTypes.NotificationsImpFw =>             "#B3C0CE",  //2,
+                ActivityTypes.NotificationsImpReply =>          "#B3C0CE",  //3,
+                ActivityTypes.NotificationsImpOther =>          "#B3C0CE",  //4,
+                ActivityTypes.Archiving =>                    "#B3C0CE",  //8,
+                ActivityTypes.ExportKofaxCapture =>                "#B3C0CE",  //19,
                 ActivityTypes.ExportAlfresco =>             "#B3C0CE",  //27,
-                ActivityTypes.ExportXls =>                  "#B3C0CE",  //40,
-                ActivityTypes.StufExport =>                 "#B3C0CE",  //43,
-                ActivityTypes.ElasticExport =>              "#B3C0CE",  //47,
-                ActivityTypes.ElasticUpdate =>              "#B3C0CE",  //52,
+                ActivityTypes.ExportExtInfo =>                  "#B3C0CE",  //40,
+                ActivityTypes.StufExporter =>                 "#B3C0CE",  //43,
+                ActivityTypes.ElasticFeeder =>              "#B3C0CE",  //47,
+                ActivityTypes.SoevCollectionFeeder =>              "#B3C0CE",  //52,
 
                 ActivityTypes.Validation =>                 "#E2ECFF",  //24,
                 ActivityTypes.ZoneSelection =>              "#E2ECFF",  //36,
-                ActivityTypes.DocumentReview =>             "#E2ECFF",  //37,
+                ActivityTypes.DocReview =>             "#E2ECFF",  //37,
 
-                ActivityTypes.Join =>                       "#4DB3C0CE",  //-10
-                ActivityTypes.Script =>                     "#4DB3C0CE",  //30
+                ActivityTypes.Condition =>                       "#4DB3C0CE",  //-10
+                ActivityTypes.Scripting =>                     "#4DB3C0CE",  //30
                 ActivityTypes.Routing =>                    "#4DB3C0CE",  //32,
 
-                ActivityTypes.NotificationFwError =>        "#FFDEDE",  //5,
-                ActivityTypes.NotificationReplyError =>     "#FFDEDE",  //6,
-                ActivityTypes.NotificationOtherError =>     "#FFDEDE",  //7,7
-                ActivityTypes.ArchiveError =>               "#FFDEDE",  //9,
-                ActivityTypes.CompletionMailError =>        "#FFDEDE",  //-8,
-                ActivityTypes.ScriptError =>                "#FFDEDE",  //39,
+                ActivityTypes.NotificationsErrFw =>        "#FFDEDE",  //5,
+                ActivityTypes.NotificationsErrReply =>     "#FFDEDE",  //6,
+                ActivityTypes.NotificationsErrOther =>     "#FFDEDE",  //7,7
+                ActivityTypes.ArchivingError =>               "#FFDEDE",  //9,
+                ActivityTypes.CompletionError =>        "#FFDEDE",  //-8,
+                ActivityTypes.ScriptingError =>                "#FFDEDE",  //39,
 
-                ActivityTypes.CompletionMail =>             "#D2FFE8",  //-9
+                ActivityTypes.CompletionProcessed =>             "#D2FFE8",  //-9
 
-                ActivityTypes.Unknown => "WhiteSmoke",  //0
+                ActivityTypes.Import => "WhiteSmoke",  //0
                 _ => "WhiteSmoke"
             };
         }
@@ -189,56 +189,56 @@ public class WorkflowNodeBase : NodeViewModelBase
             return Activity.ActivityType switch
             {
 				ActivityTypes.AnnotationBarcode =>          "#475F7B",  //10
-                ActivityTypes.Annotation =>                 "#475F7B",  //11
+                ActivityTypes.AnnotationText =>                 "#475F7B",  //11
                 ActivityTypes.Extraction =>                 "#475F7B",  //13
                 ActivityTypes.Classification =>             "#475F7B",  //17,
 				ActivityTypes.Recognition =>                "#475F7B",  //31,
-				ActivityTypes.ZoneDrop =>                   "#475F7B",  //33,
-				ActivityTypes.DocumentsplitterAI =>         "#475F7B",  //44
+				ActivityTypes.Redaction =>                   "#475F7B",  //33,
+				ActivityTypes.MipHandler =>         "#475F7B",  //44
                 ActivityTypes.MetadataInventory =>          "#475F7B",  //48,
                 ActivityTypes.MetadataCleaning =>           "#475F7B",  //49,
                 ActivityTypes.ZoneRemoval =>                "#475F7B",  //53,
 
-                ActivityTypes.Separate =>                   "#475F7B",  //14,
-                ActivityTypes.Merge =>                      "#475F7B",  //15,	
-                ActivityTypes.Convert =>                    "#475F7B",  //16,
+                ActivityTypes.Separation =>                   "#475F7B",  //14,
+                ActivityTypes.Merging =>                      "#475F7B",  //15,	
+                ActivityTypes.Conversion =>                    "#475F7B",  //16,
                 ActivityTypes.Removal =>                    "#475F7B",  //23,
 				ActivityTypes.FileInsertion =>              "#475F7B",  //25,
-				ActivityTypes.DuplicateRemoval =>           "#475F7B",  //38,
-				ActivityTypes.Package =>                    "#475F7B",  //28,
-				ActivityTypes.Sort =>                       "#475F7B",  //29,
+				ActivityTypes.DupRemoval =>           "#475F7B",  //38,
+				ActivityTypes.Packaging =>                    "#475F7B",  //28,
+				ActivityTypes.Sorting =>                       "#475F7B",  //29,
                 ActivityTypes.PdfTagging =>                 "#475F7B",  //46
-                ActivityTypes.StufImport =>                 "#475F7B",  //42,
+                ActivityTypes.StufImporter =>                 "#475F7B",  //42,
 
-                ActivityTypes.Export =>                     "#475F7B",  //1,
-                ActivityTypes.NotificationFw =>             "#475F7B",  //2,
-                ActivityTypes.NotificationReply =>          "#475F7B",  //3,
-                ActivityTypes.NotificationOther =>          "#475F7B",  //4,
-				ActivityTypes.Archive =>                    "#475F7B",  //8,	
-				ActivityTypes.ExportKofax =>                "#475F7B",  //19,
+                ActivityTypes.ContentFilter   =>                     "#475F7B",  //1,
+                ActivityTypes.NotificationsImpFw =>             "#475F7B",  //2,
+                ActivityTypes.NotificationsImpReply =>          "#475F7B",  //3,
+                ActivityTypes.NotificationsImpOther =>          "#475F7B",  //4,
+				ActivityTypes.Archiving =>                    "#475F7B",  //8,	
+				ActivityTypes.ExportKofaxCapture =>                "#475F7B",  //19,
 				ActivityTypes.ExportAlfresco =>             "#475F7B",  //27,
-				ActivityTypes.ExportXls =>                  "#475F7B",  //40,
-				ActivityTypes.StufExport =>                 "#475F7B",  //43,
-                ActivityTypes.ElasticExport =>              "#475F7B",  //47,
-                ActivityTypes.ElasticUpdate =>              "#475F7B",  //52,
+				ActivityTypes.ExportExtInfo =>                  "#475F7B",  //40,
+				ActivityTypes.StufExporter =>                 "#475F7B",  //43,
+                ActivityTypes.ElasticFeeder =>              "#475F7B",  //47,
+                ActivityTypes.SoevCollectionFeeder =>              "#475F7B",  //52,
 
 				ActivityTypes.Validation =>                 "#475F7B",  //24,
 				ActivityTypes.ZoneSelection =>              "#475F7B",  //36,
-				ActivityTypes.DocumentReview =>             "#475F7B",  //37,
+				ActivityTypes.DocReview =>             "#475F7B",  //37,
 
-                ActivityTypes.Join =>                       "#475F7B",            //-10
-                ActivityTypes.Script =>                     "#475F7B",            //30
+                ActivityTypes.Condition =>                       "#475F7B",            //-10
+                ActivityTypes.Scripting =>                     "#475F7B",            //30
                 ActivityTypes.Routing =>                    "#475F7B",            //32,
 
-                ActivityTypes.NotificationFwError =>        "#475F7B",            //5,
-                ActivityTypes.NotificationReplyError =>     "#475F7B",            //6,
-                ActivityTypes.NotificationOtherError =>     "#475F7B",            //7,7
-				ActivityTypes.ArchiveError =>               "#475F7B",            //9,
-				ActivityTypes.CompletionMailError =>        "#475F7B",            //-8,
-				ActivityTypes.ScriptError =>                "#475F7B",            //39,
+                ActivityTypes.NotificationsErrFw =>        "#475F7B",            //5,
+                ActivityTypes.NotificationsErrReply =>     "#475F7B",            //6,
+                ActivityTypes.NotificationsErrOther =>     "#475F7B",            //7,7
+				ActivityTypes.ArchivingError =>               "#475F7B",            //9,
+				ActivityTypes.CompletionError =>        "#475F7B",            //-8,
+				ActivityTypes.ScriptingError =>                "#475F7B",            //39,
 
-                ActivityTypes.CompletionMail =>             "#475F7B",            //-9
-				ActivityTypes.Unknown =>                    "#475F7B",            //0
+                ActivityTypes.CompletionProcessed =>             "#475F7B",            //-9
+				ActivityTypes.Import =>                    "#475F7B",            //0
                 _ => "#475F7B"
             };
         }

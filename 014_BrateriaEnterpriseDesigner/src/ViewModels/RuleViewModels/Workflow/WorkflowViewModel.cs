@@ -161,11 +161,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         ForegroundColor = "#475F7B"
                     };
                     contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Agent, Content = @"/Brateria.Enterprise.Designer;component/Images/a.agent.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Barcode_annotation, Content = @"/Brateria.Enterprise.Designer;component/Images/a.annotationbarcode.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Text_annotation, Content = @"/Brateria.Enterprise.Designer;component/Images/a.annotation.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.AnnotationBarcode, Content = @"/Brateria.Enterprise.Designer;component/Images/a.annotationbarcode.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.AnnotationText, Content = @"/Brateria.Enterprise.Designer;component/Images/a.annotation.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Classification, Content = @"/Brateria.Enterprise.Designer;component/Images/a.classification.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Extraction, Content = @"/Brateria.Enterprise.Designer;component/Images/a.extraction.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Mip_Handler, Content = @"/Brateria.Enterprise.Designer;component/Images/a.fileinsertion.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.MipHandler, Content = @"/Brateria.Enterprise.Designer;component/Images/a.fileinsertion.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     contentGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ZoneRemoval, Content = @"/Brateria.Enterprise.Designer;component/Images/a.zoneremoval.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     // Redaction reuses the zone-removal icon. Mip_Handler above reuses the
                     // file-insertion icon, and the palette keeps a few other shared icons as well.
@@ -178,17 +178,17 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         BackgroundColor = "#FDAC41",
                         ForegroundColor = "#475F7B"
                     };
-                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Convert, Content = @"/Brateria.Enterprise.Designer;component/Images/a.convert.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Conversion, Content = @"/Brateria.Enterprise.Designer;component/Images/a.convert.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.PdfTagging, Content = @"/Brateria.Enterprise.Designer;component/Images/a.pdftagging.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.FileInsertion, Content = @"/Brateria.Enterprise.Designer;component/Images/a.fileinsertion.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.StufExporter, Content = @"/Brateria.Enterprise.Designer;component/Images/a.stufexport.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Merge, Content = @"/Brateria.Enterprise.Designer;component/Images/a.merge.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Merging, Content = @"/Brateria.Enterprise.Designer;component/Images/a.merge.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.MetadataCleaning, Content = @"/Brateria.Enterprise.Designer;component/Images/a.metadatacleaning.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.MetadataInventory, Content = @"/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     // Inventory shares the metadata-inventory icon.
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Inventory, Content = @"/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Pack, Content = @"/Brateria.Enterprise.Designer;component/Images/a.package.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Duplicate_removal, Content = @"/Brateria.Enterprise.Designer;component/Images/a.duplicateremoval.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Packaging, Content = @"/Brateria.Enterprise.Designer;component/Images/a.package.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.DupRemoval, Content = @"/Brateria.Enterprise.Designer;component/Images/a.duplicateremoval.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Recognition, Content = @"/Brateria.Enterprise.Designer;component/Images/a.recognition.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Removal, Content = @"/Brateria.Enterprise.Designer;component/Images/a.removal.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     structureGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Separation, Content = @"/Brateria.Enterprise.Designer;component/Images/a.separate.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
@@ -201,17 +201,17 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         BackgroundColor = "#B3C0CE",
                         ForegroundColor = "#475F7B"
                     };
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Archive_import, Content = @"/Brateria.Enterprise.Designer;component/Images/a.archive.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.General_export, Content = @"/Brateria.Enterprise.Designer;component/Images/a.export.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Custom_export, Content = @"/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Extinfo_export, Content = @"/Brateria.Enterprise.Designer;component/Images/a.exportxls.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Dossier_Manager_Export, Content = @"/Brateria.Enterprise.Designer;component/Images/a.dossiermanager.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Elastic_Feeder, Content = @"/Brateria.Enterprise.Designer;component/Images/a.elastic.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Archiving, Content = @"/Brateria.Enterprise.Designer;component/Images/a.archive.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ExportGeneral, Content = @"/Brateria.Enterprise.Designer;component/Images/a.export.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ExportKofaxCapture, Content = @"/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ExportExtInfo, Content = @"/Brateria.Enterprise.Designer;component/Images/a.exportxls.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ExportDossierManager, Content = @"/Brateria.Enterprise.Designer;component/Images/a.dossiermanager.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ElasticFeeder, Content = @"/Brateria.Enterprise.Designer;component/Images/a.elastic.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     // The Soev feeder shares the Elastic feeder icon.
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Soev_Collection_Feeder, Content = @"/Brateria.Enterprise.Designer;component/Images/a.elastic.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_forward, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfw.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_reply, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationReply.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_other, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationOther.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.SoevCollectionFeeder, Content = @"/Brateria.Enterprise.Designer;component/Images/a.elastic.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsImpFw, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfw.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsImpReply, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationReply.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    exportGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsImpOther, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationOther.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
 
                     var otherGallery = new WorkflowGallery
                     {
@@ -222,7 +222,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     };
                     otherGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Routing, Content = @"/Brateria.Enterprise.Designer;component/Images/a.routing.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     otherGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Scripting, Content = @"/Brateria.Enterprise.Designer;component/Images/a.script.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    otherGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.FlowCondition, Content = @"/Brateria.Enterprise.Designer;component/Images/a.condition.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    otherGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Condition, Content = @"/Brateria.Enterprise.Designer;component/Images/a.condition.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
 
         
                     var verifyGallery = new WorkflowGallery
@@ -234,7 +234,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     };
                     verifyGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ZoneSelection, Content = @"/Brateria.Enterprise.Designer;component/Images/a.zoneselection.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
                     verifyGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Validation, Content = @"/Brateria.Enterprise.Designer;component/Images/a.validation.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    verifyGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.DocumentReview, Content = @"/Brateria.Enterprise.Designer;component/Images/a.documentreview.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    verifyGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.DocReview, Content = @"/Brateria.Enterprise.Designer;component/Images/a.documentreview.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
 
                     var errorGallery = new WorkflowGallery
                     {
@@ -243,11 +243,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         BackgroundColor = "#FFDEDE",
                         ForegroundColor = "#475F7B"
                     };
-                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Error_Scripting, Content = @"/Brateria.Enterprise.Designer;component/Images/a.script.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Archive_error, Content = @"/Brateria.Enterprise.Designer;component/Images/a.archiveerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_other_error, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationothererror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_forward_error, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfwerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
-                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Notifications_reply_error, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationreplyerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ScriptingError, Content = @"/Brateria.Enterprise.Designer;component/Images/a.script.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.ArchivingError, Content = @"/Brateria.Enterprise.Designer;component/Images/a.archiveerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsErrOther, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationothererror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsErrFw, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfwerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
+                    errorGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.NotificationsErrReply, Content = @"/Brateria.Enterprise.Designer;component/Images/a.notificationreplyerror.png", Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.RoundedRectangleShape) });
 
                     var endGallery = new WorkflowGallery
                     {
@@ -259,7 +259,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     // Completion activities are drawn as ellipses; every other palette item uses a
                     // rounded rectangle.
                     endGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.CompletionError, Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.EllipseShape), Content = @"/Brateria.Enterprise.Designer;component/Images/a.completionmailerror.png" });
-                    endGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.Completed, Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.EllipseShape), Content = @"/Brateria.Enterprise.Designer;component/Images/a.completionmail.png" });
+                    endGallery.Shapes.Add(new GalleryItem { ActivityType = ActivityTypes.CompletionProcessed, Geometry = ShapeFactory.GetShapeGeometry(CommonShapeType.EllipseShape), Content = @"/Brateria.Enterprise.Designer;component/Images/a.completionmail.png" });
 
                     // The add order sets the palette order: Content, Structure, Export, Validate,
                     // Complete, Other, Error. This differs from the order the galleries are
@@ -578,7 +578,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         foreach (var csActivity in Workflow.Activities.Where(p => p.ActivitySettings is CompletionSettings))
                         {
                             var csActivitySettings = csActivity.ActivitySettings as CompletionSettings;
-                            if (csActivitySettings.FinalizeLogicMail == FinalizeLogic.MailFolder && !_mailFoldersList.Contains(csActivitySettings.MailFolderTargetPath))
+                            if (csActivitySettings.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder && !_mailFoldersList.Contains(csActivitySettings.MailFolderTargetPath))
                                 _mailFoldersList.Add(csActivitySettings.MailFolderTargetPath);
 
                         }
@@ -773,45 +773,45 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Import", container, ProfilesCollection.ContentSettingsProfiles, typeof(BaseImportSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.import.png" };
                     break;
-                case ActivityTypes.Archive_import:
+                case ActivityTypes.Archiving:
                     childVM = new BaseProfileSelectViewModel("Archiving", container, ProfilesCollection.ArchiveSettingsImportedProfiles, typeof(ArchivingViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.archive.png" };
                     break;
-                case ActivityTypes.Archive_error:
+                case ActivityTypes.ArchivingError:
                     childVM = new BaseProfileSelectViewModel("Archiving Error", container, ProfilesCollection.ArchiveSettingsErrorProfiles, typeof(ArchivingViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.archiveerror.png" };
                     break;
                 // Imported and error notifications draw from separate profile collections even
                 // though they share EmailNotificationViewModel.
-                case ActivityTypes.Notifications_forward:
+                case ActivityTypes.NotificationsImpFw:
                     childVM = new BaseProfileSelectViewModel("Notifications Forward", container, ProfilesCollection.EmailNotificationSettingsImportedForwardProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfw.png" };
                     break;
-                case ActivityTypes.Notifications_reply:
+                case ActivityTypes.NotificationsImpReply:
                     childVM = new BaseProfileSelectViewModel("Notifications Reply", container, ProfilesCollection.EmailNotificationSettingsImportedOriginatorProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationreply.png" };
                     break;
-                case ActivityTypes.Notifications_other:
+                case ActivityTypes.NotificationsImpOther:
                     childVM = new BaseProfileSelectViewModel("Notifications Other", container, ProfilesCollection.EmailNotificationSettingsImportedOtherProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationother.png" };
                     break;
-                case ActivityTypes.Notifications_forward_error:
+                case ActivityTypes.NotificationsErrFw:
                     childVM = new BaseProfileSelectViewModel("Error Notifications Forward", container, ProfilesCollection.EmailNotificationSettingsErrorForwardProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationfwerror.png" };
                     break;
-                case ActivityTypes.Notifications_reply_error:
+                case ActivityTypes.NotificationsErrReply:
                     childVM = new BaseProfileSelectViewModel("Error Notifications Reply", container, ProfilesCollection.EmailNotificationSettingsErrorOriginatorProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationreplyerror.png" };
                     break;
-                case ActivityTypes.Notifications_other_error:
+                case ActivityTypes.NotificationsErrOther:
                     childVM = new BaseProfileSelectViewModel("Error Notifications Other", container, ProfilesCollection.EmailNotificationSettingsErrorOtherProfiles, typeof(EmailNotificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.notificationothererror.png" };
                     break;
-                case ActivityTypes.Barcode_annotation:
+                case ActivityTypes.AnnotationBarcode:
                     childVM = new BaseProfileSelectViewModel("Barcode Annotation", container, ProfilesCollection.BarcodeAnnotationSettingsProfiles, typeof(BarcodeAnnotationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.annotationbarcode.png" };
                     break;
-                case ActivityTypes.Text_annotation:
+                case ActivityTypes.AnnotationText:
                     childVM = new BaseProfileSelectViewModel("Text Annotation", container, ProfilesCollection.TextAnnotationSettingsProfiles, typeof(TextAnnotationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.annotation.png" };
                     break;
@@ -827,7 +827,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("ZoneSelection", container, ProfilesCollection.ZoneSelectionSettingsProfiles, typeof(ZoneSelectionSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.zoneselection.png" };
                     break;
-                case ActivityTypes.DocumentReview:
+                case ActivityTypes.DocReview:
                     childVM = new BaseProfileSelectViewModel("Document Review", container, ProfilesCollection.DocReviewSettingsProfiles, typeof(DocReviewSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.documentreview.png" };
                     break;
@@ -843,7 +843,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("StUFExporter", container, ProfilesCollection.StufExportSettingsProfiles, typeof(StufExportViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.fileinsertion.png" };
                     break;
-                case ActivityTypes.Dossier_Manager_Export:
+                case ActivityTypes.ExportDossierManager:
                     childVM = new BaseProfileSelectViewModel("DossierManagerExporter", container, ProfilesCollection.ExportDossierManagerSettingsProfiles, typeof(DossierManagerViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.stufexport.png" };
                     break;
@@ -851,19 +851,19 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Agent", container, ProfilesCollection.AgentSettingsProfiles, typeof(AgentViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.agent.png" };
                     break;
-                case ActivityTypes.Elastic_Feeder:
+                case ActivityTypes.ElasticFeeder:
                     childVM = new BaseProfileSelectViewModel("ElasticFeeder", container, ProfilesCollection.ElasticFeederSettingsProfiles, typeof(ElasticFeederViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.stufexport.png" };
                     break;
-                case ActivityTypes.Soev_Collection_Feeder:
+                case ActivityTypes.SoevCollectionFeeder:
                     childVM = new BaseProfileSelectViewModel("SoevCollectionFeeder", container, ProfilesCollection.SoevSettingsProfiles, typeof(SoevViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.stufexport.png" };
                     break;
-                case ActivityTypes.Mip_Handler:
+                case ActivityTypes.MipHandler:
                     childVM = new BaseProfileSelectViewModel("MIPHandler", container, ProfilesCollection.MipSettingsProfiles, typeof(MipViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.fileinsertion.png" };
                     break;
-                case ActivityTypes.Pack:
+                case ActivityTypes.Packaging:
                     childVM = new BaseProfileSelectViewModel("Packaging", container, ProfilesCollection.PackageSettingsProfiles, typeof(PackageViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.package.png" };
                     break;
@@ -877,7 +877,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Scripting", container, ProfilesCollection.ScriptSettingsProfiles, typeof(ScriptActivityViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.script.png" };
                     break;
-                case ActivityTypes.Error_Scripting:
+                case ActivityTypes.ScriptingError:
                     childVM = new BaseProfileSelectViewModel("Error Scripting", container, ProfilesCollection.ScriptErrorSettingsProfiles, typeof(ScriptActivityViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.script.png" };
                     break;
@@ -885,7 +885,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Separation", container, ProfilesCollection.SeparationSettingsProfiles, typeof(SeparationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.separate.png" };
                     break;
-                case ActivityTypes.Merge:
+                case ActivityTypes.Merging:
                     childVM = new BaseProfileSelectViewModel("Merge", container, ProfilesCollection.MergeSettingsProfiles, typeof(MergeViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.merge.png" };
                     break;
@@ -901,7 +901,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Inventory", container, ProfilesCollection.InventoryProfiles, typeof(InventoryViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.metadatainventory.png" };
                     break;
-                case ActivityTypes.Duplicate_removal:
+                case ActivityTypes.DupRemoval:
                     childVM = new BaseProfileSelectViewModel("Duplicates removal", container, ProfilesCollection.DupRemovalSettingsProfiles, typeof(DupRemovalViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.merge.png" };
                     break;
@@ -933,29 +933,29 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                     childVM = new BaseProfileSelectViewModel("Classification", container, ProfilesCollection.ClassificationSettingsProfiles, typeof(ClassificationViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.classification.png" };
                     break;
-                case ActivityTypes.Convert:
+                case ActivityTypes.Conversion:
                     childVM = new BaseProfileSelectViewModel("Conversion", container, ProfilesCollection.ConvertSettingsProfiles, typeof(ConvertSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.convert.png" };
                     break;
-                case ActivityTypes.Extinfo_export:
+                case ActivityTypes.ExportExtInfo:
                     childVM = new BaseProfileSelectViewModel("ExtInfo Export", container, ProfilesCollection.ExportExtInfoProfiles, typeof(ExtInfoExportViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.export.png" };
                     break;
-                case ActivityTypes.General_export:
+                case ActivityTypes.ExportGeneral:
                     childVM = new BaseProfileSelectViewModel("General Export", container, ProfilesCollection.ExportGeneralProfiles, typeof(GeneralSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.export.png" };
                     break;
-                case ActivityTypes.Custom_export:
+                case ActivityTypes.ExportKofaxCapture:
                     childVM = new BaseProfileSelectViewModel("Kofax Capture Export", container, ProfilesCollection.ExportKcProfiles, typeof(KcSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png" };
                     break;
-                case ActivityTypes.FlowCondition:
+                case ActivityTypes.Condition:
                     childVM = new BaseProfileSelectViewModel("Condition", container, ProfilesCollection.FlowConditionSettingsProfiles, typeof(FlowConditionSettingsViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.condition.png" };
                     break;
                 // Completed and CompletionError share CompletionViewModel and differ only in
                 // profile collection, title and icon.
-                case ActivityTypes.Completed:
+                case ActivityTypes.CompletionProcessed:
                     childVM = new BaseProfileSelectViewModel("Completion", container, ProfilesCollection.CompletionProcessedSettingsProfiles, typeof(CompletionViewModel), Workflow, this)
                     { Icon = @"/Brateria.Enterprise.Designer;component/Images/a.completionmail.png" };
                     break;

@@ -139,22 +139,22 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
       {
          get
          {
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Trained)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.HasBeenTrained)
             {
                return "#39DA8A";
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Remove)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.AwaitingTraining)
             {
                return "#FF5B5C";
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.NotExtractable)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.NeverExtract)
             {
                return "#FDAC41";
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Training)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.CanBeTrained)
             {
                return "#5A8DEE";
             }
@@ -173,22 +173,22 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
       {
          get
          {
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Trained)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.HasBeenTrained)
             {
                return Parent.BaseParent.GetTranslation("TrainingIndicator_FieldWasTrained_ToolTip");
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Remove)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.AwaitingTraining)
             {
                return Parent.BaseParent.GetTranslation("TrainingIndicator_FieldWillBeRemoved_ToolTip");
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.NotExtractable)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.NeverExtract)
             {
                return Parent.BaseParent.GetTranslation("TrainingIndicator_FieldWillNeverBeExtracted_ToolTip");
             }
 
-            if (Field.ExtractionResult.TrainingState == TrainingStates.Training)
+            if (Field.ExtractionResult.TrainingState == TrainingStates.CanBeTrained)
             {
                return Parent.BaseParent.GetTranslation("TrainingIndicator_FieldWillBeTrained_ToolTip");
             }
@@ -277,7 +277,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
 
                IsModified = true;
                // Any edit discards a previous training decision.
-               Field.ExtractionResult.TrainingState = TrainingStates.NotTrained;
+               Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
             }
          }
       }
@@ -352,21 +352,21 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
       /// </summary>
       internal void UpdateTrainingIndicator()
       {
-         if (Field.ExtractionResult.TrainingState == TrainingStates.Training)
+         if (Field.ExtractionResult.TrainingState == TrainingStates.CanBeTrained)
          {
-            Field.ExtractionResult.TrainingState = TrainingStates.NotTrained;
+            Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
             Parent.BaseParent.SendMessage("Message_FieldNotEnabledForTraining", new string[] {Name});
             return;
          }
 
          if (Field.ExtractionResult.Alternatives.Any() && Field.ExtractionResult.Alternatives.First().Line != null)
          {
-            Field.ExtractionResult.TrainingState = TrainingStates.Training;
+            Field.ExtractionResult.TrainingState = TrainingStates.CanBeTrained;
             Parent.BaseParent.SendMessage("Message_FieldNowEnabledForTraining", new string[] {Name});
             return;
          }
 
-         Field.ExtractionResult.TrainingState = TrainingStates.NotTrained;
+         Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
          Parent.BaseParent.SendMessage("Message_FieldNotLinkedNoTraining", new string[] { Name });
       }
 
@@ -406,7 +406,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
 
          if (trainable != null)
          {
-            Field.ExtractionResult.TrainingState = TrainingStates.Training;
+            Field.ExtractionResult.TrainingState = TrainingStates.CanBeTrained;
          }
 
          Parent.BaseParent.StateHasChanged(ViewRegions.Fields);
@@ -417,14 +417,14 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
       /// </summary>
       protected void Untrain()
       {
-         if (Field.ExtractionResult.TrainingState == TrainingStates.Remove)
+         if (Field.ExtractionResult.TrainingState == TrainingStates.AwaitingTraining)
          {
-            Field.ExtractionResult.TrainingState = TrainingStates.NotTrained;
+            Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
             Parent.BaseParent.SendMessage("Message_FieldNotRemovedFromTraining", new string[] {DisplayName});
             return; 
          }
 
-         Field.ExtractionResult.TrainingState = TrainingStates.Remove;
+         Field.ExtractionResult.TrainingState = TrainingStates.AwaitingTraining;
          Parent.BaseParent.SendMessage("Message_FieldRemovedForTraining", new string[] {DisplayName});
       }
 
@@ -433,14 +433,14 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
       /// </summary>
       protected void PreventExtraction()
       {
-         if (Field.ExtractionResult.TrainingState == TrainingStates.NotExtractable)
+         if (Field.ExtractionResult.TrainingState == TrainingStates.NeverExtract)
          {
-            Field.ExtractionResult.TrainingState = TrainingStates.NotTrained;
+            Field.ExtractionResult.TrainingState = TrainingStates.Extracted;
             Parent.BaseParent.SendMessage("Message_FieldNotRemovedForExtraction", new string[] { DisplayName });
             return;
          }
 
-         Field.ExtractionResult.TrainingState = TrainingStates.NotExtractable;
+         Field.ExtractionResult.TrainingState = TrainingStates.NeverExtract;
          Parent.BaseParent.SendMessage("Message_FieldNeverUsedForExtraction", new string[] { Name });
 
       }
@@ -510,7 +510,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
 
             // The formatter runs before any rule, so the rules see the formatted value. The token
             // is never cancelled.
-            Field.Formatter?.Execute(null, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false),SrcApplications.Web);
+            Field.Formatter?.Execute(null, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false),SrcApplications.ValidationModule);
 
             if (Field.ValidationRule != null)
             {
@@ -571,7 +571,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                      }
                      else
                      {
-                        validationRuleResult = Field.ValidationRule2.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.Web, docProcess);
+                        validationRuleResult = Field.ValidationRule2.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.ValidationModule, docProcess);
                         content.RefreshAllFields();
 
                         if (validationRuleResult.IsValidAll || Field.IsAlwaysValid)
@@ -590,7 +590,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                }
                else
                {
-                  validationRuleResult = Field.ValidationRule.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.Web, docProcess);
+                  validationRuleResult = Field.ValidationRule.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.ValidationModule, docProcess);
                   content.RefreshAllFields();
 
                   if (validationRuleResult.IsValidAll || Field.IsAlwaysValid)
@@ -624,7 +624,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                         }
                         else
                         {
-                           validationRuleResult = Field.ValidationRule2.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.Web, docProcess);
+                           validationRuleResult = Field.ValidationRule2.Execute(content.Document, Field.ExtractionResult, 0, progress, new System.Threading.CancellationToken(false), SrcApplications.ValidationModule, docProcess);
                            content.RefreshAllFields();
 
                            if (validationRuleResult.IsValidAll || Field.IsAlwaysValid)

@@ -108,7 +108,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                     // only this cell.
                     ExtractionResult eresult = new ExtractionResult();
                     eresult.Alternatives = new List<IAlternative>() { Alternative };
-                    Field.Formatter.Execute(null, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.Web);
+                    Field.Formatter.Execute(null, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule);
                 }
 
 
@@ -174,7 +174,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    result = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.Web, docProcess, null);
+                                    result = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                                     parent.RefreshAllFields();
                                     // When a single rule fails, focus stays on this cell.
                                     if (result.IsValidAll || Field.IsAlwaysValid)
@@ -197,7 +197,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                     {
                         // A single rule sees only this cell's alternative, wrapped in a result of
                         // its own.
-                        var result2 = Field.ValidationRule.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.Web, docProcess, null);
+                        var result2 = Field.ValidationRule.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                         parent.RefreshAllFields();
 
                         // When the first single rule fails, nothing more runs: the second rule is
@@ -232,7 +232,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                                 }
                                 else
                                 {
-                                    result2 = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.Web, docProcess, null);
+                                    result2 = Field.ValidationRule2.Execute(parent.Document, eresult, 0, progressMessage, CancellationToken.None, SrcApplications.ValidationModule, docProcess, null);
                                     parent.RefreshAllFields();
                                     if (result2.IsValidAll || Field.IsAlwaysValid)
                                     {

@@ -385,7 +385,7 @@ public class FieldsViewModel : BaseFieldsViewModel
                     lookupDialog.DatabaseType = relDb.DbType switch
                     {
                         Brateria.Enterprise.Common.RelationalDbTypes.Oracle => LookupDatabaseTypes.Oracle,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MSSQL => LookupDatabaseTypes.SqlServer,
+                        Brateria.Enterprise.Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                         _ => throw new Exception("Unhandled database type: " + relDb.DbType)
                     };
                     lookupDialog.ConnectionString = rule.Database.ConnectionString;
@@ -548,7 +548,7 @@ public class FieldsViewModel : BaseFieldsViewModel
                     lookupDialog.DatabaseType = relDb.DbType switch
                     {
                         Brateria.Enterprise.Common.RelationalDbTypes.Oracle => LookupDatabaseTypes.Oracle,
-                        Brateria.Enterprise.Common.RelationalDbTypes.MSSQL => LookupDatabaseTypes.SqlServer,
+                        Brateria.Enterprise.Common.RelationalDbTypes.SqlServer => LookupDatabaseTypes.SqlServer,
                         _ => throw new Exception("Unhandled database type: " + relDb.DbType)
                     };
                     break;

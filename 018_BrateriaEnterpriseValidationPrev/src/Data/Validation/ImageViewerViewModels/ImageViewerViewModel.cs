@@ -300,9 +300,9 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.ImageViewerViewM
             Log.Debug("Start GetZoneFromRext");
             // An indexing result with a profile id is preferred; any indexing result is the
             // fallback.
-            var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Indexing &&
+            var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr &&
             p.ProfileId != Guid.Empty)
-                ?? CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Indexing);
+                ?? CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
             if (res != null)
             {
                 try

@@ -169,7 +169,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.StructureViewMod
                 // matches, a new default ValidationSettings is used, so this never returns null.
                 var s = DocProcess.ExternalActivitySettings as Activities.Validation.Settings.ValidationSettings;
                 Activities.Validation.Settings.ValidationSettings v = null;
-                if (s.ProfileType == Activities.Validation.Settings.ValidationProfileTypes.SingleProfile)
+                if (s.ProfileType == Activities.Validation.Settings.ValidationProfileTypes.Single)
                 {
                     v = s;
                 }

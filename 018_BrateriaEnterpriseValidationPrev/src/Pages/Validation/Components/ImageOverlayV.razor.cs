@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
         /// </summary>
         protected override void BuildRenderTree(RenderTreeBuilder __builder)
         {
-            if (ImgVm != null && (ImgVm.IsPageDeleteFlagged || ImgVm.Document?.DocumentState.State == Common.Structures.DocumentState.DocumentStates.Available))
+            if (ImgVm != null && (ImgVm.IsPageDeleteFlagged || ImgVm.Document?.DocumentState.State == Common.Structures.DocumentState.DocumentStates.None))
             {
                 __builder.AddMarkupContent(0, "<div id=\"zsoverlay\" style=\"\r\n        width: 100%;\r\n        height: 100%;\r\n        z-index: 20;\r\n        background-color: #475F7B20;\r\n        position: absolute;\r\n        display: flex;\r\n        justify-content: center;\r\n        align-items: center;\"><svg style=\"color: #475F7B4D; width:600px; height:600px;\" class=\"icon\"><use xlink:href=\"#icon-deleteoverlay\"></use></svg></div>");
             }

@@ -207,18 +207,18 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters.Abbyy
 
             switch (logic)
             {
-                case RulePasteLogic.PasteNew:
+                case RulePasteLogic.Keep:
                     // The id is read after the add handler runs, so the filter links to whatever
                     // Id the stored profile then has.
                     AddProfileGlobal(ImageCleanupAdvancedSettingsStored, false);
                     ImageCleanupAdvancedSettingsId = ImageCleanupAdvancedSettingsStored.Id;
                     break;
-                case RulePasteLogic.PasteNewUnderscore:
+                case RulePasteLogic.Duplicate:
                     // Same as PasteNew; only the flag passed to the handler differs.
                     AddProfileGlobal(ImageCleanupAdvancedSettingsStored, true);
                     ImageCleanupAdvancedSettingsId = ImageCleanupAdvancedSettingsStored.Id;
                     break;
-                case RulePasteLogic.Replace:
+                case RulePasteLogic.Overwrite:
                     // Replace keeps the current id and overwrites the profile content globally.
                     ReplaceProfileGlobal(ImageCleanupAdvancedSettingsStored);
                     break;

@@ -8,6 +8,5 @@ public enum ClassifierFusionMode
     ReciprocalRankFusion,
     ConfidenceGatedAgreement,
     CalibratedLinear,
-    AdaptiveMaturityGate,
-    Fusion = CalibratedLinear
+    AdaptiveMaturityGate
 }

@@ -8,8 +8,5 @@ public enum EmbeddingBackendMode
     None,
     Auto,
     Ollama,
-    Onnx,
-    ExternalHttpEmbeddingApi = Ollama,
-    Remote = Ollama,
-    TfIdf = Onnx
+    Onnx
 }

@@ -7,7 +7,5 @@ public enum LlmBackendMode
     /// </summary>
     None,
     Ollama,
-    OpenAiCompatible,
-    LocalLlm = Ollama,
-    ExternalLlmApi = OpenAiCompatible
+    OpenAiCompatible
 }

@@ -6,6 +6,5 @@ public enum RerankBackendMode
     /// None is zero; Http is the only other backend.
     /// </summary>
     None,
-    Http,
-    ExternalHttpRerankApi = Http
+    Http
 }

@@ -20,13 +20,6 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
         [Description("=")]
         Equals,
         [Description("<>")]
-        Different,
-
-        // The names the rule pattern types of the core (attachment count, PDF type) use.
-        MoreThan = Larger,
-        MoreThanEqua = LargerOrEquals,
-        LessThan = Smaller,
-        LessThanEqua = SmallerOrEquals,
-        NotEquals = Different
+        Different
     }
 }

@@ -294,17 +294,17 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.AddItemConst:
+                    case RulePasteLogic.Keep:
                         ValidationRuleAddItemGlobal(StoredValidationRule, false);
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
 
-                    case RulePasteLogic.AddItemWithNewGuidConst:
+                    case RulePasteLogic.Duplicate:
                         ValidationRuleAddItemGlobal(StoredValidationRule, true);
                         ValidationRuleId = StoredValidationRule.Id;
                         break;
 
-                    case RulePasteLogic.ReplaceConst:
+                    case RulePasteLogic.Overwrite:
                         ValidationRuleReplaceItemGlobal(StoredValidationRule);
                         break;
                 }
@@ -315,17 +315,17 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
             {
                 switch (logic)
                 {
-                    case RulePasteLogic.AddItemConst:
+                    case RulePasteLogic.Keep:
                         FormatterAddItemGlobal(StoredFieldFormatter, false);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
 
-                    case RulePasteLogic.AddItemWithNewGuidConst:
+                    case RulePasteLogic.Duplicate:
                         FormatterAddItemGlobal(StoredFieldFormatter, true);
                         FormatterId = StoredFieldFormatter.Id;
                         break;
 
-                    case RulePasteLogic.ReplaceConst:
+                    case RulePasteLogic.Overwrite:
                         FormatterReplaceItemGlobal(StoredFieldFormatter);
                         break;
                 }

@@ -65,7 +65,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
             // written back to the field, so SaveToXml stores Files as well.
             get
             {
-                if (Locator == null || Locator.LocatorType == LocatorTypes.Region)
+                if (Locator == null || Locator.LocatorType == LocatorTypes.ZoneLocator)
                 {
                     _targetType = TargetTypes.Files;
                 }

@@ -33,7 +33,7 @@ public class PatternTypeScript : PatternTypeSimple
         {
             // In the editor a name that fails IsValidClassName is ignored and the previous value
             // kept; elsewhere any value is taken as is, including one loaded from XML.
-            if (Global.ExecutingAssembly == ExecutingAssembly.Editor)
+            if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
             {
                 if (ScriptHandler.IsValidClassName(value))
                 {
@@ -53,7 +53,7 @@ public class PatternTypeScript : PatternTypeSimple
 
         // The editor blocks until the scripting solution is compiled. At run time the assembly
         // must already be loaded, and it is found by the project id appearing in its full name.
-        if (Global.ExecutingAssembly == ExecutingAssembly.Editor)
+        if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
         {
             var compilationAssembly = ScriptHandler.GetCompilationAssembly(ct).Result;
             // The class is looked up by simple type name, ignoring case; the first match wins.
@@ -76,7 +76,7 @@ public class PatternTypeScript : PatternTypeSimple
 
         // Script messages are reported with process id 0. Progress must be non-null if the script
         // logs.
-        script.LogInfo = s => progress.Report(new ProgressMessage(s, 0, ProgressTypes.Info));
+        script.LogInfo = s => progress.Report(new ProgressMessage(s, 0, ProgressTypes.Normal));
         script.LogMsg = s => progress.Report(new ProgressMessage(s, 0, ProgressTypes.Message));
         script.CancellationToken = ct;
 
@@ -116,7 +116,7 @@ public class PatternTypeScript : PatternTypeSimple
         {
             result.Add(new ValidateResult("Script pattern type scriptclass not set", ValidateResult.Weights.Error));
         }
-        else if (Global.ExecutingAssembly == ExecutingAssembly.Editor)
+        else if (Global.ExecutingAssembly == ExecutingAssembly.Designer)
         {
             var error = ScriptHandler.GetScriptClassValidationError(ScriptClass, FolderName, true);
             if (error != null)
@@ -151,12 +151,12 @@ public class PatternTypeScript : PatternTypeSimple
     {
         switch (itemLogic)
         {
-            case RulePasteLogic.Create:
+            case RulePasteLogic.Keep:
                 {
                     ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, false, true);
                     break;
                 }
-            case RulePasteLogic.Reuse:
+            case RulePasteLogic.Duplicate:
                 {
                     ScriptClass = ScriptHandler.AddDocument(FolderName, ScriptClass, StoredScript, true, true);
                     break;

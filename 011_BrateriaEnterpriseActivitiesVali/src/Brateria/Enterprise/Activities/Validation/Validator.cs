@@ -146,9 +146,9 @@ namespace Brateria.Enterprise.Activities.Validation
                     // Resetting every document's partial flag to null makes the batch be treated
                     // as a whole, not partly released.
                     docProcess.AllExportDocuments.ForEach(p => p.IsPartialValidationValid = null);
-                    if (settings.InvalidValidationAction == InvalidValidationActions.ContinueProcess)
+                    if (settings.InvalidValidationAction == InvalidValidationActions.SendToValidationModule)
                     {
-                        docProcess.Process.ActivityState = ActivityStates.Ok;
+                        docProcess.Process.ActivityState = ActivityStates.Completed;
                         {
                             InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
                             _script.ProcessBatchClosed(docProcess, docProcess.Process.ActivityState);
@@ -181,8 +181,8 @@ namespace Brateria.Enterprise.Activities.Validation
                 }
                 else
                 {
-                    _progress.Report(new ProgressMessage("Partial release initiated", _processId, ProgressTypes.ToLog));
-                    docProcess.Process.ActivityState = ActivityStates.Validation;
+                    _progress.Report(new ProgressMessage("Partial release initiated", _processId, ProgressTypes.Normal));
+                    docProcess.Process.ActivityState = ActivityStates.Reserved;
                     {
                         InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
                         _script.ProcessBatchClosed(docProcess, docProcess.Process.ActivityState);
@@ -191,7 +191,7 @@ namespace Brateria.Enterprise.Activities.Validation
             }
             else
             {
-                docProcess.Process.ActivityState = ActivityStates.Validation;
+                docProcess.Process.ActivityState = ActivityStates.Reserved;
                 {
                     InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
                     _script.ProcessBatchClosed(docProcess, docProcess.Process.ActivityState);
@@ -281,7 +281,7 @@ namespace Brateria.Enterprise.Activities.Validation
                     {
                         try
                         {
-                            valField.Formatter.Execute(doc, field, _processId, _progress, _ct, SrcApplications.Recognition);
+                            valField.Formatter.Execute(doc, field, _processId, _progress, _ct, SrcApplications.ValidationActivity);
 
                         }
                         catch (Exception)
@@ -327,7 +327,7 @@ namespace Brateria.Enterprise.Activities.Validation
                         }
                         else
                         {
-                            valField.ValidationRule.Execute(doc, field, _processId, _progress, _ct, SrcApplications.Recognition, docProcess);
+                            valField.ValidationRule.Execute(doc, field, _processId, _progress, _ct, SrcApplications.ValidationActivity, docProcess);
                         }
                     }
 
@@ -348,7 +348,7 @@ namespace Brateria.Enterprise.Activities.Validation
                             }
                             else
                             {
-                                valField.ValidationRule2.Execute(doc, field, _processId, _progress, _ct, SrcApplications.Recognition, docProcess);
+                                valField.ValidationRule2.Execute(doc, field, _processId, _progress, _ct, SrcApplications.ValidationActivity, docProcess);
                             }
                         }
                     }
@@ -399,7 +399,7 @@ namespace Brateria.Enterprise.Activities.Validation
                 SelectedFileFormats = new List<SupportedFileFormats>(Enum.GetValues(typeof(SupportedFileFormats)).Cast<SupportedFileFormats>().ToList()),
                 GeneralSettings =
                 {
-                    ConversionFormat = Activities.FileConverter.Settings.ConversionFormats.Tiff,
+                    ConversionFormat = Activities.FileConverter.Settings.ConversionFormats.Tif,
                 },
             };
 
@@ -424,9 +424,9 @@ namespace Brateria.Enterprise.Activities.Validation
                         // get a training state. An existing DoTrain is kept.
                         if (valField != null && !valField.IsReadOnly && valField.IsVisible && res.Alternatives.Any() && res.Alternatives.First().Line != null)
                         {
-                            if (res.TrainingState != TrainingStates.DoTrain)
+                            if (res.TrainingState != TrainingStates.CanBeTrained)
                             {
-                                res.TrainingState = ((res.Alternatives.FirstOrDefault()?.TrainingInitialTemplate != null) ? TrainingStates.DoTrainLocate : TrainingStates.DoLocate);
+                                res.TrainingState = ((res.Alternatives.FirstOrDefault()?.TrainingInitialTemplate != null) ? TrainingStates.HasBeenTrained : TrainingStates.Extracted);
                             }
                         }
                     }
@@ -507,7 +507,7 @@ namespace Brateria.Enterprise.Activities.Validation
             // for validation external module
             docProcess.StoreProcessId();
             docProcess.Process.ExternalProcessObjectPath = sfProcess;
-            docProcess.Process.ProcessState = ProcessStates.ValidationExported;
+            docProcess.Process.ProcessState = ProcessStates.Processed;
             if (settings.ResourceDatabase != null)
             {
                 settings.ResourceDatabase.LoadDatabasePreview();
@@ -585,7 +585,7 @@ namespace Brateria.Enterprise.Activities.Validation
                         retry++;
                         if (retry == 3)
                         {
-                            usedQuality = ValidationExportQuality.Bad;
+                            usedQuality = ValidationExportQuality.Low;
                         }
                     }
                 }
@@ -613,11 +613,11 @@ namespace Brateria.Enterprise.Activities.Validation
                         _progress.Report(new ProgressMessage("Cleaning page " + (i + 1) + " of " + pages, _processId, ProgressTypes.Normal));
                         switch (quality)
                         {
-                            case ValidationExportQuality.Best:
+                            case ValidationExportQuality.High:
                                 image.Quality = 80;
                                 image.Settings.Compression = CompressionMethod.JPEG;
                                 break;
-                            case ValidationExportQuality.Good:
+                            case ValidationExportQuality.Normal:
                                 image.Quality = 50;
                                 // Good and Bad resample to 200 dpi. Bad also reduces the image to
                                 // 1 bit with Group4 compression.
@@ -625,7 +625,7 @@ namespace Brateria.Enterprise.Activities.Validation
                                 image.Settings.Compression = CompressionMethod.JPEG;
 
                                 break;
-                            case ValidationExportQuality.Bad:
+                            case ValidationExportQuality.Low:
                                 image.Quality = 10;
                                 image.Resample(200, 200);
                                 image.Depth = 1;

@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                             { parentEndPointContainers.Add(container); }
                         }
 
-                        List<IActivityContainer> preTaggingContainers = parentEndPointContainers.Where(p => p.ActivityType == ActivityTypes.PreTagging).ToList();
+                        List<IActivityContainer> preTaggingContainers = parentEndPointContainers.Where(p => p.ActivityType == ActivityTypes.PdfTagging).ToList();
                         foreach (IActivityContainer preTaggingContainer in preTaggingContainers)
                         {
                             IExtractionSettings extraction = (preTaggingContainer.ActivitySettings as IExtractionSettings);

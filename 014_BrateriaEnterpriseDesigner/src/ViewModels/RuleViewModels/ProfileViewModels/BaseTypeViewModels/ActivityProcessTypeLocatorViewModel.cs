@@ -86,8 +86,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             get
             {
                 var result = new List<KeyValuePair<string, string>>();
-                result.Add(new KeyValuePair<string, string>(LocatorTypes.TemplateMatching.ToString(), LocatorTypes.TemplateMatching.ToString()));
-                result.Add(new KeyValuePair<string, string>(LocatorTypes.Regex.ToString(), LocatorTypes.Regex.ToString()));
+                result.Add(new KeyValuePair<string, string>(LocatorTypes.TrainableLocator.ToString(), LocatorTypes.TrainableLocator.ToString()));
+                result.Add(new KeyValuePair<string, string>(LocatorTypes.FormatLocator.ToString(), LocatorTypes.FormatLocator.ToString()));
                 return result;
             }
         }

@@ -181,23 +181,23 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case SearchTypes.Classify:
                         return LocatorsCollection.OnnxClassifierLocators.OrderBy(p => p.Name).ToList();
                     
-                    case SearchTypes.SelectionList:
+                    case SearchTypes.SearchSelectionList:
                         return LocatorsCollection.SelectionListLocators.OrderBy(p => p.Name).ToList();
                     
                     case SearchTypes.Word:
                     case SearchTypes.Regex:
-                    case SearchTypes.Table:
-                    case SearchTypes.Zone:
-                    case SearchTypes.Database:
+                    case SearchTypes.SearchTable:
+                    case SearchTypes.SearchZone:
+                    case SearchTypes.SearchDatabase:
                     case SearchTypes.Barcode:
                     case SearchTypes.Code:
-                    case SearchTypes.Invoice:
+                    case SearchTypes.SearchInvoice:
                     case SearchTypes.MachineLearning:
                     case SearchTypes.WebOcr:
                     case SearchTypes.Class:
-                    case SearchTypes.Nlp:
+                    case SearchTypes.SearchNlp:
                     case SearchTypes.Metadata:
-                    case SearchTypes.MailHeader:
+                    case SearchTypes.SearchMailHeader:
                         // Matches on the numeric value, so each of these SearchTypes members must
                         // share its number with the LocatorTypes member of the same kind. The
                         // SearchType setter uses the same rule to drop a locator.
@@ -222,21 +222,21 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 switch (SearchType)
                 {
-                    case SearchTypes.Table:
+                    case SearchTypes.SearchTable:
                         // Each case casts to the locator class its search type implies and relies
                         // on the SearchType setter having dropped a locator of another type.
                         return SelectedLocator != null ? (SelectedLocator as TableLocator).TableLocatorFields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.Zone:
+                    case SearchTypes.SearchZone:
                         return SelectedLocator != null ? (SelectedLocator as ZoneLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.Database:
+                    case SearchTypes.SearchDatabase:
                         return SelectedLocator != null ? (SelectedLocator as DatabaseLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
                     case SearchTypes.MachineLearning:
                         return SelectedLocator != null ? (SelectedLocator as TrainableLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.Invoice:
+                    case SearchTypes.SearchInvoice:
                         return SelectedLocator != null ? (SelectedLocator as InvoiceLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
                     case SearchTypes.WebOcr:
@@ -256,13 +256,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         
                         return iclassLocator.Fields.ToList();
                     
-                    case SearchTypes.SelectionList:
+                    case SearchTypes.SearchSelectionList:
                         return SelectedLocator != null ? (SelectedLocator as SelectionListLocator).Fields.ToList() : null;
                     
-                    case SearchTypes.Nlp:
+                    case SearchTypes.SearchNlp:
                         return SelectedLocator != null ? (SelectedLocator as NlpLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.MailHeader:
+                    case SearchTypes.SearchMailHeader:
                         return SelectedLocator != null ? (SelectedLocator as MailHeaderLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
                     case SearchTypes.Word:
@@ -307,7 +307,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 var hashSet = list;
 
                 // The text activity targets and All are offered only for a TextActivity locator.
-                if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.TextActivity)
+                if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.FormatLocator)
                 {
                     hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivity.ToString(), TargetTypes.TextActivity.ToString()));
                     hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityWords.ToString(), TargetTypes.TextActivityWords.ToString()));
@@ -548,9 +548,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // still loads its locator and fields.
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.Class.ToString()));
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.WebOcr.ToString()));
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.Invoice.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchInvoice.ToString()));
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.MachineLearning.ToString()));
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.MailHeader.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchMailHeader.ToString()));
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.Metadata.ToString()));
 
                 return list;

@@ -376,19 +376,19 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                                     // Person locators set no search type.
                                                     break;
                                                 case TableLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Table);
+                                                    extractionField.SetSearchType(SearchTypes.SearchTable);
                                                     break;
                                                 case ZoneLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Zone);
+                                                    extractionField.SetSearchType(SearchTypes.SearchZone);
                                                     break;
                                                 case DatabaseLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Database);
+                                                    extractionField.SetSearchType(SearchTypes.SearchDatabase);
                                                     break;
                                                 case TrainableLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Trainable);
+                                                    extractionField.SetSearchType(SearchTypes.SearchTrainable);
                                                     break;
                                                 case InvoiceLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Invoice);
+                                                    extractionField.SetSearchType(SearchTypes.SearchInvoice);
                                                     break;
                                                 case FunctionFileLocator:
                                                     extractionField.SetSearchType(SearchTypes.FunctionFile);
@@ -397,10 +397,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                                     extractionField.SetSearchType(SearchTypes.Class);
                                                     break;
                                                 case NlpLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Nlp);
+                                                    extractionField.SetSearchType(SearchTypes.SearchNlp);
                                                     break;
                                                 case MailHeaderLocator:
-                                                    extractionField.SetSearchType(SearchTypes.MailHeader);
+                                                    extractionField.SetSearchType(SearchTypes.SearchMailHeader);
                                                     break;
                                                 case BarcodeLocator:
                                                     extractionField.SetSearchType(SearchTypes.Barcode);

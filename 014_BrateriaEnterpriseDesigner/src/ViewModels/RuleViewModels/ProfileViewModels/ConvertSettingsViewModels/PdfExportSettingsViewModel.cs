@@ -64,7 +64,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             switch (PdfExportType)
             {
-                case PdfExportTypes.Standard:
+                case PdfExportTypes.Aspose:
                     PdfExportTypeVm = new PdfExportTypeStandardViewModel(Settings.PdfExportTypeSettings as PdfExportTypeStandardSettings, this);
                     break;
                 case PdfExportTypes.Abbyy:

@@ -293,16 +293,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.DatabaseLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.RegularExpLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.RegularExpLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.SimpleTextLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.SimpleTextLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.ZoneLocator:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ZoneLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.WordLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.WordLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.FunctionFileLocator:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FunctionFileLocator).OrderBy(p => p.Name).ToList();
@@ -311,10 +311,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TableLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.ClassLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ClassLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.InvoiceLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.InvoiceLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.AmountLocator).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.TrainableLocator:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TrainableLocator).OrderBy(p => p.Name).ToList();
@@ -326,19 +326,19 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         return LocatorsCollection.SelectionListLocators.OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.NlpLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.NlpLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Nlp).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.ClassificationFormsLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ClassificationFormsLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.OnnxClassifierLocator:
                         return LocatorsCollection.OnnxClassifierLocators.OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.MailHeaderLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.MailHeaderLocator).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.MailHeader).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.ImageDescriptor:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ImageDescriptor).OrderBy(p => p.Name).ToList();
+                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
 
                     case SearchTypes.StaticLocator:
                     case SearchTypes.NotUsed:
@@ -442,11 +442,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // enum name.
                 var list = new HashSet<KeyValuePair<string, string>>
                 {
-                    new KeyValuePair<string, string>(TargetTypes.Variable.ToString(), TargetTypes.Variable.ToString())
+                    new KeyValuePair<string, string>(TargetTypes.Document.ToString(), TargetTypes.Document.ToString())
                 };
 
                 var results = list;
-                if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.RegularExpLocator)
+                if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.FormatLocator)
                 {
                     results.Add(new KeyValuePair<string, string>(TargetTypes.Word.ToString(), TargetTypes.Word.ToString()));
                     results.Add(new KeyValuePair<string, string>(TargetTypes.Sentence.ToString(), TargetTypes.Sentence.ToString()));

@@ -501,7 +501,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         // When OCR results exist and an own field has a Format locator, the first result is tagged
         // with that locator's OCR settings id.
         if (ocrResults.Any() && Settings.ExtractionFields.FirstOrDefault(
-          p => p.Locator?.LocatorType == LocatorTypes.Format)?.Locator is FormatLocator formatLocator)
+          p => p.Locator?.LocatorType == LocatorTypes.FormatLocator)?.Locator is FormatLocator formatLocator)
           ocrResults.First().ProfileId = formatLocator.OcrSettingsId;
 
         //Clone settings to prevent changes
@@ -538,7 +538,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
           Attachments = new List<WorkflowDocument> { document },
           CurrentAssignedDocumentTypes = document.DocumentTypes,
-          Info = new ImportInfo(ImportObjectTypes.TestFile)
+          Info = new ImportInfo(ImportObjectTypes.File)
         };
 
         // Batch-loaded runs before extraction and batch-closed runs after it, as around a real

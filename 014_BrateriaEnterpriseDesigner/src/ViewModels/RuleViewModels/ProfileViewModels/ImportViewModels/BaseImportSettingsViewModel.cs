@@ -208,7 +208,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (Settings.ZipFileHandling == ZipFileHandling.IgnoreFile ||
+                if (Settings.ZipFileHandling == ZipFileHandling.Ignore ||
                     Settings.ZipFileHandling == ZipFileHandling.UseDefaultCredentialsWithoutPassword)
                     return Visibility.Visible;
                 return Visibility.Collapsed;
@@ -250,7 +250,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (MailImportHandling != MailImportHandling.AttachmentsOnly)
+                if (MailImportHandling != MailImportHandling.NoExtraction)
                     return Visibility.Visible;
                 else
                     return Visibility.Collapsed;

@@ -199,14 +199,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     // Activity types listed here are never offered as a starting step.
                     _activitiesList.AddRange(
                         Settings.Workflow.Activities.Where(p =>
-                            p.ActivityType != ActivityTypes.Unknown &&
-                            p.ActivityType != ActivityTypes.CheckoutIn &&
-                            p.ActivityType != ActivityTypes.CheckoutOut &&
-                            p.ActivityType != ActivityTypes.ProjectCheckIn &&
-                            p.ActivityType != ActivityTypes.External &&
-                            p.ActivityType != ActivityTypes.StartExecution &&
-                            p.ActivityType != ActivityTypes.FinishExecution &&
-                            p.ActivityType != ActivityTypes.ShowUserAttributesWindow)
+                            p.ActivityType != ActivityTypes.Import &&
+                            p.ActivityType != ActivityTypes.Other)
                         .Select(p => p.Name));
                 }
                 _activitiesList.ResumeNotifications();

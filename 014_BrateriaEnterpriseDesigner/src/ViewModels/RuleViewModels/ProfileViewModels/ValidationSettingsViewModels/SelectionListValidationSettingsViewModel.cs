@@ -58,7 +58,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     /// Gets the document profiles.
     /// </summary>
     /// <value>The document profiles.</value>
-    public IEnumerable<ValidationSettings> DocumentProfiles => (ProfilesCollection.ValidationSettingsProfiles ?? new List<SettingsProfile>()).OfType<ValidationSettings>().Where(x => !x.IsDefault && x.ProfileType == ValidationProfileTypes.Document).OrderBy(x => x.Name);
+    public IEnumerable<ValidationSettings> DocumentProfiles => (ProfilesCollection.ValidationSettingsProfiles ?? new List<SettingsProfile>()).OfType<ValidationSettings>().Where(x => !x.IsDefault && x.ProfileType == ValidationProfileTypes.Single).OrderBy(x => x.Name);
 
     /// <summary>
     /// Gets the score scales.

@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                List<Common.Settings.SettingsProfile> result = ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && (p as ValidationSettings).ProfileType == ValidationProfileTypes.DocumentType).OrderBy(p => p.Name).ToList();
+                List<Common.Settings.SettingsProfile> result = ProfilesCollection.ValidationSettingsProfiles.Where(p => !p.IsDefault && (p as ValidationSettings).ProfileType == ValidationProfileTypes.Single).OrderBy(p => p.Name).ToList();
                 // The list is rebuilt on each read, with "<None>" always first, ahead of the
                 // name-sorted, non-default document-type profiles.
                 result.Insert(0, new ValidationSettings() { Name = "<None>" });

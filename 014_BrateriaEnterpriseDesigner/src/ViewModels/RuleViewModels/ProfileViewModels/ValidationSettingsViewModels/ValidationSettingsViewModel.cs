@@ -249,7 +249,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     private void GenerateFieldsCollection(List<ValidationField> fieldsColl, RadObservableCollection<ValidationFieldViewModel> observableFieldsColl, FieldTypes fieldType)
     {
       // In Multiple mode the caller's cleared collection stays empty.
-      if (ProfileType == ValidationProfileTypes.Multiple)
+      if (ProfileType == ValidationProfileTypes.Multi)
       {
         return;
       }
@@ -649,7 +649,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
             break;
 
-          case ValidationProfileTypes.Multiple:
+          case ValidationProfileTypes.Multi:
             Settings.DocumentValFields.Clear();
             Settings.DocumentTemplate = new ValidationFormTemplate();
 
@@ -678,7 +678,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     {
       get
       {
-        return ProfileType == ValidationProfileTypes.Multiple ? Visibility.Visible : Visibility.Collapsed;
+        return ProfileType == ValidationProfileTypes.Multi ? Visibility.Visible : Visibility.Collapsed;
       }
     }
 

@@ -169,7 +169,7 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
             // other application gets the mail list.
             if (typeof(TEnum) == typeof(RulePatternTypes))
             {
-                if ((Pattern as RulePattern).PatternApplication == Applications.File)
+                if ((Pattern as RulePattern).PatternApplication == Applications.FileImport)
                     return EnumHelper.GetAllValuesAndDescriptions<FilePatternTypes>();
 
                 return EnumHelper.GetAllValuesAndDescriptions<MailPatternTypes>();

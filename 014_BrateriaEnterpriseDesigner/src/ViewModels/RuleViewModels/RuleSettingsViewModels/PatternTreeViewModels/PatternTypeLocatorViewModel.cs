@@ -194,6 +194,6 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         /// Other locator types never appear in the list.
         /// </summary>
         public IEnumerable<KeyValuePair<string, string>> LocatorTypesList
-        { get { return EnumHelper.GetAllValuesAndDescriptions<LocatorTypes>().Where(p => (p.Value.Equals(LocatorTypes.None.ToString()) || p.Value.Equals(LocatorTypes.FileType.ToString()) || p.Value.Equals(LocatorTypes.Pattern.ToString()) || p.Value.Equals(LocatorTypes.SimplePDFFormat.ToString()))); } }
+        { get { return EnumHelper.GetAllValuesAndDescriptions<LocatorTypes>().Where(p => (p.Value.Equals(LocatorTypes.None.ToString()) || p.Value.Equals(LocatorTypes.FileType.ToString()) || p.Value.Equals(LocatorTypes.FormatLocator.ToString()))); } }
     }
 }

@@ -79,7 +79,7 @@ namespace Brateria.Enterprise.Activities.Classification
                     foreach (var media in doc.Media)
                     {
                         // currently only one media object will be kept per doc
-                        _progress.Report(new ProgressMessage("Classifying document: " + Path.GetFileName(media.FileName), _processId, ProgressTypes.DOCUMENTPROC_PROCESS));
+                        _progress.Report(new ProgressMessage("Classifying document: " + Path.GetFileName(media.FileName), _processId, ProgressTypes.Normal));
 
                         foreach (var pattern in settings.Patterns)
                         {
@@ -133,12 +133,12 @@ namespace Brateria.Enterprise.Activities.Classification
                     if (!matchFound)
                     {
                         ApplyClassificationResult(doc, settings, [new DocumentType("Unclassified")], 0);
-                        _progress.Report(new ProgressMessage("Result: No match found", _processId, ProgressTypes.DOCUMENTPROC_PROCESS));
+                        _progress.Report(new ProgressMessage("Result: No match found", _processId, ProgressTypes.Normal));
                     }
                     else
                     {
                         // Several assigned types are reported joined by "|".
-                        _progress.Report(new ProgressMessage("Result: " + string.Join("|", doc.DocumentTypes.Select(p => p.Name)), _processId, ProgressTypes.DOCUMENTPROC_PROCESS));
+                        _progress.Report(new ProgressMessage("Result: " + string.Join("|", doc.DocumentTypes.Select(p => p.Name)), _processId, ProgressTypes.Normal));
                     }
                 }
                 catch (Exception ex)
@@ -189,7 +189,7 @@ namespace Brateria.Enterprise.Activities.Classification
                     // apply next validations
                     var val = new ValidationSettings
                     {
-                        InvalidValidationAction = InvalidValidationActions.Throw
+                        InvalidValidationAction = InvalidValidationActions.SendToError
                     };
 
                     foreach (var valField in mappedFields)

@@ -95,15 +95,15 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
                                 switch (locatorString1.LocatorType)
                                 {
-                                    case LocatorTypes.Barcode:
+                                    case LocatorTypes.BarcodeLocator:
                                         return "BarcodeLocator: " + locatorString1.Name;
-                                    case LocatorTypes.Format:
+                                    case LocatorTypes.FormatLocator:
                                         return "FormatLocator: " + locatorString1.Name;
-                                    case LocatorTypes.Zone:
+                                    case LocatorTypes.ZoneLocator:
                                         return "ZoneLocator: " + locatorString1.Name;
-                                    case LocatorTypes.Combo:
+                                    case LocatorTypes.ComboLocator:
                                         return "ComboLocator: " + locatorString1.Name;
-                                    case LocatorTypes.Script:
+                                    case LocatorTypes.ScriptLocator:
                                         return "ScriptLocator: " + locatorString1.Name;
                                     default:
                                         // Locator types without a label here throw rather than
