@@ -24,9 +24,9 @@ public enum ActivityStates
     PauseIgnoreErrorTimeOut = 10,
     PauseManual = 11,
     AgentWait = 12,
-
-    // Other names the callers use; each means the member it is set to.
-    PauseTimeOut = Suspended
+    // The pause after a time-out, beside the two pause reasons above (ReportDataHandler moves
+    // each into a ProcessState of its own).
+    PauseTimeOut = 13
 }
 
 /// <summary>
@@ -394,11 +394,11 @@ public enum ProcessStates
     SendToProcessedPending = 24,
     Unknown = 0,
     ResumePending = 25,
-
-    // Other names the callers use; each means the member it is set to.
-    AgentWait = Validating,
-    Paused = UserSuspendedExternal,
-    PausedIgnoreErrors = UserSuspendedExternal
+    // The process states of a pause (ReportDataHandler): after a time-out, after a time-out that
+    // ignores errors, and while an agent step waits. The importer resumes none of them.
+    Paused = 26,
+    PausedIgnoreErrors = 27,
+    AgentWait = 28
 }
 
 public enum RecognitionExportTypes

@@ -33,4 +33,32 @@ public class ReportDataHandlerTests
             Assert.True(stored.LastMonitorUpdated >= before, stored.LastMonitorUpdated.ToString());
         }
     }
+
+    [Fact]
+    public void EndingAStepKeepsAStoredBatchSuspendedAndMovesAPauseAfterATimeOutIntoItsProcessState()
+    {
+        var connection = TestDatabase.NewConnectionString("reportpause");
+        int id;
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var process = new Process { ProcessState = ProcessStates.ImportPending };
+            db.Processes.Add(process);
+            db.ProcessSteps.Add(new ProcessStep { Process = process, ActivityType = ActivityTypes.Import, State = ActivityStates.Processing });
+            db.SaveChanges();
+            id = process.Id;
+        }
+
+        (ActivityStates, ProcessStates) End(ActivityStates procState)
+        {
+            var batch = new BaseDocumentProcess { EntityProcess = new Process { Id = id, ProcessState = ProcessStates.ImportPending } };
+            new ReportDataHandler().LogEndProcessStep(null, new DataBaseSettings { ConnectionString = connection }, batch, ActivityStates.Completed, procState, "");
+            using var db = new SqlDbContext { ConnString = connection };
+            var stored = db.Processes.Single(p => p.Id == id);
+            return (stored.ActivityState, stored.ProcessState);
+        }
+
+        // A batch the import only stores (no pending batches processed) waits Suspended for the next poll.
+        Assert.Equal((ActivityStates.Suspended, ProcessStates.ImportPending), End(ActivityStates.Suspended));
+        Assert.Equal((ActivityStates.Ready, ProcessStates.Paused), End(ActivityStates.PauseTimeOut));
+    }
 }
