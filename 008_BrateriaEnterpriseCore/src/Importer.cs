@@ -1882,11 +1882,11 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             catch (Exception preEx)
                             {
                                 AddErrMessage($"Cancellation batch {procInfo.ProcessId} cannot be loaded at path {objPath}. Finalizing cancellation without batch. Message: {preEx.Message}", preEx, false, procInfo.ProcessId);
-                                // A batch that cannot be loaded is still closed as RollBack
+                                // A batch that cannot be loaded is still closed as UserCancelledExternal
                                 // through a fallback process. The break leaves the switch, so no
                                 // working folder is removed and no end step is logged for it.
                                 cancelCleanupDocProcess = CreateFallbackServiceProcess(proc, serviceSettings);
-                                helper.LogProcessStats(null, cancelCleanupDocProcess, procInfo.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] Batch could not be loaded: " + preEx.Message, ProcessStates.UserDeletedReprocess, false, null);
+                                helper.LogProcessStats(null, cancelCleanupDocProcess, procInfo.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] Batch could not be loaded: " + preEx.Message, ProcessStates.UserCancelledExternal, false, null);
                                 break;
                             }
 
@@ -1903,7 +1903,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 ("[Cancelled externally by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
                                 false, ActivityTypes.ModuleMonitor);
 
-                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.UserDeletedReprocess, false, null);
+                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Cancelled externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.UserCancelledExternal, false, null);
                         }
                         catch (Exception ex)
                         {
@@ -1954,8 +1954,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 ("[Suspended externally by " + ActiveServiceSettings.DisplayName + "] " + procInfo.ExternalProcessNote).Trim(),
                                 false, ActivityTypes.ModuleMonitor);
 
-                            // Suspended batches are left in ExportRepositoryPending.
-                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Suspended externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.WorkflowPending, false, null);
+                            // Suspended batches are left in UserSuspendedExternal.
+                            helper.LogProcessStats(null, docProcess, docProcess.ProcessId, BaseSettings.DataBaseSettings, "[Suspended externally by " + ActiveServiceSettings.DisplayName + "]", ProcessStates.UserSuspendedExternal, false, null);
                         }
                         catch (Exception ex)
                         {

@@ -310,7 +310,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
 
                             // Throwing inside the try sends a user-requested error through the
                             // failing path of the general catch.
-                            if (processState == ProcessStates.Error)
+                            if (processState == ProcessStates.SendToErrorPending)
                             {
                                 throw new Exception($"Batch send to error by user");
                             }
@@ -548,8 +548,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     // An error normally suspends the batch instead of failing it, but only for
                     // non-inventory workflows that store batch states. A user-requested
-                    // Batch_Error always takes the failing path.
-                    if (docProcess.SelectedWorkflow.WorkflowType != Interfaces.WorkflowType.Inventory && processState != ProcessStates.Error && docProcess.SelectedWorkflow.StoreBatchStates)
+                    // send to error (SendToErrorPending) always takes the failing path.
+                    if (docProcess.SelectedWorkflow.WorkflowType != Interfaces.WorkflowType.Inventory && processState != ProcessStates.SendToErrorPending && docProcess.SelectedWorkflow.StoreBatchStates)
                     {
                         // Is 'Batch error', except if user pressed 'Send batch to Error state'
                         if ((!docProcess.SelectedWorkflow.IgnoreRuleBatchStateOnError && Directory.GetFiles(docProcess.BatchStatesFolder).Any()) ||

@@ -73,7 +73,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
         /// </summary>
         protected internal override bool HasGeneralClaim(ClaimTypesGeneral claim) =>
             ClaimsGroup.HasGeneralClaim(claim, WorkflowId)
-            || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.DrAdminButtons, WorkflowId);
+            || ClaimsGroup.HasGeneralClaim(ClaimTypesGeneral.DrAllActions, WorkflowId);
 
         protected override ActivityTypes ModuleActivityType => ActivityTypes.DocReview;
 

@@ -74,7 +74,7 @@ public class WorkflowNodeBase : NodeViewModelBase
                 ActivityTypes.Conversion =>                    "/Brateria.Enterprise.Designer;component/Images/a.convert.png",                 //16,
                 ActivityTypes.DocReview =>             "/Brateria.Enterprise.Designer;component/Images/a.documentreview.png",          //37,
                 ActivityTypes.ExportAlfresco =>             "/Brateria.Enterprise.Designer;component/Images/a.exportalfresco.png",          //27,
-                ActivityTypes.ContentFilter   =>                     "/Brateria.Enterprise.Designer;component/Images/a.export.png",                  //1,
+                ActivityTypes.ExportGeneral =>                     "/Brateria.Enterprise.Designer;component/Images/a.export.png",                  //1,
                 ActivityTypes.ExportExtInfo =>                  "/Brateria.Enterprise.Designer;component/Images/a.exportxls.png",               //40,
                 ActivityTypes.ExportKofaxCapture =>                "/Brateria.Enterprise.Designer;component/Images/a.exportkofax.png",             //19,
                 ActivityTypes.Extraction =>                 "/Brateria.Enterprise.Designer;component/Images/a.extraction.png",              //13,
@@ -145,7 +145,7 @@ public class WorkflowNodeBase : NodeViewModelBase
                 ActivityTypes.PdfTagging =>                 "#FDAC41",  //46
                 ActivityTypes.StufImporter =>                 "#FDAC41",  //42,
 
-                ActivityTypes.ContentFilter   =>                     "#B3C0CE",  //1, 
+                ActivityTypes.ExportGeneral =>                     "#B3C0CE",  //1, 
                 ActivityTypes.NotificationsImpFw =>             "#B3C0CE",  //2,
                 ActivityTypes.NotificationsImpReply =>          "#B3C0CE",  //3,
                 ActivityTypes.NotificationsImpOther =>          "#B3C0CE",  //4,
@@ -210,7 +210,7 @@ public class WorkflowNodeBase : NodeViewModelBase
                 ActivityTypes.PdfTagging =>                 "#475F7B",  //46
                 ActivityTypes.StufImporter =>                 "#475F7B",  //42,
 
-                ActivityTypes.ContentFilter   =>                     "#475F7B",  //1,
+                ActivityTypes.ExportGeneral =>                     "#475F7B",  //1,
                 ActivityTypes.NotificationsImpFw =>             "#475F7B",  //2,
                 ActivityTypes.NotificationsImpReply =>          "#475F7B",  //3,
                 ActivityTypes.NotificationsImpOther =>          "#475F7B",  //4,
