@@ -97,6 +97,17 @@ public class ConfigCliTests
     }
 
     [Fact]
+    public void ListTypesNamesEachActivityTypeOnceByItsDeclaredName()
+    {
+        var types = Ok(TestPdf.NewFolder(), "list-types").GetProperty("workflowActivityTypes").EnumerateArray()
+            .Select(t => (t.GetProperty("type").GetString(), t.GetProperty("value").GetInt32())).ToList();
+
+        Assert.Equal(types.Count, types.Select(t => t.Item2).Distinct().Count());
+        Assert.Contains(("Import", 0), types);
+        Assert.Contains(("CompletionProcessed", -9), types);
+    }
+
+    [Fact]
     public void ABadArgumentGivesTheUsageAndACommandErrorLeavesNoFile()
     {
         var folder = TestPdf.NewFolder();
