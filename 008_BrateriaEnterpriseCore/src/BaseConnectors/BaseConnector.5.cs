@@ -141,7 +141,7 @@ public abstract partial class BaseConnector : IDisposable {
             switch (curWorkflow.ContentSettings.UnsupportedContentLogic)
             {
                 // Ignore attachment
-                case UnsupportedContentLogics.AttachFileIgnore:
+                case UnsupportedContentLogics.Ignore:
                     Progress.Report(new ProgressMessage("\t\tIgnoring attachment: " + safeDocumentName, processId));
                     // " | " is added only when a note already exists, e.g. "A" becomes "A |
                     // Attachment ignored: x".
@@ -149,11 +149,11 @@ public abstract partial class BaseConnector : IDisposable {
                     return false;
 
                 // Throw exception
-                case UnsupportedContentLogics.AttachFileException:
+                case UnsupportedContentLogics.ThrowError:
                     throw new UnsupportedTypeException("Unsupported attachment type " + safeDocumentName);
 
                 // Change import state
-                case UnsupportedContentLogics.ChangeState:
+                case UnsupportedContentLogics.ImportAll:
                     Progress.Report(new ProgressMessage("Setting attachment for import (Unsupported type): " + safeDocumentName, processId));
                     docProcess.EntityProcess.ProcessNote += (String.IsNullOrEmpty(docProcess.EntityProcess.ProcessNote) ? "" : " | ") + "Unsupported attachment imported: " + safeDocumentName;
                     break;
@@ -207,7 +207,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
     /// </summary>
     protected void ExecuteScriptErrorActivity(BaseDocumentProcess docProcess, bool isGlobalError) {
         var ex = docProcess.Exceptions?.LastOrDefault();
-        var cont = ex?.ActivityContainer ?? new ActivityContainer { ActivityType = ActivityTypes.Unknown, Name = "Unknown" };
+        var cont = ex?.ActivityContainer ?? new ActivityContainer { ActivityType = ActivityTypes.Import, Name = "Unknown" };
         var exception = ex?.Exception ?? new Exception("Workflow entered error state");
         ActivityContainer.ExecuteScriptErrorActivity(docProcess, cont, exception, isGlobalError, BaseFieldPop, Progress, CancellationToken.None, docProcess.ProcessId);
     }
@@ -223,8 +223,8 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
 
         switch (((ImportInfo)importInfo).ObjectType)
         {
-            case ImportObjectTypes.MessageID:
-            case ImportObjectTypes.MessageContainerID:
+            case ImportObjectTypes.Ews:
+            case ImportObjectTypes.Pst:
                 // Only the part before '@' is logged, e.g. "abc@host" gives "abc". It is null when
                 // MessageID is null.
                 subject = ((ImportInfo)importInfo).MessageID?.Split('@')[0];
@@ -302,8 +302,8 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                         fileName = System.IO.Path.ChangeExtension(fileName, ext);
                 }
                 // A value of -1 means no filter, so every kind of attachment is added.
-                if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.File) {
-                    mo.Children.Add(new WorkflowDocument(attachmentName, fileName, MailAttachmentTypes.File));
+                if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Regular) {
+                    mo.Children.Add(new WorkflowDocument(attachmentName, fileName, MailAttachmentTypes.Regular));
                 }
             }
         }
@@ -329,7 +329,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                 // A PDF resource is always added whatever the filter says, and it is typed as File
                 // rather than Inline.
                 if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Inline || Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase)) {
-                    mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.File : MailAttachmentTypes.Inline));
+                    mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.Regular : MailAttachmentTypes.Inline));
                 }
             }
         }
@@ -351,7 +351,7 @@ protected void SendNotificationMailsError(BaseDocumentProcess docProcess) {
                         }
                     }
                     if ((int)attachmentType == -1 || attachmentType == MailAttachmentTypes.Inline || Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase)) {
-                        mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.File : MailAttachmentTypes.Inline));
+                        mo.Children.Add(new WorkflowDocument(resolvedName, fileName, Path.GetExtension(fileName).Equals(".pdf", StringComparison.InvariantCultureIgnoreCase) ? MailAttachmentTypes.Regular : MailAttachmentTypes.Inline));
                     }
                 }
             }
