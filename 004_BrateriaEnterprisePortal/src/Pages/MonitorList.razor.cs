@@ -18,6 +18,13 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
 {
     #region Parameters and Properties (syncronised between here and the .razor file)
 
+    /// <summary>
+    /// The state column shows ActivityStateString, the name of the state, so each state is offered
+    /// once by that name.
+    /// </summary>
+    protected List<SelectFilterOption> StatusFilterOptions =>
+        Enum.GetValues<ActivityStates>().Distinct().Select(state => new SelectFilterOption(state.ToString(), state.ToString())).ToList();
+
     [Inject] IServiceScopeFactory ScopeFactory { get; set; }
     [Inject] NavigationManager NavigationManager { get; set; }
     [Inject] ModalService ModalService { get; set; }

@@ -482,7 +482,7 @@ public sealed class InventoryService : IInventoryService {
         CancellationToken cancellationToken = default) {
         await using SqlDbContext repositoryDb = _repositoryContextFactory.CreateDbContext();
 
-        return await repositoryDb.DocumentStateHistories
+        return await repositoryDb.DocumentStatusHistories
             .AsNoTracking()
             .Where(history => history.DocumentId == documentId)
             .OrderByDescending(history => history.ChangedAt)
@@ -490,8 +490,8 @@ public sealed class InventoryService : IInventoryService {
                 DocumentId = history.DocumentId,
                 FromState = history.FromState,
                 ToState = history.ToState,
-                ChangedAt = history.ChangedAt,
-                ChangedBy = history.ChangedBy,
+                EventTime = history.ChangedAt,
+                User = history.ChangedBy,
                 Note = history.Note
             })
             .ToListAsync(cancellationToken);

@@ -83,17 +83,17 @@ namespace Brateria.Enterprise.Portal.Services
             // A true HasProject() skips the project limit entirely. Otherwise only listed project
             // ids are kept, and an empty list keeps none. The account and workflow limits below
             // follow the same rule.
-            if (!cg.HasProject())
+            if (!cg.HasProject(-1))
             {
                 query = query.Where(p => cg.AllowedProjects.Contains((int)p.ProjectId));
             }
 
-            if (!cg.HasAccount())
+            if (!cg.HasAccount(-1))
             {
                 query = query.Where(p => cg.AllowedAccounts.Contains((int)p.AccountId));
             }
 
-            if (!cg.HasWorkflow())
+            if (!cg.HasWorkflow(-1))
             {
                 query = query.Where(p => cg.AllowedWorkflows.Select(w => w.Id).Contains((int)p.WorkflowId));
             }
@@ -819,8 +819,8 @@ namespace Brateria.Enterprise.Portal.Services
                 || filterCondition.Condition == FilterCondition.Conditions.Contains
                 || filterCondition.Condition == FilterCondition.Conditions.StartsWith
                 || filterCondition.Condition == FilterCondition.Conditions.EndsWith
-                || filterCondition.Condition == FilterCondition.Conditions.After
-                || filterCondition.Condition == FilterCondition.Conditions.On;
+                || filterCondition.Condition == FilterCondition.Conditions.GreaterOrEqual
+                || filterCondition.Condition == FilterCondition.Conditions.LessOrEqual;
         }
 
         /// <summary>
@@ -955,9 +955,9 @@ namespace Brateria.Enterprise.Portal.Services
             Expression<Func<T, DateTime?>> selector,
             FilterCondition fc)
         {
-            // Equal and NotEqual on DateCreated yield no predicate; only After and On filter by
-            // date.
-            if (!(fc.Condition == FilterCondition.Conditions.After || fc.Condition == FilterCondition.Conditions.On))
+            // Equal and NotEqual on DateCreated yield no predicate; only GreaterOrEqual and
+            // LessOrEqual filter by date.
+            if (!(fc.Condition == FilterCondition.Conditions.GreaterOrEqual || fc.Condition == FilterCondition.Conditions.LessOrEqual))
             {
                 return null;
             }

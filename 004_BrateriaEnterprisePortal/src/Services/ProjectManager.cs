@@ -116,7 +116,7 @@ namespace Brateria.Enterprise.Portal.Services
 									ValidationRulesCollection.LoadFromXml(projectNode, !isFirstActiveProject, project.ProjectGuid, false);
 									FieldFormattersCollection.LoadFromXml(projectNode, !isFirstActiveProject, project.ProjectGuid, false);
 									LocatorsCollection.LoadFromXml(projectNode, !isFirstActiveProject, project.ProjectGuid, false);
-									ProfilesCollection.LoadContentSettingsFromXml(projectNode, isOverrideWorkflows: isFirstActiveProject, !isFirstActiveProject, project.ProjectGuid, false, false);
+									ProfilesCollection.LoadContentSettingsFromXml(projectNode, loadContent: isFirstActiveProject, !isFirstActiveProject, project.ProjectGuid, false, false);
 
 									profile.AccountList = new List<LoadedAccount>();
 									XmlNodeList accountSettings = projectNode.SelectNodes("AccountSettings/AccountSetting");
@@ -413,11 +413,11 @@ namespace Brateria.Enterprise.Portal.Services
 						for (int i = p.Workflows!.Count - 1; i >= 0; i--)
 						{
 							// A workflow is kept only if it is permitted, active and the user
-							// holds Modules.View_User on it. Nothing is saved, so the removals
+							// holds Modules.Overview on it. Nothing is saved, so the removals
 							// affect only the returned graph.
 							if (cg.HasWorkflow(p.Workflows.ElementAt(i).Id) == false || p.Workflows.ElementAt(i).IsActive == false)
 								p.Workflows.Remove(p.Workflows.ElementAt(i));
-							else if (cg.HasModule(Modules.View_User, p.Workflows.ElementAt(i).Id) == false)
+							else if (cg.HasModule(Modules.Overview, p.Workflows.ElementAt(i).Id) == false)
 								p.Workflows.Remove(p.Workflows.ElementAt(i));
 						}
 				}

@@ -219,7 +219,7 @@ namespace Brateria.Enterprise.Portal.Services
                     // a value with no '|' is used whole.
                     var owner = firstStep.User?.Split('|')?.LastOrDefault();
                     if (!cg.UserDisplayName.Equals(owner, StringComparison.OrdinalIgnoreCase) &&
-                        string.Equals(firstStep.ActivityName, nameof(ActivityNames.Upload), StringComparison.OrdinalIgnoreCase))
+                        string.Equals(firstStep.ActivityName, nameof(ActivityTypes.Upload), StringComparison.OrdinalIgnoreCase))
                     {
                         continue;
                     }

@@ -309,9 +309,9 @@ namespace Brateria.Enterprise.Portal.Services
 
                         var tenant = await ResolveRoleTenantAsync(context, cg, tenantId);
 
-                        // Only access and account claims are replaced. Claims of other types on
+                        // Only project and account claims are replaced. Claims of other types on
                         // the role are kept.
-                        string[] claimTypes = new string[] { ClaimGroups.SecurityAccess.ToString(), ClaimGroups.SecurityAccounts.ToString() };
+                        string[] claimTypes = new string[] { ClaimGroups.Projects.ToString(), ClaimGroups.Accounts.ToString() };
 
                         context.SecurityRoleClaims.RemoveRange(role.Claims.Where(p => claimTypes.Contains(p.ClaimType)));
 
@@ -341,8 +341,8 @@ namespace Brateria.Enterprise.Portal.Services
                         // claim type.
                         await context.SaveChangesAsync();
 
-                        role.Claims.Add(new SecurityRoleClaim() { ClaimType = ClaimGroups.SecurityAccess.ToString(), ClaimValue = newProjects });
-                        role.Claims.Add(new SecurityRoleClaim() { ClaimType = ClaimGroups.SecurityAccounts.ToString(), ClaimValue = newAccounts });
+                        role.Claims.Add(new SecurityRoleClaim() { ClaimType = ClaimGroups.Projects.ToString(), ClaimValue = newProjects });
+                        role.Claims.Add(new SecurityRoleClaim() { ClaimType = ClaimGroups.Accounts.ToString(), ClaimValue = newAccounts });
                         await context.SaveChangesAsync();
 
                         res.Succeeded = true;

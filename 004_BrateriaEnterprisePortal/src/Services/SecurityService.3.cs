@@ -84,11 +84,11 @@ public partial class SecurityService
                         role.InventoryAccessLabel = null;
                     }
 
-                    string[] claimTypes = { ClaimGroups.Modules.ToString(), ClaimGroups.Workflows.ToString(), ClaimGroups.Portal.ToString(), ClaimGroups.General.ToString() };
+                    string[] claimTypes = { ClaimGroups.Modules.ToString(), ClaimGroups.Workflows.ToString(), ClaimGroups.Other.ToString() };
 
                     // RemoveRange marks the old claims for deletion, and the loop below also takes
-                    // them out of the loaded collection. Portal claims are cleared here, but only
-                    // Modules, Workflows and General claims are added back.
+                    // them out of the loaded collection. Modules, Workflows and Other claims are
+                    // added back.
                     context.SecurityRoleClaims.RemoveRange(role.Claims.Where(p=> claimTypes.Contains(p.ClaimType)));
 
                     // Walks backwards so removing an element does not shift the indexes still to
@@ -141,7 +141,7 @@ public partial class SecurityService
                             $"{(string.IsNullOrEmpty(_selectedModules) ? "" : ";")}{((int)Enum.Parse(typeof(ClaimTypesGeneral), ctx == "[ALL ACTIONS]" ? "-1" : ctx))}";
 
                     role.Claims.Add(new SecurityRoleClaim
-                        { ClaimType = ClaimGroups.General.ToString(), ClaimValue = _selectedModules });
+                        { ClaimType = ClaimGroups.Other.ToString(), ClaimValue = _selectedModules });
                     
                     
                     await context.SaveChangesAsync();

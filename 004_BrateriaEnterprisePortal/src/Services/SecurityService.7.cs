@@ -8,7 +8,7 @@ namespace Brateria.Enterprise.Portal.Services
 {
     public partial class SecurityService
     {
-        public async Task<UpdateResult> UpdateUserAsync(int groupId, ClaimsGroup cg, int? tenantIntId, string? newName, string? newGroupExtId, bool isLocked, string accessLabels, List<string> newRoles, List<string> newDepartments)
+        public async Task<UpdateResult> UpdateGroupAsync(ClaimsGroup? cg, int groupId, string? newName, string? newGroupExtId, bool isLocked, List<string> newRoles, List<string> newDepartments, string accessLabels, int? tenantIntId)
         {
             var result = new UpdateResult();
             try

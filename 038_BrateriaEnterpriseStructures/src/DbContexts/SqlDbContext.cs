@@ -473,7 +473,6 @@ public class SqlDbContext : DbContext, ISqlDbContext
     public virtual DbSet<SecurityRoleInventory> SecurityRoleInventories { get; set; } = null!;
     public virtual DbSet<SecurityRoleClaim> SecurityRoleClaims { get; set; } = null!;
     public virtual DbSet<SecurityGroup> SecurityGroups { get; set; } = null!;
-    public virtual DbSet<Departments> Departments { get; set; } = null!;
     public virtual DbSet<ExtInfoFile> ExtInfoFiles { get; set; } = null!;
     public virtual DbSet<Tenants> Tenants { get; set; } = null!;
     public virtual DbSet<RefreshToken> RefreshTokens { get; set; } = null!;

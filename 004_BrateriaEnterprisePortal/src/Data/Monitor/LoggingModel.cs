@@ -181,7 +181,7 @@ public class LoggingViewModel : BaseViewModel
     public LoggingViewModel(CoreSettings settings)
     {
         this.Settings = settings;
-        this.SelectedService = Applications.Delivery;
+        this.SelectedService = Applications.FileImport;
     }
 
     public CoreSettings Settings { get; set; }

@@ -42,8 +42,8 @@ public class ModuleRequirementHandler : AuthorizationHandler<ModuleRequirement>
         }
         else
         {
-            // Holding Validation also grants Extraction.
-            if (requirement.Module == Modules.Extraction && allowedModules.Contains((int)Modules.Validation))
+            // Extraction results are checked in the Validation module, so holding it grants that.
+            if (requirement.Module == Modules.Validation && allowedModules.Contains((int)Modules.Validation))
             {
                 context.Succeed(requirement);
             }

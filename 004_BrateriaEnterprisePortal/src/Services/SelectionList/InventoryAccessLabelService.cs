@@ -394,6 +394,30 @@ public sealed partial class InventoryAccessLabelService
         }
     }
 
+    /// <summary>
+    /// The access labels of the given inventories, by repository and name.
+    /// </summary>
+    private static async Task<IReadOnlyList<InventoryAccessLabelChoice>> Choices(SqlDbContext db, Guid[] inventoryIds, CancellationToken ct)
+    {
+        return await db.Set<InventoryAccessLabel>().AsNoTracking()
+            .Where(x => inventoryIds.Contains(x.InventoryId))
+            .OrderBy(x => x.Inventory.RepositoryName).ThenBy(x => x.Name)
+            .Select(x => new InventoryAccessLabelChoice(x.Id, x.InventoryId, x.Inventory.TenantId, x.Inventory.RepositoryName, x.Name))
+            .ToListAsync(ct);
+    }
+
+    /// <summary>
+    /// The access label of each of the given folders that exists.
+    /// </summary>
+    private static async Task<IReadOnlyList<FolderAccessLabelValue>> ReadFolders(RepositoryDbContext repository, long[] folderIds, CancellationToken ct)
+    {
+        return await repository.DocumentFolders.AsNoTracking()
+            .Where(x => folderIds.Contains(x.Id))
+            .OrderBy(x => x.Id)
+            .Select(x => new FolderAccessLabelValue(x.Id, x.InventoryAccessLabel))
+            .ToListAsync(ct);
+    }
+
     private static long[] ValidateIds(IReadOnlyCollection<long> ids)
     {
         // The limit of 100 applies to the raw count before duplicates are removed. For example,

@@ -60,10 +60,13 @@ public sealed class SelectionListDocumentService
         await RequireAsync(principal, claim, ct);
         cache.Register(claim);
         var pageCount = manifest?.TotalPages ?? images.Count;
-        var document2 = new SelectionListDocument(claim, input.ConfigurationSnapshot, saved, catalog, form, JsonSerializer.Deserialize<List<SelectionListValidationCandidate>>(input.CandidatesJson) ?? [], pageCount) { Metadata = metadata };
-        // Every page is available when there is no manifest or the PDF is kept. Otherwise only the
-        // manifest's image pages are.
-        document2.AvailablePages = manifest is null || manifest.KeepPdf ? [.. Enumerable.Range(1, pageCount)] : manifest.ImagePages;
+        var document2 = new SelectionListDocument(claim, input.ConfigurationSnapshot, saved, catalog, form, JsonSerializer.Deserialize<List<SelectionListValidationCandidate>>(input.CandidatesJson) ?? [], pageCount)
+        {
+            Metadata = metadata,
+            // Every page is available when there is no manifest or the PDF is kept. Otherwise only
+            // the manifest's image pages are.
+            AvailablePages = manifest is null || manifest.KeepPdf ? [.. Enumerable.Range(1, pageCount)] : manifest.ImagePages
+        };
         return document2;
     }
 
@@ -152,7 +155,7 @@ public sealed class SelectionListDocumentService
             {
                 using var processor = new AsposeValidationPageCreator();
                 if (colorLow) processor.ProcessColorLowPage(files.GetLocalPath(pdf.StoragePath), pageIndex, output);
-                else processor.ProcessPage(files.GetLocalPath(pdf.StoragePath), pageIndex, output, "", ValidationExportQuality.Viewer);
+                else processor.ProcessPage(files.GetLocalPath(pdf.StoragePath), pageIndex, output, "", ValidationExportQuality.Normal);
                 ct.ThrowIfCancellationRequested();
             }
             catch (Exception exception) when (exception is not OperationCanceledException and not InvalidDataException)

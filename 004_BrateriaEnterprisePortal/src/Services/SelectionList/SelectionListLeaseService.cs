@@ -228,6 +228,74 @@ public sealed partial class SelectionListLeaseService(SelectionListAccessService
     doc.State = state;
     doc.UpdatedAt = now;
   }
+  /// <summary>
+  /// Claims the next document of a folder: the document of the folder tree from that folder down.
+  /// </summary>
+  private Task<SelectionListClaimAttempt> ClaimCoreAsync(ClaimsPrincipal principal, Guid inventoryId, long folderId,
+    Guid sessionId, CancellationToken ct, SelectionListQueuePosition? position) =>
+    ClaimScope(principal, new ValidationScope(inventoryId, folderId), sessionId, ct, position);
+  /// <summary>
+  /// A lease the session still holds in the scope is continued (same token). Otherwise candidates are
+  /// taken one by one until one can be leased; a candidate another session took meanwhile is passed
+  /// over. Without a candidate, the attempt has no claim and tells whether others hold documents of
+  /// the scope.
+  /// </summary>
+  private async Task<SelectionListClaimAttempt> ClaimScope(ClaimsPrincipal principal, ValidationScope scope,
+    Guid sessionId, CancellationToken ct, SelectionListQueuePosition? position) {
+    var granted = await access.RequireAsync(principal, scope.InventoryId, ct);
+    var session = Owner(granted.UserId, sessionId) + ":";
+    await using (var db = granted.Open()) {
+      var now = await ServerTime(db, ct);
+      foreach (var held in await db.Set<DocumentProcessingLease>().Where(x => x.Owner.StartsWith(session) && x.ExpiresAt > now).ToListAsync(ct)) {
+        var doc = await db.Documents.SingleAsync(d => d.Id == held.DocumentId, ct);
+        if (position?.Excluded?.Contains(doc.Id) == true) continue;
+        try { await RequireScopeMember(db, granted, scope, doc, ct); } catch (InvalidOperationException) { continue; }
+        return new SelectionListClaimAttempt(new SelectionListClaim(scope.InventoryId, doc.DocumentFolderId!.Value, doc.Id,
+          long.Parse(held.Owner[session.Length..]), held.Token, sessionId, held.TargetProcessStepId, held.ExpiresAt), false);
+      }
+    }
+    while (true) {
+      var id = await TakeCandidate(granted, scope, async () => {
+        await using var db = granted.Open();
+        return await ReadCandidates(granted, scope, position, await ServerTime(db, ct), 10, ct);
+      }, ct);
+      if (id is null) {
+        await using var db = granted.Open();
+        var now = await ServerTime(db, ct);
+        return new SelectionListClaimAttempt(null!, await db.Set<DocumentProcessingLease>().AnyAsync(x => x.ExpiresAt > now && !x.Owner.StartsWith(session), ct));
+      }
+      var claim = await TryClaim(granted, scope, id.Value, sessionId, ct);
+      if (claim is not null) return new SelectionListClaimAttempt(claim, false);
+    }
+  }
+  private static async Task<SelectionListClaim?> TryClaim(SelectionListRepositoryAccess granted, ValidationScope scope, long id,
+    Guid sessionId, CancellationToken ct) {
+    await using var db = granted.Open();
+    await using var tx = await db.Database.BeginTransactionAsync(ct);
+    await InventoryWriteLock.AcquireAsync(db, ct);
+    var now = await ServerTime(db, ct);
+    var doc = await Pending(db).SingleOrDefaultAsync(d => d.Id == id && (d.State == DocumentState.Ready || d.State == DocumentState.Processing), ct);
+    if (doc is null) return null;
+    var lease = await db.Set<DocumentProcessingLease>().SingleOrDefaultAsync(x => x.DocumentId == id, ct);
+    // Only an expired lease of the selection-list viewer may be taken over (as the candidate query
+    // reads them).
+    if (lease is not null && (!lease.Owner.StartsWith("slv:") || lease.ExpiresAt > now || lease.TargetProcessStepId != doc.ProcessStepId)) return null;
+    if (lease is null && doc.State != DocumentState.Ready) return null;
+    await RequireScopeMember(db, granted, scope, doc, ct);
+    var revision = await LatestRevision(db, id, ct);
+    if (lease is null) {
+      lease = new DocumentProcessingLease { DocumentId = id, SourceProcessStepId = doc.ProcessStepId!.Value, SourceState = doc.State };
+      db.Add(lease);
+    }
+    lease.Token = Guid.NewGuid();
+    lease.Owner = Owner(granted.UserId, sessionId, revision);
+    lease.TargetProcessStepId = doc.ProcessStepId!.Value;
+    lease.ExpiresAt = now + Duration;
+    Transition(db, doc, DocumentState.Processing, now, granted.Actor, "Selection-list validation claimed.");
+    await db.SaveChangesAsync(ct);
+    await tx.CommitAsync(ct);
+    return new SelectionListClaim(scope.InventoryId, doc.DocumentFolderId!.Value, id, revision, lease.Token, sessionId, lease.TargetProcessStepId, lease.ExpiresAt);
+  }
   public Task<SelectionListClaimAttempt> ClaimAsync(ClaimsPrincipal principal,
     ValidationScope scope,
     Guid sessionId, CancellationToken ct = default, SelectionListQueuePosition? position = null) =>

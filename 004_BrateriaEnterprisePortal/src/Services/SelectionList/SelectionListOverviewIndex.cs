@@ -100,7 +100,7 @@ SELECT jsonb_build_object('Items',coalesce((SELECT jsonb_agg(to_jsonb(r)) FROM r
         string treeKey=Hash(access.ConnectionString+"|"+revision);
         //Check cache with the Revision, so changed items invalidate. The invalid items will eventually be evicted automatically from memory when they expire.
         if(!Trees.TryGetValue(treeKey,out Tree?tree))
-            tree=await(await Loading.GetOrAdd(treeKey,_=>new Lazy<Task<Tree>>(()=>Load(access.ConnectionString,treeKey),LazyThreadSafetyMode.ExecutionAndPublication)).Value.WaitAsync(ct));
+            tree=await Loading.GetOrAdd(treeKey,_=>new Lazy<Task<Tree>>(()=>Load(access.ConnectionString,treeKey),LazyThreadSafetyMode.ExecutionAndPublication)).Value.WaitAsync(ct);
         // Generation keeps views of a reloaded tree apart. Labels are sorted so the same label set
         // in any order shares one entry.
         string viewKey=Hash(System.Text.Json.JsonSerializer.Serialize(new{tree.Generation,Labels=access.Labels.OrderBy(x=>x,StringComparer.Ordinal),request.CollectionId}));

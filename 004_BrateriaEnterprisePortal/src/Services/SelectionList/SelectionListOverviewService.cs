@@ -16,6 +16,27 @@ public sealed partial class SelectionListOverviewService(SelectionListAccessServ
 	public Task<FolderBrowseResult> ReadAsync(ClaimsPrincipal principal, FolderBrowseRequest request, CancellationToken ct = default)
 		=> SelectionListTelemetry.MeasureAsync("overview.database", () => ReadCore(principal, request, ct));
 
+	/// <summary>
+	/// One page is read per repository, labels, request and projection revision, so a page is read
+	/// again once the projection has moved on; callers asking for the same page at once share one
+	/// read.
+	/// </summary>
+	async Task<FolderBrowseResult> ReadCore(ClaimsPrincipal principal, FolderBrowseRequest request, CancellationToken ct)
+	{
+		var granted = await accessService.RequireAsync(principal, request.InventoryId, ct);
+		string epoch;
+		await using (var db = granted.Open())
+		{
+			epoch = (await db.Database.SqlQueryRaw<long>("SELECT \"Revision\" AS \"Value\" FROM \"SelectionListProjectionState\"").FirstOrDefaultAsync(ct)).ToString();
+		}
+		var key = JsonSerializer.Serialize(new { granted.ConnectionString, Labels = granted.Labels.Order(StringComparer.Ordinal), request, epoch });
+		if (!Pages.TryGetValue(key, out string? payload))
+		{
+			payload = await Reads.GetOrAdd(key, _ => new Lazy<Task<string>>(() => ReadPage(granted, request, key, epoch))).Value.WaitAsync(ct);
+		}
+		return JsonSerializer.Deserialize<FolderBrowseResult>(payload!)!;
+	}
+
 	static async Task<string> ReadPage(SelectionListRepositoryAccess granted, FolderBrowseRequest request, string key, string epoch)
 	{
 		using var lifetime = new CancellationTokenSource(TimeSpan.FromSeconds(30));

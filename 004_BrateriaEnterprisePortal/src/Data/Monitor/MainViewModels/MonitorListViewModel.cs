@@ -495,10 +495,10 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
         }
 
         /// <summary>
-        /// Puts the batch source back. With a processing mail folder, IMAP moves the message back
-        /// to its source folder, Exchange and AzureObject throw, and other account types do
-        /// nothing. Otherwise file-system imports, matched by object type or account type, roll
-        /// back through FileSystemConnector, and anything else throws.
+        /// Puts the batch source back. With a processing mail folder, a mail (Exchange) account
+        /// moves the message back to its source folder, and other account types do nothing.
+        /// Otherwise file-system imports, matched by object type or account type, roll back
+        /// through FileSystemConnector, and anything else throws.
         /// </summary>
         protected void RollbackProcess(BaseDocumentProcess docProcess)
         {
@@ -507,17 +507,13 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
             {
                 switch (docProcess.AccountSettings.AccountType)
                 {
-                    case Core.Settings.AccountTypes.IMAP:
+                    case Core.Settings.AccountTypes.Exchange:
                         var conn = Core.BaseConnectors.MailConnectorFactory.Create(docProcess.AccountSettings, null);
                         // FindIndex returns -1 when no configured user matches both the user name
                         // and the mailbox.
                         var userIndex = docProcess.AccountSettings.MailAccountUsers.FindIndex(p => p.UserName.Equals(docProcess.CurrentMailAccountUser.UserName) && p.MailboxFilled.Equals(docProcess.CurrentMailAccountUser.MailboxFilled));
                         conn.MoveMessageManualAction(docProcess, docProcess.AccountSettings, userIndex, docProcess.UniqueUri, docProcess.ProcessingMailFolder, docProcess.SrcMailFolder, docProcess.ProcessId, isMailFolderWatched: true, retrySend: true);
                         break;
-
-                    case Core.Settings.AccountTypes.Exchange:
-                    case Core.Settings.AccountTypes.AzureObject:
-                        throw new NotSupportedException("Rollback is not supported for this account type");
                 }
             }
             else
@@ -611,7 +607,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     {
                                         Name = "Monitor",
                                         ActivityType = Common.ActivityTypes.Reprocess,
-                                    }, ClaimsGroup.UserDisplayName, failAvailability: true);
+                                    }, ClaimsGroup.UserDisplayName, isManual: true);
                                     if (!addStep.Succeeded)
                                     {
                                         throw new Exception("LogStartProcessStep error:  " + string.Join("; ", addStep.Errors.Select(p => p.Description)));
@@ -647,7 +643,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                         await svc.ReprocessApiBatch(selectedItem.ProcessId, docProcessInit, initStep);
 
                                         //Update stats
-                                        var processStatsRes = await svc.LogProcessStats(docProcess, docProcess.ProcessId, null, Common.ProcessStates.InProgress, dontLogIfLastOk: false);
+                                        var processStatsRes = await svc.LogProcessStats(docProcess, docProcess.ProcessId, null, Common.ProcessStates.InProgress);
                                         if (!processStatsRes.Succeeded)
                                         {
                                             throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
@@ -751,7 +747,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                 }
 
                                 //Log process stats
-                                var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, Common.ProcessStates.Saved, dontLogIfLastOk: false);
+                                var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, Common.ProcessStates.Saved);
                                 if (!processStatsRes.Succeeded)
                                 {
                                     throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
@@ -909,7 +905,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     {
                                         Name = "Monitor",
                                         ActivityType = Common.ActivityTypes.Reprocess,
-                                    }, ClaimsGroup.UserDisplayName, failAvailability: true);
+                                    }, ClaimsGroup.UserDisplayName, isManual: true);
                                     if (!addStep.Succeeded)
                                     {
                                         throw new Exception("LogStartProcessStep error:  " + string.Join("; ", addStep.Errors.Select(p => p.Description)));
@@ -923,7 +919,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     }
 
                                     //Update stats
-                                    var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, ProcessStates.Deleted, dontLogIfLastOk: false);
+                                    var processStatsRes = await svc.LogProcessStats(docProcess, selectedItem.ProcessId, null, ProcessStates.Deleted);
                                     if (!processStatsRes.Succeeded)
                                     {
                                         throw new Exception("LogProcessStats error:  " + string.Join("; ", processStatsRes.Errors.Select(p => p.Description)));
