@@ -464,6 +464,25 @@ public class Program
 
             break;
          }
+         case AuthenticationTypes.Database:
+         {
+            // The portal's own sign-in: /Login checks the user against the main database and
+            // keeps the user in a cookie; the permission claims come from SecurityService as for
+            // the other types.
+            builder.Services.AddAuthentication( CookieAuthenticationDefaults.AuthenticationScheme )
+               .AddCookie( options =>
+               {
+                  options.LoginPath = "/Login";
+                  options.LogoutPath = "/Logout";
+                  options.ReturnUrlParameter = "redirectUri";
+               } );
+
+            builder.Services.AddSingleton<IHttpContextAccessor, HttpContextAccessor>();
+
+            builder.Services.AddTransient<IClaimsTransformation, ClaimsTransformer>();
+
+            break;
+         }
       }
 
       builder.Services.AddControllersWithViews().AddMicrosoftIdentityUI();

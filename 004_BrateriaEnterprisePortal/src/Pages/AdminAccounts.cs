@@ -73,7 +73,7 @@ namespace Brateria.Enterprise.Portal.Pages
             // The Groups link is shown only for the Database, ActiveDirectory and AzureAd
             // authentication types.
             if (Global.AuthenticationType == AuthenticationTypes.Database
-                || Global.AuthenticationType == AuthenticationTypes.ActiveDirectory
+                || Global.AuthenticationType == AuthenticationTypes.Windows
                 || Global.AuthenticationType == AuthenticationTypes.AzureAd)
             {
                 AddNavItem(builder, 9, "/admingroups", L["Groups"].Value);

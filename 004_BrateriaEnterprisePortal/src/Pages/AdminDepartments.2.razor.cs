@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			builder.OpenElement(7, "ul");
 
 			AddNavItem(builder, 8, "/adminusers", Text("Users"));
-			if (Global.AuthenticationType == AuthenticationTypes.Database || Global.AuthenticationType == AuthenticationTypes.ActiveDirectory || Global.AuthenticationType == AuthenticationTypes.Cac)
+			if (Global.AuthenticationType == AuthenticationTypes.Database || Global.AuthenticationType == AuthenticationTypes.Windows || Global.AuthenticationType == AuthenticationTypes.Windows)
 			{
 				// Fixed sequence numbers keep the render diff stable whether or not this
 				// conditional item is emitted.
@@ -158,10 +158,10 @@ namespace Brateria.Enterprise.Portal.Pages
 					editorBuilder.OpenComponent<PortalMultiSelect<string>>(0);
 					editorBuilder.AddComponentParameter(1, "Placeholder", Text("PlaceHolder_Select_Projects"));
 					editorBuilder.AddComponentParameter(2, "Options", PortalOptions.From<string>(AllProjects));
-					editorBuilder.AddComponentParameter(3, "Value", role.Projects);
+					editorBuilder.AddComponentParameter(3, "Values", role.Projects);
 					// The selection is written straight into the row object the grid passes as
 					// context.
-					editorBuilder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<List<string>>(this, value => role.Projects = value));
+					editorBuilder.AddComponentParameter(4, "ValuesChanged", EventCallback.Factory.Create<List<string>>(this, value => role.Projects = value));
 					editorBuilder.CloseComponent();
 				},
 				() => FilterValString2, value => FilterValString2 = value);
@@ -173,8 +173,8 @@ namespace Brateria.Enterprise.Portal.Pages
 					editorBuilder.OpenComponent<PortalMultiSelect<string>>(0);
 					editorBuilder.AddComponentParameter(1, "Placeholder", Text("PlaceHolder_Select_Accounts"));
 					editorBuilder.AddComponentParameter(2, "Options", PortalOptions.From<string>(AllAccounts));
-					editorBuilder.AddComponentParameter(3, "Value", role.Accounts);
-					editorBuilder.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<List<string>>(this, value => role.Accounts = value));
+					editorBuilder.AddComponentParameter(3, "Values", role.Accounts);
+					editorBuilder.AddComponentParameter(4, "ValuesChanged", EventCallback.Factory.Create<List<string>>(this, value => role.Accounts = value));
 					editorBuilder.CloseComponent();
 				},
 				() => FilterValString3, value => FilterValString3 = value);

@@ -209,12 +209,12 @@ namespace Brateria.Enterprise.Portal.Pages
                             userRole.TenantName = role.TenantName;
                             userRole.ExternalSystemName = role.ExternalSystemName;
                         }
-                        SendMessage("Message_Department_Updated", args: role.Name);
+                        SendMessage("Message_Department_Updated", new[] { role.Name });
                     }
                     else
                     {
                         LogError(null, "Error processing Update Department {0}", string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)));
-                        SendError("Message_Error_Department_Updating", args: role.Name);
+                        SendError("Message_Error_Department_Updating", new[] { role.Name });
                     }
                 }
                 LogDebug("End Department UpdateHandler");
@@ -256,12 +256,12 @@ namespace Brateria.Enterprise.Portal.Pages
                                 // The row is removed by reference, the same object the grid passed
                                 // in.
                                 Roles!.Remove(role);
-                                SendMessage("Message_Department_Deleted", args: role.Name);
+                                SendMessage("Message_Department_Deleted", new[] { role.Name });
                             }
                             else
                             {
                                 LogError(null, "Error processing Delete Department {0}", string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)));
-                                SendError("Message_Error_General_Parameter", args: string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)));
+                                SendError("Message_Error_General_Parameter", new[] { string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)) });
                             }
                             // A new list instance lets the grid rebind after Remove.
                             Roles = [.. Roles!];
@@ -321,13 +321,13 @@ namespace Brateria.Enterprise.Portal.Pages
                     else
                     {
                         LogError(null, "Error processing Create Department {0}", string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)));
-                        SendError("Message_Error_General_Parameter", args: string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)));
+                        SendError("Message_Error_General_Parameter", new[] { string.Join(Environment.NewLine, result.Errors.Select(p => p.Description)) });
                         success = false;
                     }
                     if (success)
                     {
                         Roles!.Insert(0, role);
-                        SendMessage("Message_Department_Added", args: role.Name);
+                        SendMessage("Message_Department_Added", new[] { role.Name });
                     }
                     // Recreate the source
                     Roles = [.. Roles!];

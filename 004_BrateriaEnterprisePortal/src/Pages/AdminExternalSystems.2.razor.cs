@@ -60,9 +60,9 @@ public class AdminExternalSystems : AdminExternalSystemsModel
         AddSubmenuItem(builder, 8, "/adminusers", L["Users"]);
         // The Groups link appears only for these authentication types. Its numbers 13 to 17 stay
         // reserved when it is skipped, so the items after it keep their sequence numbers.
-        if (Global.AuthenticationType == AuthenticationTypes.Internal
+        if (Global.AuthenticationType == AuthenticationTypes.InternalJwtToken
             || Global.AuthenticationType == AuthenticationTypes.AzureAd
-            || Global.AuthenticationType == AuthenticationTypes.OpenIdConnect)
+            || Global.AuthenticationType == AuthenticationTypes.OAuth)
         {
             AddSubmenuItem(builder, 13, "/admingroups", L["Groups"]);
         }
@@ -248,8 +248,8 @@ public class AdminExternalSystems : AdminExternalSystemsModel
             // The options come from AllTenantStrings. A selection change replaces the row's
             // Tenants list rather than modifying it.
             inner.AddComponentParameter(2, "Options", PortalOptions.From<string>(AllTenantStrings));
-            inner.AddComponentParameter(3, "Value", externalSystem.Tenants);
-            inner.AddComponentParameter(4, "ValueChanged", EventCallback.Factory.Create<List<string>>(this, value => { externalSystem.Tenants = value; }));
+            inner.AddComponentParameter(3, "Values", externalSystem.Tenants);
+            inner.AddComponentParameter(4, "ValuesChanged", EventCallback.Factory.Create<List<string>>(this, value => { externalSystem.Tenants = value; }));
             inner.CloseComponent();
         }));
         builder.AddAttribute(66, "FilterCellTemplate", FilterCell(() => FilterValString3, value => FilterValString3 = value));

@@ -18,7 +18,6 @@ using Brateria.Enterprise.Portal.Pages.Admin;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.Grid;
 
 namespace Brateria.Enterprise.Portal.Pages;
 
@@ -196,9 +195,9 @@ public class AdminGroups : AdminGroupsModel
 		__builder.AddAttribute(92, "Variant", EvviviaVariant.Primary);
 		__builder.CloseComponent();
 
-		// Import is offered only when the portal uses AzureAD authentication; other modes get the
+		// Import is offered only when the portal uses AzureAd authentication; other modes get the
 		// add button alone.
-		if (Global.AuthenticationType == AuthenticationTypes.AzureAD)
+		if (Global.AuthenticationType == AuthenticationTypes.AzureAd)
 		{
 			__builder.OpenComponent<EvviviaButton>(93);
 			__builder.AddAttribute(94, "ButtonText", (string)L["Button_Group_Import"]);

@@ -81,9 +81,9 @@ public class AdminInventories : ComponentBase
         builder.AddAttribute (2, "aria-label", "Sub navigation");
         builder.OpenElement (3, "ul");
         AddMenuItem (builder, 4, "/adminusers", L["Users"]);
-        // The Groups entry appears only for Forms, ActiveDirectory and Saml2 authentication.
-        if (Global.AuthenticationType == AuthenticationTypes.Forms
-            || Global.AuthenticationType == AuthenticationTypes.ActiveDirectory
+        // The Groups entry appears only for Database, Windows and Saml2 authentication.
+        if (Global.AuthenticationType == AuthenticationTypes.Database
+            || Global.AuthenticationType == AuthenticationTypes.Windows
             || Global.AuthenticationType == AuthenticationTypes.Saml2)
         {
             AddMenuItem (builder, 5, "/admingroups", L["Groups"]);

@@ -116,10 +116,10 @@ namespace Brateria.Enterprise.Portal.Pages
 			builder.OpenElement(3, "ul");
 
 			AddMenuItem(builder, "/adminusers", Text("Users"));
-			// The Groups link appears only for local, Active Directory and LDAP authentication.
-			if (Global.AuthenticationType == AuthenticationTypes.Local
-				|| Global.AuthenticationType == AuthenticationTypes.ActiveDirectory
-				|| Global.AuthenticationType == AuthenticationTypes.Ldap)
+			// The Groups link appears only for Database and Windows authentication.
+			if (Global.AuthenticationType == AuthenticationTypes.Database
+				|| Global.AuthenticationType == AuthenticationTypes.Windows
+				|| Global.AuthenticationType == AuthenticationTypes.Windows)
 			{
 				AddMenuItem(builder, "/admingroups", Text("Groups"));
 			}

@@ -1,8 +1,8 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.Extensions.DependencyInjection;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Services;
@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Portal.Pages
                     // Both the project-management module view and global administrator rights are
                     // required. Otherwise the exception goes to the catch below, the
                     // initialization error is shown and no list is built.
-                    if (!userClaims.HasModuleView(Modules.UserManagementProjects) || !userClaims.HasGlobalAdmin()) throw new System.UnauthorizedAccessException();
+                    if (!userClaims.HasModuleView(Modules.Administration) || !userClaims.HasGlobalAdmin()) throw new System.UnauthorizedAccessException();
                     var temp = await svcProjects.GetAllProjectsAsync();
                     IEnumerable<Brateria.Enterprise.Common.Structures.Services> services = await svcProjects!.GetAllServicesAsync();
                     Projects = new List<ProjectViewModel>();

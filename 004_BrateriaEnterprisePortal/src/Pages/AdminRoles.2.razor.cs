@@ -54,9 +54,9 @@ namespace Brateria.Enterprise.Portal.Pages
             __builder.AddContent(11, ((Microsoft.Extensions.Localization.IStringLocalizer)L)["Users"]);
             __builder.CloseElement();
             __builder.CloseElement();
-            // The Groups link appears only for the Internal, External and Oin login types. With
+            // The Groups link appears only for the InternalJwtToken, JwtToken and Saml2 login types. With
             // any other login type the menu goes straight from Users to Roles.
-            if (Global.AuthenticationType == AuthenticationTypes.Internal || Global.AuthenticationType == AuthenticationTypes.External || Global.AuthenticationType == AuthenticationTypes.Oin)
+            if (Global.AuthenticationType == AuthenticationTypes.InternalJwtToken || Global.AuthenticationType == AuthenticationTypes.JwtToken || Global.AuthenticationType == AuthenticationTypes.Saml2)
             {
                 __builder.OpenElement(12, "li");
                 __builder.OpenElement(13, "a");
@@ -369,8 +369,8 @@ namespace Brateria.Enterprise.Portal.Pages
                         // only the chosen Guids in InventoryAccessLabelIds.
                         __builder3.AddAttribute(196, "Options", PortalOptions.From<InventoryAccessLabelChoice, Guid>(
                             LabelsFor(role), item => item.Id, item => item.DisplayName));
-                        __builder3.AddAttribute(197, "Value", role.InventoryAccessLabelIds);
-                        __builder3.AddAttribute(198, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.List<System.Guid>>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => role.InventoryAccessLabelIds = __value, role.InventoryAccessLabelIds)));
+                        __builder3.AddAttribute(197, "Values", role.InventoryAccessLabelIds);
+                        __builder3.AddAttribute(198, "ValuesChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.List<System.Guid>>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => role.InventoryAccessLabelIds = __value, role.InventoryAccessLabelIds)));
                         __builder3.CloseComponent();
                     }
                     ));
@@ -386,11 +386,11 @@ namespace Brateria.Enterprise.Portal.Pages
                     __builder2.AddAttribute(205, "EditorTemplate", (Microsoft.AspNetCore.Components.RenderFragment<Object>)((context) => (__builder3) => {
                         var role = (RoleViewModel)context;
                         __builder3.OpenComponent<PortalMultiSelect<Guid>>(206);
-                        __builder3.AddAttribute(207, "Value", role.InventoryIds);
+                        __builder3.AddAttribute(207, "Values", role.InventoryIds);
                         // Unlike the other multi-selects, a change here is not assigned directly.
                         // It goes through InventoriesChanged(role, value), so any follow-up work
                         // on the row belongs there.
-                        __builder3.AddAttribute(208, "ValueChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.List<System.Guid>>(this, value => InventoriesChanged(role, value)));
+                        __builder3.AddAttribute(208, "ValuesChanged", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.List<System.Guid>>(this, value => InventoriesChanged(role, value)));
                         __builder3.AddAttribute(209, "Placeholder", "Selecteer inventories");
                         // The options come from InventoriesFor(role), keyed by inventory Id and
                         // shown by RepositoryName.
@@ -618,10 +618,10 @@ namespace __Blazor.Brateria.Enterprise.Portal.Pages.AdminRoles
         __builder.OpenComponent<global::Brateria.Enterprise.Portal.Shared.Components.PortalMultiSelect<TValue>>(seq);
         __builder.AddAttribute(__seq0, "Placeholder", __arg0);
         __builder.AddAttribute(__seq1, "Options", __arg1);
-        // Value and ValueChanged are set as a pair, so the component both shows and reports back
+        // Values and ValuesChanged are set as a pair, so the component both shows and reports back
         // the same List<TValue>.
-        __builder.AddAttribute(__seq2, "Value", __arg2);
-        __builder.AddAttribute(__seq3, "ValueChanged", __arg3);
+        __builder.AddAttribute(__seq2, "Values", __arg2);
+        __builder.AddAttribute(__seq3, "ValuesChanged", __arg3);
         __builder.CloseComponent();
         }
         /// <summary>
@@ -632,8 +632,8 @@ namespace __Blazor.Brateria.Enterprise.Portal.Pages.AdminRoles
         __builder.OpenComponent<global::Brateria.Enterprise.Portal.Shared.Components.PortalMultiSelect<TValue>>(seq);
         __builder.AddAttribute(__seq0, "Placeholder", __arg0);
         __builder.AddAttribute(__seq1, "Options", __arg1);
-        __builder.AddAttribute(__seq2, "Value", __arg2);
-        __builder.AddAttribute(__seq3, "ValueChanged", __arg3);
+        __builder.AddAttribute(__seq2, "Values", __arg2);
+        __builder.AddAttribute(__seq3, "ValuesChanged", __arg3);
         __builder.CloseComponent();
         }
         /// <summary>
@@ -644,8 +644,8 @@ namespace __Blazor.Brateria.Enterprise.Portal.Pages.AdminRoles
         __builder.OpenComponent<global::Brateria.Enterprise.Portal.Shared.Components.PortalMultiSelect<TValue>>(seq);
         __builder.AddAttribute(__seq0, "Placeholder", __arg0);
         __builder.AddAttribute(__seq1, "Options", __arg1);
-        __builder.AddAttribute(__seq2, "Value", __arg2);
-        __builder.AddAttribute(__seq3, "ValueChanged", __arg3);
+        __builder.AddAttribute(__seq2, "Values", __arg2);
+        __builder.AddAttribute(__seq3, "ValuesChanged", __arg3);
         __builder.CloseComponent();
         }
     }

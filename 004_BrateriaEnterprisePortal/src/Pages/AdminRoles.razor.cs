@@ -104,7 +104,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 				var svcProjects = scope.ServiceProvider.GetService<ProjectManager>();
 				var svcSecurity = scope.ServiceProvider.GetService<SecurityService>();
 				_cg = await svcSecurity!.LoadClaims(user);
-				if (!_cg.HasModuleView(Modules.MenuAdministrationRoles))
+				if (!_cg.HasModuleView(Modules.Administration))
 				{
 					throw new UnauthorizedAccessException();
 				}
@@ -197,7 +197,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 							var test = (ClaimGroups)Enum.Parse(typeof(ClaimGroups), c.ClaimType);
 							switch (test)
 							{
-								case ClaimGroups.ModuleAccess:
+								case ClaimGroups.Modules:
 									foreach (var i in values)
 									{
 										var val = (Modules)i;
@@ -211,7 +211,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 										}
 									}
 									break;
-								case ClaimGroups.Workflow:
+								case ClaimGroups.Workflows:
 									foreach (var v in values)
 									{
 										// Workflow ids missing from _workflows, which holds only
@@ -224,7 +224,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 										}
 									}
 									break;
-								case ClaimGroups.OtherActions:
+								case ClaimGroups.Other:
 									foreach (var w in values)
 									{
 										var val = (ClaimTypesGeneral)w;
@@ -429,9 +429,9 @@ public class AdminRolesModel : CompBase<AdminRoles>
 
 				Claims = new List<SecurityRoleClaim>()
 				{
-					new SecurityRoleClaim(ClaimGroups.ModuleAccess.ToString(),string.Join(";",r.Modules.Select(p=> ConvertModule(p)))),
-					new SecurityRoleClaim(ClaimGroups.Workflow.ToString(),string.Join(";",r.Workflows.Select(p=> _workflows.First(q=> q.Name == p).Id))),
-					new SecurityRoleClaim(ClaimGroups.OtherActions.ToString(),claims)
+					new SecurityRoleClaim(ClaimGroups.Modules.ToString(),string.Join(";",r.Modules.Select(p=> ConvertModule(p)))),
+					new SecurityRoleClaim(ClaimGroups.Workflows.ToString(),string.Join(";",r.Workflows.Select(p=> _workflows.First(q=> q.Name == p).Id))),
+					new SecurityRoleClaim(ClaimGroups.Other.ToString(),claims)
 				}
 			};
 			using (IServiceScope scope = ScopeFactory.CreateScope())

@@ -37,9 +37,9 @@ __builder.AddAttribute(10, "href", "/adminusers");
 __builder.AddContent(11, (string)((Microsoft.Extensions.Localization.IStringLocalizer)L)["Users"]);
 __builder.CloseElement();
 __builder.CloseElement();
-// The Groups link is shown only for Local, AzureADB2C and SAML authentication. Other
+// The Groups link is shown only for Database, AzureAd and Saml2 authentication. Other
 // authentication types omit it.
-if (Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.Local || Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.AzureADB2C || Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.SAML)
+if (Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.Database || Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.AzureAd || Brateria.Enterprise.Common.Global.AuthenticationType == Brateria.Enterprise.Common.AuthenticationTypes.Saml2)
 {
 __builder.OpenElement(12, "li");
 __builder.OpenElement(13, "a");
@@ -405,3 +405,33 @@ __builder.CloseElement();
     }
 }
 #pragma warning restore 1591
+namespace __Blazor.Brateria.Enterprise.Portal.Pages.AdminServices
+{
+    /// <summary>
+    /// The helpers the Razor compiler writes for the generic components of this page: they take
+    /// the item or value type from the arguments.
+    /// </summary>
+    internal static class TypeInference
+    {
+        public static void CreateEvviviaSelect_0<TValue>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Collections.Generic.IReadOnlyList<global::Brateria.Components.Models.EvviviaOption<TValue>> __arg0, int __seq1, TValue __arg1, int __seq2, global::Microsoft.AspNetCore.Components.EventCallback<TValue> __arg2)
+        {
+        __builder.OpenComponent<global::Brateria.Components.Components.EvviviaSelect.EvviviaSelect<TValue>>(seq);
+        __builder.AddAttribute(__seq0, "Options", __arg0);
+        __builder.AddAttribute(__seq1, "Value", __arg1);
+        __builder.AddAttribute(__seq2, "ValueChanged", __arg2);
+        __builder.CloseComponent();
+        }
+        public static void CreateTelerikListView_1<TItem>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Collections.Generic.IEnumerable<TItem> __arg0, int __seq1, global::System.String __arg1, int __seq2, global::System.String __arg2, int __seq3, global::System.Boolean __arg3, int __seq4, global::Microsoft.AspNetCore.Components.EventCallback<global::Telerik.Blazor.Components.ListViewCommandEventArgs> __arg4, int __seq5, global::Microsoft.AspNetCore.Components.RenderFragment<TItem> __arg5, int __seq6, global::Microsoft.AspNetCore.Components.RenderFragment<TItem> __arg6)
+        {
+        __builder.OpenComponent<global::Telerik.Blazor.Components.TelerikListView<TItem>>(seq);
+        __builder.AddAttribute(__seq0, "Data", __arg0);
+        __builder.AddAttribute(__seq1, "Width", __arg1);
+        __builder.AddAttribute(__seq2, "Height", __arg2);
+        __builder.AddAttribute(__seq3, "Pageable", __arg3);
+        __builder.AddAttribute(__seq4, "OnUpdate", __arg4);
+        __builder.AddAttribute(__seq5, "EditTemplate", __arg5);
+        __builder.AddAttribute(__seq6, "Template", __arg6);
+        __builder.CloseComponent();
+        }
+    }
+}

@@ -46,10 +46,10 @@ namespace Brateria.Enterprise.Portal.Pages
             __builder.AddContent(11, (string)((IStringLocalizer)L)["Users"]);
             __builder.CloseElement();
             __builder.CloseElement();
-            // The Groups link appears only for Local, Ldap and LdapPlusEntraID sign-in. Its
+            // The Groups link appears only for Database, Windows and AzureAd sign-in. Its
             // numbers 12–15 stay reserved, so the links after it diff the same whether or not it
             // renders.
-            if (Global.AuthenticationType == AuthenticationTypes.Local || Global.AuthenticationType == AuthenticationTypes.Ldap || Global.AuthenticationType == AuthenticationTypes.LdapPlusEntraID)
+            if (Global.AuthenticationType == AuthenticationTypes.Database || Global.AuthenticationType == AuthenticationTypes.Windows || Global.AuthenticationType == AuthenticationTypes.AzureAd)
             {
                 __builder.OpenElement(12, "li");
                 __builder.OpenElement(13, "a");

@@ -11,7 +11,6 @@ using Brateria.Enterprise.Portal.Services;
 using Serilog.Events;
 using System.Linq;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.Grid.EntityFramework;
 
 #endregion
 

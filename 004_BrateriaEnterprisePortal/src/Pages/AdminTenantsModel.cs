@@ -10,8 +10,6 @@ using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Services;
 using System.Linq;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Common.Grid.EntityFramework;
-using static Telerik.Blazor._Constants;
 
 #endregion
 

@@ -117,7 +117,7 @@ namespace Brateria.Enterprise.Portal.Pages
 
                         // Without module view rights, the throw skips loading entirely. The catch
                         // below reports it as an initialisation error.
-                        if (!_cg.HasModuleView(Modules.Users))
+                        if (!_cg.HasModuleView(Modules.Administration))
                         {
                             throw new UnauthorizedAccessException();
                         }

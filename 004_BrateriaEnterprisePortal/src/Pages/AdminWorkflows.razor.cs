@@ -4,22 +4,15 @@ using Microsoft.Extensions.Localization;
 using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaCheckbox;
 using Brateria.Components.Components.EvviviaCombobox;
-using Brateria.Components.Components.EvviviaIcon;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Components.EvviviaTree;
 using Brateria.Components.Models;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Common.Models;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Button;
-using Telerik.Blazor.Components.ColorPicker;
-using Telerik.Blazor.Components.DropDownList;
-using Telerik.Blazor.Components.ListView;
-using Telerik.Blazor.Components.Tooltip;
 using Microsoft.AspNetCore.Authorization;
 
 namespace Brateria.Enterprise.Portal.Pages

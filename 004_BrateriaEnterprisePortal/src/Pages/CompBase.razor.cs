@@ -51,6 +51,15 @@ namespace Brateria.Enterprise.Portal.Pages
             Toaster.ShowSuccess(toastMessage, toastTitle);
         }
 
+        /// <summary>
+        /// The pages also pass the values of the message one by one.
+        /// </summary>
+        internal protected void SendMessage(string message, params object[] parameters)
+            => SendMessage(message, parameters.Select(p => p?.ToString() ?? "").ToArray());
+
+        internal protected void SendError(string message, params object[] parameters)
+            => SendError(message, parameters.Select(p => p?.ToString() ?? "").ToArray());
+
         internal protected virtual void SendError(string message, string[]? parameters = null, string title = "")
         {
             if (Localize == null)
@@ -331,7 +340,7 @@ namespace Brateria.Enterprise.Portal.Pages
         [Inject]
         private AuthenticationStateProvider AuthenticationStateProvider { get; set; } = null!;
 
-        internal virtual void LogInfo(string message, string[] parameters)
+        internal virtual void LogInfo(string message, params object[] parameters)
         {
             Log.Information(message ?? "", parameters);
         }
@@ -341,12 +350,12 @@ namespace Brateria.Enterprise.Portal.Pages
             Log.Information(message ?? "");
         }
 
-        internal virtual void LogDebug(string message, string[]? parameters)
+        internal virtual void LogDebug(string message, params object[]? parameters)
         {
             Log.Debug(message ?? "", parameters);
         }
 
-        internal virtual void LogError(Exception? ex, string message, string[]? parameters = null)
+        internal virtual void LogError(Exception? ex, string message, params object[]? parameters)
         {
             Log.Error(ex, message ?? "", parameters);
         }

@@ -65,7 +65,7 @@ public class AdminGroupsModel : CompBase<AdminRoles>
         // This check sits outside the try, so the exception is not turned into a user message
         // below.
         if (Common.Global.AuthenticationType != AuthenticationTypes.Windows &&
-            Common.Global.AuthenticationType != AuthenticationTypes.Azure &&
+            Common.Global.AuthenticationType != AuthenticationTypes.AzureAd &&
             Common.Global.AuthenticationType != AuthenticationTypes.SAML2)
         {
             throw new Exception("Groups are not available in this authentication type");
@@ -83,7 +83,7 @@ public class AdminGroupsModel : CompBase<AdminRoles>
                 // before any grid command.
                 _cg = await svcSecurity!.LoadClaims((await AuthenticationStateTask).User);
                 // Caught below and reported as an initialization error.
-                if (!_cg.HasModuleView(Common.Modules.Admin_Groups))
+                if (!_cg.HasModuleView(Common.Modules.Administration))
                     throw new UnauthorizedAccessException();
 
                 TenantId = _cg.User.TenantId;

@@ -468,7 +468,7 @@ if (ViewModel != null && ViewModel.IsUploading)
 #line default
 #line hidden
 #nullable disable
-            , 98, Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IEnumerable<global::Brateria.Enterprise.Portal.Data.ImportBatch.FileUploadItem>>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => SelectedFileItems = __value, SelectedFileItems)), 99, __builder2 => {
+            , 98, Microsoft.AspNetCore.Components.EventCallback.Factory.Create<System.Collections.Generic.IEnumerable<global::Brateria.Enterprise.Portal.Pages.FileUploadItem>>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => SelectedFileItems = __value, SelectedFileItems)), 99, __builder2 => {
                 // The header checkbox of this column selects or clears every row at once, and
                 // those changes reach SelectedFileItems through the selection callback.
                 __builder2.OpenComponent<global::Telerik.Blazor.Components.GridCheckboxColumn>(100);
@@ -659,3 +659,29 @@ if (ViewModel != null && ViewModel.IsUploading)
     }
 }
 #pragma warning restore 1591
+namespace __Blazor.Brateria.Enterprise.Portal.Pages.ImportBatch
+{
+    /// <summary>
+    /// The helper the Razor compiler writes for the generic grid of this page: it takes the item
+    /// type from the arguments.
+    /// </summary>
+    internal static class TypeInference
+    {
+        public static void CreateTelerikGrid_0<TItem>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, global::System.Collections.Generic.IEnumerable<TItem> __arg0, int __seq1, global::Telerik.Blazor.GridSelectionMode __arg1, int __seq2, global::System.String __arg2, int __seq3, global::System.String __arg3, int __seq4, global::Telerik.Blazor.GridEditMode __arg4, int __seq5, global::System.Boolean __arg5, int __seq6, global::System.Boolean __arg6, int __seq7, global::System.Collections.Generic.IEnumerable<TItem> __arg7, int __seq8, global::Microsoft.AspNetCore.Components.EventCallback<global::System.Collections.Generic.IEnumerable<TItem>> __arg8, int __seq9, global::Microsoft.AspNetCore.Components.RenderFragment __arg9, int __seq10, global::System.Action<global::Telerik.Blazor.Components.TelerikGrid<TItem>> __arg10)
+        {
+        __builder.OpenComponent<global::Telerik.Blazor.Components.TelerikGrid<TItem>>(seq);
+        __builder.AddAttribute(__seq0, "Data", __arg0);
+        __builder.AddAttribute(__seq1, "SelectionMode", __arg1);
+        __builder.AddAttribute(__seq2, "Height", __arg2);
+        __builder.AddAttribute(__seq3, "Class", __arg3);
+        __builder.AddAttribute(__seq4, "EditMode", __arg4);
+        __builder.AddAttribute(__seq5, "Pageable", __arg5);
+        __builder.AddAttribute(__seq6, "Sortable", __arg6);
+        __builder.AddAttribute(__seq7, "SelectedItems", __arg7);
+        __builder.AddAttribute(__seq8, "SelectedItemsChanged", __arg8);
+        __builder.AddAttribute(__seq9, "GridColumns", __arg9);
+        __builder.AddComponentReferenceCapture(__seq10, (__inst) => __arg10((global::Telerik.Blazor.Components.TelerikGrid<TItem>)__inst));
+        __builder.CloseComponent();
+        }
+    }
+}

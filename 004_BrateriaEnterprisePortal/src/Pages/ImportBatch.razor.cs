@@ -67,7 +67,7 @@ namespace Brateria.Enterprise.Portal.Pages
 
                     // This throw is caught below, which logs it and shows the initialization
                     // error. ViewModel then stays null.
-                    if (!cg.HasModuleView(Modules.Operations))
+                    if (!cg.HasModuleView(Modules.ImportBatch))
                     {
                         throw new UnauthorizedAccessException();
                     }

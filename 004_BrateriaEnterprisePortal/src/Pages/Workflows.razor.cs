@@ -54,7 +54,7 @@ namespace Brateria.Enterprise.Portal.Pages
                 _cg = await svcSecurity.LoadClaims((await AuthenticationStateTask!).User);
                 // Both the Workflows module view and global admin are required. On failure the
                 // catch shows the init error, and Workflows and AllTenants stay unassigned.
-                if (!_cg.HasModuleView(Common.Modules.Workflows) || !_cg.HasGlobalAdmin())
+                if (!_cg.HasModuleView(Common.Modules.Administration) || !_cg.HasGlobalAdmin())
                 {
                     throw new UnauthorizedAccessException();
                 }

@@ -214,7 +214,7 @@ namespace Brateria.Enterprise.Portal.Services
 			private set { _profiles = value; }
 		}
 
-		internal async Task<IEnumerable<Projects>> GetAllProjectsAsync(bool includeComponents)
+		internal async Task<IEnumerable<Projects>> GetAllProjectsAsync(bool includeComponents = false)
 		{
 			using (SqlDbContext context = _factory.CreateDbContext())
 			{

@@ -184,13 +184,24 @@ namespace Brateria.Enterprise.Portal.Services
                 }
                 #endregion
 
+                #region Database
+                if (Global.AuthenticationType == AuthenticationTypes.Database)
+                {
+                    // The user the main database accepted at /Login; the name is also the id.
+                    id = cp.Identity.Name;
+                    loginName = cp.Identity.Name;
+                    email = cp.FindFirstValue(ClaimTypes.Email) ?? cp.Identity.Name;
+                }
+                #endregion
+
                 #region Unsuported AuthenticationTypes
                 // Each provider block tests its own type, so only one runs; this catches any value
                 // none of them handle.
                 if(Global.AuthenticationType != AuthenticationTypes.AzureActiveDirectory &&
                    Global.AuthenticationType != AuthenticationTypes.Windows &&
                    Global.AuthenticationType != AuthenticationTypes.Saml2 &&
-                   Global.AuthenticationType != AuthenticationTypes.OAuthProvider) 
+                   Global.AuthenticationType != AuthenticationTypes.OAuthProvider &&
+                   Global.AuthenticationType != AuthenticationTypes.Database) 
                 { 
                     throw new Exception("Unhandled Authenticationtype: " + Global.AuthenticationType.ToString()); 
                 }

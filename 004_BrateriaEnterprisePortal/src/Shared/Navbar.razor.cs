@@ -262,7 +262,7 @@ namespace Brateria.Enterprise.Portal.Shared
 
         private void RenderSignOut(RenderTreeBuilder builder, int sequence)
         {
-            // Each branch uses its own sequence numbers (0, 10, 11), so the diff never reuses one
+            // Each branch uses its own sequence numbers (0, 10, 11, 20), so the diff never reuses one
             // sign-out variant's frames for another. An authentication type not listed here
             // renders no sign-out control.
             builder.OpenRegion(sequence);
@@ -279,6 +279,17 @@ namespace Brateria.Enterprise.Portal.Shared
                     builder.CloseElement();
                     builder.AddMarkupContent(5, "\n");
                     builder.AddMarkupContent(6, LogoutIcon);
+                    builder.CloseElement();
+                    break;
+                case AuthenticationTypes.Database:
+                    // The portal's own sign-in signs out at /Logout.
+                    builder.OpenElement(20, "a");
+                    builder.AddAttribute(21, "class", "signout");
+                    builder.AddAttribute(22, "href", "Logout");
+                    builder.OpenElement(23, "span");
+                    builder.AddContent(24, L["Logout"].Value);
+                    builder.CloseElement();
+                    builder.AddMarkupContent(25, LogoutIcon);
                     builder.CloseElement();
                     break;
                 case AuthenticationTypes.OAuth:

@@ -19,6 +19,8 @@ public class ApplicationSettings
     /// </summary>
     public bool ShowLoginUserClaims { get; set; }
 
+    public LogEventLevel CurrentLogLevel => LoggingLevelSwitch.MinimumLevel;
+
     public void SetLogLevel(LogEventLevel level)
     {
         LoggingLevelSwitch.MinimumLevel = level;

@@ -363,10 +363,10 @@ namespace Brateria.Enterprise.Portal.Pages.Components
             }
             builder.AddComponentParameter(2, "Placeholder", (string)L["PlaceHolder_Select_Accounts"]);
             builder.AddComponentParameter(3, "Options", PortalOptions.From<string>(Service.AccountsStringList));
-            builder.AddComponentParameter(4, "Value", selected);
+            builder.AddComponentParameter(4, "Values", selected);
             // The callback replaces the whole list on Service rather than changing the list that
             // was passed in.
-            builder.AddComponentParameter(5, "ValueChanged", EventCallback.Factory.Create<List<string>>(this, setSelected));
+            builder.AddComponentParameter(5, "ValuesChanged", EventCallback.Factory.Create<List<string>>(this, setSelected));
             builder.CloseComponent();
         }
     }

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Portal.Data.ImportBatch;
 using Brateria.Enterprise.Portal.Data.Shared;
-using Brateria.Enterprise.Portal.Helpers;
 using Brateria.Enterprise.Portal.Pages;
 
 namespace Brateria.Enterprise.Portal.Pages.Import

@@ -159,7 +159,7 @@ namespace Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels
 
                     // The rule runs against an empty document and an empty process, so only the
                     // field value is available to it.
-                    Field.ValidationRule.Execute(new WorkflowDocument(), this.ExtractionResult, 0, progress, System.Threading.CancellationToken.None, SrcApplications.BACKGROUND, new BaseDocumentProcess(), null);
+                    Field.ValidationRule.Execute(new WorkflowDocument(), this.ExtractionResult, 0, progress, System.Threading.CancellationToken.None, SrcApplications.Other, new BaseDocumentProcess(), null);
                 }
                 else
                 {

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Brateria.Components.Components.EvviviaField;
 using Telerik.Blazor.Components;
-using Brateria.Enterprise.Common.Models.sqlContext;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
 

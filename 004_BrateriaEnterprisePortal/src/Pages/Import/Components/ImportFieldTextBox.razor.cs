@@ -6,7 +6,6 @@ using Microsoft.JSInterop;
 using Brateria.Components.Components.EvviviaField;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Common.Models.sqlContext;
 using Brateria.Enterprise.Portal.Data.ImportBatch.FieldsViewModels;
 using Telerik.Blazor.Components;
 

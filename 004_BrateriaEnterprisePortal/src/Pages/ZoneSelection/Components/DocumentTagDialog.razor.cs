@@ -57,10 +57,10 @@ namespace Brateria.Enterprise.Portal.Pages.ZoneSelection.Components
                     body.AddComponentParameter(14, "Class", "doctags");
                     body.AddComponentParameter(15, "Placeholder", (string)L["Message_SelectTags"]);
                     body.AddComponentParameter(16, "Options", PortalOptions.From<string>((IEnumerable<string>)ViewModel.DocumentTagDialogVm.Items));
-                    body.AddComponentParameter(17, "Value", ViewModel.DocumentTagDialogVm.Tags);
+                    body.AddComponentParameter(17, "Values", ViewModel.DocumentTagDialogVm.Tags);
                     // Tags is replaced with the list the component sends; the old list is not
                     // edited in place.
-                    body.AddComponentParameter(18, "ValueChanged", EventCallback.Factory.Create<List<string>>(this, value =>
+                    body.AddComponentParameter(18, "ValuesChanged", EventCallback.Factory.Create<List<string>>(this, value =>
                     {
                         ViewModel!.DocumentTagDialogVm!.Tags = value;
                     }));
