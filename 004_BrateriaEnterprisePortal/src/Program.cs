@@ -100,6 +100,9 @@ public class Program
 
       var appState = new ApplicationSettings();
       var builder = WebApplication.CreateBuilder( args );
+      // The components' scripts and styles (026 and the stand-ins' _content) are served from the
+      // build output in every environment, as a published portal serves them.
+      builder.WebHost.UseStaticWebAssets();
 
       // Clears the sources CreateBuilder added, including command-line arguments, so only the two
       // JSON files and environment variables feed configuration. Later sources override earlier
@@ -568,6 +571,8 @@ public class Program
       builder.Services.AddSingleton( typeof( Telerik.Blazor.Services.ITelerikStringLocalizer ), typeof( SampleResxLocalizer ) );
 
       builder.Services.AddScoped<ToastService>();
+      // The layout's toast host shows the toasts of the same ToastService the pages send to.
+      builder.Services.AddScoped<Brateria.Components.Services.IEvviviaToastService>( sp => sp.GetRequiredService<ToastService>() );
 
       builder.Services.AddBlazorModal();
 

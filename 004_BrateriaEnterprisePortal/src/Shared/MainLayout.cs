@@ -48,7 +48,7 @@ public class MainLayout : LayoutComponentBase
                 content.OpenComponent<Spinner>(10);
                 content.CloseComponent();
 
-                content.OpenComponent<EvviviaToast>(11);
+                content.OpenComponent<EvviviaToastHost>(11);
                 content.CloseComponent();
 
                 content.OpenComponent<Navbar>(12);

@@ -25,7 +25,7 @@ public class MainLayoutValidation : LayoutComponentBase
             content.OpenComponent<Spinner>(6);
             content.CloseComponent();
 
-            content.OpenComponent<EvviviaToast>(8);
+            content.OpenComponent<EvviviaToastHost>(8);
             content.CloseComponent();
 
             content.OpenElement(10, "div");
