@@ -12,6 +12,10 @@ using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
 using MimeKit;
 using Xunit;
 
@@ -233,4 +237,87 @@ public class CoreImportTests : IDisposable
         Assert.Contains("<b>Account:</b> Invoices in", mail.HtmlBody);
         Assert.Contains($"<b>File:</b> {broken}", mail.HtmlBody);
     }
+
+    /// <summary>A file of this machine as the browser hands it to the upload page.</summary>
+    private sealed class LocalFile(string path) : Microsoft.AspNetCore.Components.Forms.IBrowserFile
+    {
+        public string Name => Path.GetFileName(path);
+        public DateTimeOffset LastModified => File.GetLastWriteTime(path);
+        public long Size => new FileInfo(path).Length;
+        public string ContentType => "application/pdf";
+        public Stream OpenReadStream(long maxAllowedSize = 512000, CancellationToken cancellationToken = default) => File.OpenRead(path);
+    }
+
+    [Fact]
+    public async Task TwoFilesUploadedOnTheImportBatchPageBecomeABatchThatTheEnginesPollRunsThroughItsWorkflow()
+    {
+        ActivateSampleProject();
+        // The designer's switch that offers the sample's account and its workflow to uploads.
+        var ocf = Path.Combine(ProjectFolder, "Sample.ocf");
+        File.WriteAllText(ocf, File.ReadAllText(ocf).Replace("<IsApiVisible>False</IsApiVisible>", "<IsApiVisible>True</IsApiVisible>"));
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+
+        // A portal user whose role grants the import module on every project, account and workflow.
+        using var services = PortalTests.PortalServices(_connection);
+        var security = services.GetRequiredService<Brateria.Enterprise.Portal.Services.SecurityService>();
+        await security.LoadClaims(PortalTests.SignedIn("anna"));
+        await security.CreateRoleAsync(new SecurityRole
+        {
+            Name = "Uploaders", NormalizedName = "UPLOADERS", RoleType = RoleTypes.Security,
+            Claims = [new(ClaimGroups.Modules.ToString(), ((int)Modules.ImportBatch).ToString()), new(ClaimGroups.Workflows.ToString(), "-1"),
+                      new(ClaimGroups.Projects.ToString(), "-1"), new(ClaimGroups.Accounts.ToString(), "-1")]
+        });
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            await security.UpdateUserAsync(db.SecurityUsers.Single(u => u.UserName == "anna").Id, false, false, ["Uploaders"], [], "");
+        }
+        var cg = await security.LoadClaims(PortalTests.SignedIn("anna"));
+
+        // As the page joins its view model (ImportBatchModel.OnAfterRenderAsync) and uploads (HandleUpload).
+        var projects = await services.GetRequiredService<Brateria.Enterprise.Portal.Services.ProjectManager>().GetAllProjectsByUserAsync(cg);
+        var page = new Brateria.Enterprise.Portal.Data.ImportBatch.ImportBatchViewModel(projects, null, services.GetRequiredService<IServiceScopeFactory>(), cg)
+        {
+            StateHasChanged = () => { },
+            Localize = new StringLocalizer<Brateria.Enterprise.Portal.Pages.Index>(new ResourceManagerStringLocalizerFactory(Options.Create(new LocalizationOptions()), NullLoggerFactory.Instance))
+        };
+        Assert.Equal("Invoices", page.SelectedWorkflow);
+        var files = new[] { "invoice-a.pdf", "invoice-b.pdf" };
+        TestPdf.Write(Path.Combine(_root, files[0]), "Factuur 2024-0001 van Bakker BV");
+        TestPdf.Write(Path.Combine(_root, files[1]), "Factuur 2024-0002 van Jansen en Zn");
+        Assert.True(await page.CreateBatch(5, files.ToList()));
+        for (var i = 0; i < files.Length; i++)
+        {
+            await page.UploadDocument(new Brateria.Enterprise.Portal.Pages.FileUploadItem { Entry = new LocalFile(Path.Combine(_root, files[i])) }, i + 1);
+        }
+        var processId = await page.CommitProcess();
+        Assert.True(processId > 0);
+
+        // The engine's next poll resumes the batches waiting for this service (Importer.ResumeProcesses), with the
+        // cancellation source that Execute gives each poll and the first poll's mapping of the service's accounts (here all
+        // of them, -1) and of the workflows to their database rows.
+        SetField(importer, "_cts", new CancellationTokenSource());
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
+            {
+                workflow.IdDb = db.Workflows.FirstOrDefault(w => w.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
+            }
+        }
+        foreach (var account in CoreSettings.AccountList)
+        {
+            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
+        }
+        typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
+
+        // One batch of two documents: the workflow's export writes the batch to one xml named after its first invoice.
+        var xml = Directory.Exists(Out) ? Directory.GetFiles(Out) : [];
+        Assert.True(xml.Length == 1, string.Join("\n", messages));
+        Assert.Equal("2024-0001.xml", Path.GetFileName(xml[0]));
+        Assert.Contains("<InvoiceNumber>2024-0002</InvoiceNumber>", File.ReadAllText(xml[0]));
+        using var check = new SqlDbContext { ConnString = _connection };
+        Assert.Empty(check.Processes);
+        Assert.Equal(ProcessStates.Processed, check.StatsProcesses.Single(p => p.Id == processId).ProcessState);
+    }
 }
+

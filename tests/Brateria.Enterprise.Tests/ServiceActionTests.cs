@@ -7,7 +7,7 @@ namespace Brateria.Enterprise.Tests;
 
 public class ServiceActionTests
 {
-    private sealed class RecordingController : IServiceController
+    internal sealed class RecordingController : IServiceController
     {
         public List<string> Calls { get; } = new();
         public bool FailStart { get; init; }

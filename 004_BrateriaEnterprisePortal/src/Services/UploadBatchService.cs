@@ -208,7 +208,7 @@ namespace Brateria.Enterprise.Portal.Services
                 }
                 else
                 {
-                    process.ProcessState = ProcessStates.AnalysisStart;
+                    process.ProcessState = ProcessStates.UnfinishedImport;
                     process.NextActivityId = new Guid("33333333-3333-3333-3333-333333333333");
                     process.NextActivityName = "StartProcess";
                 }
