@@ -1,0 +1,249 @@
+// Stand-in for Telerik UI for WPF: buttons, lists, the context menu and the tree view, on their WPF controls.
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+
+namespace Telerik.Windows.Controls
+{
+    public class RadButton : Button
+    {
+    }
+
+    public class RadProgressBar : ProgressBar
+    {
+    }
+
+    public class RadComboBox : ComboBox
+    {
+    }
+
+    public class RadListBox : ListBox
+    {
+        protected override DependencyObject GetContainerForItemOverride() => new RadListBoxItem();
+    }
+
+    public class RadListBoxItem : ListBoxItem
+    {
+    }
+
+    /// <summary>
+    /// A context menu set on an element with the attached RadContextMenu.ContextMenu. Opening runs before it opens (a
+    /// handled Opening keeps it closed), and GetClickedElement finds the element of a type under the click.
+    /// </summary>
+    public class RadContextMenu : ContextMenu
+    {
+        public static new readonly DependencyProperty ContextMenuProperty = DependencyProperty.RegisterAttached(
+            "ContextMenu", typeof(RadContextMenu), typeof(RadContextMenu), new PropertyMetadata(null, OnContextMenuChanged));
+
+        private DependencyObject clickedElement;
+
+        public event EventHandler<RadRoutedEventArgs> Opening;
+
+        public static RadContextMenu GetContextMenu(DependencyObject element) => (RadContextMenu)element.GetValue(ContextMenuProperty);
+
+        public static void SetContextMenu(DependencyObject element, RadContextMenu value) => element.SetValue(ContextMenuProperty, value);
+
+        /// <summary>The clicked element, or its nearest ancestor, of type T; null if there is none.</summary>
+        public T GetClickedElement<T>()
+            where T : DependencyObject
+        {
+            var element = this.clickedElement;
+            while (element != null && element is not T)
+            {
+                element = element is Visual ? VisualTreeHelper.GetParent(element) : LogicalTreeHelper.GetParent(element);
+            }
+
+            return element as T;
+        }
+
+        private static void OnContextMenuChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            if (d is FrameworkElement owner && e.NewValue is RadContextMenu menu)
+            {
+                owner.ContextMenu = menu;
+                owner.ContextMenuOpening += (s, args) =>
+                {
+                    menu.clickedElement = args.OriginalSource as DependencyObject;
+                    var opening = new RadRoutedEventArgs(ContextMenuOpeningEvent, menu);
+                    menu.Opening?.Invoke(menu, opening);
+                    args.Handled = opening.Handled;
+                };
+            }
+        }
+    }
+
+    public class RadTreeViewItemPreparedEventArgs : RadRoutedEventArgs
+    {
+        public RadTreeViewItem PreparedItem { get; set; }
+    }
+
+    /// <summary>
+    /// A tree view whose SelectedItem can be set, with SelectionChanged (and PreviewSelectionChanged, which can undo
+    /// the change by setting Handled), ItemPrepared for each item container and LoadOnDemand from its items.
+    /// </summary>
+    public class RadTreeView : TreeView
+    {
+        private bool reverting;
+
+        public event SelectionChangedEventHandler SelectionChanged;
+
+        public event SelectionChangedEventHandler PreviewSelectionChanged;
+
+        public event EventHandler<RadTreeViewItemPreparedEventArgs> ItemPrepared;
+
+        public event EventHandler<RadRoutedEventArgs> LoadOnDemand
+        {
+            add => this.AddHandler(RadTreeViewItem.LoadOnDemandEvent, value);
+            remove => this.RemoveHandler(RadTreeViewItem.LoadOnDemandEvent, value);
+        }
+
+        public bool IsLoadOnDemandEnabled { get; set; }
+
+        public new object SelectedItem
+        {
+            get => base.SelectedItem;
+            set
+            {
+                if (value == null)
+                {
+                    if (this.ContainerFor(this, base.SelectedItem) is TreeViewItem selected)
+                    {
+                        selected.IsSelected = false;
+                    }
+                }
+                else if (this.ContainerFor(this, value) is TreeViewItem container)
+                {
+                    container.IsSelected = true;
+                }
+            }
+        }
+
+        internal void OnItemPrepared(RadTreeViewItem item)
+        {
+            item.IsLoadOnDemandEnabled |= this.IsLoadOnDemandEnabled;
+            this.ItemPrepared?.Invoke(this, new RadTreeViewItemPreparedEventArgs { PreparedItem = item });
+        }
+
+        protected override DependencyObject GetContainerForItemOverride() => new RadTreeViewItem();
+
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            this.OnItemPrepared((RadTreeViewItem)element);
+        }
+
+        protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<object> e)
+        {
+            base.OnSelectedItemChanged(e);
+            if (this.reverting)
+            {
+                return;
+            }
+
+            var removed = e.OldValue == null ? new object[0] : new[] { e.OldValue };
+            var added = e.NewValue == null ? new object[0] : new[] { e.NewValue };
+            var preview = new SelectionChangedEventArgs(Selector.SelectionChangedEvent, removed, added);
+            this.PreviewSelectionChanged?.Invoke(this, preview);
+            if (preview.Handled)
+            {
+                this.reverting = true;
+                this.SelectedItem = e.OldValue;
+                this.reverting = false;
+                return;
+            }
+
+            this.SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(Selector.SelectionChangedEvent, removed, added));
+        }
+
+        // The container of item among the generated containers below parent.
+        private DependencyObject ContainerFor(ItemsControl parent, object item)
+        {
+            if (parent.ItemContainerGenerator.ContainerFromItem(item) is DependencyObject container)
+            {
+                return container;
+            }
+
+            foreach (var child in parent.Items)
+            {
+                if (parent.ItemContainerGenerator.ContainerFromItem(child) is ItemsControl childControl
+                    && this.ContainerFor(childControl, item) is DependencyObject found)
+                {
+                    return found;
+                }
+            }
+
+            return null;
+        }
+    }
+
+    public class RadTreeViewItem : TreeViewItem
+    {
+        public static readonly RoutedEvent LoadOnDemandEvent = EventManager.RegisterRoutedEvent(
+            "LoadOnDemand", RoutingStrategy.Bubble, typeof(EventHandler<RadRoutedEventArgs>), typeof(RadTreeViewItem));
+
+        private bool loaded;
+
+        public bool IsLoadOnDemandEnabled { get; set; }
+
+        /// <summary>The data item of this container.</summary>
+        public object Item
+        {
+            get
+            {
+                var item = ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this);
+                return item == null || item == DependencyProperty.UnsetValue ? this.DataContext : item;
+            }
+        }
+
+        public RadTreeView ParentTreeView
+        {
+            get
+            {
+                ItemsControl parent = ItemsControlFromItemContainer(this);
+                while (parent is TreeViewItem)
+                {
+                    parent = ItemsControlFromItemContainer(parent);
+                }
+
+                return parent as RadTreeView;
+            }
+        }
+
+        protected override DependencyObject GetContainerForItemOverride() => new RadTreeViewItem();
+
+        protected override void PrepareContainerForItemOverride(DependencyObject element, object item)
+        {
+            base.PrepareContainerForItemOverride(element, item);
+            this.ParentTreeView?.OnItemPrepared((RadTreeViewItem)element);
+        }
+
+        // The first expansion of an item that loads on demand raises LoadOnDemand.
+        protected override void OnExpanded(RoutedEventArgs e)
+        {
+            base.OnExpanded(e);
+            if (this.IsLoadOnDemandEnabled && !this.loaded)
+            {
+                this.loaded = true;
+                this.RaiseEvent(new RadRoutedEventArgs(LoadOnDemandEvent, this));
+            }
+        }
+    }
+
+    /// <summary>The attached TextPath: the property of the items that keyboard search matches.</summary>
+    public static class TextSearch
+    {
+        public static readonly DependencyProperty TextPathProperty = DependencyProperty.RegisterAttached(
+            "TextPath", typeof(string), typeof(TextSearch), new PropertyMetadata(null, (d, e) =>
+            {
+                if (d is ItemsControl items)
+                {
+                    System.Windows.Controls.TextSearch.SetTextPath(items, (string)e.NewValue);
+                }
+            }));
+
+        public static string GetTextPath(DependencyObject element) => (string)element.GetValue(TextPathProperty);
+
+        public static void SetTextPath(DependencyObject element, string value) => element.SetValue(TextPathProperty, value);
+    }
+}
