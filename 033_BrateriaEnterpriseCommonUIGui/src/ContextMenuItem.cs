@@ -28,13 +28,13 @@ public class ContextMenuItem : TreeViewItemViewModel
         this.label = null;
     }
 
-    public ContextMenuItem(string key, string name, DelegateCommand command, bool isEnabled, string icon)
+    public ContextMenuItem(string key, string name, DelegateCommand command = null, bool isEnabled = true, string iconPath = null)
     {
         this.name = name;
         this.isEnabled = isEnabled;
         this.key = key;
         this.command = command;
-        this.icon = icon;
+        this.icon = iconPath;
         this.label = null;
     }
 

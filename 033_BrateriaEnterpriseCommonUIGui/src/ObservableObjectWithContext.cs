@@ -196,8 +196,8 @@ namespace Brateria.Enterprise.Common.UI.Gui
 
                     // Start and end points and activities whose settings are still default never
                     // contribute fields.
-                    var preActivityContainers = workflow.Activities.Where(p => p.ActivityType != ActivityTypes.StartPoint &&
-                                                                               p.ActivityType != ActivityTypes.EndPoint &&
+                    var preActivityContainers = workflow.Activities.Where(p => p.ActivityType != ActivityTypes.Import &&
+                                                                               p.ActivityType != ActivityTypes.CompletionProcessed &&
                                                                                !p.ActivitySettings.IsDefault)
                                                                    .ToList();
                     var activityContainers = new List<IActivityContainer>();
@@ -254,7 +254,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
                             ContextMenuItems.Add(contextMenu);
                         }
 
-                        if (!ContextMenuItems.Any(p => p.Key != null && p.Key.StartsWith("FIELDSARCHIVE")) && container.ActivityType == ActivityTypes.ArchivingRetrieval)
+                        if (!ContextMenuItems.Any(p => p.Key != null && p.Key.StartsWith("FIELDSARCHIVE")) && container.ActivityType == ActivityTypes.Archiving)
                         {
                             contextMenu = new ContextMenuItem("FIELDSARCHIVE", Properties.Resources.ContextMenu_ArchiveFields);
                             foreach (var value in EnumHelper.GetAllValuesAndDescriptions<CEFieldsArchivingValues>())
@@ -265,7 +265,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
                             ContextMenuItems.Add(contextMenu);
                         }
 
-                        if (!ContextMenuItems.Any(p => p.Key != null && p.Key.StartsWith("FIELDSANNOTATIONOUTPUT")) && container.ActivityType == ActivityTypes.AnnotationOutput)
+                        if (!ContextMenuItems.Any(p => p.Key != null && p.Key.StartsWith("FIELDSANNOTATIONOUTPUT")) && container.ActivityType == ActivityTypes.AnnotationText)
                         {
                             contextMenu = new ContextMenuItem("FIELDSANNOTATIONOUTPUT", Properties.Resources.ContextMenu_AnnotationFields);
                             foreach (var value in EnumHelper.GetAllValuesAndDescriptions<CEFieldsAnnotationOutput>())
@@ -360,7 +360,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
                         // Unlike the groups above, this group has no duplicate check, so each
                         // KofaxCapture activity adds its own group. The same holds for Alfresco
                         // below.
-                        if (container.ActivityType == ActivityTypes.KofaxCapture)
+                        if (container.ActivityType == ActivityTypes.ExportKofaxCapture)
                         {
                             contextMenu = new ContextMenuItem("FIELDSKC", Properties.Resources.ContextMenu_KofaxCaptureFields);
                             foreach (var value in EnumHelper.GetAllValuesAndDescriptions<CEFieldsKofaxCapture>())
@@ -371,7 +371,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
                             ContextMenuItems.Add(contextMenu);
                         }
 
-                        if (container.ActivityType == ActivityTypes.Alfresco)
+                        if (container.ActivityType == ActivityTypes.ExportAlfresco)
                         {
                             contextMenu = new ContextMenuItem("FIELDSALFRESCO", Properties.Resources.ContextMenu_AlfrescoFields);
                             foreach (var value in EnumHelper.GetAllValuesAndDescriptions<CEFieldsAlfresco>())

@@ -378,8 +378,8 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
         public override void ComposeContextMenu()
         {
             ComposeContextMenuFields(true, true, false, false);
-            // Only WebModul fields offer Lookup.
-            if (SelectedField.Type == FieldLink.Types.WebModul)
+            // Only Lookup fields offer Lookup.
+            if (SelectedField.Type == FieldLink.Types.Lookup)
             {
                 ContextMenuItem lookup = new ContextMenuItem("Lookup", "Lookup", RunContextCommand, true);
                 ContextMenuItems.Add(lookup);
@@ -405,8 +405,8 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                         // Returns null in the base, so classes that offer Lookup must override
                         // GenerateLookupFields.
                         List<GridHeader> gridHeaders = GenerateLookupFields();
-                        // Only the capacity is set, so the dialog gets an empty list.
-                        List<string> searchStrings = new List<string>(gridHeaders.Count);
+                        // One empty search value per column.
+                        List<string> searchStrings = new List<string>(new string[gridHeaders.Count]);
 
                         FieldLookupDialogViewModel vm = new FieldLookupDialogViewModel(gridHeaders, searchStrings, ExecuteLookup, "Lookup Dialog");
                         FieldLookupDialog d = new FieldLookupDialog(vm);

@@ -44,7 +44,7 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
         /// therefore neither inserts {Name} links nor checks folders against the list.
         /// </summary>
         public BaseFolderTreeViewModel(List<Interfaces.ICEContentType> contentTypes, TreeViewItemViewModel parent, Interfaces.IExportSettings settings)
-            : base(parent, isExpanded: false, iconName: "")
+            : base(parent, false, "")
         {
             this.contentTypes = contentTypes;
 

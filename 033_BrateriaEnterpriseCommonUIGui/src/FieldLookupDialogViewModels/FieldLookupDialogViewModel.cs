@@ -234,7 +234,7 @@ namespace Brateria.Enterprise.Common.UI.Gui.FieldLookupDialogViewModels
     /// <summary>
     /// Row number column. The search row at index 0 shows blank, and the results show 1 to n.
     /// </summary>
-    public class RowNumberColumn : GridViewColumn
+    public class RowNumberColumn : Telerik.Windows.Controls.GridViewColumn
     {
         public override FrameworkElement CreateCellElement(GridViewCell cell, object dataItem)
         {
