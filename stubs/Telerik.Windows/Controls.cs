@@ -38,6 +38,9 @@ namespace Telerik.Windows.Controls
 
         private DependencyObject clickedElement;
 
+        /// <summary>The element the menu is set on.</summary>
+        public UIElement UIElement { get; private set; }
+
         public event EventHandler<RadRoutedEventArgs> Opening;
 
         public static RadContextMenu GetContextMenu(DependencyObject element) => (RadContextMenu)element.GetValue(ContextMenuProperty);
@@ -62,6 +65,7 @@ namespace Telerik.Windows.Controls
             if (d is FrameworkElement owner && e.NewValue is RadContextMenu menu)
             {
                 owner.ContextMenu = menu;
+                menu.UIElement = owner;
                 owner.ContextMenuOpening += (s, args) =>
                 {
                     menu.clickedElement = args.OriginalSource as DependencyObject;
@@ -82,7 +86,7 @@ namespace Telerik.Windows.Controls
     /// A tree view whose SelectedItem can be set, with SelectionChanged (and PreviewSelectionChanged, which can undo
     /// the change by setting Handled), ItemPrepared for each item container and LoadOnDemand from its items.
     /// </summary>
-    public class RadTreeView : TreeView
+    public partial class RadTreeView : System.Windows.Controls.TreeView
     {
         private bool reverting;
 
@@ -116,6 +120,42 @@ namespace Telerik.Windows.Controls
                 {
                     container.IsSelected = true;
                 }
+            }
+        }
+
+        public RadTreeViewItem ContainerFromItemRecursive(object item) => this.ContainerFor(this, item) as RadTreeViewItem;
+
+        public void ExpandAll()
+        {
+            foreach (var item in this.Items)
+            {
+                (this.ItemContainerGenerator.ContainerFromItem(item) as RadTreeViewItem)?.ExpandSubtree();
+            }
+        }
+
+        /// <summary>Expands the items along a path of their TextSearch.TextPath values, separated by \, and selects the last.</summary>
+        public void BringPathIntoView(string path)
+        {
+            ItemsControl level = this;
+            RadTreeViewItem container = null;
+            foreach (var part in (path ?? string.Empty).Split('\\', StringSplitOptions.RemoveEmptyEntries))
+            {
+                level.UpdateLayout();
+                container = level.Items.Cast<object>().Select(i => level.ItemContainerGenerator.ContainerFromItem(i) as RadTreeViewItem)
+                    .FirstOrDefault(c => c != null && string.Equals(c.Text, part, StringComparison.OrdinalIgnoreCase));
+                if (container == null)
+                {
+                    return;
+                }
+
+                container.IsExpanded = true;
+                level = container;
+            }
+
+            if (container != null)
+            {
+                container.IsSelected = true;
+                container.BringIntoView();
             }
         }
 
@@ -193,6 +233,47 @@ namespace Telerik.Windows.Controls
             {
                 var item = ItemsControlFromItemContainer(this)?.ItemContainerGenerator.ItemFromContainer(this);
                 return item == null || item == DependencyProperty.UnsetValue ? this.DataContext : item;
+            }
+        }
+
+        /// <summary>0 for the items of the tree, 1 for theirs, and so on.</summary>
+        public int Level
+        {
+            get
+            {
+                int level = 0;
+                for (var parent = ItemsControlFromItemContainer(this); parent is TreeViewItem; parent = ItemsControlFromItemContainer(parent))
+                {
+                    level++;
+                }
+
+                return level;
+            }
+        }
+
+        /// <summary>The texts of this item and its parents, from the top, separated by \.</summary>
+        public string FullPath
+        {
+            get
+            {
+                var parts = new List<string> { this.Text };
+                for (var parent = ItemsControlFromItemContainer(this) as RadTreeViewItem; parent != null; parent = ItemsControlFromItemContainer(parent) as RadTreeViewItem)
+                {
+                    parts.Insert(0, parent.Text);
+                }
+
+                return string.Join("\\", parts);
+            }
+        }
+
+        // The item's TextSearch.TextPath value, else its text.
+        internal string Text
+        {
+            get
+            {
+                var path = this.ParentTreeView is RadTreeView tree ? System.Windows.Controls.TextSearch.GetTextPath(tree) : null;
+                var item = this.Item;
+                return (path != null && item != null ? System.ComponentModel.TypeDescriptor.GetProperties(item)[path]?.GetValue(item) : item)?.ToString();
             }
         }
 

@@ -244,6 +244,7 @@ namespace Telerik.Windows.Controls
     /// A column whose cells hold the element that CreateCellElement (or CreateCellEditElement while editing) makes,
     /// inside a GridViewCell that takes the column's CellStyle or CellStyleSelector.
     /// </summary>
+    [System.Windows.Markup.RuntimeNameProperty(nameof(Name))]
     public class GridViewColumn : DataGridColumn
     {
         private RadGridView dataControl;
@@ -255,6 +256,8 @@ namespace Telerik.Windows.Controls
         }
 
         public RadGridView DataControl => this.dataControl;
+
+        public string Name { get; set; }
 
         public string UniqueName
         {
@@ -356,12 +359,39 @@ namespace Telerik.Windows.Controls.GridView
 
     public class GridViewCell : GridViewCellBase
     {
+        public GridViewDataColumn DataColumn => this.Column as GridViewDataColumn;
+
         public GridViewCell()
         {
             this.HorizontalContentAlignment = HorizontalAlignment.Stretch;
         }
 
         public bool IsInEditMode => FindAncestor<DataGridCell>(this)?.IsEditing == true;
+
+        public bool IsSelected
+        {
+            get => FindAncestor<DataGridCell>(this)?.IsSelected == true;
+            set
+            {
+                if (FindAncestor<DataGridCell>(this) is DataGridCell cell)
+                {
+                    cell.IsSelected = value;
+                }
+            }
+        }
+
+        /// <summary>Whether this is the grid's current cell; setting it makes it so.</summary>
+        public bool IsCurrent
+        {
+            get => FindAncestor<DataGrid>(this) is DataGrid grid && grid.CurrentCell.Column == this.Column && Equals(grid.CurrentCell.Item, this.DataContext);
+            set
+            {
+                if (value && FindAncestor<DataGrid>(this) is DataGrid grid)
+                {
+                    grid.CurrentCell = new DataGridCellInfo(this.DataContext, this.Column);
+                }
+            }
+        }
 
         internal static T FindAncestor<T>(DependencyObject element)
             where T : DependencyObject
