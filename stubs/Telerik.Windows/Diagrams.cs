@@ -277,6 +277,12 @@ namespace Telerik.Windows.Controls
         private IShape source;
         private IShape target;
 
+        static RadDiagramConnection()
+        {
+            // The connection draws itself (OnRender); its content is only the label.
+            TemplateProperty.OverrideMetadata(typeof(RadDiagramConnection), new FrameworkPropertyMetadata(new ControlTemplate(typeof(RadDiagramConnection))));
+        }
+
         public IShape Source
         {
             get => this.source;
@@ -447,6 +453,9 @@ namespace Telerik.Windows.Controls
                     old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
             }
         }
+
+        /// <summary>Picks the style of the shape made for each node of the graph source.</summary>
+        public StyleSelector ShapeStyleSelector { get; set; }
 
         public double Zoom
         {
@@ -797,6 +806,7 @@ namespace Telerik.Windows.Controls
         private void AddNodeView(object node)
         {
             var shape = new RadDiagramShape { Content = node, DataContext = node };
+            shape.Style = this.ShapeStyleSelector?.SelectStyle(node, shape);
             shape.SetBinding(RadDiagramShape.PositionProperty, new Binding("Position") { Source = node, Mode = BindingMode.TwoWay });
             this.views[node] = shape;
             this.Items.Add(shape);

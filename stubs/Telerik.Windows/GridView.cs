@@ -74,15 +74,16 @@ namespace Telerik.Windows.Controls
     {
         public RadGridView()
         {
+            this.CanUserAddRows = false;
             this.Columns = new GridViewColumnCollection(base.Columns);
             base.Columns.CollectionChanged += (s, e) =>
             {
                 foreach (var column in e.NewItems?.OfType<GridViewColumn>() ?? [])
                 {
-                    column.Attach(this);
+                    column.Attach(this.DataControl);
                 }
             };
-            this.Items = new DataItemCollection(base.Items);
+            this.DataControl = new GridViewDataControl(new DataItemCollection(this.Items));
             this.SortDescriptors.CollectionChanged += (s, e) =>
             {
                 base.Items.SortDescriptions.Clear();
@@ -95,7 +96,7 @@ namespace Telerik.Windows.Controls
 
         public new GridViewColumnCollection Columns { get; }
 
-        public new DataItemCollection Items { get; }
+        internal GridViewDataControl DataControl { get; }
 
         public ObservableCollection<ColumnSortDescriptor> SortDescriptors { get; } = new ObservableCollection<ColumnSortDescriptor>();
 
@@ -247,7 +248,7 @@ namespace Telerik.Windows.Controls
     [System.Windows.Markup.RuntimeNameProperty(nameof(Name))]
     public class GridViewColumn : DataGridColumn
     {
-        private RadGridView dataControl;
+        private GridViewDataControl dataControl;
         private string uniqueName;
 
         public GridViewColumn()
@@ -255,7 +256,7 @@ namespace Telerik.Windows.Controls
             this.CanUserSort = true;
         }
 
-        public RadGridView DataControl => this.dataControl;
+        public GridViewDataControl DataControl => this.dataControl;
 
         public string Name { get; set; }
 
@@ -293,7 +294,7 @@ namespace Telerik.Windows.Controls
 
         protected override FrameworkElement GenerateEditingElement(DataGridCell cell, object dataItem) => this.Cell(dataItem, true);
 
-        internal void Attach(RadGridView grid)
+        internal void Attach(GridViewDataControl grid)
         {
             this.dataControl = grid;
             this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(this.DataControl)));
@@ -352,6 +353,17 @@ namespace Telerik.Windows.Controls
 
 namespace Telerik.Windows.Controls.GridView
 {
+    /// <summary>The grid as its columns see it: its items.</summary>
+    public class GridViewDataControl
+    {
+        internal GridViewDataControl(DataItemCollection items)
+        {
+            this.Items = items;
+        }
+
+        public DataItemCollection Items { get; }
+    }
+
     public class GridViewCellBase : ContentControl
     {
         public GridViewColumn Column { get; internal set; }
