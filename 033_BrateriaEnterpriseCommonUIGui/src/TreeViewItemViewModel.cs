@@ -22,7 +22,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
         #region Constructor
 
 
-        public TreeViewItemViewModel(TreeViewItemViewModel parent, bool lazyLoadChildren)
+        public TreeViewItemViewModel(TreeViewItemViewModel parent, bool lazyLoadChildren = false)
         {
             this.parent = parent;
         }
