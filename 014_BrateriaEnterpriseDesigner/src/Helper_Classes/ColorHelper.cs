@@ -40,7 +40,7 @@ namespace Brateria.Enterprise.Designer.Helper_Classes
 
                 LinearGradient result = new LinearGradient(startPointAbsolute, endPointAbsolute);
 
-                foreach (GradientStop gradientStop in linearBrush.GradientStops)
+                foreach (System.Windows.Media.GradientStop gradientStop in linearBrush.GradientStops)
                 {
                     result.GradientStops.Add(new Telerik.Windows.Documents.Fixed.Model.ColorSpaces.GradientStop(GetRgbColor(gradientStop.Color, opacity), gradientStop.Offset));
                 }
@@ -77,7 +77,7 @@ namespace Brateria.Enterprise.Designer.Helper_Classes
 
                 for (int i = 0; i < radialBrush.GradientStops.Count; i++)
                 {
-                    GradientStop gradientStop = radialBrush.GradientStops[i];
+                    System.Windows.Media.GradientStop gradientStop = radialBrush.GradientStops[i];
                     RgbColor color = GetRgbColor(gradientStop.Color, opacity);
 
                     result.GradientStops.Add(new Telerik.Windows.Documents.Fixed.Model.ColorSpaces.GradientStop(color, gradientStop.Offset));

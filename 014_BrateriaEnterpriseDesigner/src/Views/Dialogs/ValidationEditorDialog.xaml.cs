@@ -6,7 +6,6 @@ using Telerik.Windows.Controls.TreeView;
 using System.Linq;
 using System.Windows.Controls;
 using Telerik.Windows.DragDrop;
-using Telerik.Windows.DragDrop.Behaviors;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Input;

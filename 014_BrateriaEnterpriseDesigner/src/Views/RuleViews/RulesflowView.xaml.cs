@@ -53,7 +53,7 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                     // point is kept.
                     connection.SourceConnectorPosition = e.Connection.SourceConnectorPosition;
 
-                    if (e.ManipulationPoint.Type == ManipulationPointType.TargetPoint)
+                    if (e.ManipulationPoint.Type == ManipulationPointType.Target)
                     {
                         // An existing target is kept and only an empty one is filled. A null
                         // EndPoint skips this.
@@ -147,12 +147,12 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
 
                     // Clearing the model's target frees that endpoint, so the Attaching checks
                     // above will allow a new target.
-                    if (e.ManipulationPoint.Type == ManipulationPointType.TargetPoint)
+                    if (e.ManipulationPoint.Type == ManipulationPointType.Target)
                     {
                         ((WorkflowLink)((RadDiagramConnection)e.Connection).Content).EndPoint.TargetId = Guid.Empty;
                     }
 
-                    if (e.ManipulationPoint.Type == ManipulationPointType.SourcePoint)
+                    if (e.ManipulationPoint.Type == ManipulationPointType.Source)
                     {
                         MessageHandler.SendRulesFlowError("A connection cannot be detached from its origin");
                         e.Handled = true;

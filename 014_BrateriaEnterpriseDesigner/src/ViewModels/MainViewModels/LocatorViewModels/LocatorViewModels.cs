@@ -8,10 +8,8 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 
-using Telerik.Windows.Controls.Data.Validation;
 using Telerik.Windows.Controls.TreeView;
 using Telerik.Windows.Data;
-using Telerik.Windows.Documents.Model;
 
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Telerik.Windows.Documents.Model;
 using Brateria.Enterprise.Activities.Validation.Interfaces.ValidationRuleAPIs;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;

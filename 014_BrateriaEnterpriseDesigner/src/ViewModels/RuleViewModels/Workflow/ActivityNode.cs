@@ -12,7 +12,6 @@ using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.ViewModels.Properties.Settings;
 using Brateria.Enterprise.Designer.Views.Dialogs;
 using Telerik.Windows.Controls;
-using Telerik.Windows.Controls.Cache;
 using Telerik.Windows.Controls.Diagrams;
 using Telerik.Windows.Controls.Diagrams.Extensions.ViewModels;
 using Telerik.Windows.Data;
