@@ -277,7 +277,7 @@ namespace Telerik.Windows.Controls
             }
         }
 
-        public RadTreeView ParentTreeView
+        internal RadTreeView ParentTreeView
         {
             get
             {

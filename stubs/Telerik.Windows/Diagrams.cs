@@ -210,7 +210,7 @@ namespace Telerik.Windows.Controls.Diagrams
     {
         public static double MinimumZoom { get; set; } = 0.5;
 
-        public static double MaximumZoom { get; set; } = 5;
+        internal static double MaximumZoom { get; } = 5;
     }
 
 }
@@ -457,7 +457,7 @@ namespace Telerik.Windows.Controls
         /// <summary>Picks the style of the shape made for each node of the graph source.</summary>
         public StyleSelector ShapeStyleSelector { get; set; }
 
-        public double Zoom
+        private double Zoom
         {
             get => this.zoom.ScaleX;
             set => this.zoom.ScaleX = this.zoom.ScaleY = Math.Max(DiagramConstants.MinimumZoom, Math.Min(DiagramConstants.MaximumZoom, value));

@@ -107,7 +107,8 @@ namespace Telerik.Windows.Controls
     {
         private Point? dragStart;
 
-        public bool IsDragDropEnabled { get; set; } = true;
+        /// <summary>Off by default, as in the library: a tree's items are dragged only where it is set.</summary>
+        public bool IsDragDropEnabled { get; set; }
 
         internal event EventHandler<DragInitializeEventArgs> DragInitialize;
 

@@ -52,14 +52,6 @@ namespace Telerik.Windows.Controls
     public class GridViewRowEditEndedEventArgs : EventArgs
     {
         public GridViewRow Row { get; set; }
-
-        public GridViewEditAction EditAction { get; set; }
-    }
-
-    public enum GridViewEditAction
-    {
-        Commit,
-        Cancel,
     }
 
     public class GridViewAutoGeneratingColumnEventArgs : EventArgs
@@ -140,8 +132,7 @@ namespace Telerik.Windows.Controls
             base.OnRowEditEnding(e);
             if (!e.Cancel)
             {
-                var action = e.EditAction == DataGridEditAction.Commit ? GridViewEditAction.Commit : GridViewEditAction.Cancel;
-                this.Dispatcher.InvokeAsync(() => this.RowEditEnded?.Invoke(this, new GridViewRowEditEndedEventArgs { Row = e.Row as GridViewRow, EditAction = action }));
+                this.Dispatcher.InvokeAsync(() => this.RowEditEnded?.Invoke(this, new GridViewRowEditEndedEventArgs { Row = e.Row as GridViewRow }));
             }
         }
 

@@ -16,11 +16,6 @@ namespace Telerik.Windows.Controls
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        public void RaisePropertyChanged(string propertyName)
-        {
-            this.OnPropertyChanged(propertyName);
-        }
-
         public void Dispose()
         {
             this.Dispose(true);
@@ -88,8 +83,6 @@ namespace Telerik.Windows.Data
         {
         }
 
-        public bool NotificationsSuspended => this.notificationsSuspended;
-
         public void SuspendNotifications()
         {
             this.notificationsSuspended = true;
@@ -116,17 +109,6 @@ namespace Telerik.Windows.Data
                 foreach (var item in items.ToList())
                 {
                     this.Insert(index++, item);
-                }
-            });
-        }
-
-        public void RemoveRange(IEnumerable<T> items)
-        {
-            this.Change(() =>
-            {
-                foreach (var item in items.ToList())
-                {
-                    this.Remove(item);
                 }
             });
         }

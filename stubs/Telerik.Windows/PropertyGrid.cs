@@ -95,14 +95,11 @@ namespace Telerik.Windows.Controls
             set => this.SetValue(ItemProperty, value);
         }
 
-        public bool AutoGeneratePropertyDefinitions { get; set; } = true;
-
         public RadObservableCollection<PropertyDefinition> PropertyDefinitions { get; } = new RadObservableCollection<PropertyDefinition>();
 
         // One definition per browsable public property of the item.
         private void Generate()
         {
-            if (this.AutoGeneratePropertyDefinitions)
             {
                 this.PropertyDefinitions.Clear();
                 foreach (PropertyDescriptor property in this.Item == null ? new PropertyDescriptorCollection(null) : TypeDescriptor.GetProperties(this.Item))
@@ -214,8 +211,6 @@ namespace Telerik.Windows.Controls
 
         public string HierarchicalItemsSource { get; set; }
 
-        public string PathSeparator { get; set; } = "\\";
-
         public object CurrentItem
         {
             get => this.currentItem;
@@ -230,7 +225,7 @@ namespace Telerik.Windows.Controls
         {
             IEnumerable<object> level = this.ItemsSource?.Cast<object>() ?? Enumerable.Empty<object>();
             object found = null;
-            foreach (var part in (path ?? string.Empty).Split(this.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+            foreach (var part in (path ?? string.Empty).Split('\\', StringSplitOptions.RemoveEmptyEntries))
             {
                 found = level.FirstOrDefault(i => string.Equals(Value(i, this.TextModePath)?.ToString(), part, StringComparison.OrdinalIgnoreCase));
                 if (found == null)
