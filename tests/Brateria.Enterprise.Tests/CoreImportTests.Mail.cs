@@ -38,6 +38,8 @@ public partial class CoreImportTests
         var ocf = Path.Combine(ProjectFolder, "Sample.ocf");
         var project = File.ReadAllText(ocf).Replace("<AccountType>3</AccountType>", "<AccountType>2</AccountType>")
             .Replace("<ImportRecursive>False</ImportRecursive>", "<ImportRecursive>True</ImportRecursive>");
+        // The mailbox user signs in with the service's own Windows identity, so it needs no user name and password.
+        project = Regex.Replace(project, @"(<MailAccountUser>\s*<Enabled>True</Enabled>\s*<IsWindowsAuthentication>)False", "${1}True");
         File.WriteAllText(ocf, Regex.Replace(project, @"(<FinalizeLogicFile>2</FinalizeLogicFile>\s*<FinalizeLogicMail>)0", "${1}2"));
         var messages = new List<string>();
         var importer = ImporterBehindTheLicenceCheck(messages);

@@ -97,7 +97,7 @@ public class PortalTests
         // As the roles page saves a new role and then its edited row (AdminRolesModel.CreateHandler, UpdateHandler).
         Assert.True((await security.CreateRoleAsync(admin, new SecurityRole { Name = "Clerks", NormalizedName = "CLERKS", RoleType = RoleTypes.Security, Claims = [] })).Succeeded);
         var roleId = new SqlDbContext { ConnString = _connection }.SecurityRoles.Single(r => r.Name == "Clerks").Id;
-        var saved = await security.UpdateRoleAsync(admin, roleId, "Clerks", "7", ["Overview", "ImportBatch"], ["ViewAllProcesses"], null, null, null, [], []);
+        var saved = await security.UpdateRoleAsync(admin, roleId, "Clerks", "7", ["Overview", "ImportBatch"], [nameof(ClaimTypesGeneral.A_ViewAllUsers)], null, null, null, [], []);
         Assert.True(saved.Succeeded, string.Join("; ", saved.Errors.Select(e => e.Description)));
         Assert.True((await security.UpdateUserAsync(new SqlDbContext { ConnString = _connection }.SecurityUsers.Single(u => u.UserName == "anna").Id, false, false, ["Clerks"], [], "")).Succeeded);
 
