@@ -1,6 +1,7 @@
-// Stand-in for Telerik Reporting: the report model the engine walks (report, items, parameters, SQL
-// data sources) and the report sources it hands to the renderer. Report documents (.trdp packages)
-// are not read and reports are not rendered here: those calls throw NotSupportedException.
+// Stand-in for Telerik Reporting: the report model the engine and the portal walk (report, items, parameters,
+// SQL data sources) and the report sources they hand to the renderer. Report packages (.trdp) are not read: each
+// opens as a report without name, items or parameters, so a catalogue still lists it. Reports are not rendered
+// here: rendering throws NotSupportedException.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -133,9 +134,10 @@ namespace Telerik.Reporting
 
     public class ReportPackager
     {
+        /// <summary>The package's content is not read: the report has no name, items or parameters.</summary>
         public IReportDocument UnpackageDocument(Stream packageStream)
         {
-            throw new NotSupportedException("Reading Telerik report packages (.trdp): no report library is available");
+            return new Report();
         }
     }
 }

@@ -341,7 +341,7 @@ namespace Brateria.Enterprise.Portal.Pages
             Log.Information(message ?? "");
         }
 
-        internal virtual void LogDebug(string message, string[]? parameters)
+        internal virtual void LogDebug(string message, string[]? parameters = null)
         {
             Log.Debug(message ?? "", parameters);
         }

@@ -45,7 +45,7 @@ namespace Brateria.Enterprise.Portal.Pages
             {
                 SecurityService securityService = serviceScope.ServiceProvider.GetService<SecurityService>();
                 Common.Structures.ClaimsGroup claimsList = await securityService.LoadClaims(user);
-                ViewModel = new DashboardViewModel(claimsList, ModalService)
+                ViewModel = new DashboardViewModel(claimsList, ModalService, ScopeFactory)
                 {
                     SpinnerService = this.SpinnerService,
                     StateHasChanged = () => StateHasChanged(),

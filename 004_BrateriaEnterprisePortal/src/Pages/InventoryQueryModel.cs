@@ -362,7 +362,7 @@ namespace Brateria.Enterprise.Portal.Pages
 		/// </summary>
 		private InventoryQueryCommand BuildSearchCommand()
 		{
-			if (QueryMode == InventoryQueryMode.Guided)
+			if (QueryMode == InventoryQueryMode.Filters)
 			{
 				ValidateFilterIds(Filters.ProcessStepIds, ProcessSteps.Select(x => x.Id));
 				ValidateFilterIds(Filters.CollectionIds, Collections.Select(x => x.Id));
@@ -895,7 +895,7 @@ namespace Brateria.Enterprise.Portal.Pages
 		protected bool CanExecuteQuery =>
 			ReferenceDataReady &&
 			!QueryBusy &&
-			(QueryMode == InventoryQueryMode.Guided ||
+			(QueryMode == InventoryQueryMode.Filters ||
 				(ParameterDefinitionError == null &&
 					QueryParameters.All(parameter => !parameter.InvalidNumber) &&
 					SelectedSavedQuery != null));

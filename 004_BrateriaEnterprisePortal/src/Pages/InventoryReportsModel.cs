@@ -44,7 +44,7 @@ namespace Brateria.Enterprise.Portal.Pages
             var claims = await securityService.LoadClaims(user);
             // Users without view rights on the reports module get an exception instead of the
             // page.
-            if (!claims.HasModuleView(Common.Modules.InventoryReports)) throw new UnauthorizedAccessException();
+            if (!claims.HasModuleView(Common.Modules.Inventory)) throw new UnauthorizedAccessException();
 
             // Re-renders only after the check has passed.
             StateHasChanged();

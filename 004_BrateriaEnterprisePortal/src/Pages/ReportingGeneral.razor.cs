@@ -48,7 +48,7 @@ namespace Brateria.Enterprise.Portal.Pages
 				{
 					var svcsecurity    = scope.ServiceProvider.GetService<SecurityService>();
 					var claimsgrp      = await svcsecurity!.LoadClaims(user);
-					if(!claimsgrp.HasModuleView(Modules.Rating))
+					if(!claimsgrp.HasModuleView(Modules.Reporting))
 						throw new System.UnauthorizedAccessException();
 
 					ViewModel = new ReportingGeneralViewModel(claimsgrp, this.ModalService, ScopeFactory)

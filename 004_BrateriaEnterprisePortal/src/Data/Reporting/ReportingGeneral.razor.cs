@@ -20,6 +20,8 @@ using Microsoft.Identity.Web;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common;
 using Microsoft.Extensions.Localization;
+using LogTracer = Brateria.Enterprise.Portal.Data.Monitor.LogTracer;
+using LogTraceFile = Brateria.Enterprise.Portal.Data.Monitor.LogTracer.LogTraceFile;
 
 namespace Brateria.Enterprise.Portal.Data.Reporting;
 

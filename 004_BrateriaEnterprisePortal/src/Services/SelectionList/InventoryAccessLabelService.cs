@@ -463,6 +463,70 @@ public sealed partial class InventoryAccessLabelService
         }
     }
 
+    /// <summary>
+    /// Sets the label on the folders of a prepared change, or takes it off them, and returns how many folders changed.
+    /// The folders must still carry the labels the change was prepared with; replacing another label needs the user's
+    /// confirmation.
+    /// </summary>
+    public async Task<int> ApplyAsync(
+      ClaimsPrincipal principal,
+      FolderAccessLabelChange change,
+      bool confirmed,
+      CancellationToken ct = default(CancellationToken))
+    {
+        SelectionListInventory inventory = await this.Require(principal, change.InventoryId, true, ct);
+        RepositoryDbContext repository = this.Open(inventory);
+        try
+        {
+            IDbContextTransaction tx = await repository.Database.BeginTransactionAsync(ct);
+            try
+            {
+                await InventoryWriteLock.AcquireAsync(repository, ct);
+                await Require(principal, change.InventoryId, true, ct);
+                SqlDbContext central = await contextFactory.CreateDbContextAsync(ct);
+                try
+                {
+                    InventoryAccessLabel label = await FindLabel(central, change.InventoryId, change.LabelId, ct);
+                    long[] ids = change.Folders.Select(x => x.Id).ToArray();
+                    List<DocumentFolder> folders = await repository.DocumentFolders.Where(x => ids.Contains(x.Id)).ToListAsync(ct);
+                    if (folders.Count != change.Folders.Count || folders.Any(f => !string.Equals(f.InventoryAccessLabel, change.Folders.Single(x => x.Id == f.Id).Label, StringComparison.Ordinal)))
+                        throw new InvalidOperationException("De folderlabels zijn intussen gewijzigd. Voer de actie opnieuw uit.");
+                    if (change.Replacements > 0 && !confirmed)
+                        throw new InvalidOperationException("Bevestig het vervangen van de bestaande accesslabels.");
+                    int changed = 0;
+                    foreach (DocumentFolder folder in folders)
+                    {
+                        string value = change.Remove ? (folder.InventoryAccessLabel == label.Name ? null : folder.InventoryAccessLabel) : label.Name;
+                        if (value != folder.InventoryAccessLabel)
+                        {
+                            folder.InventoryAccessLabel = value;
+                            folder.UpdatedAt = DateTime.UtcNow;
+                            changed++;
+                        }
+                    }
+                    await repository.SaveChangesAsync(ct);
+                    await tx.CommitAsync(ct);
+                    return changed;
+                }
+                finally
+                {
+                    if (central != null)
+                        await central.DisposeAsync();
+                }
+            }
+            finally
+            {
+                if (tx != null)
+                    await tx.DisposeAsync();
+            }
+        }
+        finally
+        {
+            if (repository != null)
+                await repository.DisposeAsync();
+        }
+    }
+
     public async Task<string> ValidateBulkAsync(
       ClaimsPrincipal principal,
       Guid id,

@@ -658,7 +658,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.Waiting, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.ReprocessPending, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
                                     // On success the local LastUpdateTime takes the value just
                                     // written, so later actions on this item send the current one.
                                     if (updateProcessState.Succeeded)
@@ -931,7 +931,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.Discarded, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.DeletionPending, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
                                     if (updateProcessState.Succeeded)
                                     {
                                         selectedItem.LastUpdateTime = newDateTime;

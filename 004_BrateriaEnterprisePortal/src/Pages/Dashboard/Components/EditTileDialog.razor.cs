@@ -7,7 +7,6 @@ using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaSelect;
 using Brateria.Components.Components.EvviviaWorkspaceDialog;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Shared.Components;
 using Microsoft.JSInterop;
