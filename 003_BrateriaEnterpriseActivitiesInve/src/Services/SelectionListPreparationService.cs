@@ -190,10 +190,10 @@ public sealed class SelectionListPreparationService(string connectionString, IFi
           throw new InvalidOperationException("The SelectionListValidation process step is disabled.");
         db.DocumentStatusHistories.Add(new DocumentStatusHistory { DocumentId = documentId,
           FromProcessStepId = parent.ProcessStepId, ToProcessStepId = processStep.Id,
-          FromState = parent.State, ToState = DocumentState.ProcessingFinishedSuccessfully,
+          FromState = parent.State, ToState = DocumentState.Ready,
           ChangedAt = DateTime.UtcNow, ChangedBy = actor, Note = $"Published selection-list input revision {revision}." });
         parent.ProcessStepId = processStep.Id;
-        parent.State = DocumentState.ProcessingFinishedSuccessfully;
+        parent.State = DocumentState.Ready;
         parent.ErrorMessage = null;
         parent.ProcessedAt = null;
         parent.UpdatedAt = DateTime.UtcNow;

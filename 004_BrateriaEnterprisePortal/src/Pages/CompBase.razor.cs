@@ -341,7 +341,7 @@ namespace Brateria.Enterprise.Portal.Pages
             Log.Information(message ?? "");
         }
 
-        internal virtual void LogDebug(string message, string[]? parameters = null)
+        internal virtual void LogDebug(string message, params object[]? parameters)
         {
             Log.Debug(message ?? "", parameters);
         }

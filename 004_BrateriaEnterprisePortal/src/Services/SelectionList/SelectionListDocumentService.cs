@@ -37,7 +37,7 @@ public sealed class SelectionListDocumentService
             .Include(i => i.Artifacts)
             .SingleAsync(i => i.DocumentId == claim.DocumentId && i.Revision == claim.Revision, ct);
         var saved = SelectionListPreparationService.ReadConfiguration(input.ConfigurationSnapshot);
-        var document = input.Artifacts.Single(a => a.Kind == SelectionListArtifactKind.SourceDocument && a.PageNumber == 0);
+        var document = input.Artifacts.Single(a => a.Kind == SelectionListArtifactKind.WorkflowDocument && a.PageNumber == 0);
         var bytes = ReadVerified(document);
         var sourceMetadata = SelectionListDocumentStorage.Read(bytes);
         // The stored source must belong to the claimed document, not just sit under its revision.

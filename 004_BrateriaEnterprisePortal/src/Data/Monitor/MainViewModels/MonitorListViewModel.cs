@@ -141,10 +141,10 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                 // item is changed in place.
                 item.ExternalProcessNote = FilterLine(item.ExternalProcessNote, !ClaimsGroup.HasGlobalAdmin());
 
-                // Batches marked Unknown are skipped by RemoveAndReprocess and RemoveAndDelete.
+                // Batches marked Missing are skipped by RemoveAndReprocess and RemoveAndDelete.
                 if (IsProcessObjectMissing(item))
                 {
-                    item.ActivityState = ActivityStates.Unknown;
+                    item.ActivityState = ActivityStates.Missing;
                 }
             }
             return pagedBatches;
@@ -556,7 +556,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != Common.ActivityStates.Unknown)
+                        if (selectedItem.ActivityState != Common.ActivityStates.Missing)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
@@ -832,7 +832,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != ActivityStates.Unknown)
+                        if (selectedItem.ActivityState != ActivityStates.Missing)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
