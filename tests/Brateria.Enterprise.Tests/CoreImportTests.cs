@@ -8,10 +8,15 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.BaseConnectors;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Portal.Data.Monitor.MainViewModels;
+using Brateria.Enterprise.Portal.Pages;
+using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
 using MimeKit;
 using Xunit;
 
@@ -98,7 +103,8 @@ public class CoreImportTests : IDisposable
     /// - the project's database settings name this test's database (the sample keeps no connection string);
     /// - ValidateLicense: the licence file's remaining volume as LicenseSettings reads it (DocInitCnt, ProcessInitCnt) and
     ///   the server it licenses (LicenseSettings.ServerId, the ServerGuid of this machine's Services row);
-    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts).
+    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts);
+    /// - the polling loop's cancellation source, which Execute creates (_cts).
     /// </summary>
     private Importer ImporterBehindTheLicenceCheck(List<string> messages)
     {
@@ -109,6 +115,7 @@ public class CoreImportTests : IDisposable
         SetField(importer, "_thisLock", new object());
         SetField(importer, "_notificationTrackingList", Activator.CreateInstance(FieldType(importer, "_notificationTrackingList"))!);
         SetField(importer, "<UnprocessableWorkflowIds>k__BackingField", new List<Guid>());
+        SetField(importer, "_cts", new CancellationTokenSource());
         Global.ExecutingAssembly = ExecutingAssembly.Importer;
 
         importer.LoadSettings(new ConfigurationBuilder()
@@ -130,6 +137,11 @@ public class CoreImportTests : IDisposable
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;
         importer.ActiveServiceSettings.IsProcessPendingRuleMatching = true;
+        // The accounts this service works on: every enabled account, as ActivatedAccounts -1 maps them.
+        foreach (var account in CoreSettings.AccountList.Where(p => p.Enabled))
+        {
+            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
+        }
         return importer;
     }
 
@@ -176,6 +188,44 @@ public class CoreImportTests : IDisposable
         Assert.All(processes, p => Assert.Equal(ProcessStates.Processed, p.ProcessState));
         Assert.All(processes, p => Assert.Equal(new[] { "RuleMatching", "StartProcess", "Extraction", "Export" },
             db.StatsProcessSteps.Where(s => s.StatsProcessId == p.Id).OrderBy(s => s.ActivityIndex).Select(s => s.ActivityName)));
+    }
+
+    [Fact]
+    public async Task ABatchTheMonitorSetsToReprocessIsRolledBackToItsSourceByTheEnginesNextResume()
+    {
+        TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        // With its workflow left to a later poll, the imported and matched batch waits in Processes, as the monitor lists it.
+        importer.ActiveServiceSettings.IsProcessPendingBatches = false;
+        new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None).Import(Assert.Single(CoreSettings.AccountList), true, "", new List<ImportedObject>());
+        using var services = PortalPagesTests.PortalServices(_connection);
+        var modal = new ModalService();
+        Action? confirm = null;
+        modal.OnShowConfirm += (_, _, action, _, _, _, _) => confirm = action;
+        var done = new TaskCompletionSource();
+        var monitor = new MonitorListViewModel(PortalPagesTests.AllRights(new SecurityUser { UserName = "operator" }), modal, services.GetRequiredService<IServiceScopeFactory>())
+        {
+            Localize = services.GetRequiredService<IStringLocalizer<MonitorList>>(),
+            StateHasChanged = () => { },
+            RefreshCollectionAction = () => done.TrySetResult(),
+            SendErrorAction = (_, message, _) => done.TrySetException(new Exception(message)),
+        };
+
+        var listed = await monitor.RefreshCollection(1, 10);
+        monitor.OnSelect([Assert.Single(listed.Items)]);
+        await monitor.ShowHistory();
+        Assert.Equal(new[] { "Extraction", "StartProcess", "RuleMatching" }, monitor.HistoryProcessSteps.Select(s => s.ActivityName));
+        monitor.RemoveAndReprocess();
+        confirm!();
+        await done.Task;
+        typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
+
+        using var db = new SqlDbContext { ConnString = _connection };
+        Assert.Empty(db.Processes);
+        Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
+        Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
     }
 
     [Fact]

@@ -117,7 +117,7 @@ public class InventoryScanTests
     }
 
     /// <summary>A folder with a PDF, a byte copy of it and another PDF, and a PostgreSQL inventory profile of its own.</summary>
-    private static (string Folder, RelationalDatabase Database) NewInventory()
+    internal static (string Folder, RelationalDatabase Database) NewInventory()
     {
         Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
         var folder = TestPdf.NewFolder();
@@ -130,7 +130,7 @@ public class InventoryScanTests
         return (folder, database);
     }
 
-    private static bool Scan(string folder, RelationalDatabase database, bool recursive = false)
+    internal static bool Scan(string folder, RelationalDatabase database, bool recursive = false)
     {
         var settings = new InventorySettings { InventoryDirectory = folder, Database = database };
         ((InventoryFastSettings)settings.InventoryActionObject).RootFolder = folder;
