@@ -8,6 +8,9 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.BaseConnectors;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Portal.Data.Monitor.MainViewModels;
+using Brateria.Enterprise.Portal.Pages;
+using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -142,6 +145,11 @@ public partial class CoreImportTests : IDisposable
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;
         importer.ActiveServiceSettings.IsProcessPendingRuleMatching = true;
+        // The accounts this service works on: every enabled account, as ActivatedAccounts -1 maps them.
+        foreach (var account in CoreSettings.AccountList.Where(p => p.Enabled))
+        {
+            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
+        }
 
         var reported = messages.Count;
         var validation = typeof(Importer).GetMethod("ValidateConfiguration", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, null);
@@ -200,6 +208,44 @@ public partial class CoreImportTests : IDisposable
         Assert.All(processes, p => Assert.Equal(ProcessStates.Processed, p.ProcessState));
         Assert.All(processes, p => Assert.Equal(new[] { "RuleMatching", "StartProcess", "Extraction", "Export" },
             db.StatsProcessSteps.Where(s => s.StatsProcessId == p.Id).OrderBy(s => s.ActivityIndex).Select(s => s.ActivityName)));
+    }
+
+    [Fact]
+    public async Task ABatchTheMonitorSetsToReprocessIsRolledBackToItsSourceByTheEnginesNextResume()
+    {
+        TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        // With its workflow left to a later poll, the imported and matched batch waits in Processes, as the monitor lists it.
+        importer.ActiveServiceSettings.IsProcessPendingBatches = false;
+        new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None).Import(Assert.Single(CoreSettings.AccountList), true, "", new List<ImportedObject>());
+        using var services = PortalPagesTests.PortalServices(_connection);
+        var modal = new ModalService();
+        Action? confirm = null;
+        modal.OnShowConfirm += (_, _, action, _, _, _, _) => confirm = action;
+        var done = new TaskCompletionSource();
+        var monitor = new MonitorListViewModel(PortalPagesTests.AllRights(new SecurityUser { UserName = "operator" }), modal, services.GetRequiredService<IServiceScopeFactory>())
+        {
+            Localize = services.GetRequiredService<IStringLocalizer<MonitorList>>(),
+            StateHasChanged = () => { },
+            RefreshCollectionAction = () => done.TrySetResult(),
+            SendErrorAction = (_, message, _) => done.TrySetException(new Exception(message)),
+        };
+
+        var listed = await monitor.RefreshCollection(1, 10);
+        monitor.OnSelect([Assert.Single(listed.Items)]);
+        await monitor.ShowHistory();
+        Assert.Equal(new[] { "Extraction", "StartProcess", "RuleMatching" }, monitor.HistoryProcessSteps.Select(s => s.ActivityName));
+        monitor.RemoveAndReprocess();
+        confirm!();
+        await done.Task;
+        typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
+
+        using var db = new SqlDbContext { ConnString = _connection };
+        Assert.Empty(db.Processes);
+        Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
+        Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
     }
 
     [Fact]
@@ -313,20 +359,14 @@ public partial class CoreImportTests : IDisposable
         var processId = await page.CommitProcess();
         Assert.True(processId > 0);
 
-        // The engine's next poll resumes the batches waiting for this service (Importer.ResumeProcesses), with the
-        // cancellation source that Execute gives each poll and the first poll's mapping of the service's accounts (here all
-        // of them, -1) and of the workflows to their database rows.
-        SetField(importer, "_cts", new CancellationTokenSource());
+        // The engine's next poll resumes the batches waiting for this service (Importer.ResumeProcesses), with the first
+        // poll's mapping of the workflows to their database rows.
         using (var db = new SqlDbContext { ConnString = _connection })
         {
             foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
             {
                 workflow.IdDb = db.Workflows.FirstOrDefault(w => w.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
             }
-        }
-        foreach (var account in CoreSettings.AccountList)
-        {
-            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
         }
         typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
 

@@ -141,10 +141,10 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                 // item is changed in place.
                 item.ExternalProcessNote = FilterLine(item.ExternalProcessNote, !ClaimsGroup.HasGlobalAdmin());
 
-                // Batches marked Unknown are skipped by RemoveAndReprocess and RemoveAndDelete.
+                // Batches marked Missing are skipped by RemoveAndReprocess and RemoveAndDelete.
                 if (IsProcessObjectMissing(item))
                 {
-                    item.ActivityState = ActivityStates.Ready;
+                    item.ActivityState = ActivityStates.Missing;
                 }
             }
             return pagedBatches;
@@ -556,7 +556,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != Common.ActivityStates.Ready)
+                        if (selectedItem.ActivityState != Common.ActivityStates.Missing)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
@@ -658,7 +658,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.Validating, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, Common.ProcessStates.ReprocessPending, selectedItem.LastUpdateTime, newDateTime, true, "Reprocess", ClaimsGroup.UserDisplayName);
                                     // On success the local LastUpdateTime takes the value just
                                     // written, so later actions on this item send the current one.
                                     if (updateProcessState.Succeeded)
@@ -832,7 +832,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                     var items = await GetEffectiveItemsAsync(svc);
                     foreach (var selectedItem in items)
                     {
-                        if (selectedItem.ActivityState != ActivityStates.Ready)
+                        if (selectedItem.ActivityState != ActivityStates.Missing)
                         {
                             BaseDocumentProcess docProcess = null;
                             try
@@ -931,7 +931,7 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                                     var newDateTime = DateTime.Now;
 
                                     //Add pending update flag
-                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.UserDeleted, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
+                                    var updateProcessState = await svc.UpdatePendingFinalize(selectedItem.ProcessId, ProcessStates.DeletionPending, selectedItem.LastUpdateTime, newDateTime, true, "Delete", ClaimsGroup.UserDisplayName);
                                     if (updateProcessState.Succeeded)
                                     {
                                         selectedItem.LastUpdateTime = newDateTime;
