@@ -103,7 +103,7 @@ namespace Brateria.Enterprise.Portal.Data
 		            _docProcess = value;
 
 		            // Clearing DocProcess to null keeps the fields already built.
-		            if (FieldType == FieldTypes.Transaction && _docProcess is not null)
+		            if (FieldType == FieldTypes.Batch && _docProcess is not null)
 		            {
 			            GenerateFieldsCollection(_docProcess.ExtractionResults);
                     }

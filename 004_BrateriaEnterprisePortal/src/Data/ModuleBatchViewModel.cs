@@ -318,7 +318,7 @@ namespace Brateria.Enterprise.Portal.Data
         /// <param name="saveChanges">True for saving attachment changes</param>
         /// <param name="note">Info about why it was suspended</param>
         /// <returns>True, if suspended succesfully</returns>
-        internal async Task<bool> BatchSuspend(bool saveChanges, string note)
+        internal async Task<bool> BatchSuspend(bool saveChanges, string note = null)
         {
             // Returns false only when another operation is running under action-level locking.
             // With no DocProcess it does nothing and returns true. Errors are reported through

@@ -61,7 +61,7 @@ namespace Brateria.Enterprise.Portal.Data
             // The display name is copied once. A later change on Parent does not reach a script
             // that is already initialized.
             script.CurrentUser = Parent.ClaimsGroup.UserDisplayName;
-            script.HasGeneralClaim = new Func<SCClaimTypesGeneral, bool>(c => Parent.HasGeneralClaim(c));
+            script.HasGeneralClaim = new Func<SCClaimTypesGeneral, bool>(c => Parent.HasGeneralClaim((ClaimTypesGeneral)c));
         }
         #endregion
 

@@ -23,8 +23,6 @@ using Brateria.Enterprise.Portal.Security;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Structures.DbContexts;
 using Serilog;
-using Telerik.Blazor.Components.Navigation;
-using Telerik.Blazor.Data;
 
 namespace Brateria.Enterprise.Portal.Pages;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
-using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Validation;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
@@ -13,7 +12,6 @@ using Brateria.Enterprise.Portal.Pages.Components;
 using Brateria.Enterprise.Portal.Pages.Validation.Components;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Structures.DbContexts;
-using RadzenBlazorDesigner;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -114,13 +112,13 @@ namespace Brateria.Enterprise.Portal.Pages
                                 return;
                             }
                             var filters = CleanBatchFilter(Filter);
-                            this.ViewModel = new ValidationBatchViewModel(claims: claims,
+                            this.ViewModel = new ValidationBatchViewModel(cg: claims,
                                                                           modalService: ModalService,
                                                                           spinnerService: SpinnerService,
                                                                           scopeFactory: ScopeFactory,
                                                                           sqlDbContextFactory: SqlDbContextFactory,
                                                                           projectManager: ProjectManager,
-                                                                          filters: filters)
+                                                                          filter: filters)
                             {
                                 StateHasChanged = async (ViewRegions region) =>
                                 {

@@ -1232,6 +1232,16 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
 
 
         /// <summary>
+        /// Saves the batch state as the module's SaveBatchState does; completeBatch saves the batch's
+        /// changes with it. The auto-save copy is removed either way.
+        /// </summary>
+        private Task<bool> SaveBatchState(string objectPath, ActivityStates state, string? note, bool completeBatch = true)
+            => SaveBatchState(objectPath, state, note, completeBatch, true);
+
+        private Task<bool> SaveBatchState(DirectoryInfo batchFolder, ActivityStates state, string? note, bool completeBatch)
+            => SaveBatchState(batchFolder.FullName, state, note, completeBatch, true);
+
+        /// <summary>
         /// Performs the processing to move the batch to the next stage i.e. Data Validation
         /// </summary>
         internal async Task<bool> BatchClose(bool ignoreScriptError = false, string? note = null)
@@ -1349,7 +1359,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                 if (DocProcess != null)
                 {
                     // Need to notify any registered scripts of the batch being deleted.
-                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Deleted, ignoreScriptError))
+                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Deleted) || ignoreScriptError)
                     {
                         if (moveToProcessedFolder && Directory.Exists(CurrentExternalObjectPath))
                         {
@@ -1366,7 +1376,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                             await SaveBatchState(CurrentExternalObjectPath, ActivityStates.Deleted, note);
                         }
                     }
-                    StateHasChanged();
+                    StateHasChanged(ViewRegions.All);
                 }
             }
             catch (Exception ex)

@@ -55,7 +55,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             catch (Exception ex)
             {
                 Log.Error(ex, "Error executing script in 'Document_Loaded' event");
-                Parent.SendError(nameof(Localization.Localized.Message_Error_Script), ["Document_Loaded"], "");
+                Parent.SendError(nameof(Resources.Pages.ZoneSelectionStrings.Message_Error_Script), ["Document_Loaded"], "");
                 throw;
             }
         }
@@ -217,13 +217,13 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                 sb.Initialize(batch);
                 s.Batch = sb;
 
-                s.Batch_Closed(sb, state);
+                s.Batch_Closed(sb, (SCProcessStates)state);
                 return true;
             }
             catch (Exception ex)
             {
                 Log.Error(ex, "Error executing script in 'Batch_CLosed' event");
-                Parent.SendError(nameof(Localization.Localized.Message_Error_Script), ["Batch_Closed"], "");
+                Parent.SendError(nameof(Resources.Pages.ZoneSelectionStrings.Message_Error_Script), ["Batch_Closed"], "");
                 return false;
             }
         }

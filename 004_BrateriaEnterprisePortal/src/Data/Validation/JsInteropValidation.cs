@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Microsoft.Extensions.DependencyInjection;
-using Telerik.Licensing;
 using Brateria.Enterprise.Portal.Data.Validation.ImageViewerViewModels;
 using Brateria.Enterprise.Common;
 

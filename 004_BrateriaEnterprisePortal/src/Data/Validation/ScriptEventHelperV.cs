@@ -182,7 +182,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
             var scriptBatch = new SCProcess();
             scriptBatch.Initialize(batch);
             script.Batch = scriptBatch;
-            script.Batch_Closed(scriptBatch, state);
+            script.Batch_Closed(scriptBatch, (SCProcessStates)state);
             return true;
         }
         catch (Exception ex)

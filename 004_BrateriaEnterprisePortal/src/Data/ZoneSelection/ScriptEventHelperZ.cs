@@ -198,11 +198,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
             InitializeScriptBase(scriptClass);
             try
             {
-                this.Parent.SpinnerService.Show(this.Parent.GetTranslation("Message_Spinner_Process_BatchClosed"), ControlId.ZONE_SELECTION);
+                this.Parent.SpinnerService.Show(this.Parent.GetTranslation("Message_Spinner_Process_BatchClosed"));
                 var schedule = new SCProcess();
                 schedule.Initialize(batch);
                 scriptClass.Batch = schedule;
-                scriptClass.Batch_Closed(schedule, state);
+                scriptClass.Batch_Closed(schedule, (SCProcessStates)state);
                 Log.Debug("End ProcessBatchClosed");
                 return true;
             }

@@ -187,6 +187,7 @@ namespace Brateria.Enterprise.Portal.Resources.Pages {
         public const string Message_Error_DownloadOriginalDocument = "Message_Error_DownloadOriginalDocument";
         public const string Message_Error_DownloadPDFDocument = "Message_Error_DownloadPDFDocument";
         public const string Message_Error_EmptyDocuments = "Message_Error_EmptyDocuments";
+        public const string Message_DocReviewOtherError = "Message_DocReviewOtherError";
         public const string Message_Error_Extrapolation = "Message_Error_Extrapolation";
         public const string Message_Error_ExtrapolationIncompatibility = "Message_Error_ExtrapolationIncompatibility";
         public const string Message_Error_FieldValidation = "Message_Error_FieldValidation";

@@ -151,7 +151,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                 {
                     // The document-level error is set before navigating, so it is in place when
                     // the field is shown.
-                    Document.DocReviewErrDesc = new ErrorNotification(MessageStrings.Message_DocReviewOtherError.ToString());
+                    Document.DocReviewErrDesc = new ErrorNotification(Resources.Pages.DocReviewBatchStrings.Message_DocReviewOtherError);
 
                     // Navigation is skipped only when the invalid field is already selected and
                     // its TabIndex is not above 0. A null selection compares as false here.

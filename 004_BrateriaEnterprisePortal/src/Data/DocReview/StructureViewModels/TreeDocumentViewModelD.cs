@@ -41,7 +41,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels
             {
                 // Without settings the caption shows the document's 1-based position in
                 // CurrentExportDocuments and its type names. A document not in that list shows 0.
-                if (Settings == null) return string.Format(Parent.GetTranslation(nameof(Localization.Localized.Document_CaptionNumberType)), (DocProcess.CurrentExportDocuments.IndexOf(Document) + 1),
+                if (Settings == null) return string.Format(Parent.GetTranslation(nameof(Resources.Pages.ZoneSelectionStrings.Document_CaptionNumberType)), (DocProcess.CurrentExportDocuments.IndexOf(Document) + 1),
                                            string.Join(", ", Document.DocumentTypes.Select(p => p.DisplayName)));
 
                 // ConvertText reads the document from DocProcess.SelectedDocument. It is set only
@@ -76,7 +76,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels
 
                 DocProcess.SelectedDocument = Document;
                 var temp = !string.IsNullOrWhiteSpace(Settings.DocumentCaption3) ? fieldPop.ConvertText(Settings.DocumentCaption3, DocProcess) :
-                           string.Format(Parent.GetTranslation(nameof(Localization.Localized.Document_CaptionPages)), Document.Media[0].ValidationPages.Count);
+                           string.Format(Parent.GetTranslation(nameof(Resources.Pages.ZoneSelectionStrings.Document_CaptionPages)), Document.Media[0].ValidationPages.Count);
                 DocProcess.SelectedDocument = null;
                 return temp;
             }
@@ -114,7 +114,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels
             catch (Exception ex)
             {
                 BaseParent.LogError(ex, nameof(ShowDocumentProps) + " error");
-                _ = Parent.SendError(nameof(Localization.Localized.Message_Error_ShowDocumentNote));
+                Parent.SendError(nameof(Resources.Pages.ZoneSelectionStrings.Message_Error_ShowDocumentNote));
             }
         }
 

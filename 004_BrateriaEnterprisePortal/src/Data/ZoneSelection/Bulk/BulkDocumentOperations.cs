@@ -71,7 +71,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                 _vm.GetTranslation("Message_RemoveDocuments_Confirm"), () =>
                 {
                     doRemove1(false);
-                }, isCancelVisible: true);
+                });
         }
 
         internal void ConfirmBulkTags()
@@ -163,7 +163,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                     _vm.GetTranslation("Message_RemoveTag_Confirm"), () =>
                     {
                         PerformTagRemoval(tagToRemove);
-                    }, isCancelVisible: true);
+                    });
             }
             catch (System.Exception exception)
             {
@@ -381,28 +381,28 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                                 _vm.CurrentDocument.Document.ExtractionResults.Results.FirstOrDefault(p =>
                                     p.ExtractionField.Name.Equals(valField.Name, StringComparison.OrdinalIgnoreCase));
                             // The restriction level decides which alternatives on page i take
-                            // part. Constrained keeps those at or above the field's upper
-                            // confidence, Optional those at or above the lower confidence, and
-                            // Unconstrained keeps all. Alternatives without a Line are never
+                            // part. High keeps those at or above the field's upper
+                            // confidence, Medium those at or above the lower confidence, and
+                            // Low keeps all. Alternatives without a Line are never
                             // checked.
                             if (extractionResult != null)
                                 foreach (var alternativePage in extractionResult.Alternatives.Where(p =>
                                              p.Line != null && p.Line.PageIndex == i))
                                     switch (_vm.Settings.ZoneOverlapRestrictionLevel)
                                     {
-                                        case ZoneOverlapRestrictionLevels.Constrained:
+                                        case ZoneOverlapRestrictionLevels.High:
                                         {
                                             if (alternativePage.Confidence >= valField.ValidConfidenceUpper)
                                                 alternativesDocument.Add(alternativePage);
                                             break;
                                         }
-                                        case ZoneOverlapRestrictionLevels.Optional:
+                                        case ZoneOverlapRestrictionLevels.Medium:
                                         {
                                             if (alternativePage.Confidence >= valField.ValidConfidenceLower)
                                                 alternativesDocument.Add(alternativePage);
                                             break;
                                         }
-                                        case ZoneOverlapRestrictionLevels.Unconstrained:
+                                        case ZoneOverlapRestrictionLevels.Low:
                                         {
                                             alternativesDocument.Add(alternativePage);
                                             break;
@@ -460,7 +460,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
 
                 await _vm.FieldsViewModel?.MoveToNextField()!;
                 _vm.StateHasChanged(ViewRegions.All);
-            }, isCancelVisible: true);
+            });
         }
 
         void doRemove1(bool detachChildren, string? refusalGroundsFromRemoving = null, string? commentFromRemoving = null)

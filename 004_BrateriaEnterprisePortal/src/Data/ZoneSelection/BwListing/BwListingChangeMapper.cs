@@ -11,7 +11,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.BwListing
     {
         /// <summary>
         /// Flattens the temp items with the given action into one preselected change per
-        /// alternative. Description values are carried only for Replace and are null otherwise.
+        /// alternative. Description values are carried only for RefusalGroundChanged and are null otherwise.
         /// Null input or null Alternatives add nothing, and a missing document yields the name
         /// "Unknown".
         /// </summary>
@@ -35,8 +35,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.BwListing
                             IsSelected = true,
                             DocumentName = item.Document?.UserFileName ?? "Unknown",
                             Alternative = alt,
-                            ExistingDescriptionValue = action == BwListResultItem.Actions.Replace ? item.ExistingDescriptionValue : null,
-                            NewDescriptionValue = action == BwListResultItem.Actions.Replace ? item.NewDescriptionValue : null,
+                            ExistingDescriptionValue = action == BwListResultItem.Actions.RefusalGroundChanged ? item.ExistingDescriptionValue : null,
+                            NewDescriptionValue = action == BwListResultItem.Actions.RefusalGroundChanged ? item.NewDescriptionValue : null,
                         });
                     }
                 }

@@ -177,9 +177,9 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
          vm.BwListingChangesDetailsDialogVm = new Dialogs.BwListingChangesDetailsDialogViewModel
          {
             IsVisible = true,
-            BlacklistChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.AddedByBlacklist),
-            WhitelistChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.AddedByWhitelist),
-            RefusalGroundChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.AddedByRefusalGround)
+            BlacklistChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.Removed),
+            WhitelistChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.Added),
+            RefusalGroundChanges = BwListingChangeMapper.GetChangesFromTemp(vm.TempBwListChanges, BwListResultItem.Actions.RefusalGroundChanged)
          };
 
          vm.StateHasChanged(ViewRegions.Dialogs);
@@ -259,7 +259,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
       var result = new List<BwListResultItem>();
 
       // Add selected blacklist changes
-      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.AddedByBlacklist))
+      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.Removed))
       {
          // Temp items without alternatives can never match a selection and are skipped.
          if (tempItem.Alternatives is not null)
@@ -283,7 +283,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
       }
 
       // Add selected whitelist changes
-      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.AddedByWhitelist))
+      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.Added))
       {
          if (tempItem.Alternatives is not null)
          {
@@ -306,7 +306,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
       }
 
       // Add selected refusal ground changes
-      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.AddedByRefusalGround))
+      foreach (var tempItem in vm.TempBwListChanges.Where(t => t.Action == BwListResultItem.Actions.RefusalGroundChanged))
       {
          if (tempItem.Alternatives is not null)
          {
@@ -345,7 +345,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
    {
       // Get unique combinations of Document and PageIndex from selected changes
       var selectedPageIndices = filteredChanges
-         .Where(item => item.Action != BwListResultItem.Actions.SetUnconfident && item.Alternatives is not null)
+         .Where(item => item.Action != BwListResultItem.Actions.PageUnconfirmed && item.Alternatives is not null)
          .SelectMany(item => item.Alternatives!.Select(alt => new
          {
             item.Document,
@@ -356,7 +356,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
          .ToList();
 
       // Add corresponding "Unconfirmed Changes" items
-      foreach (var pageChange in vm.TempBwListChanges.Where(item => item.Action == BwListResultItem.Actions.SetUnconfident))
+      foreach (var pageChange in vm.TempBwListChanges.Where(item => item.Action == BwListResultItem.Actions.PageUnconfirmed))
       {
          if (selectedPageIndices.Any(selected =>
              selected.Document == pageChange.Document &&
@@ -365,7 +365,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
          {
             // Check if this page change item is already in the filtered list to avoid duplicates
             if (!filteredChanges.Any(item =>
-                item.Action == BwListResultItem.Actions.SetUnconfident &&
+                item.Action == BwListResultItem.Actions.PageUnconfirmed &&
                 item.Document == pageChange.Document &&
                 item.PageIndex == pageChange.PageIndex &&
                 item.SourceList == pageChange.SourceList))

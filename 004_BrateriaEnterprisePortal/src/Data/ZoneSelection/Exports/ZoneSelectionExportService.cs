@@ -47,10 +47,10 @@ internal sealed class ZoneSelectionExportService
             // The documents are saved before the preview is generated. A failed save is swallowed
             // and the preview is still attempted.
             await _vm.BatchSaveAsync(
-                archiveXmlPath: _vm.CurrentExternalObjectPath,
-                archiveProcessId: _vm.DocProcess.ProcessId,
-                ignoreusers: true,
-                documents: _vm.Documents.ToList());
+                objectPath: _vm.CurrentExternalObjectPath,
+                processId: _vm.DocProcess.ProcessId,
+                useTask: true,
+                docs: _vm.Documents.ToList());
         }
         catch (Exception)
         {
@@ -305,10 +305,10 @@ internal sealed class ZoneSelectionExportService
         try
         {
             await _vm.BatchSaveAsync(
-                archiveXmlPath: _vm.CurrentExternalObjectPath,
-                archiveProcessId: _vm.DocProcess.ProcessId,
-                ignoreusers: true,
-                documents: _vm.Documents.ToList());
+                objectPath: _vm.CurrentExternalObjectPath,
+                processId: _vm.DocProcess.ProcessId,
+                useTask: true,
+                docs: _vm.Documents.ToList());
         }
         catch (Exception)
         {
@@ -588,7 +588,7 @@ internal sealed class ZoneSelectionExportService
             if (intermediateExportDocument is not null)
             {
                 _vm.LogError(ex, $"Error generating intermediate export for ZoneSelection document '{intermediateExportDocumentIndex}' (document ID '{intermediateExportDocument.DocumentId}') at '{intermediateExportDocumentPath}'");
-                _vm.SendError("Message_Error_GeneratingPreview_Document", intermediateExportDocumentIndex.ToString());
+                _vm.SendError("Message_Error_GeneratingPreview_Document", new[] { intermediateExportDocumentIndex.ToString() });
             }
             else
             {
@@ -608,7 +608,7 @@ internal sealed class ZoneSelectionExportService
     #region DownloadTestExportBatch
 
     /// <summary>
-    /// Builds a test package of the bulk-selected documents: a serialized document, the source PDF
+    /// Builds a test package of the bulk-selected docs: a serialized document, the source PDF
     /// and the preview per document, zipped and downloaded.
     /// </summary>
     internal async Task DownloadTestExportBatch(IJSRuntime js)
@@ -637,20 +637,20 @@ internal sealed class ZoneSelectionExportService
                     }
 
                     await _vm.BatchSaveAsync(
-                        archiveXmlPath: archiveXmlPath,
-                        archiveProcessId: document.OrgProcessId,
-                        ignoreusers: true,
-                        documents: new List<TreeDocumentViewModel> { document },
-                        saveAllDocs: true);
+                        objectPath: archiveXmlPath,
+                        processId: document.OrgProcessId,
+                        useTask: true,
+                        docs: new List<TreeDocumentViewModel> { document },
+                        preserveBulkSelection: true);
                 }
             }
             else
             {
                 await _vm.BatchSaveAsync(
-                    archiveXmlPath: _vm.CurrentExternalObjectPath,
-                    archiveProcessId: _vm.DocProcess.ProcessId,
-                    ignoreusers: true,
-                    documents: _vm.Documents.ToList());
+                    objectPath: _vm.CurrentExternalObjectPath,
+                    processId: _vm.DocProcess.ProcessId,
+                    useTask: true,
+                    docs: _vm.Documents.ToList());
             }
         }
         catch (Exception ex)

@@ -175,7 +175,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
                 .FirstOrDefault();
             // Unless confirming by zone, unconfirmed pages are visited as well. First throws if no
             // medium is unconfirmed while the document still reports unconfirmed pages.
-            if (Settings.ConfirmType != ValidationConfirmTypes.ConfirmByZone && !Document.IsZoneSelectionPagesConfirmed)
+            if (Settings.ConfirmType != ValidationConfirmTypes.InvalidField && !Document.IsZoneSelectionPagesConfirmed)
             {
                 var firstMedium = Document.Media.First(p => !p.IsZoneSelectionPagesConfirmed);
                 // This is a list position and is -1 when no unconfirmed page is at or after the

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using Brateria.Components.Components.EvviviaTooltip;
 using Telerik.Blazor.Components;
-using Brateria.Enterprise.Common.Models;
-using Brateria.Enterprise.Common.Models.sqlContext;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Portal.Data.DocReview;

@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 using Brateria.Enterprise.Portal.Data.DocReview;
 using Brateria.Enterprise.Portal.Data.DocReview.Dialogs;
+using Brateria.Enterprise.Portal.Data.Validation.Dialogs;
 
 namespace Brateria.Enterprise.Portal.Pages.DocReview.Components;
 

@@ -10,7 +10,6 @@ using Brateria.Components.Components.EvviviaTabs;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Components.EvviviaTree;
 using Brateria.Components.Styles;
-using Brateria.Enterprise.Portal.Components;
 using Brateria.Enterprise.Portal.Data.DocReview;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.Portal.Services;

@@ -8,7 +8,6 @@ using Brateria.Components.Components.EvviviaCheckbox;
 using Brateria.Components.Components.EvviviaField;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
-using Brateria.Enterprise.Portal.Helpers;
 
 namespace Brateria.Enterprise.Portal.Pages.Validation.Components
 {

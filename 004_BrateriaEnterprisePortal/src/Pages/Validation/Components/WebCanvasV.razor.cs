@@ -17,7 +17,6 @@ using System.Data;
 using System.Linq.Expressions;
 using System.Reflection;
 using Telerik.Blazor.Components;
-using Telerik.Blazor.Components.Grid.Command;
 namespace Brateria.Enterprise.Portal.Pages.Validation.Components
 {
     public class LookupDialogModel : ComponentBase

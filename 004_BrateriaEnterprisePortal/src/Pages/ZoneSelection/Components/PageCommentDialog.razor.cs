@@ -9,7 +9,6 @@ using Brateria.Components;
 using Brateria.Components.Components.EvviviaButton;
 using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Components.Components.EvviviaCombobox;
-using Brateria.Components.Components.EvviviaIcon;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.Components.EvviviaWorkspaceDialog;
 using Brateria.Components.Models;
