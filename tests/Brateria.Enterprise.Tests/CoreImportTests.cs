@@ -27,7 +27,7 @@ public class CoreEngineCollection
 }
 
 [Collection("core engine")]
-public class CoreImportTests : IDisposable
+public partial class CoreImportTests : IDisposable
 {
     // The sample project (Sample/Sample.ocf, saved by CoreSettings.SaveToXml): a file system account on <root>/In whose
     // rules flow hands every file to the workflow "Invoices": extraction of the required field InvoiceNumber by a format
@@ -98,7 +98,8 @@ public class CoreImportTests : IDisposable
     /// - the project's database settings name this test's database (the sample keeps no connection string);
     /// - ValidateLicense: the licence file's remaining volume as LicenseSettings reads it (DocInitCnt, ProcessInitCnt) and
     ///   the server it licenses (LicenseSettings.ServerId, the ServerGuid of this machine's Services row);
-    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts).
+    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts) and
+    ///   its token source (_cts).
     /// </summary>
     private Importer ImporterBehindTheLicenceCheck(List<string> messages)
     {
@@ -130,6 +131,17 @@ public class CoreImportTests : IDisposable
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;
         importer.ActiveServiceSettings.IsProcessPendingRuleMatching = true;
+        // The workflows' database ids and the accounts of this service (every enabled account, as ActivatedAccounts -1).
+        var workflows = helper.GetWorkflowsByProject(importer.BaseSettings.DataBaseSettings, Global.ActiveProjectId);
+        foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
+        {
+            workflow.IdDb = workflows.FirstOrDefault(p => p.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
+        }
+        foreach (var account in CoreSettings.AccountList.Where(p => p.Enabled))
+        {
+            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
+        }
+        SetField(importer, "_cts", new CancellationTokenSource());
         return importer;
     }
 

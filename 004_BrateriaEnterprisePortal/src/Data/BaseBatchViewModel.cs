@@ -644,10 +644,10 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
 						{
 							// Rebases the export path from the session working folder onto the
 							// directory three levels above CurrentExternalObjectPath. For example,
-							// "D:\a\b\c\obj.x" gives "d:\a". Both sides are lowercased so the
-							// prefix match ignores case.
-							var netPath = Directory.GetParent(CurrentExternalObjectPath).Parent.Parent.FullName.ToLower();
-							NetworkOcrExportFile = ocrProxyFile.ToLower().Replace(DocProcess.SessionWorkingFolder.ToLower(), netPath);
+							// "D:\a\b\c\obj.x" gives "D:\a". The prefix match ignores case, and the
+							// rest of the path keeps its case (file names are case sensitive on Linux).
+							var netPath = Directory.GetParent(CurrentExternalObjectPath).Parent.Parent.FullName;
+							NetworkOcrExportFile = ocrProxyFile.Replace(DocProcess.SessionWorkingFolder, netPath, StringComparison.OrdinalIgnoreCase);
 						}
 
 						media.OcrResults = Crypto.DeserializeOcrResults(NetworkOcrExportFile);

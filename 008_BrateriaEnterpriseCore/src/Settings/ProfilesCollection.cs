@@ -420,7 +420,8 @@ public static IEnumerable<SettingsProfile> AllProfiles
 
     /// <summary>
     /// Prefers the profile from the given project. It falls back to any profile with the id, and
-    /// First throws InvalidOperationException if none has it.
+    /// gives null if none has it, as its callers take it (a review group without a loaded
+    /// classification profile, the trainer without a review profile).
     /// </summary>
     public static SettingsProfile GetProfile(List<SettingsProfile> coll, Guid projectId, Guid id)
     {
@@ -428,7 +429,7 @@ public static IEnumerable<SettingsProfile> AllProfiles
       if (item == null)
       {
         //Because settings singletons always return a current project, this could happen if the actual default profile is used. (Does not have parent project set)
-        item = coll.First(p => p.Id == id);
+        item = coll.FirstOrDefault(p => p.Id == id);
       }
 
       return item;

@@ -15,7 +15,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
     /// XML save and load by calling the base first.
     /// </summary>
     [Serializable]
-    abstract public class FieldFormatterBase : IFieldFormatter
+    abstract public class FieldFormatterBase : IFieldFormatter, IGuidIdentified
     {
         #region "Constructor"
         /// <summary>

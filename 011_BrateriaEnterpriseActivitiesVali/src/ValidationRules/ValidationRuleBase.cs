@@ -16,7 +16,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
     /// rules supply the actual check.
     /// </summary>
     [Serializable]
-    public abstract class ValidationRuleBase : IValidationRule
+    public abstract class ValidationRuleBase : IValidationRule, IGuidIdentified
     {
         /// <summary>
         /// Each new rule gets a fresh Id, which LoadFromXml overwrites. MakeSuspiciousValid

@@ -174,17 +174,16 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels
             {
                 // Maps the stored page path from the session working folder to the grandparent of
                 // the folder that holds the external object. For .../a/b/c/obj.ext that is .../a.
-                // Both sides are lower-cased so the replace ignores case, and the returned path is
-                // entirely lower case.
-                var workingFolder = Directory.GetParent(Parent.CurrentExternalObjectPath).Parent.Parent.FullName.ToLower();
+                // The replace ignores case, and the rest of the path keeps its case.
+                var workingFolder = Directory.GetParent(Parent.CurrentExternalObjectPath).Parent.Parent.FullName;
                 if (_currentMedium is null || PageIndex < 0) {
                     return null;
                 }
                 
                 // First throws when no validation page has this index. The PageIndex setter
                 // catches and logs that.
-                return CurrentMedium.ValidationPages.First(p => p.Index == PageIndex).FileName.ToLower()
-                    .Replace(Parent.DocProcess.SessionWorkingFolder.ToLower(), workingFolder);
+                return CurrentMedium.ValidationPages.First(p => p.Index == PageIndex).FileName
+                    .Replace(Parent.DocProcess.SessionWorkingFolder, workingFolder, StringComparison.OrdinalIgnoreCase);
             }
         }
 

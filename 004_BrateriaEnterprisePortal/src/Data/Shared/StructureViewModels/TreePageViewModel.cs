@@ -47,12 +47,11 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
             get
             {
                 // The session working folder in the thumbnail path is replaced with the folder
-                // three levels above CurrentExternalObjectPath. Both sides are lowercased to
-                // match, so the result is all lower case.
+                // three levels above CurrentExternalObjectPath. The match ignores case, and the
+                // rest of the path keeps its case.
                 string extractionLocation = Directory.GetParent(Parent.BaseParent.CurrentExternalObjectPath).Parent.Parent.FullName;
-                string extractionThumbnail = extractionLocation.ToLower();
 
-                return Page.Thumbnail.ToLower().Replace(Parent.BaseParent.DocProcess.SessionWorkingFolder.ToLower(), extractionThumbnail);
+                return Page.Thumbnail.Replace(Parent.BaseParent.DocProcess.SessionWorkingFolder, extractionLocation, StringComparison.OrdinalIgnoreCase);
             }
         }
 

@@ -166,13 +166,13 @@ public class ImageViewerViewModel : IDisposable, IImageViewerViewModelBase
         get
         {
             // Maps the stored page file from the session working folder onto the folder three
-            // levels above the current external object path. Both sides are lower-cased so Replace
-            // matches regardless of case, which makes the returned path lower-case.
-            var appPath = Directory.GetParent(Parent.CurrentExternalObjectPath)!.Parent!.Parent!.FullName.ToLower();
+            // levels above the current external object path. Replace matches regardless of case,
+            // and the rest of the path keeps its case.
+            var appPath = Directory.GetParent(Parent.CurrentExternalObjectPath)!.Parent!.Parent!.FullName;
             if (_currentMedium == null || PageIndex < 0)
                 return null;
-            return CurrentMedium.ValidationPages.First(p => p.Index == PageIndex).FileName.ToLower()
-                .Replace(((DocumentProcessState) Parent.DocProcess).SessionWorkingFolder.ToLower(), appPath);
+            return CurrentMedium.ValidationPages.First(p => p.Index == PageIndex).FileName
+                .Replace(((DocumentProcessState) Parent.DocProcess).SessionWorkingFolder, appPath, StringComparison.OrdinalIgnoreCase);
         }
     }
 

@@ -74,7 +74,9 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
                 {
                     _docProcess = value;
 
-                    if (FieldType == FieldTypes.Document && value != null)
+                    // The batch's own results make the fields of batch fields, as the validation
+                    // fields take them; document fields are made when the document is set.
+                    if (FieldType == FieldTypes.Batch && value != null)
                         GenerateFieldsCollection(_docProcess.ExtractionResults);
                 }
             }

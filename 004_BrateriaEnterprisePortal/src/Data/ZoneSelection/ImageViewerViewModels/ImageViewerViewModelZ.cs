@@ -297,8 +297,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.ImageViewerViewModels
         /// </summary>
         internal List<OcrLine> GetZonesInSelection(double left, double top, double right, double bottom)
         {
-            var ocrResult = CurrentMedium?.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Recognition && p.ProfileId != Guid.Empty)
-                            ?? CurrentMedium?.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Recognition)
+            var ocrResult = CurrentMedium?.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty)
+                            ?? CurrentMedium?.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr)
                             ?? CurrentMedium?.OcrResults?.FirstOrDefault();
             var ocrPage = ocrResult?.Pages.FirstOrDefault(p => p.PageIndex == PageIndex);
             if (ocrPage == null)
