@@ -2,6 +2,7 @@ using System.Reflection;
 using Brateria.Enterprise.Activities.DocReview;
 using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
@@ -20,6 +21,7 @@ using Brateria.Enterprise.Portal.Data.Validation;
 using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Services;
+using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.Structures.DbContexts;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -232,11 +234,20 @@ public partial class CoreImportTests
         ResumeAndAssertFinished(importer, messages, "2024-0007");
     }
 
+    /// <summary>
+    /// The operator types a value in a field's text box and presses Enter there, as ValidationTextBox passes them on.
+    /// </summary>
     private static async Task Enter(ValidationBatchViewModel page, Portal.Data.Validation.FieldsViewModels.FieldBaseViewModel field, string value)
     {
         field.Value = value;
         page.FieldsViewModel.SelectedField = field;
-        await field.ValidateField(page.DocProcess, true);
+        await PressEnter(page);
+    }
+
+    private static async Task PressEnter(ValidationBatchViewModel page)
+    {
+        page.FieldsViewModel.SelectedField.IsModified = true;
+        await page.FieldsViewModel.SelectedField.ValidateField(page.DocProcess, true);
     }
 
     [Fact]
@@ -250,8 +261,17 @@ public partial class CoreImportTests
         var settings = new ValidationSettings { Id = Guid.NewGuid(), Name = "Invoice", ProjectId = SampleConfigId, InvalidValidationAction = InvalidValidationActions.SendToValidationModule };
         settings.DocumentValFields.Add(new ValidationField { Name = "InvoiceNumber", ValidationRule = rule });
         settings.DocumentValFields.Add(new ValidationField { Name = "Reference", IsRequired = true, IsVisible = true });
+        // A lookup of the order reference by invoice number in the project's CSV of orders.
+        var orders = new LocalDatabase { Id = Guid.NewGuid(), ProjectId = SampleConfigId, Name = "Orders", Delimiter = ";", ConnectionString = Path.Combine(ProjectFolder, "orders.csv") };
+        File.WriteAllText(orders.ConnectionString, "InvoiceNumber;Reference\n2024-0041;PO-6\n2024-0042;PO-7\n");
+        DatabasesCollection.LocalDatabases.Add(orders);
+        var lookup = new ValidationFormLookupButton { Text = "Order", LookupType = ValidationFormLookupTypes.LocalDatabase };
+        var orderLookup = (ValidationFormLookupLocalDatabase)lookup.LookupTypeObject;
+        orderLookup.DatabaseId = orders.Id;
+        orderLookup.FieldMappings.Add(new LookupFieldMapping { LookupName = "InvoiceNumber", FieldName = "InvoiceNumber", IsInstantSearch = true });
+        orderLookup.FieldMappings.Add(new LookupFieldMapping { LookupName = "Reference", FieldName = "Reference" });
         var template = new ValidationFormTemplate();
-        template.Tabs.Add(new ValidationFormTab { Items = { new ValidationFormTextBox { Name = "InvoiceNumber" }, new ValidationFormTextBox { Name = "Reference" } } });
+        template.Tabs.Add(new ValidationFormTab { Items = { new ValidationFormTextBox { Name = "InvoiceNumber" }, new ValidationFormTextBox { Name = "Reference" }, lookup } });
         settings.DocumentTemplate = template;
         var (workflow, step) = InsertStep(ActivityTypes.Validation, settings, ProfilesCollection.ValidationSettingsProfiles);
         var processId = BatchLeftByTheStep(importer, workflow, step, "20X4-0042", (batch, id) =>
@@ -284,12 +304,20 @@ public partial class CoreImportTests
         Assert.Equal("Not an invoice number", field.ErrDescription);
 
         // The operator types the right number and presses Enter, as the field's text box does; the required reference
-        // left empty keeps the batch from closing, until it is filled in.
+        // left empty keeps the batch from closing, until the lookup fills it: the button opens the dialog, which
+        // searches the number at once, and the row picked fills the mapped fields (LookupDialog.ItemSelectedHandler).
         await Enter(page, field, "2024-0042");
         Assert.True(field.IsValid);
         await page.BatchClose(false, "validated");
         Assert.Equal("Confirm_BatchCloseFailed_Invalid", messages.Last());
-        await Enter(page, page.FieldsViewModel.Fields.Single(p => p.Name == "Reference"), "PO-7");
+        page.FieldsViewModel.ExecuteLookup(page.FieldsViewModel.Settings.DocumentTemplate.Tabs[0].Items.OfType<ValidationFormLookupButton>().Single());
+        var dialog = page.LookupDialog;
+        var row = Assert.Single(dialog.ExecuteLookup(dialog.InitialValues));
+        page.FieldsViewModel.ExecuteLookupDatabaseClosed(new SCLookupResult(dialog.ColumnHeaders.Select((column, i) => (column.BindingName, row.Results[i])).ToDictionary()));
+        Assert.Equal("PO-7", page.FieldsViewModel.Fields.Single(p => p.Name == "Reference").Value);
+        // The lookup leaves both mapped fields changed; the operator confirms each with Enter.
+        await PressEnter(page);
+        await PressEnter(page);
         await page.BatchClose(false, "validated");
 
         ResumeAndAssertFinished(importer, messages, "2024-0042");
