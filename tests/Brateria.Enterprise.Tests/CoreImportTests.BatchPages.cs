@@ -184,6 +184,29 @@ public partial class CoreImportTests
     }
 
     /// <summary>
+    /// The Importer behind its licence check (ImporterBehindTheLicenceCheck) with what the first poll also gives its
+    /// resume of waiting batches: the workflows' database ids, the accounts of this service (every enabled account, as
+    /// ActivatedAccounts -1) and the poll's token source (_cts).
+    /// </summary>
+    private Importer EngineThatResumes(List<string> messages)
+    {
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
+            {
+                workflow.IdDb = db.Workflows.FirstOrDefault(w => w.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
+            }
+        }
+        foreach (var account in CoreSettings.AccountList.Where(p => p.Enabled))
+        {
+            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
+        }
+        SetField(importer, "_cts", new CancellationTokenSource());
+        return importer;
+    }
+
+    /// <summary>
     /// The engine's resume of the batches handed back, then what it left: the process moved into the statistics
     /// and the invoice xml of the sample's export.
     /// </summary>
@@ -203,7 +226,7 @@ public partial class CoreImportTests
     {
         ActivateSampleProject();
         var messages = new List<string>();
-        var importer = ImporterBehindTheLicenceCheck(messages);
+        var importer = EngineThatResumes(messages);
         ZoneSelector.GetRecognitionSettings += () => new List<SettingsProfile>();
         var settings = new ZoneSelectionSettings
         {
@@ -255,7 +278,7 @@ public partial class CoreImportTests
     {
         ActivateSampleProject();
         var messages = new List<string>();
-        var importer = ImporterBehindTheLicenceCheck(messages);
+        var importer = EngineThatResumes(messages);
         var rule = new ValidationRuleRegex { Id = Guid.NewGuid(), ProjectId = SampleConfigId, Name = "InvoiceNumberFormat", ErrDescription = "Not an invoice number", Patterns = { new Pattern { Enabled = true, SearchPattern = @"^\d{4}-\d{4}$" } } };
         lock (ValidationRulesCollection.RegexValidationRules) ValidationRulesCollection.RegexValidationRules.Add(rule);
         var settings = new ValidationSettings { Id = Guid.NewGuid(), Name = "Invoice", ProjectId = SampleConfigId, InvalidValidationAction = InvalidValidationActions.SendToValidationModule };
@@ -328,7 +351,7 @@ public partial class CoreImportTests
     {
         ActivateSampleProject();
         var messages = new List<string>();
-        var importer = ImporterBehindTheLicenceCheck(messages);
+        var importer = EngineThatResumes(messages);
         var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = SampleConfigId, InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "" };
         var (workflow, step) = InsertStep(ActivityTypes.DocReview, settings, ProfilesCollection.DocReviewSettingsProfiles);
         // A letter keeps the invoice number that the sample's export names its file after.

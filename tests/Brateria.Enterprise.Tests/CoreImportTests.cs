@@ -98,8 +98,7 @@ public partial class CoreImportTests : IDisposable
     /// - the project's database settings name this test's database (the sample keeps no connection string);
     /// - ValidateLicense: the licence file's remaining volume as LicenseSettings reads it (DocInitCnt, ProcessInitCnt) and
     ///   the server it licenses (LicenseSettings.ServerId, the ServerGuid of this machine's Services row);
-    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts) and
-    ///   its token source (_cts).
+    /// - the first poll's database lines (SynchronizeDatabase, the service id and settings, the mapped accounts).
     /// </summary>
     private Importer ImporterBehindTheLicenceCheck(List<string> messages)
     {
@@ -131,17 +130,6 @@ public partial class CoreImportTests : IDisposable
         importer.ActiveServiceSettings.IsProcessNewObjects = true;
         importer.ActiveServiceSettings.IsProcessPendingBatches = true;
         importer.ActiveServiceSettings.IsProcessPendingRuleMatching = true;
-        // The workflows' database ids and the accounts of this service (every enabled account, as ActivatedAccounts -1).
-        var workflows = helper.GetWorkflowsByProject(importer.BaseSettings.DataBaseSettings, Global.ActiveProjectId);
-        foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
-        {
-            workflow.IdDb = workflows.FirstOrDefault(p => p.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
-        }
-        foreach (var account in CoreSettings.AccountList.Where(p => p.Enabled))
-        {
-            importer.ActiveServiceSettings.MappedActivatedAccountIds.Add(account.IdDb, account.Id);
-        }
-        SetField(importer, "_cts", new CancellationTokenSource());
         return importer;
     }
 

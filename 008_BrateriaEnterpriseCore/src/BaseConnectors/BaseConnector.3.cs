@@ -144,7 +144,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     // after that step, the one it was handed over at. Validation resumes after the
                     // first manual-validation-like activity. First throws if the workflow has none.
                     var activityContainerResumeValidation = docProcess.SelectedWorkflow.Activities.FirstOrDefault(a => a.Id == docProcess.CurrentActivityId && a.ActivityType is ActivityTypes.ZoneSelection or ActivityTypes.DocReview)
-                        ?? docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType is ActivityTypes.ManualValidation or ActivityTypes.AndLogic or ActivityTypes.ValidationConditional);
+                        ?? docProcess.SelectedWorkflow.Activities.First(a => a.ActivityType is ActivityTypes.Validation or ActivityTypes.Condition);
                     docProcess.NextActivityId = activityContainerResumeValidation.SingleEndPoint.TargetId;
                 }
             }

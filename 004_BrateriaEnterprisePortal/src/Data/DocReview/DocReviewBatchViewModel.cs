@@ -1359,7 +1359,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
                 if (DocProcess != null)
                 {
                     // Need to notify any registered scripts of the batch being deleted.
-                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Deleted) || ignoreScriptError)
+                    if (ScriptEventHelper.ProcessBatchClosed(_docProcess, Settings.Name, ActivityStates.Delete) || ignoreScriptError)
                     {
                         if (moveToProcessedFolder && Directory.Exists(CurrentExternalObjectPath))
                         {
