@@ -1,4 +1,5 @@
 using System.Reflection;
+using Brateria.Enterprise.Activities.Classification.Settings;
 using Brateria.Enterprise.Activities.DocReview;
 using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
@@ -218,7 +219,9 @@ public partial class CoreImportTests
         using var db = new SqlDbContext { ConnString = _connection };
         Assert.True(!db.Processes.Any(), string.Join("\n", messages));
         Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
-        Assert.Contains($"<InvoiceNumber>{invoiceNumber}</InvoiceNumber>", File.ReadAllText(Path.Combine(Out, invoiceNumber + ".xml")));
+        var xml = Path.Combine(Out, invoiceNumber + ".xml");
+        Assert.True(File.Exists(xml), string.Join("\n", messages));
+        Assert.Contains($"<InvoiceNumber>{invoiceNumber}</InvoiceNumber>", File.ReadAllText(xml));
     }
 
     [Fact]
@@ -322,6 +325,8 @@ public partial class CoreImportTests
             provider.GetRequiredService<IDbContextFactory<SqlDbContext>>(), provider.GetRequiredService<ProjectManager>(), new List<FilterCondition>()), provider, messages);
         await page.LoadBatch(processId);
         Assert.True(page.DocProcess != null, string.Join("\n", messages));
+        // The page's fields leave the project's own form templates as they are (each load once added a tab to the batch form).
+        Assert.Empty(page.FieldsViewModel.Settings.BatchTemplate.Tabs);
         var field = page.FieldsViewModel.Fields.Single(p => p.Name == "InvoiceNumber");
         Assert.False(field.IsValid);
         Assert.Equal("Not an invoice number", field.ErrDescription);
@@ -333,7 +338,10 @@ public partial class CoreImportTests
         Assert.True(field.IsValid);
         await page.BatchClose(false, "validated");
         Assert.Equal("Confirm_BatchCloseFailed_Invalid", messages.Last());
+        var regions = new List<ViewRegions>();
+        page.StateHasChanged = regions.Add;
         page.FieldsViewModel.ExecuteLookup(page.FieldsViewModel.Settings.DocumentTemplate.Tabs[0].Items.OfType<ValidationFormLookupButton>().Single());
+        Assert.Contains(ViewRegions.LookupDialog, regions);
         var dialog = page.LookupDialog;
         var row = Assert.Single(dialog.ExecuteLookup(dialog.InitialValues));
         page.FieldsViewModel.ExecuteLookupDatabaseClosed(new SCLookupResult(dialog.ColumnHeaders.Select((column, i) => (column.BindingName, row.Results[i])).ToDictionary()));
@@ -354,11 +362,19 @@ public partial class CoreImportTests
         var importer = EngineThatResumes(messages);
         var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = SampleConfigId, InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "" };
         var (workflow, step) = InsertStep(ActivityTypes.DocReview, settings, ProfilesCollection.DocReviewSettingsProfiles);
-        // A letter keeps the invoice number that the sample's export names its file after.
-        var letter = new DocumentType("Letter") { AssignedFields = { new ExtractionField { Name = "InvoiceNumber" } } };
+        // The document types come from the classification that ran before the review (the page's groups are those of the
+        // batch's processed classifications). A letter has the sample's invoice number field, which the page extracts again
+        // when the type is chosen and which the sample's export names its file after.
+        var extraction = (ExtractionSettings)ProfilesCollection.ExtractionSettingsProfiles.Single(p => p.Id == workflow.Activities.Single(a => a.ActivityType == ActivityTypes.Extraction).ActivitySettingsId);
+        var letter = new DocumentType("Letter") { DocumentTypeFields = { new DocumentTypeField(extraction.ExtractionFields.Single(p => p.Name == "InvoiceNumber"), new ValidationField { Name = "InvoiceNumber" }) } };
+        var classification = new ClassificationSettings { Id = Guid.NewGuid(), Name = "Post", ProjectId = SampleConfigId, DocumentTypes = { letter } };
+        ProfilesCollection.ClassificationSettingsProfiles.Add(classification);
         var processId = BatchLeftByTheStep(importer, workflow, step, "2024-0013", (batch, id) =>
         {
-            batch.AssignableDocumentTypes.Add(letter);
+            // What the classification leaves: its id, and its types among those the batch's export may assign (the document
+            // itself is still unclassified).
+            batch.ProcessedClassificationIds.Add(classification.Id);
+            batch.AssignableDocumentTypes = [.. batch.AssignableDocumentTypes, letter];
             new DocReviewer(new Progress<ProgressMessage>(), id, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
         });
         using var provider = PortalServices(importer);
@@ -371,8 +387,15 @@ public partial class CoreImportTests
         Assert.Single(page.Documents);
 
         var processFile = page.CurrentExternalObjectPath;
-        page.ReclassifyDoc(letter.Id);
-        await page.EnterKeyPressed();
+        // The operator picks the letter in the group's type tree (DocTypesContainer: the type, then the focus on its first
+        // field); the page extracts the letter's invoice number again, which the operator confirms with Enter in its box.
+        Assert.DoesNotContain(page.CurrentDocument.Document.DocumentTypes, p => p.Name == "Letter");
+        var group = Assert.Single(page.TypeGroups);
+        page.ReclassifyDoc(group.Group.Id, group.TreeDocTypes.Single(p => p.Text == "Letter").Id);
+        var invoiceNumber = page.FieldsViewModel.SelectedField = page.FieldsViewModel.Fields.First();
+        Assert.Equal(("InvoiceNumber", "2024-0013"), (invoiceNumber.Name, invoiceNumber.Value));
+        invoiceNumber.IsModified = true;
+        await invoiceNumber.ValidateField(page.DocProcess, true);
         await page.BatchClose(false, "reviewed");
         Assert.Contains(Crypto.DeserializeDocProcess<BaseDocumentProcess>(processFile).Attachments.Single().DocumentTypes, p => p.Name == "Letter");
 

@@ -246,7 +246,9 @@ public partial class DocReviewBatchModel : CompBase<ZoneSelectionBatch>
                         break;
                     }
                 case ViewRegions.Dialogs:
-                    this.StateHasChanged();
+                    // The view model also asks from the thread pool (the batch is loaded there), so the
+                    // render goes through the renderer's dispatcher.
+                    await this.InvokeAsync(this.StateHasChanged);
                     break;
                 case ViewRegions.Zones:
                     await this.JSRuntime.InvokeVoidAsync("refreshCanvasZones",
@@ -261,7 +263,7 @@ public partial class DocReviewBatchModel : CompBase<ZoneSelectionBatch>
                     await this.JSRuntime.InvokeVoidAsync("canvasFunctions.zoomFocus", []);
                     break;
                 case ViewRegions.All:
-                    this.StateHasChanged();
+                    await this.InvokeAsync(this.StateHasChanged);
                     break;
                 default:
                     break;

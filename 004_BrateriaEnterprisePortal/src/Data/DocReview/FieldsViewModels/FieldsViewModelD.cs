@@ -503,6 +503,8 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                 BaseParent.LookupDialog = dialog;
                 BaseParent.IsLookupVisible = true;
                 BaseParent.LookupDialogOrigin = LookupDialogOrigins.Database;
+                // The page's lookup dialog is told, as for a rule's lookup: it slides in and runs the instant search.
+                BaseParent.StateHasChanged?.Invoke(ViewRegions.LookupDialog);
             }
             catch (Exception)
             {

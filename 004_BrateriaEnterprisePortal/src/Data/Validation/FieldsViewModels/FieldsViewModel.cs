@@ -126,7 +126,8 @@ public class FieldsViewModel : BaseFieldsViewModel
 
         var valFields = FieldType == FieldTypes.Batch ? Settings.BatchValFields : Settings.DocumentValFields;
 
-        var template = FieldType == FieldTypes.Batch ? Settings.BatchTemplate : Settings.DocumentTemplate.Clone();
+        // A copy of the project's form, batch or document, so that the tab added below stays on this page.
+        var template = (FieldType == FieldTypes.Batch ? Settings.BatchTemplate : Settings.DocumentTemplate).Clone();
         // An empty tab is appended after the saved ones. Its index, Tabs.Count - 1, is the tab
         // selected first below. It has no items, so it only advances tabIDX.
         template.Tabs.Add(new ValidationFormTab());
@@ -631,6 +632,8 @@ public class FieldsViewModel : BaseFieldsViewModel
             BaseParent.LookupDialog = lookupDialog;
             BaseParent.IsLookupVisible = true;
             BaseParent.LookupDialogOrigin = LookupDialogOrigins.Database;
+            // The page's lookup dialog is told, as for a rule's lookup: it slides in and runs the instant search.
+            BaseParent.StateHasChanged?.Invoke(ViewRegions.LookupDialog);
         }
         catch (Exception)
         {

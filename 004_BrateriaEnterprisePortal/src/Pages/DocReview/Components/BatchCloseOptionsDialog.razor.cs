@@ -21,8 +21,9 @@ public class BatchCloseOptionsDialogD : ComponentBase
     __builder.AddComponentParameter(3, "OnClose", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback>(EventCallback.Factory.Create((object)this, (Action) (() =>
     {
     // Hides the dialog but keeps the view model, so the chosen option and note are still there if
-    // it is shown again.
-    ViewModel.BatchCloseOptionsDialogVm.IsVisible = false;
+    // it is shown again. Cancel has already dropped the view model when the dialog reports its close.
+    if (ViewModel.BatchCloseOptionsDialogVm != null)
+        ViewModel.BatchCloseOptionsDialogVm.IsVisible = false;
     }))));
     __builder.AddAttribute(4, "ChildContent", (RenderFragment) (__builder2 =>
     {
