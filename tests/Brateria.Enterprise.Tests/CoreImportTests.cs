@@ -322,7 +322,7 @@ public partial class CoreImportTests : IDisposable
         var ocf = Path.Combine(ProjectFolder, "Sample.ocf");
         File.WriteAllText(ocf, File.ReadAllText(ocf).Replace("<IsApiVisible>False</IsApiVisible>", "<IsApiVisible>True</IsApiVisible>"));
         var messages = new List<string>();
-        var importer = ImporterBehindTheLicenceCheck(messages);
+        var importer = EngineThatResumes(messages);
 
         // A portal user whose role grants the import module on every project, account and workflow.
         using var services = PortalTests.PortalServices(_connection);
@@ -359,15 +359,7 @@ public partial class CoreImportTests : IDisposable
         var processId = await page.CommitProcess();
         Assert.True(processId > 0);
 
-        // The engine's next poll resumes the batches waiting for this service (Importer.ResumeProcesses), with the first
-        // poll's mapping of the workflows to their database rows.
-        using (var db = new SqlDbContext { ConnString = _connection })
-        {
-            foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
-            {
-                workflow.IdDb = db.Workflows.FirstOrDefault(w => w.ObjectGuid == workflow.Id)?.Id ?? workflow.IdDb;
-            }
-        }
+        // The engine's next poll resumes the batches waiting for this service (Importer.ResumeProcesses).
         typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
 
         // One batch of two documents: the workflow's export writes the batch to one xml named after its first invoice.

@@ -23,8 +23,6 @@ using Brateria.Enterprise.Portal.Security;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Structures.DbContexts;
 using Serilog;
-using Telerik.Blazor.Components.Navigation;
-using Telerik.Blazor.Data;
 
 namespace Brateria.Enterprise.Portal.Pages;
 
@@ -248,7 +246,9 @@ public partial class DocReviewBatchModel : CompBase<ZoneSelectionBatch>
                         break;
                     }
                 case ViewRegions.Dialogs:
-                    this.StateHasChanged();
+                    // The view model also asks from the thread pool (the batch is loaded there), so the
+                    // render goes through the renderer's dispatcher.
+                    await this.InvokeAsync(this.StateHasChanged);
                     break;
                 case ViewRegions.Zones:
                     await this.JSRuntime.InvokeVoidAsync("refreshCanvasZones",
@@ -263,7 +263,7 @@ public partial class DocReviewBatchModel : CompBase<ZoneSelectionBatch>
                     await this.JSRuntime.InvokeVoidAsync("canvasFunctions.zoomFocus", []);
                     break;
                 case ViewRegions.All:
-                    this.StateHasChanged();
+                    await this.InvokeAsync(this.StateHasChanged);
                     break;
                 default:
                     break;
