@@ -16,7 +16,7 @@ namespace Brateria.Enterprise.Designer
             try
             {
                 // Runs before App is constructed, ahead of any WPF startup code.
-                Brateria.Enterprise.Common.VcRuntimePreloader.LoadSystemRuntime();
+                VcRuntimePreloader.LoadSystemRuntime();
 
                 _app = new App();
                 _app.InitializeComponent();

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Xml;
 using Brateria.Enterprise.ConfigCli;
-using Brateria.Enterprise.Core.Services;
 using Brateria.Enterprise.Core.Settings;
 
 namespace Brateria.Enterprise.Designer.Helper_Classes;

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
-using Brateria.Enterprise.Activities.Extraction.ViewModels;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;

@@ -17,6 +17,7 @@ using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
+using ProjectReferencesDialog = Brateria.Enterprise.Designer.ViewModels.Dialogs.ProjectReferencesDialog;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels;
 using Brateria.Enterprise.Designer.Views;
 using Brateria.Enterprise.Designer.Views.Dialogs;

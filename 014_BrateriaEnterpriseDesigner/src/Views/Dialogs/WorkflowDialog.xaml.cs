@@ -1,11 +1,4 @@
-using Brateria.Enterprise.Common.UI.Activities.Base;
-using Brateria.Enterprise.Common.UI.Gui.ViewModels;
-using Brateria.Enterprise.Core.Activities;
-using Brateria.Enterprise.Core.Workflows;
-using Brateria.Enterprise.Designer.Commands;
-using Brateria.Enterprise.Designer.ViewModels.Base;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
-using Brateria.Enterprise.Designer.ViewModels.Workflows;
 using Telerik.Windows.Controls;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Core.Contracts.Data;
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows;

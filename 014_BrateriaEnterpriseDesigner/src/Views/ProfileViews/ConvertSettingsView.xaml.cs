@@ -4,8 +4,6 @@ using System.Windows.Input;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ConvertSettingsViewModels;
-using Brateria.Enterprise.Review;
-using Brateria.Enterprise.Serialization.Rules;
 using Telerik.Windows.Controls;
 
 namespace Brateria.Enterprise.Designer.Views.ProfileViews

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Core.Contracts.Data;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.DocReviewSettingsViewModels;
 using System;

@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.Model.Collections;
-using Brateria.Enterprise.Common.ViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Telerik.Windows.Controls.GridView;
 

@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using Brateria.Enterprise.Designer.ViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RoutingSettingsViewModels;
 
 namespace Brateria.Enterprise.Designer.Views.ProfileViews
 {

@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RoutingSettingsViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.SortViewModels;
 using System.Windows;
 using System.Windows.Controls;

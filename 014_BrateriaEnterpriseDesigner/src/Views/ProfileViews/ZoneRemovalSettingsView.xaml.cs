@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ValidationSettingsViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ZoneRemoval;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,9 +1,5 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization.ProfileValidatorDefinitions;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.FieldTreeHelper;
-using Brateria.Enterprise.Designer.Logic;
-using Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRuleViewModels;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

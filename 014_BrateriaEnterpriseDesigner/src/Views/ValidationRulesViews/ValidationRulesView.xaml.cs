@@ -1,10 +1,6 @@
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Serialization.ProfileValidatorDefinitions;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.FieldTreeHelper;
 using Telerik.Windows.Controls.GridView;
-using Brateria.Enterprise.Designer.Logic;
-using Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRuleViewModels;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,6 +1,5 @@
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.Logic;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels;
 using System;
 using System.Windows;

@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text;
-using Brateria.Enterprise.Common.UI.Enumerations;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.ViewModels.Dialogs.ProjectReferencesDialog.Fusion;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 

@@ -8,15 +8,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
     using Telerik.Windows.Data;
     using Microsoft.Win32;
     using Common.UI.Gui;
-    using Common.UI.Utils;
     using Core.Settings;
     using Common.Interfaces;
     using Common;
-    using Settings;
     using System.IO;
     using Activities.Extraction.Settings;
     using TestSuite;
-    using Common.Serialization;
     using MainViewModels;
 
     public class TestSuiteDialogViewModel : ViewModelBase

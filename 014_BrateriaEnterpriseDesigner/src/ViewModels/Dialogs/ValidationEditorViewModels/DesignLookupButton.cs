@@ -2,7 +2,6 @@ using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
 using System.Collections.Generic;
-using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields.ValidationFormItems;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.IO;

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
-using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields.ValidationFormItems;
 using Brateria.Enterprise.Common.UI.Gui;
 
 namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewModels

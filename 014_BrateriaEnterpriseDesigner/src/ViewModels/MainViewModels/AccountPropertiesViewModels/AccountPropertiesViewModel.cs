@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.FileSanitizer;
+using static Brateria.Enterprise.Common.FileSanitizer;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Properties;

@@ -6,7 +6,6 @@ using System.Windows;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Designer.Models;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.AccountPropertiesViewModels;

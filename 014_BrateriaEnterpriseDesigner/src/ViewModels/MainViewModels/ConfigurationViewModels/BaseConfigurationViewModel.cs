@@ -12,8 +12,6 @@ using Brateria.Enterprise.Designer.Interfaces;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.AccountsViewModels;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ActivityViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ConditionViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Structures;

@@ -3,7 +3,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.Utils;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Helper_Classes;

@@ -4,7 +4,6 @@ using Telerik.Windows.Data;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.UI.ObservableObjects;
 using System.Windows;
 using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Common.Structures;
@@ -13,9 +12,7 @@ using System.Windows.Ink;
 using Brateria.Enterprise.Designer.Properties;
 using Point = System.Windows.Point;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.BarcodeSettingsViewModels;
-using Brateria.Enterprise.Common.Configuration;
 using Microsoft.Extensions.Configuration;
-using Brateria.Enterprise.Recognition.Contracts;
 using Telerik.Windows.Diagrams.Core;
 using System.Windows.Controls;
 

@@ -11,7 +11,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.CustomProgressWindows;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
@@ -22,7 +21,6 @@ using Telerik.Windows.Data;
 using Telerik.Windows.Controls;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Scripting;
-using Brateria.Enterprise.UI.UserControls.Mainpages;
 using Color = System.Windows.Media.Color;
 using ColorConverter = System.Windows.Media.ColorConverter;
 

@@ -3,11 +3,7 @@ using System.Linq;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Designer.Attributes;
-using Brateria.Enterprise.Designer.ViewModels.FileControlViewModels;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels;
-using Brateria.Enterprise.Interfaces;
-using Brateria.Enterprise.Recognition.Contracts.Models;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 

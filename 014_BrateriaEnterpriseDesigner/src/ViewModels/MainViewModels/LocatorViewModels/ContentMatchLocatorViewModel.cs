@@ -6,7 +6,6 @@ using System.Windows;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators.ContentMatch;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;

@@ -12,7 +12,6 @@ using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrSettingsViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.RedactSettingsViewModels;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using Common = Brateria.Enterprise.Common;

@@ -12,7 +12,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.UI.Helpers;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;

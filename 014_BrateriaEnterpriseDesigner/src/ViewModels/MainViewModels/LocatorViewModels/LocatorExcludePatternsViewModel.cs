@@ -9,8 +9,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using Telerik.Windows.Data;
-using Brateria.Enterprise.Designer.ViewModels.GUIViewModels;
-using Brateria.Enterprise.Designer.References;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 

@@ -7,7 +7,6 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;
 using System.Collections.Generic;
 using System.Linq;
-using Brateria.Enterprise.Designer.ViewModels.GUIViewModels;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 

@@ -22,9 +22,6 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.Properties;
-using Brateria.Enterprise.Designer.Views.TabDocuments.LocatorTabs;
-using Brateria.Enterprise.Designer.Views.TabDocuments.ValidationTabs;
-using Brateria.Enterprise.Extensions;
 
 using Telerik.Windows.Controls;
 

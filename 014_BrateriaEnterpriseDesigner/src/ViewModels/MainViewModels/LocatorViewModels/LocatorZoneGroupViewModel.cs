@@ -78,9 +78,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     _availableFieldsList = new RadObservableCollection<IZoneLocatorItem>();
                     // Built once on first read. It leaves out the group's own field and every
                     // field whose id is already assigned.
-                    foreach (var field in _fieldsList.Where(p => p != Field && !Field.FieldIds.Any(q => q.Equals(p.Id))))
+                    foreach (var @field in _fieldsList.Where(p => p != Field && !Field.FieldIds.Any(q => q.Equals(p.Id))))
                     {
-                        _availableFieldsList.Add(field);
+                        _availableFieldsList.Add(@field);
                     }
                 }
                 return _availableFieldsList;

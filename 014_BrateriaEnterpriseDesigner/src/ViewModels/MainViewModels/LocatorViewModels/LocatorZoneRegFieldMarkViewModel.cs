@@ -3,7 +3,6 @@ using System.Threading;
 using Brateria.Enterprise.Activities.Recognition.Engines;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Tools;
 using Brateria.Enterprise.Common.UI;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Telerik.Windows.Controls;

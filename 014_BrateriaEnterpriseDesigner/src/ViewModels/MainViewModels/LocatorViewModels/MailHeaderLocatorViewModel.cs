@@ -15,7 +15,6 @@ using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
-using Brateria.Enterprise.Designer.Views.ProgressViews;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrSettingsViewModels;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;

@@ -10,14 +10,11 @@ using System.Windows;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
-using Brateria.Enterprise.Common.Structures.Ocr;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Designer.Commands;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
-using Brateria.Enterprise.Designer.ViewModels.Templates;
 using Brateria.Enterprise.Common.UI.Gui;
 using Telerik.Windows.Data;
 

@@ -120,10 +120,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                 {
                     // Names compare case-insensitively. When two locator fields share a name, only
                     // the later one stays in the view list.
-                    var field = _fields.FirstOrDefault(p => p.Name.ToLower().Equals(locatorField.Name.ToLower()));
-                    if (field != null)
+                    var @field = _fields.FirstOrDefault(p => p.Name.ToLower().Equals(locatorField.Name.ToLower()));
+                    if (@field != null)
                     {
-                        _fields.Remove(field);
+                        _fields.Remove(@field);
                         _fields.Add(new LocatorTrainableFieldViewModel(locatorField, TrainableLocator.Fields, this));
                     }
                     else

@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.Utils;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.Views.Dialogs;
 using Telerik.Windows.Controls;

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Brateria.Enterprise.Activities.Validation.Interfaces.ValidationRuleAPIs;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;

@@ -4,7 +4,6 @@ using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.Utils;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
 using Brateria.Enterprise.Designer.Views.Dialogs;

@@ -9,7 +9,6 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Settings.ActivityConditions;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
-using Brateria.Enterprise.Designer.ViewModels.Properties.Settings;
 using Brateria.Enterprise.Designer.Views.Dialogs;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.Diagrams;
@@ -18,7 +17,6 @@ using Telerik.Windows.Data;
 using Telerik.Windows.Diagrams.Core;
 using Brateria.Enterprise.Activities.Condition.Settings;
 using Brateria.Enterprise.Activities.Classification.Settings;
-using Brateria.Enterprise.Designer.Views.SubViews;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
 {

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.UI.Gui.BaseMessages;
 
 namespace Brateria.Enterprise.Designer.Views.ProfileViews.ExportViews;
 

@@ -11,7 +11,7 @@ using Brateria.Enterprise.Designer.Views.Dialogs;
 using Brateria.Enterprise.Scripting;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
-using static Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
+using Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
 
 namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTypeViewModel.FileConnection;
 public class TriggerScriptViewModel : FileImportTypeViewModel

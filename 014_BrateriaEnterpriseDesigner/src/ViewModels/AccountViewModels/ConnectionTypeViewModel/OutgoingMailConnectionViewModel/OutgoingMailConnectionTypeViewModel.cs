@@ -1,5 +1,5 @@
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Designer.Interfaces;
+using Brateria.Enterprise.Common.UI.Gui;
 using Telerik.Windows.Controls;
 using Brateria.Enterprise.Activities.MailNotification.Settings;
 

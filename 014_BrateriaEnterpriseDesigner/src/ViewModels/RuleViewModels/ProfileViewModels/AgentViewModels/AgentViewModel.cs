@@ -4,7 +4,6 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ConfigViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using System;
 

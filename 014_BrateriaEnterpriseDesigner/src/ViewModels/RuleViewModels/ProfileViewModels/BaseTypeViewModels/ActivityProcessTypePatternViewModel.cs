@@ -2,7 +2,6 @@ using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Patterns;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Designer.ViewModels.PatternLabVM;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsViewModels.PatternTreeViewModels;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;

@@ -3,7 +3,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsViewModels.PatternTreeViewModels;
 

@@ -1,5 +1,4 @@
 using System;
-using Brateria.Enterprise.Common.Extensions;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
 

@@ -4,7 +4,6 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Windows;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.BusinessRules;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI;
 using Brateria.Enterprise.Common.UI.Gui;

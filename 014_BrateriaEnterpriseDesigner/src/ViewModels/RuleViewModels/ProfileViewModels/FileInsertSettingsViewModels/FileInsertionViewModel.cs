@@ -7,7 +7,6 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.BaseTypeViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ClassificationViewModels.PatternTreeViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ClassificationViewModels.PatternTreeViewModels.PatternRecognitionViewModels;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.FileInsertion.Settings.FileInsertionType;
 using Brateria.Enterprise.Activities.FileInsertion.Settings.DownloadType;

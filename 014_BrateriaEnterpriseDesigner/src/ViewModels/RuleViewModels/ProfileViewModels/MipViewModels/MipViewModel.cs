@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Activities.Mip;
-using Brateria.Enterprise.Activities.Mip.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;

@@ -6,11 +6,9 @@ using Telerik.Windows.Controls;
 using Brateria.Enterprise.Activities.Archive.Settings;
 using Brateria.Enterprise.Activities.Scripting.Settings;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Common.Invokers;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Designer.Properties;
-using Brateria.Enterprise.Designer.Utilities;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.ViewModels.MainViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow;
@@ -22,7 +20,6 @@ using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.Z
 using Brateria.Enterprise.Scripting;
 using System.Windows;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Core.Utilities;
 using Brateria.Enterprise.Activities.MailNotification.Settings;
 using Brateria.Enterprise.Common.Structures;
 

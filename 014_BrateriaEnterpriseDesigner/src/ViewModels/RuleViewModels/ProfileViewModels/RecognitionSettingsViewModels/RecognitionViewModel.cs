@@ -18,7 +18,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Brateria.Enterprise.Core.Helpers;
 using Brateria.Enterprise.Common.Structures;
 using System.Text;
 using Brateria.Enterprise.Common;

@@ -69,9 +69,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 }
                 _fields.SuspendNotifications();
                 _fields.Clear();
-                foreach(SortField field in Settings.Fields)
+                foreach(SortField @field in Settings.Fields)
                 {
-                    _fields.Add(new SortFieldViewModel(field, Settings.Fields, this));
+                    _fields.Add(new SortFieldViewModel(@field, Settings.Fields, this));
                 }
                 _fields.ResumeNotifications();
                 return _fields;

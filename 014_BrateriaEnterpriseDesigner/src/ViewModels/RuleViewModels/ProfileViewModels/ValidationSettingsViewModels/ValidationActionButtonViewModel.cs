@@ -8,18 +8,11 @@ using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Common.UI;
 using Brateria.Enterprise.Common.Settings;
-using Brateria.Enterprise.Common.UI.Gui.FileDialogBrowse;
-using Brateria.Enterprise.Common.UI.Gui.FolderBrowse;
-using Brateria.Enterprise.Common.UI.Gui.ZoomSelect;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
-using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.WorkflowViewModels;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
-using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters.FormatterOptions;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
-using Brateria.Enterprise.Activities.Validation.Settings.ValidationMessages;
-using Brateria.Enterprise.Common.Enums;
 using Brateria.Enterprise.Common.Interfaces;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ValidationSettingsViewModels

@@ -19,7 +19,6 @@ using Brateria.Enterprise.Designer.ViewModels.MainViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow;
 using Brateria.Enterprise.Designer.Views.Dialogs;
-using Brateria.Enterprise.Designer.Views.Dialogs.ValidationEditor;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.UI.ViewModels;
 using Telerik.Windows.Controls;

@@ -141,8 +141,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
 
                         if (Pattern.PatternTypeObject is PatternTypeField)
                         {
-                            var field = Pattern.PatternTypeObject as PatternTypeField;
-                            return "ExtractionField: " + field.ExtractionFieldName + (field.Formatter != null ? $" - Fmt: {field.Formatter.Name}" : "") + " - Val: " + (field.ValidationRule != null ? $"{field.ValidationRule.Name}" : "Undefined");
+                            var @field = Pattern.PatternTypeObject as PatternTypeField;
+                            return "ExtractionField: " + @field.ExtractionFieldName + (@field.Formatter != null ? $" - Fmt: {@field.Formatter.Name}" : "") + " - Val: " + (@field.ValidationRule != null ? $"{@field.ValidationRule.Name}" : "Undefined");
                         }
 
                         if (Pattern.PatternTypeObject is PatternTypeOrigin)

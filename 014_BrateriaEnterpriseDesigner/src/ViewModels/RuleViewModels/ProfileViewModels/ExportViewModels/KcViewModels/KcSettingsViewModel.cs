@@ -10,14 +10,11 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
-using Brateria.Enterprise.Common.UI.GuiHelper;
 using Brateria.Enterprise.Activities.ExportKc.Settings;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Microsoft.Win32;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Activities.ExportKc.Exceptions;
-using Brateria.Enterprise.Common.Helper_Classes;
-using Brateria.Enterprise.Common.Structures.Script;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Telerik.Windows.Data;
 

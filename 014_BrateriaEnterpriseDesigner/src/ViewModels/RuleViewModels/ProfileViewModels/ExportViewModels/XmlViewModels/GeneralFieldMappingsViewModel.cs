@@ -63,9 +63,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 						// Suspending turns the per-item adds into a single notification on resume.
 						fieldLinks.SuspendNotifications();
 						fieldLinks.Clear();
-						foreach (var field in ContentType.FieldLinks)
+						foreach (var @field in ContentType.FieldLinks)
 						{
-							fieldLinks.Add(new FieldLinkViewModel(field));
+							fieldLinks.Add(new FieldLinkViewModel(@field));
 						}
 						fieldLinks.ResumeNotifications();
 					}
