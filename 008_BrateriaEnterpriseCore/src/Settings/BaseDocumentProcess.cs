@@ -1164,6 +1164,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 					return iContainer as ActivityContainer;
 				}
 			case ActivityTypes.CompletionProcessed:
+			case ActivityTypes.Ignore:
 				return iContainer as ActivityContainer;
 			case ActivityTypes.RuleCondition:
 				// Rules chain until an Activity or Termination container is reached; each rule
@@ -1196,6 +1197,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 						checkedRulesRes = (checkedRulesTemp, iCont as ActivityContainer);
 						break;
 					case ActivityTypes.CompletionProcessed:
+					case ActivityTypes.Ignore:
 						checkedRulesRes = (checkedRulesTemp, iCont as ActivityContainer);
 						break;
 					case ActivityTypes.RuleCondition:

@@ -96,7 +96,7 @@ public class Rulesflow : IRulesflow
             {
                 switch (act.ActivityType)
                 {
-                    case ActivityTypes.Condition:
+                    case ActivityTypes.RuleCondition:
                         // A null settings object counts as default.
                         if (act.ActivitySettings?.IsDefault ?? true)
                         {

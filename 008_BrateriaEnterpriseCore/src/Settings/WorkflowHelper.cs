@@ -194,6 +194,20 @@ namespace Brateria.Enterprise.Core.Settings
             return true;
         }
 
+        // Converts the flow to a Dossier Manager flow. Its batches come from the dossier manager and
+        // report back to it: no result zip is made for them (a process with an external id gets
+        // none), a failed batch waits to be reprocessed, which takes stored batch states (and so no
+        // working folder optimization), and a document in error fails its batch instead of being
+        // left out.
+        public static void ConvertFlowToDossierManager(Workflow workflow)
+        {
+            workflow.WorkflowType = WorkflowType.DossierManager;
+            workflow.ProcessResultPath = string.Empty;
+            workflow.StoreBatchStates = true;
+            workflow.OptimizeWorkingFolder = false;
+            workflow.IgnoreErrorDocuments = false;
+        }
+
         private static IActivityContainer GetRecognitionActivityToKeep(Workflow workflow, IActivityContainer zoneSelection)
         {
             var recognitionActivities = workflow.Activities.Where(a => a.ActivityType == ActivityTypes.Recognition).ToList();
