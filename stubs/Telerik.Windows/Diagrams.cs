@@ -492,6 +492,12 @@ namespace Telerik.Windows.Controls
             return bounds;
         }
 
+        /// <summary>
+        /// The bounds of the shapes. The connections (includeConnections) lie between the shapes and the shapes are not
+        /// rotated here (useRotation), so neither adds to them.
+        /// </summary>
+        public Rect CalculateEnclosingBounds(bool includeConnections, bool useRotation) => this.CalculateEnclosingBounds();
+
         /// <summary>Pans the view by the offsets.</summary>
         public void Scroll(double horizontalOffset, double verticalOffset)
         {

@@ -1,5 +1,5 @@
-// Stand-in for Telerik UI for WPF (RadPdfProcessing): fixed documents of pages written as PDF through PDFsharp, and
-// the colours and gradients of their content.
+// Stand-in for Telerik UI for WPF (RadPdfProcessing): fixed documents of pages with their images, written as PDF
+// through PDFsharp, and the colours and gradients of their content.
 using System.IO;
 using System.Windows;
 using System.Windows.Media;
@@ -11,6 +11,9 @@ namespace Telerik.Windows.Documents.Fixed.Model
     public class RadFixedPage
     {
         public Size Size { get; set; } = new Size(595, 842);
+
+        /// <summary>The images drawn on the page (FixedContentEditor.DrawImage), each at the top left.</summary>
+        internal List<(byte[] Data, double Width, double Height)> Images { get; } = new List<(byte[], double, double)>();
     }
 
     public class RadFixedDocument
@@ -19,11 +22,33 @@ namespace Telerik.Windows.Documents.Fixed.Model
     }
 }
 
+namespace Telerik.Windows.Documents.Fixed.Model.Editing
+{
+    /// <summary>Draws content on a page.</summary>
+    public class FixedContentEditor
+    {
+        private readonly RadFixedPage page;
+
+        public FixedContentEditor(RadFixedPage page)
+        {
+            this.page = page;
+        }
+
+        /// <summary>Draws the image (PNG, JPEG or BMP) in the size given.</summary>
+        public void DrawImage(Stream stream, double width, double height)
+        {
+            using var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            this.page.Images.Add((copy.ToArray(), width, height));
+        }
+    }
+}
+
 namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf
 {
     public class PdfFormatProvider
     {
-        /// <summary>Writes the document as PDF, a page of its size for each page.</summary>
+        /// <summary>Writes the document as PDF, a page of its size for each page, with the images drawn on it.</summary>
         public void Export(RadFixedDocument document, Stream output)
         {
             using var pdf = new PdfSharp.Pdf.PdfDocument();
@@ -32,6 +57,15 @@ namespace Telerik.Windows.Documents.Fixed.FormatProviders.Pdf
                 var pdfPage = pdf.AddPage();
                 pdfPage.Width = XUnit.FromPoint(page.Size.Width);
                 pdfPage.Height = XUnit.FromPoint(page.Size.Height);
+                if (page.Images.Count > 0)
+                {
+                    using var graphics = XGraphics.FromPdfPage(pdfPage);
+                    foreach (var (data, width, height) in page.Images)
+                    {
+                        using var image = XImage.FromStream(new MemoryStream(data));
+                        graphics.DrawImage(image, 0, 0, width, height);
+                    }
+                }
             }
 
             pdf.Save(output, false);
