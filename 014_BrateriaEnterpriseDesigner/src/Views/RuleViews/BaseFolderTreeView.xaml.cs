@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Brateria.Enterprise.Scripting.UI.ViewModels;
 
 namespace Brateria.Enterprise.Designer.Views.RuleViews
 {

@@ -1,3 +1,4 @@
+using System.IO;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;

@@ -1,3 +1,5 @@
+using System.Windows;
+using System.Windows.Controls;
 using Microsoft.Win32;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common.Interfaces;

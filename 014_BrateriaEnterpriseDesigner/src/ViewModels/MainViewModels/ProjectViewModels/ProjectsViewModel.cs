@@ -12,7 +12,7 @@ using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Scripting;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
-using Clipboard = System.Windows.Clipboard;
+using Clipboard = Brateria.Enterprise.Designer.Helper_Classes.DesignerClipboard;
 using MessageBox = System.Windows.MessageBox;
 using DesignerResources = Brateria.Enterprise.Designer.Properties.Resources;
 
@@ -43,7 +43,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
         #region Ctor
 
         public ProjectsViewModel(CoreSettings settings, ItemGroups itemGroup)
-            : base(true)
+            : base(true, "", null)
         {
             _settings = settings;
             _itemGroup = itemGroup;
@@ -282,7 +282,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
                     switch (_itemGroup)
                     {
                         case ItemGroups.Project:
-                            item = Clipboard.GetData(_itemGroup + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()) as Project;
+                            Clipboard.TryGetData(_itemGroup + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(), out item);
                             break;
                         default: throw new NotImplementedException("Projects group '" + _itemGroup + "' not handled");
                     }

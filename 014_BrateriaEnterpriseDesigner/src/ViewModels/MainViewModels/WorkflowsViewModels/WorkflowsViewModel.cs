@@ -38,7 +38,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.WorkflowsViewMo
         private WorkflowLineViewModel _selectedItem;
         private RadObservableCollection<WorkflowLineViewModel> _items;
 
-        public WorkflowsViewModel(CoreSettings settings, ItemGroups itemGroup) : base(true)
+        public WorkflowsViewModel(CoreSettings settings, ItemGroups itemGroup) : base(true, "", null)
         {
             Settings = settings;
             ItemGroup = itemGroup;

@@ -33,7 +33,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleFlow
 
                 switch (container.ActivityType)
                 {
-                    case ActivityTypes.Condition:
+                    case ActivityTypes.RuleCondition:
                         AddNode(new RuleConditionNode(container, Rulesflow));
                         break;
 

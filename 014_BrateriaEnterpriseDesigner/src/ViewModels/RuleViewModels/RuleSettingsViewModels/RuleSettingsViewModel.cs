@@ -102,7 +102,7 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
     private void RefreshPatterns()
     {
         // After construction, any refresh replaces the whole pattern with a fresh root
-        // (MatchLogic.And) holding one Equals ".*" child. Earlier patterns are lost.
+        // (MatchLogic.And) holding one Match ".*" child. Earlier patterns are lost.
         if (RulePatternsVm != null)
         {
             Rule.Pattern = new RulePattern(RuleApplication);
@@ -110,7 +110,7 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
 
             Rule.Pattern.Patterns.Add(new RulePattern(RuleApplication)
             {
-                MatchLogic = MatchLogic.Equals,
+                MatchLogic = MatchLogic.Match,
                 MatchObject = ".*"
             });
         }
@@ -119,8 +119,8 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
         // construction.
         RulePatternsVm = RuleApplication switch
         {
-            Applications.file => new FileRulePatternsViewModel(Rule.Pattern as RulePattern, this),
-            Applications.mail => new MailRulePatternsViewModel(Rule.Pattern as RulePattern, this),
+            Applications.FileImport => new FileRulePatternsViewModel(Rule.Pattern as RulePattern, this),
+            Applications.MailImport => new MailRulePatternsViewModel(Rule.Pattern as RulePattern, this),
             _ => RulePatternsVm,
         };
 

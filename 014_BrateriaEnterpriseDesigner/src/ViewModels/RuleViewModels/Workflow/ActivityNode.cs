@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Media.TextFormatting;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Core.Settings.ActivityConditions;

@@ -37,7 +37,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
             IgnoreUpdates = true;
             Clear();
 
-            foreach (var activity in Workflow.Activities)
+            foreach (ActivityContainer activity in Workflow.Activities)
             {
                 // This switch must stay in step with the one in DeserializeNode.
                 switch (activity.ActivityType)

@@ -542,7 +542,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
                         // Folder accounts and the AccountType value -1 return right away. This
                         // happens before the default folder is inserted below, so for them the
                         // list stays empty.
-                        if ((parentVm as AccountPropertiesViewModel).AccountType == AccountTypes.Folder ||
+                        if ((parentVm as AccountPropertiesViewModel).AccountType == AccountTypes.FileSystem ||
                             (int)(parentVm as AccountPropertiesViewModel).AccountType == -1)
                         {
                             return _mailFoldersList;
@@ -669,6 +669,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.Workflow
             // The conversion edits Workflow directly, so the properties bound to these values are
             // re-announced so the view reads them back. The graph is then rebuilt.
             WorkflowHelper.ConvertFlowToDossierManager(Workflow);
+            OnPropertyChanged("WorkflowType");
+            OnPropertyChanged("IgnoreErrorDocumentsVisibility");
             OnPropertyChanged("ProcessResultPath");
             OnPropertyChanged("StoreBatchStates");
             OnPropertyChanged("IgnoreErrorDocuments");

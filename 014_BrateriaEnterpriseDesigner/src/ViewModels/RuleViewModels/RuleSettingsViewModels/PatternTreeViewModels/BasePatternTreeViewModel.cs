@@ -50,8 +50,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         {
             get
             {
-                // Patterns that are not RulePattern report Applications.Convert.
-                return ((Pattern as RulePattern)?.PatternApplication ?? Applications.Convert);
+                // Only rule patterns have an application; the others (extraction and
+                // classification patterns) report FileImport, which nothing reads for them.
+                return ((Pattern as RulePattern)?.PatternApplication ?? Applications.FileImport);
             }
         }
 

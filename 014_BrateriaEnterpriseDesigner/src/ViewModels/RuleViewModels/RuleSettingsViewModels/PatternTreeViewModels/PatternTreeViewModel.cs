@@ -187,7 +187,7 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
     #endregion
 
     /// <summary>
-    /// A new child always starts as Include. Rule patterns also take this node's application.
+    /// A new child always starts as Match. Rule patterns also take this node's application.
     /// </summary>
     public override void AddPattern()
     {
@@ -198,7 +198,7 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
         if (pattern is RulePattern rPattern)
             rPattern.PatternApplication = PatternApplication;
             
-        pattern.SetMatchLogic(MatchLogic.Include);
+        pattern.SetMatchLogic(MatchLogic.Match);
 
         // Adding to Children also inserts the pattern into Pattern.Patterns through the collection
         // handler.
@@ -214,6 +214,21 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
         Pattern.UnStoreItems();
     }
 
+    /// <summary>
+    /// Adds the copied pattern as a new child, under a new id so that the same copy can be pasted
+    /// more than once.
+    /// </summary>
+    public override void PastePattern()
+    {
+        if (!CanPastePattern)
+            return;
+
+        var pattern = ObjectCopier.Clone(Clipboard.GetData(typeof(TPattern).ToString() + Assembly.GetExecutingAssembly().GetName().Version) as TPattern);
+        pattern.Id = Guid.NewGuid();
+        pattern.UnStoreItems();
+        Children.Add(new PatternTreeViewModel<TEnum, TPattern>(this, pattern, AllowAllPatternTypes));
+    }
+
 
     /// <summary>
     /// Requires a parent of the same generic type. The REMOVE menu item is enabled only in that
@@ -225,7 +240,7 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
     }
 
     /// <summary>
-    /// Adds one Include child per line of the chosen file, with the line as a fixed or regex match
+    /// Adds one Match child per line of the chosen file, with the line as a fixed or regex match
     /// object. Blank lines also become patterns. Cancelling changes nothing. On a read error the
     /// popup is shown, and nothing has been added yet.
     /// </summary>
@@ -248,7 +263,7 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
             foreach (string line in lines)
             {
                 TPattern pattern = new TPattern();
-                pattern.SetMatchLogic(MatchLogic.Include);
+                pattern.SetMatchLogic(MatchLogic.Match);
                 pattern.PatternTypeString = patternType.ToString();
                 pattern.MatchObject = line;
                 pattern.MatchObjectType = objectType;
@@ -304,10 +319,10 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
             "/Brateria.Enterprise.Designer;component/Images/a.paste.png"));
         ContextMenuItems.Add(new ContextMenuItem(true));
 
-        // Loading from a file is enabled only when this node's logic is neither Include nor
-        // Exclude.
+        // Loading from a file is enabled only when this node's logic is neither Match nor Not
+        // (which holds one child).
         ContextMenuItem loadFromFileMenu = new ContextMenuItem("LOADFROMFILE", Resources.Message_LoadFromFile, RunContextCommand, 
-            (Pattern.MatchLogic != MatchLogic.Include && Pattern.MatchLogic != MatchLogic.Exclude));
+            (Pattern.MatchLogic != MatchLogic.Match && Pattern.MatchLogic != MatchLogic.Not));
 
         ContextMenuItem loadFromFileMenuRegex = new ContextMenuItem("LOADFROMFILEREGEX", Resources.Message_LoadAsRegex, RunContextCommand, true);
         ContextMenuItem loadFromFileMenuFixed = new ContextMenuItem("LOADFROMFILEFIXED", Resources.Message_LoadAsFixed, RunContextCommand, true);

@@ -8,7 +8,7 @@ using Brateria.Enterprise.Core.Settings;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using static Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes.PatternTypeLocator;
+using TargetTypes = Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes.PatternTypeLocator.TargetTypes;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsViewModels.PatternTreeViewModels
 {
@@ -76,11 +76,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         {
             get
             {
-                // Source is always offered. Extraction patterns get nothing more. A rule pattern
-                // gets the extra Office365 targets only when both a locator type and an
-                // application are set.
+                // The files are always offered. Extraction patterns get nothing more. A rule
+                // pattern of a mail import gets the parts of the mail too, once a locator type is
+                // set.
                 HashSet<KeyValuePair<string, string>> vals = new HashSet<KeyValuePair<string, string>>();
-                vals.Add(new KeyValuePair<string, string>(TargetTypes.Source.ToString(), TargetTypes.Source.ToString()));
+                vals.Add(new KeyValuePair<string, string>(TargetTypes.Files.ToString(), TargetTypes.Files.ToString()));
                 var result = vals;
 
                 if ((Parent as BasePatternTreeViewModel).Pattern is Brateria.Enterprise.Activities.Extraction.Settings.Patterns.ExtractionPattern)
@@ -89,22 +89,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
                 }
 
                 var patternApplication = ((Parent as BasePatternTreeViewModel).Pattern as RulePattern).PatternApplication;
-                // With no locator type or no application, only Source is listed.
-                if (SelectedLocatorType != LocatorTypes.None && patternApplication != Applications.None)
+                // With no locator type, or for a file import, only the files are listed.
+                if (SelectedLocatorType != LocatorTypes.None && patternApplication == Applications.MailImport)
                 {
-                    if (patternApplication == Applications.Office365)
+                    foreach (var target in new[] { TargetTypes.Body, TargetTypes.Subject, TargetTypes.BodyHtml, TargetTypes.FileNames, TargetTypes.BodySubjectFiles, TargetTypes.BodySubjectFileNames })
                     {
-                        result.Add(new KeyValuePair<string, string>(TargetTypes.Internal.ToString(), TargetTypes.Internal.ToString()));
-                        result.Add(new KeyValuePair<string, string>(TargetTypes.Internal_PDFContainer.ToString(), TargetTypes.Internal_PDFContainer.ToString()));
-                        result.Add(new KeyValuePair<string, string>(TargetTypes.Source_Windows.ToString(), TargetTypes.Source_Windows.ToString()));
-                        result.Add(new KeyValuePair<string, string>(TargetTypes.Source_Sharepoint.ToString(), TargetTypes.Source_Sharepoint.ToString()));
-                        result.Add(new KeyValuePair<string, string>(TargetTypes.Source_SQL.ToString(), TargetTypes.Source_SQL.ToString()));
-                    }
-                    else
-                    {
-                        // Any application other than None or Office365 ends here with an exception
-                        // naming the loaded plugin.
-                        throw new Exception("Unhandled plugin: " + Global.LoadedPlugin.ToString());
+                        result.Add(new KeyValuePair<string, string>(target.ToString(), target.ToString()));
                     }
                 }
                 return result;
@@ -169,8 +159,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         {
             get
             {
-                // File criteria only apply to a rule pattern whose locator targets Source.
-                if (SelectedLocator == null || (Parent as BasePatternTreeViewModel).Pattern is Brateria.Enterprise.Activities.Extraction.Settings.Patterns.ExtractionPattern || PatternType.TargetType != TargetTypes.Source)
+                // File criteria only apply to a rule pattern whose locator targets the files.
+                if (SelectedLocator == null || (Parent as BasePatternTreeViewModel).Pattern is Brateria.Enterprise.Activities.Extraction.Settings.Patterns.ExtractionPattern || PatternType.TargetType != TargetTypes.Files)
                 {
                     return System.Windows.Visibility.Collapsed;
                 }
