@@ -5,17 +5,14 @@ using System.ComponentModel;
 using System.Linq;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common;
-using Brateria.Enterprise.Common.Agent;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
-using Brateria.Enterprise.Designer.ViewModels.MainViewModels.ScriptViewModels;
-using Brateria.Enterprise.Designer.ViewModels.MainViewModels.SettingViewModels;
 using Brateria.Enterprise.Scripting;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
-using Clipboard = System.Windows.Clipboard;
+using Clipboard = Brateria.Enterprise.Designer.Helper_Classes.DesignerClipboard;
 using MessageBox = System.Windows.MessageBox;
 using DesignerResources = Brateria.Enterprise.Designer.Properties.Resources;
 
@@ -46,7 +43,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
         #region Ctor
 
         public ProjectsViewModel(CoreSettings settings, ItemGroups itemGroup)
-            : base(true)
+            : base(true, "", null)
         {
             _settings = settings;
             _itemGroup = itemGroup;
@@ -285,7 +282,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
                     switch (_itemGroup)
                     {
                         case ItemGroups.Project:
-                            item = Clipboard.GetData(_itemGroup + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString()) as Project;
+                            Clipboard.TryGetData(_itemGroup + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(), out item);
                             break;
                         default: throw new NotImplementedException("Projects group '" + _itemGroup + "' not handled");
                     }

@@ -50,8 +50,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         {
             get
             {
-                // Patterns that are not RulePattern report Applications.Convert.
-                return ((Pattern as RulePattern)?.PatternApplication ?? Applications.Convert);
+                // Only rule patterns have an application; the others (extraction and
+                // classification patterns) report FileImport, which nothing reads for them.
+                return ((Pattern as RulePattern)?.PatternApplication ?? Applications.FileImport);
             }
         }
 
@@ -141,8 +142,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
 
                         if (Pattern.PatternTypeObject is PatternTypeField)
                         {
-                            var field = Pattern.PatternTypeObject as PatternTypeField;
-                            return "ExtractionField: " + field.ExtractionFieldName + (field.Formatter != null ? $" - Fmt: {field.Formatter.Name}" : "") + " - Val: " + (field.ValidationRule != null ? $"{field.ValidationRule.Name}" : "Undefined");
+                            var @field = Pattern.PatternTypeObject as PatternTypeField;
+                            return "ExtractionField: " + @field.ExtractionFieldName + (@field.Formatter != null ? $" - Fmt: {@field.Formatter.Name}" : "") + " - Val: " + (@field.ValidationRule != null ? $"{@field.ValidationRule.Name}" : "Undefined");
                         }
 
                         if (Pattern.PatternTypeObject is PatternTypeOrigin)
