@@ -459,7 +459,9 @@ public enum SearchTypes
     SearchOnnxClassifier = 10,
     SearchSelectionList = 11,
     SearchNlp = 12,
-    SearchMailHeader = 13
+    SearchMailHeader = 13,
+    Script = 14,
+    Combo = 15
 }
 
 /// <summary>

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
+using Brateria.Enterprise.Activities.Mip.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
@@ -24,10 +26,23 @@ namespace Brateria.Enterprise.Activities.Mip
         }
 
         /// <summary>
-        /// Neither the step's settings nor a Microsoft Information Protection SDK are part of this
-        /// repository or served, so the step cannot run.
+        /// For a test of a profile outside a process (the designer).
+        /// </summary>
+        public MipHandler(IProgress<ProgressMessage> progress, CancellationToken ct)
+            : this(progress, 0, ct)
+        {
+        }
+
+        /// <summary>
+        /// No Microsoft Information Protection SDK is part of this repository or served, so the
+        /// step cannot run.
         /// </summary>
         public bool Execute(IDocumentProcess docProcess, SettingsProfile baseSettings, IFieldPopulator pop)
+        {
+            throw new NotSupportedException("Applying Microsoft Information Protection labels (MIP step): no MIP library is available");
+        }
+
+        public void ProcessProtectedDocuments(List<WorkflowDocument> documents, MipSettings settings, IFieldPopulator pop)
         {
             throw new NotSupportedException("Applying Microsoft Information Protection labels (MIP step): no MIP library is available");
         }

@@ -27,12 +27,12 @@ namespace Brateria.Enterprise.Activities.Packaging
         }
 
         /// <summary>
-        /// The settings of the Packaging step (Activities.Packaging.Settings) are not part of
-        /// this repository, so the step itself cannot run.
+        /// The Packaging step itself is not part of this repository (only its settings,
+        /// Activities.Packaging.Settings, and the zip helpers are), so it cannot run.
         /// </summary>
         public bool Execute(IDocumentProcess docProcess, SettingsProfile baseSettings, IFieldPopulator pop)
         {
-            throw new NotSupportedException("Packaging step: its settings (Brateria.Enterprise.Activities.Packaging.Settings) are not part of this repository");
+            throw new NotSupportedException("Packaging step: the step is not part of this repository");
         }
 
         /// <summary>

@@ -39,7 +39,11 @@ namespace Brateria.Enterprise.Activities.Recognition
         /// of the profile's included barcode profile if it has one. A file without a text layer
         /// (an image) gives pages without text.
         /// </summary>
-        public List<OcrResult> PerformOcr(string file, OcrSettings settings, List<int> includedPages = null, IDocumentProcess docProcess = null, WorkflowDocument doc = null, bool adjustZones = false)
+        /// <summary>
+        /// Recognises the file's text with the profile's engine. overrideDisableMarkdown (a test of
+        /// the profile) writes no markdown file; no engine here writes one.
+        /// </summary>
+        public List<OcrResult> PerformOcr(string file, OcrSettings settings, List<int> includedPages = null, IDocumentProcess docProcess = null, WorkflowDocument doc = null, bool adjustZones = false, bool overrideDisableMarkdown = false)
         {
             _ct.ThrowIfCancellationRequested();
 
@@ -81,7 +85,7 @@ namespace Brateria.Enterprise.Activities.Recognition
         /// barcode is a line of one word holding its text, its symbology as Type, and its place on
         /// the page as fractions [0-1].
         /// </summary>
-        public List<OcrResult> PerformBarcode(string file, BarcodeSettings settings, List<int> pages, IDocumentProcess docProcess = null, WorkflowDocument doc = null)
+        public List<OcrResult> PerformBarcode(string file, BarcodeSettings settings, List<int> pages = null, IDocumentProcess docProcess = null, WorkflowDocument doc = null)
         {
             _ct.ThrowIfCancellationRequested();
 
@@ -112,7 +116,7 @@ namespace Brateria.Enterprise.Activities.Recognition
                 var page = new OcrPage(OcrPage.OcrPageTypes.Aspose);
                 if (bitmap != null)
                 {
-                    foreach (var barcode in ReadBarcodes(bitmap, formats, settings.IsRotate90 || settings.IsRotate180 || settings.IsRotate270))
+                    foreach (var barcode in ReadBarcodes(bitmap, formats, settings.IsRotate90 || settings.IsRotate180 || settings.IsRotate270, settings.BarcodeQuality != BarcodeQualities.HighPerformance))
                     {
                         page.Lines.Add(ToLine(barcode, bitmap.Width, bitmap.Height));
                     }
@@ -199,7 +203,7 @@ namespace Brateria.Enterprise.Activities.Recognition
             return formats;
         }
 
-        private static Result[] ReadBarcodes(SKBitmap bitmap, List<BarcodeFormat> formats, bool rotated)
+        private static Result[] ReadBarcodes(SKBitmap bitmap, List<BarcodeFormat> formats, bool rotated, bool tryHarder)
         {
             using var bgra = bitmap.Copy(SKColorType.Bgra8888);
             var source = new RGBLuminanceSource(bgra.Bytes, bgra.Width, bgra.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
@@ -209,7 +213,7 @@ namespace Brateria.Enterprise.Activities.Recognition
                 AutoRotate = rotated,
                 Options =
                 {
-                    TryHarder = true,
+                    TryHarder = tryHarder,
                     // No type chosen (only the None entry): every symbology is looked for.
                     PossibleFormats = formats.Count > 0 ? formats : null
                 }

@@ -974,11 +974,11 @@ public static IEnumerable<SettingsProfile> AllProfiles
     /// <summary>
     /// The type must match exactly, so a subclass does not match its base type's list.
     /// ScriptSettings appear in two lists, so IsError tells the normal list from the error list.
-    /// First throws InvalidOperationException on an empty list.
+    /// An empty list (the PDF tagging group, which has no default profile) matches nothing.
     /// </summary>
     private static bool IsMatchingProfileCollection(List<SettingsProfile> profiles, SettingsProfile item)
     {
-      if (!profiles.First().GetType().Equals(item.GetType()))
+      if (profiles.Count == 0 || !profiles.First().GetType().Equals(item.GetType()))
       {
         return false;
       }

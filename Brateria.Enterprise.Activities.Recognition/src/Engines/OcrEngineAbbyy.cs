@@ -137,6 +137,36 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
         /// <summary>
         /// The blank pages of the file, one alternative per page (its page index on the line).
         /// </summary>
+        /// <summary>
+        /// Writes the file's pages as the engine prepares them for recognition to a temporary PDF,
+        /// to look at the effect of an advanced image cleanup profile.
+        /// </summary>
+        public string PerformCleanupTest(string file, Brateria.Enterprise.Activities.ImageCleanup.Settings.CleanupAdvancedSettings settings)
+        {
+            var target = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(file) + "_cleanup.pdf");
+            try
+            {
+                var engine = AbbyyEngine.EngineLoader.Engine;
+                var frDocument = engine.CreateFRDocument();
+                try
+                {
+                    frDocument.AddImageFile(file, engine.CreatePrepareImageMode(), null);
+                    frDocument.Export(target, FileExportFormatEnum.FEF_PDF, null);
+                }
+                finally
+                {
+                    frDocument.Close();
+                }
+            }
+            finally
+            {
+                if (UnloadOnFinish)
+                    AbbyyEngine.UnloadEngine();
+            }
+
+            return target;
+        }
+
         public List<IAlternative> GetBlankPagesIndices(string srcFile, BlankPageRemoval settings)
         {
             var blankPages = new List<IAlternative>();

@@ -44,6 +44,8 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
 
         public BarcodeEngineSettings BarcodeEngineSettings { get; set; }
 
+        public BarcodeQualities BarcodeQuality { get; set; }
+
         /// <summary>
         /// Page rotations (in degrees) under which barcodes are looked for.
         /// </summary>
@@ -83,6 +85,9 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             var el = xml.CreateElement(nameof(BarcodeEngineType));
             el.InnerText = ((int)BarcodeEngineType).ToString();
             x.AppendChild(el);
+            el = xml.CreateElement(nameof(BarcodeQuality));
+            el.InnerText = ((int)BarcodeQuality).ToString();
+            x.AppendChild(el);
             el = xml.CreateElement(nameof(IncludedOcrSettingsId));
             el.InnerText = IncludedOcrSettingsId.ToString();
             x.AppendChild(el);
@@ -100,6 +105,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
         {
             LoadRecognitionBaseFromXml(xn, optional);
             BarcodeEngineType = (BarcodeEngineTypes)SettingsLoader.LoadInteger(xn, nameof(BarcodeEngineType), optional);
+            BarcodeQuality = (BarcodeQualities)SettingsLoader.LoadInteger(xn, nameof(BarcodeQuality), true);
             IncludedOcrSettingsId = SettingsLoader.LoadGuid(xn, nameof(IncludedOcrSettingsId), true);
             IsRotate0 = xn.SelectSingleNode(nameof(IsRotate0)) == null || SettingsLoader.LoadBoolean(xn, nameof(IsRotate0), true);
             IsRotate90 = SettingsLoader.LoadBoolean(xn, nameof(IsRotate90), true);

@@ -17,7 +17,20 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             EngineSettings = new IcrEngineAbbyySettings();
         }
 
-        public IcrEngineAbbyySettings EngineSettings { get; set; }
+        /// <summary>
+        /// The engine of the engine settings; setting a different engine creates its settings.
+        /// </summary>
+        public IcrEngineTypes EngineType
+        {
+            get => EngineSettings?.EngineType ?? IcrEngineTypes.Abbyy;
+            set
+            {
+                if (EngineSettings == null || EngineSettings.EngineType != value)
+                    EngineSettings = new IcrEngineAbbyySettings();
+            }
+        }
+
+        public IcrEngineSettings EngineSettings { get; set; }
 
         [XmlIgnore]
         public override object RecogEngineSettings => EngineSettings;

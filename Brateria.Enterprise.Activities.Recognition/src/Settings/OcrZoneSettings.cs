@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
+using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Recognition.Contracts.Configuration;
 
 namespace Brateria.Enterprise.Activities.Recognition.Settings
 {
@@ -27,8 +31,25 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
 
         public bool AllowWordsFromDictionaryOnly { get; set; }
 
+        /// <summary>
+        /// Pattern the zone's text must match (empty: any).
+        /// </summary>
+        public string Pattern { get; set; } = string.Empty;
+
+        public RecognitionFieldMarkingType FieldMarkingType { get; set; }
+
+        public List<OcrLanguages> Languages { get; set; } = new List<OcrLanguages>();
+
         [XmlIgnore]
-        public BaseDataset Dictionary => DictionaryId == Guid.Empty ? null : GetDictionarySettings?.Invoke(DictionaryId);
+        public List<OcrLanguages> SupportedLanguages => Enum.GetValues<OcrLanguages>().ToList();
+
+        [XmlIgnore]
+        [Newtonsoft.Json.JsonIgnore]
+        public BaseDataset Dictionary
+        {
+            get => DictionaryId == Guid.Empty ? null : GetDictionarySettings?.Invoke(DictionaryId);
+            set => DictionaryId = value?.Id ?? Guid.Empty;
+        }
 
         [XmlIgnore]
         public override object RecogEngineSettings => null;
@@ -58,6 +79,12 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             el = xml.CreateElement(nameof(AllowWordsFromDictionaryOnly));
             el.InnerText = AllowWordsFromDictionaryOnly.ToString();
             x.AppendChild(el);
+            foreach (var (name, value) in new[] { (nameof(Pattern), Pattern), (nameof(FieldMarkingType), ((int)FieldMarkingType).ToString()), (nameof(Languages), string.Join(";", Languages)) })
+            {
+                el = xml.CreateElement(name);
+                el.InnerText = value;
+                x.AppendChild(el);
+            }
             return x;
         }
 
@@ -67,6 +94,9 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             DictionaryId = SettingsLoader.LoadGuid(xn, nameof(DictionaryId), true);
             CharSet = SettingsLoader.LoadString(xn, nameof(CharSet), true);
             AllowWordsFromDictionaryOnly = SettingsLoader.LoadBoolean(xn, nameof(AllowWordsFromDictionaryOnly), true);
+            Pattern = SettingsLoader.LoadString(xn, nameof(Pattern), true);
+            FieldMarkingType = (RecognitionFieldMarkingType)SettingsLoader.LoadInteger(xn, nameof(FieldMarkingType), true);
+            Languages = SettingsLoader.LoadString(xn, nameof(Languages), true).Split(';', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<OcrLanguages>).ToList();
             return this;
         }
     }

@@ -3,6 +3,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Recognition.Contracts.Configuration;
 
 namespace Brateria.Enterprise.Activities.Recognition.Settings
 {
@@ -20,6 +21,8 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
 
         public int MinFillPerc { get; set; }
 
+        public RecognitionCheckmarkType CheckmarkType { get; set; }
+
         [XmlIgnore]
         public override object RecogEngineSettings => null;
 
@@ -30,6 +33,9 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
             var el = xml.CreateElement(nameof(MinFillPerc));
             el.InnerText = MinFillPerc.ToString();
             x.AppendChild(el);
+            el = xml.CreateElement(nameof(CheckmarkType));
+            el.InnerText = ((int)CheckmarkType).ToString();
+            x.AppendChild(el);
             return x;
         }
 
@@ -37,6 +43,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings
         {
             LoadRecognitionBaseFromXml(xn, optional);
             MinFillPerc = SettingsLoader.LoadInteger(xn, nameof(MinFillPerc), optional);
+            CheckmarkType = (RecognitionCheckmarkType)SettingsLoader.LoadInteger(xn, nameof(CheckmarkType), true);
             return this;
         }
     }

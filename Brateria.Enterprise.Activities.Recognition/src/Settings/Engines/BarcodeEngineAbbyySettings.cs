@@ -1,5 +1,7 @@
 using System;
+using System.Xml;
 using System.Xml.Serialization;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 
 namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
@@ -17,7 +19,42 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
 
         public Guid LocatorId { get; set; }
 
+        /// <summary>
+        /// Name of the ABBYY predefined processing profile.
+        /// </summary>
+        public AbbyyProfiles AbbyyProfile { get; set; }
+
         [XmlIgnore]
-        public ILocator Locator => GetBarcodeLocator?.Invoke(LocatorId);
+        [Newtonsoft.Json.JsonIgnore]
+        public ILocator BarcodeLocator
+        {
+            get => GetBarcodeLocator?.Invoke(LocatorId);
+            set => LocatorId = value?.Id ?? Guid.Empty;
+        }
+
+        public override XmlElement SaveToXml(XmlDocument xml)
+        {
+            XmlElement x = base.SaveToXml(xml);
+            var el = xml.CreateElement(nameof(LocatorId));
+            el.InnerText = LocatorId.ToString();
+            x.AppendChild(el);
+            el = xml.CreateElement(nameof(AbbyyProfile));
+            el.InnerText = AbbyyProfile.ToString();
+            x.AppendChild(el);
+            return x;
+        }
+
+        public override BarcodeEngineSettings LoadFromXml(XmlNode xn, bool optional)
+        {
+            base.LoadFromXml(xn, optional);
+            var xnThisNode = xn.SelectSingleNode(GetType().Name);
+            if (xnThisNode != null)
+            {
+                LocatorId = SettingsLoader.LoadGuid(xnThisNode, nameof(LocatorId), true);
+                var profile = SettingsLoader.LoadString(xnThisNode, nameof(AbbyyProfile), true);
+                AbbyyProfile = string.IsNullOrEmpty(profile) ? default : Enum.Parse<AbbyyProfiles>(profile);
+            }
+            return this;
+        }
     }
 }

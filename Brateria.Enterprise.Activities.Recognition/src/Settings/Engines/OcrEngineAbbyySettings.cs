@@ -18,8 +18,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
 
         public OcrEngineAbbyySettings()
         {
-            Languages = new List<string>();
-            AbbyyProfile = "DocumentConversion_Accuracy";
+            AbbyyProfile = AbbyyProfiles.DocumentConversion_Accuracy;
         }
 
         public override OcrEngineTypes OcrEngineType => OcrEngineTypes.Abbyy;
@@ -27,22 +26,13 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         /// <summary>
         /// Name of the ABBYY predefined processing profile.
         /// </summary>
-        public string AbbyyProfile { get; set; }
+        public AbbyyProfiles AbbyyProfile { get; set; }
 
-        /// <summary>
-        /// Recognition languages by their ABBYY names.
-        /// </summary>
-        public List<string> Languages { get; set; }
-
-        public bool PreferExistingText { get; set; }
+        public PreferExistingTextLogic PreferExistingText { get; set; }
 
         public bool RecognizeGeneratedFiles { get; set; }
 
         public bool StoreCharInfo { get; set; }
-
-        public bool OptimizeAmounts { get; set; }
-
-        public bool IgnoreSeparators { get; set; }
 
         public bool AllowWordsFromDictionaryOnly { get; set; }
 
@@ -56,24 +46,26 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         public Guid DictionaryId { get; set; }
 
         [XmlIgnore]
-        public BaseDataset Dictionary => GetDictionarySettings?.Invoke(DictionaryId);
+        [Newtonsoft.Json.JsonIgnore]
+        public BaseDataset Dictionary
+        {
+            get => GetDictionarySettings?.Invoke(DictionaryId);
+            set => DictionaryId = value?.Id ?? Guid.Empty;
+        }
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement x = base.SaveToXml(xml);
             var el = xml.CreateElement(nameof(AbbyyProfile));
-            el.InnerText = AbbyyProfile;
-            x.AppendChild(el);
-            el = xml.CreateElement(nameof(Languages));
-            el.InnerText = string.Join(";", Languages);
+            el.InnerText = AbbyyProfile.ToString();
             x.AppendChild(el);
             el = xml.CreateElement(nameof(PreferExistingText));
-            el.InnerText = PreferExistingText.ToString();
+            el.InnerText = ((int)PreferExistingText).ToString();
             x.AppendChild(el);
             el = xml.CreateElement(nameof(DictionaryId));
             el.InnerText = DictionaryId.ToString();
             x.AppendChild(el);
-            foreach (var (name, value) in new[] { (nameof(RecognizeGeneratedFiles), RecognizeGeneratedFiles), (nameof(StoreCharInfo), StoreCharInfo), (nameof(OptimizeAmounts), OptimizeAmounts), (nameof(IgnoreSeparators), IgnoreSeparators), (nameof(AllowWordsFromDictionaryOnly), AllowWordsFromDictionaryOnly), (nameof(UseOcrPatternsFileOnly), UseOcrPatternsFileOnly) })
+            foreach (var (name, value) in new[] { (nameof(RecognizeGeneratedFiles), RecognizeGeneratedFiles), (nameof(StoreCharInfo), StoreCharInfo), (nameof(AllowWordsFromDictionaryOnly), AllowWordsFromDictionaryOnly), (nameof(UseOcrPatternsFileOnly), UseOcrPatternsFileOnly) })
             {
                 el = xml.CreateElement(name);
                 el.InnerText = value.ToString();
@@ -91,14 +83,11 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
             var xnThisNode = xn.SelectSingleNode(GetType().Name);
             if (xnThisNode == null)
                 return this;
-            AbbyyProfile = SettingsLoader.LoadString(xnThisNode, nameof(AbbyyProfile), optional);
-            Languages = new List<string>(SettingsLoader.LoadString(xnThisNode, nameof(Languages), optional).Split(';', StringSplitOptions.RemoveEmptyEntries));
-            PreferExistingText = SettingsLoader.LoadBoolean(xnThisNode, nameof(PreferExistingText), true);
+            AbbyyProfile = Enum.Parse<AbbyyProfiles>(SettingsLoader.LoadString(xnThisNode, nameof(AbbyyProfile), optional));
+            PreferExistingText = (PreferExistingTextLogic)SettingsLoader.LoadInteger(xnThisNode, nameof(PreferExistingText), true);
             DictionaryId = SettingsLoader.LoadGuid(xnThisNode, nameof(DictionaryId), true);
             RecognizeGeneratedFiles = SettingsLoader.LoadBoolean(xnThisNode, nameof(RecognizeGeneratedFiles), true);
             StoreCharInfo = SettingsLoader.LoadBoolean(xnThisNode, nameof(StoreCharInfo), true);
-            OptimizeAmounts = SettingsLoader.LoadBoolean(xnThisNode, nameof(OptimizeAmounts), true);
-            IgnoreSeparators = SettingsLoader.LoadBoolean(xnThisNode, nameof(IgnoreSeparators), true);
             AllowWordsFromDictionaryOnly = SettingsLoader.LoadBoolean(xnThisNode, nameof(AllowWordsFromDictionaryOnly), true);
             UseOcrPatternsFileOnly = SettingsLoader.LoadBoolean(xnThisNode, nameof(UseOcrPatternsFileOnly), true);
             OcrPatternsFile = SettingsLoader.LoadString(xnThisNode, nameof(OcrPatternsFile), true);

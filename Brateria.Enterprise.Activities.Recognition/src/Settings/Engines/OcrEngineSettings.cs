@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 using System.Xml.Serialization;
 using Brateria.Enterprise.Common;
@@ -17,6 +19,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         protected OcrEngineSettings()
         {
             MaxProcessors = 1;
+            Languages = new List<OcrLanguages>();
         }
 
         /// <summary>
@@ -36,6 +39,23 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
         /// </summary>
         public string WordSepExcludedChars { get; set; }
 
+        public WordSepLogic WordSepLogic { get; set; }
+
+        /// <summary>
+        /// Recognition languages.
+        /// </summary>
+        public List<OcrLanguages> Languages { get; set; }
+
+        /// <summary>
+        /// The languages the engine can recognise.
+        /// </summary>
+        [XmlIgnore]
+        public virtual List<OcrLanguages> SupportedLanguages => Enum.GetValues<OcrLanguages>().ToList();
+
+        public bool OptimizeAmounts { get; set; }
+
+        public bool IgnoreSeparators { get; set; }
+
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement x = xml.CreateElement(GetType().Name);
@@ -48,6 +68,12 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
             el = xml.CreateElement(nameof(WordSepExcludedChars));
             el.InnerText = WordSepExcludedChars;
             x.AppendChild(el);
+            foreach (var (name, value) in new[] { (nameof(WordSepLogic), ((int)WordSepLogic).ToString()), (nameof(Languages), string.Join(";", Languages)), (nameof(OptimizeAmounts), OptimizeAmounts.ToString()), (nameof(IgnoreSeparators), IgnoreSeparators.ToString()) })
+            {
+                el = xml.CreateElement(name);
+                el.InnerText = value;
+                x.AppendChild(el);
+            }
             return x;
         }
 
@@ -61,6 +87,10 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.Engines
                 MaxProcessors = 1;
             IsNormalizeText = SettingsLoader.LoadBoolean(xnThisNode, nameof(IsNormalizeText), true);
             WordSepExcludedChars = SettingsLoader.LoadString(xnThisNode, nameof(WordSepExcludedChars), true);
+            WordSepLogic = (WordSepLogic)SettingsLoader.LoadInteger(xnThisNode, nameof(WordSepLogic), true);
+            Languages = SettingsLoader.LoadString(xnThisNode, nameof(Languages), true).Split(';', StringSplitOptions.RemoveEmptyEntries).Select(Enum.Parse<OcrLanguages>).ToList();
+            OptimizeAmounts = SettingsLoader.LoadBoolean(xnThisNode, nameof(OptimizeAmounts), true);
+            IgnoreSeparators = SettingsLoader.LoadBoolean(xnThisNode, nameof(IgnoreSeparators), true);
             return this;
         }
     }

@@ -14,6 +14,7 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.PdfExportSettings
     {
         public PdfExportTypeAbbyySettings()
         {
+            PdfExportType = PdfExportTypes.Abbyy;
             ColorMode = ImageColorModes.Color;
             JpegQuality = 70;
             JpegQualityLargeImage = 50;

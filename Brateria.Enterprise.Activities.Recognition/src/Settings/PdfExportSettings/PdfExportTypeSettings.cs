@@ -26,6 +26,12 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.PdfExportSettings
 
         public PdfComplianceFormats PdfComplianceFormat { get; set; }
 
+        /// <summary>
+        /// The way of writing these settings belong to; each subclass sets its own.
+        /// </summary>
+        [XmlIgnore]
+        public PdfExportTypes PdfExportType { get; set; }
+
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement x = xml.CreateElement(GetType().Name);

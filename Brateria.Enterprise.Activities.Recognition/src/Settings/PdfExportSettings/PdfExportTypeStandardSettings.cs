@@ -9,6 +9,11 @@ namespace Brateria.Enterprise.Activities.Recognition.Settings.PdfExportSettings
     [Serializable]
     public class PdfExportTypeStandardSettings : PdfExportTypeSettings
     {
+        public PdfExportTypeStandardSettings()
+        {
+            PdfExportType = PdfExportTypes.Aspose;
+        }
+
         /// <summary>
         /// The compliance format as the PDF library names it.
         /// </summary>
