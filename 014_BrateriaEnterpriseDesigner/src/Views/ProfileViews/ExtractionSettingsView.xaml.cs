@@ -137,7 +137,7 @@ namespace Brateria.Enterprise.Designer.Views.ProfileViews
                 // A cell is being edited, and either the field's search type has a negative
                 // underlying value or the clicked column is DefaultValue: the reduced field menu
                 // is built with all four flags false. Every other clicked cell gets the full menu.
-                if (clickedCell.IsInEditMode && ((int)viewModel.SelectedField.SearchType <= -1 || ((clickedCell as GridViewCell).DataColumn as GridViewColumn).UniqueName.Equals("DefaultValue")))
+                if (clickedCell.IsInEditMode && ((int)viewModel.SelectedField.SearchType <= -1 || ((clickedCell as GridViewCell).DataColumn as Telerik.Windows.Controls.GridViewColumn).UniqueName.Equals("DefaultValue")))
                 {
                     viewModel.ComposeContextMenuFields(false, false, false, false);
                 }

@@ -82,7 +82,7 @@ public class BaseProfilesViewModel : TreeViewHeaderViewModel
     private CoreSettings _settings;
     private ProfileViewModel _selectedItem;
 
-    public BaseProfilesViewModel(CoreSettings settings, ProfileGroups profileGroup) : base(true)
+    public BaseProfilesViewModel(CoreSettings settings, ProfileGroups profileGroup) : base(true, null, null)
     {
         _settings = settings;
         _profileGroup = profileGroup;

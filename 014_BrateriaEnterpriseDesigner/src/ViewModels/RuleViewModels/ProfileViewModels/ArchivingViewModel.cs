@@ -477,8 +477,8 @@ public class ArchivingViewModel(SettingsProfile selectedProfile, TreeViewItemVie
 	/// </summary>
 	public Visibility ShowArchiveMessageReplyFile => Global.LoadedPlugin switch
 	{
-		Applications.FME => Visibility.Visible,
-		Applications.Brateria => Visibility.Collapsed,
+		Applications.MailImport => Visibility.Visible,
+		Applications.FileImport => Visibility.Collapsed,
 		_ => throw new NotImplementedException("Unknown plugin: " + Global.LoadedPlugin.ToString())
 	};
 
@@ -647,6 +647,6 @@ public class ArchivingViewModel(SettingsProfile selectedProfile, TreeViewItemVie
 	/// </summary>
 	public override void ComposeContextMenu()
 	{
-		ComposeContextMenuFields(alwaysAvailable: false, showDelete: false, showClone: false, showRename: false);
+		ComposeContextMenuFields(false, false, false, false);
 	}
 }

@@ -207,6 +207,6 @@ public class CompletionViewModel(
 
 	public override void ComposeContextMenu()
 	{
-		ComposeContextMenuFields(alwaysAvailable: false, showDelete: false, showClone: false, showRename: true);
+		ComposeContextMenuFields(false, false, false, true);
 	}
 }

@@ -25,7 +25,7 @@ public sealed class InventoryFastViewModel : TreeViewItemViewModel
         {
             // Only blacklist dictionaries can exclude folders. The list is rebuilt on every read.
             List<Dictionary> list = (from d in Activities.Extraction.Settings.DatabasesCollection.Dictionaries.OfType<Dictionary>()
-                                     where d.DictionaryType == Dictionary.DictionaryTypes.BlackList
+                                     where d.DictionaryType == Dictionary.DictionaryTypes.Fixed
                                      select d).ToList();
             // Placeholder with Guid.Empty, so an unset id still matches an entry and shows as
             // "<None>".

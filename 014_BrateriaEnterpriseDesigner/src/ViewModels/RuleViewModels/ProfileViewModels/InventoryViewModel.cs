@@ -62,7 +62,7 @@ public class InventoryViewModel : SettingsProfileViewModel
     /// <summary>
     /// Parallelism is not offered for folder content hashing.
     /// </summary>
-    public bool ShowParallelism => InventoryAction != InventoryActions.FolderContentHash;
+    public bool ShowParallelism => InventoryAction != InventoryActions.FolderContentHashes;
 
     public int MaxDegreeOfParallelism
     {
@@ -140,11 +140,11 @@ public class InventoryViewModel : SettingsProfileViewModel
         // An unknown action leaves TypeVm null.
         TypeVm = Settings.InventoryAction switch
         {
-            InventoryActions.Fast => new InventoryFastViewModel(this, Settings.InventoryActionObject as InventoryFastSettings),
-            InventoryActions.Update => new InventoryUpdateViewModel(this, Settings.InventoryActionObject as InventoryUpdateSettings),
-            InventoryActions.SelectionListPreparation => new SelectionListPreparationViewModel(this, (SelectionListPreparationSettings)Settings.InventoryActionObject),
-            InventoryActions.SelectionListResult => new SelectionListResultViewModel(this),
-            InventoryActions.FolderContentHash => new FolderContentHashViewModel(this, (FolderContentHashSettings)Settings.InventoryActionObject),
+            InventoryActions.InventoryFast => new InventoryFastViewModel(this, Settings.InventoryActionObject as InventoryFastSettings),
+            InventoryActions.InventoryUpdate => new InventoryUpdateViewModel(this, Settings.InventoryActionObject as InventoryUpdateSettings),
+            InventoryActions.SelectionListValidationPrepare => new SelectionListPreparationViewModel(this, (SelectionListPreparationSettings)Settings.InventoryActionObject),
+            InventoryActions.SelectionListValidationApplyResult => new SelectionListResultViewModel(this),
+            InventoryActions.FolderContentHashes => new FolderContentHashViewModel(this, (FolderContentHashSettings)Settings.InventoryActionObject),
             _ => null,
         };
     }

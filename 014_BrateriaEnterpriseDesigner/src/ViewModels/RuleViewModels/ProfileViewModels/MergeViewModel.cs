@@ -91,7 +91,7 @@ public class MergeViewModel : SettingsProfileViewModel
         get
         {
             // Media merging is hidden only for Join.
-            if (MergeType != MergeTypes.Join)
+            if (MergeType != MergeTypes.MergeMedia)
             {
                 return Visibility.Visible;
             }
@@ -117,7 +117,7 @@ public class MergeViewModel : SettingsProfileViewModel
         get
         {
             // Shown only for Separate and JoinedDocumentsOnlyMerge.
-            if (MergeType != MergeTypes.Separate && MergeType != MergeTypes.JoinedDocumentsOnlyMerge)
+            if (MergeType != MergeTypes.MergeToFirst && MergeType != MergeTypes.MergeSameType)
             {
                 return Visibility.Collapsed;
             }

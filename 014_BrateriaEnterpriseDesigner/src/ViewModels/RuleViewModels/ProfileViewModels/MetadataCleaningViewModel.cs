@@ -7,8 +7,10 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
+using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Properties;
+using System.IO;
 using System.Windows;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
@@ -355,10 +357,10 @@ public class MetadataCleaningViewModel : SettingsProfileViewModel
     }
 
     /// <summary>
-    /// The partial-cleaning options are shown only for MetadataCleaningTypes.Partially and
+    /// The partial-cleaning options are shown only for MetadataCleaningTypes.PartialCleaning and
     /// collapsed for every other type.
     /// </summary>
-    public Visibility PartialCleaningVisibility => MetadataCleaningType != MetadataCleaningTypes.Partially ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility PartialCleaningVisibility => MetadataCleaningType != MetadataCleaningTypes.PartialCleaning ? Visibility.Collapsed : Visibility.Visible;
 
     public BaseDataset SelectedRemovalDictionary
     {
@@ -438,7 +440,7 @@ public class MetadataCleaningViewModel : SettingsProfileViewModel
 
             MetadataCleaner processor = new(progress, 0, cts.Token);
 
-            processor.Execute(documentProcess, Settings);
+            processor.Execute(documentProcess, Settings, new FieldPopulator());
 
             DateTime end = DateTime.Now;
             // The cast truncates the elapsed time, so 2.9 seconds is reported as 2 seconds.

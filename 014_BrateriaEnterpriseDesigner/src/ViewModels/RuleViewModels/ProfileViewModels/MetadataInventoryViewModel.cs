@@ -7,8 +7,10 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
+using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Properties;
+using System.IO;
 using System.Text;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
@@ -148,7 +150,7 @@ public class MetadataInventoryViewModel : SettingsProfileViewModel
 
             MetadataInventory processor = new(progress, 0, cts.Token);
 
-            processor.Execute(documentProcess, Settings);
+            processor.Execute(documentProcess, Settings, new FieldPopulator());
 
             DateTime end = DateTime.Now;
             MessageHandler.SendMessage("Processing file completed. Process time: " + ((int)(end - start).TotalSeconds) + " seconds");

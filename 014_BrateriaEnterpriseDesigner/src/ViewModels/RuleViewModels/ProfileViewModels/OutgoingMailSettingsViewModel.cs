@@ -146,7 +146,7 @@ public class OutgoingMailSettingsViewModel : SettingsProfileViewModel
 	/// </summary>
 	private void SendTestMail()
 	{
-        var viewModel = new AccountConnectionTestViewModel(null, null, Core.Settings.AccountTypes.MailAccount);
+        var viewModel = new AccountConnectionTestViewModel(null, null, Core.Settings.AccountTypes.Exchange);
 		var window = new AccountConnectionTestView(viewModel);
 		// Sending starts with the current settings and the address as typed, before the window is
 		// shown.

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Windows;
+using Brateria.Enterprise.Activities.Packaging.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 using Telerik.Windows.Controls;
 

@@ -47,8 +47,8 @@ namespace Brateria.Enterprise.Designer.Views.ProfileViews.ClassificationViews
                 radGridView.SelectedItem = clickedRow.DataContext;
                 commandListViewModel.SelectedField = clickedRow.DataContext as ClassificationFieldViewModel;
                 // While a cell is being edited and it is the DefaultValue column or a field whose
-                // SearchType is TextUser or lower, the four field options are all turned off.
-                if (clickedCell.IsInEditMode && ((commandListViewModel.SelectedField.SearchType <= ViewModels.RuleViewModels.ProfileViewModels.BaseSearchPatternViewModel.PatternSearchType.TextUser) || clickedCell.DataColumn.UniqueName.Equals("DefaultValue")))
+                // SearchType is SearchFixedValue or lower (no locator), the four field options are all turned off.
+                if (clickedCell.IsInEditMode && ((commandListViewModel.SelectedField.SearchType <= Common.SearchTypes.SearchFixedValue) || clickedCell.DataColumn.UniqueName.Equals("DefaultValue")))
                 {
                     commandListViewModel.ComposeContextMenuFields(false, false, false, false);
                 }

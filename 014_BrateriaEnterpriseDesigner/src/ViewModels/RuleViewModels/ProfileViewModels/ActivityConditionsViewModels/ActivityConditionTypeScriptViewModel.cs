@@ -26,7 +26,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 if (string.IsNullOrWhiteSpace(this.Settings.ScriptClass))
                     return false;
 
-                Workflow wf = (this.Parent as DocumentTypesDialogViewModel).workflow;
+                Core.Settings.Workflow wf = (this.Parent as DocumentTypesDialogViewModel).workflow;
                 int refCntCurrentWF = 0, refCntOtherWfs = 0;
                 //count refs in the current workflow
                 if (wf == null)
@@ -40,7 +40,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 }
 
                 //count refs in all other worflows
-                foreach (Workflow currentWf in ProfilesCollection.WorkflowProfiles.Where(p => !p.Id.Equals(wf.Id)))
+                foreach (Core.Settings.Workflow currentWf in ProfilesCollection.WorkflowProfiles.Where(p => !p.Id.Equals(wf.Id)))
                 {
                     foreach (var item in currentWf.Activities)
                     {

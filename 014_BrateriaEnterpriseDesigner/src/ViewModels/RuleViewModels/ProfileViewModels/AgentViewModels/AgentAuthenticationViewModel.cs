@@ -1,5 +1,4 @@
 using Brateria.Enterprise.Activities.Agent.Settings;
-using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.UI.Gui;
 

@@ -137,7 +137,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         FileName = output.FileName,
                         UseShellExecute = true
                     };
-                    Process.Start(startInfo);
+                    System.Diagnostics.Process.Start(startInfo);
                 }, cts.Token);
             }
             catch (OperationCanceledException)

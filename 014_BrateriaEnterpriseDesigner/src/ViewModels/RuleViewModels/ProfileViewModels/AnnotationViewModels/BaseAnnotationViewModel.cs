@@ -109,25 +109,25 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 switch (BaseSettings.Rotation)
                 {
                     case 0:
-                        return BaseAnnotationSettings.Rotations.No;
+                        return BaseAnnotationSettings.Rotations.Rotate0;
                     case 90:
-                        return BaseAnnotationSettings.Rotations.Degrees90;
+                        return BaseAnnotationSettings.Rotations.Rotate90;
                     case 180:
-                        return BaseAnnotationSettings.Rotations.Degrees180;
+                        return BaseAnnotationSettings.Rotations.Rotate180;
                     case 270:
-                        return BaseAnnotationSettings.Rotations.Degrees270;
+                        return BaseAnnotationSettings.Rotations.Rotate270;
                     default:
-                        return BaseAnnotationSettings.Rotations.No;
+                        return BaseAnnotationSettings.Rotations.Rotate0;
                 }
             }
 
             set
             {
                 // A Rotations value outside the four known members keeps the current stored angle.
-                BaseSettings.Rotation = value == BaseAnnotationSettings.Rotations.No ? 0 :
-                                        value == BaseAnnotationSettings.Rotations.Degrees90 ? 90 :
-                                        value == BaseAnnotationSettings.Rotations.Degrees180 ? 180 :
-                                        value == BaseAnnotationSettings.Rotations.Degrees270 ? 270 :
+                BaseSettings.Rotation = value == BaseAnnotationSettings.Rotations.Rotate0 ? 0 :
+                                        value == BaseAnnotationSettings.Rotations.Rotate90 ? 90 :
+                                        value == BaseAnnotationSettings.Rotations.Rotate180 ? 180 :
+                                        value == BaseAnnotationSettings.Rotations.Rotate270 ? 270 :
                                         BaseSettings.Rotation;
                 OnPropertyChanged("RotationEnum");
 

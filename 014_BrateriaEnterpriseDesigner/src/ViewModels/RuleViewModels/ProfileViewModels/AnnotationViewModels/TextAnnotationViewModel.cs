@@ -43,7 +43,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     // default handler for that file type.
                     startInfo.FileName = medium.FileName;
                     startInfo.UseShellExecute = true;
-                    Process.Start(startInfo);
+                    System.Diagnostics.Process.Start(startInfo);
                 }, cts.Token);
             }
             catch (OperationCanceledException)

@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // The parent's Name and ErrDesc depend on the chosen field, so they are raised
                 // too.
                 Parent?.OnPropertyChanged("Name");
-                Parent.OnPropertyChanged(nameof(ErrDesc));
+                Parent.OnPropertyChanged("ErrDesc");
             }
         }
 

@@ -41,7 +41,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 Settings.Locator = value;
                 OnPropertyChanged(nameof(SelectedLocator));
                 Parent.OnPropertyChanged("Name");
-                Parent.OnPropertyChanged(nameof(ErrDesc));
+                Parent.OnPropertyChanged("ErrDesc");
             }
         }
 

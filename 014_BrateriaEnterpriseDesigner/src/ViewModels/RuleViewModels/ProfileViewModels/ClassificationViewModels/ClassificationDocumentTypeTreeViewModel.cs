@@ -215,9 +215,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         public override void ComposeContextMenuTree()
         {
             ContextMenuItems.Clear();
-            ContextMenuItems.Add(new ContextMenuItem("ADD", Resources.Message_Add, RunContextCommand, visible: true,
+            ContextMenuItems.Add(new ContextMenuItem("ADD", Resources.Message_Add, RunContextCommand, isEnabled: true,
                 iconPath: "/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
-            ContextMenuItems.Add(new ContextMenuItem("REMOVE", Resources.Message_Remove, RunContextCommand, visible: true,
+            ContextMenuItems.Add(new ContextMenuItem("REMOVE", Resources.Message_Remove, RunContextCommand, isEnabled: true,
                 iconPath: "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
 
             ContextMenuItems.Add(new ContextMenuItem(true));

@@ -175,36 +175,34 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 switch (SearchType)
                 {
-                    case SearchTypes.SimilarDataMatching:
+                    case SearchTypes.SearchSelectionListClassification:
                         return LocatorsCollection.SelectionListModelLocators.OrderBy(p => p.Name).ToList();
                     
-                    case SearchTypes.Classify:
+                    case SearchTypes.SearchOnnxClassifier:
                         return LocatorsCollection.OnnxClassifierLocators.OrderBy(p => p.Name).ToList();
                     
                     case SearchTypes.SearchSelectionList:
                         return LocatorsCollection.SelectionListLocators.OrderBy(p => p.Name).ToList();
                     
-                    case SearchTypes.Word:
-                    case SearchTypes.Regex:
+                    case SearchTypes.Format:
                     case SearchTypes.SearchTable:
                     case SearchTypes.SearchZone:
                     case SearchTypes.SearchDatabase:
                     case SearchTypes.Barcode:
-                    case SearchTypes.Code:
                     case SearchTypes.SearchInvoice:
-                    case SearchTypes.MachineLearning:
-                    case SearchTypes.WebOcr:
-                    case SearchTypes.Class:
+                    case SearchTypes.SearchTrainable:
+                    case SearchTypes.SearchFunctionFile:
+                    case SearchTypes.SearchClassifier:
                     case SearchTypes.SearchNlp:
-                    case SearchTypes.Metadata:
+                    case SearchTypes.SearchDatabaseUploadFile:
                     case SearchTypes.SearchMailHeader:
                         // Matches on the numeric value, so each of these SearchTypes members must
                         // share its number with the LocatorTypes member of the same kind. The
                         // SearchType setter uses the same rule to drop a locator.
                         return LocatorsCollection.AllItems.Where(p => (int)p.LocatorType == (int)SearchType).OrderBy(p => p.Name).ToList();
                     
-                    case SearchTypes.FixedValue:
-                    case SearchTypes.ConditionalFixedSelection:
+                    case SearchTypes.SearchFixedValue:
+                    case SearchTypes.Disabled:
                         // Fixed-value modes have no locator to choose.
                         return null;
 
@@ -233,20 +231,20 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case SearchTypes.SearchDatabase:
                         return SelectedLocator != null ? (SelectedLocator as DatabaseLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.MachineLearning:
+                    case SearchTypes.SearchTrainable:
                         return SelectedLocator != null ? (SelectedLocator as TrainableLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
                     case SearchTypes.SearchInvoice:
                         return SelectedLocator != null ? (SelectedLocator as InvoiceLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.WebOcr:
+                    case SearchTypes.SearchFunctionFile:
                         return SelectedLocator != null ? (SelectedLocator as FunctionFileLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
                     
-                    case SearchTypes.Class:
+                    case SearchTypes.SearchClassifier:
                         return SelectedLocator != null ? (SelectedLocator as ClassLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.Classify:
-                    case SearchTypes.SimilarDataMatching:
+                    case SearchTypes.SearchOnnxClassifier:
+                    case SearchTypes.SearchSelectionListClassification:
 #pragma warning disable IDE0046
                         // Gives null when no locator is selected or it does not implement
                         // IClassificationLocator.
@@ -265,13 +263,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case SearchTypes.SearchMailHeader:
                         return SelectedLocator != null ? (SelectedLocator as MailHeaderLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.Word:
-                    case SearchTypes.Metadata:
-                    case SearchTypes.Regex:
-                    case SearchTypes.Code:
-                    case SearchTypes.FixedValue:
+                    case SearchTypes.Format:
+                    case SearchTypes.SearchDatabaseUploadFile:
                     case SearchTypes.Barcode:
-                    case SearchTypes.ConditionalFixedSelection:
+                    case SearchTypes.SearchFixedValue:
+                    case SearchTypes.Disabled:
                         return null;
 
                     default:
@@ -302,20 +298,20 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 // Null is always offered, whatever the locator. Key and display text are both the
                 // enum name, and the set ignores a repeated pair.
-                var list = new HashSet<KeyValuePair<string, string>> { new KeyValuePair<string, string>(TargetTypes.Null.ToString(), TargetTypes.Null.ToString()) }; 
+                var list = new HashSet<KeyValuePair<string, string>> { new KeyValuePair<string, string>(TargetTypes.Document.ToString(), TargetTypes.Document.ToString()) }; 
                 
                 var hashSet = list;
 
                 // The text activity targets and All are offered only for a TextActivity locator.
                 if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.FormatLocator)
                 {
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivity.ToString(), TargetTypes.TextActivity.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityWords.ToString(), TargetTypes.TextActivityWords.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityLines.ToString(), TargetTypes.TextActivityLines.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityCharacters.ToString(), TargetTypes.TextActivityCharacters.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityBlocks.ToString(), TargetTypes.TextActivityBlocks.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.TextActivityCluster.ToString(), TargetTypes.TextActivityCluster.ToString()));
-                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.All.ToString(), TargetTypes.All.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.Body.ToString(), TargetTypes.Body.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.Subject.ToString(), TargetTypes.Subject.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.SubjectBody.ToString(), TargetTypes.SubjectBody.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.BodyHtml.ToString(), TargetTypes.BodyHtml.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.AttachmentsFilename.ToString(), TargetTypes.AttachmentsFilename.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.SubjectBodyAttachmentsFilename.ToString(), TargetTypes.SubjectBodyAttachmentsFilename.ToString()));
+                    hashSet.Add(new KeyValuePair<string, string>(TargetTypes.SubjectBodyAttachmentsFilenameDocument.ToString(), TargetTypes.SubjectBodyAttachmentsFilenameDocument.ToString()));
                 }
 
                 return list;
@@ -474,10 +470,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case ValidationRuleTypes.Lookup:
                         return (ValidationField.ValidationRule as ValidationRuleLookup).Fields.Select(p => (IValidationRuleField)p).ToList();
                     
-                    case ValidationRuleTypes.DateTime:
-                    case ValidationRuleTypes.Numeric:
-                    case ValidationRuleTypes.Required:
-                    case ValidationRuleTypes.String:
+                    case ValidationRuleTypes.Date:
+                    case ValidationRuleTypes.Function:
+                    case ValidationRuleTypes.Simple:
+                    case ValidationRuleTypes.List:
                     case ValidationRuleTypes.Regex:
                     case ValidationRuleTypes.Script:
                         return null;
@@ -527,8 +523,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // or "" when none is picked.
                 switch (SearchType)
                 {
-                    case SearchTypes.FixedValue:
-                    case SearchTypes.ConditionalFixedSelection:
+                    case SearchTypes.SearchFixedValue:
+                    case SearchTypes.Disabled:
                         return FixedValue;
 
                     default:
@@ -546,12 +542,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // These types are only taken out of the choices. LocatorsList and
                 // LocatorFieldsList still handle them, so a field already saved with one of them
                 // still loads its locator and fields.
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.Class.ToString()));
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.WebOcr.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchClassifier.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchFunctionFile.ToString()));
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchInvoice.ToString()));
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.MachineLearning.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchTrainable.ToString()));
                 list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchMailHeader.ToString()));
-                list.RemoveAll(p => p.Key.Equals(SearchTypes.Metadata.ToString()));
+                list.RemoveAll(p => p.Key.Equals(SearchTypes.SearchDatabaseUploadFile.ToString()));
 
                 return list;
             }

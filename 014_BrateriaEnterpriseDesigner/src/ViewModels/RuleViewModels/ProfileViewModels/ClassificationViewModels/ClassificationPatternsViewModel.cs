@@ -130,9 +130,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             var newItem = new ClassificationPattern()
             {
-                ClassificationType = ClassificationTypes.TextContent,
-                MatchLogic = MatchLogic.AND,
-                ClassificationTypeObject = new ClassificationType.ClassificationTypeAll(),
+                ClassificationType = ClassificationTypes.All,
+                MatchLogic = MatchLogic.Condition,
+                ClassificationTypeObject = new Activities.Classification.Settings.ClassificationType.ClassificationTypeAll(),
             };
             // Adding raises Children_CollectionChanged, which also inserts newItem into Patterns.
             PatternTreeViewItems.Add(new ClassificationPatternTreeViewModel(this, newItem));

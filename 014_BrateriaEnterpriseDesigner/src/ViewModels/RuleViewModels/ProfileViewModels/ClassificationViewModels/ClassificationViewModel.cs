@@ -11,6 +11,7 @@ using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.IO;
 using Brateria.Enterprise.Common.Settings;
@@ -351,14 +352,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                         if (locPart.StartsWith("[if_", StringComparison.OrdinalIgnoreCase))
                                         {
                                             extractionField.FixedValue = locPart.ToLower().Replace("[if_", "").Replace("]", "");
-                                            extractionField.SetSearchType(SearchTypes.TargetFixed);
+                                            extractionField.SetSearchType(SearchTypes.SearchFixedValue);
                                         }
                                         else if (locPart.StartsWith("[", StringComparison.OrdinalIgnoreCase))
                                         {
                                             // For example, "[abc]" becomes the fixed value "abc"
                                             // with search type CurrDateTime.
                                             extractionField.FixedValue = locPart.Replace("[", "").Replace("]", "");
-                                            extractionField.SetSearchType(SearchTypes.CurrDateTime);
+                                            extractionField.SetSearchType(SearchTypes.SearchDatabaseUploadFile);
                                         }
                                         else
                                         {
@@ -391,10 +392,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                                     extractionField.SetSearchType(SearchTypes.SearchInvoice);
                                                     break;
                                                 case FunctionFileLocator:
-                                                    extractionField.SetSearchType(SearchTypes.FunctionFile);
+                                                    extractionField.SetSearchType(SearchTypes.SearchFunctionFile);
                                                     break;
                                                 case ClassLocator:
-                                                    extractionField.SetSearchType(SearchTypes.Class);
+                                                    extractionField.SetSearchType(SearchTypes.SearchClassifier);
                                                     break;
                                                 case NlpLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchNlp);
@@ -780,7 +781,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 aFlds.ExtractionFields.Add(
                     new ExtractionField
                     {
-                        FieldType = FieldTypes.None,
+                        FieldType = FieldTypes.Document,
                         Name = r,
                     });
             }

@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case Activities.FileConverter.Settings.ConversionFormats.Csv:
                         ConvertTypeSettingsVm = new CsvSettingsViewModel(Settings.GetConvertTypeSettings(SelectedFileFormatAdded.Format).ActiveTypeSettings as CsvSettings, this);
                         break;
-                    case Activities.FileConverter.Settings.ConversionFormats.Binary:
+                    case Activities.FileConverter.Settings.ConversionFormats.None:
                         ConvertTypeSettingsVm = null;
                         break;
                     case Activities.FileConverter.Settings.ConversionFormats.Jpeg:
@@ -221,7 +221,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         /// <summary>
         /// True when Xls or Xlsx is among the chosen formats.
         /// </summary>
-        public bool IsExcelConversionValid => SelectedFileFormats.Any(p => p.Format == SupportedFileFormats.Xls || p.Format == SupportedFileFormats.Xlsx);
+        public bool IsExcelConversionValid => SelectedFileFormats.Any(p => p.Format == SupportedFileFormats.XLS || p.Format == SupportedFileFormats.XLSX);
 
         public Visibility FormatSelectedVisibility => SelectedFileFormatAdded == null ? Visibility.Collapsed : Visibility.Visible;
 
@@ -354,7 +354,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     }
 
                     progWindow.UpdateProgress("Performing conversion ...", 0, 100);
-                    var tempItem = converter.ConvertFile(TestFileName, Settings, workflowDocument, workflowDocument.Media[0]);
+                    var tempItem = converter.ConvertFile(TestFileName, Settings, workflowDocument, workflowDocument.Media[0], null);
                     List<string> newResultFiles = tempItem.Item1;
                     bool skipFile = tempItem.Item2;
 
@@ -362,7 +362,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     progWindow.Dispatcher.Invoke(progWindow.Close);
 
                     ProcessStartInfo info = new ProcessStartInfo { FileName = newResultFiles[0], UseShellExecute = true };
-                    Process.Start(info);
+                    System.Diagnostics.Process.Start(info);
                 }
                 else
                 {
@@ -370,7 +370,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     // throws.
                     IsBusy = true;
 
-                    var tempItem = converter.ConvertFile(TestFileName, Settings, workflowDocument, workflowDocument.Media[0]);
+                    var tempItem = converter.ConvertFile(TestFileName, Settings, workflowDocument, workflowDocument.Media[0], null);
                     List<string> newResultFiles = tempItem.Item1;
                     bool skipFile = tempItem.Item2;
 
@@ -382,7 +382,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     IsBusy = false;
 
                     ProcessStartInfo info = new ProcessStartInfo { FileName = newResultFiles[0], UseShellExecute = true };
-                    Process.Start(info);
+                    System.Diagnostics.Process.Start(info);
                 }
             }
             catch (OperationCanceledException)

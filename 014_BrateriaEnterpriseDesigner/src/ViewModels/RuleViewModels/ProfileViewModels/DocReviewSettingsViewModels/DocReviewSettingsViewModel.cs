@@ -402,7 +402,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             get
             {
                 // The module is shown only when the action is None.
-                return InvalidDocReviewAction == InvalidDocReviewActions.None ? Visibility.Visible : Visibility.Collapsed;
+                return InvalidDocReviewAction == InvalidDocReviewActions.SendToDocReviewModule ? Visibility.Visible : Visibility.Collapsed;
             }
         }
 

@@ -76,7 +76,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       DupRemovalTypeVm = null;
       switch (Settings.DupRemovalType)
       {
-        case DupRemovalTypes.ExactMatch:
+        case DupRemovalTypes.ExactMatchLocal:
           // 'as' hands the panel null settings when the stored object does not match the mode.
           DupRemovalTypeVm = new DupRemovalTypeExactMatchViewModel(Settings.DupRemovalTypeObject as DupRemovalTypeExactMatch, this);
           break;
@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         case DupRemovalTypes.ExactMatchTextGroup:
           DupRemovalTypeVm = new DupRemovalTypeExactMatchTextGroupViewModel(Settings.DupRemovalTypeObject as DupRemovalTypeExactMatchTextGroup, this);
           break;
-        case DupRemovalTypes.Inventory:
+        case DupRemovalTypes.ExactMatchInventory:
           DupRemovalTypeVm = new DupRemovalTypeInventoryViewModel(Settings.DupRemovalTypeObject, this);
           break;
         default:

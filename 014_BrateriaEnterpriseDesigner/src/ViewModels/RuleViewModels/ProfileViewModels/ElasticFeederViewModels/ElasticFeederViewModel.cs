@@ -80,7 +80,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     public override void ComposeContextMenu()
     {
       // Copy, cut and delete are always disabled for this profile in the tree menu.
-      ComposeContextMenuFields(false, copyEnabled: false, cutEnabled: false, deleteEnabled: false);
+      ComposeContextMenuFields(false, false, false, false);
     }
   }
 }

@@ -68,9 +68,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       {
         switch (Global.LoadedPlugin)
         {
-          case Applications.IpoOutput:
+          case Applications.FileImport:
             return Resources.Message_EmailNotification_IncludeFiles;
-          case Applications.IpoMsg:
+          case Applications.MailImport:
             return Resources.Message_EmailNotification_IncludeOriginalMsg;
           default:
             throw new System.NotImplementedException("Invalid plugin:" + Global.LoadedPlugin.ToString());
@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     {
       // Hidden when replies are ignored. The ReplyMessageHandling setter raises this property's
       // change.
-      get { return ((EmailNotificationSettings)SelectedProfile).ReplyMessageHandling == ReplyMsgHandling.Ignore
+      get { return ((EmailNotificationSettings)SelectedProfile).ReplyMessageHandling == ReplyMsgHandling.SendStoredReply
                      ? Visibility.Collapsed
                      : Visibility.Visible; }
     }
@@ -361,11 +361,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         ComposeContextMenuFields(SelectedProfile.GetType() == typeof(EmailNotificationSettings) ||
                                  SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorOther) ||
                                  SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorOriginator) ||
-                                 SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorForward));
+                                 SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorForward), false);
       else
         ComposeContextMenuFields(SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorOther) ||
                                  SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorOriginator) ||
-                                 SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorForward));
+                                 SelectedProfile.GetType() == typeof(EmailNotificationSettingsErrorForward), false);
 
     }
   }

@@ -286,62 +286,50 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // from LocatorsCollection instead of filtering AllItems by LocatorType.
                 switch (SearchType)
                 {
-                    case SearchTypes.BarcodeLocator:
+                    case SearchTypes.Barcode:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.BarcodeLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.DatabaseLocator:
+                    case SearchTypes.SearchDatabase:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.DatabaseLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.RegularExpLocator:
+                    case SearchTypes.Format:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.SimpleTextLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
-
-                    case SearchTypes.ZoneLocator:
+                    case SearchTypes.SearchZone:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.ZoneLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.WordLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FormatLocator).OrderBy(p => p.Name).ToList();
-
-                    case SearchTypes.FunctionFileLocator:
+                    case SearchTypes.SearchFunctionFile:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.FunctionFileLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.TableLocator:
+                    case SearchTypes.SearchTable:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TableLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.ClassLocator:
+                    case SearchTypes.SearchClassifier:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.InvoiceLocator:
+                    case SearchTypes.SearchInvoice:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.AmountLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.TrainableLocator:
+                    case SearchTypes.SearchTrainable:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.TrainableLocator).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.FormClassificationLocator:
+                    case SearchTypes.SearchSelectionListClassification:
                         return LocatorsCollection.SelectionListModelLocators.OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.SelectionListLocator:
+                    case SearchTypes.SearchSelectionList:
                         return LocatorsCollection.SelectionListLocators.OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.NlpLocator:
+                    case SearchTypes.SearchNlp:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Nlp).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.ClassificationFormsLocator:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
-
-                    case SearchTypes.OnnxClassifierLocator:
+                    case SearchTypes.SearchOnnxClassifier:
                         return LocatorsCollection.OnnxClassifierLocators.OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.MailHeaderLocator:
+                    case SearchTypes.SearchMailHeader:
                         return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.MailHeader).OrderBy(p => p.Name).ToList();
 
-                    case SearchTypes.ImageDescriptor:
-                        return LocatorsCollection.AllItems.Where(p => p.LocatorType == LocatorTypes.Classifier).OrderBy(p => p.Name).ToList();
-
-                    case SearchTypes.StaticLocator:
-                    case SearchTypes.NotUsed:
+                    case SearchTypes.SearchFixedValue:
+                    case SearchTypes.Disabled:
                         // No locator list is offered for these types. The fixed value is used
                         // instead.
                         return null;
@@ -362,50 +350,46 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // a mismatched locator.
                 switch (SearchType)
                 {
-                    case SearchTypes.TableLocator:
+                    case SearchTypes.SearchTable:
                         return SelectedLocator != null ? (SelectedLocator as TableLocator).TableLocatorFields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.ZoneLocator:
+                    case SearchTypes.SearchZone:
                         return SelectedLocator != null ? (SelectedLocator as ZoneLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.DatabaseLocator:
+                    case SearchTypes.SearchDatabase:
                         return SelectedLocator != null ? (SelectedLocator as DatabaseLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.TrainableLocator:
+                    case SearchTypes.SearchTrainable:
                         return SelectedLocator != null ? (SelectedLocator as TrainableLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.InvoiceLocator:
+                    case SearchTypes.SearchInvoice:
                         return SelectedLocator != null ? (SelectedLocator as InvoiceLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.FunctionFileLocator:
+                    case SearchTypes.SearchFunctionFile:
                         return SelectedLocator != null ? (SelectedLocator as FunctionFileLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.ClassLocator:
+                    case SearchTypes.SearchClassifier:
                         return SelectedLocator != null ? (SelectedLocator as ClassLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.FormClassificationLocator:
-                    case SearchTypes.OnnxClassifierLocator:
+                    case SearchTypes.SearchSelectionListClassification:
+                    case SearchTypes.SearchOnnxClassifier:
                         // Both classification search types accept any IClassificationLocator, so a
                         // pattern match is used here instead of a cast.
                         return SelectedLocator is not IClassificationLocator classLocator ? null : classLocator.Fields.ToList();
 
-                    case SearchTypes.SelectionListLocator:
+                    case SearchTypes.SearchSelectionList:
                         return SelectedLocator != null ? (SelectedLocator as SelectionListLocator).Fields.ToList() : null;
 
-                    case SearchTypes.NlpLocator:
+                    case SearchTypes.SearchNlp:
                         return SelectedLocator != null ? (SelectedLocator as NlpLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.MailHeaderLocator:
+                    case SearchTypes.SearchMailHeader:
                         return SelectedLocator != null ? (SelectedLocator as MailHeaderLocator).Fields.Select(p => (ILocatorField)p).ToList() : null;
 
-                    case SearchTypes.SimpleTextLocator:
-                    case SearchTypes.RegularExpLocator:
-                    case SearchTypes.WordLocator:
-                    case SearchTypes.BarcodeLocator:
-                    case SearchTypes.ClassificationFormsLocator:
-                    case SearchTypes.NotUsed:
-                    case SearchTypes.StaticLocator:
-                    case SearchTypes.ImageDescriptor:
+                    case SearchTypes.Format:
+                    case SearchTypes.Barcode:
+                    case SearchTypes.Disabled:
+                    case SearchTypes.SearchFixedValue:
                         // These search types have no sub-fields to choose from.
                         return null;
 
@@ -448,12 +432,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 var results = list;
                 if (SelectedLocator != null && SelectedLocator.LocatorType == LocatorTypes.FormatLocator)
                 {
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Word.ToString(), TargetTypes.Word.ToString()));
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Sentence.ToString(), TargetTypes.Sentence.ToString()));
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Paragraph.ToString(), TargetTypes.Paragraph.ToString()));
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Zone.ToString(), TargetTypes.Zone.ToString()));
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Table.ToString(), TargetTypes.Table.ToString()));
-                    results.Add(new KeyValuePair<string, string>(TargetTypes.Page.ToString(), TargetTypes.Page.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Body.ToString(), TargetTypes.Body.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.Subject.ToString(), TargetTypes.Subject.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.SubjectBody.ToString(), TargetTypes.SubjectBody.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.BodyHtml.ToString(), TargetTypes.BodyHtml.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.AttachmentsFilename.ToString(), TargetTypes.AttachmentsFilename.ToString()));
+                    results.Add(new KeyValuePair<string, string>(TargetTypes.SubjectBodyAttachmentsFilename.ToString(), TargetTypes.SubjectBodyAttachmentsFilename.ToString()));
                     results.Add(new KeyValuePair<string, string>(TargetTypes.Document.ToString(), TargetTypes.Document.ToString()));
                 }
 
@@ -531,7 +515,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // shows the locator name, or an empty string when no locator is chosen.
                 return SearchType switch
                 {
-                    SearchTypes.StaticLocator or SearchTypes.NotUsed => FixedValue,
+                    SearchTypes.SearchFixedValue or SearchTypes.Disabled => FixedValue,
                     _ => SelectedLocator != null ? SelectedLocator.Name : "",
                 };
             }

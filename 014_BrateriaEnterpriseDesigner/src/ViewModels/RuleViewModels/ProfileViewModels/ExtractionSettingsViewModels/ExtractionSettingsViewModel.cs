@@ -330,7 +330,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       oldField.IsInherited = false;
       var newField = new ExtractionFieldViewModel(Common.ObjectCopier.Clone(oldField.ExtractionField as ExtractionField),
         Settings.ExtractionFields, this);
-      newField.ExtractionField.SetSearchType(SearchTypes.NotSet);
+      newField.ExtractionField.SetSearchType(SearchTypes.Disabled);
       // Added as an own field. The handler then inserts it into Settings.ExtractionFields at its
       // view index minus the remaining inherited count.
       _fields.Add(newField);
@@ -343,7 +343,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     /// </summary>
     protected void ClearField()
     {
-      SelectedField.SearchType = SearchTypes.None;
+      SelectedField.SearchType = SearchTypes.Disabled;
       SelectedField.FixedValue = "";
       SelectedField.DefaultValue = "";
       SelectedField.Description = "";
@@ -518,7 +518,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         var document = new WorkflowDocument(Path.GetFileName(TestFileName), TestFileName);
         // Only own fields of type Default get a result slot up front. Inherited fields are added
         // to the clone and get a slot whatever their type.
-        foreach (var field in extractionSettings.ExtractionFields.Where(p => p.FieldType == FieldTypes.Default))
+        foreach (var field in extractionSettings.ExtractionFields.Where(p => p.FieldType == FieldTypes.Document))
         {
           document.ExtractionResults.Results.Add(new ExtractionResult { ExtractionField = field });
         }
@@ -534,7 +534,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         // Wall-clock span covering script events, extraction and storing OCR results. Example:
         // start 10.0 s, end 12.5 s reports 2.5 seconds.
         var startTime = DateTime.Now;
-        var documentProcess = new BaseDocumentProcess(0)
+        var documentProcess = new BaseDocumentProcess()
         {
           Attachments = new List<WorkflowDocument> { document },
           CurrentAssignedDocumentTypes = document.DocumentTypes,
@@ -544,8 +544,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         // Batch-loaded runs before extraction and batch-closed runs after it, as around a real
         // batch.
         scriptEventHelper.ProcessBatchLoaded(documentProcess);
-        extractor.ExtractFieldsDocument(documentProcess, document, extractionSettings);
-        extractor.ExtractZoneFieldsDocuments(documentProcess, extractionSettings);
+        extractor.ExtractFieldsDocument(documentProcess, document, extractionSettings, new FieldPopulator());
+        extractor.ExtractZoneFieldsDocuments(documentProcess, extractionSettings, new FieldPopulator());
         OcrResultHandler.StoreOcrResults(document);
         scriptEventHelper.ProcessBatchClosed(documentProcess);
 

@@ -45,10 +45,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         public string Proxy { get { return Settings.Proxy; } set { if (string.IsNullOrEmpty(Settings.Proxy) || !Settings.Proxy.Equals(value)) { Settings.Proxy = value; OnPropertyChanged("Proxy"); } } }
 
         /// <summary>
-        /// The proxy field is shown only for DownloadTypes.None. Every other download type
+        /// The proxy field is shown only for DownloadTypes.Default. Every other download type
         /// collapses it.
         /// </summary>
-        public Visibility ProxyServerVisibility => this.DownloadType != DownloadTypes.None ? Visibility.Collapsed : Visibility.Visible;
+        public Visibility ProxyServerVisibility => this.DownloadType != DownloadTypes.Default ? Visibility.Collapsed : Visibility.Visible;
 
         #endregion
 
@@ -167,7 +167,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 case FileInsertionTypes.Fixed:
                     typeVm = new FileInsertionTypeFixedViewModel(this, Settings.FileInsertionTypeObject);
                     break;
-                case FileInsertionTypes.Field:
+                case FileInsertionTypes.ExtractionField:
                     typeVm = new FileInsertionTypeFieldViewModel(this, Settings.FileInsertionTypeObject as ActivityProcessTypeField);
                     break;
                 case FileInsertionTypes.Duplicate:
@@ -413,7 +413,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     {
         public FileInsertionTypeFieldViewModel(TreeViewItemViewModel parent, ActivityProcessTypeField type) : base(parent, type)
         {
-            this.ExtractionFieldType = Common.Interfaces.FieldTypes.REAL;
+            this.ExtractionFieldType = Common.Interfaces.FieldTypes.Document;
         }
     }
 

@@ -100,6 +100,19 @@ public partial class FlowConditionRouteViewModel : TreeViewItemViewModel
 
     #region Condition type view model
 
+    /// <summary>
+    /// Rebuilds the view model of the route's condition type; the type None has none.
+    /// </summary>
+    private void RefreshConditionType()
+    {
+        FlowConditionTypeVm = Settings.FlowConditionType switch
+        {
+            FlowConditionTypes.ExtractionField => new FlowConditionTypeFieldViewModel(this, Settings.FlowConditionTypeObject as Common.Settings.ActivityProcessTypeField),
+            FlowConditionTypes.Script => new FlowConditionTypeScriptViewModel(this, Settings.FlowConditionTypeObject as Common.Settings.ActivityProcessTypeScript),
+            _ => null
+        };
+    }
+
     public TreeViewItemViewModel FlowConditionTypeVm
     {
         get => _flowConditionTypeVm;

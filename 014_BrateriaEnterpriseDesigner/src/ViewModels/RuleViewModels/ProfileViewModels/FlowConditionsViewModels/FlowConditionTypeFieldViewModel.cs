@@ -17,7 +17,7 @@ public sealed class FlowConditionTypeFieldViewModel : ActivityProcessTypeFieldVi
     public FlowConditionTypeFieldViewModel(TreeViewItemViewModel parent, ActivityProcessTypeField type) : base(parent, type)
     {
         // Flow condition fields are always handled as text.
-        ExtractionFieldType = FieldTypes.Text;
+        ExtractionFieldType = FieldTypes.Document;
     }
 
     #region Properties

@@ -316,7 +316,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 };
                 // UseShellExecute must be true for a file path to open in its associated viewer;
                 // on .NET Core and later it defaults to false.
-                Process.Start(startInfo);
+                System.Diagnostics.Process.Start(startInfo);
 
                 // The timer stops only after the viewer is launched. The reported time therefore
                 // includes validation, progress-window start-up and the launch. For example, 2500

@@ -112,12 +112,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
         public bool IsCleanupProcessCmdLine
         {
-            get => this.Settings.CleanupProcess == CleanupProcess.CmdLine;
+            get => this.Settings.CleanupProcess == CleanupProcess.CommandLine;
             set
             {
                 if (value)
                 {
-                    this.Settings.CleanupProcess = CleanupProcess.CmdLine;
+                    this.Settings.CleanupProcess = CleanupProcess.CommandLine;
                 }
 
                 this.OnPropertyChanged(nameof(this.IsCleanupProcessCmdLine));
@@ -234,8 +234,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         /// Offers only Fast and Ordered, each shown under its enum name.
         /// </summary>
         public IEnumerable<KeyValuePair<string, string>> MonoConversionModesList => new HashSet<KeyValuePair<string, string>> {
-            new(MonoConversionModes.Fast.ToString(), MonoConversionModes.Fast.ToString()),
-            new(MonoConversionModes.Ordered.ToString(), MonoConversionModes.Ordered.ToString())
+            new(MonoConversionModes.Treshold.ToString(), MonoConversionModes.Treshold.ToString()),
+            new(MonoConversionModes.QuantizeDither.ToString(), MonoConversionModes.QuantizeDither.ToString())
         };
 
         public IEnumerable<KeyValuePair<string, string>> PredefinedProcessTypesList => EnumHelper.GetAllValuesAndDescriptions<PredefinedProcessTypes>();
@@ -269,7 +269,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 case PredefinedProcessTypes.None:
                     break;
 
-                case PredefinedProcessTypes.LzwContrast:
+                case PredefinedProcessTypes.LZW_Contrast:
                     viewModel = new PredefLzwContrastViewModel(processSettings);
                     break;
 
@@ -289,7 +289,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             dialog.DataContext = dialogViewModel;
 
             // The first window in the application's collection owns the dialog.
-            dialog.Owner = Application.Current.Windows[0];
+            dialog.Owner = System.Windows.Application.Current.Windows[0];
             dialog.ShowDialog();
 
             // DialogResult is nullable, and only an explicit true counts as OK.
@@ -359,7 +359,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     UseShellExecute = true
                 };
                 // UseShellExecute must be true to open the file in its associated viewer.
-                Process.Start(startInfo);
+                System.Diagnostics.Process.Start(startInfo);
             }
             catch (OperationCanceledException)
             {

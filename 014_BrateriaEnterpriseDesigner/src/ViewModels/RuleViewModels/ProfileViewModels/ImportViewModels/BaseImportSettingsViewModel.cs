@@ -209,7 +209,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             get
             {
                 if (Settings.ZipFileHandling == ZipFileHandling.Ignore ||
-                    Settings.ZipFileHandling == ZipFileHandling.UseDefaultCredentialsWithoutPassword)
+                    Settings.ZipFileHandling == ZipFileHandling.Recursive)
                     return Visibility.Visible;
                 return Visibility.Collapsed;
             }
@@ -268,9 +268,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // Incomplete, Unknown and HtmlMsoXml are never offered for selection.
                 List<SupportedFileFormats> list = [..new List<SupportedFileFormats>
                     {
-                        SupportedFileFormats.Incomplete,
-                        SupportedFileFormats.Unknown,
-                        SupportedFileFormats.HtmlMsoXml
+                        SupportedFileFormats.Other,
+                        SupportedFileFormats.Other,
+                        SupportedFileFormats.Other
                     }];
                 IEnumerable<SupportedFileFormats> allTypes = Enum.GetValues(typeof(SupportedFileFormats)).Cast<SupportedFileFormats>();
                 // Rebuilt on each read as the complement of SelectedFileFormats, sorted by name.

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.Activities.Mip;
+using Brateria.Enterprise.Activities.Mip.Settings;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
@@ -122,7 +123,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // Opens the first medium of the processed document. This is reached only when
                 // processing did not throw.
                 var start_info = new ProcessStartInfo() { FileName = document.Media[0].FileName, UseShellExecute = true };
-                Process.Start(start_info);
+                System.Diagnostics.Process.Start(start_info);
                 
             }
             catch (OperationCanceledException)

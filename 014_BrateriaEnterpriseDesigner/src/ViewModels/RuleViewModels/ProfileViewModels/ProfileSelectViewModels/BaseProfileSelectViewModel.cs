@@ -643,7 +643,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             ContextMenuItems.Add(new ContextMenuItem("RENAME", Resources.ContextMenu_Rename, RunContextCommand, true, "/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
             ContextMenuItems.Add(new ContextMenuItem(true));
             // The primary activity cannot be removed, so Delete is disabled for it.
-            ContextMenuItems.Add(new ContextMenuItem("DELETE", Resources.ContextMenu_Remove, RunContextCommand, ActivityContainer.ActivityType != ActivityType.Primary, "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
+            ContextMenuItems.Add(new ContextMenuItem("DELETE", Resources.ContextMenu_Remove, RunContextCommand, ActivityContainer.ActivityType != Common.ActivityTypes.Import, "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
         }
 
         protected override void RunContext(string param)

@@ -151,13 +151,13 @@ public class RecognitionViewModel : SettingsProfileViewModel
         get
         {
             // With no locator set, the "<None>" placeholder is shown as the selection.
-            if (Settings.Locator == null)
+            if (Settings.ZoneLocator == null)
                 return ZoneLocatorsList.First();
-            return Settings.Locator;
+            return Settings.ZoneLocator;
         }
         set
         {
-            if (Settings.Locator != value)
+            if (Settings.ZoneLocator != value)
             {
                 // Choosing the placeholder stores Guid.Empty; the name match ignores case.
                 if (value.Name.Equals("<None>", StringComparison.InvariantCultureIgnoreCase))
@@ -247,7 +247,7 @@ public class RecognitionViewModel : SettingsProfileViewModel
             {
                 var separationSettings = new Brateria.Enterprise.Activities.Separation.Settings.SeparationSettings
                 {
-                    SeparationType = Brateria.Enterprise.Activities.Separation.Settings.SeparationTypes.Page,
+                    SeparationType = Brateria.Enterprise.Activities.Separation.Settings.SeparationTypes.Fixed,
                     IsSplitMediaOnly = true
                 };
 
@@ -255,7 +255,7 @@ public class RecognitionViewModel : SettingsProfileViewModel
                 // pages are merged back into a PDF, using the profile's compression flag.
                 var processor = new Brateria.Enterprise.Activities.Recognition.EnginePoolProcessor(
                     progress, 0, cts.Token,
-                    doc => new Brateria.Enterprise.Activities.Separation.Separator(progress, 0, cts.Token).SeparatePages(doc, separationSettings, doc.Media[0]),
+                    doc => new Brateria.Enterprise.Activities.Separation.Separator(progress, 0, cts.Token).SeparatePages(doc, separationSettings, doc.Media[0], null),
                     doc => new Brateria.Enterprise.Activities.Merge.Merger(progress, 0, cts.Token).MergePdfAfterRecognition(doc, settingsClone.EnhancedCompression));
 
                 // This runs inside Task.Run, so the progress window is updated through its
@@ -280,7 +280,7 @@ public class RecognitionViewModel : SettingsProfileViewModel
 
                 // Opens the result with the shell's default application.
                 if (File.Exists(outputFile))
-                    Process.Start(new ProcessStartInfo(outputFile) { UseShellExecute = true });
+                    System.Diagnostics.Process.Start(new ProcessStartInfo(outputFile) { UseShellExecute = true });
 
             }, cts.Token);
 
@@ -361,7 +361,7 @@ public class RecognitionViewModel : SettingsProfileViewModel
 
                 var separationSettings = new Brateria.Enterprise.Activities.Separation.Settings.SeparationSettings
                 {
-                    SeparationType = Brateria.Enterprise.Activities.Separation.Settings.SeparationTypes.Page,
+                    SeparationType = Brateria.Enterprise.Activities.Separation.Settings.SeparationTypes.Fixed,
                     IsSplitMediaOnly = true
                 };
 
@@ -425,7 +425,7 @@ public class RecognitionViewModel : SettingsProfileViewModel
                     {
                         var processor = new Brateria.Enterprise.Activities.Recognition.EnginePoolProcessor(
                             progress, 0, cts.Token,
-                            doc => new Brateria.Enterprise.Activities.Separation.Separator(progress, 0, cts.Token).SeparatePages(doc, separationSettings, doc.Media[0]),
+                            doc => new Brateria.Enterprise.Activities.Separation.Separator(progress, 0, cts.Token).SeparatePages(doc, separationSettings, doc.Media[0], null),
                             doc => new Brateria.Enterprise.Activities.Merge.Merger(progress, 0, cts.Token).MergePdfAfterRecognition(doc, settingsClone.EnhancedCompression));
 
                         processor.Execute(docProcess, settingsClone, null);

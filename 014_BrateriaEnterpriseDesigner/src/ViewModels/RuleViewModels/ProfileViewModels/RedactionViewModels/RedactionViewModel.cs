@@ -323,7 +323,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
             catch (Exception ex)
             {
-                MessageHandler.SendPopupError(Resources.Message_Error_ProcessingFile_Title, ex.Message);
+                MessageHandler.SendPopupError(Properties.Resources.Message_Error_ProcessingFile_Title, ex.Message);
             }
             finally
             {
@@ -348,7 +348,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 CurrentAssignedDocumentTypes = workflowDocument.DocumentTypes,
                 CurrentDocumentTypes = workflowDocument.DocumentTypes.ToList(),
                 Info = new ImportInfo(ImportObjectTypes.File),
-                StoredSelectedWorkflow = new Workflow { IgnoreErrorDocuments = false }
+                StoredSelectedWorkflow = new Core.Settings.Workflow { IgnoreErrorDocuments = false }
             };
 
             return process;
@@ -430,7 +430,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
             // UseShellExecute is needed so the file opens in its associated application. On .NET
             // Core it defaults to false.
-            Process.Start(new ProcessStartInfo { FileName = fileName, UseShellExecute = true });
+            System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = fileName, UseShellExecute = true });
         }
     }
 }

@@ -75,7 +75,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (Settings.RemovalType == RemovalTypes.PageRemoval)
+                if (Settings.RemovalType == RemovalTypes.RemovePages)
                 {
                     return ((PageRemovalSettings)Settings.RemovalTypeObject).PageRemovalType;
                 }
@@ -85,7 +85,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
             set
             {
-                if (Settings.RemovalType == RemovalTypes.PageRemoval &&
+                if (Settings.RemovalType == RemovalTypes.RemovePages &&
                     ((PageRemovalSettings)Settings.RemovalTypeObject).PageRemovalType != value)
                 {
                     ((PageRemovalSettings)Settings.RemovalTypeObject).PageRemovalType = value;
@@ -98,7 +98,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (Settings.RemovalType == RemovalTypes.PageRemoval)
+                if (Settings.RemovalType == RemovalTypes.RemovePages)
                 {
                     return Visibility.Visible;
                 }
@@ -123,16 +123,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (Settings.RemovalType == RemovalTypes.PageRemoval)
+                if (Settings.RemovalType == RemovalTypes.RemovePages)
                 {
                     return ((PageRemovalSettings)Settings.RemovalTypeObject).EmptyMediaHandling;
                 }
                 // Fallback shown outside page-removal mode; writes are ignored then.
-                return EmptyMediaHandling.StopProcess;
+                return EmptyMediaHandling.ThrowError;
             }
             set
             {
-                if (Settings.RemovalType == RemovalTypes.PageRemoval &&
+                if (Settings.RemovalType == RemovalTypes.RemovePages &&
                     value != ((PageRemovalSettings)Settings.RemovalTypeObject).EmptyMediaHandling)
                 {
                     ((PageRemovalSettings)Settings.RemovalTypeObject).EmptyMediaHandling = value;
@@ -166,7 +166,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         /// </summary>
         public void RefreshPageRemovalType()
         {
-            if (Settings.RemovalType == RemovalTypes.PageRemoval)
+            if (Settings.RemovalType == RemovalTypes.RemovePages)
             {
                 ActivityProcessType pageRemovalType = ((PageRemovalSettings)Settings.RemovalTypeObject).PageRemovalTypeObject;
                 switch (((PageRemovalSettings)Settings.RemovalTypeObject).PageRemovalType)
@@ -180,7 +180,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     case PageRemovalTypes.Locator:
                         TypeVm = new ActivityProcessTypeLocatorViewModel(this, pageRemovalType as ActivityProcessTypeLocator);
                         break;
-                    case PageRemovalTypes.Pattern:
+                    case PageRemovalTypes.Complex:
                         TypeVm = new ActivityProcessTypePatternViewModel(this, pageRemovalType as ActivityProcessTypePattern, false);
                         break;
                     default:
@@ -201,7 +201,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 cts = new System.Threading.CancellationTokenSource();
 
                 // The test run supports page removal only.
-                if (RemovalType == RemovalTypes.Zone)
+                if (RemovalType == RemovalTypes.RemoveDocument)
                 {
                     MessageHandler.SendPopupError(Resources.Message_Error_ProcessingFile_Title, Resources.Message_Error_RemovalPagesOnly);
                     return;
@@ -276,7 +276,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 };
                 // UseShellExecute is needed to open a document with its associated application
                 // rather than start it as an executable.
-                Process.Start(psi);
+                System.Diagnostics.Process.Start(psi);
 
             }
             catch (OperationCanceledException)

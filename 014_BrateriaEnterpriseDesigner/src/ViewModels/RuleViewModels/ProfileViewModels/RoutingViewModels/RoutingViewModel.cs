@@ -239,7 +239,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         private void LoadWorkflowsCollection(IProject project)
         {
             if (project != null)
-                project.LoadWorkflowsCollection<Workflow>();
+                project.LoadWorkflowsCollection<Core.Settings.Workflow>();
         }
     }
 }

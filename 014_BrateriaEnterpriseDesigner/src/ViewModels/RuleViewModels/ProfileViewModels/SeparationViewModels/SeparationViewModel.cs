@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (SeparationType == SeparationTypes.MetadataChanged)
+                if (SeparationType == SeparationTypes.Media)
                 {
                     return Visibility.Collapsed;
                 }
@@ -95,7 +95,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 // The first-page separator option only applies when the separator comes before its
                 // page and the type is not MetadataChanged.
-                if (SeparationType == SeparationTypes.MetadataChanged || Settings.SeparationPosition != SeparationPositions.Before)
+                if (SeparationType == SeparationTypes.Media || Settings.SeparationPosition != SeparationPositions.Before)
                 {
                     return Visibility.Collapsed;
                 }
@@ -165,7 +165,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (SeparationType != SeparationTypes.BarCodeText && SeparationType != SeparationTypes.BarCodeXml)
+                if (SeparationType != SeparationTypes.Locator && SeparationType != SeparationTypes.Complex)
                 {
                     return Visibility.Collapsed;
                 }
@@ -237,16 +237,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
             switch (Settings.SeparationType)
             {
-                case SeparationTypes.MetadataChanged:
+                case SeparationTypes.Media:
                     SeparationTypeVm = null;
                     break;
-                case SeparationTypes.FixedDocuments:
+                case SeparationTypes.Fixed:
                     SeparationTypeVm = new SeparationTypeFixedViewModel(this, Settings.SeparationTypeObject);
                     break;
-                case SeparationTypes.BarCodeText:
+                case SeparationTypes.Locator:
                     SeparationTypeVm = new ActivityProcessTypeLocatorViewModel(this, Settings.SeparationTypeObject as ActivityProcessTypeLocator);
                     break;
-                case SeparationTypes.BarCodeXml:
+                case SeparationTypes.Complex:
                     SeparationTypeVm = new ActivityProcessTypePatternViewModel(this, Settings.SeparationTypeObject as ActivityProcessTypePattern, false);
                     break;
                 default:

@@ -1,9 +1,11 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Sort.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.UI.Gui;
+using Brateria.Enterprise.Core.Settings;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -125,10 +127,29 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // other enum value throws on read.
                 return SortType switch
                 {
-                    SortTypes.UDFDefinition => ExtractionFieldNamesList,
-                    SortTypes.Alphabetically or SortTypes.Numeric or SortTypes.Date => null,
+                    SortTypes.ExtractionField => ExtractionFieldNamesList,
+                    SortTypes.FileName or SortTypes.DocumentType or SortTypes.Origin => null,
                     _ => throw new System.Exception("Unhandled sort type: " + SortType.ToString())
                 };
+            }
+        }
+
+        /// <summary>
+        /// Names of the fields of the non-default extraction profiles, built on first read.
+        /// </summary>
+        public List<string> ExtractionFieldNamesList
+        {
+            get
+            {
+                if (_extractionFieldNamesList == null)
+                {
+                    _extractionFieldNamesList = new List<string>();
+                    foreach (var extraction in ProfilesCollection.ExtractionSettingsProfiles.OfType<ExtractionSettings>().Where(p => !p.IsDefault))
+                    {
+                        extraction.LoadAllExtractionFields().ForEach(AddExtractionFieldName);
+                    }
+                }
+                return _extractionFieldNamesList;
             }
         }
 

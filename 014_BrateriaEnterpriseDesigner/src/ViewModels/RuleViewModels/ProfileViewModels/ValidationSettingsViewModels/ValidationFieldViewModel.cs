@@ -259,19 +259,19 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         // must be added here and in ValidationRuleFieldsList2.
         switch (Field.ValidationRule?.ValidationRuleType)
         {
-          case ValidationRuleTypes.ObligatedLookup:
+          case ValidationRuleTypes.Lookup:
             // The fields are copied into a new list; the elements themselves are the same objects.
             return ((ValidationRuleLookup)Field.ValidationRule).Fields.Select(p => p).ToList();
 
-          case ValidationRuleTypes.ObligatedInvoice:
+          case ValidationRuleTypes.Invoice:
             return ((ValidationRuleInvoice)Field.ValidationRule).Fields.Select(p => p).ToList();
 
           case ValidationRuleTypes.Simple:
           case ValidationRuleTypes.Regex:
-          case ValidationRuleTypes.Numeric:
+          case ValidationRuleTypes.List:
           case ValidationRuleTypes.Date:
-          case ValidationRuleTypes.Length:
-          case ValidationRuleTypes.Checksum:
+          case ValidationRuleTypes.Function:
+          case ValidationRuleTypes.Script:
           case null:
             return null;
 
@@ -287,18 +287,18 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       {
         switch (Field.ValidationRule2?.ValidationRuleType)
         {
-          case ValidationRuleTypes.ObligatedLookup:
+          case ValidationRuleTypes.Lookup:
             return ((ValidationRuleLookup)Field.ValidationRule2).Fields.Select(p => p).ToList();
 
-          case ValidationRuleTypes.ObligatedInvoice:
+          case ValidationRuleTypes.Invoice:
             return ((ValidationRuleInvoice)Field.ValidationRule2).Fields.Select(p => p).ToList();
 
           case ValidationRuleTypes.Simple:
           case ValidationRuleTypes.Regex:
-          case ValidationRuleTypes.Numeric:
+          case ValidationRuleTypes.List:
           case ValidationRuleTypes.Date:
-          case ValidationRuleTypes.Length:
-          case ValidationRuleTypes.Checksum:
+          case ValidationRuleTypes.Function:
+          case ValidationRuleTypes.Script:
           case null:
             return null;
 

@@ -113,7 +113,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         _documentFields.SuspendNotifications();
         _documentFields.Clear();
 
-        GenerateFieldsCollection(Settings.DocumentValFields, _documentFields, FieldTypes.DocumentField);
+        GenerateFieldsCollection(Settings.DocumentValFields, _documentFields, FieldTypes.Document);
 
         _documentFields.ResumeNotifications();
         return _documentFields;
@@ -149,7 +149,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         _batchFields.SuspendNotifications();
         _batchFields.Clear();
 
-        GenerateFieldsCollection(Settings.BatchValFields, _batchFields, FieldTypes.BatchField);
+        GenerateFieldsCollection(Settings.BatchValFields, _batchFields, FieldTypes.Batch);
 
         _batchFields.ResumeNotifications();
         return _batchFields;
@@ -326,7 +326,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
               // Fields no longer produced upstream are kept, marked not applicable, and their type
               // is set to DocumentField. This happens even when building the batch list.
-              fValidation.FieldType = FieldTypes.DocumentField;
+              fValidation.FieldType = FieldTypes.Document;
 
               observableFieldsColl.Add(new ValidationFieldViewModel(fValidation, Settings, this)
               {
@@ -685,7 +685,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     {
       get
       {
-        return InvalidValidationAction == InvalidValidationActions.Reject ? Visibility.Collapsed : Visibility.Visible;
+        return InvalidValidationAction == InvalidValidationActions.SendToError ? Visibility.Collapsed : Visibility.Visible;
       }
     }
 
@@ -693,7 +693,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     {
       get
       {
-        return InvalidValidationAction != InvalidValidationActions.Reject && ProfileType == ValidationProfileTypes.Single ? Visibility.Visible : Visibility.Collapsed;
+        return InvalidValidationAction != InvalidValidationActions.SendToError && ProfileType == ValidationProfileTypes.Single ? Visibility.Visible : Visibility.Collapsed;
       }
     }
 
@@ -805,12 +805,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
     public DelegateCommand EditBatchTemplateCommand
     {
-      get { return _editBatchTemplateCommand ?? (_editBatchTemplateCommand = new DelegateCommand(p => OpenValidationEditor(FieldTypes.BatchField), p => true)); }
+      get { return _editBatchTemplateCommand ?? (_editBatchTemplateCommand = new DelegateCommand(p => OpenValidationEditor(FieldTypes.Batch), p => true)); }
     }
 
     public DelegateCommand EditDocumentTemplateCommand
     {
-      get { return _editDocumentTemplateCommand ?? (_editDocumentTemplateCommand = new DelegateCommand(p => OpenValidationEditor(FieldTypes.DocumentField), p => true)); }
+      get { return _editDocumentTemplateCommand ?? (_editDocumentTemplateCommand = new DelegateCommand(p => OpenValidationEditor(FieldTypes.Document), p => true)); }
     }
 
     private void OpenValidationEditor(FieldTypes type)
@@ -967,7 +967,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
     public void ComposeContextMenuTags()
     {
-      ComposeContextMenuFields();
+      ComposeContextMenuFields(false, false);
     }
 
     public void ComposeContextMenuActionButtons()

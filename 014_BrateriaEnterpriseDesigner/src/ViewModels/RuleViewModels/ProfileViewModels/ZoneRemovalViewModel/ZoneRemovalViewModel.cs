@@ -84,8 +84,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         // and the mode is not DrawAnnotations, DrawAnnotationTexts or Black. Under any other
         // parent they always show.
         return Parent is BaseProfileSelectViewModel &&
-               ZoneRemovalMode != ZoneRemovalModes.DrawAnnotations && ZoneRemovalMode != ZoneRemovalModes.DrawAnnotationTexts &&
-               ZoneRemovalMode != ZoneRemovalModes.Black
+               ZoneRemovalMode != ZoneRemovalModes.AnnotationsOnlyLegacy && ZoneRemovalMode != ZoneRemovalModes.AnnotationsOnlyLegacy &&
+               ZoneRemovalMode != ZoneRemovalModes.FullRedaction
           ? Visibility.Collapsed
           : Visibility.Visible;
       }
@@ -97,7 +97,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       get
       {
         // Additional removals show only in Black mode.
-        return ZoneRemovalMode != ZoneRemovalModes.Black
+        return ZoneRemovalMode != ZoneRemovalModes.FullRedaction
           ? Visibility.Collapsed
           : Visibility.Visible;
       }
@@ -111,7 +111,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       {
         // Annotation text options collapse under a string-select parent, and also in
         // DrawAnnotationBorders mode.
-        return Parent is ProfileStringSelectViewModel || ZoneRemovalMode == ZoneRemovalModes.DrawAnnotationBorders
+        return Parent is ProfileStringSelectViewModel || ZoneRemovalMode == ZoneRemovalModes.MarkOnlyLegacy
           ? Visibility.Collapsed
           : Visibility.Visible;
       }

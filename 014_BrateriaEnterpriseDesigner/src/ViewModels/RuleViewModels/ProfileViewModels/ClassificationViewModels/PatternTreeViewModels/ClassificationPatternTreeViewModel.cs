@@ -152,7 +152,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             // shows.
             set => base.Name = value;
         }
-        public string ErrDesc => Pattern.Validate()?.FirstOrDefault()?.ErrString?? "";
+        public string ErrDesc => Pattern.Validate(null)?.FirstOrDefault()?.ErrString?? "";
         public override string Icon
         {
             get

@@ -115,7 +115,7 @@ public sealed class ClassificationTypeFieldViewModel : ActivityProcessTypeFieldV
     public ClassificationTypeFieldViewModel(TreeViewItemViewModel parent, ActivityProcessTypeField type) : base(parent, type)
     {
         // Every field item of this type starts with the Text field type.
-        ExtractionFieldType = FieldTypes.Text;
+        ExtractionFieldType = FieldTypes.Document;
     }
 
     public ClassificationTypeField Settings

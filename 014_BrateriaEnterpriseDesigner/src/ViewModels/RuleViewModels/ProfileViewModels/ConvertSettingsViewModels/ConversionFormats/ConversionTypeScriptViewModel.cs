@@ -190,7 +190,7 @@ public class ConversionTypeScriptViewModel : TypeSettingsViewModel
             ScriptNameIndex = list.FindIndex(p => p.Equals(vm.ScriptName));
         }
 
-        foreach (var rule in ProfilesCollection.RuleProfiles)
+        foreach (RuleSettings rule in ProfilesCollection.RuleProfiles)
         {
             rule.Pattern.ReplaceScript(currName, vm.ScriptName);
         }

@@ -127,10 +127,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 var format = (Parent as ConvertSettingsViewModel).SelectedFileFormatAdded.Format;
                 switch (format)
                 {
-                    case SupportedFileFormats.Pdf:
-                    case SupportedFileFormats.PdfX1A:
-                    case SupportedFileFormats.PdfX3:
-                    case SupportedFileFormats.PdfX4:
+                    case SupportedFileFormats.PDF:
+                    case SupportedFileFormats.PDFSigned:
+                    case SupportedFileFormats.PDFProtected:
+                    case SupportedFileFormats.PDFText:
                         // Clearing first makes the list hold exactly the passwords just entered,
                         // so an empty value empties it.
                         BaseSettings.PdfPassWords.Clear();
@@ -139,28 +139,26 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                             BaseSettings.PdfPassWords.Add(word);
                         }
                         break;
-                    case SupportedFileFormats.Xls:
-                    case SupportedFileFormats.Xlsx:
-                    case SupportedFileFormats.Xlsm:
+                    case SupportedFileFormats.XLS:
+                    case SupportedFileFormats.XLSX:
+                    case SupportedFileFormats.XLSM:
                         BaseSettings.ExcelPassWords.Clear();
                         foreach (string word in words)
                         {
                             BaseSettings.ExcelPassWords.Add(word);
                         }
                         break;
-                    case SupportedFileFormats.Doc:
-                    case SupportedFileFormats.Docm:
-                    case SupportedFileFormats.Docx:
+                    case SupportedFileFormats.DOC:
+                    case SupportedFileFormats.DOCX:
                         BaseSettings.WordPassWords.Clear();
                         foreach (string word in words)
                         {
                             BaseSettings.WordPassWords.Add(word);
                         }
                         break;
-                    case SupportedFileFormats.Ppt:
-                    case SupportedFileFormats.Pptm:
-                    case SupportedFileFormats.Pptx:
-                    case SupportedFileFormats.Ptt:
+                    case SupportedFileFormats.PPT:
+                    case SupportedFileFormats.PPTX:
+                    case SupportedFileFormats.POT:
                         BaseSettings.PptPassWords.Clear();
                         foreach (string word in words)
                         {
@@ -184,7 +182,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 // Scaling options are shown only for Csv, Xls and Xlsx.
                 List<SupportedFileFormats> visibleFileTypes =
-                    new List<SupportedFileFormats>() { SupportedFileFormats.Csv, SupportedFileFormats.Xls, SupportedFileFormats.Xlsx };
+                    new List<SupportedFileFormats>() { SupportedFileFormats.CSV, SupportedFileFormats.XLS, SupportedFileFormats.XLSX };
 
                 if (visibleFileTypes.Contains((Parent as ConvertSettingsViewModel).SelectedFileFormatAdded.Format))
                     return Visibility.Visible;
@@ -201,10 +199,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // in step, or a password field may show without being stored, or be stored but
                 // hidden.
                 List<SupportedFileFormats> visibleFileTypes =
-                    new List<SupportedFileFormats>() { SupportedFileFormats.Docx, SupportedFileFormats.Xlsx, SupportedFileFormats.Pptx,
-                        SupportedFileFormats.Doc, SupportedFileFormats.Xls, SupportedFileFormats.Ppt,  SupportedFileFormats.Pdf,
-                        SupportedFileFormats.PdfX1A, SupportedFileFormats.PdfX3, SupportedFileFormats.PdfX4, SupportedFileFormats.Docm,
-                        SupportedFileFormats.Xlsm, SupportedFileFormats.Pptm, SupportedFileFormats.Ptt};
+                    new List<SupportedFileFormats>() { SupportedFileFormats.DOCX, SupportedFileFormats.XLSX, SupportedFileFormats.PPTX,
+                        SupportedFileFormats.DOC, SupportedFileFormats.XLS, SupportedFileFormats.PPT,  SupportedFileFormats.PDF,
+                        SupportedFileFormats.PDFSigned, SupportedFileFormats.PDFProtected, SupportedFileFormats.PDFText, SupportedFileFormats.DOCX,
+                        SupportedFileFormats.XLSM, SupportedFileFormats.PPTX, SupportedFileFormats.POT};
 
                 if (visibleFileTypes.Contains((Parent as ConvertSettingsViewModel).SelectedFileFormatAdded.Format))
                     return Visibility.Visible;
@@ -218,7 +216,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             get
             {
                 // The XML invoice options appear only when Xml is the selected format.
-                if ((Parent as ConvertSettingsViewModel).SelectedFileFormatAdded.Format == SupportedFileFormats.Xml)
+                if ((Parent as ConvertSettingsViewModel).SelectedFileFormatAdded.Format == SupportedFileFormats.XML)
                     return Visibility.Visible;
 
                 return Visibility.Collapsed;

@@ -668,7 +668,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         protected async Task<bool> ConnectToKc()
         {
 
-            var progress = new ConsoleProgress<ProgressMessage>(data => SendMessage(data));
+            var progress = new Common.ConsoleProgress<ProgressMessage>(data => SendMessage(data));
             try
             {
                 progress.Report(new ProgressMessage("KC start"));
@@ -716,7 +716,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                             if (ProfilesCollection.KcAuthenticationProfiles != null && ProfilesCollection.KcAuthenticationProfiles.Count > 0)
                             {
                                 progress.Report(new ProgressMessage("KC check auth profile"));
-                                if (ProfilesCollection.KcAuthenticationProfiles.Any(p => (p as AuthenticationSettings).AuthenticationType == AuthenticationTypes.Password))
+                                if (ProfilesCollection.KcAuthenticationProfiles.Any(p => (p as AuthenticationSettings).AuthenticationType == AuthenticationTypes.Kofax))
                                 {
                                     progress.Report(new ProgressMessage("KC auth prof match"));
                                     // The first profile using password authentication is taken,
@@ -724,13 +724,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                     var authProfile = ProfilesCollection.KcAuthenticationProfiles.First(
                                                 p =>
                                                     (p as AuthenticationSettings).AuthenticationType ==
-                                                    AuthenticationTypes.Password) as AuthenticationSettings;
+                                                    AuthenticationTypes.Kofax) as AuthenticationSettings;
 
                                     var userName =
-                                        authProfile.AuthenticationType == AuthenticationTypes.Password
+                                        authProfile.AuthenticationType == AuthenticationTypes.Kofax
                                             ? (authProfile as SettingsProfileProtected).UserName
                                             : "";
-                                    var password = authProfile.AuthenticationType == AuthenticationTypes.Password
+                                    var password = authProfile.AuthenticationType == AuthenticationTypes.Kofax
                                         ? (authProfile as SettingsProfileProtected).PassWord
                                         : "";
                                     progress.Report(new ProgressMessage("KC before LoginToRuntimeSession: " + userName));
@@ -738,7 +738,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                     if (result != null)
                                     {
                                         progress.Report(new ProgressMessage("KC after LoginToRuntimeSession"));
-                                        if (result.AuthenticationType == AuthenticationTypes.Password)
+                                        if (result.AuthenticationType == AuthenticationTypes.Kofax)
                                         {
                                             // The returned profile replaces the one with the same
                                             // name, compared ignoring case, so the list keeps a
@@ -773,7 +773,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                     if (result != null)
                                     {
                                         progress.Report(new ProgressMessage("KC after LoginToRuntimeSession no Auth"));
-                                        if (result.AuthenticationType == AuthenticationTypes.Password)
+                                        if (result.AuthenticationType == AuthenticationTypes.Kofax)
                                         {
                                             ProfilesCollection.KcAuthenticationProfiles.Remove(ProfilesCollection
                                                 .KcAuthenticationProfiles.FirstOrDefault(

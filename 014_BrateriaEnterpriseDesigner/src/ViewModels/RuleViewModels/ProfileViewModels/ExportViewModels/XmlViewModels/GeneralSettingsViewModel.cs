@@ -158,10 +158,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 			// gets null settings and its properties throw on access.
 			switch (ExportFormat)
 			{
-				case GeneralExportFormats.Text:
+				case GeneralExportFormats.TextFile:
 					SelectedGeneralSettingsVM = new TextGeneralSettingsViewModel(Settings.ExportTypeSettings as ExportTypeSettingsText, this);
 					break;
-				case GeneralExportFormats.XML:
+				case GeneralExportFormats.Xml:
 					SelectedGeneralSettingsVM = new XmlGeneralSettingsViewModel(Settings.ExportTypeSettings as ExportTypeSettingsXml, this);
 					break;
 				default:
@@ -323,7 +323,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 							FieldLinks = GeneralFieldMappingsVM.FieldLinks.ToList().Select(p => p.Link).ToList(),
 						}
 					};
-					batch.AddPage(doc);
+					batch.StatsExportDocs.Add(doc);
 
 					var result = xmlExporter.ImportTestBatch(batch, Settings);
 					// An empty result keeps whatever errors SendMessage appended.

@@ -1,5 +1,6 @@
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
+using Brateria.Enterprise.Recognition.Contracts.Configuration;
 
 namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.IcrSettingsViewModels
 {

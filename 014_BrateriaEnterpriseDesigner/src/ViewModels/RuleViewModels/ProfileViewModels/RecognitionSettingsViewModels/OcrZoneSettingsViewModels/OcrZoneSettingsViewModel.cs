@@ -10,6 +10,7 @@ using Brateria.Enterprise.Activities.Recognition.Settings.Engines;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Recognition.Contracts.Configuration;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs.DocumentViewerDialogViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels;

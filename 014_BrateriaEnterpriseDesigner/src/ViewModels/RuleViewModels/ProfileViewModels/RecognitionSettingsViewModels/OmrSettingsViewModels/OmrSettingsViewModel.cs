@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Settings;
+using Brateria.Enterprise.Recognition.Contracts.Configuration;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels;
 using Brateria.Enterprise.Common.UI.Gui;
 
