@@ -763,7 +763,11 @@ public enum ZoneLocatorFieldTypes
     Barcode = 2,
     Zone = 3,
     Group = 4,
-    Registration = 5
+    Registration = 5,
+    /// <summary>
+    /// A zone that reads the file path; the zone template designer offers no test for it.
+    /// </summary>
+    FilePath = 6
 }
 
 /// <summary>

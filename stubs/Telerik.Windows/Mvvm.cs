@@ -16,6 +16,12 @@ namespace Telerik.Windows.Controls
             this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
+        /// <summary>Raises PropertyChanged for the property the expression reads, as in <c>() =&gt; Name</c>.</summary>
+        protected void OnPropertyChanged<T>(System.Linq.Expressions.Expression<Func<T>> propertyExpression)
+        {
+            this.OnPropertyChanged(((System.Linq.Expressions.MemberExpression)propertyExpression.Body).Member.Name);
+        }
+
         public void Dispose()
         {
             this.Dispose(true);

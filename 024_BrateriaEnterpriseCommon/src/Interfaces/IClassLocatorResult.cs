@@ -15,5 +15,7 @@ public interface IClassLocatorResult
 
     string FileNameFull { get; set; }
 
+    string FileName { get; }
+
     WorkflowDocument Document { get; set; }
 }

@@ -20,9 +20,9 @@ public interface IDatabaseLocatorField : ILocatorField
 
     int GroupIndex { get; set; }
 
-    IFieldFormatter Formatter { get; }
+    IFieldFormatter Formatter { get; set; }
 
-    IValidationRule ValidationRule { get; }
+    IValidationRule ValidationRule { get; set; }
 
     XmlElement SaveToXml(XmlDocument xml);
 }

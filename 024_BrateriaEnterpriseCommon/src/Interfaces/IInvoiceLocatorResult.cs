@@ -33,5 +33,7 @@ public interface IInvoiceLocatorResult
 
     string FileNameFull { get; set; }
 
+    string FileName { get; }
+
     WorkflowDocument Document { get; set; }
 }

@@ -21,7 +21,7 @@ public interface ITableLocatorField : ILocatorField
 
     Guid LocatorId { get; set; }
 
-    ILocator Locator { get; }
+    ILocator Locator { get; set; }
 
     XmlElement SaveToXml(XmlDocument xml);
 }

@@ -30,7 +30,7 @@ public interface ITrainableLocatorField : ILocatorField
 
     Guid LocatorId { get; set; }
 
-    ILocator Locator { get; }
+    ILocator Locator { get; set; }
 
     XmlElement SaveToXml(XmlDocument xml);
 }

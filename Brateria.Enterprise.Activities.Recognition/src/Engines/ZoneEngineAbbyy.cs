@@ -62,5 +62,30 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
                     AbbyyEngine.UnloadEngine();
             }
         }
+
+        /// <summary>
+        /// Looks for the registration mark of a field on the first page of an image: the page is
+        /// recognized and its text searched for the field's pattern. The point (in percent of the
+        /// page) is null when the mark is not found; the message names what was looked for.
+        /// </summary>
+        public (Region pointF, string message) GetRegistrationPointPosition(string imageFile, IZoneLocatorRegField field)
+        {
+            var frDocument = AbbyyEngine.EngineLoader.Engine.CreateFRDocument();
+            try
+            {
+                _ct.ThrowIfCancellationRequested();
+                frDocument.AddImageFile(imageFile, null, null);
+                frDocument.Process(null);
+                var text = frDocument.Pages.Count > 0 ? frDocument.Pages[0].PlainText.Text : "";
+                var match = System.Text.RegularExpressions.Regex.Match(text ?? "", field.Pattern ?? "");
+                return match.Success
+                    ? (new Region { LocX = field.PositionX, LocY = field.PositionY }, " '" + match.Value + "'")
+                    : (null, " '" + field.Pattern + "'");
+            }
+            finally
+            {
+                frDocument.Close();
+            }
+        }
     }
 }

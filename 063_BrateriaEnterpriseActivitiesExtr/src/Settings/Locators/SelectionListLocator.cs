@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml;
 using Brateria.Enterprise.Activities.Extraction.Helpers;
+using Brateria.Enterprise.Activities.Extraction.Settings.Locators.SelectionList;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
@@ -35,6 +36,24 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public string PreselectionPath { get; set; }
 		public string GoldenSetPath { get; set; }
 		public string DiagnosticOutputDirectory { get; set; }
+		public string CandidateTypesExtractionFieldName { get; set; }
+		public string SelectionListIdFilter { get; set; }
+		public Guid CandidateTypesScriptLocatorId { get; set; }
+		public bool ResolveSubprocesses { get; set; }
+		public string GoldenSetTypeFilterRegex { get; set; }
+		public SelectionListDiagnosticOutputMode DiagnosticOutputMode { get; set; }
+		public int DiagnosticTopCandidateCount { get; set; }
+		public string DiagnosticFeatureHashKey { get; set; }
+		public int DiagnosticFeatureBucketCount { get; set; }
+
+		[NonSerialized]
+		internal SelectionListDiagnosticRun _diagnosticRun;
+
+		/// <summary>
+		/// Starts a test run: the results of every Execute until the run is disposed are kept, and
+		/// Complete writes them with their evaluation to DiagnosticOutputDirectory.
+		/// </summary>
+		public SelectionListDiagnosticRun BeginDiagnosticRun() => _diagnosticRun = new SelectionListDiagnosticRun(this);
 
 		public string ResolveProjectPath(string path) => ProjectsCollection.ParseRelativePath(path, ProjectId);
 
@@ -134,6 +153,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 				}
 				result.ElapsedMilliseconds = (DateTime.UtcNow - started).TotalMilliseconds;
 				Results.Add(result);
+				_diagnosticRun?.Add(result, snapshot);
 				if (top != null)
 					alternatives.Add(new Alternative { Value = top.Process.ProcessKey, Confidence = top.Score });
 				if (stopOnFirst && alternatives.Any()) break;
@@ -144,7 +164,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		public override XmlElement SaveToXml(XmlDocument xml)
 		{
 			var xnMain = base.SaveToXml(xml);
-			foreach (var (name, value) in new[] { ("CatalogPath", CatalogPath), ("PreselectionPath", PreselectionPath), ("GoldenSetPath", GoldenSetPath), ("DiagnosticOutputDirectory", DiagnosticOutputDirectory) })
+			foreach (var (name, value) in new[] { ("CatalogPath", CatalogPath), ("PreselectionPath", PreselectionPath), ("GoldenSetPath", GoldenSetPath), ("DiagnosticOutputDirectory", DiagnosticOutputDirectory),
+				("CandidateTypesExtractionFieldName", CandidateTypesExtractionFieldName), ("SelectionListIdFilter", SelectionListIdFilter),
+				("CandidateTypesScriptLocatorId", CandidateTypesScriptLocatorId.ToString()), ("ResolveSubprocesses", ResolveSubprocesses.ToString()),
+				("GoldenSetTypeFilterRegex", GoldenSetTypeFilterRegex), ("DiagnosticOutputMode", DiagnosticOutputMode.ToString()),
+				("DiagnosticTopCandidateCount", DiagnosticTopCandidateCount.ToString()), ("DiagnosticFeatureHashKey", DiagnosticFeatureHashKey),
+				("DiagnosticFeatureBucketCount", DiagnosticFeatureBucketCount.ToString()) })
 			{
 				var xn = xml.CreateElement(name);
 				xn.InnerText = value ?? "";
@@ -160,6 +185,15 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 			PreselectionPath = SettingsLoader.LoadString(xnMain, "PreselectionPath", true);
 			GoldenSetPath = SettingsLoader.LoadString(xnMain, "GoldenSetPath", true);
 			DiagnosticOutputDirectory = SettingsLoader.LoadString(xnMain, "DiagnosticOutputDirectory", true);
+			CandidateTypesExtractionFieldName = SettingsLoader.LoadString(xnMain, "CandidateTypesExtractionFieldName", true);
+			SelectionListIdFilter = SettingsLoader.LoadString(xnMain, "SelectionListIdFilter", true);
+			CandidateTypesScriptLocatorId = SettingsLoader.LoadGuid(xnMain, "CandidateTypesScriptLocatorId", true);
+			ResolveSubprocesses = SettingsLoader.LoadBoolean(xnMain, "ResolveSubprocesses", true);
+			GoldenSetTypeFilterRegex = SettingsLoader.LoadString(xnMain, "GoldenSetTypeFilterRegex", true);
+			DiagnosticOutputMode = Enum.TryParse(SettingsLoader.LoadString(xnMain, "DiagnosticOutputMode", true), out SelectionListDiagnosticOutputMode mode) ? mode : SelectionListDiagnosticOutputMode.Disabled;
+			DiagnosticTopCandidateCount = SettingsLoader.LoadInteger(xnMain, "DiagnosticTopCandidateCount", true);
+			DiagnosticFeatureHashKey = SettingsLoader.LoadString(xnMain, "DiagnosticFeatureHashKey", true);
+			DiagnosticFeatureBucketCount = SettingsLoader.LoadInteger(xnMain, "DiagnosticFeatureBucketCount", true);
 			return this;
 		}
 	}

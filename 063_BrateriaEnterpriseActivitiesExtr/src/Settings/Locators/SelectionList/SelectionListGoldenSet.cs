@@ -42,13 +42,48 @@ public sealed class SelectionListGoldenSet
     }
 
     /// <summary>
+    /// The row of a file name, ignoring case; of several rows with the name, the one whose
+    /// RelativePath is the given path ('/' or '\\', no leading separator).
+    /// </summary>
+    public SelectionListGoldenRow? Find(string fileName, string? relativePath)
+    {
+        var rows = Rows.Where(row => string.Equals(row.FileName, fileName, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (rows.Count <= 1 || relativePath is null) return rows.Count == 1 ? rows[0] : null;
+        static string Normal(string? path) => path?.Replace('\\', '/').TrimStart('/') ?? "";
+        return rows.FirstOrDefault(row => string.Equals(Normal(row.RelativePath), Normal(relativePath), StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// True when the golden set names the work process of a row (an ExpectedWorkProcess column),
+    /// which is checked against a catalog.
+    /// </summary>
+    public static bool UsesNamedLabels(string path)
+    {
+        using var reader = new CsvReader(new StreamReader(path, Encoding.UTF8), true, ';');
+        return reader.GetFieldHeaders().Any(h => string.Equals(h.Trim(), "ExpectedWorkProcess", StringComparison.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// Reads a golden set whose process keys are labels of a classifier model (or the unmatched
+    /// label); work process keys are not checked.
+    /// </summary>
+    public static SelectionListGoldenSet LoadForClassifier(string path, IEnumerable<string> labels) =>
+        Load(path, labels.Distinct(StringComparer.Ordinal).ToDictionary(label => label, _ => (HashSet<string>?)null, StringComparer.Ordinal));
+
+    /// <summary>
     /// Reads a golden set whose process keys are those of the model's catalog (or the unmatched
     /// label) and whose work process keys are subprocesses of their process. Two rows for the same
     /// document with different labels are refused.
     /// </summary>
-    public static SelectionListGoldenSet LoadForModel(string path, SelectionListCatalog catalog)
+    public static SelectionListGoldenSet LoadForModel(string path, SelectionListCatalog catalog) =>
+        Load(path, catalog.Processes.ToDictionary(p => p.ProcessKey, p => (HashSet<string>?)p.Subprocesses.Select(s => s.SubprocessKey).ToHashSet(StringComparer.Ordinal), StringComparer.Ordinal));
+
+    /// <summary>
+    /// The rows of the CSV, each process key one of the given processes; a work process key is
+    /// checked against the subprocesses of its process unless those are null.
+    /// </summary>
+    private static SelectionListGoldenSet Load(string path, Dictionary<string, HashSet<string>?> processes)
     {
-        var processes = catalog.Processes.ToDictionary(p => p.ProcessKey, p => p.Subprocesses.Select(s => s.SubprocessKey).ToHashSet(StringComparer.Ordinal), StringComparer.Ordinal);
         var rows = new List<SelectionListGoldenRow>();
         var duplicates = new Dictionary<int, int>();
         var byDocument = new Dictionary<string, SelectionListGoldenRow>(StringComparer.OrdinalIgnoreCase);
@@ -84,7 +119,7 @@ public sealed class SelectionListGoldenSet
             };
             if (processKey is not null && processKey != DatasetStore.UnknownLabel && !processes.ContainsKey(processKey))
                 throw new InvalidDataException($"Golden set line {line}: ProcessKey is not in the model catalog: {processKey}");
-            if (row.ExpectedWorkProcessKey is not null && (processKey is null || !processes.TryGetValue(processKey, out var works) || !works.Contains(row.ExpectedWorkProcessKey)))
+            if (row.ExpectedWorkProcessKey is not null && (processKey is null || !processes.TryGetValue(processKey, out var works) || works is not null && !works.Contains(row.ExpectedWorkProcessKey)))
                 throw new InvalidDataException($"Golden set line {line}: WorkProcessKey is not in the main process: {row.ExpectedWorkProcessKey}");
             var document = (row.RelativePath?.Replace('\\', '/').TrimStart('/') ?? string.Empty) + "|" + row.FileName;
             if (byDocument.TryGetValue(document, out var earlier))
