@@ -56,6 +56,39 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         private DelegateCommand _deleteSelectedZonesCommand;
         #endregion variables
 
+        /// <summary>
+        /// Opens the template image of a zone locator and shows its fields and registration fields
+        /// as zones, all kinds visible; later changes to Zones are written to the locator.
+        /// </summary>
+        public ZoneLocatorTemplateDialogViewModel(ZoneLocator locator, string imgSrcPath)
+        {
+            Locator = locator;
+            ImgSrcPath = imgSrcPath;
+            _selectedZones = new List<LocatorZoneItemViewModel>();
+            _createGridVisibility = Visibility.Collapsed;
+            _isShowRegZones = _isShowTextZones = _isShowOmrZones = _isShowGroupZones = _isShowZoneZones = true;
+            int width = (int)(ImgSrc?.Width ?? 0), height = (int)(ImgSrc?.Height ?? 0);
+            var regFields = Locator.RegistrationFields.Select(p => p as IZoneLocatorItem).ToList();
+            foreach (var field in Locator.RegistrationFields)
+            {
+                var mark = new LocatorZoneRegFieldMarkViewModel(width, height, field, regFields, imgSrcPath, this);
+                Zones.Add(mark);
+                Zones.Add(new LocatorZoneRegFieldViewModel(width, height, field, regFields, imgSrcPath, mark, this));
+            }
+            foreach (var field in Locator.Fields)
+            {
+                Zones.Add(field.Type switch
+                {
+                    Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Omr => new LocatorZoneOmrFieldViewModel(width, height, field, Locator.Fields, imgSrcPath, this),
+                    Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Barcode => new LocatorZoneBarcodeFieldViewModel(width, height, field, Locator.Fields, imgSrcPath, this),
+                    Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Zone => new LocatorZoneZoneFieldViewModel(width, height, field, Locator.Fields, imgSrcPath, this),
+                    Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Group => new LocatorZoneGroupViewModel(width, height, field, Locator.Fields, Locator.RegistrationFields, imgSrcPath, this),
+                    _ => new LocatorZoneTextFieldViewModel(width, height, field, Locator.Fields, imgSrcPath, this)
+                });
+            }
+            Zones.CollectionChanged += Zones_CollectionChanged;
+        }
+
         #region properties
 
         #region general properties
@@ -795,10 +828,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                         // Text cells start from fresh default settings, and AddZoneFieldText also
                         // moves SelectedItem to each one. Omr cells clone the top-left corner's
                         // settings. No other type is handled, which matches the menu guard.
-                        case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Text:
+                        case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Text:
                             AddZoneFieldText();
                             break;
-                        case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Omr:
+                        case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Omr:
                             oldzone = (topleftZone.Settings as ZoneLocatorOmrField).Clone();
                             Zones.Add(new LocatorZoneOmrFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, oldzone as ZoneLocatorOmrField, Locator.Fields, ImgSrcPath, this) as LocatorZoneItemViewModel);
                             break;
@@ -864,18 +897,18 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
 
             switch (_copyItem.Type)
             {
-                case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Text:
+                case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Text:
                     Zones.Add(SelectedItem = new LocatorZoneTextFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject, Locator.Fields, ImgSrcPath, this) as LocatorZoneItemViewModel);
                     break;
-                case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Omr:
+                case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Omr:
                     Zones.Add(SelectedItem = new LocatorZoneOmrFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject, Locator.Fields, ImgSrcPath, this) as LocatorZoneItemViewModel);
                     break;
-                case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Group:
+                case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Group:
                     Zones.Add(SelectedItem = new LocatorZoneGroupViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject, Locator.Fields, Locator.RegistrationFields, ImgSrcPath, this) as LocatorZoneItemViewModel);
                     break;
                 // A pasted registration field gets a new mark view model and a new field view
                 // model around the same cloned settings, the same way AddZoneReg builds them.
-                case Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.RegField:
+                case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Registration:
                     var regmark = new LocatorZoneRegFieldMarkViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject as IZoneLocatorRegField, Locator.RegistrationFields.Select(p => p as IZoneLocatorItem).ToList(), ImgSrcPath, this) as LocatorZoneItemViewModel;
                     Zones.Add(regmark);
                     Zones.Add(SelectedItem = new LocatorZoneRegFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject as IZoneLocatorRegField, Locator.RegistrationFields.Select(p => p as IZoneLocatorItem).ToList(), ImgSrcPath, regmark as LocatorZoneRegFieldMarkViewModel, this) as LocatorZoneItemViewModel);
@@ -910,7 +943,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         /// <summary>
         /// Text is the fallback when nothing is selected.
         /// </summary>
-        public Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes SelectedType => SelectedItem != null ? SelectedItem.Type : Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Text;
+        public Brateria.Enterprise.Common.ZoneLocatorFieldTypes SelectedType => SelectedItem != null ? SelectedItem.Type : Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Text;
 
         /// <summary>
         /// Rebuilt every time the menu opens, so each enabled state reflects the current selection.
@@ -939,8 +972,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
             // CreateGrid handles only those two.
             var gridVisibility = SelectedItems.Count == 2
                 && SelectedItems[0].Type == SelectedItems[1].Type
-                && (SelectedItems[0].Type == Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Omr
-                || SelectedItems[0].Type == Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.Text);
+                && (SelectedItems[0].Type == Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Omr
+                || SelectedItems[0].Type == Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Text);
             ContextMenuItems.Add(new ContextMenuItem("CREATEGRID", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_CreateGrid, RunContextCommand, gridVisibility) );
             ContextMenuItems.Add(new ContextMenuItem(true));
             ContextMenuItems.Add(new ContextMenuItem("COPY", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Copy, RunContextCommand, SelectedItems.Count() == 1, @"/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
@@ -949,7 +982,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
             ContextMenuItems.Add(new ContextMenuItem(true));
             // Testing needs exactly one selected zone. Registration and file-path zones are
             // excluded.
-            ContextMenuItems.Add(new ContextMenuItem("TEST",Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_TestZone, RunContextCommand, SelectedItems.Count() == 1 && SelectedItem != null && SelectedItem.Type != Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.RegField && SelectedItem.Type != Brateria.Enterprise.Common.Interfaces.ZoneLocatorFieldTypes.FilePath, @"/Brateria.Enterprise.Designer;component/Images/a.execute.png"));
+            ContextMenuItems.Add(new ContextMenuItem("TEST",Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_TestZone, RunContextCommand, SelectedItems.Count() == 1 && SelectedItem != null && SelectedItem.Type != Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Registration && SelectedItem.Type != Brateria.Enterprise.Common.ZoneLocatorFieldTypes.FilePath, @"/Brateria.Enterprise.Designer;component/Images/a.execute.png"));
         }
 
         /// <summary>

@@ -102,7 +102,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 if (res.NamePart3 != null)
                     zones.Add(new SelectionZone(0, 0, res.NamePart3) { ZoneName = nameof(MailHeaderLocatorResult.NamePart3) });
             }
-            (window.Content as DocumentViewerImageDialog).DataContext.As<DocumentViewerImageDialogViewModel>().Zones = zones;
+            ((window.Content as DocumentViewerImageDialog).DataContext as DocumentViewerImageDialogViewModel).Zones = zones;
 
             (window.Content as DocumentViewerImageDialog).FitToWidthButton_Click(null, null);
         }

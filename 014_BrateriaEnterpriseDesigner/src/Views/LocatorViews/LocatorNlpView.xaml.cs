@@ -94,7 +94,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 if (result[i] != null)
                     zones.Add(new SelectionZone(0, 0, result[i]) { ZoneName = result[i].DescriptionValue });
             }
-            (window.Content as DocumentViewerImageDialog).DataContext.As<DocumentViewerImageDialogViewModel>().Zones = zones;
+            ((window.Content as DocumentViewerImageDialog).DataContext as DocumentViewerImageDialogViewModel).Zones = zones;
         }
 
         /// <summary>

@@ -163,7 +163,7 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
                 viewerVM.Header = System.IO.Path.GetFileName(viewerImg);
                 // Only text results from the first media entry are passed on; a null Document sets
                 // the results to null.
-                viewerVM.OcrResults = current.Document?.Media.First().OcrResults.Where(p => p.ResultType == Recognition.Contracts.RecogResultTypes.Text).ToList();
+                viewerVM.OcrResults = current.Document?.Media.First().OcrResults.Where(p => p.ResultType == Brateria.Enterprise.Common.Structures.RecogResultTypes.Ocr).ToList();
                 viewerVM.ShowImageCommand.Execute(null);
             }
 

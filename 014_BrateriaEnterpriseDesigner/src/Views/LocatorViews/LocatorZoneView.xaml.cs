@@ -140,7 +140,7 @@ public partial class LocatorZoneView
         }
         catch (Exception)
         {
-            MessageHandler.SendPopupError(Resources.Message_DocumentViewer_Title, Resources.Message_Error_DocumentNotPDFOrImage);
+            MessageHandler.SendPopupError(Properties.Resources.Message_DocumentViewer_Title, Properties.Resources.Message_Error_DocumentNotPDFOrImage);
             return null;
         }
         return viewerImg;

@@ -18,6 +18,7 @@ using Telerik.Windows.Data;
 using System.Diagnostics;
 using System.IO;
 using Brateria.Enterprise.Activities.Routing.Settings;
+using Process = System.Diagnostics.Process;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.DatabaseViewModels
 {

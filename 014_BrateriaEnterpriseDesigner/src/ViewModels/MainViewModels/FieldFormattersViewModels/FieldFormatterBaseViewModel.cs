@@ -127,7 +127,7 @@ public abstract class FieldFormatterBaseViewModel : TreeViewItemViewModel, ISett
         {
             // The formatter runs only when validation gave no message. It runs against a fresh
             // empty document with the sample as the extracted value, without cancellation.
-            err = Item.Execute(new WorkflowDocument(), new ExtractionResult() { Value = TestValue }, 0, progress, CancellationToken.None, SrcApplications.Unspecified);
+            err = Item.Execute(new WorkflowDocument(), new ExtractionResult() { Value = TestValue }, 0, progress, CancellationToken.None, SrcApplications.Other);
         }
 
         // Shows either the validation messages or the output of Execute.

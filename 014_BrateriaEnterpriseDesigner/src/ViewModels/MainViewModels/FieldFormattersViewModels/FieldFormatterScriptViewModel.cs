@@ -4,6 +4,7 @@ using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.UI.ViewModels;
 using System.Threading;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormattersViewModels;
 
@@ -51,7 +52,7 @@ public class FieldFormatterScriptViewModel : FieldFormatterBaseViewModel, IScrip
         string err;
         ScriptEditorVm.GetDocumentText();
 
-        err = Item.Execute(new WorkflowDocument(), new Activities.Extraction.Settings.ExtractionResult() { Value = TestValue }, 0, progress, CancellationToken.None, Common.SrcApplications.Unspecified);
+        err = Item.Execute(new WorkflowDocument(), new Activities.Extraction.Settings.ExtractionResult() { Value = TestValue }, 0, progress, CancellationToken.None, Common.SrcApplications.Other);
         TestResult = err;
     }
 }

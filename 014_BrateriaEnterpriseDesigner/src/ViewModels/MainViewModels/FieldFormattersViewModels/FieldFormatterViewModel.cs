@@ -34,7 +34,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormatters
         private string _linkedTo;
         private readonly string _typeDesc;
 
-        public FieldFormatterViewModel(TreeViewItemViewModel parent, FieldFormatterBase item, string typeDesc, string linkedTo, List<FieldFormatterBase> items) : base(parent, isLazy: false)
+        public FieldFormatterViewModel(TreeViewItemViewModel parent, FieldFormatterBase item, string typeDesc, string linkedTo, List<FieldFormatterBase> items) : base(parent, lazyLoadChildren: false)
         {
             Item = item;
             _typeDesc = typeDesc;

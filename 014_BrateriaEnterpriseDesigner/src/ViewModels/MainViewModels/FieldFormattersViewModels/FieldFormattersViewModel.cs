@@ -162,7 +162,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormatters
 		}
 
 		public FieldFormattersViewModel(CoreSettings settings, ItemGroups itemGroup)
-			: base(isHeader: true, "", null)
+			: base(true, "", null)
 		{
 			_settings = settings;
 			_itemGroup = itemGroup;
@@ -481,13 +481,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormatters
 			// For the script group, Edit, Add and Remove need advanced mode. Copy and Paste need
 			// advanced mode for every group.
 			base.ContextMenuItems.Add(new ContextMenuItem("EDIT", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Edit, RunContextCommand, SelectedItem != null && (MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script), "/Brateria.Enterprise.Designer;component/Images/a.edit.png"));
-			base.ContextMenuItems.Add(new ContextMenuItem(isseparator: true));
+			base.ContextMenuItems.Add(new ContextMenuItem(isSeparator: true));
 			base.ContextMenuItems.Add(new ContextMenuItem("ADD", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Add, RunContextCommand, MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script, "/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
 			base.ContextMenuItems.Add(new ContextMenuItem("REMOVE", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Remove, RunContextCommand, SelectedItem != null && _selectedItem.LinkedTo.Length == 0 && (MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script), "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
-			base.ContextMenuItems.Add(new ContextMenuItem(isseparator: true));
+			base.ContextMenuItems.Add(new ContextMenuItem(isSeparator: true));
 			base.ContextMenuItems.Add(new ContextMenuItem("COPY", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Copy, RunContextCommand, MainViewModels.MainSettings.IsAdvancedMode && SelectedItem != null, "/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
 			base.ContextMenuItems.Add(new ContextMenuItem("PASTE", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_Paste, RunContextCommand, MainViewModels.MainSettings.IsAdvancedMode && CanPasteItem, "/Brateria.Enterprise.Designer;component/Images/a.paste.png"));
-			base.ContextMenuItems.Add(new ContextMenuItem(isseparator: true));
+			base.ContextMenuItems.Add(new ContextMenuItem(isSeparator: true));
 			// Offers the other formatters of the same list. Each command carries the target Id
 			// after the "REPLACEBY" prefix.
 			ContextMenuItem contextMenuItem = new ContextMenuItem("REPLACEBY", Brateria.Enterprise.Designer.Properties.Resources.ContextMenu_ReplaceBy, null, SelectedItem != null && _selectedItem.LinkedTo.Length != 0 && _selectedItem.Items.Count > 0);

@@ -26,7 +26,6 @@ using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Common.Structures;
-using PopupWindow = Brateria.Enterprise.Common.UI.Gui.PopupWindow;
 using Color = System.Windows.Media.Color;
 using Settings = Brateria.Enterprise.Designer.Properties.Settings;
 

@@ -30,6 +30,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
     {
         protected CancellationTokenSource cts;
         protected ProgressDialog progWindow;
+        protected IProgress<ProgressMessage> progress;
         /// <summary>
         /// Shared by all instances. It is replaced and disposed on each call to
         /// InitializeProgressWindow, so only one progress window can be starting at a time.

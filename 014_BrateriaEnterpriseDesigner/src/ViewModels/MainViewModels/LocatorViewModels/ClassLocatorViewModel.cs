@@ -17,6 +17,7 @@ using Telerik.Windows.Data;
 using Microsoft.Win32;
 using System.IO;
 using System.Windows;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 

@@ -13,6 +13,7 @@ using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.P
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrSettingsViewModels;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -47,7 +48,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
             _lastRerankBackend = Settings.RerankBackend;
         }
 
-        if (Settings.AdaptiveLexicalMode != AdaptiveLexicalMode.Disabled)
+        if (Settings.AdaptiveLexicalMode != AdaptiveLexicalMode.Off)
         {
             _lastAdaptiveLexicalMode = Settings.AdaptiveLexicalMode;
         }
@@ -127,7 +128,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
     /// <summary>
     /// Used only when the locator was Disabled at open and the checkbox is then checked.
     /// </summary>
-    private AdaptiveLexicalMode _lastAdaptiveLexicalMode = AdaptiveLexicalMode.Online;
+    private AdaptiveLexicalMode _lastAdaptiveLexicalMode = AdaptiveLexicalMode.ReplayPa10Layout;
 
     /// <summary>
     /// Adaptive lexical ranking mode; <c>Disabled</c> turns it off.
@@ -143,7 +144,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
             }
 
             Settings.AdaptiveLexicalMode = value;
-            if (value != AdaptiveLexicalMode.Disabled)
+            if (value != AdaptiveLexicalMode.Off)
             {
                 _lastAdaptiveLexicalMode = value;
             }
@@ -162,7 +163,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
     /// </summary>
     public bool IsAdaptiveLexicalEnabled
     {
-        get => AdaptiveLexicalMode != AdaptiveLexicalMode.Disabled;
+        get => AdaptiveLexicalMode != AdaptiveLexicalMode.Off;
         // Re-enabling brings back the last non-disabled mode, or Online if the locator was
         // Disabled when it was opened.
         set
@@ -172,7 +173,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
                 return;
             }
 
-            AdaptiveLexicalMode = value ? _lastAdaptiveLexicalMode : AdaptiveLexicalMode.Disabled;
+            AdaptiveLexicalMode = value ? _lastAdaptiveLexicalMode : AdaptiveLexicalMode.Off;
         }
     }
 
@@ -732,7 +733,7 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
     /// <summary>
     /// Used when the rerank checkbox is checked and no other backend was chosen before.
     /// </summary>
-    private RerankBackendMode _lastRerankBackend = RerankBackendMode.Cohere;
+    private RerankBackendMode _lastRerankBackend = RerankBackendMode.Http;
 
     public RerankBackendMode RerankBackend
     {

@@ -15,7 +15,9 @@ using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.R
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using Common = Brateria.Enterprise.Common;
+using Gui = Brateria.Enterprise.Common.UI.Gui;
 using Telerik.Windows.Controls.Diagrams;
+using System.IO;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

@@ -17,6 +17,7 @@ using Brateria.Enterprise.Designer.Properties;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrSettingsViewModels;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

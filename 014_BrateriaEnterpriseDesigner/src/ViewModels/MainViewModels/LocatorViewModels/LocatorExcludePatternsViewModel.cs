@@ -165,7 +165,7 @@ public class LocatorExcludePatternsViewModel : ObservableObjectWithContext
     {
         // Added through Patterns so the collection handler appends it to Locator.ExcludePatterns
         // at the last index.
-        Pattern pattern = new Pattern(includeInResult: true);
+        Pattern pattern = new Pattern(true);
         Patterns.Add(new LocatorPatternViewModel(pattern));
         MessageHandler.SendMessage("New Pattern added");
     }
@@ -203,7 +203,7 @@ public class LocatorExcludePatternsViewModel : ObservableObjectWithContext
         base.ContextMenuItems.Add(new ContextMenuItem("ADD", Properties.Resources.ContextMenu_Add, base.RunContextCommand, true, "/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
         base.ContextMenuItems.Add(new ContextMenuItem("COPY", Properties.Resources.ContextMenu_Copy, base.RunContextCommand, SelectedPattern != null, "/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
         base.ContextMenuItems.Add(new ContextMenuItem("REMOVE", Properties.Resources.ContextMenu_Remove, base.RunContextCommand, SelectedPattern != null, "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
-        base.ContextMenuItems.Add(new ContextMenuItem(separator: true));
+        base.ContextMenuItems.Add(new ContextMenuItem(isSeparator: true));
         if (SelectedPattern != null && SelectedPattern.Pattern.Dictionary == null)
         {
             ContextMenuItem contextMenuItem = new ContextMenuItem("ADDDICTIONARY", Properties.Resources.ContextMenu_AddDictionary, base.RunContextCommand, SelectedPattern != null && DatabasesCollection.Dictionaries.Count > 0, "/Brateria.Enterprise.Designer;component/Images/a.dictionary.png");
@@ -211,7 +211,7 @@ public class LocatorExcludePatternsViewModel : ObservableObjectWithContext
             {
                 // The key is the dictionary Id as a string, so RunContext's default branch can
                 // turn it back into a Guid.
-                contextMenuItem.SubItems.Add(new ContextMenuItem(dictionary.Id.ToString(), dictionary.Name, base.RunContextCommand, enabled: true));
+                contextMenuItem.SubItems.Add(new ContextMenuItem(dictionary.Id.ToString(), dictionary.Name, base.RunContextCommand, isEnabled: true));
             }
 
             base.ContextMenuItems.Add(contextMenuItem);

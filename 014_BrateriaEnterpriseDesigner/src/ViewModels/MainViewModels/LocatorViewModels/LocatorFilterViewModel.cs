@@ -198,9 +198,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     case ValidationRuleTypes.List:
                     case ValidationRuleTypes.Regex:
                     case ValidationRuleTypes.Date:
-                    case ValidationRuleTypes.CreditCard:
-                    case ValidationRuleTypes.Iban:
-                    case ValidationRuleTypes.Number:
+                    case ValidationRuleTypes.Function:
                         return null;
                     default:
                         throw new System.Exception("Unhandled validation rule type: " + Locator.ValidationRule.ValidationRuleType);

@@ -18,7 +18,6 @@ using Brateria.Enterprise.Activities.Extraction;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Common.Structures;
 using System.Windows.Media;
-using PopupWindow = Brateria.Enterprise.Common.UI.Gui.PopupWindow;
 using Color = System.Windows.Media.Color;
 using Settings = Brateria.Enterprise.Designer.Properties.Settings;
 

@@ -457,7 +457,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
         /// </summary>
         protected internal void ValidatePattern()
         {
-            var validateResult = Anchor.Validate();
+            var validateResult = Anchor.Validate(null);
             if (validateResult.Count > 0)
             {
                 ErrDescription = validateResult[0].ErrString;

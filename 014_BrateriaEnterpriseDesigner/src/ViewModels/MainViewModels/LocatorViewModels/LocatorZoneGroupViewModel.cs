@@ -34,7 +34,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
         public LocatorZoneGroupViewModel(int imgWidth, int imgHeight, IZoneLocatorItem field, List<IZoneLocatorItem> fields, List<IZoneLocatorRegField> regFields, string srcFile, ZoneLocatorTemplateDialogViewModel parent)
             : base (imgWidth, imgHeight, field, fields, srcFile, parent)
         {
-            Type = ZoneLocatorFieldTypes.TableGroup;
+            Type = ZoneLocatorFieldTypes.Group;
             _fieldsList = fields;
         }
 

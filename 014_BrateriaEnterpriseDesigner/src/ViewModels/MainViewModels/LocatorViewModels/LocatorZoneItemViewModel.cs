@@ -14,6 +14,7 @@ using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Telerik.Windows.Controls;
 using Brateria.Enterprise.Activities.Recognition.Engines;
 using Brateria.Enterprise.Activities.ImageCleanup.Settings;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

@@ -8,6 +8,7 @@ using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OmrSettingsViewModels;
 using Brateria.Enterprise.Designer.Properties;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

@@ -6,6 +6,7 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Telerik.Windows.Controls;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

@@ -11,6 +11,7 @@ using Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
 using Telerik.Windows.Controls;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -26,7 +27,7 @@ public class LocatorZoneRegFieldViewModel : LocatorZoneItemViewModel
     public LocatorZoneRegFieldViewModel(int imgWidth, int imgHeight, IZoneLocatorRegField field, List<IZoneLocatorItem> fields, string currentImage, LocatorZoneRegFieldMarkViewModel markVm, ZoneLocatorTemplateDialogViewModel parent)
         : base(imgWidth, imgHeight, field, fields, currentImage, parent)
     {
-        Type = ZoneLocatorFieldTypes.RegField;
+        Type = ZoneLocatorFieldTypes.Registration;
         MarkVm = markVm;
         // The field passed in must be a ZoneLocatorRegField. Otherwise the cast yields null and
         // construction throws when reading OcrZoneSettings.

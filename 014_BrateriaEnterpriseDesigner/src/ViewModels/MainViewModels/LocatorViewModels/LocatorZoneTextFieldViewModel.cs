@@ -6,6 +6,7 @@ using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -21,7 +22,7 @@ public class LocatorZoneTextFieldViewModel : LocatorZoneItemViewModel
     public LocatorZoneTextFieldViewModel(int imgWidth, int imgHeight, IZoneLocatorItem field, List<IZoneLocatorItem> fields, string srcFile, ZoneLocatorTemplateDialogViewModel parent)
         : base(imgWidth, imgHeight, field, fields, srcFile, parent)
     {
-        Type = ZoneLocatorFieldTypes.TextField;
+        Type = ZoneLocatorFieldTypes.Text;
         RecognitionSettingsVmOcrZone = new ProfileStringSelectViewModel("Ocr Settings", ProfilesCollection.OcrZoneSettingsProfiles, Field.OcrZoneSettings, typeof(Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrZoneSettingsViewModels.OcrZoneSettingsViewModel), Field, this);
     }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Designer.ViewModels.Dialogs;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -13,6 +14,6 @@ public class LocatorZoneZoneFieldViewModel : LocatorZoneItemViewModel
     public LocatorZoneZoneFieldViewModel(int imgWidth, int imgHeight, IZoneLocatorItem field, List<IZoneLocatorItem> fields, string srcFile, ZoneLocatorTemplateDialogViewModel parent)
         : base(imgWidth, imgHeight, field, fields, srcFile, parent)
     {
-        Type = ZoneLocatorFieldTypes.ZoneField;
+        Type = ZoneLocatorFieldTypes.Zone;
     }
 }

@@ -16,6 +16,7 @@ using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.RecognitionSettingsViewModels.OcrSettingsViewModels;
+using Brateria.Enterprise.Common;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -246,7 +247,7 @@ public class MailHeaderLocatorViewModel : BaseLocatorViewModel
                 throw new Exception(string.Join(Environment.NewLine, validate.Select(p => p.ErrString)));
 
                         
-            Settings.Execute(null, [doc], 0, progress, cancelSource.Token, updatePhysicalFiles: false, searchPattern: ".*", impersonate: null, supportUnicode: true);
+            Settings.Execute(null, [doc], 0, progress, cancelSource.Token, fileCriteria: ".*");
             
             
             // Closed before the stopwatch stops, so closing the window is counted in the elapsed
@@ -262,7 +263,7 @@ public class MailHeaderLocatorViewModel : BaseLocatorViewModel
 
             TestDocument = doc;
             
-            Settings.Results.ForEach(p => Results.Add(p));
+            Settings.Results.ForEach(p => Results.Add((MailHeaderLocatorResult)p));
             // Milliseconds divided by 1000f give seconds, e.g. 2350 ms is shown as 2.35.
             MessageHandler.SendPopupMessage(Properties.Resources.Message_TestCompleted_Title, string.Format(Properties.Resources.Message_TestCompleted, stopWatch.ElapsedMilliseconds / 1000f));
         }

@@ -17,6 +17,7 @@ using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels;
 using Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewModels.ProfileSelectViewModels;
 using Brateria.Enterprise.Common.UI.Gui;
 using Telerik.Windows.Data;
+using Brateria.Enterprise.Common;
 
 #pragma warning restore 0105
 

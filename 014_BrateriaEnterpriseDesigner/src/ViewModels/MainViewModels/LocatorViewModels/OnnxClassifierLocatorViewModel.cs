@@ -14,6 +14,7 @@ using System.IO;
 using System.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Brateria.Enterprise.Activities.Extraction.Settings;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 

@@ -63,5 +63,5 @@ public sealed class SelectionListDesignerResult
     {
         Actual = Actual,
         Golden = Golden,
-    }.IsCorrect;
+    }.ProcessCorrect;
 }

@@ -20,6 +20,7 @@ using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
 using static Brateria.Enterprise.Common.UI.Gui.MessageHandler;
 using Brateria.Enterprise.Common;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -382,7 +383,7 @@ public sealed class SelectionListLocatorViewModel : BaseLocatorViewModel
         // The catalog is loaded alongside the golden set because the golden set is loaded against
         // the catalog's contents.
         var catalog = SelectionListCatalogLoader.Load(Settings.ResolveProjectPath(Settings.CatalogPath));
-        return SelectionListGoldenSet.Load(Settings.ResolveProjectPath(Settings.GoldenSetPath), catalog.Catalog);
+        return SelectionListGoldenSet.LoadForModel(Settings.ResolveProjectPath(Settings.GoldenSetPath), catalog.Catalog);
     }
 
     private static SelectionListDesignerResult ToDesignerResult(SelectionListLocatorResult actual, SelectionListGoldenRow golden) => new()

@@ -24,6 +24,8 @@ using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels;
 
@@ -439,7 +441,7 @@ public sealed partial class SelectionListModelLocatorViewModel : BaseLocatorView
         identity = ImportIdentity(input);
         var catalog = SelectionListGoldenSet.LoadForModel(Settings.ResolvePath(GoldenSetPath), catalogSnapshot.Catalog);
         var completed = 0;
-        var preview = SelectionListModelImport.Prepare(input.Files, input.Root, catalog, ImportRole, token: token, readText: path =>
+        var preview = SelectionListModelImport.Prepare(input.Files, input.Root, catalog, ImportRole, readText: null, ct: token, readPages: path =>
         {
             progWindow?.UpdateProgress("Reading " + Path.GetFileName(path), ++completed, input.Files.Count);
             return ReadPages(path, token);
@@ -485,6 +487,29 @@ public sealed partial class SelectionListModelLocatorViewModel : BaseLocatorView
         if (ModelJson.Hash(snapshot) != catalogSnapshot.Sha256) throw new InvalidOperationException("The catalog changed during export. Start the export again.");
         var result = DatasetStore.ImportFromLocator(root, snapshot, Settings.TextProfile(false), ImportRole, preview.Documents, token);
         Summary = $"{result.Imported} documents published for {ImportRole}; {result.Duplicates} duplicates skipped.\n" + Summary;
+    }
+    /// <summary>
+    /// Lists "active" and the versions under models/versions of the model root, newest name
+    /// first; the chosen version is kept in the list also when the root no longer has it.
+    /// </summary>
+    public void RefreshModelVersions()
+    {
+        var versions = new List<KeyValuePair<string, string>> { new("active", "active") };
+        try
+        {
+            var folder = Path.Combine(BuilderPaths.RequiredRoot(Settings.ResolvePath(ModelRoot)), "models", "versions");
+            if (Directory.Exists(folder))
+                versions.AddRange(Directory.GetDirectories(folder).Select(Path.GetFileName).OrderByDescending(v => v, StringComparer.Ordinal).Select(v => new KeyValuePair<string, string>(v, v)));
+            ModelVersionsStatus = $"{versions.Count - 1} model version(s)";
+        }
+        catch (Exception e)
+        {
+            ModelVersionsStatus = e.Message;
+        }
+        if (!string.IsNullOrWhiteSpace(ModelVersion) && versions.All(v => v.Key != ModelVersion)) versions.Add(new(ModelVersion, ModelVersion + " (missing)"));
+        ModelVersions = versions;
+        Changed(nameof(ModelVersions));
+        Changed(nameof(ModelVersionsStatus));
     }
     private IReadOnlyDictionary<int, string> ReadPages(string path, CancellationToken token)
     {

@@ -347,9 +347,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
         {
             ContextMenuItems.Clear();
 
-            ContextMenuItems.Add(new ContextMenuItem("ADD", Properties.Resources.ContextMenu_Add, (p) => { RunContextCommand(p); }, true, @"/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
-            ContextMenuItems.Add(new ContextMenuItem("REMOVE", Properties.Resources.ContextMenu_Remove, (p) => { RunContextCommand(p); }, SelectedField != null, @"/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
-            ContextMenuItems.Add(new ContextMenuItem("COPY", Properties.Resources.ContextMenu_Copy, (p) => { RunContextCommand(p); }, SelectedField != null, @"/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
+            ContextMenuItems.Add(new ContextMenuItem("ADD", Properties.Resources.ContextMenu_Add, RunContextCommand, true, @"/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
+            ContextMenuItems.Add(new ContextMenuItem("REMOVE", Properties.Resources.ContextMenu_Remove, RunContextCommand, SelectedField != null, @"/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
+            ContextMenuItems.Add(new ContextMenuItem("COPY", Properties.Resources.ContextMenu_Copy, RunContextCommand, SelectedField != null, @"/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
         }
 
         protected override void RunContext(string param)

@@ -20,6 +20,7 @@ using System.ComponentModel;
 using Brateria.Enterprise.Designer.Helper_Classes;
 using System.IO;
 using System.Reflection;
+using Process = System.Diagnostics.Process;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewModels
 {

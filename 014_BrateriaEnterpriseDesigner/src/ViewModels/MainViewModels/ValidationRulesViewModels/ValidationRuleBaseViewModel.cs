@@ -5,6 +5,8 @@ using System;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Telerik.Windows.Controls;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Core.Settings;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRulesViewModels
 {
@@ -148,7 +150,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
         {
             var progress = new ConsoleProgress<object>(UpdateWindow);
             // Progress reports go to UpdateWindow, which ignores them.
-            IValidationRuleResult valid = Item.Execute(new WorkflowDocument(null, ""), new ExtractionResult() { Value = TestValue, IsValidationConfirmed = true}, 0, progress);
+            IValidationRuleResult valid = Item.Execute(new WorkflowDocument(null, ""), new ExtractionResult() { Value = TestValue, IsValidationConfirmed = true}, 0, progress, CancellationToken.None, default(SrcApplications), new BaseDocumentProcess(0, null));
 
             if (valid.IsValidAll)
                 TestResult = "Valid";

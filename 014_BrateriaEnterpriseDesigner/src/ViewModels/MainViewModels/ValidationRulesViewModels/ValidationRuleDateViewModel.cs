@@ -7,6 +7,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Core.Settings;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRulesViewModels
 {
@@ -172,7 +174,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
             // that DateTime.TryParse rejects under the current culture never reaches the rule.
             if (DateTime.TryParse(TestValue, out _) || string.IsNullOrWhiteSpace(TestValue))
             {
-                IValidationRuleResult valid = Item.Execute(new WorkflowDocument(null, ""), new ExtractionResult() { Value = TestValue}, 0, progress);
+                IValidationRuleResult valid = Item.Execute(new WorkflowDocument(null, ""), new ExtractionResult() { Value = TestValue}, 0, progress, CancellationToken.None, default(SrcApplications), new BaseDocumentProcess(0, null));
 
                 if (valid.IsValidAll)
                     TestResult = "Valid";

@@ -60,13 +60,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
         {
             switch (Settings.FunctionType)
             {
-                case ValidationRuleFunctionTypes.CheckCountryBase:
+                case ValidationRuleFunctionTypes.Vat:
                 // Both types share the country editor, bound to the same FunctionTypeObject.
-                case ValidationRuleFunctionTypes.Employer_BSN_RN:
+                case ValidationRuleFunctionTypes.Ssn:
                     FunctionTypeVm = new ValidationRuleFunctTypeCountryBaseViewModel(this, Settings.FunctionTypeObject);
                     break;
 
-                case ValidationRuleFunctionTypes.Function_NLP_SCID:
+                case ValidationRuleFunctionTypes.Iban:
                     // This type has no extra settings editor.
                     FunctionTypeVm = null;
                     break;

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
+using ValidationRuleListType = Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleListType;
 using Brateria.Enterprise.Common.UI.Gui;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRulesViewModels

@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
+using ValidationRuleListType = Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleListType;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
 

@@ -81,7 +81,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
             {
                 TypeVm = new ValidationRuleListTypeFixedViewModel(this, Settings.ListTypeObject);
             }
-            if (Settings.ListType == ValidationRuleListTypes.Field)
+            if (Settings.ListType == ValidationRuleListTypes.ExtractionField)
             {
                 TypeVm = new ValidationRuleListTypeFieldViewModel(this, Settings.ListTypeObject);
             }

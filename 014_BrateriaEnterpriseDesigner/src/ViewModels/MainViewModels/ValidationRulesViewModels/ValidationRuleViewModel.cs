@@ -9,6 +9,8 @@ using Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
 using Brateria.Enterprise.Designer.Views.Dialogs;
 using Brateria.Enterprise.Scripting;
 using Telerik.Windows.Controls;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRulesViewModels;
 

@@ -13,6 +13,7 @@ using System.Reflection;
 using System.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Data;
+using Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRulesViewModels
 {
@@ -46,7 +47,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
         /// and the naming scheme for new rules.
         /// </summary>
         public ValidationRulesViewModel(CoreSettings settings, ItemGroups itemGroup)
-            : base(true, "")
+            : base(true, "", null)
         {
             _settings = settings;
             _itemGroup = itemGroup;
@@ -555,7 +556,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                 "EDIT",
                 Resources.ContextMenu_Edit,
                 RunContextCommand,
-                SelectedItem != null && (MainViewModels.MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script),
+                SelectedItem != null && (MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script),
                 "/Brateria.Enterprise.Designer;component/Images/a.edit.png"));
 
             ContextMenuItems.Add(new ContextMenuItem(true));
@@ -564,7 +565,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                 "ADD",
                 Resources.ContextMenu_Add,
                 RunContextCommand,
-                MainViewModels.MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script,
+                MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script,
                 "/Brateria.Enterprise.Designer;component/Images/a.plus.png"));
 
             // Removal is offered only for rules that nothing links to.
@@ -572,7 +573,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                 "REMOVE",
                 Resources.ContextMenu_Remove,
                 RunContextCommand,
-                SelectedItem != null && _selectedItem.LinkedTo.Length == 0 && (MainViewModels.MainViewModels.MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script),
+                SelectedItem != null && _selectedItem.LinkedTo.Length == 0 && (MainSettings.IsAdvancedMode || _itemGroup != ItemGroups.Script),
                 "/Brateria.Enterprise.Designer;component/Images/a.cancel.png"));
 
             ContextMenuItems.Add(new ContextMenuItem(true));
@@ -582,14 +583,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                 "COPY",
                 Resources.ContextMenu_Copy,
                 RunContextCommand,
-                MainViewModels.MainViewModels.MainSettings.IsAdvancedMode && SelectedItem != null,
+                MainSettings.IsAdvancedMode && SelectedItem != null,
                 "/Brateria.Enterprise.Designer;component/Images/a.copy.png"));
 
             ContextMenuItems.Add(new ContextMenuItem(
                 "PASTE",
                  Resources.ContextMenu_Paste,
                 RunContextCommand,
-                MainViewModels.MainViewModels.MainSettings.IsAdvancedMode && CanPasteItem,
+                MainSettings.IsAdvancedMode && CanPasteItem,
                 "/Brateria.Enterprise.Designer;component/Images/a.paste.png"));
 
             ContextMenuItems.Add(new ContextMenuItem(true));
