@@ -19,6 +19,9 @@ public class ExtractionTests
     {
         FormatLocator.GetExtractionOcrSettings += _ => new OcrSettings();
         DatabaseLocator.GetDatabaseSettings += id => Databases.GetValueOrDefault(id);
+        ZoneLocator.GetImageCleanupAdvancedSettings += _ => null;
+        ZoneLocatorOmrField.GetOmrSettings += _ => null;
+        ZoneLocatorRegField.GetOcrZoneSettings += _ => null;
     }
 
     /// <summary>A local CSV database of customers, searched by code, and its locator.</summary>
@@ -74,6 +77,43 @@ public class ExtractionTests
         new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, settings, null);
 
         Assert.Equal(new[] { "2024-0042", "Jansen en Zn", "Delft" }, document.ExtractionResults.Results.Select(r => r.Value));
+    }
+
+    [Fact]
+    public void AFormatLocatorTestedOnAFileAsTheDesignerDoesIsValidatedAndFindsItsValueWithItsPlace()
+    {
+        var folder = TestPdf.NewFolder();
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Invoice number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly, OcrSettingsId = Guid.NewGuid() };
+        locator.Patterns[0].SearchPattern = @"(\d{4}-\d{4}";
+        Assert.Contains(locator.Validate(), r => r.ErrString.StartsWith("Invalid pattern"));
+        locator.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
+        locator.Patterns[0].IgnoreSpaces = false;
+        var file = TestPdf.Write(Path.Combine(folder, "scan.pdf"), "Factuur", "Factuurnummer 2024-0042");
+        var document = new WorkflowDocument(Path.GetFileName(file), file);
+
+        Assert.Empty(locator.Validate());
+        var found = Assert.Single(locator.Execute(null, new List<WorkflowDocument> { document }, 0, new Progress<ProgressMessage>(), CancellationToken.None));
+
+        Assert.Equal(("2024-0042", 1), (found.Value, found.Line.PageIndex));
+        Assert.True(found.Line.Width > 0 && found.Line.Height > 0);
+    }
+
+    [Fact]
+    public void TheZonesOfTheTemplateDesignerAreSavedWithTheirLocator()
+    {
+        var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };
+        locator.Fields.Add(new ZoneLocatorTextField { Name = "<ZoneText 1>", Region = new RegionF { LocX = 10, LocY = 20, Width = 30, Height = 5 } });
+        locator.Fields.Add(new ZoneLocatorOmrField { Name = "<ZoneOmr 2>" });
+        locator.Fields.Add(new ZoneLocatorZoneField { Name = "<ZoneFixed 3>" });
+        locator.RegistrationFields.Add(new ZoneLocatorRegField { Name = "<ZoneReg 1>", Pattern = "FORM-A", PositionX = 5, PositionY = 4 });
+
+        var loaded = (ZoneLocator)new ZoneLocator().LoadFromXml(locator.SaveToXml(new System.Xml.XmlDocument()), false);
+
+        Assert.Equal(new[] { (ZoneLocatorFieldTypes.Text, "<ZoneText 1>"), (ZoneLocatorFieldTypes.Omr, "<ZoneOmr 2>"), (ZoneLocatorFieldTypes.Zone, "<ZoneFixed 3>") },
+            loaded.Fields.Select(f => (f.Type, f.Name)));
+        Assert.Equal((10d, 20d, 30d, 5d), (loaded.Fields[0].Region.LocX, loaded.Fields[0].Region.LocY, loaded.Fields[0].Region.Width, loaded.Fields[0].Region.Height));
+        var registration = Assert.Single(loaded.RegistrationFields);
+        Assert.Equal(("FORM-A", 5d, 4d), (registration.Pattern, registration.PositionX, registration.PositionY));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.ValidationRuleListType;
 using Brateria.Enterprise.Common;
@@ -76,5 +77,16 @@ public class ValidationRuleTests
         Assert.True(result.IsValidAll);
         Assert.Equal(new[] { "DH", "Parijs" }, field.Alternatives.Select(a => a.Value));
         Assert.Equal("Den Haag", field.Alternatives[0].DisplayValue);
+    }
+
+    [Fact]
+    public void ADateFormatterTestedOnAValueAsTheDesignerDoesWritesTheDateInItsOutputFormatOrReportsItsFailure()
+    {
+        var formatter = new FieldFormatterDate { Name = "Date", OutputFormat = "yyyy-MM-dd" };
+        string Test(string value) => formatter.Execute(new WorkflowDocument(), new ExtractionResult { Value = value }, 0, new Progress<ProgressMessage>(), CancellationToken.None, SrcApplications.Other);
+
+        Assert.Empty(formatter.Validate());
+        Assert.Equal("2024-12-31", Test("31-12-2024"));
+        Assert.StartsWith("Formatter 'Date' failed: ", Test("geen datum"));
     }
 }
