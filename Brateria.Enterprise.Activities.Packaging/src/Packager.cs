@@ -27,6 +27,14 @@ namespace Brateria.Enterprise.Activities.Packaging
         }
 
         /// <summary>
+        /// A packager outside a workflow (the designer unpacks a new project's scripting base with it).
+        /// </summary>
+        public Packager()
+            : this(null, 0, CancellationToken.None)
+        {
+        }
+
+        /// <summary>
         /// The settings of the Packaging step (Activities.Packaging.Settings) are not part of
         /// this repository, so the step itself cannot run.
         /// </summary>
@@ -60,6 +68,15 @@ namespace Brateria.Enterprise.Activities.Packaging
         {
             _ct.ThrowIfCancellationRequested();
             ZipFile.CreateFromDirectory(folder, zipFileName, CompressionLevel.Optimal, false);
+        }
+
+        /// <summary>
+        /// Unpacks zipFileName into folder (made when missing), replacing files of the same name.
+        /// </summary>
+        public void ExtractZip(string folder, string zipFileName)
+        {
+            _ct.ThrowIfCancellationRequested();
+            ZipFile.ExtractToDirectory(zipFileName, folder, true);
         }
 
         public void Dispose()

@@ -49,7 +49,11 @@ namespace FREngine
     {
         string SerialNumber { get; }
 
+        int AvailableEngineModules { get; }
+
         int get_Volume(LicenseCounterTypeEnum counterType);
+
+        int get_VolumeRefreshingPeriod(LicenseCounterTypeEnum counterType);
 
         int get_VolumeRemaining(LicenseCounterTypeEnum counterType);
     }

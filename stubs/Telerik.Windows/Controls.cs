@@ -104,22 +104,34 @@ namespace Telerik.Windows.Controls
 
         public bool IsLoadOnDemandEnabled { get; set; }
 
+        /// <summary>As in the library, SelectedItem can be bound (two way by default).</summary>
+        public static readonly new DependencyProperty SelectedItemProperty = DependencyProperty.Register(
+            nameof(SelectedItem), typeof(object), typeof(RadTreeView),
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadTreeView)d).Select(e.NewValue)));
+
         public new object SelectedItem
         {
-            get => base.SelectedItem;
-            set
+            get => this.GetValue(SelectedItemProperty);
+            set => this.SetValue(SelectedItemProperty, value);
+        }
+
+        private void Select(object value)
+        {
+            if (Equals(value, base.SelectedItem))
             {
-                if (value == null)
+                return;
+            }
+
+            if (value == null)
+            {
+                if (this.ContainerFor(this, base.SelectedItem) is TreeViewItem selected)
                 {
-                    if (this.ContainerFor(this, base.SelectedItem) is TreeViewItem selected)
-                    {
-                        selected.IsSelected = false;
-                    }
+                    selected.IsSelected = false;
                 }
-                else if (this.ContainerFor(this, value) is TreeViewItem container)
-                {
-                    container.IsSelected = true;
-                }
+            }
+            else if (this.ContainerFor(this, value) is TreeViewItem container)
+            {
+                container.IsSelected = true;
             }
         }
 
@@ -176,6 +188,7 @@ namespace Telerik.Windows.Controls
         protected override void OnSelectedItemChanged(RoutedPropertyChangedEventArgs<object> e)
         {
             base.OnSelectedItemChanged(e);
+            this.SetCurrentValue(SelectedItemProperty, e.NewValue);
             if (this.reverting)
             {
                 return;

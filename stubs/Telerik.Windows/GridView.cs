@@ -241,6 +241,7 @@ namespace Telerik.Windows.Controls
     {
         private GridViewDataControl dataControl;
         private string uniqueName;
+        private ColumnFilterDescriptor columnFilterDescriptor;
 
         public GridViewColumn()
         {
@@ -266,6 +267,9 @@ namespace Telerik.Windows.Controls
         public new Style CellStyle { get; set; }
 
         public StyleSelector CellStyleSelector { get; set; }
+
+        /// <summary>The column's filter on the grid's rows.</summary>
+        public ColumnFilterDescriptor ColumnFilterDescriptor => this.columnFilterDescriptor ??= new ColumnFilterDescriptor(this);
 
         public virtual FrameworkElement CreateCellElement(GridViewCell cell, object dataItem) => null;
 
@@ -353,6 +357,71 @@ namespace Telerik.Windows.Controls.GridView
         }
 
         public DataItemCollection Items { get; }
+    }
+
+    /// <summary>
+    /// A column's filter: the grid shows the rows whose value in the column is one of the distinct values (every row when
+    /// there are none). Changes apply at once, or at ResumeNotifications after SuspendNotifications.
+    /// </summary>
+    public class ColumnFilterDescriptor
+    {
+        private readonly GridViewColumn column;
+        private bool suspended;
+
+        internal ColumnFilterDescriptor(GridViewColumn column)
+        {
+            this.column = column;
+            this.DistinctFilter = new DistinctValuesFilterDescriptor(this.Apply);
+        }
+
+        public DistinctValuesFilterDescriptor DistinctFilter { get; }
+
+        public void SuspendNotifications() => this.suspended = true;
+
+        public void ResumeNotifications()
+        {
+            this.suspended = false;
+            this.Apply();
+        }
+
+        private void Apply()
+        {
+            var items = this.column.DataControl?.Items;
+            if (this.suspended || items == null)
+            {
+                return;
+            }
+
+            var path = this.column.SortMemberPath;
+            var values = this.DistinctFilter.Values;
+            items.Filter = values.Count == 0 || string.IsNullOrEmpty(path)
+                ? null
+                : item => values.Contains(item?.GetType().GetProperty(path)?.GetValue(item));
+        }
+    }
+
+    public class DistinctValuesFilterDescriptor
+    {
+        private readonly Action changed;
+
+        internal DistinctValuesFilterDescriptor(Action changed)
+        {
+            this.changed = changed;
+        }
+
+        internal List<object> Values { get; } = new List<object>();
+
+        public void AddDistinctValue(object value)
+        {
+            this.Values.Add(value);
+            this.changed();
+        }
+
+        public void Clear()
+        {
+            this.Values.Clear();
+            this.changed();
+        }
     }
 
     public class GridViewCellBase : ContentControl
@@ -489,6 +558,11 @@ namespace Telerik.Windows.Data
         public int IndexOf(object item) => this.items.IndexOf(item);
 
         public void Refresh() => this.items.Refresh();
+
+        internal Predicate<object> Filter
+        {
+            set => this.items.Filter = value;
+        }
 
         public IEnumerator GetEnumerator() => ((IEnumerable)this.items).GetEnumerator();
     }

@@ -19,6 +19,7 @@ namespace Brateria.Enterprise.Core.Settings
             Addons = new List<Addons>();
             Servers = new List<LicensedServer>();
             Volumes = new List<LicenseVolume>();
+            CountersImport = new List<Usage>();
         }
 
         public Guid Id { get; set; }
@@ -26,6 +27,13 @@ namespace Brateria.Enterprise.Core.Settings
         public string EndUserId { get; set; }
 
         public string EndUserName { get; set; }
+
+        public string ResellerName { get; set; }
+
+        /// <summary>
+        /// An add-on licence is not activated itself: it is merged into the activated licence (MergeLicenseFile).
+        /// </summary>
+        public bool IsAddonLicense { get; set; }
 
         public DateTime CreationDate { get; set; }
 
@@ -66,6 +74,23 @@ namespace Brateria.Enterprise.Core.Settings
 
         public DateTime LastLicenseWarningSent { get; set; }
 
+        /// <summary>
+        /// The documents and processes counted per day (IncrementVolume), as the designer's licence page charts them.
+        /// </summary>
+        public List<Usage> CountersImport { get; set; }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public int DocTotalVolumeUsedOneTime => DocTotalVolumeOneTime - DocTotalVolumeAvailableOneTime;
+
+        [System.Xml.Serialization.XmlIgnore]
+        public int DocTotalVolumeUsedYearly => DocTotalVolumeYearly - DocTotalVolumeAvailableYearly;
+
+        [System.Xml.Serialization.XmlIgnore]
+        public int ProcessTotalVolumeUsedOneTime => ProcessTotalVolumeOneTime - ProcessTotalVolumeAvailableOneTime;
+
+        [System.Xml.Serialization.XmlIgnore]
+        public int ProcessTotalVolumeUsedYearly => ProcessTotalVolumeYearly - ProcessTotalVolumeAvailableYearly;
+
         [System.Xml.Serialization.XmlIgnore]
         public int DocTotalVolumeAvailable => DocTotalVolumeAvailableOneTime + DocTotalVolumeAvailableYearly;
 
@@ -95,6 +120,43 @@ namespace Brateria.Enterprise.Core.Settings
         }
 
         /// <summary>
+        /// The designer's check: valid while not expired and, when checkServer is set, on one of the licensed servers.
+        /// </summary>
+        public bool ValidateDesigner(bool checkServer)
+        {
+            if (ExpirationDate.HasValue && ExpirationDate.Value.Date < DateTime.Now.Date)
+            {
+                return false;
+            }
+
+            return !checkServer || CurrentServer != null;
+        }
+
+        /// <summary>
+        /// Adds an add-on licence to this one: its add-ons and servers that this licence lacks, and its volumes that this
+        /// licence does not hold yet (by id), each counted in the totals and what is available.
+        /// </summary>
+        public void MergeLicenseFile(License addon)
+        {
+            Addons.AddRange(addon.Addons.Where(p => !Addons.Contains(p)).Distinct());
+            Servers.AddRange(addon.Servers.Where(p => !Servers.Any(s => string.Equals(s.Name, p.Name, StringComparison.OrdinalIgnoreCase))));
+            foreach (var volume in addon.Volumes.Where(p => Volumes.All(v => v.Id != p.Id)))
+            {
+                Volumes.Add(volume);
+                DocUnlimited |= volume.IsDocUnlimited;
+                ProcessUnlimited |= volume.IsProcessUnlimited;
+                DocTotalVolumeOneTime += volume.DocOneTimeCount;
+                DocTotalVolumeAvailableOneTime += volume.DocOneTimeCount;
+                DocTotalVolumeYearly += volume.DocYearlyCount;
+                DocTotalVolumeAvailableYearly += volume.DocYearlyCount;
+                ProcessTotalVolumeOneTime += volume.ProcessOneTimeCount;
+                ProcessTotalVolumeAvailableOneTime += volume.ProcessOneTimeCount;
+                ProcessTotalVolumeYearly += volume.ProcessYearlyCount;
+                ProcessTotalVolumeAvailableYearly += volume.ProcessYearlyCount;
+            }
+        }
+
+        /// <summary>
         /// At the first use in a new year the yearly volumes are available in full again.
         /// </summary>
         public void ResetYearlyVolumes()
@@ -109,35 +171,49 @@ namespace Brateria.Enterprise.Core.Settings
 
         /// <summary>
         /// Counts documents and processes against the yearly volume first, then the one-time volume.
-        /// False when a volume does not suffice (unless unlimited).
+        /// False when a volume does not suffice (unless unlimited). The day's counts are kept in CountersImport.
         /// </summary>
         public bool IncrementVolume(int docs, int processes)
         {
             var result = true;
+            var usage = CountersImport.FirstOrDefault(p => p.Date == DateTime.Now.ToString("yyyy-MM-dd"));
+            if (usage == null)
+            {
+                usage = new Usage { Date = DateTime.Now.ToString("yyyy-MM-dd") };
+                CountersImport.Add(usage);
+            }
+
+            var fromYearly = 0;
             if (!DocUnlimited)
             {
                 var yearly = DocTotalVolumeAvailableYearly;
                 var oneTime = DocTotalVolumeAvailableOneTime;
-                result &= Consume(ref yearly, ref oneTime, docs);
+                result &= Consume(ref yearly, ref oneTime, docs, out fromYearly);
                 DocTotalVolumeAvailableYearly = yearly;
                 DocTotalVolumeAvailableOneTime = oneTime;
             }
 
+            usage.DocCountYearlyStats += fromYearly;
+            usage.DocCountOneTime += docs - fromYearly;
+
+            fromYearly = 0;
             if (!ProcessUnlimited)
             {
                 var yearly = ProcessTotalVolumeAvailableYearly;
                 var oneTime = ProcessTotalVolumeAvailableOneTime;
-                result &= Consume(ref yearly, ref oneTime, processes);
+                result &= Consume(ref yearly, ref oneTime, processes, out fromYearly);
                 ProcessTotalVolumeAvailableYearly = yearly;
                 ProcessTotalVolumeAvailableOneTime = oneTime;
             }
 
+            usage.ProcessCountYearlyStats += fromYearly;
+            usage.ProcessCountOneTime += processes - fromYearly;
             return result;
         }
 
-        private static bool Consume(ref int yearly, ref int oneTime, int count)
+        private static bool Consume(ref int yearly, ref int oneTime, int count, out int fromYearly)
         {
-            var fromYearly = Math.Min(Math.Max(yearly, 0), count);
+            fromYearly = Math.Min(Math.Max(yearly, 0), count);
             yearly -= fromYearly;
             oneTime -= count - fromYearly;
             return oneTime >= 0;
@@ -156,5 +232,25 @@ namespace Brateria.Enterprise.Core.Settings
 
             return results;
         }
+    }
+
+    /// <summary>
+    /// The documents and processes counted on one day, against the one-time and the yearly volume.
+    /// </summary>
+    [Serializable]
+    public sealed class Usage
+    {
+        /// <summary>
+        /// The day, as yyyy-MM-dd.
+        /// </summary>
+        public string Date { get; set; }
+
+        public int DocCountOneTime { get; set; }
+
+        public int DocCountYearlyStats { get; set; }
+
+        public int ProcessCountOneTime { get; set; }
+
+        public int ProcessCountYearlyStats { get; set; }
     }
 }

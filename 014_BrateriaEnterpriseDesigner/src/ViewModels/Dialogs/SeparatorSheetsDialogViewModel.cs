@@ -78,11 +78,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 // Built on first read and then kept, so every binding sees the same collection
                 // instance. Only these five types are offered.
                 _barcodeTypesList ??= [
-                    Activities.Annotations.Settings.AnnotationBarcodeTypes.QR,
-                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Data2D,
+                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Qr,
+                    Activities.Annotations.Settings.AnnotationBarcodeTypes.DataMatrix,
                     Activities.Annotations.Settings.AnnotationBarcodeTypes.Code128,
-                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Br2D,
-                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Barcode,
+                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Pdf417,
+                    Activities.Annotations.Settings.AnnotationBarcodeTypes.Code39Standard,
                 ];
 
                 return _barcodeTypesList;

@@ -1,14 +1,10 @@
 using System;
 using Brateria.Enterprise.Common.Interfaces;
-using Brateria.Enterprise.Designer.ViewModels.MainViewModels.AccountPropertiesViewModels;
 
 namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels;
 
 /// <summary>Raised before the main view model changes the page it shows.</summary>
 public delegate void ViewModelChangedHandler(object sender, EventArgs e);
-
-/// <summary>Raised when an account's properties are opened from the accounts list.</summary>
-public delegate void AccountPropertiesClickedHandler(AccountPropertiesViewModel item, object o);
 
 /// <summary>Raised when the user asks to go to the item of a validation result.</summary>
 public delegate void GotoValidationErrorHandler(ValidateResult result, object b);

@@ -116,7 +116,7 @@ public class LoggingViewModel : TreeViewHeaderViewModel
     public bool IsStoreInfoSubject { get => _settings.LoggingSettings.IsStoreInfoSubject; set { _settings.LoggingSettings.IsStoreInfoSubject = value; OnPropertyChanged("IsStoreInfoSubject"); } }
     public bool IsStoreInfoAttachments { get => _settings.LoggingSettings.IsStoreInfoAttachments; set { _settings.LoggingSettings.IsStoreInfoAttachments = value; OnPropertyChanged("IsStoreInfoAttachments"); } }
 
-    public Visibility IsStoreInfoFromVisibility => Global.LoadedPlugin == Applications.BrateriaExchangeConnector && ProgressType == ProgressTypes.Normal ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility IsStoreInfoFromVisibility => Global.LoadedPlugin == Applications.MailImport && ProgressType == ProgressTypes.Normal ? Visibility.Visible : Visibility.Collapsed;
     public Visibility IsStoreInfoAttachmentsVisibility => ProgressType == ProgressTypes.Normal ? Visibility.Visible : Visibility.Collapsed;
     public RadObservableCollection<LoggingServerViewModel> LoggingServers
     {

@@ -55,7 +55,7 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
         Icon = "/Brateria.Enterprise.Designer;component/Images/a.script.png";
         // Assigned to the field, not the property, so nothing is loaded here. ScriptsCollection
         // stays empty until SelectedScriptType is set.
-        _selectedScriptType = ScriptTypes.ScriptingScriptActivity;
+        _selectedScriptType = ScriptTypes.ActivityScript;
     }
     public bool IsShowAllReferences
     {
@@ -124,7 +124,7 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
             // item.
             ScriptsCollection.SuspendNotifications();
             ScriptsCollection.Clear();
-            if (_selectedScriptType == ScriptTypes.Other)
+            if (_selectedScriptType == ScriptTypes.OtherScript)
             {
                 AddOtherScripts();
             }
@@ -227,7 +227,7 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
         {
             if (_newScriptCommand == null)
                 _newScriptCommand = new DelegateCommand(p => NewScript(),
-                    p => MainViewModels.MainSettings.IsAdvancedMode && SelectedScriptType != ScriptTypes.Other);
+                    p => MainViewModels.MainSettings.IsAdvancedMode && SelectedScriptType != ScriptTypes.OtherScript);
 
             return _newScriptCommand;
         }
@@ -579,26 +579,26 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
         // the old name in their settings.
         switch (SelectedScriptType)
         {
-            case ScriptTypes.ActivityCondition:
+            case ScriptTypes.ActivityConditionScript:
                 foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
                     foreach (var item in workflow.Activities)
                         item.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                 break;
-            case ScriptTypes.ListenScriptActivity:
+            case ScriptTypes.ActivityScript:
                 foreach (Workflow workflow in ProfilesCollection.WorkflowProfiles)
                     foreach (var item in workflow.Activities)
                         item.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                 break;
-            case ScriptTypes.Classification:
+            case ScriptTypes.ClassificationScript:
                 foreach (ClassificationSettings profile in ProfilesCollection.ClassificationSettingsProfiles)
                 foreach (var pattern in profile.Patterns)
                     pattern.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                     break;
-            case ScriptTypes.FileImport:
+            case ScriptTypes.FileImportScript:
                 foreach (var account in CoreSettings.AccountList)
                     account.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                 break;
-            case ScriptTypes.Conversion:
+            case ScriptTypes.ConversionScript:
                 foreach (ConvertSettings profile in ProfilesCollection.ConvertSettingsProfiles)
                 {
                     profile.GeneralSettings.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
@@ -606,7 +606,7 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
                         specificSetting.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                 }
                 break;
-            case ScriptTypes.Rule:
+            case ScriptTypes.RulePatternScript:
                 foreach (RuleSettings profile in ProfilesCollection.RuleProfiles)
                     profile.Pattern.ReplaceScript(oldScriptName, scriptNameModel.ScriptName);
                 break;
@@ -636,7 +636,7 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
     {
         // Other covers several folders, so the default name comes from the selected script's
         // folder rather than from a single template.
-        if (SelectedScriptType == ScriptTypes.Other)
+        if (SelectedScriptType == ScriptTypes.OtherScript)
         {
             var folderName = SelectedScript.FolderName;
             OpenScriptEditor(folderName, GetDefaultNameForFolder(folderName));

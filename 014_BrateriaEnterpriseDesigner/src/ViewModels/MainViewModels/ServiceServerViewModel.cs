@@ -142,10 +142,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels
                 ServiceErrorCodes result = _service.StartService();
                 // Only All_OK counts as success. Codes above it show an error popup, while codes
                 // below it return false without any popup.
-                success = (result == ServiceErrorCodes.All_OK);
-                if (result == ServiceErrorCodes.All_OK && showMessage)
+                success = (result == ServiceErrorCodes.Success);
+                if (result == ServiceErrorCodes.Success && showMessage)
                     MessageHandler.SendPopupMessage(Resources.Message_StartService_Title, Resources.Message_StartService);
-                if (result > ServiceErrorCodes.All_OK && showMessage)
+                if (result > ServiceErrorCodes.Success && showMessage)
                     MessageHandler.SendPopupError(Resources.Message_Error_StartService_Title, result.ToString());
                 // Raised only when no exception occurred, so bindings reread the state after a
                 // start attempt.
@@ -170,10 +170,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels
                 // Result handling mirrors StartService: only All_OK returns true, and only codes
                 // above it show an error.
                 ServiceErrorCodes result = _service.StopService();
-                success = (result == ServiceErrorCodes.All_OK);
-                if (result == ServiceErrorCodes.All_OK && showMessage)
+                success = (result == ServiceErrorCodes.Success);
+                if (result == ServiceErrorCodes.Success && showMessage)
                     MessageHandler.SendPopupMessage(Resources.Message_StopService_Title, Resources.Message_StopService);
-                if (result > ServiceErrorCodes.All_OK && showMessage)
+                if (result > ServiceErrorCodes.Success && showMessage)
                     MessageHandler.SendPopupError(Resources.Message_Error_StopService_Title, result.ToString());
                 OnPropertyChanged("ServiceStateString");
             }

@@ -1,4 +1,5 @@
 using Brateria.Enterprise.Common.Structures;
+using Process = System.Diagnostics.Process;
 using Brateria.Enterprise.Common.UI;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core;

@@ -10,6 +10,7 @@ using Telerik.Windows.Controls;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.BaseConnectors;
 using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
@@ -45,31 +46,31 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
             GridHeaders = new List<GridHeader>();
             switch (accountType)
             {
-                case AccountTypes.MailServer:
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text6, nameof(MailInfo.User)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text7, nameof(MailInfo.ParentMailFolder)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text1, nameof(MailInfo.DateReceived)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text2, nameof(MailInfo.From)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text3, nameof(MailInfo.To)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text4, nameof(MailInfo.Subject)));
+                case AccountTypes.Exchange:
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text6, nameof(ImportInfo.User)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text7, nameof(ImportInfo.ParentMailFolder)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text1, nameof(ImportInfo.DateReceived)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text2, nameof(ImportInfo.From)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text3, nameof(ImportInfo.To)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text4, nameof(ImportInfo.Subject)));
 
                     break;
-                case AccountTypes.MailBox:
+                case AccountTypes.Pst:
                     // For mailbox rows the first column shows the source file's full name. For
                     // mail server rows it shows the user.
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text6, nameof(PstInfo.PstFileNameFull)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text7, nameof(MailInfo.ParentMailFolder)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text1, nameof(MailInfo.DateReceived)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text2, nameof(MailInfo.From)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text3, nameof(MailInfo.To)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text4, nameof(MailInfo.Subject)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text6, nameof(ImportInfo.PstFileNameFull)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text7, nameof(ImportInfo.ParentMailFolder)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text1, nameof(ImportInfo.DateReceived)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text2, nameof(ImportInfo.From)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text3, nameof(ImportInfo.To)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text4, nameof(ImportInfo.Subject)));
 
                     break;
                 case AccountTypes.FileSystem:
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text1, nameof(FilesystemInfo.DateReceived)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text2, nameof(FilesystemInfo.DateCreated)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text3, nameof(FilesystemInfo.FileName)));
-                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text4, nameof(FilesystemInfo.FolderName)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text1, nameof(ImportInfo.DateReceived)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text2, nameof(ImportInfo.DateCreated)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text3, nameof(ImportInfo.FileName)));
+                    GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridFile_Text4, nameof(ImportInfo.FolderName)));
 
                     break;
                 default:
@@ -77,8 +78,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
             }
             // These two columns are added for every account type. The second binds the nested path
             // MatchedContainer.Name.
-            GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text5, nameof(BaseResultsInfo.RulesString)));
-            GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text8, nameof(BaseResultsInfo.MatchedContainer) + "." + nameof(Container.Name)));
+            GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text5, nameof(ImportInfo.RulesString)));
+            GridHeaders.Add(new GridHeader(Resources.AccountConnectionTestView_GridMail_Text8, nameof(ImportInfo.MatchedContainer) + "." + nameof(IActivityContainer.Name)));
         }
 
         #region Properties
@@ -137,7 +138,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
         /// Returns to the caller at the first await. Results arrive through UpdateWindow, and
         /// failures go to the log instead of reaching the caller.
         /// </summary>
-        protected internal async void TestConnection(BaseAccountSettings baseAccount, bool includeRuleMatching, bool includeAllUsers)
+        protected internal async void TestConnection(BaseAccountSettings baseAccount, bool includeRuleMatching, bool includeAllUsers = false)
         {
             // If the working folder is missing, no import runs and no token source or connector is
             // created; only a popup is shown.
@@ -170,7 +171,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
                         });
                         break;
 
-                    case AccountTypes.MailBox:
+                    case AccountTypes.Pst:
                         // The file list is gathered before the background work starts. Every
                         // listed file is then imported in turn with the same connector.
                         var pstFiles = impr.ListPstFiles(account, account.HostName);
@@ -187,7 +188,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
 
                         break;
 
-                    case AccountTypes.MailServer:
+                    case AccountTypes.Exchange:
                         conn = MailConnectorFactory.Create(account, impr, true, progress, cts.Token);
                         await Task.Run(() =>
                         {

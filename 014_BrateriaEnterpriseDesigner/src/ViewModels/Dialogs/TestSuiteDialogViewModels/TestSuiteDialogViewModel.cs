@@ -74,9 +74,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
 
         public bool UseExistingRecogFiles
         {
-            get => Settings.Source.OcrCachePolicy == OcrCachePolicy.UseExisting;
+            get => Settings.Source.OcrCachePolicy == OcrCachePolicy.Reuse;
             set => Settings.Source.OcrCachePolicy = value
-                ? OcrCachePolicy.UseExisting
+                ? OcrCachePolicy.Reuse
                 : OcrCachePolicy.Refresh;
         }
 
@@ -102,7 +102,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
                 // updates.
                 Settings.Mode = value
                     ? TestSuiteMode.ClassificationBenchmark
-                    : TestSuiteMode.FlowCompatibility;
+                    : TestSuiteMode.Flow;
                 Settings.Benchmark ??= new ClassificationBenchmarkDefinition();
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(IsBertOptimizationBenchmark));
@@ -116,7 +116,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.TestSuiteDialogViewMod
             {
                 Settings.Mode = value
                     ? TestSuiteMode.BertOptimizationBenchmark
-                    : TestSuiteMode.FlowCompatibility;
+                    : TestSuiteMode.Flow;
                 Settings.BertOptimization ??= new();
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(IsClassificationBenchmark));

@@ -205,7 +205,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
       ValidationFormLookupButton item = new ValidationFormLookupButton()
       {
         Text = "Lookup",
-        LookupType = ValidationFormLookupTypes.ShowFile
+        LookupType = ValidationFormLookupTypes.ValidationRule
       };
 
       DesignLookupButton button = new DesignLookupButton(item, this);

@@ -1,5 +1,6 @@
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Databases;
+using Databases = Brateria.Enterprise.Activities.Extraction.Settings.Databases;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
 using Brateria.Enterprise.Common.Structures;
 using System.Collections.Generic;

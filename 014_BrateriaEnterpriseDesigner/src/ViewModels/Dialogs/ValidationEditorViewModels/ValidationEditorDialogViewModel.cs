@@ -22,6 +22,7 @@ using Microsoft.Win32;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Common.Structures;
+using Process = System.Diagnostics.Process;
 using Brateria.Enterprise.Common.UI.Gui;
 
 namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewModels
@@ -611,7 +612,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
 				case DesignFieldTypes.Checkbox:
 					newItem = new DesignCheckbox(field.Field, this, new ValidationFormCheckbox { Name = field.Name });
 					break;
-				case DesignFieldTypes.TextBox:
+				case DesignFieldTypes.Textbox:
 					newItem = new DesignTextBox(field.Field, this, new ValidationFormTextBox { Name = field.Name });
 					break;
 				case DesignFieldTypes.Combobox:

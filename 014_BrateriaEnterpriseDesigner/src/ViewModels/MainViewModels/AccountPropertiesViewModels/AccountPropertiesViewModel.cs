@@ -220,7 +220,7 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
     }
 
     public Visibility TestConnectionVisibility =>
-        BaseAccount.AccountType != AccountTypes.UserConfiguration && BaseAccount.AccountType != AccountTypes.Cleanup ? Visibility.Visible : Visibility.Collapsed;
+        BaseAccount.AccountType != AccountTypes.ProcessFromSelector && BaseAccount.AccountType != AccountTypes.Cleanup ? Visibility.Visible : Visibility.Collapsed;
 
     public ProfileStringSelectViewModel StufImportSettingsVm
     {
@@ -249,7 +249,7 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
 
     /// <summary>
     /// Clears the settings the current type does not use, then swaps in the matching type view
-    /// model. Stuf and Api keep whatever AccountTypeVm they already had. Exchange clears nothing.
+    /// model. Api keeps whatever AccountTypeVm it already had. Exchange clears nothing.
     /// FileSystem also clears MailFolders. Any other type throws.
     /// </summary>
     public void RefreshAccountType()
@@ -263,7 +263,6 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
                 BaseAccount.Domain = null;
                 AccountTypeVm = new AccountTypeCleanupViewModel(BaseAccount, BaseAccount.AccountType, Settings);
                 break;
-            case AccountTypes.Stuf:
             case AccountTypes.Api:
                 break;
             case AccountTypes.Exchange:
@@ -276,13 +275,13 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
                 BaseAccount.Domain = null;
                 AccountTypeVm = new AccountTypeFileSystemViewModel(BaseAccount, BaseAccount.AccountType);
                 break;
-            case AccountTypes.PST:
+            case AccountTypes.Pst:
                 BaseAccount.MailAccountUsers.Clear();
                 BaseAccount.MailFolderAliases.Clear();
                 BaseAccount.Domain = null;
                 AccountTypeVm = new AccountTypePstViewModel(BaseAccount, BaseAccount.AccountType);
                 break;
-            case AccountTypes.UserConfiguration:
+            case AccountTypes.ProcessFromSelector:
                 BaseAccount.HostName = null;
                 BaseAccount.MailAccountUsers.Clear();
                 BaseAccount.MailFolderAliases.Clear();
@@ -321,7 +320,7 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
         switch (AccountType)
         {
             case AccountTypes.Exchange:
-            case AccountTypes.PST:
+            case AccountTypes.Pst:
                 testConnectionVm =
                     new AccountConnectionTestViewModel(AccountTypeVm,
                         Settings.FolderSettings.TempFolder, AccountType);

@@ -360,7 +360,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.AccountsViewMod
 
         public override void LoadChildren()
         {
-            MessageHandler.Log("AccountsViewModel - LoadChildren - Begin");
+            MessageHandler.Log("AccountsViewModel - LoadChildren - Begin", 1);
 
             // Refreshes the title binding before the children are rebuilt.
             OnPropertyChanged("Name");

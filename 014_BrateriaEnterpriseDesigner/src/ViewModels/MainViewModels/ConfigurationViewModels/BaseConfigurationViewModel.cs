@@ -305,7 +305,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ConfigurationVi
         /// Shown only when the cached licence lists the OCR add-on. With no cached licence or
         /// add-on list it stays collapsed.
         /// </summary>
-        public Visibility AbbyyVisibility => LicenseViewModel.LicenseCached?.Addons?.Contains(Addons.Ocr) ?? false ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility AbbyyVisibility => LicenseViewModel.LicenseCached?.Addons?.Contains(Addons.AbbyyBase) ?? false ? Visibility.Visible : Visibility.Collapsed;
         public List<ValidateResult> ValidateList
         {
             get => _validateList;

@@ -52,7 +52,7 @@ public class DbTypeOracleViewModel: BaseDbTypeViewModel
         }
 
         // Both pages get the same builder instance.
-        ConnTypeViewModels.Add(new DbTypeOracleConnTnsViewModel(DbSettings, OracleConnectionTypes.Tns, _builder, parent));
+        ConnTypeViewModels.Add(new DbTypeOracleConnTnsViewModel(DbSettings, OracleConnectionTypes.TNS, _builder, parent));
         ConnTypeViewModels.Add(new DbTypeOracleConnDataSourceViewModel(DbSettings, OracleConnectionTypes.DataSource, _builder, parent));
     }
     #endregion

@@ -33,10 +33,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ConfigurationVi
         public DbTypeSqlServerViewModel(IRelationalDataBaseSettings dbSettings, RelationalDbTypes dbType, IRelationalDataBaseViewModel parent, bool showTables)
             : base(dbSettings, dbType, parent, showTables)
         {
-            // The stored string is parsed only when the settings already hold MsSql. Otherwise the
+            // The stored string is parsed only when the settings already hold SqlServer. Otherwise the
             // builder starts empty, so a string written for another provider is never fed to the
             // SQL Server parser.
-            _builder = new SqlConnectionStringBuilder(dbSettings.DbType == RelationalDbTypes.MsSql ? DbSettings.ConnectionString : String.Empty);
+            _builder = new SqlConnectionStringBuilder(dbSettings.DbType == RelationalDbTypes.SqlServer ? DbSettings.ConnectionString : String.Empty);
         }
 
         #endregion

@@ -1,3 +1,4 @@
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.UI.Gui;
 using Brateria.Enterprise.Core.Settings;
 using System.Collections.Generic;

@@ -6,13 +6,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
 {
     /// <summary>
     /// A file import with no settings beyond the shared ones. Its node is named after
-    /// TriggerTypes.File.
+    /// TriggerTypes.TriggerSimple.
     /// </summary>
     public class TriggerFileSimpleViewModel : FileImportTypeViewModel
     {
         public TriggerFileSimpleViewModel(BaseAccountSettings account, TreeViewItemViewModel parent) : base(account, parent)
         {
-            importType = TriggerTypes.File;
+            importType = TriggerTypes.TriggerSimple;
         }
     }
 }

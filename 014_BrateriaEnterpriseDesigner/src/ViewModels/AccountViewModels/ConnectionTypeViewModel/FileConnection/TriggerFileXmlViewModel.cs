@@ -11,7 +11,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
         public TriggerFileXmlViewModel(BaseAccountSettings account, TreeViewItemViewModel parent)
             : base(account, parent)
         {
-            importType = TriggerTypes.File;
+            importType = TriggerTypes.TriggerXml;
         }
 
         /// <summary>

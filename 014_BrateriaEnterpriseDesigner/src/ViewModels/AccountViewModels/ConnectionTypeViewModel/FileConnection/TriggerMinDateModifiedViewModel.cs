@@ -6,14 +6,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
 {
     /// <summary>
     /// Casts the account trigger to TriggerDateModified, so it must be of that type. Its node is
-    /// named after TriggerTypes.DateModified.
+    /// named after TriggerTypes.MinTimeModified.
     /// </summary>
     public class TriggerMinDateModifiedViewModel : FileImportTypeViewModel
     {
         public TriggerMinDateModifiedViewModel(BaseAccountSettings account, TreeViewItemViewModel parent)
             : base(account, parent)
         {
-            importType = TriggerTypes.DateModified;
+            importType = TriggerTypes.MinTimeModified;
         }
         public TriggerDateModified TriggerContent => (TriggerDateModified)Account.Trigger;
         /// <summary>

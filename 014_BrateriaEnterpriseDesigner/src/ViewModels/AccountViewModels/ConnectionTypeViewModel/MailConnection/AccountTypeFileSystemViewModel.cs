@@ -106,16 +106,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
             // from the constructor.
             switch (Account.TriggerType)
             {
-                case TriggerTypes.FileDate:
+                case TriggerTypes.MinTimeModified:
                     tempImportVm = new TriggerMinDateModifiedViewModel(Account, this);
                     break;
-                case TriggerTypes.File:
+                case TriggerTypes.TriggerSimple:
                     tempImportVm = new TriggerFileSimpleViewModel(Account, this);
                     break;
-                case TriggerTypes.FileGroup:
+                case TriggerTypes.TriggerXml:
                     tempImportVm = new TriggerFileXmlViewModel(Account, this);
                     break;
-                case TriggerTypes.FileScript:
+                case TriggerTypes.Script:
                     tempImportVm = new TriggerScriptViewModel(Account, this);
                     break;
                 default:
@@ -156,7 +156,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
                 // script panel takes FileScript and this panel takes everything else.
                 switch (this.Account.TriggerType)
                 {
-                    case TriggerTypes.FileScript:
+                    case TriggerTypes.Script:
                         return Visibility.Collapsed;
                     default:
                         return Visibility.Visible;
@@ -173,7 +173,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
             {
                 switch (this.Account.TriggerType)
                 {
-                    case TriggerTypes.FileScript:
+                    case TriggerTypes.Script:
                         return Visibility.Visible;
                     default:
                         return Visibility.Collapsed;

@@ -135,18 +135,18 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
         /// <summary>
         /// Basic authentication applies only to Exchange IMAP.
         /// </summary>
-        public bool IsBasicAuth => _account.ExchangeMailProtocol == ExchangeMailProtocols.ExchangeImap
-                                   && _account.ExchangeAuthType == ExchangeAuthTypes.BasicAuth;
+        public bool IsBasicAuth => _account.ExchangeMailProtocol == ExchangeMailProtocols.Ews
+                                   && _account.ExchangeAuthType == ExchangeAuthTypes.Basic;
         /// <summary>
         /// The user field is shown for Exchange IMAP with OAuth2 or basic authentication, and for
         /// Graph with a client secret.
         /// </summary>
-        public bool IsUserVisible => _account.ExchangeMailProtocol == ExchangeMailProtocols.ExchangeImap && (_account.ExchangeAuthType == ExchangeAuthTypes.Oauth2 || _account.ExchangeAuthType == ExchangeAuthTypes.BasicAuth)
-                                     || _account.ExchangeMailProtocol == ExchangeMailProtocols.MsGraphApi && _account.MsGraphAuthType == MsGraphAuthTypes.ClientSecret;
+        public bool IsUserVisible => _account.ExchangeMailProtocol == ExchangeMailProtocols.Ews && (_account.ExchangeAuthType == ExchangeAuthTypes.Ropc || _account.ExchangeAuthType == ExchangeAuthTypes.Basic)
+                                     || _account.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph && _account.MsGraphAuthType == MsGraphAuthTypes.ClientCredentials;
         /// <summary>
         /// The tenant field is shown only for Exchange IMAP with OAuth2 or Windows authentication.
         /// </summary>
-        public bool IsTenantVisible => _account.ExchangeMailProtocol == ExchangeMailProtocols.ExchangeImap && (_account.ExchangeAuthType == ExchangeAuthTypes.Oauth2 || _account.ExchangeAuthType == ExchangeAuthTypes.WindowsAuth);
+        public bool IsTenantVisible => _account.ExchangeMailProtocol == ExchangeMailProtocols.Ews && (_account.ExchangeAuthType == ExchangeAuthTypes.Ropc || _account.ExchangeAuthType == ExchangeAuthTypes.ClientCreds);
 
 
         public DelegateCommand AddUserCommand

@@ -149,12 +149,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
             }
         }
         // UI Visibility Properties (avoid enum-to-bool bindings)
-        public Visibility IsEwsProtocol => Settings.ExchangeMailProtocol == ExchangeMailProtocols.WebServices ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility IsMsGraphProtocol => Settings.ExchangeMailProtocol == ExchangeMailProtocols.MicrosoftGraph ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsEwsProtocol => Settings.ExchangeMailProtocol == ExchangeMailProtocols.Ews ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsMsGraphProtocol => Settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph ? Visibility.Visible : Visibility.Collapsed;
         /// <summary>
         /// The basic authentication fields apply only to Exchange Web Services.
         /// </summary>
-        public Visibility IsBasicAuth => Settings.ExchangeMailProtocol == ExchangeMailProtocols.WebServices && Settings.ExchangeAuthType == ExchangeAuthTypes.Basic ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsBasicAuth => Settings.ExchangeMailProtocol == ExchangeMailProtocols.Ews && Settings.ExchangeAuthType == ExchangeAuthTypes.Basic ? Visibility.Visible : Visibility.Collapsed;
 
         // Direct Visibility properties
         public Visibility IsUserVisible => (IsEwsUserVisible() || IsMsGraphUserVisible()) ? Visibility.Visible : Visibility.Collapsed;
@@ -162,13 +162,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
         /// Tenant shows for every Graph auth type, but for Web Services only with the two OAuth
         /// types.
         /// </summary>
-        public Visibility IsTenantVisible => (IsEwsTenantVisible() || Settings.ExchangeMailProtocol == ExchangeMailProtocols.MicrosoftGraph) ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsTenantVisible => (IsEwsTenantVisible() || Settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph) ? Visibility.Visible : Visibility.Collapsed;
         /// <summary>
         /// Client secret shows for Web Services with either OAuth type and for Graph with
         /// application permission. Graph delegated OAuth and device code hide it.
         /// </summary>
         public Visibility IsClientSecretVisible => (IsEwsTenantVisible() || IsMsGraphClientSecretVisible()) ? Visibility.Visible : Visibility.Collapsed;
-        public Visibility IsGraphDeviceCodeVisible => (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MicrosoftGraph && Settings.MsGraphAuthType == MsGraphAuthTypes.DeviceCode) ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility IsGraphDeviceCodeVisible => (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph && Settings.MsGraphAuthType == MsGraphAuthTypes.DeviceCode) ? Visibility.Visible : Visibility.Collapsed;
 
         #endregion // Properties
 
@@ -180,16 +180,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
         /// </summary>
         private bool IsEwsUserVisible()
         {
-            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.WebServices
-                && (Settings.ExchangeAuthType == ExchangeAuthTypes.DelegatedOAuth
+            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.Ews
+                && (Settings.ExchangeAuthType == ExchangeAuthTypes.Ropc
                     || (Settings.ExchangeAuthType == ExchangeAuthTypes.Basic
                         && !IsWindowsAuthentication)));
         }
 
         private bool IsMsGraphUserVisible()
         {
-            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MicrosoftGraph
-                && Settings.MsGraphAuthType == MsGraphAuthTypes.DelegatedOAuth);
+            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph
+                && Settings.MsGraphAuthType == MsGraphAuthTypes.Ropc);
         }
 
         /// <summary>
@@ -198,13 +198,13 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
         /// </summary>
         private bool IsEwsTenantVisible()
         {
-            var isGraph = Settings.ExchangeMailProtocol == ExchangeMailProtocols.WebServices;
+            var isGraph = Settings.ExchangeMailProtocol == ExchangeMailProtocols.Ews;
             if (isGraph)
             {
                 switch (Settings.ExchangeAuthType)
                 {
-                    case ExchangeAuthTypes.RobustOAuth:
-                    case ExchangeAuthTypes.DelegatedOAuth:
+                    case ExchangeAuthTypes.ClientCreds:
+                    case ExchangeAuthTypes.Ropc:
                         return true;
                     default:
                         break;
@@ -215,8 +215,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
 
         private bool IsMsGraphClientSecretVisible()
         {
-            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MicrosoftGraph
-                    && Settings.MsGraphAuthType == MsGraphAuthTypes.ApplicationPermission);
+            return (Settings.ExchangeMailProtocol == ExchangeMailProtocols.MsGraph
+                    && Settings.MsGraphAuthType == MsGraphAuthTypes.ClientCredentials);
         }
 
         /// <summary>
