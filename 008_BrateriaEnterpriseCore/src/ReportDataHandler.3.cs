@@ -18,7 +18,8 @@ namespace Brateria.Enterprise.Core
 		/// <summary>
 		/// Returns the path of the activated project as Path\Name.ocf for the first matching
 		/// service, ordered by ServerGuid so the pick is repeatable when several rows match. Throws
-		/// when no service has an active activated project.
+		/// when no service has an active activated project; the designer then gets an empty path
+		/// and opens its most recent file instead.
 		/// </summary>
 		public string GetActivatedConfig(DataBaseSettings dbSettings, string hostName, int serviceIndex, ServiceTypes serviceType)
 		{
@@ -43,7 +44,7 @@ namespace Brateria.Enterprise.Core
 				.OrderBy(p => p.ServerGuid)
 				.Select(p => Path.Combine(p.ActivatedProject.Path, p.ActivatedProject.Name + ".ocf"))
 				.FirstOrDefault();
-			return activeProjectPath ?? throw new Exception("No activated config found");
+			return activeProjectPath ?? (Global.ExecutingAssembly == ExecutingAssembly.Designer ? "" : throw new Exception("No activated config found"));
 		}
 
 		/// <summary>

@@ -113,7 +113,7 @@ public class AnnotationTests
         Assert.Contains("only be applied to PDF", error.Message);
     }
 
-    private static string? ReadBarcode(string pdfFile)
+    internal static string? ReadBarcode(string pdfFile)
     {
         using var stream = File.OpenRead(pdfFile);
 #pragma warning disable CA1416

@@ -1,4 +1,4 @@
-using System.IO.Compression;
+using Brateria.Enterprise.Activities.Packaging;
 using Brateria.Enterprise.Activities.Scripting;
 using Brateria.Enterprise.Activities.Scripting.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
@@ -34,7 +34,7 @@ public class ScriptTests
     {
         var folder = TestPdf.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "Assemblies"));
-        ZipFile.ExtractToDirectory(Path.Combine(ScriptHandler.GetAssemblyDirectory(), "Scripting", "ScriptingBaseCore.zip"), Path.Combine(folder, "Scripting"));
+        new Packager().ExtractZip(Path.Combine(folder, "Scripting"), Path.Combine(ScriptHandler.GetAssemblyDirectory(), "Scripting", "ScriptingBaseCore.zip"));
         var previous = (Global.ExecutingAssembly, Global.IsDesignerModeAdvanced, Global.LoadedProjectFolder, Global.LoadedConfigId, ScriptHandler.Project);
         try
         {

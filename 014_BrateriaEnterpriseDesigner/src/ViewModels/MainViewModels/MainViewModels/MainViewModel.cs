@@ -1870,7 +1870,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                             if (CheckConfigConflicts())
                             {
                                 // Initialize the database for this config file
-                                new ReportDataHandler().SynchronizeDatabase(_settings, copyContentToArchive: true);
+                                new ReportDataHandler().SynchronizeDatabase(_settings, addService: true);
                                 MessageHandler.SendPopupMessage.Invoke(Designer.Properties.Resources.Message_ActivateConfiguration_Title, Designer.Properties.Resources.Message_ConfigurationActive);
                             }
                             return;

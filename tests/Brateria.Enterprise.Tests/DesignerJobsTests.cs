@@ -1,0 +1,218 @@
+using System.Net;
+using Brateria.Enterprise.Activities.Annotations;
+using Brateria.Enterprise.Activities.Annotations.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Validation;
+using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core;
+using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Scripting.ProjectVersioning;
+using Brateria.Enterprise.Structures.DbContexts;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Brateria.Enterprise.Tests;
+
+/// <summary>
+/// The designer (014, WPF) cannot be loaded here; its jobs are followed to the library calls that do their work, and these
+/// tests make those calls as the designer's view models make them.
+/// </summary>
+[Collection("core engine")]
+public class DesignerJobsTests : IDisposable
+{
+    private readonly (ExecutingAssembly, Guid, string) _global = (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder);
+    private readonly string? _settingsKey = Environment.GetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY");
+
+    public DesignerJobsTests()
+    {
+        Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", _settingsKey);
+        (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder) = _global;
+        Global.ServiceIndexOverride = null;
+    }
+
+    /// <summary>
+    /// MainViewModel.ActivateConfig: the project row CheckConfigConflicts adds for a project the database does not know yet,
+    /// then ReportDataHandler.SynchronizeDatabase; with this machine's service mapped to the project, the Core service's
+    /// lookup (CoreSettings.GetActivatedConfigFileName) and the designer's start (the same call, as the designer) find the
+    /// file; with no service mapped, the designer's start gets no file, and takes its most recent one.
+    /// </summary>
+    [Fact]
+    public void TheProjectTheDesignerActivatesIsTheOneTheCoreServiceAndTheDesignerStartLoad()
+    {
+        var connection = TestDatabase.NewConnectionString("designer");
+        var folder = Path.Combine(TestPdf.NewFolder(), "Invoices");
+        Directory.CreateDirectory(folder);
+        var configFile = Path.Combine(folder, "Invoices.ocf");
+        Global.ExecutingAssembly = ExecutingAssembly.Designer;
+        var settings = new CoreSettings().LoadFromXml(null, true);
+        settings.DataBaseSettings.ConnectionString = connection;
+        settings.SaveToXml(configFile);
+        var projectId = Global.LoadedConfigId = Guid.NewGuid();
+        Global.LoadedProjectFolder = folder;
+
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            db.Projects.Add(new Projects { ProjectGuid = projectId, Path = folder, Name = "Invoices", IsActive = true });
+            db.SaveChanges();
+        }
+        new ReportDataHandler().SynchronizeDatabase(settings, addService: true);
+
+        Assert.Equal("", new CoreSettings().GetActivatedConfigFileName(connection, ServiceTypes.Unknown));
+
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            db.Services.Add(new Services(ServiceTypes.Process)
+            {
+                ServerGuid = Guid.NewGuid(),
+                HostName = Dns.GetHostName().Length <= 15 ? Environment.MachineName : Dns.GetHostName(),
+                ServiceIndex = 1,
+                ActivatedProject = db.Projects.Single(p => p.ProjectGuid == projectId),
+            });
+            db.SaveChanges();
+            Assert.True(db.Projects.Single(p => p.ProjectGuid == projectId).IsActive);
+        }
+
+        Assert.Equal(configFile, new CoreSettings().GetActivatedConfigFileName(connection, ServiceTypes.Unknown));
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
+        Global.ServiceIndexOverride = 1;
+        Assert.Equal(configFile, new CoreSettings().GetActivatedConfigFileName(connection));
+    }
+
+    /// <summary>
+    /// ValidationEditorDialogViewModel.PreviewSave: the sample batch for the form being designed (documents of one, two and
+    /// many pages, each with the form's document fields and its document types field, the batch fields), checked by the
+    /// validator and written to temp/validationpreview.json; the validation preview (018 ValidationBatchViewModel.LoadBatch)
+    /// reads it back with the form's profile and the documents it shows.
+    /// </summary>
+    [Fact]
+    public void TheValidationPreviewReadsTheSampleBatchTheFormEditorWrites()
+    {
+        var projectFolder = TestPdf.NewFolder();
+        var settings = new ValidationSettings { Name = "Invoice form" };
+        settings.DocumentValFields.Add(new ValidationField { Name = "InvoiceNumber" });
+        settings.BatchValFields.Add(new ValidationField { Name = "Supplier" });
+
+        var docProcess = new BaseDocumentProcess { ExternalActivitySettingsId = settings.Id, ExternalActivitySettings = settings };
+        docProcess.CurrentAssignedDocumentTypes = docProcess.AssignableDocumentTypes;
+        foreach (var pages in new[] { 2, 1, 17 })
+        {
+            var document = new WorkflowDocument("Doc" + pages, "samplepage1.jpg");
+            for (var i = 0; i < pages; i++)
+                document.Media[0].ValidationPages.Add(new ValidationPage($"samplepage{i % 2 + 1}.jpg", 0) { Thumbnail = "samplepage1_min.jpg", Index = i });
+            document.Media[0].PageCount = pages;
+            docProcess.Attachments.Add(document);
+        }
+        foreach (var document in docProcess.CurrentExportDocuments)
+        {
+            foreach (var name in settings.DocumentValFields.Select(f => f.Name).Append("DOCUMENTTYPES"))
+            {
+                var result = new ExtractionResult { ExtractionField = new ExtractionField { Name = name } };
+                result.Alternatives.Add(new Alternative { Value = "", IsValidationModified = true });
+                document.ExtractionResults.Results.Add(result);
+            }
+        }
+        docProcess.ExtractionResults = new ExtractionResults();
+        var batchField = new ExtractionResult { ExtractionField = new ExtractionField { Name = "Supplier" } };
+        batchField.Alternatives.Add(new Alternative { Value = "" });
+        docProcess.ExtractionResults.Results.Add(batchField);
+        var validator = new Validator(new Progress<ProgressMessage>(), 0, CancellationToken.None);
+        foreach (var document in docProcess.Attachments)
+            validator.ValidateFields(settings, document.ExtractionResults, document, settings.DocumentValFields, false, docProcess);
+        docProcess.StoredProfiles.Add(settings);
+        Directory.CreateDirectory(Path.Combine(projectFolder, "temp"));
+        Crypto.SerializeDocProcess(Path.Combine(projectFolder, "temp", "validationpreview.json"), docProcess);
+
+        var preview = Crypto.DeserializeDocProcess<BaseDocumentProcess>(Path.Combine(projectFolder, "temp", "validationpreview.json"));
+        var form = (preview.ExternalActivitySettings ?? preview.StoredProfiles.First(p => p.Id == preview.ExternalActivitySettingsId)) as ValidationSettings;
+
+        Assert.NotNull(form);
+        Assert.Equal("Invoice form", form.Name);
+        Assert.Equal(new[] { "InvoiceNumber" }, form.DocumentValFields.Select(f => f.Name));
+        Assert.Equal(new[] { 2, 1, 17 }, preview.CurrentExportDocuments.Select(d => d.Media[0].ValidationPages.Count));
+        Assert.All(preview.CurrentExportDocuments, d => Assert.Equal(new[] { "InvoiceNumber", "DOCUMENTTYPES" }, d.ExtractionResults.Results.Select(r => r.ExtractionField.Name)));
+        Assert.Equal("Supplier", Assert.Single(preview.ExtractionResults.Results).ExtractionField.Name);
+    }
+
+    /// <summary>
+    /// MainViewModel.ShowProjectVersionsDialog and RestoreProjectVersion: a version saved as SaveProjectVersionSafe saves it,
+    /// listed by LoadIndex, compared with the changed project file and restored over it.
+    /// </summary>
+    [Fact]
+    public void ARestoredProjectVersionGivesBackTheSavedProjectFile()
+    {
+        var folder = Path.Combine(TestPdf.NewFolder(), "Invoices");
+        Directory.CreateDirectory(Path.Combine(folder, "Scripting"));
+        var configFile = Path.Combine(folder, "Invoices.ocf");
+        File.WriteAllText(configFile, "<Configuration><Version>1</Version></Configuration>");
+        var service = new ProjectVersioningService();
+        service.SaveVersion(new ProjectVersionRequest
+        {
+            ProjectFolder = folder,
+            ConfigFile = configFile,
+            ConfigId = Guid.NewGuid().ToString(),
+            BuildStatus = "Succeeded",
+            ApplicationVersion = "6.0.0",
+            UserName = "designer",
+        });
+        File.WriteAllText(configFile, "<Configuration><Version>2</Version></Configuration>");
+
+        var version = Assert.Single(service.LoadIndex(folder).Versions);
+        Assert.True(service.CompareWithCurrent(folder, configFile, version.VersionId).OcfChanged);
+        var restored = service.RestoreVersion(folder, version.VersionId);
+
+        Assert.Equal(configFile, restored.ConfigFile);
+        Assert.Contains("<Version>1</Version>", File.ReadAllText(configFile));
+    }
+
+    /// <summary>
+    /// LicenseViewModel.RefreshLicenseFile: an add-on licence is merged into the activated licence (its add-ons, servers and
+    /// volumes, counted in the totals and what is available); the licence page charts the day's counts that IncrementVolume
+    /// keeps as documents and processes are counted against the yearly volume first.
+    /// </summary>
+    [Fact]
+    public void AnAddOnLicenceJoinsTheActivatedLicenceAndItsUseIsCountedPerDay()
+    {
+        var licence = new License { DocTotalVolumeOneTime = 10, DocTotalVolumeAvailableOneTime = 10, ProcessUnlimited = true };
+        licence.Addons.Add(Addons.Classifier);
+        var addon = new License { IsAddonLicense = true };
+        addon.Addons.AddRange(new[] { Addons.Classifier, Addons.AbbyyBase });
+        addon.Volumes.Add(new LicenseVolume { Id = Guid.NewGuid(), DocYearlyCount = 5 });
+
+        licence.MergeLicenseFile(addon);
+        licence.MergeLicenseFile(addon);
+        Assert.True(licence.IncrementVolume(7, 3));
+
+        Assert.Equal(new[] { Addons.Classifier, Addons.AbbyyBase }, licence.Addons);
+        Assert.Equal((5, 5, 0), (licence.DocTotalVolumeYearly, licence.DocTotalVolumeUsedYearly, licence.DocTotalVolumeAvailableYearly));
+        Assert.Equal((2, 8), (licence.DocTotalVolumeUsedOneTime, licence.DocTotalVolumeAvailableOneTime));
+        var today = Assert.Single(licence.CountersImport);
+        Assert.Equal((DateTime.Now.ToString("yyyy-MM-dd"), 2, 5, 3), (today.Date, today.DocCountOneTime, today.DocCountYearlyStats, today.ProcessCountOneTime));
+        Assert.True(licence.ValidateDesigner(false));
+        licence.ExpirationDate = DateTime.Now.AddDays(-1);
+        Assert.False(licence.ValidateDesigner(false));
+    }
+
+    /// <summary>
+    /// SeparatorSheetsDialogViewModel.GenerateSeparator: the separator sheet of a document type, its barcode read back from
+    /// the page as a scanned separator is read.
+    /// </summary>
+    [Fact]
+    public void ASeparatorSheetCarriesTheDocumentTypeAndItsBarcode()
+    {
+        var file = Path.Combine(TestPdf.NewFolder(), "separator.pdf");
+
+        new SeparatorSheetGenerator().GenerateSeparator(AnnotationBarcodeTypes.Qr, "SEP-INVOICE", "Invoice", file);
+
+        using (var pdf = PdfDocument.Open(file))
+            Assert.Contains("Invoice", pdf.GetPage(1).Text);
+        Assert.Equal("SEP-INVOICE", AnnotationTests.ReadBarcode(file));
+    }
+}
