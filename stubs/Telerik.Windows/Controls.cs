@@ -104,11 +104,11 @@ namespace Telerik.Windows.Controls
 
         public bool IsLoadOnDemandEnabled { get; set; }
 
-        public static new readonly DependencyProperty SelectedItemProperty = DependencyProperty.Register(
+        /// <summary>As in the library, SelectedItem can be bound (two way by default).</summary>
+        public static readonly new DependencyProperty SelectedItemProperty = DependencyProperty.Register(
             nameof(SelectedItem), typeof(object), typeof(RadTreeView),
             new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, (d, e) => ((RadTreeView)d).Select(e.NewValue)));
 
-        /// <summary>The selected item; it can be set and bound, and follows the selection of the tree.</summary>
         public new object SelectedItem
         {
             get => this.GetValue(SelectedItemProperty);
@@ -117,6 +117,11 @@ namespace Telerik.Windows.Controls
 
         private void Select(object value)
         {
+            if (Equals(value, base.SelectedItem))
+            {
+                return;
+            }
+
             if (value == null)
             {
                 if (this.ContainerFor(this, base.SelectedItem) is TreeViewItem selected)
