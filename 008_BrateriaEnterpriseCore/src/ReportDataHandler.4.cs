@@ -92,9 +92,9 @@ public partial class ReportDataHandler
                     break;
                 default:
                     
-                    // For an external state the activity is stored as Ready instead of the passed
-                    // state.
-                    orgProc.ActivityState = isExternalState ? ActivityStates.Ready : procState;
+                    // For an external state the activity is stored as Suspended (waiting for the
+                    // portal's batch page) instead of the passed state.
+                    orgProc.ActivityState = isExternalState ? ActivityStates.Suspended : procState;
                     
                     break;
             }

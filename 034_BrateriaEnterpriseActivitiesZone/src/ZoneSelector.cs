@@ -317,7 +317,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             if (validationFailed)
             {
                 // The state is set before ProcessBatchClosed so the script receives it.
-                docProcess.Process.ActivityState = ActivityStates.Reserved;
+                docProcess.Process.ActivityState = ActivityStates.Completed;
 
                 //call script
                 InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
@@ -1184,6 +1184,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
             docProcess.Process.ExternalProcessObjectPath = process_File;
             docProcess.Process.ProcessState = ProcessStates.Validating;
+            docProcess.CurrentExportDocuments.ForEach(p => p.ActiveProfileType = ActiveProfileType.ZoneSelection);
             docProcess.ConfigId = Global.LoadedConfigId;
 
             LocatorsCollection.DatabaseLocators.ForEach(p => (p as IDatabaseLocator).Results?.Clear());

@@ -15,6 +15,7 @@ using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
+using Brateria.Enterprise.Core.BaseConnectors;
 using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Portal.Data;
 using Brateria.Enterprise.Portal.Data.DocReview;
@@ -58,12 +59,11 @@ public partial class CoreImportTests
 
     /// <summary>
     /// A batch of the sample account at the step in the project's working folder: one two-page PDF with its OCR
-    /// words and its invoice number and names extracted, and its Process row as the engine keeps it while the step
-    /// runs. The step then runs on it and leaves it for the portal: its process file and page images. The row is
-    /// then set to the state the page opens (Validating, Suspended), which the engine's own hand-off after a step
-    /// does not store today (see the README).
+    /// words and its invoice number and names extracted, and its Process row as the engine's resume claims it. The
+    /// engine's step loop (BaseConnector.ProcessWorkflow, as the resume enters it) then runs the step on it, which
+    /// leaves it for the portal: its process file and page images, and its row as the engine stores it.
     /// </summary>
-    private int BatchLeftByTheStep(Importer importer, Workflow workflow, IActivityContainer step, string invoiceNumber, Action<BaseDocumentProcess, int> runStep)
+    private int BatchLeftByTheStep(Importer importer, List<string> messages, Workflow workflow, IActivityContainer step, string invoiceNumber, Action<BaseDocumentProcess>? prepare = null)
     {
         var batch = new BaseDocumentProcess();
         batch.GenerateWorkingFolder(Path.Combine(_root, "Work"), "Invoices in", "1");
@@ -108,17 +108,16 @@ public partial class CoreImportTests
             ProcessTagDescription = "invoice.pdf",
             LastUpdateTime = DateTime.Now,
         };
-        process.ProcessSteps.Add(new ProcessStep { ActivityId = step.Id, ActivityName = step.Name, ActivityType = step.ActivityType, StartProcessTime = DateTime.Now, State = ActivityStates.Processing, User = "Service", DocCountStart = 1, DocCountEnd = 1 });
         db.Processes.Add(process);
         db.SaveChanges();
         batch.EntityProcess = process;
+        prepare?.Invoke(batch);
 
-        RunIn(ExecutingAssembly.Service, () => runStep(batch, process.Id));
+        RunIn(ExecutingAssembly.Service, () => new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None)
+            .ParseMessageThreaded(batch, false, true, false, false, ProcessStates.WorkflowPending));
 
-        process.ExternalProcessObjectPath = batch.EntityProcess.ExternalProcessObjectPath;
-        process.ProcessState = ProcessStates.Validating;
-        process.ActivityState = ActivityStates.Suspended;
-        db.SaveChanges();
+        db.Entry(process).Reload();
+        Assert.True((ProcessStates.Validating, ActivityStates.Suspended) == (process.ProcessState, process.ActivityState), $"{process.ProcessState}/{process.ActivityState}\n" + string.Join("\n", messages));
         Assert.True(File.Exists(process.ExternalProcessObjectPath));
         return process.Id;
     }
@@ -231,8 +230,7 @@ public partial class CoreImportTests
             ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "", ZoneSelectionContainerFieldName = "Names",
         };
         var (workflow, step) = InsertStep(ActivityTypes.ZoneSelection, settings, ProfilesCollection.ZoneSelectionSettingsProfiles);
-        var processId = BatchLeftByTheStep(importer, workflow, step, "2024-0007",
-            (batch, id) => new ZoneSelector(new Progress<ProgressMessage>(), id, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        var processId = BatchLeftByTheStep(importer, messages, workflow, step, "2024-0007");
         using var provider = PortalServices(importer);
         Global.ExecutingAssembly = ExecutingAssembly.Portal;
 
@@ -294,7 +292,7 @@ public partial class CoreImportTests
         template.Tabs.Add(new ValidationFormTab { Items = { new ValidationFormTextBox { Name = "InvoiceNumber" }, new ValidationFormTextBox { Name = "Reference" }, lookup } });
         settings.DocumentTemplate = template;
         var (workflow, step) = InsertStep(ActivityTypes.Validation, settings, ProfilesCollection.ValidationSettingsProfiles);
-        var processId = BatchLeftByTheStep(importer, workflow, step, "20X4-0042", (batch, id) =>
+        var processId = BatchLeftByTheStep(importer, messages, workflow, step, "20X4-0042", batch =>
         {
             // The reference the extraction did not find, and the validation pages of the document as the recognition
             // before validation leaves them.
@@ -308,7 +306,6 @@ public partial class CoreImportTests
                 File.WriteAllBytes(file, image.Encode(SKEncodedImageFormat.Jpeg, 80).ToArray());
                 medium.ValidationPages.Add(new ValidationPage(file, i));
             }
-            new Validator(new Progress<ProgressMessage>(), id).Execute(batch, settings, new FieldPopulator());
         });
         using var provider = PortalServices(importer);
         Global.ExecutingAssembly = ExecutingAssembly.Portal;
@@ -354,7 +351,7 @@ public partial class CoreImportTests
         ActivateSampleProject();
         var messages = new List<string>();
         var importer = EngineThatResumes(messages);
-        var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = SampleConfigId, InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "" };
+        var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = SampleConfigId, InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, AlwaysShowBatches = true, ProfileTag = "", ProfileTagExtra = "" };
         var (workflow, step) = InsertStep(ActivityTypes.DocReview, settings, ProfilesCollection.DocReviewSettingsProfiles);
         // The document types come from the classification that ran before the review (the page's groups are those of the
         // batch's processed classifications). A letter has the sample's invoice number field, which the page extracts again
@@ -363,13 +360,12 @@ public partial class CoreImportTests
         var letter = new DocumentType("Letter") { DocumentTypeFields = { new DocumentTypeField(extraction.ExtractionFields.Single(p => p.Name == "InvoiceNumber"), new ValidationField { Name = "InvoiceNumber" }) } };
         var classification = new ClassificationSettings { Id = Guid.NewGuid(), Name = "Post", ProjectId = SampleConfigId, DocumentTypes = { letter } };
         ProfilesCollection.ClassificationSettingsProfiles.Add(classification);
-        var processId = BatchLeftByTheStep(importer, workflow, step, "2024-0013", (batch, id) =>
+        var processId = BatchLeftByTheStep(importer, messages, workflow, step, "2024-0013", batch =>
         {
             // What the classification leaves: its id, and its types among those the batch's export may assign (the document
             // itself is still unclassified).
             batch.ProcessedClassificationIds.Add(classification.Id);
             batch.AssignableDocumentTypes = [.. batch.AssignableDocumentTypes, letter];
-            new DocReviewer(new Progress<ProgressMessage>(), id, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
         });
         using var provider = PortalServices(importer);
         Global.ExecutingAssembly = ExecutingAssembly.Portal;

@@ -85,7 +85,7 @@ public class PendingStepTests
         RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
 
         IDocumentProcess process = batch;
-        Assert.Equal(ActivityStates.Reserved, process.Process.ActivityState);
+        Assert.Equal(ActivityStates.Completed, process.Process.ActivityState);
         var pages = document.Media[0].ValidationPages;
         Assert.Equal(2, pages.Count);
         Assert.All(pages, p => Assert.True(File.Exists(p.FileName)));

@@ -77,7 +77,7 @@ public class ValidatorTests
             Global.ExecutingAssembly = previous;
         }
 
-        Assert.True(ProcessStates.Processed == ((IDocumentProcess)batch).Process.ProcessState, ((IDocumentProcess)batch).Process.ActivityState + "\n" + string.Join("\n", messages.Texts));
+        Assert.True(ProcessStates.Validating == ((IDocumentProcess)batch).Process.ProcessState, ((IDocumentProcess)batch).Process.ActivityState + "\n" + string.Join("\n", messages.Texts));
         var exported = Path.Combine(((IDocumentProcess)batch).ValidationWorkingFolder, "7.json");
         Assert.Equal(exported, ((IDocumentProcess)batch).Process.ExternalProcessObjectPath);
         Assert.True(File.Exists(exported));

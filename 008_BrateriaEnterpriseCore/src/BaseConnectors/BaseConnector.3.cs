@@ -385,6 +385,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                                         case ActivityTypes.Validation:
                                             act = docProcess.CurrentExportDocuments.Any(wfdoc => wfdoc.ActiveProfileType == ActiveProfileType.Validation);
                                             break;
+                                        case ActivityTypes.ZoneSelection:
+                                            act = docProcess.CurrentExportDocuments.Any(wfdoc => wfdoc.ActiveProfileType == ActiveProfileType.ZoneSelection);
+                                            break;
                                         case ActivityTypes.DocReview: // Breaks the process when (1) batchfiles are processed by doclassification or (2) Preview/Management batch has to be shown
                                             act = docProcess.CurrentExportDocuments.Any(x => x.DossierOrigin is DossierOrigins.BatchFileOrongestructureerd or DossierOrigins.Batchfile)
                                            || ((currentActivity.ActivitySettings as DocReviewSettings)?.AlwaysShowBatches ?? false); // Mandatory define else there are empty batch folders in development and optional stops

@@ -121,7 +121,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 	/// <summary>
 	/// Activities that suspend the batch until a user or an outside service hands it back.
 	/// </summary>
-	public List<ActivityTypes> ExternalActivities => [ActivityTypes.Validation, ActivityTypes.DocReview, ActivityTypes.ModuleDocReview];
+	public List<ActivityTypes> ExternalActivities => [ActivityTypes.Validation, ActivityTypes.ZoneSelection, ActivityTypes.DocReview, ActivityTypes.ModuleDocReview];
 
 	/// <summary>
 	/// Activities that keep their place in the workflow, in this order: the content settings

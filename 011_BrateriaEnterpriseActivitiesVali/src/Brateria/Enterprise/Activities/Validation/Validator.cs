@@ -507,7 +507,8 @@ namespace Brateria.Enterprise.Activities.Validation
             // for validation external module
             docProcess.StoreProcessId();
             docProcess.Process.ExternalProcessObjectPath = sfProcess;
-            docProcess.Process.ProcessState = ProcessStates.Processed;
+            docProcess.Process.ProcessState = ProcessStates.Validating;
+            docProcess.CurrentExportDocuments.ForEach(p => p.ActiveProfileType = ActiveProfileType.Validation);
             if (settings.ResourceDatabase != null)
             {
                 settings.ResourceDatabase.LoadDatabasePreview();
