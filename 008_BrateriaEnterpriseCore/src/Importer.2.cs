@@ -16,7 +16,7 @@ public sealed partial class Importer
 
         ResumeInternalProcessing(
             new[] { ProcessStates.Validating, ProcessStates.WorkflowPending, ProcessStates.UnfinishedImport, ProcessStates.SendToErrorPending, ProcessStates.ResumePending, ProcessStates.ReprocessPending, ProcessStates.DeletionPending, ProcessStates.ExternalCancellationPending, ProcessStates.ExternalSuspendedPending },
-            new[] { ActivityStates.Ready, ActivityStates.Suspended, ActivityStates.Completed },
+            new[] { ActivityStates.Ready, ActivityStates.Suspended, ActivityStates.SuspendedExternal, ActivityStates.Completed },
             serviceSettings);
     }
 }

@@ -1427,7 +1427,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                         {
                             AddBlockMessage($"[{Dns.GetHostName()}] Resuming pending processId{(procInfo.ProcessState == ProcessStates.SendToErrorPending ? "(SendToError)" : "")}: {procInfo.ProcessId}", procInfo.ProcessId);
                         }
-                        else if (procInfo.ActivityState == ActivityStates.Suspended)
+                        else if (procInfo.ActivityState == ActivityStates.SuspendedExternal)
                         {
                             AddBlockMessage($"[{Dns.GetHostName()}] Resuming and external suspending externally processed processId: {procInfo.ProcessId}", procInfo.ProcessId);
                         }
@@ -1596,7 +1596,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     // ExternallyProcessing and RestartPending, and the fourth only
                                     // for SendToErrorPending. The pending activity state is passed
                                     // only for file system and Api accounts.
-                                    fsConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.Validating, procInfo.ProcessState != ProcessStates.Validating && procInfo.ProcessState != ProcessStates.UnfinishedImport, procInfo.ProcessState == ProcessStates.SendToErrorPending, procInfo.ActivityState == ActivityStates.Suspended, procInfo.ProcessState);
+                                    fsConnector.ParseMessageThreaded(docProcess, procInfo.ProcessState == ProcessStates.Validating, procInfo.ProcessState != ProcessStates.Validating && procInfo.ProcessState != ProcessStates.UnfinishedImport, procInfo.ProcessState == ProcessStates.SendToErrorPending, procInfo.ActivityState == ActivityStates.SuspendedExternal, procInfo.ProcessState);
                                     break;
                                 case AccountTypes.Pst:
                                     var pstConnector = new PstConnector(this, false, _progress, _cts.Token);

@@ -143,7 +143,7 @@ namespace Brateria.Enterprise.Core
 
 					// Overrides the ActivityState copied above.
 					if (docProcess.PartialValidationSuspended)
-						process.ActivityState = ActivityStates.Suspended;
+						process.ActivityState = ActivityStates.SuspendedExternal;
 
 					process.ServerId = null;
 

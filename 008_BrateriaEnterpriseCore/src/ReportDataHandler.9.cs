@@ -22,11 +22,11 @@ public partial class ReportDataHandler
 
     /// <summary>
     /// Activity states of batches that no one works on: not claimed (Processing) and not waiting for
-    /// a user (Reserved).
+    /// a user (Reserved; a batch handed to the portal's page waits Validating and Suspended).
     /// </summary>
     private static readonly ActivityStates[] ResumeActivityStates =
     {
-        ActivityStates.Ready, ActivityStates.Suspended, ActivityStates.Completed
+        ActivityStates.Ready, ActivityStates.Suspended, ActivityStates.SuspendedExternal, ActivityStates.Completed
     };
 
     /// <summary>
@@ -94,7 +94,8 @@ public partial class ReportDataHandler
             .Where(p => p.ProjectId == projectId &&
                         p.AccountId != null && accountIds.Contains(p.AccountId.Value) &&
                         processStates.Contains(p.ProcessState) &&
-                        activityStates.Contains(p.ActivityState))
+                        activityStates.Contains(p.ActivityState) &&
+                        !(p.ProcessState == ProcessStates.Validating && p.ActivityState == ActivityStates.Suspended))
             .Select(p => new ServiceProcessSelection
             {
                 Process = p,

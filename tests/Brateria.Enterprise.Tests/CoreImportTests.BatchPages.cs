@@ -116,6 +116,8 @@ public partial class CoreImportTests
         RunIn(ExecutingAssembly.Service, () => new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None)
             .ParseMessageThreaded(batch, false, true, false, false, ProcessStates.WorkflowPending));
 
+        // The engine's next poll leaves the batch waiting for the page.
+        RunIn(ExecutingAssembly.Service, () => typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]));
         db.Entry(process).Reload();
         Assert.True((ProcessStates.Validating, ActivityStates.Suspended) == (process.ProcessState, process.ActivityState), $"{process.ProcessState}/{process.ActivityState}\n" + string.Join("\n", messages));
         Assert.True(File.Exists(process.ExternalProcessObjectPath));
