@@ -144,7 +144,7 @@ namespace Brateria.Enterprise.Core
 
 					// Overrides the ActivityState copied above.
 					if (docProcess.PartialValidationSuspended)
-						process.ActivityState = ActivityStates.Suspended;
+						process.ActivityState = ActivityStates.SuspendedExternal;
 
 					process.ServerId = null;
 
