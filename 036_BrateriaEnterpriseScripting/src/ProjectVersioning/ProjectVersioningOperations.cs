@@ -6,6 +6,14 @@ using System.Text.Json;
 
 namespace Brateria.Enterprise.Scripting.ProjectVersioning
 {
+    /// <summary>The build status a saved project version records (by name) beside its scripts.</summary>
+    public enum ProjectVersionBuildStatus
+    {
+        NotBuilt,
+        Succeeded,
+        Failed
+    }
+
     //---------------------------------------------------------------------
     // Shared class: ProjectVersionRequest
     //---------------------------------------------------------------------

@@ -329,12 +329,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                     if (value is RulesflowViewModel)
                     {
                         // A rules flow page sets the loaded plugin from the account type of its
-                        // parent properties page: mail accounts map to Enterprise, file-based
-                        // accounts to Highway. Any other type throws.
+                        // parent properties page: mail accounts map to MailImport, file-based
+                        // accounts to FileImport. Any other type throws.
                         Global.LoadedPlugin = ((value.Parent as AccountPropertiesViewModel).AccountType) switch
                         {
-                            AccountTypes.IMAP or AccountTypes.POP3 or AccountTypes.EWS => Applications.Enterprise,
-                            AccountTypes.FileWatcher or AccountTypes.DirectoryMonitor => Applications.Highway,
+                            AccountTypes.Exchange or AccountTypes.Pst => Applications.MailImport,
+                            AccountTypes.FileSystem => Applications.FileImport,
                             _ => throw new Exception("Unhandled account type: " + (value.Parent as AccountPropertiesViewModel).AccountType),
                         };
                     }
@@ -434,7 +434,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                 {
                     // A failure to start the viewer is ignored. Only a missing help file raises an
                     // error.
-                    Process.Start(new ProcessStartInfo(helpfile) { UseShellExecute = true });
+                    System.Diagnostics.Process.Start(new ProcessStartInfo(helpfile) { UseShellExecute = true });
                 }
                 catch (Exception ex)
                 {
