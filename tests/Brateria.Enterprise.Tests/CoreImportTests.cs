@@ -166,11 +166,12 @@ public partial class CoreImportTests : IDisposable
     }
 
     /// <summary>The engine's progress messages, kept as they come (Progress&lt;T&gt; would hand them on later).</summary>
-    private sealed class Messages(List<string> messages) : IProgress<ProgressMessage>
+    private sealed class Messages(List<string> messages, List<object>? objects = null) : IProgress<ProgressMessage>
     {
         public void Report(ProgressMessage value)
         {
             lock (messages) messages.Add(value.Text + (value.Exception == null ? "" : " | " + value.Exception.Message));
+            if (value.Object != null) objects?.Add(value.Object);
         }
     }
 
@@ -371,5 +372,42 @@ public partial class CoreImportTests : IDisposable
         Assert.Empty(check.Processes);
         Assert.Equal(ProcessStates.Processed, check.StatsProcesses.Single(p => p.Id == processId).ProcessState);
     }
-}
 
+    /// <summary>
+    /// The designer's connection test of a file-system account with rule matching (AccountConnectionTestViewModel.TestConnection):
+    /// the project as the designer loads it, a FileSystemConnector in test mode on a clone of the account. Each file of the
+    /// import folder is reported with the workflow its rules flow matches, and the folder is left as it was. The designer's
+    /// Importer(null, true) loads the Aspose licences, which the stand-ins refuse; the test begins behind them, with the
+    /// field populator that constructor leaves.
+    /// </summary>
+    [Fact]
+    public void TheDesignersAccountTestListsEachFileWithTheWorkflowItMatchesAndLeavesTheFolderAsItWas()
+    {
+        TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        Directory.CreateDirectory(ProjectFolder);
+        var projectFile = Path.Combine(ProjectFolder, "Sample.ocf");
+        File.WriteAllText(projectFile, File.ReadAllText(SampleProject).Replace(SampleRoot, _root));
+        var executing = Global.ExecutingAssembly;
+        Global.ExecutingAssembly = ExecutingAssembly.Designer;
+        try
+        {
+            new CoreSettings().LoadFromXml(projectFile);
+            var importer = (Importer)RuntimeHelpers.GetUninitializedObject(typeof(Importer));
+            SetField(importer, "_pop", new FieldPopulator());
+            var reported = new List<object>();
+            var messages = new List<string>();
+            var progress = new Messages(messages, reported);
+            new FileSystemConnector(importer, true, progress, CancellationToken.None)
+                .Import(ObjectCopier.Clone(Assert.Single(CoreSettings.AccountList)), true, Path.Combine(_root, "Work"), new List<ImportedObject>());
+
+            var info = Assert.Single(reported.OfType<ImportInfo>());
+            Assert.Equal("invoice-a.pdf", info.FileName);
+            Assert.True(info.MatchedContainer?.Name == "Invoices", string.Join("\n", messages));
+            Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
+        }
+        finally
+        {
+            Global.ExecutingAssembly = executing;
+        }
+    }
+}

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Aspose.Pdf.Devices;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Designer.Helper_Classes;
@@ -107,7 +108,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.DocumentViewerDialogVi
                 return;
             }
 
-            using (var stream = File.OpenRead(ImgSrcPath))
+            bool pdf = Path.GetExtension(ImgSrcPath).Equals(".pdf", StringComparison.OrdinalIgnoreCase);
+            using (var stream = pdf ? RenderPdfPage() : File.OpenRead(ImgSrcPath))
             {
                 var decoder = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad);
                 Image = decoder.Frames[Math.Clamp(_pageIndex, 0, decoder.Frames.Count - 1)];
@@ -115,6 +117,18 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.DocumentViewerDialogVi
             ScaleZones();
             OnPropertyChanged(nameof(ImageWidth));
             OnPropertyChanged(nameof(ImageHeight));
+        }
+
+        /// <summary>
+        /// The decoder reads images only: the page of a PDF is rendered to a PNG first.
+        /// </summary>
+        private Stream RenderPdfPage()
+        {
+            using var pdf = new Aspose.Pdf.Document(ImgSrcPath);
+            var png = new MemoryStream();
+            new PngDevice(new Resolution(150)).Process(pdf.Pages[Math.Clamp(_pageIndex + 1, 1, pdf.Pages.Count)], png);
+            png.Position = 0;
+            return png;
         }
 
         private void ScaleZones()
