@@ -258,12 +258,12 @@ namespace Brateria.Enterprise.Designer
 
                 switch (result.ObjectType)
                 {
-                    case ValidateResult.ObjectTypes.MailGroup:
+                    case ValidateResult.ObjectTypes.Account:
                         paneExplorer.IsActive = true;
                         var ma = itemRules.Children.FirstOrDefault(p => (p as AccountPropertiesViewModel).BaseAccount.Id.Equals(result.ObjectId));
                         ScrollToTreeViewItem(ma);
                         break;
-                    case ValidateResult.ObjectTypes.FileSystemAccount:
+                    case ValidateResult.ObjectTypes.RulesFlow:
                         paneExplorer.IsActive = true;
                         var fs = itemRules.Children.FirstOrDefault(p => (p as AccountPropertiesViewModel).BaseAccount.Id == result.ObjectId);
                         // Navigates to the first child of the matching account, not to the account
@@ -282,7 +282,7 @@ namespace Brateria.Enterprise.Designer
                         paneExplorer.IsActive = true;
                         ScrollToTreeViewItem(datacontext.TreeViewItems.First(p => p is LicenseViewModel));
                         break;
-                    case ValidateResult.ObjectTypes.Conditions:
+                    case ValidateResult.ObjectTypes.Rules:
                         paneExplorer.IsActive = true;
                         ScrollToTreeViewItem(itemConfiguration.Children[0]);
                         break;

@@ -134,13 +134,18 @@ public enum Addons
     [Description("Advanced Classification")]
     AbbyyClassification = 7,
     [Description("Classifier")]
-    Classifier = 13
+    Classifier = 13,
+    [Description("Archive")]
+    Archive = 14,
+    [Description("Information Protection")]
+    Mip = 15
 }
 
 public enum Applications
 {
     FileImport = 0,
-    MailImport = 1
+    MailImport = 1,
+    Designer = 2
 }
 
 public enum AuthenticationTypes

@@ -148,6 +148,16 @@ namespace Telerik.Windows.Controls
         /// <summary>Expands the items along a path of their TextSearch.TextPath values, separated by \, and selects the last.</summary>
         public void BringPathIntoView(string path)
         {
+            if (this.GetItemByPath(path) is RadTreeViewItem container)
+            {
+                container.IsSelected = true;
+                container.BringIntoView();
+            }
+        }
+
+        /// <summary>The item at the end of a path as BringPathIntoView takes it (the items along it expanded), or null.</summary>
+        public RadTreeViewItem GetItemByPath(string path)
+        {
             ItemsControl level = this;
             RadTreeViewItem container = null;
             foreach (var part in (path ?? string.Empty).Split('\\', StringSplitOptions.RemoveEmptyEntries))
@@ -157,18 +167,14 @@ namespace Telerik.Windows.Controls
                     .FirstOrDefault(c => c != null && string.Equals(c.Text, part, StringComparison.OrdinalIgnoreCase));
                 if (container == null)
                 {
-                    return;
+                    return null;
                 }
 
                 container.IsExpanded = true;
                 level = container;
             }
 
-            if (container != null)
-            {
-                container.IsSelected = true;
-                container.BringIntoView();
-            }
+            return container;
         }
 
         internal void OnItemPrepared(RadTreeViewItem item)

@@ -1,6 +1,6 @@
 // Stand-in for Telerik UI for WPF: RadDocking as a grid with the document host in the middle and the split containers
 // docked left and right (with splitters), pane groups as tab controls and panes as tabs that can be hidden (a middle
-// click on a tab closes its pane).
+// click on a tab closes its pane); a layout shows or hides the panes by their SerializationTag.
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls.Docking;
@@ -58,6 +58,22 @@ namespace Telerik.Windows.Controls
         }
 
         internal void OnClose(RadPane pane) => this.Close?.Invoke(this, new StateChangeEventArgs { Panes = new[] { pane } });
+
+        /// <summary>Shows or hides each pane that a layout names (its RadPane elements, with SerializationTag and IsHidden).</summary>
+        public void LoadLayout(System.IO.Stream source)
+        {
+            var panes = Panes(this).Where(p => GetSerializationTag(p) != null).ToDictionary(GetSerializationTag);
+            foreach (var element in System.Xml.Linq.XDocument.Load(source).Descendants("RadPane"))
+            {
+                if (panes.TryGetValue((string)element.Attribute("SerializationTag") ?? string.Empty, out var pane))
+                {
+                    pane.IsHidden = (bool?)element.Attribute("IsHidden") ?? false;
+                }
+            }
+        }
+
+        private static IEnumerable<RadPane> Panes(DependencyObject parent) =>
+            LogicalTreeHelper.GetChildren(parent).OfType<DependencyObject>().SelectMany(c => c is RadPane pane ? new[] { pane } : Panes(c));
 
         public static string GetSerializationTag(DependencyObject element) => (string)element.GetValue(SerializationTagProperty);
 

@@ -1,5 +1,5 @@
 // Stand-in for Telerik UI for WPF: the ribbon as a tab control (a File tab holds the backstage and the quick access
-// tool bar), its groups as group boxes, its buttons as buttons with a Text.
+// tool bar), its groups as group boxes, its buttons as buttons with a Text; its ApplicationName is the window's title.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -20,6 +20,20 @@ namespace Telerik.Windows.Controls
             nameof(QuickAccessToolBar), typeof(QuickAccessToolBar), typeof(RadRibbonView), new PropertyMetadata(null, (d, e) => ((RadRibbonView)d).ShowInFileTab(e.OldValue, e.NewValue)));
 
         private readonly DockPanel file = new DockPanel();
+
+        public RadRibbonView()
+        {
+            this.Loaded += (sender, e) =>
+            {
+                if (this.ApplicationName != null && Window.GetWindow(this) is Window window)
+                {
+                    window.Title = this.ApplicationName;
+                }
+            };
+        }
+
+        /// <summary>The name the window's title shows.</summary>
+        public string ApplicationName { get; set; }
 
         public RadRibbonBackstage Backstage
         {

@@ -228,7 +228,12 @@ namespace Brateria.Enterprise.Common.Interfaces
             /// <summary>
             /// Extraction field
             /// </summary>
-            Field
+            Field,
+
+            /// <summary>
+            /// A script of the project's scripting
+            /// </summary>
+            Script
         }
         #endregion
     }
