@@ -23,8 +23,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
     /// the components it uses (StoreItems): each carried component is compared with the one of the same id, else of the same
     /// name, in the open configuration, and the user chooses per component whether it is added as a duplicate, the existing
     /// one is kept, or it overwrites the existing one. ApplyToCollections then does so through the collections' AddItemGlobal
-    /// and ReplaceItemGlobal, which record the ids the pasted component's references are moved to (Global.UpdatedStoredIds,
-    /// read by UnStoreItems).
+    /// and ReplaceItemGlobal, which record the ids the pasted component's references are moved to (Global.UpdatedStoredIds),
+    /// and re-points those references.
     /// </summary>
     public class PasteProfileDialogViewModel : ViewModelBase
     {
@@ -60,8 +60,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         public bool Confirmed { get; set; }
 
         /// <summary>
-        /// The pasted component (its existing one by name) and the components it carries. The first is null when nothing
-        /// needs a choice: the name is free and every carried component is already there with the same content.
+        /// The pasted component (its existing one by name) and the components it carries. The first is never null: the
+        /// callers add nothing themselves, so each paste goes through the dialog and ApplyToCollections.
         /// </summary>
         public static (PasteComponentItem, List<PasteComponentItem>) CollectConflicts(ISettingsObject pasted)
         {
@@ -74,7 +74,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
 
             var existingByName = FindExisting(pasted, byNameOnly: true);
             var root = new PasteComponentItem(pasted, existingByName, existingByName == null ? ConflictStatus.WillBeAdded : ConflictStatus.DifferentContent);
-            return existingByName == null && components.All(p => p.Status == ConflictStatus.SameContent) ? (null, components) : (root, components);
+            return (root, components);
         }
 
         /// <summary>The settings whose stored value differs between the pasted component and the existing one.</summary>
@@ -88,11 +88,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 .ToList();
         }
 
-        /// <summary>Adds or replaces the carried components as chosen; the pasted component itself is added by the caller.</summary>
+        /// <summary>Adds or replaces the carried components as chosen, then adds the pasted component under its (free) name.</summary>
         public void ApplyToCollections()
         {
             Global.UpdatedStoredIds = new Dictionary<Guid, Guid>();
-            foreach (var component in Components)
+            foreach (var component in Components.Append(Pasted))
             {
                 var duplicate = component.PasteLogic == RulePasteLogic.Duplicate;
                 var replace = component.PasteLogic == RulePasteLogic.Overwrite;
@@ -118,6 +118,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                         break;
                 }
             }
+
+            // The references of the pasted and carried components follow the ids the collections gave.
+            foreach (var (oldId, newId) in Global.UpdatedStoredIds)
+                foreach (var component in Components.Append(Pasted))
+                    (component.StoredItem as IItemsCopyPaste)?.ReplaceComponentId(oldId, newId);
         }
 
         // The carried components that are settings objects, each once, the ones they carry included.
