@@ -4,12 +4,17 @@ using Brateria.Enterprise.Activities.Annotations.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Validation;
 using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Activities.Scripting.Settings;
 using Brateria.Enterprise.Common;
+using Brateria.Enterprise.Common.Exceptions;
 using Brateria.Enterprise.Common.Interfaces;
+using Brateria.Enterprise.Common.Json;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Scripting;
 using Brateria.Enterprise.Scripting.ProjectVersioning;
+using Brateria.Enterprise.Structures;
 using Brateria.Enterprise.Structures.DbContexts;
 using UglyToad.PdfPig;
 using Xunit;
@@ -23,7 +28,7 @@ namespace Brateria.Enterprise.Tests;
 [Collection("core engine")]
 public class DesignerJobsTests : IDisposable
 {
-    private readonly (ExecutingAssembly, Guid, string) _global = (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder);
+    private readonly (ExecutingAssembly, Guid, string, string) _global = (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder, Global.StructureLogFolder);
     private readonly string? _settingsKey = Environment.GetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY");
 
     public DesignerJobsTests()
@@ -34,7 +39,7 @@ public class DesignerJobsTests : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", _settingsKey);
-        (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder) = _global;
+        (Global.ExecutingAssembly, Global.LoadedConfigId, Global.LoadedProjectFolder, Global.StructureLogFolder) = _global;
         Global.ServiceIndexOverride = null;
     }
 
@@ -214,5 +219,129 @@ public class DesignerJobsTests : IDisposable
         using (var pdf = PdfDocument.Open(file))
             Assert.Contains("Invoice", pdf.GetPage(1).Text);
         Assert.Equal("SEP-INVOICE", AnnotationTests.ReadBarcode(file));
+    }
+
+    /// <summary>
+    /// BaseConfigurationViewModel.ApplyMigrationFile: a migration file moves the project to another machine, a bracketed
+    /// item giving a value of its own name (the log folder), a plain item replacing text in every value migrated (the
+    /// working folder the page shows); a bracketed name that is no migration property refuses the whole file.
+    /// </summary>
+    [Fact]
+    public void AMigrationFileGivesTheProjectTheFoldersOfAnotherMachine()
+    {
+        var folder = TestPdf.NewFolder();
+        var settings = new CoreSettings().LoadFromXml(null, true);
+        settings.FolderSettings.TempFolder = "/old/brateria/Work";
+        settings.LoggingSettings.LogFolder = "/old/brateria/Logs";
+        var migrationFile = Path.Combine(folder, "migration.xml");
+        File.WriteAllText(migrationFile, """
+            <ConfigMigration><Items>
+              <ConfigMigrationItem><SearchText>[LogFolder]</SearchText><ReplaceText>/var/log/brateria</ReplaceText></ConfigMigrationItem>
+              <ConfigMigrationItem><SearchText>/old/</SearchText><ReplaceText>/srv/</ReplaceText></ConfigMigrationItem>
+            </Items></ConfigMigration>
+            """);
+
+        settings.ApplyMigrationFile(migrationFile);
+
+        Assert.Equal(("/srv/brateria/Work", "/var/log/brateria"), (settings.FolderSettings.TempFolder, settings.LoggingSettings.LogFolder));
+        File.WriteAllText(migrationFile, "<ConfigMigration><Items><ConfigMigrationItem><SearchText>[WorkFolder]</SearchText><ReplaceText>x</ReplaceText></ConfigMigrationItem></Items></ConfigMigration>");
+        Assert.Contains("'workfolder'", Assert.Throws<MigrationException>(() => settings.ApplyMigrationFile(migrationFile)).Message);
+        Assert.Equal("/srv/brateria/Work", settings.FolderSettings.TempFolder);
+    }
+
+    /// <summary>
+    /// BaseConfigurationViewModel.PurgeNow with archived files and messages: ReportDataHandler.PurgeArchivedFiles deletes
+    /// the archived documents, original pages and message of the batches that started before the purge months, and keeps
+    /// those of a recent batch. (The database purge beside it stays behind its licence gate.)
+    /// </summary>
+    [Fact]
+    public void ThePurgeDeletesTheArchivedFilesOfTheBatchesBeforeThePurgeMonths()
+    {
+        var connection = TestDatabase.NewConnectionString("purge");
+        var folder = TestPdf.NewFolder();
+        string Archived(string name) { var file = Path.Combine(folder, name); File.WriteAllText(file, name); return file; }
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            foreach (var (id, name, months) in new[] { (1, "old", -7), (2, "recent", -1) })
+            {
+                var document = new PluginDocStruct { ArchivedOrgPage = Archived(name + "-page.pdf") };
+                document.ArchivedImpPages.Add(new ArchivedDocStruct { ArchivedDoc = Archived(name + "-doc.pdf") });
+                var batch = new PluginBatchStruct { ArchivedMessageFileName = Archived(name + ".eml") };
+                batch.StatsExportDocs.Add(document);
+                var process = new StatsProcess { Id = id, StartProcessTime = DateTime.Now.AddMonths(months), ProcessTagDescription = name };
+                process.StatsExportBatches.Add(batch);
+                db.StatsProcesses.Add(process);
+            }
+            db.SaveChanges();
+        }
+        var purge = new ArchivePurgeSettings { IsPurgeArchivedFiles = true, IsPurgeArchivedMessage = true, PurgeMonths = 6 };
+        var history = new PurgeHistory();
+
+        var purged = new ReportDataHandler(null, new Progress<ProgressMessage>(), CancellationToken.None)
+            .PurgeArchivedFiles(new DataBaseSettings { ConnectionString = connection }, 0, purge, history);
+
+        Assert.Equal((3, true, 3), (purged, history.PurgeSuccess, history.FilesPurged));
+        Assert.Equal(new[] { "recent-doc.pdf", "recent-page.pdf", "recent.eml" }, Directory.GetFiles(folder).Select(Path.GetFileName).Order());
+    }
+
+    /// <summary>
+    /// ScriptingViewModel.NewScript, RenameScript and RemoveScript: a script made from its type's template, renamed with its
+    /// class and removed through ScriptHandler, listed by GetClassesFromFolder as the page lists them; the project saved
+    /// and built holds the renamed script's file alone.
+    /// </summary>
+    [Fact]
+    public void AScriptMadeRenamedAndRemovedOnTheScriptingPageLeavesTheProjectBuilding()
+    {
+        Assert.True(ScriptTypeRegistry.TryGetByScriptType(ScriptTypes.ActivityScript, out var type));
+        var folder = ScriptTests.BuildScriptProject(Guid.NewGuid(), () =>
+        {
+            ScriptHandler.DocumentLoadNoReturn("Stamp", type.FolderName, type.DefaultName);
+            ScriptHandler.DocumentLoadNoReturn("Unused", type.FolderName, type.DefaultName);
+            ScriptHandler.UpdateDocumentName("Stamp", "StampBatch", type.FolderName);
+            ScriptHandler.DocumentRemove("Unused", type.FolderName);
+
+            Assert.Equal(new[] { "StampBatch" }, ScriptHandler.GetClassesFromFolder(type.FolderName).Where(n => n != type.DefaultName));
+            Assert.Contains("class StampBatch", ScriptHandler.DocumentLoadAndGetText("StampBatch", type.FolderName, ""));
+        });
+
+        var scripts = Directory.GetFiles(Path.Combine(folder, "Scripting"), "*.cs", SearchOption.AllDirectories).Select(Path.GetFileName).ToList();
+        Assert.Contains("StampBatch.cs", scripts);
+        Assert.DoesNotContain("Stamp.cs", scripts);
+        Assert.DoesNotContain("Unused.cs", scripts);
+    }
+
+    /// <summary>
+    /// LoggingViewModel.ShowStructureLog: with structure logging on in the project, the engine's steps append the batch
+    /// to &lt;process id&gt;.obl (ActivityContainer.LogBatchStructure), and the structure log dialog reads it back as it does
+    /// (BrateriaJsonSerializer, compact with type names), one step per activity with its documents and fields.
+    /// </summary>
+    [Fact]
+    public void TheStructureLogTheEngineWritesIsReadBackStepByStepAsTheDesignerShowsIt()
+    {
+        var folder = TestPdf.NewFolder();
+        var configFile = Path.Combine(folder, "Invoices.ocf");
+        var settings = new CoreSettings().LoadFromXml(null, true);
+        settings.LoggingSettings.StructureLogEnabled = true;
+        settings.LoggingSettings.StructureLogFolder = Directory.CreateDirectory(Path.Combine(folder, "Structure")).FullName;
+        settings.SaveToXml(configFile);
+        Global.StructureLogFolder = null;
+        new CoreSettings().LoadFromXml(configFile, true);
+
+        var batch = new BaseDocumentProcess();
+        batch.Attachments.Add(new WorkflowDocument("Invoice1", "invoice1.pdf"));
+        var field = new ExtractionResult { ExtractionField = new ExtractionField { Name = "InvoiceNumber" } };
+        field.Alternatives.Add(new Alternative { Value = "2024-0042" });
+        batch.ExtractionResults = new ExtractionResults();
+        batch.ExtractionResults.Results.Add(field);
+        ActivityContainer.LogBatchStructure(batch, 42, new Progress<ProgressMessage>(), "Convert", ActivityTypes.Conversion, "PDF");
+        ActivityContainer.LogBatchStructure(batch, 42, new Progress<ProgressMessage>(), "Extract", ActivityTypes.Extraction, "Invoice");
+
+        using var reader = new Newtonsoft.Json.JsonTextReader(new StreamReader(Path.Combine(settings.LoggingSettings.StructureLogFolder, "42.obl")));
+        var log = BrateriaJsonSerializer.CreateCompact(Newtonsoft.Json.TypeNameHandling.Auto).Deserialize<StructureLog>(reader);
+
+        Assert.Equal(new[] { ("Convert", ActivityTypes.Conversion, "PDF"), ("Extract", ActivityTypes.Extraction, "Invoice") },
+            log.Items.Select(i => (i.ActivityName, i.ActivityType, i.ProfileName)));
+        Assert.Equal("Invoice1", Assert.Single(log.Items[1].Documents).OriginalFileName);
+        Assert.Equal("2024-0042", Assert.Single(log.Items[1].ExtractionResults.Results).Alternatives[0].Value);
     }
 }

@@ -30,7 +30,7 @@ public class ScriptTests
     /// Assemblies folder), opened by ScriptHandler in advanced mode; <paramref name="addScripts"/> adds the script documents
     /// while the Designer is the executing program; then the build the ConfigCli runs on save.
     /// </summary>
-    private static string BuildScriptProject(Guid configId, Action addScripts)
+    internal static string BuildScriptProject(Guid configId, Action addScripts)
     {
         var folder = TestPdf.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "Assemblies"));
