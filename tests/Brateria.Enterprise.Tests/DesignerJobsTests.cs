@@ -57,7 +57,7 @@ public class DesignerJobsTests : IDisposable
         Directory.CreateDirectory(folder);
         var configFile = Path.Combine(folder, "Invoices.ocf");
         Global.ExecutingAssembly = ExecutingAssembly.Designer;
-        var settings = new CoreSettings().LoadFromXml(null, true);
+        var settings = RulesflowTests.NewProject();
         settings.DataBaseSettings.ConnectionString = connection;
         settings.SaveToXml(configFile);
         var projectId = Global.LoadedConfigId = Guid.NewGuid();
@@ -230,7 +230,7 @@ public class DesignerJobsTests : IDisposable
     public void AMigrationFileGivesTheProjectTheFoldersOfAnotherMachine()
     {
         var folder = TestPdf.NewFolder();
-        var settings = new CoreSettings().LoadFromXml(null, true);
+        var settings = RulesflowTests.NewProject();
         settings.FolderSettings.TempFolder = "/old/brateria/Work";
         settings.LoggingSettings.LogFolder = "/old/brateria/Logs";
         var migrationFile = Path.Combine(folder, "migration.xml");
@@ -320,7 +320,7 @@ public class DesignerJobsTests : IDisposable
     {
         var folder = TestPdf.NewFolder();
         var configFile = Path.Combine(folder, "Invoices.ocf");
-        var settings = new CoreSettings().LoadFromXml(null, true);
+        var settings = RulesflowTests.NewProject();
         settings.LoggingSettings.StructureLogEnabled = true;
         settings.LoggingSettings.StructureLogFolder = Directory.CreateDirectory(Path.Combine(folder, "Structure")).FullName;
         settings.SaveToXml(configFile);

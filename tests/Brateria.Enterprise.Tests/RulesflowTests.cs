@@ -1,5 +1,8 @@
+using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Patterns;
 using Brateria.Enterprise.Activities.Redaction.Settings;
+using Brateria.Enterprise.Activities.Routing.Settings;
+using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Common.Structures;
@@ -21,8 +24,19 @@ public class RulesflowTests : IDisposable
 
     public void Dispose() => Global.ExecutingAssembly = _host;
 
-    /// <summary>A new project as the Designer starts one: its settings and the default profile of each kind.</summary>
-    internal static CoreSettings NewProject() => new CoreSettings().LoadFromXml(null, true);
+    /// <summary>
+    /// A new project as the Designer starts one (MainViewModel.LoadSettings): the component collections emptied, then its
+    /// settings and the default profile of each kind.
+    /// </summary>
+    internal static CoreSettings NewProject()
+    {
+        LocatorsCollection.ClearCollections();
+        DatabasesCollection.ClearCollections();
+        FieldFormattersCollection.ClearCollections();
+        ValidationRulesCollection.ClearCollections();
+        ProjectsCollection.ClearCollections();
+        return new CoreSettings().LoadFromXml(null, true);
+    }
 
     internal static CoreSettings SavedAndLoaded(CoreSettings settings)
     {
