@@ -135,9 +135,6 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
         }
 
         /// <summary>
-        /// The blank pages of the file, one alternative per page (its page index on the line).
-        /// </summary>
-        /// <summary>
         /// Writes the file's pages as the engine prepares them for recognition to a temporary PDF,
         /// to look at the effect of an advanced image cleanup profile.
         /// </summary>
@@ -167,6 +164,9 @@ namespace Brateria.Enterprise.Activities.Recognition.Engines
             return target;
         }
 
+        /// <summary>
+        /// The blank pages of the file, one alternative per page (its page index on the line).
+        /// </summary>
         public List<IAlternative> GetBlankPagesIndices(string srcFile, BlankPageRemoval settings)
         {
             var blankPages = new List<IAlternative>();
