@@ -1,11 +1,14 @@
 using System.Security.Claims;
+using Brateria.Components.UiProviders;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Monitor.ServiceManagement;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Services;
+using Brateria.Enterprise.Portal.Extensions;
 using Brateria.Enterprise.Structures.DbContexts;
+using Bunit;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -16,6 +19,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
+using Telerik.Blazor;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -30,16 +34,18 @@ public class PortalTests
     private readonly string _connection = TestDatabase.NewConnectionString("portal");
 
     /// <summary>The portal's services as Program.cs registers them for the pages (main database, security, projects, uploads).</summary>
-    internal static ServiceProvider PortalServices(string connection)
+    internal static ServiceProvider PortalServices(string connection) => AddPortalServices(new ServiceCollection(), connection).BuildServiceProvider();
+
+    private static IServiceCollection AddPortalServices(IServiceCollection services, string connection)
     {
         Global.SetAuthenticationType(AuthenticationTypes.Database);
         var configuration = new ConfigurationBuilder()
             .AddInMemoryCollection(new Dictionary<string, string?> { ["ConnectionStrings:Brateria"] = connection }).Build();
-        var services = new ServiceCollection().AddLogging().AddSingleton<IConfiguration>(configuration).AddSingleton(new ApplicationSettings());
+        services.AddLogging().AddSingleton<IConfiguration>(configuration).AddSingleton(new ApplicationSettings());
         services.AddDbContextFactory<SqlDbContext>(options => options.UseSqlServer(connection), ServiceLifetime.Singleton);
         services.AddTransient<SecurityService>().AddTransient<ProjectManager>().AddTransient<UploadBatchService>();
         services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
-        return services.BuildServiceProvider();
+        return services;
     }
 
     /// <summary>The user signed in by /Login, as the cookie gives it back on each request.</summary>
@@ -138,5 +144,58 @@ public class PortalTests
         using var after = new SqlDbContext { ConnString = _connection };
         Assert.False(after.Services.Single().IsStartPending);
         Assert.Equal(ServiceStates.Started, after.Services.Single().State);
+    }
+
+    [Fact]
+    public async Task ADepartmentAddedOnItsPageByClickingFromCellToCellIsStoredAsEntered()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        // The page's services as Program.cs registers them.
+        AddPortalServices(ctx.Services, _connection).AddScoped<SpinnerService>().AddScoped<ToastService>().AddBlazorModal();
+        ctx.Services.AddEvviviaUi<HtmlUiProvider>().AddTelerikBlazor().AddLocalization(options => options.ResourcesPath = "Resources");
+        ctx.AddAuthorization().SetAuthorized("admin");
+
+        // The first administrator as README makes him: his user row from the first sign-in, then global admin, the tenant of
+        // his sign-in and a role of every workflow and module; one project with its account.
+        await ctx.Services.GetRequiredService<SecurityService>().LoadClaims(SignedIn("admin"));
+        await using (var sql = new NpgsqlConnection(_connection))
+        {
+            await sql.OpenAsync();
+            await new NpgsqlCommand("""
+                UPDATE "SecurityUsers" SET "IsGlobalAdmin" = true WHERE "UserName" = 'admin';
+                INSERT INTO "Tenants" ("TenantId","Name","IsActive") VALUES ('00000000-0000-0000-0000-000000000000','Default',true);
+                INSERT INTO "SecurityRoles" ("Name","NormalizedName","RoleType") VALUES ('Administrators','ADMINISTRATORS',0);
+                INSERT INTO "SecurityRoleClaims" ("ClaimType","ClaimValue","RoleId")
+                  SELECT c.t, c.v, r."Id" FROM "SecurityRoles" r, (VALUES ('Workflows','-1'),('Modules','-1')) AS c(t,v) WHERE r."Name"='Administrators';
+                INSERT INTO "SecurityUserRole" ("UserId","RoleId")
+                  SELECT u."Id", r."Id" FROM "SecurityUsers" u, "SecurityRoles" r WHERE u."UserName"='admin' AND r."Name"='Administrators';
+                INSERT INTO "Projects" ("ProjectGuid","Name","Path","IsActive","IsApiVisible") VALUES (gen_random_uuid(),'Sample','/srv',true,true);
+                INSERT INTO "Accounts" ("AccountGuid","Name","IsActive","IsApiVisible","IsGlobal","ProjectId","TenantId")
+                  SELECT gen_random_uuid(),'Inbox',true,true,false,p."Id",t."Id" FROM "Projects" p, "Tenants" t;
+                """, sql).ExecuteNonQueryAsync();
+        }
+
+        var page = ctx.Render<AdminDepartments>();
+        page.WaitForElement("table");
+        page.FindAll("button").Single(b => b.TextContent.Contains("Button_Department_Add")).Click();
+        AngleSharp.Dom.IElement Cell(int index) => page.Find("tr.k-grid-edit-row").Children[index];
+        Cell(0).QuerySelector("input")!.Change("Sales");
+        // From the name to the projects cell and its option list, filtered by what is typed, then to the accounts cell.
+        Cell(1).Click();
+        Cell(1).QuerySelector(".evvivia-multiselect__control")!.Click();
+        Cell(1).QuerySelector("input")!.Input("sam");
+        Assert.Equal(["Sample"], page.FindAll("[role=option]").Select(o => o.GetAttribute("title")));
+        page.Find("[role=option]").Click();
+        Cell(2).Click();
+        page.Find("button[title=Button_Department_Save]").Click();
+
+        page.WaitForAssertion(() =>
+        {
+            using var db = new SqlDbContext { ConnString = _connection };
+            var role = db.SecurityRoles.Include(r => r.Claims).Single(r => r.RoleType == RoleTypes.Department);
+            Assert.Equal("Sales", role.Name);
+            Assert.Equal(db.Projects.Single().Id.ToString(), role.Claims.Single(c => c.ClaimType == "Projects").ClaimValue);
+        }, TimeSpan.FromSeconds(10));
     }
 }

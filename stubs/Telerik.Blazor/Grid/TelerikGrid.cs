@@ -531,7 +531,9 @@ namespace Telerik.Blazor.Components
 
         private async Task CellClickAsync(TItem item, GridColumn column)
         {
-            if (EditMode != GridEditMode.Incell || !column.Editable || string.IsNullOrEmpty(column.Field) || (IsEditing(item) && _editField == column.Field))
+            // Every cell of an inserted row is in edit already: a click from cell to cell keeps it an insert.
+            if (EditMode != GridEditMode.Incell || !column.Editable || string.IsNullOrEmpty(column.Field) || (IsEditing(item) && _editField == column.Field)
+                || (_state.InsertedItem != null && EqualityComparer<TItem>.Default.Equals(item, _state.InsertedItem)))
             {
                 return;
             }
