@@ -147,7 +147,7 @@ public class PortalTests
     }
 
     [Fact]
-    public async Task ADepartmentAddedOnItsPageByClickingFromCellToCellIsStoredAsEntered()
+    public async Task DepartmentsAddedAndEditedOnTheirPageByClickingTheirCellsAreStoredAsEnteredWithOneSaveEach()
     {
         await using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
@@ -157,7 +157,7 @@ public class PortalTests
         ctx.AddAuthorization().SetAuthorized("admin");
 
         // The first administrator as README makes him: his user row from the first sign-in, then global admin, the tenant of
-        // his sign-in and a role of every workflow and module; one project with its account.
+        // his sign-in and a role of every workflow and module; one project with its account, and a department.
         await ctx.Services.GetRequiredService<SecurityService>().LoadClaims(SignedIn("admin"));
         await using (var sql = new NpgsqlConnection(_connection))
         {
@@ -165,7 +165,7 @@ public class PortalTests
             await new NpgsqlCommand("""
                 UPDATE "SecurityUsers" SET "IsGlobalAdmin" = true WHERE "UserName" = 'admin';
                 INSERT INTO "Tenants" ("TenantId","Name","IsActive") VALUES ('00000000-0000-0000-0000-000000000000','Default',true);
-                INSERT INTO "SecurityRoles" ("Name","NormalizedName","RoleType") VALUES ('Administrators','ADMINISTRATORS',0);
+                INSERT INTO "SecurityRoles" ("Name","NormalizedName","RoleType") VALUES ('Administrators','ADMINISTRATORS',0),('Archive','ARCHIVE',1);
                 INSERT INTO "SecurityRoleClaims" ("ClaimType","ClaimValue","RoleId")
                   SELECT c.t, c.v, r."Id" FROM "SecurityRoles" r, (VALUES ('Workflows','-1'),('Modules','-1')) AS c(t,v) WHERE r."Name"='Administrators';
                 INSERT INTO "SecurityUserRole" ("UserId","RoleId")
@@ -177,24 +177,42 @@ public class PortalTests
         }
 
         var page = ctx.Render<AdminDepartments>();
-        page.WaitForElement("table");
-        page.FindAll("button").Single(b => b.TextContent.Contains("Button_Department_Add")).Click();
+        // The page's load ends with the stored departments in its grid.
+        page.WaitForElement("div[title=Archive]");
+        var toasts = ctx.Services.GetRequiredService<ToastService>();
+
+        // Each event is awaited to its handler's end, as the browser's next event comes after the page's answer.
+        // The stored department: Edit, then its name cell; Save pressed takes the focus from the cell, then clicks.
+        await page.Find("button[title=Button_Department_Modify]").ClickAsync(new());
+        await page.Find("div[title=Archive]").ParentElement!.ClickAsync(new());
+        var edited = page.Find("tr.k-grid-edit-row");
+        await edited.Children[0].QuerySelector("input")!.ChangeAsync(new() { Value = "Archives" });
+        var save = edited.QuerySelector("button[title=Button_Department_Save]")!;
+        var leave = edited.Children[0].FocusOutAsync(new());
+        await save.ClickAsync(new());
+        await leave;
+        Assert.Equal(["Message_Department_Updated"], toasts.Messages.Select(m => m.Title));
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            Assert.Equal("Archives", db.SecurityRoles.Single(r => r.RoleType == RoleTypes.Department).Name);
+        }
+
+        await page.FindAll("button").Single(b => b.TextContent.Contains("Button_Department_Add")).ClickAsync(new());
         AngleSharp.Dom.IElement Cell(int index) => page.Find("tr.k-grid-edit-row").Children[index];
-        Cell(0).QuerySelector("input")!.Change("Sales");
+        await Cell(0).QuerySelector("input")!.ChangeAsync(new() { Value = "Sales" });
         // From the name to the projects cell and its option list, filtered by what is typed, then to the accounts cell.
-        Cell(1).Click();
-        Cell(1).QuerySelector(".evvivia-multiselect__control")!.Click();
-        Cell(1).QuerySelector("input")!.Input("sam");
+        await Cell(1).ClickAsync(new());
+        await Cell(1).QuerySelector(".evvivia-multiselect__control")!.ClickAsync(new());
+        await Cell(1).QuerySelector("input")!.InputAsync(new() { Value = "sam" });
         Assert.Equal(["Sample"], page.FindAll("[role=option]").Select(o => o.GetAttribute("title")));
-        page.Find("[role=option]").Click();
-        Cell(2).Click();
-        page.Find("button[title=Button_Department_Save]").Click();
+        await page.Find("[role=option]").ClickAsync(new());
+        await Cell(2).ClickAsync(new());
+        await page.Find("button[title=Button_Department_Save]").ClickAsync(new());
 
         page.WaitForAssertion(() =>
         {
             using var db = new SqlDbContext { ConnString = _connection };
-            var role = db.SecurityRoles.Include(r => r.Claims).Single(r => r.RoleType == RoleTypes.Department);
-            Assert.Equal("Sales", role.Name);
+            var role = db.SecurityRoles.Include(r => r.Claims).Single(r => r.Name == "Sales");
             Assert.Equal(db.Projects.Single().Id.ToString(), role.Claims.Single(c => c.ClaimType == "Projects").ClaimValue);
         }, TimeSpan.FromSeconds(10));
     }

@@ -14,7 +14,8 @@ export function attachOutsideClose(container, callback) {
 
 export function openPanel(anchor, panel) {
     // The panel is a manual popover: shown here, in the top layer, so it is placed in the viewport's
-    // coordinates, under its anchor, or above it when there is no room below.
+    // coordinates, under its anchor, or above it when there is no room below, and again whenever the anchor's
+    // size changes (a multi-select grows a line with each tag).
     const place = () => {
         if (!anchor || !panel) return;
         const box = anchor.getBoundingClientRect();
@@ -39,11 +40,14 @@ export function openPanel(anchor, panel) {
     panel?.addEventListener("mousedown", keepFocus);
     window.addEventListener("resize", place);
     window.addEventListener("scroll", place, true);
+    const resized = anchor && window.ResizeObserver ? new ResizeObserver(place) : null;
+    resized?.observe(anchor);
     return {
         dispose() {
             panel?.removeEventListener("mousedown", keepFocus);
             window.removeEventListener("resize", place);
             window.removeEventListener("scroll", place, true);
+            resized?.disconnect();
             if (panel && panel.hidePopover && panel.isConnected && panel.matches(":popover-open")) panel.hidePopover();
         }
     };

@@ -27,6 +27,7 @@ namespace Telerik.Blazor.Components
         private readonly Dictionary<string, CompositeFilterDescriptor> _columnFilters = new();
         private List<TItem> _selected = new();
         private string _editField;
+        private Task _saving = Task.CompletedTask;
 
         [Inject] private IServiceProvider Services { get; set; }
 
@@ -478,7 +479,25 @@ namespace Telerik.Blazor.Components
             _editField = null;
         }
 
+        /// <summary>
+        /// Hands the row in edit to OnCreate or OnUpdate. A cell's focus-out and the Save click that caused it both come here:
+        /// the later one waits for the save that runs, and then finds nothing in edit.
+        /// </summary>
         private async Task SaveAsync()
+        {
+            while (!_saving.IsCompleted)
+            {
+                await _saving;
+            }
+            if (_state.InsertedItem == null && _state.EditItem == null)
+            {
+                return;
+            }
+            _saving = SaveRowAsync();
+            await _saving;
+        }
+
+        private async Task SaveRowAsync()
         {
             var inserted = _state.InsertedItem;
             var isNew = inserted != null;
@@ -537,7 +556,8 @@ namespace Telerik.Blazor.Components
             {
                 return;
             }
-            if (_state.EditItem != null)
+            // A row put in edit by its Edit command has no cell open yet: nothing was changed, so nothing is saved.
+            if (_state.EditItem != null && _editField != null)
             {
                 await SaveAsync();
             }
