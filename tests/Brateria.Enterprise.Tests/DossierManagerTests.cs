@@ -86,6 +86,25 @@ public class DossierManagerTests
     }
 
     [Fact]
+    public void AFieldOfTheBatchAndOfTheDocumentWithTheSameNameIsSentOnceWithTheDocumentsValue()
+    {
+        using var server = DossierManager();
+        var folder = TestPdf.NewFolder();
+        var mail = new WorkflowDocument("mail.eml", TestPdf.Write(Path.Combine(folder, "mail.pdf"), "Geachte heer")) { DocumentIdExternal = Guid.NewGuid() };
+        mail.ExtractionResults.Results.Add(new Brateria.Enterprise.Activities.Extraction.Settings.ExtractionResult { ExtractionField = new Brateria.Enterprise.Activities.Extraction.Settings.ExtractionField { Name = "Subject" }, Value = "Bezwaar" });
+        var batch = new BaseDocumentProcess { Attachments = { mail }, ProcessIdExternal = "17", TenantIdExternal = TenantId, TransactionIdExternal = Guid.NewGuid() };
+        batch.ExtractionResults.Results.Add(new Brateria.Enterprise.Activities.Extraction.Settings.ExtractionResult { ExtractionField = new Brateria.Enterprise.Activities.Extraction.Settings.ExtractionField { Name = "Subject" }, Value = "Post" });
+        batch.GenerateTestWorkingFolder(folder, "dossier", "1");
+        var settings = new ExportSettings();
+        settings.SetExportType(ExportSettings.ExportTypes.CreateChildDocuments);
+
+        Assert.True(Export(server, batch, settings));
+
+        var document = Received(server)["documents"]!.AsArray().Single()!;
+        Assert.Equal("{\"Subject\":\"Bezwaar\"}", (string?)document["fields"]!["Document.MetadataFields"]);
+    }
+
+    [Fact]
     public void WithoutTheRightToCreateAMissingDossierStopsTheStepBeforeAnyUpload()
     {
         using var server = DossierManager();

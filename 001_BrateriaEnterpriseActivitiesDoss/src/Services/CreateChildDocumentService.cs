@@ -179,16 +179,16 @@ public class CreateChildDocumentService
         {
             foreach (var field in docProcess.ExtractionResults.Results)
             {
-                // Add throws on a duplicate key, so a field name repeated within or across the
-                // process and document results aborts the export.
-                metadataFields.Add(field.ExtractionField.Name, field.Value);
+                // A field name repeated within or across the process and document results keeps
+                // the last value.
+                metadataFields[field.ExtractionField.Name] = field.Value;
             }
         }
 
         //document Extractionresults
         foreach (var field in doc.ExtractionResults.Results)
         {
-            metadataFields.Add(field.ExtractionField.Name, field.Value);
+            metadataFields[field.ExtractionField.Name] = field.Value;
         }
         
         if (!metadataFields.Any())

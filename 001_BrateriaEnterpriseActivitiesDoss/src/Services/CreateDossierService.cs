@@ -257,8 +257,8 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
 
         /// <summary>
         /// Merges process-level results with this document's results into one JSON object of field
-        /// name to value. A name that appears twice, within one set or across both, makes
-        /// Dictionary.Add throw ArgumentException and aborts the export.
+        /// name to value. A name that appears twice, within one set or across both, keeps the last
+        /// value.
         /// </summary>
         private string GetDocumentMetadataDictionaryString(IDocumentProcess docProcess, WorkflowDocument doc)
         {
@@ -267,7 +267,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
             {
                 foreach (var result in docProcess.ExtractionResults.Results)
                 {
-                    results.Add(result.ExtractionField.Name, result.Value);
+                    results[result.ExtractionField.Name] = result.Value;
                 }
             }
 
@@ -276,7 +276,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Services
             {
                 foreach (var result in doc.ExtractionResults.Results)
                 {
-                    results.Add(result.ExtractionField.Name, result.Value);
+                    results[result.ExtractionField.Name] = result.Value;
                 }
             }
             // An empty set yields null, not an empty JSON object.
