@@ -153,7 +153,7 @@ namespace Brateria.Enterprise.Activities.DossierManager.Settings
         {
             // The default profile is never stored, and a profile already present is not added a
             // second time.
-            if (!AuthenticationSettings.IsDefault && !StoredComponents.Contains(AuthenticationSettings))
+            if (AuthenticationSettings != null && !AuthenticationSettings.IsDefault && !StoredComponents.Contains(AuthenticationSettings))
             {
                 StoredComponents.Add(AuthenticationSettings);
             }

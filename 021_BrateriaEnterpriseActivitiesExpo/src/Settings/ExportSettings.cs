@@ -241,7 +241,7 @@ namespace Brateria.Enterprise.Activities.ExportKc.Settings
         {
             // The default authentication profile is never stored. Contains keeps the same profile
             // from being added twice.
-            if (!AuthenticationSettings.IsDefault)
+            if (AuthenticationSettings != null && !AuthenticationSettings.IsDefault)
             {
                 if (!StoredComponents.Contains(AuthenticationSettings))
                     StoredComponents.Add(AuthenticationSettings);
