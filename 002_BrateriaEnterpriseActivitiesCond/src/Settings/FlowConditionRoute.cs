@@ -48,13 +48,13 @@ public class FlowConditionRoute : IItemsCopyPaste
     public ActivityProcessType FlowConditionTypeObject { get; set; }
 
     /// <summary>
-    /// The setter assigns the type directly, so FlowConditionTypeObject is not replaced. Enum.Parse
+    /// The setter goes through UpdateFlowConditionType, so a new type replaces FlowConditionTypeObject. Enum.Parse
     /// throws on a name that is not an enum member.
     /// </summary>
     public string ActivityConditionTypeString
     {
         get { return FlowConditionType.ToString(); }
-        set { FlowConditionType = (FlowConditionTypes)Enum.Parse(typeof(FlowConditionTypes), value); }
+        set { UpdateFlowConditionType((FlowConditionTypes)Enum.Parse(typeof(FlowConditionTypes), value)); }
     }
 
     public XmlElement SaveToXml(XmlDocument xml)
