@@ -681,8 +681,9 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
 						foreach (var media in oldDoc.Media.Where(p => p.IsZonesUpdated && !string.IsNullOrWhiteSpace(p.OcrResultsExportFile)))
 						{
 							// new file to avoid file system corruption if the file was not saved in fact after the first time
-							media.OcrResultsExportFile = Path.Combine(Path.GetDirectoryName(media.OcrResultsExportFile), Guid.NewGuid().ToString());
-							SerializeOcrResultsWithRetry(media.OcrResultsExportFile, media.OcrResults, DocProcess.ProcessId);
+							var newExportFile = Path.Combine(Path.GetDirectoryName(media.OcrResultsExportFile), Guid.NewGuid().ToString());
+							SerializeOcrResultsWithRetry(newExportFile, media.OcrResults, DocProcess.ProcessId);
+							media.OcrResultsExportFile = newExportFile;
 							// Reset only after serialization succeeds, so a failed save is retried
 							// on the next switch.
 							media.IsZonesUpdated = false;
@@ -851,7 +852,7 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
 
                 if (File.Exists(objectPath))
                 {
-                    using var fileStream = new FileStream(objectPath, FileMode.Open);
+                    using var fileStream = new FileStream(objectPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     using var streamRef = new DotNetStreamReference(fileStream);
 
                     // Uses the view model's token, so disposing or cancelling Cts aborts the
@@ -945,7 +946,7 @@ public abstract class BaseBatchViewModel : IBatchViewModel, IDisposable
 
                 if (!string.IsNullOrWhiteSpace(objectPath) && File.Exists(objectPath)) 
                 {
-                    using var fileStream = new FileStream(objectPath, FileMode.Open);
+                    using var fileStream = new FileStream(objectPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     using var streamRef = new DotNetStreamReference(fileStream);
 
                     await js.InvokeVoidAsync("downloadFileFromStream", Cts.Token, doc.UserFileName + Path.GetExtension(objectPath), streamRef);
