@@ -39,11 +39,8 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             CanCreateNewBatch = docProcess.IsImport;
 
             // Confirm re-enters ActivitySelectedProfile with skipCheck set, and cancel clears the
-            // dialog. ActivitySelectedProfile only opens a new dialog while this is null, so until
-            // cancel runs, an approve goes straight to the toolbar command.
-            ConfirmationDialog = new ConfirmationDialogViewModelD(GetTranslation(nameof(Localization.Localized.ConfirmDialog_Approve_Title)), GetTranslation(nameof(Localization.Localized.ConfirmDialog_Approve_Text)),
-                                                                  new Action(() => ActivitySelectedProfile(ActivityCommands.Approve, null, true)),
-                                                                  new Action(() => ConfirmationDialog = null));
+            // dialog. ActivitySelectedProfile only opens a new dialog while this is null.
+            ConfirmationDialog = null;
 
             // Initialize image commands
             ImageCommandGroups.Clear();
@@ -78,7 +75,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
 
             // Initialize batch commands
             ImageCommandGroups.Add("ImageCmd_Batch", []);
-            ImageCommands.AddRange(ImageCommand.CreateCommand(ImageCommandGroups[nameof(Localization.Localized.ImageCmd_Batch)], ImageCommandMethod.ApproveBatch, "Image_Cmd_ApproveClose", ToolbarPrimaryImageIconId.Check, 15, !FieldsAggregate.ApproveCloseButtonsVisible));
+            ImageCommands.AddRange(ImageCommand.CreateCommand(ImageCommandGroups[nameof(Localization.Localized.ImageCmd_Batch)], ImageCommandMethod.ApproveBatch, "Image_Cmd_ApproveClose", ToolbarPrimaryImageIconId.Check, 15, true, !FieldsAggregate.ApproveCloseButtonsVisible));
             ImageCommands.AddRange(ImageCommand.CreateCommand(ImageCommandGroups[nameof(Localization.Localized.ImageCmd_Batch)], ImageCommandMethod.RejectBatch, "Image_Cmd_ResetClose", ToolbarPrimaryImageIconId.Reset, 15, true, !FieldsAggregate.ApproveCloseButtonsVisible));
         }
 
@@ -370,6 +367,9 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             {
                 if (_isLinkedImageZone == value) return;
                 _isLinkedImageZone = value;
+
+                if (_isLinkedImageZone == true)
+                    _linkedImageZone = ((AbstractVerificationData)(((VerifierField)FieldsViewModel.SelectedField).ImageZone))?.Clone();
 
                 ResetLinkedImageZonePopup();
 
