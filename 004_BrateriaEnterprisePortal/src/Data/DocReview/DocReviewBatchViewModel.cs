@@ -1397,9 +1397,11 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             {
                 await BatchSaveAsync(true);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return true;
+                LogError(ex, "Error in BatchSave");
+                SendError("Message_Error_Generic", new[] { ex.Message });
+                return false;
             }
 
             return true;
