@@ -495,8 +495,8 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
                     if (source.ExtractionResult == null)
                         throw new Exception($"Mapped field '{source.Name}' does not exist for this document");
 
-                    dialog.InitialValues.Add(fieldMapping.FieldName, source.ExtractionResult.Value);
-                    dialog.ColumnHeaders.First(p => p.BindingName.Equals(fieldMapping.FieldName, StringComparison.InvariantCultureIgnoreCase)).SearchValue = source.ExtractionResult.Value;
+                    dialog.InitialValues.Add(fieldMapping.LookupName, source.ExtractionResult.Value);
+                    dialog.ColumnHeaders.First(p => p.BindingName.Equals(fieldMapping.LookupName, StringComparison.InvariantCultureIgnoreCase)).SearchValue = source.ExtractionResult.Value;
                 }
 
                 ActiveLookupDialogDatabase = db;

@@ -567,8 +567,8 @@ public class FieldsViewModel : BaseFieldsViewModel
                 // below and shows the generic lookup error.
                 if (fieldVal.ExtractionResult is null) throw new Exception("Mapped field '" + fieldVal.Name + "' does not exist for this document");
 
-                lookupDialog.InitialValues.Add(m.FieldName, fieldVal.ExtractionResult.Value);
-                lookupDialog.ColumnHeaders.First(p => p.BindingName.Equals(m.FieldName, StringComparison.InvariantCultureIgnoreCase)).SearchValue = fieldVal.ExtractionResult.Value;
+                lookupDialog.InitialValues.Add(m.LookupName, fieldVal.ExtractionResult.Value);
+                lookupDialog.ColumnHeaders.First(p => p.BindingName.Equals(m.LookupName, StringComparison.InvariantCultureIgnoreCase)).SearchValue = fieldVal.ExtractionResult.Value;
             }
             #endregion
 
