@@ -47,7 +47,13 @@ namespace Brateria.Enterprise.Portal.Data
                 if (caption3(i)?.ToLower().Contains(lower) == true) return i;
             }
 
-            // Pass 4: wrap-around search on caption2
+            // Pass 4: wrap-around search on caption1
+            for (var i = 0; i <= currentIndex; i++)
+            {
+                if (caption1(i)?.ToLower().Contains(lower) == true) return i;
+            }
+
+            // Pass 5: wrap-around search on caption2
             for (var i = 0; i <= currentIndex; i++)
             {
                 // Wrap-around covers 0 through currentIndex inclusive, so the current document
@@ -55,7 +61,7 @@ namespace Brateria.Enterprise.Portal.Data
                 if (caption2(i)?.ToLower().Contains(lower) == true) return i;
             }
 
-            // Pass 5: wrap-around search on caption3
+            // Pass 6: wrap-around search on caption3
             for (var i = 0; i <= currentIndex; i++)
             {
                 if (caption3(i)?.ToLower().Contains(lower) == true) return i;
