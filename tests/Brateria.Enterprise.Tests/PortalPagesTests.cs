@@ -152,6 +152,21 @@ public class PortalPagesTests
         Assert.All(["copy.pdf", "other.pdf", "scan.pdf"], name => Assert.Single(lines, line => line.Contains($"\"{name}\"")));
     }
 
+    [Fact]
+    public async Task AnInventoryQueryWhoseColumnNameHoldsDollarSignsRuns()
+    {
+        var (folder, database) = InventoryScanTests.NewInventory();
+        InventoryScanTests.Scan(folder, database);
+        using var services = PortalServices(TestDatabase.NewConnectionString("inventorydollar"), database.ConnectionString);
+        using var scope = services.CreateScope();
+
+        // PostgreSQL lets a name hold dollar signs after its first character; no dollar-quoted text starts there.
+        var result = await scope.ServiceProvider.GetRequiredService<IInventoryService>().ExecuteSelectQueryPageAsync("SELECT \"Id\", \"FileName\" AS file$name$ FROM \"Documents\"", 0, 100);
+
+        Assert.Equal(["Id", "file$name$"], result.Columns);
+        Assert.Equal(3, result.Rows.Count);
+    }
+
     /// <summary>The portal user the selection-list pages act for (the sign-in is the portal start's).</summary>
     private sealed class Reviewer(int userId) : ISelectionListIdentitySource
     {

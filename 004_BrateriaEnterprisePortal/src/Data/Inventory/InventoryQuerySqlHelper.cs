@@ -314,7 +314,7 @@ internal static class InventoryQuerySqlHelper
                 if (!closed)
                     throw new InvalidOperationException("Unterminated PostgreSQL literal or identifier.");
             }
-            else if (sql[i] == '$')
+            else if (sql[i] == '$' && (i == 0 || !(char.IsLetterOrDigit(sql[i - 1]) || sql[i - 1] is '_' or '$')))
             {
                 // $1 is not a tag. A tag is empty or starts with a letter or underscore.
                 var tag = Regex.Match(sql[i..], @"^\$(?:[A-Za-z_][A-Za-z0-9_]*)?\$");
