@@ -87,6 +87,15 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task ARequestWithoutARemoteAddressPassesTheStepThatLogsItsUserAndAddress()
+    {
+        // As a Unix socket listener or an in-memory host hands a request on: without a remote IP address.
+        var reached = false;
+        await new Portal.Data.LogUserNameMiddleware(_ => { reached = true; return Task.CompletedTask; }).Invoke(new DefaultHttpContext());
+        Assert.True(reached);
+    }
+
+    [Fact]
     public async Task ARoleSavedWithItsModulesGrantsThemToItsUserAndReadsBack()
     {
         using var services = PortalServices(_connection);

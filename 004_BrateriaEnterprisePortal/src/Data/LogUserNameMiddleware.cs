@@ -19,7 +19,7 @@ namespace Brateria.Enterprise.Portal.Data
         public Task Invoke(HttpContext context)
         {
             LogContext.PushProperty("UserName", context.User.Identity.Name);
-            var remoteIP = context.Connection.RemoteIpAddress.ToString();
+            var remoteIP = context.Connection.RemoteIpAddress?.ToString();
             LogContext.PushProperty("IP", remoteIP);
             return _next.Invoke(context);
         }
