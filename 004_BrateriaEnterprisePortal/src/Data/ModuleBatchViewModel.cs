@@ -23,6 +23,8 @@ namespace Brateria.Enterprise.Portal.Data
     {
         private bool _isDisposed;
 
+        private bool _isDisposing;
+
         protected abstract ActivityTypes ModuleActivityType { get; }
 
         protected abstract ActivityTypes NextBatchActivityType { get; }
@@ -122,7 +124,7 @@ namespace Brateria.Enterprise.Portal.Data
 
                 if (File.Exists(fileAutoSaveTemp))
                 {
-                    _ = new FileInfo(fileAutoSaveTemp).Length;
+                    bLoadTemp = new FileInfo(fileAutoSaveTemp).Length > 0;
                 }
 
                 // Deserializing and moving files run on the thread pool, and member state is
@@ -421,7 +423,10 @@ namespace Brateria.Enterprise.Portal.Data
 
                     // BatchSaveAsync writes CurrentExternalObjectPath + ".temp", while the swap
                     // below moves objectPath + ".temp". The two paths must therefore be the same.
-                    await BatchSaveAsync(useTask).ConfigureAwait(ContinueOnCapturedContextAfterSave);
+                    if (!await BatchSaveAsync(useTask).ConfigureAwait(ContinueOnCapturedContextAfterSave))
+                    {
+                        return false;
+                    }
                 }
 
                 // we always save the batch state, no matter whether the attachments changed or not
@@ -461,7 +466,7 @@ namespace Brateria.Enterprise.Portal.Data
                 var loadNextBatchSuccessful = false;
                 // A successful auto-load replaces DocProcess through LoadBatch, so it must not be
                 // cleared afterwards.
-                if (IsAutoLoadNextBatch && ScopeFactory != null)
+                if (IsAutoLoadNextBatch && ScopeFactory != null && !_isDisposing)
                 {
                     using var ssc = ScopeFactory.CreateScope();
                     var scopedSvc = ssc.ServiceProvider.GetService<IMonitorService>();
@@ -678,6 +683,7 @@ namespace Brateria.Enterprise.Portal.Data
         /// </summary>
         internal async Task<bool> BatchSaveAsync(bool useTask)
         {
+            var ownsOperationFlag = false;
             try
             {
                 if (DocProcess != null)
@@ -689,6 +695,7 @@ namespace Brateria.Enterprise.Portal.Data
                             return false;
 
                         IsOperationRunning = true;
+                        ownsOperationFlag = true;
                     }
 
                     LogInformation("Start BatchSaveAsync");
@@ -727,9 +734,9 @@ namespace Brateria.Enterprise.Portal.Data
             }
             finally
             {
-                // The flag is reset on every exit, including the early false return, but only
+                // The flag is reset on every exit of the call that claimed it, but only
                 // under save-level locking.
-                if (!LocksAtActionLevel)
+                if (!LocksAtActionLevel && ownsOperationFlag)
                 {
                     IsOperationRunning = false;
                 }
@@ -819,6 +826,7 @@ namespace Brateria.Enterprise.Portal.Data
             if (disposing)
             {
                 DocumentSearchText = "";
+                _isDisposing = true;
 
                 if (DocProcess != null)
                 {
