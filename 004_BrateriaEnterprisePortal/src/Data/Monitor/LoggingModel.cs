@@ -84,7 +84,7 @@ public class LoggingServerViewModel : BaseViewModel
     {
         get
         {
-            var result = String.Join(Environment.NewLine, _textLines); ;
+            var result = String.Join(Environment.NewLine, TextLines); ;
 
             return result;
         }
