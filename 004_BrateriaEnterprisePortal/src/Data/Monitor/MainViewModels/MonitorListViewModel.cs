@@ -1017,13 +1017,15 @@ namespace Brateria.Enterprise.Portal.Data.Monitor.MainViewModels
                 // and idsFailed lists as the rest of the method.
                 ModalService.ShowPopupConfirm(GetTranslation("Confirm_ChangeState_Title"), GetTranslation("Confirm_ChangeState_Message"), async () =>
                 {
+                    using var callbackScope = ScopeFactory.CreateScope();
+                    var callbackSvc = callbackScope.ServiceProvider.GetRequiredService<IMonitorService>();
                     foreach (var selectedItem in itemsProcessing)
                     {
                         try
                         {
                             // Batches in Processing are sent priority 0, while the others keep
                             // their current priority. Activity id 0 is used for both.
-                            var updateProcessState = await svc.UpdateStateChangedMonitor(selectedItem.ProcessId, newState, 0, 0, selectedItem.LastUpdateTime, newDateTime, true, string.Format(GetTranslation("Changed state from {0} to {1}"), selectedItem.ActivityStateString, newState.ToString()), ClaimsGroup.UserDisplayName);
+                            var updateProcessState = await callbackSvc.UpdateStateChangedMonitor(selectedItem.ProcessId, newState, 0, 0, selectedItem.LastUpdateTime, newDateTime, true, string.Format(GetTranslation("Changed state from {0} to {1}"), selectedItem.ActivityStateString, newState.ToString()), ClaimsGroup.UserDisplayName);
                             if (updateProcessState.Succeeded)
                             {
                                 selectedItem.LastUpdateTime = newDateTime;
