@@ -439,7 +439,11 @@ namespace Brateria.Enterprise.Portal.Data.Overview
                                         }
                                         // This is logged only after all parts were sent. A failure
                                         // in any part skips the log.
-                                        await svc.LogProcessResultDownload(ClaimsGroup, item.ProcessId, startDownloadTime);
+                                        using (var logScope = ScopeFactory.CreateScope())
+                                        {
+                                            var logSvc = logScope.ServiceProvider.GetService<IMonitorService>();
+                                            await logSvc.LogProcessResultDownload(ClaimsGroup, item.ProcessId, startDownloadTime);
+                                        }
                                     }
                                     catch (Exception ex)
                                     {
