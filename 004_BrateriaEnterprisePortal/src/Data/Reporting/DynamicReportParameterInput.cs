@@ -155,6 +155,14 @@ public sealed class DynamicReportParameterInput
         // "1,5", before being parsed back.
         var textValue = Convert.ToString(value, CultureInfo.InvariantCulture);
 
+        // Multi-value parameters are read only from the comma-separated text, so the default is kept
+        // there. Dates use the current culture, which is the culture that reads them back.
+        if (MultiValue)
+        {
+            TextValue = value is DateTime ? Convert.ToString(value, CultureInfo.CurrentCulture) : textValue;
+            return;
+        }
+
         switch (Type)
         {
             case DynamicReportParameterType.Integer:
