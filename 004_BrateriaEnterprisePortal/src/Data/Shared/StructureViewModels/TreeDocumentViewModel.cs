@@ -437,14 +437,17 @@ namespace Brateria.Enterprise.Portal.Data.Shared.StructureViewModels
                     {
                         // The new current document is chosen from the position of CurrentDocument:
                         // the one before it, or the next one when it is first.
-                        int currentIndex = parent.Documents.IndexOf(parent.CurrentDocument);
-                        if (currentIndex > 0)
+                        if (parent.CurrentDocument == this)
                         {
-                            parent.CurrentDocument = parent.Documents[currentIndex - 1];
-                        }
-                        else
-                        {
-                            parent.CurrentDocument = parent.Documents[currentIndex + 1];
+                            int currentIndex = parent.Documents.IndexOf(parent.CurrentDocument);
+                            if (currentIndex > 0)
+                            {
+                                parent.CurrentDocument = parent.Documents[currentIndex - 1];
+                            }
+                            else
+                            {
+                                parent.CurrentDocument = parent.Documents[currentIndex + 1];
+                            }
                         }
 
                         parent.Documents.Remove(this);
