@@ -225,9 +225,7 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
             if (string.IsNullOrWhiteSpace(Field.ExtractionResult.Value) && !string.IsNullOrWhiteSpace(Field.ExtractionResult.DisplayValue))
                 Field.ExtractionResult.Value = Field.ExtractionResult.DisplayValue;
 
-            await base.ValidateField(docProcess, true);
-
-            return true;
+            return await base.ValidateField(docProcess, moveToNextField);
         }
     }
 }

@@ -219,7 +219,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
             if (string.IsNullOrWhiteSpace(Field.ExtractionResult.Value) && !string.IsNullOrWhiteSpace(Field.ExtractionResult.DisplayValue))
                 Field.ExtractionResult.Value = Field.ExtractionResult.DisplayValue;
 
-            base.ValidateField(docProcess, true);
+            base.ValidateField(docProcess, moveToNextField);
         }
     }
 }
