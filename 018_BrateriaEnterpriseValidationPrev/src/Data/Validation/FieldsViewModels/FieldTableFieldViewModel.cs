@@ -214,7 +214,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
                                     if (!result.IsValidAll && !Field.IsAlwaysValid)
                                     {
                                         // Check if current alternative is the same as last validated alternative. If yes - execute lookup rule
-                                        if (parent.LastValidatedAlternative == Alternative)
+                                        if (Field.ValidationRule2 is ValidationRuleLookup && parent.LastValidatedAlternative == Alternative)
                                         {
                                             // Execute lookup list again - with filtered values with current index
                                             parent.ExecuteLookupValidationRule(Field.ValidationRule2 as ValidationRuleLookup, rowIndex);
@@ -265,7 +265,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
             {
                 // Any exception from the formatter or a rule is reported to the user and stored on
                 // the cell instead of being passed on.
-                Parent.BaseParent.SendError("Message_Error_FieldValidation", new string[] { DisplayName }, "");
+                ParentRow.ParentTable.Parent.BaseParent.SendError("Message_Error_FieldValidation", new string[] { DisplayName }, "");
                 Alternative.IsValidationRuleValid = false;
                 Alternative.ErrDescription = e.Message;
             }
@@ -275,7 +275,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels
             {
                 if (parent.Document.ExtractionResults.Results.Any(p => p.IsValidationFieldRefreshRequired))
                 {
-                    Parent.Document.ExtractionResults.Results.ForEach(p => p.IsValidationFieldRefreshRequired = false);
+                    parent.Document.ExtractionResults.Results.ForEach(p => p.IsValidationFieldRefreshRequired = false);
                 }
             }
         }
