@@ -223,8 +223,8 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
         {
             get
             {
-                // True while at least one row still has a cell that needs attention.
-                return Rows.Any(p => p.FirstInvalidField != null);
+                // True when no row has a cell that needs attention.
+                return !Rows.Any(p => p.FirstInvalidField != null);
             }
         }
 
