@@ -277,7 +277,8 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
             field.Items.Clear();
             field.Items.Add(new ValidationListItem(defaultItem.DisplayValue, defaultItem.Value));
 
-            foreach (var item in items)
+            var remaining = items.Count > 0 && items[0].Item is ValidationListItem first && Equals(first.Value, defaultItem.Value) ? items.Skip(1) : items;
+            foreach (var item in remaining)
             {
                 field.Items.Add(item.Item as ValidationListItem);
             }
