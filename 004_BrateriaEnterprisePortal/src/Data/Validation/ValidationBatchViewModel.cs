@@ -358,7 +358,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
                     }
                 }
                 FieldsViewModel.Settings = (ValidationSettings)savedSettings;
-                BatchFieldsViewModel.Settings = (ValidationSettings)savedSettings;
+                BatchFieldsViewModel.Settings = Settings;
                 PagesViewModel.Settings = (ValidationSettings)savedSettings;
                 ImageViewerViewModel.Settings = (ValidationSettings)savedSettings;
 
@@ -870,6 +870,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
         {
             LogError(ex, "Error on BatchReject");
             SendError("Message_Error_BatchRejecting");
+            IsOperationRunning = false;
         }
         StateHasChanged(ViewRegions.All);
         return true;
@@ -964,6 +965,7 @@ public class ValidationBatchViewModel : ModuleBatchViewModel<ValidationSettings>
             {
                 LogError(ex, "Error on BatchMoveToError");
                 SendError("Message_Error_BatchRejecting");
+                IsOperationRunning = false;
             }
             StateHasChanged(ViewRegions.All);
             return true;

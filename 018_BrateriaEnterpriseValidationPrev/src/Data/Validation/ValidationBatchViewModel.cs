@@ -296,7 +296,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation
                             }
                         }
                         FieldsViewModel.Settings = route;
-                        BatchFieldsViewModel.Settings = route;
+                        BatchFieldsViewModel.Settings = DocProcess.ExternalActivitySettings as ValidationSettings;
                         PagesViewModel.Settings = route;
                         ImageViewerViewModel.Settings = route;
                         LoadOcrResults(doc);
