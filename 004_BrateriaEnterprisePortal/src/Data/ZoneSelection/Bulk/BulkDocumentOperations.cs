@@ -375,6 +375,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                     var hasInvalidZones = false;
                     for (var i = 0; i < _vm.ImageViewerViewModel.PageCount; i++)
                     {
+                        hasInvalidZones = false;
+                        alternativesDocument.Clear();
                         foreach (var valField in valFields)
                         {
                             var extractionResult =
@@ -445,9 +447,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                             }
                         }
 
-                        // hasInvalidZones is declared per document and never reset per page. Once
-                        // an overlap is found, this page and every later page of the document are
-                        // left unconfirmed.
+                        // hasInvalidZones and the collected alternatives are reset for each page,
+                        // so only an overlap on this page leaves it unconfirmed.
                         _vm.CurrentDocument.Document.Media[0].ValidationPages[i].IsZoneSelectionConfirmed =
                             !hasInvalidZones;
                     }
@@ -491,11 +492,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
             {
                 _vm.LogInformation("ShowDocumentTag '{@oldtag}' to '{@newtag}'", document.DocumentTags,
                     _vm.DocumentTagDialogVm.Tags);
-                // The confirmation time is cleared on every selected document. It is set again
-                // only when the document had no tag starting with "goedgekeurd door" and the
-                // dialog supplies one. A document that already carries such a tag ends without a
-                // timestamp.
-                document.Document.DocumentTagConfirmed = null;
+                // The confirmation time is cleared on every selected document that has no tag
+                // starting with "goedgekeurd door". It is set again when the dialog supplies one.
+                // A document that already carries such a tag keeps its timestamp.
+                if (!document.DocumentTags.Any(p => p.StartsWith("goedgekeurd door", StringComparison.OrdinalIgnoreCase)))
+                    document.Document.DocumentTagConfirmed = null;
                 if (!document.DocumentTags.Any(p => p.StartsWith("goedgekeurd door", StringComparison.OrdinalIgnoreCase)))
                     if (_vm.DocumentTagDialogVm.Tags.Any(p =>
                             p.StartsWith("goedgekeurd door", StringComparison.OrdinalIgnoreCase)))
