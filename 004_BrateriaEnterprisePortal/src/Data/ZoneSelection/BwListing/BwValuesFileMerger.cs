@@ -52,8 +52,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.BwListing
             newContent.RemoveAll(line =>
             {
                 var components = line.Split(';', fieldCount);
-                // Lines lacking the full field count are matched whole against the omit list.
-                var valueFromLine = components.Length == fieldCount ? components[1] : line;
+                // Lines lacking a second field are matched whole against the omit list.
+                var valueFromLine = components.Length >= 2 ? components[1] : line;
 
                 return valuesToOmit.Any(omit => omit.Equals(valueFromLine, StringComparison.OrdinalIgnoreCase));
             });
