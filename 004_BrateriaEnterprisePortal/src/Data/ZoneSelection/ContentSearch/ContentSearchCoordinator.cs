@@ -144,8 +144,10 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.ContentSearch
         internal void ReplaceResults(List<ContentSearchResult> results)
         {
             // The selection is cleared first so it never points into the discarded list; the old
-            // results are not disposed here.
+            // results are disposed here.
             SelectedResultNoRefresh = null;
+            if (!ReferenceEquals(_contentSearchResults, results))
+                _contentSearchResults?.ForEach(p => p.Dispose());
             _contentSearchResults = results ?? new();
         }
 
@@ -285,7 +287,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.ContentSearch
             finally
             {
                 // Results never passed to ReplaceResults are still owned here and must be
-                // disposed; applied ones stay alive until DisposeResults.
+                // disposed; applied ones stay alive until they are replaced or DisposeResults.
                 if (!resultsApplied)
                     response?.DisposeResults();
 
