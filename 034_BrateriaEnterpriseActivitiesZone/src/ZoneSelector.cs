@@ -242,7 +242,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
 
                         for (int iMedia = 0; iMedia <= maxMedia; iMedia++)
                         {
-                            var maxPage = invalidateFields.Where(p => p.MediaIndex == iMedia).Max(p => p.PageIndex);
+                            var maxPage = invalidateFields.Where(p => p.MediaIndex == iMedia).Select(p => p.PageIndex).DefaultIfEmpty(-1).Max();
 
                             for (int iPage = 0; iPage <= maxPage; iPage++)
                             {

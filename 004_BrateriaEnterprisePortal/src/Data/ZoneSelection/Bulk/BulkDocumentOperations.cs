@@ -418,7 +418,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                             for (var iMedia = 0; iMedia <= maxMedia; iMedia++)
                             {
                                 var maxPage = alternativesDocument.Where(p => p.MediaIndex == iMedia)
-                                    .Max(p => p.PageIndex);
+                                    .Select(p => p.PageIndex).DefaultIfEmpty(-1).Max();
                                 for (var iPage = 0; iPage <= maxPage; iPage++)
                                 {
                                     var alternativePages = alternativesDocument

@@ -22,10 +22,10 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
 
         public FieldsViewModelZ(Common.Structures.WorkflowDocument doc, ZoneSelectionSettings settings, ZoneSelectionBatchViewModel parent, FieldTypes fieldType, Common.Interfaces.IDocumentProcess docProcess)
         {
-            Document = doc;
             Settings = settings;
             FieldType = fieldType;
             Parent = parent;
+            Document = doc;
         }
 
         internal ZoneSelectionBatchViewModel Parent { get; set; }
@@ -192,7 +192,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
                     // medium, page 2 is shown.
                     if (Document.Media.IndexOf(firstMedium) <= nextFieldAlt.MediaIndex)
                     {
-                        if (nextPageIndex <= nextFieldAlt.PageIndex)
+                        if (nextPageIndex > -1 && nextPageIndex <= nextFieldAlt.PageIndex)
                         {
                             Parent.ImageViewerViewModel.PageIndex = nextPageIndex;
                         }
@@ -302,7 +302,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
 
                 for (int iMedia = 0; iMedia <= maxMedium; iMedia++)
                 {
-                    var maxPage = cfAlts.Where(p => p.MediaIndex == iMedia).Max(p => p.PageIndex);
+                    var maxPage = cfAlts.Where(p => p.MediaIndex == iMedia).Select(p => p.PageIndex).DefaultIfEmpty(-1).Max();
                     for (int iPage = 0; iPage <= maxPage; iPage++)
                     {
                         var altsPerPage = cfAlts.Where(p => p.MediaIndex == iMedia && p.PageIndex == iPage)
