@@ -122,7 +122,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                     vm.IsCommentAdding = false;
                 }
                 //////////////////////////////////// Selecting zones
-                if ((!isPageCommentAdding) && (zAdded != null || zRemoved != null))
+                if ((!isPageCommentAdding) && (pcZAdded == null) && (zAdded != null || zRemoved != null))
                 {
                     // An id in idsAdd wins over idsRemove and removeAll. Added zones keep their
                     // IsActive state.
