@@ -262,6 +262,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
                 if (doc.ExtractionResults.Results.Any(p => p.IsValidationFieldRefreshRequired))
                 {
+                    RefreshFields?.Invoke();
                     doc.ExtractionResults.Results.ForEach(p => p.IsValidationFieldRefreshRequired = false);
                 }
 
