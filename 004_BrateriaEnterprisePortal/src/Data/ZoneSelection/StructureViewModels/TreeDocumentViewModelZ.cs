@@ -330,7 +330,8 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.StructureViewModels
             var originalTags = new HashSet<string>(Document.DocumentTags, StringComparer.OrdinalIgnoreCase);
 
             //Check if approved
-            Document.DocumentTagConfirmed = null;
+            if (!Parent.DocumentTagDialogVm.Tags.Any(p => p.StartsWith("goedgekeurd door", StringComparison.OrdinalIgnoreCase)))
+                Document.DocumentTagConfirmed = null;
             // The approval time is stamped only when no current tag starts with the approval
             // prefix and a confirmed tag does. The prefix match ignores case.
             if (!Document.DocumentTags.Any(p => p.StartsWith("goedgekeurd door", StringComparison.OrdinalIgnoreCase)))
