@@ -344,7 +344,7 @@ internal sealed class ZoneSelectionExportService
             }
             else if (_vm.DocProcess.CurrentFile is not null)
             {
-                zipFileName = System.IO.Path.Combine(attFolder, _vm.DocProcess.CurrentFolder.Name + ".zip");
+                zipFileName = System.IO.Path.Combine(attFolder, _vm.DocProcess.CurrentFile.Name + ".zip");
             }
 
             _vm.LogInformation("Start DownloadPreviewBatch:  " + zipFileName);
@@ -697,7 +697,7 @@ internal sealed class ZoneSelectionExportService
             }
             else if (_vm.DocProcess.CurrentFile is not null)
             {
-                zipFileName = System.IO.Path.Combine(attFolder, _vm.DocProcess.CurrentFolder.Name + ".zip");
+                zipFileName = System.IO.Path.Combine(attFolder, _vm.DocProcess.CurrentFile.Name + ".zip");
             }
 
             _vm.LogInformation("Start DownloadTestExportBatch:  " + zipFileName);

@@ -582,7 +582,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Training
                 if (_vm.DocProcess.CurrentFolder != null)
                     zipFileName = Path.Combine(((DocumentProcessState)_vm.DocProcess).AttachmentWorkingFolder, _vm.DocProcess.CurrentFolder.Name + ".zip");
                 else if (_vm.DocProcess.CurrentFile != null)
-                    zipFileName = Path.Combine(((DocumentProcessState)_vm.DocProcess).AttachmentWorkingFolder, _vm.DocProcess.CurrentFolder.Name + ".zip");
+                    zipFileName = Path.Combine(((DocumentProcessState)_vm.DocProcess).AttachmentWorkingFolder, _vm.DocProcess.CurrentFile.Name + ".zip");
 
                 var files = new List<string>();
                 if (_vm.CurrentDocument != null)
