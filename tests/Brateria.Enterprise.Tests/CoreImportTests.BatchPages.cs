@@ -255,6 +255,70 @@ public partial class CoreImportTests
     }
 
     /// <summary>
+    /// A batch that the zone selection step left, as the two tests below open it.
+    /// </summary>
+    private (Importer Importer, int ProcessId) ZoneSelectionBatch(List<string> messages, string invoiceNumber)
+    {
+        ActivateSampleProject();
+        var importer = EngineThatResumes(messages);
+        ZoneSelector.GetRecognitionSettings += () => new List<SettingsProfile>();
+        var settings = new ZoneSelectionSettings
+        {
+            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = SampleConfigId, ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
+            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "", ZoneSelectionContainerFieldName = "Names",
+        };
+        var (workflow, step) = InsertStep(ActivityTypes.ZoneSelection, settings, ProfilesCollection.ZoneSelectionSettingsProfiles);
+        return (importer, BatchLeftByTheStep(importer, messages, workflow, step, invoiceNumber));
+    }
+
+    private static ZoneSelectionBatchViewModel ZoneSelectionPage(IServiceProvider provider, List<string> messages) =>
+        AsThePageJoinsIt(new ZoneSelectionBatchViewModel(OperatorClaims(), new ModalService(), new SpinnerService(), provider.GetRequiredService<IServiceScopeFactory>(),
+            provider.GetRequiredService<IDbContextFactory<SqlDbContext>>(), false, null, null, new ZipHandlingService()), provider, messages);
+
+    [Fact]
+    public async Task AZoneKeptOnlyByTheAutosaveOfTheZoneSelectionPageIsThereWhenTheBatchIsOpenedAgain()
+    {
+        var messages = new List<string>();
+        var (importer, processId) = ZoneSelectionBatch(messages, "2024-0008");
+        using var provider = PortalServices(importer);
+        Global.ExecutingAssembly = ExecutingAssembly.Portal;
+
+        var page = ZoneSelectionPage(provider, messages);
+        await page.LoadBatch(processId);
+        var viewer = page.ImageViewerViewModel;
+        new Portal.Data.ZoneSelection.JsInteropHelper(page).HandleZoneSelection(0.64 * viewer.ImageWidth, 0.07 * viewer.ImageHeight, 0.14 * viewer.ImageWidth, 0.05 * viewer.ImageHeight, MouseHandlingMode.TextSelection);
+        // The page's timed autosave (NotifyTimerElapsed), then the session lost with a save that fails: the batch is
+        // suspended without saving and its autosave kept (as the view model's Dispose does).
+        await page.BatchSaveAsync(page.CurrentExternalObjectPath, page.DocProcess.ProcessId, true, page.Documents.ToList());
+        await page.BatchSuspend(false, "Connection lost (no save)", false);
+
+        var again = ZoneSelectionPage(provider, messages);
+        await again.LoadBatch(processId);
+        Assert.True(again.DocProcess != null, string.Join("\n", messages));
+        Assert.Equal(new[] { "J. Smith", "Street" }, again.ZoneSelectionField.Alternatives.Select(p => p.Value));
+    }
+
+    [Fact]
+    public async Task AZoneSelectionBatchWhoseAutosaveCannotBeReadOpensFromItsBatchFile()
+    {
+        var messages = new List<string>();
+        var (importer, processId) = ZoneSelectionBatch(messages, "2024-0009");
+        using var provider = PortalServices(importer);
+        Global.ExecutingAssembly = ExecutingAssembly.Portal;
+        // An autosave cut off halfway, as a server stopped while writing it leaves it.
+        string processFile;
+        using (var db = new SqlDbContext { ConnString = _connection })
+            processFile = db.Processes.Single(p => p.Id == processId).ExternalProcessObjectPath;
+        var content = File.ReadAllBytes(processFile);
+        File.WriteAllBytes(processFile + ".temp", content[..(content.Length / 2)]);
+
+        var page = ZoneSelectionPage(provider, messages);
+        await page.LoadBatch(processId);
+        Assert.True(page.DocProcess != null, string.Join("\n", messages));
+        Assert.Equal(2, page.ImageViewerViewModel.PageCount);
+    }
+
+    /// <summary>
     /// The operator types a value in a field's text box and presses Enter there, as ValidationTextBox passes them on.
     /// </summary>
     private static async Task Enter(ValidationBatchViewModel page, Portal.Data.Validation.FieldsViewModels.FieldBaseViewModel field, string value)

@@ -523,7 +523,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                     var missingPages = new List<int>();
                     foreach (var p in ocrResult.Pages)
                     {
-                        if (!medium.ValidationPages.Any(q => q.Index == p.PageIndex))
+                        if (medium.ValidationPages?.Any(q => q.Index == p.PageIndex) != true)
                         {
                             missingPages.Add(p.PageIndex);
                         }
@@ -650,10 +650,10 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
                     this.ProjectBasePath = Path.Combine(process.Project.Path, "Assemblies");
 
-                    // The autosave file is "<objectPath>.tmp", so "batch.json" gives
-                    // "batch.json.tmp". It is used only when it is over 100 bytes, and the load
+                    // The autosave file is "<objectPath>.temp", so "batch.json" gives
+                    // "batch.json.temp". It is used only when it is over 100 bytes, and the load
                     // fails if it is older than the json file.
-                    var fileAutoSaveTemp = Path.Combine(Path.GetDirectoryName(objectPath), Path.GetFileName(objectPath) + ".tmp");
+                    var fileAutoSaveTemp = Path.Combine(Path.GetDirectoryName(objectPath), Path.GetFileName(objectPath) + ".temp");
                     var bLoadTemp = false;
                     if (File.Exists(fileAutoSaveTemp) && new FileInfo(fileAutoSaveTemp).Length > 100)
                     {
@@ -730,6 +730,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                                 var docProcess = Brateria.Enterprise.Common.Crypto.DeserializeDocProcess<BaseDocumentProcess>(objectPath);
 
                                 BindDocProcessToProcess(docProcess, process);
+                                Settings = this.LoadWorkflowAndSettings<ZoneSelectionSettings>(docProcess, ProfilesCollection.ZoneSelectionSettingsProfiles);
                                 DocProcess = docProcess;
                                 UpdateObjectPaths(_docProcess, objectPath);
 
@@ -2175,7 +2176,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
             var listChanged = new List<int>();
             var listConfirmed = new List<int>();
             var listUnconfirmed = new List<int>();
-            foreach (var docOrg in OriginalDocStates)
+            foreach (var docOrg in OriginalDocStates ?? new List<WorkflowDocument>())
             {
                 listRemoved.Clear();
                 listChanged.Clear();
