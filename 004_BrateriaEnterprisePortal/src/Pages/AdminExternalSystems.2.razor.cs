@@ -162,6 +162,7 @@ public class AdminExternalSystems : AdminExternalSystemsModel
         // Id is read-only here, but it still carries a text cell with a tooltip because its 320px
         // width may not fit the full value.
         builder.AddAttribute(5, "Template", TextCell(system => system.Id));
+        builder.AddComponentParameter(6, "Editable", false);
         builder.CloseComponent();
 
         builder.OpenComponent<GridColumn>(10);
