@@ -343,7 +343,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 		LogDebug("Start Roles DeleteHandler");
 		var r = args!.Item as RoleViewModel;
 		// The confirm callback is an async Action, so its work runs without being awaited. Its own
-		// try/catch is the only error handling. It uses the claims from the last load or save.
+		// try/catch is the only error handling. It reloads the administrator's claims before deleting.
 		ModalService.ShowPopupConfirm(GetTranslation("Message_Role_Delete_Title"), string.Format(GetTranslation("Message_Role_Delete_Confirm"), r.Name), 
 		new Action (async () =>
 		{
@@ -353,6 +353,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 				using (IServiceScope scope = ScopeFactory.CreateScope())
 				{
 					var svc = scope.ServiceProvider.GetService<SecurityService>();
+					_cg = await FreshAdminClaims(scope.ServiceProvider, svc!);
 					var ret = await svc!.DeleteRoleAsync(_cg, r.Id);
 					LogInformation("Delete role " + r.Name, "update", r.Name);
 					if (ret.Succeeded)
