@@ -42,6 +42,11 @@ namespace Brateria.Enterprise.Portal.Pages
         [Inject]
         private IJSRuntime JSRuntime { get; set; }
 
+        [Inject]
+        private IServiceProvider ServiceProvider { get; set; }
+
+        // Taken when the import dialog opens: only the sign-in types that import directory users
+        // register a Graph client, and the page opens under the others too.
         private GraphServiceClient GraphServiceClient { get; set; }
 
         [Inject]
@@ -317,6 +322,7 @@ namespace Brateria.Enterprise.Portal.Pages
                 // null.
                 if (ImportUsersDialogVm == null)
                 {
+                    GraphServiceClient ??= ServiceProvider.GetService<GraphServiceClient>();
                     ImportUsersDialogVm = new ImportUsersDialogViewModel(this.GraphServiceClient, ConsentHandler);
                 }
             }
