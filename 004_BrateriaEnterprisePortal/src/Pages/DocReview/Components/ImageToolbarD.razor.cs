@@ -69,7 +69,7 @@ public class ImageToolbarD : ComponentBase
         builder.AddAttribute(3, "class", "iconbutton icongrey iconsmall");
         builder.AddAttribute(4, "style", "margin-left: 32px;");
         builder.AddAttribute(5, "title", L["Button_Page_First_ToolTip"].Value);
-        builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm!.PageFirst()));
+        builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm?.PageFirst()));
         builder.AddMarkupContent(7, Icon("arrowdoubleleft"));
         builder.CloseElement();
         // These whitespace text nodes keep the gaps between the inline buttons. Dropping them
@@ -79,7 +79,7 @@ public class ImageToolbarD : ComponentBase
         builder.OpenElement(9, "button");
         builder.AddAttribute(10, "class", "iconbutton icongrey iconsmall");
         builder.AddAttribute(11, "title", L["Button_Page_Previous_ToolTip"].Value);
-        builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm!.PagePrev()));
+        builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm?.PagePrev()));
         builder.AddMarkupContent(13, Icon("arrowleft"));
         builder.CloseElement();
 
@@ -107,7 +107,7 @@ public class ImageToolbarD : ComponentBase
         builder.OpenElement(26, "button");
         builder.AddAttribute(27, "class", "iconbutton icongrey iconsmall");
         builder.AddAttribute(28, "title", L["Button_Page_Next_ToolTip"].Value);
-        builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm!.PageNext()));
+        builder.AddAttribute(29, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm?.PageNext()));
         builder.AddMarkupContent(30, Icon("arrowright"));
         builder.CloseElement();
         builder.AddMarkupContent(31, "\r\n\r\n    ");
@@ -115,7 +115,7 @@ public class ImageToolbarD : ComponentBase
         builder.OpenElement(32, "button");
         builder.AddAttribute(33, "class", "iconbutton icongrey iconsmall");
         builder.AddAttribute(34, "title", L["Button_Page_Last_ToolTip"].Value);
-        builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm!.PageLast()));
+        builder.AddAttribute(35, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm?.PageLast()));
         builder.AddMarkupContent(36, Icon("arrowdoubleright"));
         builder.CloseElement();
         builder.AddMarkupContent(37, "\r\n\r\n    <div class=\"vlgrey\"></div>\r\n\r\n    ");
@@ -162,7 +162,7 @@ public class ImageToolbarD : ComponentBase
         // icon removes the page.
         builder.OpenElement(66, "svg");
         builder.AddAttribute(67, "class", "icon");
-        builder.AddAttribute(68, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PagesVm!.RemovePage()));
+        builder.AddAttribute(68, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PagesVm?.RemovePage()));
         builder.AddMarkupContent(69, "<use xlink:href=\"#icon-delete\"></use>");
         builder.CloseElement();
         builder.CloseElement();
@@ -173,7 +173,7 @@ public class ImageToolbarD : ComponentBase
         builder.AddAttribute(73, "title", L["Button_Page_SplitAndKeep_ToolTip"].Value);
         builder.OpenElement(74, "svg");
         builder.AddAttribute(75, "class", "icon");
-        builder.AddAttribute(76, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PagesVm!.SplitDocument<TreeDocumentViewModelD>(false)));
+        builder.AddAttribute(76, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => PagesVm?.SplitDocument<TreeDocumentViewModelD>(false)));
         builder.AddMarkupContent(77, "<use xlink:href=\"#icon-splitcopy\"></use>");
         builder.CloseElement();
         builder.CloseElement();
