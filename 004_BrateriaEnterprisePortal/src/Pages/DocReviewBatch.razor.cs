@@ -192,6 +192,8 @@ public partial class DocReviewBatchModel : CompBase<ZoneSelectionBatch>
         }
         catch (Exception ex)
         {
+            this.LogError(ex, "Error loading batch view");
+            this.SendError("Message_Error_View_Update");
         }
     }
 
