@@ -23,6 +23,11 @@ public class AdminGroupsModel : CompBase<AdminRoles>
     [Inject]
     private IServiceScopeFactory ScopeFactory { get; set; } = default!;
 
+    [Inject]
+    private IServiceProvider ServiceProvider { get; set; }
+
+    // Taken when the import dialog opens, as on the users page: only the sign-in types this page
+    // serves register a Graph client, and its own check refuses the others.
     private GraphServiceClient GraphServiceClient { get; set; }
     [Inject]
     private MicrosoftIdentityConsentAndConditionalAccessHandler ConsentHandler { get; set; }
@@ -391,6 +396,7 @@ public class AdminGroupsModel : CompBase<AdminRoles>
         {
             // An existing dialog model is kept. HandleImportGroups sets it back to null, so the
             // next open builds a fresh one.
+            GraphServiceClient ??= ServiceProvider.GetService<GraphServiceClient>();
             ImportGroupsDialogVm ??= new ImportGroupsDialogViewModel(GraphServiceClient, ConsentHandler, TenantId);
         }
         catch (Exception ex)
