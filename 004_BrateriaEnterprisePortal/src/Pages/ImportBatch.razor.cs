@@ -112,7 +112,7 @@ namespace Brateria.Enterprise.Portal.Pages
 
         internal async Task HandleSelectionAppend(InputFileChangeEventArgs args)
         {
-            await this.HandleSelection(args.GetMultipleFiles(2000));
+            await this.HandleSelection(args.GetMultipleFiles(2000), isClearSelected: false);
         }
 
         internal async Task HandleSelectionImmediate(InputFileChangeEventArgs args)
@@ -122,7 +122,9 @@ namespace Brateria.Enterprise.Portal.Pages
 
         internal async Task<bool> HandleSelection(IReadOnlyList<IBrowserFile> files, bool isUploadImmediate = false, bool isClearSelected = true)
         {
-            var fileUploadItems = new List<FileUploadItem>();
+            var fileUploadItems = isClearSelected || this.FilesList is null
+                ? new List<FileUploadItem>()
+                : new List<FileUploadItem>(this.FilesList);
             if (isClearSelected)
             {
                 // This empties the old list object itself, for anything still holding it, before
@@ -284,6 +286,7 @@ namespace Brateria.Enterprise.Portal.Pages
                     // These are cleared only after a successful commit. On failure the list stays
                     // for another try.
                     this.FilesList = [];
+                    this.SelectedFileItems = this.FilesList;
                     this.ViewModel.BatchDescription = "";
                 }
                 finally
