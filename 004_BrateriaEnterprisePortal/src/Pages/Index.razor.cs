@@ -152,7 +152,10 @@ public class IndexModel : CompBaseWithGrid<Index>
 
             await InvokeAsync(StateHasChanged);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            LogError(ex, "Error reading Overview items");
+        }
     }
 
 
