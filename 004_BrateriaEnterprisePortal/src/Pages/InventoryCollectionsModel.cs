@@ -189,7 +189,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			}
 			finally
 			{
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 			}
 		}
 
@@ -214,7 +214,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			}
 			finally
 			{
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 			}
 		}
 
@@ -239,7 +239,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			}
 			finally
 			{
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 			}
 		}
 
@@ -264,7 +264,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			}
 			finally
 			{
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 			}
 		}
 
