@@ -1002,7 +1002,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			finally
 			{
 				QueryBusy = false;
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 				StateHasChanged();
 			}
 		}
@@ -1150,7 +1150,7 @@ namespace Brateria.Enterprise.Portal.Pages
 			}
 			finally
 			{
-				SpinnerService.Hide();
+				SpinnerService?.Hide();
 				StateHasChanged();
 			}
 		}
