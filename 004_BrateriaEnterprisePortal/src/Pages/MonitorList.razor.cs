@@ -141,8 +141,9 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
             LogError(reason, "Error initializing MonitorList");
             throw;
         }
-        catch (Exception)
+        catch (Exception reason)
         {
+            LogError(reason, "Error initializing MonitorList");
         }
     }
 
@@ -166,8 +167,9 @@ public partial class MonitorListModel : CompBaseWithGrid<MonitorList>
             args.Data = result.Items;
             StateHasChanged();
         }
-        catch (Exception)
+        catch (Exception reason)
         {
+            LogError(reason, "Error loading MonitorList page");
         }
     }
 
