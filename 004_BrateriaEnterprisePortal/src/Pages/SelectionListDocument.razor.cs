@@ -532,7 +532,7 @@ public class SelectionListDocument : ComponentBase, IAsyncDisposable
                 content.OpenComponent<SelectionListFormItems>(0);
                 content.AddComponentParameter(1, "Form", document.Form);
                 content.AddComponentParameter(2, "Items", tab.Items);
-                content.AddComponentParameter(3, "Widths", "tab.ColWidths");
+                content.AddComponentParameter(3, "Widths", tab.ColWidths);
                 content.AddComponentParameter(4, "Run", (Func<Action, Task>)RunForm);
                 content.AddComponentParameter(5, "Lookup", EventCallback.Factory.Create<SelectionListLookup>(this, OpenLookup));
                 content.CloseComponent();
