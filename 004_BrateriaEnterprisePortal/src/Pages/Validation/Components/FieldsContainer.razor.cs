@@ -77,6 +77,9 @@ public class FieldsContainer : ComponentBase
 
 	private void BuildTabContent(RenderTreeBuilder builder, ValidationFormTab tab)
 	{
+		// The tab content renders after the tab loop, so the shared list is emptied again here
+		// before this tab's items are checked.
+		FieldsViewModel.StringBuilder.Clear();
 		builder.OpenElement(10, "div");
 		builder.AddAttribute(11, "class", "portal-validation-sections");
 		foreach (var item in tab.Items)
