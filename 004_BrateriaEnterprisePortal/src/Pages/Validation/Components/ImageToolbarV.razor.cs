@@ -65,7 +65,7 @@ public class ImageToolbarV : ComponentBase
         __builder.AddAttribute(3, "class", "iconbutton icongrey iconsmall");
         __builder.AddAttribute(4, "style", "margin-left: 32px;");
         __builder.AddAttribute(5, "title", (string)L["Button_Page_First_ToolTip"]);
-        __builder.AddAttribute(6, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm.PageFirst()));
+        __builder.AddAttribute(6, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm?.PageFirst()));
         __builder.AddMarkupContent(7, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowdoubleleft\"></use></svg>");
         __builder.CloseElement();
 
@@ -75,7 +75,7 @@ public class ImageToolbarV : ComponentBase
         __builder.OpenElement(9, "button");
         __builder.AddAttribute(10, "class", "iconbutton icongrey iconsmall");
         __builder.AddAttribute(11, "title", (string)L["Button_Page_Previous_ToolTip"]);
-        __builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm.PagePrev()));
+        __builder.AddAttribute(12, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm?.PagePrev()));
         __builder.AddMarkupContent(13, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowleft\"></use></svg>");
         __builder.CloseElement();
 
@@ -113,7 +113,7 @@ public class ImageToolbarV : ComponentBase
         __builder.OpenElement(26, "button");
         __builder.AddAttribute(27, "class", "iconbutton icongrey iconsmall");
         __builder.AddAttribute(28, "title", (string)L["Button_Page_Next_ToolTip"]);
-        __builder.AddAttribute(29, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm.PageNext()));
+        __builder.AddAttribute(29, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm?.PageNext()));
         __builder.AddMarkupContent(30, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowright\"></use></svg>");
         __builder.CloseElement();
 
@@ -123,7 +123,7 @@ public class ImageToolbarV : ComponentBase
         __builder.OpenElement(32, "button");
         __builder.AddAttribute(33, "class", "iconbutton icongrey iconsmall");
         __builder.AddAttribute(34, "title", (string)L["Button_Page_Last_ToolTip"]);
-        __builder.AddAttribute(35, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm.PageLast()));
+        __builder.AddAttribute(35, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => ImgVm?.PageLast()));
         __builder.AddMarkupContent(36, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowdoubleright\"></use></svg>");
         __builder.CloseElement();
 
@@ -183,7 +183,7 @@ public class ImageToolbarV : ComponentBase
         __builder.AddAttribute(67, "class", "icon");
         // The click handler is on the svg, not the button, so only a click on the icon itself
         // removes the page. The same holds for the split and move buttons below.
-        __builder.AddAttribute(68, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm.RemovePage()));
+        __builder.AddAttribute(68, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm?.RemovePage()));
         __builder.AddMarkupContent(69, "<use xlink:href=\"#icon-delete\"></use>");
         __builder.CloseElement();
 
@@ -201,7 +201,7 @@ public class ImageToolbarV : ComponentBase
         __builder.AddAttribute(75, "class", "icon");
         // false pairs with the SplitAndKeep tooltip and true with SplitAndClear. The flag is the
         // only difference between the two split buttons.
-        __builder.AddAttribute(76, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm.SplitDocument<TreeDocumentViewModelV>(false)));
+        __builder.AddAttribute(76, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm?.SplitDocument<TreeDocumentViewModelV>(false)));
         __builder.AddMarkupContent(77, "<use xlink:href=\"#icon-splitcopy\"></use>");
         __builder.CloseElement();
 
@@ -215,7 +215,7 @@ public class ImageToolbarV : ComponentBase
 
         __builder.OpenElement(82, "svg");
         __builder.AddAttribute(83, "class", "icon");
-        __builder.AddAttribute(84, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm.SplitDocument<TreeDocumentViewModelV>(true)));
+        __builder.AddAttribute(84, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm?.SplitDocument<TreeDocumentViewModelV>(true)));
         __builder.AddMarkupContent(85, "<use xlink:href=\"#icon-splitclear\"></use>");
         __builder.CloseElement();
 
@@ -231,7 +231,7 @@ public class ImageToolbarV : ComponentBase
         // The icons are rotated 90 degrees. As a result, "movedown" is the glyph for moving to the
         // previous position and "moveup" for the next.
         __builder.AddAttribute(92, "style", "transform: rotate(90deg);");
-        __builder.AddAttribute(93, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm.MovePagePrev()));
+        __builder.AddAttribute(93, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm?.MovePagePrev()));
         __builder.AddMarkupContent(94, "<use xlink:href=\"#icon-movedown\"></use>");
         __builder.CloseElement();
 
@@ -246,7 +246,7 @@ public class ImageToolbarV : ComponentBase
         __builder.OpenElement(99, "svg");
         __builder.AddAttribute(100, "class", "icon");
         __builder.AddAttribute(101, "style", "transform: rotate(90deg);");
-        __builder.AddAttribute(102, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm.MovePageNext()));
+        __builder.AddAttribute(102, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PagesVm?.MovePageNext()));
         __builder.AddMarkupContent(103, "<use xlink:href=\"#icon-moveup\"></use>");
         __builder.CloseElement();
 
