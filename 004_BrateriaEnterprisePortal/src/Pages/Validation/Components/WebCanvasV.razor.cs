@@ -145,7 +145,7 @@ namespace Brateria.Enterprise.Portal.Pages.Validation.Components
                         }
                     }
                     var result = Dlg.ExecuteLookup(searchFields);
-                    this.Rows.Clear();
+                    List<Row> newRows = new();
                     foreach (Common.Structures.ResultRow row in result)
                     {
                         Row aRow = new();
@@ -155,13 +155,21 @@ namespace Brateria.Enterprise.Portal.Pages.Validation.Components
                             // result row needs at most 25 values, one per Field slot.
                             aRow.GetType().GetProperty("Field" + resultIndex)!.SetValue(aRow, row.Results[resultIndex]);
                         }
-                        this.Rows.Add(aRow);
+                        newRows.Add(aRow);
                     }
+                    await InvokeAsync(() =>
+                    {
+                        this.Rows.Clear();
+                        foreach (Row newRow in newRows)
+                        {
+                            this.Rows.Add(newRow);
+                        }
+                    });
                 }
                 catch (Exception exc)
                 {
                     // On failure the error is logged and shown to the user. The render below still
-                    // runs, so the grid reflects any rows already cleared.
+                    // runs, and the rows are left as they were.
                     Log.Error(exc, "Error performing lookup");
                     ViewModel.SendError(ViewModel.GetTranslation("Message_Error_Lookup"));
                 }

@@ -173,7 +173,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
                     var lookupResults = Dlg.ExecuteLookup(dict);
                     // Cleared only after ExecuteLookup returns, so if the lookup throws, the
                     // previous results stay on screen. Errors are logged and not rethrown.
-                    Rows.Clear();
+                    var newRows = new List<Row>();
 
                     // Map results to row objects
                     foreach (var row in lookupResults)
@@ -185,8 +185,16 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
                             newrow.GetType().GetProperty("Field" + i).SetValue(newrow, row.Results[i]);
                         }
 
-                        Rows.Add(newrow);
+                        newRows.Add(newrow);
                     }
+                    await InvokeAsync(() =>
+                    {
+                        Rows.Clear();
+                        foreach (var newrow in newRows)
+                        {
+                            Rows.Add(newrow);
+                        }
+                    });
                 }
                 catch (Exception ex)
                 {
