@@ -242,13 +242,13 @@ namespace Brateria.Enterprise.Portal.Pages.ZoneSelection.Components
                 try
                 {
                     await JSRuntime.InvokeVoidAsync("positionPageCommentBubble");
-                    if (!ViewModel.PageCommentDialogVm.IsReadOnly && !isBubbleEditorActive)
+                    if (ViewModel?.PageCommentDialogVm?.IsReadOnly == false && !isBubbleEditorActive)
                     {
                         await JSRuntime.InvokeVoidAsync("focusInputFromBlazor", "#pagecommentbubbletext");
                     }
                     // Set after the focus call so the next render skips it. A read-only bubble
                     // clears it, so a later switch to edit mode focuses again.
-                    isBubbleEditorActive = !ViewModel.PageCommentDialogVm.IsReadOnly;
+                    isBubbleEditorActive = ViewModel?.PageCommentDialogVm?.IsReadOnly == false;
                 }
                 catch (JSDisconnectedException)
                 {
