@@ -197,8 +197,8 @@ public class ZoneSelectionBatchModel(): CompBase<ZoneSelectionBatch>
 
     /// <summary>
     /// JS interop is only available after rendering. The first render therefore loads claims and
-    /// the batch and sets up the canvas. Any exception in here is swallowed by the empty catch,
-    /// which leaves the page unloaded.
+    /// the batch and sets up the canvas. Any exception in here is logged and reported to the user,
+    /// and leaves the page unloaded.
     /// </summary>
     protected override async Task OnAfterRenderAsync(bool firstRender)
     {
@@ -371,7 +371,7 @@ public class ZoneSelectionBatchModel(): CompBase<ZoneSelectionBatch>
                     case AfterRenderActions.None:
                         break;
                     default:
-                        // An unknown action throws, and the empty catch swallows it. In that case
+                        // An unknown action throws, and the catch logs and reports it. In that case
                         // renderCanvas is skipped for this render.
                         throw new ArgumentOutOfRangeException();
                 }
@@ -380,8 +380,10 @@ public class ZoneSelectionBatchModel(): CompBase<ZoneSelectionBatch>
                 await JSRuntime.InvokeVoidAsync("renderCanvas", null);
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            LogError(ex, "Error loading batch page");
+            SendError("Message_Error_View_Update");
         }
     }
 
