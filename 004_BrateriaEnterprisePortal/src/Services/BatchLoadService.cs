@@ -559,9 +559,8 @@ namespace Brateria.Enterprise.Portal.Services
                     // attached. If the second save fails, the process stays without that step.
                     await context.SaveChangesAsync();
 
-                    // This points the document process at the original process, not at the new
-                    // one.
-                    orgDocProcess.EntityProcess = orgProcess;
+                    // This points the document process at the new process.
+                    orgDocProcess.EntityProcess = newProcess;
 
                     // Add ProcessStep that this is already uploaded:
                     newProcess.ProcessSteps.Add(new ProcessStep()
