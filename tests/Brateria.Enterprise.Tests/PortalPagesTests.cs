@@ -130,6 +130,33 @@ public class PortalPagesTests
     }
 
     [Fact]
+    public async Task TheOverviewLeavesOutAFinishedDossierManagerBatchForAUserWithoutItsClaim()
+    {
+        var connection = TestDatabase.NewConnectionString("overview");
+        var user = new SecurityUser { UserName = "clerk", UserExtId = "clerk", TenantId = Guid.Empty.ToString() };
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var project = new Projects { ProjectGuid = Guid.NewGuid(), Name = "Sample", Path = "/srv/brateria", IsActive = true };
+            var account = new Accounts { Name = "Invoices in", Project = project, IsActive = true };
+            var workflow = new Workflows { ObjectGuid = Guid.NewGuid(), Name = "Invoices", Project = project, IsActive = true };
+            var service = new Services(ServiceTypes.Process) { ServerGuid = Guid.NewGuid(), HostName = "host", ServiceIndex = 1 };
+            var plain = Stats(1, project, account, service, 2, DateTime.Today);
+            var dossier = Stats(2, project, account, service, 3, DateTime.Today);
+            plain.Workflow = dossier.Workflow = workflow;
+            dossier.IsDossierManagerProcess = true;
+            db.StatsProcesses.AddRange(plain, dossier);
+            db.SecurityUsers.Add(user);
+            db.SaveChanges();
+        }
+        using var services = PortalServices(connection);
+
+        // Every right of AllRights stops below A_ViewOverviewDm (103), which needs its own number.
+        var overview = await services.GetRequiredService<IProcessQueryService>().GetUserProcessOverview(AllRights(user), [], null, 1, 10);
+
+        Assert.Equal([1], overview.Items.Select(i => i.ProcessId));
+    }
+
+    [Fact]
     public async Task AnInventoryQueryOfThePageListsTheScannedFilesAndItsCsvExportHoldsThem()
     {
         var (folder, database) = InventoryScanTests.NewInventory();
