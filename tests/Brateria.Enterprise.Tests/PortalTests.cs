@@ -129,6 +129,27 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task AnExternalSystemRefusedForALackingTenantListIsNotStoredSoItCanBeCreatedAgainWithItsTenant()
+    {
+        using var services = PortalServices(_connection);
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            db.Database.EnsureCreated();
+            db.Add(new Tenants { TenantId = "tenant", Name = "Default", IsActive = true });
+            db.SaveChanges();
+        }
+        var security = services.GetRequiredService<SecurityService>();
+
+        // As the external systems page creates a row (AdminExternalSystems.CreateHandler), once without a tenant list.
+        Assert.False((await security.CreateExternalSystemAsync(new ExternalSystems { Name = "Erp", ClientSecret = "secret" }, null)).Succeeded);
+        var again = await security.CreateExternalSystemAsync(new ExternalSystems { Name = "Erp", ClientSecret = "secret" }, ["Default"]);
+
+        Assert.True(again.Succeeded, string.Join("; ", again.Errors.Select(e => e.Description)));
+        using var check = new SqlDbContext { ConnString = _connection };
+        Assert.Equal("Default", check.ExternalSystems.Include(e => e.ExternalSystemTenants).ThenInclude(t => t.Tenant).Single().ExternalSystemTenants.Single().Tenant.Name);
+    }
+
+    [Fact]
     public async Task AServiceStartOnTheServicesPageSetsThePendingFlagThatTheMonitorCarriesOut()
     {
         using var services = PortalServices(_connection);

@@ -110,6 +110,11 @@ namespace Brateria.Enterprise.Portal.Services
                         externalSystem.ClientSecret = HashHelper.BytesToString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(externalSystem.ClientSecret)));
                     }
 
+                    if (newTenants == null)
+                    {
+                        throw new Exception("Tenant no longer exists");
+                    }
+
                     context.ExternalSystems.Add(externalSystem);
                     // The system is committed here, on its own, before any tenant links are added.
                     await context.SaveChangesAsync();
@@ -118,6 +123,7 @@ namespace Brateria.Enterprise.Portal.Services
                     {
                         // Names with no matching tenant are skipped silently.
                         var tenants = context.Tenants.Where(p => newTenants.Contains(p.Name));
+                        externalSystem.ExternalSystemTenants ??= new List<ExternalSystemTenants>();
                         foreach (var tenant in tenants)
                         {
                             externalSystem.ExternalSystemTenants.Add(new ExternalSystemTenants()
@@ -130,8 +136,8 @@ namespace Brateria.Enterprise.Portal.Services
                     }
                     else
                     {
-                        // A null tenant list is reported as a failure even though the system was
-                        // already saved above.
+                        // A null tenant list is reported as a failure; it is rejected before the
+                        // system is saved.
                         throw new Exception("Tenant no longer exists");
                     }
                     await context.SaveChangesAsync();
