@@ -129,6 +129,28 @@ public class PortalTests
     }
 
     [Fact]
+    public async Task ARoleStillHeldByAUserIsNotDeletedAndTheRefusalNamesTheUser()
+    {
+        using var services = PortalServices(_connection);
+        int roleId;
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            db.Database.EnsureCreated();
+            var role = new SecurityRole { Name = "Clerks", NormalizedName = "CLERKS", RoleType = RoleTypes.Security };
+            var anna = new SecurityUser { UserName = "anna", UserExtId = "anna", Email = "anna@example.org", TenantId = Guid.Empty.ToString() };
+            db.Add(new SecurityUserRole { User = anna, Role = role });
+            db.SaveChanges();
+            roleId = role.Id;
+        }
+
+        // As the roles page deletes a row (AdminRolesModel.DeleteHandler).
+        var refused = await services.GetRequiredService<SecurityService>().DeleteRoleAsync(roleId);
+
+        Assert.False(refused.Succeeded);
+        Assert.Equal("Role is attached to users 'anna@example.org' and cannot be removed.", Assert.Single(refused.Errors).Description);
+    }
+
+    [Fact]
     public async Task AnExternalSystemRefusedForALackingTenantListIsNotStoredSoItCanBeCreatedAgainWithItsTenant()
     {
         using var services = PortalServices(_connection);

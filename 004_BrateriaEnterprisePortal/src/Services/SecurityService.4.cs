@@ -118,8 +118,8 @@ public partial class SecurityService
             var securityRole = await context
                 .SecurityRoles
                 .Include(p => p.Tenant)
-                .Include(p => p.UserRoles)
-                .Include( p => p.GroupRoles)
+                .Include(p => p.UserRoles).ThenInclude(ur => ur.User)
+                .Include( p => p.GroupRoles).ThenInclude(gr => gr.Group)
                 .FirstOrDefaultAsync(p => p.Id == roleId);
 
             if (securityRole != null)
