@@ -57,7 +57,7 @@ public partial class SecurityService
             if (dbTenant is not null && tenantIntId.HasValue)
             {
                 dbTenant.Name = cg.TenantName?.Trim() ?? "";
-                dbTenant.Id = tenantIntId.Value;
+                dbGroup.TenantId = tenantIntId.Value;
             }
 
             // 3. Replace roles
