@@ -27,7 +27,7 @@ public sealed class SelectionListFolderService(SelectionListAccessService access
         // The total covers all matching folders before paging.
         int total = await query.CountAsync(ct);
         // Id breaks ties between equal paths so paging order stays stable.
-        var folders = await query.OrderBy(x => x.RelativePath).ThenBy(x => x.Id).Skip(page).Take(size)
+        var folders = await query.OrderBy(x => x.RelativePath).ThenBy(x => x.Id).Skip(page * size).Take(size)
             .Select(x => new { x.Id, x.RelativePath, x.Source, Ready = pending.Count(d => d.Document_Folder_Id == x.Id) }).ToListAsync(ct);
         long[] ids = folders.Select(x => x.Id).ToArray();
         var counts = await db.Documents.AsNoTracking().Where(x => ids.Contains(x.Document_Folder_Id!.Value) && x.Sync_Status != DocumentState.Deleted).GroupBy(x => new { Id = x.Document_Folder_Id!.Value, x.Sync_Status }).Select(x => new { x.Key.Id, State = x.Key.Sync_Status, Count = x.Count() }).ToListAsync(ct);
