@@ -235,6 +235,9 @@ public sealed class SelectionListForm
                     }
                     else
                     {
+                        // A failure already set by a shared rule from an earlier field stands.
+                        if (result!.Alternatives.Any(a => a.IsValidationRuleValid == false))
+                            break;
                         // Cleared again so this rule does not inherit the previous rule's outcome.
                         foreach (var alternative in result!.Alternatives)
                             alternative.IsValidationRuleValid = null;
