@@ -92,8 +92,7 @@ namespace Brateria.Enterprise.Portal.Services
                 // Create a new entry in the archive
                 var newEntry = new ZipEntry(fileName)
                 {
-                    DateTime = File.GetLastWriteTime(path),
-                    Size = fs.Length
+                    DateTime = File.GetLastWriteTime(path)
                 };
                 zipStream.PutNextEntry(newEntry);
 
@@ -125,8 +124,12 @@ namespace Brateria.Enterprise.Portal.Services
                         zipStream.UseZip64 = UseZip64.Dynamic;
                         zipStream.SetLevel(9);  // Maximum compression (0-9)
 
-                        // The remaining source bytes continue under the same entry in the next
-                        // numbered file.
+                        // The remaining source bytes continue under a new entry with the same name
+                        // in the next numbered file.
+                        newEntry = new ZipEntry(fileName)
+                        {
+                            DateTime = File.GetLastWriteTime(path)
+                        };
                         zipStream.PutNextEntry(newEntry);
                     }
                 }
@@ -173,8 +176,7 @@ namespace Brateria.Enterprise.Portal.Services
                 // Create a new entry in the archive
                 var newEntry = new ZipEntry(fileName)
                 {
-                    DateTime = File.GetLastWriteTime(path),
-                    Size = fs.Length
+                    DateTime = File.GetLastWriteTime(path)
                 };
                 zipStream.PutNextEntry(newEntry);
 
@@ -206,6 +208,10 @@ namespace Brateria.Enterprise.Portal.Services
                         zipStream.UseZip64 = UseZip64.Dynamic;
                         zipStream.SetLevel(9);  // Maximum compression (0-9)
 
+                        newEntry = new ZipEntry(fileName)
+                        {
+                            DateTime = File.GetLastWriteTime(path)
+                        };
                         zipStream.PutNextEntry(newEntry);
                     }
                 }
