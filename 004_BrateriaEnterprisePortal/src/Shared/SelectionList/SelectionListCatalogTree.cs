@@ -93,7 +93,7 @@ public class SelectionListCatalogTree : ComponentBase
             _expanded.Clear();
             _searchCollapsed.Clear();
             _search = "";
-            _nodes = BuildNodes();
+            _nodes = Catalog is null ? [] : BuildNodes();
             RefreshSearch();
         }
 
@@ -103,7 +103,7 @@ public class SelectionListCatalogTree : ComponentBase
         if (Visible && (!_wasVisible || catalogChanged))
         {
             Search = "";
-            SelectionListProcess? current = Catalog.Processes.SingleOrDefault(p => p.ProcessKey == ClassKey);
+            SelectionListProcess? current = Catalog?.Processes.SingleOrDefault(p => p.ProcessKey == ClassKey);
             if (current is not null)
             {
                 _expanded.Add(new(current.SelectionListId));
