@@ -279,7 +279,7 @@ namespace Brateria.Enterprise.Scripting.Objects
                 if (!ColumnHeaders.Any(p => p.BindingName.Equals(searches.ElementAt(i).Key)))
                     throw new Exception("Invalid column name: " + searches.ElementAt(i).Key);
 
-                sql = sql + " " + searches.ElementAt(i).Key + " LIKE @" + searches.ElementAt(i).Key;
+                sql = sql + " " + searches.ElementAt(i).Key + " LIKE ?";
             }
 
             // then execute the SQL statement
