@@ -284,7 +284,7 @@ namespace Brateria.Enterprise.Scripting.Objects
 
         public IReadOnlyCollection<SCImportField> ImportBatchFields => DocProcess.ImportBatchFields.Select(p => new SCImportField { Field = p }).ToList().AsReadOnly();
 
-        public IReadOnlyCollection<SCExtractionResult> ExtractionResults => DocProcess.ExtractionResults.Results.Select(p => new SCExtractionResult { ExtractionResult = p }).ToList().AsReadOnly();
+        public IReadOnlyCollection<SCExtractionResult> ExtractionResults => ((DocProcess.ExtractionResults == null) ? new List<IExtractionResult>() : DocProcess.ExtractionResults.Results).Select(p => new SCExtractionResult { ExtractionResult = p }).ToList().AsReadOnly();
         public SCDocument DuplicateDocument(SCDocument document)
         {
             var newDocType = ObjectCopier.Clone(document.Document);
