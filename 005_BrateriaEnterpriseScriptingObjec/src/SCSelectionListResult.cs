@@ -113,8 +113,8 @@ public sealed class SCSelectionListResult
         // SetMainProcess moves the key to the top and drops the status to Review. AutoMatch must
         // be set afterwards, so the accepted fields are copied from that top slot. An empty key
         // withdraws acceptance but leaves the ranking unchanged.
-        if (!string.IsNullOrEmpty(key)) SetMainProcess(key);
-        SetDecisionStatus(string.IsNullOrEmpty(key) ? (SuggestedProcessKey is null ? "Unmatched" : "Review") : "AutoMatch");
+        if (!string.IsNullOrWhiteSpace(key)) SetMainProcess(key);
+        SetDecisionStatus(string.IsNullOrWhiteSpace(key) ? (SuggestedProcessKey is null ? "Unmatched" : "Review") : "AutoMatch");
     }
     private void SetDecisionStatus(string status)
     {
