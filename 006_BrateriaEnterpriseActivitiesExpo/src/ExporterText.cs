@@ -133,25 +133,25 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
                 //A field can contain alternative values separated by '|'.
                 //Assure that every field with alternatives has the same
                 //amount of alternatives.
-                var cnt = 1;
+                var cnt = -1;
                 foreach (var fieldLink in page.DocumentContentType.FieldLinks)
                 {
                     // This counts '|' characters, which is one less than the number of
                     // alternatives: "a|b|c" gives 2.
                     var values = fieldLink.Value != null ? fieldLink.Value.Count(f => f == '|') : 0;
-                    if (cnt == 1 && values > 1)
+                    if (cnt == -1 && values > 0)
                     {
                         cnt = values;
                     }
-                    // Only fields with more than one '|' are compared with the first such count.
-                    // Values with fewer are not checked.
-                    if (cnt > 1 && values != cnt && values > 1)
+                    // Only fields with at least one '|' are compared with the first such count.
+                    // Values without '|' are not checked.
+                    if (cnt > 0 && values != cnt && values > 0)
                     {
                         throw new Exception("Field '" + fieldLink.Name + "' contains an invalid amount of alternatives and cannot be exported using TableSeparation");
                     }
                 }
-                // If no field has more than one '|', cnt becomes 0, so exactly one row is written.
-                if (cnt == 1) cnt = 0;
+                // If no field has a '|', cnt becomes 0, so exactly one row is written.
+                if (cnt == -1) cnt = 0;
 
                 // The bound is inclusive because cnt pipes mean cnt + 1 alternatives: "a|b|c"
                 // yields rows 0, 1 and 2.
@@ -208,7 +208,7 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
 
                     if (typeSettings.IsAddDoubleQuotes)
                     {
-                        sb.AppendFormat("\"{0}\"", fieldLink.Value.Replace("\"", "\"\""));
+                        sb.AppendFormat("\"{0}\"", (fieldLink.Value ?? "").Replace("\"", "\"\""));
                     }
                     else
                     {
@@ -250,7 +250,7 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
                     if (System.IO.File.Exists(page.ExportFileName))
                     {
 
-                        using (var writer = System.IO.File.AppendText(page.ExportFileName))
+                        using (var writer = new System.IO.StreamWriter(page.ExportFileName, true, encoding))
                         {
                             writer.WriteLine(sb.ToString().Trim());
                         }
@@ -270,7 +270,7 @@ public class ExporterText(IProgress<ProgressMessage> progress, int processId, Ca
                         if (settings.IsOverwrite)
                         {
                             System.IO.File.Delete(page.ExportFileName);
-                            using var writer = System.IO.File.AppendText(page.ExportFileName);
+                            using var writer = new System.IO.StreamWriter(System.IO.File.Open(page.ExportFileName, System.IO.FileMode.Create), encoding);
                             writer.WriteLine(sb.ToString());
                         }
                         else

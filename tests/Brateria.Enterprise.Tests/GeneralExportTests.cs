@@ -84,6 +84,21 @@ public class GeneralExportTests
         Assert.Equal($"scan.pdf,a{nl}scan.pdf,b{nl}scan.pdf,c{nl}{nl}", File.ReadAllText(Path.Combine(folder, "out", "rows.csv")));
     }
 
+    [Fact]
+    public void TableSeparationWritesBothRowsOfFieldsWithTwoAlternatives()
+    {
+        var folder = TestPdf.NewFolder();
+        var batch = NewBatch(folder, "scan.pdf");
+        var settings = new ExportSettings { ExportFolder = Path.Combine(folder, "out"), ExportFileName = "rows" };
+        ((ExportTypeSettingsText)settings.ExportTypeSettings).IsTableSeparation = true;
+        settings.DocumentContentType.FieldLinks.AddRange([new FieldLink("Amount", "10|20"), new FieldLink("Vat", "2|4")]);
+
+        new GeneralExporter(new Progress<ProgressMessage>(), batch.ProcessId, CancellationToken.None).Execute(batch, settings, new FieldPopulator());
+
+        var nl = Environment.NewLine;
+        Assert.Equal($"10,2{nl}20,4{nl}{nl}", File.ReadAllText(Path.Combine(folder, "out", "rows.csv")));
+    }
+
     /// <summary>A batch of one-page PDFs that share one assigned document type, as the importer leaves them.</summary>
     internal static BaseDocumentProcess NewBatch(string folder, params string[] names)
     {
