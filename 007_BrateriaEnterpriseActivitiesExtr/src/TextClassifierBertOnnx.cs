@@ -181,6 +181,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
 
             lock (_inferenceLock)
             {
+                ObjectDisposedException.ThrowIf(_disposed, this);
                 try
                 {
                 // Every document gets a list up front, so a blank text, or one that yields no
@@ -769,6 +770,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
                 // instance is marked disposed even when disposal fails.
                 lock (_inferenceLock)
                 {
+                    _disposed = true;
                     _session?.Dispose();
                     (_tokenizer as IDisposable)?.Dispose();
                 }
