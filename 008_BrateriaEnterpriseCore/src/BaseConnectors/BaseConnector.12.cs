@@ -293,6 +293,7 @@ public abstract partial class BaseConnector : IDisposable
                                             // into subfolder "contentCount" by
                                             // SaveMessageFileEmbedded.
                                             a.Save(mStream);
+                                            mStream.Position = 0;
 
                                             var mailMessageEmbd = MailMessage.Load(mStream);
                                             var fileNameMessage = SaveMessageFileEmbedded(mailMessageEmbd, docProcess,
@@ -320,6 +321,7 @@ public abstract partial class BaseConnector : IDisposable
                                             //*** Retrieve directory for attachments
                                             var dirMessage = Path.Combine(directory, (contentCount).ToString());
                                             a.Save(mStream);
+                                            mStream.Position = 0;
 
                                             var mailMessageEmbd = MailMessage.Load(mStream);
                                             var fileNameMessage = SaveMessageFileEmbedded(mailMessageEmbd, docProcess,
@@ -777,7 +779,7 @@ public abstract partial class BaseConnector : IDisposable
                 {
                     // The extension is replaced, so the stored file's own ".001" no longer picks
                     // the branch in the switch below.
-                    ext = "7z";
+                    ext = ".7z";
                     Path.GetFileNameWithoutExtension(doc.OriginalFileName);
                     var doccPath = doc.Media[0].FileName;
                     // The base path drops the last four characters, so a stored "C:\s\a.7z.001"
@@ -791,7 +793,7 @@ public abstract partial class BaseConnector : IDisposable
                     var multiCounter = 0;
                     foreach (var filePath in allFiles)
                     {
-                        var fileExt = Path.GetExtension(filePath).Substring(1); // Verwijder de "." aan het begin
+                        var fileExt = Path.GetExtension(filePath).TrimStart('.'); // Verwijder de "." aan het begin
 
                         // Controleer of het bestand een geldige extensie heeft (001, 002, etc.)
                         if (fileExt.Length == 3 && int.TryParse(fileExt, out multiCounter) && multiCounter > 1)
