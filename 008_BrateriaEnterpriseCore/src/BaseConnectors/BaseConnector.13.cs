@@ -127,10 +127,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         if (selectedWorkflow.WorkflowType == Brateria.Enterprise.Common.Interfaces.WorkflowType.Routing)
                             continue;
 
-                        // For any workflow type other than Routing, the first failed document ends
-                        // this method here. No tags are set and the workflow is neither started
-                        // nor stored.
-                        return;
+                        // For any workflow type other than Routing, processing also continues with
+                        // the next document.
+                        continue;
                     }
                     //else regular exception handling
                     else
