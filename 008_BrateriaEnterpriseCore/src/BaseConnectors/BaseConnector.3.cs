@@ -562,6 +562,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                         {
                             Progress.Report(new ProgressMessage(ex.Message, ex, docProcess, false));
                             Progress.Report(new ProgressMessage("Suspending batch in error state", docProcess.ProcessId));
+                            ct.Cancel(); // Cancel before LogEndProcessStep to avoid race with timeout task
+                            TimeoutNotificationTimer?.Stop();
                             ReportDataHandler.LogEndProcessStep(null, _imp.BaseSettings.DataBaseSettings, docProcess, ActivityStates.Error, ActivityStates.Error, ex.Message);
                             UpdateDossierManagerState(docProcess, docProcess.Attachments.First(), ActivityStates.Error, ex.Message);
 
