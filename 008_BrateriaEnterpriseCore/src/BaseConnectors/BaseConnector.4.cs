@@ -575,9 +575,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
                     processId = docProcess.EntityProcess.Id;
                 }
 
-                // Sending also depends on SendAlertMailOnInitialError. With it off, only the catch
+                // Sending also depends on SendAlertMailOnActivityTimeout. With it off, only the catch
                 // below can report anything.
-                if (mainErrorHandlingSettings.SendAlertMailOnInitialError)
+                if (mainErrorHandlingSettings.SendAlertMailOnActivityTimeout)
                 {
                     Progress.Report(new ProgressMessage(
                         message: "Sending activity timeout alert mail to " + mainErrorHandlingSettings.OutgoingMailErrorTo,
