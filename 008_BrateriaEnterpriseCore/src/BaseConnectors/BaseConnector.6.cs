@@ -364,7 +364,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     return false;
                 }
 
-                if (iProps.ActivitySettings is IWorkflow selWorkFlow)
+                if (iProps?.ActivitySettings is IWorkflow selWorkFlow)
                 {
                     // Each empty tag template gives an empty string rather than a converted value.
                     docProcess.ProcessTag1 = !string.IsNullOrWhiteSpace(((IWorkflow) iProps.ActivitySettings).ProcessTag1)
