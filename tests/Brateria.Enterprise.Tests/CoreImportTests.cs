@@ -305,6 +305,26 @@ public partial class CoreImportTests : IDisposable
         Assert.Contains($"<b>File:</b> {broken}", mail.HtmlBody);
     }
 
+    [Fact]
+    public void ATriggerXmlFileOfAFileSystemAccountBringsTheDocumentItListsThroughTheWorkflow()
+    {
+        TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        File.WriteAllText(Path.Combine(In, "batch.xml"), "<BrateriaImport ProcessId=\"\"><Batch><Documents><Document><Files>" +
+            $"<File ImportFileName=\"{Path.Combine(In, "invoice-a.pdf")}\" /></Files></Document></Documents></Batch></BrateriaImport>");
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        // The sample's account with an XML trigger (its defaults: every .xml file of the import folder is a trigger).
+        var account = Assert.Single(CoreSettings.AccountList);
+        account.TriggerType = TriggerTypes.TriggerXml;
+
+        var connector = new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None);
+        var processed = connector.Import(account, true, "", new List<ImportedObject>());
+
+        Assert.True(processed == 1, string.Join("\n", messages));
+        Assert.Equal(new[] { "2024-0001.xml" }, Directory.GetFiles(Out).Select(Path.GetFileName));
+    }
+
     /// <summary>A file of this machine as the browser hands it to the upload page.</summary>
     private sealed class LocalFile(string path) : Microsoft.AspNetCore.Components.Forms.IBrowserFile
     {

@@ -277,7 +277,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                     process.CurrentFile = triggerFile;
 
                     int ctrDownload = 0;
-                    List<WorkflowDocument> children = ParseTriggerXml(triggerFile.FullName,
+                    List<WorkflowDocument> children = ParseTriggerXml(activeTriggerFile,
                         account.Trigger as TriggerFileXml, process.ImportBatchFields);
 
                     // Called a second time in live mode, after the claim block's call above.
