@@ -192,6 +192,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 {
                     IndexInMessageCollection = indexInCollection,
                     AccountSettings = account,
+                    Info = importInfo,
                     ImportBatchFields = batch.ImportFields
                         .Select(p => new ImportField(p.Name, p.Value))
                         .ToList()
@@ -336,7 +337,10 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             {
                 Progress.Report(new ProgressMessage("Rule matching was cancelled."));
                 docProcess.CurrentFileGroup = filesToProcess;
-                RollBackProcess(docProcess, true);
+                if (!IsTest)
+                {
+                    RollBackProcess(docProcess, true);
+                }
                 return false;
             }
             catch (AggregateException ex)
@@ -344,7 +348,10 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             {
                 Progress.Report(new ProgressMessage("Rule matching was cancelled."));
                 docProcess.CurrentFileGroup = filesToProcess;
-                RollBackProcess(docProcess, true);
+                if (!IsTest)
+                {
+                    RollBackProcess(docProcess, true);
+                }
                 return false;
             }
             catch (Exception ex)
