@@ -294,7 +294,7 @@ public abstract partial class BaseConnector : IDisposable
                     }
                     catch (Exception)
                     {
-                        if (!Directory.Exists(fi.FullName))
+                        if (!File.Exists(fi.FullName))
                         {
                             Progress.Report(new ProgressMessage("File no longer exists and will be ignored (2): " + Path.GetFileNameWithoutExtension(fi.FullName), 0, ProgressTypes.Warning));
                             return false;
