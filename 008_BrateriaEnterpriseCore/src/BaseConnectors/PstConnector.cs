@@ -1041,8 +1041,8 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         }
 
         /// <summary>
-        /// The read flag is applied by deleting the source item and adding back a copy with the
-        /// flag set. Nothing is written when the flag is already set.
+        /// The read flag is applied by adding a copy with the flag set and then deleting the
+        /// source item. Nothing is written when the flag is already set.
         /// </summary>
         private void MarkMessageAsRead(IPstFolderInfo srcFolder, IPstMessageInfo msgInfo)
         {
@@ -1052,9 +1052,9 @@ namespace Brateria.Enterprise.Core.BaseConnectors
             if (!IsMessageRead(mapi))
             {
                 //// Only delete and set read flag if message is not already set as read to limit I/O
-                srcFolder.DeleteChildItem(msgInfo.EntryId);
                 mapi.SetMessageFlags(mapi.Flags | Aspose.Email.Mapi.MapiMessageFlags.MSGFLAG_READ);
                 srcFolder.AddMessage(mapi);
+                srcFolder.DeleteChildItem(msgInfo.EntryId);
             }
         }
 
@@ -1087,6 +1087,10 @@ namespace Brateria.Enterprise.Core.BaseConnectors
         {
             string[] folders = folderPath.Split('/');
             IPstFolderInfo currEntry = _client!.RootFolder;
+            if (folderPath.Equals(currEntry.DisplayName) && !currEntry.GetSubFolders().Any(p => p.DisplayName.Replace("/", "§§§").Equals(folderPath)))
+            {
+                return currEntry;
+            }
             for (int i = 0; i < folders.Length; i++)
             {
                 // A '/' inside a display name is stored as "§§§" so that '/' can separate path
