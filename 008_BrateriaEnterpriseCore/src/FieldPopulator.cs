@@ -381,6 +381,7 @@ namespace Brateria.Enterprise.Core
                     if (param.Length == 2)
                     {
                         splitChar = ",";
+                        param = new string[] { param[0], splitChar, param[1] };
                     }
 
                     var a = value.Split(new string[] { splitChar }, StringSplitOptions.RemoveEmptyEntries);
@@ -388,7 +389,9 @@ namespace Brateria.Enterprise.Core
                     // The third argument is a one-based part number, or "N" for the last part.
                     // Empty parts are dropped, and a number past the end also gives the last part.
                     // Example: "a;b;c" split on ";" with 2 gives "b", with 5 gives "c".
-                    if (param[2].Trim().ToUpper().Equals("N")) // Return last part
+                    if (a.Length == 0)
+                        value = "";
+                    else if (param[2].Trim().ToUpper().Equals("N")) // Return last part
                         value = a[a.Length - 1];
                     else if (string.IsNullOrWhiteSpace(value))
                     {
