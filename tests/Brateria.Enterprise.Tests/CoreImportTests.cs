@@ -8,6 +8,7 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Core.BaseConnectors;
 using Brateria.Enterprise.Core.Settings;
+using Brateria.Enterprise.Core.Triggers;
 using Brateria.Enterprise.Portal.Data.Monitor.MainViewModels;
 using Brateria.Enterprise.Portal.Pages;
 using Brateria.Enterprise.Portal.Services;
@@ -424,6 +425,44 @@ public partial class CoreImportTests : IDisposable
             Assert.Equal("invoice-a.pdf", info.FileName);
             Assert.True(info.MatchedContainer?.Name == "Invoices", string.Join("\n", messages));
             Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
+        }
+        finally
+        {
+            Global.ExecutingAssembly = executing;
+        }
+    }
+
+    /// <summary>
+    /// The designer's account test (as above) of the sample account with each folder of its import folder as one batch (and
+    /// no quiet time): a folder that holds a subfolder is listed with its files.
+    /// </summary>
+    [Fact]
+    public void TheDesignersAccountTestListsAFolderThatHoldsASubfolderWithItsFiles()
+    {
+        Directory.CreateDirectory(Path.Combine(In, "batch-1", "notes"));
+        TestPdf.Write(Path.Combine(In, "batch-1", "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+        Directory.CreateDirectory(ProjectFolder);
+        var projectFile = Path.Combine(ProjectFolder, "Sample.ocf");
+        File.WriteAllText(projectFile, File.ReadAllText(SampleProject).Replace(SampleRoot, _root));
+        var executing = Global.ExecutingAssembly;
+        Global.ExecutingAssembly = ExecutingAssembly.Designer;
+        try
+        {
+            new CoreSettings().LoadFromXml(projectFile);
+            var importer = (Importer)RuntimeHelpers.GetUninitializedObject(typeof(Importer));
+            SetField(importer, "_pop", new FieldPopulator());
+            var reported = new List<object>();
+            var messages = new List<string>();
+            var account = ObjectCopier.Clone(Assert.Single(CoreSettings.AccountList));
+            account.StructureType = StructureTypes.FolderAsObject;
+            ((TriggerDateModified)account.Trigger).MinSecondsLastModified = 0;
+            new FileSystemConnector(importer, true, new Messages(messages, reported), CancellationToken.None)
+                .Import(account, true, Path.Combine(_root, "Work"), new List<ImportedObject>());
+
+            var info = Assert.Single(reported.OfType<ImportInfo>());
+            Assert.Equal("batch-1", info.FolderName);
+            Assert.True(info.Children.Count == 1, string.Join("\n", messages));
+            Assert.Equal(Path.Combine(In, "batch-1", "invoice-a.pdf"), info.Children[0].OriginalFileName);
         }
         finally
         {

@@ -46,7 +46,7 @@ public class FileSystemHandler: BaseHandler
                             !p.Extension.Equals(".err") && 
                             !p.Extension.Equals(".erp") && 
                             !p.Extension.Equals(".bsy") &&
-                            DateTime.Now.Subtract(p.LastAccessTime).TotalSeconds > trigger.MinSecondsLastModified);
+                            DateTime.Now.Subtract(p.LastWriteTime).TotalSeconds > trigger.MinSecondsLastModified);
         // None orders by name and DateCreated orders oldest first; any other value throws instead
         // of falling back.
         switch (account.ImportSortType)
@@ -236,7 +236,7 @@ public class FileSystemHandler: BaseHandler
                         throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType);
                 }
 
-                foreach (FileInfo f in entries)
+                foreach (var f in entries.OfType<FileInfo>())
                 {
                     if (account.PreventLockedFileCheck == false && IsFileLocked(f.FullName))
                     {
