@@ -468,8 +468,6 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             if (Global.ActiveServiceId <= 0)
                                 Global.ActiveServiceId = helper.GetActiveServiceId(BaseSettings.DataBaseSettings, machineName, fallbackThreadId, ServiceTypes.Process);
 
-                            IsFirstPolling = false;
-
                             ActiveServiceSettings = helper.GetActiveServiceSettings(_baseSettings.DataBaseSettings);
                             // The balancer is rebuilt lazily from the new account mappings at the
                             // next resume.
@@ -532,6 +530,8 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     }
                                 }
                             }
+
+                            IsFirstPolling = false;
                         }
                     }
                     catch (Exception ex)
@@ -1024,11 +1024,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
                         return;
                     }
 
-                    // Sleep between polls
-                    AddBlockMessage($"Next polling starting in {ActiveServiceSettings.PollingInterval} seconds...", 0);
+                    // Sleep between polls. Without service settings (a first-poll setup that
+                    // failed before reading them) the Services default of 60 seconds is used.
+                    AddBlockMessage($"Next polling starting in {ActiveServiceSettings?.PollingInterval ?? 60} seconds...", 0);
                     lock (_monitor)
                     {
-                        System.Threading.Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings.PollingInterval));
+                        System.Threading.Monitor.Wait(_monitor, TimeSpan.FromSeconds(ActiveServiceSettings?.PollingInterval ?? 60));
                         if (_cts.Token.IsCancellationRequested)
                         {
                             AddBlockMessage("Polling aborted...", 0);
@@ -3279,7 +3280,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                 AddMessage("Error notification was already send", processId);
             }
         }
-        else if (CoreSettings.MainErrorHandlingSettings.ErrorNotificationInterval == 0 || !this._notificationTrackingList.Any(p => p.ObjectMainId.Equals(account.Id.ToString()) && p.Message.Equals(e.Message)))
+        else if (CoreSettings.MainErrorHandlingSettings.ErrorNotificationInterval == 0 || !this._notificationTrackingList.Any(p => p.ObjectMainId.Equals(account?.Id.ToString()) && p.Message.Equals(e.Message)))
         {
             if (account != null && e != null)
             {

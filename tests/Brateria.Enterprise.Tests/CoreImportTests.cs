@@ -326,6 +326,23 @@ public partial class CoreImportTests : IDisposable
         Assert.Equal(new[] { "2024-0001.xml" }, Directory.GetFiles(Out).Select(Path.GetFileName));
     }
 
+    [Fact]
+    public void AnErrorMailedWithoutBatchOrAccountAfterABatchErrorMailIsSentAsWell()
+    {
+        ActivateSampleProject();
+        var messages = new List<string>();
+        var importer = ImporterBehindTheLicenceCheck(messages);
+        // Each batch's (or account's) error is mailed at most once in this interval.
+        CoreSettings.MainErrorHandlingSettings.ErrorNotificationInterval = 600;
+        var batch = new BaseDocumentProcess { Info = new ImportInfo(ImportObjectTypes.File) { FileNameFull = Path.Combine(In, "invoice-a.pdf") } };
+        importer.SendGlobalErrorMailOther(new Exception("Conversion failed"), batch, Assert.Single(CoreSettings.AccountList));
+
+        // As the poll reports a failed resume of the pending batches: mailed, without batch or account.
+        importer.AddErrMessage("Error resuming internal pending processes: Resume failed", new Exception("Resume failed"), (BaseDocumentProcess)null, true);
+
+        Assert.Equal(2, messages.Count(m => m.StartsWith("Sending error mail to ")));
+    }
+
     /// <summary>A file of this machine as the browser hands it to the upload page.</summary>
     private sealed class LocalFile(string path) : Microsoft.AspNetCore.Components.Forms.IBrowserFile
     {
