@@ -11,7 +11,7 @@ public class OcrAnalyzer
             return false;
 
         // Matching ignores case and searches the whole OCR text.
-        var regex = new Regex(pattern, RegexOptions.IgnoreCase);
+        var regex = new Regex(isRegex ? pattern : Regex.Escape(pattern), RegexOptions.IgnoreCase);
 
         var match = regex.Match(File.ReadAllText(ocrFile));
 

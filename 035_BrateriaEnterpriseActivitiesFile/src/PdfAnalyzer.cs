@@ -112,8 +112,9 @@ namespace Brateria.Enterprise.Activities.FileConverter
                 if (!string.IsNullOrEmpty(ta.Text))
                 {
                     // The pattern is compiled on every call and matched case-insensitively against
-                    // the text of all pages; an invalid pattern throws ArgumentException.
-                    Regex reg = new Regex(pattern, RegexOptions.IgnoreCase);
+                    // the text of all pages. With isRegex false it is matched as literal text;
+                    // otherwise an invalid pattern throws ArgumentException.
+                    Regex reg = new Regex(isRegex ? pattern : Regex.Escape(pattern), RegexOptions.IgnoreCase);
                     var match = reg.Match(ta.Text);
                     return match.Success;
                 }
