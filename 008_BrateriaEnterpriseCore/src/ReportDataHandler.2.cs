@@ -458,6 +458,10 @@ public partial class ReportDataHandler
             }
 
             extInfoFile = context.ExtInfoFiles.Where(p => p.Filepath.Equals(filePath)).FirstOrDefault();
+            if (extInfoFile == null)
+            {
+                return;
+            }
 
             extInfoFile.MetaAuthor = info.PropAuthor;
             extInfoFile.MetaTitle = info.PropTitle;
