@@ -151,11 +151,15 @@ public partial class ReportDataHandler
                 catch (Exception ex)
                 {
                     // Only exceptions whose message contains "Timeout" are retried, with waits of
-                    // 1, 2, 3, 4 and 5 seconds (15 s in total). Any other error is rethrown at
-                    // once.
+                    // 1, 2, 3 and 4 seconds (10 s in total); the fifth timeout is rethrown. Any
+                    // other error is rethrown at once.
                     if (ex.Message.Contains("Timeout"))
                     {
                         counter++;
+                        if (counter >= 5)
+                        {
+                            throw;
+                        }
                         Thread.Sleep(1000*counter);
                     }
                     else
