@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Core
 						}
 						catch (Exception)
 						{
-							return;
+							throw;
 						}
 					}
 					else
@@ -181,7 +181,7 @@ namespace Brateria.Enterprise.Core
 								{
 									// Account already exist with same guid.
 
-									return;
+									throw;
 								}
 							}
 
@@ -214,10 +214,10 @@ namespace Brateria.Enterprise.Core
 						container.IsActive = false;
 					}
 
-					// Check accounts which are in another project in the database
+					// Look up each enabled account's row in this project; its containers are saved under it
 					foreach (BaseAccountSettings acc in CoreSettings.AccountList.Where(p => p.Enabled))
 					{
-						Accounts account = dbContext.Accounts.Where(p => p.AccountGuid == acc.Id && p.Project.Id != project.Id).Include(p => p.Project).FirstOrDefault();
+						Accounts account = dbContext.Accounts.Where(p => p.AccountGuid == acc.Id && p.Project.Id == project.Id).Include(p => p.Project).FirstOrDefault();
 						foreach (IActivityContainer actContainer in acc.Rulesflow.Activities)
 						{
 							RuleContainerTypes ruleContainerType;
@@ -273,7 +273,7 @@ namespace Brateria.Enterprise.Core
 								catch (Exception)
 								{
 									// Container already exist with same guid.
-									return;
+									throw;
 								}
 							}
 							dbContainer.Name = actContainer.Name;
@@ -335,7 +335,7 @@ namespace Brateria.Enterprise.Core
 							catch (Exception)
 							{
 								// Workflow already exist with same guid.
-								return;
+								throw;
 							}
 						}
 
@@ -394,7 +394,7 @@ namespace Brateria.Enterprise.Core
 							catch (Exception)
 							{
 								// Profile already exist with same guid.
-								return;
+								throw;
 							}
 						}
 
