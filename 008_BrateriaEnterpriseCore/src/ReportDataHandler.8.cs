@@ -46,7 +46,7 @@ namespace Brateria.Enterprise.Core
                         if (_ct.IsCancellationRequested)
                             return deletedFiles;
 
-                        var sb = sp.StatsExportBatches.FirstOrDefault();
+                        foreach (var sb in sp.StatsExportBatches)
 
                         if (sb != null)
                         {

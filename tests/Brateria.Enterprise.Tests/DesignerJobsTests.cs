@@ -285,6 +285,37 @@ public class DesignerJobsTests : IDisposable
     }
 
     /// <summary>
+    /// The purge of a batch process from before the purge months that was exported in two batches: the original pages and
+    /// the message of each batch are deleted.
+    /// </summary>
+    [Fact]
+    public void ThePurgeDeletesTheArchivedFilesOfEveryExportBatchOfAnOldProcess()
+    {
+        var connection = TestDatabase.NewConnectionString("purge");
+        var folder = TestPdf.NewFolder();
+        string Archived(string name) { var file = Path.Combine(folder, name); File.WriteAllText(file, name); return file; }
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var process = new StatsProcess { Id = 1, StartProcessTime = DateTime.Now.AddMonths(-7), ProcessTagDescription = "old" };
+            foreach (var name in new[] { "first", "second" })
+            {
+                var batch = new PluginBatchStruct { ArchivedMessageFileName = Archived(name + ".eml") };
+                batch.StatsExportDocs.Add(new PluginDocStruct { ArchivedOrgPage = Archived(name + "-page.pdf") });
+                process.StatsExportBatches.Add(batch);
+            }
+            db.StatsProcesses.Add(process);
+            db.SaveChanges();
+        }
+        var purge = new ArchivePurgeSettings { IsPurgeArchivedFiles = true, IsPurgeArchivedMessage = true, PurgeMonths = 6 };
+
+        var purged = new ReportDataHandler(null, new Progress<ProgressMessage>(), CancellationToken.None)
+            .PurgeArchivedFiles(new DataBaseSettings { ConnectionString = connection }, 0, purge, new PurgeHistory());
+
+        Assert.Equal(4, purged);
+        Assert.Empty(Directory.GetFiles(folder));
+    }
+
+    /// <summary>
     /// ScriptingViewModel.NewScript, RenameScript and RemoveScript: a script made from its type's template, renamed with its
     /// class and removed through ScriptHandler, listed by GetClassesFromFolder as the page lists them; the project saved
     /// and built holds the renamed script's file alone.
