@@ -141,7 +141,7 @@ namespace Brateria.Enterprise.Core
             {
                 using (var db = GetDbContext(dbSettings))
                 {
-                    return db.Workflows.Where(p => p.Project.Id == projectId && p.Id == Global.ActiveServiceId && p.IsActive == true).ToList();
+                    return db.Workflows.Where(p => p.Project.Id == projectId && p.IsActive == true).ToList();
                 }
             }
             catch (Exception e)

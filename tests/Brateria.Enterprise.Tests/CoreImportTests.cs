@@ -212,6 +212,28 @@ public partial class CoreImportTests : IDisposable
             db.StatsProcessSteps.Where(s => s.StatsProcessId == p.Id).OrderBy(s => s.ActivityIndex).Select(s => s.ActivityName)));
     }
 
+    /// <summary>
+    /// The first poll's lookup of the project's workflows (ReportDataHandler.GetWorkflowsByProject), which gives each loaded
+    /// workflow the database id that the resume of a waiting batch looks it up by; here on a machine whose monitor service
+    /// was registered before its core service.
+    /// </summary>
+    [Fact]
+    public void TheFirstPollFindsTheActiveWorkflowsOfTheProject()
+    {
+        using (var db = new SqlDbContext { ConnString = _connection })
+        {
+            db.Services.Add(new Services(ServiceTypes.Monitor) { ServerGuid = _server, HostName = Dns.GetHostName(), ServiceIndex = 1 });
+            db.SaveChanges();
+        }
+        ActivateSampleProject();
+        var importer = ImporterBehindTheLicenceCheck(new List<string>());
+
+        var workflows = new ReportDataHandler(null, new Messages(new List<string>()), CancellationToken.None)
+            .GetWorkflowsByProject(importer.BaseSettings.DataBaseSettings, Global.ActiveProjectId);
+
+        Assert.Equal(new[] { "Invoices" }, workflows.Select(w => w.Name));
+    }
+
     [Fact]
     public async Task ABatchTheMonitorSetsToReprocessIsRolledBackToItsSourceByTheEnginesNextResume()
     {
