@@ -94,7 +94,7 @@ namespace Brateria.Enterprise.Core
         /// </summary>
         private void GetEventLogsWmi(ref string query, ref ManagementObjectSearcher searcher, ref ManagementObjectCollection retObjectCollection)
         {
-            query = $@"select TimeGenerated, Type, Message from Win32_NTLogEvent where LogFile = '{"Application"}' AND SourceName = '{EscapeWql(_serviceName)}' AND TimeGenerated > '{DateTime.Now.AddDays(-1)}'";
+            query = $@"select TimeGenerated, Type, Message from Win32_NTLogEvent where LogFile = '{"Application"}' AND SourceName = '{EscapeWql(_serviceName)}' AND TimeGenerated > '{ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddDays(-1))}'";
             searcher = new ManagementObjectSearcher(_scope, new ObjectQuery(query));
             retObjectCollection = searcher.Get();
 
@@ -245,7 +245,7 @@ namespace Brateria.Enterprise.Core
 
         public ServiceErrorCodes ChangeServiceCredentials(string userName, string passWord, string startMode, string serviceName, bool bAuto)
         {
-            var handler = new ServiceController { ServiceName = serviceName };
+            var handler = new ServiceController { ServiceName = serviceName, MachineName = _serverName };
             object ret = null;
             var state = handler.Status.ToString();
             // Credentials are changed only while the service is stopped; any other state returns
