@@ -360,7 +360,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors { public abstract partial clas
             }
             else
             {
-                docProcess.CurrentAssignedDocumentTypes = docProcess.CurrentDocumentTypes;
+                docProcess.CurrentAssignedDocumentTypes = docProcess.CurrentDocumentTypes.ToList();
 
                 // Assignable types are added only when their ID is not already present, so no
                 // duplicates are added.

@@ -483,7 +483,7 @@ public class ActivityContainer : ActivityContainerBase
                 {
                     // When not restricted, the step sees every current type plus each assignable
                     // type whose Id is not already present. Duplicates by Id are skipped.
-                    docProcess.CurrentAssignedDocumentTypes = docProcess.CurrentDocumentTypes;
+                    docProcess.CurrentAssignedDocumentTypes = docProcess.CurrentDocumentTypes.ToList();
 
                     foreach (var t in docProcess.AssignableDocumentTypes)
                     {
