@@ -142,6 +142,24 @@ public class RulesflowTests : IDisposable
         Assert.Equal(expected == ActivityTypes.Workflow, Assert.Single(rules).IsMatched);
     }
 
+    /// <summary>
+    /// A PST account reads the PST files of the folder its host name names (AccountTypePstViewModel.ImportRootFolder,
+    /// Importer.ListPstFiles): on an existing folder it is valid; on a missing one the import root folder is reported.
+    /// </summary>
+    [Fact]
+    public void APstAccountOnAnExistingImportFolderIsValid()
+    {
+        NewProject();
+        var (account, _, _) = InvoiceRules("^invoice");
+        account.AccountType = AccountTypes.Pst;
+        account.Enabled = true;
+        account.HostName = TestPdf.NewFolder();
+
+        Assert.Empty(account.Validate(new List<Guid>()));
+        account.HostName = Path.Combine(account.HostName, "missing");
+        Assert.Equal($"Import Rootfolder '{account.HostName}' does not exist", Assert.Single(account.Validate(new List<Guid>())).ErrString);
+    }
+
     [Fact]
     public void AWorkflowConvertedToADocumentTypeFlowGetsARedactionAfterItsZoneSelectionAndLosesItsClassification()
     {

@@ -1081,9 +1081,6 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         }
       }
 
-      if (_accountType == AccountTypes.Pst && (string.IsNullOrEmpty(HostName) || !System.IO.File.Exists(HostName)))
-        output.Add(new ValidateResult("PST filename not set or doesn't exist", ValidateResult.Weights.Error, ValidateResult.ObjectTypes.Account, parentIds));
-
       if (AccountType == AccountTypes.Exchange)
       {
         if (ExchangeMailProtocol == ExchangeMailProtocols.Ews)
