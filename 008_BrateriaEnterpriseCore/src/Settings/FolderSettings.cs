@@ -103,7 +103,7 @@ namespace Brateria.Enterprise.Core.Settings
 
             // A leading double backslash marks a UNC network path, which is rejected for this
             // folder.
-            if(AbbyyTempFolder.StartsWith("\\\\"))
+            if(AbbyyTempFolder != null && AbbyyTempFolder.StartsWith("\\\\"))
 			{
 				result.Add(new ValidateResult("The advanced recognition working folder '" + AbbyyTempFolder + "' cannot be set to a network path"));
 			}
