@@ -107,9 +107,9 @@ namespace Brateria.Enterprise.Core.Settings
             // A null path throws here. A path without '/' yields a single node with no subfolders.
             string name = path.Split('/')[0];
             mailfolder.Name = name;
-            // Recursion continues only while the remainder still contains '/'. "A/B/C" yields A
-            // with child B, and no node is made for C.
-            if (!String.IsNullOrEmpty(path) && path.Length >= name.Length+1 && path.Substring(name.Length+1).Contains("/"))
+            // Recursion continues while a non-empty remainder follows the first '/'. "A/B/C" yields A
+            // with child B, which has child C.
+            if (!String.IsNullOrEmpty(path) && path.Length > name.Length+1)
             {
                 mailfolder.SubFolders.Add(PathToFolderTree(path.Substring(name.Length+1)));
             }
