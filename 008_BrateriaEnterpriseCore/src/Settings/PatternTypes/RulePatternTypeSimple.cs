@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Core.Settings.PatternTypes
                         }
                         else
                         {
-                            // Only the text between the first "<" and the first ">" is tested, so
+                            // Only the text between the first "<" and the first ">" after it is tested, so
                             // "Team <inbox>" gives "inbox". Without "<" the whole value is tested.
                             var iStart = info.From.IndexOf("<");
                             if (iStart == -1)
@@ -58,8 +58,8 @@ namespace Brateria.Enterprise.Core.Settings.PatternTypes
                             }
                             else
                             {
-                                var iEnd = info.From.IndexOf(">");
-                                test = info.From.Substring(iStart + 1, iEnd - iStart - 1);
+                                var iEnd = info.From.IndexOf(">", iStart + 1);
+                                test = iEnd == -1 ? info.From.Substring(iStart + 1) : info.From.Substring(iStart + 1, iEnd - iStart - 1);
                             }
                         }
                         break;
@@ -80,8 +80,8 @@ namespace Brateria.Enterprise.Core.Settings.PatternTypes
                             }
                             else
                             {
-                                var iEnd = info.To.IndexOf(">");
-                                test = info.To.Substring(iStart + 1, iEnd - iStart - 1);
+                                var iEnd = info.To.IndexOf(">", iStart + 1);
+                                test = iEnd == -1 ? info.To.Substring(iStart + 1) : info.To.Substring(iStart + 1, iEnd - iStart - 1);
                             }
                         }
                         break;
