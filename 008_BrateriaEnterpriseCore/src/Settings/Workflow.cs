@@ -267,7 +267,10 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 		}
 
 		activePath.Remove(activityId);
-		classificationLookup[activityId] = false;
+		if (activePath.Count == 0)
+		{
+			classificationLookup[activityId] = false;
+		}
 		return false;
 	}
 
@@ -397,6 +400,7 @@ public class Workflow : WorkflowBase, IApiImportFieldsContainer
 				: parsedWorkflowType;
 
 		CriticalActivityId = SettingsLoader.LoadGuid(xnMain, "CriticalActivityId", optional);
+		OptimizeWorkingFolder = SettingsLoader.LoadBoolean(xnMain, "OptimizeWorkingFolder", optional);
 		StoreBatchStates = SettingsLoader.LoadBoolean(xnMain, "StoreBatchStates", optional);
 		IgnoreRuleBatchStateOnError = SettingsLoader.LoadBoolean(xnMain, "IgnoreRuleBatchStateOnError", optional);
 		// This goes through the setter, so the stored flag is kept even for inventory workflows.
