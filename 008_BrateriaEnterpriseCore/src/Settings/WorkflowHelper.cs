@@ -78,7 +78,10 @@ namespace Brateria.Enterprise.Core.Settings
                 // Each outgoing connection of source now leads to the new activity, which takes
                 // over the old target; e.g. source→A and source→B become source→new, new→A and
                 // new→B.
-                endPoint.TargetId = newActivity.Id; // redirect source to new activity
+                if (newActivity.EndPoints.Count > 1)
+                    source.EndPoints.Remove(endPoint); // source keeps a single connection
+                else
+                    endPoint.TargetId = newActivity.Id; // redirect source to new activity
             }
 
             // add the new activity into workflow
