@@ -240,8 +240,7 @@ namespace Brateria.Enterprise.Core.Trainers
                     schema_version = 1,
                     accepted_class = acceptedResult.DocumentType,
                     current_confidence = Math.Clamp(
-                        acceptedResult.Confidence /
-                        (field.Locator is ContentMatchLocator ? 1d : 100d),
+                        acceptedResult.Confidence / 100d,
                         0d,
                         1d),
                     matches_training_label = acceptedResult.DocumentType
