@@ -273,10 +273,10 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                     .Where(p => p.TrainingState == TrainingStates.AwaitingTraining
                              || p.TrainingState == TrainingStates.NeverExtract))
                 {
-                    var trainable = loc;
-                    if (loc is ComboLocator comboLocator)
+                    var trainable = candidate.ExtractionField.Locator as ITrainable;
+                    if (candidate.ExtractionField.Locator is ComboLocator comboLocator)
                         trainable = comboLocator.ComboItems.FirstOrDefault(p => p.Locator is ITrainable)?.Locator as ITrainable;
-                    if (trainable != null)
+                    if (trainable != null && trainable == loc)
                         modifiedResults.Add(candidate);
                 }
 
