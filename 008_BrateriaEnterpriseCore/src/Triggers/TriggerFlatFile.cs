@@ -147,12 +147,13 @@ namespace Brateria.Enterprise.Core.Triggers
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            var item = xml.CreateElement("TriggerContentFlatFile");
+            var item = base.SaveToXml(xml);
             return item;
         }
 
         public override TriggerBase LoadFromXml(XmlNode xnMain, bool optional)
         {
+            base.LoadFromXml(xnMain, optional);
             return this;
         }
 
