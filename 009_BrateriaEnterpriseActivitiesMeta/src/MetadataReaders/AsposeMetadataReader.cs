@@ -248,7 +248,7 @@ namespace Brateria.Enterprise.Activities.MetadataInventory.MetadataReaders
                 // Extract subject/s
                 try
                 {
-                    string[] subjects = (pdfDocument.Metadata["dc:SubjectDc"]?.ToString() ?? "").Split(";");
+                    string[] subjects = (pdfDocument.Metadata["dc:subject"]?.ToString() ?? "").Split(";");
                     foreach (var subject in subjects)
                     {
                         if (!pdfMetaData.SubjectDc.Contains(subject))
