@@ -126,9 +126,9 @@ namespace Brateria.Enterprise.Activities.Agent.Settings
 		public override void StoreItems()
 		{
 			// A profile is added only when it is not the default and is not already stored.
-			if (!AuthenticationSettings.IsDefault  && !StoredComponents.Contains(AuthenticationSettings))
+			if (AuthenticationSettings is { IsDefault: false } settings && !StoredComponents.Contains(settings))
 			{
-				StoredComponents.Add(AuthenticationSettings);
+				StoredComponents.Add(settings);
 			}
 		}
 	}
