@@ -92,9 +92,9 @@ public class FieldFormatterAmount : FieldFormatterBase
             sb = sb.Replace(".", "");
 
             int intValue = int.Parse(sb.Substring(0, sb.Length - 2));
-            // The fraction takes the sign of the integer part, so "-12.50" gives -12 - 0.50 =
+            // The fraction takes the sign of the amount, so "-12.50" gives -12 - 0.50 =
             // -12.5.
-            finalValue = (intValue < 0 ? -1 : 1) * decimal.Parse(sb.Substring(sb.Length - 2)) / 100 + intValue;
+            finalValue = (sb.StartsWith("-") ? -1 : 1) * decimal.Parse(sb.Substring(sb.Length - 2)) / 100 + intValue;
         }
         else if (AllowThreeDecimals && sb.LastIndexOf(".") == sb.Length - 4 && sb.Length > 3)
         {
@@ -103,7 +103,7 @@ public class FieldFormatterAmount : FieldFormatterBase
             sb = sb.Replace(".", "");
             
             int intValue = int.Parse(sb.Substring(0, sb.Length - 3));
-            finalValue = (intValue < 0 ? -1 : 1) * decimal.Parse(sb.Substring(sb.Length - 3)) / 1000 + intValue;
+            finalValue = (sb.StartsWith("-") ? -1 : 1) * decimal.Parse(sb.Substring(sb.Length - 3)) / 1000 + intValue;
         }
         else
         {
