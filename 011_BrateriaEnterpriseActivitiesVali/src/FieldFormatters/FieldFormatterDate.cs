@@ -196,6 +196,10 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.FieldFormatters
                     // in file order on the already replaced text, so a later line can match the
                     // output of an earlier one.
                     string[] parts = line.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+                    if (parts.Length < 2)
+                    {
+                        continue;
+                    }
 
                     // First term is search text, second term is replacement
                     value = value.Replace(parts[0].ToLower(), parts[1].ToLower());
