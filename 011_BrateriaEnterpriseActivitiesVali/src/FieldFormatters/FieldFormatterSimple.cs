@@ -129,8 +129,8 @@ public class FieldFormatterSimple : FieldFormatterBase
 			}
 		}
 
-		// output format parsing
-		value = ParseOutput(OutputFormat, value);
+		// output format parsing (braces in the value are held as private-use chars so they are not read as format groups)
+		value = ParseOutput(OutputFormat, value.Replace('{', '\uE000').Replace('}', '\uE001')).Replace('\uE000', '{').Replace('\uE001', '}');
 
 		return value;
 	}
