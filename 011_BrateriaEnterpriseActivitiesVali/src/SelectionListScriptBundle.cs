@@ -134,7 +134,8 @@ public sealed class SelectionListScriptBundle
         // The id is part of the assembly name. Deterministic emit keeps the output bytes the same
         // for the same inputs.
         project = project.WithAssemblyName($"SelectionList_{bundle.RuntimeId}")
-            .WithCompilationOptions(new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary, optimizationLevel: OptimizationLevel.Release, deterministic: true));
+            .WithCompilationOptions((project.CompilationOptions as CSharpCompilationOptions ?? new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary))
+                .WithOutputKind(OutputKind.DynamicallyLinkedLibrary).WithOptimizationLevel(OptimizationLevel.Release).WithDeterministic(true));
         using var output = new MemoryStream();
         var result = project.GetCompilationAsync().GetAwaiter().GetResult().Emit(output);
         if (!result.Success)
