@@ -108,6 +108,11 @@ public class ValidationFormContainer : ValidationFormBaseItem
         _ => (ValidationFormBaseItem)null
       };
 
+      if (item == null)
+      {
+        continue;
+      }
+
       Items.Add(item.LoadFromXml(xn, optional));
     }
 
