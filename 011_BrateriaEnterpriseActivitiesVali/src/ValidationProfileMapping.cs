@@ -72,7 +72,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
             // type.
             if (_profileId != Guid.Empty && Profile == null)
                 result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile was set but does not exist", Common.Interfaces.ValidateResult.Weights.Warning));
-            else if (Profile.ProfileType == ValidationProfileTypes.Multi)
+            else if (Profile != null && Profile.ProfileType == ValidationProfileTypes.Multi)
                 result.Add(new Common.Interfaces.ValidateResult("Mapping of '" + DocumentType + "' : Validation profile cannot be multi validation", Common.Interfaces.ValidateResult.Weights.Warning));
 
             return result;
@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
         public virtual void StoreItems()
         {
             StoredProfile = Profile;
-            Profile.StoreItems();
+            if (StoredProfile != null) StoredProfile.StoreItems();
         }
 
         public virtual IEnumerable<IItemsCopyPaste> GetChildComponents()
