@@ -520,7 +520,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
         // This rounds up to the next multiple of ten. E.g. "100931558" sums to 102, and 110 - 102
         // = 8.
         int roundedUp = (sum / 10 + 1) * 10;
-        int i = roundedUp - sum;
+        int i = (roundedUp - sum) % 10;
         return i == FunctionVat.GetInt(vat[8]) ? "EE" + vat : (string) null;
       }
       catch (Exception ex)
