@@ -160,8 +160,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
         {
             if (string.IsNullOrWhiteSpace(currAlternative.Value)) return new ValidationRuleResult(false, "IBAN number is not valid");
             string valueString = currAlternative.Value.ToUpper();
-            // The pattern has no end anchor, so only the first character is checked here.
-            if (System.Text.RegularExpressions.Regex.IsMatch(valueString, "^[A-Z0-9]", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
+            // Only letters, digits and spaces are accepted; spaces are removed below.
+            if (System.Text.RegularExpressions.Regex.IsMatch(valueString, "^[A-Z0-9 ]+\\z", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
             {
                 // do validation
                 valueString = valueString.Replace(" ", string.Empty);
@@ -268,17 +268,16 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
                 // Belgian number: 11 digits. The last two are check digits equal to 97 - (first
                 // nine digits mod 97). For example, a remainder of 69 requires check digits 28.
                 if (!System.Text.RegularExpressions.Regex.IsMatch(ssn, "^[0-9]{11}$", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromMilliseconds(Global.RegexTimeout))) return false;
-                if (!ssn.StartsWith("0"))
+                // % binds tighter than -, so this is 97 - (n % 97). A remainder of 0 requires
+                // check digits 97. Nine digits fit in an int (at most 999,999,999).
+                if (97 - int.Parse(ssn.Substring(0, 9)) % 97 == int.Parse(ssn.Substring(9, 2)))
                 {
-                    // % binds tighter than -, so this is 97 - (n % 97). A remainder of 0 requires
-                    // check digits 97. Nine digits fit in an int (at most 999,999,999).
-                    return (97 - int.Parse(ssn.Substring(0, 9)) % 97 == int.Parse(ssn.Substring(9, 2)));
+                    return true;
                 }
                 else {
-                    // A leading '0' is treated as the marker for the alternative calculation: "2"
-                    // is prefixed to the first nine digits. That is at most 2,099,999,999, which
-                    // still fits in an int (max 2,147,483,647).
-                    return (97 - int.Parse(("2" + ssn).Substring(0, 10)) % 97 == int.Parse(ssn.Substring(9, 2)));
+                    // When the standard calculation fails, the alternative calculation is tried: "2"
+                    // is prefixed to the first nine digits. That can exceed an int, so a long is used.
+                    return (97 - long.Parse(("2" + ssn).Substring(0, 10)) % 97 == int.Parse(ssn.Substring(9, 2)));
                 }
             }
             catch (Exception) {
