@@ -313,7 +313,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 
             // A subtotal candidate counts only on the total's page and inside the total's line
             // widened by 0.2 above and 0.15 below, in the units of Line.
-            result.SubTotal?.Alternatives.Where(p => p != result.Total &&
+            result.SubTotal?.Alternatives.Where(p => result.Total != null && p != result.Total &&
                 p.PageIndex == result.Total.PageIndex && p.Line.Bottom <= result.Total.Line.Bottom + 0.15d && p.Line.Top >= result.Total.Line.Top - 0.2d)
                 .ToList().ForEach((p) => p.Value = p.Value.Replace("-", ""));
         }
@@ -341,7 +341,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             // is left to AllowInvalidTaxRates.
             if (val1 == 0 || val2 == 0) //NetAmount or TaxAmount has amount
             {
-                resTaxRate.Value = "0";
+                if (resTaxRate != null)
+                    resTaxRate.Value = "0";
                 return AllowInvalidTaxRates;
             }
             // Index 0 of the loaded rates is never tried as a match; only the later entries are
@@ -356,7 +357,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
                     // The read rate disagrees with the matched one, so its alternatives are
                     // replaced by the matched rate alone; the comma replace keeps a dot separator
                     // whatever the current culture.
-                    if (val3 != taxRates[i])  //amount must be or is in another taxrate
+                    if (val3 != taxRates[i] && resTaxRate != null)  //amount must be or is in another taxrate
                     {
                         resTaxRate.Alternatives.Clear();
                         resTaxRate.Alternatives.Add(new Alternative() { Value = taxRates[i].ToString().Replace(",", ".") });
@@ -368,7 +369,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 
             // No rate matched, so the rate field gets the actual ratio rounded to 2 places, e.g.
             // net 200 and tax 37 give 18.50.
-            resTaxRate.Value = Math.Round((val2 / val1) * 100, 2).ToString().Replace(",", ".");
+            if (resTaxRate != null)
+                resTaxRate.Value = Math.Round((val2 / val1) * 100, 2).ToString().Replace(",", ".");
 
             return AllowInvalidTaxRates;
         }
