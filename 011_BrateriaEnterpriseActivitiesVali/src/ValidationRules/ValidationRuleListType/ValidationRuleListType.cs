@@ -24,7 +24,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
 
         /// <summary>
         /// Starts non-null, and the subclasses add to it directly. The list GenerateValues returns
-        /// is this same instance, so callers share it with the rule.
+        /// is usually this same instance, so callers share it with the rule.
         /// </summary>
         public List<ValidationListItem> ValuesList { get; set; } = new List<ValidationListItem>();
 
@@ -466,15 +466,17 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
         #endregion
 
         /// <summary>
-        /// The values come only from settings (LoadFromXml). The empty entry inserted here stays in
-        /// ValuesList, so a later SaveToXml writes it as well.
+        /// The values come only from settings (LoadFromXml). The empty entry is added to a copy of
+        /// ValuesList, so SaveToXml writes only the configured values.
         /// </summary>
         public override List<ValidationListItem> GenerateValues(WorkflowDocument doc, IDocumentProcess docProcess, bool allowEmpty)
         {
             if (allowEmpty) {
                 if (!ValuesList.Any(p=>p.Value == ""))
                 {
-                    ValuesList.Insert(0, new ValidationListItem(""));
+                    var values = new List<ValidationListItem>(ValuesList);
+                    values.Insert(0, new ValidationListItem(""));
+                    return values;
                 }
             }
             return ValuesList;

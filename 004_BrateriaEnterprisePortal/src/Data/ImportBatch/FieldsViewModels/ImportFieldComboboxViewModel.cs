@@ -20,13 +20,13 @@ public class ImportFieldComboboxViewModel : ImportFieldBaseViewModel
         // Without a list rule the dropdown keeps an empty item list.
         if (Field.ValidationRule is not ValidationRuleList vr)
             return;
-        vr.ListTypeObject.GenerateValues(null, null, vr.AllowEmptyField);
-        vr.ListTypeObject.ValuesList.ForEach(p => { Items.Add(p); });
+        var values = vr.ListTypeObject.GenerateValues(null, null, vr.AllowEmptyField);
+        values.ForEach(p => { Items.Add(p); });
 
 
         // Adds the current extracted value when the rule's values lack it, so the dropdown can
         // still show it. The match ignores case.
-        if (!vr.ListTypeObject.ValuesList.Any(p => p.Value.Equals(ExtractionResult.Value, StringComparison.InvariantCultureIgnoreCase)))
+        if (!values.Any(p => p.Value.Equals(ExtractionResult.Value, StringComparison.InvariantCultureIgnoreCase)))
         {
             Items.Add(new(ExtractionResult.DisplayValue, ExtractionResult.Value));
         }

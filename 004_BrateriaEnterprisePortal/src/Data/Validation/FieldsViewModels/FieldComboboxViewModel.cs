@@ -78,14 +78,14 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
             if (Settings != null)
             {
 #pragma warning disable IDE0045 // Convert to conditional expression
-                Settings.ListTypeObject.GenerateValues((Parent as FieldsViewModel).Document, (Parent as FieldsViewModel).DocProcess, Settings.AllowEmptyField);
+                var values = Settings.ListTypeObject.GenerateValues((Parent as FieldsViewModel).Document, (Parent as FieldsViewModel).DocProcess, Settings.AllowEmptyField);
 #pragma warning restore IDE0045 // Convert to conditional expression
 
                 // NOTE: Don't reinstantiate Items, it causes IComboboxItems and IValidationFields to desync
                 Items.Clear();
                 // Items is refilled in place, so any code holding this collection sees the new
                 // contents.
-                Settings.ListTypeObject.ValuesList.ForEach(p => Items.Add(p));
+                values.ForEach(p => Items.Add(p));
             }
             else
             {
