@@ -217,6 +217,10 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 				{
 					var ruleField = valField.ValidationRuleField as ValidationRuleLookupField ?? valField.ValidationRuleField2 as ValidationRuleLookupField;
 					var field = results.FirstOrDefault(p => p.ExtractionField.Name.Equals(valField.Name, StringComparison.InvariantCultureIgnoreCase));
+					if (field == null)
+					{
+						continue;
+					}
 					alternativeEnd = field.Alternatives.Count;
 					break;
 				}
@@ -332,7 +336,7 @@ public class ValidationRuleLookup : ValidationRuleBase, IValidationRuleLookup, I
 							// order, which Validate and GenerateFields set up and the dynamic
 							// database check enforces.
 							currAlternative.Value = foundResults.First().Fields[subFieldIndex].Key;
-							if (currAlternative.Value == null && !currAlternative.Value.Equals(foundResults.First().Fields[subFieldIndex].Key, StringComparison.InvariantCultureIgnoreCase))
+							if (currAlternative.Value == null || !currAlternative.Value.Equals(foundResults.First().Fields[subFieldIndex].Key, StringComparison.InvariantCultureIgnoreCase))
 							{
 								currAlternative.Line = null;
 							}
