@@ -73,7 +73,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
 
                 // \A and \z anchor the match to the whole value. Unlike $, \z does not accept a
                 // trailing newline. Exceeding Global.RegexTimeout throws and is not caught here.
-                if (Regex.IsMatch(value, @"\A" + pattern.SearchPattern + @"\z", pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
+                if (Regex.IsMatch(value, @"\A(?:" + pattern.SearchPattern + @")\z", pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
                 {
                     hasMatch = true;
                     break;
