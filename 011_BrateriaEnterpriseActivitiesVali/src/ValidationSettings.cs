@@ -654,8 +654,8 @@ public class ValidationSettings : SettingsProfile, IScriptObject
 
     public override bool HasComponentId(Guid id)
     {
-        // Covers formatters, mapped profiles, both rule slots of each field, both templates and
-        // the resource database.
+        // Covers formatters, mapped profiles, both rule slots of each field, both templates, the
+        // resource database and the description-value dictionary.
         return DocumentValFields.Any(p => p.FormatterId.Equals(id))
                || BatchValFields.Any(p => p.FormatterId.Equals(id))
                || ProfileMappings.Any(p => p.ProfileId.Equals(id))
@@ -666,6 +666,7 @@ public class ValidationSettings : SettingsProfile, IScriptObject
                || DocumentTemplate.HasComponentId(id)
                || BatchTemplate.HasComponentId(id)
                || ResourceDatabaseId == id
+               || DescriptionValueDictionaryId == id
             ;
     }
 
@@ -692,6 +693,7 @@ public class ValidationSettings : SettingsProfile, IScriptObject
         // Because the ResourceDatabaseId setter ignores Guid.Empty, replacing with an empty id
         // keeps the old value.
         if (ResourceDatabaseId == oldId) ResourceDatabaseId = newId;
+        if (DescriptionValueDictionaryId == oldId) DescriptionValueDictionaryId = newId;
     }
 
     public string StoredScript { get; set; }
