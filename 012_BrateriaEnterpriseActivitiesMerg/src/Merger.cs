@@ -263,6 +263,10 @@ namespace Brateria.Enterprise.Activities.Merge
 			{
 				if (prevExtractionResults == null)
 				{
+					foreach (var f in currDoc.ExtractionResults.Results)
+					{
+						f.Alternatives.ForEach(p => { p.MediaIndex += mediaIndexOffset; });
+					}
 					prevDoc.ExtractionResults = currDoc.ExtractionResults;
 				}
 				else
