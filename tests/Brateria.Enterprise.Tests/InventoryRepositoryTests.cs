@@ -51,4 +51,25 @@ public class InventoryRepositoryTests
         var ocr = await repository.LoadBatchAsync(new WorkflowBatchRequest { ProcessStepName = "Ocr", State = DocumentState.Ready, BatchSize = 10 });
         Assert.Equal(claimed.Select(c => c.Id).OrderBy(i => i), ocr.Select(d => d.Id).OrderBy(i => i));
     }
+
+    [Fact]
+    public async Task ARootDocumentOfASecondSourceWithTheSameFileNameIsInsertedBesideTheFirst()
+    {
+        await using var db = InventoryDatabase.Create(TestDatabase.NewConnectionString("inventory"));
+        db.ProcessStepDefinitions.Add(new ProcessStepDefinition { StepName = "Import", IsActive = true, SortOrder = 1 });
+        await db.SaveChangesAsync();
+        var structure = new InventoryStructureRepository(db);
+        var service = new DocumentWorkflowService(new WorkflowDocumentRepository(db, NullLogger<WorkflowDocumentRepository>.Instance));
+        foreach (var name in new[] { "a", "b" })
+        {
+            var source = await structure.UpsertSourceAsync(new InventorySourceUpsertRow
+            {
+                SourceType = InventorySourceType.FileSystem, SourceIdentifier = "/data/" + name, Name = name, Location = "/data/" + name,
+            });
+            var row = new DocumentImportRow { InventorySourceId = source.Id, FileName = "letter", Extension = "pdf", FileSize = 100, DateCreated = DateTime.Now };
+            Assert.Equal(1, (await service.ImportDocumentsAsync([row], "Import", DocumentState.Ready)).InsertedCount);
+        }
+
+        Assert.Equal(2, db.Documents.Select(d => d.InventorySourceId).Distinct().Count());
+    }
 }

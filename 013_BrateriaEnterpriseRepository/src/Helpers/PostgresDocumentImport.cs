@@ -55,6 +55,7 @@ UPDATE inventory_import s SET "ExistingDocumentId"=d."Id" FROM "Documents" d
     AND d."ParentDocumentId" IS NOT DISTINCT FROM s."ParentDocumentId";
 UPDATE inventory_import s SET "ExistingDocumentId"=d."Id" FROM "Documents" d
   WHERE s."ExternalId" IS NULL AND s."SourceItemIdHash" IS NULL AND s."ParentDocumentId" IS NULL
+    AND d."InventorySourceId"=s."InventorySourceId"
     AND d."DocumentFolderId" IS NOT DISTINCT FROM s."DocumentFolderId"
     AND d."FileName"=s."FileName" AND d."Extension"=s."Extension";
 """))
