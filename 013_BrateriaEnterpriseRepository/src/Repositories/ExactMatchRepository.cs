@@ -54,6 +54,7 @@ public sealed class ExactMatchRepository : IExactMatchRepository
         }
         catch (DbUpdateException ex) when (ex.InnerException?.Message?.Contains("duplicate key") == true)
         {
+            _db.Entry(entity).State = EntityState.Detached;
             _logger.LogWarning("Exact match document already exists: DocumentId={DocumentId}, DossierId={DossierId}", documentId, dossierId);
             return false;
         }
