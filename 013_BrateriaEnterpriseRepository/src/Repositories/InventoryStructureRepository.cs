@@ -128,6 +128,9 @@ public sealed class InventoryStructureRepository : IInventoryStructureRepository
             folder => folder.InventorySourceId == row.InventorySourceId && folder.PathHash == pathHash,
             cancellationToken);
 
+        if (entity is not null && row.ParentDocumentFolderId is not null)
+            await EnsureFolderIsNotDescendantAsync(row.InventorySourceId, row.ParentDocumentFolderId.Value, entity.RelativePath, cancellationToken);
+
         if (entity is null)
         {
             entity = new DocumentFolder { CreatedAt = DateTime.UtcNow };
