@@ -31,7 +31,7 @@ public static class ConfigSecretMigrator
     private const int Pbkdf2Iterations = 600000;
 
     /// <summary>
-    /// Each entry is tried in order by TryDecryptLegacyValue. The first one that decrypts wins.
+    /// Each entry is tried in order by TryDecryptLegacyValue. The first one that decrypts to plausible text wins.
     /// </summary>
     private static readonly string[] LegacyPassphrases = ["<legacy-passphrase-1>", "<legacy-passphrase-2>"];
     private static readonly HashSet<string> SensitiveElementNames = new(StringComparer.OrdinalIgnoreCase)
@@ -496,13 +496,13 @@ public static class ConfigSecretMigrator
                 continue;
             }
 
-            if (TryDecryptLegacyAesCbc(encryptedText, key, out plainText))
+            if (TryDecryptLegacyAesCbc(encryptedText, key, out plainText) && IsPlausiblePlainText(plainText))
             {
                 algorithm = "legacy-aes-cbc";
                 return true;
             }
 
-            if (TryDecryptLegacyAesEcb(encryptedText, key, out plainText))
+            if (TryDecryptLegacyAesEcb(encryptedText, key, out plainText) && IsPlausiblePlainText(plainText))
             {
                 algorithm = "legacy-aes-ecb";
                 return true;
