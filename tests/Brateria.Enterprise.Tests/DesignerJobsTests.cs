@@ -178,6 +178,22 @@ public class DesignerJobsTests : IDisposable
     }
 
     /// <summary>
+    /// ConfigurationFileUpgrade.Upgrade: a project file that states the minimum version in three parts (5.1.7) passes the
+    /// version check of the staged copy's load (CoreSettings.LoadFromXml, optional, as the designer).
+    /// </summary>
+    [Fact]
+    public void AProjectFileOfTheMinimumVersionInThreePartsLoadsForTheUpgrade()
+    {
+        var configFile = Path.Combine(TestPdf.NewFolder(), "Invoices.ocf");
+        Global.ExecutingAssembly = ExecutingAssembly.Designer;
+        RulesflowTests.NewProject().SaveToXml(configFile);
+        var version = typeof(CoreSettings).Assembly.GetName().Version!.ToString();
+        File.WriteAllText(configFile, File.ReadAllText(configFile).Replace($"Version=\"{version}\"", "Version=\"5.1.7\""));
+
+        Assert.Null(Record.Exception(() => new CoreSettings().LoadFromXml(configFile, true, true)));
+    }
+
+    /// <summary>
     /// LicenseViewModel.RefreshLicenseFile: an add-on licence is merged into the activated licence (its add-ons, servers and
     /// volumes, counted in the totals and what is available); the licence page charts the day's counts that IncrementVolume
     /// keeps as documents and processes are counted against the yearly volume first.

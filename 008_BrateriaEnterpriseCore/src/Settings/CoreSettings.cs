@@ -707,8 +707,8 @@ public class CoreSettings : IValidate, IMigrate
 		string value = xmlNode2.Attributes["Version"].Value;
 		if (!value.StartsWith("6.") && Version.TryParse(value, out var result))
 		{
-			Version version = new Version("5.0.20.0");
-			Version value2 = new Version("5.1.7.0");
+			Version version = new Version("5.0.20");
+			Version value2 = new Version("5.1.7");
 			if (result.Major == 5 && result.Minor == 0 && result < version)
 			{
 				throw new OutdatedConfigFileException("Project has version " + value + " which is too old. Minimum required version is 5.0.20 or 5.1.7. Please upgrade first.")

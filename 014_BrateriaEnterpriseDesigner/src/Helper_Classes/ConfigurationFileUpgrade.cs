@@ -30,8 +30,8 @@ internal static class ConfigurationFileUpgrade
         }
         // Rejects anything below 5, 5.0 below 5.0.20, and 5.1 below 5.1.7. Version 5.0.20, version
         // 5.1.7 and every 5.2 or later pass.
-        if (source.Major < 5 || (source.Major == 5 && source.Minor == 0 && source < new Version(5, 0, 20, 0) ||
-            (source.Major == 5 && source.Minor == 1 && source < new Version(5, 1, 7, 0))))
+        if (source.Major < 5 || (source.Major == 5 && source.Minor == 0 && source < new Version(5, 0, 20) ||
+            (source.Major == 5 && source.Minor == 1 && source < new Version(5, 1, 7))))
         {
             throw new InvalidOperationException("This configuration is too old. Upgrade it to at least 5.0.20 or 5.1.7 first.");
         }
