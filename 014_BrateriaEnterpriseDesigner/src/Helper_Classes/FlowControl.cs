@@ -93,11 +93,14 @@ namespace Brateria.Enterprise.Designer.Helper_Classes
                         if (conNode.Activity.EndPoints.Count > 0)
                         {
                             tmpObj.Children.Add(conNode.Activity.EndPoints[0].TargetId);
-                            tmpObj.Children.Add(conNode.Activity.EndPoints[1].TargetId);
 
                             tmpControl = GetControl(conNode.Activity.EndPoints[0].TargetId);
 
-                            searchStack.Push(conNode.Activity.EndPoints[1].TargetId);
+                            if (conNode.Activity.EndPoints.Count > 1)
+                            {
+                                tmpObj.Children.Add(conNode.Activity.EndPoints[1].TargetId);
+                                searchStack.Push(conNode.Activity.EndPoints[1].TargetId);
+                            }
                         }
                     }
                     else if (tmpControl is RuleCompletionNode)
