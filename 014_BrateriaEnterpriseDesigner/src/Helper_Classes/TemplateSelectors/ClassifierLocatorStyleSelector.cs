@@ -38,7 +38,7 @@ public class ClassifierLocatorStyleSelector : StyleSelector
                 expectedValue = resultViewModel.Result.Type;
                 break;
             case "confidence":
-                expectedValue = (resultViewModel.Result.Confidence * 100).ToString("0:00");
+                expectedValue = (resultViewModel.Result.Confidence * 100).ToString("0.00");
                 break;
         }
 
