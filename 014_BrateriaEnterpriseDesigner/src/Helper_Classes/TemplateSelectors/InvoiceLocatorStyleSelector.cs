@@ -39,16 +39,19 @@ public class InvoiceLocatorStyleSelector : StyleSelector
         // Columns starting with "Invoice" and "Currency" are compared as text, ignoring case.
         if (myColumn.Name.StartsWith("Invoice") || myColumn.Name.Equals("Currency"))
         {
-            if (expectedValue.Value.Equals(operativeValue, StringComparison.InvariantCultureIgnoreCase))
+            if (string.Equals(expectedValue.Value, operativeValue, StringComparison.InvariantCultureIgnoreCase))
                 return Rules[0].Style;
             return Rules[1].Style;
         }
 
         // Other columns are compared as numbers after commas become dots, e.g. "12,50" and "12.5"
         // match.
-        if (decimal.Parse(expectedValue.Value.Replace(",", "."), CultureInfo.InvariantCulture) !=
-            decimal.Parse(operativeValue.Replace(",", "."), CultureInfo.InvariantCulture)) return Rules[1].Style;
-        return Rules[0].Style;
+        if (decimal.TryParse(expectedValue.Value?.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var expectedNumber) &&
+            decimal.TryParse(operativeValue?.Replace(",", "."), NumberStyles.Number, CultureInfo.InvariantCulture, out var operativeNumber))
+            return expectedNumber != operativeNumber ? Rules[1].Style : Rules[0].Style;
+        if (string.Equals(expectedValue.Value, operativeValue, StringComparison.InvariantCultureIgnoreCase))
+            return Rules[0].Style;
+        return Rules[1].Style;
     }
 
     public List<ConditionalStyleRule> Rules
