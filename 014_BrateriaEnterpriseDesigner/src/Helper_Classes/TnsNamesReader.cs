@@ -115,12 +115,12 @@ namespace Brateria.Enterprise.Designer.Helper_Classes
                 {
                     fileContents = sr.ReadToEnd();
 
-                    string[] lines = fileContents.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
+                    string[] lines = fileContents.Split(new string[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
                     for (int i = 0; i < lines.Length; i++)
                     {
                         // A line containing DESCRIPTION marks an entry. Its name is the previous
                         // line with '=' and spaces trimmed, e.g. "SALES =" becomes "SALES".
-                        if (lines[i].Trim(new char[] { ' ', '(' }).Contains("DESCRIPTION", StringComparison.OrdinalIgnoreCase))
+                        if (i > 0 && lines[i].Trim(new char[] { ' ', '(' }).Contains("DESCRIPTION", StringComparison.OrdinalIgnoreCase))
                         {
                             string stringToTrim = lines[i - 1].Trim(new char[] { '=', ' ' });
                             tnsNames.Add(stringToTrim);
