@@ -191,6 +191,11 @@ public class ZoomBorder : Border
                 // Kept in child coordinates so a later zoom-factor change zooms around the same
                 // point.
                 _lastZoomCenter = e.GetPosition(_child);
+                var zoom = e.Delta > 0 ? 0.2 : -0.2;
+                st.ScaleX += zoom;
+                st.ScaleY += zoom;
+                tt.X -= _lastZoomCenter.X * zoom;
+                tt.Y -= _lastZoomCenter.Y * zoom;
                 PerformZoom(e.GetPosition(_child));
             }
         }
