@@ -119,8 +119,8 @@ public partial class ActivityProcessTypeTemplates : ResourceDictionary
                 break;
             case DropPosition.Before:
                 {
-                    // Before is validated against the target pattern itself.
-                    var result = dropPattern.CanDropPattern(dragPattern.Pattern);
+                    // Before is validated against the target's parent, which receives the sibling.
+                    var result = parent.CanDropPattern(dragPattern.Pattern);
                     if (result != null)
                     {
                         dragVisual1.DropActionText = " " + result;
