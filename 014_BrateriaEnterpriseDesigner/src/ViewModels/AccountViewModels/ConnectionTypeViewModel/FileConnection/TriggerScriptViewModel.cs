@@ -95,8 +95,8 @@ public class TriggerScriptViewModel : FileImportTypeViewModel
         }
     }
     /// <summary>
-    /// False when no script is set, or when the other accounts together reference the script more
-    /// than once. This account is excluded from the count.
+    /// False when no script is set, or when any other account references the script. This account
+    /// is excluded from the count.
     /// </summary>
     public bool CanRemoveScript
     {
@@ -109,10 +109,10 @@ public class TriggerScriptViewModel : FileImportTypeViewModel
             foreach (var account in CoreSettings.AccountList.Where(p => !Equals(p.Id, Account.Id)))
             {
                 foundCnt += account.HasScriptCnt(Settings.ScriptClass);
-                if (foundCnt > 1)
+                if (foundCnt > 0)
                     return false;
             }
-            if (foundCnt > 1)
+            if (foundCnt > 0)
                 return false;
 
             return true;
