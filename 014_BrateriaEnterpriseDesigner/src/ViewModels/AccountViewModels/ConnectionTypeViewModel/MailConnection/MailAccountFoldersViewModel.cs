@@ -168,13 +168,13 @@ public class MailAccountFoldersViewModel: TreeViewItemViewModel
         foreach (string f in _account.AllMailFolders.Where(p => !string.IsNullOrWhiteSpace(p)))
         {
             if (!Folders.Any(p =>
-                    p.FolderName.Equals(f.Split('/')[0], StringComparison.InvariantCultureIgnoreCase)))
+                    p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"), StringComparison.InvariantCultureIgnoreCase)))
             {
                 Folders.Add(new MailAccountFolderItemViewModel(this, f, 0));
             }
             else
             {
-                item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0],StringComparison.InvariantCultureIgnoreCase));
+                item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"),StringComparison.InvariantCultureIgnoreCase));
                 item.UpdateChildren(f);
             }
         }
@@ -195,13 +195,13 @@ public class MailAccountFoldersViewModel: TreeViewItemViewModel
                 }
                 else
                 {
-                    if (!Folders.Any(p => p.FolderName.Equals(f.Split('/')[0], StringComparison.InvariantCultureIgnoreCase)))
+                    if (!Folders.Any(p => p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"), StringComparison.InvariantCultureIgnoreCase)))
                     {
                         Folders.Add(new MailAccountFolderItemViewModel(this, f, 0));
                     }
                     else
                     {
-                        item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0], StringComparison.InvariantCultureIgnoreCase));
+                        item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"), StringComparison.InvariantCultureIgnoreCase));
                         item.UpdateChildren(f);
                     }
                 }
@@ -212,14 +212,14 @@ public class MailAccountFoldersViewModel: TreeViewItemViewModel
         // Stored folders are added once each, even when a key repeats.
         foreach (string f in mf.Select(p => p.Key).Distinct())
         {
-            if (!Folders.Any(p => p.FolderName.Equals(f.Split('/')[0],
+            if (!Folders.Any(p => p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"),
                     StringComparison.InvariantCultureIgnoreCase)))
             {
                 Folders.Add(new MailAccountFolderItemViewModel(this, f, 0));
             }
             else
             {
-                item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0], StringComparison.InvariantCultureIgnoreCase));
+                item = Folders.First(p => p.FolderName.Equals(f.Split('/')[0].Replace("§§§", "/"), StringComparison.InvariantCultureIgnoreCase));
                 item.UpdateChildren(f);
             }
         }
@@ -233,7 +233,7 @@ public class MailAccountFoldersViewModel: TreeViewItemViewModel
             var items = Folders.ToList();
             for (int j = 0; j < folders.Length; j++)
             {
-                matchingFolder = items.FirstOrDefault(p => p.FolderName.Equals(folders[j], StringComparison.InvariantCultureIgnoreCase));
+                matchingFolder = items.FirstOrDefault(p => p.FolderName.Equals(folders[j].Replace("§§§", "/"), StringComparison.InvariantCultureIgnoreCase));
                 items = matchingFolder?.Children.Select(p => p as MailAccountFolderItemViewModel).ToList();
             }
 
