@@ -225,7 +225,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
             var user = p ?? SelectedUser;
             var index = Users.IndexOf(user);
             // The last user stays put. With three users, only indices 0 and 1 move down.
-            if (index < Users.Count - 1)
+            if (index >= 0 && index < Users.Count - 1)
             {
                 Users.Move(index, index + 1);
             }
