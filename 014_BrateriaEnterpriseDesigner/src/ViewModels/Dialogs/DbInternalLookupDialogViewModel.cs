@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Text.RegularExpressions;
 using System.Windows;
 using Microsoft.Data.SqlClient;
 using Brateria.Enterprise.Common.UI.Gui;
@@ -54,12 +55,16 @@ public class DbInternalLookupDialogViewModel : ViewModelBase
 
             // Text checks only. The statement must start with SELECT after upper-casing, with no
             // leading whitespace. It must not contain DELETE, INSERT or UPDATE anywhere, so a
-            // column named UPDATED_AT is also refused.
+            // column named UPDATED_AT is also refused. Other statement keywords are refused as whole words.
             if (!SQLSelectStatement.ToUpper().StartsWith("SELECT"))
             {
                 return false;
             }
             if (SQLSelectStatement.ToUpper().Contains("DELETE") || SQLSelectStatement.ToUpper().Contains("INSERT") || SQLSelectStatement.ToUpper().Contains("UPDATE"))
+            {
+                return false;
+            }
+            if (Regex.IsMatch(SQLSelectStatement, @"\b(DROP|ALTER|CREATE|TRUNCATE|MERGE|EXEC|EXECUTE|GRANT|REVOKE|DENY|INTO|DBCC|SHUTDOWN|KILL|BACKUP|RESTORE|BULK|OPENROWSET|OPENQUERY|OPENDATASOURCE)\b", RegexOptions.IgnoreCase))
             {
                 return false;
             }
