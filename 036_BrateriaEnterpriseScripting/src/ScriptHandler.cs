@@ -967,7 +967,7 @@ namespace Brateria.Enterprise.Scripting
 					Name = Path.GetFileNameWithoutExtension(reference.Display),
 					Path = reference.Display,
 					Version = assemblySymbol.Identity.Version.ToString(),
-					PublicKeyToken = Encoding.Default.GetString(assemblySymbol.Identity.PublicKeyToken.ToArray())
+					PublicKeyToken = Convert.ToHexString(assemblySymbol.Identity.PublicKeyToken.ToArray()).ToLowerInvariant()
 				};
 				result.Add(assemblyInfo);
 			}

@@ -40,7 +40,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ProjectReferencesDialo
           Name = assemblyDescription.Name,
           Culture = assemblyDescription.Culture,
           ProcessorArchitecture = assemblyDescription.ProcessorArchitecture,
-          PublicKeyToken = Encoding.Default.GetString(assemblyDescription.PublicKeyToken),
+          PublicKeyToken = Convert.ToHexString(assemblyDescription.PublicKeyToken).ToLowerInvariant(),
           Version = assemblyDescription.Version,
           Path = assemblyDescription.Path
         };
