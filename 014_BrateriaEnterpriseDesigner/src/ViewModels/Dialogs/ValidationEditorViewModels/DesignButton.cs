@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
             get => Item.Name;
             set
             {
-                if (MainParent.AllElements.Any(p => p.Name.Equals(value, StringComparison.InvariantCultureIgnoreCase)))
+                if (MainParent.AllElements.Any(p => p.Name != null && p.Name.Equals(value, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     return;
                 }

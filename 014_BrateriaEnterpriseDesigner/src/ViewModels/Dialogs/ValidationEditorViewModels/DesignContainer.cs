@@ -183,7 +183,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
       string btnName = "Button1";
       int counter = 2;
 
-      while (MainParent.AllElements.Any(p => p.Name.Equals(btnName, StringComparison.InvariantCultureIgnoreCase)))
+      while (MainParent.AllElements.Any(p => p.Name != null && p.Name.Equals(btnName, StringComparison.InvariantCultureIgnoreCase)))
       {
         btnName = "Button" + counter;
         counter++;

@@ -49,7 +49,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.ValidationEditorViewMo
       {
         // If any element already has this name, ignoring case, the rename is silently dropped.
         // This includes the group itself, so "Group1" to "GROUP1" is ignored.
-        if (!MainParent.AllElements.Any(p=>p.Name.Equals(value, System.StringComparison.InvariantCultureIgnoreCase)))
+        if (!MainParent.AllElements.Any(p=>p.Name != null && p.Name.Equals(value, System.StringComparison.InvariantCultureIgnoreCase)))
         {
           Item.Name = value;
         }
