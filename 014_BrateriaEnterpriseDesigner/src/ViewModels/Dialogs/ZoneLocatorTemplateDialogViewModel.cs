@@ -323,7 +323,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
         }
 
         /// <summary>
-        /// Picking a mark selects the first zone in Zones that shares its settings object.
+        /// Picking a mark selects the registration field zone that shares its settings object.
         /// IsSelected and the two visibility notifications are applied even when the value does not
         /// change.
         /// </summary>
@@ -339,7 +339,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 {
                     if (value is LocatorZoneRegFieldMarkViewModel)
                     {
-                        _selectedItem = Zones.First(p => p.Settings == value.Settings);
+                        _selectedItem = Zones.First(p => p.Settings == value.Settings && !(p is LocatorZoneRegFieldMarkViewModel));
                     }
                     else
                     {
@@ -796,10 +796,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                 bottomRightZone = SelectedItems[0];
             }
             // RowPrefixes needs at least NumberOfRows entries and ColSuffixes at least
-            // NumberOfColumns entries. Otherwise prefixes[r] or suffixes[c] throws part way
-            // through, after the corner zones have already been removed.
+            // NumberOfColumns entries. Otherwise no grid is created and the corner zones stay.
             var prefixes = RowPrefixes.Split(';');
-            var suffixes = ColSuffixes.Split(';');
+            var suffixes = (ColSuffixes ?? string.Empty).Split(';');
+            if (prefixes.Length < _numberOfRows || suffixes.Length < _numberOfColumns)
+                return;
             // Corners at X 100 and 400 with 4 columns give a step of 100, so the columns land at
             // 100, 200, 300 and 400. A single column or row gets a step of 0, which avoids
             // dividing by zero.
@@ -914,8 +915,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs
                     Zones.Add(SelectedItem = new LocatorZoneRegFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject as IZoneLocatorRegField, Locator.RegistrationFields.Select(p => p as IZoneLocatorItem).ToList(), ImgSrcPath, regmark as LocatorZoneRegFieldMarkViewModel, this) as LocatorZoneItemViewModel);
 
                     break;
-                // Types with no case here, including fixed zones, throw. Copying one is still
-                // allowed by the menu, but pasting it fails.
+                case Brateria.Enterprise.Common.ZoneLocatorFieldTypes.Zone:
+                    Zones.Add(SelectedItem = new LocatorZoneZoneFieldViewModel((int)ImgSrc.Width, (int)ImgSrc.Height, newObject, Locator.Fields, ImgSrcPath, this) as LocatorZoneItemViewModel);
+                    break;
+                // Types with no case here throw. Copying one is still allowed by the menu, but
+                // pasting it fails.
                 default:
                     throw new Exception("Unhandled zone type: " + _copyItem.Type.ToString());
             }
