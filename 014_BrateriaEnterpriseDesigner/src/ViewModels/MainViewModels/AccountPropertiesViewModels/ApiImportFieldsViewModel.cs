@@ -91,6 +91,7 @@ public sealed class ApiImportFieldsViewModel : TreeViewItemViewModel
             if (_selectedField == value) return;
             _selectedField = value;
             OnPropertyChanged(nameof(SelectedField));
+            OnPropertyChanged(nameof(SelectedFieldDefaultValue));
             RemoveFieldCommand.InvalidateCanExecute();
             MoveDownFieldCommand.InvalidateCanExecute();
             MoveUpFieldCommand.InvalidateCanExecute();
@@ -99,7 +100,7 @@ public sealed class ApiImportFieldsViewModel : TreeViewItemViewModel
 
     public string SelectedFieldDefaultValue
     {
-        get => _selectedField.DefaultValue;
+        get => _selectedField?.DefaultValue;
         set
         {
             // Writes are ignored while no field is selected.
