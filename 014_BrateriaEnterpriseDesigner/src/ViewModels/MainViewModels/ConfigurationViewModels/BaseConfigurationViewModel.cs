@@ -471,7 +471,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ConfigurationVi
             }
         }
 
-        public bool IsSendAlertMail => (SendAlertMailOnInitialError || SendAlertMailOnUnfinishedImport);
+        public bool IsSendAlertMail => (SendAlertMailOnInitialError || SendAlertMailOnUnfinishedImport || SendAlertMailOnActivityTimeout);
 
         public string OutgoingMailErrorTo
         {
