@@ -277,7 +277,15 @@ public class DbTypeOracleViewModel: BaseDbTypeViewModel
                             });
                         }
                     }
-                });
+                }).ContinueWith(t =>
+                {
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        ConnectionTestResult = Resources.Message_Connection_Failed + ": " + t.Exception.GetBaseException().Message;
+                        Parent?.IsDatabaseValid = false;
+                        IsBusy = false;
+                    });
+                }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
                 
             }
             catch (Exception ex)
