@@ -628,7 +628,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 
             Alternatives.Clear();
 
-            Alternatives.AddRange(results.Select(p => new LocatorFormatResultViewModel(p)));
+            if (results != null)
+                Alternatives.AddRange(results.Select(p => new LocatorFormatResultViewModel(p)));
         }
 
         protected virtual string ProcessLocatorMulti(IProgress<ProgressMessage> progress)
