@@ -956,8 +956,8 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
                     {
                         if (colIx == 1)
                         {
-                            if (row.Result.Type?.Equals(rowData[1].Trim(), StringComparison.InvariantCultureIgnoreCase) ??
-                                true)
+                            if (!(row.Result.Type?.Equals(rowData[1].Trim(), StringComparison.InvariantCultureIgnoreCase) ??
+                                false))
                                 defaultValue = false;
                         }
 
