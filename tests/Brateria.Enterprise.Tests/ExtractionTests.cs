@@ -56,6 +56,18 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ADatabaseLocatorFieldWhoseNameIsQuotedKeepsItsColumnWhenValidatedAndRegenerated()
+    {
+        var locator = CustomerLocator(TestPdf.NewFolder());
+        locator.Fields[2].Name = "\"City\"";
+
+        locator.Validate();
+        Assert.Equal(new[] { "Code", "Name", "\"City\"" }, locator.Fields.Select(f => f.Name));
+        locator.GenerateFields();
+        Assert.Equal(new[] { "Code", "Name", "\"City\"" }, locator.Fields.Select(f => f.Name));
+    }
+
+    [Fact]
     public void ExtractionFillsTheFieldsOfAWorkflowDocumentFromAFormatAndADatabaseLocator()
     {
         var folder = TestPdf.NewFolder();

@@ -115,7 +115,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 				foreach (var column in Database.SelectedColumns)
 				{
 					//check if field not already defined
-					var field = Fields.FirstOrDefault(p => p.Name.Equals(column, StringComparison.InvariantCultureIgnoreCase));
+					var field = Fields.FirstOrDefault(p => p.Name.Replace("\"", "").Equals(column, StringComparison.InvariantCultureIgnoreCase));
 					if (field != null)
 					{
 						newFields.Add(field);
@@ -707,7 +707,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 				{
 					foreach (var field in Fields)
 					{
-						// Double quotes in a field name are ignored for this comparison only.
+						// Double quotes in a field name are ignored, here and when the fields are matched below.
 						if (!Database.SelectedColumns.Any(p => p.Equals(field.Name.Replace("\"", ""), StringComparison.InvariantCultureIgnoreCase)))
 						{
 							results.Add(new ValidateResult("Field '" + field.Name + "' has no corresponding field in the database"));
@@ -731,7 +731,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 					foreach (var column in Database.SelectedColumns)
 					{
 						//check if field not already defined
-						var field = Fields.FirstOrDefault(p => p.Name.Equals(column, StringComparison.InvariantCultureIgnoreCase));
+						var field = Fields.FirstOrDefault(p => p.Name.Replace("\"", "").Equals(column, StringComparison.InvariantCultureIgnoreCase));
 						if (field != null)
 						{
 							newFields.Add(field);

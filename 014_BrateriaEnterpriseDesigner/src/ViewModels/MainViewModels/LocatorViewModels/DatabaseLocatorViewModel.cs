@@ -60,7 +60,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 				var temp = new List<IDatabaseLocatorField>();
 				foreach (var s in DatabaseLocator.Database.SelectedColumns)
 				{
-					var fm = DatabaseLocator.Fields.FirstOrDefault(p => p.Name.Equals(s, StringComparison.InvariantCultureIgnoreCase));
+					var fm = DatabaseLocator.Fields.FirstOrDefault(p => p.Name.Replace("\"", "").Equals(s, StringComparison.InvariantCultureIgnoreCase));
 					if (fm != null)
 					{
 						temp.Add(fm);
@@ -417,6 +417,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 		}
 		private void ShowFieldsFound()
 		{
+			if (!IsTestMulti)
+			{
+				return;
+			}
 			foreach (DataRow r in DataList.Table.Rows)
 			{
 				// Count-4 is IsMatching only in the table built by ProcessLocatorMulti. In the
