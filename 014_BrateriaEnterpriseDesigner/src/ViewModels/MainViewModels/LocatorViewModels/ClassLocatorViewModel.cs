@@ -430,13 +430,12 @@ public class ClassLocatorViewModel : BaseLocatorViewModel
             Results.Clear();
             Results.AddRange(tmp);
 
-            // For example, with 10 results, 6 correct and 1 unmatched row, the third value is 10 -
-            // 6 - 1 = 3.
+            // For example, with 10 results and 6 correct, the third value is 10 - 6 = 4.
             MessageHandler.SendPopupMessage(Resources.Message_LocatorResults_Title,
                 string.Format(Resources.Message_LocatorResults,
                     Results.Count,
                     countCorrect,
-                    (Results.Count - countCorrect - countIncorrect),
+                    (Results.Count - countCorrect),
                     countIncorrect));
         }
         catch (Exception ex)

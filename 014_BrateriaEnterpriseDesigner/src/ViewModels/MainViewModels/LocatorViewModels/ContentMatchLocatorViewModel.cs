@@ -979,12 +979,12 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
             var results = Results.ToList();
             Results.Clear();
             Results.AddRange(results);
-            // With 10 results, 6 successes and 1 unmatched CSV row, the message shows 10, 6, 3 and
+            // With 10 results, 6 successes and 1 unmatched CSV row, the message shows 10, 6, 4 and
             // 1.
             Common.UI.Gui.MessageHandler.SendPopupMessage(Designer.Properties.Resources.Message_LocatorResults_Title,
                 data is not null
                     ? string.Format(Designer.Properties.Resources.Message_LocatorResults,
-                        Results.Count, countSuccess, Results.Count - countSuccess - countError, countError)
+                        Results.Count, countSuccess, Results.Count - countSuccess, countError)
                     : null);
         }
         catch (Exception ex)

@@ -475,9 +475,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                 Results.Clear();
                 Results.AddRange(resList);
 
-                // Mismatches are results minus matches minus unmatched file rows. For example, 10
-                // results, 7 matches and 2 unmatched rows report 1 mismatch.
-                MessageHandler.SendPopupMessage(Resources.Message_LocatorResults_Title, lines != null ? string.Format(Resources.Message_LocatorResults, Results.Count, matchCount, Results.Count - matchCount - missingSamples, missingSamples) : null);
+                // Mismatches are results minus matches. For example, 10 results and 7 matches
+                // report 3 mismatches.
+                MessageHandler.SendPopupMessage(Resources.Message_LocatorResults_Title, lines != null ? string.Format(Resources.Message_LocatorResults, Results.Count, matchCount, Results.Count - matchCount, missingSamples) : null);
             }
             catch (Exception ex)
             {
