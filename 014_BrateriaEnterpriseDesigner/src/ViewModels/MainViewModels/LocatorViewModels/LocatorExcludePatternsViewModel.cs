@@ -96,6 +96,7 @@ public class LocatorExcludePatternsViewModel : ObservableObjectWithContext
             {
                 _selectedPattern = value;
                 OnPropertyChanged("SelectedPattern");
+                OnPropertyChanged("SelectedItemValue");
             }
         }
     }
