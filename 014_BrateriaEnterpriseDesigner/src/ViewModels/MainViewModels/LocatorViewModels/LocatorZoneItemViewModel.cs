@@ -277,9 +277,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     // becomes Width 20.
                     if (item.Settings.Region.Width > 100 - value)
                     {
-                        // This goes through RegionWidth, which again loops over all selected
-                        // zones.
-                        item.RegionWidth = 100 - value;
+                        // Only this zone's width is cut; the other selected zones keep theirs.
+                        item.Settings.Region.Width = 100 - value;
+                        item.OnPropertyChanged("RegionWidth");
+                        item.OnPropertyChanged("Width");
                     }
                     item.OnPropertyChanged("RegionLocX");
                     item.OnPropertyChanged("X");
@@ -300,7 +301,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     item.Settings.Region.LocY = value;
                     if (item.Settings.Region.Height > 100 - value)
                     {
-                        item.RegionHeight = 100 - value;
+                        item.Settings.Region.Height = 100 - value;
+                        item.OnPropertyChanged("RegionHeight");
+                        item.OnPropertyChanged("Height");
                     }
                     item.OnPropertyChanged("RegionLocY");
                     item.OnPropertyChanged("Y");
