@@ -153,8 +153,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
         }
 
         /// <summary>
-        /// Moves the point to the mark the engine detects on CurrentImage. Assigning through X and
-        /// Y runs their clamping, so a detection outside the region lands on its edge. Engine
+        /// Moves the point to the mark the engine detects on CurrentImage. Assigning through XPerc and
+        /// YPerc runs their clamping, so a detection outside the region lands on its edge. Engine
         /// exceptions are not caught here.
         /// </summary>
         private void ResetPosition()
@@ -167,8 +167,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 
             ZoneEngineAbbyy tokenizeEngine = new ZoneEngineAbbyy(outputProgress, 0, cancelSource.Token);
             var result = tokenizeEngine.GetRegistrationPointPosition(CurrentImage, Field);
-            X = result.Item1.LocX;
-            Y = result.Item1.LocY;
+            XPerc = result.Item1.LocX;
+            YPerc = result.Item1.LocY;
         }
 
         /// <summary>
