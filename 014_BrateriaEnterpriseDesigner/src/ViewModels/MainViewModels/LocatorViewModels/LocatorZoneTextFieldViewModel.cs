@@ -33,11 +33,11 @@ public class LocatorZoneTextFieldViewModel : LocatorZoneItemViewModel
         get => Field.DefaultValue;
         set
         {
-            foreach (var item in parent.SelectedItems.Where(p => p is LocatorZoneTextFieldViewModel))
+            foreach (var item in parent.SelectedItems.Where(p => p is LocatorZoneTextFieldViewModel).Cast<LocatorZoneTextFieldViewModel>().Union(new[] { this }))
             {
-                if (Field.DefaultValue != null && Field.DefaultValue.Equals(value)) return;
-                Field.DefaultValue = value;
-                OnPropertyChanged();
+                if (item.Field.DefaultValue != null && item.Field.DefaultValue.Equals(value)) continue;
+                item.Field.DefaultValue = value;
+                item.OnPropertyChanged();
             }
         }
     }
