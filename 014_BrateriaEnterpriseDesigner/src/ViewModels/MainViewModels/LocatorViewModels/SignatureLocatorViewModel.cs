@@ -117,7 +117,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     Settings.TimeToLive = 1800000;
                     OnPropertyChanged(nameof(TimeToLive));
                 }
-                if (Settings.TimeToLive != value)
+                else if (Settings.TimeToLive != value)
                 {
                     Settings.TimeToLive = value;
                     OnPropertyChanged(nameof(TimeToLive));
