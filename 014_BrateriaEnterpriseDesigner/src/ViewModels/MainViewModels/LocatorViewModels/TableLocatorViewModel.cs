@@ -240,7 +240,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
             {
                 MessageHandler.SendMessage("Field removed: " + SelectedField.Name);
                 // The Remove change takes the field out of the model list as well.
-                _fields.Remove(SelectedField);
+                var item = _fields.FirstOrDefault(p => ReferenceEquals(p.TableLocatorField, SelectedField.TableLocatorField)) ?? SelectedField;
+                _fields.Remove(item);
             }
 
             OnPropertyChanged(nameof(Fields));
@@ -316,6 +317,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
             }
             catch (AggregateException e)
             {
+                progWindow?.Dispatcher.Invoke(progWindow.Close);
                 // Cancellation wrapped in an AggregateException is reported as a plain message,
                 // not an error popup.
                 if (e.InnerExceptions.Any(p => p is OperationCanceledException))
@@ -329,10 +331,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
             }
             catch (OperationCanceledException)
             {
+                progWindow?.Dispatcher.Invoke(progWindow.Close);
                 MessageHandler.SendMessage("Task cancelled");
             }
             catch (Exception e)
             {
+                progWindow?.Dispatcher.Invoke(progWindow.Close);
                 MessageHandler.SendPopupError(Properties.Resources.Message_Error_ProcessingFile_Title, e.Message);
             }
             finally
