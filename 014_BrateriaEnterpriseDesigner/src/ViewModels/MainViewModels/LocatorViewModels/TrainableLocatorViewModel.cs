@@ -367,13 +367,17 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     for (var i = 0; i < TrainableLocator.Fields.Count; i++)
                     {
                         // The cell shows every result joined with "; ", but Results keeps only the
-                        // first alternative of each field that has one. Positions line up with
-                        // Fields only when every field found a value. The file path is always the
+                        // first alternative of each field, or null when it found nothing, so
+                        // positions match Fields. The file path is always the
                         // last entry.
                         r[i + 1] = string.Join("; ", TrainableLocator.Fields[i].Results.Select(p => p.Value));
                         if (TrainableLocator.Fields[i].Results.Count > 0)
                         {
                             Results.Last().Add(TrainableLocator.Fields[i].Results.First());
+                        }
+                        else
+                        {
+                            Results.Last().Add(null);
                         }
                     }
                     dt.Rows.Add(r);
