@@ -113,9 +113,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                 new("en", "English"),
                 new("nl", "Nederlands")
             };
-            // Assigning through the setter stores "en" in MainSettings.Language and switches the
-            // culture on every construction.
-            SelectedLanguage = Languages.First();
+            // Assigning through the setter keeps the stored language (or the first entry when it
+            // is unknown) in MainSettings.Language and switches the culture on every construction.
+            SelectedLanguage = SelectedLanguage;
         }
 
 
@@ -957,6 +957,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                 // On any load failure the view is reset to the application children with no
                 // settings and no file.
                 IsConfigLoaded = false;
+                if (!string.IsNullOrEmpty(configFile))
+                {
+                    ConfigurationLockManager.Instance.ReleaseLock(configFile);
+                }
                 ConfigFile = null;
                 IsBackstageOpen = true;
 
