@@ -291,6 +291,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
                     var tItemName = item.Name;
                     pastingName = tItemName;
 
+                    var existing = logic == RulePasteLogic.Overwrite ? Items.FirstOrDefault(p => p.Name.ToLower().Equals(tItemName.ToLower())) : null;
+                    if (existing != null)
+                        _items.Remove(existing);
+
                     // Names are compared ignoring case, and the suffix always goes on the copied
                     // name: "Invoice" becomes "Invoice_1", then "Invoice_2" if that is taken too.
                     // Each pass reads Items and so rebuilds the list.
@@ -298,9 +302,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
                         tItemName = item.Name + "_" + counter++;
                     item.Name = tItemName;
 
-                    // A new id keeps routing profiles that point at the original project from
-                    // matching the pasted copy.
-                    item.Id = Guid.NewGuid();
+                    // Unless it overwrites a project, whose id it takes over, the copy gets a new id
+                    // so routing profiles that point at the original project do not match it.
+                    item.Id = existing != null ? existing.Item.Id : Guid.NewGuid();
 
                     switch (_itemGroup)
                     {
