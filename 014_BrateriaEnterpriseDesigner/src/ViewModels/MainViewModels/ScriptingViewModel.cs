@@ -572,8 +572,9 @@ public class ScriptingViewModel : TreeViewHeaderViewModel
         // The old name is captured before anything changes, because the replacement loops below
         // need it.
         var oldScriptName = SelectedScript.Name;
-        if (dialog.DialogResult == true)
-            ScriptHandler.UpdateDocumentName(oldScriptName, scriptNameModel.ScriptName, SelectedScript.FolderName);
+        if (dialog.DialogResult != true)
+            return;
+        ScriptHandler.UpdateDocumentName(oldScriptName, scriptNameModel.ScriptName, SelectedScript.FolderName);
 
         // Only these script types have their references updated to the new name. Other types keep
         // the old name in their settings.

@@ -186,11 +186,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 var list = ScriptNamesList.ToList();
                 ScriptNameIndex = -1;
                 ScriptNameIndex = list.FindIndex(p => p.Equals(vm.ScriptName));
-            }
 
-            foreach (RuleSettings rs in ProfilesCollection.RuleProfiles)
-            {
-                rs.Pattern.ReplaceScript(oldScriptName, vm.ScriptName);
+                foreach (RuleSettings rs in ProfilesCollection.RuleProfiles)
+                {
+                    rs.Pattern.ReplaceScript(oldScriptName, vm.ScriptName);
+                }
             }
         }
 

@@ -153,12 +153,12 @@ public class DownloadTypeScriptViewModel : TreeViewItemViewModel
             var items = ScriptNamesList.ToList();
             ScriptNameIndex = -1;
             ScriptNameIndex = items.FindIndex(p => p.Equals(vm.ScriptName));
-        }
 
-        //check and rename script definitions
-        foreach (RuleSettings profile in ProfilesCollection.RuleProfiles)
-        {
-            profile.Pattern.ReplaceScript(scriptName, vm.ScriptName);
+            //check and rename script definitions
+            foreach (RuleSettings profile in ProfilesCollection.RuleProfiles)
+            {
+                profile.Pattern.ReplaceScript(scriptName, vm.ScriptName);
+            }
         }
     }
 

@@ -243,14 +243,14 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
                 // index.
                 ScriptNameIndex = -1;
                 ScriptNameIndex = array.FindIndex(delegate (string p) { return p.Equals(vm.ScriptName); });
-            }
 
-            // Update all profiles with the new name of the script
-            foreach (RuleSettings s in ProfilesCollection.RuleProfiles)
-            {
-                // Every profile's pattern has references to the old class name replaced by the
-                // name from the dialog.
-                s.Pattern.ReplaceScript(oldValue, vm.ScriptName);
+                // Update all profiles with the new name of the script
+                foreach (RuleSettings s in ProfilesCollection.RuleProfiles)
+                {
+                    // Every profile's pattern has references to the old class name replaced by the
+                    // name from the dialog.
+                    s.Pattern.ReplaceScript(oldValue, vm.ScriptName);
+                }
             }
         }
 

@@ -188,11 +188,11 @@ public class ConversionTypeScriptViewModel : TypeSettingsViewModel
             var list = ScriptNamesList.ToList();
             ScriptNameIndex = -1;
             ScriptNameIndex = list.FindIndex(p => p.Equals(vm.ScriptName));
-        }
 
-        foreach (RuleSettings rule in ProfilesCollection.RuleProfiles)
-        {
-            rule.Pattern.ReplaceScript(currName, vm.ScriptName);
+            foreach (RuleSettings rule in ProfilesCollection.RuleProfiles)
+            {
+                rule.Pattern.ReplaceScript(currName, vm.ScriptName);
+            }
         }
     }
 
