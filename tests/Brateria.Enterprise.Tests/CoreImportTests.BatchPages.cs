@@ -222,22 +222,12 @@ public partial class CoreImportTests
     [Fact]
     public async Task AZoneDrawnOnTheZoneSelectionPageFillsTheFieldWithTheTextUnderItAndTheClosedBatchIsFinishedByTheEngine()
     {
-        ActivateSampleProject();
         var messages = new List<string>();
-        var importer = EngineThatResumes(messages);
-        ZoneSelector.GetRecognitionSettings += () => new List<SettingsProfile>();
-        var settings = new ZoneSelectionSettings
-        {
-            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = SampleConfigId, ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
-            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "", ZoneSelectionContainerFieldName = "Names",
-        };
-        var (workflow, step) = InsertStep(ActivityTypes.ZoneSelection, settings, ProfilesCollection.ZoneSelectionSettingsProfiles);
-        var processId = BatchLeftByTheStep(importer, messages, workflow, step, "2024-0007");
+        var (importer, processId) = ZoneSelectionBatch(messages, "2024-0007");
         using var provider = PortalServices(importer);
         Global.ExecutingAssembly = ExecutingAssembly.Portal;
 
-        var page = AsThePageJoinsIt(new ZoneSelectionBatchViewModel(OperatorClaims(), new ModalService(), new SpinnerService(), provider.GetRequiredService<IServiceScopeFactory>(),
-            provider.GetRequiredService<IDbContextFactory<SqlDbContext>>(), false, null, null, new ZipHandlingService()), provider, messages);
+        var page = ZoneSelectionPage(provider, messages);
         await page.LoadBatch(processId);
         var viewer = page.ImageViewerViewModel;
         Assert.True(page.DocProcess != null, string.Join("\n", messages));
@@ -255,7 +245,7 @@ public partial class CoreImportTests
     }
 
     /// <summary>
-    /// A batch that the zone selection step left, as the two tests below open it.
+    /// A batch that the zone selection step left, as the zone selection tests open it.
     /// </summary>
     private (Importer Importer, int ProcessId) ZoneSelectionBatch(List<string> messages, string invoiceNumber)
     {

@@ -444,31 +444,13 @@ public partial class CoreImportTests : IDisposable
     public void TheDesignersAccountTestListsEachFileWithTheWorkflowItMatchesAndLeavesTheFolderAsItWas()
     {
         TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
-        Directory.CreateDirectory(ProjectFolder);
-        var projectFile = Path.Combine(ProjectFolder, "Sample.ocf");
-        File.WriteAllText(projectFile, File.ReadAllText(SampleProject).Replace(SampleRoot, _root));
-        var executing = Global.ExecutingAssembly;
-        Global.ExecutingAssembly = ExecutingAssembly.Designer;
-        try
-        {
-            new CoreSettings().LoadFromXml(projectFile);
-            var importer = (Importer)RuntimeHelpers.GetUninitializedObject(typeof(Importer));
-            SetField(importer, "_pop", new FieldPopulator());
-            var reported = new List<object>();
-            var messages = new List<string>();
-            var progress = new Messages(messages, reported);
-            new FileSystemConnector(importer, true, progress, CancellationToken.None)
-                .Import(ObjectCopier.Clone(Assert.Single(CoreSettings.AccountList)), true, Path.Combine(_root, "Work"), new List<ImportedObject>());
 
-            var info = Assert.Single(reported.OfType<ImportInfo>());
-            Assert.Equal("invoice-a.pdf", info.FileName);
-            Assert.True(info.MatchedContainer?.Name == "Invoices", string.Join("\n", messages));
-            Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
-        }
-        finally
-        {
-            Global.ExecutingAssembly = executing;
-        }
+        var (reported, messages) = RunTheDesignersAccountTest(account => { });
+
+        var info = Assert.Single(reported.OfType<ImportInfo>());
+        Assert.Equal("invoice-a.pdf", info.FileName);
+        Assert.True(info.MatchedContainer?.Name == "Invoices", string.Join("\n", messages));
+        Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
     }
 
     /// <summary>
@@ -480,6 +462,25 @@ public partial class CoreImportTests : IDisposable
     {
         Directory.CreateDirectory(Path.Combine(In, "batch-1", "notes"));
         TestPdf.Write(Path.Combine(In, "batch-1", "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
+
+        var (reported, messages) = RunTheDesignersAccountTest(account =>
+        {
+            account.StructureType = StructureTypes.FolderAsObject;
+            ((TriggerDateModified)account.Trigger).MinSecondsLastModified = 0;
+        });
+
+        var info = Assert.Single(reported.OfType<ImportInfo>());
+        Assert.Equal("batch-1", info.FolderName);
+        Assert.True(info.Children.Count == 1, string.Join("\n", messages));
+        Assert.Equal(Path.Combine(In, "batch-1", "invoice-a.pdf"), info.Children[0].OriginalFileName);
+    }
+
+    /// <summary>
+    /// The sample project loaded as the designer loads it, and its account, as adjusted, tested by the file system connector
+    /// in the designer's test mode; returns what the test reported and its messages.
+    /// </summary>
+    private (List<object> Reported, List<string> Messages) RunTheDesignersAccountTest(Action<BaseAccountSettings> adjust)
+    {
         Directory.CreateDirectory(ProjectFolder);
         var projectFile = Path.Combine(ProjectFolder, "Sample.ocf");
         File.WriteAllText(projectFile, File.ReadAllText(SampleProject).Replace(SampleRoot, _root));
@@ -493,15 +494,10 @@ public partial class CoreImportTests : IDisposable
             var reported = new List<object>();
             var messages = new List<string>();
             var account = ObjectCopier.Clone(Assert.Single(CoreSettings.AccountList));
-            account.StructureType = StructureTypes.FolderAsObject;
-            ((TriggerDateModified)account.Trigger).MinSecondsLastModified = 0;
+            adjust(account);
             new FileSystemConnector(importer, true, new Messages(messages, reported), CancellationToken.None)
                 .Import(account, true, Path.Combine(_root, "Work"), new List<ImportedObject>());
-
-            var info = Assert.Single(reported.OfType<ImportInfo>());
-            Assert.Equal("batch-1", info.FolderName);
-            Assert.True(info.Children.Count == 1, string.Join("\n", messages));
-            Assert.Equal(Path.Combine(In, "batch-1", "invoice-a.pdf"), info.Children[0].OriginalFileName);
+            return (reported, messages);
         }
         finally
         {

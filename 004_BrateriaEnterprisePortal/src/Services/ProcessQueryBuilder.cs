@@ -61,10 +61,14 @@ namespace Brateria.Enterprise.Portal.Services
             ClaimsGroup cg,
             List<FilterCondition> filterConditions)
         {
-            query = ApplyClaimsGroupFilters(query, cg);
+            // The caller keeps only the rows of the user's projects, accounts and workflows;
+            // dossier-manager processes are hidden here, as in the overview query. Overview states
+            // are not applied to the statistics query; only field conditions narrow it further.
+            if (!cg.AllowedWorkflows.Any(w => cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewOverviewDm, w.Id)))
+            {
+                query = query.Where(p => !p.IsDossierManagerProcess);
+            }
 
-            // Claim limits go first; overview states are not applied to the statistics query, and
-            // field conditions narrow it further.
             if (filterConditions != null && filterConditions.Any())
             {
                 foreach (var filterCondition in filterConditions)
@@ -111,34 +115,6 @@ namespace Brateria.Enterprise.Portal.Services
                 }
             }
             if (!hasAccessToDossiers)
-            {
-                query = query.Where(p => !p.IsDossierManagerProcess);
-            }
-
-            return query;
-        }
-
-        /// <summary>
-        /// Applies the same claims-based limits to the statistics query
-        /// </summary>
-        private static IQueryable<StatsProcess> ApplyClaimsGroupFilters(IQueryable<StatsProcess> query, ClaimsGroup cg)
-        {
-            if (!cg.HasProject(-1))
-            {
-                query = query.Where(p => cg.AllowedProjects.Contains((int)p.ProjectId));
-            }
-
-            if (!cg.HasAccount(-1))
-            {
-                query = query.Where(p => cg.AllowedAccounts.Contains((int)p.AccountId));
-            }
-
-            if (!cg.HasWorkflow(-1))
-            {
-                query = query.Where(p => cg.AllowedWorkflows.Select(w => w.Id).Contains((int)p.WorkflowId));
-            }
-
-            if (!cg.AllowedWorkflows.Any(w => cg.HasGeneralClaim(ClaimTypesGeneral.A_ViewOverviewDm, w.Id)))
             {
                 query = query.Where(p => !p.IsDossierManagerProcess);
             }
