@@ -685,7 +685,7 @@ public class ServiceViewModel : TreeViewHeaderViewModel
                 outPut = exp.Message;
             }
 
-            if (pSvrPackageFile.ExitCode != 0)
+            if (string.IsNullOrEmpty(outPut) && (!pSvrPackageFile.HasExited || pSvrPackageFile.ExitCode != 0))
             {
                 UpdateWindow("Error: " + stdOutput);
                 outPut = stdOutput.ToString();
@@ -828,13 +828,22 @@ public class ServiceViewModel : TreeViewHeaderViewModel
         cancellationToken.ThrowIfCancellationRequested();
         // The flag makes the outer overload return at once while a refresh is running.
         IsEventLogUpdating = true;
-        // The handler is given the current semicolon-delimited name list before it refreshes.
-        _service.ServiceNames = _serviceNames;
-        _service.RefreshEventLogs();
-        EventLogInfos.Clear();
-        EventLogInfos.AddRange(_service.EventLogInfos);
-        progress.Report(this);
-        IsEventLogUpdating = false;
+        try
+        {
+            // The handler is given the current semicolon-delimited name list before it refreshes.
+            _service.ServiceNames = _serviceNames;
+            _service.RefreshEventLogs();
+            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+            {
+                EventLogInfos.Clear();
+                EventLogInfos.AddRange(_service.EventLogInfos);
+            });
+            progress.Report(this);
+        }
+        finally
+        {
+            IsEventLogUpdating = false;
+        }
     }
 
     private void UpdateWindow(object data)
