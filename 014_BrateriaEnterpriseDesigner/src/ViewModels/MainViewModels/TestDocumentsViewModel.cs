@@ -397,7 +397,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels
             // Sorted with the default string comparison, so the order does not depend on which
             // pattern found a file.
             files.Sort();
-            return files.ToArray();
+            return files.Distinct().ToArray();
         }
         #endregion
 
