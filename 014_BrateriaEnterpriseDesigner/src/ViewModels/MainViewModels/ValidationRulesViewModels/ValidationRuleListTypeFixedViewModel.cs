@@ -66,7 +66,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                     {
                         // Only the parts before and after the first ';' are used. Any text after a
                         // second ';' is dropped.
-                        Settings.ValuesList.Add(new ValidationListItem(line.Split(';')[0], line.Split(';')[1]));
+                        // A line without ';' is stored as a plain value.
+                        var parts = line.Split(';');
+                        Settings.ValuesList.Add(parts.Length > 1 ? new ValidationListItem(parts[0], parts[1]) : new ValidationListItem(line));
                     }
                     else
                     {
