@@ -38,7 +38,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 			{
 				// Quotes are stripped from the field name before comparing with the selected
 				// columns.
-				if (!DatabaseLocator.Database.SelectedColumns.Any(p => p.Equals(f.Name.Replace("\"", ""), StringComparison.InvariantCultureIgnoreCase)))
+				if (DatabaseLocator.Database != null && !DatabaseLocator.Database.SelectedColumns.Any(p => p.Equals(f.Name.Replace("\"", ""), StringComparison.InvariantCultureIgnoreCase)))
 				{
 					str.AppendLine(string.Format(Properties.Resources.DatabaseLocator_DatabaseFieldMissing, f.Name));
 				}

@@ -30,7 +30,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
             {
                 // Field names are compared with quote characters removed and case ignored, so a
                 // field named "\"Name\"" matches a column NAME.
-                if (!Settings.Database.SelectedColumns.Any(p => p.Equals(field.Name.Replace("\"", ""), StringComparison.InvariantCultureIgnoreCase)))
+                if (Settings.Database != null && !Settings.Database.SelectedColumns.Any(p => p.Equals(field.Name.Replace("\"", ""), StringComparison.InvariantCultureIgnoreCase)))
                 {
                     sb.AppendLine($"Field '{field.Name}' has no corresponding field in the database");
                 }
