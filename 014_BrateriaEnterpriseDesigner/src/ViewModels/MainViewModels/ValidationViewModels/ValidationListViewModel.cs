@@ -53,6 +53,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationViewM
         /// </summary>
         public void GenerateResults(List<ValidateResult> results)
         {
+            ValidationItems.SuspendNotifications();
             ValidationItems.Clear();
 
             foreach (var validateResult in results)
