@@ -62,8 +62,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             { return (SelectedLocator != null) ? SelectedLocator.LocatorType : _selectedLocatorType; }
             set
             {
-                // Compares against the stored type, not the getter's result.
-                if (_selectedLocatorType == value)
+                // Compares against both the stored type and the getter's result.
+                if ((_selectedLocatorType == value) && (SelectedLocatorType == value))
                 { return; }
 
                 _selectedLocatorType = value;
