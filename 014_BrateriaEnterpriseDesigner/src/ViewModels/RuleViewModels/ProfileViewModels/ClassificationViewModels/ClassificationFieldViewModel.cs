@@ -67,7 +67,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         // Names are unique within DocumentTypeFields, compared without case. A
                         // blank current name skips the check. If the list holds this field, a
                         // case-only rename of its own name matches itself and is refused.
-                        if (string.IsNullOrWhiteSpace(DocumentTypeField.Name) || !DocumentTypeFields.Any(p => p.Name.Equals(value, StringComparison.OrdinalIgnoreCase)))
+                        if (string.IsNullOrWhiteSpace(DocumentTypeField.Name) || !DocumentTypeFields.Any(p => string.Equals(p.Name, value, StringComparison.OrdinalIgnoreCase)))
                         {
                             DocumentTypeField.Name = value;
                             OnPropertyChanged("Name");
