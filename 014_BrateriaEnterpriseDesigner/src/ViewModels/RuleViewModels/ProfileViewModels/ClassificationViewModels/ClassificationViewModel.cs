@@ -205,12 +205,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         dictTypes.Add(dt.Id, dt.Name);
                     }
 
+                    List<DocumentType> previousTypes = [.. Settings.DocumentTypes];
+
                     //Reset local doc types only and rebuild
                     Settings.DocumentTypes.Clear();
 
                     var pathParts = 0;
                     var columnParts = 0;
                     bool header = true;
+                    try
+                    {
                     foreach (string line in lines)
                     {
                         if (!string.IsNullOrWhiteSpace(line))
@@ -471,6 +475,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         }
 
                         rowsInfo++;
+                    }
+                    }
+                    catch
+                    {
+                        Settings.DocumentTypes.Clear();
+                        foreach (DocumentType previousType in previousTypes)
+                        {
+                            Settings.DocumentTypes.Add(previousType);
+                        }
+                        throw;
                     }
 
                     //Reset document types list
