@@ -116,7 +116,7 @@ public class CompletionViewModel(
 					}
 				}
 			}
-			else if (!_mailFoldersList.Contains(Settings.MailFolderTargetPath))
+			else if (Settings.MailFolderTargetPath != null && !_mailFoldersList.Contains(Settings.MailFolderTargetPath))
 			{
 				_mailFoldersList.Add(Settings.MailFolderTargetPath);
 			}
