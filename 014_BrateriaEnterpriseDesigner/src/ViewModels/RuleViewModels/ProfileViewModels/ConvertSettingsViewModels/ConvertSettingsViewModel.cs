@@ -311,8 +311,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             OnPropertyChanged(nameof(SupportedFileFormatsList));
 
             // Selecting the first remaining format rebuilds the panel. If no formats remain, the
-            // selection is not changed here.
-            if (SelectedFileFormats.Count > 0) SelectedFileFormatAdded = SelectedFileFormats[0];
+            // selection is cleared.
+            SelectedFileFormatAdded = SelectedFileFormats.Count > 0 ? SelectedFileFormats[0] : null;
         }
 
         /// <summary>
