@@ -28,6 +28,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 SelectedProfile = value;
                 OnPropertyChanged("Settings");
+                OnPropertyChanged("PdfExportType");
+                RefreshExportType();
             }
         }
 
