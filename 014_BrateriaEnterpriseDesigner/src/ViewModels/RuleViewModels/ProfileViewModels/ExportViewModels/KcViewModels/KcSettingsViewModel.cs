@@ -128,6 +128,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 }
                 else
                 {
+                    BatchClasses.Clear();
                     BatchClasses.AddRange(StaticExporters.ExporterKC.BatchClassesCached);
                 }
 
@@ -151,6 +152,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     }
                     else
                     {
+                        DocumentClasses.Clear();
                         DocumentClasses.AddRange(StaticExporters.ExporterKC.DocumentClassesCached.Where(p => p.Parent.Name.Equals(Settings.BatchClass.Name)));
                     }
 
@@ -170,6 +172,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     }
                     else
                     {
+                        FolderClasses.Clear();
                         FolderClasses.AddRange(StaticExporters.ExporterKC.FolderClassesCached.Where(p => p.Parent.Name.ToLower().Equals(Settings.BatchClass.Name.ToLower())));
                     }
 
@@ -190,6 +193,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                         }
                         else
                         {
+                            FormTypes.Clear();
                             FormTypes.AddRange(StaticExporters.ExporterKC.FormTypesCached.Where(p => p.Parent.Name.ToLower().Equals(Settings.DocumentClass.Name.ToLower())));
                         }
                     }
@@ -207,7 +211,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     // loop does not change the sequence being walked. A link counts as present
                     // when a field of the same name exists, ignoring case with the invariant
                     // culture; "InvoiceNo" matches "INVOICENO".
-                    var notFound = Settings.BatchClass.FieldLinks.Where(p => !(Settings.BatchClass as CeContentType).AvailableFields.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase))).ToList();
+                    var notFound = Settings.BatchClass.FieldLinks.Where(p => !((Settings.BatchClass as CeContentType).AvailableFields?.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase)) ?? false)).ToList();
                     foreach (var field in notFound)
                     {
                         // Each missing field is confirmed one by one. Declining keeps the link
@@ -222,7 +226,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
                 if (Settings.DocumentClass != null && !String.IsNullOrEmpty(Settings.DocumentClass.Name))
                 {
-                    var notFound = Settings.DocumentClass.FieldLinks.Where(p => !(Settings.DocumentClass as CeContentType).AvailableFields.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase))).ToList();
+                    var notFound = Settings.DocumentClass.FieldLinks.Where(p => !((Settings.DocumentClass as CeContentType).AvailableFields?.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase)) ?? false)).ToList();
                     foreach (var field in notFound)
                     {
                         if (MessageHandler.SendConfirm(Brateria.Enterprise.Designer.Properties.Resources.Message_MissingField_Title, String.Format(Brateria.Enterprise.Designer.Properties.Resources.Message_MissingIndexField, field.Name)))
@@ -235,7 +239,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
                 if (Settings.FolderClass != null && !String.IsNullOrEmpty(Settings.FolderClass.Name))
                 {
-                    var notFound = Settings.FolderClass.FieldLinks.Where(p => !(Settings.FolderClass as CeContentType).AvailableFields.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase))).ToList();
+                    var notFound = Settings.FolderClass.FieldLinks.Where(p => !((Settings.FolderClass as CeContentType).AvailableFields?.Any(q => q.Equals(p.Name, StringComparison.InvariantCultureIgnoreCase)) ?? false)).ToList();
                     foreach (var field in notFound)
                     {
                         if (MessageHandler.SendConfirm(Brateria.Enterprise.Designer.Properties.Resources.Message_MissingField_Title, String.Format(Brateria.Enterprise.Designer.Properties.Resources.Message_MissingFolderField, field.Name)))
@@ -324,7 +328,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             {
                 // Without a loaded cache the list is otherwise empty, so the stored class is added
                 // here to give the selector an item to show.
-                if (StaticExporters.ExporterKC == null || StaticExporters.ExporterKC.BatchClassesCached == null)
+                if ((StaticExporters.ExporterKC == null || StaticExporters.ExporterKC.BatchClassesCached == null) && !BatchClasses.Contains(Settings.BatchClass as CeContentType))
                 {
                     BatchClasses.Add(Settings.BatchClass as CeContentType);
                 }
@@ -418,7 +422,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     if (StaticExporters.ExporterKC == null || StaticExporters.ExporterKC.BatchClassesCached == null)
                     {
                         (Settings.DocumentClass as CeContentType).Parent = Settings.BatchClass;
-                        DocumentClasses.Add(Settings.DocumentClass as CeContentType);
+                        if (!DocumentClasses.Contains(Settings.DocumentClass as CeContentType))
+                            DocumentClasses.Add(Settings.DocumentClass as CeContentType);
                     }
 
                     return Settings.DocumentClass as CeContentType;
@@ -490,7 +495,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     if (StaticExporters.ExporterKC == null || StaticExporters.ExporterKC.BatchClassesCached == null)
                     {
                         (Settings.FolderClass as CeContentType).Parent = Settings.BatchClass;
-                        FolderClasses.Add(Settings.FolderClass as CeContentType);
+                        if (!FolderClasses.Contains(Settings.FolderClass as CeContentType))
+                            FolderClasses.Add(Settings.FolderClass as CeContentType);
                     }
                     return Settings.FolderClass as CeContentType;
                 }
@@ -539,7 +545,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     if (StaticExporters.ExporterKC == null || StaticExporters.ExporterKC.BatchClassesCached == null)
                     {
                         (Settings.FormType as CeContentType).Parent = Settings.DocumentClass;
-                        FormTypes.Add(Settings.FormType as CeContentType);
+                        if (!FormTypes.Contains(Settings.FormType as CeContentType))
+                            FormTypes.Add(Settings.FormType as CeContentType);
                     }
                     return Settings.FormType as CeContentType;
                 }
@@ -795,7 +802,6 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                 }
                             }
 
-                            StaticExporters.ExporterKC.Dispose();
                         }, cts.Token);
 
 
