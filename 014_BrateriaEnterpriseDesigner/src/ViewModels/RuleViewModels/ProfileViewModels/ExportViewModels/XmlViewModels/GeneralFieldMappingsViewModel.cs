@@ -195,7 +195,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 				{
 					// The skip test reads the content type's own links, not the rows already in
 					// FieldLinks.
-					if (!ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
+					if (ContentType == null || !ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
 					{
 						FieldLinks.Add(new FieldLinkViewModel(new FieldLink(field.Value, "{" + field.Value + "}")));
 					}
@@ -206,7 +206,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 			{
 				foreach (var field in EnumHelper.GetAllValuesAndDescriptions<CEFieldsImportFileArchive>())
 				{
-					if (!ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
+					if (ContentType == null || !ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
 					{
 						FieldLinks.Add(new FieldLinkViewModel(new FieldLink(field.Value, "{" + field.Value + "}")));
 					}
@@ -216,7 +216,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 			// Reporting, archiving and general fields are offered for every rule kind.
 			foreach (var field in EnumHelper.GetAllValuesAndDescriptions<CEFieldsReporting>())
 			{
-				if (!ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
+				if (ContentType == null || !ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
 				{
 					FieldLinks.Add(new FieldLinkViewModel(new FieldLink(field.Value, "{" + field.Value + "}")));
 				}
@@ -225,7 +225,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
 			foreach (var field in EnumHelper.GetAllValuesAndDescriptions<CEFieldsArchivingValues>())
 			{
-				if (!ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
+				if (ContentType == null || !ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
 				{
 					FieldLinks.Add(new FieldLinkViewModel(new FieldLink(field.Value, "{" + field.Value + "}")));
 				}
@@ -233,7 +233,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
 			foreach (var field in EnumHelper.GetAllValuesAndDescriptions<CEFieldsGeneral>())
 			{
-				if (!ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
+				if (ContentType == null || !ContentType.FieldLinks.Exists(p => p.Name.Equals(field.Value)))
 				{
 					FieldLinks.Add(new FieldLinkViewModel(new FieldLink(field.Value, "{" + field.Value + "}")));
 				}
