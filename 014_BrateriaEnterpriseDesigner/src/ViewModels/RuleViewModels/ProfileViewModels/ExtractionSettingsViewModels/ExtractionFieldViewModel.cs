@@ -158,6 +158,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 {
                     _isInherited = value;
                     OnPropertyChanged("IsInherited");
+                    OnPropertyChanged("IsReadOnly");
                 }
             }
         }
