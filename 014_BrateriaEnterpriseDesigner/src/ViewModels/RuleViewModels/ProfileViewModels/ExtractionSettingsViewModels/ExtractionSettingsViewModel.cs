@@ -129,6 +129,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         if (_selectedField == value) return;
         _selectedField = value;
         OnPropertyChanged("SelectedField");
+        OnPropertyChanged("SelectedFieldFixedValue");
+        OnPropertyChanged("SelectedFieldDefaultValue");
         // CanExecute of these commands depends on SelectedField, so it is re-queried.
         RemoveFieldCommand.InvalidateCanExecute();
         MoveDownFieldCommand.InvalidateCanExecute();
@@ -196,11 +198,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       {
         if (_parentProfilesList == null)
         {
-          // Default profiles and this profile itself are left out, so a profile cannot pick itself
-          // as parent. The list is built once and then cached.
+          // Default profiles, this profile itself and the profiles that already inherit from it
+          // are left out, so a profile cannot pick itself or close a loop of parents. The list is
+          // built once and then cached.
           _parentProfilesList =
             Core.Settings.ProfilesCollection.ExtractionSettingsProfiles
-            .Where(p => !p.IsDefault && p.Id != SelectedProfile.Id)
+            .Where(p => !p.IsDefault && p.Id != SelectedProfile.Id && !InheritsFromThis(p as IExtractionSettings))
             .OrderBy(p => p.Name)
             .ToList();
           // The setter recognizes this placeholder by its name and stores Guid.Empty.
@@ -208,6 +211,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         }
         return _parentProfilesList;
       }
+    }
+
+    private bool InheritsFromThis(IExtractionSettings profile)
+    {
+      // Bounded by the number of profiles, so a loop already stored among other profiles ends.
+      var remaining = Core.Settings.ProfilesCollection.ExtractionSettingsProfiles.Count;
+      for (var parent = profile?.ParentProfile; parent != null && remaining-- > 0; parent = parent.ParentProfile)
+        if ((parent as SettingsProfile)?.Id == SelectedProfile.Id)
+          return true;
+      return false;
     }
 
     public DelegateCommand AddFieldCommand
