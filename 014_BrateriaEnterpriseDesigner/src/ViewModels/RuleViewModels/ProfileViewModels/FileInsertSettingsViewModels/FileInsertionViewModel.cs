@@ -351,9 +351,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
             set
             {
-                // Only "<All Types>" (any case) is stored as "--". Every other value, null
+                // Only "<All Types>" or "<All>" (any case) is stored as "--". Every other value, null
                 // included, is stored as given.
-                Settings.DocumentTypeName = value?.Equals(AllTypesString, System.StringComparison.InvariantCultureIgnoreCase) == true ? "--" : value;
+                Settings.DocumentTypeName = (value?.Equals(AllTypesString, System.StringComparison.InvariantCultureIgnoreCase) == true || value?.Equals("<All>", System.StringComparison.InvariantCultureIgnoreCase) == true) ? "--" : value;
                 OnPropertyChanged("DocumentTypeName");
             }
         }
