@@ -67,7 +67,7 @@ public class FlowConditionSettingsViewModel : SettingsProfileViewModel
                 break;
 
             case NotifyCollectionChangedAction.Remove:
-                // RemoveRoute has already removed the route by name, so List.Remove finds nothing
+                // RemoveRoute has already removed the route itself, so List.Remove finds nothing
                 // here and returns false without throwing.
                 Settings.Routes.Remove((e.OldItems[0] as FlowConditionRouteViewModel).Settings);
                 break;
@@ -130,8 +130,8 @@ public class FlowConditionSettingsViewModel : SettingsProfileViewModel
 
     private void RemoveRoute()
     {
-        // Removes every route whose name matches the selection exactly, then its view model.
-        Settings.Routes.RemoveAll(p => p.Name.Equals(SelectedRouteVm.Settings.Name));
+        // Removes the selected route itself, then its view model.
+        Settings.Routes.Remove(SelectedRouteVm.Settings);
         RouteVmList.Remove(SelectedRouteVm);
     }
 
