@@ -299,7 +299,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 this.progWindow.UpdateProgress("Performing cleanup ...", 0, 100);
 
                 // perform cleanup test
-                var abbyyEngine = new OcrEngineAbbyy(progress, 0, CancellationToken.None);
+                var abbyyEngine = new OcrEngineAbbyy(progress, 0, this.cts.Token);
                 // Blocks until the cleanup test finishes and returns the path of the result file.
                 // The progress window belongs to the other thread, so it is closed through its own
                 // Dispatcher.
