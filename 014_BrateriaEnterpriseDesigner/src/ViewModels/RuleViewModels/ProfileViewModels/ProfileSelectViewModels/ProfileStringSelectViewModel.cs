@@ -305,6 +305,18 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
 
             switch (parentObject) {
+                case BarcodeZoneSettings localParentObject when (settingsProfiles[0] is CleanupAdvancedSettings):
+                    localParentObject.ImageCleanupAdvancedSettingsId = guid;
+                    break;
+            }
+
+            switch (parentObject) {
+                case OcrZoneSettings localParentObject when (settingsProfiles[0] is CleanupAdvancedSettings):
+                    localParentObject.ImageCleanupAdvancedSettingsId = guid;
+                    break;
+            }
+
+            switch (parentObject) {
                 case BlankPageRemoval localParentObject when (settingsProfiles[0] is CleanupAdvancedSettings):
                     localParentObject.ImageCleanupAdvancedSettingsId = guid;
                     break;
