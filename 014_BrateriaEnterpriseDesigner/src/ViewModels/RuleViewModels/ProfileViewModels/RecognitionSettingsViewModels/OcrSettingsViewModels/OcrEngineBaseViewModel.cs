@@ -128,7 +128,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         /// </summary>
         public Visibility WordSepVisibility
         {
-            get { return WordSepLogic == WordSepLogic.ExcludeCharacters ? Visibility.Collapsed : Visibility.Visible; }
+            get { return WordSepLogic == WordSepLogic.ExcludeCharacters ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         private List<CheckedListItem<OcrLanguages>> SetSelectedLanguages()
