@@ -398,7 +398,19 @@ public class RecognitionViewModel : SettingsProfileViewModel
 
                         // Collision-free temp file name — the original file stays untouched
                         string workingFile = Path.Combine(workingDir, $"{Guid.NewGuid():N}_{Path.GetFileName(sourcePath)}");
-                        File.Copy(sourcePath, workingFile, overwrite: true);
+                        try
+                        {
+                            File.Copy(sourcePath, workingFile, overwrite: true);
+                        }
+                        catch (Exception ex)
+                        {
+                            // An unreadable or locked source gets its own error row; the rest of
+                            // the group still runs.
+                            try { if (File.Exists(workingFile)) File.Delete(workingFile); } catch { }
+                            reportLines.Add($"{sourcePath};;False;0;{ex.Message.Replace(';', ',')}");
+                            processedFiles++;
+                            continue;
+                        }
                         pendingWorkingFiles.Add(workingFile);
 
                         var testDoc = new WorkflowDocument(Path.GetFileName(sourcePath), new Medium(workingFile))
