@@ -69,6 +69,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 			{
 				this._regionCoordsVisibility = value;
 				this.OnPropertyChanged("RegionCoordsVisibility");
+				this.OnPropertyChanged("XlsMaxRowCountVisibility");
 			}
 		}
 
