@@ -117,6 +117,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 if (value == null)
                 {
                     Settings.Workflow = null;
+                    Settings.InitialActvity = null;
+                    OnPropertyChanged("SelectedWorkflow");
+                    OnPropertyChanged("SelectedActivity");
+                    OnPropertyChanged("ActivitiesList");
                     return;
                 }
 
