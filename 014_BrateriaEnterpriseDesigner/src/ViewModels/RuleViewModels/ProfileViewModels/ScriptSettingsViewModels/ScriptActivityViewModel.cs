@@ -185,7 +185,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         /// </summary>
         public void OnSaveAsAction(string oldName = "")
         {
-            string folder = Settings.IsError ? "Error" : "Activities";
+            string folder = _isError ? "Error" : "Activities";
 
             if (ScriptEditorVm != null)
             {
@@ -198,7 +198,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
             else
             {
-                string template = Settings.IsError ? "SampleActivityError" : "SampleActivity";
+                string template = _isError ? "SampleActivityError" : "SampleActivity";
                 ScriptHandler.DocumentLoadAndSaveAs(oldName, folder, template, Settings.Name, true);
             }
         }
