@@ -115,7 +115,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             set
             {
                 Brateria.Enterprise.Activities.Separation.Settings.SeparationType.SeparationTypeLocator vm = Settings.SeparationTypeObject as Brateria.Enterprise.Activities.Separation.Settings.SeparationType.SeparationTypeLocator;
-                if (value != vm!.SeparateOnValueChange)
+                if (vm != null && value != vm.SeparateOnValueChange)
                 {
                     vm.SeparateOnValueChange = value;
                     OnPropertyChanged("SeparateOnValueChange");
