@@ -59,6 +59,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     Field.SortType = value;
                     OnPropertyChanged("SortType");
                     OnPropertyChanged("SelectedSortTypeObject");
+                    OnPropertyChanged("SortTypeObjectsList");
                 }
             }
         }
