@@ -163,6 +163,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
         protected internal void RemoveField()
         {
+            if (SelectedField == null)
+            {
+                return;
+            }
             MessageHandler.SendMessage("Field removed: " + SelectedField.Name);
             // Removes every equal SortField from the settings first. The Remove raised by
             // _fields.Remove then finds nothing more to take out.
