@@ -154,7 +154,10 @@ public class PatternTreeViewModel<TEnum, TPattern> : BasePatternTreeViewModel wh
             // !!! Do not use Clipboard.GetData != null as it results in errors
             object clipboardData = Clipboard.GetData(typeof(TPattern).ToString() + Assembly.GetExecutingAssembly().GetName().Version);
 
-            BasePattern pattern = ObjectCopier.Clone(Pattern);
+            if (!(clipboardData is BasePattern clipboardPattern))
+                return false;
+
+            BasePattern pattern = ObjectCopier.Clone(clipboardPattern);
 
             // A null result from CanDropPattern means the drop is allowed.
             return CanDropPattern(pattern) == null;

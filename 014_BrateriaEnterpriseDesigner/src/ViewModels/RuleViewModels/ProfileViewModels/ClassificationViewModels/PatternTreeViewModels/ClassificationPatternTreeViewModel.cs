@@ -279,8 +279,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 if (!System.Windows.Clipboard.ContainsData(typeof(ClassificationPattern).ToString() + Assembly.GetExecutingAssembly().GetName().Version?.ToString()))
                     return false;
 
-                _ = System.Windows.Clipboard.GetData(typeof(ClassificationPattern).ToString() + Assembly.GetExecutingAssembly().GetName().Version?.ToString());
-                var newPattern = ObjectCopier.Clone(Pattern);
+                if (System.Windows.Clipboard.GetData(typeof(ClassificationPattern).ToString() + Assembly.GetExecutingAssembly().GetName().Version?.ToString()) is not ClassificationPattern clipboardPattern)
+                    return false;
+                var newPattern = ObjectCopier.Clone(clipboardPattern);
                 return CanDropPattern(newPattern) == null;
             }
         }
