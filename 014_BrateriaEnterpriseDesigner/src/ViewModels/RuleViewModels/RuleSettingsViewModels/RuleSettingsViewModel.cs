@@ -22,7 +22,7 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
     public RuleSettingsViewModel(SettingsProfile selectedRule, TreeViewItemViewModel parent) 
         : base(selectedRule, parent)
     {
-        // RulePatternsVm is still null here, so the rule's existing pattern is kept and only
+        // Patterns are not initialized yet here, so the rule's existing pattern is kept and only
         // wrapped.
         RefreshPatterns();
     }
@@ -99,11 +99,13 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
 
     public BaseRulePatternsViewModel RulePatternsVm { get; set; }
 
+    private bool _patternsInitialized;
+
     private void RefreshPatterns()
     {
         // After construction, any refresh replaces the whole pattern with a fresh root
         // (MatchLogic.And) holding one Match ".*" child. Earlier patterns are lost.
-        if (RulePatternsVm != null)
+        if (_patternsInitialized)
         {
             Rule.Pattern = new RulePattern(RuleApplication);
             Rule.Pattern.SetMatchLogic(MatchLogic.And);
@@ -115,15 +117,15 @@ public class RuleSettingsViewModel : SettingsProfileViewModel
             });
         }
 
-        // Applications other than file and mail keep the previous view model, which is null during
-        // construction.
+        // Applications other than file and mail have no patterns view model.
         RulePatternsVm = RuleApplication switch
         {
             Applications.FileImport => new FileRulePatternsViewModel(Rule.Pattern as RulePattern, this),
             Applications.MailImport => new MailRulePatternsViewModel(Rule.Pattern as RulePattern, this),
-            _ => RulePatternsVm,
+            _ => null,
         };
 
         OnPropertyChanged(nameof(RulePatternsVm));
+        _patternsInitialized = true;
     }
 }
