@@ -107,7 +107,7 @@ namespace Brateria.Enterprise.Designer.Views.Dialogs
                     case DropPosition.Before:
                     case DropPosition.After:
                         DesignBaseItem item = dragOptions.DropTargetItem.Item as DesignBaseItem;
-                        if (!(item.Parent is DesignTabItem))
+                        if (item == null || !(item.Parent is DesignTabItem))
                         {
                             dragVisual.DropActionText = "Item cannot be dropped here";
                             return;
