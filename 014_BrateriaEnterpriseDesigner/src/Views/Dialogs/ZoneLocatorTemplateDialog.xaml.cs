@@ -216,7 +216,7 @@ namespace Brateria.Enterprise.Designer.Views.Dialogs
         private void FitToWidthButton_Click(object sender, RoutedEventArgs e)
         {
             zoomAndPanControl.ScaleToWidth();
-            _mouseHandlingMode = MouseHandlingMode.Panning;
+            _mouseHandlingMode = MouseHandlingMode.None;
         }
 
         private void ZoomOutButton_Click(object sender, RoutedEventArgs e)
