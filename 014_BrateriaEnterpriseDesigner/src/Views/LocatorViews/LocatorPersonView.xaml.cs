@@ -45,9 +45,9 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
         {
             PersonLocatorViewModel viewmodel = DataContext as PersonLocatorViewModel;
             DataRowView rowview = ((Telerik.Windows.Controls.RadGridView)sender).SelectedItem as DataRowView;
-            // The row's position in the grid is used as an index into Results, so the grid must
-            // list rows in the same order as Results.
-            int currentPage = ((Telerik.Windows.Controls.RadGridView)sender).Items.IndexOf(rowview);
+            // The row's position in its source table is used as an index into Results, so the table
+            // must list rows in the same order as Results.
+            int currentPage = rowview == null ? -1 : rowview.Row.Table.Rows.IndexOf(rowview.Row);
             if (rowview == null)
             {
                 return;
