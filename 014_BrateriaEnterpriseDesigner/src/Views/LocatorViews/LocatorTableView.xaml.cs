@@ -45,8 +45,13 @@ namespace Brateria.Enterprise.Designer.Views.LocatorViews
         private void LocatorTableView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             // The data context must be a TableLocatorViewModel here; any other type leaves this
-            // null and the loop below throws.
+            // null and no columns are built.
             TableLocatorViewModel locatorViewModel = this.DataContext as TableLocatorViewModel;
+            radGridViewResults.Columns.Clear();
+            if (locatorViewModel == null)
+            {
+                return;
+            }
             int index = 0;
             foreach (GridHeader header in locatorViewModel.GridHeaders)
             {
