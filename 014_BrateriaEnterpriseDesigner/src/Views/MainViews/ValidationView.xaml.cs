@@ -60,7 +60,7 @@ namespace Brateria.Enterprise.Designer.Views.MainViews
                 filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Error);
             if (btnWarnings.IsChecked == true)
                 filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Warning);
-            if (btnWarnings.IsChecked == false && 
+            if (btnErrors.IsChecked == false && 
                 btnWarnings.IsChecked == false)
                 filter.DistinctFilter.AddDistinctValue(Brateria.Enterprise.Common.Interfaces.ValidateResult.Weights.Information);
 
