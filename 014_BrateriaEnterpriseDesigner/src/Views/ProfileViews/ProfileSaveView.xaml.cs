@@ -6,6 +6,7 @@ namespace Brateria.Enterprise.Designer.Views.ProfileViews
     {
         public ProfileSaveView()
         {
+            InitializeComponent();
         }
     }
 }
