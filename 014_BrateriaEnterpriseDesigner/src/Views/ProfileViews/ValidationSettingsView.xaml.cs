@@ -39,7 +39,7 @@ namespace Brateria.Enterprise.Designer.Views.ProfileViews
         {
             // Row containers can be reused for other items, so cells are set explicitly in both
             // branches; without the else a reused row could keep disabled cells.
-            ValidationFieldViewModel validationField = ((GridViewRow)e.Row).DataContext as ValidationFieldViewModel;
+            ValidationFieldViewModel validationField = e.Row is GridViewRow ? e.Row.DataContext as ValidationFieldViewModel : null;
             // Rows whose item is not a ValidationFieldViewModel stay enabled.
             if (validationField != null && !validationField.IsApplicable)
             {
