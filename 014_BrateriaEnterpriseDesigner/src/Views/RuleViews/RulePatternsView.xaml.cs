@@ -99,11 +99,13 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
 
             // Target Item
 
-            if (dragDropOptions.DropTargetItem.Item is not BasePatternTreeViewModel targetItem || targetItem.Parent is not BasePatternTreeViewModel targetParentItem)
+            if (dragDropOptions.DropTargetItem.Item is not BasePatternTreeViewModel targetItem)
             {
                 dragVisual.DropActionText = " Item cannot be dropped here";
                 return;
             }
+
+            BasePatternTreeViewModel? targetParentItem = targetItem.Parent as BasePatternTreeViewModel;
 
             switch (dragDropOptions.DropPosition)
             {
@@ -115,6 +117,12 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                     if (targetItem == sourceItem)
                     {
                         dragVisual.DropActionText = " Item is already in this location";
+                        return;
+                    }
+
+                    if (targetParentItem == null)
+                    {
+                        dragVisual.DropActionText = " Item cannot be dropped here";
                         return;
                     }
 
