@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                     {
                         // The target is only filled when empty. Detaching a target clears it in
                         // Diagram_ConnectionManipulationStarted, so a re-attach lands here.
-                        if (((WorkflowLink)e.Connection.Content).EndPoint?.TargetId == Guid.Empty)
+                        if (((WorkflowLink)e.Connection.Content).EndPoint?.TargetId == Guid.Empty && ((WorkflowLink)e.Connection.Content).Source != source)
                         {
                             ((WorkflowLink) e.Connection.Content).EndPoint.TargetId = (source as WorkflowNodeBase).Id;
                         }
@@ -366,9 +366,9 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
 
             parent.GraphSource.IgnoreUpdates = false;
             int extraHeight = 0;
-            // The design detail of the first activity sets spacing for the whole flow. First()
-            // throws when the workflow has no activities.
-            switch ((parent.Workflow.Activities.First() as ActivityContainerBase).DesignDetail)
+            // The design detail of the first activity sets spacing for the whole flow. A workflow
+            // with no activities uses the default spacing.
+            switch ((parent.Workflow.Activities.FirstOrDefault() as ActivityContainerBase)?.DesignDetail)
             {
                 case ActivityContainerBase.DesignDetails.Basic:
                     extraHeight = 0;
