@@ -1,6 +1,9 @@
 using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.UiProviders;
+using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
+using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
+using Brateria.Enterprise.Portal.Pages.Validation.Components;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
@@ -58,5 +61,20 @@ public class PortalComponentsTests
         Assert.Equal("8,7,6", Ids());
         grid.FindAll("tr.k-filter-row input")[1].Change("Name1");
         Assert.Equal("10,1", Ids());
+    }
+
+    [Fact]
+    public void AValidationFormWhoseCombinerHoldsAFieldWithoutAViewModelListsTheFieldAsMissing()
+    {
+        using var ctx = new BunitContext();
+        ctx.Services.AddLocalization();
+        var combiner = new ValidationFormCombiner();
+        combiner.Items.Add(new ValidationFormTextBox { Name = "SupplierName" });
+        var tab = new ValidationFormTab { Name = "Invoice" };
+        tab.Items.Add(combiner);
+
+        var container = ctx.Render<FieldsContainer>(p => p.Add(c => c.FieldsViewModel, new FieldsViewModel { Tabs = [tab] }));
+
+        Assert.Contains("SupplierName", container.Find("[role=tabpanel]").TextContent);
     }
 }

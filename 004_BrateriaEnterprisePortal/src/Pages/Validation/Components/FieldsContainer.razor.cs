@@ -104,8 +104,13 @@ public class FieldsContainer : ComponentBase
 				{
 					if (IsFieldMissing(child))
 						FieldsViewModel.StringBuilder.AppendLine(child.Name);
+					else if (child is ValidationFormCombiner childCombiner)
+						AppendMissingCombinerFields(childCombiner);
 				}
 			}
+
+			if (item is ValidationFormCombiner combinerToCheck)
+				AppendMissingCombinerFields(combinerToCheck);
 
 			// The list is never emptied within the tab. Once anything has been recorded, every
 			// later item in the tab shows the message with all names so far instead of its own
@@ -193,8 +198,6 @@ public class FieldsContainer : ComponentBase
 			}
 			else if (item is ValidationFormCombiner combiner)
 			{
-				// The children of a combiner are not checked for missing view models before they
-				// render.
 				BuildCombiner(builder, combiner, tabIndex);
 			}
 			else if (item is ValidationFormExpander expander)
@@ -452,6 +455,15 @@ public class FieldsContainer : ComponentBase
 			}
 		}
 		builder.CloseElement();
+	}
+
+	private void AppendMissingCombinerFields(ValidationFormCombiner combiner)
+	{
+		foreach (var child in combiner.Items)
+		{
+			if (IsFieldMissing(child))
+				FieldsViewModel.StringBuilder.AppendLine(child.Name);
+		}
 	}
 
 	private bool IsFieldMissing(ValidationFormBaseItem item)

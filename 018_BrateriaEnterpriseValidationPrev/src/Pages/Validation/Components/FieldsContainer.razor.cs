@@ -116,7 +116,16 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
                         {
                             FieldsViewModel.StringBuilder.AppendLine(child.Name);
                         }
+                        else if (child is ValidationFormCombiner childCombiner)
+                        {
+                            AppendMissingCombinerFields(childCombiner);
+                        }
                     }
+                }
+
+                if (item is ValidationFormCombiner checkedCombiner)
+                {
+                    AppendMissingCombinerFields(checkedCombiner);
                 }
 
                 // Names collect in the shared StringBuilder, which is not cleared between items.
@@ -521,6 +530,17 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
                 }
             }
             builder.CloseElement();
+        }
+
+        private void AppendMissingCombinerFields(ValidationFormCombiner combiner)
+        {
+            foreach (ValidationFormBaseItem child in combiner.Items)
+            {
+                if (child is ValidationFormField && !HasFieldViewModel(child.Name))
+                {
+                    FieldsViewModel.StringBuilder.AppendLine(child.Name);
+                }
+            }
         }
 
         private bool HasFieldViewModel(string name)
