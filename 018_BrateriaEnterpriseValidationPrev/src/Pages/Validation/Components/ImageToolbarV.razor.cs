@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
             builder.AddAttribute(3, "class", "iconbutton icongrey iconsmall");
             builder.AddAttribute(4, "style", "margin-left: 32px;");
             builder.AddAttribute(5, "title", Tip("Button_Page_First_ToolTip"));
-            builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm.PageFirst()));
+            builder.AddAttribute(6, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ImgVm?.PageFirst(); }));
             builder.AddMarkupContent(7, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowdoubleleft\"></use></svg>");
             builder.CloseElement();
             // These whitespace runs reproduce the gap that inline buttons show between them;
@@ -96,7 +96,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
             builder.OpenElement(9, "button");
             builder.AddAttribute(10, "class", "iconbutton icongrey iconsmall");
             builder.AddAttribute(11, "title", Tip("Button_Page_Previous_ToolTip"));
-            builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm.PagePrev()));
+            builder.AddAttribute(12, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ImgVm?.PagePrev(); }));
             builder.AddMarkupContent(13, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowleft\"></use></svg>");
             builder.CloseElement();
 
@@ -125,7 +125,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
             builder.OpenElement(25, "button");
             builder.AddAttribute(26, "class", "iconbutton icongrey iconsmall");
             builder.AddAttribute(27, "title", Tip("Button_Page_Next_ToolTip"));
-            builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm.PageNext()));
+            builder.AddAttribute(28, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ImgVm?.PageNext(); }));
             builder.AddMarkupContent(29, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowright\"></use></svg>");
             builder.CloseElement();
             builder.AddMarkupContent(30, "\r\n\r\n    ");
@@ -133,7 +133,7 @@ namespace Brateria.Enterprise.ValidationPreview.Pages.Validation.Components
             builder.OpenElement(31, "button");
             builder.AddAttribute(32, "class", "iconbutton icongrey iconsmall");
             builder.AddAttribute(33, "title", Tip("Button_Page_Last_ToolTip"));
-            builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ImgVm.PageLast()));
+            builder.AddAttribute(34, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => { ImgVm?.PageLast(); }));
             builder.AddMarkupContent(35, "<svg class=\"icon\"><use xlink:href=\"#icon-arrowdoubleright\"></use></svg>");
             builder.CloseElement();
             builder.AddMarkupContent(36, "\r\n\r\n    <div class=\"vlgrey\"></div>\r\n\r\n    ");
