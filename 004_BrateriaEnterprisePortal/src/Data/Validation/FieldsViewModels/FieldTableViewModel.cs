@@ -240,14 +240,13 @@ namespace Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels
         }
 
         /// <summary>
-        /// Removing row 0 from a table that may not be empty always appends a blank row, even when
-        /// other rows remain.
+        /// Removing the only row from a table that may not be empty appends a blank row.
         /// </summary>
         internal void RemoveRow()
         {
             if (SelectedRow != null)
             {
-                if (this._rows.IndexOf(SelectedRow) == 0)
+                if (this._rows.Count == 1 && this._rows.IndexOf(SelectedRow) == 0)
                 {
                     if (Settings.AllowEmptyTable)
                     {

@@ -76,10 +76,9 @@ public partial class ValidationGrid : ComponentBase
     if (rowToBeDeleted is null) return;
 
     var fields = Field.Rows;
-    // Removing index 0 when the table may not be empty always adds a row first and then marks
-    // every cell of whatever row is now first with an error. This happens even if other rows
-    // remain.
-    if (fields.IndexOf(rowToBeDeleted) == 0 && !Field.Settings.AllowEmptyTable)
+    // Removing the only row when the table may not be empty adds a fresh row and then marks
+    // every cell of that new row with an error.
+    if (fields.Count == 1 && fields.IndexOf(rowToBeDeleted) == 0 && !Field.Settings.AllowEmptyTable)
     {
       fields.Remove(rowToBeDeleted);
       Field.AddRow();
