@@ -124,7 +124,7 @@ public class ValidationBatchModel : CompBase<ValidationBatch>
             }
             else
             {
-                switch (AfterRenderAction)
+                switch (ViewModel.AfterRenderAction)
                 {
                     case AfterRenderActions.FocusSelectedField:
 
@@ -132,11 +132,11 @@ public class ValidationBatchModel : CompBase<ValidationBatch>
                         if (ViewModel.FieldsViewModel.SelectedField != null)
                             await JSRuntime.InvokeVoidAsync("focusInputFromBlazor", "#" + ViewModel.FieldsViewModel.SelectedField.Name);
 
-                        AfterRenderAction = AfterRenderActions.None;
+                        ViewModel.AfterRenderAction = AfterRenderActions.None;
                         break;
                     case AfterRenderActions.ResizeCanvas:
                         await JSRuntime.InvokeVoidAsync("refreshCanvasSize");
-                        AfterRenderAction = AfterRenderActions.None;
+                        ViewModel.AfterRenderAction = AfterRenderActions.None;
                         break;
                     case AfterRenderActions.ActiveDocIntoView:
                         await JSRuntime.InvokeVoidAsync("scrollToSelectedItem");
@@ -150,6 +150,8 @@ public class ValidationBatchModel : CompBase<ValidationBatch>
         }
         catch (Exception ex)
         {
+            LogError(ex, "Error rendering page", null);
+            SendError("Message_Error_View_Update");
         }
     }
 
