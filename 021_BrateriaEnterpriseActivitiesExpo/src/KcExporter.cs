@@ -459,9 +459,9 @@ namespace Brateria.Enterprise.Activities.ExportKc
                 if (_running && _inComingServerPipe.IsConnected)
                 {
                     var response = _isr.ReadLine();
-                    // This check runs before HandleResponse, so any line ending in "OK" completes
+                    // This check runs before HandleResponse, so only an exact "OK" line completes
                     // the command.
-                    if (response.EndsWith("OK"))
+                    if (response.Equals("OK"))
                     {
                         return;
                     }
@@ -622,7 +622,7 @@ namespace Brateria.Enterprise.Activities.ExportKc
                 if (_running && _inComingServerPipe.IsConnected)
                 {
                     var response = _isr.ReadLine();
-                    if (response.EndsWith("OK"))
+                    if (response.Equals("OK"))
                     {
                         return;
                     }
@@ -647,7 +647,7 @@ namespace Brateria.Enterprise.Activities.ExportKc
                 if (_running && _inComingServerPipe.IsConnected)
                 {
                     var response = _isr.ReadLine();
-                    if (response.EndsWith("OK"))
+                    if (response.Equals("OK"))
                     {
                         return;
                     }
@@ -682,7 +682,7 @@ namespace Brateria.Enterprise.Activities.ExportKc
                             if (_running && _inComingServerPipe.IsConnected)
                             {
                                 var response = _isr.ReadLine();
-                                if (response.EndsWith("OK"))
+                                if (response.Equals("OK"))
                                 {
                                     return;
                                 }
