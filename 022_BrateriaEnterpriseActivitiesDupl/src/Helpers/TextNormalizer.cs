@@ -160,7 +160,7 @@ public static class TextNormalizer
 	/// group. Placed above them, they would read null and type initialization would fail.
 	/// </summary>
 	private static readonly Dictionary<char, List<(string pattern, char replacement)>> _multiIndexAggressive =
-		_multiPairsAggressive.GroupBy(p => p.pattern[0])
+		_multiPairs.Concat(_multiPairsAggressive).GroupBy(p => p.pattern[0])
 			.ToDictionary(g => g.Key, g => g.ToList());
 
 	// ── Main correction engine ───────────────────────────
