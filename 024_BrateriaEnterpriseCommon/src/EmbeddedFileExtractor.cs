@@ -544,7 +544,9 @@ namespace Brateria.Enterprise.Common
           }
         }
 
-        presentation.Save(clearedFile, Aspose.Slides.Export.SaveFormat.Pptx);
+        presentation.Save(clearedFile, presentation.SourceFormat == Aspose.Slides.SourceFormat.Ppt
+            ? Aspose.Slides.Export.SaveFormat.Ppt
+            : Aspose.Slides.Export.SaveFormat.Pptx);
       }
 
       return files;

@@ -28,6 +28,7 @@ namespace Aspose.Slides
             _stream = OfficeFiles.ReadCopy(fileName);
             if (!OfficeFiles.IsZip(_stream))
             {
+                SourceFormat = SourceFormat.Ppt;
                 var tmp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pptx");
                 try
                 {
@@ -52,6 +53,9 @@ namespace Aspose.Slides
                 return new SlideCollection(list);
             }
         }
+
+        /// <summary>The format the file was read in: Ppt for a legacy (non-zip) file, else Pptx.</summary>
+        public SourceFormat SourceFormat { get; } = SourceFormat.Pptx;
 
         public IDocumentProperties DocumentProperties => new DocumentProperties(new OfficeProperties(_package));
 
@@ -498,6 +502,12 @@ namespace Aspose.Slides
         }
 
         public void ClearCustomProperties() => _p.ClearCustom();
+    }
+
+    public enum SourceFormat
+    {
+        Ppt,
+        Pptx
     }
 }
 
