@@ -616,7 +616,7 @@ public enum SupportedFileFormatsImages
     BMP = 6,
     DXF = 8,
     PSD = 9,
-    HEIC = 9
+    HEIC = 10
 }
 
 /// <summary>
