@@ -31,6 +31,16 @@ public class FileSanitizerTests
     }
 
     [Fact]
+    public void ASourceWithAnUpperCaseDataSchemeIsEmptied()
+    {
+        var clean = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Low)
+            .SanitizeHtml("<html><body><p>Factuur 42</p><img src=\"DATA:text/plain,Factuur\"></body></html>");
+
+        Assert.Contains("Factuur 42", clean);
+        Assert.DoesNotContain("DATA:", clean, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
     public void ModeNoneLeavesHtmlAsItIs()
     {
         var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.None);

@@ -407,7 +407,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                     return true;
                 }
 
-                if (normalized.StartsWith("data:"))
+                if (normalized.StartsWith("data:", StringComparison.OrdinalIgnoreCase))
                 {
                     if (Regex.IsMatch(normalized, @"^data:image/(svg\+xml|svg)(;|,)", RegexOptions.IgnoreCase))
                         return true;
