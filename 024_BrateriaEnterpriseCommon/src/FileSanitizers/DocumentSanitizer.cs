@@ -43,7 +43,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
 
                 if (Path.GetFileName(fileName).Contains("_san"))
                 {
-                    return fileName;
+                    _ctx.Report("Document name suggests prior sanitization; sanitizing again: " + fileName);
                 }
 
                 bool sanitized = false;

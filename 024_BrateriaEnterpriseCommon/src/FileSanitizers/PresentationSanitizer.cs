@@ -46,14 +46,14 @@ namespace Brateria.Enterprise.Common.FileSanitizers
 
                 if (Path.GetFileName(fileName).Contains("_san"))
                 {
-                    return fileName;
+                    _ctx.Report("Presentation name suggests prior sanitization; sanitizing again: " + fileName);
                 }
 
                 bool sanitized = false;
 
                 string? outputPath = Path.Combine(
                     Path.GetDirectoryName(fileName) ?? Path.GetTempPath(),
-                    Path.GetFileNameWithoutExtension(fileName) + "_san" + Path.GetExtension(fileName));
+                    Path.GetFileNameWithoutExtension(fileName) + "_san.pptx");
 
                 _ctx.Report($"Starting sanitization of presentation: {fileName} (Mode: {_ctx.Mode})");
                 
@@ -80,6 +80,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                         catch (Exception ex2)
                         {
                             _ctx.Report("Error removing VBA project: " + ex2.Message, Structures.ProgressTypes.Error);
+                            throw;
                         }
                     }
 

@@ -42,7 +42,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
 
                 if (Path.GetFileName(fileName).Contains("_san"))
                 {
-                    return fileName;
+                    _ctx.Report("Workbook name suggests prior sanitization; sanitizing again: " + fileName);
                 }
 
                 bool sanitized = false;
