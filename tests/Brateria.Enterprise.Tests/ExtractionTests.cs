@@ -56,6 +56,18 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ADatabaseLocatorReadsALatin1DatabaseWithItsAccents()
+    {
+        var folder = TestPdf.NewFolder();
+        var locator = CustomerLocator(folder);
+        File.WriteAllText(Path.Combine(folder, "customers.csv"), "Code;Name;City\nK-1003;Müller & Søn;Zürich\n", System.Text.Encoding.Latin1);
+
+        locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Klantnummer K-1003, factuur") }, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal(new[] { "K-1003", "Müller & Søn", "Zürich" }, Assert.Single(locator.Results).Fields.Select(f => f.Key));
+    }
+
+    [Fact]
     public void ADatabaseLocatorFieldWhoseNameIsQuotedKeepsItsColumnWhenValidatedAndRegenerated()
     {
         var locator = CustomerLocator(TestPdf.NewFolder());

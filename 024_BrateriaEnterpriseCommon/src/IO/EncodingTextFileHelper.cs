@@ -21,7 +21,7 @@ public static class EncodingTextFileHelper
 
         try
         {
-            return File.ReadAllLines(filePath, Encoding.UTF8);
+            return File.ReadAllLines(filePath, new UTF8Encoding(false, true));
         }
         catch (Exception)
         {
@@ -40,7 +40,7 @@ public static class EncodingTextFileHelper
 
         try
         {
-            return File.ReadAllText(filePath, Encoding.UTF8);
+            return File.ReadAllText(filePath, new UTF8Encoding(false, true));
         }
         catch (Exception)
         {
@@ -58,7 +58,7 @@ public static class EncodingTextFileHelper
 
         try
         {
-            return new StreamReader(filePath, Encoding.UTF8);
+            return new StreamReader(filePath, DetectFileEncoding(filePath));
         }
         catch (Exception)
         {
@@ -172,7 +172,7 @@ public static class EncodingTextFileHelper
     }
 
     /// <summary>
-    /// Returns UTF-8 whenever the first 1024 characters can be read. ISO-8859-1 is returned only
+    /// Returns UTF-8 whenever the whole file decodes as valid UTF-8. ISO-8859-1 is returned only
     /// when opening or reading throws.
     /// </summary>
     private static Encoding DetectFileEncoding(string filePath)
@@ -180,10 +180,10 @@ public static class EncodingTextFileHelper
         try
         {
             using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-            using (var reader = new StreamReader(fileStream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
+            using (var reader = new StreamReader(fileStream, new UTF8Encoding(false, true), detectEncodingFromByteOrderMarks: true))
             {
                 char[] buffer = new char[1024];
-                reader.Read(buffer, 0, buffer.Length);
+                while (reader.Read(buffer, 0, buffer.Length) > 0) { }
                 return Encoding.UTF8;
             }
         }
