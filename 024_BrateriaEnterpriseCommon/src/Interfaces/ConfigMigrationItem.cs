@@ -30,7 +30,7 @@ public class ConfigMigrationItem
     {
         if(SearchText.StartsWith("[") && SearchText.EndsWith("]"))
         {
-            if(addIfMissing || !string.IsNullOrWhiteSpace(SearchText))
+            if(addIfMissing || !string.IsNullOrWhiteSpace(source))
             {
                 // For example, "[ActivityExecutionMode]" yields "activityexecutionmode". The
                 // comparison below ignores case anyway, so the lowering does not change the
