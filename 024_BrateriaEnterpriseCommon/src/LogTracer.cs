@@ -37,8 +37,8 @@ namespace Brateria.Enterprise.Common
 				folder = System.IO.Path.Combine(folder, processDate.ToString("yyyyMM"));
 				filter = "*" + processDate.ToString("yyyyMMdd") + ".txt";
 			}
-			// A missing service, server or month folder makes GetFiles throw
-			// DirectoryNotFoundException.
+			// A missing service, server or month folder leaves nothing to trace.
+			if (!System.IO.Directory.Exists(folder)) return;
 			string[] files = System.IO.Directory.GetFiles(folder, filter, System.IO.SearchOption.AllDirectories);
 			foreach (var logFilePath in files)
 			{
