@@ -78,8 +78,14 @@ public abstract class MaterializedObjectStorage : IFileStorage
 
     public bool Exists(string path) => ObjectExists(NormalizeKey(path));
 
-    public Stream OpenRead(string path) => new FileStream(
-        GetLocalPath(path), FileMode.Open, FileAccess.Read, FileShare.Read);
+    public Stream OpenRead(string path)
+    {
+        // Each reader gets its own scratch copy, removed when the stream is closed.
+        var local = Path.Combine(_scratchDirectory, Guid.NewGuid().ToString("N") + ".read");
+        Download(NormalizeKey(path), local);
+        return new FileStream(
+            local, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+    }
 
     public Stream OpenWrite(string path)
     {
@@ -90,7 +96,13 @@ public abstract class MaterializedObjectStorage : IFileStorage
         return new PublishingStream(inner, () => Publish(localPath, path));
     }
 
-    public byte[] ReadAllBytes(string path) => File.ReadAllBytes(GetLocalPath(path));
+    public byte[] ReadAllBytes(string path)
+    {
+        using var stream = OpenRead(path);
+        using var buffer = new MemoryStream();
+        stream.CopyTo(buffer);
+        return buffer.ToArray();
+    }
 
     public void WriteAllBytes(string path, byte[] bytes)
     {
@@ -101,7 +113,11 @@ public abstract class MaterializedObjectStorage : IFileStorage
         Publish(localPath, path);
     }
 
-    public string ReadAllText(string path, Encoding encoding) => File.ReadAllText(GetLocalPath(path), encoding);
+    public string ReadAllText(string path, Encoding encoding)
+    {
+        using var reader = new StreamReader(OpenRead(path), encoding);
+        return reader.ReadToEnd();
+    }
 
     public void WriteAllText(string path, string contents, Encoding encoding)
     {
