@@ -64,6 +64,7 @@ public class ApiImportField : IItemsCopyPaste
             if (value == null)
             {
                 _validationRuleId = Guid.Empty;
+                StoredValidationRule = null;
                 return;
             }
 
@@ -175,7 +176,9 @@ public class ApiImportField : IItemsCopyPaste
     {
         if (ValidationRule != null && ValidationRule.Id == oldId)
         {
-            ValidationRule.Id = newId;
+            if (StoredValidationRule != null)
+                StoredValidationRule.Id = newId;
+            _validationRuleId = newId;
         }
     }
 }
