@@ -50,4 +50,16 @@ public class RecognitionSettingsTests
         Assert.Equal((saved.Id, "Text layer", saved.IncludedBarcodeSettingsId, true, Brateria.Enterprise.Activities.Recognition.Settings.Engines.OcrEngineTypes.ExistingText),
             (loaded.Id, loaded.Name, loaded.IncludedBarcodeSettingsId, loaded.CreatePreviewImage, loaded.OcrEngineType));
     }
+
+    [Fact]
+    public void ARegionWithAFractionalPositionAndSizeLoadsBackUnchanged()
+    {
+        var saved = new OcrSettings { Name = "Header", Region = { LocX = 12.5, LocY = 7.25, Width = 50.5, Height = 10.75 } };
+        var xml = new System.Xml.XmlDocument();
+        var element = saved.SaveToXml(xml);
+
+        var loaded = (OcrSettings)new OcrSettings().LoadFromXml(element, false);
+
+        Assert.Equal((12.5, 7.25, 50.5, 10.75), (loaded.Region.LocX, loaded.Region.LocY, loaded.Region.Width, loaded.Region.Height));
+    }
 }

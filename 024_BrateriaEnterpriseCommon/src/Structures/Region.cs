@@ -78,10 +78,10 @@ namespace Brateria.Enterprise.Common.Structures
         public Region LoadFromXml(XmlNode xn, bool optional)
         {
             var node = xn.SelectSingleNode("Region");
-            LocX = SettingsLoader.LoadInteger(node, "LocX", optional);
-            LocY = SettingsLoader.LoadInteger(node, "LocY", optional);
-            Width = SettingsLoader.LoadInteger(node, "Width", optional);
-            Height = SettingsLoader.LoadInteger(node, "Height", optional);
+            LocX = SettingsLoader.LoadDouble(node, "LocX", optional);
+            LocY = SettingsLoader.LoadDouble(node, "LocY", optional);
+            Width = SettingsLoader.LoadDouble(node, "Width", optional);
+            Height = SettingsLoader.LoadDouble(node, "Height", optional);
             Step = SettingsLoader.LoadInteger(node, "Step", optional);
             XlsMaxRowCount = SettingsLoader.LoadInteger(node, "XlsMaxRowCount", optional);
             SearchablePages = SettingsLoader.LoadString(node, "SearchablePages", optional);
