@@ -378,7 +378,6 @@ namespace Brateria.Enterprise.Common.Structures
         [MaxLength(255)]
         public string Hash { get; set; }
 
-        [MaxLength(255)]
         public int DuplicateOf { get; set; }
     }
 
