@@ -430,11 +430,10 @@ namespace Brateria.Enterprise.Common.Structures
 
             foreach (OcrResult ocrResult in medium.OcrResults)
             {
-                // OCR pages are deleted from the last list entry back. This goes highest first
-                // only if iRemovedPages is sorted ascending.
-                for (int i = iRemovedPages.Count - 1; i >= 0; i--)
+                // OCR pages are deleted highest first, whatever the order of iRemovedPages.
+                foreach (int iRemovedPage in revPages)
                 {
-                    ocrResult.DeletePage(iRemovedPages[i]);
+                    ocrResult.DeletePage(iRemovedPage);
                 }
             }
 
