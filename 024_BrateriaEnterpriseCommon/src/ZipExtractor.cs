@@ -359,6 +359,10 @@ namespace Brateria.Enterprise.Common
                                     currentParent.Children.Add(new WorkflowDocument(folders[i], folders[i]) { OriginType = OriginTypes.Folder, Parent = currentParent });
                                     currentParent = currentParent.Children.Last();
                                 }
+                                else
+                                {
+                                    currentParent = exportdocument;
+                                }
                             }
 
                         }
@@ -455,12 +459,14 @@ namespace Brateria.Enterprise.Common
             {
                 // Passwords are tried in configured order. An error whose message mentions
                 // "password" moves on to the next one, and any other error is rethrown at once.
+                var extracted = false;
                 foreach (var password in settings.ZipFilePassWords)
                 {
                     try
                     {
                         _progress.Report(new ProgressMessage("Extracting (pw): " + entryFileNameForCheck, _processId, ProgressTypes.Normal));
                         ((SevenZipArchiveEntry)entry).Extract(newFileName, password);
+                        extracted = true;
                         break;
                     }
                     catch (Exception ex)
@@ -470,6 +476,10 @@ namespace Brateria.Enterprise.Common
                             throw;
                         }
                     }
+                }
+                if (!extracted)
+                {
+                    throw new InvalidDataException("No configured password could extract: " + entryFileNameForCheck);
                 }
                 parent.Children.Add(new WorkflowDocument(entryFileNameOnlyForCheck, newFileName) { Parent = parent, OriginalRelativePath = entryRelativePath });
                 count++;
