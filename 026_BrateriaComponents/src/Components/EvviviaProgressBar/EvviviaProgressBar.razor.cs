@@ -99,8 +99,8 @@ public class EvviviaProgressBar : ComponentBase
     private string? AccessibleName => string.IsNullOrWhiteSpace(AriaLabel) ? Label : AriaLabel;
 
     /// <summary>
-    /// Whether a visible header row exists. Without one the accessible name is set on the
-    /// progressbar instead, so the bar is never announced nameless.
+    /// Whether a visible header row exists. The accessible name is set on the progressbar
+    /// either way, so the bar is never announced nameless.
     /// </summary>
     private bool HasHeader => !string.IsNullOrWhiteSpace(Label);
 
@@ -161,10 +161,9 @@ public class EvviviaProgressBar : ComponentBase
         builder.OpenElement(10, "div");
         builder.AddAttribute(11, "class", "evvivia-progress__track");
         builder.AddAttribute(12, "role", "progressbar");
-        // A null value omits the attribute. With a header, no aria-label is set on the track.
-        // Without one, AccessibleName is used: no Label and AriaLabel "Upload" gives
-        // aria-label="Upload".
-        builder.AddAttribute(13, "aria-label", HasHeader ? null : AccessibleName);
+        // A null value omits the attribute. AccessibleName is used with or without a header:
+        // no Label and AriaLabel "Upload" gives aria-label="Upload".
+        builder.AddAttribute(13, "aria-label", AccessibleName);
         builder.AddAttribute(14, "aria-valuemin", "0");
         builder.AddAttribute(15, "aria-valuemax", Max.ToString(Culture));
         // Clamped is reported, not Value, so Value 150 with Max 100 reads 100. Clamped's guard
