@@ -1,4 +1,5 @@
 using Brateria.Components.Components.EvviviaButton;
+using Brateria.Components.Components.EvviviaTabs;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.UiProviders;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
@@ -61,6 +62,23 @@ public class PortalComponentsTests
         Assert.Equal("8,7,6", Ids());
         grid.FindAll("tr.k-filter-row input")[1].Change("Name1");
         Assert.Equal("10,1", Ids());
+    }
+
+    [Fact]
+    public void TabsShowThePanelOfTheirInitialSelectedIndex()
+    {
+        using var ctx = new BunitContext();
+        RenderFragment tabs = b =>
+        {
+            b.OpenComponent<EvviviaTab>(0); b.AddComponentParameter(1, "Title", "Invoice");
+            b.AddComponentParameter(2, "ChildContent", (RenderFragment)(c => c.AddContent(3, "invoice fields"))); b.CloseComponent();
+            b.OpenComponent<EvviviaTab>(4); b.AddComponentParameter(5, "Title", "Supplier");
+            b.AddComponentParameter(6, "ChildContent", (RenderFragment)(c => c.AddContent(7, "supplier fields"))); b.CloseComponent();
+        };
+        var tabSet = ctx.Render<EvviviaTabs>(p => p.Add(t => t.SelectedIndex, 1).Add(t => t.ChildContent, tabs));
+
+        Assert.Equal(new[] { "false", "true" }, tabSet.FindAll("[role=tab]").Select(t => t.GetAttribute("aria-selected")));
+        Assert.Equal("supplier fields", tabSet.Find("[role=tabpanel]").TextContent);
     }
 
     [Fact]

@@ -103,12 +103,14 @@ public class EvviviaTabs : ComponentBase
     internal void Register(EvviviaTab tab)
     {
         _tabs.Add(tab);
-        // The first enabled tab to register becomes both selected and the focus target; a disabled
-        // tab that registers earlier is passed over.
-        if (_selected is null && !tab.Disabled)
+        // The first enabled tab to register becomes both selected and the focus target, until the
+        // enabled tab at SelectedIndex registers; a disabled tab that registers earlier is passed over.
+        if (!tab.Disabled && (_selected is null || _tabs.Count - 1 == SelectedIndex))
         {
+            var previous = _selected;
             _selected = tab;
             _focused = tab;
+            previous?.Refresh();
         }
         // The tab list is rendered by this component, so it has to re-render to show the new
         // button.
@@ -124,6 +126,8 @@ public class EvviviaTabs : ComponentBase
             // Falls back to the first enabled tab that remains, or null when none is left.
             _selected = _tabs.Find(t => !t.Disabled);
             _focused = _selected;
+            RefreshPanels();
+            StateHasChanged();
         }
         else if (_focused == tab)
         {
