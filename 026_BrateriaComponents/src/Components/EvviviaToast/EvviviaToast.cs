@@ -42,6 +42,12 @@ public class EvviviaToast : ComponentBase, IDisposable
     private bool _entered;
 
     /// <summary>
+    /// Whether the pointer is over the toast, and whether focus is inside it.
+    /// </summary>
+    private bool _hovered;
+    private bool _focused;
+
+    /// <summary>
     /// Gets or sets the toast to render.
     /// </summary>
     [Parameter, EditorRequired]
@@ -175,10 +181,10 @@ public class EvviviaToast : ComponentBase, IDisposable
     {
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", CssClass);
-        __builder.AddAttribute(2, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, Pause));
-        __builder.AddAttribute(3, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, Resume));
-        __builder.AddAttribute(4, "onfocusin", EventCallback.Factory.Create<FocusEventArgs>(this, Pause));
-        __builder.AddAttribute(5, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, Resume));
+        __builder.AddAttribute(2, "onmouseenter", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _hovered = true; Pause(); }));
+        __builder.AddAttribute(3, "onmouseleave", EventCallback.Factory.Create<MouseEventArgs>(this, () => { _hovered = false; if (!_focused) Resume(); }));
+        __builder.AddAttribute(4, "onfocusin", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _focused = true; Pause(); }));
+        __builder.AddAttribute(5, "onfocusout", EventCallback.Factory.Create<FocusEventArgs>(this, () => { _focused = false; if (!_hovered) Resume(); }));
 
         __builder.OpenElement(6, "span");
         __builder.AddAttribute(7, "class", "evvivia-toast__icon");
