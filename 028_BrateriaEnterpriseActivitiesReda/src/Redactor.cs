@@ -642,7 +642,7 @@ public sealed partial class Redactor : IActivity, IDisposable
             // A new "% Processor Time" counter returns 0 on its first NextValue. Treating 0 as
             // unsampled forces at least one 250 ms wait and a real reading. The loop ends only
             // when a reading is within the limit or the token is cancelled.
-            while (currentCpuUsage == 0 || currentCpuUsage > maxCpuUsage)
+            while ((currentCpuUsage == 0 && suspendCounter == 0) || currentCpuUsage > maxCpuUsage)
             {
                 if (suspendCounter++ == 0)
                 {
@@ -1010,7 +1010,7 @@ public sealed partial class Redactor : IActivity, IDisposable
                 foreach (var zone in zonesOnPage)
                 {
                     // A zone whose four values are all at most 1 is read as fractions of the page.
-                    // Otherwise width and height are taken as percentages and divided by 100.
+                    // Otherwise all four values are taken as percentages and divided by 100.
                     var isRelative = zone.Left <= 1 && zone.Top <= 1 && zone.Width <= 1 && zone.Height <= 1;
                     var left = Math.Max(zone.Left, 0);
                     var top = Math.Max(zone.Top, 0);
@@ -1029,6 +1029,8 @@ public sealed partial class Redactor : IActivity, IDisposable
                     {
                         height = Math.Min(height, 100 - top) / 100.0;
                         width = Math.Min(width, 100 - left) / 100.0;
+                        left /= 100.0;
+                        top /= 100.0;
                     }
 
                     region.AddRect((int)(left * page.Layout.Width), (int)(top * page.Layout.Height), (int)((left + width) * page.Layout.Width), (int)((top + height) * page.Layout.Height));
