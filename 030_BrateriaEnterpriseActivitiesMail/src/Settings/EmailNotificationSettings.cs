@@ -261,7 +261,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
           results.Add(new ValidateResult("Email body file path cannot be empty", ValidateResult.Weights.Error));
 
         // Outgoing mail settings validation
-        if (OutgoingMailSettings.IsDefault)
+        if (OutgoingMailSettings?.IsDefault ?? true)
         {
           results.Add(new ValidateResult("Outgoing mail settings are not set"));
         }
@@ -279,7 +279,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
       // Default profiles are left untouched by migration.
       if (!IsDefault)
       {
-        OutgoingMailSettings.Migrate(migration);
+        OutgoingMailSettings?.Migrate(migration);
 
 
         // Only migrate body if configured as an external file
