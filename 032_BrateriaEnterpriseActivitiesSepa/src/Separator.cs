@@ -164,7 +164,7 @@ public class Separator(IProgress<ProgressMessage> progress, int processId, Cance
                 break;
             case SeparationTypes.Complex:
                 var patternType = settings.SeparationTypeObject as SeparationTypePattern;
-                var sourceFilePath = $"{srcFile}_tmp.tif";
+                var sourceFilePath = $"{srcFile.FileName}_tmp.tif";
                 var allOcrResults = new List<OcrResult>();
                 using (var srcImages = new MagickImageCollection())
                 {
