@@ -88,11 +88,15 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                             newSelectedContentType = ContentTypes.First();
                         }
 
-                        // Each saved link must have a same-named link (ignoring case) in the new
-                        // type, or First throws InvalidOperationException.
+                        // Saved links without a same-named link (ignoring case) in the new type
+                        // are skipped.
                         foreach (FieldLink fl in Settings.DocumentContentType.FieldLinks)
                         {
-                            newSelectedContentType.FieldLinks.First(p => (p.Name.ToLower().Equals(fl.Name.ToLower()))).Value = fl.Value;
+                            FieldLink targetFl = newSelectedContentType.FieldLinks.FirstOrDefault(p => (p.Name.ToLower().Equals(fl.Name.ToLower())));
+                            if (targetFl != null)
+                            {
+                                targetFl.Value = fl.Value;
+                            }
                         }
 
                         // The settings now point at the listed instance, so later edits change the
@@ -126,18 +130,21 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                 if (value != null)
                 {
                     // Unlike the ContentTypes setter, this match is case-sensitive.
-                    // Settings.DocumentContentType must be non-null.
+                    // Values are carried over only when a content type was saved before.
                     if (ContentTypes.Any(p => (!String.IsNullOrEmpty(p.Name) && p.Name.Equals(value.Name))))
                     {
                         ICEContentType newSelectedContentType = ContentTypes.First(p => (!String.IsNullOrEmpty(p.Name) && p.Name.Equals(value.Name)));
 
                         // Values are carried over only for links whose names exist in both types.
                         // The other links keep their own values.
-                        foreach (FieldLink fl in Settings.DocumentContentType.FieldLinks)
+                        if (Settings.DocumentContentType != null)
                         {
-                            if (newSelectedContentType.FieldLinks.Any(p => (p.Name.ToLower().Equals(fl.Name.ToLower()))))
+                            foreach (FieldLink fl in Settings.DocumentContentType.FieldLinks)
                             {
-                                newSelectedContentType.FieldLinks.First(p => (p.Name.ToLower().Equals(fl.Name.ToLower()))).Value = fl.Value;
+                                if (newSelectedContentType.FieldLinks.Any(p => (p.Name.ToLower().Equals(fl.Name.ToLower()))))
+                                {
+                                    newSelectedContentType.FieldLinks.First(p => (p.Name.ToLower().Equals(fl.Name.ToLower()))).Value = fl.Value;
+                                }
                             }
                         }
 
