@@ -58,7 +58,7 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                     // Remove followed by Insert keeps one copy of the link at the position it has
                     // in the view. Example: links [A,B,C], with B added at view index 0, become
                     // [B,A,C].
-                    int index = FieldLinks.IndexOf((FieldLinkViewModel)e.NewItems[0]);
+                    int index = fieldLinks.IndexOf((FieldLinkViewModel)e.NewItems[0]);
                     BaseContentType.FieldLinks.Remove(((FieldLinkViewModel)e.NewItems[0]).Link);
                     BaseContentType.FieldLinks.Insert(index, ((FieldLinkViewModel)e.NewItems[0]).Link);
 
