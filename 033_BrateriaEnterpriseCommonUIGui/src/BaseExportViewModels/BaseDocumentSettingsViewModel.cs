@@ -67,7 +67,7 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                             IsRequired = true,
                             IsMapped = false
                         };
-                        ct.FieldLinks.Insert(0, new FieldLink(mustHaveFl.Name, mustHaveFl.Value));
+                        ct.FieldLinks.Insert(0, mustHaveFl);
                     }
                 }
 

@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
                         };
 
                         // Placed at index 0 so the name link leads the content type's link list.
-                        con.FieldLinks.Insert(0, new FieldLink(fieldLinkName.Name, fieldLinkName.Value));
+                        con.FieldLinks.Insert(0, fieldLinkName);
                     }
                 }
 
@@ -243,12 +243,15 @@ namespace Brateria.Enterprise.Common.UI.Gui.BaseExportViewModels
         #region Private/Protected Methods
 
         /// <summary>
-        /// SelectedFolder must be set. Under a folder item, the parent drops its child folder.
+        /// Does nothing while no folder is selected. Under a folder item, the parent drops its child folder.
         /// Otherwise this is the top folder, so the destination's root folder is cleared. The tree
         /// is then rebuilt from level 0.
         /// </summary>
         private void DeleteFolder()
         {
+            if (SelectedFolder == null)
+                return;
+
             if (SelectedFolder.Parent is BaseFolderTreeItemViewModel)
                 (SelectedFolder.Parent as BaseFolderTreeItemViewModel).BaseFolder.RemoveChildFolder();
             else
