@@ -27,6 +27,12 @@ public static class CommonEventHandler
 
         // Recreate the event as MouseWheel and raise it on the parent
         var parent = ((System.Windows.Controls.Control)sender).Parent as System.Windows.UIElement;
+        if (parent == null)
+        {
+            // Without a logical parent the sender keeps the wheel and scrolls itself.
+            e.Handled = false;
+            return;
+        }
 
         // Device, timestamp and delta are copied, so the parent scrolls by the same amount as the
         // original wheel movement.
