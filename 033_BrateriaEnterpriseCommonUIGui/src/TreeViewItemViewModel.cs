@@ -189,6 +189,7 @@ namespace Brateria.Enterprise.Common.UI.Gui
             TreeViewItemViewModel p = this;
             p.IsSelected = true;
             p.LoadChildren();
+            p = p.Parent;
             while (p != null)
             {
                 // The field is written directly, so ancestors raise no IsExpanded notification.
