@@ -3,6 +3,8 @@ using System.Reflection.Emit;
 using Brateria.Enterprise.Activities.DocReview;
 using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
+using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Activities.ZoneSelection;
 using Brateria.Enterprise.Activities.ZoneSelection.Settings;
 using Brateria.Enterprise.Common;
@@ -23,6 +25,8 @@ public class PendingStepTests
     {
         // The zone selection export stores the project's recognition profiles with the process; this project has none.
         ZoneSelector.GetRecognitionSettings += () => new List<SettingsProfile>();
+        // The allow list search reads the existing text layer with a default OCR profile.
+        FormatLocator.GetExtractionOcrSettings += _ => new OcrSettings();
     }
 
     /// <summary>The project's compiled script assembly, found by the project id in its name; this project has no script classes.</summary>
@@ -93,6 +97,30 @@ public class PendingStepTests
         var exported = Path.Combine(process.ZoneSelectionWorkingFolder, "7.json");
         Assert.Equal(exported, process.Process.ExternalProcessObjectPath);
         Assert.True(File.Exists(exported));
+    }
+
+    [Fact]
+    public void ZoneSelectionMarksAProcessAllowListValueOlderThanTheDocumentsListStamp()
+    {
+        var (batch, document) = Batch();
+        IDocumentProcess process = batch;
+        process.ProcessIdExternal = "Z1";
+        var lists = Path.Combine(TestPdf.NewFolder(), "lists");
+        Directory.CreateDirectory(lists);
+        File.WriteAllText(Path.Combine(lists, "[Z1]_WL_ALL.txt"), "2020-01-01 10:00:00;two;\n");
+        // A document that was in zone selection before carries its pages and the allow list's stamp of then.
+        document.DossierWhiteListAllLastUpdate = new DateTime(2021, 1, 1);
+        document.Media[0].ValidationPages.AddRange(new[] { new ValidationPage(document.Media[0].FileName, 0), new ValidationPage(document.Media[0].FileName, 1) });
+        var settings = new ZoneSelectionSettings
+        {
+            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = LoadScriptAssembly(), ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
+            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
+            BwListsPath = lists, ZoneSelectionContainerFieldName = "Name",
+        };
+
+        RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+
+        Assert.Contains(document.ExtractionResults.Results[0].Alternatives, a => a.Line?.PageIndex == 1);
     }
 
     [Fact]

@@ -405,8 +405,9 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
             foreach (var doc in documentsToProcess)
             {
                 var lastUpdateValue = getLastUpdate(doc);
-                // One document without a stamp for this file makes the whole file load.
-                if (!lastUpdateValue.HasValue)
+                // One document without a stamp for this file, or IsIgnoreTimeStamps, makes the
+                // whole file load.
+                if (!lastUpdateValue.HasValue || IsIgnoreTimeStamps)
                 {
                     lastMin = null;
                     break;
