@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection
             }
 
             //remove empty alternatives
-            foreach (var doc in docProcess.CurrentExportDocuments)
+            foreach (var doc in docProcess.CurrentExportDocuments.Where(p => p.ExtractionResults != null))
                 foreach (var exRes in doc.ExtractionResults.Results)
                     exRes.Alternatives.RemoveAll(p => p.Line != null && !p.Line.Words.Any());
 

@@ -100,6 +100,24 @@ public class PendingStepTests
     }
 
     [Fact]
+    public void ZoneSelectionTakesADocumentWithoutExtractionResults()
+    {
+        var (batch, document) = Batch();
+        document.ExtractionResults = null;
+        var settings = new ZoneSelectionSettings
+        {
+            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = LoadScriptAssembly(), ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
+            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
+        };
+
+        RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+
+        IDocumentProcess process = batch;
+        Assert.Equal(ActivityStates.Completed, process.Process.ActivityState);
+        Assert.NotNull(document.ExtractionResults);
+    }
+
+    [Fact]
     public void ZoneSelectionMarksAProcessAllowListValueOlderThanTheDocumentsListStamp()
     {
         var (batch, document) = Batch();
