@@ -436,7 +436,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 {
                     var dpi = 300;
 
-                    if (pdfSettings.ImageCleanupSettings is CleanupSettings
+                    if (convertTypeSettings.ActiveTypeSettings.ImageCleanupSettings is CleanupSettings
                         {
                             IsDefault: false
                         } cleanupSettings && cleanupSettings.ResampleDpiLowerLimit > 0)
@@ -486,7 +486,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     };
 
                     // Save Output
-                    cad.Save(destFile, pdfOptions);
+                    cad.Save(Path.ChangeExtension(destFile, ".pdf"), pdfOptions);
                     tempFiles.Add(destFile);
                 }
 
@@ -589,12 +589,12 @@ public sealed class FileConverter : IActivity, IDisposable
                 pdfOptions.TextCompression = Aspose.Slides.Export.PdfTextCompression.Flate;
                 var pdfSettings = convertTypeSettings.ActiveTypeSettings as PdfSettings;
 
-                if (pdfSettings.PdfComplianceFormat == PdfComplianceFormats.PdfA1b)
+                if (pdfSettings?.PdfComplianceFormat == PdfComplianceFormats.PdfA1b)
                 {
                     pdfOptions.Compliance = Aspose.Slides.Export.PdfCompliance.PdfA1b;
                 }
 
-                if (pdfSettings.PdfComplianceFormat == PdfComplianceFormats.PdfUA1)
+                if (pdfSettings?.PdfComplianceFormat == PdfComplianceFormats.PdfUA1)
                 {
                     pdfOptions.Compliance = Aspose.Slides.Export.PdfCompliance.PdfUa;
                 }
@@ -605,7 +605,7 @@ public sealed class FileConverter : IActivity, IDisposable
 
                 // PDF/A-1a is not set in the Slides options; such files are passed to ConvertPdf
                 // for that step.
-                if (pdfSettings.PdfComplianceFormat == PdfComplianceFormats.PdfA1a)
+                if (pdfSettings?.PdfComplianceFormat == PdfComplianceFormats.PdfA1a)
                 {
                     tempFiles = ConvertPdf(destFile, destFile, convertTypeSettings, true,
                                            wfd, medium, docProcess);
@@ -947,16 +947,16 @@ public sealed class FileConverter : IActivity, IDisposable
 
             // Merging appends the pages of every further sheet PDF to the first one. The result is
             // saved under the source name with ".pdf" ("book.xlsx" becomes "book.pdf"), and
-            // tempFiles then holds only that file. The appended documents are disposed only after
-            // the merged file is saved.
+            // tempFiles then holds only that name with the target extension. The appended documents
+            // are disposed only after the merged file is saved.
             var unchangedFiles = new List<Document>();
             if (convertTypeSettings.ActiveTypeSettings.ExcelMergeSheets)
             {
-                using (Document doc = new(tempFiles[0]))
+                using (Document doc = new(Path.ChangeExtension(tempFiles[0], ".pdf")))
                 {
                     for (int i = 1; i < tempFiles.Count; i++)
                     {
-                        var current = new Document(tempFiles[i]);
+                        var current = new Document(Path.ChangeExtension(tempFiles[i], ".pdf"));
                         doc.Pages.Add(current.Pages);
 
                         unchangedFiles.Add(current);
@@ -965,7 +965,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     doc.Save(Path.ChangeExtension(srcFile, ".pdf"));
                     tempFiles.Clear();
 
-                    tempFiles.Add(Path.ChangeExtension(srcFile, ".pdf"));
+                    tempFiles.Add(Path.ChangeExtension(srcFile, Path.GetExtension(destFile)));
                 }
 
                 unchangedFiles.ForEach(p => p.Dispose());
@@ -1007,12 +1007,13 @@ public sealed class FileConverter : IActivity, IDisposable
                 }
 
                 // A plain PDF result is added here unless the target is PDF/A-1a or Abbyy export,
-                // whose outputs come from ConvertPdf above.
+                // whose outputs come from ConvertPdf above, or ConvertPdf already returned it.
                 if (convertTypeSettings.ConversionFormat == ConversionFormats.Pdf &&
                     pdfSettings.PdfComplianceFormat !=
                     PdfComplianceFormats.PdfA1a &&
                     (pdfSettings.PdfExportSettings as PdfExportSettings).PdfExportType !=
-                    PdfExportTypes.Abbyy)
+                    PdfExportTypes.Abbyy &&
+                    !files.Contains(tempFile))
                 {
                     files.Add(tempFile);
                 }
@@ -1780,14 +1781,17 @@ public sealed class FileConverter : IActivity, IDisposable
             switch (settings.ConversionFormat)
             {
             case ConversionFormats.None:
-                if (File.Exists(destFile))
-                {
-                    File.Delete(destFile);
-                }
-
                 // None moves the image rather than copying it, so srcFile no longer exists
-                // afterwards.
-                File.Move(srcFile, destFile);
+                // afterwards unless both paths are the same.
+                if (!destFile.Equals(srcFile))
+                {
+                    if (File.Exists(destFile))
+                    {
+                        File.Delete(destFile);
+                    }
+
+                    File.Move(srcFile, destFile);
+                }
                 tempFiles.Add(destFile);
                 break;
             case ConversionFormats.Pdf:
@@ -2614,7 +2618,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 using (var doc = TryLoadPdfDocumentWithCssFallback(outputFileName, htmloptions))
                 {
                     var xml = Path.ChangeExtension(outputFileName, ".xml");
-                    if (pdfSettings.PdfComplianceFormat ==
+                    if (pdfSettings?.PdfComplianceFormat ==
                         PdfComplianceFormats.PdfA1a &&
                         !doc.Convert(xml, PdfFormat.PDF_A_1A,
                                      Aspose.Pdf.ConvertErrorAction.Delete))
@@ -2624,7 +2628,7 @@ public sealed class FileConverter : IActivity, IDisposable
                             srcFile);
                     }
 
-                    if (pdfSettings.PdfComplianceFormat ==
+                    if (pdfSettings?.PdfComplianceFormat ==
                         PdfComplianceFormats.PdfA1b &&
                         !doc.Convert(xml, PdfFormat.PDF_A_1B,
                                      Aspose.Pdf.ConvertErrorAction.Delete))
@@ -2638,7 +2642,7 @@ public sealed class FileConverter : IActivity, IDisposable
                     // PDF/A-1a and -1b failures throw.
                     try
                     {
-                        if (pdfSettings.PdfComplianceFormat ==
+                        if (pdfSettings?.PdfComplianceFormat ==
                             PdfComplianceFormats.PdfUA1)
                         {
                             doc.Convert(xml, PdfFormat.PDF_UA_1,
@@ -2852,13 +2856,17 @@ public sealed class FileConverter : IActivity, IDisposable
             switch (convertTypeSettings.ConversionFormat)
             {
             case ConversionFormats.None:
-                if (File.Exists(destFile))
+                // With None, the XML source is moved, not copied, to destFile unless the paths are
+                // the same.
+                if (!destFile.Equals(srcFile))
                 {
-                    File.Delete(destFile);
-                }
+                    if (File.Exists(destFile))
+                    {
+                        File.Delete(destFile);
+                    }
 
-                // With None, the XML source is moved, not copied, to destFile.
-                File.Move(srcFile, destFile);
+                    File.Move(srcFile, destFile);
+                }
                 tempFiles.Add(destFile);
                 break;
             default:
@@ -2966,7 +2974,7 @@ public sealed class FileConverter : IActivity, IDisposable
                 {
                     // Each compliance target throws ConversionException with the validation log
                     // from "<src>.xml" when the conversion fails.
-                    if (pdfSettings.PdfComplianceFormat ==
+                    if (pdfSettings?.PdfComplianceFormat ==
                         PdfComplianceFormats.PdfA1a &&
                         !docPdf.Convert(Path.ChangeExtension(srcFile, ".xml"),
                                         PdfFormat.PDF_A_1A,
@@ -2977,7 +2985,7 @@ public sealed class FileConverter : IActivity, IDisposable
                             srcFile);
                     }
 
-                    if (pdfSettings.PdfComplianceFormat ==
+                    if (pdfSettings?.PdfComplianceFormat ==
                         PdfComplianceFormats.PdfA1b && !docPdf.Convert(Path.ChangeExtension(srcFile, ".xml"),
                                                                        PdfFormat.PDF_A_1B,
                                                                        Aspose.Pdf.ConvertErrorAction.Delete))
@@ -2987,7 +2995,7 @@ public sealed class FileConverter : IActivity, IDisposable
                             srcFile);
                     }
 
-                    if (pdfSettings.PdfComplianceFormat ==
+                    if (pdfSettings?.PdfComplianceFormat ==
                         PdfComplianceFormats.PdfUA1 &&
                         !docPdf.Convert(Path.ChangeExtension(srcFile, ".xml"),
                                         PdfFormat.PDF_UA_1,

@@ -104,4 +104,24 @@ public class ConversionTests
 
         Assert.Equal(png, Assert.Single(document.Media).FileName);
     }
+
+    [Fact]
+    public void AnImageKeptInItsOwnFormatStaysInPlace()
+    {
+        var png = Path.Combine(TestPdf.NewFolder(), "scan.png");
+        using (var image = new MagickImage(MagickColors.White, 100, 100))
+        {
+            image.Write(png);
+        }
+        var (batch, document) = Batch(png);
+        var settings = new ConvertSettings { Id = Guid.NewGuid(), Name = "Keep", SelectedFileFormats = [SupportedFileFormats.PNG] };
+        settings.GeneralSettings.ConversionFormat = ConversionFormats.None;
+
+        new FileConverter(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        var medium = Assert.Single(document.Media);
+        Assert.Equal(png, medium.FileName);
+        Assert.True(File.Exists(png));
+    }
+
 }
