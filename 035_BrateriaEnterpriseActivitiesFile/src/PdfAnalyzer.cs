@@ -19,8 +19,8 @@ namespace Brateria.Enterprise.Activities.FileConverter
         {
             if (Path.GetExtension(sPdf.ToLower()).Equals(".pdf"))
             {
-                PdfFileInfo info = new PdfFileInfo(sPdf);
-                return info.IsEncrypted;
+                using (PdfFileInfo info = new PdfFileInfo(sPdf))
+                    return info.IsEncrypted;
             }
 
             return false;
