@@ -18,7 +18,8 @@ namespace Brateria.Enterprise.Activities.FileConverter
             {
                 return false;
             }
-            Presentation presentation = new Presentation(fileName);
+            using (Presentation presentation = new Presentation(fileName))
+            {
             foreach (ISlide iSlide in presentation.Slides)
             {
                 foreach (ITextFrame iTextBox in SlideUtil.GetAllTextBoxes(iSlide))
@@ -40,6 +41,7 @@ namespace Brateria.Enterprise.Activities.FileConverter
                     }
                 }
             }
+            }
             return false;
         }
         /// <summary>
@@ -52,7 +54,8 @@ namespace Brateria.Enterprise.Activities.FileConverter
             {
                 return false;
             }
-            Presentation presentation = new Presentation(fileName);
+            using (Presentation presentation = new Presentation(fileName))
+            {
             foreach(ISlide iSlide in presentation.Slides)
             {
                 foreach (ITextFrame iTextBox in SlideUtil.GetAllTextBoxes(iSlide))
@@ -72,6 +75,7 @@ namespace Brateria.Enterprise.Activities.FileConverter
                         }
                     }
                 }
+            }
             }
                     return false;
         }
