@@ -9,6 +9,7 @@ using Brateria.Enterprise.Core.Settings;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using ImageMagick;
+using System.Xml;
 using UglyToad.PdfPig;
 using Xunit;
 using FileConverter = Brateria.Enterprise.Activities.FileConverter.FileConverter;
@@ -124,4 +125,17 @@ public class ConversionTests
         Assert.True(File.Exists(png));
     }
 
+    [Fact]
+    public void AProfileThatKeepsFilesInTheirFormatIsSavedAndLoadsBack()
+    {
+        var settings = new ConvertSettings { Id = Guid.NewGuid(), Name = "Keep", SelectedFileFormats = [SupportedFileFormats.PNG] };
+        settings.GeneralSettings.ConversionFormat = ConversionFormats.None;
+
+        var xml = new XmlDocument();
+        xml.AppendChild(settings.SaveToXml(xml));
+        var loaded = (ConvertSettings)new ConvertSettings().LoadFromXml(xml.DocumentElement!, false);
+
+        Assert.Equal(ConversionFormats.None, loaded.GeneralSettings.ConversionFormat);
+        Assert.Null(loaded.GeneralSettings.ActiveTypeSettings);
+    }
 }

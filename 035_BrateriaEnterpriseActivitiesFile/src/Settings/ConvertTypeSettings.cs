@@ -102,7 +102,8 @@ namespace Brateria.Enterprise.Activities.FileConverter.Settings
             sc = xml.CreateElement("ConversionFormat");
             sc.InnerText = ((int)this.ConversionFormat).ToString();
             node.AppendChild(sc);
-            node.AppendChild(this.ActiveTypeSettings?.SaveToXml(xml));
+            if (this.ActiveTypeSettings != null)
+                node.AppendChild(this.ActiveTypeSettings.SaveToXml(xml));
 
             return node;
         }
@@ -131,7 +132,8 @@ namespace Brateria.Enterprise.Activities.FileConverter.Settings
         public virtual List<ValidateResult> Validate(List<Guid> parentIds)
         {
             var results = new List<ValidateResult>();
-            results.AddRange(ActiveTypeSettings?.Validate(null));
+            if (ActiveTypeSettings != null)
+                results.AddRange(ActiveTypeSettings.Validate(null));
             return results;
         }
 
