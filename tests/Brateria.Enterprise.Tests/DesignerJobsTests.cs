@@ -178,6 +178,39 @@ public class DesignerJobsTests : IDisposable
     }
 
     /// <summary>
+    /// RestoreProjectVersion of a version listed by an older release, whose entry has the scripting hash but no snapshot path:
+    /// the scripts of its snapshot come back with the project file.
+    /// </summary>
+    [Fact]
+    public void ARestoredProjectVersionOfAnOlderReleaseGivesBackItsScripts()
+    {
+        var folder = Path.Combine(TestPdf.NewFolder(), "Invoices");
+        Directory.CreateDirectory(Path.Combine(folder, "Scripting"));
+        var script = Path.Combine(folder, "Scripting", "Invoice.cs");
+        File.WriteAllText(script, "public class Invoice { }");
+        var configFile = Path.Combine(folder, "Invoices.ocf");
+        File.WriteAllText(configFile, "<Configuration><Version>1</Version></Configuration>");
+        var service = new ProjectVersioningService();
+        service.SaveVersion(new ProjectVersionRequest
+        {
+            ProjectFolder = folder,
+            ConfigFile = configFile,
+            ConfigId = Guid.NewGuid().ToString(),
+            BuildStatus = "Succeeded",
+            ApplicationVersion = "6.0.0",
+            UserName = "designer",
+        });
+        var indexFile = Path.Combine(folder, ProjectVersioningService.BackupFolderName, ProjectVersioningService.IndexFileName);
+        File.WriteAllText(indexFile, File.ReadAllText(indexFile).Replace("\"ScriptingSnapshotRelativePath\"", "\"OlderReleaseField\""));
+        File.WriteAllText(script, "public class Invoice { public int Changed; }");
+
+        var restored = service.RestoreVersion(folder, Assert.Single(service.LoadIndex(folder).Versions).VersionId);
+
+        Assert.True(restored.ScriptingRestored);
+        Assert.Equal("public class Invoice { }", File.ReadAllText(script));
+    }
+
+    /// <summary>
     /// ConfigurationFileUpgrade.Upgrade: a project file that states the minimum version in three parts (5.1.7) passes the
     /// version check of the staged copy's load (CoreSettings.LoadFromXml, optional, as the designer).
     /// </summary>

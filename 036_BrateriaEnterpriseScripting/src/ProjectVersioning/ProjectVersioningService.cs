@@ -333,7 +333,7 @@ public sealed class ProjectVersioningService
         Directory.CreateDirectory(Path.GetDirectoryName(restoredConfigFile)!);
         File.Copy(versionedConfigFile, restoredConfigFile, true);
 
-        // Only the stored ScriptingSnapshotRelativePath is used, with no fallback to the hash. A
+        // The stored ScriptingSnapshotRelativePath is used, falling back to the hash for older entries. A
         // folder is restored only when the snapshot contains it; otherwise the current folder
         // stays and the flag is false.
         var scriptingRestored   = RestoreSnapshotFolder(fullProjectFolder, backupFolder, entry, "Scripting");
@@ -590,12 +590,21 @@ public sealed class ProjectVersioningService
     /// </summary>
     private static bool RestoreSnapshotFolder(string projectFolder, string backupFolder, ProjectVersionEntry entry, string folderName)
     {
-        if (entry is null || string.IsNullOrWhiteSpace(entry.ScriptingSnapshotRelativePath))
+        if (entry is null)
         {
             return false;
         }
 
-        var source = Path.Combine(backupFolder, entry.ScriptingSnapshotRelativePath, folderName);
+        var snapshotRelativePath = GetScriptingSnapshotRelativePath(
+            entry,
+            entry.ScriptingHash ?? entry.ScriptingSnapshotId ?? string.Empty);
+
+        if (string.IsNullOrWhiteSpace(snapshotRelativePath))
+        {
+            return false;
+        }
+
+        var source = Path.Combine(backupFolder, snapshotRelativePath, folderName);
 
         if (!Directory.Exists(source))
         {
