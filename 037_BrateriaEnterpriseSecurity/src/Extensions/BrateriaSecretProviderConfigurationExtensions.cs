@@ -41,6 +41,10 @@ public static class BrateriaSecretProviderConfigurationExtensions
         if (secretProviderMode.Equals("KeyVault", StringComparison.OrdinalIgnoreCase))
         {
             AddKeyVault(configurationBuilder, bootstrapConfiguration, applicationPrefix);
+            configurationBuilder.AddInMemoryCollection(new Dictionary<string, string?>
+            {
+                ["SecretProvider:KeyVault:ActiveApplicationPrefix"] = applicationPrefix
+            });
             // The marker is added after the provider, making it the last source, so it wins over
             // any SecretProvider:ActiveMode set earlier.
             return AddActiveModeMarker(configurationBuilder, "KeyVault");
@@ -338,8 +342,8 @@ public static class BrateriaSecretProviderConfigurationExtensions
     }
 
     /// <summary>
-    /// Reads only the shared-prefix secret name, through a new client and a blocking call. A 404
-    /// yields null, and any other failure propagates.
+    /// Reads the application-prefix secret name, then the shared-prefix one, through a new client
+    /// and blocking calls. A 404 on both yields null, and any other failure propagates.
     /// </summary>
     private static string? GetRuntimeSecretFromKeyVault(IConfiguration configuration, string key)
     {
@@ -364,9 +368,22 @@ public static class BrateriaSecretProviderConfigurationExtensions
             ?? SharedApplicationPrefixDefault;
 
         var secretName = BrateriaKeyVaultSecretManager.GetSecretName(sharedApplicationPrefix, key);
+        var applicationPrefix = configuration["SecretProvider:KeyVault:ActiveApplicationPrefix"];
         try
         {
             var client = new SecretClient(uri, new DefaultAzureCredential());
+            if (!string.IsNullOrWhiteSpace(applicationPrefix)
+                && !applicationPrefix.Equals(sharedApplicationPrefix, StringComparison.OrdinalIgnoreCase))
+            {
+                try
+                {
+                    return client.GetSecret(BrateriaKeyVaultSecretManager.GetSecretName(applicationPrefix, key)).Value.Value;
+                }
+                catch (Azure.RequestFailedException ex) when (ex.Status == 404)
+                {
+                }
+            }
+
             var response = client.GetSecret(secretName);
             return response.Value.Value;
         }
