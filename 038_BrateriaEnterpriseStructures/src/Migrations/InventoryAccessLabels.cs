@@ -67,7 +67,7 @@ namespace Brateria.Enterprise.Structures.Migrations
             migrationBuilder.Sql(@"INSERT INTO [InventoryAccessLabels] ([Id], [InventoryId], [Name])
 SELECT NEWID(), legacy.[InventoryId], legacy.[Name]
 FROM (
-    SELECT DISTINCT g.[InventoryId], r.[InventoryAccessLabel] AS [Name]
+    SELECT DISTINCT g.[InventoryId], r.[InventoryAccessLabel] COLLATE Latin1_General_100_BIN2 AS [Name]
     FROM [SecurityRoleInventories] g
     INNER JOIN [SecurityRoles] r ON r.[Id] = g.[RoleId]
     WHERE r.[InventoryAccessLabel] IS NOT NULL AND LEN(LTRIM(RTRIM(r.[InventoryAccessLabel]))) > 0
