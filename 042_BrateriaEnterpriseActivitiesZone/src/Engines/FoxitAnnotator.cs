@@ -157,7 +157,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 TryNormalizePdfCatalogVersion(resultFileName);
                 UpdateSavedPdfMetadata(resultFileName, userFileName);
                 TryNormalizePdfCatalogVersion(resultFileName);
-                return resultFileName + ".pdf";
+                return resultFileName;
             }
             finally
             {
