@@ -153,10 +153,11 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
                     // Adds a space after the label when the following character is word-like, so
                     // the label does not run into the text.
-                    if ((pagePosition.StartIndex > 0 &&
+                    if (pagePosition.StartIndex < redacted.Length &&
+                        ((pagePosition.StartIndex > 0 &&
                          redacted[pagePosition.StartIndex] >= '0' && redacted[pagePosition.StartIndex] <= '9') ||
                         (redacted[pagePosition.StartIndex] >= 'A' && redacted[pagePosition.StartIndex] <= 'Z') ||
-                        (redacted[pagePosition.StartIndex] >= '=' && redacted[pagePosition.StartIndex] <= 'z'))
+                        (redacted[pagePosition.StartIndex] >= '=' && redacted[pagePosition.StartIndex] <= 'z')))
                     {
                         replacementPart += " ";
                     }
