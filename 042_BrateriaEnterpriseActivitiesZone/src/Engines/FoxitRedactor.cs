@@ -173,7 +173,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
                                             if (IsRectWithinRegion(res, mRect))
                                             {
-                                                rectArray.InsertAt(rectArray.GetSize(), rectangles);
+                                                rectArray.Add(res);
                                                 hasRectangle = true;
                                             }
                                         }
@@ -209,7 +209,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
                                                 if (IsRectWithinRegion(res, mRect))
                                                 {
-                                                    rectArray.InsertAt(rectArray.GetSize(), rectangles);
+                                                    rectArray.Add(res);
                                                     hasRectangle = true;
                                                 }
                                             }
@@ -419,8 +419,6 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
             while (ole_position > 0)
             {
-                ole_position = page.GetNextGraphicsObjectPosition(ole_position, GraphicsObject.Type.e_TypeText);
-
                 if (ole_position > 0)
                 {
                     var okko = page.GetGraphicsObject(ole_position);
@@ -442,6 +440,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     {
                     }
                 }
+
+                ole_position = page.GetNextGraphicsObjectPosition(ole_position, GraphicsObject.Type.e_TypeText);
             }
 
             return text;
@@ -453,8 +453,6 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
             while (ole_position > 0)
             {
-                ole_position = page.GetNextGraphicsObjectPosition(ole_position, GraphicsObject.Type.e_TypeText);
-
                 if (ole_position > 0)
                 {
                     var okko = page.GetGraphicsObject(ole_position);
@@ -465,11 +463,13 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
                     // Only the first matching marked content is returned, or null when no text
                     // object carries the MCID.
-                    if (ole_mc.GetItemMCID(0) == mcid)
+                    if (ole_mc != null && ole_mc.GetItemCount() > 0 && ole_mc.GetItemMCID(0) == mcid)
                     {
                         return ole_mc;
                     }
                 }
+
+                ole_position = page.GetNextGraphicsObjectPosition(ole_position, GraphicsObject.Type.e_TypeText);
             }
 
             return null;

@@ -595,8 +595,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             c is '(' or '[' or '{' or '/' or '\\';
 
         /// <summary>
-        /// Unlike GetTextByMcid this has no catch, so a text object without usable marked content
-        /// throws to the caller's catch.
+        /// Text objects without marked content items are skipped, as in GetTextByMcid.
         /// </summary>
         private MarkedContent GetMarkedContentByMcid(PDFPage page, int mcid)
         {
@@ -608,7 +607,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 TextObject textObject = graphicsObject.GetTextObject();
                 MarkedContent pdfMarkedContent = textObject.GetMarkedContent();
 
-                if (pdfMarkedContent.GetItemMCID(0) == mcid)
+                if (pdfMarkedContent != null && pdfMarkedContent.GetItemCount() > 0 && pdfMarkedContent.GetItemMCID(0) == mcid)
                     return pdfMarkedContent;
 
                 position = page.GetNextGraphicsObjectPosition(position, GraphicsObject.Type.e_TypeText);
