@@ -369,7 +369,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                         ApplyAnnotationsAndCompliance(fileDoc, pages, pagePositions, mcTexts);
                         // The document is written as a new file with redundant objects removed.
                         // The result path must differ from the loaded source file.
-                        fileDoc.SaveAs(resultFileName, (int)(PDFDoc.SaveFlags.e_SaveFlagNoOriginal | PDFDoc.SaveFlags.e_SaveFlagXRefStream | PDFDoc.SaveFlags.e_SaveFlagRemoveRedundantObjects));
+                        if (!fileDoc.SaveAs(resultFileName, (int)(PDFDoc.SaveFlags.e_SaveFlagNoOriginal | PDFDoc.SaveFlags.e_SaveFlagXRefStream | PDFDoc.SaveFlags.e_SaveFlagRemoveRedundantObjects)))
+                            throw new Exception($"Failed to save [{resultFileName}].");
                     }
                     else
                     {

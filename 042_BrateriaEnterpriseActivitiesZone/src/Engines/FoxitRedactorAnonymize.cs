@@ -165,10 +165,9 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                                         var matchRect = rectArray.GetAt(i);
                                         if (IsRectWithinRegion(matchRect, rectF))
                                         {
-                                            // Every rect of the match is appended, including parts
-                                            // outside the region, and this happens once for each
-                                            // of its rects that lies inside the region.
-                                            rectFArray.InsertAt((int)rectFArray.GetSize(), rectArray);
+                                            // Only the rects of the match that lie inside the
+                                            // region are appended.
+                                            rectFArray.Add(matchRect);
                                             found = true;
                                         }
                                     }
@@ -197,7 +196,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                                             var matchRect = rectArray.GetAt(i);
                                             if (IsRectWithinRegion(matchRect, rectF))
                                             {
-                                                rectFArray.InsertAt((int)rectFArray.GetSize(), rectArray);
+                                                rectFArray.Add(matchRect);
                                                 found = true;
                                             }
                                         }
@@ -354,7 +353,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 if (apply)
                 {
                     ApplyAnnotationsAndCompliance(doc, pages, pagePositions, markedContentTexts);
-                    doc.SaveAs(resultFileName, (int)(PDFDoc.SaveFlags.e_SaveFlagNoOriginal | PDFDoc.SaveFlags.e_SaveFlagXRefStream | PDFDoc.SaveFlags.e_SaveFlagRemoveRedundantObjects));
+                    if (!doc.SaveAs(resultFileName, (int)(PDFDoc.SaveFlags.e_SaveFlagNoOriginal | PDFDoc.SaveFlags.e_SaveFlagXRefStream | PDFDoc.SaveFlags.e_SaveFlagRemoveRedundantObjects)))
+                        throw new Exception($"Failed to save [{resultFileName}].");
                     // Tagging reopens the saved file. If it fails, the untagged result stays in
                     // place.
                     TryTagFinalPdf(resultFileName);
