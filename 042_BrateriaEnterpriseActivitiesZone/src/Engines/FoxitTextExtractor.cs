@@ -123,7 +123,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                             Width = (rect.right - rect.left) / width,
                             Height = (rect.top - rect.bottom) / height,
                             Left = rect.left / width,
-                            Top = (height - rect.top - (int)(rect.top - rect.bottom)) / height
+                            Top = (height - rect.top) / height
                         };
                         lastTop = (int)rect.top;
                         lastRight = (int)rect.right;
@@ -163,7 +163,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                             Width = (rect.right - rect.left) / width,
                             Height = (rect.top - rect.bottom) / height,
                             Left = rect.left / width,
-                            Top = (height - rect.top - (int)(rect.top - rect.bottom)) / height
+                            Top = (height - rect.top) / height
                         };
                         lastTop = (int)rect.top;
                         lastRight = (int)rect.right;
