@@ -474,6 +474,11 @@ internal sealed class RedactionTextMatcher
 
     private static double CalculateContainmentScore(string expected, string actual)
     {
+        if (string.IsNullOrEmpty(expected) || string.IsNullOrEmpty(actual))
+        {
+            return 0d;
+        }
+
         if (expected.Contains(actual, StringComparison.Ordinal)
             || actual.Contains(expected, StringComparison.Ordinal))
         {
