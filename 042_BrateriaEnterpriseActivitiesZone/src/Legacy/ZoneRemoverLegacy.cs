@@ -498,6 +498,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
                   {
                     height = (Math.Min(height, 100 - top) / 100);
                     width = (Math.Min(width, 100 - left) / 100);
+                    left = left / 100;
+                    top = top / 100;
                   }
 
                   double left1, top1, right1, bottom1;
@@ -845,6 +847,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
                   {
                     height = (Math.Min(height, 100 - top) / 100);
                     width = (Math.Min(width, 100 - left) / 100);
+                    left = left / 100;
+                    top = top / 100;
                   }
 
                   double left1, top1, right1, bottom1;
@@ -907,7 +911,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
 
                     }
 
-                    RedactionAnnotation redactionAnnotation = new RedactionAnnotation(doc.Pages[1], aspoRect)
+                    RedactionAnnotation redactionAnnotation = new RedactionAnnotation(doc.Pages[iPage + 1], aspoRect)
                     {
                       FillColor = GetAsposeColor(settings.FillColor),
                       BorderColor = settings.BorderColor != ZoneRemovalColors.None ? GetAsposeColor(settings.BorderColor) : GetAsposeColor(settings.FillColor),
@@ -1269,11 +1273,11 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
             DrawableRectangle d2 = null;
             if (ocrLine.Width < 1 && ocrLine.Height < 1)
             {
-              d2 = new DrawableRectangle((int)(image.Width * left), (int)(image.Height * top), (int)(image.Width * width), (int)(image.Height * height));
+              d2 = new DrawableRectangle((int)(image.Width * left), (int)(image.Height * top), (int)(image.Width * (left + width)), (int)(image.Height * (top + height)));
             }
             else
             {
-              d2 = new DrawableRectangle((int)(image.Width * left / 100), (int)(image.Height * top / 100), (int)(image.Width * width / 100), (int)(image.Height * height / 100));
+              d2 = new DrawableRectangle((int)(image.Width * left / 100), (int)(image.Height * top / 100), (int)(image.Width * (left + width) / 100), (int)(image.Height * (top + height) / 100));
             }
             // Add the Drawables onto the image.
             image.Draw(s1, strokeWidth, fillColor, d2);
@@ -1366,6 +1370,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
             {
               height = (Math.Min(height, 100 - top) / 100);
               width = (Math.Min(width, 100 - left) / 100);
+              left = left / 100;
+              top = top / 100;
             }
 
             double left1, top1, right1, bottom1;
