@@ -1124,7 +1124,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         // The pattern is anchored with \A and \z, so it must match the whole file name. Matching
         // ignores case and is limited to Global.RegexTimeout milliseconds, after which Regex
         // throws RegexMatchTimeoutException.
-        return files.Where(p => Regex.IsMatch(p.Name, "\\A" + account.FileNamePattern + "\\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))).ToList();
+        return files.Where(p => Regex.IsMatch(p.Name, "\\A(?:" + account.FileNamePattern + ")\\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))).ToList();
     }
 
     /// <summary>

@@ -424,11 +424,11 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                 case ClassificationTypes.OriginalFileName:
                     var classTypeFileName = ClassificationTypeObject as ClassificationTypeFileName;
                     // The pattern is wrapped in \A and \z, so it must match the whole file name
-                    // without its directory. Because the pattern is not grouped, a top-level
-                    // alternation such as a|b anchors only its outer branches. Matching ignores
+                    // without its directory. The pattern is grouped, so a top-level
+                    // alternation such as a|b is anchored as a whole. Matching ignores
                     // case and throws RegexMatchTimeoutException after Global.RegexTimeout
                     // milliseconds.
-                    var fnValid = Regex.IsMatch(Path.GetFileName(doc.OriginalFileName), "\\A" + classTypeFileName.Pattern + "\\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout));
+                    var fnValid = Regex.IsMatch(Path.GetFileName(doc.OriginalFileName), "\\A(?:" + classTypeFileName.Pattern + ")\\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout));
                     return (fnValid, null, fnValid ? 1d : 0d);
 
                 case ClassificationTypes.Script:
@@ -615,8 +615,8 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                     {
                         // 3. Apply formatter (if present) to DocumentType string
                         var docTypeString = resValid.DocumentType;
-                        // The formatted value is used only by the validation rule below; the name
-                        // lookup in step 5 uses the unformatted DocumentType. A formatter
+                        // The formatted value is used by the validation rule below and by the name
+                        // lookup in step 5. A formatter
                         // exception makes the condition fail.
                         if (clfr.Formatter != null)
                         {
@@ -643,7 +643,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
                         }
 
                         // 5. Look up DocumentType by name; valid if found
-                        var resolvedType = docTypesAll.FirstOrDefault(p => p.Name.Equals(resValid.DocumentType, StringComparison.OrdinalIgnoreCase));
+                        var resolvedType = docTypesAll.FirstOrDefault(p => p.Name.Equals(docTypeString, StringComparison.OrdinalIgnoreCase));
                         if (resolvedType != null)
                         {
                             // conf is the locator's own confidence, passed through without

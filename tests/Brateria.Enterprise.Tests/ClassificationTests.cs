@@ -57,6 +57,22 @@ public class ClassificationTests
     }
 
     [Fact]
+    public void AFileNameRuleOfSeveralNamesMatchesOnlyAWholeName()
+    {
+        var folder = TestPdf.NewFolder();
+        var order = new WorkflowDocument("order.pdf", TestPdf.Write(Path.Combine(folder, "a.pdf"), "page"));
+        var backup = new WorkflowDocument("invoice.pdf.bak", TestPdf.Write(Path.Combine(folder, "b.pdf"), "page"));
+        var type = new DocumentType("Purchase");
+        var settings = new ClassificationSettings { Id = Guid.NewGuid(), Name = "ByNames", DocumentTypes = { type } };
+        settings.Patterns.Add(Rule(ClassificationTypes.OriginalFileName, type, o => ((ClassificationTypeFileName)o).Pattern = @"invoice\.pdf|order\.pdf"));
+
+        new Classifier(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(Batch(order, backup), settings, null);
+
+        Assert.Equal("Purchase", Assert.Single(order.DocumentTypes).Name);
+        Assert.Equal(DocumentType.UnclassifiedName, Assert.Single(backup.DocumentTypes).Name);
+    }
+
+    [Fact]
     public void ALocatorRuleTypesTheDocumentWhoseTextCarriesTheValue()
     {
         var folder = TestPdf.NewFolder();

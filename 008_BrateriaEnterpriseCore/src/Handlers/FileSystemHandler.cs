@@ -116,7 +116,7 @@ public class FileSystemHandler: BaseHandler
                         // ignoring case. "Batch\d+" matches "batch12" but not "OldBatch12". A
                         // match slower than Global.RegexTimeout ms throws
                         // RegexMatchTimeoutException.
-                        if (Regex.IsMatch(directoryInfo.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
+                        if (Regex.IsMatch(directoryInfo.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
                             && Regex.IsMatch(GetDirectoryNameOrEmpty(directoryInfo.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
                         {
                             Progress.Report(new ProgressMessage("Folder is empty and will be ignored: " + directoryInfo.FullName));
@@ -129,7 +129,7 @@ public class FileSystemHandler: BaseHandler
         // Pattern filtering runs after the lock checks, so locked-file messages can appear for
         // folders this filter then drops.
         return lstAllDirectories.Where(
-            p => Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
+            p => Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
             && Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
             .ToList();
     }
@@ -186,7 +186,7 @@ public class FileSystemHandler: BaseHandler
         }
 
         return lstAllDirectories.Where(
-            p => Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
+            p => Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
             && Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
             .ToList();
     }
@@ -321,7 +321,7 @@ public class FileSystemHandler: BaseHandler
         // The name filter applies to the file name only. The folder filter that follows applies to
         // the containing directory's full path, so ParentPathPattern must match the whole path,
         // not just the last folder name.
-        entries3.RemoveAll(p => !Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
+        entries3.RemoveAll(p => !Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
         Progress.Report(new ProgressMessage("Files remaining after filename filter: " + entries3.Count));
 
         entries3.RemoveAll(p => !Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
@@ -428,7 +428,7 @@ public class FileSystemHandler: BaseHandler
         }
 
         return lstAllFiles.Where(
-                p => Regex.IsMatch(p.Name, @"\A" + account.FileNamePattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
+                p => Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout))
                      && Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)))
             .ToList();
     }

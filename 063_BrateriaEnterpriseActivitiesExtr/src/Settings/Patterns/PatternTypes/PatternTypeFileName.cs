@@ -27,7 +27,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
             // \A and \z anchor the whole name. For example, "inv.*\.pdf" matches
             // "C:\in\Invoice_1.pdf" but not "Invoice_1.pdf.bak". A match running past
             // Global.RegexTimeout throws RegexMatchTimeoutException.
-            return Regex.IsMatch(Path.GetFileName(wi.OriginalFileName), @"\A" + Pattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout));
+            return Regex.IsMatch(Path.GetFileName(wi.OriginalFileName), @"\A(?:" + Pattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout));
         }
 
         public string Pattern { get; set; }
