@@ -19,8 +19,8 @@ public sealed class ZgwPatch<T>
             throw new ArgumentException("Select a direct property, for example x => x.Omschrijving.", nameof(property));
 
         // The JSON name attribute wins over the property name, so x => x.Omschrijving without an
-        // attribute writes key "Omschrijving", not camel case.
-        var name = member.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name ?? member.Name;
+        // attribute writes key "omschrijving", in camel case.
+        var name = member.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name ?? JsonNamingPolicy.CamelCase.ConvertName(member.Name);
         // Setting the same property twice overwrites the earlier value.
         Content[name] = JsonSerializer.SerializeToNode(value, ZgwJson.Options);
         return this;
