@@ -184,7 +184,7 @@ namespace Brateria.Enterprise.Activities.Annotations
             // sits among 6 pages.
             for (var x = newInsertedIndexes.Count - 1; x >= 0; x--)
             {
-                medium.UpdateInsertedPage(x);
+                medium.UpdateInsertedPage(newInsertedIndexes[x]);
                 if (wfDoc != null)
                 {
                     foreach (var res in wfDoc.ExtractionResults.Results)

@@ -100,6 +100,23 @@ public class AnnotationTests
     }
 
     [Fact]
+    public void ABlankPageInsertedAsPageTwoMovesOnlyTheOcrOfTheLaterPages()
+    {
+        var folder = TestPdf.NewFolder();
+        var (doc, medium) = Batch(folder, "invoice", "terms");
+        medium.OcrResults.Add(new OcrResult { Pages = { new OcrPage { PageIndex = 0 }, new OcrPage { PageIndex = 1 } } });
+        var settings = new TextAnnotationSettings
+        {
+            Height = 12, LocX = 20, LocY = 20, DocumentLocation = DocumentLocations.FirstPage, PageLocation = PageLocations.Page2,
+        };
+
+        new AnnotationTextPrinter(new Progress<ProgressMessage>(), 1, CancellationToken.None)
+            .PrintText(doc, medium, settings, "SEPARATOR", null, new AnnotationOutputData());
+
+        Assert.Equal(new[] { 0, 2 }, medium.OcrResults[0].Pages.Select(p => p.PageIndex));
+    }
+
+    [Fact]
     public void OnlyPdfMediaCanBeStamped()
     {
         var folder = TestPdf.NewFolder();
