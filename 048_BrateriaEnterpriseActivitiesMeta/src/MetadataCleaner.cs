@@ -46,6 +46,7 @@ public class MetadataCleaner : IActivity, IDisposable
         var parallelOptions = new ParallelOptions
         {
             MaxDegreeOfParallelism = _settings.MaxDegreeOfParallelism <= 0 ? -1 : _settings.MaxDegreeOfParallelism,
+            CancellationToken = _ct,
         };
 
         var totalMemory = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;  // Get total memory available 
@@ -241,9 +242,9 @@ public class MetadataCleaner : IActivity, IDisposable
                     // Update the main File Information
                     file.Status = DocumentStatus.MetadataCleaned;
                     file.IsMetadataCleaned = true;
-                    file.IsImagesCleaned = metadata.Images.Any(p => p.IsReplaced);
+                    file.IsImagesCleaned = metadata?.Images.Any(p => p.IsReplaced) ?? false;
                     file.MetadataCleanedNote = "";
-                    file.RemovedFields = string.Join("; ", metadata.RemovedFields.Distinct());
+                    file.RemovedFields = string.Join("; ", metadata?.RemovedFields.Distinct() ?? Enumerable.Empty<string>());
                 }
 
                 if (metadata != null)
