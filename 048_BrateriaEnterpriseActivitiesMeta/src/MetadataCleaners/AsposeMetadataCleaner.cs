@@ -83,7 +83,7 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners
                             // every page is checked.
                             if (imagesToRemove == null || imagesToRemove.Any(p => p.PageNumber == pageNr))
                             {
-                                CleanImageMetadata(page);
+                                CleanImageMetadata(page, imagesToRemove);
                             }
                         }
                     }
