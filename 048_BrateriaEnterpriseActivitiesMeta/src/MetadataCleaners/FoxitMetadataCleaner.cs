@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners
         /// </summary>
         private static readonly object _metadataLock = new();
         private static readonly Regex _emailAddressRegex = new(
-            @"[A-Z0-9._%+\-]{4,}@[A-Z]{3,}\.[A-Z]{2,3}",
+            @"[A-Z0-9._%+\-]+@[A-Z0-9.\-]+\.[A-Z]{2,}",
             RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         private static readonly Regex _uriContextEmailRegex = new(
