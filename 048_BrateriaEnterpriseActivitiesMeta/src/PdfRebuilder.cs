@@ -310,9 +310,12 @@ public sealed class PdfRebuilder
                 // With zero margins, an image of exactly the page width and height fills the page
                 // instead of being pushed off by the default margins.
                 rebuiltPage.PageInfo.Margin = new MarginInfo(0, 0, 0, 0);
-                rebuiltPage.PageInfo.Width = sourcePage.PageInfo.Width;
-                rebuiltPage.PageInfo.Height = sourcePage.PageInfo.Height;
-                rebuiltPage.Rotate = sourcePage.Rotate;
+                // The rendered image already shows the displayed orientation, so the rebuilt page
+                // takes the rotated size and carries no rotation of its own.
+                var displayedRect = sourcePage.GetPageRect(true);
+                rebuiltPage.PageInfo.Width = displayedRect.Width;
+                rebuiltPage.PageInfo.Height = displayedRect.Height;
+                rebuiltPage.Rotate = Aspose.Pdf.Rotation.None;
 
                 // At the default 200 dpi, a 612 x 792 pt page renders at 1700 x 2200 px.
                 var renderedImage = RenderPageToPng(sourcePage, options.OcrRebuiltVisualLayerResolutionDpi);
@@ -321,8 +324,8 @@ public sealed class PdfRebuilder
                 rebuiltPage.Paragraphs.Add(new Aspose.Pdf.Image
                 {
                     ImageStream = renderedImage,
-                    FixWidth = sourcePage.PageInfo.Width,
-                    FixHeight = sourcePage.PageInfo.Height
+                    FixWidth = displayedRect.Width,
+                    FixHeight = displayedRect.Height
                 });
             }
 
@@ -377,8 +380,8 @@ public sealed class PdfRebuilder
             }
 
             var page = document.Pages[documentPageNumber];
-            var pageWidth = (double)page.Rect.Width;
-            var pageHeight = (double)page.Rect.Height;
+            var pageWidth = (double)page.PageInfo.Width;
+            var pageHeight = (double)page.PageInfo.Height;
             var textBuilder = new Aspose.Pdf.Text.TextBuilder(page);
 
             foreach (var word in ocrPage.Words)

@@ -75,6 +75,13 @@ namespace Aspose.Pdf
 
         public Rectangle CropBox => Sharp.HasCropBox ? Rectangle.From(Sharp.CropBox) : MediaBox;
 
+        /// <summary>The crop box; with considerRotation, a page turned by 90 or 270 degrees gives it with width and height swapped.</summary>
+        public Rectangle GetPageRect(bool considerRotation)
+        {
+            var box = CropBox;
+            return considerRotation && (Rotate == Rotation.on90 || Rotate == Rotation.on270) ? new Rectangle(box.LLY, box.LLX, box.URY, box.URX) : box;
+        }
+
         public Rotation Rotate
         {
             get => (((Sharp.Rotate % 360) + 360) % 360) switch
