@@ -186,6 +186,8 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
                     // sets how often memory is sampled.
                     await Task.WhenAny(process.WaitForExitAsync(linked.Token), Task.Delay(500, linked.Token)).ConfigureAwait(false);
                 }
+                // Wait for the redirected streams to reach their end so no output lines are lost.
+                await process.WaitForExitAsync(linked.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException) when (timeout.IsCancellationRequested && !cancellationToken.IsCancellationRequested)
             {
@@ -213,8 +215,11 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
                 // move that has already begun.
                 await PublishDirectoryWithRetryAsync(stagingFolder, request.OutputFolder, cancellationToken).ConfigureAwait(false);
             }
+            string stdoutText, stderrText;
+            lock (stdout) stdoutText = string.Join(Environment.NewLine, stdout);
+            lock (stderr) stderrText = string.Join(Environment.NewLine, stderr);
             return new BertOptimizationProcessResult(success, timedOut, code, operationStopwatch.Elapsed,
-                request.OutputFolder, string.Join(Environment.NewLine, stdout), string.Join(Environment.NewLine, stderr));
+                request.OutputFolder, stdoutText, stderrText);
         }
         finally
         {
@@ -244,23 +249,33 @@ public sealed class BertOptimizationProcessRunner : IBertOptimizationProcessRunn
         CancellationToken cancellationToken)
     {
         Exception? lastError = null;
+        var backupFolder = publishedFolder + ".previous-" + Guid.NewGuid().ToString("N");
         for (var attempt = 0; attempt < 10; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
             try
             {
-                // The old output is deleted first because Directory.Move fails when the
+                // The old output is moved aside first because Directory.Move fails when the
                 // destination exists. Between these two steps the output folder is absent.
                 if (Directory.Exists(publishedFolder))
                 {
-                    Directory.Delete(publishedFolder, true);
+                    Directory.Move(publishedFolder, backupFolder);
                 }
                 Directory.Move(stagingFolder, publishedFolder);
+                try { if (Directory.Exists(backupFolder)) Directory.Delete(backupFolder, true); } catch { }
                 return;
             }
             catch (Exception error) when (error is IOException or UnauthorizedAccessException)
             {
                 lastError = error;
+                try
+                {
+                    if (Directory.Exists(backupFolder) && !Directory.Exists(publishedFolder))
+                    {
+                        Directory.Move(backupFolder, publishedFolder);
+                    }
+                }
+                catch { }
                 if (attempt == 9)
                 {
                     break;
