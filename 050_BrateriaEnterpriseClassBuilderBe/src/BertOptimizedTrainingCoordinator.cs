@@ -411,6 +411,10 @@ namespace Brateria.Enterprise.ClassBuilderBert
                         activationPending = false
                     });
                 }
+                if (manual && File.Exists(manualPath))
+                {
+                    File.Delete(manualPath);
+                }
                 return new BertOptimizedTrainingResult(
                     true, true, decision.Reason, candidateFolder, processResult);
             }
