@@ -73,7 +73,7 @@ public static partial class BuilderWorkspace
         var root1=Path.Combine(root,"data","incoming","training_data");
         // The same text, identified by its hash file name, may appear under only one label folder,
         // including folders inside batch subfolders.
-        foreach(var file in Directory.EnumerateFiles(root1,hash+".txt",SearchOption.AllDirectories))
+        foreach(var file in Directory.Exists(root1)?Directory.EnumerateFiles(root1,hash+".txt",SearchOption.AllDirectories):[])
             if(!string.Equals(Path.GetFileName(Path.GetDirectoryName(file)),label,StringComparison.Ordinal))throw new InvalidDataException("This document has already been imported with a different label.");
         var target=Path.Combine(root1,label,hash+".txt");Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         // Feedback is written only with a non-blank suggestion and a finite confidence from 0 to
