@@ -26,6 +26,7 @@ public class ClassBuilderBertOptions
         var options = new ClassBuilderBertOptions();
         if (configuration is not null)
         {
+            options.Device = configuration["Device"] ?? options.Device;
             options.PythonDllPath = configuration["PythonDllPath"] ?? options.PythonDllPath;
             options.PythonHome = configuration["PythonHome"] ?? options.PythonHome;
             options.PythonExecutable = configuration["PythonExecutable"] ?? options.PythonExecutable;
