@@ -235,7 +235,18 @@ namespace Brateria.Enterprise.ClassBuilderBert
                     continue;
                 }
 
-                var labelFolders = Directory.GetDirectories(settings.TrainingDataFolderPath);
+                string[] labelFolders;
+                try
+                {
+                    labelFolders = Directory.GetDirectories(settings.TrainingDataFolderPath);
+                }
+                catch (Exception ex)
+                {
+                    _progress.Report(new ProgressMessage(
+                        $"Failed to list label folders in '{settings.TrainingDataFolderPath}' for model '{Path.GetFileName(modelRoot)}': {ex.Message}",
+                        0, ProgressTypes.Error));
+                    continue;
+                }
                 if (labelFolders.Length == 0)
                 {
                     _progress.Report(new ProgressMessage(
