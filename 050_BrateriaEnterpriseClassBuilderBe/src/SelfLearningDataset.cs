@@ -66,7 +66,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
 			// row before assigning split or audit identifiers, and require a single supported label.
 			foreach (var evidence in rows.GroupBy(
 				item => ClassificationTrainingExample.Hash(Regex.Replace(
-					string.IsNullOrWhiteSpace(item.row.OriginalText) ? item.row.Text : item.row.OriginalText, @"\s+", " ").Trim())))
+					string.IsNullOrWhiteSpace(item.row.OriginalText) ? item.row.Text ?? "" : item.row.OriginalText, @"\s+", " ").Trim())))
 			{
 				// Labels are mapped to catalogue spelling first, so "invoice" and "Invoice" count
 				// as one label.
@@ -80,7 +80,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
 					throw new InvalidDataException("Duplicate text " + evidence.Key
 						+ " has conflicting input recipes; re-export before training.");
 				var row = item.row;
-				var text = row.Text;
+				var text = row.Text ?? "";
 				// The letter count uses the representative's Text. It runs after the label and
 				// recipe checks, so a short text can still stop the read.
 				if (text.Count(char.IsLetter) < 40) continue; // Empty/no-text scans are not semantic reviews.
