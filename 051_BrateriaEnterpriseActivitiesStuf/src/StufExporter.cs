@@ -94,7 +94,8 @@ public class StufExporter : IActivity, IDisposable
     {
         var request = BuildMessageDi02(settings);
         var httpRequest = CreateHttpRequestMessage(settings.EndPointUrlDi02, settings, request);
-        using var clientWithCert = CreateHttpClientWithCertificate(settings);
+        using var ownedClient = string.IsNullOrWhiteSpace(settings.ClientCertificatePath) ? null : CreateHttpClientWithCertificate(settings);
+        var clientWithCert = ownedClient ?? _httpClient;
         try
         {
             var response = await clientWithCert.SendAsync(httpRequest, _ct);
@@ -171,7 +172,8 @@ public class StufExporter : IActivity, IDisposable
     {
         var request = BuildMessageEdcLk01(settings, newDocId, wfd);
         var httpRequest = CreateHttpRequestMessage(settings.EndPointUrlEdcLk01, settings, request, "http://www.egem.nl/StUF/sector/zkn/0310/voegZaakdocumentToe_Lk01");
-        using var clientWithCert = CreateHttpClientWithCertificate(settings);
+        using var ownedClient = string.IsNullOrWhiteSpace(settings.ClientCertificatePath) ? null : CreateHttpClientWithCertificate(settings);
+        var clientWithCert = ownedClient ?? _httpClient;
         try
         {
             // The request is logged before sending, with the file content cut down to a preview.
@@ -189,9 +191,9 @@ public class StufExporter : IActivity, IDisposable
     }
 
     /// <summary>
-    /// A new handler and client are built for every request, and the certificate is reloaded from
-    /// file each time. The callers' using declarations dispose the client together with its
-    /// handler.
+    /// A new handler and client are built for every request that uses a client certificate, and the
+    /// certificate is reloaded from file each time. Without one, the callers use the shared client.
+    /// The callers' using declarations dispose the client together with its handler.
     /// </summary>
     private HttpClient CreateHttpClientWithCertificate(StufExportSettings settings)
     {
