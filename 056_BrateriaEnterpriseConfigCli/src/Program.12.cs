@@ -289,8 +289,11 @@ public static partial class Program
             TryDeleteFile(backup);
             // The handle must be released before the lock file is deleted; reversing these two
             // calls would try to delete a file that is still open.
-            writeLock?.Dispose();
-            TryDeleteFile(lockPath);
+            if (writeLock is not null)
+            {
+                writeLock.Dispose();
+                TryDeleteFile(lockPath);
+            }
         }
     }
 
