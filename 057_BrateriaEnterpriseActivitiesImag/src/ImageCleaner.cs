@@ -108,7 +108,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup
                                 this.PerformCleanup(settings, image);
                                 // Page 0 of "scan.tif" is written to "scan.tif_0" in the same
                                 // folder.
-                                image.Write(filename + "_" + i);
+                                image.Write(filename + "_" + i, MagickFormat.Tiff);
                                 outPages.Add(filename + "_" + i);
 
                             }
@@ -124,7 +124,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup
 
                             images.Write(outFilename);
 
-                            foreach (IMagickImage<byte> image in images)
+                            foreach (var image in images)
                                 image.Dispose();
 
                         }
