@@ -187,8 +187,9 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters.Abbyy
         /// </summary>
         public void StoreItems()
         {
-            if (!ImageCleanupAdvancedSettings.IsDefault)
-                ImageCleanupAdvancedSettingsStored = ImageCleanupAdvancedSettings as CleanupAdvancedSettings;
+            var profile = ImageCleanupAdvancedSettings;
+            if (profile != null && !profile.IsDefault)
+                ImageCleanupAdvancedSettingsStored = profile as CleanupAdvancedSettings;
         }
 
         public void UnstoreItems()
