@@ -24,6 +24,8 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
 
 
             var x = base.SaveToXml(xml);
+            x.SetAttribute(nameof(WhiteNoiseGap), XmlConvert.ToString(WhiteNoiseGap));
+            x.SetAttribute(nameof(CropImage), XmlConvert.ToString(CropImage));
 
             return x;
         }
@@ -36,6 +38,11 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
             var xnThisNode                     = xn.SelectSingleNode(nameof(BlackBorderRemoval));
             base.LoadFromXml(xnThisNode, optional);
+            var xe = xnThisNode as XmlElement;
+            if (xe != null && xe.HasAttribute(nameof(WhiteNoiseGap)))
+                WhiteNoiseGap = XmlConvert.ToInt32(xe.GetAttribute(nameof(WhiteNoiseGap)));
+            if (xe != null && xe.HasAttribute(nameof(CropImage)))
+                CropImage = XmlConvert.ToBoolean(xe.GetAttribute(nameof(CropImage)));
             return this;
         }
         public override List<ValidateResult> Validate(List<Guid> parentIds)
