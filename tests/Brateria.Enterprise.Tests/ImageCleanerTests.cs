@@ -1,3 +1,4 @@
+using System.Xml;
 using Brateria.Enterprise.Activities.ImageCleanup;
 using Brateria.Enterprise.Activities.ImageCleanup.Settings;
 using Brateria.Enterprise.Common.Structures;
@@ -52,6 +53,21 @@ public class ImageCleanerTests
         using var pixels = result.GetPixels();
         Assert.Equal(0, pixels.GetPixel(10, 50)!.GetChannel(0));
         Assert.Equal(255, pixels.GetPixel(90, 50)!.GetChannel(0));
+    }
+
+    [Fact]
+    public void DeshadeValuesComeBackFromTheSavedProfile()
+    {
+        var saved = new CleanupSettings { Name = "Clean" };
+        saved.Deshade.MinWidth = 40;
+        saved.Deshade.MaxSpeckleHeight = 7;
+        saved.Deshade.Unit = MeasurementUnits.Metric;
+        var xml = new XmlDocument();
+        xml.AppendChild(saved.SaveToXml(xml));
+
+        var loaded = (CleanupSettings)new CleanupSettings().LoadFromXml(xml.DocumentElement!, false);
+
+        Assert.Equal((40, 7, MeasurementUnits.Metric), (loaded.Deshade.MinWidth, loaded.Deshade.MaxSpeckleHeight, loaded.Deshade.Unit));
     }
 
     private static int DarkRows(string file)

@@ -41,6 +41,13 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
 
 
             var x = base.SaveToXml(xml);
+            x.SetAttribute(nameof(MinWidth), MinWidth.ToString());
+            x.SetAttribute(nameof(MinHeight), MinHeight.ToString());
+            x.SetAttribute(nameof(MaxSpeckleWidth), MaxSpeckleWidth.ToString());
+            x.SetAttribute(nameof(MaxSpeckleHeight), MaxSpeckleHeight.ToString());
+            x.SetAttribute(nameof(HorizontalAdjust), HorizontalAdjust.ToString());
+            x.SetAttribute(nameof(VerticalAdjust), VerticalAdjust.ToString());
+            x.SetAttribute(nameof(Unit), Unit.ToString());
 
             return x;
         }
@@ -52,7 +59,22 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
             var xnThisNode = xn.SelectSingleNode(nameof(Deshade));
             base.LoadFromXml(xnThisNode, optional);
+            MinWidth = ReadInt(xnThisNode, nameof(MinWidth), MinWidth);
+            MinHeight = ReadInt(xnThisNode, nameof(MinHeight), MinHeight);
+            MaxSpeckleWidth = ReadInt(xnThisNode, nameof(MaxSpeckleWidth), MaxSpeckleWidth);
+            MaxSpeckleHeight = ReadInt(xnThisNode, nameof(MaxSpeckleHeight), MaxSpeckleHeight);
+            HorizontalAdjust = ReadInt(xnThisNode, nameof(HorizontalAdjust), HorizontalAdjust);
+            VerticalAdjust = ReadInt(xnThisNode, nameof(VerticalAdjust), VerticalAdjust);
+            MeasurementUnits unit;
+            if (Enum.TryParse(xnThisNode?.Attributes?[nameof(Unit)]?.Value, out unit))
+                Unit = unit;
             return this;
+        }
+
+        private static int ReadInt(XmlNode node, string name, int fallback)
+        {
+            int parsed;
+            return int.TryParse(node?.Attributes?[name]?.Value, out parsed) ? parsed : fallback;
         }
         public override List<ValidateResult> Validate(List<Guid> parentIds)
         {
