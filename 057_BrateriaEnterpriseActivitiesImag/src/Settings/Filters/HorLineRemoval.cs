@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
@@ -34,6 +35,14 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         public override XmlElement SaveToXml(XmlDocument xml)
         {
             var x = base.SaveToXml(xml);
+            x.SetAttribute(nameof(MinLength), MinLength.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(MaxHeight), MaxHeight.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(MaxGap), MaxGap.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(EdgeCleanFactor), EdgeCleanFactor.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(RepairChars), RepairChars.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(RepairMaxWidth), RepairMaxWidth.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(RepairMinHeight), RepairMinHeight.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(Unit), Unit.ToString());
 
             return x;
         }
@@ -45,7 +54,25 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
             var xnThisNode = xn.SelectSingleNode(nameof(HorLineRemoval));
             base.LoadFromXml(xnThisNode, optional);
+            MinLength = ReadInt(xnThisNode, nameof(MinLength), MinLength);
+            MaxHeight = ReadInt(xnThisNode, nameof(MaxHeight), MaxHeight);
+            MaxGap = ReadInt(xnThisNode, nameof(MaxGap), MaxGap);
+            EdgeCleanFactor = ReadInt(xnThisNode, nameof(EdgeCleanFactor), EdgeCleanFactor);
+            bool repair;
+            if (bool.TryParse(xnThisNode?.Attributes?[nameof(RepairChars)]?.Value, out repair))
+                RepairChars = repair;
+            RepairMaxWidth = ReadInt(xnThisNode, nameof(RepairMaxWidth), RepairMaxWidth);
+            RepairMinHeight = ReadInt(xnThisNode, nameof(RepairMinHeight), RepairMinHeight);
+            MeasurementUnits unit;
+            if (Enum.TryParse(xnThisNode?.Attributes?[nameof(Unit)]?.Value, out unit))
+                Unit = unit;
             return this;
+        }
+
+        private static int ReadInt(XmlNode node, string name, int fallback)
+        {
+            int result;
+            return int.TryParse(node?.Attributes?[name]?.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : fallback;
         }
     }
 }
