@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Xml;
 
 namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
@@ -24,6 +25,8 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
 
 
             var x = base.SaveToXml(xml);
+            x.SetAttribute(nameof(MaxWidth), MaxWidth.ToString(CultureInfo.InvariantCulture));
+            x.SetAttribute(nameof(Unit), Unit.ToString());
 
             return x;
         }
@@ -35,6 +38,16 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
             var xnThisNode = xn.SelectSingleNode(nameof(StreakRemoval));
             base.LoadFromXml(xnThisNode, optional);
+            var el = xnThisNode as XmlElement;
+            if (el != null)
+            {
+                int width;
+                if (el.HasAttribute(nameof(MaxWidth)) && int.TryParse(el.GetAttribute(nameof(MaxWidth)), NumberStyles.Integer, CultureInfo.InvariantCulture, out width))
+                    MaxWidth = width;
+                MeasurementUnits unit;
+                if (el.HasAttribute(nameof(Unit)) && Enum.TryParse(el.GetAttribute(nameof(Unit)), out unit))
+                    Unit = unit;
+            }
             return this;
         }
     }
