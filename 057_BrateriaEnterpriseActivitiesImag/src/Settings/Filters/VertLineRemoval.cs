@@ -35,6 +35,14 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
 
 
             var x = base.SaveToXml(xml);
+            x.SetAttribute(nameof(MaxWidth), XmlConvert.ToString(MaxWidth));
+            x.SetAttribute(nameof(MinHeight), XmlConvert.ToString(MinHeight));
+            x.SetAttribute(nameof(MaxGap), XmlConvert.ToString(MaxGap));
+            x.SetAttribute(nameof(EdgeCleanFactor), XmlConvert.ToString(EdgeCleanFactor));
+            x.SetAttribute(nameof(RepairChars), XmlConvert.ToString(RepairChars));
+            x.SetAttribute(nameof(RepairMaxWidth), XmlConvert.ToString(RepairMaxWidth));
+            x.SetAttribute(nameof(RepairMinHeight), XmlConvert.ToString(RepairMinHeight));
+            x.SetAttribute(nameof(Unit), Unit.ToString());
 
             return x;
         }
@@ -46,7 +54,25 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
             var xnThisNode = xn.SelectSingleNode(nameof(VertLineRemoval));
             base.LoadFromXml(xnThisNode, optional);
+            if (xnThisNode is XmlElement el)
+            {
+                MaxWidth = ReadInt(el, nameof(MaxWidth), MaxWidth);
+                MinHeight = ReadInt(el, nameof(MinHeight), MinHeight);
+                MaxGap = ReadInt(el, nameof(MaxGap), MaxGap);
+                EdgeCleanFactor = ReadInt(el, nameof(EdgeCleanFactor), EdgeCleanFactor);
+                if (el.HasAttribute(nameof(RepairChars)))
+                    RepairChars = XmlConvert.ToBoolean(el.GetAttribute(nameof(RepairChars)));
+                RepairMaxWidth = ReadInt(el, nameof(RepairMaxWidth), RepairMaxWidth);
+                RepairMinHeight = ReadInt(el, nameof(RepairMinHeight), RepairMinHeight);
+                if (el.HasAttribute(nameof(Unit)))
+                    Unit = (MeasurementUnits)Enum.Parse(typeof(MeasurementUnits), el.GetAttribute(nameof(Unit)));
+            }
             return this;
+        }
+
+        private static int ReadInt(XmlElement el, string name, int fallback)
+        {
+            return el.HasAttribute(name) ? XmlConvert.ToInt32(el.GetAttribute(name)) : fallback;
         }
     }
 }
