@@ -303,17 +303,19 @@ namespace Brateria.Enterprise.Common.Json
 
     private static bool IsAllowedClrType(Type type)
     {
-      // Arrays are judged by their element type and generic types by their type arguments,
-      // recursively. For example, an array of an allowed type passes, while string[] does not.
+      // Arrays are judged by their element type and constructed generic types by their definition
+      // and type arguments, recursively. For example, an array of an allowed type passes, while
+      // string[] does not.
       if (type.IsArray)
       {
         var elementType = type.GetElementType();
         return elementType != null && IsAllowedClrType(elementType);
       }
 
-      if (type.IsGenericType)
+      if (type.IsGenericType && !type.IsGenericTypeDefinition)
       {
-        return type.GetGenericArguments().All(IsAllowedClrType);
+        return IsAllowedClrType(type.GetGenericTypeDefinition())
+          && type.GetGenericArguments().All(IsAllowedClrType);
       }
 
       return type.FullName != null
@@ -329,8 +331,8 @@ namespace Brateria.Enterprise.Common.Json
         return direct;
       }
 
-      // The assembly part follows the last comma.
-      var separatorIndex = assemblyQualifiedTypeName.LastIndexOf(',');
+      // The assembly part follows the first comma after any generic argument list.
+      var separatorIndex = assemblyQualifiedTypeName.IndexOf(',', assemblyQualifiedTypeName.LastIndexOf(']') + 1);
       if (separatorIndex < 0)
       {
         return null;
@@ -343,7 +345,7 @@ namespace Brateria.Enterprise.Common.Json
         // Already loaded assemblies are matched by simple name before Assembly.Load is tried. Any
         // load or lookup failure returns null instead of throwing.
         var assembly = AppDomain.CurrentDomain.GetAssemblies()
-          .FirstOrDefault(candidate => candidate.GetName().Name == assemblyName)
+          .FirstOrDefault(candidate => candidate.GetName().Name == new AssemblyName(assemblyName).Name)
           ?? Assembly.Load(new AssemblyName(assemblyName));
         return assembly.GetType(typeName);
       }

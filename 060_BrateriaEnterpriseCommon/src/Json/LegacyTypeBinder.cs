@@ -489,9 +489,9 @@ namespace Brateria.Enterprise.Common.Json
 
         /// <summary>
         /// An array type is judged by its element type, recursively, so Brateria.Enterprise.X[][]
-        /// passes when X does. A constructed generic passes when every type argument passes. A
-        /// non-generic type needs both an allowed namespace and an allowed assembly simple name.
-        /// Generic parameters have a null FullName and fail.
+        /// passes when X does. A constructed generic passes when its definition and every type
+        /// argument pass. A non-generic type needs both an allowed namespace and an allowed
+        /// assembly simple name. Generic parameters have a null FullName and fail.
         /// </summary>
         private static bool IsAllowedClrType(Type type)
         {
@@ -501,9 +501,10 @@ namespace Brateria.Enterprise.Common.Json
                 return elementType != null && IsAllowedClrType(elementType);
             }
 
-            if (type.IsGenericType)
+            if (type.IsGenericType && !type.IsGenericTypeDefinition)
             {
-                return type.GetGenericArguments().All(IsAllowedClrType);
+                return IsAllowedClrType(type.GetGenericTypeDefinition())
+                       && type.GetGenericArguments().All(IsAllowedClrType);
             }
 
             return type.FullName != null
