@@ -526,7 +526,15 @@ namespace Brateria.Enterprise.Common.Json
                 return type;
             }
 
-            var commaIndex = assemblyQualifiedTypeName.LastIndexOf(',');
+            var commaIndex = -1;
+            var bracketDepth = 0;
+            for (var i = 0; i < assemblyQualifiedTypeName.Length && commaIndex < 0; i++)
+            {
+                var c = assemblyQualifiedTypeName[i];
+                if (c == '[') bracketDepth++;
+                else if (c == ']') bracketDepth--;
+                else if (c == ',' && bracketDepth == 0) commaIndex = i;
+            }
             if (commaIndex < 0)
             {
                 return null;
@@ -536,9 +544,10 @@ namespace Brateria.Enterprise.Common.Json
             var assemblyName = assemblyQualifiedTypeName[(commaIndex + 1)..].Trim();
             try
             {
+                var parsedAssemblyName = new System.Reflection.AssemblyName(assemblyName);
                 var loadedAssembly = AppDomain.CurrentDomain.GetAssemblies()
-                                         .FirstOrDefault(candidate => candidate.GetName().Name == assemblyName)
-                                     ?? System.Reflection.Assembly.Load(new System.Reflection.AssemblyName(assemblyName));
+                                         .FirstOrDefault(candidate => candidate.GetName().Name == parsedAssemblyName.Name)
+                                     ?? System.Reflection.Assembly.Load(parsedAssemblyName);
 
                 return loadedAssembly.GetType(typeName);
             }
