@@ -50,6 +50,35 @@ public class ZoneRemovalTests
         Assert.True(page.GetPixel(300, 400).Red > 192);
     }
 
+    /// <summary>
+    /// ZoneRemover.EraseFields hands every zone of the document to each OCR page: a zone on the second page, listed
+    /// first, must not stop the first page's zone from taking its word out of the OCR text.
+    /// </summary>
+    [Fact]
+    public void EachOcrPageLosesTheWordsUnderItsOwnZone()
+    {
+        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "HIDDEN");
+        var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
+        var zoneOnPageTwo = new OcrLine { Words = { new OcrWord { PageIndex = 1, Left = 0.1, Top = 0.08, Width = 0.5, Height = 0.06, Text = "zone" } } };
+        document.ExtractionResults.Results.Insert(0, new ExtractionResult
+        {
+            ExtractionField = new ExtractionField { Name = "Other" },
+            Alternatives = new List<IAlternative> { new Alternative { Value = "zone", Line = zoneOnPageTwo } },
+        });
+        OcrPage Page(int index, string text)
+        {
+            var page = new OcrPage { Words = { new OcrWord { Left = 0.12, Top = 0.09, Width = 0.2, Height = 0.03, Text = text } } };
+            page.PageIndex = index;
+            return page;
+        }
+        document.Media[0].OcrResults.Add(new OcrResult { ResultType = RecogResultTypes.Ocr, Pages = { Page(0, "SECRET"), Page(1, "HIDDEN") } });
+        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1 };
+
+        new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        Assert.All(document.Media[0].OcrResults.Single().Pages, page => Assert.Empty(page.Words));
+    }
+
     [Fact]
     public void OnlyPdfMediaHaveZonesRemoved()
     {

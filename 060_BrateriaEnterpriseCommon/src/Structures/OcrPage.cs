@@ -98,7 +98,7 @@ namespace Brateria.Enterprise.Common.Structures
       {
         if (zone.PageIndex != PageIndex)
         {
-          return;
+          continue;
         }
 
         this.Words.RemoveAll(p => 
