@@ -487,11 +487,9 @@ public abstract class BaseTextReader
                         {
                             var key = matchResult.Match;
                             var txtProc = matchResult.ProcessedText;
-                            // The dictionary key replaces the "§§" placeholder without escaping,
-                            // so regex metacharacters in a key act as regex syntax. Because it is
-                            // passed as a Regex.Replace replacement, "$" tokens in a key are read
-                            // as substitutions.
-                            var regPattern = Regex.Replace(srcPattern, "§§", key.KeySearch, RegexOptions.None,
+                            // The dictionary key replaces the "§§" placeholder escaped, so every
+                            // character of a key is matched as literal text.
+                            var regPattern = Regex.Replace(srcPattern, "§§", _ => Regex.Escape(key.KeySearch), RegexOptions.None,
                                 TimeSpan.FromMilliseconds(Global.RegexTimeout));
                             for (var m = Regex.Match(txtProc, regPattern,
                                     pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
@@ -591,7 +589,9 @@ public abstract class BaseTextReader
                         {
                             var key = matchResult.Match;
                             var txtProc = matchResult.ProcessedText;
-                            var regPattern = Regex.Replace(srcPattern, "§§", key.KeySearch, RegexOptions.None,
+                            var regPattern = Regex.Replace(srcPattern, "§§",
+                                _ => dict.DictionaryType == Dictionary.DictionaryTypes.Fixed ? Regex.Escape(key.KeySearch) : key.KeySearch,
+                                RegexOptions.None,
                                 TimeSpan.FromMilliseconds(Global.RegexTimeout));
                             for (var m = Regex.Match(txtProc, regPattern,
                                     pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
@@ -651,7 +651,7 @@ public abstract class BaseTextReader
                                 {
                                     if (dict.DictionaryType == Dictionary.DictionaryTypes.Regex)
                                     {
-                                        var matchFound = Regex.Match(text, key.KeySearch,
+                                        var matchFound = Regex.Match(altText.Text, key.KeySearch,
                                             pattern.IgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None,
                                             TimeSpan.FromMilliseconds(Global.RegexTimeout));
                                         altText.Text = (matchFound.Index > 0
@@ -1028,7 +1028,7 @@ public abstract class BaseTextReader
                     altText.Words.Add(word);
                 }
 
-                if (!pattern.IgnoreSpaces && pattern.IgnoreChars != null && !pattern.IgnoreChars.Contains(" "))
+                if (!pattern.IgnoreSpaces && (pattern.IgnoreChars == null || !pattern.IgnoreChars.Contains(" ")))
                 {
                     startIndex += 1;
                 }
@@ -1468,7 +1468,9 @@ public abstract class BaseTextReader
             var procText = matchResult.ProcessedText;
 
             // Create pattern by replacing placeholder
-            var regPattern = Regex.Replace(patternString, "§§", key.KeySearch, RegexOptions.None,
+            var regPattern = Regex.Replace(patternString, "§§",
+                _ => dict.DictionaryType == Dictionary.DictionaryTypes.Fixed ? Regex.Escape(key.KeySearch) : key.KeySearch,
+                RegexOptions.None,
                 TimeSpan.FromMilliseconds(Global.RegexTimeout));
             
             // Use compiled regex for better performance

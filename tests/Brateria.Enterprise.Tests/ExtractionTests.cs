@@ -22,6 +22,7 @@ public class ExtractionTests
         ZoneLocator.GetImageCleanupAdvancedSettings += _ => null;
         ZoneLocatorOmrField.GetOmrSettings += _ => null;
         ZoneLocatorRegField.GetOcrZoneSettings += _ => null;
+        Pattern.GetDictionarySettings += id => Databases.GetValueOrDefault(id);
     }
 
     /// <summary>A local CSV database of customers, searched by code, and its locator.</summary>
@@ -161,5 +162,23 @@ public class ExtractionTests
         field.DefaultValue = null;
         field.IsRequired = true;
         Assert.Contains("'City' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(batch, settings, null)).Message);
+    }
+
+    [Fact]
+    public void ADictionaryKeyWithPunctuationIsSearchedAsPlainText()
+    {
+        var folder = TestPdf.NewFolder();
+        var file = Path.Combine(folder, "currencies.txt");
+        File.WriteAllText(file, "EUR\nUS$\n");
+        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true };
+        lock (Databases) Databases[currencies.Id] = currencies;
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Amount", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        locator.Patterns[0].SearchPattern = @"§§ \d+";
+        locator.Patterns[0].IgnoreSpaces = false;
+        locator.Patterns[0].DictionaryId = currencies.Id;
+
+        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Totaal US$ 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal("US$ 1250", Assert.Single(found).Value);
     }
 }
