@@ -332,7 +332,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                             res.Alternatives.Clear();
                             res.Alternatives.Add(new Alternative
                             {
-                                Value = line.Text,
+                                Value = line?.Text,
                                 Line = line
                             });
                         }
@@ -593,7 +593,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                 // the search-type switch.
                 _script?.ProcessField_AfterExtract(doc, res);
 
-                if (!res.IsExtractionError)
+                if (res.IsExtractionError)
                 {
                     throw new Exception("Field '" + res.ExtractionField.Name + "' is set as Required, but does not contain a valid value");
                 }
@@ -1227,6 +1227,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         switch (field.SearchType)
                         {
                             case SearchTypes.SearchTable:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateTableFieldAlternatives(field, res);
 
                                 // An empty or blank first alternative falls back to the default.
@@ -1294,6 +1295,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 }
                                 break;
                             case SearchTypes.SearchFunctionFile:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateFunctionFileFieldAlternatives(field, res);
 
                                 if (!res.Alternatives.Any() || string.IsNullOrWhiteSpace(res.Alternatives.First().Value))
@@ -1309,6 +1311,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 }
                                 break;
                             case SearchTypes.SearchMailHeader:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateMailHeaderFieldAlternatives(field, res);
 
                                 if (!res.Alternatives.Any() || string.IsNullOrWhiteSpace(res.Alternatives.First().Value))
@@ -1324,6 +1327,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 }
                                 break;
                             case SearchTypes.SearchClassifier:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateClassificationFieldAlternatives(field, res);
                                 
                                 if (!res.Alternatives.Any() || string.IsNullOrWhiteSpace(res.Alternatives.First().Value))
@@ -1341,12 +1345,15 @@ namespace Brateria.Enterprise.Activities.Extraction
                             // Unlike the neighbouring search types, no default value is applied
                             // here. The result is also not moved to the end of the list.
                             case SearchTypes.SearchSelectionListClassification:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateSelectionListModelFieldAlternatives(field, res);
                                 break;
                             case SearchTypes.SearchOnnxClassifier:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateOnnxClassifierFieldAlternatives(field, res);
                                 break;
                             case SearchTypes.SearchSelectionList:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateSelectionListFieldAlternatives(field, res);
 
                                 if (!res.Alternatives.Any() || string.IsNullOrWhiteSpace(res.Alternatives.First().Value))
@@ -1362,6 +1369,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 }
                                 break;
                             case SearchTypes.SearchNlp:
+                                res.Alternatives = new List<IAlternative>();
                                 GenerateNlpFieldAlternatives(field, res);
 
                                 if (!res.Alternatives.Any() || string.IsNullOrWhiteSpace(res.Alternatives.First().Value))
@@ -1411,7 +1419,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                 // Batch fields reach the hook with a null document.
                 _script?.ProcessField_AfterExtract(null, res);
 
-                if (!extractionResults.Last().IsExtractionError)
+                if (res.IsExtractionError)
                 {
                     throw new Exception("Field '" + res.ExtractionField.Name + "' is set as Required, but does not contain a value");
                 }

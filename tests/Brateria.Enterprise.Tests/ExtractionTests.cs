@@ -181,4 +181,32 @@ public class ExtractionTests
 
         Assert.Equal("US$ 1250", Assert.Single(found).Value);
     }
+
+    [Fact]
+    public void ARequiredBatchFieldIsCheckedOnItsOwnValue()
+    {
+        var folder = TestPdf.NewFolder();
+        var batchNumber = new FormatLocator { Id = Guid.NewGuid(), Name = "Batch number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        batchNumber.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
+        batchNumber.Patterns[0].IgnoreSpaces = false;
+        lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(batchNumber);
+        var settings = new ExtractionSettings { Name = "Invoice" };
+        settings.ExtractionFields.Add(new ExtractionField { Name = "BatchNumber", FieldType = FieldTypes.Batch, SearchType = SearchTypes.Format, LocatorId = batchNumber.Id, MaxAlternatives = 1, IsRequired = true });
+        settings.ExtractionFields.Add(new ExtractionField { Name = "Source", FieldType = FieldTypes.Batch, SearchType = SearchTypes.SearchFixedValue, FixedValue = "Post" });
+        var extractor = new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true };
+        BaseDocumentProcess Batch(string text)
+        {
+            var document = Letter(folder, text);
+            var batch = new BaseDocumentProcess { Attachments = { document } };
+            batch.AssignableDocumentTypes = document.DocumentTypes;
+            batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+            return batch;
+        }
+
+        var found = Batch("Batch 2024-0042");
+        extractor.Execute(found, settings, null);
+        Assert.Equal(new[] { "Post", "2024-0042" }, found.ExtractionResults.Results.Select(r => r.Value));
+
+        Assert.Contains("'BatchNumber' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(Batch("Batch zonder nummer"), settings, null)).Message);
+    }
 }
