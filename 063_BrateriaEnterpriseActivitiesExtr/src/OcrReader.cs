@@ -375,7 +375,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                                 isMatch &= alternative.Line.Top - anchorDistanceY > anchor.Line.Bottom;
                                                 break;
                                         }
-                                        if (isMatch && alternative.Line.Top - anchorDistanceY < anchor.Line.Bottom && alternative.Line.Left - anchorDistanceX < anchor.Line.Right && !usedAnchors.Contains(anchor.Anchor))
+                                        if (isMatch && (anchorLogic == AnchorDistanceLogic.Outside || (alternative.Line.Top - anchorDistanceY < anchor.Line.Bottom && alternative.Line.Left - anchorDistanceX < anchor.Line.Right)) && !usedAnchors.Contains(anchor.Anchor))
                                         {
                                             usedAnchors.Add(anchor.Anchor);
                                             if (anchor.Anchor.SearchPattern.Equals("§§"))
