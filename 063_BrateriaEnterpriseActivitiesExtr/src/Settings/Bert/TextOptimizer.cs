@@ -80,6 +80,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Bert
                         // later page by one, e.g. with a separator at index 1, index 2 is matched
                         // as page 2.
                         separatorOffset++;
+                        continue;
                     }
                 }
 
