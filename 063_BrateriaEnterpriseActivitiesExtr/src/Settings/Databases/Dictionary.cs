@@ -87,7 +87,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 			// reload next time.
 			LastLoadedDateTime = DateTime.Now;
 			LastLoadedConnectionString = connectionString;
-			DictionaryDataList = new List<DictionaryData>();
+			DictionaryDataList = null;
 			string[] lines = null;
 			
 			// Up to five attempts one second apart, retried only while the file is used by another
@@ -111,6 +111,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 				}
 				break;
 			}
+			DictionaryDataList = new List<DictionaryData>();
 			
 			if (IsReplaceValues)
 			{
@@ -121,6 +122,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 				foreach (var line in lines.Where(p => !string.IsNullOrWhiteSpace(p)))
 				{
 					string[] contentArray = line.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+					if (contentArray.Length < 2)
+						continue;
 					var d = new DictionaryData(contentArray[0], contentArray[1]);
 					DictionaryDataList.Add(d);
 					GenerateSearchValue(d);
