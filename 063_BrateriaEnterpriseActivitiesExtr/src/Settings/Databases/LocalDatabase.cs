@@ -119,6 +119,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
 
         private DateTime LastLoadedDateTime { get; set; }
 
+        [NonSerialized]
+        private DateTime _dataListLoadedDateTime;
+
         /// <summary>
         /// Builds DataListLocator with one string[] per data row. Slot [0] is the data-row index (0
         /// for the first line after the header), [1] is the record id or null, and [2..] hold the
@@ -249,6 +252,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
                     }
                 }
             }
+            else
+            {
+                DataListLocator = new string[0][];
+            }
 
             // Evaluated once before the parallel loop, so the lazy getter is not entered from
             // several threads.
@@ -347,15 +354,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
             
             if (DataList != null)
             {
-                // Uses the same freshness rule as LoadDataListLocator, and LastLoadedDateTime is
-                // shared with it.
-                if (fi.LastWriteTime.AddMinutes(1) < DateTime.Now && fi.LastWriteTime < LastLoadedDateTime)
+                // Uses the same freshness rule as LoadDataListLocator, with its own load time.
+                if (fi.LastWriteTime.AddMinutes(1) < DateTime.Now && fi.LastWriteTime < _dataListLoadedDateTime)
                 {
                     return;
                 }
             }
 
-            LastLoadedDateTime = DateTime.Now;
+            _dataListLoadedDateTime = DateTime.Now;
             DataList = new List<LocalDbData>();
 
             List<string> l = new List<string>();
@@ -698,8 +704,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
                 List<int> columnIndexes = new List<int>();
                 List<int> selColIndexes = new List<int>();
 
-                // The record id header is matched case-sensitively here, unlike the other lookups.
-                var idCol = csvFieldHeaders.FindIndex(p=>p.Equals(RecordIdColumn));
+                // The record id header is matched case-insensitively, like the other lookups.
+                var idCol = csvFieldHeaders.FindIndex(p=>p.Equals(RecordIdColumn, StringComparison.InvariantCultureIgnoreCase));
 
                 for (int i = 0; i < searches.Count; i++)
                 {
