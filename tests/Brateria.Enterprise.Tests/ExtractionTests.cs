@@ -209,4 +209,17 @@ public class ExtractionTests
 
         Assert.Contains("'BatchNumber' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(Batch("Batch zonder nummer"), settings, null)).Message);
     }
+
+    [Fact]
+    public void ALocalDatabaseFieldThatDropsCharactersIsLoadedAgainWithItsSubstitutions()
+    {
+        var field = new LocalDatabaseField { Name = "Code" };
+        field.Substitutions.Add(new KeyValuePair<string, string>("-", ""));
+        field.Substitutions.Add(new KeyValuePair<string, string>(".", ""));
+        var database = new LocalDatabase { Id = Guid.NewGuid(), Name = "Customers", ConnectionString = "customers.csv", SelectedColumns = { "Code" }, FieldSettings = { field } };
+
+        var loaded = (LocalDatabase)new LocalDatabase().LoadFromXml(database.SaveToXml(new System.Xml.XmlDocument()), false);
+
+        Assert.Equal(field.Substitutions, Assert.Single(loaded.FieldSettings).Substitutions);
+    }
 }

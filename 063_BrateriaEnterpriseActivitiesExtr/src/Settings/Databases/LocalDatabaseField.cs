@@ -76,11 +76,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Databases
             IgnoreChars = SettingsLoader.LoadString(xnMain, "IgnoreChars", optional);
 
             Substitutions.Clear();
-            string[] subs = SettingsLoader.LoadString(xnMain, "Substitutions", optional).Split(new string[] { "||" }, StringSplitOptions.RemoveEmptyEntries);
-            foreach(var sub in subs)
+            string[] subs = SettingsLoader.LoadString(xnMain, "Substitutions", optional).Split('|');
+            for (int i = 0; i + 1 < subs.Length; i += 3)
             {
-                // Each entry must contain a '|'. Text after a second '|' is dropped.
-                Substitutions.Add(new KeyValuePair<string, string>(sub.Split('|')[0], sub.Split('|')[1]));
+                // Tokens come as key, value, then the empty token between the two bars of "||".
+                Substitutions.Add(new KeyValuePair<string, string>(subs[i], subs[i + 1]));
             }
             
             return this;
