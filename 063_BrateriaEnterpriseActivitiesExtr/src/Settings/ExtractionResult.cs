@@ -24,12 +24,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       // The joined value is trimmed as a whole, so only the outer ends lose whitespace. For
       // example, alternatives " A" and "B " give "A|B".
-      get => !this.ExtractionField.IsRequired || !string.IsNullOrWhiteSpace(this.Value);
+      get => this.ExtractionField.IsRequired && string.IsNullOrWhiteSpace(this.Value);
     }
 
     public bool IsConfidenceValid(int conf)
     {
-      return !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() || ((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>((Func<IAlternative, bool>) (p => p.Confidence < conf));
+      return !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() || !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>((Func<IAlternative, bool>) (p => p.Confidence < conf));
     }
 
     public List<IAlternative> Alternatives { get; set; }
