@@ -185,11 +185,11 @@ public class BarcodeLocator : BaseLocator
                             alternatives.AddRange(altFile);
                         }
 
+                        altFile.ForEach(p => p.Confidence += 100);
+
+                        returnValues.AddRange(FilterAlternatives(altFile, progress, processId, ct, docProcess));
+
                         altFile.Clear();
-
-                        alternatives.ForEach(p => p.Confidence += 100);
-
-                        returnValues.AddRange(FilterAlternatives(alternatives, progress, processId, ct, docProcess));
                     }
                 }
             }
