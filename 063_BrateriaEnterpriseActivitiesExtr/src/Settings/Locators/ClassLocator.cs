@@ -852,7 +852,8 @@ public class ClassLocator : FormatLocator, IClassLocator
         {
             // A missing active model is validated here only without self-learning, or once a model
             // exists.
-            if (string.IsNullOrWhiteSpace(ActiveModel) || !Directory.Exists(ClassBuilderModelLayout.ResolveActiveModelFolder(modelPath, ActiveModel)))
+            string activeModelFolderName = EnableSelfLearning && string.IsNullOrWhiteSpace(ActiveModel) ? "active" : ActiveModel;
+            if (string.IsNullOrWhiteSpace(activeModelFolderName) || !Directory.Exists(ClassBuilderModelLayout.ResolveActiveModelFolder(modelPath, activeModelFolderName)))
             {
                 lstResults.Add(new ValidateResult("Active model not set selected or cannot be accessed"));
             }

@@ -19,11 +19,16 @@ public static class ClassLocatorModelContractInspector
         {
             throw new InvalidOperationException("ClassLocator model path is not configured.");
         }
-        if (string.IsNullOrWhiteSpace(locator.ActiveModel))
+        // With self-learning and no ActiveModel set, the folder name "active" is used, as the
+        // locator does when it runs.
+        var activeModel = locator.EnableSelfLearning && string.IsNullOrWhiteSpace(locator.ActiveModel)
+            ? ClassBuilderModelLayout.ActiveModelDirectoryName
+            : locator.ActiveModel;
+        if (string.IsNullOrWhiteSpace(activeModel))
         {
             throw new InvalidOperationException("ClassLocator active model is not configured.");
         }
-        var activeModelFolder = ClassBuilderModelLayout.ResolveActiveModelFolder(modelRoot, locator.ActiveModel);
+        var activeModelFolder = ClassBuilderModelLayout.ResolveActiveModelFolder(modelRoot, activeModel);
         return InspectActiveModelFolder(activeModelFolder, locator.ClassifierModelType);
     }
 
