@@ -269,7 +269,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
            var alternatives = new List<IAlternative>();
 
-            for (var i = 0; i < docs.Count; i++)
+            for (var i = 0; i < (docs?.Count ?? 0); i++)
             {
                 // Group fields always take their precomputed results. Results[i] runs parallel to
                 // docs, so it needs at least docs.Count entries.
@@ -289,7 +289,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
                     alternatives.Add(new Alternative
                     {
-                        Value = cell.Text,
+                        Value = cell?.Text,
                         Line = cell
                     });
                 }
