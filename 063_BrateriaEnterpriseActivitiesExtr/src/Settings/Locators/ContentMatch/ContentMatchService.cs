@@ -36,7 +36,7 @@ public sealed class ContentMatchResult
     public int Confidence { get; set; }
 
     /// <summary>Raw lexical score, -1 if this entry did not reach the lexical engine's output.</summary>
-    public double LexicalScore { get; set; }
+    public double LexicalScore { get; set; } = -1.0;
     /// <summary>Cosine similarity to the embedding model, -1 if this entry was not reranked by embedding.</summary>
     public double EmbeddingScore { get; set; } = -1.0;
     /// <summary>Normalized LLM rerank score (0..1), -1 if LLM reranking did not produce this entry.</summary>
