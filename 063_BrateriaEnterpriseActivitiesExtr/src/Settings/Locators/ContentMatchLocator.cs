@@ -367,11 +367,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     _lexicalOnlyMatcher ??= new ContentMatcher(options);
                     return _lexicalOnlyMatcher;
                 }
-                _matcher ??= new ContentMatcher(options);
+                var matcher = _matcher ?? new ContentMatcher(options);
                 // The classifier contract is checked against the labels of the catalog this
                 // matcher loaded. The lexical-only matcher never carries a classifier vote, so it
                 // skips this check.
-                ValidateClassifierModelContractForRuntime(_matcher.ProcessIds);
+                ValidateClassifierModelContractForRuntime(matcher.ProcessIds);
+                _matcher ??= matcher;
                 return _matcher;
             }
         }
