@@ -170,6 +170,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 			// OcrSettings must be a BaseRecognitionSettings here, or the cast yields null and this
 			// throws. Both page settings are restored at the end of Execute.
 			var bck_zone = (OcrSettings as BaseRecognitionSettings).Region.SearchablePages;
+			try
+			{
 			if (ignorePageRestrictions)
 			{
 				Region.SearchablePages = "1-N";
@@ -340,6 +342,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 							if (_allFieldAlternatives.TryGetValue(i + "_" + record.Fields[i].SearchValue, out _alternatives))
 							{
 								record.Fields[i].Alternatives = ObjectCopier.Clone(_alternatives);
+								record.Fields[i].Alternatives.ForEach(p => p.Value = record.Fields[i].Key);
 							}
 							else
 							{
@@ -502,10 +505,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
 			//sort results and limit amount of results
 			SortAndLimitResults();
-
+			}
+			finally
+			{
 			//reset overriding of zones and pages
 			Region.SearchablePages = bck_page;
 			(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = bck_zone;
+			}
 
 			// Execute always returns null; callers read the matched records from Results.
 			return null;
