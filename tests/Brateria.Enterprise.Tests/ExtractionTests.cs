@@ -124,6 +124,22 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void AFormatLocatorCancelledWhileIgnoringItsPageRestrictionsKeepsThemForItsNextRun()
+    {
+        var folder = TestPdf.NewFolder();
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Invoice number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly, OcrSettingsId = Guid.NewGuid() };
+        locator.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
+        locator.Patterns[0].IgnoreSpaces = false;
+        locator.Region.SearchablePages = "1";
+        var file = TestPdf.Write(Path.Combine(folder, "scan.pdf"), "Factuur", "Factuurnummer 2024-0042");
+        var documents = new List<WorkflowDocument> { new(Path.GetFileName(file), file) };
+
+        Assert.ThrowsAny<OperationCanceledException>(() => locator.Execute(null, documents, 0, new Progress<ProgressMessage>(), new CancellationToken(true), true));
+
+        Assert.Empty(locator.Execute(null, documents, 0, new Progress<ProgressMessage>(), CancellationToken.None));
+    }
+
+    [Fact]
     public void TheZonesOfTheTemplateDesignerAreSavedWithTheirLocator()
     {
         var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };

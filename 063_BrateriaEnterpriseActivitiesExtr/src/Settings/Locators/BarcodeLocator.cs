@@ -73,6 +73,8 @@ public class BarcodeLocator : BaseLocator
         // the file loop.
         var baseSearchablePages = Region.SearchablePages;
         var barcodeSearchablePages = (BarcodeSettings as BaseRecognitionSettings).Region.SearchablePages;
+        try
+        {
         if (ignorePageRestrictions)
         {
             Region.SearchablePages = "1-N";
@@ -195,8 +197,12 @@ public class BarcodeLocator : BaseLocator
             }
         }
 
-        Region.SearchablePages = baseSearchablePages;
-        (BarcodeSettings as BaseRecognitionSettings).Region.SearchablePages = barcodeSearchablePages;
+        }
+        finally
+        {
+            Region.SearchablePages = baseSearchablePages;
+            (BarcodeSettings as BaseRecognitionSettings).Region.SearchablePages = barcodeSearchablePages;
+        }
 
         // Keeps the last run's results on the locator.
         StoredAlternatives = returnValues;

@@ -70,6 +70,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             // widened to all pages.
             var searchablePages = Region.SearchablePages;
             var ocrSearchablePages = (OcrSettings as  Recognition.Settings.BaseRecognitionSettings)?.Region?.SearchablePages ?? "1-N";
+            try
+            {
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
@@ -243,9 +245,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 returnValue.AddRange(FilterAlternatives(alternatives, progress, processId, ct, docProcess));
             }
 
-            Region.SearchablePages = searchablePages;
-            if ((OcrSettings as Recognition.Settings.BaseRecognitionSettings)?.Region != null)
-                (OcrSettings as Recognition.Settings.BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+            }
+            finally
+            {
+                Region.SearchablePages = searchablePages;
+                if ((OcrSettings as Recognition.Settings.BaseRecognitionSettings)?.Region != null)
+                    (OcrSettings as Recognition.Settings.BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
+            }
 
             // The last run's output is kept on the locator as well as returned.
             StoredAlternatives = returnValue;

@@ -77,8 +77,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         {
             progress.Report(new ProgressMessage("Executing functionfile locator: " + Name, processId, ProgressTypes.Normal));
 
-            // This overwrites the stored regions, so later calls on this instance also search all
-            // pages.
+            // This overwrites the stored regions for this call; both are put back when it ends.
+            var searchablePages = Region.SearchablePages;
+            var ocrSearchablePages = (OcrSettings as Recognition.Settings.BaseRecognitionSettings)?.Region?.SearchablePages;
+            try
+            {
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
@@ -171,6 +174,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 {
                     Results.AddRange(new OcrReader().SearchFunctionFilesText(targetText, this));
                 }
+            }
+            }
+            finally
+            {
+                Region.SearchablePages = searchablePages;
+                if ((OcrSettings as Recognition.Settings.BaseRecognitionSettings)?.Region != null)
+                    (OcrSettings as Recognition.Settings.BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
             }
 
             return null;

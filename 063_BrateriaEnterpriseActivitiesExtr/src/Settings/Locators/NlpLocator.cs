@@ -129,8 +129,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		{
 			progress.Report(new ProgressMessage($"Executing Nlp locator: {Name}", processId, ProgressTypes.Normal));
 
-			// This writes to the locator's own settings and the OCR settings and does not undo it,
-			// so the change outlasts this call.
+			// This writes to the locator's own settings and the OCR settings; both are put back
+			// when the call ends.
+			var searchablePages = Region.SearchablePages;
+			var ocrSearchablePages = (OcrSettings as BaseRecognitionSettings)?.Region?.SearchablePages;
+			try
+			{
 			if (ignorePageRestrictions)
 			{
 				Region.SearchablePages = "1-N";
@@ -236,6 +240,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 						}
 					}
 				}
+			}
+			}
+			finally
+			{
+				Region.SearchablePages = searchablePages;
+				if ((OcrSettings as BaseRecognitionSettings)?.Region != null)
+					(OcrSettings as BaseRecognitionSettings).Region.SearchablePages = ocrSearchablePages;
 			}
 			return null;
 		}

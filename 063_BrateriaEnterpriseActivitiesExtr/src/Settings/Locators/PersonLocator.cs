@@ -143,6 +143,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
             // Widens both regions to all pages for this run; the values captured above are written
             // back after the document loop.
+            try
+            {
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
@@ -239,11 +241,15 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 }
             }
 
-            // Restore search area settings
-            Region.SearchablePages = libSearchArea;
-            if (OcrSettings is BaseRecognitionSettings ocrBaseResult && ocrBaseResult.Region != null)
+            }
+            finally
             {
-                ((OcrSettings is BaseRecognitionSettings br) ? br.Region : null).SearchablePages = defLocSearchArea;
+                // Restore search area settings
+                Region.SearchablePages = libSearchArea;
+                if (OcrSettings is BaseRecognitionSettings ocrBaseResult && ocrBaseResult.Region != null)
+                {
+                    ((OcrSettings is BaseRecognitionSettings br) ? br.Region : null).SearchablePages = defLocSearchArea;
+                }
             }
 
             if (IsEnhanceModelResult)
