@@ -140,6 +140,20 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void AFunctionFileConditionOfOnlyANegatedGroupMatchesTextWithoutTheTerm()
+    {
+        var folder = TestPdf.NewFolder();
+        File.WriteAllText(Path.Combine(folder, "Reminder.txt"), "!(betaald)\n");
+        var locator = new FunctionFileLocator { Id = Guid.NewGuid(), Name = "Letters", RootFolder = folder };
+
+        locator.Execute(new List<string> { "Wij hebben uw betaling nog niet ontvangen" }, null, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+        Assert.Equal("Reminder", Assert.Single(locator.Results).Type);
+
+        locator.Execute(new List<string> { "De factuur is betaald" }, null, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+        Assert.Empty(locator.Results);
+    }
+
+    [Fact]
     public void TheZonesOfTheTemplateDesignerAreSavedWithTheirLocator()
     {
         var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };

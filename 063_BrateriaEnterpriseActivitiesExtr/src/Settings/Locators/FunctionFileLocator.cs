@@ -112,6 +112,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     {
                         // One document can give several OCR result contexts; the hits from all of
                         // them add up.
+                        var firstDocResult = Results.Count;
                         var ocrResultContexts = ocrResultProvider.GetOrGenerateOcrResults(doc, OcrSettingsId, OcrSettings, LocatorOcrType, UseFirstAvailableOcrResult, docProcess);
 
                         foreach (var ocrResultContext in ocrResultContexts)
@@ -141,9 +142,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                                 Region = Region
                             };
 
-                            // Results holds hits from every document processed so far, so
-                            // MatchedWords of earlier hits are rebuilt against the current doc.
-                            foreach (var result in Results)
+                            // Only the hits found in the current doc get their MatchedWords
+                            // built against it.
+                            foreach (var result in Results.Skip(firstDocResult))
                             {
                                 result.MatchedWords = new List<IAlternative>();
 
@@ -393,6 +394,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                             }
                         }
                         
+                        else if ((pos > 0) && text.Substring(pos - 1, 1).Equals("!"))
+                        {
+                            oper = Operators.NONENOT;
+                        }
+
                         // The text between the brackets, without them, becomes the right or only
                         // child.
                         Conditions.Add(new Condition(Parent) { Operator = oper, Pattern = text.Substring(pos+1, pos1-pos-1) });
