@@ -1000,7 +1000,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     }
 
                     // second round, go through list from the bottom up again, but look in the second tires of figures to identify total correctly some lines further down
-                    var addedSearch = Common.ObjectCopier.Clone(LocatorTaxRates as FormatLocator);
+                    BaseLocator addedSearch = Common.ObjectCopier.Clone(LocatorTaxRates as FormatLocator);
+                    if (LocatorTaxRates is ComboLocator)
+                        addedSearch = Common.ObjectCopier.Clone(LocatorTaxRates as ComboLocator);
                     // The tax-rate locator is cloned so the configured one keeps its region. The
                     // copy searches from 0.2 above the total's top, with Height (Top + 0.2) × 100,
                     // on the total's page only; pages are counted from 1 here. Example: Top 0.80
@@ -1858,6 +1860,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             {
                 StoredComponents.Add(LocatorTemplate as BaseLocator);
                 LocatorTemplate.StoreItems();
+            }
 
                 if (LocatorAmounts != null)
                 {
@@ -1906,7 +1909,6 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                     StoredComponents.Add(LocatorCountry as BaseLocator);
                     LocatorCountry.StoreItems();
                 }
-            }
 
             if (TaxRatesDatabase != null)
             {
