@@ -659,7 +659,7 @@ public class MailHeaderLocator : FormatLocator, IMailHeaderLocator
                                             if (string.IsNullOrWhiteSpace(mailHeader.NamePart4))
                                             {
                                                 // merge part 3 and 5 together in this case
-                                                if (mailHeader.NamePart5?.Any(p => p == '/') != true)
+                                                if (!string.IsNullOrWhiteSpace(mailHeader.NamePart5) && !mailHeader.NamePart5.Any(p => p == '/'))
                                                 {
                                                     mailHeader.NamePart3 = mailHeader.NamePart3 + (mailHeader.NamePart3.EndsWith(',') ? " " : ", ") + mailHeader.NamePart5;
                                                     mailHeader.NamePart5 = null;
