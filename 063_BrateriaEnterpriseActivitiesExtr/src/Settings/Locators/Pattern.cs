@@ -212,16 +212,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             Substitutions.Clear();
             var substitutions = SettingsLoader.LoadString(xnMain, "Substitutions", optional);
 
-            // An empty value makes "k1|||k2|v2". Turning "|||" into "|§§" keeps the "|" that
-            // belongs to "k1|" before splitting on "§§", which gives "k1|" and "k2|v2".
-            substitutions = substitutions.Replace("|||", "|§§").Replace("||", "§§");
-            var multi = substitutions.Split(["§§"], StringSplitOptions.RemoveEmptyEntries);
+            // Pairs are stored as "key|value" joined with "||", so splitting on '|' gives key,
+            // value and an empty separator in turn. An empty key or value is read as "".
+            var multi = substitutions.Split('|');
 
-            foreach (var s in multi)
+            for (var i = 0; substitutions.Length > 0 && i + 1 < multi.Length; i += 3)
             {
-                // Each entry must contain '|', because the value is read from index 1. "k1|"
-                // yields the value "".
-                Substitutions.Add(new KeyValuePair<string, string>(s.Split('|')[0], s.Split('|')[1]));
+                Substitutions.Add(new KeyValuePair<string, string>(multi[i], multi[i + 1]));
             }
 
             // Goes through the DictionaryId setter, so a stored Guid.Empty leaves any current link
