@@ -148,7 +148,8 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
             if (ignorePageRestrictions)
             {
                 Region.SearchablePages = "1-N";
-                ((OcrSettings is BaseRecognitionSettings br) ? br.Region : null).SearchablePages = "1-N";
+                if (OcrSettings is BaseRecognitionSettings br && br.Region != null)
+                    br.Region.SearchablePages = "1-N";
             }
 
 
@@ -563,14 +564,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                 Region = Region
             };
             locator.Patterns[0].IgnoreCase = false;
-            locator.Patterns[0].IsFixedText = true;
+            locator.Patterns[0].IsFixedText = false;
             locator.Patterns[0].IgnoreSpaces= true;
             locator.Patterns[0].WholeWord = true;
             locator.Patterns[0].IsFuzzySearch = false;
 
             foreach (IAlternative alt in alts)
             {
-                locator.Patterns[0].SearchPattern = "[A-Z][.][A-Z]?[.]?" + alt.Value;
+                locator.Patterns[0].SearchPattern = "[A-Z][.][A-Z]?[.]?" + Regex.Escape(alt.Value);
                 var result = locator.Execute(null, docs, processId, lp, ct, true, ".*", docProcess);
                 if (result.Any())
                     alt.Confidence = 40;
