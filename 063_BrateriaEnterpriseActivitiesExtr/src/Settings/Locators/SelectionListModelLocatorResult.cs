@@ -85,11 +85,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 		private WorkProcessSuggestion OriginalResolvedWorkProcess
 			=> WorkProcess.Status == "Resolved" ? WorkProcess.Candidates.Single() : null;
 
-		public bool CandidateTypeFilterApplied { get; private set; }
-		public int CandidateTypeValueCount { get; private set; }
+		[JsonProperty] public bool CandidateTypeFilterApplied { get; private set; }
+		[JsonProperty] public int CandidateTypeValueCount { get; private set; }
 		public int CandidateTypeCatalogMatchCount => CandidateTypeAllowedProcessKeys.Length;
-		public int CandidateTypeModelMatchCount { get; private set; }
-		public string[] CandidateTypeAllowedProcessKeys { get; private set; } = Array.Empty<string>();
+		[JsonProperty] public int CandidateTypeModelMatchCount { get; private set; }
+		[JsonProperty] public string[] CandidateTypeAllowedProcessKeys { get; private set; } = Array.Empty<string>();
 
 		public void RestrictCandidateTypes(
 			IReadOnlyCollection<string> values,
