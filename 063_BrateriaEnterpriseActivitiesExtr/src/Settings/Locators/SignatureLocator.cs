@@ -85,7 +85,7 @@ public class SignatureLocator : BaseLocator
         elementSettings.AppendChild(xmlElement);
 
         xmlElement = xml.CreateElement("ConfidenceLevel");
-        xmlElement.InnerText = ConfidenceLevel.ToString();
+        xmlElement.InnerText = ConfidenceLevel.ToString(System.Globalization.CultureInfo.InvariantCulture);
         elementSettings.AppendChild(xmlElement);
 
         // LoadFromXml treats each of these elements as optional and uses the property defaults
@@ -466,7 +466,7 @@ public class SignatureLocator : BaseLocator
                 var ocrWord = new OcrWord { Confidence = prob * 100, Height = height, Width = width, Left = left, Top = top, PageIndex = pageIndex };
                 var line = new OcrLine { PageIndex = pageIndex };
                 line.Words.Add(ocrWord);
-                var alternative = new Alternative { PageIndex = pageIndex, Confidence = prob * 100, line = line };
+                var alternative = new Alternative { PageIndex = pageIndex, Confidence = prob * 100, Line = line };
 
                 alternatives.Add(alternative);
             }
@@ -544,9 +544,16 @@ public class SignatureLocator : BaseLocator
 
                 resultRequest.AddParameter(taskId.Key, taskId.Value, taskId.ParameterType);
 
-                var resultResponse = client.Execute(resultRequest);
+                try
+                {
+                    var resultResponse = client.Execute(resultRequest);
 
-                results.Add(JsonConvert.DeserializeObject<Document>(resultResponse.Content));
+                    results.Add(JsonConvert.DeserializeObject<Document>(resultResponse.Content));
+                }
+                catch (Exception)
+                {
+                    logInfo.Invoke("Could not read the task result from the host.");
+                }
 
                 poller.HasCompleted = true;
 
