@@ -154,6 +154,29 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ATableFieldTakingItsSecondHitGivesAnEmptyCellForARowWithOneHit()
+    {
+        var folder = TestPdf.NewFolder();
+        FormatLocator Find(string name, string pattern)
+        {
+            var found = new FormatLocator { Id = Guid.NewGuid(), Name = name, LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+            found.Patterns[0].SearchPattern = pattern;
+            found.Patterns[0].IgnoreSpaces = false;
+            lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(found);
+            return found;
+        }
+        var table = new TableLocator { Id = Guid.NewGuid(), Name = "Lines", LocatorTableStart = Find("Start", "Omschrijving"), LocatorTableEnd = Find("End", "Totaal"), LocatorLineItemStart = Find("Line", "Artikel") };
+        var amounts = new TableLocatorField { Name = "Amounts", Locator = Find("Amount", @"\d+,\d\d"), MaxAlternatives = 2, AlternativeIndex = 2 };
+        table.TableLocatorFields.Add(amounts);
+        // One page with a line each, 30 points apart.
+        var file = TestPdf.Write(Path.Combine(folder, "invoice.pdf"), string.Join(") Tj 0 -30 Td (", "Omschrijving", "Artikel 10,00 12,10", "Artikel 5,00", "Totaal"));
+
+        table.Execute(null, new List<WorkflowDocument> { new(Path.GetFileName(file), file) }, 1, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal(new[] { "12,10", null }, amounts.Results.Select(r => r.Value));
+    }
+
+    [Fact]
     public void TheZonesOfTheTemplateDesignerAreSavedWithTheirLocator()
     {
         var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };

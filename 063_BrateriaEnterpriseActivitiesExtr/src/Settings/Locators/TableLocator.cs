@@ -348,7 +348,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
             if (field.MaxAlternatives > 1 || field.MaxAlternatives == 0) //max zero is limitless
             {
-                if (alternatives.Any())
+                if (alternatives.Count >= field.AlternativeIndex)
                 {
                     // next starts at the zero-based position just after the chosen hit. With
                     // AlternativeIndex 1, MaxAlternatives 3 and five hits, hits 2 and 3 are
