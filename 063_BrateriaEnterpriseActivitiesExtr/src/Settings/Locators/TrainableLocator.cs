@@ -140,6 +140,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                             var oldRegion = useLocator?.Region;
                             var oldAnchors = useLocator?.Anchors;
                             var oldAnchorIgnore = useLocator?.AnchorIgnoreChars;
+                            var oldMinConfidence = useLocator.MinConfidence;
 
                             var tmpRegion = new Region();
                             var tmpAnchors = new List<LocatorAnchor>();
@@ -229,6 +230,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
                                 useLocator.Region = oldRegion;
                                 useLocator.Anchors = oldAnchors;
                                 useLocator.AnchorIgnoreChars = oldAnchorIgnore;
+                                useLocator.MinConfidence = oldMinConfidence;
                             }
                         }
                     }
