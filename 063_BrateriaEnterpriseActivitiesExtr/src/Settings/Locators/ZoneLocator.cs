@@ -79,7 +79,7 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 	/// <summary>
 	/// Gets or sets the id of the image cleanup advanced settings profile to use. Is used during validation process.
 	/// </summary>
-	public Guid ImageCleanupAdvancedSettingsId { get => imageCleanupAdvancedSettingsId == Guid.Empty ? imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings.Invoke(imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty : imageCleanupAdvancedSettingsId; set => imageCleanupAdvancedSettingsId = value; }
+	public Guid ImageCleanupAdvancedSettingsId { get => imageCleanupAdvancedSettingsId == Guid.Empty ? imageCleanupAdvancedSettingsId = GetImageCleanupAdvancedSettings?.Invoke(imageCleanupAdvancedSettingsId)?.Id ?? Guid.Empty : imageCleanupAdvancedSettingsId; set => imageCleanupAdvancedSettingsId = value; }
 
 	/// <summary>
 	/// Gets the image cleanup advanced settings profile to use. Is used during validation process.
@@ -380,8 +380,12 @@ public class ZoneLocator : BaseLocator, IZoneLocator
 		}
 		// Keeps the cleanup profile in StoredComponents, where the ImageCleanupAdvancedSettings
 		// getter finds it when no handler is subscribed.
-		StoredComponents.Add(ImageCleanupAdvancedSettings);
-		ImageCleanupAdvancedSettings.StoreItems();
+		var cleanupSettings = ImageCleanupAdvancedSettings;
+		if (cleanupSettings != null)
+		{
+			StoredComponents.Add(cleanupSettings);
+			cleanupSettings.StoreItems();
+		}
 	}
 
 	public override void UnStoreItems()

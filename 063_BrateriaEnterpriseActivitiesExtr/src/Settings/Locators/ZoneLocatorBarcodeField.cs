@@ -46,7 +46,7 @@ public class ZoneLocatorBarcodeField : ZoneLocatorItem
 	/// An empty id is resolved once through the handler and cached. If the handler returns null,
 	/// the id stays empty and the lookup repeats on every read.
 	/// </summary>
-	public Guid BarcodeZoneSettingsId { get => _barcodeZoneSettingsId == Guid.Empty ? _barcodeZoneSettingsId = GetBarcodeZoneSettings.Invoke(_barcodeZoneSettingsId)?.Id ?? Guid.Empty : _barcodeZoneSettingsId; set => _barcodeZoneSettingsId = value; }
+	public Guid BarcodeZoneSettingsId { get => _barcodeZoneSettingsId == Guid.Empty ? _barcodeZoneSettingsId = GetBarcodeZoneSettings?.Invoke(_barcodeZoneSettingsId)?.Id ?? Guid.Empty : _barcodeZoneSettingsId; set => _barcodeZoneSettingsId = value; }
 	/// <summary>
 	/// Calls the handler with the raw backing id, with no lazy resolution.
 	/// </summary>

@@ -55,7 +55,7 @@ public class ZoneLocatorOmrField : ZoneLocatorItem, IZoneLocatorOmrField
         get {
             if (_omrSettingsId == Guid.Empty)
             {
-                _omrSettingsId = GetOmrSettings(_omrSettingsId)?.Id ?? Guid.Empty;
+                _omrSettingsId = GetOmrSettings?.Invoke(_omrSettingsId)?.Id ?? Guid.Empty;
             }
             return _omrSettingsId;
         }

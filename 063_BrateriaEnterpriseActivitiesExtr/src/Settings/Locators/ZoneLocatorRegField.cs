@@ -45,7 +45,7 @@ public class ZoneLocatorRegField : ZoneLocatorItem, IZoneLocatorRegField
         get {
             if (_ocrZoneSettingsId == Guid.Empty)
             {
-                _ocrZoneSettingsId = GetOcrZoneSettings(_ocrZoneSettingsId)?.Id ?? Guid.Empty;
+                _ocrZoneSettingsId = GetOcrZoneSettings?.Invoke(_ocrZoneSettingsId)?.Id ?? Guid.Empty;
             }
             return _ocrZoneSettingsId;
         }
