@@ -106,6 +106,6 @@ public class ZoneLocatorBarcodeField : ZoneLocatorItem
 	{
 		// The profile is kept on the item so a paste can restore it.
 		StoredProfile = BarcodeZoneSettings;
-		BarcodeZoneSettings.StoreItems();
+		StoredProfile?.StoreItems();
 	}
 }
