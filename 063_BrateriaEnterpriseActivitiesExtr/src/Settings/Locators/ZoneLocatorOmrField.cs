@@ -128,6 +128,6 @@ public class ZoneLocatorOmrField : ZoneLocatorItem, IZoneLocatorOmrField
         // OmrSettings resolves through GetOmrSettings on each read, so these two lines do two
         // separate lookups.
         StoredProfile = OmrSettings;
-        OmrSettings.StoreItems();
+        OmrSettings?.StoreItems();
     }
 }
