@@ -125,7 +125,7 @@ public class ZoneLocatorRegField : ZoneLocatorItem, IZoneLocatorRegField
     public override void StoreItems()
     {
         StoredProfile = OcrZoneSettings;
-        OcrZoneSettings.StoreItems();
+        OcrZoneSettings?.StoreItems();
     }
 
     #endregion
