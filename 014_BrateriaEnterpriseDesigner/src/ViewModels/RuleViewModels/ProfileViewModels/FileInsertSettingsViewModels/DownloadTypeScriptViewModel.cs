@@ -201,8 +201,8 @@ public class DownloadTypeScriptViewModel : TreeViewItemViewModel
                 cnt += profile.DownloadTypeObject.HasScriptCnt(Settings.ScriptClass);
             }
 
-            // if count more than 1, script is used elsewhere and is not removable
-            return (cnt <= 1);
+            // if count is 1 or more, script is used elsewhere and is not removable
+            return (cnt < 1);
         }
     }
 
