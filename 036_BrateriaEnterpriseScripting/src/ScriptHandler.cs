@@ -374,7 +374,15 @@ namespace Brateria.Enterprise.Scripting
 				var path = Path.Combine(GetAssemblyDirectory(), "Scripting");
 				var text = File.ReadAllText(Path.Combine(path, defaultName + ".cs"));
 				text = RenameClassInSource(text, defaultName, name);
-				Project = AddDocument(folderName, name + ".cs", text).Project;
+				// A blank script in this folder gets the template text instead of a duplicate.
+				if (document != null && (document.Folders.FirstOrDefault()?.Equals(folderName, StringComparison.OrdinalIgnoreCase) ?? false))
+				{
+					Project = document.WithText(SourceText.From(text, Encoding.UTF8)).Project;
+				}
+				else
+				{
+					Project = AddDocument(folderName, name + ".cs", text).Project;
+				}
 			}
 		}
 
@@ -482,9 +490,9 @@ namespace Brateria.Enterprise.Scripting
 			{
 				Project = document.WithText(SourceText.From(srcText, Encoding.UTF8)).Project;
 				// Re-adds the document with its class identifier set to exactly fileName, aligning
-				// a class name that differs only in case. This has an effect only in advanced
-				// mode.
-				UpdateDocumentName(fileName, fileName, null);
+				// a class name that differs only in case. The lookup is limited to this folder.
+				// This has an effect only in advanced mode.
+				UpdateDocumentName(fileName, fileName, folderName);
 			}
 			else
 			{
@@ -775,7 +783,20 @@ namespace Brateria.Enterprise.Scripting
 				// its class renamed from defaultName to name.
 				var text = File.ReadAllText(Path.Combine(path, defaultName + ".cs"));
 				text = RenameClassInSource(text, defaultName, name);
-				document = AddDocument(folderName, name + ".cs", text, updateProject);
+				if (document != null)
+				{
+					// A blank script in the folder gets the template text instead of a duplicate.
+					IsDirty = true;
+					document = document.WithText(SourceText.From(text, Encoding.UTF8));
+					if (updateProject)
+					{
+						Project = document.Project;
+					}
+				}
+				else
+				{
+					document = AddDocument(folderName, name + ".cs", text, updateProject);
+				}
 			}
 			return document;
 		}
@@ -966,8 +987,8 @@ namespace Brateria.Enterprise.Scripting
 				{
 					Name = Path.GetFileNameWithoutExtension(reference.Display),
 					Path = reference.Display,
-					Version = assemblySymbol.Identity.Version.ToString(),
-					PublicKeyToken = Convert.ToHexString(assemblySymbol.Identity.PublicKeyToken.ToArray()).ToLowerInvariant()
+					Version = assemblySymbol?.Identity.Version.ToString(),
+					PublicKeyToken = assemblySymbol == null ? null : Convert.ToHexString(assemblySymbol.Identity.PublicKeyToken.ToArray()).ToLowerInvariant()
 				};
 				result.Add(assemblyInfo);
 			}

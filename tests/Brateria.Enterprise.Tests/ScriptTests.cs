@@ -177,4 +177,20 @@ public class ScriptTests
         Assert.False(document.ExtractionResults.Results[1].IsValidationValid);
         Assert.Equal("Validation contains invalid fields:\n Discount : Not a positive amount: -3", error.Message.Trim().ReplaceLineEndings("\n"));
     }
+
+    /// <summary>
+    /// A mandatory activity script whose text was emptied in the Designer gets its template text when it is loaded, however
+    /// often it is loaded, and the project still builds.
+    /// </summary>
+    [Fact]
+    public void ABlankActivityScriptLoadedTwiceGetsItsTemplateOnceAndTheProjectBuilds()
+    {
+        BuildScriptProject(Guid.NewGuid(), () =>
+        {
+            ScriptHandler.AddDocument(ScriptSettings.FolderName, "MarkChecked.cs", "");
+            ScriptHandler.DocumentLoad("MarkChecked", ScriptSettings.FolderName, ScriptSettings.DefaultName);
+            Assert.Contains("class MarkChecked : ActivityScriptBase", ScriptHandler.DocumentLoadAndGetText("MarkChecked", ScriptSettings.FolderName, ScriptSettings.DefaultName));
+            Assert.Single(ScriptHandler.Project.Documents, d => d.Name == "MarkChecked.cs");
+        });
+    }
 }
