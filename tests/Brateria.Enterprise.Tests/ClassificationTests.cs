@@ -43,14 +43,7 @@ public class ClassificationTests
     [Fact]
     public void AFileNameRuleTypesTheMatchingDocumentAndLeavesTheOtherUnclassified()
     {
-        var folder = TestPdf.NewFolder();
-        var invoice = new WorkflowDocument("invoice_17.pdf", TestPdf.Write(Path.Combine(folder, "a.pdf"), "page"));
-        var note = new WorkflowDocument("note.pdf", TestPdf.Write(Path.Combine(folder, "b.pdf"), "page"));
-        var invoiceType = new DocumentType("Invoice");
-        var settings = new ClassificationSettings { Id = Guid.NewGuid(), Name = "ByName", DocumentTypes = { invoiceType } };
-        settings.Patterns.Add(Rule(ClassificationTypes.OriginalFileName, invoiceType, o => ((ClassificationTypeFileName)o).Pattern = @"invoice_\d+\.pdf"));
-
-        new Classifier(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(Batch(invoice, note), settings, null);
+        var (invoice, note) = ClassifyByFileName(@"invoice_\d+\.pdf", "invoice_17.pdf", "note.pdf");
 
         Assert.Equal("Invoice", Assert.Single(invoice.DocumentTypes).Name);
         Assert.Equal(DocumentType.UnclassifiedName, Assert.Single(note.DocumentTypes).Name);
@@ -59,17 +52,24 @@ public class ClassificationTests
     [Fact]
     public void AFileNameRuleOfSeveralNamesMatchesOnlyAWholeName()
     {
-        var folder = TestPdf.NewFolder();
-        var order = new WorkflowDocument("order.pdf", TestPdf.Write(Path.Combine(folder, "a.pdf"), "page"));
-        var backup = new WorkflowDocument("invoice.pdf.bak", TestPdf.Write(Path.Combine(folder, "b.pdf"), "page"));
-        var type = new DocumentType("Purchase");
-        var settings = new ClassificationSettings { Id = Guid.NewGuid(), Name = "ByNames", DocumentTypes = { type } };
-        settings.Patterns.Add(Rule(ClassificationTypes.OriginalFileName, type, o => ((ClassificationTypeFileName)o).Pattern = @"invoice\.pdf|order\.pdf"));
+        var (order, backup) = ClassifyByFileName(@"invoice\.pdf|order\.pdf", "order.pdf", "invoice.pdf.bak");
 
-        new Classifier(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(Batch(order, backup), settings, null);
-
-        Assert.Equal("Purchase", Assert.Single(order.DocumentTypes).Name);
+        Assert.Equal("Invoice", Assert.Single(order.DocumentTypes).Name);
         Assert.Equal(DocumentType.UnclassifiedName, Assert.Single(backup.DocumentTypes).Name);
+    }
+
+    /// <summary>Classifies two documents, named as given, by a file name rule of the type Invoice.</summary>
+    private static (WorkflowDocument First, WorkflowDocument Second) ClassifyByFileName(string pattern, string firstName, string secondName)
+    {
+        var folder = TestPdf.NewFolder();
+        var first = new WorkflowDocument(firstName, TestPdf.Write(Path.Combine(folder, "a.pdf"), "page"));
+        var second = new WorkflowDocument(secondName, TestPdf.Write(Path.Combine(folder, "b.pdf"), "page"));
+        var invoiceType = new DocumentType("Invoice");
+        var settings = new ClassificationSettings { Id = Guid.NewGuid(), Name = "ByName", DocumentTypes = { invoiceType } };
+        settings.Patterns.Add(Rule(ClassificationTypes.OriginalFileName, invoiceType, o => ((ClassificationTypeFileName)o).Pattern = pattern));
+
+        new Classifier(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(Batch(first, second), settings, null);
+        return (first, second);
     }
 
     [Fact]

@@ -153,20 +153,7 @@ public class DesignerJobsTests : IDisposable
     [Fact]
     public void ARestoredProjectVersionGivesBackTheSavedProjectFile()
     {
-        var folder = Path.Combine(TestPdf.NewFolder(), "Invoices");
-        Directory.CreateDirectory(Path.Combine(folder, "Scripting"));
-        var configFile = Path.Combine(folder, "Invoices.ocf");
-        File.WriteAllText(configFile, "<Configuration><Version>1</Version></Configuration>");
-        var service = new ProjectVersioningService();
-        service.SaveVersion(new ProjectVersionRequest
-        {
-            ProjectFolder = folder,
-            ConfigFile = configFile,
-            ConfigId = Guid.NewGuid().ToString(),
-            BuildStatus = "Succeeded",
-            ApplicationVersion = "6.0.0",
-            UserName = "designer",
-        });
+        var (folder, configFile, service) = ProjectWithASavedVersion(null);
         File.WriteAllText(configFile, "<Configuration><Version>2</Version></Configuration>");
 
         var version = Assert.Single(service.LoadIndex(folder).Versions);
@@ -184,10 +171,27 @@ public class DesignerJobsTests : IDisposable
     [Fact]
     public void ARestoredProjectVersionOfAnOlderReleaseGivesBackItsScripts()
     {
+        var (folder, _, service) = ProjectWithASavedVersion("public class Invoice { }");
+        var script = Path.Combine(folder, "Scripting", "Invoice.cs");
+        var indexFile = Path.Combine(folder, ProjectVersioningService.BackupFolderName, ProjectVersioningService.IndexFileName);
+        File.WriteAllText(indexFile, File.ReadAllText(indexFile).Replace("\"ScriptingSnapshotRelativePath\"", "\"OlderReleaseField\""));
+        File.WriteAllText(script, "public class Invoice { public int Changed; }");
+
+        var restored = service.RestoreVersion(folder, Assert.Single(service.LoadIndex(folder).Versions).VersionId);
+
+        Assert.True(restored.ScriptingRestored);
+        Assert.Equal("public class Invoice { }", File.ReadAllText(script));
+    }
+
+    /// <summary>A project folder whose project file (and script Invoice.cs, where given) is saved once as a version.</summary>
+    private static (string Folder, string ConfigFile, ProjectVersioningService Service) ProjectWithASavedVersion(string? script)
+    {
         var folder = Path.Combine(TestPdf.NewFolder(), "Invoices");
         Directory.CreateDirectory(Path.Combine(folder, "Scripting"));
-        var script = Path.Combine(folder, "Scripting", "Invoice.cs");
-        File.WriteAllText(script, "public class Invoice { }");
+        if (script != null)
+        {
+            File.WriteAllText(Path.Combine(folder, "Scripting", "Invoice.cs"), script);
+        }
         var configFile = Path.Combine(folder, "Invoices.ocf");
         File.WriteAllText(configFile, "<Configuration><Version>1</Version></Configuration>");
         var service = new ProjectVersioningService();
@@ -200,14 +204,7 @@ public class DesignerJobsTests : IDisposable
             ApplicationVersion = "6.0.0",
             UserName = "designer",
         });
-        var indexFile = Path.Combine(folder, ProjectVersioningService.BackupFolderName, ProjectVersioningService.IndexFileName);
-        File.WriteAllText(indexFile, File.ReadAllText(indexFile).Replace("\"ScriptingSnapshotRelativePath\"", "\"OlderReleaseField\""));
-        File.WriteAllText(script, "public class Invoice { public int Changed; }");
-
-        var restored = service.RestoreVersion(folder, Assert.Single(service.LoadIndex(folder).Versions).VersionId);
-
-        Assert.True(restored.ScriptingRestored);
-        Assert.Equal("public class Invoice { }", File.ReadAllText(script));
+        return (folder, configFile, service);
     }
 
     /// <summary>

@@ -75,18 +75,23 @@ public class PendingStepTests
         }
     }
 
-    [Fact]
-    public void ZoneSelectionLeavesTheBatchPendingWithPageImagesAndTheProcessFile()
+    /// <summary>Runs the zone selection step in the service on settings whose text settings are empty strings, as the project file loads them.</summary>
+    private static void RunZoneSelection(BaseDocumentProcess batch, Action<ZoneSelectionSettings> configure)
     {
-        var (batch, document) = Batch();
-        // Text settings are empty strings, as the project file loads them.
         var settings = new ZoneSelectionSettings
         {
             Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = LoadScriptAssembly(), ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
             ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
         };
-
+        configure(settings);
         RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+    }
+
+    [Fact]
+    public void ZoneSelectionLeavesTheBatchPendingWithPageImagesAndTheProcessFile()
+    {
+        var (batch, document) = Batch();
+        RunZoneSelection(batch, settings => { });
 
         IDocumentProcess process = batch;
         Assert.Equal(ActivityStates.Completed, process.Process.ActivityState);
@@ -104,13 +109,8 @@ public class PendingStepTests
     {
         var (batch, document) = Batch();
         document.ExtractionResults = null;
-        var settings = new ZoneSelectionSettings
-        {
-            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = LoadScriptAssembly(), ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
-            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
-        };
 
-        RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        RunZoneSelection(batch, settings => { });
 
         IDocumentProcess process = batch;
         Assert.Equal(ActivityStates.Completed, process.Process.ActivityState);
@@ -129,14 +129,8 @@ public class PendingStepTests
         // A document that was in zone selection before carries its pages and the allow list's stamp of then.
         document.DossierWhiteListAllLastUpdate = new DateTime(2021, 1, 1);
         document.Media[0].ValidationPages.AddRange(new[] { new ValidationPage(document.Media[0].FileName, 0), new ValidationPage(document.Media[0].FileName, 1) });
-        var settings = new ZoneSelectionSettings
-        {
-            Id = Guid.NewGuid(), Name = "Anonymize", ProjectId = LoadScriptAssembly(), ConfirmType = ValidationConfirmTypes.ZoneSelectionDocument,
-            ProfileTag = "", ProfileTagExtra = "", BlacklistGeneralFolder = "", LowConfGeneralFolder = "",
-            BwListsPath = lists, ZoneSelectionContainerFieldName = "Name",
-        };
 
-        RunIn(ExecutingAssembly.Service, () => new ZoneSelector(new Progress<ProgressMessage>(), 7, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+        RunZoneSelection(batch, settings => { settings.BwListsPath = lists; settings.ZoneSelectionContainerFieldName = "Name"; });
 
         Assert.Contains(document.ExtractionResults.Results[0].Alternatives, a => a.Line?.PageIndex == 1);
     }

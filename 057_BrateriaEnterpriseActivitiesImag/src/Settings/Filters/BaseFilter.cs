@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Interfaces;
@@ -38,6 +39,17 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
 
             return this;
         }
+
+        /// <summary>
+        /// Reads a whole-number setting the subclasses store as an attribute of their element; an
+        /// absent or unreadable attribute keeps the fallback.
+        /// </summary>
+        protected static int ReadInt(XmlNode node, string name, int fallback)
+        {
+            int result;
+            return int.TryParse(node?.Attributes?[name]?.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : fallback;
+        }
+
         public virtual List<ValidateResult> Validate(List<Guid> parentIds)
         {
 

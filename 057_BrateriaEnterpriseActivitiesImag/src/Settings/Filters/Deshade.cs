@@ -70,12 +70,6 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
                 Unit = unit;
             return this;
         }
-
-        private static int ReadInt(XmlNode node, string name, int fallback)
-        {
-            int parsed;
-            return int.TryParse(node?.Attributes?[name]?.Value, out parsed) ? parsed : fallback;
-        }
         public override List<ValidateResult> Validate(List<Guid> parentIds)
         {
 

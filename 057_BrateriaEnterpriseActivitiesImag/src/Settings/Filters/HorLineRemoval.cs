@@ -68,11 +68,5 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
                 Unit = unit;
             return this;
         }
-
-        private static int ReadInt(XmlNode node, string name, int fallback)
-        {
-            int result;
-            return int.TryParse(node?.Attributes?[name]?.Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result) ? result : fallback;
-        }
     }
 }

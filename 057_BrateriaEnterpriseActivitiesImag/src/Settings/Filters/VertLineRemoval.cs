@@ -69,10 +69,5 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
             }
             return this;
         }
-
-        private static int ReadInt(XmlElement el, string name, int fallback)
-        {
-            return el.HasAttribute(name) ? XmlConvert.ToInt32(el.GetAttribute(name)) : fallback;
-        }
     }
 }
