@@ -11,6 +11,11 @@ using Xunit;
 
 namespace Brateria.Enterprise.Tests;
 
+/// <summary>
+/// The locators are run from LocatorsCollection, whose database locators lose their results when the validation, zone selection
+/// or document review step leaves a batch for the portal; so these tests share a collection with those steps' tests.
+/// </summary>
+[Collection("environment")]
 public class ExtractionTests
 {
     private static readonly Dictionary<Guid, BaseDataset> Databases = new();
