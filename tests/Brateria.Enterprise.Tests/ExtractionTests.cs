@@ -48,6 +48,15 @@ public class ExtractionTests
     private static WorkflowDocument Letter(string folder, string text) =>
         new("letter.pdf", TestPdf.Write(Path.Combine(folder, Guid.NewGuid() + ".pdf"), text));
 
+    /// <summary>A batch of the one document, whose document types are the ones the batch may assign.</summary>
+    private static BaseDocumentProcess BatchOf(WorkflowDocument document)
+    {
+        var batch = new BaseDocumentProcess { Attachments = { document } };
+        batch.AssignableDocumentTypes = document.DocumentTypes;
+        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+        return batch;
+    }
+
     [Fact]
     public void ADatabaseLocatorFindsOnlyTheRecordWhoseSearchColumnIsInTheText()
     {
@@ -100,11 +109,8 @@ public class ExtractionTests
         settings.ExtractionFields.Add(new ExtractionField { Name = "Customer", SearchType = SearchTypes.SearchDatabase, LocatorId = customer.Id, LocatorFieldId = customer.Fields[1].Id, MaxAlternatives = 1 });
         settings.ExtractionFields.Add(new ExtractionField { Name = "City", SearchType = SearchTypes.SearchDatabase, LocatorId = customer.Id, LocatorFieldId = customer.Fields[2].Id, MaxAlternatives = 1 });
         var document = Letter(folder, "Factuur 2024-0042 klantnummer K-1002");
-        var batch = new BaseDocumentProcess { Attachments = { document } };
-        batch.AssignableDocumentTypes = document.DocumentTypes;
-        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
 
-        new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true }.Execute(batch, settings, null);
+        new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true }.Execute(BatchOf(document), settings, null);
 
         Assert.Equal(new[] { "2024-0042", "Jansen en Zn", "Delft" }, document.ExtractionResults.Results.Select(r => r.Value));
     }
@@ -209,9 +215,8 @@ public class ExtractionTests
         var settings = new ExtractionSettings { Name = "Invoice" };
         settings.ExtractionFields.Add(field);
         var document = Letter(folder, "Factuur zonder klantnummer");
-        var batch = new BaseDocumentProcess { Attachments = { document }, StoredSelectedWorkflow = new Workflow() };
-        batch.AssignableDocumentTypes = document.DocumentTypes;
-        batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
+        var batch = BatchOf(document);
+        batch.StoredSelectedWorkflow = new Workflow();
         var extractor = new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true };
 
         extractor.Execute(batch, settings, null);
@@ -252,20 +257,12 @@ public class ExtractionTests
         settings.ExtractionFields.Add(new ExtractionField { Name = "BatchNumber", FieldType = FieldTypes.Batch, SearchType = SearchTypes.Format, LocatorId = batchNumber.Id, MaxAlternatives = 1, IsRequired = true });
         settings.ExtractionFields.Add(new ExtractionField { Name = "Source", FieldType = FieldTypes.Batch, SearchType = SearchTypes.SearchFixedValue, FixedValue = "Post" });
         var extractor = new Extractor(new Progress<ProgressMessage>(), 1, CancellationToken.None) { IgnoreScripts = true };
-        BaseDocumentProcess Batch(string text)
-        {
-            var document = Letter(folder, text);
-            var batch = new BaseDocumentProcess { Attachments = { document } };
-            batch.AssignableDocumentTypes = document.DocumentTypes;
-            batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
-            return batch;
-        }
 
-        var found = Batch("Batch 2024-0042");
+        var found = BatchOf(Letter(folder, "Batch 2024-0042"));
         extractor.Execute(found, settings, null);
         Assert.Equal(new[] { "Post", "2024-0042" }, found.ExtractionResults.Results.Select(r => r.Value));
 
-        Assert.Contains("'BatchNumber' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(Batch("Batch zonder nummer"), settings, null)).Message);
+        Assert.Contains("'BatchNumber' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(BatchOf(Letter(folder, "Batch zonder nummer")), settings, null)).Message);
     }
 
     [Fact]
