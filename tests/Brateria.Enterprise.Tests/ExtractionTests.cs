@@ -206,6 +206,20 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ATextZoneSavedWithoutRecognitionSetsLoadsWithThePresetOcrAndIcrProfiles()
+    {
+        var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };
+        var field = new ZoneLocatorTextField { Name = "<ZoneText 1>" };
+        locator.Fields.Add(field);
+        var xml = locator.SaveToXml(new System.Xml.XmlDocument());
+        xml.SelectSingleNode("//RecognitionProfiles").RemoveAll();
+
+        var loaded = (ZoneLocatorTextField)((ZoneLocator)new ZoneLocator().LoadFromXml(xml, false)).Fields[0];
+
+        Assert.Equal((field.OcrZoneSettingsId, field.IcrSettingsId), (loaded.OcrZoneSettingsId, loaded.IcrSettingsId));
+    }
+
+    [Fact]
     public void AFieldNoLocatorFillsTakesItsDefaultUnlessItIsRequired()
     {
         var folder = TestPdf.NewFolder();

@@ -23,7 +23,7 @@ public class ZoneLocatorTextField : ZoneLocatorItem, IZoneLocatorTextField
         Results = new List<List<IAlternative>>();
         OffsetsX = new List<int>();
         OffsetsY = new List<int>();
-        // Preset profile ids that stay in use until LoadFromXml replaces the list.
+        // Preset profile ids that stay in use where LoadFromXml finds no set for their position.
         RecognitionProfiles =
         [
             new RecognitionProfileSet
@@ -53,7 +53,6 @@ public class ZoneLocatorTextField : ZoneLocatorItem, IZoneLocatorTextField
     /// </value>
     public Guid OcrZoneSettingsId
     {
-        // Throws ArgumentOutOfRangeException when RecognitionProfiles is empty.
         get => RecognitionProfiles[0].SettingsId;
         set => RecognitionProfiles[0].SettingsId = value;
     }
@@ -106,14 +105,16 @@ public class ZoneLocatorTextField : ZoneLocatorItem, IZoneLocatorTextField
         CellCount = SettingsLoader.LoadInteger(xnMain, "CellCount", optional);
 
         var recognitionSetNodes = xnMain.SelectNodes("RecognitionProfiles/RecognitionProfileSet");
-        // The constructor's default sets are dropped. If the XML holds no sets, the list stays
-        // empty and the index-based properties throw.
-        RecognitionProfiles.Clear();
+        // Sets from the XML replace the current ones by position; positions the XML does not
+        // cover keep their current sets, so the index-based properties stay usable.
+        var loadedProfiles = new List<RecognitionProfileSet>();
         foreach (XmlNode node in recognitionSetNodes)
         {
             var recognitionSet = new RecognitionProfileSet();
-            RecognitionProfiles.Add(recognitionSet.LoadFromXml(node, optional));
+            loadedProfiles.Add(recognitionSet.LoadFromXml(node, optional));
         }
+        loadedProfiles.AddRange(RecognitionProfiles.Skip(loadedProfiles.Count));
+        RecognitionProfiles = loadedProfiles;
 
         return this;
     }
