@@ -156,7 +156,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns
             {
                 throw new Exception("NOT condition can only contain 1 child");
             }
-            if (logic == MatchLogic.And)
+            if (logic == MatchLogic.Match)
             {
                 if (Patterns.Any(p => p.MatchLogic == MatchLogic.Match))
                 {
