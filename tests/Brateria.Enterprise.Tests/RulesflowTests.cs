@@ -1,5 +1,6 @@
 using Brateria.Enterprise.Activities.Extraction.Settings;
 using Brateria.Enterprise.Activities.Extraction.Settings.Patterns;
+using Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTypes;
 using Brateria.Enterprise.Activities.Redaction.Settings;
 using Brateria.Enterprise.Activities.Routing.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings;
@@ -140,6 +141,23 @@ public class RulesflowTests : IDisposable
 
         Assert.Equal(expected, container.ActivityType);
         Assert.Equal(expected == ActivityTypes.Workflow, Assert.Single(rules).IsMatched);
+    }
+
+    [Fact]
+    public void ARuleWhoseLocatorIsNoLongerInTheProjectSendsTheFileToTheIgnoreNode()
+    {
+        NewProject();
+        var (account, _, condition) = InvoiceRules("^invoice");
+        var pattern = ((RuleSettings)condition.ActivitySettings).Pattern.Patterns[0];
+        pattern.PatternTypeString = nameof(RulePatternTypes.Locator);
+        ((PatternTypeLocator)pattern.PatternTypeObject).LocatorId = Guid.NewGuid();
+        var info = new ImportInfo { ObjectType = ImportObjectTypes.File, FileName = "invoice-0001.pdf" };
+        info.Children.Add(new WorkflowDocument { OriginalFileName = "invoice-0001.pdf" });
+
+        var (rules, container) = new BaseDocumentProcess().GetDocProcessExecutionBlock(info, account, new Progress<ProgressMessage>(), CancellationToken.None, false, true, null);
+
+        Assert.Equal(ActivityTypes.Ignore, container.ActivityType);
+        Assert.False(Assert.Single(rules).IsMatched);
     }
 
     /// <summary>

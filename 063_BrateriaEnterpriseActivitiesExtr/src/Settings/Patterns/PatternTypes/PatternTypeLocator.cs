@@ -133,6 +133,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
             CancellationToken ct, bool ignorePageRestrictions, IDocumentProcess docProcess, bool isStopOnFirst)
         {
             List<IAlternative> alternatives = null;
+            if (Locator == null)
+            {
+                return alternatives;
+            }
 
             switch (TargetType)
             {
