@@ -38,6 +38,17 @@ public class ConversionTests
         return (batch, document);
     }
 
+    /// <summary>A blank 100 by 100 scan, scan.png in a new folder.</summary>
+    private static string ScanPng()
+    {
+        var png = Path.Combine(TestPdf.NewFolder(), "scan.png");
+        using (var image = new MagickImage(MagickColors.White, 100, 100))
+        {
+            image.Write(png);
+        }
+        return png;
+    }
+
     [Fact]
     public void AWordDocumentBecomesAPdfWithItsText()
     {
@@ -78,11 +89,7 @@ public class ConversionTests
     [Fact]
     public void AnAbbyyPdfExportStopsWithTheEngineErrorWhereNoEngineIsInstalled()
     {
-        var png = Path.Combine(TestPdf.NewFolder(), "scan.png");
-        using (var image = new MagickImage(MagickColors.White, 100, 100))
-        {
-            image.Write(png);
-        }
+        var png = ScanPng();
         var (batch, _) = Batch(png);
 
         var error = Assert.Throws<AsposeConversionException>(() => new FileConverter(new Progress<ProgressMessage>(), 1, CancellationToken.None)
@@ -94,11 +101,7 @@ public class ConversionTests
     [Fact]
     public void AFileWhoseFormatIsNotSelectedStaysAsItIs()
     {
-        var png = Path.Combine(TestPdf.NewFolder(), "scan.png");
-        using (var image = new MagickImage(MagickColors.White, 100, 100))
-        {
-            image.Write(png);
-        }
+        var png = ScanPng();
         var (batch, document) = Batch(png);
 
         new FileConverter(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, ToPdf(PdfExportTypes.Aspose, SupportedFileFormats.DOCX), null);
@@ -109,11 +112,7 @@ public class ConversionTests
     [Fact]
     public void AnImageKeptInItsOwnFormatStaysInPlace()
     {
-        var png = Path.Combine(TestPdf.NewFolder(), "scan.png");
-        using (var image = new MagickImage(MagickColors.White, 100, 100))
-        {
-            image.Write(png);
-        }
+        var png = ScanPng();
         var (batch, document) = Batch(png);
         var settings = new ConvertSettings { Id = Guid.NewGuid(), Name = "Keep", SelectedFileFormats = [SupportedFileFormats.PNG] };
         settings.GeneralSettings.ConversionFormat = ConversionFormats.None;

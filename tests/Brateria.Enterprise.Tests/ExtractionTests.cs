@@ -45,6 +45,16 @@ public class ExtractionTests
         return locator;
     }
 
+    /// <summary>A format locator of one pattern on the existing text layer, added to LocatorsCollection.</summary>
+    private static FormatLocator TextLocator(string name, string pattern)
+    {
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = name, LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        locator.Patterns[0].SearchPattern = pattern;
+        locator.Patterns[0].IgnoreSpaces = false;
+        lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(locator);
+        return locator;
+    }
+
     private static WorkflowDocument Letter(string folder, string text) =>
         new("letter.pdf", TestPdf.Write(Path.Combine(folder, Guid.NewGuid() + ".pdf"), text));
 
@@ -98,11 +108,8 @@ public class ExtractionTests
     public void ExtractionFillsTheFieldsOfAWorkflowDocumentFromAFormatAndADatabaseLocator()
     {
         var folder = TestPdf.NewFolder();
-        var invoiceNumber = new FormatLocator { Id = Guid.NewGuid(), Name = "Invoice number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
-        invoiceNumber.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
-        invoiceNumber.Patterns[0].IgnoreSpaces = false;
+        var invoiceNumber = TextLocator("Invoice number", @"\d{4}-\d{4}");
         var customer = CustomerLocator(folder);
-        lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(invoiceNumber);
         lock (LocatorsCollection.DatabaseLocators) LocatorsCollection.DatabaseLocators.Add(customer);
         var settings = new ExtractionSettings { Name = "Invoice" };
         settings.ExtractionFields.Add(new ExtractionField { Name = "InvoiceNumber", SearchType = SearchTypes.Format, LocatorId = invoiceNumber.Id, MaxAlternatives = 1 });
@@ -168,16 +175,8 @@ public class ExtractionTests
     public void ATableFieldTakingItsSecondHitGivesAnEmptyCellForARowWithOneHit()
     {
         var folder = TestPdf.NewFolder();
-        FormatLocator Find(string name, string pattern)
-        {
-            var found = new FormatLocator { Id = Guid.NewGuid(), Name = name, LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
-            found.Patterns[0].SearchPattern = pattern;
-            found.Patterns[0].IgnoreSpaces = false;
-            lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(found);
-            return found;
-        }
-        var table = new TableLocator { Id = Guid.NewGuid(), Name = "Lines", LocatorTableStart = Find("Start", "Omschrijving"), LocatorTableEnd = Find("End", "Totaal"), LocatorLineItemStart = Find("Line", "Artikel") };
-        var amounts = new TableLocatorField { Name = "Amounts", Locator = Find("Amount", @"\d+,\d\d"), MaxAlternatives = 2, AlternativeIndex = 2 };
+        var table = new TableLocator { Id = Guid.NewGuid(), Name = "Lines", LocatorTableStart = TextLocator("Start", "Omschrijving"), LocatorTableEnd = TextLocator("End", "Totaal"), LocatorLineItemStart = TextLocator("Line", "Artikel") };
+        var amounts = new TableLocatorField { Name = "Amounts", Locator = TextLocator("Amount", @"\d+,\d\d"), MaxAlternatives = 2, AlternativeIndex = 2 };
         table.TableLocatorFields.Add(amounts);
         // One page with a line each, 30 points apart.
         var file = TestPdf.Write(Path.Combine(folder, "invoice.pdf"), string.Join(") Tj 0 -30 Td (", "Omschrijving", "Artikel 10,00 12,10", "Artikel 5,00", "Totaal"));
@@ -263,10 +262,7 @@ public class ExtractionTests
     public void ARequiredBatchFieldIsCheckedOnItsOwnValue()
     {
         var folder = TestPdf.NewFolder();
-        var batchNumber = new FormatLocator { Id = Guid.NewGuid(), Name = "Batch number", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
-        batchNumber.Patterns[0].SearchPattern = @"\d{4}-\d{4}";
-        batchNumber.Patterns[0].IgnoreSpaces = false;
-        lock (LocatorsCollection.FormatLocators) LocatorsCollection.FormatLocators.Add(batchNumber);
+        var batchNumber = TextLocator("Batch number", @"\d{4}-\d{4}");
         var settings = new ExtractionSettings { Name = "Invoice" };
         settings.ExtractionFields.Add(new ExtractionField { Name = "BatchNumber", FieldType = FieldTypes.Batch, SearchType = SearchTypes.Format, LocatorId = batchNumber.Id, MaxAlternatives = 1, IsRequired = true });
         settings.ExtractionFields.Add(new ExtractionField { Name = "Source", FieldType = FieldTypes.Batch, SearchType = SearchTypes.SearchFixedValue, FixedValue = "Post" });
