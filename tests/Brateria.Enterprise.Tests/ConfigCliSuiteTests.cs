@@ -11,7 +11,7 @@ public class ConfigCliSuiteTests
 {
     // The ConfigCli as built beside the tests (the test project references it without its assembly).
     private static readonly string CliFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "056_BrateriaEnterpriseConfigCli", "bin", "Debug", "net10.0"));
+        "Brateria.Enterprise.ConfigCli", "bin", "Debug", "net10.0"));
 
     /// <summary>Runs one command of the built ConfigCli and reads the JSON document it prints.</summary>
     private static (int ExitCode, JsonElement Json) Cli(params string[] args)

@@ -9,7 +9,7 @@ public class ConfigCliTests
 {
     // The ConfigCli as built beside the tests (the solution build makes it).
     private static readonly string CliDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "056_BrateriaEnterpriseConfigCli", "bin", "Debug", "net10.0", "Brateria.Enterprise.ConfigCli.dll"));
+        "Brateria.Enterprise.ConfigCli", "bin", "Debug", "net10.0", "Brateria.Enterprise.ConfigCli.dll"));
 
     private static (int ExitCode, JsonElement Json, string Error) Cli(string folder, params string[] args)
     {

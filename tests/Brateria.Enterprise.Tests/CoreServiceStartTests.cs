@@ -13,7 +13,7 @@ public class CoreServiceStartTests
 
     // The Core service as built beside the tests (the solution build makes it).
     private static readonly string ServiceFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "058_Service", "bin", "Debug", "net10.0"));
+        "Brateria.Enterprise.Core.Service", "bin", "Debug", "net10.0"));
 
     [Fact]
     public void TheServiceLoadsTheProjectActivatedForThisMachineAndStopsAtTheLicence()

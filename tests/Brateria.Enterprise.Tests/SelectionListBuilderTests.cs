@@ -14,7 +14,7 @@ public class SelectionListBuilderTests
     static SelectionListBuilderTests() => FormatLocator.GetExtractionOcrSettings += _ => new OcrSettings();
 
     private static readonly string WorkerScript = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "055_BrateriaEnterpriseSelectionListB", "python", "worker.py"));
+        "Brateria.Enterprise.SelectionListBuilder", "python", "worker.py"));
 
     private const string Catalog = """
         { "catalogId": "processen", "catalogVersion": "1", "processes": [

@@ -9,7 +9,7 @@ public class ValidationPreviewTests
 {
     // The validation preview program as built beside the tests (the solution build makes it).
     private static readonly string ProgramFolder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "018_BrateriaEnterpriseValidationPrev", "bin", "Debug", "net10.0"));
+        "Brateria.Enterprise.ValidationPreview", "bin", "Debug", "net10.0"));
 
     // The page reads <folder>/temp/validationpreview.json only in its first after-render, i.e. over the live Blazor circuit,
     // so the prerendered page the GET returns is the same for every project folder; what HTTP shows is that the Designer's
