@@ -2,7 +2,7 @@ namespace __Blazor.Brateria.Enterprise.Portal.Pages.AdminGroups
 {
     /// <summary>
     /// The helpers the Razor compiler writes for the generic components of this page (as
-    /// AdminRoles.2.razor.cs holds its own): they take the item or value type from the arguments.
+    /// AdminRoles.cs holds its own): they take the item or value type from the arguments.
     /// </summary>
     internal static class TypeInference
     {
