@@ -203,13 +203,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 // Only the first medium is used, whatever allMedia says. A result with a real
                 // profile id is preferred over one with an empty id.
                 var firstMedium = doc.Media[0];
-                var firstOcruvt = firstMedium.OcrResults
+                var firstOcrResult = firstMedium.OcrResults
                     .FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty)
                     ?? firstMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
 
-                if (firstOcruvt != null)
+                if (firstOcrResult != null)
                 {
-                    results.Add(new OcrResultContext { MediaIndex = 0, Medium = firstMedium, OcrResult = firstOcruvt });
+                    results.Add(new OcrResultContext { MediaIndex = 0, Medium = firstMedium, OcrResult = firstOcrResult });
                     return results;
                 }
             }
@@ -359,17 +359,17 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             {
                 var medium = doc.Media[mediaIndex];
                 // Falls back to any result type stored under this profile id.
-                var ocruvt = medium.OcrResults
+                var ocrResult = medium.OcrResults
                     .FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
                     ?? medium.OcrResults.FirstOrDefault(p => p.ProfileId == ocrSettingsId);
 
-                if (ocruvt != null)
+                if (ocrResult != null)
                 {
                     results.Add(new OcrResultContext
                     {
                         MediaIndex = mediaIndex,
                         Medium = medium,
-                        OcrResult = ocruvt
+                        OcrResult = ocrResult
                     });
                 }
             }
@@ -399,12 +399,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             var medium = doc.Media[0];
             // A result with no profile id is accepted as a fallback. EnsureExistingTextProfile
             // then stamps it in place with this profile's id, so later lookups find it by id.
-            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
+            var ocrResult = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
                 ?? medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == Guid.Empty);
 
-            if (ocruvt != null)
+            if (ocrResult != null)
             {
-                var existingResult = EnsureExistingTextProfile(ocruvt, existingTextSettings, doc.StoredFullName);
+                var existingResult = EnsureExistingTextProfile(ocrResult, existingTextSettings, doc.StoredFullName);
                 // A stored result without text returns null rather than being re-extracted.
                 if (!ContainsText(existingResult))
                     return null;
@@ -412,11 +412,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                 return existingResult;
             }
 
-            ocruvt = HandleUseExistingText(doc, medium, existingTextSettings);
-            if (ContainsText(ocruvt))
+            ocrResult = HandleUseExistingText(doc, medium, existingTextSettings);
+            if (ContainsText(ocrResult))
             {
-                AddResult(medium, ocruvt);
-                return ocruvt;
+                AddResult(medium, ocrResult);
+                return ocrResult;
             }
 
             return null;
@@ -514,15 +514,15 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             OcrSettings ocrSettings,
             IDocumentProcess docProcess)
         {
-            var ocruvt = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
+            var ocrResult = medium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId == ocrSettingsId)
                 ?? medium.OcrResults.FirstOrDefault(p => p.ProfileId == ocrSettingsId);
 
             // A stored result is reused only if some page has text; one without text is
             // regenerated.
-            if (ContainsText(ocruvt))
-                return ocruvt;
+            if (ContainsText(ocrResult))
+                return ocrResult;
 
-            if (ocruvt != null)
+            if (ocrResult != null)
             {
                 _progress?.Report(new ProgressMessage(
                     $"Existing OCR result for '{Path.GetFileName(doc.StoredFullName)}' with profile '{ocrSettings.Name}' contains no text. Regenerating with Advanced OCR.",
