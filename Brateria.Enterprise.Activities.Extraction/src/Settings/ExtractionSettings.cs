@@ -101,12 +101,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       XmlElement element = xml.CreateElement(this.GetType().FullName);
       element = this.SaveBaseToXml(xml, element);
-      XmlElement xmlElement1 = xml.CreateElement("ParentProfileId");
-      xmlElement1.InnerText = this.ParentProfileId.ToString();
-      element.AppendChild((XmlNode) xmlElement1);
-      XmlElement xmlElement2 = xml.CreateElement("IsRetainExecutedLocators");
-      xmlElement2.InnerText = this.IsRetainExecutedLocators.ToString();
-      element.AppendChild((XmlNode) xmlElement2);
+      XmlElement parentProfileIdElement = xml.CreateElement("ParentProfileId");
+      parentProfileIdElement.InnerText = this.ParentProfileId.ToString();
+      element.AppendChild((XmlNode) parentProfileIdElement);
+      XmlElement retainExecutedLocatorsElement = xml.CreateElement("IsRetainExecutedLocators");
+      retainExecutedLocatorsElement.InnerText = this.IsRetainExecutedLocators.ToString();
+      element.AppendChild((XmlNode) retainExecutedLocatorsElement);
       XmlNode child = (XmlNode) xml.CreateElement("Fields");
       element.AppendChild(child);
       foreach (IExtractionField extractionField in this.ExtractionFields)
@@ -122,10 +122,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       XmlNodeList xmlNodeList = xnMain.SelectNodes("Fields/Field");
       // Cleared first so that a reload replaces the fields rather than appending to them.
       this.ExtractionFields.Clear();
-      foreach (XmlNode xnMain1 in xmlNodeList)
+      foreach (XmlNode xnField in xmlNodeList)
       {
-        ExtractionField extractionField1 = new ExtractionField();
-        this.ExtractionFields.Add((IExtractionField) extractionField1.LoadFromXml(xnMain1, optional));
+        ExtractionField extractionField = new ExtractionField();
+        this.ExtractionFields.Add((IExtractionField) extractionField.LoadFromXml(xnField, optional));
       }
       return (ISettingsObject) this;
     }
@@ -147,7 +147,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public List<IExtractionField> LoadAllExtractionFields()
     {
-      List<IExtractionField> list1 = new List<IExtractionField>();
+      List<IExtractionField> allFields = new List<IExtractionField>();
       // Walks from the nearest parent outward, reading each profile's fields last-to-first, and
       // the first case-insensitive name found wins. This lets a nearer parent override a farther
       // ancestor, and a later duplicate within one profile wins. For example, parent [X, Y] and
@@ -156,34 +156,34 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         for (int index = extractionSettings.ExtractionFields.Count - 1; index >= 0; --index)
         {
-          if (!list1.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase))))
-            list1.Add(extractionSettings.ExtractionFields[index]);
+          if (!allFields.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase))))
+            allFields.Add(extractionSettings.ExtractionFields[index]);
         }
       }
       // Side effect: a local field that CompareField matches with the inherited field of the same
       // name is removed from ExtractionFields itself, not just from the result.
-      List<IExtractionField> list2 = new List<IExtractionField>();
+      List<IExtractionField> unchangedLocalFields = new List<IExtractionField>();
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = list1.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
         if (f != null && f.CompareField(field))
-          list2.Add(field);
+          unchangedLocalFields.Add(field);
       }
-      list2.ForEach((Action<IExtractionField>) (p => this.ExtractionFields.Remove(p)));
+      unchangedLocalFields.ForEach((Action<IExtractionField>) (p => this.ExtractionFields.Remove(p)));
       // A remaining local field replaces the inherited field of the same name and moves to the
       // end. For example, inherited [A, B] with local B' gives [A, B'].
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = list1.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
         if (f != null)
         {
-          list1.Remove(f);
-          list1.Add(field);
+          allFields.Remove(f);
+          allFields.Add(field);
         }
         else
-          list1.Add(field);
+          allFields.Add(field);
       }
-      return list1;
+      return allFields;
     }
 
     public string StoredScript { get; set; }
