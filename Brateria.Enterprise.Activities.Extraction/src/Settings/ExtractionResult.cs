@@ -29,7 +29,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public bool IsConfidenceValid(int conf)
     {
-      return !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() || !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>((Func<IAlternative, bool>) (p => p.Confidence < conf));
+      return !this.Alternatives.Any<IAlternative>() || !this.Alternatives.Any<IAlternative>(p => p.Confidence < conf);
     }
 
     public List<IAlternative> Alternatives { get; set; }
@@ -41,19 +41,19 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       get
       {
-        return string.Join("|", ((IEnumerable<IAlternative>) this.Alternatives).Select<IAlternative, string>((Func<IAlternative, string>) (p => p.Value))).Trim();
+        return string.Join("|", this.Alternatives.Select<IAlternative, string>(p => p.Value)).Trim();
       }
       set
       {
         // Collapses the list to one alternative. The first one is reused so that its other state
         // is kept. On an empty list a new Alternative is created, and a null value is stored as
         // given.
-        IAlternative alternative = ((IEnumerable<IAlternative>) this.Alternatives).FirstOrDefault<IAlternative>();
+        IAlternative alternative = this.Alternatives.FirstOrDefault<IAlternative>();
         this.Alternatives.Clear();
         if (alternative != null)
           alternative.Value = value;
         else
-          alternative = (IAlternative) new Alternative()
+          alternative = new Alternative()
           {
             Value = value
           };
@@ -67,7 +67,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         // Two blank display values join to "|". Removing the separators then leaves a blank
         // string, so the value falls back to Value.
-        string str = string.Join("|", ((IEnumerable<IAlternative>) this.Alternatives).Select<IAlternative, string>((Func<IAlternative, string>) (p => p.DisplayValue)))?.Trim();
+        string str = string.Join("|", this.Alternatives.Select<IAlternative, string>(p => p.DisplayValue))?.Trim();
         if (string.IsNullOrWhiteSpace(str) || string.IsNullOrWhiteSpace(str.Replace("|", "")))
           return this.Value;
         return str;
@@ -82,7 +82,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
         // An ignored field always passes. Otherwise it passes only when every alternative is
         // IsValidationValid and its rule result is not explicitly false. A null rule result counts
         // as passing, and an empty list passes.
-        return this.IsValidationFieldIgnored || !((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>((Func<IAlternative, bool>) (p =>
+        return this.IsValidationFieldIgnored || !this.Alternatives.Any<IAlternative>(p =>
         {
           if (p.IsValidationValid)
           {
@@ -91,7 +91,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
             return validationRuleValid.GetValueOrDefault() == flag & validationRuleValid.HasValue;
           }
           return true;
-        }));
+        });
       }
     }
 
@@ -102,9 +102,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         // Only the first alternative is read. The setter writes to every alternative, so on an
         // empty list it has no effect and this stays false.
-        return !this.IsValidationFieldIgnored && ((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() && ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationModified;
+        return !this.IsValidationFieldIgnored && this.Alternatives.Any<IAlternative>() && this.Alternatives.First<IAlternative>().IsValidationModified;
       }
-      set => this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationModified = value));
+      set => this.Alternatives.ForEach(p => p.IsValidationModified = value);
     }
 
     [JsonIgnore]
@@ -112,9 +112,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       get
       {
-        return ((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() && ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationForced;
+        return this.Alternatives.Any<IAlternative>() && this.Alternatives.First<IAlternative>().IsValidationForced;
       }
-      set => this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationForced = value));
+      set => this.Alternatives.ForEach(p => p.IsValidationForced = value);
     }
 
     [JsonIgnore]
@@ -122,11 +122,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       get
       {
-        return ((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() && ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationAlwaysValid;
+        return this.Alternatives.Any<IAlternative>() && this.Alternatives.First<IAlternative>().IsValidationAlwaysValid;
       }
       set
       {
-        this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationAlwaysValid = value));
+        this.Alternatives.ForEach(p => p.IsValidationAlwaysValid = value);
       }
     }
 
@@ -141,11 +141,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         // An ignored field or an empty list counts as confirmed, unlike the getters that read
         // false on an empty list.
-        return this.IsValidationFieldIgnored || this.Alternatives.Count == 0 || ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationConfirmed;
+        return this.IsValidationFieldIgnored || this.Alternatives.Count == 0 || this.Alternatives.First<IAlternative>().IsValidationConfirmed;
       }
       set
       {
-        this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationConfirmed = value));
+        this.Alternatives.ForEach(p => p.IsValidationConfirmed = value);
       }
     }
 
@@ -154,11 +154,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       get
       {
-        return this.IsValidationFieldIgnored || this.Alternatives.Count == 0 || ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationConfirmedInitial;
+        return this.IsValidationFieldIgnored || this.Alternatives.Count == 0 || this.Alternatives.First<IAlternative>().IsValidationConfirmedInitial;
       }
       set
       {
-        this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationConfirmedInitial = value));
+        this.Alternatives.ForEach(p => p.IsValidationConfirmedInitial = value);
       }
     }
 
@@ -167,11 +167,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
     {
       get
       {
-        return ((IEnumerable<IAlternative>) this.Alternatives).Any<IAlternative>() && ((IEnumerable<IAlternative>) this.Alternatives).First<IAlternative>().IsValidationFieldRequired;
+        return this.Alternatives.Any<IAlternative>() && this.Alternatives.First<IAlternative>().IsValidationFieldRequired;
       }
       set
       {
-        this.Alternatives.ForEach((Action<IAlternative>) (p => p.IsValidationFieldRequired = value));
+        this.Alternatives.ForEach(p => p.IsValidationFieldRequired = value);
       }
     }
 
@@ -197,7 +197,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       get
       {
         // This uses " | " with spaces, unlike the bare "|" in Value and DisplayValue.
-        return string.Join(" | ", ((IEnumerable<IAlternative>) this.Alternatives).Select<IAlternative, string>((Func<IAlternative, string>) (p => p.ErrDescription)));
+        return string.Join(" | ", this.Alternatives.Select<IAlternative, string>(p => p.ErrDescription));
       }
     }
 

@@ -52,7 +52,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
           return this.StoredParentProfile;
         // GetExtractionSettings must have a subscriber whenever a parent id is set and nothing is
         // stored.
-        return this._parentProfileId.Equals(Guid.Empty) ? (IExtractionSettings) null : ExtractionSettings.GetExtractionSettings(this._parentProfileId);
+        return this._parentProfileId.Equals(Guid.Empty) ? null : ExtractionSettings.GetExtractionSettings(this._parentProfileId);
       }
       set
       {
@@ -95,7 +95,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public static event Action<SettingsProfile> ReplaceProfileGlobal;
 
-    public void ResetExtractionFieldsAll() => this._extractionFieldsAll = (List<IExtractionField>) null;
+    public void ResetExtractionFieldsAll() => this._extractionFieldsAll = null;
 
     public override XmlElement SaveToXml(XmlDocument xml)
     {
@@ -103,14 +103,14 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       element = this.SaveBaseToXml(xml, element);
       XmlElement parentProfileIdElement = xml.CreateElement("ParentProfileId");
       parentProfileIdElement.InnerText = this.ParentProfileId.ToString();
-      element.AppendChild((XmlNode) parentProfileIdElement);
+      element.AppendChild(parentProfileIdElement);
       XmlElement retainExecutedLocatorsElement = xml.CreateElement("IsRetainExecutedLocators");
       retainExecutedLocatorsElement.InnerText = this.IsRetainExecutedLocators.ToString();
-      element.AppendChild((XmlNode) retainExecutedLocatorsElement);
-      XmlNode child = (XmlNode) xml.CreateElement("Fields");
+      element.AppendChild(retainExecutedLocatorsElement);
+      XmlNode child = xml.CreateElement("Fields");
       element.AppendChild(child);
       foreach (IExtractionField extractionField in this.ExtractionFields)
-        child.AppendChild((XmlNode) extractionField.SaveToXml(xml));
+        child.AppendChild(extractionField.SaveToXml(xml));
       return element;
     }
 
@@ -125,9 +125,9 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       foreach (XmlNode xnField in xmlNodeList)
       {
         ExtractionField extractionField = new ExtractionField();
-        this.ExtractionFields.Add((IExtractionField) extractionField.LoadFromXml(xnField, optional));
+        this.ExtractionFields.Add(extractionField.LoadFromXml(xnField, optional));
       }
-      return (ISettingsObject) this;
+      return this;
     }
 
     public override List<ValidateResult> Validate()
@@ -141,7 +141,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
           validateResultList.Add(new ValidateResult(scriptClassValidationError));
       }
       foreach (IExtractionField extractionField in this.ExtractionFields)
-        validateResultList.AddRange((IEnumerable<ValidateResult>) extractionField.Validate((List<Guid>) null));
+        validateResultList.AddRange(extractionField.Validate(null));
       return validateResultList;
     }
 
@@ -156,7 +156,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         for (int index = extractionSettings.ExtractionFields.Count - 1; index >= 0; --index)
         {
-          if (!allFields.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase))))
+          if (!allFields.Any<IExtractionField>(p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase)))
             allFields.Add(extractionSettings.ExtractionFields[index]);
         }
       }
@@ -165,16 +165,16 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       List<IExtractionField> unchangedLocalFields = new List<IExtractionField>();
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = allFields.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
         if (f != null && f.CompareField(field))
           unchangedLocalFields.Add(field);
       }
-      unchangedLocalFields.ForEach((Action<IExtractionField>) (p => this.ExtractionFields.Remove(p)));
+      unchangedLocalFields.ForEach(p => this.ExtractionFields.Remove(p));
       // A remaining local field replaces the inherited field of the same name and moves to the
       // end. For example, inherited [A, B] with local B' gives [A, B'].
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = allFields.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
         if (f != null)
         {
           allFields.Remove(f);
@@ -230,19 +230,19 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public override void UnStoreItems()
     {
-      this.StoredScript = (string) null;
+      this.StoredScript = null;
       foreach (ExtractionField extractionField in this.ExtractionFields)
         extractionField.UnStoreItems();
       // The release goes down the stored parent chain before the snapshot is dropped.
       this.StoredParentProfile?.UnStoreItems();
-      this.StoredParentProfile = (IExtractionSettings) null;
+      this.StoredParentProfile = null;
     }
 
     public override IEnumerable<IItemsCopyPaste> GetChildComponents()
     {
       // A default parent profile is not offered as a child component.
       if (this.StoredParentProfile is SettingsProfile storedParentProfile && !storedParentProfile.IsDefault)
-        yield return (IItemsCopyPaste) storedParentProfile;
+        yield return storedParentProfile;
       foreach (ExtractionField field in this.ExtractionFields)
       {
         foreach (IItemsCopyPaste childComponent in field.GetChildComponents())
@@ -252,7 +252,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public override bool HasComponentId(Guid id)
     {
-      return this.ParentProfileId == id || this.ExtractionFields.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.LocatorId.Equals(id)));
+      return this.ParentProfileId == id || this.ExtractionFields.Any<IExtractionField>(p => p.LocatorId.Equals(id));
     }
 
     public override void ReplaceComponentId(Guid oldId, Guid newId)
