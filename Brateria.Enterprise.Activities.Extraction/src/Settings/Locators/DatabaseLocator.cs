@@ -681,7 +681,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 			foreach (XmlNode xnField in xnlFields)
 			{
 				DatabaseLocatorField f = new DatabaseLocatorField();
-				Fields.Add((IDatabaseLocatorField)f.LoadFromXml(xnField, optional));
+				Fields.Add(f.LoadFromXml(xnField, optional));
 			}
 
 			//groups

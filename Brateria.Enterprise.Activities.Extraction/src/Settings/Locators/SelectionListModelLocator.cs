@@ -499,7 +499,7 @@ public sealed class SelectionListModelLocator : FormatLocator, IClassificationLo
     {
         // With no script linked, the result is an empty collection.
         if (CandidateTypesScriptLocatorId == Guid.Empty) return [];
-        var script = ResolveCandidateScript(documentProcess) as ScriptLocator
+        var script = ResolveCandidateScript(documentProcess)
             ?? throw new InvalidOperationException("SelectionListModelLocator: the selected candidate types script locator does not exist or is not a script locator.");
         ct.ThrowIfCancellationRequested();
         List<IAlternative>? alternatives;
