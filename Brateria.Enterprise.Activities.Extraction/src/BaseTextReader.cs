@@ -794,8 +794,7 @@ public abstract class BaseTextReader
         // check for null.
         if (results.Any())
         {
-            var decodedResults = DecodeResults(results);
-            return decodedResults;
+            return DecodeResults(results);
         }
 
         return null;
@@ -1324,8 +1323,7 @@ public abstract class BaseTextReader
         
         if (allResults.Any())
         {
-            var decodedResults = DecodeResults(allResults);
-            return decodedResults;
+            return DecodeResults(allResults);
         }
         
         return null;
@@ -1347,16 +1345,14 @@ public abstract class BaseTextReader
                 results.AddRange(patternResults);
                 if (stopOnFirst)
                 {
-                    var decodedResults = DecodeResults(results);
-                    return decodedResults;
+                    return DecodeResults(results);
                 }
             }
         }
         
         if (results.Any())
         {
-            var decodedResults = DecodeResults(results);
-            return decodedResults;
+            return DecodeResults(results);
         }
         
         return null;

@@ -83,8 +83,7 @@ public class DatabasesCollection
     /// </summary>
     private static IDatabase SCProjectCollections_GetDatabaseByName(string name)
     {
-        BaseDataset? b = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-        return b;
+        return AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
     }
 
     private static BaseDataset GetDatabaseSettingsByName(string dbName)

@@ -135,8 +135,7 @@ public class ClassLocator : FormatLocator, IClassLocator
 
             if (GetLocator == null)
             {
-                var locator = (ILocator)LocatorsCollection.GetItem(locatorPageIgnoreId);
-                return locator;
+                return LocatorsCollection.GetItem(locatorPageIgnoreId);
             }
 
             // GetLocator is static, so a handler replaces the collection lookup for every instance

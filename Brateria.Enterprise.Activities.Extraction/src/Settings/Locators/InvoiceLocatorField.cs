@@ -234,8 +234,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
         /// <returns></returns>
         public List<ValidateResult> Validate(List<Guid> parentIds)
         {
-            var result = new List<ValidateResult>();
-            return result;
+            return new List<ValidateResult>();
         }
     }
 }

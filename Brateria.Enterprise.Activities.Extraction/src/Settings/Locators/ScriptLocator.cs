@@ -194,8 +194,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            var xe = base.SaveToXml(xml);
-            return xe;
+            return base.SaveToXml(xml);
         }
 
         public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)

@@ -117,8 +117,7 @@ public abstract class ZoneLocatorItem : IZoneLocatorItem
 
     public virtual List<ValidateResult> Validate(List<Guid> ParentIds)
     {
-        var ret = new List<ValidateResult>();
-        return ret;
+        return new List<ValidateResult>();
     }
 
     #endregion

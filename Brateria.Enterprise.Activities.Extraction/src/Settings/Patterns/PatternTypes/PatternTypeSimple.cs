@@ -27,13 +27,11 @@ public class PatternTypeSimple : IItemsCopyPaste
         {
             case "ALL":
                 {
-                    var bAccept = true;
-                    return bAccept;
+                    return true;
                 }
             default:
                 {
-                    var bAccept = false;
-                    return bAccept;
+                    return false;
                 }
         }
     }
@@ -191,8 +189,7 @@ public class PatternTypeSimple : IItemsCopyPaste
     public virtual XmlElement SaveToXml(XmlDocument xml)
     {
         // Subclasses append their own child elements to this element.
-        var xmlMain = xml.CreateElement("PatternTypeObject");
-        return xmlMain;
+        return xml.CreateElement("PatternTypeObject");
     }
 
     public virtual PatternTypeSimple LoadFromXml(XmlNode xnMain, bool optional)
@@ -202,8 +199,7 @@ public class PatternTypeSimple : IItemsCopyPaste
 
     public virtual List<ValidateResult> Validate(List<Guid> parentIds)
     {
-        var validates = new List<ValidateResult>();
-        return validates;
+        return new List<ValidateResult>();
     }
 
     public virtual void StoreItems()
