@@ -372,7 +372,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                         // document field has that name. For example, a document field with that
                         // name and a blank value gives the default, even if the batch has a value.
                         var fixedValue = fieldPop != null ? fieldPop.ConvertText(field.FixedValue, docProcess) : field.FixedValue;
-                        var defaultValue1 = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
+                        var defaultValue = fieldPop != null ? fieldPop.ConvertText(field.DefaultValue, docProcess) : field.DefaultValue;
                         {
                             ImportField fimp = null;
                             if (field.FieldType == FieldTypes.Document)
@@ -388,7 +388,7 @@ namespace Brateria.Enterprise.Activities.Extraction
                                 }
                                 // This always overwrites the slot, whereas a fixed value only
                                 // fills a blank one.
-                                res.Value = fimp != null && !string.IsNullOrWhiteSpace(fimp.Value) ? fimp.Value : defaultValue1;
+                                res.Value = fimp != null && !string.IsNullOrWhiteSpace(fimp.Value) ? fimp.Value : defaultValue;
                             }
                         }
                         break;

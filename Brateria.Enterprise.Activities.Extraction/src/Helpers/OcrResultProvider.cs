@@ -567,11 +567,11 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
             {
                 // A null or empty page list processes the whole document with the unchanged
                 // settings.
-                var ocrSettings2 = pageNumbers != null && pageNumbers.Any() ? CreateOcrSettingsForPages(ocrSettings, pageNumbers) : ocrSettings;
-                var ocrResults = ocrSettings2.OcrEngineType == OcrEngineTypes.Abbyy
+                var effectiveOcrSettings = pageNumbers != null && pageNumbers.Any() ? CreateOcrSettingsForPages(ocrSettings, pageNumbers) : ocrSettings;
+                var ocrResults = effectiveOcrSettings.OcrEngineType == OcrEngineTypes.Abbyy
                     ? AbbyyEngineServiceFactory.Create().PerformRecognition(
                         doc.StoredFullName,
-                        ocrSettings2,
+                        effectiveOcrSettings,
                         null,
                         docProcess,
                         doc,
@@ -580,7 +580,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Helpers
                         _ct)
                     : new Recognizer(_progress, _processId, _ct).PerformOcr(
                         doc.StoredFullName,
-                        ocrSettings2,
+                        effectiveOcrSettings,
                         null,
                         docProcess,
                         doc,

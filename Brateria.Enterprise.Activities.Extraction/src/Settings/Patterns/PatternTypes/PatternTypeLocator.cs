@@ -151,12 +151,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Patterns.PatternTyp
                     break;
 
                 case TargetTypes.BodySubjectFileNames:
-                    List<string> texts2 = new List<string>() { iinfo.Subject };
-                    texts2.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                    List<string> textsWithFileNames = new List<string>() { iinfo.Subject };
+                    textsWithFileNames.AddRange(iinfo.Body.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
                     // Only the file name part is added here, whereas FileNames passes
                     // OriginalFileName unchanged.
-                    texts2.AddRange(iinfo.Children.Select(p => Path.GetFileName(p.OriginalFileName)).ToList());
-                    alternatives = Locator.Execute(texts2, null, 0, progress, ct, ignorePageRestrictions,
+                    textsWithFileNames.AddRange(iinfo.Children.Select(p => Path.GetFileName(p.OriginalFileName)).ToList());
+                    alternatives = Locator.Execute(textsWithFileNames, null, 0, progress, ct, ignorePageRestrictions,
                         FileCriteria, docProcess, isStopOnFirst);
                     break;
 
