@@ -64,10 +64,10 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners
                         // Handle only string props
                         if (property.Value is not string) continue;
                         var textValue = property.Value as string;
-                        var value2 = PropertyCleaner.CleanProperty(property.Name, textValue, CleaningConditions.CleanConditionallyByRegex, removalPatterns, exclusionPatterns, log);
-                        if (value2 != textValue)
+                        var cleaned = PropertyCleaner.CleanProperty(property.Name, textValue, CleaningConditions.CleanConditionallyByRegex, removalPatterns, exclusionPatterns, log);
+                        if (cleaned != textValue)
                         {
-                            if (String.IsNullOrEmpty(value2))
+                            if (String.IsNullOrEmpty(cleaned))
                                 keysToRemove.Add(property.Name);
                         }
                     }
