@@ -189,7 +189,7 @@ namespace Brateria.Enterprise.ClassBuilderBert
             // Re-read so AssignPermanentSplits can add new entries to this dictionary. The write
             // below persists them before any training starts.
             var splitState = ReadSplitAssignments(settings);
-            var allRows2 = recipe.EnableSelfLearning
+            var splitRows = recipe.EnableSelfLearning
                 ? allRows!
                 : AssignPermanentSplits(documents, splitState.Documents);
             if (!recipe.EnableSelfLearning)
@@ -205,12 +205,12 @@ namespace Brateria.Enterprise.ClassBuilderBert
             {
                 // In self-learning mode, calibration and validation rows are always sent whole;
                 // only train rows are subject to replay selection.
-                selectedIds.UnionWith(allRows2.Where(row => row.Split != "train").Select(row => row.Id));
+                selectedIds.UnionWith(splitRows.Where(row => row.Split != "train").Select(row => row.Id));
             }
             // BalancedReplay can drop every train or calibration row of a label. This adds back
             // the lowest-Id row of each split per mature label so ValidateRows can pass.
-            EnsureRequiredSplits(selectedIds, allRows2, decision.MatureLabels);
-            var rows = allRows2.Where(row => selectedIds.Contains(row.Id)).ToArray();
+            EnsureRequiredSplits(selectedIds, splitRows, decision.MatureLabels);
+            var rows = splitRows.Where(row => selectedIds.Contains(row.Id)).ToArray();
             ValidateRows(rows, decision.MatureLabels, recipe.EnableSelfLearning);
             // Checked across all documents, not only the selected rows. An empty document set
             // yields no recipe and also throws in self-learning mode.

@@ -70,12 +70,12 @@ public static partial class BuilderWorkspace
         if(string.IsNullOrWhiteSpace(text))throw new InvalidDataException("Empty documents cannot be used for training.");
         using var _=ClassBuilderModelRootLease.Acquire(root,"import");
         var hash=Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
-        var root1=Path.Combine(root,"data","incoming","training_data");
+        var trainingDataRoot=Path.Combine(root,"data","incoming","training_data");
         // The same text, identified by its hash file name, may appear under only one label folder,
         // including folders inside batch subfolders.
-        foreach(var file in Directory.Exists(root1)?Directory.EnumerateFiles(root1,hash+".txt",SearchOption.AllDirectories):[])
+        foreach(var file in Directory.Exists(trainingDataRoot)?Directory.EnumerateFiles(trainingDataRoot,hash+".txt",SearchOption.AllDirectories):[])
             if(!string.Equals(Path.GetFileName(Path.GetDirectoryName(file)),label,StringComparison.Ordinal))throw new InvalidDataException("This document has already been imported with a different label.");
-        var target=Path.Combine(root1,label,hash+".txt");Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        var target=Path.Combine(trainingDataRoot,label,hash+".txt");Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         // Feedback is written only with a non-blank suggestion and a finite confidence from 0 to
         // 1. The match test ignores case, whereas catalog checks are ordinal.
         if(!string.IsNullOrWhiteSpace(suggestion)&&confidence is{} value&&double.IsFinite(value)&&value is>=0 and<=1)WriteJson(target+".feedback.json",new{schemaVersion=1,suggestedLabel=suggestion,confidence=value,matchesCorrection=suggestion.Equals(label,StringComparison.OrdinalIgnoreCase)});
@@ -243,8 +243,8 @@ public static partial class BuilderWorkspace
         // UTF-8 SHA-256 that ImportText uses for file names.
         var parsed=documents.Select(document=>{ct.ThrowIfCancellationRequested();ValidateLabel(document.Label);if(!settings.CatalogLabels.Contains(document.Label,StringComparer.Ordinal)||string.IsNullOrWhiteSpace(document.Text)||string.IsNullOrWhiteSpace(document.TextProfile))throw new InvalidDataException("Training import needs a known model label, non-empty text and text profile.");return(document,Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(document.Text))).ToLowerInvariant());}).ToArray();
         foreach(var conflict in parsed.GroupBy(p=>p.Item2)){if(conflict.Select(p=>p.document.Label).Distinct(StringComparer.Ordinal).Count()>1)throw new InvalidDataException("Identical training text has conflicting labels.");if(conflict.Select(p=>p.document.GroupId).Where(id=>!string.IsNullOrWhiteSpace(id)).Distinct(StringComparer.Ordinal).Count()>1)throw new InvalidDataException("Identical training text has conflicting dossier/group identifiers.");}
-        var root1=Path.Combine(root,"data","incoming");
-        var existingFiles=Directory.Exists(root1)?Directory.GetFiles(root1,"*.txt",SearchOption.AllDirectories):[];
+        var incomingRoot=Path.Combine(root,"data","incoming");
+        var existingFiles=Directory.Exists(incomingRoot)?Directory.GetFiles(incomingRoot,"*.txt",SearchOption.AllDirectories):[];
         // Existing hashes are computed from the file contents, not from the file names, and are
         // mapped to the label folders that hold them.
         var existingHashes=existingFiles.Select(file=>(file,Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(File.ReadAllText(file)))).ToLowerInvariant())).GroupBy(p=>p.Item2).ToDictionary(g=>g.Key,g=>g.Select(p=>Path.GetFileName(Path.GetDirectoryName(p.file)!)).Distinct().ToArray());
@@ -252,7 +252,7 @@ public static partial class BuilderWorkspace
         // One entry is kept per text, preferring one with a group id. Texts already on disk are
         // not written again.
         var byHash=parsed.GroupBy(p=>p.Item2).Select(group=>group.OrderByDescending(p=>!string.IsNullOrWhiteSpace(p.document.GroupId)).First()).ToArray();var toAdd=byHash.Where(p=>!existingHashes.ContainsKey(p.Item2)).ToArray();
-        var oldMetadata=Directory.Exists(root1)?Directory.GetFiles(root1,"designer-import.json",SearchOption.AllDirectories).SelectMany(file=>JsonSerializer.Deserialize<ClassifierImportMetadata[]>(File.ReadAllText(file),Json)??[]).ToArray():[];
+        var oldMetadata=Directory.Exists(incomingRoot)?Directory.GetFiles(incomingRoot,"designer-import.json",SearchOption.AllDirectories).SelectMany(file=>JsonSerializer.Deserialize<ClassifierImportMetadata[]>(File.ReadAllText(file),Json)??[]).ToArray():[];
         foreach(var item in parsed) if(!string.IsNullOrWhiteSpace(item.document.GroupId)&&oldMetadata.Any(m=>m.Hash==item.Item2&&!string.IsNullOrWhiteSpace(m.GroupId)&&m.GroupId!=item.document.GroupId))throw new InvalidDataException("Conflicting dossier/group for a previously imported document: "+item.document.Source);
         // Metadata is compared too, so a changed group id or text profile still produces a batch
         // even when no text is new.
@@ -270,7 +270,7 @@ public static partial class BuilderWorkspace
             foreach(var item in toAdd){ct.ThrowIfCancellationRequested();var dir=Path.Combine(staging,item.document.Label);Directory.CreateDirectory(dir);File.WriteAllText(Path.Combine(dir,item.Item2+".txt"),item.document.Text,new UTF8Encoding(false));}
             WriteJson(Path.Combine(staging,"designer-import.json"),byHash.Select(p=>new ClassifierImportMetadata(p.Item2,p.document.Label,p.document.Source,p.document.GroupId,p.document.TextProfile)).ToArray());
             ct.ThrowIfCancellationRequested();
-            var final=Path.Combine(root1,"training_data",batch);Directory.CreateDirectory(Path.GetDirectoryName(final)!);
+            var final=Path.Combine(incomingRoot,"training_data",batch);Directory.CreateDirectory(Path.GetDirectoryName(final)!);
             // The raw JSON is edited so that only the catalog key changes. The key is matched
             // ignoring case, and all other fields are kept as they were.
             if(initializing){oldSettings=JsonNode.Parse(File.ReadAllText(settingsPath))!;var updated=oldSettings.DeepClone().AsObject();var key=updated.Select(p=>p.Key).FirstOrDefault(k=>k.Equals("catalogLabels",StringComparison.OrdinalIgnoreCase))??"catalogLabels";updated[key]=JsonSerializer.SerializeToNode(settings.CatalogLabels,Json);WriteJson(settingsPath,updated);settingsChanged=true;}
