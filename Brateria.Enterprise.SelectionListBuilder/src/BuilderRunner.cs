@@ -390,16 +390,16 @@ public sealed class BuilderRunner
         var state = ReadState(root);
         // Re-activating the same version and mode changes nothing.
         if (state.ActiveVersion == version && state.ActiveProposalsOnly == proposalsOnly) return;
-        var root2 = Path.Combine(root, "models");
-        var active = Path.Combine(root2, "active");
+        var modelRoot = Path.Combine(root, "models");
+        var active = Path.Combine(modelRoot, "active");
         // Stage and atomically switch the whole component; never copy over a loaded model.
         var staging = "publish-" + Guid.NewGuid().ToString("N");
         var backup = "previous-" + Guid.NewGuid().ToString("N");
         var publication = new Publication(version, staging, backup, state);
-        Directory.CreateDirectory(Path.Combine(root2, staging));
+        Directory.CreateDirectory(Path.Combine(modelRoot, staging));
         // Only top-level files are copied. The version folder itself is never modified.
-        foreach (var file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(root2, staging, Path.GetFileName(file)));
-        var manifestPath = Path.Combine(root2, staging, "manifest.json");
+        foreach (var file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(modelRoot, staging, Path.GetFileName(file)));
+        var manifestPath = Path.Combine(modelRoot, staging, "manifest.json");
         var manifest = JsonNode.Parse(File.ReadAllText(manifestPath))!;
         manifest["allowAutomaticAcceptance"] = !proposalsOnly;
         // Rule-updated versions embed the main manifest as base64, and its acceptance flag must
@@ -412,8 +412,8 @@ public sealed class BuilderRunner
         }
         File.WriteAllText(manifestPath, manifest.ToJsonString(ModelJson.Options));
         // Loading the staged copy makes an invalid model fail before anything moves.
-        using (new ModelSnapshot(Path.Combine(root2, staging))) { }
-        var publicationPath = Path.Combine(root2, "publication.json");
+        using (new ModelSnapshot(Path.Combine(modelRoot, staging))) { }
+        var publicationPath = Path.Combine(modelRoot, "publication.json");
         // The marker must exist before the first move. From here on any interruption is undone by
         // RecoverPublication.
         BuilderPaths.AtomicWrite(publicationPath, publication);
@@ -421,8 +421,8 @@ public sealed class BuilderRunner
         {
             // The steps run in a fixed order: active to backup, staging to active, write the
             // state, then delete the marker. A crash at any step leaves the marker for recovery.
-            if (Directory.Exists(active)) MoveWithRetry(active, Path.Combine(root2, backup));
-            MoveWithRetry(Path.Combine(root2, staging), active);
+            if (Directory.Exists(active)) MoveWithRetry(active, Path.Combine(modelRoot, backup));
+            MoveWithRetry(Path.Combine(modelRoot, staging), active);
             BuilderPaths.AtomicWrite(StatePath(root), new BuilderState
             {
                 LastTrainingDatasetId = state.LastTrainingDatasetId,
