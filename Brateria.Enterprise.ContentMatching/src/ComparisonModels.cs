@@ -191,7 +191,7 @@ public sealed class NaiveBayesClassifier : LexicalClassifierBase
     /// Every feature index must lie in 0..131071, or indexing throws. The same bucket count is used
     /// in each model.
     /// </summary>
-    private readonly float[] _globalFeatureCounts = new float[131072];
+    private readonly float[] _globalFeatureCounts = new float[LexicalFeatureExtractor.FeatureDimension];
     private readonly double[] _classFeatureTotals;
     private readonly int[] _classDocumentCounts;
     private double _globalFeatureTotal;
@@ -201,7 +201,7 @@ public sealed class NaiveBayesClassifier : LexicalClassifierBase
         _useCharacters = useCharacters;
         _complement = complement;
         _catalogWeight = catalogWeight;
-        _classFeatureCounts = labels.Select(_ => new float[131072]).ToArray();
+        _classFeatureCounts = labels.Select(_ => new float[LexicalFeatureExtractor.FeatureDimension]).ToArray();
         _classFeatureTotals = new double[labels.Count];
         _classDocumentCounts = new int[labels.Count];
     }
@@ -221,7 +221,7 @@ public sealed class NaiveBayesClassifier : LexicalClassifierBase
 
         var features = SelectFeatures(document, _useCharacters);
         const double alpha = 0.2;
-        const double dimensions = 131072;
+        const double dimensions = LexicalFeatureExtractor.FeatureDimension;
         var rawScores = new double[Labels.Length];
         for (var classIndex = 0; classIndex < Labels.Length; classIndex++)
         {
@@ -297,7 +297,7 @@ public sealed class OnlineCentroidClassifier : LexicalClassifierBase
 
     public OnlineCentroidClassifier(IReadOnlyList<string> labels) : base(labels)
     {
-        _centroidSums = labels.Select(_ => new float[131072]).ToArray();
+        _centroidSums = labels.Select(_ => new float[LexicalFeatureExtractor.FeatureDimension]).ToArray();
         _centroidSquaredNorms = new double[labels.Count];
         _classCounts = new int[labels.Count];
     }
@@ -362,7 +362,7 @@ public sealed class PassiveAggressiveClassifier : LexicalClassifierBase
 
     public PassiveAggressiveClassifier(IReadOnlyList<string> labels) : base(labels)
     {
-        _weights = labels.Select(_ => new float[131072]).ToArray();
+        _weights = labels.Select(_ => new float[LexicalFeatureExtractor.FeatureDimension]).ToArray();
     }
 
     public override string Name => "Passive-aggressive word+char";
@@ -438,14 +438,14 @@ public sealed class PassiveAggressiveClassifier : LexicalClassifierBase
 
 public sealed class TfidfCentroidClassifier : LexicalClassifierBase
 {
-    private float[] _inverseDocumentFrequency = new float[131072];
+    private float[] _inverseDocumentFrequency = new float[LexicalFeatureExtractor.FeatureDimension];
     private float[][] _centroids;
     private double[] _centroidNorms;
     private int[] _classCounts;
 
     public TfidfCentroidClassifier(IReadOnlyList<string> labels) : base(labels)
     {
-        _centroids = labels.Select(_ => new float[131072]).ToArray();
+        _centroids = labels.Select(_ => new float[LexicalFeatureExtractor.FeatureDimension]).ToArray();
         _centroidNorms = new double[labels.Count];
         _classCounts = new int[labels.Count];
     }
@@ -484,12 +484,12 @@ public sealed class TfidfCentroidClassifier : LexicalClassifierBase
     {
         // Every call rebuilds the model from scratch using the whole reviewedHistory.
         // latestFeedback is not read, and earlier state is discarded.
-        _centroids = Labels.Select(_ => new float[131072]).ToArray();
+        _centroids = Labels.Select(_ => new float[LexicalFeatureExtractor.FeatureDimension]).ToArray();
         _centroidNorms = new double[Labels.Length];
         _classCounts = new int[Labels.Length];
-        _inverseDocumentFrequency = new float[131072];
+        _inverseDocumentFrequency = new float[LexicalFeatureExtractor.FeatureDimension];
 
-        var documentFrequency = new int[131072];
+        var documentFrequency = new int[LexicalFeatureExtractor.FeatureDimension];
         foreach (var document in reviewedHistory)
         {
             foreach (var feature in document.Features.WordsAndCharacters)
