@@ -52,7 +52,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
           return this.StoredParentProfile;
         // GetExtractionSettings must have a subscriber whenever a parent id is set and nothing is
         // stored.
-        return this._parentProfileId.Equals(Guid.Empty) ? (IExtractionSettings) null : ExtractionSettings.GetExtractionSettings(this._parentProfileId);
+        return this._parentProfileId.Equals(Guid.Empty) ? null : ExtractionSettings.GetExtractionSettings(this._parentProfileId);
       }
       set
       {
@@ -95,22 +95,22 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public static event Action<SettingsProfile> ReplaceProfileGlobal;
 
-    public void ResetExtractionFieldsAll() => this._extractionFieldsAll = (List<IExtractionField>) null;
+    public void ResetExtractionFieldsAll() => this._extractionFieldsAll = null;
 
     public override XmlElement SaveToXml(XmlDocument xml)
     {
       XmlElement element = xml.CreateElement(this.GetType().FullName);
       element = this.SaveBaseToXml(xml, element);
-      XmlElement xmlElement1 = xml.CreateElement("ParentProfileId");
-      xmlElement1.InnerText = this.ParentProfileId.ToString();
-      element.AppendChild((XmlNode) xmlElement1);
-      XmlElement xmlElement2 = xml.CreateElement("IsRetainExecutedLocators");
-      xmlElement2.InnerText = this.IsRetainExecutedLocators.ToString();
-      element.AppendChild((XmlNode) xmlElement2);
-      XmlNode child = (XmlNode) xml.CreateElement("Fields");
+      XmlElement parentProfileIdElement = xml.CreateElement("ParentProfileId");
+      parentProfileIdElement.InnerText = this.ParentProfileId.ToString();
+      element.AppendChild(parentProfileIdElement);
+      XmlElement retainExecutedLocatorsElement = xml.CreateElement("IsRetainExecutedLocators");
+      retainExecutedLocatorsElement.InnerText = this.IsRetainExecutedLocators.ToString();
+      element.AppendChild(retainExecutedLocatorsElement);
+      XmlNode child = xml.CreateElement("Fields");
       element.AppendChild(child);
       foreach (IExtractionField extractionField in this.ExtractionFields)
-        child.AppendChild((XmlNode) extractionField.SaveToXml(xml));
+        child.AppendChild(extractionField.SaveToXml(xml));
       return element;
     }
 
@@ -122,12 +122,12 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       XmlNodeList xmlNodeList = xnMain.SelectNodes("Fields/Field");
       // Cleared first so that a reload replaces the fields rather than appending to them.
       this.ExtractionFields.Clear();
-      foreach (XmlNode xnMain1 in xmlNodeList)
+      foreach (XmlNode xnField in xmlNodeList)
       {
-        ExtractionField extractionField1 = new ExtractionField();
-        this.ExtractionFields.Add((IExtractionField) extractionField1.LoadFromXml(xnMain1, optional));
+        ExtractionField extractionField = new ExtractionField();
+        this.ExtractionFields.Add(extractionField.LoadFromXml(xnField, optional));
       }
-      return (ISettingsObject) this;
+      return this;
     }
 
     public override List<ValidateResult> Validate()
@@ -141,13 +141,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
           validateResultList.Add(new ValidateResult(scriptClassValidationError));
       }
       foreach (IExtractionField extractionField in this.ExtractionFields)
-        validateResultList.AddRange((IEnumerable<ValidateResult>) extractionField.Validate((List<Guid>) null));
+        validateResultList.AddRange(extractionField.Validate(null));
       return validateResultList;
     }
 
     public List<IExtractionField> LoadAllExtractionFields()
     {
-      List<IExtractionField> list1 = new List<IExtractionField>();
+      List<IExtractionField> allFields = new List<IExtractionField>();
       // Walks from the nearest parent outward, reading each profile's fields last-to-first, and
       // the first case-insensitive name found wins. This lets a nearer parent override a farther
       // ancestor, and a later duplicate within one profile wins. For example, parent [X, Y] and
@@ -156,34 +156,34 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
       {
         for (int index = extractionSettings.ExtractionFields.Count - 1; index >= 0; --index)
         {
-          if (!list1.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase))))
-            list1.Add(extractionSettings.ExtractionFields[index]);
+          if (!allFields.Any<IExtractionField>(p => p.Name.Equals(extractionSettings.ExtractionFields[index].Name, StringComparison.InvariantCultureIgnoreCase)))
+            allFields.Add(extractionSettings.ExtractionFields[index]);
         }
       }
       // Side effect: a local field that CompareField matches with the inherited field of the same
       // name is removed from ExtractionFields itself, not just from the result.
-      List<IExtractionField> list2 = new List<IExtractionField>();
+      List<IExtractionField> unchangedLocalFields = new List<IExtractionField>();
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = list1.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
         if (f != null && f.CompareField(field))
-          list2.Add(field);
+          unchangedLocalFields.Add(field);
       }
-      list2.ForEach((Action<IExtractionField>) (p => this.ExtractionFields.Remove(p)));
+      unchangedLocalFields.ForEach(p => this.ExtractionFields.Remove(p));
       // A remaining local field replaces the inherited field of the same name and moves to the
       // end. For example, inherited [A, B] with local B' gives [A, B'].
       foreach (IExtractionField field in this.ExtractionFields)
       {
-        IExtractionField f = list1.FirstOrDefault<IExtractionField>((Func<IExtractionField, bool>) (p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase)));
+        IExtractionField f = allFields.FirstOrDefault<IExtractionField>(p => p.Name.Equals(field.Name, StringComparison.InvariantCultureIgnoreCase));
         if (f != null)
         {
-          list1.Remove(f);
-          list1.Add(field);
+          allFields.Remove(f);
+          allFields.Add(field);
         }
         else
-          list1.Add(field);
+          allFields.Add(field);
       }
-      return list1;
+      return allFields;
     }
 
     public string StoredScript { get; set; }
@@ -230,19 +230,19 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public override void UnStoreItems()
     {
-      this.StoredScript = (string) null;
+      this.StoredScript = null;
       foreach (ExtractionField extractionField in this.ExtractionFields)
         extractionField.UnStoreItems();
       // The release goes down the stored parent chain before the snapshot is dropped.
       this.StoredParentProfile?.UnStoreItems();
-      this.StoredParentProfile = (IExtractionSettings) null;
+      this.StoredParentProfile = null;
     }
 
     public override IEnumerable<IItemsCopyPaste> GetChildComponents()
     {
       // A default parent profile is not offered as a child component.
       if (this.StoredParentProfile is SettingsProfile storedParentProfile && !storedParentProfile.IsDefault)
-        yield return (IItemsCopyPaste) storedParentProfile;
+        yield return storedParentProfile;
       foreach (ExtractionField field in this.ExtractionFields)
       {
         foreach (IItemsCopyPaste childComponent in field.GetChildComponents())
@@ -252,7 +252,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings
 
     public override bool HasComponentId(Guid id)
     {
-      return this.ParentProfileId == id || this.ExtractionFields.Any<IExtractionField>((Func<IExtractionField, bool>) (p => p.LocatorId.Equals(id)));
+      return this.ParentProfileId == id || this.ExtractionFields.Any<IExtractionField>(p => p.LocatorId.Equals(id));
     }
 
     public override void ReplaceComponentId(Guid oldId, Guid newId)
