@@ -403,7 +403,7 @@ public abstract partial class BaseConnector : IDisposable
                     // or [{FilePath=c:\temp1\test.txt}] in a trigger file or process attributes.
                     if (docProcess.CurrentFile != null)
                     {
-                        // Path used to detect empty parent folders (issue #11593)
+                        // Path used to detect empty parent folders
                         var oldParentFolderPath = Directory.GetParent(docProcess.CurrentFile.FullName);
 
                         Progress.Report(new ProgressMessage(
