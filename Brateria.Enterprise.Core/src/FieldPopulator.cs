@@ -866,7 +866,7 @@ namespace Brateria.Enterprise.Core
                             break;
 
                         case "MESSAGEPRIORITY":
-                            sValue = message != null ? ((MailPriority)message.Priority).ToString(): "";
+                            sValue = message != null ? message.Priority.ToString(): "";
                             break;
 
                         case "ACCOUNTUSERNAME":

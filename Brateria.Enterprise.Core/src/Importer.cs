@@ -1633,7 +1633,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             try
                             {
                                 _progress.Report(new ProgressMessage("Attempting reprocess of batch " + procInfo.ProcessId + " based on process file " + objPath, procInfo.ProcessId));
-                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath);
                                 docProcess.PreparationExecutionId = Guid.NewGuid();
 
                                 docProcess.EntityProcess = proc;
@@ -1754,7 +1754,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                             try
                             {
                                 _progress.Report(new ProgressMessage("Attempting deletion of batch " + procInfo.ProcessId + " based on process file " + objPath, procInfo.ProcessId));
-                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath);
 
                                 docProcess.EntityProcess = proc;
                                 helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
@@ -1872,7 +1872,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                 // VerifyExternalObjectPath falls back to a JSON file in the same
                                 // folder.
                                 objPath = VerifyExternalObjectPath(objPath, procInfo.ProcessId);
-                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath);
 
                                 docProcess.EntityProcess = proc;
                                 docProcess.SetDatabase(BaseSettings.DataBaseSettings);
@@ -1921,7 +1921,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
                             try
                             {
-                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath) as BaseDocumentProcess;
+                                docProcess = Crypto.DeserializeDocProcess<BaseDocumentProcess>(objPath);
 
                                 docProcess.EntityProcess = proc;
                                 helper.LogStartProcessStep(null, BaseSettings.DataBaseSettings, docProcess, new ActivityContainer() { Name = "Monitor", ActivityType = ActivityTypes.ModuleMonitor }, ActiveServiceSettings.DisplayName);
@@ -2196,7 +2196,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
 
     private IActivityContainer GetZoneSelectionActivity(BaseDocumentProcess obj, Enterprise.Common.Structures.Process proc)
     {
-        var workflow = obj.SelectedWorkflow as Workflow
+        var workflow = obj.SelectedWorkflow
             ?? ProfilesCollection.WorkflowProfiles.FirstOrDefault(p => ((Workflow)p).IdDb == proc.WorkflowId) as Workflow
             ?? throw new Exception($"Workflow with database ID {proc.WorkflowId} cannot be found");
 

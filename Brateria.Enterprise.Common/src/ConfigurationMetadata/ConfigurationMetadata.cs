@@ -315,7 +315,7 @@ public static class LegacyConfigurationTooltipCatalog
         XDocument document = XDocument.Load(resourcePath);
         // Only data elements with a non-blank name and value are kept, and values are trimmed.
         // ToDictionary throws on a repeated name.
-        Dictionary<string, string> resources = (document.Root as XElement)?.Elements("data")
+        Dictionary<string, string> resources = document.Root?.Elements("data")
             .Select(element => new
             {
                 Name = element.Attribute("name")?.Value,
