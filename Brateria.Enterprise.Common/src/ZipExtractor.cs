@@ -253,8 +253,8 @@ namespace Brateria.Enterprise.Common
 
         private void extractor_Extracting(object sender, ProgressEventArgs e)
         {
-            _extract7ZipProgress = ((PercentDoneEventArgs)e).PercentDone;
-            _progress.Report(new ProgressMessage("Perc: " + ((PercentDoneEventArgs)e).PercentDone, _processId));
+            _extract7ZipProgress = e.PercentDone;
+            _progress.Report(new ProgressMessage("Perc: " + e.PercentDone, _processId));
         }
 
 

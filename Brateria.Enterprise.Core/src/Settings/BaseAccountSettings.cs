@@ -618,7 +618,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         if (isIgnoreCustom && settings.IsMailFolderCustom)
           continue;
 
-        result.Add(new KeyValuePair<string, string>(settings.MailFolderTargetPath, ((SettingsProfile)settings).Name + " [Processed]"));
+        result.Add(new KeyValuePair<string, string>(settings.MailFolderTargetPath, settings.Name + " [Processed]"));
       }
 
       CompletionErrorSettings settings2 = subContainer.ActivitySettings as CompletionErrorSettings;
@@ -627,7 +627,7 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         if (isIgnoreCustom && settings2.IsMailFolderCustom)
           continue;
 
-        result.Add(new KeyValuePair<string, string>(settings2.MailFolderTargetPath, ((SettingsProfile)settings2).Name + " [Error]"));
+        result.Add(new KeyValuePair<string, string>(settings2.MailFolderTargetPath, settings2.Name + " [Error]"));
       }
     }
     // Sorting happens before blank paths are removed. Duplicate paths from different workflows are
