@@ -293,8 +293,7 @@ public sealed partial class Importer : IMessageSender, IDisposable
         string codeBase = Assembly.GetExecutingAssembly().Location;
         // Through Uri, so a Linux path ("/opt/...") is a file path and not taken for a host name.
         UriBuilder uri = new UriBuilder(new Uri(codeBase));
-        string path = Uri.UnescapeDataString(uri.Path);
-        return path;
+        return Uri.UnescapeDataString(uri.Path);
     }
 
     /// <summary>

@@ -119,8 +119,7 @@ namespace Brateria.Enterprise.Core
                 {
                     // This "not found" exception is caught below and rethrown as
                     // FailedDatabaseConnectionException.
-                    var retVal = db.Services.Where(p => p.Id == Global.ActiveServiceId).FirstOrDefault() ?? throw new Exception($"Service with serviceId {Global.ActiveServiceId} not found");
-                    return retVal;
+                    return db.Services.Where(p => p.Id == Global.ActiveServiceId).FirstOrDefault() ?? throw new Exception($"Service with serviceId {Global.ActiveServiceId} not found");
                 }
             }
             catch (Exception e)

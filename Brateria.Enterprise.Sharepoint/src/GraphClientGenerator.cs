@@ -9,7 +9,6 @@ internal class GraphClientGenerator
     {
         // ClientSecretCredential takes tenant first, unlike this method's client-first parameter
         // order.
-        var restClient = new GraphServiceClient(new ClientSecretCredential(tenantId, clientId, clientSecret));
-        return restClient;
+        return new GraphServiceClient(new ClientSecretCredential(tenantId, clientId, clientSecret));
     }
 }

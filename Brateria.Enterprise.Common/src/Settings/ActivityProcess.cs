@@ -18,8 +18,7 @@ namespace Brateria.Enterprise.Common.Settings
         public virtual XmlElement SaveToXml(XmlDocument xml)
         {
             // Subclasses call this first and append their own children to the returned element.
-            XmlElement xeActivitProcessType = xml.CreateElement("ActivityProcessType");
-            return xeActivitProcessType;
+            return xml.CreateElement("ActivityProcessType");
         }
 
         public virtual ActivityProcessType LoadFromXml(XmlNode xnMain, bool optional)
@@ -32,8 +31,7 @@ namespace Brateria.Enterprise.Common.Settings
         /// </summary>
         public virtual List<ValidateResult> Validate()
         {
-            var vr = new List<ValidateResult>();
-            return vr;
+            return new List<ValidateResult>();
         }
 
         public virtual void StoreItems()

@@ -245,8 +245,7 @@ namespace Brateria.Enterprise.Common.Settings
         public virtual List<ValidateResult> Validate()
         {
             // An empty list means the profile passed. Subclasses add their own results.
-            var results = new List<ValidateResult>();
-            return results;
+            return new List<ValidateResult>();
         }
 
         /// <summary>

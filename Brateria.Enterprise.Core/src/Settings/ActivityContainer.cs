@@ -693,8 +693,7 @@ public class ActivityContainer : ActivityContainerBase
 
     public override List<ValidateResult> Validate(List<Guid> parentIds)
     {
-        var vals = base.Validate(parentIds);
-        return vals;
+        return base.Validate(parentIds);
     }
 
     /// <summary>

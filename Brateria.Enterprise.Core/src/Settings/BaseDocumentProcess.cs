@@ -294,8 +294,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				if (headerKey.Equals("in-reply-to", StringComparison.OrdinalIgnoreCase))
 				{
-					var headerValue = headers[headerKey];
-					return headerValue;
+					return headers[headerKey];
 				}
 			}
 
@@ -335,8 +334,7 @@ public class BaseDocumentProcess : DocumentProcessState, IDocumentProcess
 			{
 				if (headerKey.Equals("thread-index", StringComparison.OrdinalIgnoreCase))
 				{
-					var headerValue = headers[headerKey];
-					return headerValue;
+					return headers[headerKey];
 				}
 			}
 		}

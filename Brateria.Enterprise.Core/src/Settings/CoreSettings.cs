@@ -871,8 +871,7 @@ public class CoreSettings : IValidate, IMigrate
 		}
 		else
 		{
-			string innerXml = xmlDocument.InnerXml;
-			return innerXml;
+			return xmlDocument.InnerXml;
 		}
 		IsDirty = false;
 		return null;

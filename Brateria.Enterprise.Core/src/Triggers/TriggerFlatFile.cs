@@ -49,8 +49,7 @@ namespace Brateria.Enterprise.Core.Triggers
         /// </summary>
         public virtual List<ValidateResult> Validate()
         {
-            var results = new List<ValidateResult>();
-            return results;
+            return new List<ValidateResult>();
         }
 
         /// <summary>
@@ -147,8 +146,7 @@ namespace Brateria.Enterprise.Core.Triggers
 
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            var item = base.SaveToXml(xml);
-            return item;
+            return base.SaveToXml(xml);
         }
 
         public override TriggerBase LoadFromXml(XmlNode xnMain, bool optional)
