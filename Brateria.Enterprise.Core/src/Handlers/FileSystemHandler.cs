@@ -264,7 +264,7 @@ public class FileSystemHandler: BaseHandler
         }
 
         //FileAsObject
-        var entries2 = (from p in parentFolderInfo.GetFileSystemInfos("*.*", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
+        var allEntries = (from p in parentFolderInfo.GetFileSystemInfos("*.*", account.ImportRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)
                            where !p.Attributes.HasFlag(FileAttributes.Directory)
                            where !p.FullName.EndsWith(".rdy", StringComparison.OrdinalIgnoreCase)
                            where !p.FullName.EndsWith("thumbs.db", StringComparison.OrdinalIgnoreCase)
@@ -272,68 +272,68 @@ public class FileSystemHandler: BaseHandler
 
         // Markers are named as the full item name plus a four-character extension. Stripping the
         // last 4 characters gives the item path: "scan.pdf.err" becomes "scan.pdf".
-        var errFiles = (from p in entries2
+        var errFiles = (from p in allEntries
                            where p.FullName.EndsWith(".err", StringComparison.OrdinalIgnoreCase)
                            select p).Select(p => { var fc = p.FullName; return fc.Substring(0, fc.Length - 4); }).ToList();
-        var errPermFiles = (from p in entries2
+        var errPermFiles = (from p in allEntries
                                where p.FullName.EndsWith(".erp", StringComparison.OrdinalIgnoreCase)
                                select p).Select(p => { var fi = p.FullName; return fi.Substring(0, fi.Length - 4); }).ToList();
-        var bsyFiles = (from p in entries2
+        var bsyFiles = (from p in allEntries
                            where p.FullName.EndsWith(".bsy", StringComparison.OrdinalIgnoreCase)
                            select p).Select(p => { var id = p.FullName; return id.Substring(0, id.Length - 4); }).ToList();
         // Full paths are the keys, so each .imp marker maps to exactly one item path.
         var dictImpFiles = new Dictionary<string, string>();
-        foreach (var p2 in (from p in entries2 where p.FullName.EndsWith(".imp", StringComparison.OrdinalIgnoreCase) select p))
+        foreach (var impFile in (from p in allEntries where p.FullName.EndsWith(".imp", StringComparison.OrdinalIgnoreCase) select p))
         {
-            var di = p2.FullName;
+            var di = impFile.FullName;
             dictImpFiles.Add(di.Substring(0, di.Length - 4), "");
         }
 
         // The marker files themselves are never offered for import.
-        var entries3 = (from p in entries2
+        var importFiles = (from p in allEntries
                             where !p.FullName.EndsWith(".bsy", StringComparison.OrdinalIgnoreCase)
                             where !p.FullName.EndsWith(".imp", StringComparison.OrdinalIgnoreCase)
                             where !p.FullName.EndsWith(".err", StringComparison.OrdinalIgnoreCase)
                             where !p.FullName.EndsWith(".erp", StringComparison.OrdinalIgnoreCase)
                             select p).ToList();
 
-        Progress.Report(new ProgressMessage("Total files found: " + entries3.Count));
+        Progress.Report(new ProgressMessage("Total files found: " + importFiles.Count));
         Progress.Report(new ProgressMessage("Total .imp files found: " + dictImpFiles.Count));
         Progress.Report(new ProgressMessage("Total .err files found: " + errFiles.Count));
         Progress.Report(new ProgressMessage("Total .erp files found: " + errPermFiles.Count));
         Progress.Report(new ProgressMessage("Total .bsy files found: " + bsyFiles.Count));
 
         //Remove if in imp state
-        var removedFilesInImp = entries3.RemoveAll(p => dictImpFiles.ContainsKey(p.FullName));
+        var removedFilesInImp = importFiles.RemoveAll(p => dictImpFiles.ContainsKey(p.FullName));
 
         //Remove if in err state
-        var removedFilesInErr = entries3.RemoveAll(p => errFiles.Contains(p.FullName));
-        var removedFilesInErp = entries3.RemoveAll(p => errPermFiles.Contains(p.FullName));
-        var removedFilesInBsy = entries3.RemoveAll(p => bsyFiles.Contains(p.FullName));
+        var removedFilesInErr = importFiles.RemoveAll(p => errFiles.Contains(p.FullName));
+        var removedFilesInErp = importFiles.RemoveAll(p => errPermFiles.Contains(p.FullName));
+        var removedFilesInBsy = importFiles.RemoveAll(p => bsyFiles.Contains(p.FullName));
 
         Progress.Report(new ProgressMessage("Files in .imp state excluded: " + removedFilesInImp));
         Progress.Report(new ProgressMessage("Files in .err state excluded: " + removedFilesInErr));
         Progress.Report(new ProgressMessage("Files in .erp state excluded: " + removedFilesInErp));
         Progress.Report(new ProgressMessage("Files in .bsy state excluded: " + removedFilesInBsy));
 
-        Progress.Report(new ProgressMessage("Unfiltered Files remaining: " + entries3.Count));
+        Progress.Report(new ProgressMessage("Unfiltered Files remaining: " + importFiles.Count));
 
         // The name filter applies to the file name only. The folder filter that follows applies to
         // the containing directory's full path, so ParentPathPattern must match the whole path,
         // not just the last folder name.
-        entries3.RemoveAll(p => !Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
-        Progress.Report(new ProgressMessage("Files remaining after filename filter: " + entries3.Count));
+        importFiles.RemoveAll(p => !Regex.IsMatch(p.Name, @"\A(?:" + account.FileNamePattern + @")\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
+        Progress.Report(new ProgressMessage("Files remaining after filename filter: " + importFiles.Count));
 
-        entries3.RemoveAll(p => !Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
-        Progress.Report(new ProgressMessage("Files remaining after foldername filter: " + entries3.Count));
+        importFiles.RemoveAll(p => !Regex.IsMatch(GetDirectoryNameOrEmpty(p.FullName), @"\A" + account.ParentPathPattern + @"\z", RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(Global.RegexTimeout)));
+        Progress.Report(new ProgressMessage("Files remaining after foldername filter: " + importFiles.Count));
 
         switch (account.ImportSortType)
         {
             case FileImportSortTypes.FileName:
-                entries3 = entries3.OrderBy(p => p.Name).ToList();
+                importFiles = importFiles.OrderBy(p => p.Name).ToList();
                 break;
             case FileImportSortTypes.DateCreated:
-                entries3 = entries3.OrderBy(p => p.CreationTime).ToList();
+                importFiles = importFiles.OrderBy(p => p.CreationTime).ToList();
                 break;
             default:
                 throw new Exception("Unhandled FileImportSortType: " + account.ImportSortType);
@@ -341,7 +341,7 @@ public class FileSystemHandler: BaseHandler
         
         // Opbouwen van paden lijst voor fileinfo
         Progress.Report(new ProgressMessage("Generating CEFileInfos", 0, ProgressTypes.Obsolete));
-        foreach (FileInfo f in entries3)
+        foreach (FileInfo f in importFiles)
         {
             if (account.PreventLockedFileCheck == false &&IsFileLocked(f.FullName))
             {
