@@ -1809,10 +1809,10 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     switch (account.AccountType)
                                     {
                                         case AccountTypes.FileSystem:
-                                            var connector1 = new FileSystemConnector(this, false, _progress, _cts.Token);
+                                            var fsConnector = new FileSystemConnector(this, false, _progress, _cts.Token);
 
                                             _progress.Report(new ProgressMessage("Deleting batch", docProcess.ProcessId));
-                                            connector1.DeleteBatch(docProcess);
+                                            fsConnector.DeleteBatch(docProcess);
                                             break;
                                         case AccountTypes.Api:
                                             throw new NotSupportedException();
@@ -1820,12 +1820,12 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                             throw new NotSupportedException();
                                         case AccountTypes.Exchange:
                                             var mailboxIndex = account.MailAccountUsers.FindIndex(p => p.UserName.Equals(docProcess.CurrentMailAccountUser.UserName) && p.MailboxFilled.Equals(docProcess.CurrentMailAccountUser.MailboxFilled));
-                                            var connector2 = MailConnectorFactory.Create(account, this, false, _progress, _cts.Token);
+                                            var mailConnector = MailConnectorFactory.Create(account, this, false, _progress, _cts.Token);
 
                                             _progress.Report(new ProgressMessage("Deleting message", procInfo.ProcessId));
                                             // The processing folder is used when set. Otherwise
                                             // the message is deleted from the source folder.
-                                            connector2.DeleteMessageManualAction(docProcess, mailboxIndex, account, docProcess.UniqueUri, !string.IsNullOrWhiteSpace(docProcess.ProcessingMailFolder) ? docProcess.ProcessingMailFolder : docProcess.SrcMailFolder, procInfo.ProcessId);
+                                            mailConnector.DeleteMessageManualAction(docProcess, mailboxIndex, account, docProcess.UniqueUri, !string.IsNullOrWhiteSpace(docProcess.ProcessingMailFolder) ? docProcess.ProcessingMailFolder : docProcess.SrcMailFolder, procInfo.ProcessId);
                                             break;
                                         default:
                                             throw new Exception("Unhandled account type: " + account.AccountType);
@@ -2521,22 +2521,22 @@ public sealed partial class Importer : IMessageSender, IDisposable
     {
         var results = account.Validate(new List<Guid>());
 
-        var results2 = new List<ValidateResult>();
+        var leafResults = new List<ValidateResult>();
 
         foreach (var res in results)
         {
-            results2.AddRange(GetBottomMessages(res));
+            leafResults.AddRange(GetBottomMessages(res));
         }
 
         // check for errors 
-        if (results2.Count > 0)
+        if (leafResults.Count > 0)
         {
             // Any leaf error lists the whole result tree. The caller cancels the service when this
             // returns false.
             AddErrMessage($"Account '{account.Name}' is not valid:", new Exception(), null, false);
             var sRet = "";
 
-            PrintValidateResults(results2, 0);
+            PrintValidateResults(leafResults, 0);
 
             AddErrMessage("\tThis account contains errors and will not be processed", new Exception("This account contains errors and will not be processed<br /><br />" + sRet), null, true);
 
