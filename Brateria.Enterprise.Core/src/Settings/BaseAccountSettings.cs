@@ -621,13 +621,13 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
         result.Add(new KeyValuePair<string, string>(settings.MailFolderTargetPath, settings.Name + " [Processed]"));
       }
 
-      CompletionErrorSettings settings2 = subContainer.ActivitySettings as CompletionErrorSettings;
-      if (settings2 != null && settings2.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
+      CompletionErrorSettings errorSettings = subContainer.ActivitySettings as CompletionErrorSettings;
+      if (errorSettings != null && errorSettings.FinalizeLogicMail == FinalizeLogic.MoveToMailFolder)
       {
-        if (isIgnoreCustom && settings2.IsMailFolderCustom)
+        if (isIgnoreCustom && errorSettings.IsMailFolderCustom)
           continue;
 
-        result.Add(new KeyValuePair<string, string>(settings2.MailFolderTargetPath, settings2.Name + " [Error]"));
+        result.Add(new KeyValuePair<string, string>(errorSettings.MailFolderTargetPath, errorSettings.Name + " [Error]"));
       }
     }
     // Sorting happens before blank paths are removed. Duplicate paths from different workflows are
@@ -855,14 +855,14 @@ public class BaseAccountSettings : IAccount, IGuidIdentified, IValidate, IMigrat
     node.InnerText = PasswordEncryptor.EncryptSettingsValue(MsGraphClientSecret);
     output.AppendChild(node);
     // The element names "Folders" and "MailFolder" must match the XPath used by LoadFromXml.
-    var node2 = xml.CreateElement("Folders");
+    var foldersNode = xml.CreateElement("Folders");
     foreach (var value in MailFolders)
     {
       node = xml.CreateElement("MailFolder");
       node.InnerText = value;
-      node2.AppendChild(node);
+      foldersNode.AppendChild(node);
     }
-    output.AppendChild(node2);
+    output.AppendChild(foldersNode);
     node = xml.CreateElement("MailFolderAliases");
     foreach (var value in MailFolderAliases)
       node.AppendChild(value.SaveToXml(xml));
