@@ -200,7 +200,7 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                     // A combo uses the field id of its first trainable item. Otherwise
                     // TrainingInitialFieldId takes precedence over the field's own locator field
                     // id.
-                    var locatorId2 = res is ComboLocator comboLoc3
+                    var locatorFieldId = res is ComboLocator comboLoc3
                         ? comboLoc3.ComboItems.FirstOrDefault(p => p.Locator is ITrainable)!.LocatorFieldId
                         : (extractionResult.Alternatives.First().TrainingInitialFieldId
                             ?? extractionResult.ExtractionField.LocatorField.Id);
@@ -249,7 +249,7 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                     // A null counter writes the zone at once. Otherwise the zone is written only
                     // after the counter reaches the minimum, which is 1 unless an InvoiceLocator
                     // sets it; below that the field is only marked as pending.
-                    int? changedCounter = FieldTemplateStore.Current.GetFieldChangedCounter(templateId, locatorId2);
+                    int? changedCounter = FieldTemplateStore.Current.GetFieldChangedCounter(templateId, locatorFieldId);
                     if (changedCounter != null)
                     {
                         int minChangedCounter = 1;
@@ -257,13 +257,13 @@ internal class ValidationTrainer(IProgress<ProgressMessage> progress)
                             minChangedCounter = invoiceLocator.MinChangedCounter;
 
                         if (changedCounter.Value >= minChangedCounter)
-                            FieldTemplateStore.Current.WriteFieldZone(templateId, locatorId2, fieldName, storedZone);
+                            FieldTemplateStore.Current.WriteFieldZone(templateId, locatorFieldId, fieldName, storedZone);
                         else
-                            FieldTemplateStore.Current.MarkFieldPendingChange(templateId, locatorId2);
+                            FieldTemplateStore.Current.MarkFieldPendingChange(templateId, locatorFieldId);
                     }
                     else
                     {
-                        FieldTemplateStore.Current.WriteFieldZone(templateId, locatorId2, fieldName, storedZone);
+                        FieldTemplateStore.Current.WriteFieldZone(templateId, locatorFieldId, fieldName, storedZone);
                     }
                 }
 
