@@ -812,9 +812,9 @@ public sealed class InventoryQueryRepository
                     {
                         bool inSource = false;
                         await using (NpgsqlCommand? roots = Command("SELECT \"Location\" FROM \"InventorySources\" WHERE \"Location\" IS NOT NULL"))
-                        await using (NpgsqlDataReader roots2 = await roots.ExecuteReaderAsync(ct))
-                            while (await roots2.ReadAsync(ct))
-                                if (IsWithin(path, roots2.GetString(0)) || Path.IsPathFullyQualified(roots2.GetString(0)) && string.Equals(Path.GetFullPath(path), Path.GetFullPath(roots2.GetString(0)), StringComparison.OrdinalIgnoreCase))
+                        await using (NpgsqlDataReader rootsReader = await roots.ExecuteReaderAsync(ct))
+                            while (await rootsReader.ReadAsync(ct))
+                                if (IsWithin(path, rootsReader.GetString(0)) || Path.IsPathFullyQualified(rootsReader.GetString(0)) && string.Equals(Path.GetFullPath(path), Path.GetFullPath(rootsReader.GetString(0)), StringComparison.OrdinalIgnoreCase))
                                     inSource = true;
                         if (inSource)
                         {
