@@ -327,15 +327,15 @@ public abstract partial class BaseConnector : IDisposable
                                             var fileNameMessage = SaveMessageFileEmbedded(mailMessageEmbd, docProcess,
                                                 dirMessage);
 
-                                            var doccclone = new WorkflowDocument(attachFileName,
+                                            var messageDoc = new WorkflowDocument(attachFileName,
                                                 new Medium(fileNameMessage))
                                             {
                                                 Parent = doc,
                                                 OriginType = OriginTypes.Body
                                             };
-                                            if (ProcessDoc(doccclone, docProcess, fc))
+                                            if (ProcessDoc(messageDoc, docProcess, fc))
                                             {
-                                                doc.Children.Add(doccclone);
+                                                doc.Children.Add(messageDoc);
                                             }
                                         }
 
@@ -459,12 +459,12 @@ public abstract partial class BaseConnector : IDisposable
 
                             var attachFile = Path.Combine(directory, contentCount + extension);
 
-                            var doccclnemess = new WorkflowDocument(hefAttachFileName, new Medium(attachFile))
+                            var attachmentDoc = new WorkflowDocument(hefAttachFileName, new Medium(attachFile))
                                 { OriginType = originTypes, Parent = doc };
                             att.Save(attachFile);
-                            if (ProcessDoc(doccclnemess, docProcess, fc))
+                            if (ProcessDoc(attachmentDoc, docProcess, fc))
                             {
-                                doc.Children.Add(doccclnemess);
+                                doc.Children.Add(attachmentDoc);
                             }
                         }
 
@@ -531,12 +531,12 @@ public abstract partial class BaseConnector : IDisposable
 
                                 var attachFile = Path.Combine(directory, contentCount + extension);
 
-                                var doccclonedf = new WorkflowDocument(hefAttachFileName, new Medium(attachFile))
+                                var attachmentDoc = new WorkflowDocument(hefAttachFileName, new Medium(attachFile))
                                     { OriginType = originTypes, Parent = doc };
                                 att.Save(attachFile);
-                                if (ProcessDoc(doccclonedf, docProcess, fc))
+                                if (ProcessDoc(attachmentDoc, docProcess, fc))
                                 {
-                                    doc.Children.Add(doccclonedf);
+                                    doc.Children.Add(attachmentDoc);
                                 }
                             }
                         }

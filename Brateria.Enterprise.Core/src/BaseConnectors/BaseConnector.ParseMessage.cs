@@ -220,7 +220,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 }
             }
 
-            // *050, copy ocrs from no attachments to merged sorting message
+            // Copy ocrs from no attachments to merged sorting message
             if (docProcess.CurrentMessage != null)
             {
                 // get list of all documents (Includes message doc)

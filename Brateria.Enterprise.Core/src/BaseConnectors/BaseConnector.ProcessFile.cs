@@ -114,7 +114,7 @@ public abstract partial class BaseConnector : IDisposable
                 SizeString = (fi.Size / 1000.00).ToString("f2") + "kb"
             };
 
-            List<WorkflowDocument> xfl = null;
+            List<WorkflowDocument> previousChildren = null;
 
             b.CurrentFile = fi;
 
@@ -208,12 +208,12 @@ public abstract partial class BaseConnector : IDisposable
 
                     Progress.Report(new ProgressMessage("Performing rule matching..."));
 
-                    var (fss, container) = b.GetDocProcessExecutionBlock(info, account, Progress!, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
+                    var (matchedRules, container) = b.GetDocProcessExecutionBlock(info, account, Progress!, ct, BaseImporter.BaseSettings?.FolderSettings.IsNoDeletion ?? false, IsTest, ReportDataHandler);
                     info.CurrentMailMessage = null;
 
 
                     Progress.Report(new ProgressMessage($"Advanced license count: {b.AdvLicenseCount}"));
-                    info.MatchedRules = fss;
+                    info.MatchedRules = matchedRules;
                     info.MatchedContainer = container;
                     Progress.Report(new ProgressMessage("File matched to: " + string.Join("; ", info.MatchedContainer.Name)));
 
@@ -230,8 +230,8 @@ public abstract partial class BaseConnector : IDisposable
                 // released and the file skipped.
                 if (!inProgress)
                 {
-                    var bFn = fi.FullName + ".bsy";
-                    if (File.Exists($"{bFn}")) File.Delete($"{bFn}");
+                    var bsyFileName = fi.FullName + ".bsy";
+                    if (File.Exists($"{bsyFileName}")) File.Delete($"{bsyFileName}");
                     Progress.Report(new ProgressMessage($"File is already in progress with ID {processId} and will be ignored", 0));
                     return false;
                 }
@@ -266,7 +266,7 @@ public abstract partial class BaseConnector : IDisposable
                     {
                         Progress.Report(new ProgressMessage($"Orf file found at {fileIndex.OrfFileName} and will be loaded", 0));
                         var ii = Crypto.DeserializeImportInfo(fileIndex.OrfFileName);
-                        xfl = ii.Children;
+                        previousChildren = ii.Children;
                     }
                     else
                     {
@@ -305,7 +305,7 @@ public abstract partial class BaseConnector : IDisposable
 
                     // At most one earlier child is expected for a plain file. Only the first media
                     // item's recognition results are carried over to the new document.
-                    var previousIdxFile = xfl?.SingleOrDefault();
+                    var previousIdxFile = previousChildren?.SingleOrDefault();
                     info.Children.Clear();
                     var doc = new WorkflowDocument(fi.Name, workFileName);
                     info.Children.Add(doc);
