@@ -203,7 +203,7 @@ internal sealed class ZoneSelectionExportService
 
                 try
                 {
-                    var axlie = new ExtInfoExporter(new Progress<Brateria.Enterprise.Common.Structures.ProgressMessage>(), _vm.ProcessId, CancellationToken.None)
+                    var extInfoExporter = new ExtInfoExporter(new Progress<Brateria.Enterprise.Common.Structures.ProgressMessage>(), _vm.ProcessId, CancellationToken.None)
                     {
                         FieldPop = new FieldPopulator(),
                     };
@@ -237,7 +237,7 @@ internal sealed class ZoneSelectionExportService
                     settings.ArchiveXlsSettings.FileName = "Inventaris_" + _vm.ProcessId.ToString();
                     settings.ArchiveXlsSettings.AddToDocCollection = false;
 
-                    csvFileName = axlie.CreateExcelFile(_vm.DocProcess, settings, sqlDbContext, useSelection, false, (int)_vm.Settings.ValidConfidenceLevel);
+                    csvFileName = extInfoExporter.CreateExcelFile(_vm.DocProcess, settings, sqlDbContext, useSelection, false, (int)_vm.Settings.ValidConfidenceLevel);
                     _vm.SpinnerService.Update(_vm.GetTranslation("Message_Spinner_Zip_Save"));
                 }
                 catch (Exception ex)
