@@ -129,9 +129,9 @@ namespace Brateria.Enterprise.Portal.Pages
                 StateHasChanged();
                 LogDebug("End Accounts UpdateHandler");
             }
-            catch (Exception emco)
+            catch (Exception ex)
             {
-                LogError(emco, "Error processing Update User");
+                LogError(ex, "Error processing Update User");
                 SendError("Message_Error_General");
             }
             finally
