@@ -289,16 +289,16 @@ public class ImageViewerViewModel : IDisposable, IImageViewerViewModelBase
                     if (x2 == x1 || y2 == y1)
                     {
                         //click select
-                        var wosr = ocrPage.Words.FirstOrDefault(p =>
+                        var word = ocrPage.Words.FirstOrDefault(p =>
                             p.Left <= x1 && p.Left + p.Width >= x1 && p.Top <= y1 &&
                             p.Top + p.Height >= y1);
-                        if (wosr != null)
+                        if (word != null)
                         {
                             if ((Document.RemovedZones == null) || !Document.RemovedZones.Any(p =>
                                 p.Left <= x1 && p.Left + p.Width >= x1 && p.Top <= y1 &&
                                 p.Top + p.Height >= y1))
                             {
-                                ocrLine.Words.Add(wosr);
+                                ocrLine.Words.Add(word);
                                 return (ocrLine, false);
                             }
                             else
