@@ -247,10 +247,10 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.FieldsViewModels
         {
             Parent.ImageViewerViewModel.PageIndex = alt.PageIndex;
 
-            var alty = Parent.ImageViewerViewModel.Zones.FirstOrDefault(p => p.GetCurrentAlternative() == alt);
-            if (alty is null)
+            var zone = Parent.ImageViewerViewModel.Zones.FirstOrDefault(p => p.GetCurrentAlternative() == alt);
+            if (zone is null)
             {
-                Parent.LogError(null, "Error validating field " + alty?.GetDescriptionValue());
+                Parent.LogError(null, "Error validating field " + zone?.GetDescriptionValue());
                 Parent.SendError("Message_Error_DocumentValidationFailed");
             }
         }
