@@ -2397,9 +2397,9 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                                         validationPage.FileName = zoneSelector.GenerateHighQualityImage(fileName, fileNameHq, iCurrentPage);
                                     });
                                     //force update image
-                                    var af = ImageViewerViewModel.PageIndex;
+                                    var pageIndex = ImageViewerViewModel.PageIndex;
                                     ImageViewerViewModel.PageIndex = -1;
-                                    ImageViewerViewModel.PageIndex = af;
+                                    ImageViewerViewModel.PageIndex = pageIndex;
                                     StateHasChanged(ViewRegions.Canvas);
                                     StateHasChanged(ViewRegions.Image);
                                 }
