@@ -153,15 +153,15 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Training
 
                                     if (blockData.Value.Count > 0)
                                     {
-                                        var miN = 0;
+                                        var extraGap = 0;
                                         // The previous entity's last character is read from the
                                         // block text. If it is excluded punctuation, one more
                                         // character of gap is allowed.
                                         if (excludedChars.Contains(blockData.Key.Text[blockData.Value[^1].Entities[0].IndexEnd - 1]))
-                                            miN++;
+                                            extraGap++;
 
                                         //Check if a Training TrainingSubData exists with the same person and sibling
-                                        if (blockData.Value[^1].Entities[0].IndexEnd == (start - miN) - 1)
+                                        if (blockData.Value[^1].Entities[0].IndexEnd == (start - extraGap) - 1)
                                         {
                                             // Only the last entity of the block is checked, so a
                                             // person split over consecutive lines becomes one
