@@ -60,14 +60,14 @@ public class DocReviewTypeGroupViewModel
 
         foreach (var typeKind in found)
         {
-            var reversePaarent = typeKind;
-            while (reversePaarent.ParentIdValue is not null)
+            var reverseParent = typeKind;
+            while (reverseParent.ParentIdValue is not null)
             {
                 // Walks up to the top so each match keeps its full ancestor chain. Every
                 // ParentIdValue must exist in TreeDocTypes, or First throws.
-                reversePaarent = TreeDocTypes.First(p => p.Id == reversePaarent.ParentIdValue);
-                if (!foundedParents.Contains(reversePaarent))
-                    foundedParents.Add(reversePaarent);
+                reverseParent = TreeDocTypes.First(p => p.Id == reverseParent.ParentIdValue);
+                if (!foundedParents.Contains(reverseParent))
+                    foundedParents.Add(reverseParent);
             }
         }
 
