@@ -249,8 +249,8 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
         /// </summary>
         internal override void ExecuteLookup(ValidationFormLookupButton button)
         {
-            var lokup = button.LookupTypeObject;
-            switch (lokup)
+            var lookup = button.LookupTypeObject;
+            switch (lookup)
             {
                 case ValidationFormLookupValidationRule r:
                     ExecuteLookupValidationRule(r.ValidationRule);
