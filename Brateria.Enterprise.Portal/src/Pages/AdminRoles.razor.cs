@@ -401,7 +401,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 			{
 				if (a == "[ALL ACTIONS]")
 				{
-					claims += (string.IsNullOrEmpty(claims) ? "" : ";") + ((int)-1).ToString();
+					claims += (string.IsNullOrEmpty(claims) ? "" : ";") + (-1).ToString();
 				}
 				else
 				{

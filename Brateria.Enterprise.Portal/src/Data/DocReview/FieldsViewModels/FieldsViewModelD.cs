@@ -139,7 +139,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.FieldsViewModels
         /// </summary>
         internal override async Task<bool> MoveToNextField()
         {
-            var p = (BaseBatchViewModel)BaseParent;
+            var p = BaseParent;
             var nextField = Fields.FirstOrDefault(p => (!p.IsValid || p.IsModified) && !p.IsForced);
 
             if (nextField != null)
