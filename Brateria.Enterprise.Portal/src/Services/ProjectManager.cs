@@ -218,8 +218,7 @@ namespace Brateria.Enterprise.Portal.Services
 		{
 			using (SqlDbContext context = _factory.CreateDbContext())
 			{
-				List<Projects> projects = await context.Projects!.ToListAsync();
-				return projects;
+				return await context.Projects!.ToListAsync();
 			}
 		}
 
@@ -232,19 +231,17 @@ namespace Brateria.Enterprise.Portal.Services
 				// project to be active.
 				if (cg.HasGlobalAdmin())
 				{
-					var workflows = await context.Workflows!
+					return await context.Workflows!
 						.Where(p => p.IsActive && p.IsApiVisible && p.Project!.IsActive)
 						.Include(p => p.Tenant)
 						.ToListAsync();
-					return workflows;
 				}
 				else
 				{
-					var workflows = await context.Workflows!
+					return await context.Workflows!
 						.Where(p => p.IsActive && p.IsApiVisible && p.Project!.IsActive && p.Tenant!.TenantId == cg.User!.TenantId)
 						.Include(p => p.Tenant)
 						.ToListAsync();
-					return workflows;
 				}
 			}
 		}
@@ -256,11 +253,10 @@ namespace Brateria.Enterprise.Portal.Services
 		{
 			using (SqlDbContext context = _factory.CreateDbContext())
 			{
-				var account = await context.Accounts!
+				return await context.Accounts!
 					.Include(p => p.Project)
 					.Where(p => p.IsActive && p.IsApiVisible && p.Id == id)
 					.FirstOrDefaultAsync();
-				return account;
 			}
 		}
 
@@ -271,11 +267,10 @@ namespace Brateria.Enterprise.Portal.Services
 		{
 			using (SqlDbContext context = _factory.CreateDbContext())
 			{
-				var guid = await context.Workflows!
+				return await context.Workflows!
 					.Where(p => p.IsActive && p.IsApiVisible && p.Id == id)
 					.Select(p => p.ObjectGuid)
 					.FirstOrDefaultAsync();
-				return guid;
 			}
 		}
 
@@ -285,21 +280,19 @@ namespace Brateria.Enterprise.Portal.Services
 			{
 				if (cg.HasGlobalAdmin())
 				{
-					var accounts = await context.Accounts!
+					return await context.Accounts!
 						.Where(p => p.IsActive && p.IsApiVisible && p.Project!.IsActive)
 						.Include(p => p.Tenant)
 						.Include(p => p.Project)
 						.ToListAsync();
-					return accounts;
 				}
 				else
 				{
-					var accounts = await context.Accounts!
+					return await context.Accounts!
 						.Where(p => p.IsActive && p.IsApiVisible && p.Project!.IsActive && p.Tenant!.TenantId == cg.User!.TenantId)
 						.Include(p => p.Tenant)
 						.Include(p => p.Project)
 						.ToListAsync();
-					return accounts;
 				}
 			}
 		}
@@ -311,17 +304,15 @@ namespace Brateria.Enterprise.Portal.Services
 				if (includeComponents)
 				{
 					this.Accounts.Clear();
-					var accounts = await context.Accounts!
+					return await context.Accounts!
 						.Include(p => p.Tenant)
 						.Include(p => p.Project)
 						.ToListAsync();
-					return accounts;
 				}
 				else
 				{
-					var accounts = await context.Accounts!
+					return await context.Accounts!
 						.ToListAsync();
-					return accounts;
 				}
 			}
 		}
@@ -332,16 +323,14 @@ namespace Brateria.Enterprise.Portal.Services
 				if (includeComponents)
 				{
 					this.Accounts.Clear();
-					var accounts = await
+					return await
 						context.Accounts!.Include(p => p.Tenant)
 						.Include(p => p.Project)
 						.ToListAsync();
-					return accounts;
 				}
 				else
 				{
-					var accounts = await context.Accounts!.ToListAsync();
-					return accounts;
+					return await context.Accounts!.ToListAsync();
 				}
 			}
 		}
@@ -352,16 +341,14 @@ namespace Brateria.Enterprise.Portal.Services
 			{
 				if (includeComponents)
 				{
-					List<Workflows> workflows = await context.Workflows!
+					return await context.Workflows!
 						.Include(p => p.Tenant)
 						.Include(p => p.Project)
 						.ToListAsync();
-					return workflows;
 				}
 				else
 				{
-					List<Workflows> workflows = await context.Workflows!.ToListAsync();
-					return workflows;
+					return await context.Workflows!.ToListAsync();
 				}
 			}
 		}
@@ -372,13 +359,12 @@ namespace Brateria.Enterprise.Portal.Services
 			{
 				// Services with an empty ServerGuid are left out. The rest are grouped by server
 				// and ordered by ServiceIndex.
-				var services = await context.Services!
+				return await context.Services!
 					.Where(p => p.ServerGuid != Guid.Empty)
 					.Include(p => p.ActivatedProject)
 					.OrderBy(p => p.ServerGuid)
 					.ThenBy(p => p.ServiceIndex)
 					.ToListAsync();
-				return services;
 			}
 		}
 
