@@ -46,13 +46,11 @@ public partial class SecurityService
             {
                 if (includeRoles)
                 {
-                    List<SecurityUser> all = await context.SecurityUsers.Include(p => p.UserRoles).ThenInclude(p => p.Role).ToListAsync();
-                    return all;
+                    return await context.SecurityUsers.Include(p => p.UserRoles).ThenInclude(p => p.Role).ToListAsync();
                 }
                 else
                 {
-                    List<SecurityUser> users = await context.SecurityUsers.ToListAsync();
-                    return users;
+                    return await context.SecurityUsers.ToListAsync();
                 }
             }
             else
@@ -61,13 +59,11 @@ public partial class SecurityService
                 {
                     // Users are scoped by TenantId alone. There is no TenantIntId fallback as
                     // there is for groups and roles.
-                    List<SecurityUser> users = await context.SecurityUsers.Where(p => p.TenantId == cg.User.TenantId).Include(p => p.UserRoles).ThenInclude(p => p.Role).ToListAsync();
-                    return users;
+                    return await context.SecurityUsers.Where(p => p.TenantId == cg.User.TenantId).Include(p => p.UserRoles).ThenInclude(p => p.Role).ToListAsync();
                 }
                 else
                 {
-                    List<SecurityUser> users = await context.SecurityUsers.Where(p => p.TenantId == cg.User.TenantId).ToListAsync();
-                    return users;
+                    return await context.SecurityUsers.Where(p => p.TenantId == cg.User.TenantId).ToListAsync();
                 }
             }
         }
@@ -82,13 +78,11 @@ public partial class SecurityService
                 if (includeRoles)
                 {
                     // TenantInt is always included, with or without roles.
-                    List<SecurityGroup> all = await context.SecurityGroups.Include(p => p.TenantInt).Include(p => p.GroupRoles).ThenInclude(p => p.Role).ToListAsync();
-                    return all;
+                    return await context.SecurityGroups.Include(p => p.TenantInt).Include(p => p.GroupRoles).ThenInclude(p => p.Role).ToListAsync();
                 }
                 else
                 {
-                    List<SecurityGroup> users = await context.SecurityGroups.Include(p => p.TenantInt).ToListAsync();
-                    return users;
+                    return await context.SecurityGroups.Include(p => p.TenantInt).ToListAsync();
                 }
             }
             else
@@ -98,15 +92,13 @@ public partial class SecurityService
                     // A group counts as the caller's own if it matches either tenant key. The
                     // HasValue check keeps users without an int tenant id to the TenantId match
                     // only.
-                    List<SecurityGroup> users = await context.SecurityGroups.Where(p => (p.TenantId == cg.User.TenantId) || 
+                    return await context.SecurityGroups.Where(p => (p.TenantId == cg.User.TenantId) || 
                                                                                         (cg.User.TenantIntId.HasValue && p.TenantIntId == cg.User.TenantIntId.Value)).Include(p => p.TenantInt).Include(p => p.GroupRoles).ThenInclude(p => p.Role).ToListAsync();
-                    return users;
                 }
                 else
                 {
-                    List<SecurityGroup> users = await context.SecurityGroups.Where(p => (p.TenantId == cg.User.TenantId) || 
+                    return await context.SecurityGroups.Where(p => (p.TenantId == cg.User.TenantId) || 
                                                                                          (cg.User.TenantIntId.HasValue && p.TenantIntId == cg.User.TenantIntId.Value)).Include(p => p.TenantInt).ToListAsync();
-                    return users;
                 }
             }
         }
