@@ -400,8 +400,7 @@ namespace Brateria.Enterprise.Portal.Pages
             {
                 return null;
             }
-            var externalSystem = AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
-            return externalSystem;
+            return AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
         }
 
         protected bool HasGlobalAdmin()

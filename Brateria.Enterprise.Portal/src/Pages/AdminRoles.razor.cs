@@ -549,8 +549,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 		{
 			return null;
 		}
-		var es = AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
-		return es;
+		return AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
 	}
 
 	protected bool HasGlobalAdmin()

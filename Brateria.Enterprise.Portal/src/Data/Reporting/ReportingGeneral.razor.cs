@@ -80,8 +80,7 @@ public class ReportingGeneralViewModel : IDisposable
                 ProcessId = SearchCriteria.ProcessId.Value;
             }
 
-            var res = await reportingService.SearchStatsProcesses(ClaimsGroup, SearchCriteria, page, pageSize);
-            return res;
+            return await reportingService.SearchStatsProcesses(ClaimsGroup, SearchCriteria, page, pageSize);
         }
         catch (Exception ex)
         {

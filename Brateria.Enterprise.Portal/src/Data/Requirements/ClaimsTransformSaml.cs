@@ -26,8 +26,7 @@ public static class ClaimsTransformSaml
 
         // The claims of every incoming identity go into this one identity. BootstrapContext is
         // copied over explicitly.
-        var claimsPrincipal = new ClaimsPrincipal(new ClaimsIdentity(claimCollection, incomingPrincipal.Identity!.AuthenticationType, ClaimTypes.NameIdentifier, ClaimTypes.Role) { BootstrapContext = ((ClaimsIdentity)incomingPrincipal.Identity).BootstrapContext });
-        return claimsPrincipal;
+        return new ClaimsPrincipal(new ClaimsIdentity(claimCollection, incomingPrincipal.Identity!.AuthenticationType, ClaimTypes.NameIdentifier, ClaimTypes.Role) { BootstrapContext = ((ClaimsIdentity)incomingPrincipal.Identity).BootstrapContext });
     }
 
 

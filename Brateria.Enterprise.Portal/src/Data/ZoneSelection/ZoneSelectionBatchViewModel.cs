@@ -1528,13 +1528,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         {
             if (IsOriginDossierManager)
             {
-                var ret = await BatchCloseMulti(note);
-                return ret;
+                return await BatchCloseMulti(note);
             }
             else
             {
-                var ret = await BatchCloseSingle(ignoreScriptError, note);
-                return ret;
+                return await BatchCloseSingle(ignoreScriptError, note);
             }
         }
 
@@ -1748,13 +1746,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         {
             if (IsOriginDossierManager)
             {
-                var ret = await BatchSuspendMulti(saveChanges, note, removeAutoSave);
-                return ret;
+                return await BatchSuspendMulti(saveChanges, note, removeAutoSave);
             }
             else
             {
-                var ret = await BatchSuspendSingle(saveChanges, note, removeAutoSave);
-                return ret;
+                return await BatchSuspendSingle(saveChanges, note, removeAutoSave);
             }
         }
 

@@ -232,8 +232,7 @@ public sealed partial class InventoryAccessLabelService
                 var grants = await central.Set<SecurityRoleInventoryLabel>().Where(x => x.InventoryId == id).Select(x => new { LabelId = x.LabelId, Name = x.Grant.Role.Name }).ToListAsync(ct);
                 // Labels with no folders get a count of 0. Folder values that have no label row do
                 // not appear in the list. Role names are sorted per label.
-                IReadOnlyList<InventoryAccessLabelUsage> readOnlyList = labels.Select(x => new InventoryAccessLabelUsage(x.Id, x.Name, counts.GetValueOrDefault(x.Name), grants.Where(g => g.LabelId == x.Id).Select(g => g.Name).OrderBy(n => n).ToArray())).ToArray();
-                return readOnlyList;
+                return labels.Select(x => new InventoryAccessLabelUsage(x.Id, x.Name, counts.GetValueOrDefault(x.Name), grants.Where(g => g.LabelId == x.Id).Select(g => g.Name).OrderBy(n => n).ToArray())).ToArray();
             }
             finally
             {

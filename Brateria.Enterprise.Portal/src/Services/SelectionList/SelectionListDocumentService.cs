@@ -60,14 +60,13 @@ public sealed class SelectionListDocumentService
         await RequireAsync(principal, claim, ct);
         cache.Register(claim);
         var pageCount = manifest?.TotalPages ?? images.Count;
-        var document2 = new SelectionListDocument(claim, input.ConfigurationSnapshot, saved, catalog, form, JsonSerializer.Deserialize<List<SelectionListValidationCandidate>>(input.CandidatesJson) ?? [], pageCount)
+        return new SelectionListDocument(claim, input.ConfigurationSnapshot, saved, catalog, form, JsonSerializer.Deserialize<List<SelectionListValidationCandidate>>(input.CandidatesJson) ?? [], pageCount)
         {
             Metadata = metadata,
             // Every page is available when there is no manifest or the PDF is kept. Otherwise only
             // the manifest's image pages are.
             AvailablePages = manifest is null || manifest.KeepPdf ? [.. Enumerable.Range(1, pageCount)] : manifest.ImagePages
         };
-        return document2;
     }
 
     public async Task<string> PageAsync(ClaimsPrincipal principal, SelectionListClaim claim, int page, CancellationToken ct = default)
