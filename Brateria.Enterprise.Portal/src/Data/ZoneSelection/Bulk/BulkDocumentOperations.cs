@@ -62,7 +62,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
                 _vm.TryShowDocumentRemovalDialog(_vm.GetTranslation("Message_RemoveDocuments_Title"),
                     string.Empty, false, (refusalGrounds, comment, detachChildren) =>
                     {
-                        doRemove1(detachChildren, refusalGrounds, comment);
+                        doRemove(detachChildren, refusalGrounds, comment);
                     });
                 return;
             }
@@ -70,7 +70,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
             _vm.ModalService.ShowPopupConfirm(_vm.GetTranslation("Message_RemoveDocuments_Title"),
                 _vm.GetTranslation("Message_RemoveDocuments_Confirm"), () =>
                 {
-                    doRemove1(false);
+                    doRemove(false);
                 });
         }
 
@@ -464,7 +464,7 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection.Bulk
             });
         }
 
-        void doRemove1(bool detachChildren, string? refusalGroundsFromRemoving = null, string? commentFromRemoving = null)
+        void doRemove(bool detachChildren, string? refusalGroundsFromRemoving = null, string? commentFromRemoving = null)
         {
             // Children are detached only from parent documents, and only when requested; for any
             // other document the flag passed is false.
