@@ -10,7 +10,7 @@ namespace Brateria.Enterprise.Portal.Services.SelectionList;
 /// gate, so the renew loop never sees a half-changed Active.
 /// </summary>
 public sealed class SelectionListSession(SelectionListLeaseService leases, SelectionListPageCache? pageCache = null) : CircuitHandler, IAsyncDisposable {
-    private SelectionListLeaseService cgi = leases;
+    private SelectionListLeaseService leaseService = leases;
     private readonly SelectionListPageCache cache = pageCache ?? SelectionListPageCache.Shared;
     /// <summary>
     /// SemaphoreSlim is not re-entrant, so a method holding the gate must never call another public
@@ -81,11 +81,11 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
             // A claim in a different folder is released first, so the session never holds two
             // leases.
             if (Active is not null && (Active.InventoryId != inventoryId || Active.FolderId != folderId)) {
-                await cgi.ReleaseAsync(user, Active, ct);
+                await leaseService.ReleaseAsync(user, Active, ct);
                 cache.Close(Active);
                 Active = null;
             }
-            var attempt = await cgi.ClaimAsync(user, inventoryId, folderId, Id, ct,
+            var attempt = await leaseService.ClaimAsync(user, inventoryId, folderId, Id, ct,
                 new SelectionListQueuePosition([.. skipped], null, null));
             // The cached page is only closed when a different claim came back. The same token
             // means the current lease continued.
@@ -110,7 +110,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
             heartbeat?.Cancel();
             if (Active is not null) {
                 // The release uses the earlier principal, because that user took the lease.
-                await cgi.ReleaseAsync(principal, Active, ct);
+                await leaseService.ReleaseAsync(principal, Active, ct);
                 cache.Close(Active);
                 Active = null;
             }
@@ -118,7 +118,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
             Scope = scope;
             skipped.Clear();
             queue = null;
-            var attempt = await cgi.ClaimAsync(user, scope, Id, ct);
+            var attempt = await leaseService.ClaimAsync(user, scope, Id, ct);
             Active = attempt.Claim;
             Error = null;
             StartHeartbeat();
@@ -144,7 +144,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
             if (Scope.InventoryId != inventory) {
                 throw new InvalidOperationException("De inventory is gewijzigd.");
             }
-            var attempt = await cgi.ClaimAsync(user, Scope, Id, ct,
+            var attempt = await leaseService.ClaimAsync(user, Scope, Id, ct,
                 new SelectionListQueuePosition([.. skipped], null, null));
             if (Active is not null && attempt.Claim?.Token != Active.Token) { cache.Close(Active); }
             Active = attempt.Claim;
@@ -159,8 +159,8 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
     /// </summary>
     Task<SelectionListClaimAttempt> ClaimInQueue(SelectionListClaim current, SelectionListQueuePosition position, CancellationToken ct)
         => Scope is null
-            ? cgi.ClaimAsync(principal!, current.InventoryId, current.FolderId, Id, ct, position)
-            : cgi.ClaimAsync(principal!, Scope, Id, ct, position);
+            ? leaseService.ClaimAsync(principal!, current.InventoryId, current.FolderId, Id, ct, position)
+            : leaseService.ClaimAsync(principal!, Scope, Id, ct, position);
 
     public async Task<SelectionListClaimAttempt> MoveAsync(bool skip, bool previous = false, CancellationToken ct = default) {
         await gate.WaitAsync(ct);
@@ -168,7 +168,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
         var current = Active ?? throw new InvalidOperationException("Geen actieve documentclaim.");
         // The current lease is released before the next claim, so a skipped or left document is
         // free for coworkers.
-        await cgi.ReleaseAsync(principal!, current, ct);
+        await leaseService.ReleaseAsync(principal!, current, ct);
         cache.Close(Active);
         heartbeat?.Cancel();
         Active = null;
@@ -199,7 +199,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
         heartbeat?.Cancel();
         // The finally clears Active and the cache even when the release throws, so the session
         // never reports a claim it may have lost.
-        if (Active is not null) { await cgi.ReleaseAsync(principal!, Active, ct); }
+        if (Active is not null) { await leaseService.ReleaseAsync(principal!, Active, ct); }
         } finally { cache.Close(Active); Active = null; gate.Release(); }
     }
 
@@ -233,7 +233,7 @@ public sealed class SelectionListSession(SelectionListLeaseService leases, Selec
                     // The claim may have been released or confirmed while this loop waited for the
                     // gate.
                     if (Active is null) { return; }
-                    Active = await cgi.RenewAsync(principal!, Active, ct);
+                    Active = await leaseService.RenewAsync(principal!, Active, ct);
                     cache.Renew(Active);
                 } catch (Exception) when (!ct.IsCancellationRequested) {
                     cache.Close(Active);
