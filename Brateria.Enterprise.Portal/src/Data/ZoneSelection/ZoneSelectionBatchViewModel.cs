@@ -778,14 +778,14 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
                     // Opens the first document not yet validated, or the first document when all
                     // are valid. An empty batch throws here and is reported as a load error.
-                    var nvalidPage = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
-                    if (nvalidPage == null)
+                    var invalidDocument = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
+                    if (invalidDocument == null)
                     {
                         CurrentDocumentViewer = Documents.First();
                     }
                     else
                     {
-                        CurrentDocumentViewer = nvalidPage;
+                        CurrentDocumentViewer = invalidDocument;
                     }
 
                     ImageViewerViewModel.RefreshActions();
@@ -998,14 +998,14 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                         LogDebug("Process loaded");
                     });
 
-                    var nvalidPage = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
-                    if (nvalidPage == null)
+                    var invalidDocument = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
+                    if (invalidDocument == null)
                     {
                         CurrentDocumentViewer = Documents.First();
                     }
                     else
                     {
-                        CurrentDocumentViewer = nvalidPage;
+                        CurrentDocumentViewer = invalidDocument;
                     }
 
                     ImageViewerViewModel.RefreshActions();
