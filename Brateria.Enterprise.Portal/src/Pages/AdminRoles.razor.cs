@@ -401,7 +401,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 			{
 				if (a == "[ALL ACTIONS]")
 				{
-					claims += (string.IsNullOrEmpty(claims) ? "" : ";") + ((int)-1).ToString();
+					claims += (string.IsNullOrEmpty(claims) ? "" : ";") + (-1).ToString();
 				}
 				else
 				{
@@ -549,8 +549,7 @@ public class AdminRolesModel : CompBase<AdminRoles>
 		{
 			return null;
 		}
-		var es = AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
-		return es;
+		return AllExternalSystems!.FirstOrDefault(p => p.Name.Equals(r.ExternalSystemName, StringComparison.OrdinalIgnoreCase));
 	}
 
 	protected bool HasGlobalAdmin()

@@ -778,14 +778,14 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
 
                     // Opens the first document not yet validated, or the first document when all
                     // are valid. An empty batch throws here and is reported as a load error.
-                    var nvalidPage = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
-                    if (nvalidPage == null)
+                    var invalidDocument = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
+                    if (invalidDocument == null)
                     {
                         CurrentDocumentViewer = Documents.First();
                     }
                     else
                     {
-                        CurrentDocumentViewer = nvalidPage;
+                        CurrentDocumentViewer = invalidDocument;
                     }
 
                     ImageViewerViewModel.RefreshActions();
@@ -998,14 +998,14 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                         LogDebug("Process loaded");
                     });
 
-                    var nvalidPage = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
-                    if (nvalidPage == null)
+                    var invalidDocument = Documents.FirstOrDefault(p => !p.Document.IsExternalProcessValid);
+                    if (invalidDocument == null)
                     {
                         CurrentDocumentViewer = Documents.First();
                     }
                     else
                     {
-                        CurrentDocumentViewer = nvalidPage;
+                        CurrentDocumentViewer = invalidDocument;
                     }
 
                     ImageViewerViewModel.RefreshActions();
@@ -1528,13 +1528,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         {
             if (IsOriginDossierManager)
             {
-                var ret = await BatchCloseMulti(note);
-                return ret;
+                return await BatchCloseMulti(note);
             }
             else
             {
-                var ret = await BatchCloseSingle(ignoreScriptError, note);
-                return ret;
+                return await BatchCloseSingle(ignoreScriptError, note);
             }
         }
 
@@ -1748,13 +1746,11 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
         {
             if (IsOriginDossierManager)
             {
-                var ret = await BatchSuspendMulti(saveChanges, note, removeAutoSave);
-                return ret;
+                return await BatchSuspendMulti(saveChanges, note, removeAutoSave);
             }
             else
             {
-                var ret = await BatchSuspendSingle(saveChanges, note, removeAutoSave);
-                return ret;
+                return await BatchSuspendSingle(saveChanges, note, removeAutoSave);
             }
         }
 
@@ -2397,9 +2393,9 @@ namespace Brateria.Enterprise.Portal.Data.ZoneSelection
                                         validationPage.FileName = zoneSelector.GenerateHighQualityImage(fileName, fileNameHq, iCurrentPage);
                                     });
                                     //force update image
-                                    var af = ImageViewerViewModel.PageIndex;
+                                    var pageIndex = ImageViewerViewModel.PageIndex;
                                     ImageViewerViewModel.PageIndex = -1;
-                                    ImageViewerViewModel.PageIndex = af;
+                                    ImageViewerViewModel.PageIndex = pageIndex;
                                     StateHasChanged(ViewRegions.Canvas);
                                     StateHasChanged(ViewRegions.Image);
                                 }
