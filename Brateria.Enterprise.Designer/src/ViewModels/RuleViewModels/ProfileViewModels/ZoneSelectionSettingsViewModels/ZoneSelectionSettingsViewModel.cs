@@ -197,7 +197,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 // with it.
                 RemoveFieldCommand.InvalidateCanExecute();
 
-                //2016.09.20 - Bug #16901 - disable the buttons whether they ought to be
+                //2016.09.20 - disable the buttons whether they ought to be
                 MoveDownFieldCommand.InvalidateCanExecute();
                 MoveUpFieldCommand.InvalidateCanExecute();
             }
@@ -236,7 +236,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
         }
 
-        //2016.12.02 - extract in batch - #18607
+        //2016.12.02 - extract in batch
         public string ZoneSelectionContainerFieldName
         {
             // Returns the list's own spelling of the stored name. A stored "invoiceno" shows as
@@ -1006,7 +1006,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             }
         }
 
-        //2016.09.20 - Bug #16901 - xtractor restructuring - moving the selected field up/down
+        //2016.09.20 - xtractor restructuring - moving the selected field up/down
         private void MoveUpField(ZoneSelectionFieldViewModel p)
         {
             var ff = (p == null) ? this.SelectedDocumentField : p;
