@@ -529,7 +529,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                 bh.DefaultExtension = ".ocf";
                 bh.DefaultFilter = "Brateria Configuration files (.ocf)|*.ocf";
                 bh.InitialDirectory = initialDir;
-                browserResult = (bool)bh.OpenFileDialog();
+                browserResult = bh.OpenFileDialog();
 
                 if (browserResult)
                 {
@@ -609,7 +609,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.MainViewModels
                 bh.DefaultExtension = ".ocf";
                 bh.DefaultFilter = "Brateria Configuration files (.ocf)|*.ocf";
                 bh.InitialDirectory = initialDir;
-                browserResult = (bool)bh.SaveFileDialog();
+                browserResult = bh.SaveFileDialog();
 
                 if (browserResult)
                 {

@@ -124,7 +124,7 @@ public class DownloadTypeScriptViewModel : TreeViewItemViewModel
     private void NewScript()
     {
         var vm = new ScriptNameDialogViewModel("Create new script", "");
-        var dlg = new ScriptNameDialog { Owner = Application.Current.Windows[0] as System.Windows.Window, DataContext = vm };
+        var dlg = new ScriptNameDialog { Owner = Application.Current.Windows[0], DataContext = vm };
         dlg.ShowDialog();
         // Cancelling leaves the scripts and the selection untouched.
         if (dlg.DialogResult != true)
@@ -141,7 +141,7 @@ public class DownloadTypeScriptViewModel : TreeViewItemViewModel
     private void RenameScript()
     {
         var vm = new ScriptNameDialogViewModel("Rename Script", Settings.ScriptClass);
-        var dlg = new ScriptNameDialog { Owner = Application.Current.Windows[0] as System.Windows.Window, DataContext = vm };
+        var dlg = new ScriptNameDialog { Owner = Application.Current.Windows[0], DataContext = vm };
         dlg.ShowDialog();
 
         // The old name is kept before the selection moves; it is passed to UpdateDocumentName and
@@ -178,7 +178,7 @@ public class DownloadTypeScriptViewModel : TreeViewItemViewModel
     private void EditScript()
     {
         var vm = new ScriptEditorDialogViewModel(Settings.ScriptClass, _folderName, _defaultName) { TestScriptVisibility = Visibility.Collapsed };
-        var dlg = new ScriptDialog { DataContext = vm, Owner = Application.Current.Windows[0] as System.Windows.Window, WindowState = WindowState.Maximized };
+        var dlg = new ScriptDialog { DataContext = vm, Owner = Application.Current.Windows[0], WindowState = WindowState.Maximized };
         dlg.ShowDialog();
         // The list is re-read after the modal editor closes.
         OnPropertyChanged(nameof(ScriptNamesList));

@@ -314,12 +314,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     OpenOutputFile(outputFile);
                 }, cts.Token);
 
-                ((Action<string>)MessageHandler.SendMessage)(
+                MessageHandler.SendMessage(
                     $"Redaction completed in {(int)(DateTime.Now - processStart).TotalSeconds} seconds. Output: {outputFile}");
             }
             catch (OperationCanceledException)
             {
-                ((Action<string>)MessageHandler.SendMessage)("Task cancelled.");
+                MessageHandler.SendMessage("Task cancelled.");
             }
             catch (Exception ex)
             {

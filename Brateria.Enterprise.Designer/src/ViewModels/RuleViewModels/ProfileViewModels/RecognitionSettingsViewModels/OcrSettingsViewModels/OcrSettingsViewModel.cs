@@ -188,7 +188,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     recogBuilder.AppendLine(markdownFile);
                 }
 
-                ((Action<object>)MessageHandler.SendTestResults)(recogBuilder.ToString());
+                MessageHandler.SendTestResults(recogBuilder.ToString());
             }
             catch (OperationCanceledException)
             {
