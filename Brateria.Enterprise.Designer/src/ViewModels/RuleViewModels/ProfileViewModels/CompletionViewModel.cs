@@ -180,8 +180,7 @@ public class CompletionViewModel(
 		get
 		{
 			List<Enum> enums = [];
-			IEnumerable<KeyValuePair<string, string>> values = EnumHelper.GetAllValuesAndDescriptions<FinalizeLogic>(enums);
-			return values;
+			return EnumHelper.GetAllValuesAndDescriptions<FinalizeLogic>(enums);
 		}
 	}
 
@@ -197,8 +196,7 @@ public class CompletionViewModel(
 				FinalizeLogic.Copy,
 				FinalizeLogic.DeleteAlways
 			];
-			IEnumerable<KeyValuePair<string, string>> values = EnumHelper.GetAllValuesAndDescriptions<FinalizeLogic>(enums);
-			return values;
+			return EnumHelper.GetAllValuesAndDescriptions<FinalizeLogic>(enums);
 		}
 	}
 

@@ -53,8 +53,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.AccountViewModels.ConnectionTy
             {
                 // Each read returns a new list built from the TriggerTypes values and
                 // descriptions.
-                List<KeyValuePair<string, string>> tempList = new List<KeyValuePair<string, string>>(EnumHelper.GetAllValuesAndDescriptions<TriggerTypes>());
-                return tempList;
+                return new List<KeyValuePair<string, string>>(EnumHelper.GetAllValuesAndDescriptions<TriggerTypes>());
             }
         }
 

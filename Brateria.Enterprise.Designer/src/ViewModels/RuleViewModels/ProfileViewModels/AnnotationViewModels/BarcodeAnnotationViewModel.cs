@@ -77,8 +77,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                var result = EnumHelper.GetAllValuesAndDescriptions<CodeLocation>();
-                return result;
+                return EnumHelper.GetAllValuesAndDescriptions<CodeLocation>();
             }
         }
 
@@ -86,8 +85,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                var result = EnumHelper.GetAllValuesAndDescriptions<TextAlignment>();
-                return result;
+                return EnumHelper.GetAllValuesAndDescriptions<TextAlignment>();
             }
         }
 

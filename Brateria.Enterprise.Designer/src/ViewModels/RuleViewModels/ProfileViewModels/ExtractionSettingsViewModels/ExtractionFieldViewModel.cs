@@ -527,8 +527,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             get
             {
                 // A new list is built on every read.
-                var results = EnumHelper.GetAllValuesAndDescriptions<SearchTypes>().ToList();
-                return results;
+                return EnumHelper.GetAllValuesAndDescriptions<SearchTypes>().ToList();
             }
         }
 

@@ -133,8 +133,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
       // Going through UriBuilder escapes the path, for example a space as %20. UnescapeDataString
       // turns it back into a usable file path.
       string path = Uri.UnescapeDataString(uri.Path);
-      string dir = Path.Combine(Path.GetDirectoryName(path), @"icons");
-      return dir;
+      return Path.Combine(Path.GetDirectoryName(path), @"icons");
     }
   }
 }

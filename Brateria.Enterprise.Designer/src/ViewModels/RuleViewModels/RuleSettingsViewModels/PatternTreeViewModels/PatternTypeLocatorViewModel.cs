@@ -79,9 +79,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
                 // The files are always offered. Extraction patterns get nothing more. A rule
                 // pattern of a mail import gets the parts of the mail too, once a locator type is
                 // set.
-                HashSet<KeyValuePair<string, string>> vals = new HashSet<KeyValuePair<string, string>>();
-                vals.Add(new KeyValuePair<string, string>(TargetTypes.Files.ToString(), TargetTypes.Files.ToString()));
-                var result = vals;
+                HashSet<KeyValuePair<string, string>> result = new HashSet<KeyValuePair<string, string>>();
+                result.Add(new KeyValuePair<string, string>(TargetTypes.Files.ToString(), TargetTypes.Files.ToString()));
 
                 if ((Parent as BasePatternTreeViewModel).Pattern is Brateria.Enterprise.Activities.Extraction.Settings.Patterns.ExtractionPattern)
                 {

@@ -276,8 +276,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             try
             {
-                var result = await ConnectToKc();
-                return result;
+                return await ConnectToKc();
             }
             catch (Exception e)
             {
