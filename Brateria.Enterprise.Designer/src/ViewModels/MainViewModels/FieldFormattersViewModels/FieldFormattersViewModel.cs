@@ -179,19 +179,19 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormatters
 			{
 			case NotifyCollectionChangedAction.Add:
 			{
-				List<FieldFormatterBase> items3 = ((FieldFormatterViewModel)e.NewItems[0]).Items;
+				List<FieldFormatterBase> formatters = ((FieldFormatterViewModel)e.NewItems[0]).Items;
 				// The index is the item's position in the name-sorted view. The item is removed
 				// before inserting so a re-added item is not stored twice.
 				int index = _items.IndexOf((FieldFormatterViewModel)e.NewItems[0]);
-				items3.Remove(((FieldFormatterViewModel)e.NewItems[0]).Item);
-				items3.Insert(index, ((FieldFormatterViewModel)e.NewItems[0]).Item);
+				formatters.Remove(((FieldFormatterViewModel)e.NewItems[0]).Item);
+				formatters.Insert(index, ((FieldFormatterViewModel)e.NewItems[0]).Item);
 				break;
 			}
 			case NotifyCollectionChangedAction.Remove:
 			{
-				List<FieldFormatterBase> items2 = ((FieldFormatterViewModel)e.OldItems[0]).Items;
+				List<FieldFormatterBase> formatters = ((FieldFormatterViewModel)e.OldItems[0]).Items;
 				FieldFormatterBase item = ((FieldFormatterViewModel)e.OldItems[0]).Item;
-				items2.Remove(item);
+				formatters.Remove(item);
 				// A script formatter also owns a script document under its name, which has to go
 				// with it.
 				if (item is IScriptObject)
@@ -424,25 +424,25 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.FieldFormatters
 			foreach (FieldFormatterBase item in items.OrderBy((FieldFormatterBase p) => p.Name))
 			{
 				text = "";
-				foreach (SettingsProfile item2 in ProfilesCollection.ValidationSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
+				foreach (SettingsProfile validationProfile in ProfilesCollection.ValidationSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
 				{
-					text = text + (text.Equals("") ? "" : " ; ") + "Validation[" + item2.Name + "]";
+					text = text + (text.Equals("") ? "" : " ; ") + "Validation[" + validationProfile.Name + "]";
 				}
-				foreach (SettingsProfile item3 in ProfilesCollection.ClassificationSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
+				foreach (SettingsProfile classificationProfile in ProfilesCollection.ClassificationSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
 				{
-					text = text + (text.Equals("") ? "" : " ; ") + "Classification[" + item3.Name + "]";
+					text = text + (text.Equals("") ? "" : " ; ") + "Classification[" + classificationProfile.Name + "]";
 				}
-				foreach (SettingsProfile item4 in ProfilesCollection.SortSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
+				foreach (SettingsProfile sortProfile in ProfilesCollection.SortSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
 				{
-					text = text + (text.Equals("") ? "" : " ; ") + "Sorting[" + item4.Name + "]";
+					text = text + (text.Equals("") ? "" : " ; ") + "Sorting[" + sortProfile.Name + "]";
 				}
-				foreach (SettingsProfile item5 in ProfilesCollection.FlowConditionSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
+				foreach (SettingsProfile conditionProfile in ProfilesCollection.FlowConditionSettingsProfiles.Where((SettingsProfile x) => x.HasComponentId(item.Id)))
 				{
-					text = text + (text.Equals("") ? "" : " ; ") + "Condition[" + item5.Name + "]";
+					text = text + (text.Equals("") ? "" : " ; ") + "Condition[" + conditionProfile.Name + "]";
 				}
-				foreach (BaseLocator item6 in LocatorsCollection.AllItems.Where((BaseLocator x) => x.HasComponentId(item.Id)))
+				foreach (BaseLocator locator in LocatorsCollection.AllItems.Where((BaseLocator x) => x.HasComponentId(item.Id)))
 				{
-					text = text + (text.Equals("") ? "" : " ; ") + item6.LocatorType.ToString() + "[" + item6.Name + "]";
+					text = text + (text.Equals("") ? "" : " ; ") + locator.LocatorType.ToString() + "[" + locator.Name + "]";
 				}
 				list.Add(new FieldFormatterViewModel(this, item, typeDesc, text, items));
 			}
