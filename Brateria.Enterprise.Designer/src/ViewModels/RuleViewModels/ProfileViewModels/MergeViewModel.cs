@@ -160,8 +160,8 @@ public class MergeViewModel : SettingsProfileViewModel
                 }
                 if (treeViewItemViewModel != null)
                 {
-                    TreeViewItemViewModel treeViewItemViewModel2;
-                    for (treeViewItemViewModel2 = this; !(treeViewItemViewModel2 is BaseProfileSelectViewModel); treeViewItemViewModel2 = treeViewItemViewModel2.Parent)
+                    TreeViewItemViewModel profileSelectViewModel;
+                    for (profileSelectViewModel = this; !(profileSelectViewModel is BaseProfileSelectViewModel); profileSelectViewModel = profileSelectViewModel.Parent)
                     {
                     }
                     WorkflowBase workflow = ((WorkflowViewModel)treeViewItemViewModel).Workflow;
