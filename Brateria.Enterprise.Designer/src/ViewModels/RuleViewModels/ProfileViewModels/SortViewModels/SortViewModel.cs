@@ -191,9 +191,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             // Greedy match: everything from the first "FIELDS" to the last "{" collapses to one
             // "{". A param without "FIELDS" passes through unchanged. A match that runs past the
             // timeout throws RegexMatchTimeoutException.
-            string _p1 = System.Text.RegularExpressions.Regex.Replace(param, "FIELDS.*{", "{", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromMilliseconds(Common.Global.RegexTimeout));
+            string parsedParam = System.Text.RegularExpressions.Regex.Replace(param, "FIELDS.*{", "{", System.Text.RegularExpressions.RegexOptions.None, TimeSpan.FromMilliseconds(Common.Global.RegexTimeout));
             // Case-insensitive; unknown commands are ignored.
-            switch (_p1.ToUpper())
+            switch (parsedParam.ToUpper())
             {
                 case "ADD":
                     AddField();
