@@ -89,26 +89,26 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                             case ClassificationType.ClassificationTypeField @field:
                                 return $"Field: {@field.ExtractionFieldName} {(@field.Formatter != null ? " - Fmt: " + @field.Formatter.Name : "")} - Val: {@field.ValidationRule?.Name ?? "Undefined"}";
                             case ClassificationType.ClassificationTypeLocator locator:
-                                var locatorString1 = locator.Locator;
-                                if (locatorString1 == null)
+                                var patternLocator = locator.Locator;
+                                if (patternLocator == null)
                                     return Pattern.PatternTypeString + ": Undefined";
 
-                                switch (locatorString1.LocatorType)
+                                switch (patternLocator.LocatorType)
                                 {
                                     case LocatorTypes.BarcodeLocator:
-                                        return "BarcodeLocator: " + locatorString1.Name;
+                                        return "BarcodeLocator: " + patternLocator.Name;
                                     case LocatorTypes.FormatLocator:
-                                        return "FormatLocator: " + locatorString1.Name;
+                                        return "FormatLocator: " + patternLocator.Name;
                                     case LocatorTypes.ZoneLocator:
-                                        return "ZoneLocator: " + locatorString1.Name;
+                                        return "ZoneLocator: " + patternLocator.Name;
                                     case LocatorTypes.ComboLocator:
-                                        return "ComboLocator: " + locatorString1.Name;
+                                        return "ComboLocator: " + patternLocator.Name;
                                     case LocatorTypes.ScriptLocator:
-                                        return "ScriptLocator: " + locatorString1.Name;
+                                        return "ScriptLocator: " + patternLocator.Name;
                                     default:
                                         // Locator types without a label here throw rather than
                                         // showing a blank name.
-                                        throw new NotImplementedException("Unknown locatortype: " + locatorString1.LocatorType.ToString());
+                                        throw new NotImplementedException("Unknown locatortype: " + patternLocator.LocatorType.ToString());
                                 }
                             case ClassificationType.ClassificationTypeFileName fileName:
                                 return "FileName: " + fileName.Pattern;
