@@ -20,8 +20,8 @@ public class BrowseHandler
         {
             // FullName resolves a relative path against the current working directory, e.g. "out"
             // under C:\app starts the dialog at C:\app\out.
-            var diAssemblyPath = new System.IO.DirectoryInfo(this.InitialDirectory);
-            dialog.SelectedPath = diAssemblyPath.FullName;
+            var directory = new System.IO.DirectoryInfo(this.InitialDirectory);
+            dialog.SelectedPath = directory.FullName;
         }
 
         dialog.ShowNewFolderButton = true;
@@ -30,8 +30,8 @@ public class BrowseHandler
         // as the starting folder.
         if (!string.IsNullOrEmpty(this.SelectedLocation))
         {
-            var diAssemblyPath = new System.IO.DirectoryInfo(this.SelectedLocation);
-            dialog.SelectedPath = diAssemblyPath.FullName;
+            var directory = new System.IO.DirectoryInfo(this.SelectedLocation);
+            dialog.SelectedPath = directory.FullName;
         }
 
         System.Windows.Forms.DialogResult result = dialog.ShowDialog();
@@ -56,8 +56,8 @@ public class BrowseHandler
 
         if (!string.IsNullOrEmpty(this.InitialDirectory))
         {
-            var diAssemblyPath = new System.IO.DirectoryInfo(this.InitialDirectory);
-            dlg.InitialDirectory = diAssemblyPath.FullName;
+            var directory = new System.IO.DirectoryInfo(this.InitialDirectory);
+            dlg.InitialDirectory = directory.FullName;
         }
 
         // Display OpenFileDialog by calling ShowDialog method
@@ -89,8 +89,8 @@ public class BrowseHandler
 
         if (!string.IsNullOrEmpty(this.InitialDirectory))
         {
-            var diAssemblyPath = new System.IO.DirectoryInfo(this.InitialDirectory);
-            dlg.InitialDirectory = diAssemblyPath.FullName;
+            var directory = new System.IO.DirectoryInfo(this.InitialDirectory);
+            dlg.InitialDirectory = directory.FullName;
         }
 
         // Display SaveFileDialog by calling ShowDialog method
