@@ -388,12 +388,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ProjectViewMode
             ContextMenuItems.Add(new ContextMenuItem(true));
             // Only offered for a linked project; the sub-items list every other project, each
             // command carrying that project's id after "REPLACEBY".
-            var smi3 = new ContextMenuItem("REPLACEBY", DesignerResources.ContextMenu_ReplaceBy, (DelegateCommand)null, (SelectedItem != null && _selectedItem.LinkedTo.Length > 0 && _selectedItem.Items.Count > 0));
+            var replaceByItem = new ContextMenuItem("REPLACEBY", DesignerResources.ContextMenu_ReplaceBy, (DelegateCommand)null, (SelectedItem != null && _selectedItem.LinkedTo.Length > 0 && _selectedItem.Items.Count > 0));
             if (SelectedItem != null)
                 foreach (var p in SelectedItem.Items.OrderBy(p => p.Name))
                     if (p != _selectedItem.Item)
-                        smi3.SubItems.Add(new ContextMenuItem("REPLACEBY" + p.Id.ToString(), p.Name, base.RunContextCommand, true));
-            ContextMenuItems.Add(smi3);
+                        replaceByItem.SubItems.Add(new ContextMenuItem("REPLACEBY" + p.Id.ToString(), p.Name, base.RunContextCommand, true));
+            ContextMenuItems.Add(replaceByItem);
         }
 
         protected override void RunContext(string param)
