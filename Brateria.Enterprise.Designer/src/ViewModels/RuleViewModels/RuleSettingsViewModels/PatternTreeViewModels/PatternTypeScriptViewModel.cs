@@ -223,16 +223,16 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.RuleSettingsVie
         void RenameScript()
         {
             var vm = new ScriptNameDialogViewModel("Rename Script", PatternType.ScriptClass);
-            var dlg2 = new ScriptNameDialog
+            var dlg = new ScriptNameDialog
             {
                 Owner = Application.Current.Windows[0],
                 DataContext = vm
             };
-            dlg2.ShowDialog();
+            dlg.ShowDialog();
             // Read after the dialog closes. The dialog edits its own view model, so ScriptClass
             // still holds the previous name here.
             var oldValue = PatternType.ScriptClass;
-            if (dlg2.DialogResult == true)
+            if (dlg.DialogResult == true)
             {
                 // Rename script
                 ScriptHandler.UpdateDocumentName(oldValue, vm.ScriptName, null);
