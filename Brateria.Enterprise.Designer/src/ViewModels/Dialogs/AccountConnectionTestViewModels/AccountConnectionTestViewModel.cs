@@ -298,9 +298,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.Dialogs.AccountConnectionTestV
                     }
                 }
             }
-            if (message is ImportInfo x1)
+            if (message is ImportInfo importInfo)
             {
-                ItemsList.Add(x1);
+                ItemsList.Add(importInfo);
                 OnPropertyChanged(nameof(ItemsList));
             }
             if (message is MailAccountUser)
