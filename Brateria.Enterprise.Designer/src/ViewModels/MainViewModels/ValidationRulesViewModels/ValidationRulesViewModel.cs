@@ -76,9 +76,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.ValidationRules
                 case NotifyCollectionChangedAction.Remove:
                     var item = ((ValidationRuleViewModel)e.OldItems[0]);
 
-                    var items2 = item.Items;
+                    var rules = item.Items;
                     var rule = item.Item;
-                    items2.Remove(rule);
+                    rules.Remove(rule);
 
                     // A script rule also has its script document removed by name.
                     if (rule is IScriptObject)
