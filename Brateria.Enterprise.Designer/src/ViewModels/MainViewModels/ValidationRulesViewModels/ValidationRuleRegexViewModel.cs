@@ -37,8 +37,8 @@ public class ValidationRuleRegexViewModel : ValidationRuleBaseViewModel
                 patterns.Insert(index, ((ValidationRulePatternViewModel) e.NewItems[0]).Pattern);
                 break;
             case NotifyCollectionChangedAction.Remove:
-                var patterns1 = Settings.Patterns;
-                patterns1.Remove(((ValidationRulePatternViewModel) e.OldItems[0]).Pattern);
+                var settingsPatterns = Settings.Patterns;
+                settingsPatterns.Remove(((ValidationRulePatternViewModel) e.OldItems[0]).Pattern);
                 break;
             case NotifyCollectionChangedAction.Reset:
                 break;
