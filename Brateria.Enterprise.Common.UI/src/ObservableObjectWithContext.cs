@@ -227,13 +227,13 @@ namespace Brateria.Enterprise.Common.UI.Gui
 
                         if (parent != null && container != null)
                         {
-                            foreach (var container2 in preActivityContainers)
+                            foreach (var preActivityContainer in preActivityContainers)
                             {
                                 // Keeps only the activities for which HasEndPointActivity holds
                                 // toward the current activity's container. The Contains check
                                 // keeps each one at most once.
-                                if (workflow.HasEndPointActivity(container2, container.ActivityContainer) && !activityContainers.Contains(container2))
-                                    activityContainers.Add(container2);
+                                if (workflow.HasEndPointActivity(preActivityContainer, container.ActivityContainer) && !activityContainers.Contains(preActivityContainer))
+                                    activityContainers.Add(preActivityContainer);
                             }
                         }
                     }
