@@ -32,7 +32,7 @@ namespace Brateria.Enterprise.Designer
     /// </summary>
     public partial class App : Application
     {
-        private MainWindow _app;
+        private MainWindow _mainWindow;
         private bool _isErrorBoxShown;
         private bool _confirmDialogResult;
 
@@ -73,7 +73,7 @@ namespace Brateria.Enterprise.Designer
                 // This is an assignment, not +=, so it replaces any earlier fatal-error handler.
                 MessageHandler.SendFatalError = msg => HandleFatalError(msg);
 
-                _app = new MainWindow();
+                _mainWindow = new MainWindow();
                 MRUManager.LoadAllMRU();
                 Brateria.Enterprise.Common.Global.IsDesignerModeAdvanced = ViewModels.MainViewModels.MainViewModels.MainSettings.IsAdvancedMode;
 
@@ -82,7 +82,7 @@ namespace Brateria.Enterprise.Designer
                 OcrEngineAbbyy.UnloadOnFinish = false;
                 SetActiveApplication();
 
-                _app.Show();
+                _mainWindow.Show();
             }
             catch (Exception ex)
             {
@@ -239,9 +239,9 @@ namespace Brateria.Enterprise.Designer
 
             // The previous view model is unsubscribed before it is replaced, so running this again
             // does not leave the old subscriptions active.
-            if (_app.DataContext != null)
+            if (_mainWindow.DataContext != null)
             {
-                (_app.DataContext as MainViewModel).Unsubscribe();
+                (_mainWindow.DataContext as MainViewModel).Unsubscribe();
             }
             Brateria.Enterprise.Designer.ViewModels.MainViewModels.LicenseViewModels.LicenseViewModel.ResetLicenseCached();
             // Every key read below must exist in Templates.xaml and hold a value ColorConverter
@@ -254,7 +254,7 @@ namespace Brateria.Enterprise.Designer
             scriptEngine.InitializeEnvironment(MainSettings.IsAdvancedMode);
 
             // initialize MainViewModel
-            _app.DataContext = new MainViewModel();
+            _mainWindow.DataContext = new MainViewModel();
 
             // This is a prefix for product-specific keys, for example "BrateriaSolidColorHeader1".
             string productName = "Brateria";
@@ -291,7 +291,7 @@ namespace Brateria.Enterprise.Designer
             Telerik.Windows.Controls.Windows8Palette.Palette.StrongColor = (Color)ColorConverter.ConvertFromString(resources["StrongColor"].ToString());
 
             // load MainSettings
-            (_app.DataContext as MainViewModel).LoadSettings(null, false, true, false);
+            (_mainWindow.DataContext as MainViewModel).LoadSettings(null, false, true, false);
 
         }
 
