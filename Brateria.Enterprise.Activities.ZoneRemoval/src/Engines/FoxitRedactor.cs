@@ -226,21 +226,21 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                                 if (rectArray.GetSize() > 1)
                                 {
                                     // join the RectFArray to one only rect
-                                    var r1 = (float)100000000.0;
-                                    var r2 = (float)0.0;
-                                    var r3 = (float)9999999.0;
-                                    var r4 = (float)0.0;
+                                    var minLeft = (float)100000000.0;
+                                    var maxRight = (float)0.0;
+                                    var minBottom = (float)9999999.0;
+                                    var maxTop = (float)0.0;
 
                                     for (var x = 0; x < rectArray.GetSize(); x++)
                                     {
-                                        if (rectArray.GetAt(x).left < r1) r1 = rectArray.GetAt(x).left;
-                                        if (rectArray.GetAt(x).right > r2) r2 = rectArray.GetAt(x).right;
-                                        if (rectArray.GetAt(x).bottom < r3) r3 = rectArray.GetAt(x).bottom;
-                                        if (rectArray.GetAt(x).top > r4) r4 = rectArray.GetAt(x).top;
+                                        if (rectArray.GetAt(x).left < minLeft) minLeft = rectArray.GetAt(x).left;
+                                        if (rectArray.GetAt(x).right > maxRight) maxRight = rectArray.GetAt(x).right;
+                                        if (rectArray.GetAt(x).bottom < minBottom) minBottom = rectArray.GetAt(x).bottom;
+                                        if (rectArray.GetAt(x).top > maxTop) maxTop = rectArray.GetAt(x).top;
                                     }
 
                                     rectArray = new RectFArray();
-                                    rectArray.Add(new RectF(r1, r3, r2, r4));
+                                    rectArray.Add(new RectF(minLeft, minBottom, maxRight, maxTop));
 
                                     if (!IsRectWithinRegion(rectArray.GetAt(0), mRect))
                                     {
@@ -422,11 +422,11 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             {
                 if (ole_position > 0)
                 {
-                    var okko = page.GetGraphicsObject(ole_position);
+                    var graphicsObject = page.GetGraphicsObject(ole_position);
 
-                    var tokko = okko.GetTextObject();
+                    var textObject = graphicsObject.GetTextObject();
 
-                    var ole_mc = tokko.GetMarkedContent();
+                    var ole_mc = textObject.GetMarkedContent();
 
                     // Text objects whose marked content has no first item throw here and are left
                     // out. Texts of all matching objects are concatenated in content order.
@@ -434,7 +434,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     {
                         if (ole_mc.GetItemMCID(0) == mcid)
                         {
-                            text += tokko.GetText();
+                            text += textObject.GetText();
                         }
                     }
                     catch (Exception)
@@ -456,11 +456,11 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             {
                 if (ole_position > 0)
                 {
-                    var okko = page.GetGraphicsObject(ole_position);
+                    var graphicsObject = page.GetGraphicsObject(ole_position);
 
-                    var tokko = okko.GetTextObject();
+                    var textObject = graphicsObject.GetTextObject();
 
-                    var ole_mc = tokko.GetMarkedContent();
+                    var ole_mc = textObject.GetMarkedContent();
 
                     // Only the first matching marked content is returned, or null when no text
                     // object carries the MCID.
@@ -478,11 +478,11 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
         private MarkedContent GetMarkedContentByRect(PDFPage page, RectF rect)
         {
-            var okko = page.GetGraphicsObjectAtRectangle(rect, GraphicsObject.Type.e_TypeText);
+            var graphicsObject = page.GetGraphicsObjectAtRectangle(rect, GraphicsObject.Type.e_TypeText);
 
-            var tokko = okko.GetTextObject();
+            var textObject = graphicsObject.GetTextObject();
 
-            var ole_mc = tokko.GetMarkedContent();
+            var ole_mc = textObject.GetMarkedContent();
 
             return ole_mc;
         }
