@@ -539,8 +539,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 var fontSzXX = 5f;
                 var fontHeight = 0f;
                 var fontWidth = 0f;
-                var xxx = left - 1;
-                var yyy = top + 1;
+                var textX = left - 1;
+                var textY = top + 1;
 
                 using (var textState = new TextState())
                 {
@@ -569,31 +569,31 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     {
                         case Rotation.e_Rotation0: // 0 degrees
                             var previewOrigin = CalculatePreviewTextOrigin(rotation, pageBox, left, bottom, right, top, fontHeight);
-                            xxx = previewOrigin.X;
-                            yyy = previewOrigin.Y;
+                            textX = previewOrigin.X;
+                            textY = previewOrigin.Y;
 
-                            textObject.Transform(new Matrix2D(1f, 0f, 0f, 1f, xxx, yyy), false);
+                            textObject.Transform(new Matrix2D(1f, 0f, 0f, 1f, textX, textY), false);
                             break;
                         case Rotation.e_Rotation90: // 90 degrees clockwise
                             previewOrigin = CalculatePreviewTextOrigin(rotation, pageBox, left, bottom, right, top, fontHeight);
-                            xxx = previewOrigin.X;
-                            yyy = previewOrigin.Y;
+                            textX = previewOrigin.X;
+                            textY = previewOrigin.Y;
 
-                            textObject.Transform(new Matrix2D(0f, 1f, -1f, 0f, xxx, yyy), false);
+                            textObject.Transform(new Matrix2D(0f, 1f, -1f, 0f, textX, textY), false);
                             break;
                         case Rotation.e_Rotation180: // 180 degrees
                             previewOrigin = CalculatePreviewTextOrigin(rotation, pageBox, left, bottom, right, top, fontHeight);
-                            xxx = previewOrigin.X;
-                            yyy = previewOrigin.Y;
+                            textX = previewOrigin.X;
+                            textY = previewOrigin.Y;
 
-                            textObject.Transform(new Matrix2D(-1f, 0f, 0f, -1f, xxx, yyy), false);
+                            textObject.Transform(new Matrix2D(-1f, 0f, 0f, -1f, textX, textY), false);
                             break;
                         case Rotation.e_Rotation270: // 270 degrees clockwise
                             previewOrigin = CalculatePreviewTextOrigin(rotation, pageBox, left, bottom, right, top, fontHeight);
-                            xxx = previewOrigin.X;
-                            yyy = previewOrigin.Y;
+                            textX = previewOrigin.X;
+                            textY = previewOrigin.Y;
 
-                            textObject.Transform(new Matrix2D(0f, -1f, 1f, 0f, xxx, yyy), false);
+                            textObject.Transform(new Matrix2D(0f, -1f, 1f, 0f, textX, textY), false);
                             break;
                     }
 
@@ -613,7 +613,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                                 // origin and uses the measured width and a height of 5, the font
                                 // size. On rotated pages the transformed text rectangle is used
                                 // directly.
-                                path1.AppendRect(new RectF(left - 1, yyy, left + fontWidth, yyy + 5));
+                                path1.AppendRect(new RectF(left - 1, textY, left + fontWidth, textY + 5));
                                 break;
                             case Rotation.e_Rotation90: // 90 degrees clockwise
                                 path1.AppendRect(textObject.GetRect());
@@ -705,51 +705,51 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             {
                 case 0:
                 {
-                    var xxx = left - 1;
-                    var yyy = top + 1;
-                    if (yyy + fontHeight > pageTop)
+                    var textX = left - 1;
+                    var textY = top + 1;
+                    if (textY + fontHeight > pageTop)
                     {
                         var alternateY = bottom - fontHeight - 1;
-                        yyy = alternateY >= pageBottom ? alternateY : top - fontHeight - 1;
+                        textY = alternateY >= pageBottom ? alternateY : top - fontHeight - 1;
                     }
 
-                    return (xxx, yyy);
+                    return (textX, textY);
                 }
                 case 90:
                 {
-                    var xxx = left - 1;
-                    var yyy = bottom + 1;
-                    if (xxx - fontHeight < pageLeft)
+                    var textX = left - 1;
+                    var textY = bottom + 1;
+                    if (textX - fontHeight < pageLeft)
                     {
                         var alternateX = right + fontHeight + 1;
-                        xxx = alternateX <= pageRight ? alternateX : left + fontHeight + 1;
+                        textX = alternateX <= pageRight ? alternateX : left + fontHeight + 1;
                     }
 
-                    return (xxx, yyy);
+                    return (textX, textY);
                 }
                 case 180:
                 {
-                    var xxx = right - 1;
-                    var yyy = bottom - 1;
-                    if (yyy - fontHeight < pageBottom)
+                    var textX = right - 1;
+                    var textY = bottom - 1;
+                    if (textY - fontHeight < pageBottom)
                     {
                         var alternateY = top + fontHeight + 1;
-                        yyy = alternateY <= pageTop ? alternateY : bottom + fontHeight + 1;
+                        textY = alternateY <= pageTop ? alternateY : bottom + fontHeight + 1;
                     }
 
-                    return (xxx, yyy);
+                    return (textX, textY);
                 }
                 case 270:
                 {
-                    var xxx = right + 1;
-                    var yyy = top + 1;
-                    if (xxx + fontHeight > pageRight)
+                    var textX = right + 1;
+                    var textY = top + 1;
+                    if (textX + fontHeight > pageRight)
                     {
                         var alternateX = left - fontHeight - 1;
-                        xxx = alternateX >= pageLeft ? alternateX : right - fontHeight - 1;
+                        textX = alternateX >= pageLeft ? alternateX : right - fontHeight - 1;
                     }
 
-                    return (xxx, yyy);
+                    return (textX, textY);
                 }
                 default:
                     throw new ArgumentOutOfRangeException(nameof(rotationDegrees), rotationDegrees, null);
