@@ -536,7 +536,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             {
                 textObject.SetFillColor(FoxitHelper.GetFoxitColor(ZoneRemovalColors.Black));
 
-                var fontSzXX = 5f;
+                var fontSize = 5f;
                 var fontHeight = 0f;
                 var fontWidth = 0f;
                 var textX = left - 1;
@@ -545,7 +545,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 using (var textState = new TextState())
                 {
                     var font = new foxit.common.Font("Helvetica", 0, Font.Charset.e_CharsetANSI, 0);
-                    textState.font_size = fontSzXX;
+                    textState.font_size = fontSize;
                     textState.font = font;
                     textState.textmode = TextState.Mode.e_ModeFill;
 

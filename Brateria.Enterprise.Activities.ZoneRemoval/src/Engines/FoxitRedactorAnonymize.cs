@@ -695,7 +695,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
             }
 
             var fontSize = 6f;
-            var roveredHeight = 0f;
+            var referenceLineHeight = 0f;
             float textHeight;
             while (true)
             {
@@ -715,7 +715,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                 // The height at size 6 is the reference for judging below whether a zone is much
                 // taller than one line.
                 if (fontSize == 6)
-                    roveredHeight = textHeight;
+                    referenceLineHeight = textHeight;
 
                 // The && binds before the ||, so a font size of 1 or less always stops the loop
                 // even if the text still overflows. The width tolerance grows as the font shrinks
@@ -748,7 +748,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     // Text normally starts at the top-left of the zone. A zone near the page top,
                     // above 95% of the height, and taller than five size-6 lines gets its text at
                     // the bottom instead: on a page 842 high, a top of 820 qualifies.
-                    if (top > pageCropHeight * 0.95 && estimatedTextWidth > roveredHeight * 5)
+                    if (top > pageCropHeight * 0.95 && estimatedTextWidth > referenceLineHeight * 5)
                         dy = bottom + 1;
 
                     textObject.Transform(new Matrix2D(1, 0, 0, 1, dx, dy));
@@ -759,7 +759,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     dy = top - Math.Abs(top - bottom) + 1;
                     estimatedTextWidth = right - left;
 
-                    if (left < pageCropHeight * 0.05f && estimatedTextWidth > roveredHeight * 5)
+                    if (left < pageCropHeight * 0.05f && estimatedTextWidth > referenceLineHeight * 5)
                         dx = Math.Max(right - 1, 0);
 
                     textObject.Transform(new Matrix2D(0, 1, -1, 0, dx, dy));
@@ -769,7 +769,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     dy = bottom + textHeight + 1;
                     estimatedTextWidth = top - bottom;
 
-                    if (bottom < pageCropHeight * 0.05 && estimatedTextWidth > roveredHeight * 5)
+                    if (bottom < pageCropHeight * 0.05 && estimatedTextWidth > referenceLineHeight * 5)
                         dy = top - 1;
 
                     textObject.Transform(new Matrix2D(-1, 0, 0, -1, dx, dy));
@@ -779,7 +779,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
                     dy = top - 1;
                     estimatedTextWidth = right - left;
 
-                    if (right > pageCropHeight * 0.95f && estimatedTextWidth > roveredHeight * 5)
+                    if (right > pageCropHeight * 0.95f && estimatedTextWidth > referenceLineHeight * 5)
                         dx = Math.Max(left + 1, 0);
 
                     textObject.Transform(new Matrix2D(0, -1, 1, 0, dx, dy));
