@@ -161,16 +161,16 @@ namespace Brateria.Enterprise.Activities.FileInsertion
 
                     foreach (var current in docToDuplicate)
                     {
-                        foreach (var pac in current.Media)
+                        foreach (var medium in current.Media)
                         {
                             // Only media whose file name contains an underscore and not yet "_dup"
                             // are renamed on disk, e.g. "3_scan.pdf" becomes "3_scan_dup.pdf". The
                             // media objects keep the old path until the update after insertion.
-                            if (Path.GetFileName(pac.FileName).Contains("_") && !Path.GetFileName(pac.FileName).Contains("_dup"))
+                            if (Path.GetFileName(medium.FileName).Contains("_") && !Path.GetFileName(medium.FileName).Contains("_dup"))
                             {
-                                var n = Path.Combine(Path.GetDirectoryName(pac.FileName), Path.GetFileNameWithoutExtension(pac.FileName) + "_dup" + Path.GetExtension(pac.FileName));
-                                File.Move(pac.FileName, n);
-                                replacedFiles.Add(new KeyValuePair<string, string>(pac.FileName, n));
+                                var n = Path.Combine(Path.GetDirectoryName(medium.FileName), Path.GetFileNameWithoutExtension(medium.FileName) + "_dup" + Path.GetExtension(medium.FileName));
+                                File.Move(medium.FileName, n);
+                                replacedFiles.Add(new KeyValuePair<string, string>(medium.FileName, n));
                             }
                         }
                     }
