@@ -18,7 +18,6 @@ using Brateria.Enterprise.Common.Settings;
 using Brateria.Enterprise.Common.Structures;
 using SkiaSharp;
 using Bitmap = Aspose.Drawing.Bitmap;
-using AnnotationStampTypes = Brateria.Enterprise.Activities.Annotations.Settings.CounterFileTypes;
 using Color = Aspose.Drawing.Color;
 using Image = Aspose.Pdf.Image;
 using Point = Aspose.Drawing.Point;
@@ -92,7 +91,7 @@ public class AnnotationBarcodePrinter : AnnotationBasePrinter
 		int cecfStart = annotationText.ToLower().IndexOf("{cecounterfile}", StringComparison.Ordinal);
 		if (cecfStart >= 0)
 		{
-			if (settings.CounterFileType == AnnotationStampTypes.Simple)
+			if (settings.CounterFileType == CounterFileTypes.Simple)
 			{
 				output.BarcodeAnnotationCntr = UpdateBarcodeCounterSimple(cntrFileName, settings.CounterOption, settings);
 			}
