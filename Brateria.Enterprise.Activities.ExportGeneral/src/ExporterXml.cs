@@ -251,7 +251,6 @@ public class ExporterXml(IProgress<ProgressMessage> progress, int processId, Can
     /// </summary>
     public string ReplaceSpecialChars(string sText)
     {
-        var result = sText;
-        return result;
+        return sText;
     }
 }

@@ -3458,8 +3458,7 @@ public sealed class FileConverter : IActivity, IDisposable
         if (!scriptedOutputExtension.StartsWith("."))
             scriptedOutputExtension = "." + scriptedOutputExtension;
 
-        var scriptedOutput = Path.ChangeExtension(destFile, scriptedOutputExtension);
-        return scriptedOutput;
+        return Path.ChangeExtension(destFile, scriptedOutputExtension);
     }
 
     /// <summary>

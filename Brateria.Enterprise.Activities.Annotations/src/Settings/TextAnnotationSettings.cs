@@ -11,8 +11,7 @@ public class TextAnnotationSettings : BaseAnnotationSettings
 {
 	public override XmlElement SaveToXml(XmlDocument xml)
 	{
-		var ownerDocument = base.SaveToXml(xml);
-		return ownerDocument;
+		return base.SaveToXml(xml);
 	}
 
 	public override ISettingsObject LoadFromXml(XmlNode xn, bool optional)

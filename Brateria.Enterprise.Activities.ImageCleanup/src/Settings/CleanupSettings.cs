@@ -257,8 +257,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings
         public XmlElement SaveToXml(XmlDocument xml)
         {
             // The element is named with nameof rather than the runtime type.
-            XmlElement x = xml.CreateElement(nameof(ConvertGrayScaleSettings));
-            return x;
+            return xml.CreateElement(nameof(ConvertGrayScaleSettings));
         }
         public ConvertGrayScaleSettings LoadFromXml(XmlNode xn, bool optional)
         {

@@ -482,9 +482,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
             var textObject = graphicsObject.GetTextObject();
 
-            var ole_mc = textObject.GetMarkedContent();
-
-            return ole_mc;
+            return textObject.GetMarkedContent();
         }
 
         private void MarkRedactionAnnotations(Redaction redaction, PDFPage page, RectFArray rect_array, ZoneRemovalColors boxColor, bool isZoneResized)

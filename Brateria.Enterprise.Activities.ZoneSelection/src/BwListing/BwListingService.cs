@@ -601,8 +601,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
             // Null, empty or whitespace-only values become empty, and callers discard them.
             if (string.IsNullOrWhiteSpace(value)) return string.Empty;
             // Trim leading/trailing whitespace
-            var cleanValue = value.Trim();
-            return cleanValue;
+            return value.Trim();
         }
 
         private bool EnsureFileHasTimestampsAndDescriptionValues(string filePath)

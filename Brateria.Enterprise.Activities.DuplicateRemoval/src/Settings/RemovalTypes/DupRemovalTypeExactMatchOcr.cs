@@ -13,8 +13,7 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval.Settings.RemovalTypes
 	{
 		public override XmlElement SaveToXml(XmlDocument xml)
 		{
-			var result = base.SaveToXml(xml);
-			return result;
+			return base.SaveToXml(xml);
 		}
 
 		public override ActivityProcessType LoadFromXml(XmlNode xnMain, bool optional)
@@ -25,8 +24,7 @@ namespace Brateria.Enterprise.Activities.DuplicateRemoval.Settings.RemovalTypes
 
 		public override List<ValidateResult> Validate()
 		{
-			var result = base.Validate();
-			return result;
+			return base.Validate();
 		}
 	}
 }

@@ -10,9 +10,7 @@ namespace Brateria.Enterprise.Activities.ImageCleanup.Settings.Filters
         {
 
 
-            var x = base.SaveToXml(xml);
-
-            return x;
+            return base.SaveToXml(xml);
         }
 
         /// <summary>
