@@ -120,7 +120,7 @@ namespace Brateria.Enterprise.Activities.MailNotification.Settings
             // The element is named after the runtime type's full name; the base profile data goes
             // in before the class's own fields.
             XmlElement xnMain = xml.CreateElement(this.GetType().FullName);
-            xnMain = this.SaveBaseToXml(xml, xnMain) as XmlElement;
+            xnMain = this.SaveBaseToXml(xml, xnMain);
 
             XmlElement xn = xml.CreateElement("HostName");
             xn.InnerText = this.HostName;

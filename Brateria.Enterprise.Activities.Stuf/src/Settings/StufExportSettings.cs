@@ -86,7 +86,7 @@ namespace Brateria.Enterprise.Activities.Stuf.Settings
             // The element is named after the runtime type's full name, so renaming or moving the
             // class changes the element name written for new saves.
             XmlElement xeSetting = xml.CreateElement(GetType().FullName);
-            xeSetting = (XmlElement)SaveBaseToXml(xml, xeSetting);
+            xeSetting = SaveBaseToXml(xml, xeSetting);
 
             // Add settingsvalues 
             XmlElement xe = xml.CreateElement("ClientCertificatePath");

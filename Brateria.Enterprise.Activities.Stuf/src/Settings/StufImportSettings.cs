@@ -69,7 +69,7 @@ namespace Brateria.Enterprise.Activities.Stuf.Settings
         public override XmlElement SaveToXml(XmlDocument xml)
         {
             XmlElement xeSetting = xml.CreateElement(GetType().FullName);
-            xeSetting = (XmlElement)SaveBaseToXml(xml, xeSetting);
+            xeSetting = SaveBaseToXml(xml, xeSetting);
 
             // Add settingsvalues 
             XmlElement xe = xml.CreateElement("ClientCertificatePath");

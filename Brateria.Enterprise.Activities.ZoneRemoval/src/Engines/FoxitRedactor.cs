@@ -823,7 +823,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Engines
 
         private void RemoveRedactionAnnotations(PDFPage page, PagePosition pp)
         {
-            var mRect = new RectF((float)pp.Left, (float)pp.Bottom, (float)pp.Right, (float)pp.Top);
+            var mRect = new RectF(pp.Left, pp.Bottom, pp.Right, pp.Top);
 
             var graphics = page.GetGraphicsObjectAtRectangle(mRect, GraphicsObject.Type.e_TypeFormXObject);
 
