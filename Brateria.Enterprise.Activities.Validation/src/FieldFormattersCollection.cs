@@ -328,11 +328,11 @@ public class FieldFormattersCollection
     private static void FormatterReplaceItemGlobal(IFieldFormatter obj)
         => FieldFormattersCollection.ReplaceItemGlobal(obj as FieldFormatters.FieldFormatterBase);
 
-    private static void FormatterAddItemGlobal(IFieldFormatter arg1, bool arg2)
-        => FieldFormattersCollection.AddItemGlobal(arg1 as FieldFormatters.FieldFormatterBase, arg2);
+    private static void FormatterAddItemGlobal(IFieldFormatter formatter, bool duplicateIfExists)
+        => FieldFormattersCollection.AddItemGlobal(formatter as FieldFormatters.FieldFormatterBase, duplicateIfExists);
 
-    private static IFieldFormatter GetFieldFormatter(Guid arg)
-        => AllItems.FirstOrDefault(p => p.Id.Equals(arg));
+    private static IFieldFormatter GetFieldFormatter(Guid id)
+        => AllItems.FirstOrDefault(p => p.Id.Equals(id));
 
     public static void ReplaceIdGlobal(Guid oldId, Guid newId)
     {

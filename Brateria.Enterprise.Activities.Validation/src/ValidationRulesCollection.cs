@@ -512,14 +512,14 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 			ReplaceItemGlobal(obj as ValidationRuleBase);
 		}
 
-		static void ValidationRuleAddItemGlobal(IValidationRule arg1, bool arg2)
+		static void ValidationRuleAddItemGlobal(IValidationRule rule, bool duplicateIfExists)
 		{
-			AddItemGlobal(arg1 as ValidationRuleBase, arg2);
+			AddItemGlobal(rule as ValidationRuleBase, duplicateIfExists);
 		}
 
-		static IValidationRule GetValidationRule(Guid arg)
+		static IValidationRule GetValidationRule(Guid id)
 		{
-			return AllItems.FirstOrDefault(p => p.Id.Equals(arg));
+			return AllItems.FirstOrDefault(p => p.Id.Equals(id));
 		}
 
 		public static void ReplaceIdGlobal(Guid oldId, Guid newId)
