@@ -318,8 +318,7 @@ public class FieldFormattersCollection
 
     private static IFieldFormatter SCProjectCollections_GetFormatterByName(string name)
     {
-        var result = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-        return result;
+        return AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
     }
 
     private static List<IFieldFormatter> SCProjectCollections_GetFieldFormatterCollection()

@@ -503,8 +503,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		{
 			// Lookup by name compares in the invariant culture, ignoring case. It differs from the
 			// ordinal comparison used when adding rules.
-			var item = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-			return item;
+			return AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
 		}
 
 		static void ValidationRuleReplaceItemGlobal(IValidationRule obj)

@@ -340,8 +340,7 @@ namespace Brateria.Enterprise.Scripting
 				{
 					// Found by config id anywhere in the full name; throws when no such assembly
 					// has been loaded.
-					var compilation = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString())) ?? throw new Exception("ScriptHandler assembly was not loaded");
-					return compilation;
+					return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(p => p.FullName.Contains(Global.LoadedConfigId.ToString())) ?? throw new Exception("ScriptHandler assembly was not loaded");
 				}, cancellationToken);
 			}
 		}
@@ -735,8 +734,7 @@ namespace Brateria.Enterprise.Scripting
 
 		private static string GetAssemblyDirectory(string assemblyLocation)
 		{
-			var assemblyDirectory = Path.GetDirectoryName(assemblyLocation);
-			return assemblyDirectory;
+			return Path.GetDirectoryName(assemblyLocation);
 		}
 
 		public static void DocumentSaveAs(Document doc, string newName)

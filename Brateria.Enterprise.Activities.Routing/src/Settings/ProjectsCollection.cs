@@ -141,9 +141,7 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 
 		public static Project GetItem(Guid locId)
 		{
-			var matchingItem = Projects.FirstOrDefault(p => p.Id.Equals(locId));
-			
-			return matchingItem;
+			return Projects.FirstOrDefault(p => p.Id.Equals(locId));
 		}
 
 		public static void AddItemGlobal(Project item, bool duplicateIfExists)

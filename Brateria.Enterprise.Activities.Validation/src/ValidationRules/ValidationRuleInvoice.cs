@@ -456,9 +456,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
             var valField = valFields.FirstOrDefault(p => p.ValidationRuleFieldId == ruleFieldId || p.ValidationRuleFieldId2 == ruleFieldId);
             if (valField != null)
             {
-                var result = results.FirstOrDefault(p => p.ExtractionField.Name.Equals(valField.Name, StringComparison.InvariantCultureIgnoreCase));
-
-                return result;
+                return results.FirstOrDefault(p => p.ExtractionField.Name.Equals(valField.Name, StringComparison.InvariantCultureIgnoreCase));
             }
 
             return null;

@@ -196,8 +196,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
         public override XmlElement SaveToXml(XmlDocument xml)
         {
             // Only base settings are written, because the script body is held in its document.
-            XmlElement node = base.SaveToXml(xml);
-            return node;
+            return base.SaveToXml(xml);
         }
 
         public override ISettingsObject LoadFromXml(XmlNode xnMain, bool optional)

@@ -14,11 +14,10 @@ namespace Brateria.Enterprise.ValidationPreview.Extensions
         /// </summary>
         public static IEnumerable<IEnumerable<T>> Batch<T>(this IEnumerable<T> items, int maxItems)
         {
-            var tst = items
+            return items
                 .Select((item, inx) => new { item, inx })
                 .GroupBy(x => x.inx / maxItems)
                 .Select(g => g.Select(x => x.item));
-            return tst;
         }
     }
 

@@ -122,8 +122,7 @@ public class CompBase<TLocalize> : CompBase where TLocalize : BaseComponent
     #region locale messages
     protected virtual string GetTranslation(string text)
     {
-        var t = Localize[text];
-        return t!;
+        return Localize[text]!;
     }
 
     /// <summary>

@@ -16,8 +16,7 @@ namespace Brateria.Enterprise.Activities.Sort.Settings.SortType
     {
         public override XmlElement SaveToXml(XmlDocument xml)
         {
-            var xeMain = base.SaveToXml(xml);
-            return xeMain;
+            return base.SaveToXml(xml);
         }
         public override ActivityProcessType LoadFromXml(XmlNode xnMain, bool optional)
         {
