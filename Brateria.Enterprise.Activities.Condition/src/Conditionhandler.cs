@@ -34,11 +34,10 @@ public class Conditionhandler
     /// Routes are tested in list order and the first match wins, so the order of Routes is the
     /// priority order. Guid.Empty means that no route matched.
     /// </summary>
-    public Guid Execute(IDocumentProcess docProcess, FlowConditionSettings iSettings, IFieldPopulator pop)
+    public Guid Execute(IDocumentProcess docProcess, FlowConditionSettings settings, IFieldPopulator pop)
     {
-        var fConditionSettings = iSettings;
-        foreach (var route in fConditionSettings.Routes)
-            if (IsMatch(route, docProcess, fConditionSettings))
+        foreach (var route in settings.Routes)
+            if (IsMatch(route, docProcess, settings))
                 return route.Id;
         return Guid.Empty; //valid return, means no route matched
     }
