@@ -85,7 +85,7 @@ namespace Brateria.Enterprise.Activities.Sort.Settings
                 // A stored formatter snapshot takes precedence over a lookup by id.
                 if (this.StoredFieldFormatter != null)
                 {
-                    return (FieldFormatterBase)this.StoredFieldFormatter;
+                    return this.StoredFieldFormatter;
                 }
                 else
                 {
