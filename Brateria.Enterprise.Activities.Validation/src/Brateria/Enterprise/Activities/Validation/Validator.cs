@@ -59,7 +59,7 @@ namespace Brateria.Enterprise.Activities.Validation
             InitializeScript(baseSettings.Name, docProcess, settings.ProjectId);
 
             bool isInvalid = false;
-            bool context = true;
+            bool isFirstMappedDocument = true;
             docProcess.FlattenDocumentStructure();
             _script.ProcessBatchLoaded(docProcess);
 
@@ -88,7 +88,7 @@ namespace Brateria.Enterprise.Activities.Validation
                     // Process tags are taken only from the profile of the first mapped document.
                     // Later documents do not change them. ProcessTag1 falls back to that profile's
                     // name.
-                    if (context)
+                    if (isFirstMappedDocument)
                     {
                         if (!string.IsNullOrWhiteSpace(settingsToUse.ProfileTag))
                         {
@@ -102,7 +102,7 @@ namespace Brateria.Enterprise.Activities.Validation
                         {
                             docProcess.ProcessTag1 = settingsToUse.Name;
                         }
-                        context = false;
+                        isFirstMappedDocument = false;
                     }
                     // The script is reloaded per document with its mapped profile, so the
                     // batch-level hooks below reload it with the base profile.
