@@ -637,11 +637,11 @@ public static class AdaptiveLexicalAggressivenessEvaluator
 
         return labels.Average(label =>
         {
-            var true_positive = rows.Count(item => item.Expected == label && item.Predicted == label);
-            var false_positive = rows.Count(item => item.Expected != label && item.Predicted == label);
-            var false_negative = rows.Count(item => item.Expected == label && item.Predicted != label);
-            var denominator = 2 * true_positive + false_positive + false_negative;
-            return denominator == 0 ? 0 : 2d * true_positive / denominator;
+            var truePositive = rows.Count(item => item.Expected == label && item.Predicted == label);
+            var falsePositive = rows.Count(item => item.Expected != label && item.Predicted == label);
+            var falseNegative = rows.Count(item => item.Expected == label && item.Predicted != label);
+            var denominator = 2 * truePositive + falsePositive + falseNegative;
+            return denominator == 0 ? 0 : 2d * truePositive / denominator;
         });
     }
 
