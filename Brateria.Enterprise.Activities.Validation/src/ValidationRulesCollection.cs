@@ -449,12 +449,12 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 			item.Id = Guid.NewGuid();
 
 			// Does name exists?
-			var bVal = mainList.FirstOrDefault(p => p.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase));
-			if (bVal != null)
+			var existing = mainList.FirstOrDefault(p => p.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase));
+			if (existing != null)
 			{
 				{
-					Global.UpdatedStoredIds.Add(bVal.Id, item.Id);
-					mainList.Remove(bVal);
+					Global.UpdatedStoredIds.Add(existing.Id, item.Id);
+					mainList.Remove(existing);
 				}
 			}
 
