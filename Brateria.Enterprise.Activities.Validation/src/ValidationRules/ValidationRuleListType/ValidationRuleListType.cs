@@ -527,8 +527,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules.Val
 
             IsReplaceValues = SettingsLoader.LoadBoolean(xnMain, "IsReplaceValues", optional);
             // Loaded values are appended to the existing ValuesList, not replacing it.
-            var _Values = xnMain.SelectNodes("Values/value");
-            foreach (XmlNode item in _Values) {
+            var valueNodes = xnMain.SelectNodes("Values/value");
+            foreach (XmlNode item in valueNodes) {
                 if (IsReplaceValues) {
                     // With IsReplaceValues, every stored value must contain '|'. Otherwise index 1
                     // does not exist.
