@@ -605,10 +605,10 @@ public class ValidationSettings : SettingsProfile, IScriptObject
             // two table fields appears only once.
             if (field.ValidationRule != null && field.ValidationRule is IValidationRuleMulti)
                 if (!multiRules.Any(p => p == field.ValidationRule))
-                    multiRules.Add(field.ValidationRule as IValidationRule);
+                    multiRules.Add(field.ValidationRule);
             if (field.ValidationRule2 != null && field.ValidationRule2 is IValidationRuleMulti)
                 if (!multiRules.Any(p => p == field.ValidationRule2))
-                    multiRules.Add(field.ValidationRule2 as IValidationRule);
+                    multiRules.Add(field.ValidationRule2);
         }
 
         //for each rule

@@ -91,7 +91,7 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 							{
 								var proj = (Project)Activator.CreateInstance(type);
 								proj.ParentProjectId = projectId;
-								var lItem = (Project)proj.LoadFromXml(item, optional) as Project;
+								var lItem = (Project)proj.LoadFromXml(item, optional);
 								var settingsObjects = list.ToArray();
 								// On a duplicate Id the first entry loaded wins and later ones are
 								// dropped.

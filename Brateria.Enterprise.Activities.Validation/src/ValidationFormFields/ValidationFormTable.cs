@@ -100,7 +100,7 @@ public class ValidationFormTable : ValidationFormBaseItem
         // to pick the type.
         foreach (var field in Fields)
         {
-            ((XmlNode)xn).AppendChild(field.SaveToXml(xml));
+            xn.AppendChild(field.SaveToXml(xml));
         }
         
         return xnxBase;
