@@ -139,9 +139,9 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 			return validateResults;
 		}
 
-		public static Project GetItem(Guid locId)
+		public static Project GetItem(Guid id)
 		{
-			return Projects.FirstOrDefault(p => p.Id.Equals(locId));
+			return Projects.FirstOrDefault(p => p.Id.Equals(id));
 		}
 
 		public static void AddItemGlobal(Project item, bool duplicateIfExists)
