@@ -153,12 +153,12 @@ public class FieldFormattersCollection
     /// Categories are searched in a fixed order (simple, date, script, amount), and the first id
     /// match wins.
     /// </summary>
-    public static FieldFormatters.FieldFormatterBase GetItem(Guid locId)
+    public static FieldFormatters.FieldFormatterBase GetItem(Guid id)
     {
-        var result = SimpleFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = DateFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = ScriptFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = AmountFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
+        var result = SimpleFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = DateFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = ScriptFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = AmountFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
         return result;
     }
 

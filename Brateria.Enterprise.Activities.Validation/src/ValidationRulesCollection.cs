@@ -269,36 +269,36 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// Lists are searched in a fixed order and the first match wins. The result is null when no
 		/// list holds the id.
 		/// </summary>
-		public static ValidationRuleBase GetItem(Guid locId)
+		public static ValidationRuleBase GetItem(Guid id)
 		{
-			ValidationRuleBase settingsObject = RegexValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+			ValidationRuleBase settingsObject = RegexValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			if (settingsObject == null)
 			{
-				settingsObject = ListValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = ListValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = LookupValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = LookupValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = SimpleValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = SimpleValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = DateValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = DateValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = FunctionValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = FunctionValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = ScriptValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = ScriptValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = InvoiceValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = InvoiceValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 
 			return settingsObject;
