@@ -56,20 +56,20 @@ public class Conditionhandler
                 {
                     // Field names are compared case-insensitively, and the first result with that
                     // name is used.
-                    IExtractionResult? doc = docProcess.ExtractionResults.Results.FirstOrDefault(p =>
+                    IExtractionResult? fieldResult = docProcess.ExtractionResults.Results.FirstOrDefault(p =>
                         p.ExtractionField.Name.ToLower().Equals(classTypeField.ExtractionFieldName.ToLower()));
-                    if (doc != null)
+                    if (fieldResult != null)
                     {
-                        // The formatter and the validation rule work on this copy, not on doc
+                        // The formatter and the validation rule work on this copy, not on fieldResult
                         // itself.
-                        var docWorking = ObjectCopier.Clone<ExtractionResult>(doc as ExtractionResult);
+                        var workingResult = ObjectCopier.Clone<ExtractionResult>(fieldResult as ExtractionResult);
 
                         //format value (e.g. remove spaces from date)
-                        if (!string.IsNullOrWhiteSpace(docWorking.Value) && classTypeField.Formatter != null)
+                        if (!string.IsNullOrWhiteSpace(workingResult.Value) && classTypeField.Formatter != null)
                         {
                             try
                             {
-                                classTypeField.Formatter.Execute(null, docWorking, _processId, _progress, _ct,
+                                classTypeField.Formatter.Execute(null, workingResult, _processId, _progress, _ct,
                                     SrcApplications.Other);
                             }
                             catch(Exception)
@@ -83,7 +83,7 @@ public class Conditionhandler
                         // A field route can only match when a validation rule is set and it
                         // reports IsValidAny. Without a rule the route never matches.
                         if (classTypeField.ValidationRule != null &&
-                            classTypeField.ValidationRule.Execute(null, docWorking, _processId, _progress, _ct,
+                            classTypeField.ValidationRule.Execute(null, workingResult, _processId, _progress, _ct,
                                 SrcApplications.Other, docProcess, null).IsValidAny)
                             return true;
                     }
