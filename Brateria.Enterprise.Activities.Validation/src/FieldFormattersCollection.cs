@@ -153,12 +153,12 @@ public class FieldFormattersCollection
     /// Categories are searched in a fixed order (simple, date, script, amount), and the first id
     /// match wins.
     /// </summary>
-    public static FieldFormatters.FieldFormatterBase GetItem(Guid locId)
+    public static FieldFormatters.FieldFormatterBase GetItem(Guid id)
     {
-        var result = SimpleFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = DateFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = ScriptFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
-        if (result == null) result = AmountFieldFormatters.FirstOrDefault(p => p.Id.Equals(locId));
+        var result = SimpleFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = DateFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = ScriptFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
+        if (result == null) result = AmountFieldFormatters.FirstOrDefault(p => p.Id.Equals(id));
         return result;
     }
 
@@ -318,8 +318,7 @@ public class FieldFormattersCollection
 
     private static IFieldFormatter SCProjectCollections_GetFormatterByName(string name)
     {
-        var result = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-        return result;
+        return AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
     }
 
     private static List<IFieldFormatter> SCProjectCollections_GetFieldFormatterCollection()
@@ -328,11 +327,11 @@ public class FieldFormattersCollection
     private static void FormatterReplaceItemGlobal(IFieldFormatter obj)
         => FieldFormattersCollection.ReplaceItemGlobal(obj as FieldFormatters.FieldFormatterBase);
 
-    private static void FormatterAddItemGlobal(IFieldFormatter arg1, bool arg2)
-        => FieldFormattersCollection.AddItemGlobal(arg1 as FieldFormatters.FieldFormatterBase, arg2);
+    private static void FormatterAddItemGlobal(IFieldFormatter formatter, bool duplicateIfExists)
+        => FieldFormattersCollection.AddItemGlobal(formatter as FieldFormatters.FieldFormatterBase, duplicateIfExists);
 
-    private static IFieldFormatter GetFieldFormatter(Guid arg)
-        => AllItems.FirstOrDefault(p => p.Id.Equals(arg));
+    private static IFieldFormatter GetFieldFormatter(Guid id)
+        => AllItems.FirstOrDefault(p => p.Id.Equals(id));
 
     public static void ReplaceIdGlobal(Guid oldId, Guid newId)
     {

@@ -269,36 +269,36 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		/// Lists are searched in a fixed order and the first match wins. The result is null when no
 		/// list holds the id.
 		/// </summary>
-		public static ValidationRuleBase GetItem(Guid locId)
+		public static ValidationRuleBase GetItem(Guid id)
 		{
-			ValidationRuleBase settingsObject = RegexValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+			ValidationRuleBase settingsObject = RegexValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			if (settingsObject == null)
 			{
-				settingsObject = ListValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = ListValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = LookupValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = LookupValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = SimpleValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = SimpleValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = DateValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = DateValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = FunctionValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = FunctionValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = ScriptValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = ScriptValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 			if (settingsObject == null)
 			{
-				settingsObject = InvoiceValidationRules.FirstOrDefault(p => p.Id.Equals(locId));
+				settingsObject = InvoiceValidationRules.FirstOrDefault(p => p.Id.Equals(id));
 			}
 
 			return settingsObject;
@@ -449,12 +449,12 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 			item.Id = Guid.NewGuid();
 
 			// Does name exists?
-			var bVal = mainList.FirstOrDefault(p => p.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase));
-			if (bVal != null)
+			var existing = mainList.FirstOrDefault(p => p.Name.Equals(item.Name, StringComparison.OrdinalIgnoreCase));
+			if (existing != null)
 			{
 				{
-					Global.UpdatedStoredIds.Add(bVal.Id, item.Id);
-					mainList.Remove(bVal);
+					Global.UpdatedStoredIds.Add(existing.Id, item.Id);
+					mainList.Remove(existing);
 				}
 			}
 
@@ -503,8 +503,7 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 		{
 			// Lookup by name compares in the invariant culture, ignoring case. It differs from the
 			// ordinal comparison used when adding rules.
-			var item = AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
-			return item;
+			return AllItems.FirstOrDefault(p => p.Name.Equals(name, StringComparison.InvariantCultureIgnoreCase));
 		}
 
 		static void ValidationRuleReplaceItemGlobal(IValidationRule obj)
@@ -512,14 +511,14 @@ namespace Brateria.Enterprise.Activities.Validation.Settings
 			ReplaceItemGlobal(obj as ValidationRuleBase);
 		}
 
-		static void ValidationRuleAddItemGlobal(IValidationRule arg1, bool arg2)
+		static void ValidationRuleAddItemGlobal(IValidationRule rule, bool duplicateIfExists)
 		{
-			AddItemGlobal(arg1 as ValidationRuleBase, arg2);
+			AddItemGlobal(rule as ValidationRuleBase, duplicateIfExists);
 		}
 
-		static IValidationRule GetValidationRule(Guid arg)
+		static IValidationRule GetValidationRule(Guid id)
 		{
-			return AllItems.FirstOrDefault(p => p.Id.Equals(arg));
+			return AllItems.FirstOrDefault(p => p.Id.Equals(id));
 		}
 
 		public static void ReplaceIdGlobal(Guid oldId, Guid newId)

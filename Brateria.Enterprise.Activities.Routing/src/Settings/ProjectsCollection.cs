@@ -91,7 +91,7 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 							{
 								var proj = (Project)Activator.CreateInstance(type);
 								proj.ParentProjectId = projectId;
-								var lItem = (Project)proj.LoadFromXml(item, optional) as Project;
+								var lItem = (Project)proj.LoadFromXml(item, optional);
 								var settingsObjects = list.ToArray();
 								// On a duplicate Id the first entry loaded wins and later ones are
 								// dropped.
@@ -139,11 +139,9 @@ namespace Brateria.Enterprise.Activities.Routing.Settings
 			return validateResults;
 		}
 
-		public static Project GetItem(Guid locId)
+		public static Project GetItem(Guid id)
 		{
-			var matchingItem = Projects.FirstOrDefault(p => p.Id.Equals(locId));
-			
-			return matchingItem;
+			return Projects.FirstOrDefault(p => p.Id.Equals(id));
 		}
 
 		public static void AddItemGlobal(Project item, bool duplicateIfExists)
