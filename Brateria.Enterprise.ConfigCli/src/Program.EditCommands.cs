@@ -250,19 +250,19 @@ public static partial class Program
     {
         // A null, empty or whitespace-only name falls back to "New Workflow". The workflow is
         // added to the profile collection before SaveAndEmit writes the configuration.
-        var wizard = new Workflow { IsDefault = false, Name = string.IsNullOrWhiteSpace(name) ? "New Workflow" : name! };
-        ProfilesCollection.WorkflowProfiles.Add(wizard);
+        var workflow = new Workflow { IsDefault = false, Name = string.IsNullOrWhiteSpace(name) ? "New Workflow" : name! };
+        ProfilesCollection.WorkflowProfiles.Add(workflow);
         return SaveAndEmit(settings, "new-workflow", null, outPath, new
         {
-            workflow = new { id = wizard.Id.ToString(), name = wizard.Name },
-            activities = (wizard.Activities ?? new List<IActivityContainer>()).Select(a => new { id = a.Id.ToString(), activityType = a.ActivityType.ToString() }).ToArray()
+            workflow = new { id = workflow.Id.ToString(), name = workflow.Name },
+            activities = (workflow.Activities ?? new List<IActivityContainer>()).Select(a => new { id = a.Id.ToString(), activityType = a.ActivityType.ToString() }).ToArray()
         }, null, true);
     }
 
     private static int AddActivityCommand(CoreSettings settings, string? outPath, string workflowKey, string activityTypeKey, string? settingsIdStr)
     {
-        var wizard = FindWorkflow(workflowKey);
-        if (wizard == null) return EmitError(outPath, $"Workflow not found by id or name: {workflowKey}", null, 3);
+        var workflow = FindWorkflow(workflowKey);
+        if (workflow == null) return EmitError(outPath, $"Workflow not found by id or name: {workflowKey}", null, 3);
 
         if (!TryParseEnum<ActivityTypes>(activityTypeKey, out var activityType))
             return EmitError(outPath, $"Unknown activity type '{activityTypeKey}'. See list-types.", null, 3);
@@ -283,11 +283,11 @@ public static partial class Program
         // Starting with an empty endpoint list lets connect append without a null check on new
         // activities.
         container.EndPoints ??= new List<WorkflowEndPoint>();
-        (wizard.Activities ??= new List<IActivityContainer>()).Add(container);
+        (workflow.Activities ??= new List<IActivityContainer>()).Add(container);
 
         return SaveAndEmit(settings, "add-activity", null, outPath, new
         {
-            workflow = new { id = wizard.Id.ToString(), name = wizard.Name },
+            workflow = new { id = workflow.Id.ToString(), name = workflow.Name },
             activity = new { id = container.Id.ToString(), activityType = activityType.ToString(), activitySettingsId = defaultSettingsId.ToString() }
         }, null, true);
     }
@@ -299,12 +299,12 @@ public static partial class Program
     /// </summary>
     private static int ConnectCommand(CoreSettings settings, string? outPath, string workflowKey, string fromId, string toId, string? routeIdStr)
     {
-        var wizard = FindWorkflow(workflowKey);
-        if (wizard == null) return EmitError(outPath, $"Workflow not found by id or name: {workflowKey}", null, 3);
+        var workflow = FindWorkflow(workflowKey);
+        if (workflow == null) return EmitError(outPath, $"Workflow not found by id or name: {workflowKey}", null, 3);
         if (!Guid.TryParse(fromId, out var fromGuid) || !Guid.TryParse(toId, out var toGuid))
             return EmitError(outPath, "from/to activity ids must be GUIDs", null, 3);
 
-        var activities = wizard.Activities ?? new List<IActivityContainer>();
+        var activities = workflow.Activities ?? new List<IActivityContainer>();
         var from = activities.FirstOrDefault(a => a.Id == fromGuid);
         var to = activities.FirstOrDefault(a => a.Id == toGuid);
         if (from == null) return EmitError(outPath, $"From-activity {fromGuid} not in workflow", null, 3);
@@ -319,7 +319,7 @@ public static partial class Program
 
         return SaveAndEmit(settings, "connect", null, outPath, new
         {
-            workflow = new { id = wizard.Id.ToString(), name = wizard.Name },
+            workflow = new { id = workflow.Id.ToString(), name = workflow.Name },
             from = fromGuid.ToString(),
             to = toGuid.ToString(),
             routeId = routeId.ToString()
