@@ -220,7 +220,7 @@ public sealed class AccountPropertiesViewModel : TreeViewItemViewModel
     }
 
     public Visibility TestConnectionVisibility =>
-        BaseAccount.AccountType != AccountTypes.ProcessFromSelector && BaseAccount.AccountType != AccountTypes.Cleanup ? Visibility.Visible : Visibility.Collapsed;
+        BaseAccount.AccountType != AccountTypes.ProcessFromSelector && BaseAccount.AccountType != AccountTypes.Cleanup && BaseAccount.AccountType != AccountTypes.Api ? Visibility.Visible : Visibility.Collapsed;
 
     public ProfileStringSelectViewModel StufImportSettingsVm
     {
