@@ -81,10 +81,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.DatabaseViewMod
             get => !string.IsNullOrWhiteSpace(Settings.RecordIdColumn) ? Settings.RecordIdColumn : RecordIdColumnList.FirstOrDefault();
             set
             {
-                // Picking the placeholder stores null, and the match ignores case. This reads the
-                // field directly, so RecordIdColumnList must have been read once before, because
-                // that read creates it.
-                if (!value.Equals(_recordIdColumnList.First(), StringComparison.InvariantCultureIgnoreCase))
+                // Picking the placeholder stores null, and the match ignores case.
+                if (!RecordIdColumnList.First().Equals(value, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Settings.RecordIdColumn = value;
                 }
