@@ -30,9 +30,8 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
         // with this ViewModel.
         RecognitionSettingsVm = new ProfileStringSelectViewModel("Ocr Settings", ProfilesCollection.OcrSettingsProfiles,
             Settings.OcrSettings, typeof(OcrSettingsViewModel), Locator, this);
-        // Each non-disabled value is copied into its _last field before the reset below overwrites
-        // it. Reversing the order would lose the saved choice, and the field would keep its
-        // default.
+        // Each non-disabled value is copied into its _last field, so re-checking a stage brings
+        // back the backend it had.
         if (Settings.EmbeddingBackend != EmbeddingBackendMode.None)
         {
             _lastEmbeddingBackend = Settings.EmbeddingBackend;
@@ -57,15 +56,6 @@ public class ContentMatchLocatorViewModel : BaseLocatorViewModel
         {
             _lastClassifierLocatorId = Settings.ClassifierLocatorId;
         }
-
-        // Opening the ViewModel switches off the embedding, rerank and LLM stages on the locator
-        // and zeroes the embedding and rerank weights. The earlier backends are captured just
-        // above this, before the reset, so re-checking a stage brings back the backend it had.
-        Settings.EmbeddingBackend = EmbeddingBackendMode.None;
-        Settings.EmbeddingWeight = 0.0;
-        Settings.RerankBackend = RerankBackendMode.None;
-        Settings.RerankWeight = 0.0;
-        Settings.LlmBackend = LlmBackendMode.None;
     }
 
     /// <summary>
