@@ -69,11 +69,6 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     _items = new RadObservableCollection<LocatorZoneItemViewModel>();
                     _items.CollectionChanged += Fields_CollectionChanged;
                 }
-                // Notifications are suspended while clearing, so listeners get at most one Reset
-                // rather than a Remove per item, and Reset is ignored above.
-                _items.SuspendNotifications();
-                _items.Clear();
-                _items.ResumeNotifications();
                 return _items;
             }
         }

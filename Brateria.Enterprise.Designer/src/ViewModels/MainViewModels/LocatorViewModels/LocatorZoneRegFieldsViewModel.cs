@@ -57,12 +57,6 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
                     _items = new RadObservableCollection<LocatorZoneRegFieldViewModel>();
                     _items.CollectionChanged += Items_CollectionChanged;
                 }
-                // Every read empties the collection. Because notifications are suspended, the
-                // handler sees no Remove for the cleared items, and Locator.RegistrationFields
-                // keeps them.
-                _items.SuspendNotifications();
-                _items.Clear();
-                _items.ResumeNotifications();
 
                 return _items;
             }
