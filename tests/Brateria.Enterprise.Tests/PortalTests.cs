@@ -268,4 +268,20 @@ public class PortalTests
             Assert.Equal(db.Projects.Single().Id.ToString(), role.Claims.Single(c => c.ClaimType == "Projects").ClaimValue);
         }, TimeSpan.FromSeconds(10));
     }
+
+    [Fact]
+    public void TheLogTraceOfABatchHoldsTheLinesOfItsProcessFromTheLogFileTheServiceWrote()
+    {
+        var folder = TestPdf.NewFolder();
+        var host = Global.ExecutingAssembly;
+        Global.ExecutingAssembly = ExecutingAssembly.Service;
+        var logging = new Brateria.Enterprise.Core.Settings.LoggingSettings { LogFolder = folder, CurrentLogFileName = "" };
+        Global.ExecutingAssembly = host;
+        File.WriteAllLines(logging.CurrentLogFileName, ["2026-01-05 10:00:00 - Thread 4 : [PID=7] Batch imported"]);
+        // The user the service's steps are stored with, as the monitor page splits it.
+        var user = (Environment.MachineName + "\\Service_" + Global.ResolveServiceIndex(1)).Split('\\');
+        var file = new Brateria.Enterprise.Portal.Data.Monitor.LogTracer.LogTraceFile { Host = user[0], Service = user[1], Date = DateTime.Now.ToString("yyyyMMdd") };
+
+        Assert.Contains("[PID=7] Batch imported", new Brateria.Enterprise.Portal.Data.Monitor.LogTracer(folder).Trace([file], 7, false));
+    }
 }

@@ -265,7 +265,7 @@ internal class LogTracer
             // Date must be at least six characters, or Substring throws. Its first six form the
             // month folder. A file that is not found yields null and is skipped.
             var reader = ReadAllLinesNonExclusive(Path.Combine(LogFolder, i.Host, i.Date.Substring(0, 6),
-                            string.Format("{0}_{1}_{2}.txt", i.Service.ToLower().Replace("service_", "svc_"), i.Host, i.Date)), processId, isFilter);
+                            string.Format("{0}_{1}_{2}.txt", i.Service.ToLower().Replace("service_", "Svc_"), i.Host, i.Date)), processId, isFilter);
             if (!string.IsNullOrEmpty(reader))
             {
                 result.AppendLine(reader);
