@@ -1,13 +1,17 @@
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
+using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Data.Dashboard;
+using Brateria.Enterprise.Portal.Data.DocReview;
+using Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels;
 using Brateria.Enterprise.Portal.Data.Inventory;
+using Brateria.Enterprise.Portal.Data.Shared.PagesViewModels;
 using Brateria.Enterprise.Portal.Pages.Dashboard.Components;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Portal.Services.SelectionList;
@@ -25,7 +29,7 @@ using SqlDbContext = Brateria.Enterprise.Structures.DbContexts.SqlDbContext;
 namespace Brateria.Enterprise.Tests;
 
 /// <summary>
-/// The portal's dashboard, inventory query and selection-list pages, through the services and view models the pages use,
+/// The portal's dashboard, inventory query, selection-list and document review pages, through the services and view models the pages use,
 /// registered as Program.Main registers them.
 /// </summary>
 [Collection("environment")]
@@ -271,5 +275,32 @@ public class PortalPagesTests
         Assert.Equal((documentId, "P1", "R1", userId.ToString()), (confirmed.DocumentId, confirmed.ClassKey, confirmed.ValuationRuleId, confirmed.ConfirmedBy));
         Assert.Equal(RepositoryDocumentState.Completed, check.Documents.Single(d => d.Id == documentId).State);
         Assert.Empty(check.Set<Brateria.Enterprise.Repository.Entities.DocumentProcessingLease>());
+    }
+
+    /// <summary>The document review screen as its page makes it, before a batch is loaded.</summary>
+    private static DocReviewBatchViewModel DocReview() => new(null!, null!, null!, null!, null!, null!, null!) { StateHasChanged = _ => { } };
+
+    [Fact]
+    public void AClickOnTheReviewImageOfAMediumWithoutOcrResultsFindsNoWords()
+    {
+        var viewer = DocReview().ImageViewerViewModel;
+        var medium = new Medium("a.pdf") { OcrResults = null };
+        viewer.Document = new WorkflowDocument("a.pdf", medium);
+        viewer.CurrentMedium = medium;
+
+        Assert.Equal((null, false), viewer.GetZoneFromRect(0.5, 0.5, 0.5, 0.5));
+    }
+
+    [Fact]
+    public void APagesListMadeForADocumentListsItsPagesAndSelectsTheFirst()
+    {
+        var parent = DocReview();
+        var medium = new Medium("a.pdf") { PageCount = 2 };
+        medium.ValidationPages.AddRange([new ValidationPage("page0.jpg", 0), new ValidationPage("page1.jpg", 1)]);
+        var settings = new DocReviewSettings();
+
+        var pages = new PagesViewModel(new TreeDocumentViewModelD(new WorkflowDocument("a.pdf", medium), parent, null!, settings), settings, parent);
+
+        Assert.Equal(new[] { true, false }, pages.Pages.Select(p => p.IsSelected));
     }
 }

@@ -264,7 +264,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview.ImageViewerViewModels
             var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr && p.ProfileId != Guid.Empty);
             if (res == null)
             {
-                res = CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
+                res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
             }
             if (res != null)
             {

@@ -23,9 +23,9 @@ public class PagesViewModel : IDisposable
 
     public PagesViewModel(TreeDocumentViewModel doc, SettingsProfile settings, BaseBatchViewModel parent)
     {
-        Document = doc;
         Settings = settings;
         Parent = parent;
+        Document = doc;
     }
 
     internal BaseBatchViewModel Parent { get; set; }
