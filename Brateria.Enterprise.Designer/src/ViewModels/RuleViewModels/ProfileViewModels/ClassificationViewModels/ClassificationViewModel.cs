@@ -382,30 +382,39 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                                     break;
                                                 case TableLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchTable);
+                                                    extractionField.LocatorField = ((TableLocator)extractionField.Locator).TableLocatorFields.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case ZoneLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchZone);
+                                                    extractionField.LocatorField = ((ZoneLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case DatabaseLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchDatabase);
+                                                    extractionField.LocatorField = ((DatabaseLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case TrainableLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchTrainable);
+                                                    extractionField.LocatorField = ((TrainableLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case InvoiceLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchInvoice);
+                                                    extractionField.LocatorField = ((InvoiceLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case FunctionFileLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchFunctionFile);
+                                                    extractionField.LocatorField = ((FunctionFileLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case ClassLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchClassifier);
+                                                    extractionField.LocatorField = ((ClassLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case NlpLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchNlp);
+                                                    extractionField.LocatorField = ((NlpLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case MailHeaderLocator:
                                                     extractionField.SetSearchType(SearchTypes.SearchMailHeader);
+                                                    extractionField.LocatorField = ((MailHeaderLocator)extractionField.Locator).Fields?.FirstOrDefault(p => p.Name.Equals(locField, StringComparison.OrdinalIgnoreCase));
                                                     break;
                                                 case BarcodeLocator:
                                                     extractionField.SetSearchType(SearchTypes.Barcode);
@@ -448,13 +457,15 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                     if (!string.IsNullOrWhiteSpace(parts[i + 4]))
                                     {
                                         string valPart = parts[i + 4];
-                                        // Only the rule name before the first dot is looked up.
-                                        // The part after it is not used on import.
+                                        string? valField = null;
+                                        // The rule name before the first dot is looked up, and the
+                                        // part after it names a field of a lookup rule.
                                         if (parts[i + 4].Contains("."))
                                         {
                                             // contains dotted name for locator field
                                             string[] splitted = parts[i + 4].Split('.');
                                             valPart = splitted[0];
+                                            valField = splitted[1];
                                         }
 
                                         validationField.ValidationRule = ValidationRulesCollection.AllItems.FirstOrDefault(p => p.Name.Equals(valPart, StringComparison.OrdinalIgnoreCase));
@@ -462,6 +473,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                                         {
                                             throw new Exception("Validation rule '" + valPart + "' does not exist!");
                                         }
+                                        validationField.ValidationRuleField = (validationField.ValidationRule as IValidationRuleLookup)?.Fields?.FirstOrDefault(p => p.Name.Equals(valField, StringComparison.OrdinalIgnoreCase));
                                     }
 
                                     //Add to current document type level
@@ -601,7 +613,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                     foreach (DocumentType doctype in sortedList)
                     {
                         string[] parts = doctype.FullDescription.Split('>');
-                        string[] displayParts = doctype.FullDescription.Split('>');
+                        string[] displayParts = doctype.FullDescriptionDisplay.Split('>');
 
                         for (int i = 0; i < parts.Length; i++)
                         {
