@@ -208,7 +208,7 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
         {
             get
             {
-                if (Settings.ZipFileHandling == ZipFileHandling.Ignore ||
+                if (Settings.ZipFileHandling == ZipFileHandling.NotCombinedRecursive ||
                     Settings.ZipFileHandling == ZipFileHandling.Recursive)
                     return Visibility.Visible;
                 return Visibility.Collapsed;
