@@ -247,8 +247,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
     /// </summary>
     private void GenerateFieldsCollection(List<ValidationField> fieldsColl, RadObservableCollection<ValidationFieldViewModel> observableFieldsColl, FieldTypes fieldType)
     {
-      // In Multiple mode the caller's cleared collection stays empty.
-      if (ProfileType == ValidationProfileTypes.Multi)
+      // In Multiple mode the mapped profiles hold the document fields, so the caller's cleared
+      // document collection stays empty. Batch fields stay with this profile.
+      if (ProfileType == ValidationProfileTypes.Multi && fieldType == FieldTypes.Document)
       {
         return;
       }
