@@ -56,8 +56,9 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                     if (e.ManipulationPoint.Type == ManipulationPointType.Target)
                     {
                         // An existing target is kept and only an empty one is filled. A null
-                        // EndPoint skips this.
-                        if (connection.EndPoint?.TargetId == Guid.Empty)
+                        // EndPoint skips this, and so do the start node and the link's own
+                        // source, which are refused below.
+                        if (connection.EndPoint?.TargetId == Guid.Empty && !(source is RuleStartNode) && connection.Source != source)
                             connection.EndPoint.TargetId = (source as RuleNodeBase).Id;
                     }
 
