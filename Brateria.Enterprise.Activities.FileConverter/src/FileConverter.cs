@@ -2372,8 +2372,8 @@ public sealed class FileConverter : IActivity, IDisposable
             var message1 = liMessage;
             // The sent time is shown in local time as dd/MM/yyyy HH:mm:ss.
             var sent = message1.Date.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss");
-            // Header values are HTML-encoded so angle brackets in names or addresses do not become
-            // markup.
+            // Header values, attachment names and a plain-text body are HTML-encoded so angle
+            // brackets in names, addresses or text do not become markup.
             var from = System.Web.HttpUtility.HtmlEncode(message1.From?.ToString() ?? "<Empty FROM>");
             var to = System.Web.HttpUtility.HtmlEncode(string.Join(";", message1.To.Select(p => p.ToString())));
             var cc = System.Web.HttpUtility.HtmlEncode(string.Join(";", message1.CC.Select(p => p.ToString())));
@@ -2391,7 +2391,7 @@ public sealed class FileConverter : IActivity, IDisposable
             {
                 if (attachment.ContentDisposition != null)
                 {
-                    bodyTitle += attachment.Name + "; ";
+                    bodyTitle += System.Web.HttpUtility.HtmlEncode(attachment.Name) + "; ";
                 }
             }
 
@@ -2407,7 +2407,7 @@ public sealed class FileConverter : IActivity, IDisposable
             }
             else
             {
-                htmlBody = bodyTitle + message1.Body + "</body></html>";
+                htmlBody = bodyTitle + System.Web.HttpUtility.HtmlEncode(message1.Body) + "</body></html>";
             }
 
             // Line breaks are converted after concatenation, so CRLFs inside HTML markup also

@@ -125,6 +125,18 @@ public class ConversionTests
     }
 
     [Fact]
+    public void APlainTextMailBodyKeepsAnAddressInAngleBracketsInItsPdf()
+    {
+        var message = new Aspose.Email.MailMessage("billing@supplier.test", "inbox@brateria.test", "Question", "Please reply to <support@example.com> before Friday.");
+        var destFile = Path.Combine(TestPdf.NewFolder(), "body.pdf");
+
+        var pdfFile = new FileConverter(new Progress<ProgressMessage>(), 1, CancellationToken.None).ConvertHtmlBody(message, destFile, null, true);
+
+        using var pdf = PdfDocument.Open(pdfFile);
+        Assert.Contains("<support@example.com>", pdf.GetPage(1).Text);
+    }
+
+    [Fact]
     public void AProfileThatKeepsFilesInTheirFormatIsSavedAndLoadsBack()
     {
         var settings = new ConvertSettings { Id = Guid.NewGuid(), Name = "Keep", SelectedFileFormats = [SupportedFileFormats.PNG] };
