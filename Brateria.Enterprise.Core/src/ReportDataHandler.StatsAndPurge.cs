@@ -598,7 +598,7 @@ public partial class ReportDataHandler
                 // parameter rather than put into the text.
                 var sqlQuery = "DELETE FROM Processes WHERE StartProcessTime <= @Baselinedate";
                 var param    = new SqlParameter("@Baselinedate", baselineDate);
-                var rows = context.Database.ExecuteSqlRawAsync(sqlQuery, param);
+                var rows = context.Database.ExecuteSqlRaw(sqlQuery, param);
                 context.SaveChanges();
 
                 // remove obselete data
