@@ -15,6 +15,7 @@ public class MailAttachmentStoreTests
     {
         public Connector() : base(null, true, new Progress<ProgressMessage>(), CancellationToken.None) { }
         public void Store(MailMessage m, ImportInfo info, BaseDocumentProcess b) => StoreAttachments(m, info, b, b.AccountSettings.AttachmentType);
+        public void Save(MailMessage m, SaveOptions options, string fileName) => SaveMessageToPath(m, options, fileName);
     }
 
     [Fact]
@@ -48,5 +49,17 @@ public class MailAttachmentStoreTests
         Assert.Equal(File.ReadAllBytes(pdf), File.ReadAllBytes(info.Children[0].StoredFullName));
         Assert.Equal("pay within 30 days", File.ReadAllText(info.Children[1].StoredFullName));
         Assert.All(info.Children, c => Assert.StartsWith(batch.AttachmentWorkingFolder, c.StoredFullName));
+    }
+
+    [Fact]
+    public void AnEmbeddedMessageSavedAsMhtmlIsWrittenToItsMhtmlFile()
+    {
+        var path = Path.Combine(TestPdf.NewFolder(), "1");
+        var message = new MailMessage("sender@example.com", "inbox@example.com", "Forwarded invoice", "See the invoice");
+
+        // The options SaveMessageFileEmbedded passes for the content setting MHTML.
+        new Connector().Save(message, new MhtSaveOptions { MailMessageSaveType = MailMessageSaveType.MHtmlFormat, PreserveOriginalBoundaries = true, PreserveOriginalDate = true }, path);
+
+        Assert.Equal("Forwarded invoice", MailMessage.Load(path + ".mhtml").Subject);
     }
 }

@@ -35,7 +35,7 @@ namespace Brateria.Enterprise.Core.BaseConnectors
                 msg.Save(fileName + ".msg", saveType);
             }
 
-            if (saveType is HtmlSaveOptions)
+            if (saveType is MhtSaveOptions)
             {
                 msg.Save(fileName + ".mhtml", saveType);
             }
