@@ -306,10 +306,10 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx
             {
                 _referenceCount--;
                 // Disposes when the last reference is released. Resetting to zero absorbs extra
-                // releases.
-                if (_referenceCount <= 0 && _instance is not null)
+                // releases, also those that come after ForceShutdown.
+                if (_referenceCount <= 0)
                 {
-                    _instance.DisposeInternal(progress, processId);
+                    _instance?.DisposeInternal(progress, processId);
                     _instance = null;
                     _referenceCount = 0;
                 }

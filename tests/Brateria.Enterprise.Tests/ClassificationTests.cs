@@ -2,6 +2,7 @@ using Brateria.Enterprise.Activities.Classification;
 using Brateria.Enterprise.Activities.Classification.Settings;
 using Brateria.Enterprise.Activities.Classification.Settings.ClassificationType;
 using Brateria.Enterprise.Activities.Extraction.Settings;
+using Brateria.Enterprise.Activities.Extraction.Settings.BertOnnx;
 using Brateria.Enterprise.Activities.Extraction.Settings.Locators;
 using Brateria.Enterprise.Activities.Recognition.Settings;
 using Brateria.Enterprise.Common;
@@ -102,5 +103,20 @@ public class ClassificationTests
 
         var error = Assert.Throws<Exception>(() => new Classifier(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(Batch(document), settings, null));
         Assert.Contains("Please merge media first", error.Message);
+    }
+
+    [Fact]
+    public void AHolderReleasingAfterTheShutdownLeavesTheNextSharedBertClassifierToItsHolders()
+    {
+        TextClassifierBertOnnx.GetInstance();
+        TextClassifierBertOnnx.ForceShutdown();
+        TextClassifierBertOnnx.ReleaseInstance();
+        var shared = TextClassifierBertOnnx.GetInstance();
+        TextClassifierBertOnnx.GetInstance();
+
+        TextClassifierBertOnnx.ReleaseInstance();
+
+        Assert.Same(shared, TextClassifierBertOnnx.GetInstance());
+        TextClassifierBertOnnx.ForceShutdown();
     }
 }
