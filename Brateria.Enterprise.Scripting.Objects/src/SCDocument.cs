@@ -136,7 +136,7 @@ namespace Brateria.Enterprise.Scripting.Objects
         public SCDocument Parent { get { return new SCDocument(Document.Parent); } }
         public SCSeparationData SeparationData { get { return new SCSeparationData() { Data = Document.SeparationData }; } }
         public bool IsExternalProcessValid { get { return Document.IsExternalProcessValid; } }
-        public IReadOnlyCollection<SCDocument> ExportDocuments { get { return Document.Children.Select(p => new SCDocument(p)).ToList().AsReadOnly(); } }
+        public IReadOnlyCollection<SCDocument> ExportDocuments { get { return Document.ExportDocuments.Select(p => new SCDocument(p)).ToList().AsReadOnly(); } }
         public IReadOnlyCollection<string> ArchivedMedia { get { return (Document.ArchivedMedia.Select(p => p.ArchivedDoc)).ToList().AsReadOnly(); } }
         public MailAttachmentTypes AttachmentType { get { return (MailAttachmentTypes)Document.MailAttachmentType; } }
         public Guid DocumentId { get { return Document.DocumentId; } }

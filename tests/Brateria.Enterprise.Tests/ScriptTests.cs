@@ -178,6 +178,18 @@ public class ScriptTests
         Assert.Equal("Validation contains invalid fields:\n Discount : Not a positive amount: -3", error.Message.Trim().ReplaceLineEndings("\n"));
     }
 
+    [Fact]
+    public void AScriptReadsTheLeafDocumentsOfADocumentAsItsExportDocuments()
+    {
+        var letter = new WorkflowDocument("letter.pdf", "letter.pdf");
+        var part = new WorkflowDocument("part.pdf", "part.pdf") { Parent = letter };
+        letter.Children.Add(part);
+        part.Children.Add(new WorkflowDocument("page-1.pdf", "page-1.pdf") { Parent = part });
+        part.Children.Add(new WorkflowDocument("page-2.pdf", "page-2.pdf") { Parent = part });
+
+        Assert.Equal(new[] { "page-1.pdf", "page-2.pdf" }, new Scripting.Objects.SCDocument(letter).ExportDocuments.Select(d => d.OriginalFileName));
+    }
+
     /// <summary>
     /// A mandatory activity script whose text was emptied in the Designer gets its template text when it is loaded, however
     /// often it is loaded, and the project still builds.
