@@ -2,7 +2,9 @@ using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaTabs;
 using Brateria.Components.Components.EvviviaTextInput;
 using Brateria.Components.UiProviders;
+using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
+using Brateria.Enterprise.Common.Interfaces;
 using Brateria.Enterprise.Portal.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.Portal.Pages.Validation.Components;
 using Bunit;
@@ -94,5 +96,18 @@ public class PortalComponentsTests
         var container = ctx.Render<FieldsContainer>(p => p.Add(c => c.FieldsViewModel, new FieldsViewModel { Tabs = [tab] }));
 
         Assert.Contains("SupplierName", container.Find("[role=tabpanel]").TextContent);
+    }
+
+    [Fact]
+    public void ADocumentWithoutExtractionResultsGetsItsValidationFormWithoutFields()
+    {
+        var settings = new ValidationSettings();
+        settings.DocumentValFields.Add(new ValidationField { Name = "InvoiceNumber", FieldType = FieldTypes.Document });
+        var fields = new FieldsViewModel { Settings = settings, FieldType = FieldTypes.Document };
+
+        fields.GenerateFieldsCollection(null);
+
+        Assert.Empty(fields.Fields);
+        Assert.Single(fields.Tabs);
     }
 }

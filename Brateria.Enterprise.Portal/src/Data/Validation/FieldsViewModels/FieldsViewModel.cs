@@ -199,7 +199,7 @@ public class FieldsViewModel : BaseFieldsViewModel
         // A field without a match keeps the result it already had.
         foreach (ValidationField fieldVal in valFields)
         {
-            IExtractionResult result = results.Results.FirstOrDefault(p => p.ExtractionField.Name.Equals(fieldVal.Name, StringComparison.InvariantCultureIgnoreCase));
+            IExtractionResult result = results?.Results.FirstOrDefault(p => p.ExtractionField.Name.Equals(fieldVal.Name, StringComparison.InvariantCultureIgnoreCase));
 
             if (fieldVal is not null && result is not null) fieldVal.ExtractionResult = result;
         }
