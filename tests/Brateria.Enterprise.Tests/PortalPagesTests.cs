@@ -3,11 +3,15 @@ using System.Text;
 using System.Text.Json;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Activities.ZoneSelection.BwListing;
+using Brateria.Enterprise.Activities.ZoneSelection.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Data.Dashboard;
 using Brateria.Enterprise.Portal.Data.Inventory;
+using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Enterprise.Portal.Pages.Dashboard.Components;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Portal.Services.SelectionList;
@@ -271,5 +275,22 @@ public class PortalPagesTests
         Assert.Equal((documentId, "P1", "R1", userId.ToString()), (confirmed.DocumentId, confirmed.ClassKey, confirmed.ValuationRuleId, confirmed.ConfirmedBy));
         Assert.Equal(RepositoryDocumentState.Completed, check.Documents.Single(d => d.Id == documentId).State);
         Assert.Empty(check.Set<Brateria.Enterprise.Repository.Entities.DocumentProcessingLease>());
+    }
+
+    [Fact]
+    public async Task AnExtrapolationAskedForWhileAnotherRunsLeavesTheRunningOneItsSpinnerAndFlag()
+    {
+        var spinner = new SpinnerService();
+        var hidden = false;
+        spinner.OnHide += () => hidden = true;
+        var page = new ZoneSelectionBatchViewModel(AllRights(new SecurityUser()), new ModalService(), spinner, null, null, false, null, null, new ZipHandlingService())
+        {
+            Settings = new ZoneSelectionSettings { BwListsPath = Path.GetTempPath() }, IsOperationRunning = true,
+        };
+
+        await page.ExtrapolateDossier(new BwListingService(new FieldPopulator()));
+
+        Assert.True(page.IsOperationRunning);
+        Assert.False(hidden);
     }
 }

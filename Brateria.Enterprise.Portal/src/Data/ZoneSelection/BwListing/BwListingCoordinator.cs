@@ -14,11 +14,12 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
 {
    internal async Task ExtrapolateDossier(BwListingService dossierService)
    {
+      // Stops a second extrapolation while one is running.
+      if (vm.IsOperationRunning) return;
+
       try
       {
          if (string.IsNullOrWhiteSpace(vm.Settings.BwListsPath)) return;
-         // Stops a second extrapolation while one is running.
-         if (vm.IsOperationRunning) return;
 
          vm.IsOperationRunning = true;
          vm.LogInformation("Start ExtrapolateDossier");
@@ -56,7 +57,7 @@ internal sealed class BwListingCoordinator(ZoneSelectionBatchViewModel vm)
       }
       finally
       {
-         // Runs after success, failure and the early returns, so the spinner is hidden and the
+         // Runs after success, failure and the early return, so the spinner is hidden and the
          // flag is cleared in every case.
          vm.SpinnerService?.Hide();
          vm.IsOperationRunning = false;
