@@ -4,14 +4,18 @@ using System.Text.Json;
 using Brateria.Enterprise.Activities.DocReview.Settings;
 using Brateria.Enterprise.Activities.Inventory.Services;
 using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Activities.ZoneSelection.BwListing;
+using Brateria.Enterprise.Activities.ZoneSelection.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Core;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Data.Dashboard;
 using Brateria.Enterprise.Portal.Data.DocReview;
 using Brateria.Enterprise.Portal.Data.DocReview.StructureViewModels;
 using Brateria.Enterprise.Portal.Data.Inventory;
 using Brateria.Enterprise.Portal.Data.Shared.PagesViewModels;
+using Brateria.Enterprise.Portal.Data.ZoneSelection;
 using Brateria.Enterprise.Portal.Pages.Dashboard.Components;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Portal.Services.SelectionList;
@@ -29,8 +33,8 @@ using SqlDbContext = Brateria.Enterprise.Structures.DbContexts.SqlDbContext;
 namespace Brateria.Enterprise.Tests;
 
 /// <summary>
-/// The portal's dashboard, inventory query, selection-list and document review pages, through the services and view models the pages use,
-/// registered as Program.Main registers them.
+/// The portal's dashboard, inventory query, selection-list, document review and zone selection pages, through the services and view models the
+/// pages use, registered as Program.Main registers them.
 /// </summary>
 [Collection("environment")]
 public class PortalPagesTests
@@ -302,5 +306,22 @@ public class PortalPagesTests
         var pages = new PagesViewModel(new TreeDocumentViewModelD(new WorkflowDocument("a.pdf", medium), parent, null!, settings), settings, parent);
 
         Assert.Equal(new[] { true, false }, pages.Pages.Select(p => p.IsSelected));
+    }
+
+    [Fact]
+    public async Task AnExtrapolationAskedForWhileAnotherRunsLeavesTheRunningOneItsSpinnerAndFlag()
+    {
+        var spinner = new SpinnerService();
+        var hidden = false;
+        spinner.OnHide += () => hidden = true;
+        var page = new ZoneSelectionBatchViewModel(AllRights(new SecurityUser()), new ModalService(), spinner, null, null, false, null, null, new ZipHandlingService())
+        {
+            Settings = new ZoneSelectionSettings { BwListsPath = Path.GetTempPath() }, IsOperationRunning = true,
+        };
+
+        await page.ExtrapolateDossier(new BwListingService(new FieldPopulator()));
+
+        Assert.True(page.IsOperationRunning);
+        Assert.False(hidden);
     }
 }
