@@ -152,4 +152,22 @@ public class PendingStepTests
         Assert.Equal(exported, process.Process.ExternalProcessObjectPath);
         Assert.True(File.Exists(exported));
     }
+
+    [Fact]
+    public void DocumentReviewRejectsADocumentWithATypeForOneRequiredGroupButNoneForTheOther()
+    {
+        var (batch, document) = Batch();
+        var letters = new DocReviewTypeGroup { Id = Guid.NewGuid(), Name = "Letters", DisplayName = "Letters", ClassificationSettingsId = Guid.NewGuid() };
+        var contracts = new DocReviewTypeGroup { Id = Guid.NewGuid(), Name = "Contracts", DisplayName = "Contracts", ClassificationSettingsId = Guid.NewGuid() };
+        document.DocumentReviewTypeSelections.Add(new DocumentReviewTypeSelection
+        {
+            GroupId = letters.Id, ClassificationSettingsId = letters.ClassificationSettingsId, DocumentTypeId = Guid.NewGuid(), DocumentTypeName = "Letter", ClassificationConf = 100,
+        });
+        var settings = new DocReviewSettings { Id = Guid.NewGuid(), Name = "Review", ProjectId = LoadScriptAssembly(), InvalidDocReviewAction = InvalidDocReviewActions.SendToDocReviewModule, ProfileTag = "", ProfileTagExtra = "", TypeGroups = { letters, contracts } };
+
+        RunIn(ExecutingAssembly.Service, () => new DocReviewer(new Progress<ProgressMessage>(), 9, CancellationToken.None).Execute(batch, settings, new FieldPopulator()));
+
+        Assert.False(document.IsDocReviewValid);
+        Assert.Contains(document.DocumentReviewTypeSelections, s => s.GroupId == contracts.Id && s.IsUnclassified);
+    }
 }

@@ -333,11 +333,10 @@ namespace Brateria.Enterprise.Activities.DocReview.Settings
         private void EnsureRequiredSelections(WorkflowDocument doc)
         {
             var required = TypeGroups.Where(p => p.IsRequired);
-            // When the document already has any selection, only groups it already covers pass this
-            // filter, so the loop adds nothing; placeholders are created only for a document with
-            // no selection at all.
+            // When the document already has any selection, only the groups it does not cover yet
+            // pass this filter, so each uncovered required group gets a placeholder.
             if (doc.DocumentReviewTypeSelections.Any())
-                required = required.Where(group => doc.DocumentReviewTypeSelections.Any(selection => IsSelectionForGroup(selection, group)));
+                required = required.Where(group => !doc.DocumentReviewTypeSelections.Any(selection => IsSelectionForGroup(selection, group)));
 
             foreach (var group in required)
             {
