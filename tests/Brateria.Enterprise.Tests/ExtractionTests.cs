@@ -219,6 +219,42 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void AnNlpLocatorRunOnTwoDocumentsKeepsThePersonsFoundInEach()
+    {
+        var folder = TestPdf.NewFolder();
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        using var service = new System.Net.HttpListener { Prefixes = { url } };
+        service.Start();
+        // The language service stand-in names the whole text of each page a person.
+        _ = Task.Run(() =>
+        {
+            try
+            {
+                while (true)
+                {
+                    var context = service.GetContext();
+                    using var request = System.Text.Json.JsonDocument.Parse(context.Request.InputStream);
+                    var text = request.RootElement.GetProperty("analysisInput").GetProperty("documents")[0].GetProperty("text").GetString()!;
+                    var entity = new { text, category = "Person", offset = 0, length = text.Length, confidenceScore = 0.9 };
+                    context.Response.OutputStream.Write(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { results = new { documents = new[] { new { id = "0", entities = new[] { entity } } }, errors = Array.Empty<object>() } }));
+                    context.Response.Close();
+                }
+            }
+            catch (Exception e) when (e is System.Net.HttpListenerException or ObjectDisposedException)
+            {
+            }
+        });
+        var locator = new NlpLocator { Id = Guid.NewGuid(), Name = "Persons", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly, EndPoint = url, ApiKey = "key" };
+
+        locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Jansen"), Letter(folder, "Pietersen") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal(new[] { "Jansen", "Pietersen" }, locator.Fields[0].Results.Select(r => r.Value));
+    }
+
+    [Fact]
     public void AFieldNoLocatorFillsTakesItsDefaultUnlessItIsRequired()
     {
         var folder = TestPdf.NewFolder();

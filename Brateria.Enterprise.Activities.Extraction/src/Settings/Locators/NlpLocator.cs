@@ -147,6 +147,13 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 
 				OcrResultProvider provider = new(processId, progress, ct);
 
+				foreach (var definedField in Fields)
+				{
+					// Results are cleared once per call, so after the loop they hold the matches
+					// of every document.
+					definedField.Results.Clear();
+				}
+
 				foreach (WorkflowDocument doc in docs)
 				{
 					// Documents with a blank OriginalFileName are always processed. Named
@@ -159,13 +166,6 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 							var ocrResults = provider.GetOrGenerateOcrResults(doc, OcrSettingsId, OcrSettings, LocatorOcrType, UseFirstAvailableOcrResult, docProcess, true);
 							if (ocrResults.Any())
 							{
-								foreach (var definedField in Fields)
-								{
-									// Results are cleared at each document that has OCR results,
-									// so after the loop they hold only the matches of the last
-									// such document.
-									definedField.Results.Clear();
-								}
 								var client = new AzureAiTextAnalyticsClient();
 								client.Initialize(EndPoint, ApiKey);
 								foreach (var ocrResult in ocrResults)
