@@ -50,6 +50,24 @@ public class ZoneRemovalTests
         Assert.True(page.GetPixel(300, 400).Red > 192);
     }
 
+    [Fact]
+    public void ALegacyFullRedactionWithADarkGreyFillPaintsTheZoneDarkGrey()
+    {
+        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "public");
+        var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
+        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1, FillColor = ZoneRemovalColors.DarkGrey };
+
+        new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+        var medium = Assert.Single(document.Media);
+        using var result = PdfDocument.Open(medium.FileName);
+        Assert.DoesNotContain("SECRET", result.GetPage(1).Text);
+#pragma warning disable CA1416
+        using var page = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(medium.FileName), page: 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
+#pragma warning restore CA1416
+        Assert.InRange(page.GetPixel(100, 87).Red, 150, 180);
+    }
+
     /// <summary>
     /// ZoneRemover.EraseFields hands every zone of the document to each OCR page: a zone on the second page, listed
     /// first, must not stop the first page's zone from taking its word out of the OCR text.

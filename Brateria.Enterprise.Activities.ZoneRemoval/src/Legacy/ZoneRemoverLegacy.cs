@@ -234,6 +234,8 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
           return Aspose.Pdf.Color.White;
         case ZoneRemovalColors.Yellow:
           return Aspose.Pdf.Color.Yellow;
+        case ZoneRemovalColors.DarkGrey:
+          return Aspose.Pdf.Color.FromArgb(165, 165, 166);
         default:
           throw new Exception("Unhandled zone removal color: " + color.ToString());
       }

@@ -32,6 +32,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Settings
             ZoneRemovalColors.Red => 255,
             ZoneRemovalColors.White => (255 << 16) + (255 << 8) + 255,
             ZoneRemovalColors.Yellow => (255 << 8) + 255,
+            ZoneRemovalColors.DarkGrey => (166 << 16) + (165 << 8) + 165,
             ZoneRemovalColors.None => -1,
             _ => throw new Exception("Unhandled zoneremoval fill color: " + FillColor)
         };
