@@ -68,6 +68,21 @@ public class ZoneRemovalTests
         Assert.InRange(page.GetPixel(100, 87).Red, 150, 180);
     }
 
+    [Fact]
+    public void ALegacyFullRedactionWithAGreyFillPaintsTheZoneGrey()
+    {
+        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "public");
+        var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
+        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1, FillColor = ZoneRemovalColors.Grey };
+
+        new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
+
+#pragma warning disable CA1416
+        using var page = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(Assert.Single(document.Media).FileName), page: 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
+#pragma warning restore CA1416
+        Assert.InRange(page.GetPixel(100, 87).Red, 176, 206);
+    }
+
     /// <summary>
     /// ZoneRemover.EraseFields hands every zone of the document to each OCR page: a zone on the second page, listed
     /// first, must not stop the first page's zone from taking its word out of the OCR text.

@@ -225,7 +225,7 @@ namespace Brateria.Enterprise.Activities.ZoneRemoval.Legacy
         case ZoneRemovalColors.Green:
           return Aspose.Pdf.Color.Green;
         case ZoneRemovalColors.Grey:
-          return Aspose.Pdf.Color.FromRgb(191, 191, 191);
+          return Aspose.Pdf.Color.FromArgb(191, 191, 191);
         case ZoneRemovalColors.Orange:
           return Aspose.Pdf.Color.Orange;
         case ZoneRemovalColors.Red:
