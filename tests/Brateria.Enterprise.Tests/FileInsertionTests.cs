@@ -109,6 +109,19 @@ public class FileInsertionTests
         Assert.Equal(new[] { "scan.pdf", "attachment.pdf" }, batch.Attachments.Select(d => d.OriginalFileName));
     }
 
+    [Fact]
+    public void TheContentSettingsOfAProfileAreSavedAndLoadedWithIt()
+    {
+        var settings = new FileInsertionSettings();
+        settings.ContentSettings.ZipFileHandling = Brateria.Enterprise.Common.Interfaces.ZipFileHandling.Recursive;
+        settings.ContentSettings.IgnoredFileFormats.Add(@".*\.tmp");
+
+        var loaded = (FileInsertionSettings)new FileInsertionSettings().LoadFromXml(settings.SaveToXml(new System.Xml.XmlDocument()), false);
+
+        Assert.Equal(Brateria.Enterprise.Common.Interfaces.ZipFileHandling.Recursive, loaded.ContentSettings.ZipFileHandling);
+        Assert.True(loaded.ContentSettings.IsIgnoredFileFormat("scan.TMP"));
+    }
+
     private static BaseDocumentProcess NewBatch(string folder, params string[] names)
     {
         var batch = GeneralExportTests.NewBatch(folder, names);

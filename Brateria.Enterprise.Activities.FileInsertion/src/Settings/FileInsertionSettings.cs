@@ -199,6 +199,34 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings
 
             xmlOut.AppendChild(this.FileInsertionTypeObject.SaveToXml(xml));
 
+            // Content settings are written in the form BaseContentSettings uses, with the zip
+            // passwords encrypted.
+            XmlElement xmlContent = xml.CreateElement("ContentSettings");
+            XmlElem = xml.CreateElement("ImportOriginals");
+            XmlElem.InnerText = ContentSettings.ImportOriginals.ToString();
+            xmlContent.AppendChild(XmlElem);
+
+            XmlElem = xml.CreateElement("UnsupportedContentLogic");
+            XmlElem.InnerText = ((int)ContentSettings.UnsupportedContentLogic).ToString();
+            xmlContent.AppendChild(XmlElem);
+
+            XmlElem = xml.CreateElement("ZipFileHandling");
+            XmlElem.InnerText = ((int)ContentSettings.ZipFileHandling).ToString();
+            xmlContent.AppendChild(XmlElem);
+
+            XmlElem = xml.CreateElement("ZipFilePassWords");
+            XmlElem.InnerText = PasswordEncryptor.EncryptSettingsValue(string.Join(";", ContentSettings.ZipFilePassWords.Where(p => !string.IsNullOrEmpty(p))));
+            xmlContent.AppendChild(XmlElem);
+
+            XmlElem = xml.CreateElement("SelectedFileFormats");
+            XmlElem.InnerText = string.Join(";", ContentSettings.SelectedFileFormats.Select(p => (int)p));
+            xmlContent.AppendChild(XmlElem);
+
+            XmlElem = xml.CreateElement("IgnoredFileFormats");
+            XmlElem.InnerText = string.Join(";", ContentSettings.IgnoredFileFormats);
+            xmlContent.AppendChild(XmlElem);
+            xmlOut.AppendChild(xmlContent);
+
             return xmlOut;
         }
 
@@ -232,6 +260,22 @@ namespace Brateria.Enterprise.Activities.FileInsertion.Settings
             xnAux = xnMain.SelectSingleNode("DownloadTypeObject");
             if (xnAux != null)
                 DownloadTypeObject.LoadFromXml(xnAux, optional);
+
+            // A profile saved without content settings keeps the constructor's. The formats are
+            // loaded after UnsupportedContentLogic, whose ImportAll would otherwise replace them.
+            xnAux = xnMain.SelectSingleNode("ContentSettings");
+            if (xnAux != null)
+            {
+                ContentSettings.ImportOriginals = SettingsLoader.LoadBoolean(xnAux, "ImportOriginals", optional);
+                ContentSettings.UnsupportedContentLogic = (Common.Interfaces.UnsupportedContentLogics)SettingsLoader.LoadInteger(xnAux, "UnsupportedContentLogic", optional);
+                ContentSettings.ZipFileHandling = (Common.Interfaces.ZipFileHandling)SettingsLoader.LoadInteger(xnAux, "ZipFileHandling", optional);
+                ContentSettings.ZipFilePassWords = PasswordEncryptor.DecryptSettingsValue(SettingsLoader.LoadString(xnAux, "ZipFilePassWords", optional))
+                    .Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).DefaultIfEmpty("").ToList();
+                ContentSettings.SelectedFileFormats = SettingsLoader.LoadString(xnAux, "SelectedFileFormats", optional)
+                    .Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => (SupportedFileFormats)int.Parse(p)).ToList();
+                ContentSettings.IgnoredFileFormats = SettingsLoader.LoadString(xnAux, "IgnoredFileFormats", optional)
+                    .Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            }
 
             return this;
         }
