@@ -205,6 +205,17 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void TheFillThresholdOfACheckboxZoneIsSavedWithItsLocator()
+    {
+        var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };
+        locator.Fields.Add(new ZoneLocatorOmrField { Name = "<ZoneOmr 1>", FillTreshold = 30 });
+
+        var loaded = (ZoneLocator)new ZoneLocator().LoadFromXml(locator.SaveToXml(new System.Xml.XmlDocument()), false);
+
+        Assert.Equal(30, ((ZoneLocatorOmrField)Assert.Single(loaded.Fields)).FillTreshold);
+    }
+
+    [Fact]
     public void ATextZoneSavedWithoutRecognitionSetsLoadsWithThePresetOcrAndIcrProfiles()
     {
         var locator = new ZoneLocator { Id = Guid.NewGuid(), Name = "Form", TemplateFile = "form.tif" };

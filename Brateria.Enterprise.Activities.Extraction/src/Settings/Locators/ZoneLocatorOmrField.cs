@@ -96,6 +96,10 @@ public class ZoneLocatorOmrField : ZoneLocatorItem, IZoneLocatorOmrField
         xmlNode.InnerText = ReturnValueFalse;
         guiNode.AppendChild(xmlNode);
 
+        xmlNode = xml.CreateElement("FillTreshold");
+        xmlNode.InnerText = FillTreshold.ToString();
+        guiNode.AppendChild(xmlNode);
+
         return guiNode;
     }
 
@@ -106,6 +110,8 @@ public class ZoneLocatorOmrField : ZoneLocatorItem, IZoneLocatorOmrField
         OmrSettingsId = SettingsLoader.LoadGuid(xnMain, "OmrSettingsId", optional);
         ReturnValueTrue = SettingsLoader.LoadString(xnMain, "ReturnValueTrue", optional);
         ReturnValueFalse = SettingsLoader.LoadString(xnMain, "ReturnValueFalse", optional);
+        // Always optional, so fields saved without it still load.
+        FillTreshold = SettingsLoader.LoadInteger(xnMain, "FillTreshold", true);
 
         return this;
     }
