@@ -219,7 +219,7 @@ namespace Brateria.Enterprise.Activities.Classification.Settings
         public override void ReplaceComponentId(Guid oldId, Guid newId)
         {
             Patterns.ForEach(p => p.ReplaceComponentId(oldId, newId));
-            DocumentTypesAll.ForEach(p => p.ReplaceLocatorId(oldId, newId));
+            DocumentTypesAll.ForEach(p => { p.ReplaceLocatorId(oldId, newId); p.ReplaceFormatterId(oldId, newId); p.ReplaceValidationRuleId(oldId, newId); });
         }
     }
 }

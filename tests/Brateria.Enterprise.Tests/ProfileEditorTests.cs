@@ -159,4 +159,20 @@ public class ProfileEditorTests
         var loadedField = Assert.Single(leaf.DocumentTypeFields).ExtractionField;
         Assert.Equal(("Number", SearchTypes.Format, "Invoice number"), (loadedField.Name, loadedField.SearchType, loadedField.Locator.Name));
     }
+
+    [Fact]
+    public void ADocumentTypeFieldFollowsItsPastedFormatterAndValidationRuleToTheirNewIds()
+    {
+        NewProject();
+        var (oldFormatterId, oldRuleId, newFormatterId, newRuleId) = (Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid());
+        var type = new DocumentType("Invoice");
+        var validationField = new ValidationField { Name = "Total", FormatterId = oldFormatterId, ValidationRuleId = oldRuleId };
+        type.DocumentTypeFields.Add(new DocumentTypeField(new ExtractionField { Name = "Total" }, validationField) { Id = Guid.NewGuid() });
+        ProfilesCollection.ClassificationSettingsProfiles.Add(new ClassificationSettings { Id = Guid.NewGuid(), Name = "Types", DocumentTypes = { type } });
+
+        // The pasted formatter and rule were given new ids; every reference to them is remapped.
+        CoreSettings.UpdateAllIds(new Dictionary<Guid, Guid> { [oldFormatterId] = newFormatterId, [oldRuleId] = newRuleId });
+
+        Assert.Equal((newFormatterId, newRuleId), (validationField.FormatterId, validationField.ValidationRuleId));
+    }
 }
