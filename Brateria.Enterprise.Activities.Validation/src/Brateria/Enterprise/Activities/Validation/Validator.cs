@@ -169,7 +169,7 @@ namespace Brateria.Enterprise.Activities.Validation
                         {
                             sb.AppendLine($"{item.ExtractionField.Name} : {item.ErrDescription}");
                         }
-                        foreach (var doc in docProcess.CurrentExportDocuments)
+                        foreach (var doc in docProcess.CurrentExportDocuments.Where(p => (p.ExtractionResults != null)))
                         {
                             foreach (var item in doc.ExtractionResults.Results.Where(p => (!p.IsValidationValid && !p.IsValidationAlwaysValid)))
                             {
@@ -405,7 +405,7 @@ namespace Brateria.Enterprise.Activities.Validation
 
 
             docProcess.Attachments.ForEach(p => p.ClearArchivedMedia());
-            foreach (WorkflowDocument doc in docProcess.CurrentExportDocuments)
+            foreach (WorkflowDocument doc in docProcess.CurrentExportDocuments.Where(p => (p.ExtractionResults != null)))
             {
                 foreach (var res in doc.ExtractionResults.Results)
                 {
