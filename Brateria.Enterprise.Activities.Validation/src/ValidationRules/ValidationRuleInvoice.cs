@@ -345,9 +345,8 @@ namespace Brateria.Enterprise.Activities.Validation.Settings.ValidationRules
                     resTaxRate.Value = "0";
                 return AllowInvalidTaxRates;
             }
-            // Index 0 of the loaded rates is never tried as a match; only the later entries are
-            // compared.
-            for (int i = 1; i < taxRates.Count; i++)
+            // Every loaded rate is tried in order; the first match wins.
+            for (int i = 0; i < taxRates.Count; i++)
             {
                 // A rate matches when net times rate over 100 lies within Tolerance of the tax
                 // amount, e.g. net 200 at rate 19 gives 38, so tax amounts from 37.99 to 38.01
