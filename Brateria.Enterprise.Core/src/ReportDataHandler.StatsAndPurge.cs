@@ -271,11 +271,12 @@ public partial class ReportDataHandler
             }
 
             // Update state
+            var oldState = process.ActivityState;
             process.LastUpdateTime = newLastUpdateTime;
             process.ActivityState  = newState;
             process.ProcessNote    = note;
 
-            if (newPriority > 0 || newState != process.ActivityState)
+            if (newPriority > 0 || newState != oldState)
             {
                 if (!string.IsNullOrEmpty(user))
                 {

@@ -61,4 +61,29 @@ public class ReportDataHandlerTests
         Assert.Equal((ActivityStates.Suspended, ProcessStates.ImportPending), End(ActivityStates.Suspended));
         Assert.Equal((ActivityStates.Ready, ProcessStates.Paused), End(ActivityStates.PauseTimeOut));
     }
+
+    [Fact]
+    public void AStateChangeByAUserWithoutAPriorityIsRecordedAsAMonitorStep()
+    {
+        var connection = TestDatabase.NewConnectionString("reportstate");
+        var read = new DateTime(2026, 3, 2, 10, 0, 0);
+        int id;
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var process = new Process { ProcessState = ProcessStates.WorkflowPending, ActivityState = ActivityStates.Ready, LastUpdateTime = read };
+            db.Processes.Add(process);
+            db.ProcessSteps.Add(new ProcessStep { Process = process, ActivityType = ActivityTypes.Import, State = ActivityStates.Completed, DocCountEnd = 3 });
+            db.SaveChanges();
+            id = process.Id;
+        }
+
+        Assert.True(new ReportDataHandler().UpdateStateChanged(null, new DataBaseSettings { ConnectionString = connection }, id,
+            ActivityStates.Reserved, 0, 0, read, read.AddMinutes(1), false, "Changed state from Ready to Reserved", "alice"));
+
+        using (var db = new SqlDbContext { ConnString = connection })
+        {
+            var monitor = Assert.Single(db.ProcessSteps.Where(s => s.Process.Id == id && s.ActivityType == ActivityTypes.ModuleMonitor).ToList());
+            Assert.Equal(("alice", "Changed state from Ready to Reserved", 3), (monitor.User, monitor.Note, monitor.DocCountEnd));
+        }
+    }
 }
