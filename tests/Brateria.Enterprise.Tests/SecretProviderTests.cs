@@ -1,5 +1,7 @@
+using Brateria.Enterprise.Security;
 using Brateria.Enterprise.Security.Extensions;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -28,5 +30,19 @@ public class SecretProviderTests
         Assert.Equal("settings-key", Environment.GetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY"));
         Assert.Equal("license-key", Environment.GetEnvironmentVariable("BRATERIA_LICENSE_ENCRYPTION_KEY"));
         Assert.Equal("portal-only", Environment.GetEnvironmentVariable("BRATERIA_FOXIT_KEY"));
+    }
+
+    [Fact]
+    public void ThePortalAuthenticationConfigurationCarriesTheConfiguredAuthenticationType()
+    {
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["SecretProvider:Mode"] = "Environment",
+            ["Authentication:AuthenticationType"] = "OAuth",
+        }).Build();
+
+        using var services = new ServiceCollection().AddPortalAuthenticationConfiguration(configuration, "Portal").BuildServiceProvider();
+
+        Assert.Equal("OAuth", services.GetRequiredService<PortalAuthenticationConfiguration>().AuthenticationType);
     }
 }

@@ -69,7 +69,12 @@ public static class SecureConfigurationExtensions
     {
         services.AddBrateriaSecurity(configuration, applicationPrefix);
 
-        services.AddSingleton<PortalAuthenticationConfiguration>();
+        services.AddSingleton(sp =>
+        {
+            var portalConfig = new PortalAuthenticationConfiguration(sp.GetRequiredService<SecretConfigurationManager>());
+            configuration.GetSection("Authentication").Bind(portalConfig);
+            return portalConfig;
+        });
 
         return services;
     }
