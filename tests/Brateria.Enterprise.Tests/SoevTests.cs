@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Brateria.Enterprise.Activities.Soev;
+using Brateria.Enterprise.Activities.Soev.Helpers;
 using Brateria.Enterprise.Activities.Soev.Settings;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
@@ -58,6 +59,27 @@ public class SoevTests
         Assert.Equal(System.Net.HttpStatusCode.Unauthorized, error.StatusCode);
         Assert.Contains(messages, m => m.StartsWith("SOEV ingest response (401 Unauthorized)"));
         Assert.False(Directory.Exists(Path.Combine(soev.StorePath, "17")));
+    }
+
+    [Fact]
+    public void AnExportToAnotherHostLeavesTheClientOfARunningExportUsable()
+    {
+        using var first = new StandInServer("SoevIngest", "Soev", "--Soev:ApiKey=test-key");
+        using var second = new StandInServer("SoevIngest", "Soev", "--Soev:ApiKey=test-key");
+        // The first export holds its client and has not yet sent when an export to the second host runs.
+        var running = SoevClientProvider.InitializeClient(first.Url, "test-key");
+
+        Assert.True(new Exporter(new Progress<ProgressMessage>(), 2, CancellationToken.None)
+            .Execute(FiledLetter(TestPdf.NewFolder()), new ExportSettings { HostName = second.Url, ApiKey = "test-key" }, new FieldPopulator()));
+
+        using var response = running.GetAsync("ingest/received").GetAwaiter().GetResult();
+        Assert.Equal(System.Net.HttpStatusCode.OK, response.StatusCode);
+    }
+
+    [Fact]
+    public void AHostSettingGivenAsABareHostNameIsReachedOverHttps()
+    {
+        Assert.Equal(new Uri("https://soev.example/"), SoevClientProvider.InitializeClient("soev.example", "test-key").BaseAddress);
     }
 
     private sealed class SyncProgress(Action<ProgressMessage> report) : IProgress<ProgressMessage>

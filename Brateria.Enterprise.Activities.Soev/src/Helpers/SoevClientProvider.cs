@@ -5,7 +5,7 @@ using System.Net.Http.Headers;
 namespace Brateria.Enterprise.Activities.Soev.Helpers
 {
     /// <summary>
-    /// Process-wide single HttpClient, keyed by host name and API key and shared by every caller.
+    /// Process-wide HttpClient for the last host name and API key, shared by every caller.
     /// </summary>
     public static class SoevClientProvider
     {
@@ -27,13 +27,12 @@ namespace Brateria.Enterprise.Activities.Soev.Helpers
                     return _httpClient;
                 }
 
-                // A change to either value disposes the old client, and any caller still holding
-                // it then fails on its next request.
-                _httpClient?.Dispose();
-
+                // A change to either value replaces the client without disposing the old one, since
+                // a run with the other settings may still be using it; it is released once no run
+                // holds it. A bare host name is reached over https.
                 _httpClient = new HttpClient
                 {
-                    BaseAddress = new Uri(hostName)
+                    BaseAddress = new Uri(hostName.Contains("://") ? hostName : "https://" + hostName)
                 };
                 _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
                 _configuredHostName = hostName;
