@@ -183,7 +183,7 @@ public static partial class Program
                 packagedTrain = true,
                 gatesPassed = benchmark.GatesPassed,
                 selectedRecipe = benchmark.WinningRecipe,
-                confidenceThreshold = definition.BertOptimization.ConfidentErrorPenalty,
+                confidentErrorPenalty = definition.BertOptimization.ConfidentErrorPenalty,
                 dataset = new
                 {
                     datasetHash = benchmark.Dataset.DatasetHash,
