@@ -104,6 +104,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
             {
                 settings.Name = "<New Field " + (counter++).ToString() + ">";
             }        
+
+            // Adding to Items raises Add, which also adds the field to Locator.Fields.
+            Items.Add(new LocatorZoneTextFieldViewModel(0, 0, settings, Locator.Fields, null, null));
         }
 
 
@@ -125,6 +128,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 
                 // New guid
                 settings.Id = Guid.NewGuid();
+
+                Items.Add(new LocatorZoneTextFieldViewModel(0, 0, settings, Locator.Fields, null, null));
             }
         }
 
