@@ -439,14 +439,10 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
                 WindowState = WindowState.Maximized
             };
             scriptDialog.ShowDialog();
-            // A cancelled dialog drops any earlier edit, so a later save writes nothing.
+            // A cancelled dialog keeps an edit accepted earlier, so a later save still writes it.
             if (scriptDialog.DialogResult.GetValueOrDefault())
             {
                 ScriptEditorVm = scriptVm.ScriptEditorVm;
-            }
-            else
-            {
-                ScriptEditorVm = null;
             }
         }
 

@@ -860,16 +860,12 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
 
       editorDlg.ShowDialog();
 
-      // The editor view model is kept only when the dialog returns true. Cancelling also drops
-      // edits kept from an earlier accepted session. Writing happens later in OnSaveAction or
+      // The editor view model is kept only when the dialog returns true. Cancelling leaves edits
+      // accepted in an earlier session in place. Writing happens later in OnSaveAction or
       // OnSaveAsAction.
       if (editorDlg.DialogResult.GetValueOrDefault(false))
       {
         ScriptEditorVm = vm.ScriptEditorVm;
-      }
-      else
-      {
-        ScriptEditorVm = null;
       }
     }
 

@@ -931,13 +931,9 @@ namespace Brateria.Enterprise.Designer.ViewModels.RuleViewModels.ProfileViewMode
             if (sd.DialogResult.GetValueOrDefault(false))
             {
                 // The edited script is kept only when the dialog ends with OK, for OnSaveAction
-                // and OnSaveAsAction to save later. Cancelling clears it, so a later save writes
-                // nothing.
+                // and OnSaveAsAction to save later. Cancelling keeps a script accepted earlier,
+                // so a later save still writes it.
                 ScriptEditorVm = vm.ScriptEditorVm;
-            }
-            else
-            {
-                ScriptEditorVm = null;
             }
         }
 
