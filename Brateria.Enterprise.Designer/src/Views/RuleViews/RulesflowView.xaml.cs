@@ -36,9 +36,12 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
         private void Diagram_ConnectionManipulationCompleted(object sender, ManipulationRoutedEventArgs e)
         {
             // With no shape, the end was dropped on empty canvas. Marking it handled cancels the
-            // manipulation, so no dangling connection is left.
+            // manipulation, so no dangling connection is left, and the link keeps its target: the
+            // target cleared when its end was detached is set back.
             if (e.Shape == null)
             {
+                if (((RadDiagramConnection) e.Connection).Content is WorkflowLink { EndPoint: not null, Target: RuleNodeBase target } link)
+                    link.EndPoint.TargetId = target.Id;
                 e.Handled = true;
                 return;
             }
@@ -73,6 +76,11 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                         MessageHandler.SendRulesFlowError("A node cannot attach to itself.");
                         e.Handled = true;
                     }
+
+                    // A refused end stays on the link's old target, so that target is set back in
+                    // the model.
+                    if (e.Handled && connection.EndPoint != null && connection.Target is RuleNodeBase oldTarget)
+                        connection.EndPoint.TargetId = oldTarget.Id;
                     break;
 
                 case ManipulationStatus.Detaching:
