@@ -1,6 +1,11 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.ValidationPreview.Data.Validation;
+using Brateria.Enterprise.ValidationPreview.Data.Validation.PagesViewModels;
+using Brateria.Enterprise.ValidationPreview.Data.Validation.StructureViewModels;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -63,5 +68,32 @@ public class ValidationPreviewTests
             program.Kill();
             program.WaitForExit(10_000);
         }
+    }
+
+    /// <summary>The preview's validation screen as its page makes it, before a batch is loaded.</summary>
+    private static ValidationBatchViewModel Preview() => new(null!, null!) { StateHasChanged = _ => { } };
+
+    [Fact]
+    public void AZoneSelectionOnThePreviewImageOfAMediumWithoutOcrResultsFindsNoWords()
+    {
+        var viewer = Preview().ImageViewerViewModel;
+        var medium = new Medium("a.pdf") { OcrResults = null };
+        viewer.Document = new WorkflowDocument("a.pdf", medium);
+        viewer.CurrentMedium = medium;
+
+        Assert.Equal((null, false), viewer.GetZoneFromRect(0.5, 0.5, 0.5, 0.5));
+    }
+
+    [Fact]
+    public void APreviewPagesListMadeForADocumentListsItsPagesAndSelectsTheFirst()
+    {
+        var parent = Preview();
+        var medium = new Medium("a.pdf") { PageCount = 2 };
+        medium.ValidationPages.AddRange([new ValidationPage("page0.jpg", 0), new ValidationPage("page1.jpg", 1)]);
+        var settings = new ValidationSettings();
+
+        var pages = new PagesViewModel(new TreeDocumentViewModelV(new WorkflowDocument("a.pdf", medium), parent, null!, settings), settings, parent);
+
+        Assert.Equal(new[] { true, false }, pages.Pages.Select(p => p.IsSelected));
     }
 }

@@ -302,7 +302,7 @@ namespace Brateria.Enterprise.ValidationPreview.Data.Validation.ImageViewerViewM
             // fallback.
             var res = CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr &&
             p.ProfileId != Guid.Empty)
-                ?? CurrentMedium.OcrResults.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
+                ?? CurrentMedium.OcrResults?.FirstOrDefault(p => p.ResultType == RecogResultTypes.Ocr);
             if (res != null)
             {
                 try

@@ -21,14 +21,14 @@ public class PagesViewModel : IDisposable
 
     public int ItemsPerPage { get; set; } = 8;
     /// <summary>
-    /// Document is assigned before Settings and Parent, so the LoadPages call from its setter sees
-    /// Settings still null and leaves Pages empty.
+    /// Document is assigned after Settings and Parent, so the LoadPages call from its setter loads
+    /// the pages and selects the first.
     /// </summary>
     public PagesViewModel(TreeDocumentViewModel doc, SettingsProfile settings, BaseBatchViewModel parent)
     {
-        Document = doc;
         Settings = settings;
         Parent   = parent;
+        Document = doc;
     }
 
     internal BaseBatchViewModel Parent { get; set; }
