@@ -58,9 +58,12 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
         private void Diagram_ConnectionManipulationCompleted(object sender, Telerik.Windows.Controls.Diagrams.ManipulationRoutedEventArgs e)
         {
             // A connection end released over empty canvas has no shape. Marking it handled cancels
-            // the manipulation, so no dangling link is kept.
+            // the manipulation, so no dangling link is kept, and the target cleared when its end
+            // was detached is set back.
             if (e.Shape == null)
             {
+                if (e.Connection.Content is WorkflowLink { EndPoint: not null, Target: WorkflowNodeBase target } link)
+                    link.EndPoint.TargetId = target.Id;
                 e.Handled = true;
                 return;
             }
@@ -79,6 +82,9 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                         {
                             MessageHandler.SendProcessFlowError("Import, error completion or error activities cannot be attached to.");
                             e.Handled = true;
+                            // A refused end stays on the link's old target, so that target is set back in the model.
+                            if (e.Connection.Content is WorkflowLink { EndPoint: not null, Target: WorkflowNodeBase oldTarget } refused)
+                                refused.EndPoint.TargetId = oldTarget.Id;
                             return;
                         }
                     }
@@ -99,6 +105,9 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                     {
                         MessageHandler.SendProcessFlowError("A node cannot attach to itself.");
                         e.Handled = true;
+                        // A refused end stays on the link's old target, so that target is set back in the model.
+                        if (e.Connection.Content is WorkflowLink { EndPoint: not null, Target: WorkflowNodeBase oldTarget } refused)
+                            refused.EndPoint.TargetId = oldTarget.Id;
                         return;
                     }
 
