@@ -111,6 +111,7 @@ public partial class SecurityService
             // Nothing reaches the database before this single save, so if anything above throws,
             // the group, tenant, roles and departments all stay unchanged.
             await db.SaveChangesAsync();
+            result.Succeeded = true;
         }
 
         return result;
