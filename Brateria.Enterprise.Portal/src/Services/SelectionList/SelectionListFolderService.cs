@@ -22,7 +22,7 @@ public sealed class SelectionListFolderService(SelectionListAccessService access
         // A null search becomes empty, and an empty term matches every folder.
         string term = (search ?? "").Trim();
         IQueryable<Document> pending = db.Documents.AsNoTracking()
-            .Where(x => x.Inventory_Id == inventoryId && x.Document_Folder_Id != null && x.Sync_Status != DocumentState.Deleted);
+            .Where(x => x.Inventory_Id == inventoryId && x.Document_Folder_Id != null && x.Sync_Status == DocumentState.Ready);
         IQueryable<DocumentFolder> query = db.DocumentFolders.AsNoTracking().Where(x => x.Inventory_Id == inventoryId && x.Sync_Status != DocumentState.Deleted && (term == "" || x.RelativePath.Contains(term) || x.Source.Contains(term)));
         // The total covers all matching folders before paging.
         int total = await query.CountAsync(ct);
