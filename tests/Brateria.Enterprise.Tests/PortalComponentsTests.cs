@@ -1,6 +1,7 @@
 using Brateria.Components.Components.EvviviaButton;
 using Brateria.Components.Components.EvviviaTabs;
 using Brateria.Components.Components.EvviviaTextInput;
+using Brateria.Components.Components.EvviviaWorkspaceDialog;
 using Brateria.Components.UiProviders;
 using Brateria.Enterprise.Activities.Validation.Settings;
 using Brateria.Enterprise.Activities.Validation.Settings.ValidationFormFields;
@@ -81,6 +82,20 @@ public class PortalComponentsTests
 
         Assert.Equal(new[] { "false", "true" }, tabSet.FindAll("[role=tab]").Select(t => t.GetAttribute("aria-selected")));
         Assert.Equal("supplier fields", tabSet.Find("[role=tabpanel]").TextContent);
+    }
+
+    [Fact]
+    public async Task AWorkspaceDialogTheUserMaximizedStaysMaximizedWhenItsParentRendersItsUnchangedValueAgain()
+    {
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddEvviviaUi<HtmlUiProvider>();
+        var dialog = ctx.Render<EvviviaWorkspaceDialog>(p => p.Add(d => d.Title, "Fields").Add(d => d.Open, true).Add(d => d.Maximized, false));
+
+        dialog.Find("button[aria-pressed]").Click();
+        dialog.Render(p => p.Add(d => d.Title, "Fields").Add(d => d.Open, true).Add(d => d.Maximized, false));
+
+        Assert.Contains("evvivia-workspace--full", dialog.Find("dialog").ClassName);
     }
 
     [Fact]

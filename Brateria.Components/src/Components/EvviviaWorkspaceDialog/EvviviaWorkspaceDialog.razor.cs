@@ -95,9 +95,11 @@ public partial class EvviviaWorkspaceDialog : EvviviaOverlayBase
     {
         _maximized = value;
         Maximized = value;
-        // Recorded too, so when a bound parent echoes this value back, OnParametersSet sees no
-        // change.
-        _lastRequestedMaximized = value;
+        // Recorded only when bound, so when a bound parent echoes this value back, OnParametersSet
+        // sees no change, while an unbound parent that passes its unchanged value again still
+        // matches the last value it passed and leaves the toggle in place.
+        if (MaximizedChanged.HasDelegate)
+            _lastRequestedMaximized = value;
         await MaximizedChanged.InvokeAsync(value);
     }
 }
