@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -9,6 +10,7 @@ using Brateria.Enterprise.Activities.ZoneSelection.Settings;
 using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core;
+using Brateria.Enterprise.Core.Settings;
 using Brateria.Enterprise.Portal.Data.Admin;
 using Brateria.Enterprise.Portal.Data.Dashboard;
 using Brateria.Enterprise.Portal.Data.DocReview;
@@ -20,9 +22,12 @@ using Brateria.Enterprise.Portal.Pages.Dashboard.Components;
 using Brateria.Enterprise.Portal.Services;
 using Brateria.Enterprise.Portal.Services.SelectionList;
 using Brateria.Enterprise.Repository.Data;
+using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.SelectionListModel;
 using Brateria.Enterprise.SelectionListModel.CatalogMatching;
 using Brateria.Enterprise.Structures.DbContexts;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -306,6 +311,31 @@ public class PortalPagesTests
         var pages = new PagesViewModel(new TreeDocumentViewModelD(new WorkflowDocument("a.pdf", medium), parent, null!, settings), settings, parent);
 
         Assert.Equal(new[] { true, false }, pages.Pages.Select(p => p.IsSelected));
+    }
+
+    [Fact]
+    public void TheScriptRunAfterADocumentIsSplitOnTheDocumentReviewPageKnowsTheOperator()
+    {
+        // The project's compiled scripts, found by the project id in the assembly name: its review class names the new
+        // document after the operator.
+        var projectId = Guid.NewGuid();
+        var source = "using Brateria.Enterprise.Scripting.Objects; public class Review : ValidationScriptBase { "
+            + "public override void Document_AfterSplit(SCDocument newDocument, SCDocument oldDocument, bool isClear) { newDocument.UserFileNameNoExtension = CurrentUser; } }";
+        var references = ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")!).Split(Path.PathSeparator)
+            .Append(typeof(ValidationScriptBase).Assembly.Location).Distinct().Select(p => MetadataReference.CreateFromFile(p));
+        using var stream = new MemoryStream();
+        Assert.True(CSharpCompilation.Create("Scripts_" + projectId, [CSharpSyntaxTree.ParseText(source)], references, new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(stream).Success);
+        Assembly.Load(stream.ToArray());
+        var page = new DocReviewBatchViewModel(AllRights(new SecurityUser { UserName = "operator" }), null!, null!, null!, null!, null!, null!) { StateHasChanged = _ => { } };
+        // What the page sets when the batch loads.
+        page.ScriptEventHelper.CurrentProjectId = projectId;
+        page.ScriptEventHelper.DocProcess = new BaseDocumentProcess();
+        var oldDocument = new WorkflowDocument("a.pdf", new Medium("a.pdf"));
+        var newDocument = new WorkflowDocument("a.pdf", new Medium("a.pdf"));
+
+        page.ScriptEventHelper.ProcessAfterDocumentSplit(newDocument, oldDocument, "Review", false);
+
+        Assert.Equal("operator", newDocument.UserFileName);
     }
 
     [Fact]

@@ -241,7 +241,7 @@ namespace Brateria.Enterprise.Portal.Data.DocReview
             if (t == null) return;
 
             var s = (ValidationScriptBase)Activator.CreateInstance(t);
-            s.SourceApplication = SourceApplications.DocumentReviewModule;
+            InitializeScriptBase(s);
             s.Batch = new SCProcess();
             s.Batch.Initialize(DocProcess);
             s.Document_AfterSplit(new SCDocument(newDoc), new SCDocument(oldDoc), isClear);

@@ -399,9 +399,7 @@ internal class ScriptEventHelperV : ScriptEventHelperBase
 
         var script = (ValidationScriptBase)Activator.CreateInstance(scriptType);
 
-        // InitializeScriptBase is not called here, so the script gets only SourceApplication and
-        // Batch.
-        script.SourceApplication = SourceApplications.ValidationModule;
+        InitializeScriptBase(script);
         script.Batch = new SCProcess();
         script.Batch.Initialize(DocProcess);
 
