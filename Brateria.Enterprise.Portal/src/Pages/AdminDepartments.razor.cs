@@ -92,9 +92,10 @@ namespace Brateria.Enterprise.Portal.Pages
                     if (_cg.HasGlobalAdmin())
                         _projects.Insert(0, new ProjectComponent { Id = -1, Name = "[ALL PROJECTS]" });
 
-                    // Accounts are ordered by project, then by name. The -1 marker below has no
-                    // ProjectName.
-                    _accounts.AddRange(x.Select(p => new ProjectComponent { Id = p.Id, Name = p.Name, ProjectName = p.Project.Name })
+                    // Accounts are ordered by project, then by name. Each is named after its project
+                    // too, so accounts of the same name in different projects stay apart when a
+                    // selected name is mapped back to its id. The -1 marker below has no ProjectName.
+                    _accounts.AddRange(x.Select(p => new ProjectComponent { Id = p.Id, Name = $"{p.Project.Name} - {p.Name}", ProjectName = p.Project.Name })
                             .OrderBy(p => p.ProjectName)
                             .ThenBy(p => p.Name)
                             .ToList());
