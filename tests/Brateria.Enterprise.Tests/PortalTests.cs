@@ -209,7 +209,7 @@ public class PortalTests
         ctx.AddAuthorization().SetAuthorized("admin");
 
         // The first administrator as README makes him: his user row from the first sign-in, then global admin, the tenant of
-        // his sign-in and a role of every workflow and module; one project with its account, and a department.
+        // his sign-in and a role of every workflow and module; two projects, each with an account named Inbox, and a department.
         await ctx.Services.GetRequiredService<SecurityService>().LoadClaims(SignedIn("admin"));
         await using (var sql = new NpgsqlConnection(_connection))
         {
@@ -222,7 +222,7 @@ public class PortalTests
                   SELECT c.t, c.v, r."Id" FROM "SecurityRoles" r, (VALUES ('Workflows','-1'),('Modules','-1')) AS c(t,v) WHERE r."Name"='Administrators';
                 INSERT INTO "SecurityUserRole" ("UserId","RoleId")
                   SELECT u."Id", r."Id" FROM "SecurityUsers" u, "SecurityRoles" r WHERE u."UserName"='admin' AND r."Name"='Administrators';
-                INSERT INTO "Projects" ("ProjectGuid","Name","Path","IsActive","IsApiVisible") VALUES (gen_random_uuid(),'Sample','/srv',true,true);
+                INSERT INTO "Projects" ("ProjectGuid","Name","Path","IsActive","IsApiVisible") VALUES (gen_random_uuid(),'Sample','/srv',true,true),(gen_random_uuid(),'Records','/srv/r',true,true);
                 INSERT INTO "Accounts" ("AccountGuid","Name","IsActive","IsApiVisible","IsGlobal","ProjectId","TenantId")
                   SELECT gen_random_uuid(),'Inbox',true,true,false,p."Id",t."Id" FROM "Projects" p, "Tenants" t;
                 """, sql).ExecuteNonQueryAsync();
@@ -252,57 +252,13 @@ public class PortalTests
         await page.FindAll("button").Single(b => b.TextContent.Contains("Button_Department_Add")).ClickAsync(new());
         AngleSharp.Dom.IElement Cell(int index) => page.Find("tr.k-grid-edit-row").Children[index];
         await Cell(0).QuerySelector("input")!.ChangeAsync(new() { Value = "Sales" });
-        // From the name to the projects cell and its option list, filtered by what is typed, then to the accounts cell.
+        // From the name to the projects cell and its option list, filtered by what is typed, then to the accounts cell and its
+        // last option, the Inbox of Sample (the accounts are ordered by project).
         await Cell(1).ClickAsync(new());
         await Cell(1).QuerySelector(".evvivia-multiselect__control")!.ClickAsync(new());
         await Cell(1).QuerySelector("input")!.InputAsync(new() { Value = "sam" });
         Assert.Equal(["Sample"], page.FindAll("[role=option]").Select(o => o.GetAttribute("title")));
         await page.Find("[role=option]").ClickAsync(new());
-        await Cell(2).ClickAsync(new());
-        await page.Find("button[title=Button_Department_Save]").ClickAsync(new());
-
-        page.WaitForAssertion(() =>
-        {
-            using var db = new SqlDbContext { ConnString = _connection };
-            var role = db.SecurityRoles.Include(r => r.Claims).Single(r => r.Name == "Sales");
-            Assert.Equal(db.Projects.Single().Id.ToString(), role.Claims.Single(c => c.ClaimType == "Projects").ClaimValue);
-        }, TimeSpan.FromSeconds(10));
-    }
-
-    [Fact]
-    public async Task ADepartmentGivenTheAccountOfTheSecondProjectWhoseAccountHasTheSameNameAsOneOfTheFirstStoresThatAccount()
-    {
-        await using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        AddPortalServices(ctx.Services, _connection).AddScoped<SpinnerService>().AddScoped<ToastService>().AddBlazorModal();
-        ctx.Services.AddEvviviaUi<HtmlUiProvider>().AddTelerikBlazor().AddLocalization(options => options.ResourcesPath = "Resources");
-        ctx.AddAuthorization().SetAuthorized("admin");
-        // The first administrator with his role of every workflow and module, and two projects that each have an account
-        // named Inbox.
-        await ctx.Services.GetRequiredService<SecurityService>().LoadClaims(SignedIn("admin"));
-        await using (var sql = new NpgsqlConnection(_connection))
-        {
-            await sql.OpenAsync();
-            await new NpgsqlCommand("""
-                UPDATE "SecurityUsers" SET "IsGlobalAdmin" = true WHERE "UserName" = 'admin';
-                INSERT INTO "Tenants" ("TenantId","Name","IsActive") VALUES ('00000000-0000-0000-0000-000000000000','Default',true);
-                INSERT INTO "SecurityRoles" ("Name","NormalizedName","RoleType") VALUES ('Administrators','ADMINISTRATORS',0);
-                INSERT INTO "SecurityRoleClaims" ("ClaimType","ClaimValue","RoleId")
-                  SELECT c.t, c.v, r."Id" FROM "SecurityRoles" r, (VALUES ('Workflows','-1'),('Modules','-1')) AS c(t,v);
-                INSERT INTO "SecurityUserRole" ("UserId","RoleId") SELECT u."Id", r."Id" FROM "SecurityUsers" u, "SecurityRoles" r;
-                INSERT INTO "Projects" ("ProjectGuid","Name","Path","IsActive","IsApiVisible") VALUES (gen_random_uuid(),'Archive','/srv/a',true,true),(gen_random_uuid(),'Sample','/srv/s',true,true);
-                INSERT INTO "Accounts" ("AccountGuid","Name","IsActive","IsApiVisible","IsGlobal","ProjectId","TenantId")
-                  SELECT gen_random_uuid(),'Inbox',true,true,false,p."Id",t."Id" FROM "Projects" p, "Tenants" t;
-                """, sql).ExecuteNonQueryAsync();
-        }
-        var page = ctx.Render<AdminDepartments>();
-        // The page's load ends with its grid.
-        page.WaitForElement("table");
-
-        // A new department with the accounts cell's last option: the Inbox of Sample, the second project.
-        await page.FindAll("button").Single(b => b.TextContent.Contains("Button_Department_Add")).ClickAsync(new());
-        AngleSharp.Dom.IElement Cell(int index) => page.Find("tr.k-grid-edit-row").Children[index];
-        await Cell(0).QuerySelector("input")!.ChangeAsync(new() { Value = "Sales" });
         await Cell(2).ClickAsync(new());
         await Cell(2).QuerySelector(".evvivia-multiselect__control")!.ClickAsync(new());
         await page.FindAll("[role=option]").Last().ClickAsync(new());
@@ -313,6 +269,7 @@ public class PortalTests
         {
             using var db = new SqlDbContext { ConnString = _connection };
             var role = db.SecurityRoles.Include(r => r.Claims).Single(r => r.Name == "Sales");
+            Assert.Equal(db.Projects.Single(p => p.Name == "Sample").Id.ToString(), role.Claims.Single(c => c.ClaimType == "Projects").ClaimValue);
             Assert.Equal(db.Accounts.Single(a => a.Project.Name == "Sample").Id.ToString(), role.Claims.Single(c => c.ClaimType == "Accounts").ClaimValue);
         }, TimeSpan.FromSeconds(10));
     }

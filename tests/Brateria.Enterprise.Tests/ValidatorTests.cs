@@ -63,6 +63,8 @@ public class ValidatorTests
             Alternatives = new List<IAlternative> { new Alternative { Value = "20X4-0042" } },
         });
         batch.Attachments.Add(document);
+        // A second document that was never extracted: validation and the export skip it.
+        batch.Attachments.Add(new WorkflowDocument("appendix.pdf", TestPdf.Write(Path.Combine(batch.MsgWorkingFolder, "appendix.pdf"), "Bijlage")) { ExtractionResults = null });
         batch.AssignableDocumentTypes = document.DocumentTypes;
         batch.CurrentAssignedDocumentTypes = document.DocumentTypes;
         var messages = new Messages();
@@ -83,60 +85,5 @@ public class ValidatorTests
         Assert.True(File.Exists(exported));
         var field = Assert.Single(document.ExtractionResults.Results);
         Assert.False(field.IsValidationValid);
-    }
-
-    [Fact]
-    public void ABatchWithADocumentWithoutExtractionResultsIsStillExportedForTheValidationModule()
-    {
-        Environment.SetEnvironmentVariable("BRATERIA_SETTINGS_ENCRYPTION_KEY", "test-settings-key");
-        var projectId = Guid.NewGuid();
-        LoadScriptAssembly(projectId);
-        var rule = new ValidationRuleRegex { Id = Guid.NewGuid(), Name = "InvoiceNumberFormat", ErrDescription = "Not an invoice number", Patterns = { new Pattern { Enabled = true, SearchPattern = @"\d{4}-\d{4}" } } };
-        lock (ValidationRulesCollection.RegexValidationRules) ValidationRulesCollection.RegexValidationRules.Add(rule);
-        var settings = new ValidationSettings { Id = Guid.NewGuid(), Name = "Invoice", ProjectId = projectId, InvalidValidationAction = InvalidValidationActions.SendToValidationModule };
-        settings.DocumentValFields.Add(new ValidationField { Name = "InvoiceNumber", ValidationRule = rule });
-        var template = new ValidationFormTemplate();
-        template.Tabs.Add(new ValidationFormTab { Items = { new ValidationFormTextBox { Name = "InvoiceNumber" } } });
-        settings.DocumentTemplate = template;
-
-        var folder = TestPdf.NewFolder();
-        var batch = new BaseDocumentProcess();
-        batch.GenerateWorkingFolder(Path.Combine(folder, "work"), "Account", "1");
-        WorkflowDocument NewDocument(string name)
-        {
-            var document = new WorkflowDocument(name + ".pdf", TestPdf.Write(Path.Combine(batch.MsgWorkingFolder, name + ".pdf"), "Factuur 20X4-0042"));
-            var page = Path.Combine(batch.MsgWorkingFolder, name + "_0.jpeg");
-            File.WriteAllBytes(page, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
-            document.Media[0].ValidationPages.Add(new ValidationPage(page, 0));
-            document.Media[0].PageCount = 1;
-            return document;
-        }
-        var invoice = NewDocument("invoice");
-        invoice.ExtractionResults.Results.Add(new ExtractionResult
-        {
-            ExtractionField = new ExtractionField { Name = "InvoiceNumber" },
-            Alternatives = new List<IAlternative> { new Alternative { Value = "20X4-0042" } },
-        });
-        // The second document was never extracted; validation skips it.
-        var appendix = NewDocument("appendix");
-        appendix.ExtractionResults = null;
-        batch.Attachments.Add(invoice);
-        batch.Attachments.Add(appendix);
-        batch.AssignableDocumentTypes = invoice.DocumentTypes;
-        batch.CurrentAssignedDocumentTypes = invoice.DocumentTypes;
-        var messages = new Messages();
-        var previous = Global.ExecutingAssembly;
-        Global.ExecutingAssembly = ExecutingAssembly.Service;
-        try
-        {
-            new Validator(messages, 8).Execute(batch, settings, new FieldPopulator());
-        }
-        finally
-        {
-            Global.ExecutingAssembly = previous;
-        }
-
-        Assert.True(ProcessStates.Validating == ((IDocumentProcess)batch).Process.ProcessState, ((IDocumentProcess)batch).Process.ActivityState + "\n" + string.Join("\n", messages.Texts));
-        Assert.True(File.Exists(Path.Combine(((IDocumentProcess)batch).ValidationWorkingFolder, "8.json")));
     }
 }

@@ -50,12 +50,14 @@ public class ZoneRemovalTests
         Assert.True(page.GetPixel(300, 400).Red > 192);
     }
 
-    [Fact]
-    public void ALegacyFullRedactionWithADarkGreyFillPaintsTheZoneDarkGrey()
+    [Theory]
+    [InlineData(ZoneRemovalColors.Grey, 176, 206)]
+    [InlineData(ZoneRemovalColors.DarkGrey, 150, 180)]
+    public void ALegacyFullRedactionWithAGreyFillPaintsTheZoneInThatGrey(ZoneRemovalColors fill, int lowestRed, int highestRed)
     {
         var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "public");
         var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
-        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1, FillColor = ZoneRemovalColors.DarkGrey };
+        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1, FillColor = fill };
 
         new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
 
@@ -65,22 +67,7 @@ public class ZoneRemovalTests
 #pragma warning disable CA1416
         using var page = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(medium.FileName), page: 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
 #pragma warning restore CA1416
-        Assert.InRange(page.GetPixel(100, 87).Red, 150, 180);
-    }
-
-    [Fact]
-    public void ALegacyFullRedactionWithAGreyFillPaintsTheZoneGrey()
-    {
-        var pdf = TestPdf.Write(Path.Combine(TestPdf.NewFolder(), "letter.pdf"), "SECRET", "public");
-        var (batch, document) = Batch(pdf, 0.1, 0.08, 0.5, 0.06);
-        var settings = new ZoneRemovalSettings { ZoneRemovalMode = ZoneRemovalModes.FullRedactionLegacy, MaxDegreeOfParallelism = 1, FillColor = ZoneRemovalColors.Grey };
-
-        new ZoneRemover(new Progress<ProgressMessage>(), 1, CancellationToken.None).Execute(batch, settings, null);
-
-#pragma warning disable CA1416
-        using var page = PDFtoImage.Conversion.ToImage(File.ReadAllBytes(Assert.Single(document.Media).FileName), page: 0, options: new PDFtoImage.RenderOptions(Dpi: 72));
-#pragma warning restore CA1416
-        Assert.InRange(page.GetPixel(100, 87).Red, 176, 206);
+        Assert.InRange(page.GetPixel(100, 87).Red, lowestRed, highestRed);
     }
 
     /// <summary>
