@@ -279,7 +279,9 @@ namespace Brateria.Enterprise.Designer.Views.RuleViews
                             if (link != null)
                             {
 
-                                if (link.Source is RuleNodeBase node)
+                                // A link left without an endpoint (a condition with both
+                                // slots taken) has none to free.
+                                if (link.Source is RuleNodeBase node && link.EndPoint != null)
                                 {
                                     // Freeing the endpoint lets the source accept a new target.
                                     // The link's endpoint must be one of the source node's
