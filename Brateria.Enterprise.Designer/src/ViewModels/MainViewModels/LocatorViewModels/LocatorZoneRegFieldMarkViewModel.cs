@@ -154,8 +154,8 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 
         /// <summary>
         /// Moves the point to the mark the engine detects on CurrentImage. Assigning through XPerc and
-        /// YPerc runs their clamping, so a detection outside the region lands on its edge. Engine
-        /// exceptions are not caught here.
+        /// YPerc runs their clamping, so a detection outside the region lands on its edge. A mark
+        /// that is not found leaves the point where it was. Engine exceptions are not caught here.
         /// </summary>
         private void ResetPosition()
         {
@@ -167,8 +167,11 @@ namespace Brateria.Enterprise.Designer.ViewModels.MainViewModels.LocatorViewMode
 
             ZoneEngineAbbyy tokenizeEngine = new ZoneEngineAbbyy(outputProgress, 0, cancelSource.Token);
             var result = tokenizeEngine.GetRegistrationPointPosition(CurrentImage, Field);
-            XPerc = result.Item1.LocX;
-            YPerc = result.Item1.LocY;
+            if (result.Item1 != null)
+            {
+                XPerc = result.Item1.LocX;
+                YPerc = result.Item1.LocY;
+            }
         }
 
         /// <summary>
