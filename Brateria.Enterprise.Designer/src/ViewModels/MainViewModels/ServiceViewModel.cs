@@ -160,10 +160,10 @@ public class ServiceViewModel : TreeViewHeaderViewModel
                         var serviceIndex = 0;
                         if (sv.ServiceName.StartsWith("BrateriaProcessService", StringComparison.OrdinalIgnoreCase))
                         {
-                            // Process and classbuilder names must carry "_<integer>"; otherwise
-                            // int.Parse throws. The outer catch then shows one popup, and the
-                            // names after it are not listed.
-                            serviceIndex = int.Parse(sv.ServiceName.Split('_')[1]);
+                            // As for the monitor, a name with no suffix, or a non-numeric one,
+                            // gets index 1, so "BrateriaProcessService" maps to index 1.
+                            var parts = sv.ServiceName.Split('_');
+                            serviceIndex = parts.Length > 1 && int.TryParse(parts[1], out var parsedIndex) ? parsedIndex : 1;
                             // Matches the database record on host, index and type. A missing
                             // record is created and added only to this in-memory list.
                             service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.Process);
@@ -177,7 +177,8 @@ public class ServiceViewModel : TreeViewHeaderViewModel
                         }
                         else if (sv.ServiceName.StartsWith("BrateriaClassbuilderService", StringComparison.OrdinalIgnoreCase))
                         {
-                            serviceIndex = int.Parse(sv.ServiceName.Split('_')[1]);
+                            var parts = sv.ServiceName.Split('_');
+                            serviceIndex = parts.Length > 1 && int.TryParse(parts[1], out var parsedIndex) ? parsedIndex : 1;
                             service = services.FirstOrDefault(p => p.HostName.Equals(serverName, StringComparison.InvariantCultureIgnoreCase) && p.ServiceIndex == serviceIndex && p.ServiceType == ServiceTypes.Classifier);
                             if (service == null)
                             {
