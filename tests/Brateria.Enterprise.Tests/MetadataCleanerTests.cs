@@ -4,6 +4,7 @@ using Brateria.Enterprise.Common.Structures;
 using Brateria.Enterprise.Core.Settings;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using UglyToad.PdfPig;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
@@ -34,5 +35,43 @@ public class MetadataCleanerTests
         using var result = WordprocessingDocument.Open(cleaned, false);
         Assert.True(string.IsNullOrEmpty(result.PackageProperties.Creator));
         Assert.True(string.IsNullOrEmpty(result.PackageProperties.Title));
+    }
+
+    [Fact]
+    public void ExifCleaningWithoutAnInventoryLeavesAnImageWithoutExifAsItIs()
+    {
+        // One page showing a 4x4 grey RGB image, stored unfiltered: it carries no EXIF.
+        var pixels = new string('\u00c8', 48);
+        var objects = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents 4 0 R /Resources << /XObject << /Im1 5 0 R >> >> >>",
+            "<< /Length 30 >>\nstream\nq 100 0 0 100 72 600 cm /Im1 Do Q\nendstream",
+            $"<< /Type /XObject /Subtype /Image /Width 4 /Height 4 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Length 48 >>\nstream\n{pixels}\nendstream",
+        };
+        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        offsets.ForEach(o => pdf.Append($"{o:D10} 00000 n \n"));
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        var folder = TestPdf.NewFolder();
+        var path = Path.Combine(folder, "scan.pdf");
+        File.WriteAllText(path, pdf.ToString(), System.Text.Encoding.Latin1);
+        var cleaned = Path.Combine(folder, "scan.pdf_");
+        var cleaner = Activator.CreateInstance(typeof(MetadataCleaner).Assembly.GetType("Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners.AsposeMetadataCleaner")!, true)!;
+
+        // No list of images: no inventory ran before, so the cleaner scans every image itself.
+        cleaner.GetType().GetMethod("Clean")!.Invoke(cleaner, new object?[] { path, cleaned, "scan.pdf", false, new MetadataCleaningSettings { IsCleanExifOnImages = true }, new List<string>(), new List<string>(), null });
+
+        using var result = PdfDocument.Open(cleaned);
+        var image = result.GetPage(1).GetImages().Single();
+        Assert.False(image.ImageDictionary.Data.ContainsKey("Filter"));
     }
 }

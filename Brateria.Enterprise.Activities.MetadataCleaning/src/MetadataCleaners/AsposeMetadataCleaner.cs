@@ -165,9 +165,10 @@ namespace Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners
                     {
                         try
                         {
-                            // BMP output is tried first to get a decodable stream. If that throws,
-                            // the image is saved in its default format.
-                            image.Save(ms, Aspose.Pdf.Drawing.ImageFormat.Bmp);
+                            // JPEG output is tried first, as the inventory reads images, so the
+                            // kept JPEG directories below fit it. If that throws, the image is
+                            // saved in its default format.
+                            image.Save(ms, Aspose.Pdf.Drawing.ImageFormat.Jpeg);
                         }
                         catch
                         {
