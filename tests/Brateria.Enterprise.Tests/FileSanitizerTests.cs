@@ -41,6 +41,18 @@ public class FileSanitizerTests
     }
 
     [Fact]
+    public void ALargeHtmlFileKeepsItsEnd()
+    {
+        var path = Path.Combine(TestPdf.NewFolder(), "mail.html");
+        File.WriteAllText(path, "<html><body><p>" + new string('x', 2600000) + "</p><p>Factuur 42</p><script>steal()</script></body></html>");
+
+        var clean = File.ReadAllText(new FileSanitizer(null, 1, FileSanitizer.SanitationModes.Low).SanitizeHtml(path, true));
+
+        Assert.Contains("Factuur 42", clean);
+        Assert.DoesNotContain("<script", clean, StringComparison.OrdinalIgnoreCase);
+    }
+
+    [Fact]
     public void ModeNoneLeavesHtmlAsItIs()
     {
         var sanitizer = new FileSanitizer(null, 1, FileSanitizer.SanitationModes.None);

@@ -168,7 +168,7 @@ namespace Brateria.Enterprise.Common.FileSanitizers
                 if (html.Length > 2000000)
                 {
                     _ctx.Report($"HTML size {html.Length} chars exceeds 2,000,000. Skipping deep pre-process.");
-                    return html.Substring(0, Math.Min(html.Length, 2500000));
+                    return html;
                 }
 
                 // Standard
