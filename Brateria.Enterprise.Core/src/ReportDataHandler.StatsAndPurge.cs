@@ -280,7 +280,7 @@ public partial class ReportDataHandler
             {
                 if (!string.IsNullOrEmpty(user))
                 {
-                    var lastValidState = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor).OrderByDescending(p => p.ActivityId).First();
+                    var lastValidState = context.ProcessSteps.Where(p => p.Process.Id == processId && p.ActivityType != ActivityTypes.ModuleMonitor).OrderByDescending(p => p.Id).First();
 
                     // update priority
                     process.Priority = newPriority;

@@ -72,7 +72,10 @@ public class ReportDataHandlerTests
         {
             var process = new Process { ProcessState = ProcessStates.WorkflowPending, ActivityState = ActivityStates.Ready, LastUpdateTime = read };
             db.Processes.Add(process);
-            db.ProcessSteps.Add(new ProcessStep { Process = process, ActivityType = ActivityTypes.Import, State = ActivityStates.Completed, DocCountEnd = 3 });
+            db.ProcessSteps.Add(new ProcessStep { Process = process, ActivityId = new Guid("33333333-3333-3333-3333-333333333333"), ActivityType = ActivityTypes.Import, State = ActivityStates.Completed, DocCountEnd = 3 });
+            db.SaveChanges();
+            // The later step, whose activity id sorts below the import's: the monitor step carries on its counts.
+            db.ProcessSteps.Add(new ProcessStep { Process = process, ActivityId = new Guid("0f8fad5b-d9cb-469f-a165-70867728950e"), ActivityType = ActivityTypes.Separation, State = ActivityStates.Completed, DocCountStart = 3, DocCountEnd = 2, DocCountErrEnd = 1 });
             db.SaveChanges();
             id = process.Id;
         }
@@ -83,7 +86,7 @@ public class ReportDataHandlerTests
         using (var db = new SqlDbContext { ConnString = connection })
         {
             var monitor = Assert.Single(db.ProcessSteps.Where(s => s.Process.Id == id && s.ActivityType == ActivityTypes.ModuleMonitor).ToList());
-            Assert.Equal(("alice", "Changed state from Ready to Reserved", 3), (monitor.User, monitor.Note, monitor.DocCountEnd));
+            Assert.Equal(("alice", "Changed state from Ready to Reserved", 2, 1), (monitor.User, monitor.Note, monitor.DocCountEnd, monitor.DocCountErrEnd));
         }
     }
 }
