@@ -1797,39 +1797,29 @@ public sealed partial class Importer : IMessageSender, IDisposable
                                     throw new NotSupportedException("Invalid state");
                                 }
 
-                                // File system batches are rolled back. Exchange messages are
-                                // deleted instead.
-                                if (account.AccountType == AccountTypes.FileSystem)
+                                switch (account.AccountType)
                                 {
-                                    var connector = new FileSystemConnector(null, false, null, CancellationToken.None);
-                                    connector.RollBackProcess(docProcess, false);
-                                }
-                                else
-                                {
-                                    switch (account.AccountType)
-                                    {
-                                        case AccountTypes.FileSystem:
-                                            var fsConnector = new FileSystemConnector(this, false, _progress, _cts.Token);
+                                    case AccountTypes.FileSystem:
+                                        var fsConnector = new FileSystemConnector(this, false, _progress, _cts.Token);
 
-                                            _progress.Report(new ProgressMessage("Deleting batch", docProcess.ProcessId));
-                                            fsConnector.DeleteBatch(docProcess);
-                                            break;
-                                        case AccountTypes.Api:
-                                            throw new NotSupportedException();
-                                        case AccountTypes.Pst:
-                                            throw new NotSupportedException();
-                                        case AccountTypes.Exchange:
-                                            var mailboxIndex = account.MailAccountUsers.FindIndex(p => p.UserName.Equals(docProcess.CurrentMailAccountUser.UserName) && p.MailboxFilled.Equals(docProcess.CurrentMailAccountUser.MailboxFilled));
-                                            var mailConnector = MailConnectorFactory.Create(account, this, false, _progress, _cts.Token);
+                                        _progress.Report(new ProgressMessage("Deleting batch", docProcess.ProcessId));
+                                        fsConnector.DeleteBatch(docProcess);
+                                        break;
+                                    case AccountTypes.Api:
+                                        throw new NotSupportedException();
+                                    case AccountTypes.Pst:
+                                        throw new NotSupportedException();
+                                    case AccountTypes.Exchange:
+                                        var mailboxIndex = account.MailAccountUsers.FindIndex(p => p.UserName.Equals(docProcess.CurrentMailAccountUser.UserName) && p.MailboxFilled.Equals(docProcess.CurrentMailAccountUser.MailboxFilled));
+                                        var mailConnector = MailConnectorFactory.Create(account, this, false, _progress, _cts.Token);
 
-                                            _progress.Report(new ProgressMessage("Deleting message", procInfo.ProcessId));
-                                            // The processing folder is used when set. Otherwise
-                                            // the message is deleted from the source folder.
-                                            mailConnector.DeleteMessageManualAction(docProcess, mailboxIndex, account, docProcess.UniqueUri, !string.IsNullOrWhiteSpace(docProcess.ProcessingMailFolder) ? docProcess.ProcessingMailFolder : docProcess.SrcMailFolder, procInfo.ProcessId);
-                                            break;
-                                        default:
-                                            throw new Exception("Unhandled account type: " + account.AccountType);
-                                    }
+                                        _progress.Report(new ProgressMessage("Deleting message", procInfo.ProcessId));
+                                        // The processing folder is used when set. Otherwise
+                                        // the message is deleted from the source folder.
+                                        mailConnector.DeleteMessageManualAction(docProcess, mailboxIndex, account, docProcess.UniqueUri, !string.IsNullOrWhiteSpace(docProcess.ProcessingMailFolder) ? docProcess.ProcessingMailFolder : docProcess.SrcMailFolder, procInfo.ProcessId);
+                                        break;
+                                    default:
+                                        throw new Exception("Unhandled account type: " + account.AccountType);
                                 }
 
                                 helper.LogEndProcessStep(null, BaseSettings.DataBaseSettings, docProcess, Brateria.Enterprise.Common.ActivityStates.Completed, Brateria.Enterprise.Common.ActivityStates.Completed,

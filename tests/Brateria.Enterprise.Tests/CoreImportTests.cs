@@ -237,11 +237,35 @@ public partial class CoreImportTests : IDisposable
     [Fact]
     public async Task ABatchTheMonitorSetsToReprocessIsRolledBackToItsSourceByTheEnginesNextResume()
     {
+        await ResumeABatchTheMonitorActedOn(monitor => monitor.RemoveAndReprocess());
+
+        using var db = new SqlDbContext { ConnString = _connection };
+        Assert.Empty(db.Processes);
+        Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
+        Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
+    }
+
+    [Fact]
+    public async Task ABatchTheMonitorDeletesIsDeletedWithItsSourceByTheEnginesNextResume()
+    {
+        await ResumeABatchTheMonitorActedOn(monitor => monitor.RemoveAndDelete());
+
+        using var db = new SqlDbContext { ConnString = _connection };
+        Assert.Empty(db.Processes);
+        Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
+        Assert.Empty(Directory.GetFiles(In));
+    }
+
+    /// <summary>
+    /// A file imported and matched while the workflows are left to a later poll, so that its batch waits in Processes as the
+    /// monitor lists it; the monitor's confirmed action on it, and the engine's next resume (Importer.ResumeProcesses).
+    /// </summary>
+    private async Task ResumeABatchTheMonitorActedOn(Action<MonitorListViewModel> act)
+    {
         TestPdf.Write(Path.Combine(In, "invoice-a.pdf"), "Factuur 2024-0001 van Bakker BV");
         ActivateSampleProject();
         var messages = new List<string>();
         var importer = ImporterBehindTheLicenceCheck(messages);
-        // With its workflow left to a later poll, the imported and matched batch waits in Processes, as the monitor lists it.
         importer.ActiveServiceSettings.IsProcessPendingBatches = false;
         new FileSystemConnector(importer, false, new Messages(messages), CancellationToken.None).Import(Assert.Single(CoreSettings.AccountList), true, "", new List<ImportedObject>());
         using var services = PortalPagesTests.PortalServices(_connection);
@@ -261,15 +285,10 @@ public partial class CoreImportTests : IDisposable
         monitor.OnSelect([Assert.Single(listed.Items)]);
         await monitor.ShowHistory();
         Assert.Equal(new[] { "Extraction", "StartProcess", "RuleMatching" }, monitor.HistoryProcessSteps.Select(s => s.ActivityName));
-        monitor.RemoveAndReprocess();
+        act(monitor);
         confirm!();
         await done.Task;
         typeof(Importer).GetMethod("ResumeProcesses", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(importer, [importer.ActiveServiceSettings]);
-
-        using var db = new SqlDbContext { ConnString = _connection };
-        Assert.Empty(db.Processes);
-        Assert.Equal(ProcessStates.Processed, db.StatsProcesses.Single().ProcessState);
-        Assert.Equal(new[] { "invoice-a.pdf" }, Directory.GetFiles(In).Select(Path.GetFileName));
     }
 
     [Fact]
