@@ -101,19 +101,6 @@ namespace Brateria.Enterprise.ConfigCli
                 args = args.Where((_, i) => i != validationModeIndex && i != validationModeIndex + 1).ToArray();
             }
 
-            // For migrate-secrets, --dry-run is left in the arguments and reaches
-            // MigrateSecretsCommand through args.Skip(1). The first-argument check runs after the
-            // flags above are removed but before --allow-invalid and --if-match are. So either of
-            // those placed first makes this check miss migrate-secrets.
-            if (!(args.FirstOrDefault()?.Equals("migrate-secrets", StringComparison.OrdinalIgnoreCase) ?? false))
-            {
-                if (args.Any(a => string.Equals(a, "--dry-run", StringComparison.OrdinalIgnoreCase)))
-                {
-                    _dryRun = true;
-                    args = args.Where(a => !string.Equals(a, "--dry-run", StringComparison.OrdinalIgnoreCase)).ToArray();
-                }
-            }
-
             if (args.Any(a => string.Equals(a, "--allow-invalid", StringComparison.OrdinalIgnoreCase)))
             {
                 _allowInvalid = true;
@@ -128,6 +115,18 @@ namespace Brateria.Enterprise.ConfigCli
                 // The expected hash is kept exactly as typed; it is not checked for format here.
                 _expectedOutputHash = args[ifMatchIndex + 1];
                 args = args.Where((_, i) => i != ifMatchIndex && i != ifMatchIndex + 1).ToArray();
+            }
+
+            // For migrate-secrets, --dry-run is left in the arguments and reaches
+            // MigrateSecretsCommand through args.Skip(1). The first-argument check runs after all
+            // other flags are removed, so none placed first makes this check miss migrate-secrets.
+            if (!(args.FirstOrDefault()?.Equals("migrate-secrets", StringComparison.OrdinalIgnoreCase) ?? false))
+            {
+                if (args.Any(a => string.Equals(a, "--dry-run", StringComparison.OrdinalIgnoreCase)))
+                {
+                    _dryRun = true;
+                    args = args.Where(a => !string.Equals(a, "--dry-run", StringComparison.OrdinalIgnoreCase)).ToArray();
+                }
             }
 
             // Reached when nothing but global flags was given.

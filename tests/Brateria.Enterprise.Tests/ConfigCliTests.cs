@@ -94,6 +94,10 @@ public class ConfigCliTests
         Assert.Equal(1, migrate.GetProperty("SensitiveValuesEncrypted").GetInt32());
         Assert.False(migrate.GetProperty("Saved").GetBoolean());
         Assert.Equal(before, File.ReadAllBytes(legacy));
+        // Global flags may stand before the command: --dry-run still reaches migrate-secrets.
+        migrate = Ok(folder, "--allow-invalid", "migrate-secrets", "legacy.ocf", "migrated.ocf", "--settings-key", "test-settings-key", "--dry-run");
+        Assert.False(migrate.GetProperty("Saved").GetBoolean());
+        Assert.False(File.Exists(Path.Combine(folder, "migrated.ocf")));
     }
 
     [Fact]
