@@ -354,4 +354,18 @@ public class PortalPagesTests
         Assert.True(page.IsOperationRunning);
         Assert.False(hidden);
     }
+
+    [Fact]
+    public void AnAllowListFirstLoadedByTheBlockListRunGetsTheFieldsInitialDescription()
+    {
+        var lists = TestPdf.NewFolder();
+        var allowList = Path.Combine(lists, "[Global]_WL_ALL.txt");
+        File.WriteAllText(allowList, "2020-01-01 10:00:00;Smith\n");
+        var settings = new ZoneSelectionSettings { BwListsPath = lists, ZoneSelectionContainerFieldName = "Name", DocumentValFields = { new ZoneSelectionField { Name = "Name", InitialDescriptionValue = "Person" } } };
+
+        // As on a page load whose extrapolation was skipped, the block list run comes first.
+        new BwListingService(new FieldPopulator()).DeleteFieldDossier(new BwListingParameters { DocProcess = new BaseDocumentProcess(), Settings = settings, Documents = [] });
+
+        Assert.Equal("2020-01-01 10:00:00;Smith;Person", File.ReadAllLines(allowList).Single());
+    }
 }

@@ -34,7 +34,7 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
         private string _defaultDescriptionValue;
 
         /// <summary>
-        /// _defaultDescriptionValue stays null until ExtrapolateDossier runs.
+        /// _defaultDescriptionValue stays null until ExtrapolateDossier or DeleteFieldDossier runs.
         /// </summary>
         public BwListingService(IFieldPopulator pop)
         {
@@ -688,8 +688,8 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
                             // are kept unchanged.
                             if (parts.Length == 2) // timestamp;value
                             {
-                                // _defaultDescriptionValue is set only by ExtrapolateDossier.
-                                // Before that it is null and interpolates as an empty string.
+                                // _defaultDescriptionValue is set by ExtrapolateDossier and
+                                // DeleteFieldDossier before they load the lists.
                                 updatedLine = $"{parts[0]};{parts[1]};{_defaultDescriptionValue}";
                             }
                             else if (parts.Length == 1) // just value
@@ -741,6 +741,11 @@ namespace Brateria.Enterprise.Activities.ZoneSelection.BwListing
         public BwListingResult DeleteFieldDossier(BwListingParameters parameters)
         {
             var result = new BwListingResult();
+            // Loading the lists may rewrite whitelist files with the default description, so it
+            // is set first, as in ExtrapolateDossier.
+            _defaultDescriptionValue = parameters.Settings.DocumentValFields
+                .FirstOrDefault(p => p.Name.Equals(parameters.Settings.ZoneSelectionContainerFieldName, StringComparison.OrdinalIgnoreCase))
+                ?.InitialDescriptionValue ?? "";
             var bwListsPath = this._fieldPopulator.ConvertPath(parameters.Settings.BwListsPath, parameters.DocProcess);
             // NotReferenced documents are neither searched nor used for the lower timestamp
             // bounds.
