@@ -78,6 +78,10 @@ public class ExtractionTests
 
         locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Klantnummer K-1003, factuur") }, 1, new Progress<ProgressMessage>(), CancellationToken.None);
         Assert.Empty(locator.Results);
+
+        // Stopping at the first hit leaves the second letter unsearched.
+        locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Klantnummer K-1001"), Letter(folder, "Klantnummer K-1002") }, 1, new Progress<ProgressMessage>(), CancellationToken.None, stopOnFirst: true);
+        Assert.Equal("K-1001", Assert.Single(locator.Results).Fields[0].Key);
     }
 
     [Fact]

@@ -187,7 +187,7 @@ namespace Brateria.Enterprise.Activities.Extraction.Settings.Locators
 				var ocrResults = new OcrResultProvider(processId, progress, ct);
 				foreach (var document in documents)
 				{
-					if (stopOnFirst && results.Any()) break;
+					if (stopOnFirst && Results.Any()) break;
 					if (string.IsNullOrWhiteSpace(document.OriginalFileName) || _fileCriteria.IsMatch(document.OriginalFileName))
 					{
 						ct.ThrowIfCancellationRequested();
