@@ -270,6 +270,34 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ASignatureLocatorWhoseServiceStopsAnsweringEndsAtItsTimeToLive()
+    {
+        var folder = TestPdf.NewFolder();
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        using var service = new System.Net.HttpListener { Prefixes = { url } };
+        service.Start();
+        // The signature service stand-in accepts the task, then goes away before its status is asked.
+        _ = Task.Run(() =>
+        {
+            var context = service.GetContext();
+            context.Response.StatusCode = 201;
+            context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes($"\"{Guid.NewGuid()}\""));
+            context.Response.Close();
+            service.Close();
+        });
+        var locator = new SignatureLocator { Id = Guid.NewGuid(), Name = "Signature", HostAddress = url, MaxTimeOut = 500, TimeToLive = 1000 };
+        var document = new WorkflowDocument("signed.pdf", TestPdf.Write(Path.Combine(folder, "signed.pdf"), "Handtekening"));
+
+        var run = Task.Run(() => locator.Execute(null, new List<WorkflowDocument> { document }, 0, new Progress<ProgressMessage>(), CancellationToken.None));
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Empty(run.Result);
+    }
+
+    [Fact]
     public void AFieldNoLocatorFillsTakesItsDefaultUnlessItIsRequired()
     {
         var folder = TestPdf.NewFolder();

@@ -518,6 +518,9 @@ public class SignatureLocator : BaseLocator
         if (string.IsNullOrEmpty(content))
         {
             logInfo.Invoke("Response from host was null or empty");
+            // At the time to live the poller has stopped, so a host that no longer answers ends
+            // the task here, or Wait would never return.
+            if (poller.HasCompleted) countdown.Signal();
             return;
         }
 
