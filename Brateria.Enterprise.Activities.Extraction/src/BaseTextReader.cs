@@ -507,7 +507,7 @@ public abstract class BaseTextReader
                                 if (!altText.Words.Any()) continue;
 
                                 // procText repeats the search's normalization on the matched
-                                // words, so that the key can be found in it.
+                                // words.
                                 var procText = altText.Text;
                                 if (pattern.IgnoreCase)
                                 {
@@ -566,11 +566,10 @@ public abstract class BaseTextReader
                                     }
                                     else
                                     {
-                                        // The key is located in the normalized text (procText),
-                                        // but the position is applied to the raw altText.Text. The
-                                        // two line up only while normalization does not change the
-                                        // length of the text before the key.
-                                        var sIdx = procText.IndexOf(key.KeySearch);
+                                        // The key is located in the match, where the search found
+                                        // it; altText.Text holds the same span, less the one
+                                        // leading space SelectOcrWordsFromMatch trims.
+                                        var sIdx = m.Value.IndexOf(key.KeySearch) - (m.Value.StartsWith(" ") ? 1 : 0);
                                         altText.Text = (sIdx > 0 ? altText.Text.Substring(0, sIdx) : "") +
                                                        (dict.IsReplaceValues ? key.ReplaceValue : key.Key) +
                                                        altText.Text.Substring(sIdx + key.KeySearch.Length);
@@ -662,7 +661,7 @@ public abstract class BaseTextReader
                                     }
                                     else
                                     {
-                                        var sIdx = procText.IndexOf(key.KeySearch);
+                                        var sIdx = m.Value.IndexOf(key.KeySearch) - (m.Value.StartsWith(" ") ? 1 : 0);
                                         altText.Text = (sIdx > 0 ? altText.Text.Substring(0, sIdx) : "") +
                                                        (dict.IsReplaceValues ? key.ReplaceValue : key.Key) +
                                                        altText.Text.Substring(sIdx + key.KeySearch.Length);

@@ -338,6 +338,25 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void AFuzzyDictionaryKeyReadWithAConfusedLetterTakesItsPlaceInTheValue()
+    {
+        var folder = TestPdf.NewFolder();
+        var file = Path.Combine(folder, "currencies.txt");
+        File.WriteAllText(file, "EURO\n");
+        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true, IsFuzzySearch = true };
+        lock (Databases) Databases[currencies.Id] = currencies;
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Amount", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        locator.Patterns[0].SearchPattern = @"§§ \d+";
+        locator.Patterns[0].IgnoreSpaces = false;
+        locator.Patterns[0].DictionaryId = currencies.Id;
+
+        // The text layer has a D where the O was meant.
+        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Bedrag EURD 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal("EURO 1250", Assert.Single(found).Value);
+    }
+
+    [Fact]
     public void ARequiredBatchFieldIsCheckedOnItsOwnValue()
     {
         var folder = TestPdf.NewFolder();
