@@ -78,6 +78,10 @@ public class ExtractionTests
 
         locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Klantnummer K-1003, factuur") }, 1, new Progress<ProgressMessage>(), CancellationToken.None);
         Assert.Empty(locator.Results);
+
+        // Stopping at the first hit leaves the second letter unsearched.
+        locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Klantnummer K-1001"), Letter(folder, "Klantnummer K-1002") }, 1, new Progress<ProgressMessage>(), CancellationToken.None, stopOnFirst: true);
+        Assert.Equal("K-1001", Assert.Single(locator.Results).Fields[0].Key);
     }
 
     [Fact]
@@ -266,6 +270,34 @@ public class ExtractionTests
     }
 
     [Fact]
+    public void ASignatureLocatorWhoseServiceStopsAnsweringEndsAtItsTimeToLive()
+    {
+        var folder = TestPdf.NewFolder();
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        using var service = new System.Net.HttpListener { Prefixes = { url } };
+        service.Start();
+        // The signature service stand-in accepts the task, then goes away before its status is asked.
+        _ = Task.Run(() =>
+        {
+            var context = service.GetContext();
+            context.Response.StatusCode = 201;
+            context.Response.OutputStream.Write(System.Text.Encoding.UTF8.GetBytes($"\"{Guid.NewGuid()}\""));
+            context.Response.Close();
+            service.Close();
+        });
+        var locator = new SignatureLocator { Id = Guid.NewGuid(), Name = "Signature", HostAddress = url, MaxTimeOut = 500, TimeToLive = 1000 };
+        var document = new WorkflowDocument("signed.pdf", TestPdf.Write(Path.Combine(folder, "signed.pdf"), "Handtekening"));
+
+        var run = Task.Run(() => locator.Execute(null, new List<WorkflowDocument> { document }, 0, new Progress<ProgressMessage>(), CancellationToken.None));
+
+        Assert.True(run.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Empty(run.Result);
+    }
+
+    [Fact]
     public void AFieldNoLocatorFillsTakesItsDefaultUnlessItIsRequired()
     {
         var folder = TestPdf.NewFolder();
@@ -303,6 +335,25 @@ public class ExtractionTests
         var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Totaal US$ 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
 
         Assert.Equal("US$ 1250", Assert.Single(found).Value);
+    }
+
+    [Fact]
+    public void AFuzzyDictionaryKeyReadWithAConfusedLetterTakesItsPlaceInTheValue()
+    {
+        var folder = TestPdf.NewFolder();
+        var file = Path.Combine(folder, "currencies.txt");
+        File.WriteAllText(file, "EURO\n");
+        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true, IsFuzzySearch = true };
+        lock (Databases) Databases[currencies.Id] = currencies;
+        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Amount", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
+        locator.Patterns[0].SearchPattern = @"§§ \d+";
+        locator.Patterns[0].IgnoreSpaces = false;
+        locator.Patterns[0].DictionaryId = currencies.Id;
+
+        // The text layer has a D where the O was meant.
+        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Bedrag EURD 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
+
+        Assert.Equal("EURO 1250", Assert.Single(found).Value);
     }
 
     [Fact]
