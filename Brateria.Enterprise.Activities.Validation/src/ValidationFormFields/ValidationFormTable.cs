@@ -46,7 +46,8 @@ public class ValidationFormTable : ValidationFormBaseItem
     public bool AllowEmptyTable { get; set; }
 
     /// <summary>
-    /// A collection of the available fields that can be displayed in the table.
+    /// A collection of the available fields that can be displayed in the table. Settable so that a
+    /// copy (ObjectCopier, which keeps writable properties only) keeps the columns.
     /// </summary>
     public List<ValidationFormTableTextbox> Fields
     {
@@ -58,6 +59,10 @@ public class ValidationFormTable : ValidationFormBaseItem
                 _fields = new List<ValidationFormTableTextbox>();
             }
             return _fields;
+        }
+        set
+        {
+            _fields = value;
         }
     }
 
