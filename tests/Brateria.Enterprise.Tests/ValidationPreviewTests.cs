@@ -2,14 +2,19 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using Brateria.Enterprise.Activities.Validation.Settings;
+using Brateria.Enterprise.Common;
 using Brateria.Enterprise.Common.Structures;
+using Brateria.Enterprise.Scripting.Objects;
 using Brateria.Enterprise.ValidationPreview.Data.Validation;
+using Brateria.Enterprise.ValidationPreview.Data.Validation.FieldsViewModels;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.PagesViewModels;
 using Brateria.Enterprise.ValidationPreview.Data.Validation.StructureViewModels;
 using Xunit;
 
 namespace Brateria.Enterprise.Tests;
 
+// The field tests set the host (Global.ExecutingAssembly) and add to the static databases, so they run alone.
+[Collection("core engine")]
 public class ValidationPreviewTests
 {
     // The validation preview program as built beside the tests (the solution build makes it).
@@ -95,5 +100,33 @@ public class ValidationPreviewTests
         var pages = new PagesViewModel(new TreeDocumentViewModelV(new WorkflowDocument("a.pdf", medium), parent, null!, settings), settings, parent);
 
         Assert.Equal(new[] { true, false }, pages.Pages.Select(p => p.IsSelected));
+    }
+
+    [Fact]
+    public void ThePreviewsFocusMovesOnlyToAFieldTheOperatorCanChangeAfterALookupAndPastATableWithAReadOnlyColumn()
+    {
+        // The invoice form of the validation page's test, in the preview.
+        var (settings, lookup) = ValidationPageTests.InvoiceForm();
+        // The script events of the fields run only in a host that loads the project's scripts; this one loads none.
+        Global.ExecutingAssembly = default;
+        var fields = Preview().FieldsViewModel;
+        fields.Settings = settings;
+
+        // The page's copy of the form keeps the columns of the order table, which is one of its fields. A document that needs
+        // nothing of the operator has no field selected: the supplier picked in the lookup is written, and none is validated.
+        fields.Document = ValidationPageTests.Document(("Supplier", ""), ("Article", "Screws"), ("Total", "12.50"));
+        Assert.Equal(new[] { "Supplier", "Article", "Total" }, fields.Fields.Select(p => p is FieldTableViewModel table ? table.ValidationFields.Single().Name : p.Name));
+        fields.ExecuteLookup(lookup);
+        fields.ExecuteLookupDatabaseClosed(new SCLookupResult(new Dictionary<string, string> { ["Name"] = "Acme" }));
+        Assert.Equal("Acme", fields.Fields.Single(p => p.Name == "Supplier").Value);
+        Assert.Null(fields.SelectedField);
+
+        // A document split off with its fields cleared has every result marked changed, the read-only article's too: the
+        // table has no cell for the operator, and the focus goes on to the total, not to the next document.
+        var split = ValidationPageTests.Document(("Supplier", ""), ("Article", ""), ("Total", ""));
+        split.ExtractionResults.Results.ForEach(p => p.IsValidationModified = true);
+        fields.Document = split;
+        fields.MoveToNextField();
+        Assert.Equal("Total", fields.SelectedField?.Name);
     }
 }

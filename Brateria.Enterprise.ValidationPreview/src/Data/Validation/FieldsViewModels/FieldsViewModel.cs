@@ -226,10 +226,11 @@ public class FieldsViewModel : BaseFieldsViewModel
     }
 
     /// <summary>
-    /// Target is the first field that is invalid or modified and not forced. A table is replaced by
-    /// its own first invalid cell. An empty table that does not allow being empty first gets an
-    /// error alternative on every column field and is regenerated, so it has an invalid cell to
-    /// land on.
+    /// Target is the first field that is invalid or modified and not forced. A table counts only
+    /// when invalid (the modified cells of a valid table are forced or read-only, none to land on)
+    /// and is replaced by its own first invalid cell. An empty table that does not allow being
+    /// empty first gets an error alternative on every column field and is regenerated, so it has
+    /// an invalid cell to land on.
     /// </summary>
     internal override void MoveToNextField()
     {
@@ -239,7 +240,7 @@ public class FieldsViewModel : BaseFieldsViewModel
 
         #region Update active field, then refresh fields - so dependencies are calculated
 
-        FieldBaseViewModel FirstInvalidField = Fields.FirstOrDefault(p => (!p.IsValid || p.IsModified) && !p.IsForced);
+        FieldBaseViewModel FirstInvalidField = Fields.FirstOrDefault(p => (!p.IsValid || p.IsModified && p is not FieldTableViewModel) && !p.IsForced);
 
         if (FirstInvalidField is FieldTableViewModel tbl0)
         {
@@ -605,8 +606,8 @@ public class FieldsViewModel : BaseFieldsViewModel
             BaseParent.ScriptEventHelper.ProcessLookupDialogClosed(Document, ActiveLookupDialogDatabase.Database.Name, Settings.Name, result);
             MoveToNextField();
 
-            // Validates whichever field MoveToNextField left selected.
-            SelectedField.ValidateField(BaseParent.DocProcess, true);
+            // Validates whichever field MoveToNextField left selected, if any.
+            SelectedField?.ValidateField(BaseParent.DocProcess, true);
         }
 
         ActiveLookupDialogDatabase = null;
