@@ -233,16 +233,23 @@ public class ExtractionTests
         Assert.Equal((field.OcrZoneSettingsId, field.IcrSettingsId), (loaded.OcrZoneSettingsId, loaded.IcrSettingsId));
     }
 
+    /// <summary>A started HTTP listener on a free localhost port, standing in for an outside service at <paramref name="url"/>.</summary>
+    private static System.Net.HttpListener LocalService(out string url)
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
+        free.Stop();
+        var service = new System.Net.HttpListener { Prefixes = { url } };
+        service.Start();
+        return service;
+    }
+
     [Fact]
     public void AnNlpLocatorRunOnTwoDocumentsKeepsThePersonsFoundInEach()
     {
         var folder = TestPdf.NewFolder();
-        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
-        using var service = new System.Net.HttpListener { Prefixes = { url } };
-        service.Start();
+        using var service = LocalService(out var url);
         // The language service stand-in names the whole text of each page a person.
         _ = Task.Run(() =>
         {
@@ -273,12 +280,7 @@ public class ExtractionTests
     public void ASignatureLocatorWhoseServiceStopsAnsweringEndsAtItsTimeToLive()
     {
         var folder = TestPdf.NewFolder();
-        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        free.Start();
-        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)free.LocalEndpoint).Port}/";
-        free.Stop();
-        using var service = new System.Net.HttpListener { Prefixes = { url } };
-        service.Start();
+        using var service = LocalService(out var url);
         // The signature service stand-in accepts the task, then goes away before its status is asked.
         _ = Task.Run(() =>
         {
@@ -319,41 +321,26 @@ public class ExtractionTests
         Assert.Contains("'City' is set as Required", Assert.Throws<Exception>(() => extractor.Execute(batch, settings, null)).Message);
     }
 
-    [Fact]
-    public void ADictionaryKeyWithPunctuationIsSearchedAsPlainText()
+    [Theory]
+    // A key with punctuation is searched as plain text.
+    [InlineData("EUR\nUS$\n", false, "Totaal US$ 1250", "US$ 1250")]
+    // A fuzzy key that the text layer has with a D where the O was meant takes its place in the value.
+    [InlineData("EURO\n", true, "Bedrag EURD 1250", "EURO 1250")]
+    public void ADictionaryKeyIsFoundInTheTextAndWrittenInTheValueAsTheDictionaryHasIt(string keys, bool fuzzy, string text, string value)
     {
         var folder = TestPdf.NewFolder();
         var file = Path.Combine(folder, "currencies.txt");
-        File.WriteAllText(file, "EUR\nUS$\n");
-        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true };
+        File.WriteAllText(file, keys);
+        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true, IsFuzzySearch = fuzzy };
         lock (Databases) Databases[currencies.Id] = currencies;
         var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Amount", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
         locator.Patterns[0].SearchPattern = @"§§ \d+";
         locator.Patterns[0].IgnoreSpaces = false;
         locator.Patterns[0].DictionaryId = currencies.Id;
 
-        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Totaal US$ 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
+        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, text) }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
 
-        Assert.Equal("US$ 1250", Assert.Single(found).Value);
-    }
-
-    [Fact]
-    public void AFuzzyDictionaryKeyReadWithAConfusedLetterTakesItsPlaceInTheValue()
-    {
-        var folder = TestPdf.NewFolder();
-        var file = Path.Combine(folder, "currencies.txt");
-        File.WriteAllText(file, "EURO\n");
-        var currencies = new Dictionary { Id = Guid.NewGuid(), Name = "Currencies", ConnectionString = file, IsIgnoreCase = true, IsFuzzySearch = true };
-        lock (Databases) Databases[currencies.Id] = currencies;
-        var locator = new FormatLocator { Id = Guid.NewGuid(), Name = "Amount", LocatorOcrType = LocatorOcrTypes.ExistingTextOnly };
-        locator.Patterns[0].SearchPattern = @"§§ \d+";
-        locator.Patterns[0].IgnoreSpaces = false;
-        locator.Patterns[0].DictionaryId = currencies.Id;
-
-        // The text layer has a D where the O was meant.
-        var found = locator.Execute(null, new List<WorkflowDocument> { Letter(folder, "Bedrag EURD 1250") }, 0, new Progress<ProgressMessage>(), CancellationToken.None);
-
-        Assert.Equal("EURO 1250", Assert.Single(found).Value);
+        Assert.Equal(value, Assert.Single(found).Value);
     }
 
     [Fact]

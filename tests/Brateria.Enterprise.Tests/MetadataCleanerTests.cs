@@ -41,7 +41,7 @@ public class MetadataCleanerTests
     public void ExifCleaningWithoutAnInventoryLeavesAnImageWithoutExifAsItIs()
     {
         // One page showing a 4x4 grey RGB image, stored unfiltered: it carries no EXIF.
-        var pixels = new string('\u00c8', 48);
+        var pixels = new string('x', 48);
         var objects = new[]
         {
             "<< /Type /Catalog /Pages 2 0 R >>",
@@ -50,20 +50,8 @@ public class MetadataCleanerTests
             "<< /Length 30 >>\nstream\nq 100 0 0 100 72 600 cm /Im1 Do Q\nendstream",
             $"<< /Type /XObject /Subtype /Image /Width 4 /Height 4 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Length 48 >>\nstream\n{pixels}\nendstream",
         };
-        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(pdf.Length);
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = pdf.Length;
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        offsets.ForEach(o => pdf.Append($"{o:D10} 00000 n \n"));
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
         var folder = TestPdf.NewFolder();
-        var path = Path.Combine(folder, "scan.pdf");
-        File.WriteAllText(path, pdf.ToString(), System.Text.Encoding.Latin1);
+        var path = TestPdf.WriteObjects(Path.Combine(folder, "scan.pdf"), objects);
         var cleaned = Path.Combine(folder, "scan.pdf_");
         var cleaner = Activator.CreateInstance(typeof(MetadataCleaner).Assembly.GetType("Brateria.Enterprise.Activities.MetadataCleaning.MetadataCleaners.AsposeMetadataCleaner")!, true)!;
 

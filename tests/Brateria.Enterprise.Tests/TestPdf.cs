@@ -21,6 +21,12 @@ internal static class TestPdf
             objects.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Contents {4 + 2 * k} 0 R /Resources << /Font << /F1 3 0 R >> >> >>");
         }
 
+        return WriteObjects(path, objects);
+    }
+
+    /// <summary>Writes the given objects, numbered from 1 with the first as catalog, with their cross-reference table.</summary>
+    public static string WriteObjects(string path, IReadOnlyList<string> objects)
+    {
         var pdf = new StringBuilder("%PDF-1.4\n");
         var offsets = new List<int>();
         for (var i = 0; i < objects.Count; i++)
